@@ -1,0 +1,14 @@
+using Devart.AppCore.Contracts;
+
+/// <summary>
+/// Settings handed to ApplicationCoreLoader.Initialize; ProductFolder also names the cache
+/// directory.
+/// </summary>
+public sealed class InitParams
+{
+   public IProductInfo ProductInfo;
+   public IExceptionHandler ExceptionHandler;
+   public string ProductFolder;
+   public string SettingsFolder;
+   public string LanguageCode;
+}

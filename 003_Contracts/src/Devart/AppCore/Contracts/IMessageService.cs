@@ -1,0 +1,28 @@
+using System;
+
+namespace Devart.AppCore.Contracts
+{
+  /// <summary>
+  /// Specifies the behavior of an entity that can show a message.
+  /// </summary>
+  [ContractIdAttribute("Messages")]
+  public interface IMessageService
+  {
+    void ShowInfo(string message);
+
+
+    void ShowWarning(string message);
+
+
+    void ShowError(string message);
+
+
+    /// <summary>
+    /// Unlike the other methods, this one returns an int result from the dialog.
+    /// </summary>
+    int ShowException(string message, Exception exc, string licInfo);
+
+
+    bool Confirm(string question);
+  }
+}

@@ -1,0 +1,11 @@
+namespace Devart.AppCore.Contracts
+{
+  [ContractIdAttribute("ProductNews")]
+  public interface IProductNewsService
+  {
+    /// <summary>
+    /// Takes the product info, whose NewsFeedURL names the feed.
+    /// </summary>
+    void ShowNews(IProductInfo productInfo);
+  }
+}

@@ -1,0 +1,25 @@
+using System;
+using Devart.AppCore.Contracts;
+using System.IO;
+
+namespace Devart.AppCore.Wpf {
+
+	internal sealed class FilePathEqualityComparer : IMonikerEqualityComparer {
+
+		public static readonly FilePathEqualityComparer Instance = new FilePathEqualityComparer();
+
+		private FilePathEqualityComparer() {
+		}
+
+		/// <summary>
+		/// A new document's moniker is compared as it stands, not as a full path, because it may
+		/// not be a real path. Path.GetFullPath throws on a malformed path.
+		/// </summary>
+		public bool AreEqual(IDocument document, string documentTitle, string documentMoniker, string moniker) {
+			if(!document.IsNewDocument)
+				documentMoniker = Path.GetFullPath(documentMoniker);
+			moniker = Path.GetFullPath(moniker);
+			return String.Equals(documentMoniker, moniker, StringComparison.CurrentCultureIgnoreCase);
+		}
+	}
+}

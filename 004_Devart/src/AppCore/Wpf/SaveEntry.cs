@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace Devart.AppCore.Wpf
+{
+  /// <summary>
+  /// One open window's part in a save: its editor, document, lock holder and the action chosen for
+  /// it. DockClosed records whether its docked panel was already closed.
+  /// </summary>
+  internal sealed class SaveEntry
+  {
+    public Devart.AppCore.Contracts.IWindow Window;
+    public Devart.AppCore.Contracts.IDocumentEditor Editor;
+    public Devart.AppCore.Contracts.IDocument Document;
+    public Devart.AppCore.Contracts.IDocumentLockHolder Holder;
+    public Devart.AppCore.Contracts.SaveAction SaveAction;
+    public Dictionary<string, object> Data;
+    public bool DockClosed;
+  }
+}

@@ -1,0 +1,52 @@
+using System;
+using Devart.DbEntities;
+
+namespace Devart.DataCompare
+{
+	/// <summary>
+	/// A column taking part in the ordered read, with its sort direction and optional length limit.
+	/// </summary>
+	internal sealed class ColumnSortSpec
+	{
+		internal readonly string QualifiedName;
+
+		internal readonly IDbEntity Column;
+
+		internal readonly int Ordinal;
+
+		internal SortOrder Order;
+
+		internal string Alias;
+
+		internal int? MaxLength;
+
+		internal long Position;
+
+		/// <summary>
+		/// Defaults to no sort order, no length limit, position -1 and no alias.
+		/// </summary>
+		internal ColumnSortSpec(string qualifiedName, IDbEntity column, int ordinal) : this(qualifiedName, column, ordinal, SortOrder.None, null, -1L, null)
+		{
+		}
+
+		internal ColumnSortSpec(string qualifiedName, IDbEntity column, int ordinal, SortOrder order, int? maxLength, long position, string alias)
+		{
+			if (column == null)
+			{
+				throw new ArgumentNullException("column");
+			}
+			// An empty name is rejected the same way as null.
+			if (string.IsNullOrEmpty(qualifiedName))
+			{
+				throw new ArgumentNullException("qualifiedName");
+			}
+			this.QualifiedName = qualifiedName;
+			this.Column = column;
+			this.Ordinal = ordinal;
+			this.MaxLength = maxLength;
+			this.Position = position;
+			this.Order = order;
+			this.Alias = alias;
+		}
+	}
+}

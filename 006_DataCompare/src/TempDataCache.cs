@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Devart.DataCompare;
+
+    /// <summary>
+    /// Numbered streams for one comparison, kept in memory when cached or as files named by a
+    /// per-instance GUID.
+    /// </summary>
+    internal sealed class TempDataCache : IDataCache
+    {
+        private const int LOWER_BUFFERSIZE_LIMIT = 2048;
+
+        public TempDataCache(string direcotry, bool compressed, bool cached)
+        {
+            if (string.IsNullOrEmpty(direcotry))
+                throw new ArgumentNullException("direcotry");
+
+            if (!cached && !Directory.Exists(direcotry))
+                Directory.CreateDirectory(direcotry);
+
+            this.direcotry = direcotry;
+            this.compressed = compressed;
+            this.cached = cached;
+            if (cached)
+                cacheStreams = new Dictionary<int, Stream>();
+            id = Guid.NewGuid().ToString("N");
+            if (cached)
+                bufferSize = 8192;
+            else
+                bufferSize = DiskHelper.GetBufferSize(direcotry);
+
+            // Raises small disk-reported buffer sizes to at least 2048 bytes.
+            if (bufferSize < LOWER_BUFFERSIZE_LIMIT)
+                bufferSize = LOWER_BUFFERSIZE_LIMIT;
+
+            // Indexes 0 to 8 are taken by the fixed stream kinds, so numbered streams start at 9.
+            lastCounter = 8;
+        }
+
+        ~TempDataCache()
+        {
+            Dispose(false);
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// An explicit Dispose hands the cleanup to the background thread; the finalizer cleans up
+        /// inline, since it must not rely on other managed objects.
+        /// </summary>
+        private void Dispose(bool flag)
+        {
+            if (!disposed)
+            {
+                if (flag)
+                    Queue(this);
+                else
+                    DisposeCache();
+                disposed = true;
+            }
+        }
+
+        private void DisposeCache()
+        {
+            if (cached)
+            {
+                // Walks every index that could have been issued; gaps are skipped.
+                for (int diskIndex = 0; diskIndex <= lastCounter; diskIndex++)
+                {
+                    Stream iiDisk;
+                    if (cacheStreams.TryGetValue(diskIndex, out iiDisk))
+                    {
+                        if (iiDisk != null)
+                            iiDisk.Dispose();
+                        cacheStreams.Remove(diskIndex);
+                    }
+                }
+            }
+            else
+            {
+                for (int diskIndex = 0; diskIndex <= lastCounter; diskIndex++)
+                {
+                    string itemsPath = GenerateFilePath(diskIndex);
+                    if (File.Exists(itemsPath))
+                    {
+                        try
+                        {
+                            // A file that is still open elsewhere is left behind rather than
+                            // failing cleanup.
+                            File.Delete(itemsPath);
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+            }
+        }
+
+        private string direcotry;
+        private bool compressed;
+        private bool cached;
+        private int lastCounter;
+        private int bufferSize;
+        private Dictionary<int, System.IO.Stream> cacheStreams;
+        private string id;
+        private bool disposed;
+
+        public System.IO.Stream CreateStream(CacheStreamKind dataType)
+        {
+            return ((IDataCache)this).OpenStreamWithOptions((int)dataType, true, false);
+        }
+
+        Stream IDataCache.OpenStream(CacheStreamKind dataType)
+        {
+            return this.CreateStream(dataType);
+        }
+
+        public System.IO.Stream OpenStreamForWrite(CacheStreamKind dataType)
+        {
+            return ((IDataCache)this).OpenStreamWithOptions((int)dataType, false, false);
+        }
+
+        public System.IO.Stream OpenStream(CacheStreamKind dataType)
+        {
+            return GetWriteStream((int)dataType);
+        }
+
+        Stream IDataCache.CreateStream(CacheStreamKind dataType)
+        {
+            return this.OpenStream(dataType);
+        }
+
+        /// <summary>
+        /// Each call issues a new index one past the last, and the file is created with CreateNew.
+        /// </summary>
+        public System.IO.Stream OpenStreamWithId(out int newStreamIndex)
+        {
+            lastCounter++;
+            newStreamIndex = lastCounter;
+            return GetWriteStream(lastCounter);
+        }
+
+        public Stream OpenRequiredIndex(int streamIndex)
+        {
+            return ((IDataCache)this).OpenStreamWithOptions(streamIndex, true, false);
+        }
+
+        Stream IDataCache.GetStream(int streamIndex)
+        {
+            return this.OpenRequiredIndex(streamIndex);
+        }
+
+        public void Remove(int streamIndex)
+        {
+            if (cached)
+            {
+                System.IO.Stream fileStream;
+                if (cacheStreams.TryGetValue(streamIndex, out fileStream))
+                {
+                    fileStream.Dispose();
+                    cacheStreams.Remove(streamIndex);
+                }
+            }
+            else
+            {
+                string filePath = GenerateFilePath(streamIndex);
+                if (File.Exists(filePath))
+                    File.Delete(filePath);
+            }
+        }
+
+        void IDataCache.ReleaseStream(int streamIndex)
+        {
+            this.Remove(streamIndex);
+        }
+
+        /// <summary>
+        /// With existing false, a stream that is missing returns null instead of failing; in file
+        /// mode, a missing file with existing true is reported by FileStream.
+        /// </summary>
+        Stream IDataCache.OpenStreamWithOptions(int streamIndex, bool existing, bool readBufferring)
+        {
+            System.IO.Stream result;
+            String itemsPath = null;
+            if (cached)
+            {
+                if (!cacheStreams.TryGetValue(streamIndex, out result))
+                {
+                    if (existing)
+                        throw new InvalidOperationException("The in-memory stream with index " + streamIndex + " does not exist.");
+                    return null;
+                }
+                // Wraps the stored MemoryStream so the reader starts at position 0 on every open.
+                result = new StoredStream(result);
+                result.Position = 0;
+            }
+            else
+            {
+                itemsPath = GenerateFilePath(streamIndex);
+                if (!existing && !File.Exists(itemsPath))
+                    return null;
+                result = new System.IO.FileStream(itemsPath, System.IO.FileMode.Open,
+                    System.IO.FileAccess.Read, System.IO.FileShare.Read, bufferSize);
+            }
+            Stream result2;
+            if (compressed)
+                result2 = new UnzipStream(result, true);
+            else
+                result2 = result;
+
+            // Read buffering is used only for files, with four times the disk buffer size.
+            if (readBufferring && !cached)
+                result2 = new BufferringStream(result2, bufferSize * 4);
+
+            return result2;
+        }
+
+        private System.IO.Stream GetWriteStream(int streamIndex)
+        {
+            System.IO.Stream result;
+            String itemsPath;
+            if (cached)
+            {
+                result = new System.IO.MemoryStream();
+                // Replaces any earlier stream kept under the same index.
+                cacheStreams[streamIndex] = result;
+                result = new StoredStream(result);
+            }
+            else
+            {
+                itemsPath = GenerateFilePath(streamIndex);
+                result = new System.IO.FileStream(itemsPath, System.IO.FileMode.CreateNew,
+                    System.IO.FileAccess.Write, System.IO.FileShare.Read, bufferSize);
+            }
+            System.IO.Stream result2;
+            if (compressed)
+                result2 = new ZipStream(result, true);
+            else
+                result2 = result;
+            return result2;
+        }
+
+        private string GenerateFilePath(int diskIndex)
+        {
+            return Path.Combine(direcotry, id + "." + diskIndex);
+        }
+
+        private static object threadSync = new object();
+        private static Queue<TempDataCache> caches = new Queue<TempDataCache>();
+        private static Thread cleaner;
+
+        private static void Queue(TempDataCache store)
+        {
+            lock (threadSync)
+            {
+                caches.Enqueue(store);
+                if (cleaner == null)
+                {
+                    cleaner = new Thread(Clean);
+                    // Foreground, so pending temp files are still deleted if the application
+                    // starts to exit.
+                    cleaner.IsBackground = false;
+                    cleaner.Start();
+                }
+            }
+        }
+
+        private static void Clean()
+        {
+            while (true)
+            {
+                TempDataCache store = null;
+                lock (threadSync)
+                {
+                    if (caches.Count > 0)
+                        store = caches.Dequeue();
+                }
+                if (store != null)
+                {
+                    try
+                    {
+                        store.DisposeCache();
+                    }
+                    catch {}
+                }
+                else
+                {
+                    // Yields once before the final check under the lock, so a store queued
+                    // meanwhile is still handled by this thread.
+                    Thread.Sleep(0);
+                    lock (threadSync)
+                    {
+                        // Cleared under the same lock Queue uses, so a new store always either
+                        // finds the thread running or starts a new one.
+                        if (caches.Count == 0)
+                        {
+                            cleaner = null;
+                            break;
+                        }
+                    }
+                }
+            }
+        }
+    }

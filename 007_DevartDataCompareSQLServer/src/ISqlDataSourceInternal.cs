@@ -1,0 +1,39 @@
+namespace Devart.DataCompare.SQLServer
+{
+	using System.Data.SqlTypes;
+	using System.Collections;
+	using System.Collections.Generic;
+
+	using Devart.Common;
+	using Devart.Data;
+	using Devart.Data.SqlClient;
+	using Devart.Compare;
+
+	using Devart.DbSources.SQLServer;
+	using Devart.DbEntities.SQLServer;
+
+	using Devart.DbEntities;
+
+	using Devart.DataCompare.SQLServer.FileStreamIO;
+
+	using Devart.Parallel;
+
+	/// <summary>
+	/// Synchronization and row-count members kept off the public data source interface.
+	/// </summary>
+	internal interface ISqlDataSourceInternal : ISqlDataSource, ISqlDbSourceInternal
+	{
+		void SyncPrepare(SqlDatabase targetDatabase, bool isSourceSide);
+
+		IAsyncTask StartSyncPrepare(SqlDatabase targetDatabase, bool isSourceSide);
+
+		SqlCommand CreateSelectCommand(int commandTimeout);
+
+		/// <summary>
+		/// Returns counts keyed by table; forceRead asks for fresh counts rather than earlier ones.
+		/// </summary>
+		Dictionary<IDbTableEntity, long> ReadRowCount(IList<IDbTableEntity> pairs, bool forceRead);
+
+		long ReadRowCount(IDbTableEntity table);
+	}
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Data.SqlTypes;
+
+using Devart.Compare;
+
+namespace Devart.DataCompare.SQLServer
+{
+  /// <summary>
+  /// Compares two BIGINT values read as signed 64-bit integers from the buffers that a and b point
+  /// to.
+  /// </summary>
+  internal sealed class SqlComparer_BigInt_BigInt : dv
+  {
+    public override b2 Compare()
+    {
+      unsafe
+      {
+        // The value is read as signed so that negative keys sort before positive ones.
+        var xx = *(Int64*)a;
+        var yy = *(Int64*)b;
+
+        if (xx < yy)
+          return b2.e;
+        if (xx > yy)
+          return b2.f;
+        return b2.c;
+      }
+    }
+
+    /// <summary>
+    /// Both sides have the same 64-bit type, so every value on one side can be held by the other.
+    /// </summary>
+    public override bool CanBeIncompatible
+    {
+      get { return false; }
+    }
+  }
+}

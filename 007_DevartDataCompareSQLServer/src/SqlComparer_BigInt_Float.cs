@@ -1,0 +1,22 @@
+namespace Devart.DataCompare.SQLServer {
+    /// <summary>
+    /// Compares a bigint source with a float target by converting the source to double.
+    /// </summary>
+    internal sealed class SqlComparer_BigInt_Float : SqlFixedValueComparer {
+        public override bool CanBeIncompatible {
+            get { return false; }
+        }
+        unsafe public override ValueCompareResult Compare() {
+            // Beyond 2^53 distinct bigint values can round to the same double and compare Equal.
+            double srcValue = *(long*)srcPtr;
+            double tgtValue = *(double*)tgtPtr;
+            if (srcValue < tgtValue) {
+                return ValueCompareResult.Less;
+            } else if (srcValue > tgtValue) {
+                return ValueCompareResult.Greater;
+            } else {
+                return ValueCompareResult.Equals;
+            }
+        }
+    }
+}

@@ -1,0 +1,36 @@
+namespace Devart.DataCompare.SQLServer {
+    /// <summary>
+    /// Compares a bigint source with an int target; sources outside the int range are flagged as
+    /// incompatible.
+    /// </summary>
+    internal sealed class SqlComparer_BigInt_Int : SqlFixedValueComparer {
+        public override bool CanBeIncompatible {
+            get { return true; }
+        }
+        unsafe public override bool CanConvert() {
+            long value = *(long*)srcPtr;
+            if ((value < int.MinValue) || (value > int.MaxValue)) {
+                return false;
+            }
+            return true;
+        }
+        unsafe public override ValueCompareResult Compare() {
+            ValueCompareResult res;
+            long srcValue = *(long*)srcPtr;
+            // Widening the int to long keeps the full source range, so values beyond int limits
+            // still order correctly.
+            long tgtValue = *(int*)tgtPtr;
+            if (srcValue < tgtValue) {
+                res = ValueCompareResult.Less;
+            } else if (srcValue > tgtValue) {
+                res = ValueCompareResult.Greater;
+            } else {
+                res = ValueCompareResult.Equals;
+            }
+            if ((srcValue < int.MinValue) || (srcValue > int.MaxValue)) {
+                res |= ValueCompareResult.Incompatible;
+            }
+            return res;
+        }
+    }
+}

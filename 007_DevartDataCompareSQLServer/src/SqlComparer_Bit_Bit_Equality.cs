@@ -1,0 +1,18 @@
+namespace Devart.DataCompare.SQLServer {
+    /// <summary>
+    /// Equality-only bit comparer; it never orders values, so unequal values give Different instead
+    /// of Less or Greater.
+    /// </summary>
+    internal sealed class SqlComparer_Bit_Bit_Equality : SqlFixedValueComparer {
+        public override bool CanBeIncompatible {
+            get { return false; }
+        }
+        unsafe public sealed override ValueCompareResult Compare() {
+            if (*srcPtr == *tgtPtr) {
+                return ValueCompareResult.Equals;
+            } else {
+                return ValueCompareResult.Different;
+            }
+        }
+    }
+}

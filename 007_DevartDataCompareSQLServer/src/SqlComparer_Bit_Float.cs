@@ -1,0 +1,25 @@
+namespace Devart.DataCompare.SQLServer {
+    /// <summary>
+    /// Compares a bit source with a float target, using only zero versus nonzero.
+    /// </summary>
+    internal sealed class SqlComparer_Bit_Float : SqlFixedValueComparer {
+        public override bool CanBeIncompatible {
+            get { return false; }
+        }
+        unsafe public override ValueCompareResult Compare() {
+            byte srcValue = *srcPtr;
+            double tgtValue = *(double*)tgtPtr;
+            // A negative, fractional or NaN target is nonzero and so matches a set bit.
+            if (tgtValue == 0) {
+                if (srcValue > 0) {
+                    return ValueCompareResult.Greater;
+                }
+            } else {
+                if (srcValue == 0) {
+                    return ValueCompareResult.Less;
+                }
+            }
+            return ValueCompareResult.Equals;
+        }
+    }
+}

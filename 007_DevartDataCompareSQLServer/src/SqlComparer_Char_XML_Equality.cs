@@ -1,0 +1,96 @@
+using System.Data.SqlTypes;
+using System.Text;
+using System.Xml;
+using System.IO;
+
+using Devart.Compare;
+using Devart.Compare.Providers.Common;
+using Devart.Compare.Providers.SqlClient;
+using Devart.DataCompare.SQLServer.Providers;
+using Devart.DbEntities.SQLServer;
+
+
+namespace Devart.DataCompare.SQLServer
+{
+	internal sealed partial class SqlComparer_Char_XML_Equality : SqlComparer_XML_Base
+	{
+		/// <summary>
+		/// Discards output, so XML can be parsed fully just to check that it is well formed.
+		/// </summary>
+		private sealed class NullTextWriter : TextWriter
+		{
+			public override Encoding Encoding
+			{
+				get
+				{
+					return Encoding.Unicode;
+				}
+			}
+
+			public override void Write(char[] buffer, int index, int count)
+			{
+				// Nothing to do
+			}
+
+			public override void Write(string value)
+			{
+				// Nothing to do
+			}
+		}
+
+		private NullTextWriter nullTextWriter = new NullTextWriter();
+
+
+		/// <summary>
+		/// Character data may not be valid XML, so the target can reject it.
+		/// </summary>
+		public override bool CanBeIncompatible
+		{
+			get
+			{
+				return true;
+			}
+		}
+
+		public override unsafe bool CheckSource()
+		{
+			// A value is compatible only when it parses to the end as an XML fragment. Any
+			// XmlException marks it unstorable.
+			try
+			{
+				unsafe
+				{
+					using (Stream stream = new SqlSerializerStream(pValue1, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, comparer.streamStringType, true))
+					{
+						using (StreamReader reader = new StreamReader(stream, Encoding.Unicode))
+						{
+							XmlReaderSettings settings = new XmlReaderSettings();
+							settings.CloseInput = true;
+							settings.ConformanceLevel = ConformanceLevel.Fragment;
+							settings.IgnoreWhitespace = true;
+							using (XmlReader xmlReader = XmlReader.Create(reader, settings))
+							{
+								XmlServices.PrintXML(xmlReader, nullTextWriter);
+							}
+						}
+					}
+				}
+			}
+			catch (XmlException)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		internal override unsafe void FinishSourceValue(bool storeData)
+		{
+			unsafe
+			{
+				// Character source data is finalized as plain text, not through the XML rendering
+				// path.
+				SqlValueSerializer.FinalizeValue(pValue1, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, this.comparer, storeData);
+			}
+		}
+	}
+}

@@ -1,0 +1,63 @@
+namespace Devart.DataCompare.SQLServer {
+
+    internal sealed class SqlComparer_Checksum : SqlValueComparer {
+
+
+        private bool canBeIncompatible = false;
+        private long targetMaxBytes = 0;
+
+        protected override void Configure() {
+            // A length check is needed only when the source column can hold more bytes than the
+            // target column.
+            this.canBeIncompatible = this.SourceTypeDesc.MaxBytes > this.TargetTypeDesc.MaxBytes;
+            this.targetMaxBytes = this.TargetTypeDesc.MaxBytes;
+        }
+
+
+        public override bool CanBeIncompatible {get { return this.canBeIncompatible; }}
+        
+
+        public override unsafe ComparisonResult Compare() {
+            // This runs before the serializer streams are created, so an oversized value returns
+            // early and those streams are never built.
+            if (this.canBeIncompatible)
+                if (SqlValueSerializer.GetDataLength(this.source + 4) > this.targetMaxBytes)
+                    return ComparisonResult.DifferIncompatible;
+                
+            (new SqlSerializerStream(this.source + 4, (object[]) this.Info.SourceKeys, this.m_SourceType, this.Info.SrcNullValue,
+                                     this.Info.SrcConv, this.Info.TgtConv, this.Info.Context, true)).Dispose();
+            (new SqlSerializerStream(this.target + 4, (object[]) this.Info.TargetKeys, this.m_TargetType, this.Info.TgtNullValue,
+                                     this.Info.SrcConv, this.Info.KeyConvs, this.Info.Context, true)).Dispose();
+                          
+            // The first four bytes of each buffer hold the checksum as an int; the value data
+            // starts at offset 4.
+            int v1 = (*(int*)this.source);
+            int v2 = (*(int*)this.target);
+            
+            if (v1 < v2)
+                return ComparisonResult.SourceLesser;
+            
+            if (v1 > v2) 
+                return ComparisonResult.TargetLesser;
+            
+            // Equal checksums count as equal values; the data bytes themselves are never compared.
+            return ComparisonResult.Equal;   
+        }
+        
+        public override unsafe bool IsCompatible() {
+            // This measures the data after the 4-byte checksum, with no canBeIncompatible check
+            // first.
+            long len = SqlValueSerializer.GetDataLength(this.source + 4);
+            return len <= targetMaxBytes;
+        }
+        
+        internal override unsafe void FinishSourceValue(bool storeData) {
+            SqlValueSerializer.FinalizeValue(this.source + 4, (object[]) Info.SourceKeys, m_SourceType, Info.SrcNullValue, Info.SrcConv, Info.TgtConv, Info, storeData);
+        }
+
+        internal override unsafe void FinishTargetValue(bool storeData) {
+            SqlValueSerializer.FinalizeValue(this.target + 4, (object[])Info.TargetKeys, m_TargetType, Info.TgtNullValue, Info.SrcConv, Info.KeyConvs, Info, storeData);
+        }
+
+    }
+}

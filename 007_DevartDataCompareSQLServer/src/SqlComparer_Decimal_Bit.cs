@@ -1,0 +1,25 @@
+using System.Data.SqlTypes;
+namespace Devart.DataCompare.SQLServer {
+    /// <summary>
+    /// Compares a decimal source with a bit target, using only zero versus nonzero on the source.
+    /// </summary>
+    internal sealed class SqlComparer_Decimal_Bit : SqlFixedValueComparer {
+        public override bool CanBeIncompatible {
+            get { return false; }
+        }
+        unsafe public override ValueCompareResult Compare() {
+            byte tgtValue = *(byte*)tgtPtr;
+            // Any nonzero decimal, negative or fractional included, matches a set bit.
+            if (SqlDecimalUtils.IsZero(srcPtr)) {
+                if (tgtValue > 0) {
+                    return ValueCompareResult.Less;
+                }
+            } else {
+                if (tgtValue == 0) {
+                    return ValueCompareResult.Greater;
+                }
+            }
+            return ValueCompareResult.Equals;
+        }
+    }
+}

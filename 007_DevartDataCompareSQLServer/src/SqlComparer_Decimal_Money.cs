@@ -1,0 +1,49 @@
+using System.Data.SqlTypes;
+using System.Runtime.CompilerServices;
+
+namespace Devart.DataCompare.SQLServer
+{
+	internal sealed class SqlComparer_Decimal_Money : SqlValueComparer
+	{
+        private static readonly SqlDecimal maxCompatibleValue;
+        private static readonly SqlDecimal minCompatibleValue;
+
+        /// <summary>
+        /// The money limits come from SqlMoney itself, so the bounds match the type exactly.
+        /// </summary>
+        static SqlComparer_Decimal_Money()
+        {
+            SqlMoney money = SqlMoney.MaxValue;
+            maxCompatibleValue = new SqlDecimal(money.Value);
+            money = SqlMoney.MinValue;
+            minCompatibleValue = new SqlDecimal(money.Value);
+        }
+
+        private bool canBeIncompatible;
+
+        public override bool CanBeIncompatible
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return canBeIncompatible; }
+		}
+
+		protected override void Configure()
+		{
+			// More than 15 integer digits can exceed the money range, which has 15 integer digits
+			// plus 4 fractional; decimal(16,0) is checked.
+			canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 15;
+		}
+
+        public unsafe override bool IsSourceValueValid()
+        {
+            if (canBeIncompatible)
+            {
+                SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+                if (sourceValue < minCompatibleValue || sourceValue > maxCompatibleValue)
+                    return false;
+            }
+
+            return true;
+        }
+	}
+}

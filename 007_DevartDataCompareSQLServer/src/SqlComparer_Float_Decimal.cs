@@ -1,0 +1,58 @@
+using System;
+using System.Data.SqlTypes;
+using System.Runtime.CompilerServices;
+
+namespace Devart.DataCompare.SQLServer
+{
+    internal sealed class SqlComparer_Float_Decimal : SqlValueComparer
+    {
+        double maxCompatibleValue;
+        double minCompatibleValue;
+
+        public override bool CanBeIncompatible
+        {
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            get { return true; }
+        }
+
+        protected override void Configure()
+        {
+            int n = TargetTypeDesc.Precision - TargetTypeDesc.Scale;
+            // The bound is 10^n scaled by a factor just below 1; for decimal(5,2), n = 3, which
+            // gives about 999.9999999999999.
+            maxCompatibleValue = 0.9999999999999999 * Math.Pow(10.0, n);
+            // The range is symmetric around zero.
+            minCompatibleValue = -1.0 * maxCompatibleValue;
+        }
+
+        public override bool IsSourceValueValid()
+        {
+            unsafe
+            {
+                double value = *(double*)ptr;
+                return (minCompatibleValue <= value) && (value <= maxCompatibleValue);
+            }
+        }
+
+        public unsafe override CompareResult Compare()
+        {
+            CompareResult result;
+            // The double is converted to SqlDecimal so it compares exactly against the stored
+            // decimal.
+            SqlDecimal sourceValue = new SqlDecimal(*(double*)ptr);
+            SqlDecimal destValue = *(SqlDecimal*)destPtr;
+
+            if (sourceValue < destValue)
+                result = CompareResult.Less;
+            else if (sourceValue > destValue)
+                result = CompareResult.Greater;
+            else
+                result = CompareResult.Equal;
+
+            if (!IsSourceValueValid())
+                result |= CompareResult.Incompatible;
+            
+			return result;
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System.Data.SqlTypes;
+using System.Runtime.CompilerServices;
+
+namespace Devart.DataCompare.SQLServer
+{
+	internal sealed class SqlComparer_Float_SmallMoney : SqlValueComparer
+	{        
+		/// <summary>
+		/// These bounds are wider than smallmoney's exact ±214748.3647, and the lower bound is the
+		/// exact negation of the upper.
+		/// </summary>
+		const double maxValue = 214748.359375;
+		const double minValue = -214748.359375;
+        
+        public override bool CanBeIncompatible
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return true; }
+		}
+
+        public unsafe override bool IsSourceValueValid()
+        {
+            double value = *(double*)ptr;
+            return (minValue <= value) && (value <= maxValue);
+        }
+        
+		public unsafe override CompareResult Compare()
+		{
+            CompareResult result;
+            // The source is converted through decimal to SqlMoney, and its long count of 1/10000
+            // units is read at offset 8.
+            SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)ptr));
+            long sourceIntegerValue = *(long*)(((byte*)&sourceValue) + 8);
+            long destIntegerValue = *(long*)destPtr;
+
+			if (sourceIntegerValue < destIntegerValue)
+                result = CompareResult.Less;
+			else
+			if (sourceIntegerValue > destIntegerValue)
+                result = CompareResult.Greater;
+			else
+                result = CompareResult.Equal;
+
+            if (!IsSourceValueValid())
+                result |= CompareResult.Incompatible;
+
+			return result;
+		}
+	}
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Globalization;
+using Devart.DbEntities.SQLServer;
+namespace Devart.DataCompare.SQLServer {
+    internal sealed class SqlComparer_GUID_Char_Equality : SqlComparer_Char_Base {
+        protected override void Configure() {
+            Configure(SqlDataType.NChar, 38, TargetTypeDesc.Type, TargetTypeDesc.MaxLength, null, CultureInfo.InvariantCulture.LCID, StringCompareStyles.IgnoreCase, true);
+        }
+
+        unsafe public override ValueCompareResult Compare() {
+            Guid sourceGuid = *(Guid*)srcPtr;
+            // The "B" format gives 38 characters with braces, which matches the nchar(38) source
+            // length configured above.
+            string sourceStr = sourceGuid.ToString("B");
+            return Compare(sourceStr);
+        }
+
+        /// <summary>
+        /// Compatibility is based on the formatted string's length, not on stored bytes.
+        /// </summary>
+        unsafe public override bool CanConvert() {
+            Guid sourceGuid = *(Guid*)srcPtr;
+            string sourceStr = sourceGuid.ToString("B");
+            return CheckCompatibility(sourceStr);
+        }
+
+        internal unsafe override void FinishTargetValue(bool storeData) {
+            SqlValueSerializer.FinalizeValue(tgtPtr, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts, storeData);
+        }
+    }
+}

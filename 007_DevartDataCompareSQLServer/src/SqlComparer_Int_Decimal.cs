@@ -1,0 +1,67 @@
+using Devart.Compare;
+using System.Runtime.CompilerServices;
+using System.Data.SqlTypes;
+using System;
+
+namespace Devart.DataCompare.SQLServer
+{
+    internal sealed class SqlComparer_Int_Decimal : SqlValueComparer
+	{
+        bool canBeIncompatible;
+        int maxCompatibleValue;
+        int minCompatibleValue;
+
+		public override bool CanBeIncompatible
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return canBeIncompatible; }
+		}
+
+		protected override void Configure()
+		{
+            int n = TargetTypeDesc.Precision - TargetTypeDesc.Scale;
+			// With fewer than 10 integer digits some ints do not fit; decimal(5,2) gives n = 3 and
+			// a range of ±999.
+			canBeIncompatible = n < 10;
+            
+            if (canBeIncompatible)
+            {
+                // 10^n - 1 gives the largest integer with n digits, for example 10^3 - 1 = 999.
+                maxCompatibleValue = (int)Math.Pow(10, n) - 1;
+                minCompatibleValue = -1 * maxCompatibleValue;
+            }
+		}
+
+		public unsafe override bool IsSourceValueValid()
+        {
+            if (canBeIncompatible)
+            {
+                int value = *(int*)ptr;
+                if (value < minCompatibleValue || value > maxCompatibleValue)
+                    return false;
+            }
+            return true;
+        }
+
+		public unsafe override CompareResult Compare()
+        {
+            CompareResult result;
+            SqlDecimal sourceValue = new SqlDecimal(*(int*)ptr);
+            SqlDecimal destValue = *(SqlDecimal*)destPtr;
+
+            if (sourceValue < destValue)
+                result = CompareResult.Less;
+            else if (sourceValue > destValue)
+                result = CompareResult.Greater;
+            else
+                result = CompareResult.Equal;
+
+            // IsSourceValueValid already checks canBeIncompatible, so this test only lets it be
+            // skipped early.
+            if (canBeIncompatible && !IsSourceValueValid())
+                result |= CompareResult.Incompatible;
+
+			return result;
+        }
+	}
+}

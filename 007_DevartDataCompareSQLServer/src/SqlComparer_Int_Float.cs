@@ -1,0 +1,30 @@
+using Devart.Compare;
+using System.Runtime.CompilerServices;
+
+namespace Devart.DataCompare.SQLServer
+{
+	//float: ~15 digits of precision
+	internal sealed class SqlComparer_Int_Float : SqlValueComparer
+	{
+        public override bool CanBeIncompatible
+		{
+			[MethodImpl(MethodImplOptions.AggressiveInlining)]
+			get { return false; }
+		}
+
+		public unsafe override CompareResult Compare()
+		{
+			// Every int is exact as a double, so this comparison is exact.
+			double sourceValue = *(int*)ptr;
+			double destValue = *(double*)destPtr;
+
+			if (sourceValue < destValue)
+				return CompareResult.Less;
+			else
+			if (sourceValue > destValue)
+				return CompareResult.Greater;
+			else
+				return CompareResult.Equal;
+		}
+	}
+}

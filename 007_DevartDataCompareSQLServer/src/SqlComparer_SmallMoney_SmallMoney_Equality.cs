@@ -1,0 +1,43 @@
+using System.Data.SqlTypes;
+
+using Devart.Compare;
+using Devart.Compare.Providers.Common;
+using Devart.Compare.Providers.SqlClient;
+using Devart.DataCompare.SQLServer.Providers;
+using Devart.DbEntities.SQLServer;
+
+
+namespace Devart.DataCompare.SQLServer
+{
+	/// <summary>
+	/// Equality-only comparer for two smallmoney values; it reports Equal or NotEqual and never
+	/// gives an order.
+	/// </summary>
+	internal sealed class SqlComparer_SmallMoney_SmallMoney_Equality : ValueComparer
+	{
+		public override bool CanBeIncompatible
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		public override unsafe ValueComparisonResult Compare()
+		{
+			unsafe
+			{
+				// Both values are compared as their raw 4-byte integers, so no scaling is needed
+				// when both sides have the same type.
+				if (*((int*)(pValue1)) == *((int*)(pValue2)))
+				{
+					return ValueComparisonResult.Equal;
+				}
+				else
+				{
+					return ValueComparisonResult.NotEqual;
+				};
+			};
+		}
+	}
+}

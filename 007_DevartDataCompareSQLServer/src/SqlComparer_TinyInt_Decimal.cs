@@ -1,0 +1,94 @@
+using System;
+using System.Data.SqlTypes;
+
+using Devart.Compare;
+using Devart.Compare.Providers.Common;
+using Devart.Compare.Providers.SqlClient;
+using Devart.DataCompare.SQLServer.Providers;
+using Devart.DbEntities.SQLServer;
+
+
+namespace Devart.DataCompare.SQLServer
+{
+	/// <summary>
+	/// Compares a tinyint with a decimal and flags values that do not fit the target precision and
+	/// scale.
+	/// </summary>
+	internal sealed class SqlComparer_TinyInt_Decimal : SqlValueComparer
+	{
+
+		// Settings
+		private bool canBeIncompatible;
+		private byte maxCompatibleValue;
+
+
+
+		public override bool CanBeIncompatible
+		{
+			get
+			{
+				return canBeIncompatible;
+			}
+		}
+
+		protected override void Configure()
+		{
+			// This is the number of integer digits the target decimal can hold. Precision 4 with
+			// scale 2 leaves 2 digits.
+			int intDigits = TargetTypeDesc.Precision - TargetTypeDesc.Scale;
+			// Values up to 255 need 3 integer digits, so only targets with fewer digits can
+			// overflow.
+			canBeIncompatible = intDigits < 3;
+			if (canBeIncompatible)
+			{
+				// Example: 2 integer digits give a maximum of 99, and 0 digits give a maximum of
+				// 0.
+				maxCompatibleValue = (byte)(Math.Pow(10.0, intDigits) - 1);
+			};
+		}
+
+
+		public override unsafe bool CheckSource()
+		{
+			if (canBeIncompatible)
+			{
+				byte v1 = *(byte*)(pValue1);
+				if (v1 > maxCompatibleValue)
+				{
+					return false;
+				};
+			};
+
+			return true;
+		}
+
+		public override unsafe ValueComparisonResult Compare()
+		{
+			ValueComparisonResult result;
+			SqlDecimal v1 = new SqlDecimal((uint)(*((byte*)(pValue1))));
+			SqlDecimal v2 = *((SqlDecimal*)(pValue2));
+			if ((v1 < v2).IsTrue)
+			{
+				result = ValueComparisonResult.Less;
+			}
+			else
+			{
+				if ((v1 > v2).IsTrue)
+				{
+					result = ValueComparisonResult.Greater;
+				}
+				else
+				{
+					result = ValueComparisonResult.Equal;
+				};
+			};
+			// The order is still reported for an out-of-range value, and the incompatibility bit
+			// is added to it.
+			if (!CheckSource())
+			{
+				result |= ValueComparisonResult.TargetIncompatible;
+			};
+			return result;
+		}
+	}
+}

@@ -1,0 +1,50 @@
+using System.Data.SqlTypes;
+
+using Devart.Compare;
+using Devart.Compare.Providers.Common;
+using Devart.Compare.Providers.SqlClient;
+using Devart.DataCompare.SQLServer.Providers;
+using Devart.DbEntities.SQLServer;
+
+
+namespace Devart.DataCompare.SQLServer
+{
+	/// <summary>
+	/// Widens the tinyint to short before comparing. The byte range 0..255 always fits, so no
+	/// target value is out of range.
+	/// </summary>
+	internal sealed class SqlComparer_TinyInt_SmallInt : ValueComparer
+	{
+		public override bool CanBeIncompatible
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		public override unsafe ValueComparisonResult Compare()
+		{
+			unsafe
+			{
+				short v1 = (*((byte*)(pValue1)));
+				short v2 = (*((short*)(pValue2)));
+				if (v1 < v2)
+				{
+					return ValueComparisonResult.Less;
+				}
+				else
+				{
+					if (v1 > v2)
+					{
+						return ValueComparisonResult.Greater;
+					}
+					else
+					{
+						return ValueComparisonResult.Equal;
+					};
+				};
+			};
+		}
+	}
+}

@@ -1,0 +1,50 @@
+using System.Data.SqlTypes;
+
+using Devart.Compare;
+using Devart.Compare.Providers.Common;
+using Devart.Compare.Providers.SqlClient;
+using Devart.DataCompare.SQLServer.Providers;
+using Devart.DbEntities.SQLServer;
+
+
+namespace Devart.DataCompare.SQLServer
+{
+	/// <summary>
+	/// Scales the tinyint by 10000 so it is in the same units as the stored money integer. For
+	/// example, 5 becomes 50000.
+	/// </summary>
+	internal sealed class SqlComparer_TinyInt_SmallMoney : ValueComparer
+	{
+		public override bool CanBeIncompatible
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		public override unsafe ValueComparisonResult Compare()
+		{
+			unsafe
+			{
+				long v1 = ((*((byte*)(pValue1))) * ((long)(10000)));
+				long v2 = (*((long*)(pValue2)));
+				if (v1 < v2)
+				{
+					return ValueComparisonResult.Less;
+				}
+				else
+				{
+					if (v1 > v2)
+					{
+						return ValueComparisonResult.Greater;
+					}
+					else
+					{
+						return ValueComparisonResult.Equal;
+					};
+				};
+			};
+		}
+	}
+}

@@ -1,0 +1,100 @@
+using System.IO;
+
+namespace Devart.DataCompare.SQLServer
+{
+  #region SqlComparer_XML_Base
+
+  /// <summary>
+  /// Compares an XML source value with a character-typed target value by UTF-16 byte length and
+  /// then byte by byte.
+  /// </summary>
+  internal sealed class SqlComparer_XML_Char_Equality : SqlComparer_XML_Base
+  {
+    public override bool CanBeIncompatible
+    {
+      // Only a target type with a bounded byte size can be too short to hold the XML text.
+      get { return this.TargetTypeDesc.MaxBytes < int.MaxValue; }
+    }
+
+    public override ComparerResult Compare()
+    {
+      int xmlLength = (int) SqlValueSerializer.GetDataLength(sourceValue);
+      int sourceDataLength = (int) SqlValueSerializer.GetDataLength(targetValue);
+      // An empty target cannot equal a non-empty XML source.
+      if (sourceDataLength == 0 && xmlLength != 0)
+      {
+        return ComparerResult.Different;
+      }
+
+      SimpleTextWriter sourceTextWriter = GetXML(sourceValue, (object[]) context.SourceBuffers, sourceConnectionType, textWriter1);
+
+      // For targets under 131072 bytes the stored length is trusted as a cheap pre-check; each
+      // UTF-16 char is 2 bytes, so 100 chars must give 200 bytes.
+      if (sourceDataLength < 131072 && sourceTextWriter.charCount * 2 != sourceDataLength)
+      {
+        return ComparerResult.Different;
+      } 
+
+      using (Stream targetStream = new SqlSerializerStream(targetValue, (object[]) context.TargetBuffers, targetConnectionType, context.ProviderUtils, context.Params, context.TargetComparer, context.Owner, true))
+      {       
+        // Source text longer than the target column allows is reported before any byte comparison.
+        if (sourceTextWriter.charCount > TargetTypeDesc.MaxLength)
+        {
+          return ComparerResult.CanBeIncompatible;       
+        }
+        if (sourceTextWriter.charCount*2 != targetStream.Length)
+        {
+          return ComparerResult.Different;
+        }
+        int bufLen = 4096;
+        var bytes = context.GetBuffer(bufLen);
+
+        unsafe
+        {
+          fixed (byte* pSource = sourceTextWriter.charBuffer, pTarget = bytes)
+          {
+            byte* pStream = pSource;
+            int blobLength = (int) targetStream.Length;
+            // Reads the target in chunks of at most 4096 bytes; the source pointer advances across
+            // chunks, so 5000 bytes are compared as 4096 then 904.
+            while (blobLength > 0)
+            {
+              int readBytes = blobLength;
+              if (readBytes > bufLen)
+              {
+                readBytes = bufLen;
+              }
+              targetStream.Read(bytes, 0, readBytes);
+              byte* pCheckBuf = pTarget;
+              for (int i = 0; i < readBytes; i++)
+              {
+                if (*pStream != *pCheckBuf)
+                {
+                  return ComparerResult.Different;
+                }
+                pStream += 1;
+                pCheckBuf += 1;
+              }
+              blobLength = blobLength - readBytes;
+            }
+          }
+        }
+      }
+      return ComparerResult.Equal;
+    }
+
+    public override bool CheckXmlLength()
+    {
+      var sourceTextWriter = GetXML(sourceValue, (object[]) context.SourceBuffers, sourceConnectionType, textWriter1);
+      // True when the XML text fits within the target column's maximum length in characters.
+      return sourceTextWriter.charCount <= TargetTypeDesc.MaxLength;
+    }
+
+    internal override void FinishTargetValue(bool storeData)
+    {
+      SqlValueSerializer.FinalizeValue(targetValue, (object[]) context.TargetBuffers, targetConnectionType, context.ProviderUtils, context.Params, context.TargetComparer, context, storeData);
+    }
+  }
+
+  #endregion SqlComparer_XML_Base
+}

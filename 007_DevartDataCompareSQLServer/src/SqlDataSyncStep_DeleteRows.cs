@@ -1,0 +1,55 @@
+using System;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.DbSources;
+using Devart.DbSources.SQLServer;
+
+namespace Devart.DataCompare.SQLServer
+{
+    /// <summary>
+    /// Represents a delete rows step.
+    /// </summary>
+    public sealed class SqlDataSyncStep_DeleteRows : SqlDataSyncStep
+    {
+        /// <summary>
+        /// The comparison result supplies both Table and RecordCount, so they throw if it is still
+        /// null when read.
+        /// </summary>
+        internal SqlTableComparingResult Result;
+        /// <summary>
+        /// The key index is set by the code that builds the plan and is not used in this file.
+        /// </summary>
+        internal SqlTableIndex KeyIndex;
+
+        /// <summary>
+        /// Unlike the fixed-weight steps, this constructor leaves Weight unset.
+        /// </summary>
+        internal SqlDataSyncStep_DeleteRows()
+        {
+        }
+
+        /// <summary>
+        /// Gets the synchronization step type.
+        /// </summary>
+        /// <value>
+        /// The synchronization step type.
+        /// </value>
+        public override SqlDataSyncStepType Type { get { return SqlDataSyncStepType.DeleteRows; } }
+
+        /// <summary>
+        /// Gets the table entity.
+        /// </summary>
+        /// <value>
+        /// The table entity.
+        /// </value>
+        public IDbTableEntity Table { get { return ((SqlTablePair)Result.Pair).Target; } }
+
+        /// <summary>
+        /// Gets the total count of records that will be deleted from the specified table.
+        /// </summary>
+        /// <value>
+        /// The total count of records that will be deleted from the specified table.
+        /// </value>
+        public long RecordCount { get { return Result.TargetSelection.RecordCount; } }
+    }
+}

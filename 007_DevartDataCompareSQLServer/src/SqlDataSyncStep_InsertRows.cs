@@ -1,0 +1,55 @@
+using System;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.DbSources;
+using Devart.DbSources.SQLServer;
+
+namespace Devart.DataCompare.SQLServer
+{
+    /// <summary>
+    /// Represents an insert rows step.
+    /// </summary>
+    public sealed class SqlDataSyncStep_InsertRows : SqlDataSyncStep
+    {
+        /// <summary>
+        /// The comparison result supplies both Table and RecordCount, so they throw if it is still
+        /// null when read.
+        /// </summary>
+        internal SqlTableComparingResult Result;
+        /// <summary>
+        /// The key index is set by the code that builds the plan and is not used in this file.
+        /// </summary>
+        internal SqlTableIndex KeyIndex;
+
+        /// <summary>
+        /// Like the other row steps, this constructor leaves Weight unset.
+        /// </summary>
+        internal SqlDataSyncStep_InsertRows()
+        {
+        }
+
+        /// <summary>
+        /// Gets the synchronization step type.
+        /// </summary>
+        /// <value>
+        /// The synchronization step type.
+        /// </value>
+        public override SqlDataSyncStepType Type { get { return SqlDataSyncStepType.InsertRows; } }
+
+        /// <summary>
+        /// Gets the table entity.
+        /// </summary>
+        /// <value>
+        /// The table entity.
+        /// </value>
+        public IDbTableEntity Table { get { return ((SqlTablePair)Result.Pair).Target; } }
+
+        /// <summary>
+        /// Gets the total count of records that will be inserted into the specified table.
+        /// </summary>
+        /// <value>
+        /// The total count of records that will be inserted into the specified table.
+        /// </value>
+        public long RecordCount { get { return Result.SourceSelection.RecordCount; } }
+    }
+}

@@ -1,0 +1,25 @@
+namespace Devart.DataCompare.SQLServer
+{
+    internal sealed class SqlDeserializer_Guid : SqlValueDeserializer
+    {
+        internal override global::CacheInfo GetCacheInfo()
+        {
+            // Sixteen-byte fixed slot for a Guid.
+            return new global::CacheInfo(16, true, IsNullable);
+        }
+        internal override long GetDataLength()
+        {
+            return (long)(16);
+        }
+        internal override unsafe object GetValue()
+        {
+            // Reinterprets 16 cached bytes as a Guid, so the bytes must be in .NET Guid order, not
+            // string order.
+            return *(global::System.Guid*)Buffer.Pointer;
+        }
+        internal override unsafe global::System.Guid GetGuid()
+        {
+            return *(global::System.Guid*)Buffer.Pointer;
+        }
+    }
+}

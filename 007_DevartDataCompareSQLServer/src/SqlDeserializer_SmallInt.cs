@@ -1,0 +1,24 @@
+namespace Devart.DataCompare.SQLServer
+{
+    internal sealed class SqlDeserializer_SmallInt : SqlValueDeserializer
+    {
+        internal override global::CacheInfo GetCacheInfo()
+        {
+            // Two-byte fixed slot for a smallint.
+            return new global::CacheInfo(2, true, IsNullable);
+        }
+        internal override long GetDataLength()
+        {
+            return (long)(2);
+        }
+        internal override unsafe object GetValue()
+        {
+            // Reads 2 cached bytes as a signed 16-bit value.
+            return *(short*)Buffer.Pointer;
+        }
+        internal override unsafe short GetInt16()
+        {
+            return *(short*)Buffer.Pointer;
+        }
+    }
+}

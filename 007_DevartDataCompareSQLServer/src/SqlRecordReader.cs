@@ -1,0 +1,366 @@
+using System;
+using System.IO;
+using Devart.DbEntities.SQLServer.Metadata;
+
+namespace Devart.DataCompare.SQLServer
+{
+	// General implementation of the IRecordReader
+	internal abstract class SqlRecordReader: IRecordReader
+	{
+		private long position;
+		private long count;
+		private Stream dataStream;
+		private Stream sharedLobStream;
+
+		protected readonly RecordReadingContext context;
+
+		internal SqlRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading,
+			StreamKind streamKind, RecordCacheInfo cacheInfo)
+		{
+			if (dataCache == null)
+				throw new ArgumentNullException("dataCache");
+			if (cacheInfo == null)
+				throw new ArgumentNullException("recordCacheInfo");
+
+			// With zero records no stream is opened and context stays null, so position stays 0
+			// and any access that needs the buffer fails.
+			if (recordCount > 0)
+			{
+				dataStream = dataCache.GetDataStream((int)streamKind, true, sequentialReading);
+				// Example: a RecordSize of 40 with 3 records requires exactly 120 bytes in the
+				// stream.
+				if (dataStream.Length > 0 && (dataStream.Length % cacheInfo.RecordSize != 0))
+					throw new InvalidOperationException("The size of data stream must be multiple of record size.");
+
+				if (dataStream.Length != recordCount * cacheInfo.RecordSize)
+					throw new InvalidOperationException("The size of data stream does not coicide with record count multiplied by record size.");
+
+				sharedLobStream = dataCache.GetDataStream((int)StreamKind.SharedLob, false, false);
+				context = new RecordReadingContext(dataCache, sharedLobStream, cacheInfo);
+				// -1 marks "before the first record"; Read must be called once before values can
+				// be used.
+				this.position = -1;
+			}
+			this.count = recordCount;
+		}
+		
+		// Throws InvalidOperationException if reader is not initialized
+		protected internal void EnsureInitialized()
+		{
+			if (position == -1)
+				throw new InvalidOperationException("Reader is not initialized. Call 'Read' method at least once.");
+		}
+
+    #region Implementation of IRecordReader
+
+		public long Position
+		{
+			get { return position; }
+			set 
+			{
+				// Range is 0 to count - 1; for an empty reader every value is rejected.
+				if (value < 0 || value >= count)
+					throw new ArgumentOutOfRangeException("Value can't be less than zero or greater than [count - 1].");
+
+				// Assigning the current position again does not reread the buffer.
+				if (position != value)
+				{
+          // Seek method is very slow on file streams, so move within stream only in a special case
+          if (position == -1  ||  value < position  ||  value - position != 1)
+            dataStream.Seek(value * context.CacheInfo.RecordSize, SeekOrigin.Begin);
+					// Each move loads one whole record into context.Buffer, which the value
+					// readers then read from.
+					dataStream.Read(context.Buffer, 0, context.Buffer.Length);
+					position = value;
+        }
+			}
+		}
+
+		public long Count
+		{
+			get { return count; }
+		}
+    
+		public bool Read()
+		{
+			// Stops at the last record; from -1 the first call moves to record 0.
+			if (count == 0 || position == count - 1)
+				return false;
+
+			Position += 1;
+			return true;
+		}
+
+    #endregion // Implementation of IRecordReader
+
+    #region Implementation of IDisposable
+
+    public void Dispose()
+    {
+      Dispose(true);  
+    }
+    
+    protected virtual void Dispose(bool disposing)
+    {
+      if(disposing)
+      {
+        if(dataStream != null)
+        {
+          dataStream.Close();
+          dataStream = null;
+        }
+
+        if(sharedLobStream != null)
+        {
+          sharedLobStream.Close();
+          sharedLobStream = null;
+        }
+      }
+    }
+
+    #endregion // Implementation of IDisposable
+  }
+
+  // Implementation of the IOneSideRecordReader for SQLServer data sources.
+  internal sealed class SqlOneSideRecordReader : SqlRecordReader, ISqlValueReader, IOneSideRecordReader, IProvideFastSqlValueReader
+  {
+    private bool canBeIncompatible;
+    private SqlValueReader valueReader;
+    private int[] incompatibilityFlagBitIndexes;
+
+    internal SqlOneSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
+      StreamKind streamKind, IValueDeserializer[] deserializers, 
+      SqlDataTypeDescriptor[] typeDescriptors, int[] incompatibilityFlagBitIndexes)
+			: base(recordCount, dataCache, sequentialReading, streamKind, GetCacheInfo(deserializers, streamKind == StreamKind.Changed))
+    {
+      // Only the Changed stream carries incompatibility flags, and its cache layout adds room for
+      // them.
+      this.canBeIncompatible = streamKind == StreamKind.Changed;
+      this.incompatibilityFlagBitIndexes = incompatibilityFlagBitIndexes;
+      this.valueReader = new SqlValueReader(this, context, deserializers, typeDescriptors, context.CacheInfo.Columns);
+    }
+
+    public int FieldCount
+    {
+      get { return valueReader.FieldCount; }
+    }
+
+    #region Implementation of IValueReader
+
+    public bool IsNull(int fieldIndex)
+    {
+      return valueReader.IsNull(fieldIndex);
+    }
+
+    public object this[int fieldIndex]
+    {
+      get { return valueReader[fieldIndex]; }
+    }
+
+    public long GetLobLength(int fieldIndex)
+    {
+      return valueReader.GetLobLength(fieldIndex);
+    }
+
+    public Stream GetLobStream(int fieldIndex)
+    {
+      return valueReader.GetLobStream(fieldIndex);
+    }
+
+    public int GetChecksum(int fieldIndex)
+    {
+      return valueReader.GetChecksum(fieldIndex);
+    }
+
+    public SqlDataTypeDescriptor GetDataType(int fieldIndex)
+    {
+      return valueReader.GetDataType(fieldIndex);
+    }
+
+    public SqlDataTypeDescriptor GetVariantType(int fieldIndex)
+    {
+      return valueReader.GetVariantType(fieldIndex);
+    }
+
+    #endregion // Implementation of IValueReader
+
+    #region Implementation of IOneSideRecordReader
+
+    public bool Compatible(int fieldIndex)
+    {
+      EnsureInitialized();
+      CheckFieldIndex(fieldIndex);
+
+      if (canBeIncompatible)
+      {
+        // A negative bit index marks a column without a flag, which is always compatible.
+        int flagBitIndex = incompatibilityFlagBitIndexes[fieldIndex];
+        if (flagBitIndex < 0)
+          return true;
+        // Bit n sits in byte n >> 3 at bit n & 7; for bit 10 that is byte 1, bit 2 of the flag
+        // area. A set bit means compatible.
+        return ((context.Buffer[context.CacheInfo.IncompatibleFlagsOffset + (flagBitIndex >> 3)] & (byte)(1 << (flagBitIndex & 0x7))) != 0);
+      }
+      return true;
+    }
+
+    #endregion
+
+    #region Implementation of IProvideFastSqlValueReader
+
+    public IFastSqlValueReader GetFastValueReader()
+    {
+      return valueReader;
+    }
+
+    #endregion // Implementation of IProvideFastSqlValueReader
+
+    private void CheckFieldIndex(int fieldIndex)
+    {
+      if (fieldIndex < 0 || fieldIndex >= context.CacheInfo.Columns.Length)
+        throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
+    }
+
+    private static RecordCacheInfo GetCacheInfo(IValueDeserializer[] deserializers, bool canBeIncompatible)
+    {
+      if (deserializers == null)
+        throw new ArgumentNullException("deserializers");
+
+      DataColumnInfo[] cacheColumns = new DataColumnInfo[deserializers.Length];
+      for (int i = 0; i < deserializers.Length; i++)
+        cacheColumns[i] = deserializers[i].GetCacheColumn();
+
+      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
+      // The extra flag area gets one bit per column.
+      if (canBeIncompatible)
+        cacheInfo = cacheInfo.GetIncompatibleInfo(deserializers.Length);
+
+      return cacheInfo;
+    }
+  }
+
+  // Implementation of the ITwoSideRecordReader for SQLServer data sources.
+  internal sealed class SqlTwoSideRecordReader : SqlRecordReader, ITwoSideRecordReader
+  {
+    private int keyColumnCount;
+    private int columnCount;
+    private bool canBeDifferent;
+
+    private SqlValueReader sourceReader;
+    private SqlValueReader targetReader;
+
+    internal SqlTwoSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
+      StreamKind streamKind, int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers, 
+      SqlDataTypeDescriptor[] sourceTypeDescriptors, SqlDataTypeDescriptor[] targetTypeDescriptors)
+			: base(recordCount, dataCache, sequentialReading, streamKind, 
+      GetCacheInfo(keyColumnCount, sourceDeserializers, targetDeserializers, streamKind == StreamKind.Interlaced))
+    {
+      this.keyColumnCount = keyColumnCount;
+      this.columnCount = sourceDeserializers.Length;
+      this.canBeDifferent = streamKind == StreamKind.Interlaced;
+      // Key columns are stored once and read with the target deserializers, so the source array
+      // gets the target ones for keys; this changes the caller's array.
+      ReplaceKeyDeserializers(keyColumnCount, sourceDeserializers, targetDeserializers);
+
+      this.sourceReader = new SqlValueReader(this, context, sourceDeserializers, sourceTypeDescriptors, GetColumns(true));
+      this.targetReader = new SqlValueReader(this, context, targetDeserializers, targetTypeDescriptors, GetColumns(false));
+    }
+
+    public IValueReader Source
+    {
+      get { return sourceReader; }
+    }
+
+    public IValueReader Target
+    {
+      get { return targetReader; }
+    }
+
+    public bool Same(int fieldIndex)
+    {
+      EnsureInitialized();
+      CheckFieldIndex(fieldIndex);
+
+      // Only non-key columns have difference flags, so the index is shifted past the keys; a set
+      // bit means the values differ.
+      if (canBeDifferent && fieldIndex >= keyColumnCount)
+      {
+        fieldIndex -= keyColumnCount;
+        return ((context.Buffer[context.CacheInfo.IncompatibleFlagsOffset + (fieldIndex >> 3)] & (byte)(1 << (fieldIndex & 0x7))) == 0);
+      }
+      return true;
+    }
+
+    private void CheckFieldIndex(int fieldIndex)
+    {
+      if (fieldIndex < 0 || fieldIndex >= this.columnCount)
+        throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
+    }
+
+    private static void ReplaceKeyDeserializers(int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers)
+    {
+      for (int i = 0; i < keyColumnCount; i++)
+        sourceDeserializers[i] = targetDeserializers[i];
+    }
+    
+    private static RecordCacheInfo GetCacheInfo(int keyColumnCount, IValueDeserializer[] sourceDeserializers,
+      IValueDeserializer[] targetDeserializers, bool canBeDifferent)
+    {
+      if (sourceDeserializers == null)
+        throw new ArgumentNullException("sourceDeserializers");
+
+      if (targetDeserializers == null)
+        throw new ArgumentNullException("targetDeserializers");
+
+      int keyAndTargetColumnCount = targetDeserializers.Length;
+      int nonKeyColumnCount = keyAndTargetColumnCount - keyColumnCount;
+      // Layout is keys first, then each non-key column as a source, target pair. Example: 2 keys
+      // and 5 target columns give 2 + 3 * 2 = 8 cache columns.
+      DataColumnInfo[] cacheColumns = new DataColumnInfo[keyColumnCount + nonKeyColumnCount * 2];
+
+      for (int i = 0; i < keyColumnCount; i++)
+        cacheColumns[i] = targetDeserializers[i].GetCacheColumn();
+
+      int sourceIndex = keyColumnCount;
+      int cacheIndex = keyColumnCount;
+      for (; sourceIndex < keyAndTargetColumnCount; )
+      {
+        cacheColumns[cacheIndex] = sourceDeserializers[sourceIndex].GetCacheColumn();
+        cacheIndex++;
+        cacheColumns[cacheIndex] = targetDeserializers[sourceIndex].GetCacheColumn();
+        cacheIndex++;
+        sourceIndex++;
+      }
+
+      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
+      // Flags cover only non-key columns; with none, no flag area is added.
+      if (canBeDifferent && nonKeyColumnCount > 0)
+        cacheInfo = cacheInfo.GetIncompatibleInfo(nonKeyColumnCount);
+        
+      return cacheInfo;
+    }
+
+    private DataColumnInfo[] GetColumns(bool source)
+    {
+      DataColumnInfo[] columnInfos = new DataColumnInfo[this.columnCount];
+
+      for (int i = 0; i < keyColumnCount; i++)
+        columnInfos[i] = context.CacheInfo.Columns[i];
+
+      // Source values sit at even offsets after the keys and target values one later, so stepping
+      // by 2 picks one side. Example: with 2 keys, source uses cache columns 2, 4, 6 and target 3,
+      // 5, 7.
+      int sourceOffset = keyColumnCount;
+      if (!source)
+        sourceOffset++;
+
+      for (int i = keyColumnCount; i < this.columnCount; i++)
+      {
+        columnInfos[i] = context.CacheInfo.Columns[sourceOffset];
+        sourceOffset += 2;
+      }
+
+      return columnInfos;
+    }
+  }
+}

@@ -1,0 +1,598 @@
+using System;
+using System.Data.SqlTypes;
+using System.IO;
+
+namespace Devart.DataCompare.SQLServer
+{
+  #region Base deserializer
+
+  /// <summary>
+  /// Base for SQL Server cache decoders. Each one reads through context.current, which the value
+  /// reader sets just before the call.
+  /// </summary>
+  unsafe internal abstract class SqlValueDeserializer : DataCacheValueDeserializer
+  {
+    #region Procserver functions
+
+    /// <summary>
+    /// The fallback goes through Deserialize and a decimal conversion. It fails for values that
+    /// cannot convert to decimal.
+    /// </summary>
+    internal virtual SqlDecimal GetSqlDecimal()
+    {
+      return (SqlDecimal)(decimal)Convert.ChangeType(Deserialize(), TypeCode.Decimal);
+    }
+
+    internal virtual SqlMoney GetSqlMoney()
+    {
+      return (SqlMoney)(decimal)Convert.ChangeType(Deserialize(), TypeCode.Decimal);
+    }
+
+    internal virtual Stream GetStream()
+    {
+      throw new NotSupportedException();
+    }
+
+    #endregion
+
+    #region Byte & Stream functions
+
+    /// <summary>
+    /// The low two bits of the header give the storage. Bit 0 set: inline, with the byte length in
+    /// header &gt;&gt; 1 (a header of 0x0009 means 4 bytes after the short). Bit 1 clear: the
+    /// shared row stream, with a 24-bit length and a 64-bit offset at +4. Bit 1 set: a
+    /// multi-stream, with a length in the upper 56 bits and a stream set index at +8.
+    /// </summary>
+    protected byte[] DeserializeBytes(byte* pData)
+    {
+      short header = *(short*)pData;
+
+      if ((header & 1) != 0)
+      {
+        byte[] inMemoryBytes = new byte[header >> 1];
+
+        fixed (byte* pBytes = inMemoryBytes)
+          MemoryHelper.Copy(pData + sizeof(short), pBytes, inMemoryBytes.Length);
+
+        return inMemoryBytes;
+      }
+
+      if ((header & 2) == 0)
+      {
+        int rowLength = *(int*)pData >> 8;
+        long streamOffset = *(long*)(pData + 4);
+        byte[] storedBytes = new byte[rowLength];
+
+        Stream storage = context.rowsDataPool;
+
+        // The row-data stream is shared, so Position and Read must happen together under the lock.
+        lock (storage)
+        {
+          storage.Position = streamOffset;
+          storage.Read(storedBytes, 0, rowLength);
+        }
+
+        return storedBytes;
+      }
+
+      long dataSize = *(long*)pData >> 8;
+      // The length must fit in an int before an array can be allocated.
+      if (dataSize >= int.MaxValue)
+        throw new OutOfMemoryException(string.Format("No enough memory to read an array of {0} bytes.", dataSize));
+
+      byte[] result = new byte[(int)dataSize];
+
+      int streamSetIndex = *(int*)(pData + 8);
+
+      Stream stream = context.multiStreamPool.CreateStream(streamSetIndex);
+      try
+      {
+        // A single Read call fills the whole array, so this relies on the stream returning every
+        // requested byte at once.
+        stream.Read(result, 0, result.Length);
+      }
+      finally
+      {
+        if (stream != null)
+          ((IDisposable)stream).Dispose();
+      }
+
+      return result;
+    }
+
+    protected string DeserializeChars(byte* pData)
+    {
+      short header = *(short*)pData;
+      if ((header & 1) != 0)
+      {
+        int length = header >> 1;
+        // The inline length is in bytes, so halving it gives the char count.
+        return new string((char*)(pData + sizeof(short)), 0, length >> 1);
+      }
+      else
+      {
+        string result;
+
+        if ((header & 2) == 0)
+        {
+          int rowLength = *(int*)pData >> 8;
+          long streamOffset = *(long*)(pData + 4);
+          Stream storage = context.rowsDataPool;
+
+          lock (storage)
+          {
+            storage.Position = streamOffset;
+            result = ReadStringFromStream(storage, rowLength);
+          }
+        }
+        else
+        {
+          long dataSize = *(long*)pData >> 8;
+          if (dataSize >= int.MaxValue)
+            throw new OutOfMemoryException(string.Format("No enough memory to read a text of {0} bytes.", dataSize));
+
+          int streamSetIndex = *(int*)(pData + 8);
+          Stream stream = context.multiStreamPool.CreateStream(streamSetIndex);
+          try
+          {
+            result = ReadStringFromStream(stream, (int)dataSize);
+          }
+          finally
+          {
+            if (stream != null)
+              ((IDisposable)stream).Dispose();
+          }
+        }
+
+        return result;
+      }
+    }
+
+    /// <summary>
+    /// Copies a UTF-16 byte run straight into the memory of a freshly allocated string. It reads in
+    /// chunks of 8 KB or less. lengthInBytes is assumed to be even.
+    /// </summary>
+    private unsafe string ReadStringFromStream(Stream stream, int lengthInBytes)
+    {
+      string result = new string('\0', lengthInBytes >> 1);
+      byte[] buffer = new byte[(0x2000 > lengthInBytes) ? lengthInBytes : 0x2000];
+
+      fixed (char* pResult = result)
+      {
+        fixed (byte* pBuffer = buffer)
+        {
+          char* pCurrent = pResult;
+
+          for (int remaining = lengthInBytes; remaining > 0; )
+          {
+            int toRead = buffer.Length;
+            if (toRead > remaining)
+              toRead = remaining;
+
+            // The number of bytes actually read is not checked, so a short read leaves zero chars
+            // in the result.
+            stream.Read(buffer, 0, toRead);
+            MemoryHelper.Copy(pBuffer, (byte*)pCurrent, toRead);
+
+            remaining -= toRead;
+            pCurrent += (toRead >> 1);
+          }
+        }
+      }
+
+      return result;
+    }
+
+    protected unsafe Stream CreateInMemoryStream(byte* pData, int length)
+    {
+      byte[] bytes = new byte[length];
+      fixed (byte* pBytes = bytes)
+        MemoryHelper.Copy(pData, pBytes, length);
+
+      MemoryStream result = new MemoryStream(bytes, false);
+      return result;
+    }
+
+    protected Stream CreateByteStream(byte* pData)
+    {
+      short header = *(short*)pData;
+
+      if ((header & 1) != 0)
+      {
+        int length = header >> 1;
+        return CreateInMemoryStream(pData + sizeof(short), length);
+      }
+      if ((header & 2) == 0)
+      {
+        int rowLength = *(int*)pData >> 8;
+        long streamOffset = *(long*)(pData + 4);
+
+        // The row stream is shared between readers, yet this stream is returned without holding
+        // the lock.
+        return new StoredValueStream(context.rowsDataPool, streamOffset, rowLength, false);
+      }
+      else
+      {
+        int streamSetIndex = *(int*)(pData + 8);
+        return context.multiStreamPool.CreateStream(streamSetIndex);
+      }
+    }
+
+    #endregion
+
+    #region IFastSqlValueReader Members
+
+    /// <summary>
+    /// Subclasses that store a 4-byte checksum before the string header override this to skip it.
+    /// </summary>
+    protected virtual int GetStringDataOffset()
+    {
+      return 0;
+    }
+
+    internal unsafe int GetResidence()
+    {
+      byte* pData = context.current + GetStringDataOffset();
+
+      if ((*pData & 1) != 0)
+        return 0;
+      if ((*pData & 2) == 0)
+        return 1;
+      else
+        return 2;
+    }
+
+    internal unsafe int GetChars(int position, char[] charBuffer, int offset, int count)
+    {
+      byte* pData = context.current + GetStringDataOffset();
+
+      if ((*pData & 1) != 0)
+      {
+        fixed (char* pDestination = charBuffer)
+          MemoryHelper.Copy((byte*)((short*)(pData + sizeof(short)) + position), (byte*)(pDestination + offset), count * sizeof(char));
+
+        return count;
+      }
+
+      return 0;
+    }
+
+    internal unsafe int GetBytes(int position, byte[] byteBuffer, int offset, int count)
+    {
+      byte* pData = context.current + GetStringDataOffset();
+
+      if ((*pData & 1) != 0)
+      {
+        fixed (byte* pDestination = byteBuffer)
+          MemoryHelper.Copy(pData + sizeof(short) + position, pDestination + offset, count);
+
+        return count;
+      }
+
+      if ((*pData & 2) == 0)
+      {
+        // Unlike DeserializeBytes, this path does not lock the shared row stream.
+        long streamOffset = *(long*)(pData + 4);
+        context.rowsDataPool.Position = streamOffset + position;
+        context.rowsDataPool.Read(byteBuffer, offset, count);
+
+        return count;
+      }
+
+      // Values in a multi-stream are not read here; the method returns 0 for them.
+      return 0;
+    }
+    #endregion
+  }
+  #endregion
+
+  #region Byte & Stream base class
+
+  /// <summary>
+  /// Base for variable-length values. Their cache slot has a fixed size that holds either inline
+  /// data or a stream reference. These columns are marked as not inline-nullable in the cache info.
+  /// </summary>
+  unsafe internal abstract class SqlDeserializer_String : SqlValueDeserializer
+  {
+    private int dataSize;
+
+    protected SqlDeserializer_String(int dataSize)
+    {
+      this.dataSize = dataSize;
+    }
+
+    #region IValueDeserializer Members
+
+    internal override SqlCacheColumnInfo GetCacheInfo()
+    {
+      return new SqlCacheColumnInfo(dataSize, false, nullValueIndex);
+    }
+
+    #endregion
+  }
+  #endregion
+
+  #region Deserializers for character types
+
+  unsafe internal sealed class SqlDeserializer_Char : SqlDeserializer_String
+  {
+    /// <summary>
+    /// The slot is a 2-byte header plus the declared byte count.
+    /// </summary>
+    internal SqlDeserializer_Char(long bytesCount)
+      : base((int)(2 + bytesCount))
+    {
+    }
+
+    #region OldValueDeserializer members
+
+    internal override long GetDataLength()
+    {
+      return SqlValueSerializer.GetDataLength(context.current + 0);
+    }
+
+    internal override object Deserialize()
+    {
+      byte* pData = context.current + 0;
+      return DeserializeChars(pData);
+    }
+    #endregion
+
+    #region Procserver functions
+
+    internal override Stream GetStream()
+    {
+      return new AttachableStream(CreateByteStream(context.current), true);
+    }
+    #endregion
+  }
+
+  unsafe internal sealed class SqlDeserializer_VarBinary_Checksum : SqlDeserializer_String
+  {
+    /// <summary>
+    /// The slot is a 4-byte checksum followed by a 40-byte value header, which matches plain
+    /// varbinary.
+    /// </summary>
+    internal SqlDeserializer_VarBinary_Checksum()
+      : base(44)
+    {
+    }
+
+    internal unsafe int GetCheckSum()
+    {
+      return *(int*)(context.current + 0);
+    }
+
+    #region OldValueDeserializer members
+
+    internal override long GetDataLength()
+    {
+      return SqlValueSerializer.GetDataLength(context.current + 4);
+    }
+
+    internal override object Deserialize()
+    {
+      byte* pData = context.current + 4;
+      return DeserializeBytes(pData);
+    }
+
+    #endregion
+
+    #region Procserver functions
+
+    internal override Stream GetStream()
+    {
+      return CreateByteStream(context.current + 4);
+    }
+
+    protected override int GetStringDataOffset()
+    {
+      return sizeof(int);
+    }
+    #endregion
+  }
+
+  unsafe internal sealed class SqlDeserializer_VarChar : SqlDeserializer_String
+  {
+    internal SqlDeserializer_VarChar(int cacheColumnSize)
+      : base(cacheColumnSize)
+    {
+    }
+
+    #region OldValueDeserializer members
+
+    internal override long GetDataLength()
+    {
+      return SqlValueSerializer.GetDataLength(context.current + 0);
+    }
+
+    internal override object Deserialize()
+    {
+      byte* pData = context.current + 0;
+      return DeserializeChars(pData);
+    }
+
+    #endregion
+
+    #region Procserver functions
+
+    internal override Stream GetStream()
+    {
+      return new AttachableStream(CreateByteStream(context.current), true);
+    }
+    #endregion
+  }
+
+  unsafe internal sealed class SqlDeserializer_VarChar_Checksum : SqlDeserializer_String
+  {
+    internal SqlDeserializer_VarChar_Checksum()
+      : base(44)
+    {
+    }
+
+    internal unsafe int GetCheckSum()
+    {
+      return *(int*)(context.current + 0);
+    }
+
+    #region OldValueDeserializer members
+
+    internal override long GetDataLength()
+    {
+      return SqlValueSerializer.GetDataLength(context.current + 4);
+    }
+
+    internal override object Deserialize()
+    {
+      byte* pData = context.current + 4;
+      return DeserializeChars(pData);
+    }
+
+    #endregion
+
+    #region Procserver functions
+
+    internal override Stream GetStream()
+    {
+      return new AttachableStream(CreateByteStream(context.current + 4), true);
+    }
+
+    protected override int GetStringDataOffset()
+    {
+      return sizeof(int);
+    }
+    #endregion
+  }
+
+  unsafe internal sealed class SqlDeserializer_VarBinary : SqlDeserializer_String
+  {
+    internal SqlDeserializer_VarBinary()
+      : base(40)
+    {
+    }
+
+    #region OldValueDeserializer members
+
+    internal override long GetDataLength()
+    {
+      return SqlValueSerializer.GetDataLength(context.current + 0);
+    }
+
+    internal override object Deserialize()
+    {
+      byte* pData = context.current + 0;
+      return DeserializeBytes(pData);
+    }
+    #endregion
+
+    #region Procserver functions
+
+    internal override Stream GetStream()
+    {
+      return CreateByteStream(context.current);
+    }
+    #endregion
+  }
+  #endregion
+
+  #region Deserializers for bit type
+
+  /// <summary>
+  /// Holds a raw 8-byte long. The region name says bit, but this class reads a 64-bit value.
+  /// </summary>
+  unsafe internal sealed class SqlDeserializer_BigInt : SqlValueDeserializer
+  {
+    #region OldValueDeserializer members
+
+    internal override SqlCacheColumnInfo GetCacheInfo()
+    {
+      return new SqlCacheColumnInfo(8, true, nullValueIndex);
+    }
+
+    internal override long GetDataLength()
+    {
+      return sizeof(long);
+    }
+
+    internal override object Deserialize()
+    {
+      return *(long*)context.current;
+    }
+
+    #endregion
+
+    #region Procserver functions
+
+    internal override long GetInt64()
+    {
+      return *(long*)context.current;
+    }
+    #endregion
+  }
+
+  unsafe internal sealed class SqlDeserializer_Bit : SqlValueDeserializer
+  {
+    #region OldValueDeserializer members
+
+    internal override SqlCacheColumnInfo GetCacheInfo()
+    {
+      return new SqlCacheColumnInfo(1, true, nullValueIndex);
+    }
+
+    internal override long GetDataLength()
+    {
+      return 1;
+    }
+
+    internal override object Deserialize()
+    {
+      return *context.current;
+    }
+
+    #endregion
+
+    #region Procserver functions
+
+    internal override byte GetByte()
+    {
+      return *context.current;
+    }
+    #endregion
+  }
+  #endregion
+
+  #region Deserializers for date-time types
+
+  unsafe internal sealed class SqlDeserializer_DateTime : SqlValueDeserializer
+  {
+    #region OldValueDeserializer members
+
+    internal override SqlCacheColumnInfo GetCacheInfo()
+    {
+      return new SqlCacheColumnInfo(8, true, nullValueIndex);
+    }
+
+    internal override long GetDataLength()
+    {
+      return sizeof(long);
+    }
+
+    internal override object Deserialize()
+    {
+      // Stored as DateTime ticks, so it round-trips without conversion.
+      return new DateTime(*(long*)context.current);
+    }
+
+    #endregion
+
+    #region Procserver functions
+
+    internal override DateTime GetDateTime()
+    {
+      return new DateTime(*(long*)context.current);
+    }
+
+    #endregion
+  }
+  #endregion
+}

@@ -1,0 +1,72 @@
+using System;
+
+namespace Devart.DataCompare.SQLServer
+{
+	/// <summary>
+	/// Serializes one varchar reader column into a 40-byte cache slot. A null is recorded only when
+	/// the column is declared nullable.
+	/// </summary>
+	internal sealed class SqlSerializer_VarChar : SqlValueSerializer
+	{
+		public sealed override Int32 ObjectValueCount
+		{
+			get { return 1; }
+		}
+		
+		public override Int32 ReaderColumnCount
+		{
+			get { return 1; }
+		}
+		
+		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		{
+			return new SqlValueSerializerCacheInfo(40, false, isNullable);
+		}
+		
+		public unsafe sealed override void Serialize()
+		{
+			if (isNullable && dataReader.IsDBNull(readerColIndex))
+			{
+				outBuffer.Write_NullValue(cacheColIndex);
+				return;
+			}
+			StoreCharData(false, 0, outBuffer.WritePtr, 40, 0);
+		}
+	}
+	
+	internal sealed class SqlSerializer_VarChar_Checksum : SqlValueSerializer
+	{
+		public sealed override Int32 ObjectValueCount
+		{
+			get { return 1; } // Value
+		}
+		
+		public override Int32 ReaderColumnCount
+		{
+			get { return 2; }
+		}
+		
+		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		{
+			return new SqlValueSerializerCacheInfo(44, false, isNullable);
+		}
+		
+		public unsafe sealed override void Serialize()
+		{
+			// The value is in the second reader column, after the checksum, so nullness is tested
+			// at readerColIndex + 1.
+			if (isNullable && dataReader.IsDBNull(readerColIndex + 1))
+			{
+				outBuffer.Write_NullValue(cacheColIndex);
+				return;
+			}
+			// checksum!
+			*((Int32*)outBuffer.WritePtr) = dataReader.GetInt32(readerColIndex);
+			// The 4-byte checksum takes the head of the slot, which grows to 44 bytes. The
+			// character data follows at WritePtr + 4, still limited to 40 bytes.
+			outBuffer.Write_SizeReq_Move(4);
+			
+			StoreCharData(false, 1, outBuffer.WritePtr + 4, 40, 0);
+		}
+	}
+}

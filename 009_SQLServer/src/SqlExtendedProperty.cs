@@ -1,0 +1,75 @@
+using System.Diagnostics;
+
+using Devart.DbEntities;
+
+public sealed class SqlExtendedProperty : ServerEntity {
+	#region Overrides
+
+	public override string TypeName {
+		[System.Diagnostics.DebuggerStepThrough]
+		get { return "ExtendedProperty"; }
+	}
+
+	/// <summary>
+	/// Extended properties are never treated as system objects.
+	/// </summary>
+	protected internal override bool IsSystemObject {
+		[System.Diagnostics.DebuggerStepThrough]
+		get { return false; }
+	}
+
+	#endregion // Overrides
+
+	#region Parts
+
+	#region Value
+
+	/// <summary>
+	/// Null means the value is not loaded; IsPartAvailable2 tests exactly that.
+	/// </summary>
+	private ParameterSpec __Value;
+
+	public ParameterSpec Value { 
+		[System.Diagnostics.DebuggerStepThrough]
+		get { return this.GetPartValue<ParameterSpec>(__Value, "Value"); }
+	}
+
+	internal void SetValue(ParameterSpec value) {
+		__Value = value;
+	}
+
+	#endregion // Value
+
+	#endregion // Parts
+
+	#region Deferred Loading
+
+	protected internal override bool IsPartSupported(string partName) {
+		switch(partName) {
+			case "Value":
+				return true;
+			default:
+				return base.IsPartSupported(partName);
+		}
+	}
+
+	protected internal override bool IsPartAvailable2(string partName) {
+		switch(partName) {
+			case "Value":
+				return __Value != null;
+			default:
+				return base.IsPartAvailable2(partName);
+		}
+	}
+
+	protected internal override object GetPart(string partName) {
+		switch(partName) {
+			case "Value":
+				return __Value;
+			default:
+				return base.GetPart(partName);
+		}
+	}
+
+	#endregion // Deferred Loading
+}

@@ -1,0 +1,34 @@
+namespace Devart.DbSources.SQLServer {
+    public interface ISqlDbSource : System.IDisposable, System.ICloneable {
+        void Connect();
+
+        void Disconnect();
+
+        ConnectionInfo GetInfo();
+
+        Database FindTable(string name);
+
+        System.Collections.Generic.IList<Database> GetTables();
+
+        Devart.Parallel.IAsyncTask GetLoadTask();
+
+        Devart.Parallel.IAsyncTask GetSaveTask();
+
+        bool IsConnected();
+    }
+
+    /// <summary>
+    /// Adds XML persistence and state copying used only inside the assembly.
+    /// </summary>
+    internal interface ISqlDbSourceInternal : ISqlDbSource {
+        void WriteXml(System.Xml.XmlWriter writer);
+
+        void ReadXml(System.Xml.XmlReader reader);
+
+        bool IsKnown(string name);
+
+        void CopyFrom(ISqlDbSource source);
+
+        void Reset();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Devart.DbSources.SQLServer
+{
+  /// <summary>
+  /// This interface implemented in the <see cref="SqlServerDbSource"/> class. 
+  /// </summary>
+  public interface ISqlDbSourceInternal
+  {
+  }
+}

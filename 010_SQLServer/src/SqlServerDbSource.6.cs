@@ -1,0 +1,1073 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Text;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.DbSources.SQLServer;
+using Devart.Parallel;
+
+public partial class SqlServerDbSource : ISqlDbSourceInternal
+{
+  /// <summary>
+  /// Maps one index row by column position, so the SELECT feeding it must list columns in exactly
+  /// the order read here, which differs by server format. Type 1 or 2 gives an IndexEntity, 3 an
+  /// XmlIndex, and 5 or 6 a ColumnstoreIndex. Any other type throws. id gets the row's first column
+  /// and bloomFilter is set on every path.
+  /// </summary>
+  protected SqlIndex ReadIndex(SqlDataReader reader, bool isSqlServer2000, out int id, out bool bloomFilter)
+  {
+    int ordinal = 0;
+    id = Convert.ToInt32(reader.GetValue(ordinal++));
+    int parentId = Convert.ToInt32(reader.GetValue(ordinal++));
+    string name = reader.GetString(ordinal++);
+
+    int typeOrdinal;
+    bool isPrimaryKey, isUniqueConstraint, isUnique, isPadded, ignoreDupKey, hasFilter;
+    string filterDefinition;
+    bool isEnabled;
+    int fillFactor;
+    bool allowRowLocks, allowPageLocks, noRecompute;
+    int dataSpaceId;
+    // The older format packs the index options into one flags column, and options it has no column
+    // for get fixed defaults.
+    if (isSqlServer2000)
+    {
+      int flags = Convert.ToInt32(reader.GetValue(ordinal++));
+      // Bit 16 set means clustered (type 1); otherwise the row is treated as type 2, so this
+      // format never produces XML or columnstore indexes.
+      typeOrdinal = (flags & 16) != 0 ? 1 : 2;
+      ignoreDupKey = (flags & 1) != 0;
+      isUnique = (flags & 2) != 0;
+      isPadded = (flags & 256) != 0;
+      isPrimaryKey = (flags & 2048) != 0;
+      isUniqueConstraint = (flags & 4096) != 0;
+      noRecompute = (flags & 16777216) != 0;
+      bloomFilter = (flags & 33554432) != 0;
+      isEnabled = true;
+      hasFilter = false;
+      filterDefinition = null;
+      allowRowLocks = true;
+      allowPageLocks = true;
+      fillFactor = Convert.ToInt32(reader.GetValue(ordinal++));
+      dataSpaceId = Convert.ToInt32(reader.GetValue(ordinal++));
+    }
+    else
+    {
+      // The newer format reads the type and each option from its own column.
+      typeOrdinal = Convert.ToInt32(reader.GetValue(ordinal++));
+      isPrimaryKey = Convert.ToBoolean(reader.GetValue(ordinal++));
+      isUniqueConstraint = Convert.ToBoolean(reader.GetValue(ordinal++));
+      isUnique = Convert.ToBoolean(reader.GetValue(ordinal++));
+      // The column holds a disabled flag, so it is negated to get Enabled.
+      isEnabled = !Convert.ToBoolean(reader.GetValue(ordinal++));
+      // This column is read and discarded only to keep the ordinal aligned with the SELECT.
+      // Removing the read shifts every later column by one.
+      Convert.ToBoolean(reader.GetValue(ordinal++));
+      fillFactor = Convert.ToInt32(reader.GetValue(ordinal++));
+      isPadded = Convert.ToBoolean(reader.GetValue(ordinal++));
+      ignoreDupKey = Convert.ToBoolean(reader.GetValue(ordinal++));
+      allowRowLocks = Convert.ToBoolean(reader.GetValue(ordinal++));
+      allowPageLocks = Convert.ToBoolean(reader.GetValue(ordinal++));
+      hasFilter = Convert.ToBoolean(reader.GetValue(ordinal++));
+      // The filter definition may be NULL, so the ordinal is advanced separately rather than
+      // inside the read.
+      filterDefinition = reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
+      ordinal++;
+      dataSpaceId = Convert.ToInt32(reader.GetValue(ordinal++));
+      // A NULL here counts as false.
+      noRecompute = !reader.IsDBNull(ordinal) && Convert.ToBoolean(reader.GetValue(ordinal));
+      ordinal++;
+      bloomFilter = false;
+    }
+    if (typeOrdinal == 1 || typeOrdinal == 2)
+    {
+      IndexEntity index = new IndexEntity();
+      index.Source = this.Context;
+      index.ID = parentId;
+      index.Name = name;
+
+      index.Enabled = isEnabled;
+      index.IsClustered = typeOrdinal == 1;
+      index.IsUnique = isUnique;
+      index.IsPrimaryKey = isPrimaryKey;
+      index.IsUniqueConstraint = isUniqueConstraint;
+      index.HasFilter = hasFilter;
+      index.FilterDefinition = filterDefinition;
+      index.FillFactor = fillFactor;
+      index.IsPadded = isPadded;
+      index.IgnoreDupKey = ignoreDupKey;
+      index.AllowRowLocks = allowRowLocks;
+      index.AllowPageLocks = allowPageLocks;
+      index.NoRecompute = noRecompute;
+      index.DataSpaceId = dataSpaceId;
+      index.CompleteLoad();
+
+      // Constraint columns follow the index columns only for primary key or unique constraint
+      // rows, continuing from the current ordinal. Other rows need not supply them.
+      if (isPrimaryKey)
+      {
+        IndexConstraint constraint = new PrimaryKeyConstraint();
+        constraint.Source = this.Context;
+        // The older format has no separate constraint name, so the index name is reused, and
+        // whether the name is system generated comes from bit 4 of a flags column.
+        if (isSqlServer2000)
+        {
+          constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+          constraint.Name = index.Name;
+          int constraintFlags = Convert.ToInt32(reader.GetValue(ordinal++));
+          constraint.IsSystemNamed = (constraintFlags & 4) != 0;
+        }
+        else
+        {
+          constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+          constraint.Name = reader.GetString(ordinal++);
+          constraint.IsSystemNamed = Convert.ToBoolean(reader.GetValue(ordinal++));
+        }
+        constraint.Index = index;
+        index.Constraint = constraint;
+      }
+      else if (isUniqueConstraint)
+      {
+        IndexConstraint constraint = new IndexConstraint();
+        constraint.Source = this.Context;
+        if (isSqlServer2000)
+        {
+          constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+          constraint.Name = index.Name;
+          int constraintFlags = Convert.ToInt32(reader.GetValue(ordinal++));
+          constraint.IsSystemNamed = (constraintFlags & 4) != 0;
+        }
+        else
+        {
+          constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+          constraint.Name = reader.GetString(ordinal++);
+          constraint.IsSystemNamed = Convert.ToBoolean(reader.GetValue(ordinal++));
+        }
+        constraint.Index = index;
+        index.Constraint = constraint;
+      }
+
+      return index;
+    }
+
+    if (typeOrdinal == 3)
+    {
+      XmlIndex index = new XmlIndex();
+      index.Source = this.Context;
+      index.ID = parentId;
+      index.Name = name;
+      index.Enabled = isEnabled;
+
+      return index;
+    }
+
+    if (typeOrdinal == 5 || typeOrdinal == 6)
+    {
+      ColumnstoreIndex index = new ColumnstoreIndex();
+      index.Source = this.Context;
+      index.ID = parentId;
+      index.Name = name;
+      index.Enabled = isEnabled;
+      index.IsClustered = typeOrdinal == 5;
+
+      return index;
+    }
+
+    throw new InvalidOperationException("Unknown index type " + typeOrdinal + " in object with ID=" + id);
+  }
+
+  /// <summary>
+  /// Column order: id, index ID, name, secondary type, parent ID, disabled flag, fill factor,
+  /// padded, row locks, page locks. A secondary type other than NULL, V, P or R throws.
+  /// </summary>
+  protected XmlIndex ReadXmlIndex(SqlDataReader reader, out int id)
+  {
+    int ordinal = 0;
+    id = Convert.ToInt32(reader.GetValue(ordinal++));
+    XmlIndex index = new XmlIndex();
+    index.Source = this.Context;
+    index.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+    index.Name = reader.GetString(ordinal++);
+    string secondaryIndexType = reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
+    ordinal++;
+    if (secondaryIndexType == null)
+      index.SecondaryType = SecondaryXmlIndexType.NotSpecified;
+    else if (secondaryIndexType == "V")
+      index.SecondaryType = SecondaryXmlIndexType.Value;
+    else if (secondaryIndexType == "P")
+      index.SecondaryType = SecondaryXmlIndexType.Path;
+    else if (secondaryIndexType == "R")
+      index.SecondaryType = SecondaryXmlIndexType.Property;
+    else
+      throw new InvalidOperationException(string.Format("Unknown secondary XML index type of '{0}'.", secondaryIndexType));
+    // The parent ID stays unset when NULL, as it is for primary XML indexes with no secondary
+    // type.
+    if (!reader.IsDBNull(ordinal))
+      index.ParentId = Convert.ToInt32(reader.GetValue(ordinal));
+    ordinal++;
+    index.Enabled = !Convert.ToBoolean(reader.GetValue(ordinal++));
+    index.FillFactor = Convert.ToInt32(reader.GetValue(ordinal++));
+    index.IsPadded = Convert.ToBoolean(reader.GetValue(ordinal++));
+    index.AllowRowLocks = Convert.ToBoolean(reader.GetValue(ordinal++));
+    index.AllowPageLocks = Convert.ToBoolean(reader.GetValue(ordinal++));
+
+    return index;
+  }
+
+  /// <summary>
+  /// Reads one table row by fixed column position. Each of the four offset columns may be NULL and
+  /// then leaves its property unset, but the ordinal still advances past it.
+  /// </summary>
+  protected SqlTable ReadTable(SqlDataReader reader, out int id)
+  {
+    int ordinal = 0;
+    id = Convert.ToInt32(reader.GetValue(ordinal++));
+    SqlTable table = new SqlTable();
+    table.Source = this.Context;
+    table.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+    table.Name = reader.GetString(ordinal++);
+    table.TableType = (TableType)Convert.ToInt32(reader.GetValue(ordinal++));
+    table.Definition = reader.GetString(ordinal++);
+    if (!reader.IsDBNull(ordinal))
+      table.StartDataOffset = Convert.ToDouble(reader.GetValue(ordinal));
+    ordinal++;
+    if (!reader.IsDBNull(ordinal))
+      table.StartIndexOffset = Convert.ToDouble(reader.GetValue(ordinal));
+    ordinal++;
+    if (!reader.IsDBNull(ordinal))
+      table.BlobStartOffset = Convert.ToDouble(reader.GetValue(ordinal));
+    ordinal++;
+    if (!reader.IsDBNull(ordinal))
+      table.StartUniqueOffset = Convert.ToDouble(reader.GetValue(ordinal));
+    ordinal++;
+    table.DataSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
+    table.IndexSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
+    table.BlobSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
+    table.UniqueIndexSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
+    table.RowCount = Convert.ToInt32(reader.GetValue(ordinal++));
+    table.Enabled = !Convert.ToBoolean(reader.GetValue(ordinal++));
+    table.PartitionNumber = Convert.ToInt32(reader.GetValue(ordinal++));
+    table.IsMemoryOptimized = Convert.ToBoolean(reader.GetValue(ordinal++));
+    table.DurabilitySpecified = Convert.ToBoolean(reader.GetValue(ordinal++));
+    table.IsSchemaOnly = Convert.ToBoolean(reader.GetValue(ordinal++));
+    table.DataFileIndex = Convert.ToInt32(reader.GetValue(ordinal++));
+    table.IsExternal = Convert.ToBoolean(reader.GetValue(ordinal++));
+
+    // Row counts are refreshed automatically only on servers the version check reports as 2012 or
+    // later.
+    if (SqlServerUtils.Is2012OrLater(this.serverInfo2.Version))
+      table.UpdateRowsCountAutomatically();
+
+    return table;
+  }
+
+  /// <summary>
+  /// The older format returns only the first five columns and never marks a column as full-text.
+  /// The newer format adds the full-text flag and language ID. A NULL sort flag leaves SortOrder at
+  /// its default.
+  /// </summary>
+  protected IndexColumn ReadIndexColumn2(SqlDataReader reader, bool isSqlServer2000, out int id, out int indexId)
+  {
+    int ordinal = 0;
+    IndexColumn ic = new IndexColumn();
+    ic.Source = this.Context;
+    id = Convert.ToInt32(reader.GetValue(ordinal++));
+    indexId = Convert.ToInt32(reader.GetValue(ordinal++));
+    ic.ID = Convert.ToInt32(reader.GetValue(ordinal++));
+    ic.Position = Convert.ToInt32(reader.GetValue(ordinal++));
+    if (!reader.IsDBNull(ordinal))
+      ic.SortOrder = Convert.ToBoolean(reader.GetValue(ordinal)) ? Devart.DbEntities.SortOrder.Descending : Devart.DbEntities.SortOrder.Ascending;
+    ordinal++;
+    if (isSqlServer2000)
+    {
+      ic.IsFullTextIndexColumn = false;
+    }
+    else
+    {
+      if (!reader.IsDBNull(ordinal))
+        ic.IsFullTextIndexColumn = Convert.ToBoolean(reader.GetValue(ordinal));
+      ordinal++;
+
+      ic.FullTextLanguageId = Convert.ToInt32(reader.GetValue(ordinal++));
+    }
+
+    return ic;
+  }
+
+  /// <summary>
+  /// Column order: id, index ID, enabled flag.
+  /// </summary>
+  protected ConstraintIndex ReadConstraint(SqlDataReader reader, out int id)
+  {
+    int ordinal = 0;
+    ConstraintIndex info = new ConstraintIndex();
+    info.Source = this.Context;
+    id = Convert.ToInt32(reader.GetValue(ordinal++));
+    info.IndexId = Convert.ToInt32(reader.GetValue(ordinal++));
+    info.Enabled = Convert.ToBoolean(reader.GetValue(ordinal++));
+
+    return info;
+  }
+
+  /// <summary>
+  /// Column order: id, key index ID, stoplist ID (may be NULL), catalog ID.
+  /// </summary>
+  protected FullTextIndex ReadKeyColumn(SqlDataReader reader, out int id)
+  {
+    int ordinal = 0;
+    FullTextIndex info = new FullTextIndex();
+    info.Source = this.Context;
+    id = Convert.ToInt32(reader.GetValue(ordinal++));
+    info.KeyIndexId = Convert.ToInt32(reader.GetValue(ordinal++));
+    if (!reader.IsDBNull(ordinal))
+      info.StopListId = Convert.ToInt32(reader.GetValue(ordinal));
+    ordinal++;
+    info.CatalogId = Convert.ToInt32(reader.GetValue(ordinal++));
+
+    return info;
+  }
+
+  /// <summary>
+  /// Runs a COUNT version of the command's query and sums every row returned, because a UNION query
+  /// rewrites into one COUNT per branch. The original text is put back afterwards so the same
+  /// command can then run the real query. A result with no rows throws. If the query throws, the
+  /// text is not restored.
+  /// </summary>
+  protected int CountRows(SqlCommand command)
+  {
+    int count = 0;
+
+    string commandText = command.CommandText;
+    command.CommandText = RewriteAsCount(commandText);
+    using (SqlDataReader reader = command.ExecuteReader())
+    {
+      if (!reader.Read())
+        throw new InvalidOperationException("COUNT query failed");
+      do
+      {
+        count += Convert.ToInt32(reader.GetValue(0));
+      }
+      while (reader.Read());
+    }
+    command.CommandText = commandText;
+
+    return count;
+  }
+
+  /// <summary>
+  /// Replaces each SELECT list with COUNT(*) and removes ORDER BY clauses, keeping the rest.
+  /// Positions are found in the original string s and shifted by correction to index into the
+  /// builder. For example, in "SELECT uid, name\r\nFROM sysusers ... ORDER BY name ASC", the 18
+  /// characters before FROM become the 16 of "SELECT COUNT(*) ". Correction is then -2, and the
+  /// ORDER BY to the end of the string is cut at its original position minus 2.
+  /// </summary>
+  string RewriteAsCount(string s)
+  {
+    StringBuilder stringBuilder = new StringBuilder(s);
+
+    int selectPos;
+    int LastConvertedPosition = 0;
+    int correction = 0;
+    while ((selectPos = s.IndexOf("SELECT", LastConvertedPosition, StringComparison.OrdinalIgnoreCase)) >= 0)
+    {
+      // FROM is searched from the last converted position, so each SELECT pairs with the next FROM
+      // after the previous branch.
+      int fromPos = s.IndexOf("FROM", LastConvertedPosition, StringComparison.OrdinalIgnoreCase);
+      int cor = -stringBuilder.Length;
+      stringBuilder.Remove(selectPos + correction, fromPos - selectPos);
+      stringBuilder.Insert(selectPos + correction, "SELECT COUNT(*) ");
+      cor += stringBuilder.Length;
+      correction += cor;
+      LastConvertedPosition = fromPos;
+
+      int orderPos = s.IndexOf("ORDER BY", LastConvertedPosition, StringComparison.OrdinalIgnoreCase);
+      int unionPos = s.IndexOf("UNION", LastConvertedPosition, StringComparison.OrdinalIgnoreCase);
+      // An ORDER BY is removed only when it comes before the next UNION (or there is none). It is
+      // cut up to that UNION or the end of the text.
+      if (orderPos > 0 && (unionPos < 0 || orderPos < unionPos))
+      {
+        int end;
+        if (unionPos < 0)
+          end = s.Length;
+        else
+          end = unionPos;
+        cor = -stringBuilder.Length;
+        stringBuilder.Remove(orderPos + correction, end - orderPos);
+        cor += stringBuilder.Length;
+        correction += cor;
+        LastConvertedPosition = end;
+      }
+
+      // Moving to the UNION lets the next loop pass find the following branch's SELECT.
+      if (unionPos > 0)
+        LastConvertedPosition = unionPos;
+    }
+
+    return stringBuilder.ToString();
+  }
+
+  /// <summary>
+  /// Adds the schema load only when the database has no schemas yet.
+  /// </summary>
+  protected void LoadSchemasIfMissing(CompositeTask builder, Database source)
+  {
+    if (!source.IsPartAvailable("Schemas"))
+      builder.AddTask(CreateSchemaLoadTask());
+  }
+
+  protected LoadTask CreateSchemaLoadTask()
+  {
+    LoadTask task = new LoadTask(LoadSchemas, ProgressTracker.GetTrackerOf, this.Scheduler);
+    ProgressTracker.Attach(task, 25f);
+    return task;
+  }
+
+  protected LoadTask CreateUserLoadTask()
+  {
+    LoadTask task = new LoadTask(ResolveReferences, ProgressTracker.GetTrackerOf, this.Scheduler);
+    return task;
+  }
+
+  /// <summary>
+  /// Links routines, types, users and application roles to their schema objects. Entities with
+  /// SchemaId -1, or with an ID or name not in the schema list, are left unlinked. Routines are
+  /// walked under a lock on the shared entity cache.
+  /// </summary>
+  protected object ResolveReferences(LoadTask task)
+  {
+    LoadContext info = LoadContext.GetContext(task);
+    Database source = info.Schema;
+    IDbEntityCollection schemas = source.GetBaseSchemas();
+    Dictionary<int, IDbEntity> dictionary = info.GetEntityCache(ColumnKeySet.Routine);
+    lock (dictionary)
+    {
+      foreach (IDbEntity entity in dictionary.Values)
+      {
+        EntityWithParent element = entity as EntityWithParent;
+        if (element == null || element.SchemaId == -1)
+          continue;
+
+        DbSchema schema = schemas.GetEntityByID(element.SchemaId) as DbSchema;
+        if (schema == null)
+          continue;
+
+        element.SetSchema(schema);
+      }
+    }
+
+    if (source.IsPartAvailable("Types"))
+    {
+      foreach (DataType type in source.Types)
+      {
+        EntityWithParent element = type;
+        if (element == null || element.SchemaId == -1)
+          continue;
+
+        DbSchema schema = schemas.GetEntityByID(element.SchemaId) as DbSchema;
+        if (schema == null)
+          continue;
+        element.SetSchema(schema);
+      }
+    }
+
+    // Lookup by name for users and roles. Add throws if two schemas share a name.
+    Dictionary<string, DbSchema> schemasByName = new Dictionary<string, DbSchema>(((ICollection<IDbEntity>)schemas).Count);
+    foreach (DbSchema schema in schemas)
+      schemasByName.Add(schema.Name, schema);
+
+    if (source.IsPartAvailable("Users"))
+    {
+      foreach (Schema user in source.Users)
+      {
+        DbSchema schema;
+        // Only users without database access get their default schema linked here.
+        if (!user.HasDbAccess && user.IsPartAvailable("DefaultSchema") && schemasByName.TryGetValue(user.DefaultSchemaName, out schema))
+          user.SetSchema(schema);
+      }
+    }
+
+    if (source.IsPartAvailable("ApplicationRoles"))
+    {
+      foreach (DatabaseUser role in source.Roles)
+      {
+        if (role.IsPartAvailable("DefaultSchema"))
+        {
+          DbSchema schema;
+          if (schemasByName.TryGetValue(role.DefaultSchemaName, out schema))
+            role.SetSchema(schema);
+        }
+      }
+    }
+
+    return null;
+  }
+
+  /// <summary>
+  /// Loads the schema list, counting rows first so progress can be reported as a fraction. An empty
+  /// result stores an empty collection, so the part still counts as loaded. On abort the method
+  /// returns without storing anything.
+  /// </summary>
+  protected object LoadSchemas(LoadTask task)
+  {
+    LoadContext taskInfo = LoadContext.GetContext(task);
+    Database source = taskInfo.Schema;
+
+    SqlConnection connection = this.OpenConnection2();
+    try
+    {
+      if (task.CheckAborting())
+        return null;
+
+      using (SqlCommand command = connection.CreateCommand())
+      {
+        this.UseDatabase(source, command);
+
+        if (task.CheckAborting())
+          return null;
+
+        // The server version picks the catalog: sysusers for the older format, sys.schemas
+        // otherwise. Only sys.schemas supplies the principal ID read in column 2.
+        bool useSql2000Format = SqlServerUtils.Is2000(this.serverInfo2.Version);
+        bool sys90 = SqlServerUtils.Is2012OrLater(this.serverInfo2.Version);
+
+        // read the list of schemas
+
+        command.CommandText = useSql2000Format
+                              ? "SELECT uid, name\r\n" +
+                                "FROM sysusers WITH(NOLOCK)\r\n" +
+                                "WHERE uid <> 0 AND isaliased = 0\r\n" +
+                                "ORDER BY name ASC"
+                              :
+                                "SELECT schema_id, name, principal_id\r\n" +
+                                "FROM sys.schemas WITH(NOLOCK)\r\n" +
+                                "ORDER BY name ASC";
+
+        int count = this.CountRows(command);
+
+        if (task.CheckAborting())
+          return null;
+
+        if (count == 0)
+        {
+          source.SetBaseSchemas(new DbEntityCollection());
+          return null;
+        }
+
+        int progress = 0;
+        using (SqlDataReader reader =
+          command.ExecuteReader())
+        {
+          if (task.CheckAborting())
+          {
+            command.Dispose();
+            return null;
+          }
+
+          DbEntityCollection schemas = new DbEntityCollection();
+          schemas.IsReadOnly = false;
+          while (reader.Read())
+          {
+            DbSchema schema = new DbSchema();
+            schema.Source = this.Context;
+            schema.Parent = source;
+            schema.ID = Convert.ToInt64(reader.GetValue(0));
+            schema.Name = reader.GetString(1);
+            if (!useSql2000Format)
+              schema.DatabasePrincipalId = reader.GetInt32(2);
+
+            schema.IsCached();
+            schema.UpdateObjectsCount();
+
+            if (sys90)
+              schema.UpdateHasTables();
+
+            schemas.Add(schema);
+
+            ProgressTracker.SetProgress(task, ((float)++progress)/((float)count));
+
+            if (task.CheckAborting())
+            {
+              command.Dispose();
+              return null;
+            }
+          }
+
+          // The collection is made read-only before it is published to the database.
+          schemas.IsReadOnly = true;
+          source.SetBaseSchemas(schemas);
+        }
+      }
+    }
+    finally
+    {
+      this.ReleaseConnection(connection);
+    }
+
+    return null;
+  }
+
+  /// <summary>
+  /// Sequences are loaded only on servers the version check reports as 2012 or later, and only if
+  /// not already present. The database is passed through task data slot 0.
+  /// </summary>
+  protected void LoadSequencesIfMissing(CompositeTask builder, Database source)
+  {
+    if (SqlServerUtils.Is2012OrLater(this.serverInfo2.Version) && !source.IsPartAvailable("Sequences"))
+    {
+      LoadTask task = new LoadTask(LoadSequences, ProgressTracker.GetTrackerOf, this.Scheduler);
+      ProgressTracker.Attach(task, 20f);
+      task.Data[0] = source;
+      builder.AddTask(task);
+    }
+  }
+
+  /// <summary>
+  /// Same pattern as the schema load: count, then read with fractional progress, storing an empty
+  /// collection when there are none.
+  /// </summary>
+  protected object LoadSequences(LoadTask task)
+  {
+    Database source = (Database)task.Data[0];
+    SqlConnection connection = this.OpenConnection2();
+    try
+    {
+      if (task.CheckAborting())
+        return null;
+
+      using (SqlCommand command = connection.CreateCommand())
+      {
+        this.UseDatabase(source, command);
+
+        command.CommandText =
+          "SELECT\r\n" +
+          "  o.schema_id,\r\n" +
+          "  o.object_id,\r\n" +
+          "  s.name,\r\n" +
+          "  o.name,\r\n" +
+          "  o.current_value,\r\n" +
+          "  o.precision,\r\n" +
+          "  o.system_type_id,\r\n" +
+          "  o.user_type_id\r\n" +
+          "FROM sys.sequences o WITH(NOLOCK)\r\n" +
+          "JOIN sys.schemas s WITH(NOLOCK)\r\n" +
+          "  ON o.schema_id = s.schema_id\r\n" +
+          "WHERE o.is_ms_shipped = 0 AND RTRIM(o.type) = 'SO'\r\n" +
+          "ORDER BY s.name ASC, o.name ASC";
+
+        int count = this.CountRows(command);
+
+        if (task.CheckAborting())
+          return null;
+
+        if (count == 0)
+        {
+          source.SetSequences(new DbEntityCollection());
+          return null;
+        }
+
+        int progress = 0;
+        using (SqlDataReader reader =
+          command.ExecuteReader())
+        {
+          if (task.CheckAborting())
+          {
+            command.Dispose();
+            return null;
+          }
+
+          DbEntityCollection sequences = new DbEntityCollection();
+          sequences.IsReadOnly = false;
+          while (reader.Read())
+          {
+            SqlSequence sequence = ReadSequence(reader);
+            sequence.Parent = source;
+            sequences.Add(sequence);
+
+            ProgressTracker.SetProgress(task, ((float)++progress)/((float)count));
+
+            if (task.CheckAborting())
+            {
+              command.Dispose();
+              return null;
+            }
+          }
+
+          sequences.IsReadOnly = true;
+          source.SetSequences(sequences);
+        }
+      }
+    }
+    finally
+    {
+      this.ReleaseConnection(connection);
+    }
+
+    return null;
+  }
+
+  /// <summary>
+  /// Columns are read by the fixed positions of the sequence SELECT above.
+  /// </summary>
+  protected SqlSequence ReadSequence(SqlDataReader reader)
+  {
+    SqlSequence sequence = new SqlSequence();
+    sequence.Source = this.Context;
+    sequence.SchemaId = Convert.ToInt32(reader.GetValue(0));
+    sequence.ID = Convert.ToInt32(reader.GetValue(1));
+    sequence.SchemaName = reader.GetString(2);
+    sequence.Name = reader.GetString(3);
+    sequence.CurrentValue = this.ReadDecimal(reader, 4);
+    sequence.Precision = Convert.ToInt32(reader.GetValue(5));
+    sequence.SystemTypeId = Convert.ToInt32(reader.GetValue(6));
+    sequence.UserTypeId = Convert.ToInt32(reader.GetValue(7));
+    return sequence;
+  }
+
+  #region ServerInfo
+
+  internal ConnectionInfo GetServerInfoField()
+  {
+    return this.serverInfo;
+  }
+
+  /// <summary>
+  /// Blocks until the server information task finishes when nothing is cached yet. A failed task is
+  /// rethrown with its exception attached.
+  /// </summary>
+  public ConnectionInfo GetInfo()
+  {
+    if (this.serverInfo == null)
+    {
+      IAsyncTask operation = GetLoadTask();
+      if (!((IAsyncResult)operation).IsCompleted)
+        ((IAsyncResult)operation).AsyncWaitHandle.WaitOne();
+      if (operation.State == TaskState.Failed)
+        throw new InvalidOperationException("Failed read server.", operation.Exception);
+    }
+
+    return this.serverInfo;
+  }
+
+  /// <summary>
+  /// Locks the instance so that starting a read and recording it as current cannot interleave with
+  /// another caller.
+  /// </summary>
+  public IAsyncTask GetLoadTask()
+  {
+    lock (this)
+    {
+      this.EnsureNoConcurrentRead();
+
+      LoadTask operation = this.CreateServerInfoTask();
+      this.currentTask = operation;
+
+      operation.Start();
+      return operation;
+    }
+  }
+
+  /// <summary>
+  /// Azure servers get their collation list from a static table by version instead of a query task.
+  /// </summary>
+  protected void LoadCollationsIfMissing(CompositeTask builder, ConnectionInfo source)
+  {
+    if (source.IsPartAvailable("SupportedCollations"))
+      return;
+
+    if (this.serverInfo2.Edition != SqlServerEditions.Azure)
+    {
+      builder.AddTask(CreateCollationTask());
+      return;
+    }
+
+    HashSet<string> collations = new HashSet<string>();
+    foreach (string collation in AzureCollations.GetSupported(this.serverInfo2.Version))
+      collations.Add(collation);
+    source.SetSupportedCollations(collations);
+  }
+
+  /// <summary>
+  /// The backup folder is not read for Azure.
+  /// </summary>
+  protected void LoadBackupDirectoryIfMissing(CompositeTask builder, ConnectionInfo source)
+  {
+    if (!source.IsPartAvailable("BackupDirectory") && this.serverInfo2.Edition != SqlServerEditions.Azure)
+      builder.AddTask(CreateBackupDirectoryTask());
+  }
+
+  /// <summary>
+  /// Server info runs before the tuned scheduler exists, so a new default scheduler is used when
+  /// none is set yet.
+  /// </summary>
+  protected LoadTask CreateServerInfoTask()
+  {
+    LoadTask task = new LoadTask(new Func<LoadTask, object>(this.LoadServerInfo), ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    return task;
+  }
+
+  protected LoadTask CreateCollationTask()
+  {
+    LoadTask task = new LoadTask(LoadCollationNames, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    ProgressTracker.Attach(task, 10f);
+    return task;
+  }
+
+  protected LoadTask CreateBackupDirectoryTask()
+  {
+    LoadTask task = new LoadTask(ReadBackupDirectory, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    ProgressTracker.Attach(task, 10f);
+    return task;
+  }
+
+  /// <summary>
+  /// Reads version and edition first, because the edition decides whether host queries run at all.
+  /// It ends by replacing the scheduler with one sized to the server.
+  /// </summary>
+  protected object LoadServerInfo(LoadTask task)
+  {
+    ConnectionInfo serverInfo = new ConnectionInfo();
+    bool isSingleUser;
+    int maxConnections;
+
+    SqlConnection connection = this.OpenConnection2();
+    try
+    {
+      if (task.CheckAborting())
+        return null;
+
+      SqlCommand command = connection.CreateCommand();
+      try
+      {
+        command.CommandText =
+          "SELECT " +
+          "SERVERPROPERTY('ProductVersion'), " +
+          "SERVERPROPERTY('Edition')" ;
+
+        SqlDataReader versionReader = command.ExecuteReader();
+        try
+        {
+          if (task.CheckAborting())
+          {
+            command.Dispose();
+            return null;
+          }
+
+          if (!versionReader.Read())
+            throw new InvalidOperationException("Could not read server version.");
+
+          Version version = new Version(versionReader.GetString(0));
+          SqlServerEditions serverEdition = ServerInfo.ParseEdition(versionReader.GetString(1));
+          this.serverInfo2 = new ServerInfo(version, serverEdition);
+          serverInfo.Source = this.serverInfo2;
+        }
+        finally
+        {
+          versionReader.Dispose();
+        }
+
+        ProgressTracker.SetProgress(task, 0.2f);
+
+        if (this.serverInfo2.Edition != SqlServerEditions.Azure)
+        {
+          command.CommandText = "SELECT " +
+                                "SERVERPROPERTY('Collation'), " +
+                                "SERVERPROPERTY('MachineName'), " +
+                                "SERVERPROPERTY('InstanceName'), " +
+                                "SERVERPROPERTY('IsSingleUser'), " +
+                                "@@MAX_CONNECTIONS";
+
+          SqlDataReader reader = command.ExecuteReader();
+          try
+          {
+            if (task.CheckAborting())
+            {
+              command.Dispose();
+              return null;
+            }
+
+            if (!reader.Read())
+              throw new InvalidOperationException("Could not read server information.");
+
+            serverInfo.SetDefaultCollation(reader.IsDBNull(0) ? string.Empty : reader.GetString(0));
+            serverInfo.SetName(reader.IsDBNull(1) ? string.Empty : reader.GetString(1));
+            serverInfo.SetInstance(reader.IsDBNull(2) ? string.Empty : reader.GetString(2));
+            isSingleUser = !reader.IsDBNull(3) && Convert.ToBoolean(reader.GetValue(3));
+            // A NULL connection limit is treated as 32767.
+            maxConnections = reader.IsDBNull(4) ? 32767 : Convert.ToInt32(reader.GetValue(4));
+          }
+          finally
+          {
+            reader.Dispose();
+          }
+
+          ProgressTracker.SetProgress(task, 0.4f);
+
+          // xp_msver returns one row per property. Only processor count and physical memory are
+          // kept.
+          command.CommandText = "master.dbo.xp_msver";
+          command.CommandType = CommandType.StoredProcedure;
+
+          SqlDataReader xpReader = command.ExecuteReader();
+          try
+          {
+            if (task.CheckAborting())
+            {
+              command.Dispose();
+              return null;
+            }
+
+            int nameOrdinal = xpReader.GetOrdinal("Name");
+            int valueOrdinal = xpReader.GetOrdinal("Internal_Value");
+
+            while (xpReader.Read())
+            {
+              string name = xpReader.GetString(nameOrdinal);
+              switch (name)
+              {
+                case "ProcessorCount":
+                  serverInfo.SetProcessorCount(Convert.ToInt32(xpReader.GetValue(valueOrdinal)));
+                  break;
+                case "PhysicalMemory":
+                  serverInfo.SetMemoryCount(Convert.ToInt32(xpReader.GetValue(valueOrdinal)));
+                  break;
+              }
+
+              if (task.CheckAborting())
+              {
+                command.Dispose();
+                return null;
+              }
+            }
+          }
+          finally
+          {
+            xpReader.Dispose();
+          }
+        }
+        else
+        {
+          // For Azure, the part of the data source before the first dot becomes the instance and
+          // the rest becomes the name. For example, "a.b.c" gives instance "a" and name "b.c".
+          // Host details are fixed values.
+          string hostname = this.connection.DataSource;
+          int j = hostname.IndexOf('.');
+
+          serverInfo.SetDefaultCollation("SQL_Latin1_General_CP1_CI_AS");
+          serverInfo.SetName(hostname.Substring(j + 1));
+          serverInfo.SetInstance(hostname.Substring(0, j));
+          serverInfo.SetProcessorCount(1);
+          serverInfo.SetMemoryCount(-1);
+
+          maxConnections = 1;
+          isSingleUser = false;
+        }
+
+        ProgressTracker.SetProgress(task, 1.0f);
+      }
+      finally
+      {
+        command.Dispose();
+      }
+    }
+    finally
+    {
+      this.ReleaseConnection(connection);
+    }
+
+    // Published only after all reads succeed, so an abort or exception leaves the earlier value in
+    // place.
+    this.serverInfo = serverInfo;
+
+    // Parallel tasks are limited to processors, one over the default thread maximum, and the
+    // connection limit. For example, 4 processors, 8 threads and 32767 connections give min(9, 4)
+    // = 4. A single-user server or the IsConnected2 case uses 1.
+    int recommendedConcurrentTaskLimit;
+    if (this.IsConnected2 || isSingleUser)
+      recommendedConcurrentTaskLimit = 1;
+    else
+    {
+      recommendedConcurrentTaskLimit = Math.Min(TaskScheduler.Default.MaxThreadCount + 1, serverInfo.ProcessorCount);
+      if (recommendedConcurrentTaskLimit > maxConnections)
+        recommendedConcurrentTaskLimit = maxConnections;
+    }
+
+    this.Scheduler = new TaskScheduler(recommendedConcurrentTaskLimit);
+
+    return null;
+  }
+
+  /// <summary>
+  /// Loads every collation name from fn_helpcollations. An empty result still stores an empty set.
+  /// </summary>
+  protected object LoadCollationNames(LoadTask task)
+  {
+    SqlConnection connection = this.OpenConnection2();
+    try
+    {
+      if (task.CheckAborting())
+        return null;
+
+      SqlCommand command = connection.CreateCommand();
+      try
+      {
+        command.CommandText = "SELECT name FROM ::fn_helpcollations()";
+        var count = this.CountRows(command);
+
+        if (task.CheckAborting())
+        {
+          command.Dispose();
+          return null;
+        }
+
+        if (count == 0)
+        {
+          this.serverInfo.SetSupportedCollations(new HashSet<string>());
+          return null;
+        }
+
+        int progress = 0;
+        using (SqlDataReader reader =
+          command.ExecuteReader())
+        {
+          if (task.CheckAborting())
+          {
+            command.Dispose();
+            return null;
+          }
+
+          var collations = new HashSet<string>();
+
+          while (reader.Read())
+          {
+            var collation = reader.GetString(0);
+            collations.Add(collation);
+
+            ProgressTracker.SetProgress(task, ((float)++progress)/((float)count));
+
+            if (task.CheckAborting())
+            {
+              command.Dispose();
+              return null;
+            }
+          }
+
+          this.serverInfo.SetSupportedCollations(collations);
+        }
+      }
+      finally
+      {
+        command.Dispose();
+      }
+    }
+    finally
+    {
+      this.ReleaseConnection(connection);
+    }
+
+    return null;
+  }
+
+  #endregion
+}

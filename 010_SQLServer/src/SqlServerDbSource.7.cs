@@ -1,0 +1,1055 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using Devart.DbEntities;
+using Devart.DbSources.SQLServer;
+
+public partial class SqlServerDbSource : ISqlDbSourceInternal
+{
+	#region Methods
+
+	/// <summary>
+	/// Any error from the registry query is swallowed, so the backup directory is left unchanged
+	/// and the method still returns null. The connection is always released.
+	/// </summary>
+	protected object ReadBackupDirectory(LoadTask asyncTask)
+	{
+		SqlConnection connection = OpenConnection2();
+		try
+		{
+			if (asyncTask.IsStopping())
+			{
+				return null;
+			}
+
+			using (SqlCommand command = connection.CreateCommand())
+			{
+				string instanceName = serverInfo.GetInstanceName();
+				// A null or empty instance name means the default instance, which is looked up
+				// under the name MSSQLSERVER.
+				bool isDefaultInstance = string.IsNullOrEmpty(instanceName);
+				if (isDefaultInstance)
+				{
+					instanceName = "MSSQLSERVER";
+				}
+				if (MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion()))
+				{
+					if (isDefaultInstance)
+					{
+						command.CommandText =
+							"DECLARE @directory nvarchar(4000)\r\n" +
+							"EXEC master.dbo.xp_instance_regread N'HKEY_LOCAL_MACHINE', N'Software\\\\Microsoft\\\\MSSQLServer\\\\MSSQLServer', N'BackupDirectory', @directory output\r\n" +
+							"SELECT @directory";
+					}
+					else
+					{
+						command.CommandText =
+							"DECLARE @directory nvarchar(4000)\r\n" +
+							"DECLARE @reg_key nvarchar(512)\r\n" +
+							"SET @reg_key = N'Software\\\\Microsoft\\\\Microsoft SQL Server\\\\' + @instance_id + N'\\\\MSSQLServer'\r\n" +
+							"EXEC master.dbo.xp_instance_regread N'HKEY_LOCAL_MACHINE', @reg_key, N'BackupDirectory', @directory output\r\n" +
+							"SELECT @directory";
+					}
+					command.Parameters.AddWithValue(ServerCapabilities, instanceName);
+				}
+				else
+				{
+					command.CommandText =
+						"DECLARE @instance_id nvarchar(128)\r\n" +
+						"EXEC master.dbo.xp_instance_regread N'HKEY_LOCAL_MACHINE', N'Software\\\\Microsoft\\\\Microsoft SQL Server\\\\Instance Names\\\\SQL', @instance_name, @instance_id output\r\n" +
+						"DECLARE @directory nvarchar(4000)\r\n" +
+						"DECLARE @reg_key nvarchar(512)\r\n" +
+						"SET @reg_key = N'Software\\\\Microsoft\\\\Microsoft SQL Server\\\\' + @instance_id + N'\\\\MSSQLServer'\r\n" +
+						"EXEC master.dbo.xp_instance_regread N'HKEY_LOCAL_MACHINE', @reg_key, N'BackupDirectory', @directory output\r\n" +
+						"SELECT @directory";
+					command.Parameters.AddWithValue(InstanceNameKey, instanceName);
+				}
+
+				try
+				{
+					using (SqlDataReader reader = command.ExecuteReader())
+					{
+						if (asyncTask.IsStopping())
+						{
+							return null;
+						}
+					if (reader.Read())
+					{
+						// A NULL registry value sets the directory to null explicitly rather than
+						// leaving it unset.
+						if (reader.IsDBNull(0))
+							serverInfo.SetBackupDirectory(null);
+						else
+							serverInfo.SetBackupDirectory(reader.GetString(0));
+					}
+					}
+				}
+				catch (Exception) { }
+			} 
+		}
+		finally
+		{
+			ReleaseConnection(connection);
+		}
+
+		return null;
+	}
+
+	protected LoadTask CreateLoadTablesTask()
+	{
+		LoadTask asyncTask = new LoadTask(LoadTables, ProgressTracker.GetTrackerOf, Scheduler);
+		ProgressTracker.Attach(asyncTask, 200f);
+		return asyncTask;
+	}
+
+	protected LoadTask CreateLoadFunctionsTask()
+	{
+		LoadTask asyncTask = new LoadTask(LoadFunctions, ProgressTracker.GetTrackerOf, Scheduler);
+		ProgressTracker.Attach(asyncTask, 20f);
+		return asyncTask;
+	}
+
+	protected object LoadTables(LoadTask asyncTask_)
+	{
+		LoadContext taskData = LoadContext.GetContext(asyncTask_);
+		DbEntityCollection sqlSchemas = new DbEntityCollection();
+
+		SqlConnection connection = OpenConnection2();
+		try
+		{
+			if (asyncTask_.IsStopping())
+			{
+				return null;
+			}
+			using (SqlCommand command = connection.CreateCommand())
+			{
+				UseDatabase(taskData.Schema, command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+
+				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
+				bool isSql2005 = MsSqlDbEntityExtensions.IsSql2005(serverInfo2.GetVersion());
+				bool isSql2008 = MsSqlDbEntityExtensions.IsSql2008(serverInfo2.GetVersion());
+				if (isSql2000)
+				{
+					command.CommandText =
+						"SELECT\r\n" +
+						"  u.uid,\r\n" +
+						"  o.id,\r\n" +
+						"  u.name,\r\n" +
+						"  o.name,\r\n" +
+						"  o.replinfo,\r\n" +
+						"  o.status\r\n" +
+						"FROM sysobjects o WITH(NOLOCK)\r\n" +
+						"JOIN sysusers u WITH(NOLOCK) ON o.uid = u.uid\r\n" +
+						"WHERE (o.status & 0x80200000) = 0 AND RTRIM(o.xtype) = 'U'\r\n" +
+						"ORDER BY u.name ASC, o.name ASC";
+				}
+				else if (isSql2005)
+				{
+					command.CommandText =
+						"SELECT\r\n" +
+						"  o.schema_id,\r\n" +
+						"  o.object_id,\r\n" +
+						"  s.name,\r\n" +
+						"  o.name,\r\n" +
+						"  o.principal_id,\r\n" +
+						"  o.create_date,\r\n" +
+						"  o.modify_date,\r\n" +
+						"  o.is_published,\r\n" +
+						"  o.is_schema_published,\r\n" +
+						"  o.lob_data_space_id,\r\n" +
+						"  o.filestream_data_space_id,\r\n" +
+						"  o.lock_on_bulk_load,\r\n" +
+						"  o.uses_ansi_nulls,\r\n" +
+						"  o.is_replicated,\r\n" +
+						"  o.has_replication_filter,\r\n" +
+						"  o.is_merge_published,\r\n" +
+						"  o.is_sync_tran_subscribed,\r\n" +
+						"  o.has_unchecked_assembly_data,\r\n" +
+						"  o.text_in_row_limit,\r\n" +
+						"  o.large_value_types_out_of_row\r\n" +
+						"FROM sys.tables o WITH(NOLOCK)\r\n" +
+						"JOIN sys.schemas s WITH(NOLOCK)\r\n" +
+						"  ON o.schema_id = s.schema_id\r\n" +
+						"WHERE o.is_ms_shipped = 0 AND RTRIM(o.type) = 'U'\r\n" +
+						"ORDER BY s.name ASC, o.name ASC";
+				}
+				else
+				{
+					//isSql2008 or latest
+					command.CommandText =
+						"SELECT\r\n" +
+						"  o.schema_id,\r\n" +
+						"  o.object_id,\r\n" +
+						"  s.name,\r\n" +
+						"  o.name,\r\n" +
+						"  o.principal_id,\r\n" +
+						"  o.create_date,\r\n" +
+						"  o.modify_date,\r\n" +
+						"  o.is_published,\r\n" +
+						"  o.is_schema_published,\r\n" +
+						"  o.lob_data_space_id,\r\n" +
+						"  o.filestream_data_space_id,\r\n" +
+						"  o.lock_on_bulk_load,\r\n" +
+						"  o.uses_ansi_nulls,\r\n" +
+						"  o.is_replicated,\r\n" +
+						"  o.has_replication_filter,\r\n" +
+						"  o.is_merge_published,\r\n" +
+						"  o.is_sync_tran_subscribed,\r\n" +
+						"  o.has_unchecked_assembly_data,\r\n" +
+						"  o.text_in_row_limit,\r\n" +
+						"  o.large_value_types_out_of_row,\r\n" +
+						"  o.is_tracked_by_cdc,\r\n" +
+						"  o.lock_escalation\r\n" +
+						"FROM sys.tables o WITH(NOLOCK)\r\n" +
+						"JOIN sys.schemas s WITH(NOLOCK)\r\n" +
+						"  ON o.schema_id = s.schema_id\r\n" +
+						"WHERE o.is_ms_shipped = 0 AND RTRIM(o.type) = 'U'\r\n" +
+						"ORDER BY s.name ASC, o.name ASC";
+				}
+
+				// CountRows gives the total used to scale progress. For example, after 50 of 200
+				// rows the progress is 0.25. A zero total returns before the reader opens, which
+				// also keeps the division from being 0/0.
+				int total = CountRows(command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+
+				// The empty collection is still set, so the "Tables" part counts as loaded even
+				// when there are no tables.
+				if (total == 0)
+				{
+					taskData.Schema.SetTables(sqlSchemas);
+					return null; //Empty.
+				}
+
+				int part = 0;
+				using (SqlDataReader reader = command.ExecuteReader())
+				{
+					if (asyncTask_.IsStopping())
+					{
+						command.Dispose();
+						return null;
+					}
+
+					sqlSchemas.IsReadOnly = false;
+					while (reader.Read())
+					{
+						TableEntity sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
+						sqlSchema.Parent = taskData.Schema;
+						sqlSchemas.Add(sqlSchema);
+						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
+						if (asyncTask_.IsStopping())
+						{
+							command.Dispose();
+							return null;
+						}
+					}
+				}
+			}
+		}
+		finally
+		{
+			ReleaseConnection(connection);
+		}
+
+		// The collection is locked and published only after every row is read. Stopping midway
+		// leaves the database's tables unset.
+		sqlSchemas.IsReadOnly = true;
+		taskData.Schema.SetTables(sqlSchemas);
+		taskData.AddEntities(ColumnKeySet.Routine, sqlSchemas);
+		taskData.AddEntities(ColumnKeySet.Constraint, sqlSchemas);
+
+		return null;
+	}
+
+	protected object LoadFunctions(LoadTask asyncTask_)
+	{
+		LoadContext taskData = LoadContext.GetContext(asyncTask_);
+		DbEntityCollection procedures = new DbEntityCollection();
+		procedures.IsReadOnly = false;
+
+		SqlConnection connection = OpenConnection2();
+		try
+		{
+			if (asyncTask_.IsStopping())
+			{
+				return null;
+			}
+			using (SqlCommand command = connection.CreateCommand())
+			{
+				UseDatabase(taskData.Schema, command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+
+				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
+
+				if (isSql2000)
+				{
+					command.CommandText = @"SELECT id, name FROM sysobjects WITH(NOLOCK) WHERE RTRIM(type) IN ('IF','TF')";
+				}
+				else
+				{
+					command.CommandText =
+						@"SELECT object_id, name FROM sys.objects WITH(NOLOCK) WHERE RTRIM(type) IN ('IF','TT','FT','TF')";
+				}
+
+				int total = CountRows(command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+				// With no functions, nothing is added to the context.
+				if (total == 0)
+				{
+					return null; //Empty.
+				}
+
+				int part = 0;
+				using (SqlDataReader reader = command.ExecuteReader())
+				{
+					if (asyncTask_.IsStopping())
+					{
+						command.Dispose();
+						return null;
+					}
+
+					while (reader.Read())
+					{
+						// Table-valued functions are kept as TableEntity objects with only ID,
+						// name and parent set.
+						TableEntity procedure = new TableEntity();
+						procedure.Assign(Context);
+
+						procedure.ID = Convert.ToInt32(reader.GetValue(0));
+						procedure.Name = reader.GetString(1);
+						procedure.Parent = taskData.Schema;
+						procedures.Add(procedure);
+						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
+						if (asyncTask_.IsStopping())
+						{
+							command.Dispose();
+							return null;
+						}
+					}
+				}
+			}
+		}
+		finally
+		{
+			ReleaseConnection(connection);
+		}
+
+		taskData.AddEntities(ColumnKeySet.Constraint, procedures);
+
+		return null;
+	}
+
+	/// <summary>
+	/// Reads one row of the LoadTables query. The column order here must match the SELECT chosen
+	/// for the same server version.
+	/// </summary>
+	protected TableEntity ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
+	{
+		int i = 0;
+		TableEntity sqlSchema = new TableEntity();
+		sqlSchema.Assign(Context);
+
+		sqlSchema.SetUID(Convert.ToInt32(reader.GetValue(i++)));
+		sqlSchema.ID = Convert.ToInt32(reader.GetValue(i++));
+		sqlSchema.SetOwner(reader.GetString(i++));
+		sqlSchema.Name = reader.GetString(i++);
+
+		// The fifth column is read as a bit set whose bits 0x01, 0x02 and 0x80 give the published,
+		// sync-subscribed and merge-published flags.
+		if (isSql2000)
+		{
+			int status = Convert.ToInt32(reader.GetValue(i++));
+			sqlSchema.SetPublished((status & 0x01) == 0 ? false : true);
+			sqlSchema.SetSyncTranSubscribed((status & 0x02) == 0 ? false : true);
+			sqlSchema.SetMergePublished((status & 0x80) == 0 ? false : true);
+		}
+		else
+		{
+			// Nullable columns still advance the index when NULL, so every later column is read at
+			// its own position.
+			if (!reader.IsDBNull(i))
+				sqlSchema.SetOwnerID(Convert.ToInt32(reader.GetValue(i++)));
+			else
+				i++;
+			if (!reader.IsDBNull(i))
+				sqlSchema.SetCreationDate(Convert.ToDateTime(reader.GetValue(i)));
+			i++;
+			if (!reader.IsDBNull(i))
+				sqlSchema.SetModificationDate(Convert.ToDateTime(reader.GetValue(i)));
+			i++;
+			sqlSchema.SetPublished(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetSchemaPublished(Convert.ToBoolean(reader.GetValue(i++)));
+			if (!reader.IsDBNull(i))
+				sqlSchema.SetLobDataSpaceID(Convert.ToInt32(reader.GetValue(i++)));
+			else
+				i++;
+			if (!reader.IsDBNull(i))
+				sqlSchema.SetFileStreamDataSpaceID(Convert.ToInt32(reader.GetValue(i++)));
+			else
+				i++;
+			sqlSchema.SetLockOnBulkLoad(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetANSINulls(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetReplicated(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetReplicationFilter(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetMergePublished(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetSyncTranSubscribed(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetIsCheckedBulkLoad(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetTextInRowLimit(Convert.ToInt32(reader.GetValue(i++)));
+			sqlSchema.SetLargeValueTypesOutOfRow(Convert.ToBoolean(reader.GetValue(i++)));
+
+			// Only the 2008-and-later query has these two extra columns. The lock escalation
+			// number is cast straight to ObjectKind.
+			if (!isSql2005)
+			{
+				sqlSchema.SetIsTracked(Convert.ToBoolean(reader.GetValue(i++)));
+				sqlSchema.SetLockEscalation((ObjectKind)Convert.ToInt32(reader.GetValue(i++)));
+			}
+		}
+		return sqlSchema;
+	}
+
+	/// <summary>
+	/// Returns true when triggers are missing for the database or for any loaded table or view.
+	/// Tables and views that aren't loaded yet are not checked.
+	/// </summary>
+	protected bool NeedsTriggers(Database taskData)
+	{
+		if (!taskData.IsPartAvailable("Triggers"))
+			return true;
+
+		if (taskData.IsPartAvailable("Tables"))
+		{
+			IDbEntityCollection tables = taskData.GetTables();
+			for (int i = 0; i < tables.Count; i++)
+			{
+				if (!tables[i].IsPartAvailable("Triggers"))
+					return true;
+			}
+		}
+
+		if (taskData.IsPartAvailable("Views"))
+		{
+			IDbEntityCollection views = taskData.GetViews();
+			for (int i = 0; i < views.Count; i++)
+			{
+				if (!views[i].IsPartAvailable("Triggers"))
+					return true;
+			}
+		}
+
+		return false;
+	}
+
+	#region Triggers
+
+	protected LoadTask CreateLoadTriggersTask()
+	{
+		LoadTask asyncTask = new LoadTask(LoadTriggers, ProgressTracker.GetTrackerOf,
+			Scheduler);
+		ProgressTracker.Attach(asyncTask, 15f);
+		return asyncTask;
+	}
+
+	protected LoadTask CreateLoadTriggerEventsTask()
+	{
+		LoadTask asyncTask = new LoadTask(LoadTriggerEvents, ProgressTracker.GetTrackerOf,
+			Scheduler);
+		ProgressTracker.Attach(asyncTask, 15f);
+		return asyncTask;
+	}
+
+	/// <summary>
+	/// Assigning triggers only rearranges objects already in memory, so it runs on the default
+	/// scheduler rather than on Scheduler, which the query tasks use.
+	/// </summary>
+	protected LoadTask CreateAssignTriggersTask()
+	{
+		LoadTask asyncTask = new LoadTask(AssignTriggers, ProgressTracker.GetTrackerOf,
+			TaskScheduler.GetDefault());
+		ProgressTracker.Attach(asyncTask, 1f);
+		return asyncTask;
+	}
+
+	/// <summary>
+	/// Groups are keyed by parent id and rely on the query's ORDER BY parent, because a parent seen
+	/// again after another one would get a fresh collection that replaces the earlier one in the
+	/// map. Both maps are put into the context before any query runs, so AssignTriggers and
+	/// LoadTriggerEvents find them even when this method returns early or finds no rows.
+	/// </summary>
+	private object LoadTriggers(LoadTask asyncTask_)
+	{
+		Dictionary<int, Trigger> all = new Dictionary<int, Trigger>();
+		Dictionary<int, DbEntityCollection> grouped = new Dictionary<int, DbEntityCollection>();
+
+		LoadContext ctx = LoadContext.GetContext(asyncTask_);
+		Database database = ctx.Schema;
+		ctx.SetItem("groupped_triggers", grouped);
+		ctx.SetItem("triggers", all);
+
+		SqlConnection connection = OpenConnection2();
+		try
+		{
+			if (asyncTask_.IsStopping())
+			{
+				return null;
+			}
+			using (SqlCommand command = connection.CreateCommand())
+			{
+				UseDatabase(database, command);
+
+				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
+				command.CommandText = isSql2000 ? @"SELECT
+  parent_obj,
+  id,
+  name,
+  status
+FROM sysobjects WITH(NOLOCK)
+WHERE (status & 0x80200000) = 0 AND RTRIM(xtype) = 'TR'
+ORDER BY parent_obj" : @"SELECT
+  tr.parent_class
+ ,tr.parent_id
+ ,tr.[object_id]
+ ,tr.name
+ ,tr.is_instead_of_trigger
+ ,tr.is_disabled
+ ,CASE WHEN sm.[definition] IS NULL THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END 
+ ,sm.execute_as_principal_id
+ ,sm.is_schema_bound
+ ,sm.uses_ansi_nulls
+ ,sm.uses_quoted_identifier
+FROM sys.triggers tr WITH (NOLOCK)
+JOIN sys.sql_modules sm WITH (NOLOCK) ON sm.[object_id] = tr.[object_id]
+WHERE tr.is_ms_shipped = 0
+ORDER BY tr.parent_id ASC";
+				int total = CountRows(command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+				if (total == 0)
+				{
+					return null; //skiping
+				}
+
+				int part = 0;
+				using (SqlDataReader reader = command.ExecuteReader())
+				{
+					if (asyncTask_.IsStopping())
+					{
+						return null;
+					}
+
+					// int.MinValue matches no parent id, including the -1 used for database
+					// triggers, so the first row always opens a new group.
+					int parentID = int.MinValue;
+					DbEntityCollection sameParentTriggers = null;
+					while (reader.Read())
+					{
+						int parentIDBoxed;
+						Trigger trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
+						trigger.Definitions = ctx.Definitions;
+
+						if (parentID != parentIDBoxed)
+						{
+							parentID = parentIDBoxed;
+							sameParentTriggers = new DbEntityCollection();
+							grouped[parentIDBoxed] = sameParentTriggers;
+						}
+						// The group is unlocked only for the Add and locked again right away, so
+						// each collection stays read-only between rows and after the loop.
+						sameParentTriggers.IsReadOnly = false;
+						sameParentTriggers.Add(trigger);
+						sameParentTriggers.IsReadOnly = true;
+						// Trigger ids are used as dictionary keys, so a repeated object id would
+						// make Add throw and end the load.
+						all.Add((int)trigger.ID, trigger);
+
+						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
+						if (asyncTask_.IsStopping())
+						{
+							command.Dispose();
+							return null;
+						}
+					}
+				}
+			}
+		}
+		finally
+		{
+			ReleaseConnection(connection);
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// The out parameter decides the trigger's group. Object-level triggers report their parent
+	/// object id. Database-level triggers all report -1, which is the key AssignTriggers looks up
+	/// for the database.
+	/// </summary>
+	private Trigger ReadTrigger(SqlDataReader reader, Database taskData,
+		bool isSql2000, out int parentId)
+	{
+		Trigger trigger = null;
+		if (isSql2000)
+		{
+			parentId = reader.GetInt32(0);
+			DmlTrigger dml = new DmlTrigger();
+			trigger = dml;
+
+			dml.ID = reader.GetInt32(1);
+			dml.Name = reader.GetString(2);
+			int status = reader.GetInt32(3);
+
+			// These status bits from sysobjects give the firing type, the disabled flag and the
+			// Insert, Update and Delete events. Only the events whose bit is set are added.
+			dml.SetTriggerType((status & 0x2000) != 0 ? TriggerState.InsteadOf : TriggerState.After);
+			dml.SetEnabled((status & 0x800) == 0);
+			if ((status & 0x100) != 0)
+				dml.GetEvents().Add(((TriggerEventSource)TriggerEventType.Insert).GetName());
+			if ((status & 0x200) != 0)
+				dml.GetEvents().Add(((TriggerEventSource)TriggerEventType.Update).GetName());
+			if ((status & 0x400) != 0)
+				dml.GetEvents().Add(((TriggerEventSource)TriggerEventType.Delete).GetName());
+		}
+		else
+		{
+			// parent_class 0 is a database-level (DDL) trigger and 1 is an object-level (DML)
+			// trigger. Any other value throws instead of guessing a type.
+			int parentType = reader.GetByte(0);
+			if (parentType == 0)
+			{
+				DdlTrigger ddl = new DdlTrigger();
+				trigger = ddl;
+				parentId = -1;
+			}
+			else if (parentType == 1)
+			{
+				DmlTrigger dml = new DmlTrigger();
+				trigger = dml;
+				parentId = Convert.ToInt32(reader.GetValue(1));
+			}
+			else
+			{
+				throw new InvalidOperationException(string.Format("Unexpected class of '{0}' for a trigger.", parentType));
+			}
+			trigger.ID = reader.GetInt32(2);
+			trigger.Name = reader.GetString(3);
+			// Columns 2 to 10 follow the non-2000 SELECT order, and any change to that query must
+			// keep these indexes in step.
+			trigger.SetTriggerType(reader.GetBoolean(4) ? TriggerState.InsteadOf : TriggerState.After);
+			// The server reports is_disabled, so the flag is inverted to get the enabled state.
+			trigger.SetEnabled(!(reader.GetBoolean(5)));
+			// Column 6 is 1 when sys.sql_modules has no definition text for the trigger.
+			trigger.SetIsNotDefinition(reader.GetBoolean(6));
+			if (!reader.IsDBNull(7))
+				trigger.SetExecuteAs(reader.GetInt32(7));
+			trigger.SetSchemaBound(reader.GetBoolean(8));
+			trigger.SetANSINulls(reader.GetBoolean(9));
+			trigger.SetQuotedIdentifier(reader.GetBoolean(10));
+		}
+
+		trigger.Assign(Context);
+		return trigger;
+	}
+
+	/// <summary>
+	/// Runs after LoadTriggers and after tables and views are loaded. Every loaded table and view
+	/// gets a triggers collection, empty when the map has no group for its id, so its "Triggers"
+	/// part becomes available.
+	/// </summary>
+	private object AssignTriggers(LoadTask asyncTask_)
+	{
+		LoadContext ctx = LoadContext.GetContext(asyncTask_);
+		Database database = ctx.Schema;
+		Dictionary<int, DbEntityCollection> grouped = (Dictionary<int, DbEntityCollection>)ctx.GetItem("groupped_triggers");
+
+		DbEntityCollection database_ddlTriggers;
+		// -1 is the group key ReadTrigger gives to database-level triggers.
+		if (grouped.TryGetValue(-1, out database_ddlTriggers))
+		{
+			database.SetTriggers(database_ddlTriggers);
+			for (int i = 0; i < database_ddlTriggers.Count; i++)
+				((DbEntity)database_ddlTriggers[i]).Parent = database;
+		}
+		else
+		{
+			database.SetTriggers(new DbEntityCollection());
+		}
+
+		if (database.IsPartAvailable("Tables"))
+		{
+			IDbEntityCollection tables = database.GetTables();
+			for (int i = 0; i < tables.Count; i++)
+			{
+				TableEntity t = (TableEntity)tables[i];
+
+				DbEntityCollection table_dmlTriggers;
+				if (!grouped.TryGetValue((int)t.ID, out table_dmlTriggers))
+				{
+					table_dmlTriggers = new DbEntityCollection();
+				}
+				else
+				{
+					for (int j = 0; j < table_dmlTriggers.Count; j++)
+					{
+						((DbEntity)table_dmlTriggers[j]).Parent = t;
+					}
+				}
+
+				t.SetTriggers(table_dmlTriggers);
+			}
+		}
+
+		if (database.IsPartAvailable("Views"))
+		{
+			IDbEntityCollection views = database.GetViews();
+			for (int i = 0; i < views.Count; i++)
+			{
+				ViewEntity v = (ViewEntity)views[i];
+
+				DbEntityCollection view_dmlTriggers;
+				if (!grouped.TryGetValue((int)v.ID, out view_dmlTriggers))
+				{
+					view_dmlTriggers = new DbEntityCollection();
+				}
+				else
+				{
+					for (int j = 0; j < view_dmlTriggers.Count; j++)
+					{
+						((DbEntity)view_dmlTriggers[j]).Parent = v;
+					}
+				}
+
+				v.SetTriggers(view_dmlTriggers);
+			}
+		}
+
+		return null;
+	}
+
+	/// <summary>
+	/// Runs after LoadTriggers, because every object_id returned here must already be in the
+	/// "triggers" map or the indexer throws. Rows for one trigger don't need to be adjacent,
+	/// because the lookup repeats whenever the id changes.
+	/// </summary>
+	private object LoadTriggerEvents(LoadTask asyncTask_)
+	{
+		LoadContext ctx = LoadContext.GetContext(asyncTask_);
+		Database database = ctx.Schema;
+		Dictionary<int, Trigger> triggers = (Dictionary<int, Trigger>)ctx.GetItem("triggers");
+
+		SqlConnection connection = OpenConnection2();
+		try
+		{
+			if (asyncTask_.IsStopping())
+			{
+				return null;
+			}
+			using (SqlCommand command = connection.CreateCommand())
+			{
+				UseDatabase(database, command);
+
+				command.CommandText =
+@"SELECT
+	te.[object_id]
+	,te.type_desc
+	,te.is_first
+	,te.is_last
+FROM sys.trigger_events te WITH (NOLOCK)";
+				int total = CountRows(command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+				if (total == 0)
+				{
+					return null; //skiping
+				}
+
+				int part = 0;
+				using (SqlDataReader reader = command.ExecuteReader())
+				{
+					if (asyncTask_.IsStopping())
+					{
+						command.Dispose();
+						return null;
+					}
+
+					int parentID = -1;
+					Trigger trigger = null;
+					while (reader.Read())
+					{
+						int parentIDBoxed = reader.GetInt32(0);
+						if (parentID != parentIDBoxed)
+						{
+							parentID = parentIDBoxed;
+							trigger = triggers[parentIDBoxed];
+						}
+
+						string type_desc = reader.GetString(1);
+						bool is_first = reader.GetBoolean(2);
+						bool is_last = reader.GetBoolean(3);
+						// An event flagged both first and last goes only to FirstEvents, because
+						// is_first is checked first. Each list is created lazily, the first time
+						// an event of its kind appears.
+						if (is_first)
+						{
+							if (!trigger.IsPartAvailable("FirstEvents"))
+								trigger.SetFirstEvents(new List<string>());
+							trigger.GetFirstEvents().Add(type_desc);
+						}
+						else if (is_last)
+						{
+							if (!trigger.IsPartAvailable("LastEvents"))
+								trigger.SetLastEvents(new List<string>());
+							trigger.GetLastEvents().Add(type_desc);
+						}
+						else
+						{
+							if (!trigger.IsPartAvailable("Events"))
+								trigger.SetEvents(new List<string>());
+							trigger.GetEvents().Add(type_desc);
+						}
+
+						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
+						if (asyncTask_.IsStopping())
+						{
+							command.Dispose();
+							return null;
+						}
+					}
+				}
+			}
+		}
+		finally
+		{
+			ReleaseConnection(connection);
+		}
+		return null;
+	}
+	#endregion
+
+	#region Types
+	/// <summary>
+	/// Collations are loaded at most once per server, keyed on the server's "Types" part. User
+	/// types are loaded per database, keyed on the database's "Types" part.
+	/// </summary>
+	protected void AddTypeTasks(CompositeTask chockManager, Database database)
+	{
+		if (!serverInfo.IsPartAvailable("Types"))
+		{
+			chockManager.AddTaskDependency(CreateLoadCollationsTask());
+		}
+
+		if (!database.IsPartAvailable("Types"))
+		{
+			chockManager.AddTaskDependency(CreateLoadUserTypesTask());
+		}
+	}
+
+	protected LoadTask CreateLoadCollationsTask()
+	{
+		LoadTask asyncTask = new LoadTask(LoadCollations, ProgressTracker.GetTrackerOf,
+			TaskScheduler.GetDefault());
+		ProgressTracker.Attach(asyncTask, 0.01f);
+		return asyncTask;
+	}
+
+	protected LoadTask CreateLoadUserTypesTask()
+	{
+		LoadTask asyncTask = new LoadTask(LoadUserTypes, ProgressTracker.GetTrackerOf,
+			Scheduler);
+		ProgressTracker.Attach(asyncTask, 25f);
+		return asyncTask;
+	}
+
+	/// <summary>
+	/// Linking table types needs no connection, so it uses the default scheduler like the other
+	/// in-memory steps.
+	/// </summary>
+	protected LoadTask CreateLoadSystemTypesTask()
+	{
+		LoadTask asyncTask = new LoadTask(LinkTableTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+		ProgressTracker.Attach(asyncTask, 1f);
+		return asyncTask;
+	}
+
+	/// <summary>
+	/// The collation name is passed only when the tracker has one, and null otherwise.
+	/// </summary>
+	protected object LoadCollations(LoadTask asyncTask_)
+	{
+		LoadContext ctx = LoadContext.GetContext(asyncTask_);
+		DbEntityCollection sqlTypes = BuildSystemDataTypes(ctx.Connection,
+			ctx.Tracker.IsPartAvailable("CollationName") ? ctx.Tracker.GetCollationName() : null);
+		ctx.Tracker.SetDataTypes(sqlTypes);
+		ctx.AddEntities(ColumnKeySet.Table, sqlTypes);
+		return null;
+	}
+
+	protected object LoadUserTypes(LoadTask asyncTask_)
+	{
+		LoadContext ctx = LoadContext.GetContext(asyncTask_);
+
+		DbEntityCollection userTypes = new DbEntityCollection();
+		SqlConnection connection = OpenConnection2();
+		try
+		{
+			if (asyncTask_.IsStopping())
+			{
+				return null;
+			}
+
+			using (SqlCommand command = connection.CreateCommand())
+			{
+				UseDatabase(ctx.Schema, command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+
+				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
+				bool isSql2005 = MsSqlDbEntityExtensions.IsSql2005(serverInfo2.GetVersion());
+				if (isSql2000)
+				{
+					command.CommandText = @"SELECT
+  t.xtype,
+  t.xusertype,
+  t.uid,
+  t.name,
+  t.length,
+  t.xprec,
+  t.xscale,
+  t.collation,
+  t.allownulls,
+  t.tdefault,
+  t.domain
+FROM systypes t WITH(NOLOCK)
+WHERE t.usertype > 255
+ORDER BY t.name ASC";
+				}
+				else if (isSql2005)
+				{
+					command.CommandText = @"SELECT
+  t.system_type_id,
+  t.user_type_id,
+  t.schema_id,
+  t.name,
+  t.principal_id,
+  t.is_assembly_type,
+  0,
+  t.max_length,
+  t.precision,
+  t.scale,
+  t.collation_name,
+  t.is_nullable,
+  t.default_object_id,
+  at.assembly_id,
+  at.assembly_class,
+  at.is_binary_ordered,
+  at.is_fixed_length,
+  0
+FROM sys.types t WITH(NOLOCK)
+LEFT OUTER JOIN sys.assembly_types at WITH(NOLOCK)
+  ON t.user_type_id = at.user_type_id
+WHERE t.is_user_defined <> 0
+ORDER BY t.schema_id ASC, t.name ASC";
+				}
+				else
+				{
+					command.CommandText = @"SELECT
+  t.system_type_id,
+  t.user_type_id,
+  t.schema_id,
+  t.name,
+  t.principal_id,
+  t.is_assembly_type,
+  t.is_table_type,
+  t.max_length,
+  t.precision,
+  t.scale,
+  t.collation_name,
+  t.is_nullable,
+  t.default_object_id,
+  t.rule_object_id,
+  at.assembly_id,
+  at.assembly_class,
+  at.is_binary_ordered,
+  at.is_fixed_length,
+  tt.type_table_object_id
+FROM sys.types t WITH(NOLOCK)
+LEFT OUTER JOIN sys.assembly_types at WITH(NOLOCK)
+  ON t.user_type_id = at.user_type_id
+LEFT OUTER JOIN sys.table_types tt WITH(NOLOCK)
+  ON t.user_type_id = tt.user_type_id
+WHERE t.is_user_defined <> 0
+ORDER BY t.schema_id ASC, t.name ASC";
+				}
+
+				int total = CountRows(command);
+				if (asyncTask_.IsStopping())
+				{
+					return null;
+				}
+				// An empty user type collection is still set, so the "Types" part counts as
+				// loaded.
+				if (total == 0)
+				{
+					ctx.Schema.SetUserDataTypes(new DbEntityCollection());
+					return null; //Empty.
+				}
+
+				int part = 0;
+				using (SqlDataReader reader = command.ExecuteReader())
+				{
+					if (asyncTask_.IsStopping())
+					{
+						command.Dispose();
+						return null;
+					}
+
+					// Types are published and registered only after the whole reader is consumed.
+					// Stopping midway leaves them unset.
+					userTypes.IsReadOnly = false;
+					while (reader.Read())
+					{
+						DataType sqlType = ReadDataType(reader, isSql2000, true);
+						sqlType.Parent = ctx.Schema;
+						userTypes.Add(sqlType);
+
+						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
+						if (asyncTask_.IsStopping())
+						{
+							command.Dispose();
+							return null;
+						}
+					}
+					userTypes.IsReadOnly = true;
+				}
+			}
+		}
+		finally
+		{
+			ReleaseConnection(connection);
+		}
+		ctx.Schema.SetUserDataTypes(userTypes);
+		ctx.AddEntities(ColumnKeySet.Table, userTypes);
+		return null;
+	}
+	#endregion
+	#endregion
+
+}

@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+
+/// <summary>
+/// Pairs two SystemEntityFilter objects with property and permission sub-mappings.
+/// </summary>
+public sealed class AssemblyPair : EntityPair<SystemEntityFilter>, ISyncPair
+{
+  private ExtendedPropertyMapping optionsMapping;
+  private PermissionsMapping membersMapping;
+
+  internal AssemblyPair(UsersMapping owner, SystemEntityFilter source, SystemEntityFilter target)
+    : base((IMapping) owner, source, target)
+  {
+    // New and copied pairs both get fresh sub-mappings.
+    this.Initialize(owner);
+  }
+
+  internal AssemblyPair(UsersMapping owner, AssemblyPair pair)
+    : base((IMapping) owner, (EntityPair<SystemEntityFilter>) pair)
+  {
+    this.Initialize(owner);
+  }
+
+  private void Initialize(UsersMapping owner)
+  {
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
+  }
+
+  /// <summary>
+  /// Properties are listed before permissions.
+  /// </summary>
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+    mappings.Add((IMapping) this.optionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
+  }
+
+  public UsersMapping GetOwner()
+  {
+    return (UsersMapping) this.owner;
+  }
+
+  internal void SetOwner(UsersMapping mapping)
+  {
+    this.owner = (IMapping) mapping;
+  }
+
+  public ExtendedPropertyMapping GetOptionsMapping()
+  {
+    return this.optionsMapping;
+  }
+
+  internal void SetOptionsMapping(ExtendedPropertyMapping mapping)
+  {
+    this.optionsMapping = mapping;
+  }
+
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
+  /// <summary>
+  /// Only the source is scripted; no owner action is added.
+  /// </summary>
+  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
+  {
+    actions.Add((ScriptAction) new AssemblyScript(base.Source));
+  }
+}

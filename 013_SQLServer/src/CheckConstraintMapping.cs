@@ -1,0 +1,40 @@
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+/// <summary>
+/// Pairs check constraints of the tables held by a TablePair4 parent.
+/// </summary>
+public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPair, CheckConstraint>
+{
+    internal CheckConstraintMapping(SyncOptions description, TablePair4 owner)
+        : base(description, owner)
+    {
+    }
+
+    public TablePair4 GetParent()
+    {
+        return (TablePair4)parent;
+    }
+
+    internal void Parent(TablePair4 owner)
+    {
+        this.parent = owner;
+    }
+
+    protected override CheckConstraintPair CreatePair(CheckConstraint source, CheckConstraint target)
+    {
+        return new CheckConstraintPair(this, source, target);
+    }
+
+    /// <summary>
+    /// A side gives null instead of a list when its table is missing or the CheckConstraints part
+    /// is unsupported or unloaded, so that side is treated as having nothing to match.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        TablePair4 owner = this.GetParent();
+        sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Source.n();
+        targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Target.n();
+    }
+}

@@ -1,0 +1,70 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Holds the single pair of databases under a CompositePair.
+/// </summary>
+public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, Database>
+{
+    internal DatabaseMapping(SyncOptions description, CompositePair owner)
+        : base(description, owner)
+    {
+    }
+
+    public CompositePair GetParent()
+    {
+        return (CompositePair)parent;
+    }
+
+    /// <summary>
+    /// Only one database pair is allowed; a second Map call throws instead of adding a pair.
+    /// </summary>
+    public override TablePair3 Map(Database source, Database target)
+    {
+        if (base.Count > 0)
+            throw new InvalidOperationException("Database mapping can contain only one pair for now.");
+        return (TablePair3)base.Map(source, target);
+    }
+
+    internal void RestorePair(TablePair3 pair, Database source, Database target)
+    {
+        base.RestorePair(pair, source, target);
+    }
+
+    /// <summary>
+    /// Clears the pair's constraint and index mappings before unmapping it, so no child pairs
+    /// outlive their parent.
+    /// </summary>
+    protected override void Parent(TablePair3 pair)
+    {
+        pair.ConstraintMapping().Clear();
+        pair.IndexMapping().Clear();
+        base.UnmapInternal(pair);
+    }
+
+    protected override TablePair3 CreatePair(Database source, Database target)
+    {
+        return new TablePair3(this, source, target);
+    }
+
+    /// <summary>
+    /// Remapping through a background task is refused with the same single-pair error.
+    /// </summary>
+    protected internal override void Parent(BackgroundTask task)
+    {
+        throw new InvalidOperationException("Database mapping can contain only one pair for now.");
+    }
+
+    /// <summary>
+    /// Only availability of the Databases part is checked; a missing or unloaded side yields null.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        CompositePair owner = this.GetParent();
+        sourceEntities = (owner.GetSourceEntity() == null || !((DbEntity)owner.GetSourceEntity()).IsPartAvailable("Databases")) ? (IList<IDbEntity>)null : owner.GetSourceEntity().j();
+        targetEntities = (owner.GetTargetEntity() == null || !((DbEntity)owner.GetTargetEntity()).IsPartAvailable("Databases")) ? (IList<IDbEntity>)null : owner.GetTargetEntity().j();
+    }
+}

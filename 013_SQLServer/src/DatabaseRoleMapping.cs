@@ -1,0 +1,69 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Pairs database roles, leaving out roles that fail IsUserRole.
+/// </summary>
+public sealed class DatabaseRoleMapping : SqlEntityMapping<TablePair, DatabaseRole>
+{
+    /// <summary>
+    /// Filter delegate is created once on first use and shared by all instances.
+    /// </summary>
+    private static Func<DatabaseRole, bool> roleFilter;
+
+    internal DatabaseRoleMapping(SyncOptions description, TablePair3 owner)
+        : base(description, owner)
+    {
+    }
+
+    public TablePair3 GetParent()
+    {
+        return (TablePair3)parent;
+    }
+
+    internal void Parent(TablePair3 owner)
+    {
+        this.parent = owner;
+    }
+
+    protected override TablePair CreatePair(DatabaseRole source, DatabaseRole target)
+    {
+        return new TablePair(this, source, target);
+    }
+
+    /// <summary>
+    /// Role lists are read from the parent's DatabaseRoles part, then filtered; a null side stays
+    /// null and is not filtered.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        IPair owner = this.parent;
+        sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("DatabaseRoles") || !owner.Source.IsPartAvailable("DatabaseRoles")) ? null : (IList<IDbEntity>)owner.Source.GetPart("DatabaseRoles");
+        targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("DatabaseRoles") || !owner.Target.IsPartAvailable("DatabaseRoles")) ? null : (IList<IDbEntity>)owner.Target.GetPart("DatabaseRoles");
+        // Lazy creation without a lock; a race only builds an equal delegate twice.
+        if (DatabaseRoleMapping.roleFilter == null)
+            DatabaseRoleMapping.roleFilter = new Func<DatabaseRole, bool>(DatabaseRoleMapping.IsUserRole);
+        Func<DatabaseRole, bool> func;
+        if (sourceEntities != null)
+        {
+            func = DatabaseRoleMapping.roleFilter;
+            sourceEntities = SqlEntityMapping<TablePair, DatabaseRole>.FilterEntities(sourceEntities, func);
+        }
+        if (targetEntities != null)
+        {
+            func = DatabaseRoleMapping.roleFilter;
+            targetEntities = SqlEntityMapping<TablePair, DatabaseRole>.FilterEntities(targetEntities, func);
+        }
+    }
+
+    /// <summary>
+    /// A role is kept only when c() is false and d() rejects its name.
+    /// </summary>
+    private static bool IsUserRole(DatabaseRole role)
+    {
+        return !role.c() && !DatabaseRole.d(((DbEntity)role).Name);
+    }
+}

@@ -1,0 +1,41 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+/// <summary>
+/// Pairs database-level triggers under a TablePair3 parent.
+/// </summary>
+public sealed class DatabaseTriggerMapping : SqlEntityMapping<TriggerPair, DatabaseTrigger>
+{
+    internal DatabaseTriggerMapping(SyncOptions description, TablePair3 owner)
+        : base(description, owner)
+    {
+    }
+
+    public TablePair3 GetParent()
+    {
+        return (TablePair3)parent;
+    }
+
+    internal void Parent(TablePair3 owner)
+    {
+        this.parent = owner;
+    }
+
+    protected override TriggerPair CreatePair(DatabaseTrigger source, DatabaseTrigger target)
+    {
+        return new TriggerPair(this, source, target);
+    }
+
+    /// <summary>
+    /// Reads the Triggers part of each side; a missing side or an unsupported or unloaded part
+    /// gives null for that side only.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        IPair owner = this.parent;
+        sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Triggers") || !owner.Source.IsPartAvailable("Triggers")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Triggers");
+        targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Triggers") || !owner.Target.IsPartAvailable("Triggers")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Triggers");
+    }
+}

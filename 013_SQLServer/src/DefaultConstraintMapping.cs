@@ -1,0 +1,40 @@
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+/// <summary>
+/// Pairs default constraints of the tables held by a TablePair4 parent.
+/// </summary>
+public sealed class DefaultConstraintMapping : SqlEntityMapping<DefaultConstraintPair, DefaultConstraint>
+{
+    internal DefaultConstraintMapping(SyncOptions description, TablePair4 owner)
+        : base(description, owner)
+    {
+    }
+
+    public TablePair4 GetParent()
+    {
+        return (TablePair4)parent;
+    }
+
+    internal void Parent(TablePair4 owner)
+    {
+        this.parent = owner;
+    }
+
+    protected override DefaultConstraintPair CreatePair(DefaultConstraint source, DefaultConstraint target)
+    {
+        return new DefaultConstraintPair(this, source, target);
+    }
+
+    /// <summary>
+    /// A missing table or an unsupported or unloaded DefaultConstraints part leaves that side null,
+    /// so matching sees no defaults there.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        TablePair4 owner = this.GetParent();
+        sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Source.d();
+        targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Target.d();
+    }
+}

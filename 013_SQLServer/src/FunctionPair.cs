@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+
+/// <summary>
+/// Pairs two Procedure objects with property and permission sub-mappings.
+/// </summary>
+public sealed class FunctionPair : EntityPair<Procedure>, ISyncPair
+{
+  private ExtendedPropertyMapping optionsMapping;
+  private PermissionsMapping membersMapping;
+
+  internal FunctionPair(ProcedureMapping owner, Procedure source, Procedure target)
+    : base((IMapping) owner, source, target)
+  {
+    // Fresh sub-mappings are built for both new and copied pairs.
+    this.Initialize(owner);
+  }
+
+  internal FunctionPair(ProcedureMapping owner, FunctionPair pair)
+    : base((IMapping) owner, (EntityPair<Procedure>) pair)
+  {
+    this.Initialize(owner);
+  }
+
+  private void Initialize(ProcedureMapping owner)
+  {
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
+  }
+
+  /// <summary>
+  /// Properties are listed before permissions.
+  /// </summary>
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+    mappings.Add((IMapping) this.optionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
+  }
+
+  public ProcedureMapping GetOwner()
+  {
+    return (ProcedureMapping) this.owner;
+  }
+
+  internal void SetOwner(ProcedureMapping mapping)
+  {
+    this.owner = (IMapping) mapping;
+  }
+
+  public ExtendedPropertyMapping GetOptionsMapping()
+  {
+    return this.optionsMapping;
+  }
+
+  internal void SetOptionsMapping(ExtendedPropertyMapping mapping)
+  {
+    this.optionsMapping = mapping;
+  }
+
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
+  /// <summary>
+  /// The routine is scripted first, then its owner, which is added only when the "Owner" part was
+  /// loaded.
+  /// </summary>
+  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
+  {
+    actions.Add((ScriptAction) new AnsiWrappedRoutine(base.Source));
+    if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
+      return;
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+  }
+}

@@ -1,0 +1,69 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Pairs server logins under a CompositePair, skipping logins that cannot be compared.
+/// </summary>
+public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
+{
+    /// <summary>
+    /// Shared filter delegate, created lazily on first use.
+    /// </summary>
+    private static Func<LoginEntity, bool> loginFilter;
+
+    internal LoginMapping(SyncOptions description, CompositePair owner)
+        : base(description, owner)
+    {
+    }
+
+    public CompositePair GetParent()
+    {
+        return (CompositePair)parent;
+    }
+
+    internal void Parent(CompositePair owner)
+    {
+        this.parent = owner;
+    }
+
+    protected override StatisticsPair CreatePair(LoginEntity source, LoginEntity target)
+    {
+        return new StatisticsPair(this, source, target);
+    }
+
+    /// <summary>
+    /// Logins come from each side's Logins part and are filtered only when that side is present.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        IPair owner = this.parent;
+        sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Logins") || !owner.Source.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Logins");
+        targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Logins") || !owner.Target.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Logins");
+        if (LoginMapping.loginFilter == null)
+            LoginMapping.loginFilter = new Func<LoginEntity, bool>(LoginMapping.IsComparableLogin);
+        Func<LoginEntity, bool> func;
+        if (sourceEntities != null)
+        {
+            func = LoginMapping.loginFilter;
+            sourceEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(sourceEntities, func);
+        }
+        if (targetEntities != null)
+        {
+            func = LoginMapping.loginFilter;
+            targetEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(targetEntities, func);
+        }
+    }
+
+    /// <summary>
+    /// Windows groups and Windows logins are dropped, as are "sa" and any name starting with "##",
+    /// for example "##MS_Agent##".
+    /// </summary>
+    private static bool IsComparableLogin(LoginEntity login)
+    {
+        // Name comparison is ordinal and case-sensitive, so "SA" passes this filter.
+        return login.c() != PrincipalType.WindowsGroup && login.c() != PrincipalType.WindowsLogin && ((DbEntity)login).Name != "sa" && !((DbEntity)login).Name.StartsWith("##");
+    }
+}

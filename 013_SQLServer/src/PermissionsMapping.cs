@@ -1,0 +1,53 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System;
+using System.Collections.Generic;
+
+public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, ComparableEntity>
+{
+    internal PermissionsMapping(SyncOptions optionsStorage, IPair parent) : base(optionsStorage, parent)
+    {
+    }
+
+    protected override SqlEntityPair CreatePair(ComparableEntity source, ComparableEntity target)
+    {
+        return new SqlEntityPair(this, source, target);
+    }
+
+    /// <summary>
+    /// Either side comes back null when that side's object is absent or its permissions part is
+    /// unsupported or unavailable.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> srcEntities, out IList<IDbEntity> tgtEntities)
+    {
+        IPair parent = base.parent;
+        if (((parent.Source == null) || !parent.Source.IsPartSupported("Permissions")) || !parent.Source.IsPartAvailable("Permissions"))
+        {
+            srcEntities = null;
+        }
+        else
+        {
+            srcEntities = (IList<IDbEntity>)parent.Source.GetPart("Permissions");
+        }
+        if (((parent.Target == null) || !parent.Target.IsPartSupported("Permissions")) || !parent.Target.IsPartAvailable("Permissions"))
+        {
+            tgtEntities = null;
+        }
+        else
+        {
+            tgtEntities = (IList<IDbEntity>)parent.Target.GetPart("Permissions");
+        }
+        // Keeps only permissions whose name passes neither the system-entity check nor the
+        // database-role check.
+        Func<ComparableEntity, bool> predicate = x => !SystemEntityFilter.d(((IDbEntity)x.a()).Name) && !DatabaseRole.d(((IDbEntity)x.a()).Name);
+        if (srcEntities != null)
+        {
+            srcEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(srcEntities, predicate);
+        }
+        if (tgtEntities != null)
+        {
+            tgtEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(tgtEntities, predicate);
+        }
+    }
+}

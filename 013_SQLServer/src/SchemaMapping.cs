@@ -1,0 +1,69 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Pairs schemas, dropping those whose names Schema.d accepts.
+/// </summary>
+public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, Schema>
+{
+    /// <summary>
+    /// Shared filter delegate, created lazily on first use without locking.
+    /// </summary>
+    private static Func<Schema, bool> schemaFilter;
+
+    internal SchemaMapping(SyncOptions description, TablePair3 owner)
+        : base(description, owner)
+    {
+    }
+
+    public TablePair3 GetParent()
+    {
+        return (TablePair3)parent;
+    }
+
+    internal void Parent(TablePair3 owner)
+    {
+        this.parent = owner;
+    }
+
+    protected override ProcedurePair CreatePair(Schema source, Schema target)
+    {
+        return new ProcedurePair(this, source, target);
+    }
+
+    /// <summary>
+    /// Only non-null sides are filtered; a missing schema list stays null so the matcher sees no
+    /// schemas on that side.
+    /// </summary>
+    protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
+    {
+        IPair owner = this.parent;
+        sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Schemas") || !owner.Source.IsPartAvailable("Schemas")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Schemas");
+        targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Schemas") || !owner.Target.IsPartAvailable("Schemas")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Schemas");
+        if (SchemaMapping.schemaFilter == null)
+            SchemaMapping.schemaFilter = new Func<Schema, bool>(SchemaMapping.IsUserSchema);
+        Func<Schema, bool> func;
+        if (sourceEntities != null)
+        {
+            func = SchemaMapping.schemaFilter;
+            sourceEntities = SqlEntityMapping<ProcedurePair, Schema>.FilterEntities(sourceEntities, func);
+        }
+        if (targetEntities != null)
+        {
+            func = SchemaMapping.schemaFilter;
+            targetEntities = SqlEntityMapping<ProcedurePair, Schema>.FilterEntities(targetEntities, func);
+        }
+    }
+
+    /// <summary>
+    /// The decision rests only on the name, so a user schema sharing a name Schema.d accepts is
+    /// dropped too.
+    /// </summary>
+    private static bool IsUserSchema(Schema schema)
+    {
+        return !Schema.d(((DbEntity)schema).Name);
+    }
+}

@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.SchemaCompare.SQLServer;
+
+/// <summary>
+/// Pairs two Function objects and carries both extended-property and permission sub-mappings.
+/// </summary>
+public sealed class SequencePair : EntityPair<Function>, ISyncPair
+{
+  private ExtendedPropertyMapping optionsMapping;
+  private PermissionsMapping membersMapping;
+
+  internal SequencePair(FunctionMapping owner, Function source, Function target)
+    : base((IMapping) owner, source, target)
+  {
+    // Both constructors build fresh sub-mappings from the owner's option storage.
+    this.Initialize(owner);
+  }
+
+  internal SequencePair(FunctionMapping owner, SequencePair pair)
+    : base((IMapping) owner, (EntityPair<Function>) pair)
+  {
+    this.Initialize(owner);
+  }
+
+  private void Initialize(FunctionMapping owner)
+  {
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
+  }
+
+  /// <summary>
+  /// Properties are listed before permissions.
+  /// </summary>
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+    mappings.Add((IMapping) this.optionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
+  }
+
+  public FunctionMapping GetOwner()
+  {
+    return (FunctionMapping) this.owner;
+  }
+
+  internal void SetOwner(FunctionMapping mapping)
+  {
+    this.owner = (IMapping) mapping;
+  }
+
+  public ExtendedPropertyMapping GetOptionsMapping()
+  {
+    return this.optionsMapping;
+  }
+
+  internal void SetOptionsMapping(ExtendedPropertyMapping mapping)
+  {
+    this.optionsMapping = mapping;
+  }
+
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
+  /// <summary>
+  /// The definition action comes first; the owner action runs after it against the created object.
+  /// </summary>
+  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
+  {
+    actions.Add((ScriptAction) new AnsiWrappedScript(base.Source));
+    // Without the "Owner" part only the definition is scripted.
+    if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
+      return;
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+  }
+}

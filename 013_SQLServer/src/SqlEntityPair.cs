@@ -1,0 +1,38 @@
+using Devart.Compare;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+public sealed class SqlEntityPair : EntityPair<ComparableEntity>, ISyncPair
+{
+    internal SqlEntityPair(IMapping parent, ComparableEntity source, ComparableEntity target) : base(parent, source, target)
+    {
+    }
+
+    internal SqlEntityPair(IMapping parent, SqlEntityPair basePair) : base(parent, basePair)
+    {
+    }
+
+    public override void Complete(IList<IMapping> children)
+    {
+    }
+
+    void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker tracker, EmptyMarker marker)
+    {
+        // The privilege kind of the source permission alone picks the action; the target is never
+        // consulted here.
+        ObjectKind privilege = base.Source.f();
+        // Any other kind, including an unrecognised one, adds no action.
+        if ((privilege == ObjectKind.Grant) || (privilege == ObjectKind.GrantWith))
+        {
+            actions.Add(new CreateObjectAction(base.Source));
+        }
+        else if (privilege == ObjectKind.Deny)
+        {
+            actions.Add(new DropObjectAction(base.Source));
+        }
+        else if (privilege == ObjectKind.Revoke)
+        {
+            actions.Add(new AlterObjectAction(base.Source));
+        }
+    }
+}

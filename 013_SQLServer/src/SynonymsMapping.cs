@@ -1,0 +1,40 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+/// <summary>
+/// Maps synonyms under a TablePair3 parent.
+/// </summary>
+public sealed class SynonymsMapping : SqlEntityMapping<RolePair, Synonym>
+{
+	public TablePair3 Parent()
+	{
+		return (TablePair3)base.parent;
+	}
+
+	internal SynonymsMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	{
+	}
+
+	internal void Parent(TablePair3 parent)
+	{
+		base.parent = parent;
+	}
+
+	protected override RolePair CreatePair(Synonym source, Synonym target)
+	{
+		return new RolePair(this, source, target);
+	}
+
+	/// <summary>
+	/// Either side is null when the parent side is absent or the Synonyms part is unsupported or
+	/// unavailable.
+	/// </summary>
+	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
+	{
+		IPair parent = base.parent;
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Synonyms") || !parent.Source.IsPartAvailable("Synonyms")) ? null : parent.Source.GetPart("Synonyms"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Synonyms") || !parent.Target.IsPartAvailable("Synonyms")) ? null : parent.Target.GetPart("Synonyms"));
+	}
+}

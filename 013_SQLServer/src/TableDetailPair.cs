@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.SchemaCompare.SQLServer;
+
+/// <summary>
+/// Pairs two UserType objects. Table types are scripted with their columns and constraints.
+/// </summary>
+public sealed class TableDetailPair : EntityPair<UserType>, ISyncPair
+{
+  private ExtendedPropertyMapping optionsMapping;
+  private PermissionsMapping membersMapping;
+
+  internal TableDetailPair(TypesMapping owner, UserType source, UserType target)
+    : base((IMapping) owner, source, target)
+  {
+    this.Initialize(owner);
+  }
+
+  internal TableDetailPair(TypesMapping owner, TableDetailPair pair)
+    : base((IMapping) owner, (EntityPair<UserType>) pair)
+  {
+    this.Initialize(owner);
+  }
+
+  private void Initialize(TypesMapping owner)
+  {
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
+  }
+
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+    mappings.Add((IMapping) this.optionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
+  }
+
+  public TypesMapping GetOwner()
+  {
+    return (TypesMapping) this.owner;
+  }
+
+  internal void SetOwner(TypesMapping mapping)
+  {
+    this.owner = (IMapping) mapping;
+  }
+
+  public ExtendedPropertyMapping GetOptionsMapping()
+  {
+    return this.optionsMapping;
+  }
+
+  internal void SetOptionsMapping(ExtendedPropertyMapping mapping)
+  {
+    this.optionsMapping = mapping;
+  }
+
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
+  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
+  {
+    // Only table-kind types carry a table; every other kind passes a null table script.
+    if (base.Source.GetKind() == UserTypeKind.Table)
+    {
+      TableTypeEntity tableType = (TableTypeEntity) base.Source;
+      Table table = tableType.GetTable();
+      TableScript tableScript = new TableScript(table);
+      // All columns are always added; constraint groups are added only when their part was loaded.
+      foreach (Column column in table.GetColumns())
+        tableScript.Columns().Add(new ColumnScript(column));
+      // Missing parts add nothing, so the table script then has no constraints of that kind.
+      if (((DbEntity) table).IsPartAvailable("CheckConstraints"))
+      {
+        foreach (CheckConstraint constraint in table.GetCheckConstraints())
+          tableScript.CheckConstraints().Add(new CheckConstraintModel(constraint));
+      }
+      if (((DbEntity) table).IsPartAvailable("DefaultConstraints"))
+      {
+        foreach (DefaultConstraint constraint in table.GetDefaultConstraints())
+          tableScript.DefaultConstraints().Add(new DefaultConstraintScript(constraint));
+      }
+      if (((DbEntity) table).IsPartAvailable("UniqueKeys"))
+      {
+        foreach (KeyConstraintModel key in table.GetUniqueKeys())
+          tableScript.KeyConstraints().Add(new KeyConstraintScript(key));
+      }
+      // A single action carries the whole table definition.
+      actions.Add((ScriptAction) new UserTypeScript(tableType, tableScript));
+    }
+    else
+      actions.Add((ScriptAction) new UserTypeScript(base.Source, (TableScript) null));
+    // The owner action comes after the type exists and only when the "Owner" part was loaded.
+    if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
+      return;
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+  }
+}

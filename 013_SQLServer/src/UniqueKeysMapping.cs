@@ -1,0 +1,40 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+/// <summary>
+/// Maps the unique keys of a table pair.
+/// </summary>
+public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, KeyConstraintModel>
+{
+	public TablePair4 Pair()
+	{
+		return (TablePair4)base.parent;
+	}
+
+	internal UniqueKeysMapping(SyncOptions options, TablePair4 parent) : base(options, parent)
+	{
+	}
+
+	internal void Parent(TablePair4 parent)
+	{
+		base.parent = parent;
+	}
+
+	protected override UniqueKeyPair CreatePair(KeyConstraintModel source, KeyConstraintModel target)
+	{
+		return new UniqueKeyPair(this, source, target);
+	}
+
+	/// <summary>
+	/// The keys come from j() on each side, and only when the UniqueKeys part is supported and
+	/// available; otherwise that side is null.
+	/// </summary>
+	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
+	{
+		TablePair4 pair = this.Pair();
+		sourceParts = ((pair.Source == null || !pair.Source.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Source.j());
+		targetParts = ((pair.Target == null || !pair.Target.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Target.j());
+	}
+}

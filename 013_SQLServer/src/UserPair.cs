@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using Devart.Compare;
+using Devart.SchemaCompare.SQLServer;
+
+/// <summary>
+/// Pairs two Statistic objects and scripts only the source statistic. It has no child mappings.
+/// </summary>
+public sealed class UserPair : EntityPair<Statistic>, ISyncPair
+{
+  internal UserPair(StatisticsMapping owner, Statistic source, Statistic target)
+    : base((IMapping) owner, source, target)
+  {
+  }
+
+  internal UserPair(StatisticsMapping owner, UserPair pair)
+    : base((IMapping) owner, (EntityPair<Statistic>) pair)
+  {
+  }
+
+  public StatisticsMapping GetOwner()
+  {
+    return (StatisticsMapping) this.owner;
+  }
+
+  internal void SetOwner(StatisticsMapping mapping)
+  {
+    this.owner = (IMapping) mapping;
+  }
+
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+  }
+
+  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
+  {
+    actions.Add((ScriptAction) new StatisticsScript(base.Source));
+  }
+}

@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.SchemaCompare.SQLServer;
+
+/// <summary>
+/// Pairs two Trigger objects; the scripted steps are the same as in TriggerPair.
+/// </summary>
+public sealed class ViewPair : EntityPair<Trigger>, ISyncPair
+{
+  private ExtendedPropertyMapping optionsMapping;
+
+  internal ViewPair(TriggerMapping owner, Trigger source, Trigger target)
+    : base((IMapping) owner, source, target)
+  {
+    // A new property mapping per pair keeps copied pairs from sharing state.
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+  }
+
+  internal ViewPair(TriggerMapping owner, ViewPair pair)
+    : base((IMapping) owner, (EntityPair<Trigger>) pair)
+  {
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+  }
+
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+    mappings.Add((IMapping) this.optionsMapping);
+  }
+
+  public TriggerMapping GetOwner()
+  {
+    return (TriggerMapping) this.owner;
+  }
+
+  internal void SetOwner(TriggerMapping mapping)
+  {
+    this.owner = (IMapping) mapping;
+  }
+
+  public ExtendedPropertyMapping GetOptionsMapping()
+  {
+    return this.optionsMapping;
+  }
+
+  internal void SetOptionsMapping(ExtendedPropertyMapping mapping)
+  {
+    this.optionsMapping = mapping;
+  }
+
+  /// <summary>
+  /// The definition is added before the disable and order actions, which act on the created object.
+  /// </summary>
+  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
+  {
+    actions.Add((ScriptAction) new ObjectDefinitionScript(base.Source));
+    // The disable action is added only when the source is not enabled.
+    if (!((TriggerModel) base.Source).IsEnabled())
+      actions.Add((ScriptAction) new DisableTriggerScript(base.Source));
+    // First and last event lists are each scripted only when their part was loaded.
+    if (((DbEntity) base.Source).IsPartAvailable("FirstEvents"))
+    {
+      foreach (string eventName in ((TriggerModel) base.Source).GetFirstEvents())
+        actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
+    }
+    if (!((DbEntity) base.Source).IsPartAvailable("LastEvents"))
+      return;
+    foreach (string eventName in ((TriggerModel) base.Source).GetLastEvents())
+      actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
+  }
+}

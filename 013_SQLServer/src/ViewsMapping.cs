@@ -1,0 +1,39 @@
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
+
+/// <summary>
+/// Maps views under a TablePair3 parent.
+/// </summary>
+public sealed class ViewsMapping : SqlEntityMapping<TablePair2, RoutineModel>
+{
+	public TablePair3 Parent()
+	{
+		return (TablePair3)base.parent;
+	}
+
+	internal ViewsMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	{
+	}
+
+	internal void Parent(TablePair3 parent)
+	{
+		base.parent = parent;
+	}
+
+	protected override TablePair2 CreatePair(RoutineModel source, RoutineModel target)
+	{
+		return new TablePair2(this, source, target);
+	}
+
+	/// <summary>
+	/// A side is null when it is missing or the Views part is unsupported or unavailable.
+	/// </summary>
+	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
+	{
+		IPair parent = base.parent;
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Views") || !parent.Source.IsPartAvailable("Views")) ? null : parent.Source.GetPart("Views"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Views") || !parent.Target.IsPartAvailable("Views")) ? null : parent.Target.GetPart("Views"));
+	}
+}

@@ -1,0 +1,1262 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Devart.Compare;
+using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
+using Devart.SchemaCompare.SQLServer.Actions;
+
+#region Altering statements
+
+/// <summary>
+/// Writes an ALTER TABLE ... ADD DEFAULT statement for one default constraint, or just the
+/// constraint clause when embedded in a column definition.
+/// </summary>
+internal sealed class DefaultConstraintScript : ScriptAction
+{
+  internal DefaultConstraintScript(DefaultConstraint parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Boundary; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override bool IsDeferred
+  {
+    get { return true; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    // The edition value is read and discarded here; only the database type below decides whether
+    // the script can be written.
+    settings.Language.getTargetDbEdition();
+
+    // Only SQL Server targets are scripted; any other target type stops the whole action with
+    // NotImplementedException.
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    output.Append("ALTER TABLE ").Append(settings.QualifiedName(Entity.Parent)).Append(settings.NewLine);
+    output.Append(settings.Indentation).Append("ADD ");
+    getStatementsAsConstraint(output, settings, true);
+  }
+
+  internal void WriteConstraintBody(IScriptOutput output, ScriptContext settings)
+  {
+    getStatementsAsConstraint(output, settings, false);
+  }
+
+  /// <summary>
+  /// With includeEntityName true the clause ends in "FOR column", as ALTER TABLE ADD needs; inside
+  /// a column definition the column is implied, so the FOR part is left out.
+  /// </summary>
+  private void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings, bool includeEntityName)
+  {
+    DefaultConstraint constr = (DefaultConstraint)Entity;
+
+    // When this flag is set no CONSTRAINT name is written, leaving the server to name the
+    // constraint.
+    if (!constr.d())
+    {
+      output.Append("CONSTRAINT ");
+      output.Append(settings.QuoteIdentifier(constr.Name));
+      output.Append(" ");
+    }
+
+    output.Append("DEFAULT ");
+    output.Append(constr.c());
+
+    if (includeEntityName)
+      output.Append(" FOR ").Append(settings.QuoteIdentifier(constr.a().Name));
+  }
+}
+
+/// <summary>
+/// Writes a foreign key either as a standalone ALTER TABLE ... ADD or as a clause inside CREATE
+/// TABLE.
+/// </summary>
+internal sealed class ForeignKeyScript : ScriptAction
+{
+  internal ForeignKeyScript(ForeignKey parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Trailer; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override bool IsDeferred
+  {
+    get { return true; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    output.Append("ALTER TABLE ").Append(settings.QualifiedName(Entity.Parent)).Append(settings.NewLine);
+    output.Append(settings.Indentation).Append("ADD ");
+    getStatementsAsConstraint(output, settings);
+  }
+
+  /// <summary>
+  /// Child and referenced columns are both taken from the same ordered ForeignKeyColumn list, so
+  /// pair i in the FOREIGN KEY list always lines up with pair i in the REFERENCES list.
+  /// </summary>
+  internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
+  {
+    bool isSqlServer2000 = settings.Language.getTargetDbEdition() == SqlServerEditions.n;
+    ForeignKey forKey = (ForeignKey)Entity;
+
+    if (!forKey.m())
+    {
+      output.Append("CONSTRAINT ");
+      output.Append(settings.QuoteIdentifier(forKey.Name));
+      output.Append(" ");
+    }
+
+    output.Append("FOREIGN KEY ");
+    output.Append("(");
+    IDbEntityCollection childCols = forKey.i();
+    for (int i = 0; i < childCols.Count; i++)
+    {
+      if (i > 0) output.Append(",");
+      ForeignKeyColumn keyColumn = (ForeignKeyColumn)childCols[i];
+      output.Append(settings.QuoteIdentifier(keyColumn.d().Name));
+    }
+    output.Append(")");
+
+    output.Append(" REFERENCES ");
+    output.Append(settings.QualifiedName(forKey.k()));
+    output.Append(" (");
+    for (int i = 0; i < childCols.Count; i++)
+    {
+      if (i > 0) output.Append(",");
+      ForeignKeyColumn keyColumn = (ForeignKeyColumn)childCols[i];
+      output.Append(settings.QuoteIdentifier(keyColumn.a().Name));
+    }
+    output.Append(")");
+
+    // The nh.a action is the default and is omitted; every other value must map in
+    // FormatReferentialAction or scripting throws.
+    if (forKey.e() != nh.a)
+    {
+      output.Append(" ON DELETE ");
+      output.Append(FormatReferentialAction(forKey.e()));
+    }
+
+    if (forKey.d() != nh.a)
+    {
+      output.Append(" ON UPDATE ");
+      output.Append(FormatReferentialAction(forKey.d()));
+    }
+
+    // NOT FOR REPLICATION is suppressed for the edition compared against SqlServerEditions.n even
+    // when the key has the flag.
+    if (!isSqlServer2000 && forKey.j())
+    {
+      output.Append(" NOT FOR REPLICATION");
+    }
+  }
+
+  /// <summary>
+  /// Only CASCADE, SET NULL and SET DEFAULT are accepted; any other value, including nh.a, throws
+  /// InvalidOperationException.
+  /// </summary>
+  private static string FormatReferentialAction(nh action)
+  {
+    switch (action)
+    {
+      case nh.b: return "CASCADE";
+      case nh.c: return "SET NULL";
+      case nh.d: return "SET DEFAULT";
+      default: throw new InvalidOperationException(string.Format("Invalid referential action of {0}.", action));
+    }
+  }
+}
+
+/// <summary>
+/// Writes CREATE [UNIQUE] CLUSTERED|NONCLUSTERED INDEX with key columns, INCLUDE columns, an
+/// optional filter and WITH options.
+/// </summary>
+internal sealed class IndexScript : ScriptAction
+{
+  internal IndexScript(IndexDefinition parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Spacer; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    IndexDefinition indexParent = (IndexDefinition)Entity;
+
+    output.Append("CREATE ");
+
+    if (indexParent.r())
+    {
+      output.Append("UNIQUE ");
+    }
+
+    if (indexParent.u())
+    {
+      output.Append("CLUSTERED ");
+    }
+    else
+    {
+      output.Append("NONCLUSTERED ");
+    }
+
+    // index
+    output.Append("INDEX ");
+    output.Append(settings.QuoteIdentifier(indexParent.Name));
+    output.Append(settings.NewLine);
+    output.Append(settings.Indentation);
+
+    // object name
+    output.Append("ON ");
+    output.Append(settings.QualifiedName(indexParent.Parent));
+    output.Append(" (");
+
+    IDbEntityCollection columns = ((Index)indexParent).y();
+
+    int includeColumns = 0;
+    int indexColumns = 0;
+
+    // One pass over the column list writes key columns in order and only counts included columns;
+    // the count decides whether an INCLUDE clause is needed. If every column is an included one,
+    // the key list comes out as "()".
+    for (int i = 0; i < columns.Count; i++)
+    {
+      IndexColumn column = (IndexColumn)columns[i];
+
+      if (column.c())
+      {
+        includeColumns++;
+        continue;
+      }
+
+      if (indexColumns > 0)
+        output.Append(", ");
+
+      output.Append(settings.QuoteIdentifier(column.a().Name));
+      if (column.g() == Devart.DbEntities.SortOrder.b)
+      {
+        output.Append(" DESC");
+      }
+      indexColumns++;
+    }
+    output.Append(")");
+
+    // include columns
+    if (includeColumns > 0)
+    {
+      output.Append(settings.NewLine);
+      output.Append(settings.Indentation);
+      output.Append("INCLUDE (");
+      indexColumns = 0;
+      // Second pass writes only included columns; the loop stops as soon as the counted number has
+      // been written, so trailing key columns are not scanned.
+      for (int i = 0; i < columns.Count && includeColumns > 0; i++)
+      {
+        IndexColumn column = (IndexColumn)columns[i];
+
+        if (!column.c())
+          continue;
+
+        if (indexColumns > 0)
+          output.Append(", ");
+
+        output.Append(settings.QuoteIdentifier(column.a().Name));
+        indexColumns++;
+        includeColumns--;
+      }
+      output.Append(")");
+    }
+
+    // filter
+    if (indexParent.d())
+    {
+      output.Append(settings.NewLine);
+      output.Append(settings.Indentation);
+      output.Append("WHERE ");
+      output.Append(indexParent.c());
+    }
+
+    // add index properties
+    List<string> idxProperties = new List<string>();
+    if (indexParent.b())
+    {
+      idxProperties.Add("IGNORE_DUP_KEY = ON");
+    }
+
+    if (indexParent.p())
+    {
+      idxProperties.Add("STATISTICS_NORECOMPUTE = ON");
+    }
+
+    // WITH is written only when at least one option is on, so an index with neither option gets no
+    // empty "WITH ()".
+    if (idxProperties.Count > 0)
+    {
+      output.Append(settings.NewLine);
+      output.Append(settings.Indentation);
+      output.Append("WITH (");
+      for (int i = 0; i < idxProperties.Count; i++)
+      {
+        if (i > 0) output.Append(", ");
+        output.Append(idxProperties[i]);
+      }
+      output.Append(")");
+    }
+  }
+}
+
+/// <summary>
+/// Writes a PRIMARY KEY or UNIQUE constraint, as a standalone ALTER TABLE ... ADD or as a clause
+/// inside CREATE TABLE.
+/// </summary>
+internal sealed class KeyConstraintScript : ScriptAction
+{
+  internal KeyConstraintScript(KeyConstraintModel parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Padding; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override bool IsDeferred
+  {
+    get { return true; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    output.Append("ALTER TABLE ").Append(settings.QualifiedName(Entity.Parent)).Append(settings.NewLine);
+    output.Append(settings.Indentation).Append("ADD ");
+    getStatementsAsConstraint(output, settings);
+  }
+
+  internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
+  {
+    KeyConstraintModel pk = (KeyConstraintModel)Entity;
+    // The kind (primary key or unique) and clustering come from the backing index, while the
+    // column list comes from the constraint itself.
+    IndexDefinition ind = pk.c();
+
+    if (!pk.g())
+    {
+      output.Append("CONSTRAINT ");
+      output.Append(settings.QuoteIdentifier(pk.Name));
+      output.Append(" ");
+    }
+
+    if (ind.i())
+    {
+      output.Append("PRIMARY KEY ");
+    }
+    else
+    {
+      output.Append("UNIQUE ");
+    }
+
+    if (ind.u())
+    {
+      output.Append("CLUSTERED ");
+    }
+    else
+    {
+      output.Append("NONCLUSTERED ");
+    }
+
+    output.Append("(");
+    IDbEntityCollection columns = pk.f();
+    for (int i = 0; i < columns.Count; i++)
+    {
+      if (i > 0) output.Append(",");
+      IndexColumn column = (IndexColumn)columns[i];
+      output.Append(settings.QuoteIdentifier(column.a().Name));
+
+      if (column.g() == Devart.DbEntities.SortOrder.b)
+      {
+        output.Append(" DESC");
+      }
+    }
+    output.Append(")");
+
+    // Options are joined by hand: the comma goes in only when both are on, e.g. " WITH
+    // (IGNORE_DUP_KEY = ON, STATISTICS_NORECOMPUTE = ON)".
+    if (ind.b() || ind.p())
+    {
+      output.Append(" WITH (");
+      if (ind.b())
+        output.Append("IGNORE_DUP_KEY = ON");
+      if (ind.p())
+      {
+        if (ind.b())
+          output.Append(", ");
+        output.Append("STATISTICS_NORECOMPUTE = ON");
+      }
+      output.Append(")");
+    }
+  }
+}
+
+/// <summary>
+/// Writes a column definition; a default constraint attached through DefaultConstraint is written
+/// inline after the column.
+/// </summary>
+internal sealed class ColumnScript : ScriptAction
+{
+  private DefaultConstraintScript defaultConstraint;
+
+  internal ColumnScript(Column parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Epilogue; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override bool IsDeferred
+  {
+    get { return true; }
+  }
+
+  internal DefaultConstraintScript DefaultConstraint
+  {
+    get { return defaultConstraint; }
+    set { defaultConstraint = value; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    output.Append("ALTER TABLE ").Append(settings.QualifiedName(Entity.Parent)).Append(settings.NewLine);
+    output.Append(settings.Indentation).Append("ADD ");
+    WriteColumnBody(output, settings);
+  }
+
+  internal void WriteColumnBody(IScriptOutput output, ScriptContext settings)
+  {
+    Column column = (Column)Entity;
+
+    output.Append(settings.QuoteIdentifier(Entity.Name));
+    output.Append(" ");
+
+    // A computed column writes only its expression; type, collation, identity and default are not
+    // written for it.
+    if (column.ab())
+    {
+      // computed column
+      output.Append("AS ");
+      output.Append(column.y());
+      if (column.e())
+      {
+        output.Append(" PERSISTED");
+        // NOT NULL is added only to persisted computed columns; a non-persisted one gets no
+        // nullability clause.
+        if (!column.ae())
+          output.Append(" NOT NULL");
+      }
+    }
+    else
+    {
+      // regular column
+      if (!column.g().r())
+      {
+        output.Append(gk.a(column.g().u(), column.ag(), column.q(), column.p()));
+      }
+      else
+      {
+        // user-defined type as a data type
+        output.Append(settings.QualifiedName(column.g()));
+      }
+
+      // COLLATE is written only when the column's collation differs from the database's; when the
+      // database collation is not available it is treated as null, so any non-empty column
+      // collation is written.
+      if (column.IsPartAvailable("CollationName"))
+      {
+        // add collate
+        string collateName = column.ak();
+        if (!string.IsNullOrEmpty(collateName))
+        {
+          string databaseCollationName = null;
+          // FindParent is used without a null check, so a column outside a Database entity fails
+          // here when it has a collation.
+          Database parentDatabase = column.FindParent<Database>("Database");
+          if (parentDatabase.IsPartAvailable("CollationName"))
+            databaseCollationName = parentDatabase.an();
+          if (collateName != databaseCollationName)
+            output.Append(" COLLATE ").Append(column.ak());
+        }
+      }
+
+      if (column.ae())
+      {
+        output.Append(" NULL");
+      }
+      else
+      {
+        output.Append(" NOT NULL");
+      }
+
+      if (column.aa())
+      {
+        // identity
+        output.Append(" IDENTITY");
+        // The default seed and increment of 1,1 give a bare IDENTITY. Seed 10, step 1 gives
+        // "IDENTITY(10)", which SQL Server reads as seed 10 with step 1. Step 5 gives
+        // "IDENTITY(seed,5)".
+        if (column.n() != 1 || column.z() != 1)
+        {
+          output.Append("(");
+          output.Append(column.n().ToString());
+          if (column.z() != 1)
+            output.Append(",").Append(column.z().ToString());
+          output.Append(")");
+        }
+      }
+      else
+      {
+        // constraints
+        if (defaultConstraint != null)
+        {
+          output.Append(" ");
+          defaultConstraint.WriteConstraintBody(output, settings);
+        }
+      }
+    }
+  }
+}
+
+/// <summary>
+/// Writes CREATE SPATIAL INDEX on the first column of the index, with a USING scheme and the
+/// non-default WITH settings.
+/// </summary>
+internal sealed class SpatialIndexScript : ScriptAction
+{
+  internal SpatialIndexScript(SpatialIndexModel parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Spacer; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    bool isSqlServer2000 = settings.Language.getTargetDbEdition() == SqlServerEditions.n;
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    SpatialIndexModel si = (SpatialIndexModel)Entity;
+
+    output.Append("CREATE SPATIAL INDEX ").Append(settings.QuoteIdentifier(si.Name));
+    output.Append(settings.NewLine);
+    output.Append(settings.Indentation);
+
+    // object name
+    output.Append("ON ");
+    output.Append(settings.QualifiedName(si.Parent));
+    // A spatial index has one column; an empty column list throws here.
+    IndexColumn singleColumn = (IndexColumn)((Index)si).y()[0];
+    output.Append(" (").Append(settings.QuoteIdentifier(singleColumn.a().Name)).Append(")");
+    // Indentation follows the column list with no newline, so USING stays on the same line as ON.
+    output.Append(settings.Indentation);
+
+    // USING clause
+    output.Append("USING ").Append(si.q());
+
+    // BOUNDING_BOX clause
+    List<string> settingStrings = new List<string>();
+    // Coordinates are formatted with the context's NumberFormat so the decimal separator does not
+    // follow the machine culture.
+    if (si.x() == g7.b)
+    {
+      StringBuilder boundingBox = new StringBuilder("BOUNDING_BOX = (");
+      boundingBox.Append(si.v().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
+      boundingBox.Append(si.w().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
+      boundingBox.Append(si.n().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
+      boundingBox.Append(si.p().ToString((IFormatProvider)settings.NumberFormat)).Append(')');
+      settingStrings.Add(boundingBox.ToString());
+    }
+
+    // GRIDS clause
+    if (si.q() != bc.b && si.q() != bc.d)
+    {
+      if (si.j() != dn.d || si.b() != dn.d ||
+        si.e() != dn.d || si.h() != dn.d)
+      {
+        StringBuilder gridSizes = new StringBuilder("GRIDS = (");
+        gridSizes.Append(hj.a(si.j())).Append(',');
+        gridSizes.Append(hj.a(si.b())).Append(',');
+        gridSizes.Append(hj.a(si.e())).Append(',');
+        gridSizes.Append(hj.a(si.h())).Append(')');
+        settingStrings.Add(gridSizes.ToString());
+      }
+    }
+
+    // CELLS_PER_OBJECT
+    if (si.f() != 16)
+    {
+      settingStrings.Add("CELLS_PER_OBJECT = " + si.f());
+    }
+
+    // FILLFACTOR
+    if (!isSqlServer2000 && si.m() > 0)
+    {
+      settingStrings.Add("FILLFACTOR = " + si.m());
+    }
+
+    // PAD_INDEX
+    if (!isSqlServer2000 && si.d())
+    {
+      settingStrings.Add("PAD_INDEX = ON");
+    }
+
+    // STATISTICS_NORECOMPUTE
+    if (si.r())
+    {
+      settingStrings.Add("STATISTICS_NORECOMPUTE = ON");
+    }
+
+    // output statements
+    if (settingStrings.Count > 0)
+    {
+      output.Append(settings.NewLine);
+      output.Append(settings.Indentation);
+      output.Append("WITH (");
+      for (int i = 0; i < settingStrings.Count; i++)
+      {
+        if (i > 0) output.Append(", ");
+        output.Append(settingStrings[i]);
+      }
+      output.Append(")");
+    }
+  }
+}
+
+/// <summary>
+/// Writes CREATE STATISTICS with its columns, an optional filter and a sampling clause.
+/// </summary>
+internal sealed class StatisticsScript : ScriptAction
+{
+  internal StatisticsScript(Statistic parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Flush; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override bool IsDeferred
+  {
+    get { return true; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    Statistic si = (Statistic)Entity;
+
+    // STATISTICS name
+    output.Append("CREATE STATISTICS ");
+    output.Append(settings.QuoteIdentifier(Entity.Name));
+    output.Append(settings.NewLine).Append(settings.Indentation);
+
+    // ON clause
+    output.Append("ON ").Append(settings.QualifiedName(Entity.Parent));
+    output.Append(" (");
+    IDbEntityCollection columns = si.c();
+    for (int i = 0; i < columns.Count; i++)
+    {
+      if (i > 0) output.Append(",");
+      IndexColumn colRef = (IndexColumn)columns[i];
+      output.Append(settings.QuoteIdentifier(colRef.a().Name));
+    }
+    output.Append(")");
+
+    // WHERE clause
+    if (si.g())
+    {
+      output.Append(settings.NewLine);
+      output.Append(settings.Indentation);
+      output.Append("WHERE ").Append(si.a());
+    }
+
+    // WITH clause
+    output.Append(settings.NewLine);
+    output.Append(settings.Indentation);
+    output.Append("WITH ");
+    // Percent sampling at 100 is written as FULLSCAN; otherwise a percent or row count follows,
+    // e.g. 50 in row mode gives "SAMPLE 50 ROWS".
+    if (si.e() == ce.b && si.d() == 100)
+    {
+      output.Append("FULLSCAN");
+    }
+    else
+    {
+      output.Append("SAMPLE ").Append(si.d().ToString());
+      if (si.e() == ce.b)
+      {
+        output.Append(" PERCENT");
+      }
+      else
+      {
+        output.Append(" ROWS");
+      }
+    }
+  }
+}
+
+/// <summary>
+/// Collects the column, check, key, foreign key and default actions of a new table and writes them
+/// as one CREATE TABLE statement.
+/// </summary>
+internal sealed class TableScript : ScriptAction
+{
+  private List<ColumnScript> columns;
+  private List<KeyConstraintScript> keyConstraints;
+  private List<ForeignKeyScript> foreignKeys;
+  private List<CheckConstraintModel> checkConstraints;
+  private List<DefaultConstraintScript> defaultConstraints;
+
+  internal TableScript(Table parent) : base(parent) { }
+
+  internal override bool IsDeferred
+  {
+    get { return true; }
+  }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Prologue; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal List<ColumnScript> Columns
+  {
+    get
+    {
+      if (columns == null)
+      {
+        columns = new List<ColumnScript>();
+      }
+      return columns;
+    }
+  }
+
+  internal List<KeyConstraintScript> KeyConstraints
+  {
+    get
+    {
+      if (keyConstraints == null)
+      {
+        keyConstraints = new List<KeyConstraintScript>();
+      }
+      return keyConstraints;
+    }
+  }
+
+  internal List<ForeignKeyScript> ForeignKeys
+  {
+    get
+    {
+      if (foreignKeys == null)
+      {
+        foreignKeys = new List<ForeignKeyScript>();
+      }
+      return foreignKeys;
+    }
+  }
+
+  internal List<CheckConstraintModel> CheckConstraints
+  {
+    get
+    {
+      if (checkConstraints == null)
+      {
+        checkConstraints = new List<CheckConstraintModel>();
+      }
+      return checkConstraints;
+    }
+  }
+
+  internal List<DefaultConstraintScript> DefaultConstraints
+  {
+    get
+    {
+      if (defaultConstraints == null)
+      {
+        defaultConstraints = new List<DefaultConstraintScript>();
+      }
+      return defaultConstraints;
+    }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    // A table with no columns cannot be created, so the action fails instead of writing "CREATE
+    // TABLE t ()".
+    if (columns == null || columns.Count == 0)
+      throw new ActionException(this, "'CreateTable' action has no columns to create.");
+
+    Table table = (Table)Entity;
+
+    // The ANSI_NULLS setting saved with the table is written before CREATE TABLE, since the
+    // setting in effect at creation time sticks to the table.
+    gk.a(output, settings, new SessionOption[] { new SessionOption(SessionOptionNames.AnsiNulls, table.v()) });
+    output.Append("CREATE TABLE ").Append(settings.QualifiedName(table)).Append(" (").Append(settings.NewLine);
+    WriteConstraints(output, settings);
+    output.Append(")");
+  }
+
+  /// <summary>
+  /// Columns come first and each later clause begins with its own comma, so the list is valid only
+  /// when at least one column is written. The same body is used for table types.
+  /// </summary>
+  internal void WriteConstraints(IScriptOutput output, ScriptContext settings)
+  {
+    getStatementAsColumns(output, settings);
+
+    getStatementsAsCheckConstraints(output, settings);
+
+    getStatementsAsUniqueConstraints(output, settings);
+
+    getStatementsAsForeignKeys(output, settings);
+  }
+
+  private void getStatementAsColumns(IScriptOutput output, ScriptContext settings)
+  {
+    Dictionary<IDbEntity, DefaultConstraintScript> columnToDefaultConstr = null;
+    if (defaultConstraints != null && defaultConstraints.Count > 0)
+    {
+      columnToDefaultConstr = new Dictionary<IDbEntity, DefaultConstraintScript>(defaultConstraints.Count);
+      foreach (DefaultConstraintScript action in defaultConstraints)
+      {
+        DefaultConstraint constr = (DefaultConstraint)action.Entity;
+
+        // Dictionary.Add throws if two default constraints point to the same column.
+        columnToDefaultConstr.Add(constr.a(), action);
+      }
+    }
+
+    // Columns
+    for (int i = 0; i < columns.Count; i++)
+    {
+      if (i > 0)
+        output.Append(",").Append(settings.NewLine);
+
+      ColumnScript action = columns[i];
+
+      output.Append(settings.Indentation);
+
+      DefaultConstraintScript dce = null;
+      if (columnToDefaultConstr != null)
+        columnToDefaultConstr.TryGetValue(action.Entity, out dce);
+
+      // A default already attached to the column action is kept; the table's default is only a
+      // fallback. The assignment stays on the column action after this call.
+      if (action.DefaultConstraint == null)
+      {
+        action.DefaultConstraint = dce;
+      }
+
+      action.WriteColumnBody(output, settings);
+    }
+  }
+
+  private void getStatementsAsCheckConstraints(IScriptOutput output, ScriptContext settings)
+  {
+    if (checkConstraints != null && checkConstraints.Count > 0)
+    {
+      foreach (CheckConstraintModel action in checkConstraints)
+      {
+        output.Append(",").Append(settings.NewLine);
+        output.Append(settings.Indentation);
+        action.b(output, settings);
+      }
+    }
+  }
+
+  private void getStatementsAsUniqueConstraints(IScriptOutput output, ScriptContext settings)
+  {
+    if (keyConstraints != null && keyConstraints.Count > 0)
+    {
+      foreach (KeyConstraintScript action in keyConstraints)
+      {
+        output.Append(",").Append(settings.NewLine);
+        output.Append(settings.Indentation);
+        action.getStatementsAsConstraint(output, settings);
+      }
+    }
+  }
+
+  private void getStatementsAsForeignKeys(IScriptOutput output, ScriptContext settings)
+  {
+    if (foreignKeys != null && foreignKeys.Count > 0)
+    {
+      foreach (ForeignKeyScript action in foreignKeys)
+      {
+        output.Append(",").Append(settings.NewLine);
+        output.Append(settings.Indentation);
+        action.getStatementsAsConstraint(output, settings);
+      }
+    }
+  }
+}
+
+/// <summary>
+/// Writes ALTER INDEX ... DISABLE for an existing index.
+/// </summary>
+internal sealed class DisableIndexScript : ScriptAction
+{
+  internal DisableIndexScript(Index parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Buffer; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Both; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    Index indexParent = (Index)Entity;
+
+    output.Append("ALTER INDEX ");
+    output.Append(settings.QuoteIdentifier(indexParent.Name));
+    output.Append(" ON ");
+    output.Append(settings.QualifiedName(indexParent.Parent));
+    output.Append(" DISABLE");
+  }
+}
+
+/// <summary>
+/// Writes a trigger's stored definition text as-is, preceded by its session settings.
+/// </summary>
+internal sealed class ObjectDefinitionScript : ScriptAction
+{
+  internal ObjectDefinitionScript(TriggerModel parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Locale; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    TriggerModel trig = (TriggerModel)Entity;
+
+    // Triggers for which this flag is set cannot be scripted and throw NotImplementedException.
+    if (trig.t())
+      throw new NotImplementedException();
+
+    // ANSI_NULLS and QUOTED_IDENTIFIER are both set from the same flag, so the two are always
+    // written with the same value.
+    gk.a(
+      output,
+      settings,
+      new SessionOption[]
+      {
+        new SessionOption(SessionOptionNames.AnsiNulls, trig.p()),
+        new SessionOption(SessionOptionNames.QuotedIdentifier, trig.p())
+      }
+      );
+    output.Append(trig.m());
+  }
+}
+
+internal sealed class DisableTriggerScript : ScriptAction
+{
+  internal DisableTriggerScript(TriggerModel parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Version; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Both; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    TriggerModel st = (TriggerModel)Entity;
+
+    if (st.t())
+      throw new NotImplementedException();
+
+    output.Append("DISABLE TRIGGER ");
+    output.Append(settings.QuoteIdentifier(st.Name));
+    output.Append(" ON ");
+    // A DDL trigger is scoped to the database, so it is disabled ON DATABASE instead of on a
+    // table.
+    if (st.EntityType == "DdlTrigger")
+    {
+      output.Append("DATABASE");
+    }
+    else
+    {
+      output.Append(settings.QualifiedName(st.Parent));
+    }
+  }
+}
+
+/// <summary>
+/// Writes an sp_settriggerorder call that makes the trigger run first or last for a statement type.
+/// </summary>
+internal sealed class TriggerOrderScript : ScriptAction
+{
+  private bool isFirst;
+  private string statementType;
+
+  internal TriggerOrderScript(TriggerModel parent, bool isFirst, string statementType) : base(parent)
+  {
+    this.isFirst = isFirst;
+    this.statementType = statementType;
+  }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Version; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Both; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    TriggerModel st = (TriggerModel)Entity;
+
+    if (st.t())
+      throw new NotImplementedException();
+
+    // The name and statement type are written as string literals through gk.c, since the procedure
+    // takes them as string arguments.
+    output.Append("EXEC sp_settriggerorder ").Append(gk.c(st.Name)).Append(", ");
+    output.Append(isFirst ?
+      "'First'"
+      : "'Last'"
+    ).Append(", ").Append(gk.c(statementType));
+    // DDL triggers need the 'DATABASE' namespace argument; table triggers leave it out.
+    if (st.EntityType == "DdlTrigger")
+    {
+      output.Append(", 'DATABASE'");
+    }
+  }
+}
+
+/// <summary>
+/// Writes CREATE TYPE either as an alias of a base type or as a table type whose body comes from
+/// the attached TableScript.
+/// </summary>
+internal sealed class UserTypeScript : ScriptAction
+{
+  private TableScript tableScript;
+
+  internal UserTypeScript(UserType parent, TableScript cta) : base(parent)
+  {
+    this.tableScript = cta;
+  }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Batch; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal TableScript TableScript
+  {
+    get { return tableScript; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    UserType udt = (UserType)Entity;
+
+    // Types of kind hi.b cannot be scripted. A kind other than hi.a or hi.c writes only "CREATE
+    // TYPE name".
+    if (udt.b() == hi.b)
+      throw new NotImplementedException();
+
+    output.Append("CREATE TYPE ").Append(settings.QualifiedName(Entity));
+    if (udt.b() == hi.a)
+    {
+      av dataType = (av)Entity;
+      output.Append(" FROM ").Append(gk.a(((UserType)dataType).s(), dataType.j(), dataType.f(), dataType.h()));
+      if (!dataType.i())
+      {
+        output.Append(" NOT NULL");
+      }
+    }
+    else if (udt.b() == hi.c)
+    {
+      // tableScript is read without a null check, so a table type must be built with a TableScript
+      // that has columns.
+      output.Append(" AS TABLE (").Append(settings.NewLine);
+      tableScript.WriteConstraints(output, settings);
+      output.Append(")");
+    }
+  }
+}
+
+/// <summary>
+/// Writes a routine's stored definition text as-is, preceded by its session settings.
+/// </summary>
+internal sealed class RoutineDefinitionScript : ScriptAction
+{
+  internal RoutineDefinitionScript(RoutineModel parent) : base(parent) { }
+
+  internal override ActionKind Kind
+  {
+    get { return ActionKind.Separator; }
+  }
+
+  internal override PairSide Category
+  {
+    get { return PairSide.Source; }
+  }
+
+  internal override void WriteScript(IScriptOutput output, ScriptContext settings)
+  {
+    settings.Language.getTargetDbEdition();
+
+    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    if (!isSqlServer)
+      throw new NotImplementedException();
+
+    RoutineModel view = (RoutineModel)Entity;
+
+    // Both settings take the same flag, as for triggers.
+    gk.a(
+        output,
+        settings,
+        new SessionOption[]
+        {
+          new SessionOption(SessionOptionNames.AnsiNulls, view.t()),
+          new SessionOption(SessionOptionNames.QuotedIdentifier, view.t())
+        }
+        );
+    output.Append(view.m());
+  }
+}
+#endregion

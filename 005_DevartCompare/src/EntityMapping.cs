@@ -82,6 +82,10 @@ namespace Devart.Compare
 
 		protected abstract TPair CreatePair(TEntity source, TEntity target);
 
+		protected internal abstract void PerformMapping(IAsyncTask asyncTask);
+
+		protected abstract int EstimateObjectsCount();
+
 		#region IMapping
 
 		IPair IMapping.ParentPair
@@ -290,9 +294,9 @@ namespace Devart.Compare
 
 		private AsyncTask CreateMappingTask()
 		{
-			var task = new AsyncTask(MappingRoutine, AsyncTaskScheduler.Default);
-			task.Tag[0] = this;
-			task.Completed += mapping_Completed;
+			var task = new AsyncTask(MappingRoutine, TaskScheduler.GetMaxScheduler());
+			task.Items[0] = this;
+			task.AddCompletedHandler(mapping_Completed);
 			return task;
 		}
 
@@ -300,7 +304,7 @@ namespace Devart.Compare
 		protected IAsyncTask StartMappingInternal()
 		{
 			var task = CreateMappingTask();
-			task.StartAsync();
+			task.Start();
 			return task;
 		}
 
@@ -308,7 +312,7 @@ namespace Devart.Compare
 		{
 			var task = CreateMappingTask();
 			task.Start();
-			task.Wait();
+			task.AsyncWaitHandle.WaitOne();
 		}
 
 		/// <summary>
@@ -331,7 +335,7 @@ namespace Devart.Compare
 		private void mapping_Completed(object sender, EventArgs e)
 		{
 			AsyncTask task = (AsyncTask)sender;
-			task.Completed -= mapping_Completed;
+			task.RemoveCompletedHandler(mapping_Completed);
 			if (task.State != TaskState.Completed)
 				Clear();
 		}

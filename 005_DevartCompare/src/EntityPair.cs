@@ -65,6 +65,13 @@ namespace Devart.Compare
 			get { return target; }
 		}
 
+		/// <summary>
+		/// Adds the child mappings of this pair to the list; a pair without children adds nothing.
+		/// </summary>
+		public virtual void AddMappings(IList<IMapping> mappings)
+		{
+		}
+
 		internal int SortOrder { get; set; }
 
 		/// <summary>

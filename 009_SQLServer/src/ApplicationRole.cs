@@ -15,7 +15,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
   private string password;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -93,7 +93,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
@@ -105,7 +105,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
 
       // Password is supported on every server version, unlike the default schema parts above.
       case "Password": return true;
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -117,7 +117,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
@@ -127,7 +127,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
       // The name and the reference are tracked apart, so either one can be loaded without the
       // other.
       case "DefaultSchemaRef": return this.defaultSchemaRef != null;
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -136,7 +136,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
@@ -145,7 +145,7 @@ public sealed class ApplicationRole : SqlObjectBase, IPrincipal
       case "DefaultSchema": return this.defaultSchema;
       case "Password": return this.password;
       case "DefaultSchemaRef": return this.defaultSchemaRef;
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

@@ -17,7 +17,7 @@ public sealed class AssemblyEntity : SqlObjectBase
     /// Gets a value specifying the type of the DbEntity.
     /// </summary>
     /// <value>A string value specifying the entity type.</value>
-    public override string TypeName
+    public override string EntityType
     {
         get
         {
@@ -29,12 +29,9 @@ public sealed class AssemblyEntity : SqlObjectBase
     /// Gets required version of the server to support the current entity.
     /// </summary>
     /// <value>Version of the server.</value>
-    protected override System.Version GetMinServerVersion
+    protected override System.Version GetMinServerVersion()
     {
-        get
-        {
             return SqlServerVersions.Sql2005Start;
-        }
     }
 
     /// <summary>
@@ -82,7 +79,7 @@ public sealed class AssemblyEntity : SqlObjectBase
         }
     }
 
-    protected internal override bool IsPartSupported(string partName)
+    protected internal override bool OverrideIsPartSupported(string partName)
     {
         switch (partName)
         {
@@ -91,11 +88,11 @@ public sealed class AssemblyEntity : SqlObjectBase
             case "PermissionSet":
                 return true;
             default:
-                return base.IsPartSupported(partName);
+                return base.OverrideIsPartSupported(partName);
         }
     }
 
-    protected internal override bool IsPartAvailable2(string partName)
+    protected internal override bool OverrideIsPartAvailable(string partName)
     {
         switch (partName)
         {
@@ -107,11 +104,11 @@ public sealed class AssemblyEntity : SqlObjectBase
             case "PermissionSet":
                 return this.permissionSet.HasValue;
             default:
-                return base.IsPartAvailable2(partName);
+                return base.OverrideIsPartAvailable(partName);
         }
     }
 
-    protected internal override object GetPart(string partName)
+    protected internal override object OverrideGetPart(string partName)
     {
         switch (partName)
         {
@@ -124,7 +121,7 @@ public sealed class AssemblyEntity : SqlObjectBase
             case "PermissionSet":
                 return this.permissionSet.Value;
             default:
-                return base.GetPart(partName);
+                return base.OverrideGetPart(partName);
         }
     }
 

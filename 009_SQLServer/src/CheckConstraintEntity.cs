@@ -20,7 +20,7 @@ public sealed class CheckConstraintEntity : SqlObjectBase {
 	private SqlColumn column;
 
 	#region public string TypeName {get;}
-	public override string TypeName {
+	public override string EntityType {
 		#region get
 		get {
 			return "CheckConstraint";
@@ -205,7 +205,7 @@ public sealed class CheckConstraintEntity : SqlObjectBase {
 		#endregion set
 	}
 	#endregion internal int ColumnId {get;set;}
-	protected internal override bool IsPartSupported(string partName) {
+	protected internal override bool OverrideIsPartSupported(string partName) {
 		switch (partName) {
 			case "IsEnabled":
 			case "Expression":
@@ -215,11 +215,11 @@ public sealed class CheckConstraintEntity : SqlObjectBase {
 			case "IsNotTrusted":
 				return true;
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string partName) {
+	protected internal override bool OverrideIsPartAvailable(string partName) {
 		switch (partName) {
 			case "IsEnabled":
 				// Comparing a Nullable with null is the same test as HasValue.
@@ -235,11 +235,11 @@ public sealed class CheckConstraintEntity : SqlObjectBase {
 			case "IsNotTrusted":
 				return this.isNotTrusted != null;
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal override object GetPart(string partName) {
+	protected internal override object OverrideGetPart(string partName) {
 		switch (partName) {
 			case "IsEnabled":
 				return this.isEnabled.Value;
@@ -254,7 +254,7 @@ public sealed class CheckConstraintEntity : SqlObjectBase {
 			case "IsNotTrusted":
 				return this.isNotTrusted.Value;
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

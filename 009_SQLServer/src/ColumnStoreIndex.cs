@@ -9,7 +9,7 @@ public sealed class ColumnStoreIndex : SqlIndex
   private bool? isClustered;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -18,13 +18,10 @@ public sealed class ColumnStoreIndex : SqlIndex
   }
 
   /// <summary>Gets the minimal server version.</summary>
-  protected override Version GetMinServerVersion
+  protected override Version GetMinServerVersion()
   {
-    get
-    {
       // Column store indexes are not offered on servers older than this build.
       return SqlServerVersions.Sql2012Build1440;
-    }
   }
 
   /// <summary>Gets the clustered flag. Returns <c>true</c> if index is clustered, otherwise <c>false</c>.</summary>
@@ -56,14 +53,14 @@ public sealed class ColumnStoreIndex : SqlIndex
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
       // Supported on every server this entity allows, because the minimum version is already
       // enforced through GetMinServerVersion.
       case "IsClustered": return true;
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -75,12 +72,12 @@ public sealed class ColumnStoreIndex : SqlIndex
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
       case "IsClustered": return this.isClustered.HasValue;
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -89,13 +86,13 @@ public sealed class ColumnStoreIndex : SqlIndex
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
       // Throws if the value was never set, so this relies on the availability check running first.
       case "IsClustered": return this.isClustered.Value;
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

@@ -25,7 +25,7 @@ public class PrimitiveType : DataTypeBase
 	{
 	}
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get
 		{
@@ -33,12 +33,9 @@ public class PrimitiveType : DataTypeBase
 		}
 	}
 
-	public sealed override ColumnRole GetTypeCategory
+	public sealed override ColumnRole GetTypeCategory()
 	{
-		get
-		{
 			return ColumnRole.Primitive;
-		}
 	}
 
 	public bool IsNullable
@@ -161,7 +158,7 @@ public class PrimitiveType : DataTypeBase
 		rule = null;
 	}
 
-	protected internal override bool IsPartSupported(string partName)
+	protected internal override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -172,14 +169,14 @@ public class PrimitiveType : DataTypeBase
 			case "CollationName":
 				return true;
 		}
-		return base.IsPartSupported(partName);
+		return base.OverrideIsPartSupported(partName);
 	}
 
 	/// <summary>
 	/// Availability follows whether the backing field holds a value; names not listed here are
 	/// answered by the base class.
 	/// </summary>
-	protected internal override bool IsPartAvailable2(string partName)
+	protected internal override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -194,13 +191,13 @@ public class PrimitiveType : DataTypeBase
 			case "CollationName":
 				return collationName != null;
 		}
-		return base.IsPartAvailable2(partName);
+		return base.OverrideIsPartAvailable(partName);
 	}
 
 	/// <summary>
 	/// Call only after the part reports available, because Value on an empty nullable throws.
 	/// </summary>
-	protected internal override object GetPart(string partName)
+	protected internal override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -215,7 +212,7 @@ public class PrimitiveType : DataTypeBase
 			case "CollationName":
 				return collationName;
 		}
-		return base.GetPart(partName);
+		return base.OverrideGetPart(partName);
 	}
 }
 
@@ -237,7 +234,7 @@ public sealed class ClrType : DataTypeBase
 	{
 	}
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get
 		{
@@ -245,23 +242,17 @@ public sealed class ClrType : DataTypeBase
 		}
 	}
 
-	public sealed override ColumnRole GetTypeCategory
+	public sealed override ColumnRole GetTypeCategory()
 	{
-		get
-		{
 			return ColumnRole.Clr;
-		}
 	}
 
 	/// <summary>
 	/// CLR types need at least the 2005 server version.
 	/// </summary>
-	protected override Version GetMinServerVersion
+	protected override Version GetMinServerVersion()
 	{
-		get
-		{
 			return SqlServerVersions.Sql2005Start;
-		}
 	}
 
 	public long MaxLength
@@ -350,7 +341,7 @@ public sealed class ClrType : DataTypeBase
 		assembly = null;
 	}
 
-	protected internal override bool IsPartSupported(string partName)
+	protected internal override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -364,10 +355,10 @@ public sealed class ClrType : DataTypeBase
 			case "ProgID":
 				return true;
 		}
-		return base.IsPartSupported(partName);
+		return base.OverrideIsPartSupported(partName);
 	}
 
-	protected internal override bool IsPartAvailable2(string partName)
+	protected internal override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -384,10 +375,10 @@ public sealed class ClrType : DataTypeBase
 			case "ProgID":
 				return progId != null;
 		}
-		return base.IsPartAvailable2(partName);
+		return base.OverrideIsPartAvailable(partName);
 	}
 
-	protected internal override object GetPart(string partName)
+	protected internal override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -404,7 +395,7 @@ public sealed class ClrType : DataTypeBase
 			case "ProgID":
 				return progId;
 		}
-		return base.GetPart(partName);
+		return base.OverrideGetPart(partName);
 	}
 }
 
@@ -424,7 +415,7 @@ public sealed class TableType : DataTypeBase
 		this.table = table;
 	}
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get
 		{
@@ -432,23 +423,17 @@ public sealed class TableType : DataTypeBase
 		}
 	}
 
-	public sealed override ColumnRole GetTypeCategory
+	public sealed override ColumnRole GetTypeCategory()
 	{
-		get
-		{
 			return ColumnRole.Table2;
-		}
 	}
 
 	/// <summary>
 	/// The table type itself needs at least the 2008 server version.
 	/// </summary>
-	protected override Version GetMinServerVersion
+	protected override Version GetMinServerVersion()
 	{
-		get
-		{
 			return SqlServerVersions.Sql2008Start;
-		}
 	}
 
 	/// <summary>
@@ -531,7 +516,7 @@ public sealed class TableType : DataTypeBase
 		table = value;
 	}
 
-	protected internal override bool IsPartSupported(string partName)
+	protected internal override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -541,10 +526,10 @@ public sealed class TableType : DataTypeBase
 			case "CheckConstraints":
 				return true;
 		}
-		return base.IsPartSupported(partName);
+		return base.OverrideIsPartSupported(partName);
 	}
 
-	protected internal override bool IsPartAvailable2(string partName)
+	protected internal override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -554,10 +539,10 @@ public sealed class TableType : DataTypeBase
 			case "CheckConstraints":
 				return table.OverrideIsPartAvailable(partName);
 		}
-		return base.IsPartAvailable2(partName);
+		return base.OverrideIsPartAvailable(partName);
 	}
 
-	protected internal override object GetPart(string partName)
+	protected internal override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -567,6 +552,6 @@ public sealed class TableType : DataTypeBase
 			case "CheckConstraints":
 				return table.OverrideGetPart(partName);
 		}
-		return base.GetPart(partName);
+		return base.OverrideGetPart(partName);
 	}
 }

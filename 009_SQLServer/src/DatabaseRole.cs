@@ -13,7 +13,7 @@ public sealed class DatabaseRole : SqlObjectBase, IPrincipal
   private IDbEntityCollection members;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -65,13 +65,13 @@ public sealed class DatabaseRole : SqlObjectBase, IPrincipal
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
       case "IsFixed": 
       case "Members": return true;
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -83,13 +83,13 @@ public sealed class DatabaseRole : SqlObjectBase, IPrincipal
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
       case "IsFixed": return this.isFixed.HasValue;
       case "Members": return this.members != null;
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -98,14 +98,14 @@ public sealed class DatabaseRole : SqlObjectBase, IPrincipal
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
       case "IsFixed": return this.isFixed.Value;
       // May hand back an empty collection; null only when the members were never set.
       case "Members": return this.members;
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 

@@ -16,7 +16,7 @@ public sealed class DatabaseSchema : SqlObjectBase
 	private IDbEntityCollection dataTypes;
 	private IDbEntityCollection sequences;
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get { return "Schema"; }
 	}
@@ -24,12 +24,9 @@ public sealed class DatabaseSchema : SqlObjectBase
 	/// <summary>
 	/// Schemas as separate objects require SQL Server 2005 or later.
 	/// </summary>
-	protected override Version GetMinServerVersion
+	protected override Version GetMinServerVersion()
 	{
-		get
-		{
 			return SqlServerVersions.Sql2005Start;
-		}
 	}
 
 	/// <summary>
@@ -122,7 +119,7 @@ public sealed class DatabaseSchema : SqlObjectBase
 		schemaID = value;
 	}
 
-	protected internal override bool IsPartSupported(string partName)
+	protected internal override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -137,11 +134,11 @@ public sealed class DatabaseSchema : SqlObjectBase
 				return SqlServerVersions.IsSql2012OrLater(this.GetServerInfo().Version);
 
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string partName)
+	protected internal override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -161,11 +158,11 @@ public sealed class DatabaseSchema : SqlObjectBase
 				return IsEntityCollectionAvailable(sequences);
 
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal override object GetPart(string partName)
+	protected internal override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -185,7 +182,7 @@ public sealed class DatabaseSchema : SqlObjectBase
 				return sequences;
 
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

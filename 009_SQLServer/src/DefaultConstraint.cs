@@ -21,14 +21,14 @@ using System.Runtime.CompilerServices;
 		
 		#region Public members
 			
-		public override String TypeName()
+		public override String EntityType
 		{
-			return "DefaultConstraint";
+			get { return "DefaultConstraint"; }
 		}
 		
-		public override bool IsScriptable()
+		public override bool IsScriptable
 		{
-			return false;
+			get { return false; }
 		}
 		
 		// The expression for the default constraint.
@@ -120,7 +120,7 @@ using System.Runtime.CompilerServices;
 		
 		#region Part members
 				
-		protected internal override bool IsPartSupported(string partName)
+		protected internal override bool OverrideIsPartSupported(string partName)
 		{
 			switch(partName)
 			{
@@ -129,11 +129,11 @@ using System.Runtime.CompilerServices;
 				case "ColumnRef" : 
 					return true;
 				default:
-					return base.IsPartSupported(partName);
+					return base.OverrideIsPartSupported(partName);
 			}
 		}
 		
-		protected internal override bool IsPartAvailable2(string partName)
+		protected internal override bool OverrideIsPartAvailable(string partName)
 		{
 			switch (partName)
 			{
@@ -149,11 +149,11 @@ using System.Runtime.CompilerServices;
 					return m_oColumnRef != null;
 
 				default:
-					return base.IsPartAvailable2(partName);
+					return base.OverrideIsPartAvailable(partName);
 			}
 		}
 		
-		protected internal override object GetPart(string partName)
+		protected internal override object OverrideGetPart(string partName)
 		{
 			switch (partName)
 			{
@@ -170,7 +170,7 @@ using System.Runtime.CompilerServices;
 					return m_oColumnRef;
 
 				default:
-					return base.GetPart(partName);
+					return base.OverrideGetPart(partName);
 			}
 		}
 		

@@ -74,8 +74,8 @@ using Devart.DbEntities.SQLServer;
 			}
 
 			Collation collation = null;
-			if (db != null && db.IsPartAvailable("CollationName") && !string.IsNullOrEmpty(db.CollationName()))
-				collation = Collation.GetOrCreate(db.CollationName());
+			if (db != null && db.IsPartAvailable("CollationName") && !string.IsNullOrEmpty(db.CollationName))
+				collation = Collation.GetOrCreate(db.CollationName);
 
 			// Defaults: invariant culture and exact comparison, used when no collation is
 			// available.
@@ -85,18 +85,18 @@ using Devart.DbEntities.SQLServer;
 			{
 				try
 				{
-					if (!collation.IsCaseSensitive())
+					if (!collation.IsCaseSensitive)
 						co |= CompareOptions.IgnoreCase;
-					if (!collation.IsAccentSensitive())
+					if (!collation.IsAccentSensitive)
 						co |= CompareOptions.IgnoreNonSpace;
-					if (!collation.IsKanaSensitive())
+					if (!collation.IsKanaSensitive)
 						co |= CompareOptions.IgnoreKanaType;
-					if (!collation.IsWidthSensitive())
+					if (!collation.IsWidthSensitive)
 						co |= CompareOptions.IgnoreWidth;
 
 					// If reading the collation fails, any options set up to that point are kept
 					// and the culture stays invariant.
-					ci = CultureInfo.GetCultureInfo(collation.Lcid());
+					ci = CultureInfo.GetCultureInfo(collation.Lcid);
 				}
 				catch
 				{

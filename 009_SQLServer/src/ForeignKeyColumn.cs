@@ -21,9 +21,9 @@ using System.Runtime.CompilerServices;
 		
 		#region Public members
 			
-		public override String TypeName()
+		public override String EntityType
 		{
-			return "ForeignKeyColumn";
+			get { return "ForeignKeyColumn"; }
 		}
 		
 		// A reference to the foreign key column. 
@@ -89,9 +89,9 @@ using System.Runtime.CompilerServices;
 			}
 
 			SqlForeignKey oForeignKeyList = (SqlForeignKey)this.Parent;
-			// The referenced column is looked up through the foreign key's Table(), not through
+			// The referenced column is looked up through the foreign key's Table, not through
 			// its parent, so it resolves against the referenced table.
-			IDbEntity oTableList = oForeignKeyList.Table();
+			IDbEntity oTableList = oForeignKeyList.Table;
 
 			IDbEntityCollection oColumnCollection = (IDbEntityCollection)oTableList.GetPart("Columns");
 			IDbEntity item = oColumnCollection.GetEntityByID(m_nReferencedColumnRef);
@@ -147,7 +147,7 @@ using System.Runtime.CompilerServices;
 		/// <summary>
 		/// Foreign key columns are never qualified by a schema name.
 		/// </summary>
-		protected internal override bool IsSchemaQualified()
+		protected internal bool IsSchemaQualified()
 		{
 			return false;
 		}

@@ -15,7 +15,7 @@ public sealed class FullTextColumn : SqlObjectBase
   private int flags;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -24,14 +24,11 @@ public sealed class FullTextColumn : SqlObjectBase
   }
 
   /// <summary>Gets the minimal server version.</summary>
-  protected override Version GetMinServerVersion
+  protected override Version GetMinServerVersion()
   {
-    get
-    {
       // The lowest version the model handles, so full-text columns exist on every supported
       // server.
       return SqlServerVersions.Sql2000Start;
-    }
   }
 
   /// <summary>

@@ -18,9 +18,9 @@ using System.Runtime.CompilerServices;
 		
 		#region Public members
 			
-		public override String TypeName()
+		public override String EntityType
 		{
-			return "FullTextIndex";
+			get { return "FullTextIndex"; }
 		}
 		
 		protected override Version GetMinServerVersion()
@@ -87,7 +87,7 @@ using System.Runtime.CompilerServices;
 		#endregion
 		#region Overridden flags
 		
-		protected internal override bool SupportsPartitioning()
+		protected internal bool SupportsPartitioning()
 		{
 			return false;
 		}
@@ -95,7 +95,7 @@ using System.Runtime.CompilerServices;
 		/// <summary>
 		/// A full-text index never allows duplicates and never supports partitioning.
 		/// </summary>
-		protected internal override bool AllowsDuplicates()
+		protected internal bool AllowsDuplicates()
 		{
 			return false;
 		}

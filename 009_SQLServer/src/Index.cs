@@ -15,7 +15,7 @@ public sealed class Index : SqlIndex
 	private int keyRef = -1;
 	private int dataSpaceRef = -1;
 	/// <summary>
-	/// Each nullable field is null until a loader sets it, and IsPartAvailable2 reports a part as
+	/// Each nullable field is null until a loader sets it, and OverrideIsPartAvailable reports a part as
 	/// available only when its field is non-null.
 	/// </summary>
 	private bool? isClustered;
@@ -338,12 +338,12 @@ public sealed class Index : SqlIndex
 		partitions = value;
 	}
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get { return "Index"; }
 	}
 
-	protected internal override bool IsPartSupported(string partName)
+	protected internal override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -366,11 +366,11 @@ public sealed class Index : SqlIndex
 				return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version);
 			
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string partName)
+	protected internal override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -391,11 +391,11 @@ public sealed class Index : SqlIndex
 				return IsEntityCollectionAvailable(partitions);
 
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal override object GetPart(string partName)
+	protected internal override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -418,7 +418,7 @@ public sealed class Index : SqlIndex
 				return partitions;
 
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

@@ -18,7 +18,7 @@ public sealed class IndexColumn : SqlObjectBase
 	SqlColumn column;
 	int? indexOrder;
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get
 		{
@@ -29,7 +29,7 @@ public sealed class IndexColumn : SqlObjectBase
 	/// <summary>
 	/// Index columns keep their key order and must not be re-sorted by name.
 	/// </summary>
-	protected internal override bool IsSortable
+	protected internal bool IsSortable
 	{
 		get
 		{
@@ -119,7 +119,7 @@ public sealed class IndexColumn : SqlObjectBase
 		indexOrder = value;
 	}
 
-	protected internal override bool IsPartSupported(string partName)
+	protected internal override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -131,11 +131,11 @@ public sealed class IndexColumn : SqlObjectBase
 				return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version);
 
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string partName)
+	protected internal override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -146,11 +146,11 @@ public sealed class IndexColumn : SqlObjectBase
 				return isIncluded != null;
 
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal override object GetPart(string partName)
+	protected internal override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -163,7 +163,7 @@ public sealed class IndexColumn : SqlObjectBase
 				return isIncluded.Value;
 
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 }

@@ -42,7 +42,7 @@ public sealed class Login : ServerEntity, IPrincipal
   private bool? isEnabled;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -266,7 +266,7 @@ public sealed class Login : ServerEntity, IPrincipal
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
@@ -291,7 +291,7 @@ public sealed class Login : ServerEntity, IPrincipal
         // entity.
         return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version);
 
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -303,7 +303,7 @@ public sealed class Login : ServerEntity, IPrincipal
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
@@ -323,7 +323,7 @@ public sealed class Login : ServerEntity, IPrincipal
       case "CheckExpiration": return this.checkExpiration.HasValue;
       case "CheckPolicy": return this.checkPolicy.HasValue;
 
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -332,7 +332,7 @@ public sealed class Login : ServerEntity, IPrincipal
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
@@ -356,7 +356,7 @@ public sealed class Login : ServerEntity, IPrincipal
       case "CheckExpiration": return this.checkExpiration.Value;
       case "CheckPolicy": return this.checkPolicy.Value;
 
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

@@ -11,7 +11,7 @@ using System.Diagnostics;
 [DebuggerDisplay("{instanceName} on {machineName}", Name = "SQL Server {serverInfo.Edition} {serverInfo.Version}")]
 public class SqlServerInfo : ServerEntity
 {
-	public override string TypeName						{ get { return "Server"; } }
+	public override string EntityType						{ get { return "Server"; } }
 	public string MachineName							{ get { return GetPartValue(this.machineName           , "MachineName"); } }
 	internal void SetMachineName(string value)			{ this.machineName            = value; }
 	public string InstanceName							{ get { return GetPartValue(this.instanceName          , "InstanceName"); } }
@@ -57,8 +57,8 @@ public class SqlServerInfo : ServerEntity
 			throw new PartNotSupportedException("Assemblies", this); 
 		this.assemblies                 = value; 
 	} 
-	protected internal override bool HasSchemas					{ get { return false; } }
-	protected internal override bool IsSchemaBound			{ get { return false; } }
+	protected internal bool HasSchemas					{ get { return false; } }
+	protected internal bool IsSchemaBound			{ get { return false; } }
 	public string BackupDirectory						{ get { return GetPartValue(this.backupDirectory       , "BackupDirectory"); } }
 	internal void SetBackupDirectory(string value)		{ this.backupDirectory        = value; }
 	#region Properties
@@ -82,7 +82,7 @@ public class SqlServerInfo : ServerEntity
 	/// Part names here must match the strings passed to GetPartValue exactly. Note that the
 	/// ClrVersion property uses the part name "CLRVersion".
 	/// </summary>
-	protected internal override bool IsPartSupported(string name)
+	protected internal override bool OverrideIsPartSupported(string name)
 	{
 		switch (name)
 		{
@@ -106,10 +106,10 @@ public class SqlServerInfo : ServerEntity
 			// SetAssemblies, or callers would be told a part exists and then get
 			// PartNotSupportedException.
 			case "Assemblies":			return GetServerInfo().Version >= SqlServerVersions.Sql2005Start;
-			default:					return base.IsPartSupported(name);
+			default:					return base.OverrideIsPartSupported(name);
 		}
 	}
-	protected internal override bool IsPartAvailable2(string name)
+	protected internal override bool OverrideIsPartAvailable(string name)
 	{
 		switch (name)
 		{
@@ -134,10 +134,10 @@ public class SqlServerInfo : ServerEntity
 			case "Types":				return this.IsEntityCollectionAvailable(this.types);
 			case "Logins":				return this.logins != null;
 			case "Assemblies":			return IsEntityCollectionAvailable(this.assemblies);
-			default:					return base.IsPartAvailable2(name);
+			default:					return base.OverrideIsPartAvailable(name);
 		}
 	}
-	protected internal override object GetPart(string name)
+	protected internal override object OverrideGetPart(string name)
 	{
 		switch (name)
 		{
@@ -154,7 +154,7 @@ public class SqlServerInfo : ServerEntity
 			case "BackupDirectory":		return backupDirectory;
 			case "CLRVersion":			return cLRVersion;
 			// The value types are stored as nullable fields so that null can mean "not loaded
-			// yet"; .Value throws on null, so GetPart must only be called after IsPartAvailable2
+			// yet"; .Value throws on null, so GetPart must only be called after OverrideIsPartAvailable
 			// has returned true for the same name.
 			case "ProcessorCount":		return this.processorCount.Value;
 			case "PhysicalMemory":		return this.physicalMemory.Value;
@@ -162,7 +162,7 @@ public class SqlServerInfo : ServerEntity
 			case "Types":				return this.types;
 			case "Assemblies":			return this.assemblies;
 			case "Logins":				return this.logins;
-			default:					return base.GetPart(name);
+			default:					return base.OverrideGetPart(name);
 		}
 	}
 }
@@ -173,7 +173,7 @@ public class SqlServerInfo : ServerEntity
 /// </summary>
 public sealed class SqlTable : SchemaObject, IDbTableEntity
 {
-	public override string TypeName						{ get { return "Table"; } }
+	public override string EntityType						{ get { return "Table"; } }
 	public bool UsesAnsiNulls							{ get { return GetPartValue(ref this.usesAnsiNulls			, "UsesAnsiNulls"); } }
 	internal void SetUsesAnsiNulls(bool value)			{ this.usesAnsiNulls               = value; }
 	public bool IsPublished								{ get { return GetPartValue(ref this.isPublished            , "IsPublished"); } }
@@ -200,7 +200,7 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 	internal void SetIsTrackedByCdc(bool value)			{ this.isTrackedByCDC				= value; }
 	public ExecutionState LockEscalation				{ get { return GetPartValue(ref this.lockEscalation					, "LockEscalation"); } }
 	internal void SetLockEscalation(ExecutionState value)	{ this.lockEscalation				= value; }
-	IDbEntityCollection IDbTableEntity.Columns			{ get { return GetPartValue(this.columns                   , "Columns"); } }
+	public IDbEntityCollection Columns				{ get { return GetPartValue(this.columns                   , "Columns"); } }
 	internal void SetColumns(IDbEntityCollection value)	{ this.columns = value; }
 	public IDbEntityCollection UniqueKeys				{ get { return GetPartValue(this.uniqueKeys                , "UniqueKeys"); } }
 	internal void SetUniqueKeys(IDbEntityCollection value)	{ this.uniqueKeys                = value; }
@@ -210,7 +210,7 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 	internal void SetCheckConstraints(IDbEntityCollection value)	{ this.checkConstraints          = value; }
 	public IDbEntityCollection DefaultConstraints		{ get { return GetPartValue(this.defaultConstraints        , "DefaultConstraints"); } }
 	internal void SetDefaultConstraints(IDbEntityCollection value)	{ this.defaultConstraints        = value; }
-	IDbEntityCollection IDbTableEntity.Indexes				{ get { return GetPartValue(this.indexes                   , "Indexes"); } }
+	public IDbEntityCollection Indexes				{ get { return GetPartValue(this.indexes                   , "Indexes"); } }
 	internal void SetIndexes(IDbEntityCollection value)		{ this.indexes = value; }
 	public IDbEntityCollection Statistics				{ get { return GetPartValue(this.statistics                , "Statistics"); } }
 	internal void SetStatistics(IDbEntityCollection value)	{ this.statistics                = value; }
@@ -263,7 +263,7 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 	internal int OwnerId { get { return filestreamFileGroupId; } }
 	internal void SetOwnerId(int value) { filestreamFileGroupId = value; filestreamFileGroupName = null; filestreamFileGroup = null; }
 	#endregion
-	protected internal override bool IsPartSupported(string name)
+	protected internal override bool OverrideIsPartSupported(string name)
 	{
 		switch (name)
 		{
@@ -291,10 +291,10 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 			case "HasUncheckedAssemblyData":	return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version);
 			case "IsTrackedByCDC":
 			case "LockEscalation":	return SqlServerVersions.IsSql2008OrLater(this.GetServerInfo().Version);
-			default:					return base.IsPartSupported(name);
+			default:					return base.OverrideIsPartSupported(name);
 		}
 	}
-	protected internal override bool IsPartAvailable2(string name)
+	protected internal override bool OverrideIsPartAvailable(string name)
 	{
 		switch (name)
 		{
@@ -319,15 +319,15 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 			case "DefaultConstraints":		return this.IsEntityCollectionAvailable(this.defaultConstraints);
 			case "Triggers":				return this.IsEntityCollectionAvailable(this.triggers);
 			case "Statistics":				return this.IsEntityCollectionAvailable(this.statistics);
-			default:						return base.IsPartAvailable2(name);
+			default:						return base.OverrideIsPartAvailable(name);
 		}
 	}
-	protected internal override object GetPart(string name)
+	protected internal override object OverrideGetPart(string name)
 	{
 		switch (name)
 		{
 			// .Value throws when the option has not been loaded, so callers have to check
-			// IsPartAvailable2 first.
+			// OverrideIsPartAvailable first.
 			case "UsesAnsiNulls":			return this.usesAnsiNulls.Value;
 			case "IsPublished":				return this.isPublished.Value;
 			case "IsSchemaPublished":		return this.isSchemaPublished.Value;
@@ -351,7 +351,7 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 			case "DefaultConstraints":		return GetPartValue(this.defaultConstraints, "DefaultConstraints");
 			case "Triggers":				return GetPartValue(this.triggers, "Triggers");
 			case "Statistics":				return GetPartValue(this.statistics, "Statistics");
-			default:						return base.GetPart(name);
+			default:						return base.OverrideGetPart(name);
 		}
 	}
 }
@@ -376,7 +376,7 @@ public sealed class ParameterSpec
 /// </summary>
 public sealed class DatabaseUser : SqlObjectBase, IPrincipal
 {
-	public override string TypeName							{ get { return "User"; } }
+	public override string EntityType							{ get { return "User"; } }
 	public ObjectTypeCode UserType								{ get { return GetPartValue(ref this.userType, "UserType"); } }
 	internal void SetUserType(ObjectTypeCode value)				{ this.userType = value; }
 	public override bool IsScriptable							{ get { return false; } }
@@ -431,7 +431,7 @@ public sealed class DatabaseUser : SqlObjectBase, IPrincipal
 
 	#region Serialization
 
-	protected internal override bool IsPartSupported(string name)
+	protected internal override bool OverrideIsPartSupported(string name)
 	{
 		switch (name)
 		{
@@ -451,11 +451,11 @@ public sealed class DatabaseUser : SqlObjectBase, IPrincipal
 			// field.
 			case "Owner":			return false;
 			
-			default:				return base.IsPartSupported(name);
+			default:				return base.OverrideIsPartSupported(name);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string name)
+	protected internal override bool OverrideIsPartAvailable(string name)
 	{
 		switch (name)
 		{
@@ -468,11 +468,11 @@ public sealed class DatabaseUser : SqlObjectBase, IPrincipal
 			case "LoginRef":			return this.loginRef != null;
 			case "DefaultSchemaRef":	return this.defaultSchemaRef != null;
 			case "SID":					return this.sid != null;
-			default:					return base.IsPartAvailable2(name);
+			default:					return base.OverrideIsPartAvailable(name);
 		}
 	}
 
-	protected internal override object GetPart(string name)
+	protected internal override object OverrideGetPart(string name)
 	{
 		switch (name)
 		{
@@ -486,7 +486,7 @@ public sealed class DatabaseUser : SqlObjectBase, IPrincipal
 			case "LoginRef":			return this.loginRef;
 			case "DefaultSchemaRef":	return this.defaultSchemaRef;
 			case "SID":					return this.sid;
-			default:					return base.GetPart(name);
+			default:					return base.OverrideGetPart(name);
 		}
 	}
 
@@ -505,35 +505,35 @@ public class SqlXmlSchemaCollection : SchemaObject
 	internal object definition;
 	private int xmlCollectionId;
 
-	public override string TypeName							{ get { return "XmlSchemaCollection"; } }
-	protected override Version GetMinServerVersion			{ get { return SqlServerVersions.Sql2005Start; } }
+	public override string EntityType							{ get { return "XmlSchemaCollection"; } }
+	protected override Version GetMinServerVersion()			{ return SqlServerVersions.Sql2005Start; }
 	public string Definition								{ get { return (string)GetPartValue(this.definition       , "Definition"); } }
 	internal void SetDefinition(string value)				{ this.definition = value; }
 
-	protected internal override bool IsPartSupported(string name)
+	protected internal override bool OverrideIsPartSupported(string name)
 	{
 		switch (name)
 		{
 			case "Definition":	return true;
-			default:			return base.IsPartSupported(name);
+			default:			return base.OverrideIsPartSupported(name);
 		}
 	}
-	protected internal override bool IsPartAvailable2(string name)
+	protected internal override bool OverrideIsPartAvailable(string name)
 	{
 		switch (name)
 		{
 			case "Definition":	return IsPartValueAvailable(this.definition, name);
-			default:			return base.IsPartAvailable2(name);
+			default:			return base.OverrideIsPartAvailable(name);
 		}
 	}
-	protected internal override object GetPart(string name)
+	protected internal override object OverrideGetPart(string name)
 	{
 		switch (name)
 		{
 			// This returns the Definition property rather than the field, so it goes through
 			// GetPartValue and can load the value on demand.
 			case "Definition":	return Definition;
-			default:			return base.GetPart(name);
+			default:			return base.OverrideGetPart(name);
 		}
 	}
 

@@ -16,9 +16,9 @@ using System.Runtime.CompilerServices;
 		
 		#region Public members
 			
-		public override String TypeName()
+		public override String EntityType
 		{
-			return "NumberedProcedure";
+			get { return "NumberedProcedure"; }
 		}
 		
 		public IPrincipal ExecuteAsPrincipal()
@@ -55,9 +55,9 @@ using System.Runtime.CompilerServices;
 		/// <summary>
 		/// The procedure number is this entity's ID, narrowed from long to int.
 		/// </summary>
-		public int ProcNumber2()
+		public int ProcNumber
 		{
-			return (int)this.ID;
+			get { return (int)this.ID; }
 		}
 		
 		internal void SetProcNumber(int value)
@@ -69,7 +69,7 @@ using System.Runtime.CompilerServices;
 		#endregion
 		#region Part members
 				
-		protected internal override bool IsPartSupported(string partName)
+		protected internal override bool OverrideIsPartSupported(string partName)
 		{
 			switch(partName)
 			{
@@ -79,13 +79,13 @@ using System.Runtime.CompilerServices;
 					return true;
 				case "ExecuteAsPrincipalRef" : 
 					// Execute-as principals are supported only on SQL Server 2005 or later.
-					return SqlServerVersions.IsSql2005OrLater(GetServerInfo().ServerVersion());
+					return SqlServerVersions.IsSql2005OrLater(GetServerInfo().Version);
 				default:
-					return base.IsPartSupported(partName);
+					return base.OverrideIsPartSupported(partName);
 			}
 		}
 		
-		protected internal override bool IsPartAvailable2(string partName)
+		protected internal override bool OverrideIsPartAvailable(string partName)
 		{
 			switch (partName)
 			{
@@ -102,11 +102,11 @@ using System.Runtime.CompilerServices;
 					return m_oIsEncrypted.HasValue;
 
 				default:
-					return base.IsPartAvailable2(partName);
+					return base.OverrideIsPartAvailable(partName);
 			}
 		}
 		
-		protected internal override object GetPart(string partName)
+		protected internal override object OverrideGetPart(string partName)
 		{
 			switch (partName)
 			{
@@ -115,7 +115,7 @@ using System.Runtime.CompilerServices;
 					return m_oExecuteAsPrincipalRef;
 
 				case "ProcNumber" : 
-					// This returns the ID as a long, not the int that ProcNumber2 returns.
+					// This returns the ID as a long, not the int that ProcNumber returns.
 					return this.ID;
 				case "Definition" : 
 					return Definition();
@@ -124,7 +124,7 @@ using System.Runtime.CompilerServices;
 					return m_oIsEncrypted.Value;
 
 				default:
-					return base.GetPart(partName);
+					return base.OverrideGetPart(partName);
 			}
 		}
 		

@@ -10,7 +10,7 @@ public sealed class ParameterEntity : SqlObjectBase {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="Devart.DbEntities.IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "Parameter"; }
     }
 
@@ -163,7 +163,7 @@ public sealed class ParameterEntity : SqlObjectBase {
     /// <summary>
     /// Indicates whether a specified property is available in the current SQL Server database version.
     /// </summary>
-    protected internal override bool IsPartSupported(string propertyName) {
+    protected internal override bool OverrideIsPartSupported(string propertyName) {
         // Parts listed here are reported as supported on any server; the cursor and XML parts need
         // SQL Server 2005 or later, IsReadOnly needs 2008 or later, and unknown names fall through
         // to the base class.
@@ -178,18 +178,18 @@ public sealed class ParameterEntity : SqlObjectBase {
             case "IsCursorRef":
             case "IsXmlDocument":
             case "XmlSchemaCollectionRef":
-                return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo.ServerVersion);
+                return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version);
             case "IsReadOnly":
-                return SqlServerVersions.IsSql2008OrLater(this.GetServerInfo.ServerVersion);
+                return SqlServerVersions.IsSql2008OrLater(this.GetServerInfo().Version);
             default:
-                return base.IsPartSupported(propertyName);
+                return base.OverrideIsPartSupported(propertyName);
         }
     }
 
     /// <summary>
     /// Determines whether a specified property is not empty.
     /// </summary>
-    protected internal override bool IsPartAvailable2(string propertyName) {
+    protected internal override bool OverrideIsPartAvailable(string propertyName) {
         // DefaultValue is supported yet never reported as available, since this entity keeps no
         // field for it.
         switch (propertyName) {
@@ -214,14 +214,14 @@ public sealed class ParameterEntity : SqlObjectBase {
             case "IsReadOnly":
                 return _isReadOnly != null;
             default:
-                return base.IsPartAvailable2(propertyName);
+                return base.OverrideIsPartAvailable(propertyName);
         }
     }
     /// <summary>
     /// Callers must check IsPartAvailable2 first: reading .Value on an unset nullable field throws
     /// InvalidOperationException.
     /// </summary>
-    protected internal override object GetPart(string propertyName) {
+    protected internal override object OverrideGetPart(string propertyName) {
         switch(propertyName) {
             // DefaultValue always yields null, matching its never-available status.
             case "DefaultValue" : return null;
@@ -235,7 +235,7 @@ public sealed class ParameterEntity : SqlObjectBase {
             case "XmlSchemaCollectionRef" : return _xmlSchemaCollectionRef;
             case "IsReadOnly" : return _isReadOnly.Value;
             default:
-                return base.GetPart(propertyName);
+                return base.OverrideGetPart(propertyName);
         }
     }
 }

@@ -9,7 +9,7 @@ public sealed class Permission : ServerEntity
   private ConstraintCode? state;
 
   // Action
-  private TypeCode? action;
+  private PermissionAction? action;
 
   // ClassOfObject
   private SqlTypeCode? classOfObject;
@@ -24,7 +24,7 @@ public sealed class Permission : ServerEntity
   private ServerEntity entity;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -51,7 +51,7 @@ public sealed class Permission : ServerEntity
   }
 
   /// <summary>Returns permission action.</summary>
-  public TypeCode Action
+  public PermissionAction Action
   {
     get
     {
@@ -61,7 +61,7 @@ public sealed class Permission : ServerEntity
 
   /// <summary>Sets the "Action" property value.</summary>
   /// <param name="action">The "Action" property value.</param>
-  internal void SetAction(TypeCode action)
+  internal void SetAction(PermissionAction action)
   {
     this.action = action;
   }
@@ -143,7 +143,7 @@ public sealed class Permission : ServerEntity
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
@@ -158,7 +158,7 @@ public sealed class Permission : ServerEntity
       // Entity cannot have ID
       case "ID": return false;
 
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -170,7 +170,7 @@ public sealed class Permission : ServerEntity
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
@@ -181,7 +181,7 @@ public sealed class Permission : ServerEntity
       case "GrantorRef": return this.grantor != null;
       case "EntityRef": return this.entity != null;
 
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -190,7 +190,7 @@ public sealed class Permission : ServerEntity
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
@@ -202,7 +202,7 @@ public sealed class Permission : ServerEntity
       case "GrantorRef": return this.grantor;
       case "EntityRef": return this.entity;
 
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

@@ -8,7 +8,7 @@ public sealed class PrimaryKey : UniqueKey
 	/// <summary>
 	/// A primary key behaves as a unique key and differs only in its type name.
 	/// </summary>
-	public override string TypeName
+	public override string EntityType
 	{
 		get { return "PrimaryKey"; }
 	}

@@ -11,7 +11,7 @@ sealed public class Procedure : SchemaObject, INumberedProcedure {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "Procedure"; }
     }
 
@@ -122,13 +122,13 @@ sealed public class Procedure : SchemaObject, INumberedProcedure {
     }
 
     /// <summary>
-    /// -1 means no sequence number has been assigned; Ordinal reads and writes this field.
+    /// -1 means no sequence number has been assigned; ProcNumber reads and writes this field.
     /// </summary>
     private Int32 _sequenceNumber = -1;
 
-    internal Int32 Ordinal {
+    public Int32 ProcNumber {
         get { return _sequenceNumber; }
-        set { _sequenceNumber = value; }
+        internal set { _sequenceNumber = value; }
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ sealed public class Procedure : SchemaObject, INumberedProcedure {
     /// <summary>
     /// Indicates whether a specified property is available in the current SQL Server database version.
     /// </summary>
-    protected internal override bool IsPartSupported(string propertyName) {
+    protected internal override bool OverrideIsPartSupported(string propertyName) {
         // IsSchemaBound and ExecuteAsPrincipalRef require SQL Server 2005 or later; every other
         // part listed here is supported on all versions.
         switch(propertyName) {
@@ -161,16 +161,16 @@ sealed public class Procedure : SchemaObject, INumberedProcedure {
                 return true;
             case "IsSchemaBound":
             case "ExecuteAsPrincipalRef":
-                return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo.ServerVersion);
+                return SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version);
             default:
-                return base.IsPartSupported(propertyName);
+                return base.OverrideIsPartSupported(propertyName);
         }
     }
 
     /// <summary>
     /// Determines whether a specified property is not empty.
     /// </summary>
-    protected internal override bool IsPartAvailable2(string propertyName) {
+    protected internal override bool OverrideIsPartAvailable(string propertyName) {
         switch (propertyName) {
             case "ExecuteAsPrincipalRef":
                 return _executeAsPrincipalRef != null;
@@ -189,14 +189,14 @@ sealed public class Procedure : SchemaObject, INumberedProcedure {
             case "Parameters":
                 return _parameters != null;
             default:
-                return base.IsPartAvailable2(propertyName);
+                return base.OverrideIsPartAvailable(propertyName);
         }
     }
     /// <summary>
     /// Definition goes through the property, so it is subject to the same GetPartValue check as a
     /// normal read; the nullable Boolean parts throw if read while unset.
     /// </summary>
-    protected internal override object GetPart(string propertyName) {
+    protected internal override object OverrideGetPart(string propertyName) {
         switch(propertyName) {
             case "ExecuteAsPrincipalRef" : return _executeAsPrincipalRef;
             case "Definition" : return this.Definition;
@@ -207,7 +207,7 @@ sealed public class Procedure : SchemaObject, INumberedProcedure {
             case "IsSchemaBound" : return _isSchemaBound.Value;
             case "Parameters" : return _parameters;
             default:
-                return base.GetPart(propertyName);
+                return base.OverrideGetPart(propertyName);
         }
     }
 

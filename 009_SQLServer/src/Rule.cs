@@ -10,7 +10,7 @@ public sealed class Rule : SchemaObject {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "Rule"; }
     }
 
@@ -29,31 +29,31 @@ public sealed class Rule : SchemaObject {
     /// <summary>
     /// Expression is supported on every server version.
     /// </summary>
-    protected internal override bool IsPartSupported(string propertyName) {
+    protected internal override bool OverrideIsPartSupported(string propertyName) {
         switch (propertyName) {
             case "Expression":
                 return true;
             default:
-                return base.IsPartSupported(propertyName);
+                return base.OverrideIsPartSupported(propertyName);
         }
     }
-    protected internal override bool IsPartAvailable2(string propertyName) {
+    protected internal override bool OverrideIsPartAvailable(string propertyName) {
         switch (propertyName) {
             case "Expression":
                 return _expression != null;
             default:
-                return base.IsPartAvailable2(propertyName);
+                return base.OverrideIsPartAvailable(propertyName);
         }
     }
     /// <summary>
     /// Returns the string as stored, null included; availability is decided separately from
     /// _expression being non-null.
     /// </summary>
-    protected internal override object GetPart(string propertyName) {
+    protected internal override object OverrideGetPart(string propertyName) {
         switch(propertyName) {
             case "Expression" : return _expression;
             default:
-                return base.GetPart(propertyName);
+                return base.OverrideGetPart(propertyName);
         }
     }
 }

@@ -11,7 +11,7 @@ public sealed class Sequence : SchemaObject {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="Devart.DbEntities.IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "Sequence"; }
     }
 
@@ -19,10 +19,10 @@ public sealed class Sequence : SchemaObject {
     /// Gets the minimum SQL Server version that supports sequences.
     /// </summary>
     /// <value>The <see cref="System.Version"/> value which represents the required SQL Server version.</value>
-    protected override System.Version GetMinServerVersion {
+    protected override System.Version GetMinServerVersion() {
         // Sequences exist only from SQL Server 2012, so the entity as a whole is limited to that
         // version and later.
-        get { return SqlServerVersions.Sql2012Start; }
+        return SqlServerVersions.Sql2012Start;
     }
 
     /// <summary>
@@ -214,15 +214,15 @@ public sealed class Sequence : SchemaObject {
                     throw new InvalidOperationException(
                         String.Format(SqlEntitiesSR.TypeIDMustBeGreaterZero, value.ID));
                 }
-                if (value.GetSystemTypeId < 0) {
+                if (value.GetSystemTypeId() < 0) {
                     throw new InvalidOperationException(
-                        String.Format(SqlEntitiesSR.TypeIDMustBeGreaterZero, value.GetSystemTypeId));
+                        String.Format(SqlEntitiesSR.TypeIDMustBeGreaterZero, value.GetSystemTypeId()));
                 }
 
                 // The IDs are saved before caching so the type can be resolved again once the
                 // cache is cleared by TypeCode or TypeId.
                 _referencingTypeID = (int)value.ID;
-                _backingTypeID = value.GetSystemTypeId;
+                _backingTypeID = value.GetSystemTypeId();
 
             }
             _typeRef = value;
@@ -261,7 +261,7 @@ public sealed class Sequence : SchemaObject {
     /// All sequence parts are supported without a version check, because GetMinServerVersion
     /// already limits the entity to 2012 and later.
     /// </summary>
-    protected internal override bool IsPartSupported(string propertyName) {
+    protected internal override bool OverrideIsPartSupported(string propertyName) {
         switch (propertyName) {
             case "StartValue":
             case "Increment":
@@ -275,10 +275,10 @@ public sealed class Sequence : SchemaObject {
             case "IsExhausted":
                 return true;
             default:
-                return base.IsPartSupported(propertyName);
+                return base.OverrideIsPartSupported(propertyName);
         }
     }
-    protected internal override bool IsPartAvailable2(string propertyName) {
+    protected internal override bool OverrideIsPartAvailable(string propertyName) {
         switch (propertyName) {
             case "StartValue":
                 return _startValue != null;
@@ -301,13 +301,13 @@ public sealed class Sequence : SchemaObject {
             case "IsExhausted":
                 return _isExhausted != null;
             default:
-                return base.IsPartAvailable2(propertyName);
+                return base.OverrideIsPartAvailable(propertyName);
         }
     }
     /// <summary>
     /// Every part is nullable, so reading one that IsPartAvailable2 reports as unset throws.
     /// </summary>
-    protected internal override object GetPart(string propertyName) {
+    protected internal override object OverrideGetPart(string propertyName) {
         switch(propertyName) {
             case "StartValue" : return _startValue.Value;
             case "Increment" : return _increment.Value;
@@ -320,7 +320,7 @@ public sealed class Sequence : SchemaObject {
             case "Precision" : return _precision.Value;
             case "IsExhausted" : return _isExhausted.Value;
             default:
-                return base.GetPart(propertyName);
+                return base.OverrideGetPart(propertyName);
         }
     }
 }

@@ -10,7 +10,7 @@ public sealed class ServerTrigger : SqlModule {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="Devart.DbEntities.IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "ServerTrigger"; }
     }
 
@@ -18,10 +18,10 @@ public sealed class ServerTrigger : SqlModule {
     /// Gets the minimum SQL Server version that supports server triggers.
     /// </summary>
     /// <value>The <see cref="System.Version"/> value which represents the required SQL Server version.</value>
-    protected override System.Version GetMinServerVersion {
+    protected override System.Version GetMinServerVersion() {
         // Server triggers require SQL Server 2005; the rest of the behavior is inherited from
         // SqlModule.
-        get { return SqlServerVersions.Sql2005Start; }
+        return SqlServerVersions.Sql2005Start;
     }
 
 }

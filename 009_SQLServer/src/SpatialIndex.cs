@@ -35,9 +35,9 @@ using System.Runtime.CompilerServices;
 		
 		#region Public members
 			
-		public override String TypeName()
+		public override String EntityType
 		{
-			return "SpatialIndex";
+			get { return "SpatialIndex"; }
 		}
 		
 		protected override Version GetMinServerVersion()
@@ -241,13 +241,13 @@ using System.Runtime.CompilerServices;
 			// same ID the file group wins.
 			if (oDatabase.IsPartAvailable("FileGroups"))
 			{
-				m_oDataSpaceRef = (SqlContainedObject)oDatabase.FileGroups().GetEntityByID(m_nDataSpaceRef);
+				m_oDataSpaceRef = (SqlContainedObject)oDatabase.FileGroups.GetEntityByID(m_nDataSpaceRef);
 			}
 			// Partition schemes are searched only when the database supports that part and has it
 			// loaded.
 			if (m_oDataSpaceRef == null && oDatabase.IsPartSupportedAndAvailable("PartitionSchemes"))
 			{
-				m_oDataSpaceRef = (SqlContainedObject)oDatabase.PartitionSchemes().GetEntityByID(m_nDataSpaceRef);
+				m_oDataSpaceRef = (SqlContainedObject)oDatabase.PartitionSchemes.GetEntityByID(m_nDataSpaceRef);
 			}
 
 			// The lookup failed in both collections, or the needed collections were not loaded.
@@ -297,7 +297,7 @@ using System.Runtime.CompilerServices;
 		#endregion
 		#region Part members
 				
-		protected internal override bool IsPartSupported(string partName)
+		protected internal override bool OverrideIsPartSupported(string partName)
 		{
 			switch(partName)
 			{
@@ -321,13 +321,13 @@ using System.Runtime.CompilerServices;
 				case "Partitions" : 
 					// Partitions are reported as supported only when the server version is 2012 or
 					// later.
-					return SqlServerVersions.IsSql2012OrLater(GetServerInfo().ServerVersion());
+					return SqlServerVersions.IsSql2012OrLater(GetServerInfo().Version);
 				default:
-					return base.IsPartSupported(partName);
+					return base.OverrideIsPartSupported(partName);
 			}
 		}
 		
-		protected internal override bool IsPartAvailable2(string partName)
+		protected internal override bool OverrideIsPartAvailable(string partName)
 		{
 			switch (partName)
 			{
@@ -384,11 +384,11 @@ using System.Runtime.CompilerServices;
 					return IsEntityCollectionAvailable(m_oPartitions);
 
 				default:
-					return base.IsPartAvailable2(partName);
+					return base.OverrideIsPartAvailable(partName);
 			}
 		}
 		
-		protected internal override object GetPart(string partName)
+		protected internal override object OverrideGetPart(string partName)
 		{
 			switch (partName)
 			{
@@ -445,7 +445,7 @@ using System.Runtime.CompilerServices;
 					return m_oPartitions;
 
 				default:
-					return base.GetPart(partName);
+					return base.OverrideGetPart(partName);
 			}
 		}
 		
@@ -470,7 +470,7 @@ using System.Runtime.CompilerServices;
 		
 		private IDbEntityCollection FindParentOfPartitions() 
 		{
-			return this.FindParent<SqlDatabase>("Database").Partitions();
+			return this.FindParent<SqlDatabase>("Database").Partitions;
 		}
 		
 		private bool AllowUserPartition(IDbEntity oPartition)

@@ -6,7 +6,7 @@ using System.Data.SqlTypes;
 
 public sealed class SqlColumn : SqlObjectBase
 {
-  public override string EntityKind
+  public override string EntityType
   {
     get { return "Column"; }
   }
@@ -56,7 +56,7 @@ public sealed class SqlColumn : SqlObjectBase
   public string CollationName
   {
     // String parts are passed by value; a null string counts as "not loaded", as in
-    // IsPartAvailable2.
+    // OverrideIsPartAvailable.
     get { return GetPartValue(collationName, "CollationName"); }
     internal set { collationName = value; }
   }
@@ -472,7 +472,7 @@ public sealed class SqlColumn : SqlObjectBase
   /// Any part listed here is supported on every server version except the two version-gated ones;
   /// unknown names go to the base class.
   /// </summary>
-  protected internal override bool IsPartSupported(string name)
+  protected internal override bool OverrideIsPartSupported(string name)
   {
     switch (name)
     {
@@ -507,7 +507,7 @@ public sealed class SqlColumn : SqlObjectBase
       case "IsColumnSet":
         return SqlServerVersions.IsSql2008OrLater(GetServerInfo().Version);
       default:
-        return base.IsPartSupported(name);
+        return base.OverrideIsPartSupported(name);
     }
   }
 
@@ -515,7 +515,7 @@ public sealed class SqlColumn : SqlObjectBase
   /// A part counts as available once its backing field has been filled. Nullable fields use
   /// HasValue, strings use non-null, and type ids use a positive value.
   /// </summary>
-  protected internal override bool IsPartAvailable2(string name)
+  protected internal override bool OverrideIsPartAvailable(string name)
   {
     switch (name)
     {
@@ -572,7 +572,7 @@ public sealed class SqlColumn : SqlObjectBase
       case "IsNotForReplication":
         return isNotForReplication.HasValue;
       default:
-        return base.IsPartAvailable2(name);
+        return base.OverrideIsPartAvailable(name);
     }
   }
 
@@ -581,7 +581,7 @@ public sealed class SqlColumn : SqlObjectBase
   /// never loaded. Callers should check availability first. Type parts go through the public
   /// getters, so they apply the same version checks.
   /// </summary>
-  protected internal override object GetPart(string name)
+  protected internal override object OverrideGetPart(string name)
   {
     switch (name)
     {
@@ -638,7 +638,7 @@ public sealed class SqlColumn : SqlObjectBase
       case "IsNotForReplication":
         return isNotForReplication.Value;
       default:
-        return base.GetPart(name);
+        return base.OverrideGetPart(name);
     }
   }
 

@@ -8,7 +8,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 
 	#region Overrides
 
-	public override string TypeName {
+	public override string EntityType {
 		[System.Diagnostics.DebuggerStepThrough]
 		get { return "Database"; }
 	}
@@ -159,7 +159,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	/// </summary>
 	public bool IsSnapshot { 
 		[System.Diagnostics.DebuggerStepThrough]
-		get { return (bool)base.GetPart("IsSnapshot"); }
+		get { return (bool)base.OverrideGetPart("IsSnapshot"); }
 	}
 
 	internal int SnapshotSourceId {
@@ -689,7 +689,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	/// Reports which part names this server can provide; every key here must match the string
 	/// passed to GetPartValue and the cases in IsPartAvailable2 and GetPart.
 	/// </summary>
-	protected internal override bool IsPartSupported(string partName) {
+	protected internal override bool OverrideIsPartSupported(string partName) {
 		switch(partName) {
 			case "CompatibilityLevel":
 			case "State":
@@ -744,7 +744,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 			default:
 				// Names not listed here fall through to the base class, so shared parts keep their
 				// inherited support rules.
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
@@ -752,7 +752,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	/// Tells whether a part is already loaded: nullable fields count once they have a value,
 	/// reference fields once they are non-null.
 	/// </summary>
-	protected internal override bool IsPartAvailable2(string partName) {
+	protected internal override bool OverrideIsPartAvailable(string partName) {
 		switch(partName) {
 			case "CompatibilityLevel":
 				return _CompatibilityLevel.HasValue;
@@ -843,7 +843,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 			case "Edition":
 				return _Edition.HasValue;
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
@@ -851,7 +851,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	/// Returns the cached value boxed as object; callers must check IsPartAvailable2 first, because
 	/// .Value on an empty nullable throws InvalidOperationException.
 	/// </summary>
-	protected internal override object GetPart(string partName) {
+	protected internal override object OverrideGetPart(string partName) {
 		switch(partName) {
 			case "CompatibilityLevel":
 				return _CompatibilityLevel.Value;
@@ -940,7 +940,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 			case "Edition":
 				return _Edition.Value;
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

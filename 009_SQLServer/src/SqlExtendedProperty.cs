@@ -5,7 +5,7 @@ using Devart.DbEntities;
 public sealed class SqlExtendedProperty : ServerEntity {
 	#region Overrides
 
-	public override string TypeName {
+	public override string EntityType {
 		[System.Diagnostics.DebuggerStepThrough]
 		get { return "ExtendedProperty"; }
 	}
@@ -13,7 +13,7 @@ public sealed class SqlExtendedProperty : ServerEntity {
 	/// <summary>
 	/// Extended properties are never treated as system objects.
 	/// </summary>
-	protected internal override bool IsSystemObject {
+	protected internal bool IsSystemObject {
 		[System.Diagnostics.DebuggerStepThrough]
 		get { return false; }
 	}
@@ -44,30 +44,30 @@ public sealed class SqlExtendedProperty : ServerEntity {
 
 	#region Deferred Loading
 
-	protected internal override bool IsPartSupported(string partName) {
+	protected internal override bool OverrideIsPartSupported(string partName) {
 		switch(partName) {
 			case "Value":
 				return true;
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string partName) {
+	protected internal override bool OverrideIsPartAvailable(string partName) {
 		switch(partName) {
 			case "Value":
 				return __Value != null;
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal override object GetPart(string partName) {
+	protected internal override object OverrideGetPart(string partName) {
 		switch(partName) {
 			case "Value":
 				return __Value;
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

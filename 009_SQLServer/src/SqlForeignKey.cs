@@ -8,7 +8,7 @@ public sealed class SqlForeignKey : SqlObjectBase {
 
 	#region Overrides
 
-	public override string TypeName {
+	public override string EntityType {
 		[System.Diagnostics.DebuggerStepThrough]
 		get { return "ForeignKey"; }
 	}
@@ -270,7 +270,7 @@ public sealed class SqlForeignKey : SqlObjectBase {
 	/// Table and Index are not listed as parts here; they are resolved through their ids by the
 	/// properties above.
 	/// </summary>
-	protected internal override bool IsPartSupported(string partName) {
+	protected internal override bool OverrideIsPartSupported(string partName) {
 		switch(partName) {
 			case "IsEnabled":
 			case "DeleteAction":
@@ -281,11 +281,11 @@ public sealed class SqlForeignKey : SqlObjectBase {
 			case "Columns":
 				return true;
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal override bool IsPartAvailable2(string partName) {
+	protected internal override bool OverrideIsPartAvailable(string partName) {
 		switch(partName) {
 			case "IsEnabled":
 				return _IsEnabled.HasValue;
@@ -302,11 +302,11 @@ public sealed class SqlForeignKey : SqlObjectBase {
 			case "Columns":
 				return _Columns != null;
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal override object GetPart(string partName) {
+	protected internal override object OverrideGetPart(string partName) {
 		switch(partName) {
 			case "IsEnabled":
 				return _IsEnabled.Value;
@@ -323,7 +323,7 @@ public sealed class SqlForeignKey : SqlObjectBase {
 			case "Columns":
 				return _Columns;
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

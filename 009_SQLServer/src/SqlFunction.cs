@@ -26,9 +26,9 @@ using System.Runtime.CompilerServices;
 		
 		#region Public members
 			
-		public override String TypeName()
+		public override String EntityType
 		{
-			return "Function";
+			get { return "Function"; }
 		}
 		
 		// Specifies the function's type.
@@ -148,7 +148,7 @@ using System.Runtime.CompilerServices;
 		#endregion
 		#region Part members
 				
-		protected internal override bool IsPartSupported(string partName)
+		protected internal override bool OverrideIsPartSupported(string partName)
 		{
 			switch(partName)
 			{
@@ -163,13 +163,13 @@ using System.Runtime.CompilerServices;
 					return true;
 				case "ExecuteAsPrincipalRef" : 
 					// Execute-as principals are supported only on SQL Server 2005 or later.
-					return SqlServerVersions.IsSql2005OrLater(GetServerInfo().ServerVersion());
+					return SqlServerVersions.IsSql2005OrLater(GetServerInfo().Version);
 				default:
-					return base.IsPartSupported(partName);
+					return base.OverrideIsPartSupported(partName);
 			}
 		}
 		
-		protected internal override bool IsPartAvailable2(string partName)
+		protected internal override bool OverrideIsPartAvailable(string partName)
 		{
 			switch (partName)
 			{
@@ -202,11 +202,11 @@ using System.Runtime.CompilerServices;
 					return m_oType.HasValue;
 
 				default:
-					return base.IsPartAvailable2(partName);
+					return base.OverrideIsPartAvailable(partName);
 			}
 		}
 		
-		protected internal override object GetPart(string partName)
+		protected internal override object OverrideGetPart(string partName)
 		{
 			switch (partName)
 			{
@@ -241,7 +241,7 @@ using System.Runtime.CompilerServices;
 					return m_oType.Value;
 
 				default:
-					return base.GetPart(partName);
+					return base.OverrideGetPart(partName);
 			}
 		}
 		

@@ -70,13 +70,13 @@ public abstract class SqlIndex : SqlObjectBase
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
       case "Columns":
       case "IsEnabled": return true;
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -88,7 +88,7 @@ public abstract class SqlIndex : SqlObjectBase
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
@@ -96,7 +96,7 @@ public abstract class SqlIndex : SqlObjectBase
       // null does not.
       case "Columns": return this.columns != null;
       case "IsEnabled": return this.isEnabled.HasValue;
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -105,16 +105,16 @@ public abstract class SqlIndex : SqlObjectBase
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
       // This goes through the loader, unlike IsEnabled below, so asking for Columns here can
       // trigger a load.
       case "Columns": return this.GetPartValue(this.columns, "Columns");
-      // Callers check IsPartAvailable2 first; reading Value on an unset field throws.
+      // Callers check OverrideIsPartAvailable first; reading Value on an unset field throws.
       case "IsEnabled": return this.isEnabled.Value;
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

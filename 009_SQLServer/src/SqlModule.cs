@@ -425,7 +425,7 @@ public abstract class SqlModule : SqlObjectBase
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
@@ -448,7 +448,7 @@ public abstract class SqlModule : SqlObjectBase
       case "Definition":
         return true;
 
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -460,7 +460,7 @@ public abstract class SqlModule : SqlObjectBase
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
@@ -481,7 +481,7 @@ public abstract class SqlModule : SqlObjectBase
       case "Definition": return this.IsPartValueAvailable(this.definition, partName);
       case "IsSchemaBound": return this.isSchemaBound.HasValue;
 
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -490,7 +490,7 @@ public abstract class SqlModule : SqlObjectBase
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
@@ -513,7 +513,7 @@ public abstract class SqlModule : SqlObjectBase
       case "Definition": return this.Definition;
       case "IsSchemaBound": return this.isSchemaBound.Value;
 
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

@@ -12,7 +12,7 @@ public sealed class Statistics : ServerEntity {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="Devart.DbEntities.IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "Statistics"; }
     }
 
@@ -103,7 +103,7 @@ public sealed class Statistics : ServerEntity {
     /// <summary>
     /// Indicates whether a specified property is available in the current SQL Server database version.
     /// </summary>
-    protected internal override bool IsPartSupported(string propertyName) {
+    protected internal override bool OverrideIsPartSupported(string propertyName) {
         // HasFilter and Filter need SQL Server 2008 or later; the other parts are supported on
         // every version.
         switch (propertyName) {
@@ -114,16 +114,16 @@ public sealed class Statistics : ServerEntity {
                 return true;
             case "HasFilter":
             case "Filter":
-                return SqlServerVersions.IsSql2008OrLater(this.GetServerInfo.ServerVersion);
+                return SqlServerVersions.IsSql2008OrLater(this.GetServerInfo().Version);
             default:
-                return base.IsPartSupported(propertyName);
+                return base.OverrideIsPartSupported(propertyName);
         }
     }
 
     /// <summary>
     /// Determines whether a specified property is not empty.
     /// </summary>
-    protected internal override bool IsPartAvailable2(string propertyName) {
+    protected internal override bool OverrideIsPartAvailable(string propertyName) {
         switch (propertyName) {
             case "SampleValue":
                 return true;
@@ -138,14 +138,14 @@ public sealed class Statistics : ServerEntity {
             case "Columns":
                 return _columns != null;
             default:
-                return base.IsPartAvailable2(propertyName);
+                return base.OverrideIsPartAvailable(propertyName);
         }
     }
     /// <summary>
-    /// The Boolean casts throw when the nullable fields are unset, so IsPartAvailable2 must be
+    /// The Boolean casts throw when the nullable fields are unset, so OverrideIsPartAvailable must be
     /// checked first; Columns still goes through GetPartValue.
     /// </summary>
-    protected internal override object GetPart(string propertyName) {
+    protected internal override object OverrideGetPart(string propertyName) {
         switch (propertyName) {
             case "SampleValue": return (Int64)_sampleValue;
             case "SampleKind": return (ActivationMode)_sampleKind;
@@ -154,7 +154,7 @@ public sealed class Statistics : ServerEntity {
             case "Filter": return _filter;
             case "Columns": return (IDbEntityCollection)GetPartValue(_columns, "Columns");
             default:
-                return base.GetPart(propertyName);
+                return base.OverrideGetPart(propertyName);
         }
     }
 }

@@ -10,7 +10,7 @@ public sealed class Synonym : SchemaObject {
     /// </summary>
     /// <returns> A String saving the value of the <see cref="IDbEntity.EntityType"/>
     /// property.</returns>
-    public override string EntityTypeName {
+    public override string EntityType {
         get { return "Synonym"; }
     }
 
@@ -41,34 +41,34 @@ public sealed class Synonym : SchemaObject {
         internal set { _entityRef = value; }
     }
 
-    protected internal override bool IsPartSupported(string propertyName) {
+    protected internal override bool OverrideIsPartSupported(string propertyName) {
         switch (propertyName) {
             case "EntityName":
             case "EntityRef":
                 return true;
             default:
-                return base.IsPartSupported(propertyName);
+                return base.OverrideIsPartSupported(propertyName);
         }
     }
-    protected internal override bool IsPartAvailable2(string propertyName) {
+    protected internal override bool OverrideIsPartAvailable(string propertyName) {
         switch (propertyName) {
             case "EntityName":
                 return _entityName != null;
             case "EntityRef":
                 return _entityRef != null;
             default:
-                return base.IsPartAvailable2(propertyName);
+                return base.OverrideIsPartAvailable(propertyName);
         }
     }
     /// <summary>
     /// Both parts are returned as stored, so a null comes back as null rather than as an error.
     /// </summary>
-    protected internal override object GetPart(string propertyName) {
+    protected internal override object OverrideGetPart(string propertyName) {
         switch(propertyName) {
             case "EntityName" : return _entityName;
             case "EntityRef" : return _entityRef;
             default:
-                return base.GetPart(propertyName);
+                return base.OverrideGetPart(propertyName);
         }
     }
 }

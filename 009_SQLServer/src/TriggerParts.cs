@@ -6,7 +6,7 @@ using System;
 public sealed class DdlTrigger : SqlModule
 {
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -15,13 +15,10 @@ public sealed class DdlTrigger : SqlModule
   }
 
   /// <summary>Gets the minimal server version.</summary>
-  protected override Version GetMinServerVersion
+  protected override Version GetMinServerVersion()
   {
-    get
-    {
       // DDL triggers are not offered on servers older than SQL Server 2005.
       return SqlServerVersions.Sql2005Start;
-    }
   }
 }
 
@@ -34,7 +31,7 @@ public sealed class DefaultObject : SqlObjectBase
   private string expression;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -68,12 +65,12 @@ public sealed class DefaultObject : SqlObjectBase
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
       case "Expression": return true;
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -85,13 +82,13 @@ public sealed class DefaultObject : SqlObjectBase
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
       // Null means the expression is not loaded yet; an empty string counts as loaded.
       case "Expression": return this.expression != null;
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -100,12 +97,12 @@ public sealed class DefaultObject : SqlObjectBase
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
       case "Expression": return this.expression;
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }
@@ -119,7 +116,7 @@ public sealed class DmlTrigger : SqlModule
   private bool? isNotForReplication;
 
   /// <summary>Gets the entity type name.</summary>
-  public override string TypeName
+  public override string EntityType
   {
     get
     {
@@ -151,13 +148,13 @@ public sealed class DmlTrigger : SqlModule
   /// <returns>
   ///   <c>true</c> if the part is available; otherwise <c>false</c>.
   /// </returns>
-  protected internal override bool IsPartSupported(string partName)
+  protected internal override bool OverrideIsPartSupported(string partName)
   {
     switch (partName)
     {
       // Supported on every server version; the version-dependent parts are handled in SqlModule.
       case "IsNotForReplication": return true;
-      default: return base.IsPartSupported(partName);
+      default: return base.OverrideIsPartSupported(partName);
     }
   }
 
@@ -169,12 +166,12 @@ public sealed class DmlTrigger : SqlModule
   /// <returns>
   ///   <b>true</b> if the part value is specified; otherwise <b>false</b>.
   /// </returns>
-  protected internal override bool IsPartAvailable2(string partName)
+  protected internal override bool OverrideIsPartAvailable(string partName)
   {
     switch (partName)
     {
       case "IsNotForReplication": return this.isNotForReplication.HasValue;
-      default: return base.IsPartAvailable2(partName);
+      default: return base.OverrideIsPartAvailable(partName);
     }
   }
 
@@ -183,13 +180,13 @@ public sealed class DmlTrigger : SqlModule
   /// </summary>
   /// <param name="partName">The name of the part to get the value of.</param>
   /// <returns>The value of the specified part.</returns>
-  protected internal override object GetPart(string partName)
+  protected internal override object OverrideGetPart(string partName)
   {
     switch (partName)
     {
       // Throws if the flag is unset; callers check availability first.
       case "IsNotForReplication": return this.isNotForReplication.Value;
-      default: return base.GetPart(partName);
+      default: return base.OverrideGetPart(partName);
     }
   }
 }

@@ -20,7 +20,7 @@ public class UniqueKey : SqlObjectBase
 
 	private Index index;
 
-	public override string TypeName
+	public override string EntityType
 	{
 		get { return "UniqueKey"; }
 	}
@@ -101,7 +101,7 @@ public class UniqueKey : SqlObjectBase
 		indexRef = value; index = null;
 	}
 
-	protected internal sealed override bool IsPartSupported(string partName)
+	protected internal sealed override bool OverrideIsPartSupported(string partName)
 	{
 		switch (partName)
 		{
@@ -110,11 +110,11 @@ public class UniqueKey : SqlObjectBase
 				return true;
 
 			default:
-				return base.IsPartSupported(partName);
+				return base.OverrideIsPartSupported(partName);
 		}
 	}
 
-	protected internal sealed override bool IsPartAvailable2(string partName)
+	protected internal sealed override bool OverrideIsPartAvailable(string partName)
 	{
 		switch (partName)
 		{
@@ -125,11 +125,11 @@ public class UniqueKey : SqlObjectBase
 				return columns != null;
 
 			default:
-				return base.IsPartAvailable2(partName);
+				return base.OverrideIsPartAvailable(partName);
 		}
 	}
 
-	protected internal sealed override object GetPart(string partName)
+	protected internal sealed override object OverrideGetPart(string partName)
 	{
 		switch (partName)
 		{
@@ -140,7 +140,7 @@ public class UniqueKey : SqlObjectBase
 				return columns;
 
 			default:
-				return base.GetPart(partName);
+				return base.OverrideGetPart(partName);
 		}
 	}
 

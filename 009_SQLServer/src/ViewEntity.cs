@@ -62,7 +62,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
     /// Gets a value specifying the type of the DbEntity.
     /// </summary>
     /// <value>A string value specifying the entity type.</value>
-    public override string TypeName
+    public override string EntityType
     {
         get
         {
@@ -369,7 +369,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
     /// Parts listed here are always supported; version-dependent ones are checked against the
     /// connected server's version, and unknown names go to the base class.
     /// </summary>
-    protected internal override bool IsPartSupported(string partName)
+    protected internal override bool OverrideIsPartSupported(string partName)
     {
         switch (partName)
         {
@@ -396,7 +396,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
             case "IsTrackedByCDC":
                 return SqlServerVersions.IsSql2008OrLater(this.GetServerInfo().Version);
             default:
-                return base.IsPartSupported(partName);
+                return base.OverrideIsPartSupported(partName);
         }
     }
 
@@ -404,7 +404,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
     /// Availability means the value is already held in memory; it says nothing about server
     /// support, which IsPartSupported decides.
     /// </summary>
-    protected internal override bool IsPartAvailable2(string partName)
+    protected internal override bool OverrideIsPartAvailable(string partName)
     {
         switch (partName)
         {
@@ -447,7 +447,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
             case "Triggers":
                 return this.IsEntityCollectionAvailable(this.triggers);
             default:
-                return base.IsPartAvailable2(partName);
+                return base.OverrideIsPartAvailable(partName);
         }
     }
 
@@ -455,7 +455,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
     /// Called to read a raw part value; the Nullable .Value reads throw InvalidOperationException
     /// if the part was not loaded, so availability should be checked first.
     /// </summary>
-    protected internal override object GetPart(string partName)
+    protected internal override object OverrideGetPart(string partName)
     {
         switch (partName)
         {
@@ -502,7 +502,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
             case "Triggers":
                 return this.GetPartValue<IDbEntityCollection>(this.triggers, "Triggers");
             default:
-                return base.GetPart(partName);
+                return base.OverrideGetPart(partName);
         }
     }
 

@@ -33,7 +33,7 @@ public sealed class XmlIndexEntity : SqlIndex
     /// Gets a value specifying the type of the DbEntity.
     /// </summary>
     /// <value>A string value specifying the entity type.</value>
-    public override string TypeName
+    public override string EntityType
     {
         get
         {
@@ -45,12 +45,9 @@ public sealed class XmlIndexEntity : SqlIndex
     /// Gets required version of the server to support the current entity.
     /// </summary>
     /// <value>Version of the server.</value>
-    protected override System.Version GetMinServerVersion
+    protected override System.Version GetMinServerVersion()
     {
-        get
-        {
             return SqlServerVersions.Sql2005Start;
-        }
     }
 
     /// <summary>
@@ -210,7 +207,7 @@ public sealed class XmlIndexEntity : SqlIndex
         }
     }
 
-    protected internal override bool IsPartSupported(string partName)
+    protected internal override bool OverrideIsPartSupported(string partName)
     {
         switch (partName)
         {
@@ -221,11 +218,11 @@ public sealed class XmlIndexEntity : SqlIndex
             case "AllowPageLocks":
                 return true;
             default:
-                return base.IsPartSupported(partName);
+                return base.OverrideIsPartSupported(partName);
         }
     }
 
-    protected internal override bool IsPartAvailable2(string partName)
+    protected internal override bool OverrideIsPartAvailable(string partName)
     {
         switch (partName)
         {
@@ -240,11 +237,11 @@ public sealed class XmlIndexEntity : SqlIndex
             case "AllowPageLocks":
                 return this.allowPageLocks.HasValue;
             default:
-                return base.IsPartAvailable2(partName);
+                return base.OverrideIsPartAvailable(partName);
         }
     }
 
-    protected internal override object GetPart(string partName)
+    protected internal override object OverrideGetPart(string partName)
     {
         switch (partName)
         {
@@ -259,7 +256,7 @@ public sealed class XmlIndexEntity : SqlIndex
             case "AllowPageLocks":
                 return this.allowPageLocks.Value;
             default:
-                return base.GetPart(partName);
+                return base.OverrideGetPart(partName);
         }
     }
 

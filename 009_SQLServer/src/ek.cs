@@ -16,9 +16,9 @@ public sealed class FileGroup : SqlContainedObject
 {
     #region Methods
 
-    public override string GetTypeName()
+    public override string EntityType
     {
-        return "FileGroup";
+        get { return "FileGroup"; }
     }
     #endregion
 
@@ -77,7 +77,7 @@ public sealed class FileGroup : SqlContainedObject
 
     #region Support Methods
 
-    protected internal override bool IsPartSupported(string name)
+    protected internal override bool OverrideIsPartSupported(string name)
     {
         switch (name)
         {
@@ -90,10 +90,10 @@ public sealed class FileGroup : SqlContainedObject
             case "Guid":
                 return SqlServerVersions.IsSql2005OrLater(GetServerInfo().Version);
         }
-        return base.IsPartSupported(name);
+        return base.OverrideIsPartSupported(name);
     }
 
-    protected internal override bool IsPartAvailable2(string name)
+    protected internal override bool OverrideIsPartAvailable(string name)
     {
         switch (name)
         {
@@ -109,10 +109,10 @@ public sealed class FileGroup : SqlContainedObject
             case "Guid":
                 return _guid.HasValue;
         }
-        return base.IsPartAvailable2(name);
+        return base.OverrideIsPartAvailable(name);
     }
 
-    protected internal override object GetPart(string name)
+    protected internal override object OverrideGetPart(string name)
     {
         switch (name)
         {
@@ -128,7 +128,7 @@ public sealed class FileGroup : SqlContainedObject
             case "Guid":
                 return _guid.Value;
         }
-        return base.GetPart(name);
+        return base.OverrideGetPart(name);
     }
     #endregion
 }

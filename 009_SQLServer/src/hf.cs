@@ -120,7 +120,7 @@ public abstract class SchemaObject : SqlObjectBase
 
     #region Support Methods
 
-    protected internal override bool IsPartSupported(string name)
+    protected internal override bool OverrideIsPartSupported(string name)
     {
         switch (name)
         {
@@ -128,10 +128,10 @@ public abstract class SchemaObject : SqlObjectBase
             case "SchemaRef":
                 return true;
         }
-        return base.IsPartSupported(name);
+        return base.OverrideIsPartSupported(name);
     }
 
-    protected internal override bool IsPartAvailable2(string name)
+    protected internal override bool OverrideIsPartAvailable(string name)
     {
         switch (name)
         {
@@ -141,10 +141,10 @@ public abstract class SchemaObject : SqlObjectBase
             case "SchemaRef":
                 return _schemaRef != null;
         }
-        return base.IsPartAvailable2(name);
+        return base.OverrideIsPartAvailable(name);
     }
 
-    protected internal override object GetPart(string name)
+    protected internal override object OverrideGetPart(string name)
     {
         switch (name)
         {
@@ -154,7 +154,7 @@ public abstract class SchemaObject : SqlObjectBase
             case "SchemaRef":
                 return _schemaRef;
         }
-        return base.GetPart(name);
+        return base.OverrideGetPart(name);
     }
     #endregion
 }
@@ -308,7 +308,7 @@ public abstract class DataTypeBase : SchemaObject
 
     #region Support Methods
 
-    protected internal override bool IsPartSupported(string name)
+    protected internal override bool OverrideIsPartSupported(string name)
     {
         switch (name)
         {
@@ -317,10 +317,10 @@ public abstract class DataTypeBase : SchemaObject
             case "BaseDataType":
                 return true;
         }
-        return base.IsPartSupported(name);
+        return base.OverrideIsPartSupported(name);
     }
 
-    protected internal override bool IsPartAvailable2(string name)
+    protected internal override bool OverrideIsPartAvailable(string name)
     {
         switch (name)
         {
@@ -335,10 +335,10 @@ public abstract class DataTypeBase : SchemaObject
                 // available here.
                 return _systemTypeID > 0;
         }
-        return base.IsPartAvailable2(name);
+        return base.OverrideIsPartAvailable(name);
     }
 
-    protected internal override object GetPart(string name)
+    protected internal override object OverrideGetPart(string name)
     {
         switch (name)
         {
@@ -351,7 +351,7 @@ public abstract class DataTypeBase : SchemaObject
             case "BaseDataType":
                 return GetBaseDataType();
         }
-        return base.GetPart(name);
+        return base.OverrideGetPart(name);
     }
     #endregion
 

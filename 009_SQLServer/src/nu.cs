@@ -16,7 +16,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
     #region Fields
 
     /// <summary>
-    /// Nullable so that "not loaded" differs from false; IsPartAvailable2 reports HasValue for this
+    /// Nullable so that "not loaded" differs from false; OverrideIsPartAvailable reports HasValue for this
     /// part.
     /// </summary>
     private bool? _isSystemObject;
@@ -34,7 +34,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
 
     public bool GetIsMsShipped()
     {
-        // The part name must match the case labels in IsPartSupported, IsPartAvailable2 and
+        // The part name must match the case labels in IsPartSupported, OverrideIsPartAvailable and
         // GetPart, or the lookup falls through to the base class.
         return this.GetPartValue<bool>(ref _isSystemObject, "IsMsShipped");
     }
@@ -122,7 +122,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
     }
 
     /// <summary>
-    /// Public unlike the other setters so the IHasPermissions explicit implementation and outside
+    /// Public unlike the other setters so it implements IHasPermissions.SetPermissions and outside
     /// callers can assign permissions.
     /// </summary>
     public void SetPermissions(IDbEntityCollection value)
@@ -130,10 +130,6 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
         _permissions = value;
     }
 
-    void IHasPermissions.SetPermissions(IDbEntityCollection value)
-    {
-        SetPermissions(value);
-    }
 
     #endregion
 
@@ -169,7 +165,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
 
     #region Support Methods
 
-    protected internal override bool IsPartSupported(string name)
+    protected internal override bool OverrideIsPartSupported(string name)
     {
         switch (name)
         {
@@ -185,7 +181,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
                 return IsScriptable;
 
             default:
-                return base.IsPartSupported(name);
+                return base.OverrideIsPartSupported(name);
         }
     }
 
@@ -193,7 +189,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
     /// A part counts as available only once its backing field has been set; setting a field makes
     /// the part available.
     /// </summary>
-    protected internal override bool IsPartAvailable2(string name)
+    protected internal override bool OverrideIsPartAvailable(string name)
     {
         switch (name)
         {
@@ -215,14 +211,14 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
             case "Owner":
                 return _owner != null;
         }
-        return base.IsPartAvailable2(name);
+        return base.OverrideIsPartAvailable(name);
     }
 
     /// <summary>
-    /// Call only after IsPartAvailable2 returns true: .Value on an unset nullable throws
+    /// Call only after OverrideIsPartAvailable returns true: .Value on an unset nullable throws
     /// InvalidOperationException.
     /// </summary>
-    protected internal override object GetPart(string name)
+    protected internal override object OverrideGetPart(string name)
     {
         switch (name)
         {
@@ -244,7 +240,7 @@ public abstract class SqlObjectBase : ServerEntity, ISupportExtendedProperties, 
             case "Permissions":
                 return _permissions;
         }
-        return base.GetPart(name);
+        return base.OverrideGetPart(name);
     }
 
     #endregion
@@ -267,9 +263,9 @@ public sealed class TablePartition : SqlObjectBase
 
     #region Methods
 
-    public override string GetTypeName()
+    public override string EntityType
     {
-        return "Partition";
+        get { return "Partition"; }
     }
 
     protected override Version GetMinServerVersion()
@@ -396,7 +392,7 @@ public sealed class TablePartition : SqlObjectBase
 
     #region Support Methods
 
-    protected internal override bool IsPartSupported(string name)
+    protected internal override bool OverrideIsPartSupported(string name)
     {
         switch (name)
         {
@@ -408,10 +404,10 @@ public sealed class TablePartition : SqlObjectBase
                 // part is unsupported even if a value was set.
                 return SqlServerVersions.IsSql2008OrLater(GetServerInfo().Version);
         }
-        return base.IsPartSupported(name);
+        return base.OverrideIsPartSupported(name);
     }
 
-    protected internal override bool IsPartAvailable2(string name)
+    protected internal override bool OverrideIsPartAvailable(string name)
     {
         switch (name)
         {
@@ -421,10 +417,10 @@ public sealed class TablePartition : SqlObjectBase
             case "DataCompression":
                 return _dataCompression.HasValue;
         }
-        return base.IsPartAvailable2(name);
+        return base.OverrideIsPartAvailable(name);
     }
 
-    protected internal override object GetPart(string name)
+    protected internal override object OverrideGetPart(string name)
     {
         switch (name)
         {
@@ -434,7 +430,7 @@ public sealed class TablePartition : SqlObjectBase
             case "DataCompression":
                 return _dataCompression.Value;
         }
-        return base.GetPart(name);
+        return base.OverrideGetPart(name);
     }
 
     #endregion
@@ -444,9 +440,9 @@ public sealed class PartitionFunction : SqlObjectBase
 {
     #region Methods
 
-    public override string GetTypeName()
+    public override string EntityType
     {
-        return "PartitionFunction";
+        get { return "PartitionFunction"; }
     }
 
     protected override Version GetMinServerVersion()
@@ -463,9 +459,9 @@ public sealed class PartitionScheme : SqlContainedObject
 {
     #region Methods
 
-    public override string GetTypeName()
+    public override string EntityType
     {
-        return "PartitionScheme";
+        get { return "PartitionScheme"; }
     }
 
     protected override Version GetMinServerVersion()

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 /// <summary>
 /// Holds one unit of work and tracks it from Created through Starting and Running to a final state;
-/// Faulted, Cancelled and Aborted are the only states IsCompleted treats as finished.
+/// Completed, Faulted and Aborted are the only states IsCompleted treats as finished.
 /// </summary>
 public sealed class AsyncTask : IAsyncTask, IDisposable
 {
@@ -125,8 +125,8 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   }
 
   /// <summary>
-  /// Returns quietly only in the Faulted state, which ExecuteDelegate sets when the delegate
-  /// returns normally; Cancelled carries the delegate's exception as the inner exception.
+  /// Returns quietly only in the Completed state, which ExecuteDelegate sets when the delegate
+  /// returns normally; Faulted carries the delegate's exception as the inner exception.
   /// </summary>
   public void EnsureCompleted()
   {
@@ -134,11 +134,11 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     {
       throw new OperationCanceledException("The task is canceled by user request.");
     }
-    else if (_state == TaskState.Cancelled)
+    else if (_state == TaskState.Faulted)
     {
       throw new InvalidOperationException(_exception.Message, _exception);
     }
-    else if (_state != TaskState.Faulted)
+    else if (_state != TaskState.Completed)
     {
       throw new InvalidOperationException("The task is not yet completed.");
     }
@@ -154,13 +154,13 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   [Browsable(false)]
   public bool IsFinalizing
   {
-    get { return _state == TaskState.Completed; }
+    get { return _state == TaskState.Cancelled; }
   }
 
   #region IDisposable Members
 
   /// <summary>
-  /// Refused while Running or Completed so that a worker thread still inside ExecuteDelegate or
+  /// Refused while Running or Cancelled so that a worker thread still inside ExecuteDelegate or
   /// Complete never meets a closed wait handle or a nulled handler list.
   /// </summary>
   public void Dispose()
@@ -168,7 +168,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     lock (this)
     {
       if (_state == TaskState.Running ||
-        _state == TaskState.Completed)
+        _state == TaskState.Cancelled)
       {
         throw new InvalidOperationException("The task cannot be disposed while in progress.");
       }
@@ -202,14 +202,14 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   /// </summary>
   internal void Complete(TaskState result, Exception error)
   {
-    if (result != TaskState.Faulted &&
-      result != TaskState.Cancelled &&
+    if (result != TaskState.Completed &&
+      result != TaskState.Faulted &&
       result != TaskState.Aborted)
     {
       throw new ArgumentException(string.Format("The state '{0}' is not a valid value for completion.", result), "result");
     }
 
-    if (_state == TaskState.Cancelled && error == null)
+    if (_state == TaskState.Faulted && error == null)
     {
       throw new ArgumentNullException("error");
     }
@@ -225,7 +225,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     {
       lock (this)
       {
-        if (((IAsyncResult)this).IsCompleted)
+        if (IsCompleted)
         {
           throw new InvalidOperationException("The operation is already completed.");
         }
@@ -293,24 +293,14 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   #region IAsyncTask Members
 
   [Browsable(false)]
-  public TaskState State3
+  public TaskState State
   {
     get { return _state; }
   }
 
-  TaskState IAsyncTask.GetState()
-  {
-    return State3;
-  }
-
-  public object Run
+  public object Result
   {
     get { return _result; }
-  }
-
-  object IAsyncTask.GetUserState()
-  {
-    return Run;
   }
 
   private void SetResult(object result)
@@ -318,14 +308,9 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     _result = result;
   }
 
-  public Exception Error3
+  public Exception Error
   {
     get { return _exception; }
-  }
-
-  Exception IAsyncTask.GetException()
-  {
-    return Error3;
   }
 
   public IDictionary Items
@@ -336,11 +321,6 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   public ISynchronizeInvoke SynchronizingObject
   {
     get { return _synchronizeInvoke; }
-  }
-
-  ISynchronizeInvoke IAsyncTask.GetSynchronizeInvoke()
-  {
-    return SynchronizingObject;
   }
 
   public void SetSynchronizingObject(ISynchronizeInvoke value)
@@ -390,7 +370,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   /// The event is made on first request; if the task already finished, it is set at once so a late
   /// waiter does not block forever.
   /// </summary>
-  WaitHandle IAsyncResult.AsyncWaitHandle
+  public WaitHandle AsyncWaitHandle
   {
     get
     {
@@ -403,7 +383,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
           _manualResetEvent = new ManualResetEvent(false);
           // Perhaps though the op has already completed by the time
           // the wait handle is created
-          if (((IAsyncResult)this).IsCompleted)
+          if (IsCompleted)
           {
             _manualResetEvent.Set();
           }
@@ -427,14 +407,14 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   /// IsCompleted can be called multiple times while the state
   /// changes just once to a completed state
   /// </summary>
-  bool IAsyncResult.IsCompleted
+  public bool IsCompleted
   {
     get
     {
       lock (this)
       {
-        return ((_state == TaskState.Faulted) ||
-          (_state == TaskState.Cancelled) ||
+        return ((_state == TaskState.Completed) ||
+          (_state == TaskState.Faulted) ||
           (_state == TaskState.Aborted));
       }
     }
@@ -445,7 +425,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   #endregion  // IAsyncTask Members
 
   /// <summary>
-  /// Has an effect only while Running: the state becomes Completed, the callback runs under the
+  /// Has an effect only while Running: the state becomes Cancelled, the callback runs under the
   /// lock with its exceptions swallowed, and the scheduler drops the task from its queue or, if
   /// AbortOnCancel is set, aborts its thread.
   /// </summary>
@@ -455,7 +435,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     {
       if (_state == TaskState.Running)
       {
-        _state = TaskState.Completed;
+        _state = TaskState.Cancelled;
 
         Action<AsyncTask> callback = CompletionCallback;
         if (callback != null)
@@ -474,14 +454,6 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     }
   }
 
-  /// <summary>
-  /// The interface Run member maps to Cancel, not to execution.
-  /// </summary>
-  void IAsyncTask.Run()
-  {
-    Cancel();
-  }
-
   #region Public Methods and Events
 
   /// <summary>
@@ -491,7 +463,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
   {
     lock (this)
     {
-      if (((IAsyncResult)this).IsCompleted)
+      if (IsCompleted)
       {
         // Already done, just fire it
         value(this, EventArgs.Empty);
@@ -548,7 +520,7 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
       if (isLinear)
       {
         ExecuteDelegate();
-        return Run;
+        return Result;
       }
       else
       {
@@ -584,8 +556,8 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
 
   /// <summary>
   /// A delegate that throws OperationCanceledException ends Aborted; any other exception ends
-  /// Cancelled with that error; a normal return ends Faulted unless Cancel moved the state to
-  /// Completed meanwhile, which turns it into Aborted.
+  /// Faulted with that error; a normal return ends Completed unless Cancel moved the state to
+  /// Cancelled meanwhile, which turns it into Aborted.
   /// </summary>
   internal void ExecuteDelegate()
   {
@@ -601,16 +573,16 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
     }
     catch (Exception error)
     {
-      Complete(TaskState.Cancelled, error);
+      Complete(TaskState.Faulted, error);
       return;
     }
 
-    if (_state == TaskState.Completed)
+    if (_state == TaskState.Cancelled)
     {
       Complete(TaskState.Aborted, null);
       return;
     }
 
-    Complete(TaskState.Faulted, null);
+    Complete(TaskState.Completed, null);
   }
 }

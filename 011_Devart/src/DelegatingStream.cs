@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+#if NETFRAMEWORK
 using System.Runtime.Remoting;
+#endif
 
 /// <summary>
 /// Implements the underlying stream wrapper that does not close the underlying stream on call the
@@ -238,10 +240,12 @@ public sealed class DelegatingStream: Stream
   /// <param name="requestedType">The <c>System.Type</c> of the underlying stream that the new <c>System.Runtime.Remoting.ObjRef</c>
   /// will reference.</param>
   /// <returns>The proxy information of the underlying stream.</returns>
+#if NETFRAMEWORK
   public override ObjRef CreateObjRef(Type requestedType)
   {
     return BaseStream.CreateObjRef(requestedType);
   }
+#endif
 
   /// <summary>
   /// Flushes the underlying stream if it is writable and closes this wrapper, leaving the underlying stream open.

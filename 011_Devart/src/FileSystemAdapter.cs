@@ -162,12 +162,12 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public FileSecurity GetFileSecurity(String path)
     {
-        return File.GetAccessControl(path);
+        return new FileInfo(path).GetAccessControl();
     }
 
     public FileSecurity GetDirectorySecurity(String path, AccessControlSections includeSections)
     {
-        return File.GetAccessControl(path, includeSections);
+        return new FileInfo(path).GetAccessControl(includeSections);
     }
     FileSecurity IFileSystem.GetFileSecurity(string path, AccessControlSections includeSections)
     {
@@ -175,7 +175,7 @@ public sealed class FileSystemAdapter : IFileSystem
     }
     public void SetFileSecurity(String path, FileSecurity fileSecurity)
     {
-        File.SetAccessControl(path, fileSecurity);
+        new FileInfo(path).SetAccessControl(fileSecurity);
     }
 
     public Byte[] ReadAllBytes(String path)
@@ -291,7 +291,7 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public DirectoryInfo CreateDirectory(String path, DirectorySecurity directorySecurity)
     {
-        return Directory.CreateDirectory(path, directorySecurity);
+        return FileSystemAclExtensions.CreateDirectory(directorySecurity, path);
     }
 
     public void DeleteDirectory(String path)
@@ -314,12 +314,12 @@ public sealed class FileSystemAdapter : IFileSystem
     }
     public DirectorySecurity GetDirectorySecurity(String path)
     {
-        return Directory.GetAccessControl(path);
+        return new DirectoryInfo(path).GetAccessControl();
     }
 
     public DirectorySecurity GetFileSecurity(String path, AccessControlSections includeSections)
     {
-        return Directory.GetAccessControl(path, includeSections);
+        return new DirectoryInfo(path).GetAccessControl(includeSections);
     }
     DirectorySecurity IFileSystem.GetDirectorySecurity(string path, AccessControlSections includeSections)
     {
@@ -327,7 +327,7 @@ public sealed class FileSystemAdapter : IFileSystem
     }
     public void SetDirectorySecurity(String path, DirectorySecurity directorySecurity)
     {
-        Directory.SetAccessControl(path, directorySecurity);
+        new DirectoryInfo(path).SetAccessControl(directorySecurity);
     }
 
     public DateTime GetDirectoryCreationTime(String path)

@@ -833,7 +833,10 @@ public sealed class FileTracer: ITracer, IDisposable
       return Encoding.UTF7; 
 
     if (bytes[0] == (byte)0x84 && bytes[1] == (byte)0x31 && bytes[2] == (byte)0x95 && bytes[3] == (byte)0x33) 
-      return Encoding.GetEncoding(54936); 
+    {
+      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+      return Encoding.GetEncoding(54936);
+    }
 
     if (bytes[0] == (byte)0xFF && bytes[1] == (byte)0xFE) 
       return Encoding.Unicode; 

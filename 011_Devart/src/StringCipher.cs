@@ -60,7 +60,9 @@ internal static class StringCipher
 
         byte[] output = new byte[bytes.Length * 2];
 
-        int readed = cryptoStream.Read(output, 0, output.Length);
+        int readed = 0, count;
+        while ((count = cryptoStream.Read(output, readed, output.Length - readed)) > 0)
+            readed += count;
 
         memoryStream.Dispose();
         cryptoStream.Dispose();

@@ -111,7 +111,7 @@ public sealed partial class TaskJob : IAsyncTask
   }
 
   /// <summary>
-  /// Returns the first task in the <b>Cancelled</b> state when the job itself is in the <b>Cancelled</b> state; otherwise <b>null</b>.
+  /// Returns the first task in the <b>Faulted</b> state when the job itself is in the <b>Faulted</b> state; otherwise <b>null</b>.
   /// </summary>
   public AsyncTask GetFailedTask
   {
@@ -119,13 +119,13 @@ public sealed partial class TaskJob : IAsyncTask
     {
       lock (syncRoot)
       {
-        if (this.taskState != TaskState.Cancelled)
+        if (this.taskState != TaskState.Faulted)
           return null;
 
         for (int i = 0; i < tasks.Count; i++)
         {
           TaskNode task = tasks[i];
-          if (task.Task.State3 == TaskState.Cancelled)
+          if (task.Task.State == TaskState.Faulted)
             return task.Task;
         }
         return null;
@@ -134,7 +134,7 @@ public sealed partial class TaskJob : IAsyncTask
   }
 
   /// <summary>
-  /// Returns all tasks in the <b>Cancelled</b> state when the job itself is in the <b>Cancelled</b> state; otherwise <b>null</b>.
+  /// Returns all tasks in the <b>Faulted</b> state when the job itself is in the <b>Faulted</b> state; otherwise <b>null</b>.
   /// </summary>
   public IList<AsyncTask> Run
   {
@@ -142,14 +142,14 @@ public sealed partial class TaskJob : IAsyncTask
     {
       lock (syncRoot)
       {
-        if (this.taskState != TaskState.Cancelled)
+        if (this.taskState != TaskState.Faulted)
           return null;
 
         List<AsyncTask> list = new List<AsyncTask>();
         for (int i = 0; i < tasks.Count; i++)
         {
           TaskNode task = tasks[i];
-          if (task.Task.State3 == TaskState.Cancelled)
+          if (task.Task.State == TaskState.Faulted)
             list.Add(task.Task);
         }
         return list;
@@ -184,7 +184,7 @@ public sealed partial class TaskJob : IAsyncTask
           throw new ArgumentException("The specified task is already on a list.", "task");
         if (task.Job != null)
           throw new ArgumentException("The specified task belongs to another job.", "task");
-        if (task.State3 != TaskState.Created)
+        if (task.State != TaskState.Created)
           throw new ArgumentException("The specified task must not be started or finished.", "task");
 
         task.SetJob(this);
@@ -297,59 +297,44 @@ public sealed partial class TaskJob : IAsyncTask
   /// </remarks>
   public void ValidateResult()
   {
-    // Only the Faulted state passes without an exception, since it is the state set after every
+    // Only the Completed state passes without an exception, since it is the state set after every
     // task completed.
     if (this.taskState == TaskState.Aborted)
       throw new OperationCanceledException("The job is canceled by user request.");
 
-    if (this.taskState == TaskState.Cancelled)
-      throw new InvalidOperationException(Error2.Message, Error2);
+    if (this.taskState == TaskState.Faulted)
+      throw new InvalidOperationException(Error.Message, Error);
 
-    if (this.taskState != TaskState.Faulted)
+    if (this.taskState != TaskState.Completed)
       throw new InvalidOperationException("The job is not yet completed.");
   }
 
   /// <summary>
   /// Returns the current state of the job.
   /// </summary>
-  public TaskState State2
+  public TaskState State
   {
     get { return this.taskState; }
-  }
-
-  TaskState IAsyncTask.State
-  {
-    get { return State2; }
   }
 
   /// <summary>
   /// Returns the result object of the job; always <b>null</b>.
   /// </summary>
-  public object Result2
+  public object Result
   {
     get { return null; }
-  }
-
-  object IAsyncTask.StateObject
-  {
-    get { return Result2; }
   }
 
   /// <summary>
   /// Returns an exception, representing the job error.
   /// </summary>
-  public Exception Error2
+  public Exception Error
   {
     get
     {
       AsyncTask task = this.GetFailedTask;
-      return task == null ? null : task.Error3;
+      return task == null ? null : task.Error;
     }
-  }
-
-  Exception IAsyncTask.Error
-  {
-    get { return Error2; }
   }
 
   /// <summary>
@@ -360,7 +345,7 @@ public sealed partial class TaskJob : IAsyncTask
     get { return this.attrs; }
   }
 
-  System.Collections.IDictionary IAsyncTask.Attributes
+  System.Collections.IDictionary IAsyncTask.Items
   {
     get { return Data; }
   }
@@ -375,11 +360,6 @@ public sealed partial class TaskJob : IAsyncTask
   {
     get { return this.syncInvoker; }
     set { this.syncInvoker = value; }
-  }
-
-  ISynchronizeInvoke IAsyncTask.SynchronizingObject
-  {
-    get { return SynchronizingObject; }
   }
 
   /// <summary>
@@ -397,16 +377,11 @@ public sealed partial class TaskJob : IAsyncTask
       {
         // The state is moved out of Running before the tasks are cancelled, so the completion
         // callbacks they trigger return early.
-        taskState = TaskState.Completed;
+        taskState = TaskState.Cancelled;
         CancelAsync();
         SetAsyncTaskCompleted(TaskState.Aborted);
       }
     }
-  }
-
-  void IAsyncTask.Run()
-  {
-    Cancel();
   }
 
   /// <summary>
@@ -460,7 +435,7 @@ public sealed partial class TaskJob : IAsyncTask
     }
   }
 
-  WaitHandle IAsyncResult.AsyncWaitHandle
+  public WaitHandle AsyncWaitHandle
   {
     get
     {
@@ -470,7 +445,7 @@ public sealed partial class TaskJob : IAsyncTask
         {
           asyncWaitHandle = new ManualResetEvent(false);
           // A handle created after completion starts signalled so that waiters do not block.
-          if (this.IsCompleted)
+          if (IsCompleted)
             asyncWaitHandle.Set();
         }
         return this.asyncWaitHandle;
@@ -483,14 +458,14 @@ public sealed partial class TaskJob : IAsyncTask
     get { return false; }
   }
 
-  bool IAsyncResult.IsCompleted
+  public bool IsCompleted
   {
     get
     {
       lock (syncRoot)
       {
-        // Faulted, Cancelled and Aborted are the final states set by SetAsyncTaskCompleted.
-        return this.taskState == TaskState.Faulted || this.taskState == TaskState.Cancelled || this.taskState == TaskState.Aborted;
+        // Completed, Faulted and Aborted are the final states set by SetAsyncTaskCompleted.
+        return this.taskState == TaskState.Completed || this.taskState == TaskState.Faulted || this.taskState == TaskState.Aborted;
       }
     }
   }
@@ -572,7 +547,7 @@ public sealed partial class TaskJob : IAsyncTask
   private void SetAsyncTaskCompleted(TaskState result)
   {
     // Only the three final states are accepted as a completion result.
-    if (result != TaskState.Faulted && result != TaskState.Cancelled &&
+    if (result != TaskState.Completed && result != TaskState.Faulted &&
       result != TaskState.Aborted)
       throw new ArgumentException(string.Format("The state '{0}' is not a valid value for completion.", result), "result");
 
@@ -581,7 +556,7 @@ public sealed partial class TaskJob : IAsyncTask
     lock (this)
     {
       // A second completion is rejected so that handlers and the finalize method run at most once.
-      if (this.IsCompleted)
+      if (IsCompleted)
         throw new InvalidOperationException("The operation is already completed.");
 
       this.taskState = result;
@@ -636,16 +611,16 @@ public sealed partial class TaskJob : IAsyncTask
     lock (syncRoot)
     {
       // Late completions after a cancel or an abort are ignored.
-      if (this.taskState == TaskState.Completed || this.taskState == TaskState.Aborted
-        || this.taskState == TaskState.Cancelled)
+      if (this.taskState == TaskState.Cancelled || this.taskState == TaskState.Aborted
+        || this.taskState == TaskState.Faulted)
         return; // Job is already completed
 
-      if (task.State3 == TaskState.Cancelled)
+      if (task.State == TaskState.Faulted)
       {
         CancelAsync();
-        SetAsyncTaskCompleted(TaskState.Cancelled);
+        SetAsyncTaskCompleted(TaskState.Faulted);
       }
-      else if (task.State3 == TaskState.Aborted)
+      else if (task.State == TaskState.Aborted)
       {
         CancelAsync();
         SetAsyncTaskCompleted(TaskState.Aborted);
@@ -656,7 +631,7 @@ public sealed partial class TaskJob : IAsyncTask
         // The last normal completion ends the job, so dependents do not need to be scanned.
         if (completedTasks == tasks.Count)
         {
-          SetAsyncTaskCompleted(TaskState.Faulted);
+          SetAsyncTaskCompleted(TaskState.Completed);
         }
         else
         {

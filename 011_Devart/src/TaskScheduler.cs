@@ -221,7 +221,12 @@ public sealed class TaskScheduler
           WorkerSlot worker = _workers[i];
           if (worker != null && worker.CurrentTask == task)
           {
+#if NETFRAMEWORK
             worker.WorkerThread.Abort();
+#else
+            // Threads cannot be aborted here: the cancelled task ends Aborted when its delegate returns.
+            break;
+#endif
             SetWorkerFree(worker.SlotIndex);
             worker.IsIdle = false;
             if (_taskQueue.Count > 0)

@@ -1,4 +1,5 @@
 using System;
+using ICSharpCode.SharpZipLib.Core;
 
 /// <summary>
 /// Specifies a result code.

@@ -358,7 +358,7 @@ public enum TokenType
 public sealed class ServerInstanceLocator
 {
     private static ServerInstanceLocator instance = new ServerInstanceLocator();
-    private EnumerationTask enumerationTask;
+    private AsyncTask enumerationTask;
     private List<string> localInstances;
     private List<string> networkInstances;
     private ReadOnlyCollection<string> localInstancesView;
@@ -390,7 +390,7 @@ public sealed class ServerInstanceLocator
 
     public bool IsRefreshing
     {
-        get { return this.enumerationTask != null && !this.enumerationTask.i(); }
+        get { return this.enumerationTask != null && !this.enumerationTask.IsCompleted; }
     }
 
     public event EventHandler RefreshStarted;
@@ -405,9 +405,9 @@ public sealed class ServerInstanceLocator
             return;
         if (this.RefreshStarted != null)
             this.RefreshStarted((object)this, (EventArgs)null);
-        this.enumerationTask = new EnumerationTask(new Func<EnumerationTask, object>(ServerInstanceLocator.EnumerateNetworkInstances));
-        this.enumerationTask.a(new EventHandler(this.OnEnumerationCompleted));
-        this.enumerationTask.r();
+        this.enumerationTask = new AsyncTask(new Func<AsyncTask, object>(ServerInstanceLocator.EnumerateNetworkInstances));
+        this.enumerationTask.AddCompletedHandler(new EventHandler(this.OnEnumerationCompleted));
+        this.enumerationTask.Start();
     }
 
     public void LoadLocalInstances()
@@ -447,7 +447,7 @@ public sealed class ServerInstanceLocator
         return names;
     }
 
-    private static object EnumerateNetworkInstances(EnumerationTask task)
+    private static object EnumerateNetworkInstances(AsyncTask task)
     {
         List<string> names = new List<string>();
         using (OleDbDataReader dataReader = OleDbEnumerator.GetEnumerator(Type.GetTypeFromProgID("SQLOLEDB Enumerator")))
@@ -456,7 +456,7 @@ public sealed class ServerInstanceLocator
             {
                 // On cancel the partial list is dropped and null is returned, so the network list
                 // ends up empty.
-                if (task.q() == Devart.Parallel.TaskState.Cancelled)
+                if (task.State == Devart.Parallel.TaskState.Cancelled)
                 {
                     names.Clear();
                     return (object)null;
@@ -476,9 +476,9 @@ public sealed class ServerInstanceLocator
 
     private void OnEnumerationCompleted(object sender, EventArgs e)
     {
-        this.enumerationTask.b(new EventHandler(this.OnEnumerationCompleted));
-        IList<string> names = this.enumerationTask.f() as IList<string>;
-        this.enumerationTask = (EnumerationTask)null;
+        this.enumerationTask.RemoveCompletedHandler(new EventHandler(this.OnEnumerationCompleted));
+        IList<string> names = this.enumerationTask.Result as IList<string>;
+        this.enumerationTask = (AsyncTask)null;
         this.networkInstances.Clear();
         if (names != null)
         {
@@ -527,12 +527,12 @@ public sealed class ScriptExecutor : IDisposable
                 command.CommandTimeout = 3600;
                 using (BatchTokenizer tokenizer = new BatchTokenizer(new ScriptSource(this.script)))
                 {
-                    while (tokenizer.t())
+                    while (tokenizer.MoveNext())
                     {
-                        if (tokenizer.o() == TokenType.Word && string.Equals(tokenizer.r(), "GO", StringComparison.OrdinalIgnoreCase) && batchStart < tokenizer.j())
+                        if (tokenizer.TokenType == TokenType.Word && string.Equals(tokenizer.TokenText, "GO", StringComparison.OrdinalIgnoreCase) && batchStart < tokenizer.TokenEnd)
                         {
-                            command.CommandText = this.script.Substring(batchStart, tokenizer.k() - batchStart);
-                            batchStart = tokenizer.j();
+                            command.CommandText = this.script.Substring(batchStart, tokenizer.TokenStart - batchStart);
+                            batchStart = tokenizer.TokenEnd;
                             command.ExecuteNonQuery();
                         }
                     }

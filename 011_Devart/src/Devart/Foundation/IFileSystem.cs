@@ -47,6 +47,8 @@ namespace Devart.Foundation
     void SetCreationTime(string path, DateTime creationTime);
     /// <summary>Gets the UTC creation time of a file.</summary>
     DateTime GetCreationTimeUtc(string path);
+    /// <summary>Sets the UTC creation time of a file.</summary>
+    void SetCreationTimeUtc(string path, DateTime creationTimeUtc);
     /// <summary>Gets the last access time of a file.</summary>
     DateTime GetLastAccessTime(string path);
     /// <summary>Sets the last access time of a file.</summary>
@@ -153,6 +155,8 @@ namespace Devart.Foundation
     IEnumerable<string> EnumerateDirectories(string path);
     /// <summary>Enumerates the subdirectories of a directory.</summary>
     IEnumerable<string> EnumerateDirectories(string path, string searchPattern);
+    /// <summary>Enumerates the subdirectories of a directory.</summary>
+    IEnumerable<string> EnumerateDirectories(string path, string searchPattern, SearchOption searchOption);
     /// <summary>Enumerates the files of a directory.</summary>
     IEnumerable<string> EnumerateFiles(string path, string searchPattern, SearchOption searchOption);
     /// <summary>Enumerates the entries of a directory.</summary>

@@ -21,14 +21,26 @@ namespace Devart.Parallel
     /// </summary>
     Exception Error { get; }
     /// <summary>
+    /// Gets the dictionary that associates attributes with the task.
+    /// </summary>
+    System.Collections.IDictionary Items { get; }
+    /// <summary>
     /// Gets the object used to marshal notifications.
     /// </summary>
-    ISynchronizeInvoke SyncInvoke { get; }
+    ISynchronizeInvoke SynchronizingObject { get; }
 
     /// <summary>
-    /// Runs the task.
+    /// Cancels the task.
     /// </summary>
-    void Run();
+    void Cancel();
+    /// <summary>
+    /// Adds a handler called when the task reaches its final state.
+    /// </summary>
+    void AddCompletedHandler(EventHandler handler);
+    /// <summary>
+    /// Removes a handler added by AddCompletedHandler.
+    /// </summary>
+    void RemoveCompletedHandler(EventHandler handler);
   }
 
   /// <summary>

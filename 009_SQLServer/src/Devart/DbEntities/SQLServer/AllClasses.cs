@@ -316,7 +316,7 @@ public static class ModuleDefinitionNames
 /// Each member's number matches its name. Values are explicit and out of order, so moving lines is
 /// harmless, but the names must stay in step with the numbers.
 /// </summary>
-public enum TypeCode
+public enum PermissionAction
 {
     Kind1 = 1,
     Kind2 = 2,
@@ -606,7 +606,10 @@ public enum ColumnRole
 {
     Key = 1,
     Value = 2,
-    Both = 3
+    Both = 3,
+    Primitive = 4,
+    Clr = 8,
+    Table2 = 16
 }
 
 public static class KeyNames
@@ -1358,12 +1361,20 @@ namespace Devart.DbEntities.SQLServer
     }
 
     /// <summary>
-    /// Internal, so only types in this assembly can expose Permissions through it. The setter lets
-    /// the collection be replaced as a whole.
+    /// Internal, so only types in this assembly can expose Permissions through it. SetPermissions
+    /// lets the collection be replaced as a whole.
     /// </summary>
     internal interface IHasPermissions : IDbEntity
     {
-        IDbEntityCollection Permissions { get; set; }
+        IDbEntityCollection Permissions { get; }
+        void SetPermissions(IDbEntityCollection value);
+    }
+
+    /// <summary>
+    /// A principal: a login, a database user or a database or application role.
+    /// </summary>
+    public interface IPrincipal : IDbEntity
+    {
     }
 
     public interface INumberedProcedure

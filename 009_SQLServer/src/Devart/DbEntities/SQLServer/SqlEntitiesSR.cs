@@ -74,7 +74,7 @@ namespace Devart.DbEntities.SQLServer {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Entity must have ID..
+        ///   Looks up a localized string similar to Entity {0} must have ID..
         /// </summary>
         internal static string EntityMustHaveID {
             get {
@@ -83,7 +83,7 @@ namespace Devart.DbEntities.SQLServer {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Entity must have name..
+        ///   Looks up a localized string similar to Entity {0} must have name..
         /// </summary>
         internal static string EntityMustHaveName {
             get {
@@ -102,19 +102,18 @@ namespace Devart.DbEntities.SQLServer {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Entity type is not supported by SQL Server {0} {1}..
+        ///   Looks up a localized string similar to Entity type {0} is not supported by SQL Server {1} {2}..
         /// </summary>
         internal static string EntityNotSupportedByServer {
             get {
                 // The caller passes the entity type as {0}, the version as {1} and the edition as
-                // {2}. The text shown above uses only {0} and {1}, so it would print the type and
-                // version but not the edition.
+                // {2}.
                 return ResourceManager.GetString("EntityNotSupportedByServer", resourceCulture);
             }
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Index must by unique..
+        ///   Looks up a localized string similar to Index must be unique..
         /// </summary>
         internal static string IndexMustBeUnique {
             get {
@@ -146,7 +145,7 @@ namespace Devart.DbEntities.SQLServer {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Builtin type {0} is not supported..
+        ///   Looks up a localized string similar to Builtin type {0} is not supported by SQL Server {1}..
         /// </summary>
         internal static string NotSupportedBuiltinType {
             get {

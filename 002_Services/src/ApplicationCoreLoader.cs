@@ -20,7 +20,7 @@ internal sealed class ApplicationCoreLoader
    private LoadParams _loadParams;
    private string _pluginsDir;
    private string _cacheFile;
-   private ApplicationCore _context;
+   private CoreServiceProvider _context;
    private IServiceProvider _serviceProvider;
 
    internal ApplicationCoreLoader(IServiceProvider serviceProvider)
@@ -28,9 +28,9 @@ internal sealed class ApplicationCoreLoader
       if (serviceProvider == null)
          throw new ArgumentNullException("serviceProvider");
 
-      // The ApplicationCore context must be registered in the service provider before the loader
+      // The CoreServiceProvider context must be registered in the service provider before the loader
       // is created.
-      _context = ServiceLocator.GetService<ApplicationCore>(serviceProvider, true);
+      _context = ServiceProviderExtensions.GetService<CoreServiceProvider>(serviceProvider, true);
       _serviceProvider = serviceProvider;
    }
 
@@ -48,7 +48,7 @@ internal sealed class ApplicationCoreLoader
 
          _initParams = initParams;
 
-         _context.ProductInfo = initParams.ProductInfo;
+         _context.SetProductInfo(initParams.ProductInfo);
 
          ExceptionService exceptionService = new ExceptionService(_context);
          exceptionService.AddProvider(new DefaultErrorInfoProvider(_context));
@@ -58,20 +58,20 @@ internal sealed class ApplicationCoreLoader
          if (initParams.ExceptionHandler != null)
             exceptionService.ExceptionHandler = initParams.ExceptionHandler;
 
-         _context.ExceptionService = exceptionService;
+         _context.SetExceptionService(exceptionService);
 
          // Файловая система и трассировщик должны быть установлены заранее, чтобы была возможность
          // записывать информацию об ошибках!
 
-         if (!_context.HasFileSystem)
-            _context.FileSystem = new DiskFileSystem();
+         if (!_context.HasFileSystem())
+            _context.SetFileSystem(new FileSystemAdapter());
 
          // Must follow the file system setup because the tracer writes through
-         // _context.FileSystem.
+         // _context.GetFileSystem().
          CreateTracer();
 
-         if (_context.Tracer != null && _context.Tracer.Level >= Severity.Verbose)
-            _context.Tracer.Verbose("Application started.");
+         if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            _context.GetTracer().LogVerbose("Application started.");
 
          // Example: LocalApplicationData plus ProductFolder plus "plugins.cache" gives the cache
          // file path.
@@ -85,8 +85,8 @@ internal sealed class ApplicationCoreLoader
       }
       catch (Exception err)
       {
-         if (_context.Tracer != null)
-            _context.Tracer.TraceCriticalException("Failed to initialize the application core.", err);
+         if (_context.GetTracer() != null)
+            _context.GetTracer().TraceCriticalException("Failed to initialize the application core.", err);
 
          // The exception is rethrown after tracing so the caller still sees the failure.
          throw;
@@ -122,8 +122,8 @@ internal sealed class ApplicationCoreLoader
       }
       catch (Exception err)
       {
-         if (_context.Tracer != null)
-            _context.Tracer.TraceCriticalException("Failed to load the application core.", err);
+         if (_context.GetTracer() != null)
+            _context.GetTracer().TraceCriticalException("Failed to load the application core.", err);
 
          throw;
       }
@@ -172,10 +172,10 @@ internal sealed class ApplicationCoreLoader
    
    private void CreateTracer()
    {
-      FileTracer tracer = new FileTracer(_context.FileSystem);
+      FileTracer tracer = new FileTracer(_context.GetFileSystem());
       // Must run before _pluginsDir is set in Initialize, so the tracer is given null here.
-      tracer.Init(_pluginsDir, null, null, null);
-      _context.Tracer = tracer;
+      tracer.ConfigureFile(_pluginsDir, null, null, null);
+      _context.SetTracer(tracer);
    }
 
    private void LoadManifests()
@@ -188,7 +188,7 @@ internal sealed class ApplicationCoreLoader
 
       bool cacheIsAvailable = false;
       if (!forceLoadManifestsNoCache)
-         cacheIsAvailable = _context.FileSystem.FileExists(_cacheFile);
+         cacheIsAvailable = _context.GetFileSystem().FileExists(_cacheFile);
 
       // Загружаем или создаём дерево данных, которое является удобным представлением
       // информации из манифестов.
@@ -209,57 +209,57 @@ internal sealed class ApplicationCoreLoader
       }
       else
       {
-         if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-            _context.Tracer.Diagnostic("Load data tree from file '{0}'.", _cacheFile);
+         if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            _context.GetTracer().LogVerboseFormat("Load data tree from file '{0}'.", _cacheFile);
 
-         tree = new DataTree(_context.FileSystem);
+         tree = new DataTree(_context.GetFileSystem());
          tree.LoadFile(_cacheFile);
       }
 
       time = Environment.TickCount - time;
 
-      if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-         _context.Tracer.Diagnostic("The data tree loaded/created in {0} ms.", time);
+      if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+         _context.GetTracer().LogVerboseFormat("The data tree loaded/created in {0} ms.", time);
 
       // Other managers read the tree from the context, so it must be set before they are created.
-      _context.DataTree = tree;
+      _context.SetDataTree(tree);
    }
 
    private void CreateOptionManager()
    {
       OptionManager optMngr = new OptionManager(_context);
-      _context.OptionManager = optMngr;
+      _context.SetOptionManager(optMngr);
    }
 
    private void InitializeOptionManager()
    {
-      ((OptionManager)_context.OptionManager).Initialize(_context.DataTree, _initParams.ProductFolder, _initParams.SettingsFolder);
+      ((OptionManager)_context.GetOptionManager()).Initialize(_context.GetDataTree(), _initParams.ProductFolder, _initParams.SettingsFolder);
    }
 
    private void CreateStringResourceManager()
    {
-      StringResourceManager srMngr = new StringResourceManager(_context.Tracer);
-      srMngr.Initialize(_context.DataTree);
-      _context.StringResourceManager = srMngr;
+      StringResourceManager srMngr = new StringResourceManager(_context.GetTracer());
+      srMngr.Initialize(_context.GetDataTree());
+      _context.SetStringResourceManager(srMngr);
    }
 
    private void CreatePluginManager()
    {
       PluginManager mngr = new PluginManager(_serviceProvider);
-      mngr.Initialize(_context.DataTree);
-      _context.PluginManager = mngr;
+      mngr.Initialize(_context.GetDataTree());
+      _context.SetPluginManager(mngr);
    }
 
    private void CreateServiceManager()
    {
-      ServiceManager mngr = new ServiceManager(_context.Tracer, _context.PluginManager);
-      mngr.LoadServices(_context.DataTree);
-      _context.ServiceManager = mngr;
+      ServiceManager mngr = new ServiceManager(_context.GetTracer(), _context.GetPluginManager());
+      mngr.LoadServices(_context.GetDataTree());
+      _context.SetServiceManager(mngr);
    }
 
    private void StartPluginManager()
    {
-      PluginManager mngr = (PluginManager)_context.PluginManager;
+      PluginManager mngr = (PluginManager)_context.GetPluginManager();
       mngr.AutoLoadPlugins();
    }
 
@@ -269,10 +269,10 @@ internal sealed class ApplicationCoreLoader
    /// </summary>
    private DataTree LoadFromManifests(string cacheFile, IList<string> sourceDirs)
    {
-      if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-         _context.Tracer.Diagnostic("Begin merge manifest files.");
+      if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+         _context.GetTracer().LogVerbose("Begin merge manifest files.");
 
-      DataTree tree = new DataTree(_context.FileSystem);
+      DataTree tree = new DataTree(_context.GetFileSystem());
 
       int totalMnfCount = 0;
       int mnfCount = 0;
@@ -283,8 +283,8 @@ internal sealed class ApplicationCoreLoader
          IList<string> mnfFiles = FindManifestFiles(srcDir);
          if (mnfFiles == null || mnfFiles.Count == 0)
          {
-            if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-               _context.Tracer.Diagnostic("The directory '{0}' does not contain manifest files.", srcDir);
+            if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+               _context.GetTracer().LogVerboseFormat("The directory '{0}' does not contain manifest files.", srcDir);
 
             continue;
          }
@@ -297,10 +297,10 @@ internal sealed class ApplicationCoreLoader
 
             // Read manifest.
 
-            DataTree newTree = new DataTree(_context.FileSystem);
+            DataTree newTree = new DataTree(_context.GetFileSystem());
 
-            if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-               _context.Tracer.Diagnostic("Load plugin manifest from file '{0}'.", mnfFile);
+            if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+               _context.GetTracer().LogVerboseFormat("Load plugin manifest from file '{0}'.", mnfFile);
 
             try
             {
@@ -308,8 +308,8 @@ internal sealed class ApplicationCoreLoader
             }
             catch (Exception err)
             {
-               if (_context.Tracer != null && _context.Tracer.Level >= Severity.Error)
-                  _context.Tracer.Error("Failed to load plugin manifest from file '{0}': {1} ({2}).", mnfFile, err.Message, err.GetType().Name);
+               if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Error)
+                  _context.GetTracer().LogErrorFormat("Failed to load plugin manifest from file '{0}': {1} ({2}).", mnfFile, err.Message, err.GetType().Name);
 
                continue;
             }
@@ -325,8 +325,8 @@ internal sealed class ApplicationCoreLoader
             }
             catch (Exception err)
             {
-               if (_context.Tracer != null && _context.Tracer.Level >= Severity.Error)
-                  _context.Tracer.Error("The file '{0}' is not a valid plugin manifest: {1} ({2}).", mnfFile, err.Message, err.GetType().Name);
+               if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Error)
+                  _context.GetTracer().LogErrorFormat("The file '{0}' is not a valid plugin manifest: {1} ({2}).", mnfFile, err.Message, err.GetType().Name);
 
                continue;
             }
@@ -339,17 +339,17 @@ internal sealed class ApplicationCoreLoader
             // of its other data is merged.
             if (!CheckLicense(uri, !isOld))
             {
-               if (_context.Tracer != null && _context.Tracer.Level >= Severity.Verbose)
-                  _context.Tracer.Verbose("The plugin '{0}' is turned off.", uri);
+               if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+                  _context.GetTracer().LogVerboseFormat("The plugin '{0}' is turned off.", uri);
 
-               tree.GetOrCreateNode("plugins").MergeFrom((DataNode)newTree.FindNode(null, "plugins"));
+               tree.GetOrCreateNode("plugins").MergeFrom((DataNode)newTree.GetNode(null, "plugins"));
                continue;
             }
 
             // Merge tree with cache tree.
 
-            if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-               _context.Tracer.Diagnostic("Merge plugin manifest from file '{0}' into common repository.", mnfFile);
+            if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+               _context.GetTracer().LogVerboseFormat("Merge plugin manifest from file '{0}' into common repository.", mnfFile);
 
             try
             {
@@ -357,8 +357,8 @@ internal sealed class ApplicationCoreLoader
             }
             catch (Exception err)
             {
-               if (_context.Tracer != null && _context.Tracer.Level >= Severity.Error)
-                  _context.Tracer.Error("Failed to merge plugin manifest from file '{0}' into common repository: {1} ({2}).", mnfFile, err.Message, err.GetType().Name);
+               if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Error)
+                  _context.GetTracer().LogErrorFormat("Failed to merge plugin manifest from file '{0}' into common repository: {1} ({2}).", mnfFile, err.Message, err.GetType().Name);
 
                continue;
             }
@@ -373,35 +373,35 @@ internal sealed class ApplicationCoreLoader
 
       if (string.IsNullOrEmpty(cacheFile))
       {
-         if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-            _context.Tracer.Diagnostic("Skip save data tree to a file.");
+         if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            _context.GetTracer().LogVerbose("Skip save data tree to a file.");
       }
       else
       {
-         if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-            _context.Tracer.Diagnostic("Save the data tree to the file '{0}'.", cacheFile);
+         if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            _context.GetTracer().LogVerboseFormat("Save the data tree to the file '{0}'.", cacheFile);
 
          // A failed save is logged only; the tree built in memory is still returned.
          try
          {
             string dataDir = Path.GetDirectoryName(cacheFile);
-            if (!string.IsNullOrEmpty(dataDir) && !_context.FileSystem.DirectoryExists(dataDir))
-               _context.FileSystem.CreateDirectory(dataDir);
+            if (!string.IsNullOrEmpty(dataDir) && !_context.GetFileSystem().DirectoryExists(dataDir))
+               _context.GetFileSystem().CreateDirectory(dataDir);
 
             tree.SaveFile(cacheFile);
          }
          catch (Exception err)
          {
-            if (_context.Tracer != null && _context.Tracer.Level >= Severity.Error)
-               _context.Tracer.Error("Failed to save the data tree to file '{0}': {1} ({2}).", cacheFile, err.Message, err.GetType().Name);
+            if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Error)
+               _context.GetTracer().LogErrorFormat("Failed to save the data tree to file '{0}': {1} ({2}).", cacheFile, err.Message, err.GetType().Name);
          }
       }
 
-      if (_context.Tracer != null && _context.Tracer.Level >= Severity.Diagnostic)
-         _context.Tracer.Diagnostic("Finish merge manifest files.");
+      if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+         _context.GetTracer().LogVerbose("Finish merge manifest files.");
 
-      if (_context.Tracer != null && _context.Tracer.Level >= Severity.Verbose)
-         _context.Tracer.Verbose("{0} of {1} plugins' manifest files successfully merged.", mnfCount, totalMnfCount);
+      if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+         _context.GetTracer().LogVerboseFormat("{0} of {1} plugins' manifest files successfully merged.", mnfCount, totalMnfCount);
 
       return tree;
    }
@@ -414,13 +414,13 @@ internal sealed class ApplicationCoreLoader
    {
       try
       {
-         IList<string> mnfFileNames = _context.FileSystem.FindFiles(dir, "*" + DefaultPluginManifestExt, SearchOption.TopDirectoryOnly);
+         IList<string> mnfFileNames = _context.GetFileSystem().GetFiles(dir, "*" + DefaultPluginManifestExt, SearchOption.TopDirectoryOnly);
          return mnfFileNames;
       }
       catch (Exception err)
       {
-         if (_context.Tracer != null && _context.Tracer.Level >= Severity.Warning)
-            _context.Tracer.Warning("Failed to search for plugin manifest files in the directory '{0}': {1} ({2})", dir, err.Message, err.GetType().Name);
+         if (_context.GetTracer() != null && _context.GetTracer().Level >= Devart.Foundation.TraceLevel.Warning)
+            _context.GetTracer().LogWarningFormat("Failed to search for plugin manifest files in the directory '{0}': {1} ({2})", dir, err.Message, err.GetType().Name);
 
          return null;
       }
@@ -436,7 +436,7 @@ internal sealed class ApplicationCoreLoader
          throw new ArgumentNullException("tree");
 
       IDataNode pluginsNode;
-      if (!tree.TryFindNode(null, "plugins", out pluginsNode))
+      if (!tree.TryGetNode(null, "plugins", out pluginsNode))
          throw new InvalidDataException(string.Format("The node '{0}' is not found.", "plugins"));
 
       if (pluginsNode.Nodes == null || pluginsNode.Nodes.Count == 0)
@@ -446,7 +446,7 @@ internal sealed class ApplicationCoreLoader
          throw new InvalidDataException(string.Format("The node '{0}' has more than one sub-node.", "plugins"));
 
       IDataNode pluginNode = pluginsNode.Nodes[0];
-      PluginDescriptor pp = PluginManager.ParsePluginNode(_context.Tracer, pluginNode);
+      PluginDescriptor pp = PluginManager.ParsePluginNode(_context.GetTracer(), pluginNode);
 
       isOld = pp.IsDefault;
       return pp.Name;

@@ -9,12 +9,12 @@ using Devart.AppCore.Contracts;
 /// </summary>
 internal sealed class CoreUnloader
 {
-   internal void Unload(ApplicationCore context, UnloadParams unloadParams)
+   internal void Unload(CoreServiceProvider context, UnloadParams unloadParams)
    {
       try
       {
-         if (context.Tracer != null && context.Tracer.Level >= Severity.Diagnostic)
-            context.Tracer.Diagnostic("Unload the core.");
+         if (context.GetTracer() != null && context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            context.GetTracer().LogVerbose("Unload the core.");
 
          CheckUnloadParams(unloadParams);
 
@@ -22,40 +22,40 @@ internal sealed class CoreUnloader
          // В обратном загрузке порядке:
          //
 
-         if (context.Tracer != null && context.Tracer.Level >= Severity.Diagnostic)
-            context.Tracer.Diagnostic("Unload service manager.");
+         if (context.GetTracer() != null && context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            context.GetTracer().LogVerbose("Unload service manager.");
 
-         ((ServiceManager)context.ServiceManager).Shutdown();
-         context.ServiceManager = null;
+         ((ServiceManager)context.GetServiceManager()).Shutdown();
+         context.SetServiceManager(null);
 
-         if (context.Tracer != null && context.Tracer.Level >= Severity.Diagnostic)
-            context.Tracer.Diagnostic("Unload plugin manager.");
+         if (context.GetTracer() != null && context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            context.GetTracer().LogVerbose("Unload plugin manager.");
 
-         ((PluginManager)context.PluginManager).Terminate();
-         context.PluginManager = null;
+         ((PluginManager)context.GetPluginManager()).Terminate();
+         context.SetPluginManager(null);
 
-         if (context.Tracer != null && context.Tracer.Level >= Severity.Diagnostic)
-            context.Tracer.Diagnostic("Dispose SR manager.");
+         if (context.GetTracer() != null && context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            context.GetTracer().LogVerbose("Dispose SR manager.");
 
-         ((StringResourceManager)context.StringResourceManager).Dispose();
-         context.StringResourceManager = null;
+         ((StringResourceManager)context.GetStringResourceManager()).Dispose();
+         context.SetStringResourceManager(null);
 
-         if (context.Tracer != null && context.Tracer.Level >= Severity.Diagnostic)
-            context.Tracer.Diagnostic("Release data tree.");
+         if (context.GetTracer() != null && context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            context.GetTracer().LogVerbose("Release data tree.");
 
-         context.DataTree = null;
+         context.SetDataTree(null);
 
-         if (context.Tracer != null && context.Tracer.Level >= Severity.Verbose)
-            context.Tracer.Verbose("Application ended.");
+         if (context.GetTracer() != null && context.GetTracer().Level >= Devart.Foundation.TraceLevel.Verbose)
+            context.GetTracer().LogVerbose("Application ended.");
 
          // The tracer is cleared last, so every earlier step can still log.
-         context.Tracer = null;
+         context.SetTracer(null);
       }
       catch (Exception err)
       {
          // If the tracer was already cleared, the failure is rethrown without being logged.
-         if (context.Tracer != null)
-            context.Tracer.TraceCriticalException("Failed to unload the core.", err);
+         if (context.GetTracer() != null)
+            context.GetTracer().TraceCriticalException("Failed to unload the core.", err);
 
          throw;
       }

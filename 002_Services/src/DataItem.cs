@@ -38,7 +38,7 @@ internal class DataItem : IDataItem
       get { return this.Name; }
    }
 
-   public string OwnerName
+   public string Owner
    {
       get { return _owner; }
    }

@@ -123,7 +123,7 @@ internal class DataTree : DataNode, IDataTree
       this.Save(stream);
    }
 
-   public IDataNode FindNode(IDataNode parent, string path)
+   public IDataNode GetNode(IDataNode parent, string path)
    {
       if (parent == null)
          return FindNode(path, true);
@@ -134,7 +134,7 @@ internal class DataTree : DataNode, IDataTree
    /// <summary>
    /// Returns false instead of throwing when the path is not found.
    /// </summary>
-   public bool TryFindNode(IDataNode parent, string path, out IDataNode diskNode)
+   public bool TryGetNode(IDataNode parent, string path, out IDataNode diskNode)
    {
       if (parent == null)
          diskNode = FindNode(path, false);

@@ -99,7 +99,7 @@ internal static class ErrorReportBuilder
                 string text = null;
                 try
                 {
-                    text = currentProvider.GetInfoText(
+                    text = currentProvider.BuildReport(
                         infoArea, error, item, productInfo);
                 }
                 catch

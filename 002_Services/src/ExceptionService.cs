@@ -173,7 +173,7 @@ internal sealed class ExceptionService : IExceptionService
         IList<IErrorInfoProvider> providers = Providers;
 
         IErrorInfoProvider provider = null;
-        ErrorKind action =
+        ErrorResolution action =
             ResolveAction(exception, item, providers, ref provider);
 
         return Handle(action, exception, item, provider, providers);
@@ -221,7 +221,7 @@ internal sealed class ExceptionService : IExceptionService
     /// action wins and is returned through the ref argument. If none does, the result is
     /// DisplayMessage with a null provider.
     /// </summary>
-    internal static ErrorKind ResolveAction(
+    internal static ErrorResolution ResolveAction(
         Exception error, 
         object item,
         IList<IErrorInfoProvider> providers,
@@ -239,21 +239,21 @@ internal sealed class ExceptionService : IExceptionService
         {
             IErrorInfoProvider currentProvider = l[i];
             
-            ErrorKind action = 
-                ErrorKind.Ignore;
+            ErrorResolution action = 
+                ErrorResolution.Ignore;
 
             try
             {
                 // A provider that throws is treated the same as one returning Ignore.
-                action = currentProvider.GetErrorAction(error, item);
+                action = currentProvider.GetErrorKind(error, item);
             }
             catch
             { }
 
-            if (action == ErrorKind.Terminate ||
-                action == ErrorKind.LogToFile ||
-                action == ErrorKind.CustomHandle ||
-                action == ErrorKind.DisplayMessage)
+            if (action == ErrorResolution.Terminate ||
+                action == ErrorResolution.Log ||
+                action == ErrorResolution.CustomHandle ||
+                action == ErrorResolution.DisplayMessage)
             {
                 provider = currentProvider;
                 return action;
@@ -261,7 +261,7 @@ internal sealed class ExceptionService : IExceptionService
         }
 
         provider = null;
-        return ErrorKind.DisplayMessage;
+        return ErrorResolution.DisplayMessage;
     }
 
     /// <summary>
@@ -289,7 +289,7 @@ internal sealed class ExceptionService : IExceptionService
             string message = null;
             try
             {
-                message = currentProvider.GetErrorMessage(exception, item);
+                message = currentProvider.GetInnerMessage(exception, item);
             }
             catch
             { }
@@ -410,9 +410,9 @@ internal sealed class ExceptionService : IExceptionService
                     "The service provider is not defined.");
             }
 
-            ITracer tracer = ServiceLocator.GetService<ITracer>(serviceProvider, true);
+            ITracer tracer = ServiceProviderExtensions.GetService<ITracer>(serviceProvider, true);
             // Nothing is written unless tracing is at Error level or above.
-            if (tracer == null || tracer.TraceLevel < TracingLevel.Error)
+            if (tracer == null || tracer.Level < Devart.Foundation.TraceLevel.Error)
             {
                 return;
             }
@@ -428,7 +428,7 @@ internal sealed class ExceptionService : IExceptionService
                 details = "An unexpected exception occurred.";
             }
 
-            tracer.TraceError(details 
+            tracer.LogError(details 
                 + Environment.NewLine 
                 + text);
         }
@@ -441,29 +441,29 @@ internal sealed class ExceptionService : IExceptionService
     /// returns true without doing anything.
     /// </summary>
     private bool Handle(
-        ErrorKind action,
+        ErrorResolution action,
         Exception exception,
         object item,
         IErrorInfoProvider provider,
         IList<IErrorInfoProvider> infoProviders)
     {
-        if (action == ErrorKind.Ignore)
+        if (action == ErrorResolution.Ignore)
         {
             return false;
         }
 
-        if(action == ErrorKind.Terminate)
+        if(action == ErrorResolution.Terminate)
         {
             return true;
         }
 
-        if (action == ErrorKind.LogToFile)
+        if (action == ErrorResolution.Log)
         {
             Log(null, exception, item, infoProviders);
             return true;
         }
 
-        if (action == ErrorKind.CustomHandle)
+        if (action == ErrorResolution.CustomHandle)
         {
             IErrorInfoProvider currentProvider = provider;
             string message = ResolveMessage(
@@ -505,7 +505,7 @@ internal sealed class ExceptionService : IExceptionService
             return true;
         }
 
-        if (action == ErrorKind.DisplayMessage)
+        if (action == ErrorResolution.DisplayMessage)
         {
             // A report is always logged before it is shown, even when it ends up not being
             // displayed.
@@ -584,7 +584,7 @@ internal sealed class ExceptionService : IExceptionService
             // handlers can see it.
             exception.Data["IsTerminating"] = e.IsTerminating;
             Handle(
-                ErrorKind.DisplayMessage,
+                ErrorResolution.DisplayMessage,
                 exception,
                 this,
                 null,

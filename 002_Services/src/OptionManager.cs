@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using Devart.AppCore;
 using Devart.AppCore.Contracts;
 using Contracts = Devart.AppCore.Contracts;
 using Foundation = Devart.Foundation;
@@ -66,7 +67,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	private Dictionary<string, OptionSetEntry> _sets = new Dictionary<string, OptionSetEntry>();
 	private Foundation.ITracer _tracer;
-	private ApplicationCore _core;
+	private CoreServiceProvider _core;
 	private string _sharedOptionsFolder;
 	private string _isolatedOptionsFolder;
 	private OptionChangedHandler _optionChanged;
@@ -75,12 +76,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	#region Constructors and Destructor
 
-	internal OptionManager(ApplicationCore core)
+	internal OptionManager(CoreServiceProvider core)
 	{
 		if (core == null)
 			throw new ArgumentNullException("core");
 
-		_tracer = core.h();
+		_tracer = core.GetTracer();
 		_core = core;
 	}
 
@@ -183,13 +184,13 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 		if (_optionChanged != null)
 		{
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Start raise 'OptionChanged' event for the option '{0}' in '{1}'.", optionID, setID);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Start raise 'OptionChanged' event for the option '{0}' in '{1}'.", optionID, setID);
 
 			_optionChanged(setID, optionID);
 
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Finish raise 'OptionChanged' event for the option '{0}' in '{1}'.", optionID, setID);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Finish raise 'OptionChanged' event for the option '{0}' in '{1}'.", optionID, setID);
 		}
 	}
 
@@ -256,7 +257,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 	/// Gets an option set with a specified identifier.
 	/// </summary>
 	/// <param name="optionSetID">An identifier of an option set.</param>
-	/// <param name="clone">Specify <c>true</c> to get a clone of the option set for the current <see cref="ApplicationCore">application core</see>, but not a reference to it.</param>
+	/// <param name="clone">Specify <c>true</c> to get a clone of the option set for the current <see cref="CoreServiceProvider">application core</see>, but not a reference to it.</param>
 	/// <returns>An option set with specified identifier.</returns>
 	/// <exception cref="ArgumentNullException"><paramref name="optionSetID"/> is <see langword="null"/> or empty string.</exception>
 	/// <exception cref="ArgumentException"><paramref name="optionSetID"/> represents identifier of an option set that is not registered.</exception>
@@ -315,14 +316,14 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 		if (_optionChanged != null)
 		{
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Start raise 'OptionChanged' event for the option set '{0}'.", optionSetID);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Start raise 'OptionChanged' event for the option set '{0}'.", optionSetID);
 
 			// A null option ID tells subscribers that the whole set may have changed.
 			_optionChanged(optionSetID, null);
 
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Finish raise 'OptionChanged' event for the option set '{0}'.", optionSetID);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Finish raise 'OptionChanged' event for the option set '{0}'.", optionSetID);
 		}
 	}
 
@@ -385,13 +386,13 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 		if (_optionChanged != null)
 		{
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Start raise 'OptionChanged' event for options in '{0}'.", optionSetID);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Start raise 'OptionChanged' event for options in '{0}'.", optionSetID);
 
 			_optionChanged(optionSetID, null);
 
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Finish raise 'OptionChanged' event for options in '{0}'.", optionSetID);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Finish raise 'OptionChanged' event for options in '{0}'.", optionSetID);
 		}
 	}
 
@@ -405,8 +406,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 	/// </summary>
 	public void CheckOutsideChanges()
 	{
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Check for outside option changes.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerbose("Check for outside option changes.");
 
 		var sets = this.GetMasterHandlesPerFile();
 
@@ -441,6 +442,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		}
 	}
 
+	event OptionChangedHandler Contracts.IOptionManager.OptionChanged
+	{
+		add { this.AddOptionChanged(value); }
+		remove { this.RemoveOptionChanged(value); }
+	}
+
 	/// <summary>
 	/// Removes a handler that is called when any option changed.
 	/// </summary>
@@ -461,8 +468,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	public void Dispose()
 	{
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Dispose option manager.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerbose("Dispose option manager.");
 
 		if (_sets != null)
 		{
@@ -472,8 +479,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 				if (disposable != null)
 				{
-					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-						_tracer.Trace("Dispose option set '{0}'.", item.Key);
+					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+						_tracer.LogVerboseFormat("Dispose option set '{0}'.", item.Key);
 
 					try
 					{
@@ -481,8 +488,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 					}
 					catch (Exception ex)
 					{
-						if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-							_tracer.Fail("Failed to dispose option set '{0}': {1} ({2})",
+						if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+							_tracer.LogErrorFormat("Failed to dispose option set '{0}': {1} ({2})",
 								item.Key, ex.Message, ex.GetType().FullName);
 
 						// The exception is rethrown after logging, so later sets are not disposed
@@ -495,8 +502,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			_sets = null;
 		}
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Option manager disposed.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerbose("Option manager disposed.");
 
 		_core = null;
 		_tracer = null;
@@ -513,8 +520,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 	/// </summary>
 	internal void Initialize(IDataTree tree, string isolatedOptionsFolder, string sharedOptionsFolder)
 	{
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Initialization of option manager started.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerbose("Initialization of option manager started.");
 
 		if (tree == null)
 			throw new ArgumentNullException("tree");
@@ -528,8 +535,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		// Equal folders are allowed but logged as a warning, because both groups would then share
 		// one "Options.xml".
 		if (string.Equals(isolatedOptionsFolder, sharedOptionsFolder, StringComparison.OrdinalIgnoreCase) &&
-			_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-			_tracer.Warn("The folder for shared options is the same as for isolated options: '{0}'.", isolatedOptionsFolder);
+			_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+			_tracer.LogWarningFormat("The folder for shared options is the same as for isolated options: '{0}'.", isolatedOptionsFolder);
 
 		string appDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 
@@ -543,8 +550,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		{
 			if (node.Items == null || node.Items.Count == 0)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-					_tracer.Warn("A data tree contains node '{0}' wich has no items (option sets).", OptionRoot);
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+					_tracer.LogWarningFormat("A data tree contains node '{0}' wich has no items (option sets).", OptionRoot);
 			}
 			else
 			{
@@ -558,28 +565,28 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 						// registration of an ID wins.
 						if (string.IsNullOrEmpty(handle.Id) || string.IsNullOrEmpty(handle.PluginId))
 						{
-							if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-								_tracer.Fail("An option set is registered incorrectly: ID='{0}', PluginID='{1}'",
+							if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+								_tracer.LogErrorFormat("An option set is registered incorrectly: ID='{0}', PluginID='{1}'",
 										handle.Id, handle.PluginId);
 						}
 						else if (_sets.ContainsKey(handle.Id))
 						{
-							if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-								_tracer.Fail("The option set '{0}' is already registered.",
+							if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+								_tracer.LogErrorFormat("The option set '{0}' is already registered.",
 									handle.Id);
 						}
 						else
 						{
 							if ((handle.Flags & OptionSetFlags.Volatile) == OptionSetFlags.Volatile && (handle.Flags & OptionSetFlags.DedicatedStorage) == 0 &&
-								_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-								_tracer.Warn(
+								_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+								_tracer.LogWarningFormat(
 									"The option set '{0}' has 'Volatile' flag, but has no 'DedicatedStorage' flag set. This may impact the performance.",
 									handle.Id);
 
 							_sets.Add(handle.Id, handle);
 
-							if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-								_tracer.Trace("An option set is successfully registered: ID='{0}', PluginID='{1}', ClassName='{2}'.",
+							if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+								_tracer.LogVerboseFormat("An option set is successfully registered: ID='{0}', PluginID='{1}', ClassName='{2}'.",
 									handle.Id, handle.PluginId, handle.ClassName ?? "");
 						}
 					}
@@ -588,12 +595,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		}
 		else
 		{
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-				_tracer.Warn("A data tree doesn't contain '{0}' node.", OptionRoot);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+				_tracer.LogWarningFormat("A data tree doesn't contain '{0}' node.", OptionRoot);
 		}
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Initialization of option manager finished.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerbose("Initialization of option manager finished.");
 	}
 
 	#endregion
@@ -607,22 +614,22 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 		OptionSetEntry handle;
 
-		if (!string.Equals(item.ItemType, SetItemType, StringComparison.OrdinalIgnoreCase))
+		if (!string.Equals(item.Name, SetItemType, StringComparison.OrdinalIgnoreCase))
 		{
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-				_tracer.Fail("An item has type of '{0}', but '{1}' expected.",
-					item.ItemType, SetItemType);
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+				_tracer.LogErrorFormat("An item has type of '{0}', but '{1}' expected.",
+					item.Name, SetItemType);
 
 			return null;
 		}
 
 		handle = new OptionSetEntry();
 		// The item's own ID is the plugin ID. The set ID comes from the "id" named value.
-		handle.PluginId = item.ID;
+		handle.PluginId = item.Owner;
 
-		if (item.NamedValues != null)
+		if (item.ValueNames != null)
 		{
-			foreach (string name in item.NamedValues)
+			foreach (string name in item.ValueNames)
 			{
 				string value = item.GetValue(name);
 
@@ -635,16 +642,16 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 					handle.ClassName = value;
 
 					if (string.IsNullOrEmpty(handle.ClassName) &&
-						_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-						_tracer.Warn("The option set '{0}' has the named-value '{1}' with empty value.",
+						_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+						_tracer.LogWarningFormat("The option set '{0}' has the named-value '{1}' with empty value.",
 							handle.Id, ClassNameAttribName);
 				}
 				else if (string.Equals(name, FlagsAttribName, StringComparison.OrdinalIgnoreCase))
 				{
 					if (string.IsNullOrEmpty(value))
 					{
-						if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-							_tracer.Warn("The option set '{0}' has the named-value '{1}' with empty value.",
+						if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+							_tracer.LogWarningFormat("The option set '{0}' has the named-value '{1}' with empty value.",
 								handle.Id, FlagsAttribName);
 					}
 					else
@@ -667,17 +674,17 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 							{
 								handle.Flags |= OptionSetFlags.Shared;
 							}
-							else if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
+							else if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
 							{
-								_tracer.Warn("The option set '{0}' has unknown flag '{1}'.",
+								_tracer.LogWarningFormat("The option set '{0}' has unknown flag '{1}'.",
 									handle.Id, flag);
 							}
 						}
 					}
 				}
-				else if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
+				else if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
 				{
-					_tracer.Warn("An 'option set' item has unknown named value '{0}' with value '{1}'.",
+					_tracer.LogWarningFormat("An 'option set' item has unknown named value '{0}' with value '{1}'.",
 						name, value);
 				}
 			}
@@ -702,8 +709,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			return null;
 		}
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Create options set '{0}' from plugin '{1}'.",
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerboseFormat("Create options set '{0}' from plugin '{1}'.",
 				optionSetID, pluginID);
 
 		OptionSet optionSet = null;
@@ -713,12 +720,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		// constructor.
 		if (string.IsNullOrEmpty(className))
 		{
-			IServiceManager services = _core.j();
+			IServiceManager services = _core.GetServiceManager();
 
 			if (services == null)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}' from the plugin '{1}', because the service manager is not available.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}' from the plugin '{1}', because the service manager is not available.",
 						optionSetID, pluginID);
 
 				if (throwExcepion)
@@ -737,8 +744,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 				}
 				catch (Exception ex)
 				{
-					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-						_tracer.Fail("Failed to create the options set '{0}', because the plugin '{1}' didn't provide a 'option set factory' object: {2} ({3})",
+					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+						_tracer.LogErrorFormat("Failed to create the options set '{0}', because the plugin '{1}' didn't provide a 'option set factory' object: {2} ({3})",
 							optionSetID, pluginID, ex.Message, ex.GetType().FullName);
 
 					throw;
@@ -746,8 +753,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 			else if (!services.TryGetPluginService<IOptionSetFactory>(pluginID, true, out factory))
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}', because the plugin '{1}' didn't provide a 'option set factory' object.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}', because the plugin '{1}' didn't provide a 'option set factory' object.",
 						optionSetID, pluginID);
 
 				return null;
@@ -757,8 +764,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 			if (optionSet == null)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warn)
-					_tracer.Warn("The plugin '{1}' returned NULL when was asked to create the option set '{1}'.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Warning)
+					_tracer.LogWarningFormat("The plugin '{1}' returned NULL when was asked to create the option set '{1}'.",
 						pluginID, optionSetID);
 
 				if (throwExcepion)
@@ -769,12 +776,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		}
 		else
 		{
-			IPluginManager plugins = _core.g();
+			IPluginManager plugins = _core.GetPluginManager();
 
 			if (plugins == null)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}' from the plugin '{1}', because the plugin manager is not available.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}' from the plugin '{1}', because the plugin manager is not available.",
 						optionSetID, pluginID);
 
 				if (throwExcepion)
@@ -787,12 +794,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 			try
 			{
-				plugin = plugins.GetPlugin(pluginID);
+				plugin = plugins.Load(pluginID);
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}', because the plugin '{1}' has failed to load: {2} ({3})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}', because the plugin '{1}' has failed to load: {2} ({3})",
 						optionSetID, pluginID, ex.Message, ex.GetType().FullName);
 
 				if (throwExcepion)
@@ -803,8 +810,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 			System.Reflection.Assembly assembly = plugin.GetType().Assembly;
 
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("Find type '{0}' in assembly '{1}'.",
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("Find type '{0}' in assembly '{1}'.",
 					className, assembly.FullName);
 
 			Type optionSetType;
@@ -817,8 +824,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}', because the type '{1}' failed to load from assembly '{2}': {3} ({4})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}', because the type '{1}' failed to load from assembly '{2}': {3} ({4})",
 						optionSetID, className, assembly.FullName, ex.Message, ex.GetType().FullName);
 
 				if (throwExcepion)
@@ -839,8 +846,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 			if (constructor == null)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}', because the type '{1}' doesn't have a default constructor.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}', because the type '{1}' doesn't have a default constructor.",
 						optionSetID, optionSetType.FullName);
 
 				if (throwExcepion)
@@ -857,8 +864,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}', because the call of constructor on type '{1}' threw an exception: {2} ({3})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}', because the call of constructor on type '{1}' threw an exception: {2} ({3})",
 						optionSetID, optionSetType.FullName, ex.Message, ex.GetType().FullName);
 
 				if (throwExcepion)
@@ -871,8 +878,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 			if (optionSet == null)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to create the options set '{0}', because the type '{1}' doesn't inherit '{2}' class.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to create the options set '{0}', because the type '{1}' doesn't inherit '{2}' class.",
 						optionSetID, optionSetType.FullName, typeof(OptionSet).FullName);
 
 				if (throwExcepion)
@@ -882,8 +889,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 		}
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("The options set '{0}' from plugin '{1}' successfully created.",
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerboseFormat("The options set '{0}' from plugin '{1}' successfully created.",
 				optionSetID, pluginID);
 
 		return optionSet;
@@ -902,8 +909,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			{
 				if (handle.Options == null)
 				{
-					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-						_tracer.Trace("Validate option set '{0}'.", handle.Id);
+					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+						_tracer.LogVerboseFormat("Validate option set '{0}'.", handle.Id);
 
 					handle.Options = this.CreateOptionSet(handle.PluginId, handle.Id, handle.ClassName, throwExceptions);
 
@@ -913,8 +920,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 						return false;
 
 					// reset to defaults
-					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-						_tracer.Trace("Reset values to defaults in the option set '{0}'.", handle.Id);
+					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+						_tracer.LogVerboseFormat("Reset values to defaults in the option set '{0}'.", handle.Id);
 
 					try
 					{
@@ -924,8 +931,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 					}
 					catch (Exception ex)
 					{
-						if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-							_tracer.Fail("Failed to reset values in the option set '{0}': {1} ({2})",
+						if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+							_tracer.LogErrorFormat("Failed to reset values in the option set '{0}': {1} ({2})",
 								handle.Id, ex.Message, ex.GetType().FullName);
 
 						if (throwExceptions)
@@ -950,8 +957,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to refresh option set '{0}': {1} ({2})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to refresh option set '{0}': {1} ({2})",
 						handle.Id, ex.Message, ex.GetType().FullName);
 
 				if (throwExceptions)
@@ -976,8 +983,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		string filePath = this.GetOptionStorageFilePath(handle.Id, handle.Flags);
 		int fileHashCode = this.GetOptionStorageFileHashCode(filePath);
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Load values for the option set '{0}' from file '{1}'.",
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerboseFormat("Load values for the option set '{0}' from file '{1}'.",
 					handle.Id, filePath);
 
 		var sets = this.LoadOptionSets(filePath, handle.Id, throwExceptions);
@@ -1009,8 +1016,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			return false;
 		}
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Save values for the option set '{0}'.",
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerboseFormat("Save values for the option set '{0}'.",
 					handle.Id);
 
 		List<OptionSetEntry> setsPerFile = new List<OptionSetEntry>(1);
@@ -1023,8 +1030,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	private void SaveOptions()
 	{
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Save all options.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerbose("Save all options.");
 
 		var sets = this.GetMasterHandlesPerFile();
 
@@ -1034,8 +1041,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			this.SaveOptionSets(set.Key, set.Value);
 		}
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Info)
-			_tracer.Info("All options were successfully saved.");
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Information)
+			_tracer.LogInfo("All options were successfully saved.");
 	}
 
 	private void SaveOptionSets(string filePath, IList<OptionSetEntry> handles)
@@ -1046,8 +1053,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		if (handles == null)
 			throw new ArgumentNullException("handles");
 
-		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-			_tracer.Trace("Save {0} option sets to file '{1}'.",
+		if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+			_tracer.LogVerboseFormat("Save {0} option sets to file '{1}'.",
 					handles.Count, filePath);
 
 		// -1 stands for "no file yet". It forces a write further down even when no set changed.
@@ -1057,7 +1064,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 		// check that file was changed to refresh it before saving
 		bool mustSave = false;
-		if (_core.i().Exists(filePath))
+		if (_core.GetFileSystem().FileExists(filePath))
 		{
 			fileHashCode = this.GetOptionStorageFileHashCode(filePath);
 			// The whole file is loaded, not just these handles, so sets stored in the same file
@@ -1119,13 +1126,13 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		{
 			string directory = System.IO.Path.GetDirectoryName(filePath);
 
-			if (!_core.i().DirectoryExists(directory))
+			if (!_core.GetFileSystem().DirectoryExists(directory))
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-					_tracer.Trace("The directory '{0}' does not exit. Create it.",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+					_tracer.LogVerboseFormat("The directory '{0}' does not exit. Create it.",
 							directory);
 
-				_core.i().CreateDirectory(directory);
+				_core.GetFileSystem().CreateDirectory(directory);
 			}
 
 			System.IO.Stream stream = null;
@@ -1134,12 +1141,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			{
 				// FileMode.Create truncates the file before writing. A failure during
 				// SaveOptionsSets leaves a partial or empty file behind.
-				stream = _core.i().OpenFile(filePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read);
+				stream = _core.GetFileSystem().OpenFile(filePath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read);
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to open file '{0}' for writing: {1} ({2})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to open file '{0}' for writing: {1} ({2})",
 						filePath, ex.Message, ex.GetType().FullName);
 
 				throw;
@@ -1151,8 +1158,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to save options to file '{0}': {1} ({2})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to save options to file '{0}': {1} ({2})",
 						filePath, ex.Message, ex.GetType().FullName);
 
 				throw;
@@ -1166,8 +1173,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			// our own write as an outside change.
 			fileHashCode = this.GetOptionStorageFileHashCode(filePath);
 
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Trace)
-				_tracer.Trace("{0} option sets were successfully saved to file '{1}'.",
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("{0} option sets were successfully saved to file '{1}'.",
 						handles.Count, filePath);
 		}
 
@@ -1197,13 +1204,13 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 		try
 		{
-			if (_core.i().Exists(filePath))
-				stream = _core.i().OpenFile(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+			if (_core.GetFileSystem().FileExists(filePath))
+				stream = _core.GetFileSystem().OpenFile(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 		}
 		catch (Exception ex)
 		{
-			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-				_tracer.Fail("Failed to open file '{0}' to load option set '{1}': {2} ({3})",
+			if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+				_tracer.LogErrorFormat("Failed to open file '{0}' to load option set '{1}': {2} ({3})",
 					filePath, optionSetID, ex.Message, ex.GetType().FullName);
 
 			if (throwOnError)
@@ -1225,8 +1232,8 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 			}
 			catch (Exception ex)
 			{
-				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Fail)
-					_tracer.Fail("Failed to load options from file '{0}' for option set '{1}': {2} ({3})",
+				if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Error)
+					_tracer.LogErrorFormat("Failed to load options from file '{0}' for option set '{1}': {2} ({3})",
 						filePath, optionSetID, ex.Message, ex.GetType().FullName);
 
 				if (throwOnError)
@@ -1497,11 +1504,11 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		if (string.IsNullOrEmpty(filePath))
 			throw new ArgumentNullException(filePath);
 
-		if (!_core.i().Exists(filePath))
+		if (!_core.GetFileSystem().FileExists(filePath))
 			return -1;
 
 		// code is computed from creation date and file size
-		long creationAsTicks = _core.i().CreationTime(filePath).Ticks;
+		long creationAsTicks = _core.GetFileSystem().GetCreationTime(filePath).Ticks;
 
 		// Each 64-bit value is split into two 32-bit halves and folded as hi*lo + (hi^lo). For
 		// example, 5 bytes gives halves 5 and 0, so the code is 0 + 5 = 5.
@@ -1509,7 +1516,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		int creationLow = (int)((creationAsTicks >> 32) & uint.MaxValue);
 		int creationCode = ((creationHigh * creationLow) + (creationHigh ^ creationLow));
 
-		long fileSize = _core.i().FileSize(filePath);
+		long fileSize = _core.GetFileSystem().GetFileSize(filePath);
 
 		int fileSizeHigh = (int)(fileSize & uint.MaxValue);
 		int fileSizeLow = (int)((fileSize >> 32) & uint.MaxValue);
@@ -1611,7 +1618,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 	/// </summary>
 	private void RefreshOptionSets(string filePath, IList<OptionSetEntry> handles)
 	{
-		if (handles == null || handles.Count == 0 || !this._core.i().Exists(filePath))
+		if (handles == null || handles.Count == 0 || !this._core.GetFileSystem().FileExists(filePath))
 			return;
 		var fileHash = this.GetOptionStorageFileHashCode(filePath);
 		List<OptionSetEntry> refreshingHandles = new List<OptionSetEntry>();

@@ -39,9 +39,9 @@ internal sealed class PluginManager : IPluginManager, IDisposable
 
         // The tracer is optional. Every trace call in this class checks it for null, and Terminate
         // clears it at the end.
-        _tracer = ServiceLocator.GetService<ITracer>(serviceProvider);
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("Plugin manager created.");
+        _tracer = ServiceProviderExtensions.GetService<ITracer>(serviceProvider);
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerbose("Plugin manager created.");
     }
 
     /// <summary>
@@ -59,8 +59,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
     /// </summary>
     internal void Initialize(IDataTree tree)
     {
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("Initialization of plugin manager started.");
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerbose("Initialization of plugin manager started.");
 
         if (tree == null)
             throw new ArgumentNullException("tree");
@@ -68,20 +68,20 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         IDataNode pluginsRoot;
 
         // get the collection node with plugins in the tree
-        if (tree.FindChildNode(null, PluginsNodeName, out pluginsRoot) && pluginsRoot.Children != null)
+        if (tree.TryGetNode(null, PluginsNodeName, out pluginsRoot) && pluginsRoot.Nodes != null)
         {
             // walk around all plugin nodes
-            for (int i = 0; i < pluginsRoot.Children.Count; i++)
+            for (int i = 0; i < pluginsRoot.Nodes.Count; i++)
             {
-                PluginDescriptor pluginData = ParsePluginNode(_tracer, pluginsRoot.Children[i]);
+                PluginDescriptor pluginData = ParsePluginNode(_tracer, pluginsRoot.Nodes[i]);
 
                 // The entry is skipped only when both Path (an assembly name) and Version (a file
                 // path given to Assembly.LoadFrom) are empty. Either one alone is enough to load.
                 if (String.IsNullOrEmpty(pluginData.Path) && String.IsNullOrEmpty(pluginData.Version))
                 {
                     // no assembly or code base to load
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                        _tracer.E("A plugin '{0}' has no assembly defined in the tree.", pluginData.Name);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                        _tracer.LogErrorFormat("A plugin '{0}' has no assembly defined in the tree.", pluginData.Name);
                     continue;
                 }
                 // Description holds the type name passed to Assembly.GetType, so an entry without
@@ -89,8 +89,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                 if (String.IsNullOrEmpty(pluginData.Description))
                 {
                     // no class to create plugin object
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                        _tracer.E("A plugin '{0}' doesn't have a class name in the tree.", pluginData.Name);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                        _tracer.LogErrorFormat("A plugin '{0}' doesn't have a class name in the tree.", pluginData.Name);
                     continue;
                 }
 
@@ -103,28 +103,28 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                 // lowered name. Every lookup must lower its key the same way.
                 _plugins[pluginData.Name.ToLowerInvariant()] = plugin;
 
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("The plugin '{0}' was successfully registered.", pluginData.Name);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("The plugin '{0}' was successfully registered.", pluginData.Name);
             }
         }
         else
         {
             // A tree without a "plugins" node is not an error: the manager just starts with no
             // registered plugins.
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Warning)
-                _tracer.W("A data tree doesn't contain '{0}' node.", PluginsNodeName);
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+                _tracer.LogWarningFormat("A data tree doesn't contain '{0}' node.", PluginsNodeName);
         }
 
         InitializeCore();
 
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("Initialization of plugin manager finished.");
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerbose("Initialization of plugin manager finished.");
     }
 
     internal void AutoLoadPlugins()
     {
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("Auto loading plugins...");
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerbose("Auto loading plugins...");
 
         foreach (KeyValuePair<string, PluginEntry> keyValuePair in _plugins)
         {
@@ -144,8 +144,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                 }
                 catch
                 {
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Information)
-                        _tracer.I("The plugin '{0}' did not load at startup.", pluginID);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Information)
+                        _tracer.LogInfoFormat("The plugin '{0}' did not load at startup.", pluginID);
                 }
             }
         }
@@ -164,8 +164,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             // loads from here on.
             _disposed = true;
 
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                _tracer.V("Plugin Manager termination started.");
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                _tracer.LogVerbose("Plugin Manager termination started.");
 
             TerminateCore();
 
@@ -180,8 +180,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                 UnloadPlugin(pluginHandle.Descriptor.Name);
             }
 
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                _tracer.V("Plugin Manager termination finished.");
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                _tracer.LogVerbose("Plugin Manager termination finished.");
 
             // References are dropped only after every plugin has been unloaded, because unloading
             // still traces through _tracer.
@@ -200,34 +200,34 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         for (int i = 0; i < pluginNode.Items.Count; i++)
         {
             IDataItem item = pluginNode.Items[i];
-            // Item names match case-insensitively. Get leaves an option it cannot find at its
+            // Item names match case-insensitively. TryGetValue leaves an option it cannot find at its
             // default, which Initialize then treats as an empty string.
             if (String.Equals(item.Name, "Source", StringComparison.InvariantCultureIgnoreCase))
             {
-                item.Get("ClassName", out pluginData.Description);
-                item.Get("Assembly", out pluginData.Path);
-                item.Get("CodeBase", out pluginData.Version);
+                item.TryGetValue("ClassName", out pluginData.Description);
+                item.TryGetValue("Assembly", out pluginData.Path);
+                item.TryGetValue("CodeBase", out pluginData.Version);
             }
             else if (String.Equals(item.Name, "Behavior", StringComparison.InvariantCultureIgnoreCase))
             {
                 String str;
                 // A missing option leaves the field at false. An unparsable value produces a
                 // warning, and Boolean.TryParse sets the field to false in that case.
-                if (item.Get("LoadAtStartup", out str) && !Boolean.TryParse(str, out pluginData.IsVisible))
+                if (item.TryGetValue("LoadAtStartup", out str) && !Boolean.TryParse(str, out pluginData.IsVisible))
                 {
-                    if (tracer != null && tracer.VerboseLevel >= VerboseLevel.Warning)
-                        tracer.W("A plugin '{0}' has invalid value for 'LoadAtStartup' option in the tree.", pluginData.Name);
+                    if (tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+                        tracer.LogWarningFormat("A plugin '{0}' has invalid value for 'LoadAtStartup' option in the tree.", pluginData.Name);
                 }
-                if (item.Get("DefaultDisabled", out str) && !Boolean.TryParse(str, out pluginData.IsDefault))
+                if (item.TryGetValue("DefaultDisabled", out str) && !Boolean.TryParse(str, out pluginData.IsDefault))
                 {
-                    if (tracer != null && tracer.VerboseLevel >= VerboseLevel.Warning)
-                        tracer.W("A plugin '{0}' has invalid value for 'DefaultDisabled' option in the tree.", pluginData.Name);
+                    if (tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+                        tracer.LogWarningFormat("A plugin '{0}' has invalid value for 'DefaultDisabled' option in the tree.", pluginData.Name);
                 }
             }
             else
             {
-                if (tracer != null && tracer.VerboseLevel >= VerboseLevel.Warning)
-                    tracer.W("A plugin '{0}' has an unknwon item '{1}' in the tree.", pluginData.Name, item.Name);
+                if (tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+                    tracer.LogWarningFormat("A plugin '{0}' has an unknwon item '{1}' in the tree.", pluginData.Name, item.Name);
             }
         }
 
@@ -258,15 +258,15 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             // Otherwise Path is treated as an assembly name for Assembly.Load.
             if (!String.IsNullOrEmpty(handle.Descriptor.Version))
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Loading assembly for plugin '{0}' from file '{1}'...", handle.Descriptor.Name, handle.Descriptor.Version);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Loading assembly for plugin '{0}' from file '{1}'...", handle.Descriptor.Name, handle.Descriptor.Version);
 
                 handle.Assembly = Assembly.LoadFrom(handle.Descriptor.Version);
             }
             else
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Loading assembly '{1}' for plugin '{0}'...", handle.Descriptor.Name, handle.Descriptor.Path);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Loading assembly '{1}' for plugin '{0}'...", handle.Descriptor.Name, handle.Descriptor.Path);
 
                 handle.Assembly = Assembly.Load(handle.Descriptor.Path);
             }
@@ -275,8 +275,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         }
         catch (Exception ex)
         {
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                _tracer.E("Failed to load the assembly '{0}' for plugin '{1}': {2} ({3})",
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                _tracer.LogErrorFormat("Failed to load the assembly '{0}' for plugin '{1}': {2} ({3})",
                     !String.IsNullOrEmpty(handle.Descriptor.Version) ? handle.Descriptor.Version : handle.Descriptor.Path,
                     handle.Descriptor.Name, ex.Message, ex.GetType().Name);
 
@@ -290,8 +290,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             throw;
         }
 
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("The assembly for plugin '{0}' successfully loaded.", handle.Descriptor.Name);
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerboseFormat("The assembly for plugin '{0}' successfully loaded.", handle.Descriptor.Name);
     }
 
     void CreatePluginInstance(PluginEntry handle)
@@ -306,16 +306,16 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         if (handle.Assembly == null)
             throw new InvalidOperationException(String.Format("An instance of the plugin '{0}' cannot be created until it's assembly is not loaded.", handle.Descriptor.Name));
 
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("Searching for type '{0}' in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.Description, handle.Assembly.FullName, handle.Descriptor.Name);
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerboseFormat("Searching for type '{0}' in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.Description, handle.Assembly.FullName, handle.Descriptor.Name);
 
         // Assembly.GetType returns null instead of throwing for an unknown name. That null is
         // turned into a TypeLoadException here, so callers see a single failure path.
         Type type = handle.Assembly.GetType(handle.Descriptor.Description);
         if (type == null)
         {
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                _tracer.E("The type '{0}' was not found in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.Description, handle.Assembly.FullName, handle.Descriptor.Name);
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                _tracer.LogErrorFormat("The type '{0}' was not found in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.Description, handle.Assembly.FullName, handle.Descriptor.Name);
 
             Exception ex = new TypeLoadException(String.Format("The type '{0}' could not be found in the assemly '{1}'.", handle.Descriptor.Description, handle.Assembly.FullName));
 
@@ -327,8 +327,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             throw ex;
         }
 
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("Creating an object instance of type '{0}'...", type.FullName);
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerboseFormat("Creating an object instance of type '{0}'...", type.FullName);
 
         object obj;
         try
@@ -337,8 +337,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         }
         catch (Exception ex)
         {
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                _tracer.E("Failed to create an instance of the plugin '{0}' (type='{1}'): {2} ({3})", handle.Descriptor.Name, type.FullName, ex.Message, ex.GetType().Name);
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                _tracer.LogErrorFormat("Failed to create an instance of the plugin '{0}' (type='{1}'): {2} ({3})", handle.Descriptor.Name, type.FullName, ex.Message, ex.GetType().Name);
 
             if (_pluginLoadFailed != null)
             {
@@ -357,8 +357,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         catch (InvalidCastException ex)
         {
             // plugin class doesn't implement IPlugin interface
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                _tracer.E("The '{0}' plugin's object '{1}' doesn't implement required IPlugin interface.", handle.Descriptor.Name, type.FullName);
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                _tracer.LogErrorFormat("The '{0}' plugin's object '{1}' doesn't implement required IPlugin interface.", handle.Descriptor.Name, type.FullName);
 
             if (_pluginLoadFailed != null)
             {
@@ -368,23 +368,23 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             throw;
         }
 
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("The '{0}' plugin instance was successfully created.", handle.Descriptor.Name);
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerboseFormat("The '{0}' plugin instance was successfully created.", handle.Descriptor.Name);
     }
 
     void SetPluginSite(PluginEntry handle)
     {
         try
         {
-            // Plugins receive the manager's own service provider. If SetSite throws, handle.Plugin
+            // Plugins receive the manager's own service provider. If Initialize throws, handle.Plugin
             // stays set but the entry is never added to _loadedPlugins, so IsLoaded reports true
             // while Terminate will not unload it.
-            handle.Plugin.SetSite(_serviceProvider);
+            handle.Plugin.Initialize(_serviceProvider);
         }
         catch (Exception ex)
         {
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                _tracer.E("An unexpected error occurred when called SetSite on an instance of the plugin '{0}' (type='{1}'): {2} ({3})",
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                _tracer.LogErrorFormat("An unexpected error occurred when called SetSite on an instance of the plugin '{0}' (type='{1}'): {2} ({3})",
                     handle.Descriptor.Name, handle.Plugin.GetType().FullName, ex.Message, ex.GetType().Name);
 
             if (_pluginLoadFailed != null)
@@ -540,16 +540,16 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             PluginEntry handle;
             if (!_plugins.TryGetValue(pluginID.ToLowerInvariant(), out handle))
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                    _tracer.E("An attempt to load plugin '{0}' failed, because it's not registered.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                    _tracer.LogErrorFormat("An attempt to load plugin '{0}' failed, because it's not registered.", pluginID);
                 Exception ex1 = new ArgumentException(String.Format("A plugin '{0}' is not registered", pluginID), "pluginID");
                 if (_pluginLoadFailed != null)
                 {
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                        _tracer.V("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                        _tracer.LogVerboseFormat("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                     _pluginLoadFailed(pluginID, PluginLoadFailureReason.PluginNotRegistered, ex1);
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                        _tracer.V("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                        _tracer.LogVerboseFormat("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                 }
                 // Every refusal follows the same pattern: trace the error, notify PluginLoadFailed
                 // with a reason, then throw the same exception object the handlers received.
@@ -559,16 +559,16 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             {
                 if (!handle.IsEnabled)
                 {
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                        _tracer.E("An attempt to load plugin '{0}' failed, because it's disabled for loading.", pluginID);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                        _tracer.LogErrorFormat("An attempt to load plugin '{0}' failed, because it's disabled for loading.", pluginID);
                     Exception ex1 = new InvalidOperationException(String.Format("The plugin '{0}' is disabled for loading.", pluginID));
                     if (_pluginLoadFailed != null)
                     {
-                        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                            _tracer.V("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                            _tracer.LogVerboseFormat("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                         _pluginLoadFailed(pluginID, PluginLoadFailureReason.PluginIsDisabled, ex1);
-                        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                            _tracer.V("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                            _tracer.LogVerboseFormat("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                     }
                     throw ex1;
                 }
@@ -583,16 +583,16 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                         // survived.
                         if (_disposed)
                         {
-                            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                                _tracer.E("An attempt to load plugin '{0}' failed, because Plugin Manager is disposed.", pluginID);
+                            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                                _tracer.LogErrorFormat("An attempt to load plugin '{0}' failed, because Plugin Manager is disposed.", pluginID);
                             Exception ex1 = new InvalidOperationException(String.Format("The plugin '{0}' cannot be loaded, because Plugin Manager is already disposed.", pluginID));
                             if (_pluginLoadFailed != null)
                             {
-                                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                    _tracer.V("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                    _tracer.LogVerboseFormat("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                                 _pluginLoadFailed(pluginID, PluginLoadFailureReason.PluginManagerIsDisposed, ex1);
-                                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                    _tracer.V("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                    _tracer.LogVerboseFormat("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                             }
                             throw ex1;
                         }
@@ -601,26 +601,26 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                         {
                             bool cancel = false;
 
-                            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                _tracer.V("Start raise 'PluginLoading' event for plugin '{0}'.", pluginID);
+                            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                _tracer.LogVerboseFormat("Start raise 'PluginLoading' event for plugin '{0}'.", pluginID);
                             // Handlers may set cancel to veto the load. The veto becomes an
                             // OperationCanceledException and is reported as LoadingCancelled.
                             _pluginLoading(pluginID, ref cancel);
-                            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                _tracer.V("Finish raise 'PluginLoading' event for plugin '{0}'.", pluginID);
+                            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                _tracer.LogVerboseFormat("Finish raise 'PluginLoading' event for plugin '{0}'.", pluginID);
 
                             if (cancel)
                             {
-                                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Information)
-                                    _tracer.I("The plugin '{0}' was canceled to be loaded.", pluginID);
+                                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Information)
+                                    _tracer.LogInfoFormat("The plugin '{0}' was canceled to be loaded.", pluginID);
                                 Exception ex1 = new OperationCanceledException(String.Format("The plugin '{0}' was canceled to be loaded.", pluginID));
                                 if (_pluginLoadFailed != null)
                                 {
-                                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                        _tracer.V("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                        _tracer.LogVerboseFormat("Start raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                                     _pluginLoadFailed(pluginID, PluginLoadFailureReason.LoadingCancelled, ex1);
-                                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                        _tracer.V("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
+                                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                        _tracer.LogVerboseFormat("Finish raise 'PluginLoadFailed' event for plugin '{0}'.", pluginID);
                                 }
                                 throw ex1;
                             }
@@ -636,16 +636,16 @@ internal sealed class PluginManager : IPluginManager, IDisposable
 
                         _loadedPlugins.Add(handle);
 
-                        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Information)
-                            _tracer.I("The plugin '{0}' was successfully loaded.", pluginID);
+                        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Information)
+                            _tracer.LogInfoFormat("The plugin '{0}' was successfully loaded.", pluginID);
 
                         if (_pluginLoaded != null)
                         {
-                            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                _tracer.V("Start raise 'PluginLoaded' event for plugin '{0}'.", pluginID);
+                            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                _tracer.LogVerboseFormat("Start raise 'PluginLoaded' event for plugin '{0}'.", pluginID);
                             _pluginLoaded(pluginID, handle.Plugin);
-                            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                                _tracer.V("Finish raise 'PluginLoaded' event for plugin '{0}'.", pluginID);
+                            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                                _tracer.LogVerboseFormat("Finish raise 'PluginLoaded' event for plugin '{0}'.", pluginID);
                         }
                     }
 
@@ -682,8 +682,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             PluginEntry handle;
             if (!_plugins.TryGetValue(pluginID.ToLowerInvariant(), out handle))
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                    _tracer.E("An attempt to unload plugin '{0}' failed, because it's not registered.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                    _tracer.LogErrorFormat("An attempt to unload plugin '{0}' failed, because it's not registered.", pluginID);
 
                 throw new ArgumentException(String.Format("A plugin '{0}' is not registered", pluginID), "pluginID");
             }
@@ -695,19 +695,19 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             bool cancel = false;
             if (_pluginUnloading != null)
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Start raise 'PluginUnloading' event for plugin '{0}'.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Start raise 'PluginUnloading' event for plugin '{0}'.", pluginID);
                 _pluginUnloading(pluginID, handle.Plugin, ref cancel);
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Finish raise 'PluginUnloading' event for plugin '{0}'.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Finish raise 'PluginUnloading' event for plugin '{0}'.", pluginID);
             }
 
             // A cancel request is honoured only while the manager is alive. Once Terminate has set
             // _disposed, every loaded plugin is unloaded whatever the handlers answer.
             if (cancel && !_disposed)
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Information)
-                    _tracer.I("The plugin '{0}' was canceled to be unloaded.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Information)
+                    _tracer.LogInfoFormat("The plugin '{0}' was canceled to be unloaded.", pluginID);
                 throw new OperationCanceledException(String.Format("The plugin '{0}' has been canceled to be unloaded.", pluginID));
             }
 
@@ -716,8 +716,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             IDisposable disposable = handle.Plugin as IDisposable;
             if (disposable != null)
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Dispose '{0}' plugin's object.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Dispose '{0}' plugin's object.", pluginID);
 
                 try
                 {
@@ -725,23 +725,23 @@ internal sealed class PluginManager : IPluginManager, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Error)
-                        _tracer.E("The plugin '{0}' failed to dispose (type='{1}'): {2} ({3})", pluginID, disposable.GetType().FullName, ex.Message, ex.GetType().Name);
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+                        _tracer.LogErrorFormat("The plugin '{0}' failed to dispose (type='{1}'): {2} ({3})", pluginID, disposable.GetType().FullName, ex.Message, ex.GetType().Name);
 
                     if (_pluginUnloadError != null)
                     {
-                        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                            _tracer.V("Start raise 'PluginUnloadError' event for plugin '{0}'.", pluginID);
+                        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                            _tracer.LogVerboseFormat("Start raise 'PluginUnloadError' event for plugin '{0}'.", pluginID);
                         _pluginUnloadError(pluginID, ex);
-                        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                            _tracer.V("Finish raise 'PluginUnloadError' event for plugin '{0}'.", pluginID);
+                        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                            _tracer.LogVerboseFormat("Finish raise 'PluginUnloadError' event for plugin '{0}'.", pluginID);
                     }
                 }
             }
             else
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Warning)
-                    _tracer.W("The '{0}' plugin's object does not implement IDisposable interface. This plugin may not free system resources.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+                    _tracer.LogWarningFormat("The '{0}' plugin's object does not implement IDisposable interface. This plugin may not free system resources.", pluginID);
             }
 
             // The entry is removed and its Plugin cleared even when Dispose threw. A failing
@@ -750,15 +750,15 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             _loadedPlugins.Remove(handle);
             handle.Plugin = null;
 
-            if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.Information)
-                _tracer.I("The plugin '{0}' was unloaded.", pluginID);
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Information)
+                _tracer.LogInfoFormat("The plugin '{0}' was unloaded.", pluginID);
             if (_pluginUnloaded != null)
             {
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Start raise 'PluginUnloaded' event for plugin '{0}'.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Start raise 'PluginUnloaded' event for plugin '{0}'.", pluginID);
                 _pluginUnloaded(pluginID);
-                if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-                    _tracer.V("Finish raise 'PluginUnloaded' event for plugin '{0}'.", pluginID);
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                    _tracer.LogVerboseFormat("Finish raise 'PluginUnloaded' event for plugin '{0}'.", pluginID);
             }
         }
     }
@@ -807,8 +807,8 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         _plugins.Add(pluginIDLower, handle);
         _loadedPlugins.Add(handle);
 
-        if (_tracer != null && _tracer.VerboseLevel >= VerboseLevel.VerbosePlugins)
-            _tracer.V("The plugin '{0}' of type '{1}' successfully added at runtime.", pluginID, plugin.GetType().FullName);
+        if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            _tracer.LogVerboseFormat("The plugin '{0}' of type '{1}' successfully added at runtime.", pluginID, plugin.GetType().FullName);
 
         // PluginLoaded is raised for a runtime-added plugin just as for one loaded from the tree,
         // so subscribers cannot tell the two apart.
@@ -859,6 +859,12 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         while (current != handler);
     }
 
+    event PluginLoadingHandler IPluginManager.PluginLoading
+    {
+        add { AddPluginLoading(value); }
+        remove { RemovePluginLoading(value); }
+    }
+
     #endregion
 
     #region PluginLoaded
@@ -893,6 +899,12 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             current = System.Threading.Interlocked.CompareExchange(ref _pluginLoaded, newHandler, handler);
         }
         while (current != handler);
+    }
+
+    event PluginLoadedHandler IPluginManager.PluginLoaded
+    {
+        add { AddPluginLoaded(value); }
+        remove { RemovePluginLoaded(value); }
     }
 
     #endregion

@@ -41,7 +41,7 @@ internal sealed class ServiceManager : IServiceManager
 
   #region Events
 
-  public event ServiceChangedHandler ServicesChanged;
+  public event ServiceCreatedHandler ServiceCreated;
 
   #endregion Events
 
@@ -59,8 +59,8 @@ internal sealed class ServiceManager : IServiceManager
     this.syncRoot = new object();
 
     if (tracer != null &&
-      tracer.TraceLevel >= TraceLevel.Verbose)
-      tracer.WriteLineVerbose("Service manager created.");
+      tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+      tracer.LogVerbose("Service manager created.");
   }
 
   #endregion Constructors
@@ -147,8 +147,8 @@ internal sealed class ServiceManager : IServiceManager
       if (!this.registeredServices.TryGetValue(serviceId, out serviceCallback))
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Warning)
-          this.tracer.WriteLineWarning("The required service '{0}' is not registered.", serviceId);
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+          this.tracer.LogWarningFormat("The required service '{0}' is not registered.", serviceId);
 
         throw new ArgumentException(string.Format(
           "The required service '{0}' is not registered.", serviceId));
@@ -168,8 +168,8 @@ internal sealed class ServiceManager : IServiceManager
         if (serviceProvider == null)
         {
           if (this.tracer != null &&
-            this.tracer.TraceLevel >= TraceLevel.Warning)
-            this.tracer.WriteLineWarning("The '{0}' plugin's object does not implement IServiceProvider interface.", pluginID);
+            this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+            this.tracer.LogWarningFormat("The '{0}' plugin's object does not implement IServiceProvider interface.", pluginID);
 
           throw new InvalidOperationException(string.Format(
             "The '{0}' plugin's object does not implement IServiceProvider interface.",
@@ -180,8 +180,8 @@ internal sealed class ServiceManager : IServiceManager
         if (service == null)
         {
           if (this.tracer != null &&
-            this.tracer.TraceLevel >= TraceLevel.Warning)
-            this.tracer.WriteLineWarning("Unkwonow service type '{0}'.", type.FullName);
+            this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+            this.tracer.LogWarningFormat("Unkwonow service type '{0}'.", type.FullName);
 
           throw new ArgumentException(string.Format(
             "Unkwonow service type '{0}'.", type.FullName));
@@ -193,10 +193,10 @@ internal sealed class ServiceManager : IServiceManager
       // TryGetService and IsServiceLoaded return this same object. Shutdown disposes it.
       loadedServices.Add(type, service);
 
-      // ServicesChanged is raised while syncRoot is still held. A handler that blocks, or waits on
+      // ServiceCreated is raised while syncRoot is still held. A handler that blocks, or waits on
       // another thread that needs this lock, stalls every service lookup.
-      if (ServicesChanged != null)
-        ServicesChanged(serviceId, service);
+      if (ServiceCreated != null)
+        ServiceCreated(serviceId, service);
       return (T)service;
     }
   }
@@ -231,14 +231,14 @@ internal sealed class ServiceManager : IServiceManager
       throw new ArgumentNullException("pluginID");
 
     if (this.tracer != null &&
-      this.tracer.TraceLevel >= TraceLevel.Verbose)
-      this.tracer.WriteLineVerbose("Request the service '{0}' from the plugin '{1}'.", typeof(T).FullName, pluginID);
+      this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+      this.tracer.LogVerboseFormat("Request the service '{0}' from the plugin '{1}'.", typeof(T).FullName, pluginID);
 
     if (this.pluginManager == null)
     {
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Error)
-        this.tracer.WriteLineError("Failed to get service '{0}' from the plugin '{1}', because the plugin manager is not available.",
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+        this.tracer.LogErrorFormat("Failed to get service '{0}' from the plugin '{1}', because the plugin manager is not available.",
           typeof(T).FullName, pluginID);
 
       throw new InvalidOperationException("The plugin manager is not available.");
@@ -253,8 +253,8 @@ internal sealed class ServiceManager : IServiceManager
     if (serviceProvider == null)
     {
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Error)
-        this.tracer.WriteLineError("The '{0}' plugin's object does not implement IServiceProvider interface.", pluginID);
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+        this.tracer.LogErrorFormat("The '{0}' plugin's object does not implement IServiceProvider interface.", pluginID);
 
       throw new NotImplementedException(string.Format(
         "The '{0}' plugin's object does not implement IServiceProvider interface.",
@@ -264,8 +264,8 @@ internal sealed class ServiceManager : IServiceManager
 
     if (serviceObject == null &&
       this.tracer != null &&
-      this.tracer.TraceLevel >= TraceLevel.Warning)
-        this.tracer.WriteLineWarning("The plugin '{0}' returned an empty instance of a service '{1}'.", pluginID, typeof(T).FullName);
+      this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+        this.tracer.LogWarningFormat("The plugin '{0}' returned an empty instance of a service '{1}'.", pluginID, typeof(T).FullName);
     return (T)serviceObject;
   }
 
@@ -285,15 +285,15 @@ internal sealed class ServiceManager : IServiceManager
         return false;
 
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Verbose)
-        this.tracer.WriteLineVerbose("Safely request the service '{0}' from the plugin '{1}'.",
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+        this.tracer.LogVerboseFormat("Safely request the service '{0}' from the plugin '{1}'.",
           typeof(T).FullName, pluginID);
 
       if (this.pluginManager == null)
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Error)
-          this.tracer.WriteLineError("Failed to get service '{0}' from the plugin '{1}', because the plugin manager is not available.",
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          this.tracer.LogErrorFormat("Failed to get service '{0}' from the plugin '{1}', because the plugin manager is not available.",
             typeof(T).FullName, pluginID);
 
         return false;
@@ -302,8 +302,8 @@ internal sealed class ServiceManager : IServiceManager
       if (!this.pluginManager.IsRegistered(pluginID))
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Error)
-          this.tracer.WriteLineError("Failed to get service '{0}' from the plugin '{1}', because the plugin is not registered.",
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          this.tracer.LogErrorFormat("Failed to get service '{0}' from the plugin '{1}', because the plugin is not registered.",
             typeof(T).FullName, pluginID);
 
         return false;
@@ -312,8 +312,8 @@ internal sealed class ServiceManager : IServiceManager
       if (!this.pluginManager.IsEnabled(pluginID))
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Error)
-          this.tracer.WriteLineError("Failed to get service '{0}' from the plugin '{1}', because the plugin is disabled.",
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          this.tracer.LogErrorFormat("Failed to get service '{0}' from the plugin '{1}', because the plugin is disabled.",
             typeof(T).FullName, pluginID);
 
         return false;
@@ -322,8 +322,8 @@ internal sealed class ServiceManager : IServiceManager
       if (!this.pluginManager.IsLoaded(pluginID) && !forceLoadPlugin)
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Info)
-          this.tracer.WriteLine("The requested service '{0}' will not be returned, because the plugin '{1}' is not loaded and the caller didn't force its loading.",
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Information)
+          this.tracer.LogVerboseFormat("The requested service '{0}' will not be returned, because the plugin '{1}' is not loaded and the caller didn't force its loading.",
             typeof(T).FullName, pluginID);
 
         return false;
@@ -348,8 +348,8 @@ internal sealed class ServiceManager : IServiceManager
       if (serviceProvider == null)
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Error)
-          this.tracer.WriteLineError("The '{0}' plugin's object does not implement IServiceProvider interface.", pluginID);
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          this.tracer.LogErrorFormat("The '{0}' plugin's object does not implement IServiceProvider interface.", pluginID);
         return false;
       }
       object serviceObject = serviceProvider.GetService(typeof(T));
@@ -357,8 +357,8 @@ internal sealed class ServiceManager : IServiceManager
       if (serviceObject == null)
       {
         if (this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Warning)
-          this.tracer.WriteLineWarning("The plugin '{0}' returned an empty instance of a service '{1}'.", pluginID, typeof(T).FullName);
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+          this.tracer.LogWarningFormat("The plugin '{0}' returned an empty instance of a service '{1}'.", pluginID, typeof(T).FullName);
       }
       else
       {
@@ -368,8 +368,8 @@ internal sealed class ServiceManager : IServiceManager
 
         if (service == null &&
           this.tracer != null &&
-          this.tracer.TraceLevel >= TraceLevel.Error)
-          this.tracer.WriteLineError("The requested service '{0}' from the plugin '{1}' does not implement its interface. (service object type = {2})",
+          this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          this.tracer.LogErrorFormat("The requested service '{0}' from the plugin '{1}' does not implement its interface. (service object type = {2})",
             typeof(T).FullName, pluginID, serviceObject.GetType().FullName);
       }
       return service != null;
@@ -377,15 +377,15 @@ internal sealed class ServiceManager : IServiceManager
     catch (Exception exception)
     {
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Error)
-        this.tracer.WriteLineError("An unexpected exception occurred in TryGetPluginService when trying to get service '{0}' from the plugin '{1}': {2} ({3})",
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+        this.tracer.LogErrorFormat("An unexpected exception occurred in TryGetPluginService when trying to get service '{0}' from the plugin '{1}': {2} ({3})",
           typeof(T).FullName, pluginID, exception.Message, exception.GetType().FullName);
       throw;
     }
   }
 
   /// <summary>
-  /// This reads the "service" items under /Services and maps each id to its item's Entry, which
+  /// This reads the "service" items under /Services and maps each id to its item's Owner, which
   /// GetService later passes to the plugin manager as the plugin id. The first registration of an
   /// id wins.
   /// </summary>
@@ -395,16 +395,16 @@ internal sealed class ServiceManager : IServiceManager
       throw new ArgumentNullException("tree");
 
     if (this.tracer != null &&
-      this.tracer.TraceLevel >= TraceLevel.Verbose)
-      this.tracer.WriteLineVerbose("Service manager initialization started.");
+      this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+      this.tracer.LogVerbose("Service manager initialization started.");
     IDataNode servicesNode;
 
-    if (!tree.Ok(null, "/Services", out servicesNode) ||
+    if (!tree.TryGetNode(null, "/Services", out servicesNode) ||
       servicesNode.Items.Count == 0)
     {
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Warning)
-        this.tracer.WriteLineWarning("Registration of services is absent.");
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+        this.tracer.LogWarning("Registration of services is absent.");
     }
     else
     {
@@ -415,20 +415,20 @@ internal sealed class ServiceManager : IServiceManager
         if (!string.Equals(item.Name, "service", StringComparison.OrdinalIgnoreCase))
         {
           if (this.tracer != null &&
-            this.tracer.TraceLevel >= TraceLevel.Warning)
-            this.tracer.WriteLineWarning("Unknow data item '{0}'.",
+            this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+            this.tracer.LogWarningFormat("Unknow data item '{0}'.",
               item.Name);
         }
         else
         {
           string serviceId;
 
-          if (!item.Ok("id", out serviceId))
+          if (!item.TryGetValue("id", out serviceId))
           {
             if (this.tracer != null &&
-              this.tracer.TraceLevel >= TraceLevel.Warning)
-              this.tracer.WriteLineWarning("Invalid service data item. 'ID' attribute is not found. Owner: '{0}'.",
-                item.Entry);
+              this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+              this.tracer.LogWarningFormat("Invalid service data item. 'ID' attribute is not found. Owner: '{0}'.",
+                item.Owner);
           }
           else
           {
@@ -437,17 +437,17 @@ internal sealed class ServiceManager : IServiceManager
             if (this.registeredServices.TryGetValue(serviceId, out storedOwner))
             {
               if (this.tracer != null &&
-                this.tracer.TraceLevel >= TraceLevel.Warning)
-                this.tracer.WriteLineWarning("The service '{0}' is already registered by '{1}'. Owner: '{2}'.",
-                  serviceId, storedOwner, item.Entry);
+                this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+                this.tracer.LogWarningFormat("The service '{0}' is already registered by '{1}'. Owner: '{2}'.",
+                  serviceId, storedOwner, item.Owner);
             }
             else
             {
-              this.registeredServices.Add(serviceId, item.Entry);
+              this.registeredServices.Add(serviceId, item.Owner);
 
               if (this.tracer != null &&
-                this.tracer.TraceLevel >= TraceLevel.Verbose)
-                this.tracer.WriteLineVerbose("The service '{0}' was successfully registered.",
+                this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                this.tracer.LogVerboseFormat("The service '{0}' was successfully registered.",
                   serviceId);
             }
           }
@@ -456,8 +456,8 @@ internal sealed class ServiceManager : IServiceManager
     }
 
     if (this.tracer != null &&
-      this.tracer.TraceLevel >= TraceLevel.Verbose)
-      this.tracer.WriteLineVerbose("Service manager initialization finished.");
+      this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+      this.tracer.LogVerbose("Service manager initialization finished.");
   }
 
   internal void Shutdown()
@@ -490,8 +490,8 @@ internal sealed class ServiceManager : IServiceManager
           catch (Exception exception)
           {
             if (this.tracer != null &&
-              this.tracer.TraceLevel >= TraceLevel.Error)
-              this.tracer.WriteLineError("The service '{0}' failed to dispose. '{1}'",
+              this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+              this.tracer.LogErrorFormat("The service '{0}' failed to dispose. '{1}'",
                 disposable.GetType().FullName, exception.Message);
           }
         }
@@ -514,15 +514,15 @@ internal sealed class ServiceManager : IServiceManager
       string message = "Service Manager is disposed.";
 
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Error)
-        this.tracer.WriteLineError(message);
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
+        this.tracer.LogError(message);
 
       throw new ObjectDisposedException("ServiceManager", message);
     }
   }
 
   /// <summary>
-  /// Only the first ServiceIdAttribute declared directly on the type is used, because inherited
+  /// Only the first ContractIdAttribute declared directly on the type is used, because inherited
   /// attributes are excluded. When there is none, an empty string is returned and callers treat it
   /// as "no id".
   /// </summary>
@@ -530,18 +530,18 @@ internal sealed class ServiceManager : IServiceManager
   {
     if (serviceType == null)
       throw new ArgumentNullException("serviceType");
-    object[] attributes = serviceType.GetCustomAttributes(typeof(ServiceIdAttribute), false);
+    object[] attributes = serviceType.GetCustomAttributes(typeof(ContractIdAttribute), false);
 
     if (attributes.Length == 0)
     {
       if (this.tracer != null &&
-        this.tracer.TraceLevel >= TraceLevel.Warning)
-        this.tracer.WriteLineWarning("The interface '{0}' has no ServiceId attribute defined.",
+        this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+        this.tracer.LogWarningFormat("The interface '{0}' has no ServiceId attribute defined.",
           serviceType.FullName);
 
       return string.Empty;
     }
-    return ((ServiceIdAttribute)attributes[0]).Id;
+    return ((ContractIdAttribute)attributes[0]).Id();
   }
 
   #endregion Methods
@@ -570,17 +570,17 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
   /// Cancellations and thread aborts are classed as Cancel, WarningException as Notify, and every
   /// other exception as Unknow.
   /// </summary>
-  public ErrorKind GetErrorKind(Exception exception, object context)
+  public ErrorResolution GetErrorKind(Exception exception, object context)
   {
     if (exception is OperationCanceledException)
-      return ErrorKind.Cancel;
+      return ErrorResolution.Cancel;
 
     if (exception is System.Threading.ThreadAbortException)
-      return ErrorKind.Cancel;
+      return ErrorResolution.Cancel;
 
     if (exception is System.ComponentModel.WarningException)
-      return ErrorKind.Notify;
-    return ErrorKind.Unknow;
+      return ErrorResolution.Notify;
+    return ErrorResolution.Unknown;
   }
 
   /// <summary>
@@ -607,7 +607,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
     if (this.serviceProvider == null)
       return null;
 
-    return ServiceLocator.GetService<IProductInfo>(this.serviceProvider, false);
+    return ServiceProviderExtensions.GetService<IProductInfo>(this.serviceProvider, false);
   }
 
   /// <summary>
@@ -623,7 +623,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
       stringBuilder.Append("Vendor: ");
       try
       {
-        stringBuilder.Append(product.Vendor ?? string.Empty);
+        stringBuilder.Append(product.GetCompany() ?? string.Empty);
       }
       catch (Exception exception1)
       {
@@ -633,7 +633,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
       stringBuilder.Append("Product: ");
       try
       {
-        stringBuilder.Append(product.Product ?? string.Empty);
+        stringBuilder.Append(product.GetTitle() ?? string.Empty);
       }
       catch (Exception exception1)
       {
@@ -643,7 +643,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
       stringBuilder.Append("Version: ");
       try
       {
-        stringBuilder.Append(product.Version.ToString());
+        stringBuilder.Append(product.GetVersion().ToString());
       }
       catch (Exception exception1)
       {
@@ -652,7 +652,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
       try
       {
         stringBuilder.Append(' ');
-        stringBuilder.Append(DefaultErrorInfoProvider.GetLevelName(product.Level));
+        stringBuilder.Append(DefaultErrorInfoProvider.GetLevelName(product.GetLevel()));
       }
       catch (Exception exception1)
       {
@@ -676,7 +676,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
     switch (level)
     {
       case ProductLevel.Alpha: return "Alpha";
-      case ProductLevel.CommunityPreview: return "Community Preview";
+      case ProductLevel.CTP: return "Community Preview";
       case ProductLevel.Beta: return "Beta";
       case ProductLevel.RC: return "Release Candidate";
       // An RTM level adds no suffix, so the version line ends with a single trailing space.

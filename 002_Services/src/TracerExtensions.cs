@@ -11,7 +11,7 @@ internal static class TracerExtensions
    /// </summary>
    internal static void TraceCriticalException(this ITracer tracer, string message, Exception exception)
    {
-      if (tracer == null || tracer.Level < Severity.Error)
+      if (tracer == null || tracer.Level < Devart.Foundation.TraceLevel.Error)
          return;
 
       StringBuilder sb = new StringBuilder();
@@ -32,6 +32,6 @@ internal static class TracerExtensions
       }
 
       // Logged as Critical even though the gate above checks only Error.
-      tracer.Critical(sb.ToString());
+      tracer.LogError(sb.ToString());
    }
 }

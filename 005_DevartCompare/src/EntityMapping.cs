@@ -311,7 +311,7 @@ namespace Devart.Compare
 		protected void DoMappingInternal()
 		{
 			var task = CreateMappingTask();
-			task.Start();
+			task.RunSynchronously();
 			task.AsyncWaitHandle.WaitOne();
 		}
 

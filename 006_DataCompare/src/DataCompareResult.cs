@@ -151,20 +151,20 @@ public sealed class DataCompareResult : IList<TableCompareResult>, IDisposable
       // States other than Complete, Error and Canceled add to none of these three counters.
       switch (result.GetState())
       {
-        case TaskState.Complete:
+        case TaskState.Completed:
           statistics.equalCount++;
           break;
-        case TaskState.Error:
+        case TaskState.Faulted:
           statistics.failedCount++;
           break;
-        case TaskState.Canceled:
+        case TaskState.Aborted:
           statistics.skippedCount++;
           break;
       }
 
       // Only completed pairs are sorted into identical or different; failed and canceled pairs
       // stay out of both counts.
-      if (result.GetState() == TaskState.Complete)
+      if (result.GetState() == TaskState.Completed)
       {
         // Any nonzero counter among the six makes the pair count as different, identicalRowCount
         // included; a pair is identical only when all six are zero.

@@ -13,4 +13,5 @@ internal enum RecordFlags
   Cached = 16,
   Buffered = 32,
   Sorted = 64,
+  WriteIndex = 128,
 }

@@ -1,4 +1,5 @@
 using System;
+using Devart.DataCompare;
 using System.Data;
 using System.Collections.Generic;
 using System.Threading;
@@ -286,7 +287,7 @@ internal sealed partial class RecordProducer : IDisposable
       int result = 0;
       for (int i = 0; i < cacheItems.Length; i++)
       {
-        if (cacheItems[i].IsIdle())
+        if (cacheItems[i].IsIdle)
           result += cacheItemSize;
       }
       return result;
@@ -643,15 +644,15 @@ internal sealed partial class RecordProducer : IDisposable
                 }
                 *ovfData = ovf;
             }
-            // Picks the copy routine by pointer size: memcpy on 64-bit processes, memcpymini
-            // otherwise.
+            // Picks the copy routine by pointer size: the 64-bit block copy on 64-bit processes, the
+            // 32-bit one otherwise.
             if (IntPtr.Size == 8)
             {
                 for (int i = 0; i < this.blockCopies.Length; i++)
                 {
                     CopySegment blockCopy = this.blockCopies[i];
                     byte* placeData = blockCopy.isTarget ? pTrgData : pSrcData;
-                    NativeMethods.memcpy(placeData + blockCopy.sourceOffset, pOvfData + blockCopy.targetOffset,
+                    MemoryCopy.CopyBlock64Bit(placeData + blockCopy.sourceOffset, pOvfData + blockCopy.targetOffset,
                         blockCopy.length);
                 }
             }
@@ -661,7 +662,7 @@ internal sealed partial class RecordProducer : IDisposable
                 {
                     CopySegment blockCopy = this.blockCopies[i];
                     byte* placeData = blockCopy.isTarget ? pTrgData : pSrcData;
-                    NativeMethods.memcpymini(placeData + blockCopy.sourceOffset, pOvfData + blockCopy.targetOffset,
+                    MemoryCopy.CopyBlock32Bit(placeData + blockCopy.sourceOffset, pOvfData + blockCopy.targetOffset,
                         blockCopy.length);
                 }
             }

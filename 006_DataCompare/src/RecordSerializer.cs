@@ -1,4 +1,5 @@
 using System;
+using Devart.DataCompare;
 using System.Data;
 
   internal sealed class RecordSerializer

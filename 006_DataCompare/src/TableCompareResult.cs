@@ -32,9 +32,9 @@ public sealed class TableCompareResult : IDisposable
 
   internal RecordFlags sourceFlags;
   internal RecordFlags targetFlags;
-  internal RangeReader primaryRange;
-  internal RangeReader secondaryRange;
-  internal RangeReader tertiaryRange;
+  internal IndexSet primaryRange;
+  internal IndexSet secondaryRange;
+  internal IndexSet tertiaryRange;
   #endregion
 
   #region Constructors
@@ -110,7 +110,7 @@ public sealed class TableCompareResult : IDisposable
   internal IRecordReader CreateRecordReaderWithOptions(RecordReaderKind kind, bool cursorKnown)
   {
     // Readers come only from a completed comparison; Error, Canceled and other states throw.
-    if (state != TaskState.Complete)
+    if (state != TaskState.Completed)
       throw new InvalidOperationException("A record reader can be created when a table pair is successfully compared only.");
 
     // Throws NullReferenceException after Dispose, because readerFactory is null by then.
@@ -123,11 +123,11 @@ public sealed class TableCompareResult : IDisposable
   internal void CreateRanges()
   {
     if (statistics.sourceOnlyRowCount > 0)
-      secondaryRange = new RangeReader(statistics.sourceOnlyRowCount, true);
+      secondaryRange = new IndexSet(statistics.sourceOnlyRowCount, true);
     if (statistics.targetOnlyRowCount > 0)
-      tertiaryRange = new RangeReader(statistics.targetOnlyRowCount, true);
+      tertiaryRange = new IndexSet(statistics.targetOnlyRowCount, true);
     if (statistics.differentRowCount > 0)
-      primaryRange = new RangeReader(statistics.differentRowCount, true);
+      primaryRange = new IndexSet(statistics.differentRowCount, true);
   }
 
   #region IDisposable Members

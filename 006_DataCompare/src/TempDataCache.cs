@@ -198,7 +198,7 @@ using Devart.DataCompare;
                     return null;
                 }
                 // Wraps the stored MemoryStream so the reader starts at position 0 on every open.
-                result = new StoredStream(result);
+                result = new DelegatingStream(result);
                 result.Position = 0;
             }
             else
@@ -217,7 +217,7 @@ using Devart.DataCompare;
 
             // Read buffering is used only for files, with four times the disk buffer size.
             if (readBufferring && !cached)
-                result2 = new BufferringStream(result2, bufferSize * 4);
+                result2 = new LinearStreamReader(result2, bufferSize * 4);
 
             return result2;
         }
@@ -231,7 +231,7 @@ using Devart.DataCompare;
                 result = new System.IO.MemoryStream();
                 // Replaces any earlier stream kept under the same index.
                 cacheStreams[streamIndex] = result;
-                result = new StoredStream(result);
+                result = new DelegatingStream(result);
             }
             else
             {
@@ -241,7 +241,7 @@ using Devart.DataCompare;
             }
             System.IO.Stream result2;
             if (compressed)
-                result2 = new ZipStream(result, true);
+                result2 = new System.IO.Compression.DeflateStream(result, System.IO.Compression.CompressionMode.Compress);
             else
                 result2 = result;
             return result2;

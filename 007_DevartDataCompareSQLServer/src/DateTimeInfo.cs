@@ -1,6 +1,5 @@
 namespace Devart.DataCompare.SQLServer
 {
-	using Devart.Common;
 
 	using Devart.DbEntities.SQLServer;
 

@@ -5,7 +5,6 @@ namespace Devart.DataCompare.SQLServer
 	using System.Runtime.InteropServices;
 	using System.IO;
 
-	using Devart.Common;
 
 
 	/// <summary>

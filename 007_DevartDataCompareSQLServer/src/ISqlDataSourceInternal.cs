@@ -4,9 +4,7 @@ namespace Devart.DataCompare.SQLServer
 	using System.Collections;
 	using System.Collections.Generic;
 
-	using Devart.Common;
-	using Devart.Data;
-	using Devart.Data.SqlClient;
+	using System.Data.SqlClient;
 	using Devart.Compare;
 
 	using Devart.DbSources.SQLServer;
@@ -14,7 +12,6 @@ namespace Devart.DataCompare.SQLServer
 
 	using Devart.DbEntities;
 
-	using Devart.DataCompare.SQLServer.FileStreamIO;
 
 	using Devart.Parallel;
 

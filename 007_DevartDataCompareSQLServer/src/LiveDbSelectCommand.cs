@@ -97,7 +97,7 @@ namespace Devart.DataCompare.SQLServer
             for (int i = 0; i < query.Columns.Count; i++)
             {
                 QueryColumn column = query.Columns[i];
-                if (column.Type == 0 && ((SqlColumn)column.Entity).Type == SqlDataType.Xml)
+                if (column.Type == 0 && ((SqlColumn)column.Entity).Type == SqlDataType.XML)
                 {
                     XmlServices.TreatXmlAsVarBinaryMax(reader, i);
                 }

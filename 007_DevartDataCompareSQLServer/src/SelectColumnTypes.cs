@@ -2,9 +2,8 @@ namespace Devart.DataCompare.SQLServer
 {
 	using System.Data.SqlTypes;
 
-	using Devart.Common;
 
-	using Devart.Data.SqlClient;
+	using System.Data.SqlClient;
 	using Devart.DbSources.SQLServer;
 
 	/// <summary>

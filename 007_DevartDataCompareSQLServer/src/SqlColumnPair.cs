@@ -121,7 +121,7 @@ namespace Devart.DataCompare.SQLServer
             SqlDataType targetType = ResultTargetType.Type;
 
             // Check XML data type.
-            if (sourceType == SqlDataType.Xml || targetType == SqlDataType.Xml)
+            if (sourceType == SqlDataType.XML || targetType == SqlDataType.XML)
                 return ComparisonKeyErrors.XmlNotSortable;
 
             // Check sort group.

@@ -9,7 +9,7 @@ namespace Devart.DataCompare.SQLServer
     /// the outer case and the target type picks the inner one, so the comparer name reads source
     /// first, then target.
     /// </summary>
-    static dv SelectNumericComparerWithConversion(bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
+    static SqlValueComparer SelectNumericComparerWithConversion(bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
     {
       // Pairs of the same type also show up here, because SelectComparer only calls this when no
       // fixed-type comparer was found. Equal types normally return earlier.
@@ -24,12 +24,12 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_Bit_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_Bit_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_Bit_Int();
             case SqlDataType.BigInt:
             // Timestamp is handled as BigInt on both the source and the target side across this
             // method.
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_Bit_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_Bit_SmallMoney();
@@ -57,10 +57,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_TinyInt_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_TinyInt_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_TinyInt_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_TinyInt_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_TinyInt_SmallMoney();
@@ -85,10 +85,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_SmallInt_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_SmallInt_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_SmallInt_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_SmallInt_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_SmallInt_SmallMoney();
@@ -104,7 +104,7 @@ namespace Devart.DataCompare.SQLServer
           }
 
           break;
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           switch (targetTypeDesc.Type)
           {
             case SqlDataType.Bit:
@@ -113,10 +113,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_Int_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_Int_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_Int_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_Int_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_Int_SmallMoney();
@@ -134,7 +134,7 @@ namespace Devart.DataCompare.SQLServer
           break;
         case SqlDataType.BigInt:
         // A Timestamp source gets the same comparers as a BigInt source.
-        case SqlDataType.Timestamp:
+        case SqlDataType.TimeStamp:
           switch (targetTypeDesc.Type)
           {
             case SqlDataType.Bit:
@@ -143,10 +143,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_BigInt_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_BigInt_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_BigInt_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_BigInt_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_BigInt_SmallMoney();
@@ -171,10 +171,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_SmallMoney_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_SmallMoney_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_SmallMoney_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_SmallMoney_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_SmallMoney_SmallMoney();
@@ -199,10 +199,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_Money_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_Money_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_Money_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_Money_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_Money_SmallMoney();
@@ -228,10 +228,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_Decimal_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_Decimal_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_Decimal_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_Decimal_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_Decimal_SmallMoney();
@@ -256,10 +256,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_Real_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_Real_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_Real_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_Real_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_Real_SmallMoney();
@@ -286,10 +286,10 @@ namespace Devart.DataCompare.SQLServer
               return new SqlComparer_Float_TinyInt();
             case SqlDataType.SmallInt:
               return new SqlComparer_Float_SmallInt();
-            case SqlDataType.Int:
+            case SqlDataType.Integer:
               return new SqlComparer_Float_Int();
             case SqlDataType.BigInt:
-            case SqlDataType.Timestamp:
+            case SqlDataType.TimeStamp:
               return new SqlComparer_Float_BigInt();
             case SqlDataType.SmallMoney:
               return new SqlComparer_Float_SmallMoney();

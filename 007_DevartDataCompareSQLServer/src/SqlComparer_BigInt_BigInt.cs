@@ -9,21 +9,21 @@ namespace Devart.DataCompare.SQLServer
   /// Compares two BIGINT values read as signed 64-bit integers from the buffers that a and b point
   /// to.
   /// </summary>
-  internal sealed class SqlComparer_BigInt_BigInt : dv
+  internal sealed class SqlComparer_BigInt_BigInt : SqlValueComparer
   {
-    public override b2 Compare()
+    public override ValueCompareResult Compare()
     {
       unsafe
       {
         // The value is read as signed so that negative keys sort before positive ones.
-        var xx = *(Int64*)a;
-        var yy = *(Int64*)b;
+        var xx = *(Int64*)sourcePointer;
+        var yy = *(Int64*)targetPointer;
 
         if (xx < yy)
-          return b2.e;
+          return ValueCompareResult.Less;
         if (xx > yy)
-          return b2.f;
-        return b2.c;
+          return ValueCompareResult.Greater;
+        return ValueCompareResult.Equal;
       }
     }
 

@@ -10,13 +10,13 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe sealed override CompareResult Compare()
+		public unsafe sealed override ValueCompareResult Compare()
 		{
 			// A single 64-bit equality test decides the result, with no order reported.
-			if (*(long*)ptr == *(long*)destPtr)
-				return CompareResult.Equal;
+			if (*(long*)sourcePointer == *(long*)targetPointer)
+				return ValueCompareResult.Equal;
 			
-			return CompareResult.NotEqual;
+			return ValueCompareResult.Different;
 		}
 	}
 }

@@ -8,31 +8,31 @@ namespace Devart.DataCompare.SQLServer
   /// <summary>
   /// Compares a BIGINT with a BIT. Only zero against non-zero matters, so 5 and 1 compare as equal.
   /// </summary>
-  internal sealed class SqlComparer_BigInt_Bit : dv
+  internal sealed class SqlComparer_BigInt_Bit : SqlValueComparer
   {
-    public override b2 Compare()
+    public override ValueCompareResult Compare()
     {
       unsafe
       {
         // The unchecked cast keeps the bit pattern. Only the test against zero follows, so the
         // sign does not matter.
-        var xx = unchecked((UInt64)*(Int64*)a);
-        var yy = *(byte*)b;
+        var xx = unchecked((UInt64)*(Int64*)sourcePointer);
+        var yy = *(byte*)targetPointer;
 
-        // A zero BIGINT orders before a set bit. Two zeros fall through to b2.c.
+        // A zero BIGINT orders before a set bit. Two zeros fall through to ValueCompareResult.Equal.
         if (xx == 0)
         {
           if (yy > 0)
-            return b2.e;
+            return ValueCompareResult.Less;
         }
         else if (yy == 0)
         {
           // A non-zero BIGINT against a zero bit orders after it. Any non-zero value against a set
-          // bit gives b2.c.
-          return b2.f;
+          // bit gives ValueCompareResult.Equal.
+          return ValueCompareResult.Greater;
         }
 
-        return b2.c;
+        return ValueCompareResult.Equal;
       }
     }
 

@@ -23,9 +23,9 @@ namespace Devart.DataCompare.SQLServer {
                 minCompatibleValue = -maxCompatibleValue;
             }
         }
-        unsafe public override bool CanConvert() {
+        unsafe public override bool CheckCompatibility() {
             if (canBeIncompatible) {
-                long value = *(long*)srcPtr;
+                long value = *(long*)sourcePointer;
                 if ((value < minCompatibleValue) || (value > maxCompatibleValue)) {
                     return false;
                 }
@@ -35,16 +35,16 @@ namespace Devart.DataCompare.SQLServer {
         unsafe public override ValueCompareResult Compare() {
             ValueCompareResult res;
             // Both sides are compared as SqlDecimal, so no precision is lost on either side.
-            SqlDecimal srcValue = new SqlDecimal(*(long*)srcPtr);
-            SqlDecimal tgtValue = *(SqlDecimal*)tgtPtr;
+            SqlDecimal srcValue = new SqlDecimal(*(long*)sourcePointer);
+            SqlDecimal tgtValue = *(SqlDecimal*)targetPointer;
             if (srcValue < tgtValue) {
                 res = ValueCompareResult.Less;
             } else if (srcValue > tgtValue) {
                 res = ValueCompareResult.Greater;
             } else {
-                res = ValueCompareResult.Equals;
+                res = ValueCompareResult.Equal;
             }
-            if ((canBeIncompatible) && (!CanConvert())) {
+            if ((canBeIncompatible) && (!CheckCompatibility())) {
                 res |= ValueCompareResult.Incompatible;
             }
             return res;

@@ -3,12 +3,12 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bigint source with a tinyint target. The target is read as one unsigned byte, so
     /// a source outside 0..255 is reported as incompatible.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_TinyInt : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_TinyInt : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return true; }
         }
-        unsafe public override bool CanConvert() {
-            long value = *(long*)srcPtr;
+        unsafe public override bool CheckCompatibility() {
+            long value = *(long*)sourcePointer;
             if ((value < 0) || (value > 255)) {
                 return false;
             }
@@ -16,15 +16,15 @@ namespace Devart.DataCompare.SQLServer {
         }
         unsafe public override ValueCompareResult Compare() {
             ValueCompareResult res;
-            long srcValue = *(long*)srcPtr;
+            long srcValue = *(long*)sourcePointer;
             // Widening the byte to long lets every bigint source compare without overflow.
-            long tgtValue = *tgtPtr;
+            long tgtValue = *targetPointer;
             if (srcValue < tgtValue) {
                 res = ValueCompareResult.Less;
             } else if (srcValue > tgtValue) {
                 res = ValueCompareResult.Greater;
             } else {
-                res = ValueCompareResult.Equals;
+                res = ValueCompareResult.Equal;
             }
             // The ordering is still computed for out-of-range sources; Incompatible is added as a
             // flag on top of it.

@@ -8,18 +8,18 @@ namespace Devart.DataCompare.SQLServer{
 		/// <summary>
 		/// The stored length of the source value is compared in bytes against the target's maximum.
 		/// </summary>
-		unsafe public override bool CanConvert(){long dataLength=SqlValueSerializer.GetDataLength(srcPtr) ;
+		unsafe public override bool CheckCompatibility(){long dataLength=SqlValueSerializer.GetDataLength(sourcePointer) ;
             return dataLength <= targetMaxBytes;
                 }
                 /// <summary>
                 /// The source is finalized with compression settings and the target with
                 /// decompression settings, matching the side each value was read from.
                 /// </summary>
-                internal unsafe override void FinishSourceValue(bool storeData ){SqlValueSerializer.FinalizeValue(srcPtr ,
+                internal unsafe override void FinalizeSource(bool storeData ){SqlValueSerializer.FinalizeValue(sourcePointer ,
                     (object[])opts .sourceCompareData ,sourceOffset  +localSourceValueOffset,opts .sourceFieldLength ,opts .encryption ,opts .compression ,opts ,
                     storeData );                }
 
-                internal unsafe override void FinishTargetValue(bool storeData ){SqlValueSerializer.FinalizeValue(tgtPtr ,
+                internal unsafe override void FinalizeTarget(bool storeData ){SqlValueSerializer.FinalizeValue(targetPointer ,
                     (object[])opts .targetCompareData ,targetOffset  +localTargetValueOffset,opts .targetFieldLength ,opts .encryption ,opts .decompression ,
                     opts ,storeData );                }}
 }

@@ -13,20 +13,20 @@ namespace Devart.DataCompare.SQLServer {
             // zero source converts.
             canBeIncompatible = (TargetTypeDesc.Precision - TargetTypeDesc.Scale) == 0;
         }
-        unsafe public override bool CanConvert() {
-            return (!canBeIncompatible) || (*srcPtr == 0);
+        unsafe public override bool CheckCompatibility() {
+            return (!canBeIncompatible) || (*sourcePointer == 0);
         }
         unsafe public override ValueCompareResult Compare() {
-            byte srcValue = *srcPtr;
+            byte srcValue = *sourcePointer;
             bool compatible = true;
             // Only a set bit can fail to fit; zero fits every decimal.
             if ((canBeIncompatible) && (srcValue > 0)) {
                 compatible = false;
             }
-            ValueCompareResult res = ValueCompareResult.Equals;
+            ValueCompareResult res = ValueCompareResult.Equal;
             // Ordering uses only zero versus nonzero on the target, so the exact decimal value is
             // ignored.
-            if (SqlDecimalUtils.IsZero(tgtPtr)) {
+            if (SqlDecimalUtils.IsZero(targetPointer)) {
                 if (srcValue > 0) {
                     res = ValueCompareResult.Greater;
                 }

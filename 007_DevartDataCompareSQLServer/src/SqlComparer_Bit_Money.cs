@@ -3,14 +3,14 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bit source with a money target stored as a scaled long, using only zero versus
     /// nonzero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Money : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Money : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }
         unsafe public override ValueCompareResult Compare() {
-            byte srcValue = *srcPtr;
+            byte srcValue = *sourcePointer;
             // The cast to ulong makes negative amounts count as nonzero.
-            ulong tgtValue = (ulong)(*(long*)tgtPtr);
+            ulong tgtValue = (ulong)(*(long*)targetPointer);
             if (srcValue == 0) {
                 if (tgtValue > 0) {
                     return ValueCompareResult.Less;
@@ -20,7 +20,7 @@ namespace Devart.DataCompare.SQLServer {
                     return ValueCompareResult.Greater;
                 }
             }
-            return ValueCompareResult.Equals;
+            return ValueCompareResult.Equal;
         }
     }
 }

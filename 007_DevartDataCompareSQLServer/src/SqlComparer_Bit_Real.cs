@@ -2,13 +2,13 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bit source with a real target, using only whether the target is zero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Real : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Real : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }
         unsafe public override ValueCompareResult Compare() {
-            byte srcValue = *srcPtr;
-            float tgtValue = *(float*)tgtPtr;
+            byte srcValue = *sourcePointer;
+            float tgtValue = *(float*)targetPointer;
             // Any nonzero float, including a negative or NaN, is treated as true.
             if (tgtValue == 0) {
                 if (srcValue > 0) {
@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer {
                     return ValueCompareResult.Less;
                 }
             }
-            return ValueCompareResult.Equals;
+            return ValueCompareResult.Equal;
         }
     }
 }

@@ -2,14 +2,14 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bit source with a smallmoney target, using only zero versus nonzero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_SmallMoney : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_SmallMoney : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }
         unsafe public override ValueCompareResult Compare() {
-            byte srcValue = *srcPtr;
+            byte srcValue = *sourcePointer;
             // The target is read as a long here, and any nonzero result counts as true.
-            ulong tgtValue = (ulong)(*(long*)tgtPtr);
+            ulong tgtValue = (ulong)(*(long*)targetPointer);
             if (srcValue == 0) {
                 if (tgtValue > 0) {
                     return ValueCompareResult.Less;
@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer {
                     return ValueCompareResult.Greater;
                 }
             }
-            return ValueCompareResult.Equals;
+            return ValueCompareResult.Equal;
         }
     }
 }

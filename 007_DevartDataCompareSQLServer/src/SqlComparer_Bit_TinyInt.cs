@@ -3,13 +3,13 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bit source with a tinyint target. Only zero versus nonzero matters, so any
     /// nonzero target counts as true.
     /// </summary>
-    internal sealed class SqlComparer_Bit_TinyInt : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_TinyInt : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }
         unsafe public override ValueCompareResult Compare() {
-            byte srcValue = *srcPtr;
-            byte tgtValue = *tgtPtr;
+            byte srcValue = *sourcePointer;
+            byte tgtValue = *targetPointer;
             // A zero source is Less than any nonzero target; a nonzero source is Greater only than
             // zero.
             if (srcValue == 0) {
@@ -21,7 +21,7 @@ namespace Devart.DataCompare.SQLServer {
                     return ValueCompareResult.Greater;
                 }
             }
-            return ValueCompareResult.Equals;
+            return ValueCompareResult.Equal;
         }
     }
 }

@@ -51,16 +51,16 @@ namespace Devart.DataCompare.SQLServer {
             return Compare(null);
         }
 
-        public override bool CanConvert() {
+        public override bool CheckCompatibility() {
             return CheckCompatibility(null);
         }
 
-        internal unsafe override void FinishSourceValue(bool storeData) {
-            SqlValueSerializer.FinalizeValue(srcPtr, (object[])opts.sourceCompareData, sourceOffset, opts.sourceFieldLength, opts.encryption, opts.compression, opts, storeData);
+        internal unsafe override void FinalizeSource(bool storeData) {
+            SqlValueSerializer.FinalizeValue(sourcePointer, (object[])opts.sourceCompareData, sourceOffset, opts.sourceFieldLength, opts.encryption, opts.compression, opts, storeData);
         }
 
-        internal unsafe override void FinishTargetValue(bool storeData) {
-            SqlValueSerializer.FinalizeValue(tgtPtr, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts, storeData);
+        internal unsafe override void FinalizeTarget(bool storeData) {
+            SqlValueSerializer.FinalizeValue(targetPointer, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts, storeData);
         }
     }
 }

@@ -93,9 +93,9 @@ namespace Devart.DataCompare.SQLServer {
                     sStream = overrideSourceStream;
                 } else {
                     // The final true argument is passed the same way to both streams.
-                    sStream = new SqlSerializerStream(srcPtr, (object[])opts.sourceCompareData, sourceOffset, opts.sourceFieldLength, opts.encryption, opts.compression, opts.serializerContext, true);
+                    sStream = new SqlSerializerStream(sourcePointer, (object[])opts.sourceCompareData, sourceOffset, opts.sourceFieldLength, opts.encryption, opts.compression, opts.serializerContext, true);
                 }
-                tStream = new SqlSerializerStream(tgtPtr, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts.serializerContext, true);
+                tStream = new SqlSerializerStream(targetPointer, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts.serializerContext, true);
                 byte[] sb = new byte[4096];
                 byte[] tb = new byte[4096];
                 while (true) {
@@ -145,9 +145,9 @@ namespace Devart.DataCompare.SQLServer {
             // when the source came from an override stream, since the source slot holds no
             // serialized text then.
             if (overrideSourceStream == null) {
-                SqlValueSerializer.CopyValueReference(tgtPtr, srcPtr, opts.serializerContext);
+                SqlValueSerializer.CopyValueReference(targetPointer, sourcePointer, opts.serializerContext);
             }
-            return ValueCompareResult.Equals;
+            return ValueCompareResult.Equal;
         }
 
         protected unsafe bool CheckCompatibility(string overrideSourceValue) {
@@ -156,7 +156,7 @@ namespace Devart.DataCompare.SQLServer {
                 srcLength = overrideSourceValue.Length;
             } else {
                 // The stored length is in bytes; shifting by one converts it to UTF-16 characters.
-                srcLength = SqlValueSerializer.GetDataLength(srcPtr) >> 1;
+                srcLength = SqlValueSerializer.GetDataLength(sourcePointer) >> 1;
             }
             return (srcLength <= targetMaxChars);
         }

@@ -13,34 +13,34 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			Guid sourceValue;
 			// A string that cannot be parsed as a GUID is reported as only Incompatible, with no
 			// order.
 			if (!GetSourceGuid(out sourceValue))
-				return CompareResult.Incompatible;
+				return ValueCompareResult.Incompatible;
 			
 			int* source = (int*)&sourceValue;
-			int* dest = (int*)destPtr;
+			int* dest = (int*)targetPointer;
 
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
 
-			return CompareResult.Equal;
+			return ValueCompareResult.Equal;
 		}
 
-		public unsafe override bool IsSourceValueValid()
+		public unsafe override bool CheckCompatibility()
 		{
 			Guid value;
 			return GetSourceGuid(out value);
 		}
 
-		internal unsafe override void FinishSourceValue(bool storeData)
+		internal unsafe override void FinalizeSource(bool storeData)
 		{
-			SqlValueSerializer.FinalizeValue(ptr, (object[])buffer.objectPtr, element, buffer.objectDataOffset, buffer.dataTypeOffset, buffer.keyLengthOffset, buffer, storeData);
+			SqlValueSerializer.FinalizeValue(sourcePointer, (object[])buffer.objectPtr, element, buffer.objectDataOffset, buffer.dataTypeOffset, buffer.keyLengthOffset, buffer, storeData);
 		}
 		
 		unsafe bool GetSourceGuid(out Guid value)
@@ -49,7 +49,7 @@ namespace Devart.DataCompare.SQLServer
 
 			// The data length is in bytes and shifted right by one to give UTF-16 characters.
 			// Valid GUID text has between 26 and 40 characters.
-			long size = SqlValueSerializer.GetDataLength(ptr) >> 1;			// size of a CHAR value
+			long size = SqlValueSerializer.GetDataLength(sourcePointer) >> 1;			// size of a CHAR value
 
 			if (size < 26 || size > 40)
 				return false;

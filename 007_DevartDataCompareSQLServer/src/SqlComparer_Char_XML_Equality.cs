@@ -4,9 +4,6 @@ using System.Xml;
 using System.IO;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -52,7 +49,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool CheckSource()
+		public override unsafe bool CheckCompatibility()
 		{
 			// A value is compatible only when it parses to the end as an XML fragment. Any
 			// XmlException marks it unstorable.
@@ -60,7 +57,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				unsafe
 				{
-					using (Stream stream = new SqlSerializerStream(pValue1, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, comparer.streamStringType, true))
+					using (Stream stream = new SqlSerializerStream(sourcePointer, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, comparer.streamStringType, true))
 					{
 						using (StreamReader reader = new StreamReader(stream, Encoding.Unicode))
 						{
@@ -83,13 +80,13 @@ namespace Devart.DataCompare.SQLServer
 			return true;
 		}
 
-		internal override unsafe void FinishSourceValue(bool storeData)
+		internal override unsafe void FinalizeSource(bool storeData)
 		{
 			unsafe
 			{
 				// Character source data is finalized as plain text, not through the XML rendering
 				// path.
-				SqlValueSerializer.FinalizeValue(pValue1, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, this.comparer, storeData);
+				SqlValueSerializer.FinalizeValue(sourcePointer, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, this.comparer, storeData);
 			}
 		}
 	}

@@ -17,46 +17,46 @@ namespace Devart.DataCompare.SQLServer {
         public override bool CanBeIncompatible {get { return this.canBeIncompatible; }}
         
 
-        public override unsafe ComparisonResult Compare() {
+        public override unsafe ValueCompareResult Compare() {
             // This runs before the serializer streams are created, so an oversized value returns
             // early and those streams are never built.
             if (this.canBeIncompatible)
-                if (SqlValueSerializer.GetDataLength(this.source + 4) > this.targetMaxBytes)
-                    return ComparisonResult.DifferIncompatible;
+                if (SqlValueSerializer.GetDataLength(this.sourcePointer + 4) > this.targetMaxBytes)
+                    return (ValueCompareResult.Different | ValueCompareResult.Incompatible);
                 
-            (new SqlSerializerStream(this.source + 4, (object[]) this.Info.SourceKeys, this.m_SourceType, this.Info.SrcNullValue,
+            (new SqlSerializerStream(this.sourcePointer + 4, (object[]) this.Info.SourceKeys, this.m_SourceType, this.Info.SrcNullValue,
                                      this.Info.SrcConv, this.Info.TgtConv, this.Info.Context, true)).Dispose();
-            (new SqlSerializerStream(this.target + 4, (object[]) this.Info.TargetKeys, this.m_TargetType, this.Info.TgtNullValue,
+            (new SqlSerializerStream(this.targetPointer + 4, (object[]) this.Info.TargetKeys, this.m_TargetType, this.Info.TgtNullValue,
                                      this.Info.SrcConv, this.Info.KeyConvs, this.Info.Context, true)).Dispose();
                           
             // The first four bytes of each buffer hold the checksum as an int; the value data
             // starts at offset 4.
-            int v1 = (*(int*)this.source);
-            int v2 = (*(int*)this.target);
+            int v1 = (*(int*)this.sourcePointer);
+            int v2 = (*(int*)this.targetPointer);
             
             if (v1 < v2)
-                return ComparisonResult.SourceLesser;
+                return ValueCompareResult.Less;
             
             if (v1 > v2) 
-                return ComparisonResult.TargetLesser;
+                return ValueCompareResult.Greater;
             
             // Equal checksums count as equal values; the data bytes themselves are never compared.
-            return ComparisonResult.Equal;   
+            return ValueCompareResult.Equal;   
         }
         
-        public override unsafe bool IsCompatible() {
+        public override unsafe bool CheckCompatibility() {
             // This measures the data after the 4-byte checksum, with no canBeIncompatible check
             // first.
-            long len = SqlValueSerializer.GetDataLength(this.source + 4);
+            long len = SqlValueSerializer.GetDataLength(this.sourcePointer + 4);
             return len <= targetMaxBytes;
         }
         
-        internal override unsafe void FinishSourceValue(bool storeData) {
-            SqlValueSerializer.FinalizeValue(this.source + 4, (object[]) Info.SourceKeys, m_SourceType, Info.SrcNullValue, Info.SrcConv, Info.TgtConv, Info, storeData);
+        internal override unsafe void FinalizeSource(bool storeData) {
+            SqlValueSerializer.FinalizeValue(this.sourcePointer + 4, (object[]) Info.SourceKeys, m_SourceType, Info.SrcNullValue, Info.SrcConv, Info.TgtConv, Info, storeData);
         }
 
-        internal override unsafe void FinishTargetValue(bool storeData) {
-            SqlValueSerializer.FinalizeValue(this.target + 4, (object[])Info.TargetKeys, m_TargetType, Info.TgtNullValue, Info.SrcConv, Info.KeyConvs, Info, storeData);
+        internal override unsafe void FinalizeTarget(bool storeData) {
+            SqlValueSerializer.FinalizeValue(this.targetPointer + 4, (object[])Info.TargetKeys, m_TargetType, Info.TgtNullValue, Info.SrcConv, Info.KeyConvs, Info, storeData);
         }
 
     }

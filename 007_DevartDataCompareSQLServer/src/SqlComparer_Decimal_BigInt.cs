@@ -24,11 +24,11 @@ namespace Devart.DataCompare.SQLServer
 			canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 18;
 		}
 
-		public unsafe override bool IsSourceValueValid()
+		public unsafe override bool CheckCompatibility()
         {
             if (canBeIncompatible)
             {
-                SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+                SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
                 if (sourceValue < minCompatibleValue || sourceValue > maxCompatibleValue)
                     return false;
             }
@@ -36,26 +36,26 @@ namespace Devart.DataCompare.SQLServer
             return true;
         }
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+			ValueCompareResult result;
+			SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
 			// The long is widened to SqlDecimal so the full 64-bit range compares exactly.
-			SqlDecimal destValue = new SqlDecimal(*(long*)destPtr);
+			SqlDecimal destValue = new SqlDecimal(*(long*)targetPointer);
 
 			int cmpResult = sourceValue.CompareTo(destValue);
 			if (cmpResult < 0)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (cmpResult > 0)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 
 			// Less, Greater or Equal is kept, and Incompatible is added as a flag when the source
 			// is outside the long range.
 			if (canBeIncompatible && (sourceValue < minCompatibleValue || sourceValue > maxCompatibleValue))
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -3,14 +3,14 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a decimal source with a bit target, using only zero versus nonzero on the source.
     /// </summary>
-    internal sealed class SqlComparer_Decimal_Bit : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Decimal_Bit : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }
         unsafe public override ValueCompareResult Compare() {
-            byte tgtValue = *(byte*)tgtPtr;
+            byte tgtValue = *(byte*)targetPointer;
             // Any nonzero decimal, negative or fractional included, matches a set bit.
-            if (SqlDecimalUtils.IsZero(srcPtr)) {
+            if (SqlDecimalUtils.IsZero(sourcePointer)) {
                 if (tgtValue > 0) {
                     return ValueCompareResult.Less;
                 }
@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer {
                     return ValueCompareResult.Greater;
                 }
             }
-            return ValueCompareResult.Equals;
+            return ValueCompareResult.Equal;
         }
     }
 }

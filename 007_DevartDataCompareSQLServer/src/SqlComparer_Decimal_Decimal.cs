@@ -21,9 +21,9 @@ namespace Devart.DataCompare.SQLServer {
                 minCompatibleValue = - maxCompatibleValue;
             }
         }
-        unsafe public override bool CanConvert() {
+        unsafe public override bool CheckCompatibility() {
             if (canBeIncompatible) {
-                SqlDecimal value = *(SqlDecimal*)srcPtr;
+                SqlDecimal value = *(SqlDecimal*)sourcePointer;
                 if (value <= minCompatibleValue || value >= maxCompatibleValue) {
                     return false;
                 }
@@ -32,8 +32,8 @@ namespace Devart.DataCompare.SQLServer {
         }
         unsafe public override ValueCompareResult Compare() {
             ValueCompareResult res;
-            SqlDecimal sourceValue = *(SqlDecimal*)srcPtr;
-            SqlDecimal targetValue = *(SqlDecimal*)tgtPtr;
+            SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
+            SqlDecimal targetValue = *(SqlDecimal*)targetPointer;
             // SqlDecimal.CompareTo compares values regardless of scale, so 1.50 and 1.5 are equal.
             int cmp = sourceValue.CompareTo(targetValue);
             if (cmp < 0) {
@@ -41,7 +41,7 @@ namespace Devart.DataCompare.SQLServer {
             } else if (cmp > 0) {
                 res = ValueCompareResult.Greater;
             } else {
-                res = ValueCompareResult.Equals;
+                res = ValueCompareResult.Equal;
             }
             if ((canBeIncompatible) && (sourceValue <= minCompatibleValue || sourceValue >= maxCompatibleValue)) {
                 res |= ValueCompareResult.Incompatible;

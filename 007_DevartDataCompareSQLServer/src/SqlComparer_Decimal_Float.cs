@@ -11,22 +11,22 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+			SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
 			// The double is converted to SqlDecimal so that both sides are compared in decimal
 			// form.
-			SqlDecimal destValue = new SqlDecimal(*(double*)destPtr); 
+			SqlDecimal destValue = new SqlDecimal(*(double*)targetPointer); 
 			
 			int result = sourceValue.CompareTo(destValue);
 
 			if (result < 0)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (result > 0)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -25,11 +25,11 @@ namespace Devart.DataCompare.SQLServer
 			canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 9;
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
             if (canBeIncompatible)
             {
-                SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+                SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
                 // The range check runs only when Configure found the precision too wide; narrower
                 // sources always fit in int.
                 if (sourceValue < minCompatibleValue || sourceValue > maxCompatibleValue)
@@ -39,27 +39,27 @@ namespace Devart.DataCompare.SQLServer
             return true;
         }
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+			ValueCompareResult result;
+			SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
 			// The int is widened to SqlDecimal so the comparison is exact and the int cannot
 			// overflow.
-			SqlDecimal destValue = new SqlDecimal(*(int*)destPtr);
+			SqlDecimal destValue = new SqlDecimal(*(int*)targetPointer);
 
 			int cmpResult = sourceValue.CompareTo(destValue);
 			if (cmpResult < 0)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (cmpResult > 0)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 
 			// The order is still reported for an out-of-range source; Incompatible is ORed in on
 			// top of it.
 			if (canBeIncompatible && (sourceValue < minCompatibleValue || sourceValue > maxCompatibleValue))
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

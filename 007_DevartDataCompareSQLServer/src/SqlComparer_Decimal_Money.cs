@@ -34,11 +34,11 @@ namespace Devart.DataCompare.SQLServer
 			canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 15;
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
             if (canBeIncompatible)
             {
-                SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+                SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
                 if (sourceValue < minCompatibleValue || sourceValue > maxCompatibleValue)
                     return false;
             }

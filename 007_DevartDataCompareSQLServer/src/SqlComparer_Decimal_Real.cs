@@ -14,22 +14,22 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			SqlDecimal sourceValue = *(SqlDecimal*)ptr;
+			SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
 			// The float is widened to double by the constructor, so the comparison uses the stored
 			// binary value, not a rounded decimal form.
-			SqlDecimal destValue = new SqlDecimal(*(float*)destPtr); 
+			SqlDecimal destValue = new SqlDecimal(*(float*)targetPointer); 
 			
 			int result = sourceValue.CompareTo(destValue);
 
 			if (result < 0)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (result > 0)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -16,9 +16,9 @@ namespace Devart.DataCompare.SQLServer {
             // fits.
             canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 4;
         }
-        unsafe public override bool CanConvert() {
+        unsafe public override bool CheckCompatibility() {
             if (canBeIncompatible) {
-                SqlDecimal value = *(SqlDecimal*)srcPtr;
+                SqlDecimal value = *(SqlDecimal*)sourcePointer;
                 if (value < minCompatibleValue || value > maxCompatibleValue) {
                     return false;
                 }
@@ -27,17 +27,17 @@ namespace Devart.DataCompare.SQLServer {
         }
         unsafe public override ValueCompareResult Compare() {
             ValueCompareResult res;
-            SqlDecimal sourceValue = *(SqlDecimal*)srcPtr;
+            SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
             // The short becomes an exact SqlDecimal, so fractional sources order correctly, e.g.
             // 2.5 is Greater than 2.
-            SqlDecimal targetValue = new SqlDecimal(*(short*)tgtPtr);
+            SqlDecimal targetValue = new SqlDecimal(*(short*)targetPointer);
             int cmp = sourceValue.CompareTo(targetValue);
             if (cmp < 0) {
                 res = ValueCompareResult.Less;
             } else if (cmp > 0) {
                 res = ValueCompareResult.Greater;
             } else {
-                res = ValueCompareResult.Equals;
+                res = ValueCompareResult.Equal;
             }
             if ((canBeIncompatible) && ((sourceValue < minCompatibleValue) || (sourceValue > maxCompatibleValue))) {
                 res |= ValueCompareResult.Incompatible;

@@ -16,9 +16,9 @@ namespace Devart.DataCompare.SQLServer {
             // still fall below 0 but is not flagged then.
             canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 2;
         }
-        unsafe public override bool CanConvert() {
+        unsafe public override bool CheckCompatibility() {
             if (canBeIncompatible) {
-                SqlDecimal value = *(SqlDecimal*)srcPtr;
+                SqlDecimal value = *(SqlDecimal*)sourcePointer;
                 if (value < minCompatibleValue || value > maxCompatibleValue) {
                     return false;
                 }
@@ -27,17 +27,17 @@ namespace Devart.DataCompare.SQLServer {
         }
         unsafe public override ValueCompareResult Compare() {
             ValueCompareResult res;
-            SqlDecimal sourceValue = *(SqlDecimal*)srcPtr;
+            SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
             // Widening the byte to SqlDecimal keeps the comparison exact, fractional sources
             // included.
-            SqlDecimal targetValue = new SqlDecimal(*(byte*)tgtPtr);
+            SqlDecimal targetValue = new SqlDecimal(*(byte*)targetPointer);
             int cmp = sourceValue.CompareTo(targetValue);
             if (cmp < 0) {
                 res = ValueCompareResult.Less;
             } else if (cmp > 0) {
                 res = ValueCompareResult.Greater;
             } else {
-                res = ValueCompareResult.Equals;
+                res = ValueCompareResult.Equal;
             }
             // A fractional source such as 255.5 exceeds 255 and is flagged.
             if ((canBeIncompatible) && ((sourceValue < minCompatibleValue) || (sourceValue > maxCompatibleValue))) {

@@ -10,32 +10,32 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double sourceValue = *(double*)ptr;
+            double sourceValue = *(double*)sourcePointer;
             // long.MaxValue converts to 2^63 as a double, so a source equal to 2^63 passes this
             // check.
             return (sourceValue >= long.MinValue) && (sourceValue <= long.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			double sourceValue = *(double*)ptr;
-			double destValue = *(long*)destPtr;
+			ValueCompareResult result;
+			double sourceValue = *(double*)sourcePointer;
+			double destValue = *(long*)targetPointer;
 
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 			
 			// Both long bounds become doubles for this test, so a source of exactly 2^63 is not
 			// flagged.
 			if (sourceValue < long.MinValue || sourceValue > long.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -11,25 +11,25 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			double sourceValue = *(double*)ptr;
-			byte destValue = *(byte*)destPtr;
+			double sourceValue = *(double*)sourcePointer;
+			byte destValue = *(byte*)targetPointer;
 
 			// The bit target is treated as zero or nonzero; any nonzero source matches 1, so 2.5
 			// against 1 is Equal.
 			if (sourceValue == 0)
 			{
 				if (destValue > 0)
-					return CompareResult.Less;
+					return ValueCompareResult.Less;
 			}
 			else
 			{
 				if (destValue == 0)
-					return CompareResult.Greater;
+					return ValueCompareResult.Greater;
 			}
 
-			return CompareResult.Equal;
+			return ValueCompareResult.Equal;
 		}
 	}
 }

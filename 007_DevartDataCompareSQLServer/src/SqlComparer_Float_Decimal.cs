@@ -25,32 +25,32 @@ namespace Devart.DataCompare.SQLServer
             minCompatibleValue = -1.0 * maxCompatibleValue;
         }
 
-        public override bool IsSourceValueValid()
+        public override bool CheckCompatibility()
         {
             unsafe
             {
-                double value = *(double*)ptr;
+                double value = *(double*)sourcePointer;
                 return (minCompatibleValue <= value) && (value <= maxCompatibleValue);
             }
         }
 
-        public unsafe override CompareResult Compare()
+        public unsafe override ValueCompareResult Compare()
         {
-            CompareResult result;
+            ValueCompareResult result;
             // The double is converted to SqlDecimal so it compares exactly against the stored
             // decimal.
-            SqlDecimal sourceValue = new SqlDecimal(*(double*)ptr);
-            SqlDecimal destValue = *(SqlDecimal*)destPtr;
+            SqlDecimal sourceValue = new SqlDecimal(*(double*)sourcePointer);
+            SqlDecimal destValue = *(SqlDecimal*)targetPointer;
 
             if (sourceValue < destValue)
-                result = CompareResult.Less;
+                result = ValueCompareResult.Less;
             else if (sourceValue > destValue)
-                result = CompareResult.Greater;
+                result = ValueCompareResult.Greater;
             else
-                result = CompareResult.Equal;
+                result = ValueCompareResult.Equal;
 
-            if (!IsSourceValueValid())
-                result |= CompareResult.Incompatible;
+            if (!CheckCompatibility())
+                result |= ValueCompareResult.Incompatible;
             
 			return result;
         }

@@ -10,19 +10,19 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			double sourceValue = *(double*)ptr;
-			double destValue = *(double*)destPtr;
+			double sourceValue = *(double*)sourcePointer;
+			double destValue = *(double*)targetPointer;
 
 			// NaN fails both tests and falls through to Equal.
 			if (sourceValue < destValue)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

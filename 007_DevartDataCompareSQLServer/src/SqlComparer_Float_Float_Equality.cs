@@ -13,16 +13,16 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			double sourceValue = GetDouble((double*)ptr);
-			double destValue = GetDouble((double*)destPtr);
+			double sourceValue = GetDouble((double*)sourcePointer);
+			double destValue = GetDouble((double*)targetPointer);
 
 			// NaN never equals itself, so a NaN on either side gives NotEqual.
 			if (sourceValue == destValue)
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 
-			return CompareResult.NotEqual;
+			return ValueCompareResult.Different;
 		}
 	}
 }

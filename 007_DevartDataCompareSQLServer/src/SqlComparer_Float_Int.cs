@@ -10,30 +10,30 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double sourceValue = *(double*)ptr;
+            double sourceValue = *(double*)sourcePointer;
             // Both int bounds are exactly representable as double, so the test is exact.
             return (sourceValue >= int.MinValue) && (sourceValue <= int.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			double sourceValue = *(double*)ptr;
-			double destValue = *(int*)destPtr;
+			ValueCompareResult result;
+			double sourceValue = *(double*)sourcePointer;
+			double destValue = *(int*)targetPointer;
 
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 			
 			// The int range check is done in double, so it is exact for these bounds.
 			if (sourceValue < int.MinValue || sourceValue > int.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -18,33 +18,33 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double value = *(double*)ptr;
+            double value = *(double*)sourcePointer;
             return (minValue <= value) && (value <= maxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-            CompareResult result;
+            ValueCompareResult result;
             // The source is rounded to money scale, and its raw long is read from byte offset 8 of
             // SqlMoney. This depends on that struct's layout.
-            SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)ptr));
+            SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)sourcePointer));
             long sourceIntegerValue = *(long*)(((byte*)&sourceValue) + 8);
             // The destination holds the money value as a raw long in units of 1/10000, for example
             // 1.5 stored as 15000.
-            long destIntegerValue = *(long*)destPtr;
+            long destIntegerValue = *(long*)targetPointer;
 
 			if (sourceIntegerValue < destIntegerValue)
-                result = CompareResult.Less;
+                result = ValueCompareResult.Less;
 			else
 			if (sourceIntegerValue > destIntegerValue)
-                result = CompareResult.Greater;
+                result = ValueCompareResult.Greater;
 			else
-                result = CompareResult.Equal;
+                result = ValueCompareResult.Equal;
 
-            if (!IsSourceValueValid())
-                result |= CompareResult.Incompatible;
+            if (!CheckCompatibility())
+                result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

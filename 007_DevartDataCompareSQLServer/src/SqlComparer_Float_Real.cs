@@ -11,22 +11,22 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double sourceValue = *(double*)ptr;
+            double sourceValue = *(double*)sourcePointer;
 
             // The source must lie within the finite float range; a larger double would become
             // infinity as a real.
             return (sourceValue >= float.MinValue) && (sourceValue <= float.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
+			ValueCompareResult result;
 			// GetDouble is applied to the source, and the destination is only run through it when
 			// RoundFloats is set, so both sides are compared on the same terms.
-			double sourceValue = GetDouble((double*)ptr);
-            double destValue = *(float*)destPtr;
+			double sourceValue = GetDouble((double*)sourcePointer);
+            double destValue = *(float*)targetPointer;
 
 			// The float is first widened to double, then its address is reinterpreted as float*
 			// for GetDouble.
@@ -34,15 +34,15 @@ namespace Devart.DataCompare.SQLServer
 				destValue = GetDouble((float*)&destValue);
 			
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 
 			if (sourceValue < float.MinValue || sourceValue > float.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -10,31 +10,31 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double sourceValue = *(double*)ptr;
+            double sourceValue = *(double*)sourcePointer;
             // Only the range -32768..32767 is tested; fractions are not.
             return (sourceValue >= short.MinValue) && (sourceValue <= short.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			double sourceValue = *(double*)ptr;
-			double destValue = *(short*)destPtr;
+			ValueCompareResult result;
+			double sourceValue = *(double*)sourcePointer;
+			double destValue = *(short*)targetPointer;
 
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 			
 			// The order is still reported for a source outside the smallint range, with
 			// Incompatible added.
 			if (sourceValue < (double)short.MinValue || sourceValue > (double)short.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -18,31 +18,31 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double value = *(double*)ptr;
+            double value = *(double*)sourcePointer;
             return (minValue <= value) && (value <= maxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-            CompareResult result;
+            ValueCompareResult result;
             // The source is converted through decimal to SqlMoney, and its long count of 1/10000
             // units is read at offset 8.
-            SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)ptr));
+            SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)sourcePointer));
             long sourceIntegerValue = *(long*)(((byte*)&sourceValue) + 8);
-            long destIntegerValue = *(long*)destPtr;
+            long destIntegerValue = *(long*)targetPointer;
 
 			if (sourceIntegerValue < destIntegerValue)
-                result = CompareResult.Less;
+                result = ValueCompareResult.Less;
 			else
 			if (sourceIntegerValue > destIntegerValue)
-                result = CompareResult.Greater;
+                result = ValueCompareResult.Greater;
 			else
-                result = CompareResult.Equal;
+                result = ValueCompareResult.Equal;
 
-            if (!IsSourceValueValid())
-                result |= CompareResult.Incompatible;
+            if (!CheckCompatibility())
+                result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -10,31 +10,31 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            double sourceValue = *(double*)ptr;
+            double sourceValue = *(double*)sourcePointer;
             // A fractional value such as 12.5 still counts as valid; only the range is checked.
             return (sourceValue >= byte.MinValue) && (sourceValue <= byte.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			double sourceValue = *(double*)ptr;
-			double destValue = *(byte*)destPtr;
+			ValueCompareResult result;
+			double sourceValue = *(double*)sourcePointer;
+			double destValue = *(byte*)targetPointer;
 
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 			
 			// The comparison runs on the double value, so an out-of-range source keeps its order
 			// and also gets the Incompatible flag.
 			if (sourceValue < (double)byte.MinValue || sourceValue > (double)byte.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

@@ -8,7 +8,7 @@ namespace Devart.DataCompare.SQLServer {
         }
 
         unsafe public override ValueCompareResult Compare() {
-            Guid sourceGuid = *(Guid*)srcPtr;
+            Guid sourceGuid = *(Guid*)sourcePointer;
             // The "B" format gives 38 characters with braces, which matches the nchar(38) source
             // length configured above.
             string sourceStr = sourceGuid.ToString("B");
@@ -18,14 +18,14 @@ namespace Devart.DataCompare.SQLServer {
         /// <summary>
         /// Compatibility is based on the formatted string's length, not on stored bytes.
         /// </summary>
-        unsafe public override bool CanConvert() {
-            Guid sourceGuid = *(Guid*)srcPtr;
+        unsafe public override bool CheckCompatibility() {
+            Guid sourceGuid = *(Guid*)sourcePointer;
             string sourceStr = sourceGuid.ToString("B");
             return CheckCompatibility(sourceStr);
         }
 
-        internal unsafe override void FinishTargetValue(bool storeData) {
-            SqlValueSerializer.FinalizeValue(tgtPtr, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts, storeData);
+        internal unsafe override void FinalizeTarget(bool storeData) {
+            SqlValueSerializer.FinalizeValue(targetPointer, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts, storeData);
         }
     }
 }

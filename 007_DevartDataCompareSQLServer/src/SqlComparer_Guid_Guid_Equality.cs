@@ -10,18 +10,18 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			// Equality needs no ordering, so the 16 bytes are compared as four ints.
-			int* source = (int*)ptr;
-			int* dest = (int*)destPtr;
+			int* source = (int*)sourcePointer;
+			int* dest = (int*)targetPointer;
 
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
 
-			return CompareResult.Equal;
+			return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -10,17 +10,17 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			// Two long compares cover all 16 bytes, which is fewer steps than the four-int
 			// version.
-			long* source = (long*)ptr;
-			long* dest = (long*)destPtr;
+			long* source = (long*)sourcePointer;
+			long* dest = (long*)targetPointer;
 
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
-			if (*(source++) != *(dest++)) return CompareResult.NotEqual;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
+			if (*(source++) != *(dest++)) return ValueCompareResult.Different;
 
-			return CompareResult.Equal;
+			return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -11,20 +11,20 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			// Widening the int to long keeps every value exact, so this pair is never
 			// incompatible.
-			long sourceValue = *(int*)ptr;
-			long destValue = *(long*)destPtr;
+			long sourceValue = *(int*)sourcePointer;
+			long destValue = *(long*)targetPointer;
 
 			if (sourceValue < destValue)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -12,25 +12,25 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			// The source is read unsigned, since only zero versus nonzero matters for bit; -5
 			// against 1 is Equal.
-			uint sourceValue = *(uint*)ptr;
-			byte destValue = *(byte*)destPtr;
+			uint sourceValue = *(uint*)sourcePointer;
+			byte destValue = *(byte*)targetPointer;
 
 			if (sourceValue == 0)
 			{
 				if (destValue > 0)
-					return CompareResult.Less;
+					return ValueCompareResult.Less;
 			}
 			else
 			{
 				if (destValue == 0)
-					return CompareResult.Greater;
+					return ValueCompareResult.Greater;
 			}
 
-			return CompareResult.Equal;
+			return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -32,34 +32,34 @@ namespace Devart.DataCompare.SQLServer
             }
 		}
 
-		public unsafe override bool IsSourceValueValid()
+		public unsafe override bool CheckCompatibility()
         {
             if (canBeIncompatible)
             {
-                int value = *(int*)ptr;
+                int value = *(int*)sourcePointer;
                 if (value < minCompatibleValue || value > maxCompatibleValue)
                     return false;
             }
             return true;
         }
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
         {
-            CompareResult result;
-            SqlDecimal sourceValue = new SqlDecimal(*(int*)ptr);
-            SqlDecimal destValue = *(SqlDecimal*)destPtr;
+            ValueCompareResult result;
+            SqlDecimal sourceValue = new SqlDecimal(*(int*)sourcePointer);
+            SqlDecimal destValue = *(SqlDecimal*)targetPointer;
 
             if (sourceValue < destValue)
-                result = CompareResult.Less;
+                result = ValueCompareResult.Less;
             else if (sourceValue > destValue)
-                result = CompareResult.Greater;
+                result = ValueCompareResult.Greater;
             else
-                result = CompareResult.Equal;
+                result = ValueCompareResult.Equal;
 
             // IsSourceValueValid already checks canBeIncompatible, so this test only lets it be
             // skipped early.
-            if (canBeIncompatible && !IsSourceValueValid())
-                result |= CompareResult.Incompatible;
+            if (canBeIncompatible && !CheckCompatibility())
+                result |= ValueCompareResult.Incompatible;
 
 			return result;
         }

@@ -12,19 +12,19 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			// Every int is exact as a double, so this comparison is exact.
-			double sourceValue = *(int*)ptr;
-			double destValue = *(double*)destPtr;
+			double sourceValue = *(int*)sourcePointer;
+			double destValue = *(double*)targetPointer;
 
 			if (sourceValue < destValue)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -11,18 +11,18 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			int sourceValue = *(int*)ptr;
-			int destValue = *(int*)destPtr;
+			int sourceValue = *(int*)sourcePointer;
+			int destValue = *(int*)targetPointer;
 
 			if (sourceValue < destValue)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

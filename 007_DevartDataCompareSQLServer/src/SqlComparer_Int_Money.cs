@@ -11,20 +11,20 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-        public unsafe sealed override CompareResult Compare()
+        public unsafe sealed override ValueCompareResult Compare()
         {
             // The int is scaled to money units of 1/10000 in long arithmetic, so int.MaxValue *
             // 10000 does not overflow.
-            long sourceValue = *(int*)ptr * 10000L;
-            long destValue = *(long*)destPtr;
+            long sourceValue = *(int*)sourcePointer * 10000L;
+            long destValue = *(long*)targetPointer;
 
             if (sourceValue < destValue)
-                return CompareResult.Less;
+                return ValueCompareResult.Less;
             
             if (sourceValue > destValue)
-                return CompareResult.Greater;
+                return ValueCompareResult.Greater;
             
-            return CompareResult.Equal;
+            return ValueCompareResult.Equal;
         }
 	}
 }

@@ -12,20 +12,20 @@ namespace Devart.DataCompare.SQLServer
 			get { return false; }
 		}
 
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
 			// Ints above 2^24 lose precision as float; 16777217 becomes 16777216 and can compare
 			// Equal to a nearby value.
-			float sourceValue = *(int*)ptr;
-			float destValue = *(float*)destPtr;
+			float sourceValue = *(int*)sourcePointer;
+			float destValue = *(float*)targetPointer;
 
 			if (sourceValue < destValue)
-				return CompareResult.Less;
+				return ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				return CompareResult.Greater;
+				return ValueCompareResult.Greater;
 			else
-				return CompareResult.Equal;
+				return ValueCompareResult.Equal;
 		}
 	}
 }

@@ -11,29 +11,29 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            int sourceValue = *(int*)ptr;
+            int sourceValue = *(int*)sourcePointer;
             // The source must fit the smallint range of -32768..32767.
             return (sourceValue >= short.MinValue) && (sourceValue <= short.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			int sourceValue = *(int*)ptr;
-			int destValue = *(short*)destPtr;
+			ValueCompareResult result;
+			int sourceValue = *(int*)sourcePointer;
+			int destValue = *(short*)targetPointer;
 
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 			
 			if (sourceValue < short.MinValue || sourceValue > short.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

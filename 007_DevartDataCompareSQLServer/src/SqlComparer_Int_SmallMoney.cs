@@ -11,31 +11,31 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            int value = *(int*)ptr;
+            int value = *(int*)sourcePointer;
             // Only the integer part is checked: 214748 and -214748 fit smallmoney, while 214749
             // exceeds 214748.3647.
             return (214748L >= value) && (value >= -214748L);
         }
 
-        public unsafe override CompareResult Compare()
+        public unsafe override ValueCompareResult Compare()
         {
-            CompareResult result;
+            ValueCompareResult result;
             // The scale is 10000L so the product is computed in long; the same long layout serves
             // the smallmoney destination.
-            long sourceValue = *(int*)ptr * 10000L;
-            long destValue = *(long*)destPtr;
+            long sourceValue = *(int*)sourcePointer * 10000L;
+            long destValue = *(long*)targetPointer;
 
             if (sourceValue < destValue)
-                result = CompareResult.Less;
+                result = ValueCompareResult.Less;
             else if (sourceValue > destValue)
-                result = CompareResult.Greater;
+                result = ValueCompareResult.Greater;
             else
-                result = CompareResult.Equal;
+                result = ValueCompareResult.Equal;
 
-            if (!IsSourceValueValid())
-                result |= CompareResult.Incompatible;
+            if (!CheckCompatibility())
+                result |= ValueCompareResult.Incompatible;
 
 			return result;
         }

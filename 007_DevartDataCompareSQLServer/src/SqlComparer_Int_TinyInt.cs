@@ -11,31 +11,31 @@ namespace Devart.DataCompare.SQLServer
 			get { return true; }
 		}
 
-        public unsafe override bool IsSourceValueValid()
+        public unsafe override bool CheckCompatibility()
         {
-            int sourceValue = *(int*)ptr;
+            int sourceValue = *(int*)sourcePointer;
             // Negative ints are invalid for tinyint, whose range is 0..255.
             return (sourceValue >= byte.MinValue) && (sourceValue <= byte.MaxValue);
         }
         
-		public unsafe override CompareResult Compare()
+		public unsafe override ValueCompareResult Compare()
 		{
-			CompareResult result;
-			int sourceValue = *(int*)ptr;
-			int destValue = *(byte*)destPtr;
+			ValueCompareResult result;
+			int sourceValue = *(int*)sourcePointer;
+			int destValue = *(byte*)targetPointer;
 
 			if (sourceValue < destValue)
-				result = CompareResult.Less;
+				result = ValueCompareResult.Less;
 			else
 			if (sourceValue > destValue)
-				result = CompareResult.Greater;
+				result = ValueCompareResult.Greater;
 			else
-				result = CompareResult.Equal;
+				result = ValueCompareResult.Equal;
 			
 			// The order is computed first, and out-of-range values additionally get the
 			// Incompatible flag.
 			if (sourceValue < byte.MinValue || sourceValue > byte.MaxValue)
-				result |= CompareResult.Incompatible;
+				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

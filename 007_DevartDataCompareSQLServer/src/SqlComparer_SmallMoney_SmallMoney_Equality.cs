@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// Equality-only comparer for two smallmoney values; it reports Equal or NotEqual and never
 	/// gives an order.
 	/// </summary>
-	internal sealed class SqlComparer_SmallMoney_SmallMoney_Equality : ValueComparer
+	internal sealed class SqlComparer_SmallMoney_SmallMoney_Equality : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,19 +20,19 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
 				// Both values are compared as their raw 4-byte integers, so no scaling is needed
 				// when both sides have the same type.
-				if (*((int*)(pValue1)) == *((int*)(pValue2)))
+				if (*((int*)(sourcePointer)) == *((int*)(targetPointer)))
 				{
-					return ValueComparisonResult.Equal;
+					return ValueCompareResult.Equal;
 				}
 				else
 				{
-					return ValueComparisonResult.NotEqual;
+					return ValueCompareResult.Different;
 				};
 			};
 		}

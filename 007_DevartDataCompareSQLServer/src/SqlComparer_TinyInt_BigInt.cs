@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// Widens the tinyint to long before ordering. Because 0..255 always fits, the result never
 	/// carries TargetIncompatible.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_BigInt : ValueComparer
+	internal sealed class SqlComparer_TinyInt_BigInt : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,25 +20,25 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				long v1 = (*((byte*)(pValue1)));
-				long v2 = (*((long*)(pValue2)));
+				long v1 = (*((byte*)(sourcePointer)));
+				long v2 = (*((long*)(targetPointer)));
 				if (v1 < v2)
 				{
-					return ValueComparisonResult.Less;
+					return ValueCompareResult.Less;
 				}
 				else
 				{
 					if (v1 > v2)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					}
 					else
 					{
-						return ValueComparisonResult.Equal;
+						return ValueCompareResult.Equal;
 					};
 				};
 			};

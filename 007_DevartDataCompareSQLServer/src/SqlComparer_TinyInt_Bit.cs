@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -12,7 +9,7 @@ namespace Devart.DataCompare.SQLServer
 	/// <summary>
 	/// Compares a tinyint with a bit by truth value alone: zero is less than any nonzero value.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_Bit : ValueComparer
+	internal sealed class SqlComparer_TinyInt_Bit : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -22,28 +19,28 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				byte v1 = (*((byte*)(pValue1)));
-				byte v2 = (*((byte*)(pValue2)));
+				byte v1 = (*((byte*)(sourcePointer)));
+				byte v2 = (*((byte*)(targetPointer)));
 				// Any two nonzero values count as equal, so 7 and 1 give Equal.
 				if (v1 == 0)
 				{
 					if (v2 > 0)
 					{
-						return ValueComparisonResult.Less;
+						return ValueCompareResult.Less;
 					};
 				}
 				else
 				{
 					if (v2 == 0)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					};
 				};
-				return ValueComparisonResult.Equal;
+				return ValueCompareResult.Equal;
 			};
 		}
 	}

@@ -2,9 +2,6 @@ using System;
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -48,11 +45,11 @@ namespace Devart.DataCompare.SQLServer
 		}
 
 
-		public override unsafe bool CheckSource()
+		public override unsafe bool CheckCompatibility()
 		{
 			if (canBeIncompatible)
 			{
-				byte v1 = *(byte*)(pValue1);
+				byte v1 = *(byte*)(sourcePointer);
 				if (v1 > maxCompatibleValue)
 				{
 					return false;
@@ -62,31 +59,31 @@ namespace Devart.DataCompare.SQLServer
 			return true;
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
-			ValueComparisonResult result;
-			SqlDecimal v1 = new SqlDecimal((uint)(*((byte*)(pValue1))));
-			SqlDecimal v2 = *((SqlDecimal*)(pValue2));
+			ValueCompareResult result;
+			SqlDecimal v1 = new SqlDecimal((uint)(*((byte*)(sourcePointer))));
+			SqlDecimal v2 = *((SqlDecimal*)(targetPointer));
 			if ((v1 < v2).IsTrue)
 			{
-				result = ValueComparisonResult.Less;
+				result = ValueCompareResult.Less;
 			}
 			else
 			{
 				if ((v1 > v2).IsTrue)
 				{
-					result = ValueComparisonResult.Greater;
+					result = ValueCompareResult.Greater;
 				}
 				else
 				{
-					result = ValueComparisonResult.Equal;
+					result = ValueCompareResult.Equal;
 				};
 			};
 			// The order is still reported for an out-of-range value, and the incompatibility bit
 			// is added to it.
-			if (!CheckSource())
+			if (!CheckCompatibility())
 			{
-				result |= ValueComparisonResult.TargetIncompatible;
+				result |= ValueCompareResult.Incompatible;
 			};
 			return result;
 		}

@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// Converts the tinyint to double. Every value 0..255 is exact in a double, so the comparison
 	/// loses nothing.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_Float : ValueComparer
+	internal sealed class SqlComparer_TinyInt_Float : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,25 +20,25 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				double v1 = (*((byte*)(pValue1)));
-				double v2 = (*((double*)(pValue2)));
+				double v1 = (*((byte*)(sourcePointer)));
+				double v2 = (*((double*)(targetPointer)));
 				if (v1 < v2)
 				{
-					return ValueComparisonResult.Less;
+					return ValueCompareResult.Less;
 				}
 				else
 				{
 					if (v1 > v2)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					}
 					else
 					{
-						return ValueComparisonResult.Equal;
+						return ValueCompareResult.Equal;
 					};
 				};
 			};

@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// The money value is kept as an integer count of ten-thousandths, so the tinyint is multiplied
 	/// by 10000. For example, 3 becomes 30000.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_Money : ValueComparer
+	internal sealed class SqlComparer_TinyInt_Money : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,25 +20,25 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				long v1 = ((*((byte*)(pValue1))) * ((long)(10000)));
-				long v2 = (*((long*)(pValue2)));
+				long v1 = ((*((byte*)(sourcePointer))) * ((long)(10000)));
+				long v2 = (*((long*)(targetPointer)));
 				if (v1 < v2)
 				{
-					return ValueComparisonResult.Less;
+					return ValueCompareResult.Less;
 				}
 				else
 				{
 					if (v1 > v2)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					}
 					else
 					{
-						return ValueComparisonResult.Equal;
+						return ValueCompareResult.Equal;
 					};
 				};
 			};

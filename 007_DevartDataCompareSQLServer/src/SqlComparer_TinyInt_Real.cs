@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// Converts the tinyint to float. Every value 0..255 is exact in a float, so the ordering is
 	/// exact.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_Real : ValueComparer
+	internal sealed class SqlComparer_TinyInt_Real : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,25 +20,25 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				float v1 = (*((byte*)(pValue1)));
-				float v2 = (*((float*)(pValue2)));
+				float v1 = (*((byte*)(sourcePointer)));
+				float v2 = (*((float*)(targetPointer)));
 				if (v1 < v2)
 				{
-					return ValueComparisonResult.Less;
+					return ValueCompareResult.Less;
 				}
 				else
 				{
 					if (v1 > v2)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					}
 					else
 					{
-						return ValueComparisonResult.Equal;
+						return ValueCompareResult.Equal;
 					};
 				};
 			};

@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// Widens the tinyint to short before comparing. The byte range 0..255 always fits, so no
 	/// target value is out of range.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_SmallInt : ValueComparer
+	internal sealed class SqlComparer_TinyInt_SmallInt : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,25 +20,25 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				short v1 = (*((byte*)(pValue1)));
-				short v2 = (*((short*)(pValue2)));
+				short v1 = (*((byte*)(sourcePointer)));
+				short v2 = (*((short*)(targetPointer)));
 				if (v1 < v2)
 				{
-					return ValueComparisonResult.Less;
+					return ValueCompareResult.Less;
 				}
 				else
 				{
 					if (v1 > v2)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					}
 					else
 					{
-						return ValueComparisonResult.Equal;
+						return ValueCompareResult.Equal;
 					};
 				};
 			};

@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -13,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
 	/// Orders two tinyint values. Every tinyint fits a tinyint target, so the result is never
 	/// marked incompatible.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_TinyInt : ValueComparer
+	internal sealed class SqlComparer_TinyInt_TinyInt : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -23,23 +20,23 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				if ((*((byte*)(pValue1))) < (*((byte*)(pValue2))))
+				if ((*((byte*)(sourcePointer))) < (*((byte*)(targetPointer))))
 				{
-					return ValueComparisonResult.Less;
+					return ValueCompareResult.Less;
 				}
 				else
 				{
-					if ((*((byte*)(pValue1))) > (*((byte*)(pValue2))))
+					if ((*((byte*)(sourcePointer))) > (*((byte*)(targetPointer))))
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					}
 					else
 					{
-						return ValueComparisonResult.Equal;
+						return ValueCompareResult.Equal;
 					};
 				};
 			};

@@ -1,9 +1,6 @@
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -12,7 +9,7 @@ namespace Devart.DataCompare.SQLServer
 	/// <summary>
 	/// Equality-only tinyint comparer that compares the first stored byte of each value.
 	/// </summary>
-	internal sealed class SqlComparer_TinyInt_TinyInt_Equality : ValueComparer
+	internal sealed class SqlComparer_TinyInt_TinyInt_Equality : SqlValueComparer
 	{
 		public override bool CanBeIncompatible
 		{
@@ -22,17 +19,17 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
-				if (*pValue1 == *pValue2)
+				if (*sourcePointer == *targetPointer)
 				{
-					return ValueComparisonResult.Equal;
+					return ValueCompareResult.Equal;
 				}
 				else
 				{
-					return ValueComparisonResult.NotEqual;
+					return ValueCompareResult.Different;
 				};
 			};
 		}

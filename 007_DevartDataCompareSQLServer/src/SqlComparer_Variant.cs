@@ -2,9 +2,6 @@ using System;
 using System.Data.SqlTypes;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -46,27 +43,27 @@ namespace Devart.DataCompare.SQLServer
 		}
 
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
 				// Incompatible source value
-				if (CanBeIncompatible && !CheckSource())
+				if (CanBeIncompatible && !CheckCompatibility())
 				{
-					return ValueComparisonResult.TargetIncompatible;
+					return ValueCompareResult.Incompatible;
 				};
 
 				// The real types of the values
 				SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 				if (sourceIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(pValue1, (object[])comparer.srcValues, this.srcValueIndex, ref srcTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, (object[])comparer.srcValues, this.srcValueIndex, ref srcTypeDesc);
 				};
 
 				SqlDataTypeDescriptor trgTypeDesc = TargetTypeDesc;
 				if (targetIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(pValue2, (object[])comparer.trgValues, this.trgValueIndex, ref trgTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, (object[])comparer.trgValues, this.trgValueIndex, ref trgTypeDesc);
 				};
 
 
@@ -78,12 +75,12 @@ namespace Devart.DataCompare.SQLServer
 
 					if (srcSortChart < trgSortChart)
 					{
-						return ValueComparisonResult.Less;
+						return ValueCompareResult.Less;
 					}
 					else
 						if (srcSortChart > trgSortChart)
 						{
-							return ValueComparisonResult.Greater;
+							return ValueCompareResult.Greater;
 						}
 						else
 							if (srcSortChart == VariantSortChart[(int)SqlDataType.Char])
@@ -93,42 +90,42 @@ namespace Devart.DataCompare.SQLServer
 
 								if (srcCollation.LCID < trgCollation.LCID)
 								{
-									return ValueComparisonResult.Less;
+									return ValueCompareResult.Less;
 								}
 								else
 									if (srcCollation.LCID > trgCollation.LCID)
 									{
-										return ValueComparisonResult.Greater;
+										return ValueCompareResult.Greater;
 									}
 									else
 										if (srcCollation.SortOrder < trgCollation.SortOrder)
 										{
-											return ValueComparisonResult.Less;
+											return ValueCompareResult.Less;
 										}
 										else
 											if (srcCollation.SortOrder > trgCollation.SortOrder)
 											{
-												return ValueComparisonResult.Greater;
+												return ValueCompareResult.Greater;
 											}
 											else
 												if (srcCollation.CompareFlags < trgCollation.CompareFlags)
 												{
-													return ValueComparisonResult.Less;
+													return ValueCompareResult.Less;
 												}
 												else
 													if (srcCollation.CompareFlags > trgCollation.CompareFlags)
 													{
-														return ValueComparisonResult.Greater;
+														return ValueCompareResult.Greater;
 													}
 													else
 														if (srcCollation.LabelBits < trgCollation.LabelBits)
 														{
-															return ValueComparisonResult.Less;
+															return ValueCompareResult.Less;
 														}
 														else
 															if (srcCollation.LabelBits > trgCollation.LabelBits)
 															{
-																return ValueComparisonResult.Greater;
+																return ValueCompareResult.Greater;
 															};
 							};
 				};
@@ -136,7 +133,7 @@ namespace Devart.DataCompare.SQLServer
 				// Compare values of different data types
 				ValueComparer valueComparer = GetComparer(ref srcTypeDesc, ref trgTypeDesc);
 
-				return valueComparer.Compare() & ~ValueComparisonResult.TargetIncompatible;
+				return valueComparer.Compare() & ~ValueCompareResult.Incompatible;
 			}
 		}
 
@@ -172,23 +169,23 @@ namespace Devart.DataCompare.SQLServer
 					// Types can't be compared
 					if (IsKey || !targetIsVariant)
 					{
-						valueComparer = new ValueComparerStub(ValueComparisonResult.TargetIncompatible);
+						valueComparer = new ValueComparerStub(ValueCompareResult.Incompatible);
 					}
 					else
 					{
-						valueComparer = new ValueComparerStub(ValueComparisonResult.NotEqual);
+						valueComparer = new ValueComparerStub(ValueCompareResult.Different);
 					};
 				}
 				else
 				{
 					// A variant value begins with its type header. The offset skips past it so the
 					// inner comparer reads the raw value.
-					byte* pCurrentValue1 = pValue1;
+					byte* pCurrentValue1 = sourcePointer;
 					if (sourceIsVariant)
 					{
 						pCurrentValue1 += SqlSerializer_Variant.GetValueDataOffset(srcTypeDesc.Type);
 					};
-					byte* pCurrentValue2 = pValue2;
+					byte* pCurrentValue2 = targetPointer;
 					if (targetIsVariant)
 					{
 						pCurrentValue2 += SqlSerializer_Variant.GetValueDataOffset(trgTypeDesc.Type);
@@ -214,13 +211,13 @@ namespace Devart.DataCompare.SQLServer
 			return valueComparer;
 		}
 
-		public override unsafe bool CheckSource()
+		public override unsafe bool CheckCompatibility()
 		{
 			// The real type of the value
 			SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 			if (sourceIsVariant)
 			{
-				SqlSerializer_Variant.GetDataTypeDesc(pValue1, (object[])comparer.srcValues, srcValueIndex, ref srcTypeDesc);
+				SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, (object[])comparer.srcValues, srcValueIndex, ref srcTypeDesc);
 			};
 
 			// When the target is a variant, only size limits matter. A variant source always fits,
@@ -235,13 +232,13 @@ namespace Devart.DataCompare.SQLServer
 					{
 						// The length is halved for these single-byte string types before it is
 						// checked against the 8000 limit.
-						return (SqlValueSerializer.GetDataLength(pValue1) >> 1) <= 8000;
+						return (SqlValueSerializer.GetDataLength(sourcePointer) >> 1) <= 8000;
 					}
 					else
 						if (srcTypeDesc.Type == SqlDataType.NChar || srcTypeDesc.Type == SqlDataType.NVarChar || srcTypeDesc.Type == SqlDataType.NText
 							|| srcTypeDesc.Type == SqlDataType.Binary || srcTypeDesc.Type == SqlDataType.VarBinary || srcTypeDesc.Type == SqlDataType.Image)
 						{
-							return SqlValueSerializer.GetDataLength(pValue1) <= 8000;
+							return SqlValueSerializer.GetDataLength(sourcePointer) <= 8000;
 						};
 				};
 
@@ -255,11 +252,11 @@ namespace Devart.DataCompare.SQLServer
 			// real source type. It applies only if that comparer can report incompatibility.
 			ValueComparer valueComparer = GetComparer(ref srcTypeDesc, ref trgTypeDesc);
 
-			return !valueComparer.CanBeIncompatible || valueComparer.CheckSource();
+			return !valueComparer.CanBeIncompatible || valueComparer.CheckCompatibility();
 		}
 
 
-		internal override unsafe void FinishSourceValue(bool storeData)
+		internal override unsafe void FinalizeSource(bool storeData)
 		{
 			unsafe
 			{
@@ -267,13 +264,13 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 				if (sourceIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(pValue1, (object[])comparer.srcValues, srcValueIndex, ref srcTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, (object[])comparer.srcValues, srcValueIndex, ref srcTypeDesc);
 				};
 				// Only variable-length values, and the fixed-size binary, char and nchar types,
 				// have data to finalize.
 				if (!srcTypeDesc.IsFixed || srcTypeDesc.Type == SqlDataType.Binary || srcTypeDesc.Type == SqlDataType.Char || srcTypeDesc.Type == SqlDataType.NChar)
 				{
-					byte* pCurrentValue = pValue1;
+					byte* pCurrentValue = sourcePointer;
 					if (sourceIsVariant)
 					{
 						pCurrentValue += SqlSerializer_Variant.GetValueDataOffset(srcTypeDesc.Type);
@@ -283,7 +280,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		internal override unsafe void FinishTargetValue(bool storeData)
+		internal override unsafe void FinalizeTarget(bool storeData)
 		{
 			unsafe
 			{
@@ -291,13 +288,13 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor trgTypeDesc = TargetTypeDesc;
 				if (targetIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(pValue2, (object[])comparer.trgValues, this.trgValueIndex, ref trgTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, (object[])comparer.trgValues, this.trgValueIndex, ref trgTypeDesc);
 				};
-				// This mirrors FinishSourceValue for the target side, including the variant header
+				// This mirrors FinalizeSource for the target side, including the variant header
 				// offset and the shifted object slot.
 				if (!trgTypeDesc.IsFixed || trgTypeDesc.Type == SqlDataType.Binary || trgTypeDesc.Type == SqlDataType.Char || trgTypeDesc.Type == SqlDataType.NChar)
 				{
-					byte* pCurrentValue = pValue2;
+					byte* pCurrentValue = targetPointer;
 					if (targetIsVariant)
 					{
 						pCurrentValue += SqlSerializer_Variant.GetValueDataOffset(trgTypeDesc.Type);
@@ -339,12 +336,12 @@ namespace Devart.DataCompare.SQLServer
 			DataTypeIndexes[(int)SqlDataType.TinyInt] = index++;
 			IndexToDataType[index] = SqlDataType.SmallInt;
 			DataTypeIndexes[(int)SqlDataType.SmallInt] = index++;
-			IndexToDataType[index] = SqlDataType.Int;
-			DataTypeIndexes[(int)SqlDataType.Int] = index++;
+			IndexToDataType[index] = SqlDataType.Integer;
+			DataTypeIndexes[(int)SqlDataType.Integer] = index++;
 			IndexToDataType[index] = SqlDataType.BigInt;
 			DataTypeIndexes[(int)SqlDataType.BigInt] = index++;
-			IndexToDataType[index] = SqlDataType.Timestamp;
-			DataTypeIndexes[(int)SqlDataType.Timestamp] = index++;
+			IndexToDataType[index] = SqlDataType.TimeStamp;
+			DataTypeIndexes[(int)SqlDataType.TimeStamp] = index++;
 			IndexToDataType[index] = SqlDataType.SmallMoney;
 			DataTypeIndexes[(int)SqlDataType.SmallMoney] = index++;
 			IndexToDataType[index] = SqlDataType.Money;
@@ -431,9 +428,9 @@ namespace Devart.DataCompare.SQLServer
 			VariantSortChart[(int)SqlDataType.Bit] = 3;
 			VariantSortChart[(int)SqlDataType.TinyInt] = 3;
 			VariantSortChart[(int)SqlDataType.SmallInt] = 3;
-			VariantSortChart[(int)SqlDataType.Int] = 3;
+			VariantSortChart[(int)SqlDataType.Integer] = 3;
 			VariantSortChart[(int)SqlDataType.BigInt] = 3;
-			VariantSortChart[(int)SqlDataType.Timestamp] = 3;
+			VariantSortChart[(int)SqlDataType.TimeStamp] = 3;
 			VariantSortChart[(int)SqlDataType.SmallMoney] = 3;
 			VariantSortChart[(int)SqlDataType.Money] = 3;
 			VariantSortChart[(int)SqlDataType.Numeric] = 3;
@@ -465,11 +462,11 @@ namespace Devart.DataCompare.SQLServer
 		/// <summary>
 		/// Fixed-result comparer that stands in for a pair of types that cannot be compared.
 		/// </summary>
-		private sealed class ValueComparerStub : ValueComparer
+		private sealed class ValueComparerStub : SqlValueComparer
 		{
-			private ValueComparisonResult result;
+			private ValueCompareResult result;
 
-			public ValueComparerStub(ValueComparisonResult result)
+			public ValueComparerStub(ValueCompareResult result)
 			{
 				this.result = result;
 			}
@@ -482,7 +479,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 			}
 
-			public override ValueComparisonResult Compare()
+			public override ValueCompareResult Compare()
 			{
 				return result;
 			}

@@ -5,9 +5,6 @@ using System.Xml;
 using System.IO;
 
 using Devart.Compare;
-using Devart.Compare.Providers.Common;
-using Devart.Compare.Providers.SqlClient;
-using Devart.DataCompare.SQLServer.Providers;
 using Devart.DbEntities.SQLServer;
 
 
@@ -149,24 +146,24 @@ namespace Devart.DataCompare.SQLServer
 		}
 
 
-		internal override unsafe void FinishSourceValue(bool storeData)
+		internal override unsafe void FinalizeSource(bool storeData)
 		{
 			unsafe
 			{
 				if (storeData)
 				{
-					StoreXmlValue(pValue1, (object[])comparer.srcValues, srcValueIndex, textWriter1);
+					StoreXmlValue(sourcePointer, (object[])comparer.srcValues, srcValueIndex, textWriter1);
 				};
 			}
 		}
 
-		internal override unsafe void FinishTargetValue(bool storeData)
+		internal override unsafe void FinalizeTarget(bool storeData)
 		{
 			unsafe
 			{
 				if (storeData)
 				{
-					StoreXmlValue(pValue2, (object[])comparer.trgValues, trgValueIndex, textWriter2);
+					StoreXmlValue(targetPointer, (object[])comparer.trgValues, trgValueIndex, textWriter2);
 				};
 			}
 		}

@@ -16,14 +16,14 @@ namespace Devart.DataCompare.SQLServer
       get { return this.TargetTypeDesc.MaxBytes < int.MaxValue; }
     }
 
-    public override ComparerResult Compare()
+    public override ValueCompareResult Compare()
     {
       int xmlLength = (int) SqlValueSerializer.GetDataLength(sourceValue);
       int sourceDataLength = (int) SqlValueSerializer.GetDataLength(targetValue);
       // An empty target cannot equal a non-empty XML source.
       if (sourceDataLength == 0 && xmlLength != 0)
       {
-        return ComparerResult.Different;
+        return ValueCompareResult.Different;
       }
 
       SimpleTextWriter sourceTextWriter = GetXML(sourceValue, (object[]) context.SourceBuffers, sourceConnectionType, textWriter1);
@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
       // UTF-16 char is 2 bytes, so 100 chars must give 200 bytes.
       if (sourceDataLength < 131072 && sourceTextWriter.charCount * 2 != sourceDataLength)
       {
-        return ComparerResult.Different;
+        return ValueCompareResult.Different;
       } 
 
       using (Stream targetStream = new SqlSerializerStream(targetValue, (object[]) context.TargetBuffers, targetConnectionType, context.ProviderUtils, context.Params, context.TargetComparer, context.Owner, true))
@@ -40,11 +40,11 @@ namespace Devart.DataCompare.SQLServer
         // Source text longer than the target column allows is reported before any byte comparison.
         if (sourceTextWriter.charCount > TargetTypeDesc.MaxLength)
         {
-          return ComparerResult.CanBeIncompatible;       
+          return ValueCompareResult.Incompatible;       
         }
         if (sourceTextWriter.charCount*2 != targetStream.Length)
         {
-          return ComparerResult.Different;
+          return ValueCompareResult.Different;
         }
         int bufLen = 4096;
         var bytes = context.GetBuffer(bufLen);
@@ -70,7 +70,7 @@ namespace Devart.DataCompare.SQLServer
               {
                 if (*pStream != *pCheckBuf)
                 {
-                  return ComparerResult.Different;
+                  return ValueCompareResult.Different;
                 }
                 pStream += 1;
                 pCheckBuf += 1;
@@ -80,7 +80,7 @@ namespace Devart.DataCompare.SQLServer
           }
         }
       }
-      return ComparerResult.Equal;
+      return ValueCompareResult.Equal;
     }
 
     public override bool CheckXmlLength()
@@ -90,7 +90,7 @@ namespace Devart.DataCompare.SQLServer
       return sourceTextWriter.charCount <= TargetTypeDesc.MaxLength;
     }
 
-    internal override void FinishTargetValue(bool storeData)
+    internal override void FinalizeTarget(bool storeData)
     {
       SqlValueSerializer.FinalizeValue(targetValue, (object[]) context.TargetBuffers, targetConnectionType, context.ProviderUtils, context.Params, context.TargetComparer, context, storeData);
     }

@@ -23,7 +23,7 @@ namespace Devart.DataCompare.SQLServer
 		{
 			// This is an equality-only comparer. Unequal values return Less | Greater, meaning
 			// "different" with no order, so callers must not read it as a direction.
-			if (*(int*)a == *(int*)b)
+			if (*(int*)sourcePointer == *(int*)targetPointer)
 				return ValueCompareResult.Equal;
 			else
 				return ValueCompareResult.Less | ValueCompareResult.Greater;
@@ -47,8 +47,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// The raw scaled longs compare directly, because both use the same unit.
-			long value1 = *(long*)a;
-			long value2 = *(long*)b;
+			long value1 = *(long*)sourcePointer;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -75,8 +75,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			long value1 = *(long*)a;
-			byte value2 = *b;
+			long value1 = *(long*)sourcePointer;
+			byte value2 = *targetPointer;
 
 			// Bit targets only distinguish zero from non-zero. Any non-zero source matches a bit
 			// of 1, and any non-zero bit counts as 1.
@@ -110,11 +110,11 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
 			// SqlMoneyUtils.ToInt64 gives the integer value. The byte range 0..255 is checked on
 			// that value, not on the raw scaled long.
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -127,8 +127,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -161,9 +161,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -176,8 +176,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *(short*)b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *(short*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -209,9 +209,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -224,8 +224,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *(int*)b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *(int*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -258,8 +258,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *(long*)b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -287,8 +287,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// The conversion goes to float, so the comparison happens at float precision.
-			float value1 = SqlMoneyUtils.ToFloat(*(long*)a);
-			float value2 = *(float*)b;
+			float value1 = SqlMoneyUtils.ToFloat(*(long*)sourcePointer);
+			float value2 = *(float*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -315,8 +315,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			double value1 = SqlMoneyUtils.ToDouble(*(long*)a);
-			double value2 = *(double*)b;
+			double value1 = SqlMoneyUtils.ToDouble(*(long*)sourcePointer);
+			double value2 = *(double*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -345,9 +345,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			long value1 = *(long*)a;
+			long value1 = *(long*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -360,8 +360,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			long value1 = *(long*)a;
-			long value2 = *(long*)b;
+			long value1 = *(long*)sourcePointer;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -419,11 +419,11 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
 			if (canBeIncompatible)
 			{
-				long value1 = *(long*)a;
+				long value1 = *(long*)sourcePointer;
 
 				if (value1 < minCompatibleValue || value1 > maxCompatibleValue)
 					return false;
@@ -439,9 +439,9 @@ namespace Devart.DataCompare.SQLServer
 			ValueCompareResult result;
 			// The raw long is scaled back by 10000 so that SqlDecimal compares real amounts. For
 			// example, 12345 becomes 1.2345.
-			decimal value1 = ((decimal)(*(long*)a)) / 10000;
+			decimal value1 = ((decimal)(*(long*)sourcePointer)) / 10000;
 			SqlDecimal sqlDecimalValue1 = new SqlDecimal(value1);
-			SqlDecimal sqlDecimalValue2 = *(SqlDecimal*)b;
+			SqlDecimal sqlDecimalValue2 = *(SqlDecimal*)targetPointer;
 
 			if ((bool)(sqlDecimalValue1 < sqlDecimalValue2))
 				result = ValueCompareResult.Less;
@@ -477,7 +477,7 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// Equality only. Less | Greater marks a difference without an order.
-			if (*(long*)a == *(long*)b)
+			if (*(long*)sourcePointer == *(long*)targetPointer)
 				return ValueCompareResult.Equal;
 			else
 				return ValueCompareResult.Less | ValueCompareResult.Greater;
@@ -500,8 +500,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			float value1 = *(float*)a;
-			float value2 = *(float*)b;
+			float value1 = *(float*)sourcePointer;
+			float value2 = *(float*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -528,8 +528,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			float value1 = *(float*)a;
-			byte value2 = *b;
+			float value1 = *(float*)sourcePointer;
+			byte value2 = *targetPointer;
 
 			// Only zero versus non-zero matters against a bit. For example, 0.5 counts as equal to
 			// 1.
@@ -563,9 +563,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -578,8 +578,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			float value1 = *(float*)a;
-			float value2 = *b;
+			float value1 = *(float*)sourcePointer;
+			float value2 = *targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -612,9 +612,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -627,8 +627,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			float value1 = *(float*)a;
-			float value2 = *(short*)b;
+			float value1 = *(float*)sourcePointer;
+			float value2 = *(short*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -660,9 +660,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -675,8 +675,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			float value1 = *(float*)a;
-			float value2 = *(int*)b;
+			float value1 = *(float*)sourcePointer;
+			float value2 = *(int*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -708,9 +708,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -723,8 +723,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			float value1 = *(float*)a;
-			float value2 = *(long*)b;
+			float value1 = *(float*)sourcePointer;
+			float value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -759,8 +759,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			float value1 = GetFloat((void*)a);
-			float value2 = GetFloat((void*)b);
+			float value1 = GetFloat((void*)sourcePointer);
+			float value2 = GetFloat((void*)targetPointer);
 
 			// Equality only. Both values go through GetFloat first, so the base class decides any
 			// rounding before the exact == test.
@@ -788,13 +788,13 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			double value1 = *(float*)a;
+			double value1 = *(float*)sourcePointer;
 			// When RoundFloats is set, the widened source goes through the same GetDouble path as
 			// the target. This keeps both sides rounded alike.
 			if (RoundFloats)
 				value1 = GetDouble(&value1);
 
-			double value2 = GetDouble((void*)b);
+			double value2 = GetDouble((void*)targetPointer);
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -838,9 +838,9 @@ namespace Devart.DataCompare.SQLServer
 			minCompatibleValue = (minValue) * (float)System.Math.Pow(10, (double)integerDigitCount);
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minCompatibleValue || value1 > maxCompatibleValue)
 				return false;
@@ -855,8 +855,8 @@ namespace Devart.DataCompare.SQLServer
 			ValueCompareResult result;
 			// The float is widened to double so that SqlDecimal can be built from it. The
 			// comparison is then exact decimal against the target.
-			SqlDecimal value1 = new SqlDecimal((double)(*(float*)a));
-			SqlDecimal value2 = *(SqlDecimal*)b;
+			SqlDecimal value1 = new SqlDecimal((double)(*(float*)sourcePointer));
+			SqlDecimal value2 = *(SqlDecimal*)targetPointer;
 
 			if ((bool)(value1 < value2))
 				result = ValueCompareResult.Less;
@@ -891,9 +891,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -908,11 +908,11 @@ namespace Devart.DataCompare.SQLServer
 			ValueCompareResult result;
 			// The float is turned into SqlMoney so it is rounded to money precision before
 			// comparing.
-			SqlMoney sqlMoneyValue1 = new SqlMoney((decimal)(*(float*)a));
+			SqlMoney sqlMoneyValue1 = new SqlMoney((decimal)(*(float*)sourcePointer));
 			// This reads the 64-bit value at byte offset 8 inside the SqlMoney struct and compares
 			// it directly with the raw long of the target. It depends on that struct layout.
 			long value1 = *((long*)(((byte*)&sqlMoneyValue1) + 8));
-			long value2 = *(long*)b;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -949,9 +949,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			float value1 = *(float*)a;
+			float value1 = *(float*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -966,9 +966,9 @@ namespace Devart.DataCompare.SQLServer
 			ValueCompareResult result;
 			// The float is rounded to money precision through SqlMoney, and then the raw long is
 			// read at offset 8, as in the money comparer.
-			SqlMoney sqlMoneyValue1 = new SqlMoney((decimal)(*(float*)a));
+			SqlMoney sqlMoneyValue1 = new SqlMoney((decimal)(*(float*)sourcePointer));
 			long value1 = *((long*)(((byte*)&sqlMoneyValue1) + 8));
-			long value2 = *(long*)b;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -1000,8 +1000,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			short value1 = *(short*)a;
-			short value2 = *(short*)b;
+			short value1 = *(short*)sourcePointer;
+			short value2 = *(short*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1028,8 +1028,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			ushort value1 = *(ushort*)a;
-			byte value2 = *b;
+			ushort value1 = *(ushort*)sourcePointer;
+			byte value2 = *targetPointer;
 
 			// Only zero versus non-zero matters against a bit. Reading the value as ushort does
 			// not change that test.
@@ -1063,9 +1063,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			short value1 = *(short*)a;
+			short value1 = *(short*)sourcePointer;
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -1078,9 +1078,9 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			short value1 = *(short*)a;
+			short value1 = *(short*)sourcePointer;
 			// The byte is widened to short so both sides compare as signed values.
-			short value2 = *b;
+			short value2 = *targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -1113,8 +1113,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			int value1 = *(short*)a;
-			int value2 = *(int*)b;
+			int value1 = *(short*)sourcePointer;
+			int value2 = *(int*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1141,8 +1141,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			long value1 = *(short*)a;
-			long value2 = *(long*)b;
+			long value1 = *(short*)sourcePointer;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1169,8 +1169,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			float value1 = *(short*)a;
-			float value2 = *(float*)b;
+			float value1 = *(short*)sourcePointer;
+			float value2 = *(float*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1197,8 +1197,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			double value1 = *(short*)a;
-			double value2 = *(double*)b;
+			double value1 = *(short*)sourcePointer;
+			double value2 = *(double*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1242,11 +1242,11 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
 			if (canBeIncompatible)
 			{
-				short value1 = *(short*)a;
+				short value1 = *(short*)sourcePointer;
 
 				if (value1 < minCompatibleValue || value1 > maxCompatibleValue)
 					return false;
@@ -1261,8 +1261,8 @@ namespace Devart.DataCompare.SQLServer
 		{
 			ValueCompareResult result;
 			// The short is widened to int because SqlDecimal is built from an int here.
-			SqlDecimal value1 = new SqlDecimal((int)*(short*)a);
-			SqlDecimal value2 = *(SqlDecimal*)b;
+			SqlDecimal value1 = new SqlDecimal((int)*(short*)sourcePointer);
+			SqlDecimal value2 = *(SqlDecimal*)targetPointer;
 
 			if ((bool)(value1 < value2))
 				result = ValueCompareResult.Less;
@@ -1297,8 +1297,8 @@ namespace Devart.DataCompare.SQLServer
 		{
 			// Scaled by 10000 into raw money units, so 5 becomes 50000. short * 10000 stays within
 			// int range (at most 327670000).
-			long value1 = *(short*)a * 10000;
-			long value2 = *(long*)b;
+			long value1 = *(short*)sourcePointer * 10000;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1326,8 +1326,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// Scaled by 10000 into raw units before comparing with the raw target value.
-			long value1 = *(short*)a * 10000;
-			long value2 = *(long*)b;
+			long value1 = *(short*)sourcePointer * 10000;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1355,7 +1355,7 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// Equality only. Less | Greater marks a difference without an order.
-			if (*(short*)a == *(short*)b)
+			if (*(short*)sourcePointer == *(short*)targetPointer)
 				return ValueCompareResult.Equal;
 			else
 				return ValueCompareResult.Less | ValueCompareResult.Greater;
@@ -1378,8 +1378,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			int value1 = *(int*)a;
-			int value2 = *(int*)b;
+			int value1 = *(int*)sourcePointer;
+			int value2 = *(int*)targetPointer;
 
 			// Raw smallmoney values are compared as 32-bit integers in the same scaled unit.
 			if ((int)value1 < (int)value2)
@@ -1407,8 +1407,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			long value1 = *(long*)a;
-			byte value2 = *b;
+			long value1 = *(long*)sourcePointer;
+			byte value2 = *targetPointer;
 
 			// Only zero versus non-zero matters against a bit.
 			if (value1 == 0)
@@ -1441,10 +1441,10 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
 			// The value is converted to an integer before the 0..255 check.
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -1457,8 +1457,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -1490,9 +1490,9 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
 
 			if (value1 < minValue || value1 > maxValue)
 				return false;
@@ -1505,8 +1505,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *(short*)b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *(short*)targetPointer;
 
 			if (value1 < value2)
 				result = ValueCompareResult.Less;
@@ -1539,8 +1539,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *(int*)b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *(int*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1567,8 +1567,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			long value1 = SqlMoneyUtils.ToInt64(*(long*)a);
-			long value2 = *(long*)b;
+			long value1 = SqlMoneyUtils.ToInt64(*(long*)sourcePointer);
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1596,8 +1596,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// The conversion goes to float, so the comparison happens at float precision.
-			float value1 = SqlMoneyUtils.ToFloat(*(long*)a);
-			float value2 = *(float*)b;
+			float value1 = SqlMoneyUtils.ToFloat(*(long*)sourcePointer);
+			float value2 = *(float*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1624,8 +1624,8 @@ namespace Devart.DataCompare.SQLServer
 #region Compare operations
 		public override unsafe ValueCompareResult Compare()
 		{
-			double value1 = SqlMoneyUtils.ToDouble(*(long*)a);
-			double value2 = *(double*)b;
+			double value1 = SqlMoneyUtils.ToDouble(*(long*)sourcePointer);
+			double value2 = *(double*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1653,8 +1653,8 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			// Both sides are compared as raw longs in the same 1/10000 units.
-			long value1 = *(long*)a;
-			long value2 = *(long*)b;
+			long value1 = *(long*)sourcePointer;
+			long value2 = *(long*)targetPointer;
 
 			if (value1 < value2)
 				return ValueCompareResult.Less;
@@ -1700,11 +1700,11 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe bool Compatible()
+		public override unsafe bool CheckCompatibility()
 		{
 			if (canBeIncompatible)
 			{
-				long value1 = *(long*)a;
+				long value1 = *(long*)sourcePointer;
 
 				if (value1 < minCompatibleValue || value1 > maxCompatibleValue)
 					return false;
@@ -1719,9 +1719,9 @@ namespace Devart.DataCompare.SQLServer
 		{
 			ValueCompareResult result;
 			// Divide by 10000 to turn the raw scaled value into a decimal amount before comparing.
-			decimal value1 = ((decimal)(*(long*)a)) / 10000;
+			decimal value1 = ((decimal)(*(long*)sourcePointer)) / 10000;
 			SqlDecimal sqlDecimalValue1 = new SqlDecimal(value1);
-			SqlDecimal sqlDecimalValue2 = *(SqlDecimal*)b;
+			SqlDecimal sqlDecimalValue2 = *(SqlDecimal*)targetPointer;
 
 			if ((bool)(sqlDecimalValue1 < sqlDecimalValue2))
 				result = ValueCompareResult.Less;

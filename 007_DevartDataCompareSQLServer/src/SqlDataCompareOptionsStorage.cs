@@ -1193,7 +1193,7 @@ namespace Devart.DataCompare.SQLServer
     {
       for (int i = 0; i < index.IndexColumns.Count; i++)
       {
-        SqlIndexColumn indexColumn = index.IndexColumns[i];
+        IndexColumn indexColumn = index.IndexColumns[i];
 
         // Compares by reference, so the column must be the same object the index points to, not
         // just one with the same name.
@@ -1237,7 +1237,7 @@ namespace Devart.DataCompare.SQLServer
     {
       for (int i = 0; i < idx.IndexColumns.Count; i++)
       {
-        SqlIndexColumn indexColumn = idx.IndexColumns[i];
+        IndexColumn indexColumn = idx.IndexColumns[i];
 
         if (indexColumn.IsDeleted)
           continue;
@@ -1834,7 +1834,7 @@ namespace Devart.DataCompare.SQLServer
         if (!Compare.Get(pair))
           return false;
         SqlColumn col = columnPair.Target;
-        if (col.BaseDataType == SqlDataType.Timestamp)
+        if (col.BaseDataType == SqlDataType.TimeStamp)
           return false;
         if (col.IsRowVersion)
           return false;

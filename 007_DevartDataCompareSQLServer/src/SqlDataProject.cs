@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 using Devart.Compare;
 using Devart.DbSources.SQLServer;
-using Devart.DbEntities.SQLServer.Metadata;
 
 namespace Devart.DataCompare.SQLServer
 {

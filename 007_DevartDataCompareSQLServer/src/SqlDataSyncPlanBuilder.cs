@@ -4,7 +4,6 @@ using System.Data.SqlTypes;
 using Devart.Compare;
 using Devart.DbEntities;
 using Devart.DbEntities.SQLServer;
-using Devart.Compare.SQLServer;
 using Devart.DbSources.SQLServer;
 using System.Globalization;
 
@@ -26,7 +25,7 @@ namespace Devart.DataCompare.SQLServer
         private const long DropIndexMinRows = 1000;
         private const double DropIndexMaxRatio = 3;
 
-        internal static SqlDataSyncPlan Build(SqlDataProject project, SqlDataCompareResult compareResult)
+        internal static SqlDataSyncPlan Build(SqlDataProject project, DataCompareResult compareResult)
         {
             if (project == null)
                 throw new ArgumentNullException("project");
@@ -42,7 +41,7 @@ namespace Devart.DataCompare.SQLServer
             List<SqlTablePair> allTablePairs = new List<SqlTablePair>(tableCount);
             for (int i = 0; i < compareResult.Count; i++)
             {
-                CompareResult entry = compareResult[i];
+                TableCompareResult entry = compareResult[i];
 
                 SqlTablePair tablePair = (SqlTablePair)entry.Pair;
                 // Only tables chosen for sync are planned. The list is read back through
@@ -73,7 +72,7 @@ namespace Devart.DataCompare.SQLServer
             {
                 SqlTablePair tablePair = allTablePairs[i];
 
-                CompareResult entry = compareResult.GetResult(tablePair);
+                TableCompareResult entry = compareResult.GetResult(tablePair);
 
                 TableSyncInfo tableInfo = new TableSyncInfo();
 
@@ -244,7 +243,7 @@ namespace Devart.DataCompare.SQLServer
                         IDbEntityCollection indexes = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("Indexes");
                         if (indexes.Count > 0)
                         {
-                            List<SqlColumnEntity> keyColumns = new List<SqlColumnEntity>();
+                            List<SqlColumn> keyColumns = new List<SqlColumn>();
                             // The key columns are taken as the leading mapped columns flagged
                             // IsKey, and the loop stops at the first column that is not a key.
                             for (int j = 0; j < tablePair.ColumnMapping.Count; j++)
@@ -264,11 +263,11 @@ namespace Devart.DataCompare.SQLServer
                             // The primary key is tried first.
                             if ((tableInfo.RowsToDelete > 0) || (tableInfo.RowsToUpdate > 0))
                             {
-                                TableIndexEntity clusteredIndex = null;
-                                List<TableIndexEntity> orderedIndexes = null;
+                                Index clusteredIndex = null;
+                                List<Index> orderedIndexes = null;
                                 for (int j = 0; j < indexes.Count; j++)
                                 {
-                                    TableIndexEntity testIndex = indexes[j] as TableIndexEntity;
+                                    Index testIndex = indexes[j] as Index;
                                     if (testIndex == null)
                                         continue;
                                     if (!testIndex.IsUnique || testIndex.IsDisabled)
@@ -280,7 +279,7 @@ namespace Devart.DataCompare.SQLServer
                                     }
                                     if (orderedIndexes == null)
                                     {
-                                        orderedIndexes = new List<TableIndexEntity>();
+                                        orderedIndexes = new List<Index>();
                                     }
                                     orderedIndexes.Add(testIndex);
                                 }
@@ -297,7 +296,7 @@ namespace Devart.DataCompare.SQLServer
                                     // to be checked.
                                     for (int j = orderedIndexes.Count - 1; j >= 0; j--)
                                     {
-                                        TableIndexEntity testIndex = orderedIndexes[j];
+                                        Index testIndex = orderedIndexes[j];
                                         for (int k = 0; k < testIndex.ColumnList.Count; k++)
                                         {
                                             SqlIndexColumnEntity indexColumn = (SqlIndexColumnEntity)testIndex.ColumnList[k];
@@ -364,8 +363,8 @@ namespace Devart.DataCompare.SQLServer
 
                             bool sortInTempDB = optionsStorage.SortInTempDB.Get(tablePair);
 
-                            Dictionary<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateFullTextSteps = new Dictionary<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
-                            List<KeyValuePair<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>> unresolvedFullTextIndexes = new List<KeyValuePair<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>>();
+                            Dictionary<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateFullTextSteps = new Dictionary<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
+                            List<KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>> unresolvedFullTextIndexes = new List<KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>>();
 
                             SqlFullTextCatalogEntity fullTextCatalog = null;
                             // Finds the first full-text catalog entry. Indexes owned by it are
@@ -374,7 +373,7 @@ namespace Devart.DataCompare.SQLServer
 
                             for (int j = 0; j < indexes.Count; j++)
                             {
-                                SqlIndexEntity index = (SqlIndexEntity)indexes[j];
+                                SqlIndex index = (SqlIndex)indexes[j];
 
                                 if (index.EntityType == "FullTextIndex")
                                     continue;
@@ -384,14 +383,14 @@ namespace Devart.DataCompare.SQLServer
 
                                 if (dropIndexes)
                                 {
-                                    TableIndexEntity tableIndex = index as TableIndexEntity;
+                                    Index tableIndex = index as Index;
                                     if (tableIndex != null)
                                     {
                                         // The primary key is dropped only when
                                         // DropClusteredIndexes allows it. Unique constraints on
                                         // timestamped tables are always kept.
                                         if ((tableIndex.IsPrimaryKey && !optionsStorage.DropClusteredIndexes.Get(tablePair)) ||
-                                            (tableIndex.IsUniqueConstraint && ((TableEntity)tableIndex.Parent).IsTimestamped))
+                                            (tableIndex.IsUniqueConstraint && ((SqlTable)tableIndex.Parent).IsTimestamped))
                                             continue;
 
                                         // A unique index on a single timestamp column is kept when
@@ -400,7 +399,7 @@ namespace Devart.DataCompare.SQLServer
                                         {
                                             bool timestampNotNull = false;
                                             IDbEntityCollection columns = (IDbEntityCollection)tableIndex.Parent.GetPart("Columns");
-                                            for (int k = 0; (k < columns.Count) && (timestampNotNull == false); timestampNotNull = ((SqlColumnEntity)columns[k]).IsTimestamp(), k++) ;
+                                            for (int k = 0; (k < columns.Count) && (timestampNotNull == false); timestampNotNull = ((SqlColumn)columns[k]).IsTimestamp(), k++) ;
                                             if (timestampNotNull)
                                                 continue;
                                         }
@@ -453,7 +452,7 @@ namespace Devart.DataCompare.SQLServer
                                         dropCreateSteps.Add(tableIndex, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep));
                                     }
 
-                                    SqlFullTextIndexEntity fullTextIndex = index as SqlFullTextIndexEntity;
+                                    FullTextIndex fullTextIndex = index as FullTextIndex;
                                     if (fullTextIndex != null)
                                     {
                                         // A full-text index with manual change tracking is ordered
@@ -466,12 +465,12 @@ namespace Devart.DataCompare.SQLServer
                                         }
                                         else
                                         {
-                                            unresolvedFullTextIndexes.Add(new KeyValuePair<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>(fullTextIndex.ChangeTrackingInfo, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep)));
+                                            unresolvedFullTextIndexes.Add(new KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>(fullTextIndex.ChangeTrackingInfo, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep)));
                                         }
                                     }
                                     else
                                     {
-                                        TableIndexEntity constraint = index as TableIndexEntity;
+                                        Index constraint = index as Index;
                                         if ((constraint != null) && ((constraint.IsUniqueConstraint || constraint.IsPrimaryKeyConstraint) &&
                                             (constraint.GetNameScope().IsIndex() && optionsStorage.SafeDropSystemNamed.Get(tablePair))))
                                         {
@@ -516,7 +515,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 for (int j = 0; j < unresolvedFullTextIndexes.Count; j++)
                                 {
-                                    SqlFullTextIndexEntity trackIndex = unresolvedFullTextIndexes[j].Key;
+                                    FullTextIndex trackIndex = unresolvedFullTextIndexes[j].Key;
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> trackSteps = dropCreateFullTextSteps[trackIndex];
 
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> steps = unresolvedFullTextIndexes[j].Value;
@@ -527,7 +526,7 @@ namespace Devart.DataCompare.SQLServer
                                 }
                                 for (int j = 0; j < unresolvedFullTextIndexes.Count; j++)
                                 {
-                                    SqlFullTextIndexEntity trackIndex = unresolvedFullTextIndexes[j].Key;
+                                    FullTextIndex trackIndex = unresolvedFullTextIndexes[j].Key;
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> trackSteps = dropCreateFullTextSteps[trackIndex];
 
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> steps = unresolvedFullTextIndexes[j].Value;
@@ -547,11 +546,11 @@ namespace Devart.DataCompare.SQLServer
                             YesNoAuto reseedIdentity = optionsStorage.ReseedIdentity.Get(tablePair);
                             if (reseedIdentity != YesNoAuto.No)
                             {
-                                SqlColumnEntity identityColumn = null;
+                                SqlColumn identityColumn = null;
                                 IDbEntityCollection tableColumns = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("Columns");
                                 for (int j = 0; j < tableColumns.Count; j++)
                                 {
-                                    SqlColumnEntity column = (SqlColumnEntity)tableColumns[j];
+                                    SqlColumn column = (SqlColumn)tableColumns[j];
                                     if (column.IsAutogenerated())
                                     {
                                         identityColumn = column;
@@ -581,7 +580,7 @@ namespace Devart.DataCompare.SQLServer
                                 if (reseed)
                                 {
                                     SqlDataSyncStep_ReseedIdentity reseedStep = new SqlDataSyncStep_ReseedIdentity();
-                                    reseedStep.Table = (TableEntity)tablePair.Target;
+                                    reseedStep.Table = (SqlTable)tablePair.Target;
                                     reseedStep.SafeAzureSupport = safeAzureSupport;
                                     ReseedMethods reseedMethod = optionsStorage.ReseedMethod.Get(tablePair);
                                     // SourceCopy copies the source's current identity value when
@@ -704,18 +703,18 @@ namespace Devart.DataCompare.SQLServer
             if (((IDbEntity)databasePair.Target).IsPartAvailable("Tables"))
             {
                 // resolve foreign keys
-                HashSet<SqlForeignKeyEntity> unresolvedForeignKeys = new HashSet<SqlForeignKeyEntity>();
-                List<Dependency<TableEntity>> fkDependencies = new List<Dependency<TableEntity>>();
-                List<TableEntity> tables = new List<TableEntity>(databasePair.Target.Tables.Count);
+                HashSet<SqlForeignKey> unresolvedForeignKeys = new HashSet<SqlForeignKey>();
+                List<Dependency<SqlTable>> fkDependencies = new List<Dependency<SqlTable>>();
+                List<SqlTable> tables = new List<SqlTable>(databasePair.Target.Tables.Count);
                 // Every target table is scanned, not only the synced ones, because a key on an
                 // untouched table can still reference a table that changes.
-                foreach (TableEntity table in databasePair.Target.Tables)
+                foreach (SqlTable table in databasePair.Target.Tables)
                 {
                     tables.Add(table);
                 }
                 for (int i = 0; i < tables.Count; i++)
                 {
-                    TableEntity table = tables[i];
+                    SqlTable table = tables[i];
 
                     if (((IDbEntity)table).IsPartAvailable("ForeignKeys"))
                     {
@@ -730,10 +729,10 @@ namespace Devart.DataCompare.SQLServer
 
                         for (int j = 0; j < fkeys.Count; j++)
                         {
-                            SqlForeignKeyEntity fkey = (SqlForeignKeyEntity)fkeys[j];
+                            SqlForeignKey fkey = (SqlForeignKey)fkeys[j];
 
-                            TableEntity refTable = null;
-                            TableIndexEntity refPrimaryKey = null;
+                            SqlTable refTable = null;
+                            Index refPrimaryKey = null;
                             // A reference that can't be resolved leaves refTable null, and the key
                             // is then only dropped if an option calls for it.
                             try
@@ -855,7 +854,7 @@ namespace Devart.DataCompare.SQLServer
                             }
                             else if ((refTable != null) && (table != refTable))
                             {
-                                fkDependencies.Add(new Dependency<TableEntity>(table, refTable, fkey));
+                                fkDependencies.Add(new Dependency<SqlTable>(table, refTable, fkey));
                                 unresolvedForeignKeys.Add(fkey);
                             }
                         }
@@ -864,14 +863,14 @@ namespace Devart.DataCompare.SQLServer
 
                 // resolve cyclic foreign keys
 
-                List<SqlForeignKeyEntity> removedFKs = new List<SqlForeignKeyEntity>();
+                List<SqlForeignKey> removedFKs = new List<SqlForeignKey>();
                 FindAndSolveFKCycles(tables, fkDependencies, targetTableStepsMap, removedFKs);
                 for (int j = 0; j < removedFKs.Count; j++)
                 {
-                    SqlForeignKeyEntity fkey = removedFKs[j];
+                    SqlForeignKey fkey = removedFKs[j];
                     // A removed key always belongs to a table with steps, because
                     // FindAndSolveFKCycles records only those.
-                    TableSteps tableSteps = targetTableStepsMap[(TableEntity)((IDbEntity)fkey).Parent];
+                    TableSteps tableSteps = targetTableStepsMap[(SqlTable)((IDbEntity)fkey).Parent];
 
                     SqlDataSyncStep_DropForeignKey dropStep = new SqlDataSyncStep_DropForeignKey();
                     dropStep.ForeignKey = fkey;
@@ -889,13 +888,13 @@ namespace Devart.DataCompare.SQLServer
                 }
                 // add remaining dependecies
 
-                foreach (SqlForeignKeyEntity fkey in unresolvedForeignKeys)
+                foreach (SqlForeignKey fkey in unresolvedForeignKeys)
                 {
                     TableSteps parentSteps;
-                    targetTableStepsMap.TryGetValue((TableEntity)((IDbEntity)fkey).Parent, out parentSteps);
+                    targetTableStepsMap.TryGetValue((SqlTable)((IDbEntity)fkey).Parent, out parentSteps);
 
                     TableSteps refTableSteps;
-                    targetTableStepsMap.TryGetValue((TableEntity)fkey.RefTable, out refTableSteps);
+                    targetTableStepsMap.TryGetValue((SqlTable)fkey.RefTable, out refTableSteps);
 
                     if (parentSteps != null && refTableSteps != null)
                     {
@@ -1315,10 +1314,10 @@ namespace Devart.DataCompare.SQLServer
         /// table in the cycle has steps, it cuts just one edge so the loop still ends, and no key
         /// is recorded for it.
         /// </summary>
-        private static void FindAndSolveFKCycles(List<TableEntity> tables, List<Dependency<TableEntity>> fkDependencies, Dictionary<IDbEntity, TableSteps> tableStepsMap, List<SqlForeignKeyEntity> removedFKs) {
-            List<ObjectWrapper<TableEntity>> tableWrappers = MakeWrappers(tables, fkDependencies);
+        private static void FindAndSolveFKCycles(List<SqlTable> tables, List<Dependency<SqlTable>> fkDependencies, Dictionary<IDbEntity, TableSteps> tableStepsMap, List<SqlForeignKey> removedFKs) {
+            List<ObjectWrapper<SqlTable>> tableWrappers = MakeWrappers(tables, fkDependencies);
 
-            List<ObjectWrapper<TableEntity>> wrapperPath = new List<ObjectWrapper<TableEntity>>();
+            List<ObjectWrapper<SqlTable>> wrapperPath = new List<ObjectWrapper<SqlTable>>();
             List<int> indexPath = new List<int>();
 
             int cycleCount = 0;
@@ -1328,14 +1327,14 @@ namespace Devart.DataCompare.SQLServer
 
                 for (int i = 0; i < tableWrappers.Count; i++)
                 {
-                    ObjectWrapper<TableEntity> wrapper = tableWrappers[i];
+                    ObjectWrapper<SqlTable> wrapper = tableWrappers[i];
                     wrapper.Processed = false;
                     wrapper.Index = -1;
                 }
                 // Depth-first search over the non-ignored edges. Index is a wrapper's position on
                 // the current path, or -1 when it is not on the path, so meeting a wrapper with a
                 // non-negative Index means a cycle has been closed.
-                foreach (ObjectWrapper<TableEntity> wrapper in tableWrappers)
+                foreach (ObjectWrapper<SqlTable> wrapper in tableWrappers)
                 {
                     if (wrapper.Processed)
                         continue;
@@ -1354,9 +1353,9 @@ namespace Devart.DataCompare.SQLServer
                     while (wrapperPath.Count != 0)
                     {
                         int lastIndex = wrapperPath.Count - 1;
-                        ObjectWrapper<TableEntity> testWrapper = wrapperPath[lastIndex];
+                        ObjectWrapper<SqlTable> testWrapper = wrapperPath[lastIndex];
                         int dependenceIndex = indexPath[lastIndex];
-                        List<Dependency<ObjectWrapper<TableEntity>>> dependencies = testWrapper.DependsOn;
+                        List<Dependency<ObjectWrapper<SqlTable>>> dependencies = testWrapper.DependsOn;
 
                         if ((dependencies == null) || (dependenceIndex >= dependencies.Count))
                         {
@@ -1369,7 +1368,7 @@ namespace Devart.DataCompare.SQLServer
                         }
                         else
                         {
-                            Dependency<ObjectWrapper<TableEntity>> edge = dependencies[dependenceIndex];
+                            Dependency<ObjectWrapper<SqlTable>> edge = dependencies[dependenceIndex];
                             // The next edge to try is stored before the current one is handled.
                             // That is why the edge just taken is found at indexPath[j] - 1 when
                             // the cycle is rebuilt.
@@ -1378,7 +1377,7 @@ namespace Devart.DataCompare.SQLServer
                             if (edge.Ignore)
                                 continue;
 
-                            ObjectWrapper<TableEntity> dependentWrapper = edge.DependsOn;
+                            ObjectWrapper<SqlTable> dependentWrapper = edge.DependsOn;
                             int wrapperIndex = dependentWrapper.Index;
                             // Index == last position means a self-reference. Self-references never
                             // reach fkDependencies, so in practice this branch only handles
@@ -1400,12 +1399,12 @@ namespace Devart.DataCompare.SQLServer
                             }
 
                             // cycle
-                            List<Dependency<ObjectWrapper<TableEntity>>> cycle = new List<Dependency<ObjectWrapper<TableEntity>>>();
+                            List<Dependency<ObjectWrapper<SqlTable>>> cycle = new List<Dependency<ObjectWrapper<SqlTable>>>();
                             // The cycle is the chain of edges taken from the wrapper that was met
                             // again up to the top of the path.
                             for (int j = wrapperIndex; j < wrapperPath.Count; j++)
                             {
-                                ObjectWrapper<TableEntity> cycleWrapper = wrapperPath[j];
+                                ObjectWrapper<SqlTable> cycleWrapper = wrapperPath[j];
                                 int searchIndex = indexPath[j] - 1;
                                 cycle.Add(cycleWrapper.DependsOn[searchIndex]);
                             }
@@ -1413,13 +1412,13 @@ namespace Devart.DataCompare.SQLServer
                             int saved = 0;
                             for (int j = 0; j < cycle.Count; j++)
                             {
-                                Dependency<ObjectWrapper<TableEntity>> cycleEdge = cycle[j];
+                                Dependency<ObjectWrapper<SqlTable>> cycleEdge = cycle[j];
                                 // Cutting the edge of a table that has steps turns into a real
                                 // drop and recreate of that key, so the data steps may run in any
                                 // order.
                                 if (tableStepsMap.ContainsKey(cycleEdge.Object.Object))
                                 {
-                                    removedFKs.Add((SqlForeignKeyEntity)cycleEdge.Tag);
+                                    removedFKs.Add((SqlForeignKey)cycleEdge.Tag);
 
                                     cycleEdge.Ignore = true;
                                     cycleEdge.DependsOn.UsedByCount--;
@@ -1430,7 +1429,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 for (int j = 0; j < cycle.Count; j++)
                                 {
-                                    Dependency<ObjectWrapper<TableEntity>> cycleEdge = cycle[j];
+                                    Dependency<ObjectWrapper<SqlTable>> cycleEdge = cycle[j];
                                     if (cycleEdge.Ignore == false)
                                     {
                                         cycleEdge.Ignore = true;

@@ -21,12 +21,12 @@ namespace Devart.DataCompare.SQLServer
 	public sealed class SqlDataSyncSession
 	{
 		private SqlDataProject project;
-		private SqlCompareResult compareResult;
+		private DataCompareResult compareResult;
 
-		private LTask prepareTask;
+		private AsyncTask prepareTask;
 		private IAsyncTask sourcePrepareTask;
 		private IAsyncTask targetPrepareTask;
-		private LTask syncTask;
+		private AsyncTask syncTask;
 
 		private SqlScriptGenerator scriptGenerator;
 		private SqlScriptConsumer scriptConsumer;
@@ -53,7 +53,7 @@ namespace Devart.DataCompare.SQLServer
 		/// <param name="compareResult">
 		/// The result of data comparison.
 		/// </param>
-		public SqlDataSyncSession(SqlDataProject project, SqlCompareResult compareResult)
+		public SqlDataSyncSession(SqlDataProject project, DataCompareResult compareResult)
 		{
 			if (project == null)
 				throw new ArgumentNullException("project");
@@ -87,7 +87,7 @@ namespace Devart.DataCompare.SQLServer
 			// Prepare runs on its own task; the completion handler clears the prepare tasks and
 			// sets the stage to Complete, so GetProgress and Cancel see no stale prepare state
 			// afterwards.
-			this.prepareTask = new LTask(TaskRoutine_Prepare);
+			this.prepareTask = new AsyncTask(TaskRoutine_Prepare);
 			this.prepareTask.Completed += new EventHandler(prepareTask_Completed);
 			this.prepareTask.Start();
 
@@ -123,7 +123,7 @@ namespace Devart.DataCompare.SQLServer
 				throw new InvalidOperationException("Preparation failed.", task.Exception);
 		}
 
-		private object TaskRoutine_Prepare(LTask task)
+		private object TaskRoutine_Prepare(AsyncTask task)
 		{
 			// Only the first database pair of the mapping is prepared and synchronized.
 			SqlDatabasePair dbPair = this.project.Mapping[0];
@@ -272,7 +272,7 @@ namespace Devart.DataCompare.SQLServer
 			this.errors = new List<SqlDataSyncError>();
 			this.startTimestamp = DateTime.Now;
 
-			this.syncTask = new LTask(this.TaskRoutine_Synchronize);
+			this.syncTask = new AsyncTask(this.TaskRoutine_Synchronize);
 			this.syncTask.Completed += new EventHandler(this.syncTask_Completed);
 			this.syncTask.Start();
 
@@ -322,7 +322,7 @@ namespace Devart.DataCompare.SQLServer
 			return (SqlDataSyncSessionResult)task.Result;
 		}
 
-		private object TaskRoutine_Synchronize(LTask task)
+		private object TaskRoutine_Synchronize(AsyncTask task)
 		{
 			try
 			{
@@ -729,7 +729,7 @@ namespace Devart.DataCompare.SQLServer
 			settings.MaxPacketSize = options.MaxPacketSize.Get(dbPair) * 1024;
 			settings.BatchDelete = options.BatchDelete.Get(dbPair);
 			// Batch inserts are used only if the target server version supports row constructors.
-			settings.BatchInsert = options.BatchInsert.Get(dbPair) && ServerVersionInfo.SupportRowConstructors(settings.ServerInfo.Version);
+			settings.BatchInsert = options.BatchInsert.Get(dbPair) && SqlServerVersionInfo.SupportRowConstructors(settings.ServerInfo.Version);
 			settings.DeleteInsteadTruncate = options.NoTruncate.Get(dbPair);
 			settings.OmitColumnList = options.OmitColumns.Get(dbPair);
 			settings.QuoteNames = options.QuoteNames.Get(dbPair);

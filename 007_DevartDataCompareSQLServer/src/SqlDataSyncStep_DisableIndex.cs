@@ -31,6 +31,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The index entity.
         /// </value>
-        public SqlTableIndex Index { get; internal set; }
+        public Index Index { get; internal set; }
     }
 }

@@ -15,12 +15,12 @@ namespace Devart.DataCompare.SQLServer
         /// <summary>
         /// Table reads Result.Pair, so it throws if Result is still null.
         /// </summary>
-        internal SqlTableComparingResult Result;
+        internal TableCompareResult Result;
         /// <summary>
         /// RecordCount reads this selection, not one taken from Result.
         /// </summary>
         internal SqlTableSelection Selection;
-        internal SqlTableIndex KeyIndex;
+        internal Index KeyIndex;
 
         internal SqlDataSyncStep_ReInsertRows()
         {

@@ -3,7 +3,6 @@ namespace Devart.DataCompare.SQLServer
 	using System;
 	using System.Data.SqlTypes;
 
-	using Devart.Common;
 
 	using Devart.DbSources.SQLServer;
 

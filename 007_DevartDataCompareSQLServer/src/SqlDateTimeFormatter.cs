@@ -4,7 +4,6 @@ namespace Devart.DataCompare.SQLServer
 	using System.Text;
 	using System.Globalization;
 
-	using Devart.Common;
 
 	using Devart.DbSources.SQLServer;
 	using Devart.DbEntities.SQLServer;

@@ -31,14 +31,14 @@ namespace Devart.DataCompare.SQLServer
                         deserializer = new SqlDeserializer_SmallInt();
                         break;
                     }
-                case SqlDataType.Int:
+                case SqlDataType.Integer:
                     {
                         deserializer = new SqlDeserializer_Int();
                         break;
                     }
                 // Timestamp (rowversion) is eight bytes, so the bigint reader handles it.
                 case SqlDataType.BigInt:
-                case SqlDataType.Timestamp:
+                case SqlDataType.TimeStamp:
                     {
                         deserializer = new SqlDeserializer_BigInt();
                         break;
@@ -115,7 +115,7 @@ namespace Devart.DataCompare.SQLServer
                         deserializer = new SqlDeserializer_VarChar(40);
                         break;
                     }
-                case SqlDataType.Xml:
+                case SqlDataType.XML:
                     {
                         // Xml gets only a 12-byte slot and never uses the checksum reader, even as
                         // a key.

@@ -55,7 +55,7 @@ namespace Devart.DataCompare.SQLServer
           return *garray;
         case SqlDataType.SmallInt:
           return *(short*)garray;
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           return *(int*)garray;
         case SqlDataType.BigInt:
           return *(long*)garray;
@@ -147,7 +147,7 @@ namespace Devart.DataCompare.SQLServer
     {
       byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
-      if (basicType == SqlDataType.Int)
+      if (basicType == SqlDataType.Integer)
       {
         garray += 2;
         return *(int*)garray;
@@ -291,7 +291,7 @@ namespace Devart.DataCompare.SQLServer
           return 1;
         case SqlDataType.SmallInt:
           return 2;
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           return 4;
         case SqlDataType.BigInt:
           return 8;
@@ -362,7 +362,7 @@ namespace Devart.DataCompare.SQLServer
           descr.MaxBytes = 2; descr.MaxLength = 0; descr.Precision = 5; descr.Scale = 0;
           descr.Collation = null; descr.IsFixed = true;
           break;
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           descr.MaxBytes = 4; descr.MaxLength = 0; descr.Precision = 10; descr.Scale = 0;
           descr.Collation = null; descr.IsFixed = true;
           break;

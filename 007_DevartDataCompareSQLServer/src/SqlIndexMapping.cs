@@ -167,13 +167,13 @@ namespace Devart.DataCompare.SQLServer
 			bool descOption = false;
 			for (int i = 0, o1 = 0, o2 = 0; i < sourceColumnsCount; i++)
 			{
-				SqlIndexColumn sourceColumn = (SqlIndexColumn)sourceIndex.Columns[o1];
+				IndexColumn sourceColumn = (IndexColumn)sourceIndex.Columns[o1];
 				while (sourceColumn.IsIncludeColumn || sourceColumn.SortOrder == SortOrder.None)
-					sourceColumn = (SqlIndexColumn)sourceIndex.Columns[++o1];
+					sourceColumn = (IndexColumn)sourceIndex.Columns[++o1];
 
-				SqlIndexColumn targetColumn = (SqlIndexColumn)targetIndex.Columns[o2];
+				IndexColumn targetColumn = (IndexColumn)targetIndex.Columns[o2];
 				while (targetColumn.IsIncludeColumn || targetColumn.SortOrder == SortOrder.None)
-					targetColumn = (SqlIndexColumn)targetIndex.Columns[++o2];
+					targetColumn = (IndexColumn)targetIndex.Columns[++o2];
 
 				string sourceColumnName = sourceColumn.SourceColumn.Name;
 				string targetColumnName = targetColumn.SourceColumn.Name;
@@ -199,9 +199,9 @@ namespace Devart.DataCompare.SQLServer
 
 				// Timestamp is compared as binary, so a timestamp key can pair with a binary key
 				// in the same group.
-				if (sourceColumnType == SqlDataType.Timestamp)
+				if (sourceColumnType == SqlDataType.TimeStamp)
 					sourceColumnType = SqlDataType.Binary;
-				if (targetColumnType == SqlDataType.Timestamp)
+				if (targetColumnType == SqlDataType.TimeStamp)
 					targetColumnType = SqlDataType.Binary;
 
 				SqlDataTypeGroup sourceTypeGroup = SqlDataTypeConversion.GetDataTypeGroup(sourceColumnType);
@@ -239,7 +239,7 @@ namespace Devart.DataCompare.SQLServer
 
 			for (int i = 0; i < index.Columns.Count; i++)
 			{
-				SqlIndexColumn column = (SqlIndexColumn)index.Columns[i];
+				IndexColumn column = (IndexColumn)index.Columns[i];
 				if (!column.IsIncludeColumn)
 				{
 					if (column.SortOrder == SortOrder.None)

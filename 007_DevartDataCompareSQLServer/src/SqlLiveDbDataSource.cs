@@ -391,9 +391,9 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
 
-      global::MetadataJob job;
+      TaskJob job;
       bool lockWasTaken = false;
-      global::MetadataTask task;
+      AsyncTask task;
       global::SqlDataSourceBase.ReadParameters params2000;
       global::SqlDataSourceBase.TaskSetup taskFactoryParam;
       // The lock on this makes CheckState, job setup and the CurrentJob assignment happen as one
@@ -402,7 +402,7 @@ namespace Devart.DataCompare.SQLServer
       try
       {
         base.CheckState();
-        job = new global::MetadataJob(global::TaskRoutines.None);
+        job = new TaskJob(global::TaskRoutines.None);
         // Types are read first only if the server does not have them yet. The column routine then
         // has nothing to wait for.
         if (!base.ServerEntity.IsPartAvailable("Types"))
@@ -410,7 +410,7 @@ namespace Devart.DataCompare.SQLServer
 
         foreach (CustomQuery queryObject in queryObjects)
         {
-          task = new global::MetadataTask(TaskRoutine_RefreshQueryColumns, global::TaskRoutines.None, base.Scheduler);
+          task = new AsyncTask(TaskRoutine_RefreshQueryColumns, global::TaskRoutines.None, base.Scheduler);
           task.Data[0] = targetDatabase;
           task.Data[1] = queryObject;
           job.AddTask(task);
@@ -439,7 +439,7 @@ namespace Devart.DataCompare.SQLServer
       return job;
     }
 
-    private object TaskRoutine_RefreshQueryColumns(global::MetadataTask task)
+    private object TaskRoutine_RefreshQueryColumns(AsyncTask task)
     {
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[0];
       CustomQuery queryInfo = (CustomQuery)task.Data[1];
@@ -563,7 +563,7 @@ namespace Devart.DataCompare.SQLServer
         case SqlDbType.Image:
           return SqlDbModel.SqlDataType.Image;
         case SqlDbType.Int:
-          return SqlDbModel.SqlDataType.Int;
+          return SqlDbModel.SqlDataType.Integer;
         case SqlDbType.Money:
           return SqlDbModel.SqlDataType.Money;
         case SqlDbType.NChar:
@@ -588,7 +588,7 @@ namespace Devart.DataCompare.SQLServer
         case SqlDbType.Time:
           return SqlDbModel.SqlDataType.Time;
         case SqlDbType.Timestamp:
-          return SqlDbModel.SqlDataType.Timestamp;
+          return SqlDbModel.SqlDataType.TimeStamp;
         case SqlDbType.TinyInt:
           return SqlDbModel.SqlDataType.TinyInt;
         case SqlDbType.UniqueIdentifier:
@@ -600,7 +600,7 @@ namespace Devart.DataCompare.SQLServer
         case SqlDbType.Variant:
           return SqlDbModel.SqlDataType.Variant;
         case SqlDbType.Xml:
-          return SqlDbModel.SqlDataType.Xml;
+          return SqlDbModel.SqlDataType.XML;
         // Types with no case here, such as Udt, Structured or SmallMoney-like additions, throw
         // ArgumentException. One such column fails the whole custom query refresh.
         default:
@@ -609,7 +609,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    public IList<global::SqlSchema> ReadSchemas(global::SqlDatabase targetDatabase)
+    public IList<global::DatabaseSchema> ReadSchemas(global::SqlDatabase targetDatabase)
     {
       Devart.Parallel.IAsyncTask taskInfo = StartReadSchemas(targetDatabase);
       if (!taskInfo.IsCompleted)
@@ -617,12 +617,12 @@ namespace Devart.DataCompare.SQLServer
       if (taskInfo.State == global::Devart.Parallel.TaskState.Faulted)
         throw new System.InvalidOperationException("Failed read schemas.", taskInfo.Error);
 
-      List<global::SqlSchema> schemaList = new List<global::SqlSchema>();
+      List<global::DatabaseSchema> schemaList = new List<global::DatabaseSchema>();
       DbModel.IDbEntityCollection schemas = targetDatabase.Schemas;
       // The schemas come from the database entity filled by the job, not from the task result.
       // They are copied into a new list, so later changes to the entity do not reach the caller.
       for (int i = 0; i < ((ICollection<DbModel.IDbEntity>)schemas).Count; i++)
-        schemaList.Add((global::SqlSchema)((IList<DbModel.IDbEntity>)schemas)[i]);
+        schemaList.Add((global::DatabaseSchema)((IList<DbModel.IDbEntity>)schemas)[i]);
       return schemaList;
     }
 
@@ -638,7 +638,7 @@ namespace Devart.DataCompare.SQLServer
 
       global::SqlDataSourceBase.ReadParameters prms = new global::SqlDataSourceBase.ReadParameters();
       prms.Add(Schema);
-      return (global::MetadataJob)base.StartReadMetadata(targetDatabase, prms);
+      return (TaskJob)base.StartReadMetadata(targetDatabase, prms);
     }
 
     void ISqlDataSourceInternal.SyncPrepare(global::SqlDatabase targetDatabase, bool isSourceSide)
@@ -698,7 +698,7 @@ namespace Devart.DataCompare.SQLServer
         prms.Add(PartitionFunction);
         prms.Add(FileGroup);
         prms.Add(BackupDirectory);
-        global::MetadataJob job = (global::MetadataJob)base.StartReadMetadata(targetDatabase, prms);
+        TaskJob job = (TaskJob)base.StartReadMetadata(targetDatabase, prms);
         return job;
       }
       finally
@@ -710,7 +710,7 @@ namespace Devart.DataCompare.SQLServer
 
     public global::SqlTable ReadTable(global::SqlDatabase targetDatabase, string schemaName, string tableName)
     {
-      global::MetadataJob job = this.CreateJob_ReadTable(targetDatabase, schemaName, tableName);
+      TaskJob job = this.CreateJob_ReadTable(targetDatabase, schemaName, tableName);
       job.Start();
       if (!job.IsFinished())
         job.GetWaitHandle().WaitOne();
@@ -719,7 +719,7 @@ namespace Devart.DataCompare.SQLServer
       return table;
     }
 
-    private global::MetadataJob CreateJob_ReadTable(global::SqlDatabase targetDatabase, string schemaName, string tableName)
+    private TaskJob CreateJob_ReadTable(global::SqlDatabase targetDatabase, string schemaName, string tableName)
     {
       if (targetDatabase == null)
         throw new ArgumentNullException("targetDatabase");
@@ -735,10 +735,10 @@ namespace Devart.DataCompare.SQLServer
 
       bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
 
-      global::MetadataJob job = new global::MetadataJob();
+      TaskJob job = new TaskJob();
 
       // Read table entity (parent)
-      global::MetadataTask task = new global::MetadataTask(TaskRoutine_ReadTable, base.Scheduler);
+      AsyncTask task = new AsyncTask(TaskRoutine_ReadTable, base.Scheduler);
       task.Data.Add(0, job);
       task.Data.Add(1, targetDatabase);
       task.Data.Add(2, schemaName);
@@ -746,7 +746,7 @@ namespace Devart.DataCompare.SQLServer
       job.AddTask(task);
 
       // Read columns
-      global::MetadataTask task2 = new global::MetadataTask(TaskRoutine_ReadTableColumns, base.Scheduler);
+      AsyncTask task2 = new AsyncTask(TaskRoutine_ReadTableColumns, base.Scheduler);
       task2.Data.Add(0, job);
       task2.Data.Add(1, targetDatabase);
       job.AddTask(task2);
@@ -755,14 +755,14 @@ namespace Devart.DataCompare.SQLServer
       job.AddDependency(task2, task);
 
       // Read indexes
-      global::MetadataTask task3 = new global::MetadataTask(TaskRoutine_ReadTableIndexes, base.Scheduler);
+      AsyncTask task3 = new AsyncTask(TaskRoutine_ReadTableIndexes, base.Scheduler);
       task3.Data.Add(0, job);
       task3.Data.Add(1, targetDatabase);
       job.AddTask(task3);
       job.AddDependency(task3, task);
 
       // Read indexes columns
-      global::MetadataTask task4 = new global::MetadataTask(TaskRoutine_ReadTableIndexesColumns, base.Scheduler);
+      AsyncTask task4 = new AsyncTask(TaskRoutine_ReadTableIndexesColumns, base.Scheduler);
       task4.Data.Add(0, job);
       task4.Data.Add(1, targetDatabase);
       job.AddTask(task4);
@@ -773,7 +773,7 @@ namespace Devart.DataCompare.SQLServer
       // Read full-text indexes
       if (!isSQL2000 && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.SQLAzureV12)
       {
-        global::MetadataTask task5 = new global::MetadataTask(TaskRoutine_ReadTableFulltextIndex, base.Scheduler);
+        AsyncTask task5 = new AsyncTask(TaskRoutine_ReadTableFulltextIndex, base.Scheduler);
         task5.Data.Add(0, job);
         task5.Data.Add(1, targetDatabase);
         job.AddTask(task5);
@@ -786,9 +786,9 @@ namespace Devart.DataCompare.SQLServer
       return job;
     }
 
-    private object TaskRoutine_ReadTable(global::MetadataTask task)
+    private object TaskRoutine_ReadTable(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
       string schemaName = (string)task.Data[2];
       string tableName = (string)task.Data[3];
@@ -892,9 +892,9 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadTableColumns(global::MetadataTask task)
+    private object TaskRoutine_ReadTableColumns(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
       global::SqlTable table;
@@ -935,9 +935,9 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadTableIndexes(global::MetadataTask task)
+    private object TaskRoutine_ReadTableIndexes(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
       global::SqlTable table;
@@ -964,14 +964,14 @@ namespace Devart.DataCompare.SQLServer
             bool isKeyIndex = false;
             while (reader.Read())
             {
-              global::SqlIndexOrKey index = base.ReadIndex(reader, isSQL2000, ref _parentObjectId, ref isKeyIndex);
+              global::Index index = base.ReadIndex(reader, isSQL2000, ref _parentObjectId, ref isKeyIndex);
               index.Parent = table;
               global::SqlLinkedIndex keyIndex = null;
               if (isKeyIndex)
               {
                 keyIndex = new global::SqlLinkedIndex();
                 keyIndex.WorkProcedure = this.WorkProcedure;
-                ((global::SqlIndexOrKey)keyIndex).IsConstraint = true;
+                ((global::Index)keyIndex).IsConstraint = true;
                 keyIndex.SetBaseIndex((global::SqlIndex)index);
               }
               bool lockWasTaken = false;
@@ -1028,7 +1028,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::SqlIndexOrKey xmlIndex = base.ReadXmlIndex(reader, ref _parentObjectId);
+                global::Index xmlIndex = base.ReadXmlIndex(reader, ref _parentObjectId);
 
                 xmlIndex.Parent = table;
 
@@ -1058,7 +1058,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::SqlIndexOrKey sptialIndex = base.ReadSpatialIndex(reader, ref _parentObjectId);
+                global::Index sptialIndex = base.ReadSpatialIndex(reader, ref _parentObjectId);
 
                 sptialIndex.Parent = table;
 
@@ -1087,9 +1087,9 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadTableIndexesColumns(global::MetadataTask task)
+    private object TaskRoutine_ReadTableIndexesColumns(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
       global::SqlTable table;
@@ -1137,11 +1137,11 @@ namespace Devart.DataCompare.SQLServer
           {
             int _parentObjectId = 0, _indexId = 0;
             bool lockWasTaken2;
-            global::SqlIndexOrKey curIndex = null;
+            global::Index curIndex = null;
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::SqlIndexColumn c = base.ReadIndexColumn(reader, false, ref _parentObjectId, ref _indexId);
+              global::IndexColumn c = base.ReadIndexColumn(reader, false, ref _parentObjectId, ref _indexId);
 
               // This relies on the query's ORDER BY index_id. Rows of one index arrive together,
               // so the target index is looked up again only when the ID changes. If rows of one
@@ -1153,7 +1153,7 @@ namespace Devart.DataCompare.SQLServer
                 try
                 {
                   System.Threading.Monitor.Enter(indexes, ref lockWasTaken2);
-                  curIndex = (global::SqlIndexOrKey)indexes.GetEntityByID(_indexId);
+                  curIndex = (global::Index)indexes.GetEntityByID(_indexId);
                 }
                 finally
                 {
@@ -1189,9 +1189,9 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadTableFulltextIndex(global::MetadataTask task)
+    private object TaskRoutine_ReadTableFulltextIndex(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
       global::SqlTable table;
@@ -1255,7 +1255,7 @@ namespace Devart.DataCompare.SQLServer
                 collection.Add(c);
               }
               collection.IsReadOnly = true;
-              ((global::SqlIndexOrKey)fullTextIndex).SetColumns(collection);
+              ((global::Index)fullTextIndex).SetColumns(collection);
             }
           }
         }
@@ -1274,21 +1274,21 @@ namespace Devart.DataCompare.SQLServer
     /// <param name="schemaName">The name of the schema containing the view.</param>
     /// <param name="viewName">The name of the view.</param>
     /// <returns>Returns the instance of view.</returns>
-    public global::SqlView ReadView(global::SqlDatabase targetDatabase, string schemaName, string viewName)
+    public global::ViewEntity ReadView(global::SqlDatabase targetDatabase, string schemaName, string viewName)
     {
-      global::MetadataJob job = this.CreateJob_ReadView(targetDatabase, schemaName, viewName);
+      TaskJob job = this.CreateJob_ReadView(targetDatabase, schemaName, viewName);
       job.Start();
       if (!job.IsFinished())
         job.GetWaitHandle().WaitOne();
       job.CheckResult();
-      global::SqlView view = (global::SqlView)job.Results[0];
+      global::ViewEntity view = (global::ViewEntity)job.Results[0];
       return view;
     }
 
     /// <summary>
     /// Creates the job that reads the view.
     /// </summary>
-    private global::MetadataJob CreateJob_ReadView(global::SqlDatabase targetDatabase, string schemaName, string viewName)
+    private TaskJob CreateJob_ReadView(global::SqlDatabase targetDatabase, string schemaName, string viewName)
     {
       if (targetDatabase == null)
         throw new ArgumentNullException("targetDatabase");
@@ -1302,10 +1302,10 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
 
-      global::MetadataJob job = new global::MetadataJob();
+      TaskJob job = new TaskJob();
 
       // Read view entity (parent)
-      global::MetadataTask task = new global::MetadataTask(TaskRoutine_ReadView, base.Scheduler);
+      AsyncTask task = new AsyncTask(TaskRoutine_ReadView, base.Scheduler);
       task.Data.Add(0, job);
       task.Data.Add(1, targetDatabase);
       task.Data.Add(2, schemaName);
@@ -1313,21 +1313,21 @@ namespace Devart.DataCompare.SQLServer
       job.AddTask(task);
 
       // Read columns
-      global::MetadataTask task2 = new global::MetadataTask(TaskRoutine_ReadViewColumns, base.Scheduler);
+      AsyncTask task2 = new AsyncTask(TaskRoutine_ReadViewColumns, base.Scheduler);
       task2.Data.Add(0, job);
       task2.Data.Add(1, targetDatabase);
       job.AddTask(task2);
       job.AddDependency(task2, task);
 
       // Read indexes
-      global::MetadataTask task3 = new global::MetadataTask(TaskRoutine_ReadViewIndexes, base.Scheduler);
+      AsyncTask task3 = new AsyncTask(TaskRoutine_ReadViewIndexes, base.Scheduler);
       task3.Data.Add(0, job);
       task3.Data.Add(1, targetDatabase);
       job.AddTask(task3);
       job.AddDependency(task3, task);
 
       // Read indexes columns
-      global::MetadataTask task4 = new global::MetadataTask(TaskRoutine_ReadViewIndexesColumns, base.Scheduler);
+      AsyncTask task4 = new AsyncTask(TaskRoutine_ReadViewIndexesColumns, base.Scheduler);
       task4.Data.Add(0, job);
       task4.Data.Add(1, targetDatabase);
       job.AddTask(task4);
@@ -1339,15 +1339,15 @@ namespace Devart.DataCompare.SQLServer
       return job;
     }
 
-    private object TaskRoutine_ReadView(global::MetadataTask task)
+    private object TaskRoutine_ReadView(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
       string schemaName = (string)task.Data[2];
       string viewName = (string)task.Data[3];
 
       // Read view
-      global::SqlView view;
+      global::ViewEntity view;
       SqlConnection conn = base.OpenConnection();
       try
       {
@@ -1435,14 +1435,14 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadViewColumns(global::MetadataTask task)
+    private object TaskRoutine_ReadViewColumns(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
-      global::SqlView view;
+      global::ViewEntity view;
       lock (job.Results.SyncRoot)
-        view = (global::SqlView)job.Results[0];
+        view = (global::ViewEntity)job.Results[0];
 
       SqlConnection conn = base.OpenConnection();
       try
@@ -1478,14 +1478,14 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadViewIndexes(global::MetadataTask task)
+    private object TaskRoutine_ReadViewIndexes(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
-      global::SqlView view;
+      global::ViewEntity view;
       lock (job.Results.SyncRoot)
-        view = (global::SqlView)job.Results[0];
+        view = (global::ViewEntity)job.Results[0];
 
       SqlConnection conn = base.OpenConnection();
       try
@@ -1506,7 +1506,7 @@ namespace Devart.DataCompare.SQLServer
             indexes.IsReadOnly = false;
             while (reader.Read())
             {
-              global::SqlIndexOrKey index = base.ReadIndex(reader, isSQL2000, ref _parentObjectId, ref isKeyIndex);
+              global::Index index = base.ReadIndex(reader, isSQL2000, ref _parentObjectId, ref isKeyIndex);
               index.Parent = view;
               indexes.Add(index);
             }
@@ -1521,7 +1521,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::SqlIndexOrKey xmlIndex = base.ReadXmlIndex(reader, ref _parentObjectId);
+                global::Index xmlIndex = base.ReadXmlIndex(reader, ref _parentObjectId);
                 xmlIndex.Parent = view;
 
                 bool lockWasTaken = false;
@@ -1549,14 +1549,14 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private object TaskRoutine_ReadViewIndexesColumns(global::MetadataTask task)
+    private object TaskRoutine_ReadViewIndexesColumns(AsyncTask task)
     {
-      global::MetadataJob job = (global::MetadataJob)task.Data[0];
+      TaskJob job = (TaskJob)task.Data[0];
       global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
 
-      global::SqlView view;
+      global::ViewEntity view;
       lock (job.Results.SyncRoot)
-        view = (global::SqlView)job.Results[0];
+        view = (global::ViewEntity)job.Results[0];
 
       DbModel.DbEntityCollection indexes = (DbModel.DbEntityCollection)view.Indexes;
       // Views use the total count instead. Any index, including an XML one, leads to the column
@@ -1577,15 +1577,15 @@ namespace Devart.DataCompare.SQLServer
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentObjectId = 0, _indexId = 0;
-            global::SqlIndexOrKey curIndex = null;
+            global::Index curIndex = null;
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::SqlIndexColumn c = base.ReadIndexColumn(reader, false, ref _parentObjectId, ref _indexId);
+              global::IndexColumn c = base.ReadIndexColumn(reader, false, ref _parentObjectId, ref _indexId);
 
               if (curIndex == null || curIndex.ID != _indexId)
               {
-                curIndex = (global::SqlIndexOrKey)indexes.GetEntityByID(_indexId);
+                curIndex = (global::Index)indexes.GetEntityByID(_indexId);
                 if (curIndex == null)
                   throw new DbModel.MetadataIntegrityException(
                     String.Format("An index with ID={0} could not be found in view [{1}].[{2}] with ID={3}.",
@@ -1620,9 +1620,9 @@ namespace Devart.DataCompare.SQLServer
     /// Ordinals 0 to 3 must match SingleViewQuery and SingleViewQuery2000: schema id, object id,
     /// schema name and name.
     /// </summary>
-    protected global::SqlView ReadView(System.Data.SqlClient.SqlDataReader reader)
+    protected global::ViewEntity ReadView(System.Data.SqlClient.SqlDataReader reader)
     {
-      global::SqlView result = new global::SqlView();
+      global::ViewEntity result = new global::ViewEntity();
       result.WorkProcedure = this.WorkProcedure;
       result.SetSchemaId(Convert.ToInt32(reader.GetValue(0)));
       result.ID = Convert.ToInt32(reader.GetValue(1));
@@ -1652,7 +1652,7 @@ namespace Devart.DataCompare.SQLServer
       if (table.EntityType == "Table")
         tableName = global::SqlIdentifier.QuoteName(((global::SqlTable)table).Schema) + "." + global::SqlIdentifier.QuoteName(table.Name);
       else if (table.EntityType == "View")
-        tableName = global::SqlIdentifier.QuoteName(((global::SqlView)table).Schema) + "." + global::SqlIdentifier.QuoteName(table.Name);
+        tableName = global::SqlIdentifier.QuoteName(((global::ViewEntity)table).Schema) + "." + global::SqlIdentifier.QuoteName(table.Name);
       else
         return -1;
 
@@ -1713,7 +1713,7 @@ namespace Devart.DataCompare.SQLServer
           for (int i = 0; i < tableList.Count; i++)
           {
             global::SqlTable tableInfo = tableList[i] as global::SqlTable;
-            global::SqlView viewInfo = tableList[i] as global::SqlView;
+            global::ViewEntity viewInfo = tableList[i] as global::ViewEntity;
 
             if (i > 0)
               sb.Append(" UNION ALL ");
@@ -1888,7 +1888,7 @@ namespace Devart.DataCompare.SQLServer
         prms.Add(ColumnStoreIndex);
         prms.Add(FullTextIndex);
         prms.Add(XmlSchemaCollection);
-        global::MetadataJob job = (global::MetadataJob)base.StartReadMetadata(targetDatabase, prms);
+        TaskJob job = (TaskJob)base.StartReadMetadata(targetDatabase, prms);
         return job;
       }
       finally

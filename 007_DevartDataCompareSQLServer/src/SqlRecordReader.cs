@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Devart.DbEntities.SQLServer.Metadata;
 
 namespace Devart.DataCompare.SQLServer
 {

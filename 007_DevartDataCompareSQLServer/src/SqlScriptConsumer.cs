@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Devart.DbEntities.SQLServer.Metadata;
-using Devart.DbEntities.SQLServer.Compare;
-using Devart.DbEntities.SQLServer.Generator;
 
 namespace Devart.DataCompare.SQLServer
 {

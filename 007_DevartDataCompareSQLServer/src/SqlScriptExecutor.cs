@@ -33,7 +33,7 @@ namespace Devart.DataCompare.SQLServer
         execBatches[i].Command.CommandTimeout = commandTimeout;
       }
 
-      execTask = new PoolTask(ExecuteRoutine);
+      execTask = new AsyncTask(ExecuteRoutine);
       execTask.Run();
 
       allLobFiles = new List<string>();
@@ -404,7 +404,7 @@ namespace Devart.DataCompare.SQLServer
     /// failed batch arrives. The finally block always signals the batch, so the setup thread
     /// waiting in EndBatch is released even on errors.
     /// </summary>
-    private object ExecuteRoutine(PoolTask task) {
+    private object ExecuteRoutine(AsyncTask task) {
       try {
 
         while (!isCanceled) {
@@ -647,7 +647,7 @@ namespace Devart.DataCompare.SQLServer
     // index of the last setup batch
     private int setupIndex;
     // execute routine
-    private PoolTask execTask;
+    private AsyncTask execTask;
 
     // setup
     //   current step to be executed
@@ -724,22 +724,21 @@ namespace Devart.DataCompare.SQLServer
 
         this.packageObject = packageObject;
 
-        Package package;
+        ZipStream package;
         // A package that is created here is owned and disposed by this saver; a package passed in
         // by the caller is left open.
         if (packageObject == null) {
-          package = new Package(File.Open(filePath, appendOutput ? FileMode.OpenOrCreate : FileMode.Create));
+          package = new ZipStream(File.Open(filePath, appendOutput ? FileMode.OpenOrCreate : FileMode.Create));
           package.SetCompressionLevel(9);
-          package.SetCompressionMethod(CompressionMethod.Deflate);
+          package.SetCompressionMethod(CompressionMethod.Deflated);
           this.packageObject = package;
           disposePackageObject = true;
         }
         else
-          package = (Package)this.packageObject;
+          package = (ZipStream)this.packageObject;
 
-        ZipItem item = new ZipItem(saveFileName);
-        package.AddFileMemberAndWriteHeader(item);
-        output = new PackageStreamAdapter(package);
+        package.AddEntry(saveFileName);
+        output = new DelegatingStream(package);
       }
       this.output = new StreamWriter(output, encoding);
 
@@ -764,7 +763,7 @@ namespace Devart.DataCompare.SQLServer
       this.writeBuffers = new Buffer[3];
       for (int i = 0; i < this.writeBuffers.Length; i++)
         this.writeBuffers[i] = new Buffer();
-      this.writeTask = new PoolTask(WriteRoutine);
+      this.writeTask = new AsyncTask(WriteRoutine);
       this.writeTask.Run();
     }
 
@@ -778,7 +777,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (packageObject != null) {
         if (disposePackageObject)
-          ((Package)packageObject).Dispose();
+          ((ZipStream)packageObject).Dispose();
         packageObject = null;
       }
     }
@@ -1061,7 +1060,7 @@ namespace Devart.DataCompare.SQLServer
       return buffer;
     }
 
-    private object WriteRoutine(PoolTask task) {
+    private object WriteRoutine(AsyncTask task) {
       try {
         while (!task.IsTerminated) {
           Buffer buffer = NextWriteBuffer();
@@ -1197,7 +1196,7 @@ namespace Devart.DataCompare.SQLServer
     private Buffer[] writeBuffers;
     private int writeIndex; // index of the last written buffer
     private int setupIndex;
-    private PoolTask writeTask;
+    private AsyncTask writeTask;
     private Buffer currentWriteBuffer;
 
     // progress states

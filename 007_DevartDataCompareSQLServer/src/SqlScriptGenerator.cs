@@ -524,7 +524,7 @@ namespace Devart.DataCompare.SQLServer
           }
           else
           {
-            SqlView sqlView = (SqlView) stepttt.Table;
+            ViewEntity sqlView = (ViewEntity) stepttt.Table;
             string str3 = this.QualifyName(sqlView.Schema);
             string str4 = this.QualifyName(sqlView.Name);
             string str5 = str3 + '.' + str4;
@@ -570,7 +570,7 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.BeginBatch();
           this.scriptConsumer.BeginStatement();
           StringBuilder reseedStmt = new StringBuilder("DBCC CHECKIDENT (");
-          string qualifiedName1 = this.QualifyName(((SqlObject) stepIdentity.Table).Schema);
+          string qualifiedName1 = this.QualifyName(((SchemaObject) stepIdentity.Table).Schema);
           string qualifiedTableName = this.QualifyName(((DbEntity) stepIdentity.Table).Name);
           reseedStmt.Append('\'').Append(SqlScriptGenerator.DoubleSingleQuotes(qualifiedName1)).Append('.').Append(SqlScriptGenerator.DoubleSingleQuotes(qualifiedTableName)).Append('\'');
           reseedStmt.Append(", RESEED");
@@ -595,7 +595,7 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.BeginBatch();
           this.scriptConsumer.BeginStatement();
           StringBuilder stringBuilder2 = new StringBuilder("ALTER SEQUENCE ");
-          string str6 = this.QualifyName(((SqlObject) stepRestartSequence.Sequence).Schema);
+          string str6 = this.QualifyName(((SchemaObject) stepRestartSequence.Sequence).Schema);
           string str7 = this.QualifyName(((DbEntity) stepRestartSequence.Sequence).Name);
           stringBuilder2.Append(str6).Append('.').Append(str7);
           stringBuilder2.Append(" RESTART WITH ").Append(stepRestartSequence.Value.ToString());
@@ -643,7 +643,7 @@ namespace Devart.DataCompare.SQLServer
       string name = this.QualifyName(entity.Name);
       if (entity.IsPartSupported("SchemaRef"))
       {
-        SqlObject sqlObject = (SqlObject) entity;
+        SchemaObject sqlObject = (SchemaObject) entity;
         name = this.QualifyName(sqlObject.Schema) + "." + name;
       }
       return name;
@@ -817,16 +817,16 @@ namespace Devart.DataCompare.SQLServer
       return sql.ToString();
     }
 
-    private string GenerateDDL_DisableDMLTrigger(SqlDmlTrigger trigger, Version serverVersion)
+    private string GenerateDDL_DisableDMLTrigger(DmlTrigger trigger, Version serverVersion)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
       if (serverVersion == (Version) null)
         throw new ArgumentNullException("serverVersion");
       SqlTable sqlTable1 = ((DbEntity) trigger).Parent as SqlTable;
-      SqlView sqlView = ((DbEntity) trigger).Parent as SqlView;
+      ViewEntity sqlView = ((DbEntity) trigger).Parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string name2 = sqlTable1 != null ? ((SqlObject) sqlTable1).Schema : ((SqlObject) sqlView).Schema;
+      string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
       string qualifiedName1 = this.QualifyName(name1);
       string qualifiedName2 = this.QualifyName(name2);
       string qualifiedName3 = this.QualifyName(((DbEntity) trigger).Name);
@@ -847,16 +847,16 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_EnableDMLTrigger(SqlDmlTrigger trigger, Version serverVersion)
+    private string GenerateDDL_EnableDMLTrigger(DmlTrigger trigger, Version serverVersion)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
       if (serverVersion == (Version) null)
         throw new ArgumentNullException("serverVersion");
       SqlTable sqlTable1 = ((DbEntity) trigger).Parent as SqlTable;
-      SqlView sqlView = ((DbEntity) trigger).Parent as SqlView;
+      ViewEntity sqlView = ((DbEntity) trigger).Parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string name2 = sqlTable1 != null ? ((SqlObject) sqlTable1).Schema : ((SqlObject) sqlView).Schema;
+      string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
       string qualifiedName1 = this.QualifyName(name1);
       string qualifiedName2 = this.QualifyName(name2);
       string qualifiedName3 = this.QualifyName(((DbEntity) trigger).Name);
@@ -876,7 +876,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DisableDDLTrigger(SqlDdlTrigger trigger)
+    private string GenerateDDL_DisableDDLTrigger(DdlTrigger trigger)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
@@ -889,7 +889,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_EnableDDLTrigger(SqlDdlTrigger trigger)
+    private string GenerateDDL_EnableDDLTrigger(DdlTrigger trigger)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
@@ -902,25 +902,25 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DisableConstraint(SqlCheckConstraint constraint)
+    private string GenerateDDL_DisableConstraint(CheckConstraintEntity constraint)
     {
       if (constraint == null)
         throw new ArgumentNullException("constraint");
       SqlTable parent = (SqlTable) ((DbEntity) constraint).Parent;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SqlObject) parent).Schema)).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) parent).Schema)).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  NOCHECK CONSTRAINT ").Append(this.QualifyName(((DbEntity) constraint).Name));
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_EnableConstraint(SqlCheckConstraint constraint, bool checkExistentData)
+    private string GenerateDDL_EnableConstraint(CheckConstraintEntity constraint, bool checkExistentData)
     {
       if (constraint == null)
         throw new ArgumentNullException("constraint");
       SqlTable parent = (SqlTable) ((DbEntity) constraint).Parent;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SqlObject) parent).Schema)).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) parent).Schema)).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  WITH ");
       if (checkExistentData)
@@ -937,7 +937,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("fk");
       SqlTable sqlTable = (SqlTable) ((DbEntity) fk).Parent;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SqlObject) sqlTable).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  DROP CONSTRAINT ").Append(this.QualifyName(((DbEntity) fk).Name));
       return stringBuilder.ToString();
@@ -951,7 +951,7 @@ namespace Devart.DataCompare.SQLServer
       SqlTable sqlTable2 = fk.ReferencedTable;
       IDbEntityCollection columns = fk.ColumnReferences;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SqlObject) sqlTable1).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable1).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable1).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable1).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  WITH ");
       if (checkExistentData)
@@ -971,7 +971,7 @@ namespace Devart.DataCompare.SQLServer
       }
       stringBuilder.Append(")");
       stringBuilder.AppendLine();
-      stringBuilder.Append("  REFERENCES ").Append(this.QualifyName(((SqlObject) sqlTable2).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable2).Name));
+      stringBuilder.Append("  REFERENCES ").Append(this.QualifyName(((SchemaObject) sqlTable2).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable2).Name));
       stringBuilder.Append(" (");
       for (int index = 0; index < ((ICollection<IDbEntity>) columns).Count; ++index)
       {
@@ -1033,7 +1033,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DisableIndex(SqlIndexBase index, Version serverVersion)
+    private string GenerateDDL_DisableIndex(SqlIndex index, Version serverVersion)
     {
       if (index == null)
         throw new ArgumentNullException("index");
@@ -1041,9 +1041,9 @@ namespace Devart.DataCompare.SQLServer
         throw new InvalidOperationException("Index disabling is not supported in SQL Server 2000.");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SqlObject) sqlTable1).Schema : ((SqlObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ALTER INDEX ");
       stringBuilder.Append(this.QualifyName(((DbEntity) index).Name));
@@ -1053,7 +1053,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_RebuildIndex(SqlIndexBase index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
+    private string GenerateDDL_RebuildIndex(SqlIndex index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
     {
       if (index == null)
         throw new ArgumentNullException("index");
@@ -1061,9 +1061,9 @@ namespace Devart.DataCompare.SQLServer
         throw new InvalidOperationException("Index rebuilding is not supported in SQL Server 2000.");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SqlObject) sqlTable1).Schema : ((SqlObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ALTER INDEX ");
       stringBuilder.Append(this.QualifyName(((DbEntity) index).Name));
@@ -1075,15 +1075,15 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DropIndex(SqlIndexBase index, Version serverVersion)
+    private string GenerateDDL_DropIndex(SqlIndex index, Version serverVersion)
     {
       if (index == null)
         throw new ArgumentNullException("index");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SqlObject) sqlTable1).Schema : ((SqlObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
       StringBuilder stringBuilder = new StringBuilder();
       SqlIndex sqlIndex = index as SqlIndex;
       // Primary and unique keys are constraints, so they are dropped with ALTER TABLE under the
@@ -1115,19 +1115,19 @@ namespace Devart.DataCompare.SQLServer
     /// INCLUDE, filter, XML or spatial parts, WITH options and storage. SQL Server 2000 uses the
     /// old bare WITH option list without brackets.
     /// </summary>
-    private string GenerateDDL_CreateIndex(SqlIndexBase index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
+    private string GenerateDDL_CreateIndex(SqlIndex index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
     {
       if (index == null)
         throw new ArgumentNullException("index");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SqlObject) sqlTable1).Schema : ((SqlObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
       StringBuilder stringBuilder = new StringBuilder();
       SqlIndex sqlIndex = index as SqlIndex;
-      SqlXmlIndex sqlXmlIndex = index as SqlXmlIndex;
-      SqlSpatialIndex spatialIndex = index as SqlSpatialIndex;
+      XmlIndexEntity sqlXmlIndex = index as XmlIndexEntity;
+      SpatialIndex spatialIndex = index as SpatialIndex;
       if (sqlIndex != null && (sqlIndex.IsPrimaryKey || sqlIndex.IsUniqueKey))
       {
         SqlKey sqlKey = sqlIndex.Key;
@@ -1175,7 +1175,7 @@ namespace Devart.DataCompare.SQLServer
       // in INCLUDE, in their original order.
       for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count; ++index1)
       {
-        SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) index.Columns)[index1];
+        IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
         if (sqlIndexedColumn.IsIncluded)
         {
           ++num2;
@@ -1200,7 +1200,7 @@ namespace Devart.DataCompare.SQLServer
         int num3 = 0;
         for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count && num2 > 0; ++index1)
         {
-          SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) index.Columns)[index1];
+          IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
           if (sqlIndexedColumn.IsIncluded)
           {
             if (num3 > 0)
@@ -1319,7 +1319,7 @@ namespace Devart.DataCompare.SQLServer
           List<int> intList3 = new List<int>(((ICollection<IDbEntity>) dbEntityCollection).Count);
           for (int index1 = 0; index1 < ((ICollection<IDbEntity>) dbEntityCollection).Count; ++index1)
           {
-            SqlPartition sqlPartition = (SqlPartition) ((IList<IDbEntity>) dbEntityCollection)[index1];
+            TablePartition sqlPartition = (TablePartition) ((IList<IDbEntity>) dbEntityCollection)[index1];
             if (sqlPartition.DataCompression == SqlPartitionDataCompression.None)
               intList1.Add(sqlPartition.Number);
             else if (sqlPartition.DataCompression == SqlPartitionDataCompression.Row)
@@ -1421,7 +1421,7 @@ namespace Devart.DataCompare.SQLServer
           }
         }
         SqlPartitionScheme sqlPartitionScheme = sqlDataSpace1 as SqlPartitionScheme;
-        SqlFilegroup sqlFilegroup = sqlDataSpace1 as SqlFilegroup;
+        FileGroup sqlFilegroup = sqlDataSpace1 as FileGroup;
         if (sqlPartitionScheme != null)
         {
           stringBuilder.AppendLine();
@@ -1431,7 +1431,7 @@ namespace Devart.DataCompare.SQLServer
           SortedList<int, SqlColumn> sortedList = new SortedList<int, SqlColumn>();
           for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count; ++index1)
           {
-            SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) index.Columns)[index1];
+            IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
             if (sqlIndexedColumn.PartitionScheme > 0)
               sortedList.Add(sqlIndexedColumn.PartitionScheme, sqlIndexedColumn.Column);
           }
@@ -1469,7 +1469,7 @@ namespace Devart.DataCompare.SQLServer
       VariantKey variantKey = prop.Value;
       bool flag1 = variantKey.value == null || variantKey.value == DBNull.Value;
       bool flag2 = false;
-      if (!flag1 && variantKey.data_type != SqlDataType.Int)
+      if (!flag1 && variantKey.data_type != SqlDataType.Integer)
       {
         flag2 = true;
         if (variantKey.data_type == SqlDataType.VarChar)
@@ -1587,9 +1587,9 @@ namespace Devart.DataCompare.SQLServer
           SqlTable sqlTable = (SqlTable) dbEntity.Parent;
           List<KeyValuePair<string, string>> keyValuePairList1 = new List<KeyValuePair<string, string>>(3);
           if (serverVersion >= SystemExtensions.Version2005)
-            keyValuePairList1.Add(new KeyValuePair<string, string>("SCHEMA", ((SqlObject) sqlTable).Schema));
+            keyValuePairList1.Add(new KeyValuePair<string, string>("SCHEMA", ((SchemaObject) sqlTable).Schema));
           else
-            keyValuePairList1.Add(new KeyValuePair<string, string>("USER", ((SqlObject) sqlTable).Schema));
+            keyValuePairList1.Add(new KeyValuePair<string, string>("USER", ((SchemaObject) sqlTable).Schema));
           keyValuePairList1.Add(new KeyValuePair<string, string>("TABLE", sqlTable.Name));
           keyValuePairList1.Add(new KeyValuePair<string, string>("INDEX", dbEntity.Name));
           return keyValuePairList1;
@@ -1601,9 +1601,9 @@ namespace Devart.DataCompare.SQLServer
           SqlTable parent = (SqlTable) ((DbEntity) sqlConstraint).Parent;
           List<KeyValuePair<string, string>> keyValuePairList2 = new List<KeyValuePair<string, string>>(3);
           if (serverVersion >= SystemExtensions.Version2005)
-            keyValuePairList2.Add(new KeyValuePair<string, string>("SCHEMA", ((SqlObject) parent).Schema));
+            keyValuePairList2.Add(new KeyValuePair<string, string>("SCHEMA", ((SchemaObject) parent).Schema));
           else
-            keyValuePairList2.Add(new KeyValuePair<string, string>("USER", ((SqlObject) parent).Schema));
+            keyValuePairList2.Add(new KeyValuePair<string, string>("USER", ((SchemaObject) parent).Schema));
           keyValuePairList2.Add(new KeyValuePair<string, string>("TABLE", ((DbEntity) parent).Name));
           keyValuePairList2.Add(new KeyValuePair<string, string>("CONSTRAINT", ((DbEntity) sqlConstraint).Name));
           return keyValuePairList2;
@@ -1627,7 +1627,7 @@ namespace Devart.DataCompare.SQLServer
           return ((byte) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.SmallInt:
           return ((short) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           return ((int) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.BigInt:
           return ((long) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
@@ -1680,7 +1680,7 @@ namespace Devart.DataCompare.SQLServer
           return "tinyint";
         case SqlDataType.SmallInt:
           return "smallint";
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           return "int";
         case SqlDataType.BigInt:
           return "bigint";
@@ -1756,7 +1756,7 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
-      KeySet selection = step.Result.SourceOnly;
+      IndexSet selection = step.Result.SourceOnly;
       using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.SourceOnly, selection.Count == selection.KeyCount))
         this.GenerateInserts(step.Result, table, tablePair, selection, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, step.KeyIndex);
     }
@@ -1769,7 +1769,7 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
-      KeySet selection = step.Selection;
+      IndexSet selection = step.Selection;
       using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.Both, false))
       {
         ISqlValueReader valueReader = (ISqlValueReader) twoSideRecordReader.NotNullReader;
@@ -1782,7 +1782,7 @@ namespace Devart.DataCompare.SQLServer
     /// most 150 rows or about 8000 characters, and a batch ends once it reaches PacketSize. Large
     /// values left as placeholders are uploaded in their own batches right after their row.
     /// </summary>
-    private void GenerateInserts(SqlCompareResult compareResult, IDbTableEntity targetTable, SqlTablePair tablePair, KeySet selectedRows, IRecordReader recordReader, ISqlValueReader valueReader, SqlIndexBase keyIndex)
+    private void GenerateInserts(TableCompareResult compareResult, IDbTableEntity targetTable, SqlTablePair tablePair, IndexSet selectedRows, IRecordReader recordReader, ISqlValueReader valueReader, SqlIndex keyIndex)
     {
       bool allColumnsVisible = false;
       bool flag1 = false;
@@ -1833,7 +1833,7 @@ namespace Devart.DataCompare.SQLServer
           {
             // Rowguid, identity and timestamp columns not being written can be skipped. The
             // timestamp column still gets DEFAULT in the VALUES list built below.
-            if (sqlColumn.IsRowGuid || sqlColumn.IsIdentity || sqlColumn.DataType == SqlDataType.Timestamp)
+            if (sqlColumn.IsRowGuid || sqlColumn.IsIdentity || sqlColumn.DataType == SqlDataType.TimeStamp)
               continue;
             // Unwritten sparse columns may be skipped only when the column set is written and no
             // sparse column is written directly.
@@ -1874,7 +1874,7 @@ namespace Devart.DataCompare.SQLServer
             SqlScriptGenerator.ValuePrintInfo printInfo = this.GetPrintInfo(sqlColumnPair.Source, sqlColumnPair.Target, sqlColumnPair.ResultSourceType, sqlColumnPair.ResultTargetType, readerIndex, false, false);
             valuePrintInfoList.Add(printInfo);
           }
-          else if (target.DataType == SqlDataType.Timestamp)
+          else if (target.DataType == SqlDataType.TimeStamp)
           {
             SqlScriptGenerator.ValuePrintInfo valuePrintInfo = new SqlScriptGenerator.ValuePrintInfo();
             valuePrintInfo.TargetColumn = target;
@@ -2069,8 +2069,8 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
-      KeySet targetOnly = step.Result.TargetOnly;
-      SqlIndexBase keyIndex = step.KeyIndex;
+      IndexSet targetOnly = step.Result.TargetOnly;
+      SqlIndex keyIndex = step.KeyIndex;
       using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.KeyCount))
         this.GenerateDeletes(step.Result, table, tablePair, targetOnly, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, keyIndex);
     }
@@ -2079,7 +2079,7 @@ namespace Devart.DataCompare.SQLServer
     /// Writes one DELETE per row, keyed by the WHERE columns. A batch is ended whenever it reaches
     /// PacketSize.
     /// </summary>
-    private void GenerateDeletes(SqlCompareResult compareResult, IDbTableEntity targetTable, SqlTablePair tablePair, KeySet selectedRows, IRecordReader recordReader, ISqlValueReader valueReader, SqlIndexBase keyIndex)
+    private void GenerateDeletes(TableCompareResult compareResult, IDbTableEntity targetTable, SqlTablePair tablePair, IndexSet selectedRows, IRecordReader recordReader, ISqlValueReader valueReader, SqlIndex keyIndex)
     {
       SqlScriptGenerator.ValuePrintInfo[] infoListForWhereClause = this.GetPrintInfoListForWhereClause(tablePair, keyIndex);
       string qualified = this.GetTableQualifiedName(targetTable);
@@ -2124,10 +2124,10 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
-      KeySet keys = step.Result.Both;
-      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((SqlCompareResult) step.Result).GetRecordReader(RecordReaderKind.Both, keys.Count == keys.KeyCount))
+      IndexSet keys = step.Result.Both;
+      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).GetRecordReader(RecordReaderKind.Both, keys.Count == keys.KeyCount))
       {
-        SqlIndexBase keyIndex = step.KeyIndex;
+        SqlIndex keyIndex = step.KeyIndex;
         return this.GenerateUpdates(step.Result, table, tablePair, keys, twoSideRecordReader, keyIndex);
       }
     }
@@ -2137,7 +2137,7 @@ namespace Devart.DataCompare.SQLServer
     /// row whose identity column changed cannot be updated in place. It is deleted instead and
     /// collected into a re-insert step, which the caller schedules by priority.
     /// </summary>
-    private SqlDataSyncStep_ReInsertRows GenerateUpdates(SqlCompareResult compareResult, IDbTableEntity targetTable, SqlTablePair tablePair, KeySet selectedRows, ITwoSideRecordReader recordReader, SqlIndexBase keyIndex)
+    private SqlDataSyncStep_ReInsertRows GenerateUpdates(TableCompareResult compareResult, IDbTableEntity targetTable, SqlTablePair tablePair, IndexSet selectedRows, ITwoSideRecordReader recordReader, SqlIndex keyIndex)
     {
       List<SqlScriptGenerator.ValuePrintInfo> valuePrintInfoList = new List<SqlScriptGenerator.ValuePrintInfo>(tablePair.ColumnMapping.Count);
       SqlColumnMapping columnMapping = tablePair.ColumnMapping;
@@ -2197,7 +2197,7 @@ namespace Devart.DataCompare.SQLServer
               recordsInsertRow = new SqlDataSyncStep_ReInsertRows();
               // The re-insert selection is created only when first needed, so null is returned
               // when no row needs re-inserting.
-              recordsInsertRow.Selection = new KeySet(selectedRows.KeyCount, false);
+              recordsInsertRow.Selection = new IndexSet(selectedRows.KeyCount, false);
             }
             recordsInsertRow.Selection.Add(rowIndex, true);
             if (this.scriptConsumer.CurrentBatchSize == 0)
@@ -2344,14 +2344,14 @@ namespace Devart.DataCompare.SQLServer
     private string GetTableQualifiedName(IDbTableEntity targetTable)
     {
       SqlTable sqlTable = targetTable as SqlTable;
-      SqlView sqlView = targetTable as SqlView;
+      ViewEntity sqlView = targetTable as ViewEntity;
       string qualifiedName1;
       if (sqlTable != null)
-        qualifiedName1 = this.QualifyName(((SqlObject) sqlTable).Schema) + "." + this.QualifyName(((DbEntity) sqlTable).Name);
+        qualifiedName1 = this.QualifyName(((SchemaObject) sqlTable).Schema) + "." + this.QualifyName(((DbEntity) sqlTable).Name);
       else if (sqlView != null)
-        qualifiedName1 = this.QualifyName(((SqlObject) sqlView).Schema) + "." + this.QualifyName(((DbEntity) sqlView).Name);
+        qualifiedName1 = this.QualifyName(((SchemaObject) sqlView).Schema) + "." + this.QualifyName(((DbEntity) sqlView).Name);
       else
-        throw new ArgumentException("Only SqlTable and SqlView are supported.", "targetTable");
+        throw new ArgumentException("Only SqlTable and ViewEntity are supported.", "targetTable");
       return qualifiedName1;
     }
 
@@ -2360,7 +2360,7 @@ namespace Devart.DataCompare.SQLServer
     /// index's non-included columns. Otherwise it uses the pairs marked IsKey. Reader indexes count
     /// only the pairs taken into comparison, which matches the column order of the record reader.
     /// </summary>
-    private SqlScriptGenerator.ValuePrintInfo[] GetPrintInfoListForWhereClause(SqlTablePair tablePair, SqlIndexBase keyIndex)
+    private SqlScriptGenerator.ValuePrintInfo[] GetPrintInfoListForWhereClause(SqlTablePair tablePair, SqlIndex keyIndex)
     {
       List<SqlColumn> sqlColumnList = (List<SqlColumn>) null;
       List<KeyValuePair<SqlColumnPair, int>> keyValuePairList = new List<KeyValuePair<SqlColumnPair, int>>();
@@ -2370,7 +2370,7 @@ namespace Devart.DataCompare.SQLServer
         IDbEntityCollection indexedColumns = keyIndex.Columns;
         for (int index = 0; index < ((ICollection<IDbEntity>) indexedColumns).Count; ++index)
         {
-          SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) indexedColumns)[index];
+          IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) indexedColumns)[index];
           if (!sqlIndexedColumn.IsIncluded)
           {
             SqlColumn column = sqlIndexedColumn.Column;
@@ -2453,11 +2453,11 @@ namespace Devart.DataCompare.SQLServer
         case SqlDataType.SmallInt:
           valuePrintInfo.Print = new SqlScriptGenerator.ValuePrinter(this.PrintValue_SmallInt);
           break;
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           valuePrintInfo.Print = new SqlScriptGenerator.ValuePrinter(this.PrintValue_Int);
           break;
         case SqlDataType.BigInt:
-        case SqlDataType.Timestamp:
+        case SqlDataType.TimeStamp:
           valuePrintInfo.Print = new SqlScriptGenerator.ValuePrinter(this.PrintValue_BigInt);
           break;
         case SqlDataType.Decimal:
@@ -2511,7 +2511,7 @@ namespace Devart.DataCompare.SQLServer
           valuePrintInfo.Print = new SqlScriptGenerator.ValuePrinter(this.PrintValue_BinaryString);
           // Appending with .WRITE works only for max types that are neither FILESTREAM nor UDT.
           // Image also qualifies, through UPDATETEXT.
-          valuePrintInfo.CanAppendData = !targetColumn.IsFileStream && targetColumn.DataType != SqlDataType.Udt && targetColumn.MaxBytes >= (long) int.MaxValue;
+          valuePrintInfo.CanAppendData = !targetColumn.IsFileStream && targetColumn.DataType != SqlDataType.CLR && targetColumn.MaxBytes >= (long) int.MaxValue;
           valuePrintInfo.IsDeprecatedLobType = sourceType.Type == SqlDataType.Image;
           break;
         case SqlDataType.Text:
@@ -2520,10 +2520,10 @@ namespace Devart.DataCompare.SQLServer
         case SqlDataType.VarChar:
         case SqlDataType.NChar:
         case SqlDataType.NVarChar:
-        case SqlDataType.Xml:
+        case SqlDataType.XML:
         case SqlDataType.SysName:
           valuePrintInfo.Print = targetType.Type != SqlDataType.UniqueIdentifier ? new SqlScriptGenerator.ValuePrinter(this.PrintValue_CharString) : new SqlScriptGenerator.ValuePrinter(this.PrintValue_StringToGUID);
-          valuePrintInfo.CanAppendData = targetColumn.DataType != SqlDataType.Xml && targetColumn.DataType != SqlDataType.Udt && targetColumn.MaxBytes >= (long) int.MaxValue;
+          valuePrintInfo.CanAppendData = targetColumn.DataType != SqlDataType.XML && targetColumn.DataType != SqlDataType.CLR && targetColumn.MaxBytes >= (long) int.MaxValue;
           valuePrintInfo.IsDeprecatedLobType = sourceType.Type == SqlDataType.Text || sourceType.Type == SqlDataType.NText;
           break;
       }
@@ -2532,7 +2532,7 @@ namespace Devart.DataCompare.SQLServer
       // varchar, nvarchar, varbinary, text, xml and timestamp, are not cast.
       if (targetType.Type == SqlDataType.Variant && sourceType.Type != SqlDataType.Variant)
       {
-        if (sourceType.Type != SqlDataType.VarChar && sourceType.Type != SqlDataType.NVarChar && (sourceType.Type != SqlDataType.Text && sourceType.Type != SqlDataType.NText) && (sourceType.Type != SqlDataType.VarBinary && sourceType.Type != SqlDataType.Image && (sourceType.Type != SqlDataType.Xml && sourceType.Type != SqlDataType.Timestamp)))
+        if (sourceType.Type != SqlDataType.VarChar && sourceType.Type != SqlDataType.NVarChar && (sourceType.Type != SqlDataType.Text && sourceType.Type != SqlDataType.NText) && (sourceType.Type != SqlDataType.VarBinary && sourceType.Type != SqlDataType.Image && (sourceType.Type != SqlDataType.XML && sourceType.Type != SqlDataType.TimeStamp)))
         {
           valuePrintInfo.Prefix = "CAST(";
           valuePrintInfo.Suffix = " AS " + SqlScriptGenerator.PrintDataType(sourceType) + ")";
@@ -2562,7 +2562,7 @@ namespace Devart.DataCompare.SQLServer
       }
       // Wrapping is never used for xml targets. Splitting into joined literals would hand
       // CONVERT(xml, ...) a concatenation rather than a plain literal.
-      valuePrintInfo.StringWrap = targetType.Type == SqlDataType.Xml ? false : this.settings.StringWrap;
+      valuePrintInfo.StringWrap = targetType.Type == SqlDataType.XML ? false : this.settings.StringWrap;
       // Chunked appends are turned off by NoChunkUpdates. They are also off on Azure for text,
       // ntext and image, because those need UPDATETEXT.
       if (valuePrintInfo.CanAppendData)
@@ -2582,7 +2582,7 @@ namespace Devart.DataCompare.SQLServer
           return "tinyint";
         case SqlDataType.SmallInt:
           return "smallint";
-        case SqlDataType.Int:
+        case SqlDataType.Integer:
           return "int";
         case SqlDataType.BigInt:
           return "bigint";
@@ -2630,7 +2630,7 @@ namespace Devart.DataCompare.SQLServer
           return "varbinary(" + (object) type.MaxLength + ")";
         case SqlDataType.Image:
           return "image";
-        case SqlDataType.Timestamp:
+        case SqlDataType.TimeStamp:
           return "rowversion";
         case SqlDataType.Variant:
           return "sql_variant";
@@ -2642,7 +2642,7 @@ namespace Devart.DataCompare.SQLServer
           return "nvarchar(" + (object) type.MaxLength + ")";
         case SqlDataType.SysName:
           return "sysname";
-        case SqlDataType.Xml:
+        case SqlDataType.XML:
           return "xml";
         default:
           throw new InvalidOperationException(string.Format((IFormatProvider) CultureInfo.InvariantCulture, "Unexpected data type of '{0}'.", new object[1]
@@ -3538,7 +3538,7 @@ namespace Devart.DataCompare.SQLServer
       {
         long num = info.TargetType.Type == SqlDataType.Variant ? info.SourceType.MaxBytes : context.Reader.Fast_GetLength(info.ReaderIndex);
         int residence = context.Reader.Fast_GetResidence(info.ReaderIndex);
-        bool isXml = info.SourceType.Type == SqlDataType.Xml;
+        bool isXml = info.SourceType.Type == SqlDataType.XML;
         if (residence != 0 && this.settings.LobThreshold != long.MaxValue && num >= this.settings.LobThreshold)
         {
           string @extension = SqlScriptGenerator.NextLobFileName(ref info, context, isXml ? LargeXmlExtension : LargeTextExtension);

@@ -3,9 +3,8 @@ namespace Devart.DataCompare.SQLServer
 	using System.Data.SqlTypes;
 	using System.Security.Cryptography;
 
-	using Devart.Common;
 
-	using Devart.Data.SqlClient;
+	using System.Data.SqlClient;
 	using Devart.DbSources.SQLServer;
 
 	/// <summary>
@@ -14,7 +13,7 @@ namespace Devart.DataCompare.SQLServer
 	/// </summary>
 	internal struct SqlScriptGeneratorSettings
 	{
-		public ServerVersionInfo ServerInfo;
+		public SqlServerVersionInfo ServerInfo;
 
 		public int PacketSize;
 		public int MaxPacketSize;

@@ -22,24 +22,24 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override ColumnSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new ColumnSerializerCacheInfo(8, true, this.valueMayBeDBNull);
+			return new ColumnDescriptor(8, true, this.isNullable);
 		}
 
 		public sealed override unsafe void Serialize()
 		{
-			if (this.valueMayBeDBNull && this.dataReader.IsDBNull(this.readerIndex))
+			if (this.isNullable && this.dataReader.IsDBNull(this.byteOffset))
 			{
-				this.record.WriteNullValue(this.offset);
+				this.buffer.SetNull(this.ordinal);
 				return;
 			}
-			byte[] value = this.dataReader.GetSqlBinary(this.readerIndex).Value;
+			byte[] value = this.dataReader.GetSqlBinary(this.byteOffset).Value;
 			fixed (byte* ptr = value)
 			{
 				// The bytes are written in reverse order; e.g. source byte 7 lands first and
 				// source byte 0 last.
-				byte* ptr2 = this.record.GetValuePtr(this.offset);
+				byte* ptr2 = this.buffer.rowEnd;
 				*ptr2 = ptr[7];
 				*(ptr2 + 1) = ptr[6];
 				*(ptr2 + 2) = ptr[5];

@@ -27,9 +27,9 @@ namespace Devart.DataCompare.SQLServer
 			get { return 6; }
 		}
 		
-		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new SqlValueSerializerCacheInfo(CacheColSize, false, isNullable);
+			return new ColumnDescriptor(CacheColSize, false, isNullable);
 		}
 		
 		/// <summary>
@@ -40,24 +40,24 @@ namespace Devart.DataCompare.SQLServer
 		public unsafe sealed override void Serialize()
 		{
 			#region Value is null
-			if (isNullable && dataReader.IsDBNull(readerColIndex))
+			if (isNullable && dataReader.IsDBNull(byteOffset))
 			{
-				outBuffer.Write_NullValue(cacheColIndex);
+				buffer.SetNull(ordinal);
 				return;
 			}
 			#endregion
 			
-			Byte* pCache = outBuffer.WritePtr;
+			Byte* pCache = buffer.rowEnd;
 			String typeName;
 			int len;
 			
 			// Value is non-null...
 			#region Serialize to outBuf
 				#region Type
-				SqlString getSqlVal = dataReader.GetSqlString(readerColIndex);
+				SqlString getSqlVal = dataReader.GetSqlString(byteOffset);
 				// Lower-casing lets the case labels match whatever casing the server reports.
 				typeName = getSqlVal.Value.ToLowerInvariant();
-				outBuffer.Write_SizeReq_Move(typeName.Length << 1);
+				buffer.Count(typeName.Length << 1);
 				 
 				switch (typeName)
 				{
@@ -66,35 +66,35 @@ namespace Devart.DataCompare.SQLServer
 						*((Int16*)pCache) = 104;
 						pCache += 2;
 						Byte* pBit = pCache;
-						if (dataReader.GetBoolean(readerColIndex + 5))
+						if (dataReader.GetBoolean(byteOffset + 5))
 							*pBit = 1;
 						else
 							*pBit = 0;
-						outBuffer.Write_SizeReq_Move(1);
+						buffer.Count(1);
 						return;
 					case "tinyint": // byte
 						*((Int16*)pCache) = 48;
 						pCache += 2;
-						*pCache = dataReader.GetByte(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(2);
+						*pCache = dataReader.GetByte(byteOffset + 5);
+						buffer.Count(2);
 						return;
 					case "smallint": // short
 						*((Int16*)pCache) = 52;
 						pCache += 2;
-						*((Int16*)pCache) = dataReader.GetInt16(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(2);
+						*((Int16*)pCache) = dataReader.GetInt16(byteOffset + 5);
+						buffer.Count(2);
 						return;
 					case "int": // int
 						*((Int16*)pCache) = 56;
 						pCache += 2;
-						*((Int32*)pCache) = dataReader.GetInt32(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(4);
+						*((Int32*)pCache) = dataReader.GetInt32(byteOffset + 5);
+						buffer.Count(4);
 						return;
 					case "bigint": // long
 						*((Int16*)pCache) = 127;
 						pCache += 2;
-						*((Int64*)pCache) = dataReader.GetInt64(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(8);
+						*((Int64*)pCache) = dataReader.GetInt64(byteOffset + 5);
+						buffer.Count(8);
 						return;
 					case "smallmoney": // SqlMoney
 						*((Int16*)pCache) = 122;
@@ -106,9 +106,9 @@ namespace Devart.DataCompare.SQLServer
 						goto case "__money";
 					case "__money":
 						pCache += 2;
-						SqlMoney sqlMon = dataReader.GetSqlMoney(readerColIndex + 5);
+						SqlMoney sqlMon = dataReader.GetSqlMoney(byteOffset + 5);
 						*((Int64*)pCache) = *((Int64*)(&sqlMon) + 1);
-						outBuffer.Write_SizeReq_Move(8);
+						buffer.Count(8);
 						return;
 					case "decimal":
 						*((Int16*)pCache) = 106;
@@ -118,30 +118,30 @@ namespace Devart.DataCompare.SQLServer
 						goto case "__decimal";
 					case "__decimal":
 						pCache += 2;
-						*pCache = (Byte)dataReader.GetInt32(readerColIndex + 1);
+						*pCache = (Byte)dataReader.GetInt32(byteOffset + 1);
 						pCache++;
-						*pCache = (Byte)dataReader.GetInt32(readerColIndex + 2);
+						*pCache = (Byte)dataReader.GetInt32(byteOffset + 2);
 						pCache++;
-						*((SqlDecimal*)pCache) = dataReader.GetSqlDecimal(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(22);
+						*((SqlDecimal*)pCache) = dataReader.GetSqlDecimal(byteOffset + 5);
+						buffer.Count(22);
 						return;
 					case "real": // single
 						*((Int16*)pCache) = 59;
 						pCache += 2;
-						*((Single*)pCache) = dataReader.GetFloat(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(4);
+						*((Single*)pCache) = dataReader.GetFloat(byteOffset + 5);
+						buffer.Count(4);
 						return;
 					case "float": // double
 						*((Int16*)pCache) = 62;
 						pCache += 2;
-						*((Double*)pCache) = dataReader.GetDouble(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(8);
+						*((Double*)pCache) = dataReader.GetDouble(byteOffset + 5);
+						buffer.Count(8);
 						return;
 					case "uniqueidentifier": // Guid
 						*((Int16*)pCache) = 36;
 						pCache += 2;
-						*((Guid*)pCache) = dataReader.GetGuid(readerColIndex + 5);
-						outBuffer.Write_SizeReq_Move(16);
+						*((Guid*)pCache) = dataReader.GetGuid(byteOffset + 5);
+						buffer.Count(16);
 						return;
 					case "date": // DateTime
 						*((Int16*)pCache) = 40;
@@ -149,10 +149,10 @@ namespace Devart.DataCompare.SQLServer
 					case "time": // TimeSpan
 						*((Int16*)pCache) = 41;
 						pCache += 2;
-						*pCache = (Byte)dataReader.GetInt32(readerColIndex + 2);
+						*pCache = (Byte)dataReader.GetInt32(byteOffset + 2);
 						pCache++;
-						*((Int64*)pCache) = dataReader.GetTimeSpan(readerColIndex + 5).Ticks;
-						outBuffer.Write_SizeReq_Move(8);
+						*((Int64*)pCache) = dataReader.GetTimeSpan(byteOffset + 5).Ticks;
+						buffer.Count(8);
 						return;
 					case "smalldatetime": // DateTime
 						*((Int16*)pCache) = 58;
@@ -165,21 +165,21 @@ namespace Devart.DataCompare.SQLServer
 						goto case "__datetime";
 					case "__datetime":
 						pCache += 2;
-						*pCache = (Byte)dataReader.GetInt32(readerColIndex + 2);
+						*pCache = (Byte)dataReader.GetInt32(byteOffset + 2);
 						pCache++;
-						*((Int64*)pCache) = dataReader.GetDateTime(readerColIndex + 5).Ticks;
-						outBuffer.Write_SizeReq_Move(9);
+						*((Int64*)pCache) = dataReader.GetDateTime(byteOffset + 5).Ticks;
+						buffer.Count(9);
 						return;
 					case "datetimeoffset": // DateTimeOffset
 						*((Int16*)pCache) = 43;
 						pCache += 2;
-						*pCache = (Byte)dataReader.GetInt32(readerColIndex + 2);
+						*pCache = (Byte)dataReader.GetInt32(byteOffset + 2);
 						pCache++;
-						DateTimeOffset dtos = dataReader.GetDateTimeOffset(readerColIndex + 5);
+						DateTimeOffset dtos = dataReader.GetDateTimeOffset(byteOffset + 5);
 						Byte* ptrStr = (Byte*)&dtos;
 						*((Int16*)pCache) = *((Int16*)(ptrStr + 0)); pCache += 2; ptrStr += IntPtr.Size;
 						*((Int64*)pCache) = *((Int64*)(ptrStr + 0));
-						outBuffer.Write_SizeReq_Move(11);
+						buffer.Count(11);
 						return;
 					#endregion
 					#region sql_variant incompatible types
@@ -192,8 +192,8 @@ namespace Devart.DataCompare.SQLServer
 					case "__binary":
 						pCache += 2;
 						const int BinaryValueOffset = 2;
-						len = dataReader.GetInt32(readerColIndex + BinaryValueOffset + 1);
-						outBuffer.Write_SizeReq_Move(4);
+						len = dataReader.GetInt32(byteOffset + BinaryValueOffset + 1);
+						buffer.Count(4);
 						*((Int16*)pCache) = (Int16)len;
 						pCache += 2;
 						StoreBinaryData(true, BinaryValueOffset + 3, pCache, 28, 1);
@@ -213,11 +213,11 @@ namespace Devart.DataCompare.SQLServer
 					case "__character":
 						pCache += 2;
 						const int CharValueOffset = 3;
-						len = dataReader.GetInt32(readerColIndex + CharValueOffset);
-						outBuffer.Write_SizeReq_Move(4);
-						String val = dataReader.GetSqlString(readerColIndex + CharValueOffset + 1).Value;
-						((Object[])outBuffer.WriteObjects)[outBuffer.WriteObjectIndex] = val;
-						outBuffer.Write_SizeReq_Move(val.Length << 1);
+						len = dataReader.GetInt32(byteOffset + CharValueOffset);
+						buffer.Count(4);
+						String val = dataReader.GetSqlString(byteOffset + CharValueOffset + 1).Value;
+						((Object[])buffer.values)[buffer.bytesWritten] = val;
+						buffer.Count(val.Length << 1);
 						*((Int32*)pCache) = val.GetHashCode();
 						pCache += 4;
 						*((Int16*)pCache) = (Int16)len;
@@ -245,7 +245,7 @@ namespace Devart.DataCompare.SQLServer
 				case SqlDataType.BigInt:
 				case SqlDataType.Bit:
 				case SqlDataType.Float:
-				case SqlDataType.Int:
+				case SqlDataType.Integer:
 				case SqlDataType.Real:
 				case SqlDataType.SmallInt:
 				case SqlDataType.TinyInt:
@@ -317,7 +317,7 @@ namespace Devart.DataCompare.SQLServer
 					typeDesc.Collation = null;
 					typeDesc.IsFixed = true;
 					break;
-				case SqlDataType.Int:
+				case SqlDataType.Integer:
 					typeDesc.MaxBytes = 4;
 					typeDesc.MaxLength = 0;
 					typeDesc.Precision = 10;

@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 namespace Devart.DataCompare.SQLServer
 {
 	/// <summary>
-	/// Reads two reader columns: the value length at readerIndex and the XML bytes at readerIndex +
+	/// Reads two reader columns: the value length at byteOffset and the XML bytes at byteOffset +
 	/// 1.
 	/// </summary>
 	internal sealed class SqlSerializer_XML : SqlValueSerializer
@@ -25,29 +25,29 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override ColumnSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new ColumnSerializerCacheInfo(12, false, this.valueMayBeDBNull);
+			return new ColumnDescriptor(12, false, this.isNullable);
 		}
 
 		public sealed override unsafe void Serialize()
 		{
-			if (this.valueMayBeDBNull && this.dataReader.IsDBNull(this.readerIndex))
+			if (this.isNullable && this.dataReader.IsDBNull(this.byteOffset))
 			{
-				this.record.WriteNullValue(this.offset);
+				this.buffer.SetNull(this.ordinal);
 				return;
 			}
 			// The length column sets the buffer size, so the bytes column must return exactly that
 			// many bytes.
-			int num = Convert.ToInt32(this.dataReader.GetValue(this.readerIndex));
-			byte* valuePtr = this.record.GetValuePtr(this.offset);
+			int num = Convert.ToInt32(this.dataReader.GetValue(this.byteOffset));
+			byte* valuePtr = this.buffer.rowEnd;
 			*(int*)valuePtr = num << 8;
 			valuePtr += 4;
 			*(long*)valuePtr = -1L;
 			byte[] value = new byte[num];
-			this.dataReader.GetBytes(this.readerIndex + 1, 0L, value, 0, num);
-			this.record.AdviseMemoryUsage(num);
-			this.record.ObjectValues[this.record.ObjectValueIndex] = value;
+			this.dataReader.GetBytes(this.byteOffset + 1, 0L, value, 0, num);
+			this.buffer.Count(num);
+			this.buffer.values[this.buffer.bytesWritten] = value;
 		}
 	}
 }

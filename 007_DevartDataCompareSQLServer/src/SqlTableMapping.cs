@@ -1,7 +1,5 @@
 namespace Devart.DataCompare.SQLServer
 {
-  using Devart.Common;
-  using Devart.Common.Entities;
   using Devart.Compare;
   using Devart.DataCompare;
   using Devart.DbEntities;

@@ -25,7 +25,49 @@ namespace Devart.DataCompare.SQLServer
 
 		protected SqlDataReader dataReader;
 
-		public sealed override void Initialize(IDataReader dataReader)
+		/// <summary>
+		/// Writer of the values too large for the record and its object slots.
+		/// </summary>
+		internal SegmentListWriter ValuesDataStreamWriter;
+
+		/// <summary>
+		/// Number of object slots the column takes in the record's object array.
+		/// </summary>
+		public abstract int ObjectValueCount { get; }
+
+		/// <summary>
+		/// Number of reader columns the column reads.
+		/// </summary>
+		public abstract int ReaderColumnCount { get; }
+
+		public abstract ColumnDescriptor GetCacheInfo();
+
+		/// <summary>
+		/// Writes the current reader row's value into the record at buffer.rowEnd.
+		/// </summary>
+		public abstract void Serialize();
+
+		public sealed override int GetWidth()
+		{
+			return ObjectValueCount;
+		}
+
+		public sealed override int GetStride()
+		{
+			return ReaderColumnCount;
+		}
+
+		public sealed override ColumnDescriptor CreateDescriptor()
+		{
+			return GetCacheInfo();
+		}
+
+		public sealed override void Reset()
+		{
+			Serialize();
+		}
+
+		public sealed override void Open(IDataReader dataReader)
 		{
 			this.dataReader = (dataReader as SqlDataReader);
 		}
@@ -36,13 +78,13 @@ namespace Devart.DataCompare.SQLServer
 			byte[] array = null;
 			if (forceReadValueInMemory)
 			{
-				array = this.dataReader.GetSqlBinary(this.readerIndex + readerIndexLocalOffset).Value;
-				this.record.AdviseMemoryUsage(array.Length);
+				array = this.dataReader.GetSqlBinary(this.byteOffset + readerIndexLocalOffset).Value;
+				this.buffer.Count(array.Length);
 				num = (long)array.Length;
 			}
 			else
 			{
-				num = this.dataReader.GetBytes(this.readerIndex + readerIndexLocalOffset, 0L, null, 0, 0);
+				num = this.dataReader.GetBytes(this.byteOffset + readerIndexLocalOffset, 0L, null, 0, 0);
 			}
 			// Inline only if the payload plus the 2-byte header fits the slot; e.g. a 10-byte
 			// value needs a slot of at least 12 bytes.
@@ -60,9 +102,9 @@ namespace Devart.DataCompare.SQLServer
 					array2 = new byte[num];
 					if (num != 0L)
 					{
-						this.dataReader.GetBytes(this.readerIndex + readerIndexLocalOffset, 0L, array2, 0, array2.Length);
+						this.dataReader.GetBytes(this.byteOffset + readerIndexLocalOffset, 0L, array2, 0, array2.Length);
 					}
-					this.record.AdviseMemoryUsage(array2.Length);
+					this.buffer.Count(array2.Length);
 				}
 				if (num != 0L)
 				{
@@ -106,18 +148,18 @@ namespace Devart.DataCompare.SQLServer
 					else
 					{
 						value = new byte[num];
-						this.dataReader.GetBytes(this.readerIndex + readerIndexLocalOffset, 0L, value, 0, value.Length);
-						this.record.AdviseMemoryUsage(value.Length);
+						this.dataReader.GetBytes(this.byteOffset + readerIndexLocalOffset, 0L, value, 0, value.Length);
+						this.buffer.Count(value.Length);
 					}
-					this.record.ObjectValues[this.record.ObjectValueIndex + objectValueLocalOffset] = value;
+					this.buffer.values[this.buffer.bytesWritten + objectValueLocalOffset] = value;
 					return;
 				}
 				*(long*)((void*)dst) = (long)(2L + (num << 8));
 				dst += 8;
 				*(int*)((void*)dst) = -1;
-				SegmentListWriter valuesDataStreamWriter = this.record.ValuesDataStreamWriter;
+				SegmentListWriter valuesDataStreamWriter = this.ValuesDataStreamWriter;
 				valuesDataStreamWriter.AdviseCapacity(num);
-				this.record.AdviseStreamOperation(num);
+				this.buffer.Advance(num);
 				long num3 = num;
 				long num4 = 0L;
 				while (num3 > 0L)
@@ -132,7 +174,7 @@ namespace Devart.DataCompare.SQLServer
 					}
 					try
 					{
-						long bytes = this.dataReader.GetBytes(this.readerIndex + readerIndexLocalOffset, num4, segmentWriter.Buffer, 0, num5);
+						long bytes = this.dataReader.GetBytes(this.byteOffset + readerIndexLocalOffset, num4, segmentWriter.Buffer, 0, num5);
 						// A short read would leave the stream out of step with the length already
 						// written into the header, so it is rejected.
 						if (bytes != (long)num5)
@@ -148,7 +190,7 @@ namespace Devart.DataCompare.SQLServer
 						ex.Data[typeof(object)] = typeof(IDataReader);
 						throw;
 					}
-					this.record.AdviseMemoryUsage(num5);
+					this.buffer.Count(num5);
 					num3 -= (long)num5;
 					num4 += (long)num5;
 					// The second argument marks the last segment, which is when no bytes remain.
@@ -163,13 +205,13 @@ namespace Devart.DataCompare.SQLServer
 			string text = null;
 			if (forceReadValueInMemory)
 			{
-				text = this.dataReader.GetSqlString(this.readerIndex + readerIndexLocalOffset).Value;
-				this.record.AdviseMemoryUsage(text.Length << 1);
+				text = this.dataReader.GetSqlString(this.byteOffset + readerIndexLocalOffset).Value;
+				this.buffer.Count(text.Length << 1);
 				num = (long)text.Length;
 			}
 			else
 			{
-				num = this.dataReader.GetChars(this.readerIndex + readerIndexLocalOffset, 0L, null, 0, 0);
+				num = this.dataReader.GetChars(this.byteOffset + readerIndexLocalOffset, 0L, null, 0, 0);
 			}
 			// The size is in bytes at two per UTF-16 char; e.g. 5 chars take 10 bytes.
 			long num2 = num << 1;
@@ -206,8 +248,8 @@ namespace Devart.DataCompare.SQLServer
 					char[] array = new char[num];
 					if (num != 0L)
 					{
-						this.dataReader.GetChars(this.readerIndex + readerIndexLocalOffset, 0L, array, 0, array.Length);
-						this.record.AdviseMemoryUsage(array.Length << 1);
+						this.dataReader.GetChars(this.byteOffset + readerIndexLocalOffset, 0L, array, 0, array.Length);
+						this.buffer.Count(array.Length << 1);
 						fixed (char* ptr2 = array)
 						{
 							byte* ptr = (byte*)ptr2;
@@ -230,7 +272,7 @@ namespace Devart.DataCompare.SQLServer
 					text = new string(array);
 				}
 				// Inline text is also kept as a string in ObjectValues, unlike inline binary data.
-				this.record.ObjectValues[this.record.ObjectValueIndex + objectValueLocalOffset] = text;
+				this.buffer.values[this.buffer.bytesWritten + objectValueLocalOffset] = text;
 				return;
 			}
 			if (num2 < 131072L)
@@ -241,19 +283,19 @@ namespace Devart.DataCompare.SQLServer
 				if (text == null)
 				{
 					char[] array2 = new char[num];
-					this.dataReader.GetChars(this.readerIndex + readerIndexLocalOffset, 0L, array2, 0, array2.Length);
-					this.record.AdviseMemoryUsage(array2.Length << 1);
+					this.dataReader.GetChars(this.byteOffset + readerIndexLocalOffset, 0L, array2, 0, array2.Length);
+					this.buffer.Count(array2.Length << 1);
 					text = new string(array2);
 				}
-				this.record.ObjectValues[this.record.ObjectValueIndex + objectValueLocalOffset] = text;
+				this.buffer.values[this.buffer.bytesWritten + objectValueLocalOffset] = text;
 				return;
 			}
 			*(long*)((void*)dst) = (long)(2L + (num2 << 8));
 			dst += 8;
 			*(int*)((void*)dst) = -1;
-			SegmentListWriter valuesDataStreamWriter = this.record.ValuesDataStreamWriter;
+			SegmentListWriter valuesDataStreamWriter = this.ValuesDataStreamWriter;
 			valuesDataStreamWriter.AdviseCapacity(num2);
-			this.record.AdviseStreamOperation(num2);
+			this.buffer.Advance(num2);
 			long num4 = num;
 			long num5 = 0L;
 			char[] array3 = null;
@@ -273,7 +315,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 				try
 				{
-					long chars = this.dataReader.GetChars(this.readerIndex + readerIndexLocalOffset, num5, array3, 0, num3);
+					long chars = this.dataReader.GetChars(this.byteOffset + readerIndexLocalOffset, num5, array3, 0, num3);
 					if (chars != (long)num3)
 					{
 						throw new InvalidOperationException("A data reader returned invalid length for a streamed CLOB.");
@@ -299,7 +341,7 @@ namespace Devart.DataCompare.SQLServer
 					ex.Data[typeof(object)] = typeof(IDataReader);
 					throw;
 				}
-				this.record.AdviseMemoryUsage(num3 << 1);
+				this.buffer.Count(num3 << 1);
 				num4 -= (long)num3;
 				num5 += (long)num3;
 				segmentWriter.CompleteWrite(num3 << 1, num4 == 0L);

@@ -18,19 +18,19 @@ namespace Devart.DataCompare.SQLServer
 			get { return 1; }
 		}
 		
-		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new SqlValueSerializerCacheInfo(40, false, isNullable);
+			return new ColumnDescriptor(40, false, isNullable);
 		}
 		
 		public unsafe sealed override void Serialize()
 		{
-			if (isNullable && dataReader.IsDBNull(readerColIndex))
+			if (isNullable && dataReader.IsDBNull(byteOffset))
 			{
-				outBuffer.Write_NullValue(cacheColIndex);
+				buffer.SetNull(ordinal);
 				return;
 			}
-			StoreBinaryData(false, 0, outBuffer.WritePtr, 40, 0);
+			StoreBinaryData(false, 0, buffer.rowEnd, 40, 0);
 		}
 	}
 	
@@ -46,28 +46,28 @@ namespace Devart.DataCompare.SQLServer
 			get { return 2; }
 		}
 		
-		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new SqlValueSerializerCacheInfo(44, false, isNullable);
+			return new ColumnDescriptor(44, false, isNullable);
 		}
 		
 		public unsafe sealed override void Serialize()
 		{
 			// The value is in the second reader column, because the checksum comes first, so
-			// nullness is tested at readerColIndex + 1.
-			if (isNullable && dataReader.IsDBNull(readerColIndex + 1))
+			// nullness is tested at byteOffset + 1.
+			if (isNullable && dataReader.IsDBNull(byteOffset + 1))
 			{
-				outBuffer.Write_NullValue(cacheColIndex);
+				buffer.SetNull(ordinal);
 				return;
 			}
 			// checksum!
-			*((Int32*)outBuffer.WritePtr) = dataReader.GetInt32(readerColIndex);
+			*((Int32*)buffer.rowEnd) = dataReader.GetInt32(byteOffset);
 			// The 4-byte checksum takes the head of the slot, which grows to 44 bytes. The binary
 			// data then starts at WritePtr + 4 with the same 40-byte budget as the plain
 			// serializer.
-			outBuffer.Write_SizeReq_Move(4);
+			buffer.Count(4);
 			
-			StoreBinaryData(false, 1, outBuffer.WritePtr + 4, 40, 0);
+			StoreBinaryData(false, 1, buffer.rowEnd + 4, 40, 0);
 		}
 	}
 }

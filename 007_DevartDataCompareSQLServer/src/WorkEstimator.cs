@@ -18,7 +18,7 @@ namespace Devart.DataCompare.SQLServer
         /// Fills per-side order offsets, compare offsets and size totals for every shared key pair,
         /// then derives the total work of each side from them.
         /// </summary>
-        internal static void Estimate(SqlTableMappedTableKeyPairs compPair)
+        internal static void Estimate(ComparePair compPair)
         {
             // Both sides get arrays of this length, so KeyPairs, IntervalWidths and each side's
             // TableKey.Keys must hold at least this many entries.
@@ -38,7 +38,7 @@ namespace Devart.DataCompare.SQLServer
                 SqlColumnPair colPair = (SqlColumnPair)compPair.KeyPairs[i];
 
                 // source table side...
-                SqlTableMappedTableKeys table = compPair.TableSide1;
+                PairSide table = compPair.TableSide1;
                 SqlColumnKey key = table.TableKey.Keys[i].GetColumnKey();
                 // The interval end is scaled to a fixed-point fraction of 1024, so an end of 0.5
                 // gives 512.
@@ -96,9 +96,9 @@ namespace Devart.DataCompare.SQLServer
         /// Returns sort, copy and fixed overhead for one side, and stores the sort part in
         /// LocalWork.
         /// </summary>
-        private static long ComputeTotalWork(SqlTableMappedTableKeyPairs compPair, bool isSourceSide)
+        private static long ComputeTotalWork(ComparePair compPair, bool isSourceSide)
         {
-            SqlTableMappedTableKeys table = isSourceSide ? compPair.TableSide1 : compPair.TableSide2;
+            PairSide table = isSourceSide ? compPair.TableSide1 : compPair.TableSide2;
             long sortWork = 0, copyWork;
             int offset = 0;
 
@@ -137,9 +137,9 @@ namespace Devart.DataCompare.SQLServer
         /// </summary>
         /// <param name="compPair">The comparison pair.</param>
         /// <param name="isSourceSide">true to estimate source side work, false - target side.</param>
-        private static long GetSortWork(SqlTableMappedTableKeyPairs compPair, bool isSourceSide)
+        private static long GetSortWork(ComparePair compPair, bool isSourceSide)
         {
-            SqlTableMappedTableKeys table = isSourceSide ? compPair.TableSide1 : compPair.TableSide2;
+            PairSide table = isSourceSide ? compPair.TableSide1 : compPair.TableSide2;
             long rowCount = table.RowCount;
 
             // No sorting for an empty or unknown table.
@@ -192,7 +192,7 @@ namespace Devart.DataCompare.SQLServer
                 case SqlDataType.DateTimeOffset:
                 case SqlDataType.TinyInt:
                 case SqlDataType.SmallInt:
-                case SqlDataType.Int:
+                case SqlDataType.Integer:
                 case SqlDataType.SmallDateTime:
                 case SqlDataType.Real:
                 case SqlDataType.Money:
@@ -205,7 +205,7 @@ namespace Devart.DataCompare.SQLServer
                 case SqlDataType.BigInt:
                 case SqlDataType.Binary:
                 case SqlDataType.Char:
-                case SqlDataType.Timestamp:
+                case SqlDataType.TimeStamp:
                 case SqlDataType.NChar:
                     // Fixed-size types add no per-row compare cost here.
                     return 0;
@@ -216,7 +216,7 @@ namespace Devart.DataCompare.SQLServer
                 case SqlDataType.VarBinary:
                 case SqlDataType.VarChar:
                 case SqlDataType.NVarChar:
-                case SqlDataType.Xml:
+                case SqlDataType.XML:
                     // MAX and LOB types count as a flat 100 (TableSidePreparationWork); bounded
                     // variable types count as half their maximum, so varchar(200) gives 100.
                     if (typeDesc.MaxBytes >= int.MaxValue)

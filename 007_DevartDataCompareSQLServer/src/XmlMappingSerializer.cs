@@ -205,7 +205,7 @@ namespace Devart.DataCompare.SQLServer
             if (tableEntity.EntityType == "Table")
                 return ((SqlTable)tableEntity).SchemaName;
             else if (tableEntity.EntityType == "View")
-                return ((SqlView)tableEntity).SchemaName;
+                return ((ViewEntity)tableEntity).SchemaName;
             // Entity types other than Table and View have no schema name.
             return string.Empty;
         }

@@ -15,9 +15,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Reads database from a reader at the current position.
   /// </summary>
-  private Database ReadDatabase(SqlDataReader reader, bool shortCatalog, bool isSqlServerCe, bool loadVersion) {
-    Database ns = new Database();
-    ((EntityBase) ns).SetServerInfo(this.Context);
+  private SqlDatabase ReadDatabase(SqlDataReader reader, bool shortCatalog, bool isSqlServerCe, bool loadVersion) {
+    SqlDatabase ns = new SqlDatabase();
+    ((ServerEntity) ns).SetServerInfo(this.Context);
     ((DbEntity) ns).ID = Convert.ToInt64(reader.GetValue(0));
     ((DbEntity) ns).Name = reader.GetString(1);
     ns.SetCompatibilityLevel(Convert.ToInt32(reader.GetValue(2)));
@@ -127,13 +127,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     return ns;
   }
 
-  private void PrepareCommand(SqlCommand command, Database parent) {
+  private void PrepareCommand(SqlCommand command, SqlDatabase parent) {
   }
 
   /// <summary>
   /// Adds the tasks that load file groups, partition schemes and partitions.
   /// </summary>
-  protected void AddStorageTasks(CompositeTask task, Database parent) {
+  protected void AddStorageTasks(TaskJob task, SqlDatabase parent) {
     // Azure SQL Database V2 is skipped entirely, so no storage tasks are added for it.
     if (serverInfo2.GetEdition() != SqlServerEditions.SqlAzureDatabaseV2) {
       // The file group task also fills partition schemes, because both come from one data space
@@ -148,8 +148,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Creates an asynchronous task that loads file groups.
   /// </summary>
-  protected LoadTask CreateFileGroupTask() {
-    LoadTask asyncTask = new LoadTask(new Func<LoadTask, object>(this.LoadFileGroups), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+  protected AsyncTask CreateFileGroupTask() {
+    AsyncTask asyncTask = new AsyncTask(new Func<AsyncTask, object>(this.LoadFileGroups), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
     // The weight 20 against 10 for partitions sets each task's share of the composite progress.
     ProgressTracker.Attach((IAsyncTask) asyncTask, 20f);
     return asyncTask;
@@ -158,8 +158,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Creates an asynchronous task that loads partitions.
   /// </summary>
-  protected LoadTask CreatePartitionTask() {
-    LoadTask asyncTask = new LoadTask(new Func<LoadTask, object>(this.LoadPartitions), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+  protected AsyncTask CreatePartitionTask() {
+    AsyncTask asyncTask = new AsyncTask(new Func<AsyncTask, object>(this.LoadPartitions), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
     ProgressTracker.Attach((IAsyncTask) asyncTask, 10f);
     return asyncTask;
   }
@@ -167,7 +167,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Loads file groups.
   /// </summary>
-  protected object LoadFileGroups(LoadTask task) {
+  protected object LoadFileGroups(AsyncTask task) {
     LoadContext loadContext = LoadContext.GetContext((IAsyncTask) task);
     SqlConnection sqlConnection = OpenConnection2();
     try {
@@ -204,12 +204,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         dbEntityCollection2.IsReadOnly = false;
         while (sqlDataReader.Read()) {
           if (flag) {
-            SqlFileGroup sqlFileGroup = ReadFileGroup(sqlDataReader);
+            FileGroup sqlFileGroup = ReadFileGroup(sqlDataReader);
             ((DbEntity) sqlFileGroup).Parent = (IDbEntity) loadContext.Schema;
             dbEntityCollection.Add((IDbEntity) sqlFileGroup);
           }
           else {
-            SqlDataSpace dataSpace = ReadDataSpace(sqlDataReader);
+            SqlContainedObject dataSpace = ReadDataSpace(sqlDataReader);
             ((DbEntity) dataSpace).Parent = (IDbEntity) loadContext.Schema;
             if (((DbEntity) dataSpace).EntityType == "PartitionScheme")
               dbEntityCollection2.Add((IDbEntity) dataSpace);
@@ -250,7 +250,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Loads partitions.
   /// </summary>
-  protected object LoadPartitions(LoadTask task) {
+  protected object LoadPartitions(AsyncTask task) {
     LoadContext loadContext = LoadContext.GetContext((IAsyncTask) task);
     SqlConnection sqlConnection = OpenConnection2();
     try {
@@ -282,7 +282,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         DbEntityCollection dbEntityCollection = new DbEntityCollection();
         dbEntityCollection.IsReadOnly = false;
         while (sqlDataReader.Read()) {
-          SqlPartition sqlPartition = ReadPartition(sqlDataReader, flag);
+          TablePartition sqlPartition = ReadPartition(sqlDataReader, flag);
           ((DbEntity) sqlPartition).Parent = (IDbEntity) loadContext.Schema;
           dbEntityCollection.Add((IDbEntity) sqlPartition);
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++num2) / (float) num);
@@ -313,9 +313,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Reads a file group from a reader at the current position.
   /// </summary>
-  protected SqlFileGroup ReadFileGroup(SqlDataReader reader) {
-    SqlFileGroup sqlFileGroup = new SqlFileGroup();
-    ((EntityBase) sqlFileGroup).SetServerInfo(this.Context);
+  protected FileGroup ReadFileGroup(SqlDataReader reader) {
+    FileGroup sqlFileGroup = new FileGroup();
+    ((ServerEntity) sqlFileGroup).SetServerInfo(this.Context);
     ((DbEntity) sqlFileGroup).ID = (long) Convert.ToInt32(reader.GetValue(0));
     ((DbEntity) sqlFileGroup).Name = reader.GetString(1);
     int num = Convert.ToInt32(reader.GetValue(2));
@@ -331,26 +331,26 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Reads a file group or a partition scheme from a reader at the current position.
   /// </summary>
-  protected SqlDataSpace ReadDataSpace(SqlDataReader reader) {
+  protected SqlContainedObject ReadDataSpace(SqlDataReader reader) {
     string str = reader.GetString(0);
-    SqlPartitionScheme partitionScheme;
+    PartitionScheme partitionScheme;
     // A "PS" row is a partition scheme, and column 6 holds its partition function ID from the
     // partition_schemes join.
     if (str == "PS") {
-      partitionScheme = new SqlPartitionScheme();
-      ((EntityBase) partitionScheme).SetServerInfo(this.Context);
+      partitionScheme = new PartitionScheme();
+      ((ServerEntity) partitionScheme).SetServerInfo(this.Context);
       ((DbEntity) partitionScheme).ID = (long) Convert.ToInt32(reader.GetValue(1));
       ((DbEntity) partitionScheme).Name = reader.GetString(2);
       partitionScheme.SetFunctionId(Convert.ToInt32(reader.GetValue(6)));
-      return (SqlDataSpace) partitionScheme;
+      return (SqlContainedObject) partitionScheme;
     }
     bool flag = str == "FD";
     // Only "FG" and "FD" data spaces are accepted as file groups. Any other type throws rather
     // than being misfiled.
     if (!flag && str != "FG")
       throw new InvalidOperationException(string.Format("Unexpected data space of type '{0}'.", (object) str));
-    SqlFileGroup sqlFileGroup = new SqlFileGroup();
-    ((EntityBase) sqlFileGroup).SetServerInfo(this.Context);
+    FileGroup sqlFileGroup = new FileGroup();
+    ((ServerEntity) sqlFileGroup).SetServerInfo(this.Context);
     ((DbEntity) sqlFileGroup).ID = (long) Convert.ToInt32(reader.GetValue(1));
     ((DbEntity) sqlFileGroup).Name = reader.GetString(2);
     sqlFileGroup.SetDefault(Convert.ToBoolean(reader.GetValue(3)));
@@ -358,15 +358,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     if (!reader.IsDBNull(4))
       sqlFileGroup.SetGuid(reader.GetGuid(4));
     sqlFileGroup.SetReadOnly(Convert.ToBoolean(reader.GetValue(5)));
-    return (SqlDataSpace) sqlFileGroup;
+    return (SqlContainedObject) sqlFileGroup;
   }
 
   /// <summary>
   /// Reads a partition from a reader at the current position.
   /// </summary>
-  protected SqlPartition ReadPartition(SqlDataReader reader, bool noDataCompression) {
-    SqlPartition sqlPartition = new SqlPartition();
-    ((EntityBase) sqlPartition).SetServerInfo(this.Context);
+  protected TablePartition ReadPartition(SqlDataReader reader, bool noDataCompression) {
+    TablePartition sqlPartition = new TablePartition();
+    ((ServerEntity) sqlPartition).SetServerInfo(this.Context);
     ((DbEntity) sqlPartition).ID = Convert.ToInt64(reader.GetValue(0));
     sqlPartition.SetPartitionNumber(Convert.ToInt32(reader.GetValue(1)));
     sqlPartition.SetObjectId(Convert.ToInt32(reader.GetValue(2)));
@@ -381,9 +381,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// </summary>
   /// <param name="task" >Asynchronous task</param>
   /// <returns>null</returns>
-  protected object LoadExtendedProperties(LoadTask task) {
-    CompositeTask owner = (CompositeTask) task.GetState()[0];
-    Database database = (Database) task.GetState()[1];
+  protected object LoadExtendedProperties(AsyncTask task) {
+    TaskJob owner = (TaskJob) task.GetState()[0];
+    SqlDatabase database = (SqlDatabase) task.GetState()[1];
     var objectProperties = new Dictionary<int, DbEntityCollection>();
     var indexProperties = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
     // Storage slots 83 and 84 are how the dictionaries reach LinkChildObjects. They are stored
@@ -518,9 +518,9 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
   /// </summary>
   /// <param name="task" >Asynchronous task</param>
   /// <returns>null</returns>
-  protected object LinkChildObjects(LoadTask task) {
-    CompositeTask owner = (CompositeTask) task.GetState()[0];
-    Database database = (Database) task.GetState()[1];
+  protected object LinkChildObjects(AsyncTask task) {
+    TaskJob owner = (TaskJob) task.GetState()[0];
+    SqlDatabase database = (SqlDatabase) task.GetState()[1];
     Dictionary<int, DbEntityCollection> objectProperties;
     Dictionary<int, Dictionary<int, DbEntityCollection>> indexProperties;
     // This relies on LoadExtendedProperties having run first and filled slots 83 and 84. If it has
@@ -533,11 +533,11 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
     if (((DbEntity) database).IsPartAvailable("Tables")) {
       IDbEntityCollection dbEntityCollections = database.Get_Tables();
       for (int i = 0; i < dbEntityCollections.Count; i++) {
-        TableEntity sqlTable = (TableEntity) dbEntityCollections[i];
+        SqlTable sqlTable = (SqlTable) dbEntityCollections[i];
         if (((DbEntity) sqlTable).IsPartAvailable("UniqueKeys")) {
           IDbEntityCollection uniqueKeys = sqlTable.Get_UniqueKeys();
           for (int k = 0; k < uniqueKeys.Count; k++) {
-            IndexConstraint sqlUniqueKey = (IndexConstraint) uniqueKeys[k];
+            UniqueKey sqlUniqueKey = (UniqueKey) uniqueKeys[k];
             DbEntityCollection properties;
             // A key without properties still gets an empty collection, so every linked key ends up
             // with a non-null property collection.
@@ -550,14 +550,14 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlUniqueKey;
             }
 
-            ((DbObject) sqlUniqueKey).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlUniqueKey).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
           }
         }
 
         if (((DbEntity) sqlTable).IsPartAvailable("ForeignKeys")) {
           IDbEntityCollection foreignKeys = sqlTable.Get_ForeignKeys();
           for (int m = 0; m < foreignKeys.Count; m++) {
-            ForeignKeyEntity sqlForeignKey = (ForeignKeyEntity) foreignKeys[m];
+            SqlForeignKey sqlForeignKey = (SqlForeignKey) foreignKeys[m];
             DbEntityCollection properties;
             if (!objectProperties.TryGetValue((int) ((DbEntity) sqlForeignKey).ID, out properties))
               properties = new DbEntityCollection();
@@ -566,7 +566,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlForeignKey;
             }
 
-            ((DbObject) sqlForeignKey).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlForeignKey).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
           }
         }
 
@@ -588,7 +588,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlIndex;
             }
 
-            ((DbObject) sqlIndex).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlIndex).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
           }
         }
       }
@@ -612,7 +612,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlIndex;
             }
 
-            ((DbObject) sqlIndex).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlIndex).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
           }
         }
       }
@@ -636,7 +636,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
   /// <returns>Extended property</returns>
   protected SqlExtendedProperty ReadExtendedProperty(SqlDataReader reader, bool legacyCatalog, out char entityType, out int entityId, out int parentEntityId) {
     SqlExtendedProperty entityExtendedProperty = new SqlExtendedProperty();
-    ((EntityBase) entityExtendedProperty).SetServerInfo(this.Context);
+    ((ServerEntity) entityExtendedProperty).SetServerInfo(this.Context);
     ((DbEntity) entityExtendedProperty).Name = reader.GetString(5);
     entityExtendedProperty.SetValue(this.ReadVariantValue(reader, 6));
     int num1 = Convert.ToInt32(reader.GetValue(0));

@@ -19,7 +19,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// caches they read. Every loader shares one LoadContext, which is attached to the composite and
   /// to each subtask.
   /// </summary>
-  private CompositeTask CreateLoadTask(Database targetDatabase, LoadOptions settings)
+  private TaskJob CreateLoadTask(SqlDatabase targetDatabase, LoadOptions settings)
   {
     if (targetDatabase == null)
       throw new ArgumentNullException("targetDatabase");
@@ -34,7 +34,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Progress of the composite is weighted from each subtask's attached weight. OnTaskCompleted
     // runs when the whole graph ends, including on abort.
-    CompositeTask async = new CompositeTask(ProgressTracker.ComputeWeightedProgress, OnTaskCompleted);
+    TaskJob async = new TaskJob(ProgressTracker.ComputeWeightedProgress, OnTaskCompleted);
     LoadContext state = new LoadContext
       {
         Connection = Context,
@@ -50,8 +50,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Each loader variable stays null when its kind is not allowed. The dependency section below
     // checks these nulls, so a skipped kind adds no edge.
-    LoadTask loginLoader = null;
-    LoadTask loginObjectPermissionLoader = null;
+    AsyncTask loginLoader = null;
+    AsyncTask loginObjectPermissionLoader = null;
     if (settings.IsAllowed("Login"))
     {
       loginLoader = CreateLoginsTask();
@@ -61,8 +61,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(loginObjectPermissionLoader);
     }
 
-    LoadTask userLoader = null;
-    LoadTask userPermissionLoader = null;
+    AsyncTask userLoader = null;
+    AsyncTask userPermissionLoader = null;
     if (settings.IsAllowed("User") || settings.IsAllowed("DatabaseRole") || settings.IsAllowed("ApplicationRole"))
     {
       userLoader = CreateUsersTask();
@@ -86,15 +86,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Principal, targetDatabase.GetApplicationRoles());
     }
 
-    LoadTask userRoleMemberLoader = null;
+    AsyncTask userRoleMemberLoader = null;
     if (settings.IsAllowed("DatabaseRole") || settings.IsAllowed("ApplicationRole"))
     {
       userRoleMemberLoader = CreateRoleMembersTask();
       async.Add(userRoleMemberLoader);
     }
 
-    LoadTask schemaLoader = null;
-    LoadTask schemaPermissionLoader = null;
+    AsyncTask schemaLoader = null;
+    AsyncTask schemaPermissionLoader = null;
     if (settings.IsAllowed("Schema"))
     {
       schemaLoader = CreateSchemaLoadTask();
@@ -104,14 +104,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(schemaPermissionLoader);
     }
 
-    LoadTask definitionsLoader = null;
+    AsyncTask definitionsLoader = null;
     if (settings.IsAllowed("Definition"))
     {
       definitionsLoader = CreateLoadTask();
       async.Add(definitionsLoader);
     }
 
-    LoadTask procedureLoader = null;
+    AsyncTask procedureLoader = null;
     if (settings.IsAllowed("Procedure") || settings.IsAllowed("Function"))
     {
       procedureLoader = CreateObjectsTask();
@@ -128,9 +128,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetFunctions());
     }
 
-    LoadTask parameterLoader = null;
-    LoadTask parameterExtPropertyLoader = null;
-    LoadTask parameterBodyLoader = null;
+    AsyncTask parameterLoader = null;
+    AsyncTask parameterExtPropertyLoader = null;
+    AsyncTask parameterBodyLoader = null;
     if (settings.IsAllowed("Parameter"))
     {
       parameterLoader = CreateDefaultsTask();
@@ -143,14 +143,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(parameterBodyLoader);
     }
 
-    LoadTask functionLoader = null;
+    AsyncTask functionLoader = null;
     if (settings.IsAllowed("Function"))
     {
       functionLoader = CreateSourceTask();
       async.Add(functionLoader);
     }
 
-    LoadTask synonymLoader = null;
+    AsyncTask synonymLoader = null;
     if (settings.IsAllowed("Synonym"))
     {
       synonymLoader = CreateStatisticsTask();
@@ -161,7 +161,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetSynonyms());
     }
 
-    LoadTask typeLoader = null;
+    AsyncTask typeLoader = null;
     if (settings.IsAllowed("PrimitiveType"))
     {
       typeLoader = CreateLoadCollationsTask();
@@ -170,8 +170,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Both tasks in this block are created under the "PrimitiveType" setting, as is typeLoader
     // above.
-    LoadTask extPropertyLoader = null;
-    LoadTask permissionLoader = null;
+    AsyncTask extPropertyLoader = null;
+    AsyncTask permissionLoader = null;
     if (settings.IsAllowed("PrimitiveType"))
     {
       extPropertyLoader = CreateLoadUserTypesTask();
@@ -185,7 +185,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Table, targetDatabase.GetTypes());
     }
 
-    LoadTask tableLoader = null;
+    AsyncTask tableLoader = null;
     if (settings.IsAllowed("Table"))
     {
       tableLoader = CreateTablesTask();
@@ -197,7 +197,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Constraint, targetDatabase.GetTables());
     }
 
-    LoadTask tableTypeColumnLoader = null;
+    AsyncTask tableTypeColumnLoader = null;
     if (settings.IsAllowed("PrimitiveType") || settings.IsAllowed("Function"))
     {
       tableTypeColumnLoader = CreateLoadFunctionsTask();
@@ -211,11 +211,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // entry.
       if (targetDatabase.IsPartSupportedAndAvailable("Types"))
       {
-        foreach (DataType type in targetDatabase.GetTypes())
+        foreach (DataTypeBase type in targetDatabase.GetTypes())
         {
           if (type.EntityType == "TableType")
           {
-            TableTypeEntity tableType = (TableTypeEntity)type;
+            TableType tableType = (TableType)type;
             try
             {
               if (tableType.GetTable() != null)
@@ -230,7 +230,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
       if (targetDatabase.IsPartSupportedAndAvailable("Functions"))
       {
-        foreach (RoutineEntity function in targetDatabase.GetFunctions())
+        foreach (SqlFunction function in targetDatabase.GetFunctions())
         {
           try
           {
@@ -244,7 +244,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
     }
 
-    LoadTask viewLoader = null;
+    AsyncTask viewLoader = null;
     if (settings.IsAllowed("View"))
     {
       viewLoader = CreateViewsTask();
@@ -257,10 +257,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Constraint, targetDatabase.GetViews());
     }
 
-    LoadTask columnLoader = null;
-    LoadTask columnExtPropertyLoader = null;
-    LoadTask columnTypeLoader = null;
-    LoadTask columnRestrictionLoader = null;
+    AsyncTask columnLoader = null;
+    AsyncTask columnExtPropertyLoader = null;
+    AsyncTask columnTypeLoader = null;
+    AsyncTask columnRestrictionLoader = null;
     if (settings.IsAllowed("Column"))
     {
       columnLoader = CreateColumnLoadTask();
@@ -284,8 +284,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
     }
 
-    LoadTask defaultConstraintLoader = null;
-    LoadTask defaultConstraintExtPropertyLoader = null;
+    AsyncTask defaultConstraintLoader = null;
+    AsyncTask defaultConstraintExtPropertyLoader = null;
     if (settings.IsAllowed("DefaultConstraint"))
     {
       defaultConstraintLoader = CreateDefaultConstraintsTask();
@@ -295,8 +295,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(defaultConstraintExtPropertyLoader);
     }
 
-    LoadTask checkConstraintLoader = null;
-    LoadTask checkConstraintExtPropertyLoader = null;
+    AsyncTask checkConstraintLoader = null;
+    AsyncTask checkConstraintExtPropertyLoader = null;
     if (settings.IsAllowed("CheckConstraint"))
     {
       checkConstraintLoader = CreateCheckConstraintsTask();
@@ -306,12 +306,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(checkConstraintExtPropertyLoader);
     }
 
-    LoadTask indexLoader = null;
-    LoadTask indexColumnLoader = null;
-    LoadTask indexExtPropertyLoader = null;
-    LoadTask indexCompressionLoader = null;
-    LoadTask fullTextIndexLoader = null;
-    LoadTask fullTextIndexColumnLoader = null;
+    AsyncTask indexLoader = null;
+    AsyncTask indexColumnLoader = null;
+    AsyncTask indexExtPropertyLoader = null;
+    AsyncTask indexCompressionLoader = null;
+    AsyncTask fullTextIndexLoader = null;
+    AsyncTask fullTextIndexColumnLoader = null;
     if (settings.IsAllowed("Index") || settings.IsAllowed("XmlIndex") ||
       settings.IsAllowed("SpatialIndex") || settings.IsAllowed("ColumnStoreIndex"))
     {
@@ -338,10 +338,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
     }
 
-    LoadTask statisticLoader = null;
-    LoadTask statisticColumnLoader = null;
-    LoadTask statisticColumnExtPropertyLoader = null;
-    LoadTask statisticColumnDefinitionLoader = null;
+    AsyncTask statisticLoader = null;
+    AsyncTask statisticColumnLoader = null;
+    AsyncTask statisticColumnExtPropertyLoader = null;
+    AsyncTask statisticColumnDefinitionLoader = null;
     if (settings.IsAllowed("Statistics"))
     {
         statisticLoader = CreateStatisticsLoadTask();
@@ -357,10 +357,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(statisticColumnDefinitionLoader);
     }
 
-    LoadTask foreignKeyLoader = null;
-    LoadTask foreignKeyColumnLoader = null;
-    LoadTask foreignKeyExtPropertyLoader = null;
-    LoadTask foreignKeyDeleteActionLoader = null;
+    AsyncTask foreignKeyLoader = null;
+    AsyncTask foreignKeyColumnLoader = null;
+    AsyncTask foreignKeyExtPropertyLoader = null;
+    AsyncTask foreignKeyDeleteActionLoader = null;
     if (settings.IsAllowed("ForeignKey"))
     {
       foreignKeyLoader = CreateForeignKeysTask();
@@ -376,9 +376,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(foreignKeyDeleteActionLoader);
     }
 
-    LoadTask triggerLoader = null;
-    LoadTask triggerBodyLoader = null;
-    LoadTask triggerExtPropertyLoader = null;
+    AsyncTask triggerLoader = null;
+    AsyncTask triggerBodyLoader = null;
+    AsyncTask triggerExtPropertyLoader = null;
     if (settings.IsAllowed("DmlTrigger") || settings.IsAllowed("DdlTrigger"))
     {
       triggerLoader = CreateLoadTriggersTask();
@@ -396,7 +396,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(triggerExtPropertyLoader);
     }
 
-    LoadTask schemaCollectionLoader = null;
+    AsyncTask schemaCollectionLoader = null;
     if (SqlServerSchema.IsSQLServer2005OrHigher(serverInfo2.GetVersion()) &&
       serverInfo2.GetEdition() != SqlServerEditions.SQLAzure && settings.IsAllowed("XmlSchemaCollection"))
     {
@@ -404,7 +404,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.Add(schemaCollectionLoader);
     }
 
-    LoadTask permissionLoader1 = null;
+    AsyncTask permissionLoader1 = null;
     if (settings.IsAllowed("Permission"))
     {
         permissionLoader1 = CreatePermissionsTask();
@@ -724,7 +724,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Runs once the whole graph ends. The definition cache is always told to finish writing, but it
   /// is disposed only when the graph was not aborted. The context is always disposed.
   /// </summary>
-  private void OnTaskCompleted(CompositeTask async, TaskState completedReason)
+  private void OnTaskCompleted(TaskJob async, TaskState completedReason)
   {
       LoadContext s = LoadContext.GetContext(async);
 
@@ -753,30 +753,30 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// The statistics query gets weight 10 and runs on this source's Scheduler. The link steps get
   /// weight 1 and run on the default scheduler, because they only work on memory.
   /// </summary>
-  protected LoadTask CreateStatisticsLoadTask()
+  protected AsyncTask CreateStatisticsLoadTask()
   {
-      LoadTask result = new LoadTask(LoadStatistics2, ProgressTracker.GetTrackerOf, Scheduler);
+      AsyncTask result = new AsyncTask(LoadStatistics2, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(result, 10);
     return result;
   }
 
-  protected LoadTask CreateStatisticsLinkTask()
+  protected AsyncTask CreateStatisticsLinkTask()
   {
-    LoadTask result = new LoadTask(LinkStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+    AsyncTask result = new AsyncTask(LinkStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
     ProgressTracker.Attach(result, 1);
     return result;
   }
 
-  protected LoadTask CreateStatsColumnsLoadTask()
+  protected AsyncTask CreateStatsColumnsLoadTask()
   {
-    LoadTask result = new LoadTask(LoadStatsColumns, ProgressTracker.GetTrackerOf, Scheduler);
+    AsyncTask result = new AsyncTask(LoadStatsColumns, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(result, 10);
     return result;
   }
 
-  protected LoadTask CreateStatsColumnsLinkTask()
+  protected AsyncTask CreateStatsColumnsLinkTask()
   {
-    LoadTask result = new LoadTask(LoadStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+    AsyncTask result = new AsyncTask(LoadStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
     ProgressTracker.Attach(result, 1);
     return result;
   }
@@ -786,7 +786,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// object id, into the "statistics" context entry. The dictionary is stored before any query
   /// runs, so LinkStatistics gets a dictionary even after an early return; it may be empty.
   /// </summary>
-  protected object LoadStatistics2(LoadTask async)
+  protected object LoadStatistics2(AsyncTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = new Dictionary<int, DbEntityCollection>();
@@ -868,7 +868,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           while (reader.Read())
           {
             int scope;
-            Statistic entity = ReadStatistic(reader, azure, sqlServer2008OrHigher, out scope);
+            Statistics entity = ReadStatistic(reader, azure, sqlServer2008OrHigher, out scope);
 
             // Rows are ordered by object_id, so a change in owner id starts a new collection. Each
             // owner gets exactly one collection.
@@ -910,7 +910,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// the parent of each statistic. Owners that are not found, or that are neither a table nor a
   /// view, are skipped. The lock is held on the shared cache dictionary while linking.
   /// </summary>
-  protected object LinkStatistics(LoadTask async)
+  protected object LinkStatistics(AsyncTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)state.Get("statistics");
@@ -934,7 +934,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         IDbEntity objectEntity;
         if (objects.TryGetValue(scope, out objectEntity))
         {
-          TableEntity table = objectEntity as TableEntity;
+          SqlTable table = objectEntity as SqlTable;
           if (table != null)
           {
             table.SetStatistics(collection);
@@ -960,7 +960,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// object id, then stats id, then the column collection. The column order follows
   /// stats_column_id.
   /// </summary>
-  protected object LoadStatsColumns(LoadTask async)
+  protected object LoadStatsColumns(AsyncTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, Dictionary<int, DbEntityCollection>> statisticColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();

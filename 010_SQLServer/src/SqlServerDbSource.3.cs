@@ -11,7 +11,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region LoadStatistics
 
-    protected object LoadStatistics(LoadTask asyncAction)
+    protected object LoadStatistics(AsyncTask asyncAction)
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
       Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)exportData.GetData("statistics");
@@ -28,7 +28,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           throw new MetadataIntegrityException(string.Format("No columns was read for statistics in a table/view with ID={0}.", tableID));
         for (int i = 0; i < tableStatistics.Count; i++)
         {
-          Statistic stat = (Statistic)tableStatistics[i];
+          Statistics stat = (Statistics)tableStatistics[i];
           DbEntityCollection statColumns;
           if (!columnsKeyedByStatID.TryGetValue((int)stat.ID, out statColumns))
             throw new MetadataIntegrityException(string.Format("No columns was read for the statistics [{0}] (ID={1}) in the table/view with ID={2}.", stat.Name, stat.ID, tableID));
@@ -44,11 +44,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// The index must advance even when a value is null, or the later reads would shift by one
     /// column.
     /// </summary>
-    private Statistic ReadStatistic(SqlDataReader dr, bool isSQLServer2005, bool isSQLServer2008, out int tableID)
+    private Statistics ReadStatistic(SqlDataReader dr, bool isSQLServer2005, bool isSQLServer2008, out int tableID)
     {
       int index = 0;
 
-      Statistic statistics = new Statistic();
+      Statistics statistics = new Statistics();
       statistics.AssignDatabase(Context);
 
       tableID = Convert.ToInt32(dr.GetValue(index++));
@@ -97,17 +97,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// <summary>
     /// Despite its name, this builds the synonyms loading task with a progress weight of 25.
     /// </summary>
-    protected LoadTask CreateStatisticsTask()
+    protected AsyncTask CreateStatisticsTask()
     {
-      LoadTask synonymsTask = new LoadTask(new Func<LoadTask, object>(this.LoadSynonyms), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+      AsyncTask synonymsTask = new AsyncTask(new Func<AsyncTask, object>(this.LoadSynonyms), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(synonymsTask, 25f);
       return synonymsTask;
     }
 
-    private object LoadSynonyms(LoadTask asyncAction)
+    private object LoadSynonyms(AsyncTask asyncAction)
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
-      Database database = exportData.Schema;
+      SqlDatabase database = exportData.Schema;
       SqlConnection conn = OpenConnection2();
       try
       {
@@ -199,7 +199,7 @@ WHERE is_ms_shipped = 0";
     
     #region CheckConstraints
 
-    protected bool NeedsCheckConstraints(Database sourceDatabase)
+    protected bool NeedsCheckConstraints(SqlDatabase sourceDatabase)
     {
       // Despite its name, this flag becomes true as soon as one table has not yet loaded its check
       // constraints. With no tables part, the result is false.
@@ -219,24 +219,24 @@ WHERE is_ms_shipped = 0";
       return isPartAvailable;
     }
 
-    protected LoadTask CreateCheckConstraintsTask()
+    protected AsyncTask CreateCheckConstraintsTask()
     {
-      LoadTask readCheckConstraintTask = new LoadTask(new Func<LoadTask, object>(LoadCheckConstraints), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+      AsyncTask readCheckConstraintTask = new AsyncTask(new Func<AsyncTask, object>(LoadCheckConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(readCheckConstraintTask, 25f);
       return readCheckConstraintTask;
     }
 
-    protected LoadTask CreateCheckConstraintsLinkTask()
+    protected AsyncTask CreateCheckConstraintsLinkTask()
     {
-      LoadTask linkCheckConstraintTask = new LoadTask(new Func<LoadTask, object>(LinkCheckConstraints), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+      AsyncTask linkCheckConstraintTask = new AsyncTask(new Func<AsyncTask, object>(LinkCheckConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(linkCheckConstraintTask, 25f);
       return linkCheckConstraintTask;
     }
 
-    protected object LoadCheckConstraints(LoadTask asyncAction)
+    protected object LoadCheckConstraints(AsyncTask asyncAction)
     {
       LoadContext context = LoadContext.GetContext(asyncAction);
-      Database db = context.Schema;
+      SqlDatabase db = context.Schema;
       Dictionary<int, DbEntityCollection> checkConstraintList = new Dictionary<int, DbEntityCollection>();
       // The dictionary is registered before any early return. LinkCheckConstraints can then always
       // fetch it, and it is empty if the load was stopped or found no rows.
@@ -308,7 +308,7 @@ ORDER BY parent_object_id, parent_column_id";
             DbEntityCollection temp = null;
             while (dr.Read())
             {
-              CheckConstraint cc = ReadCheckConstraint(dr, compatWith2000, out tableID);
+              CheckConstraintEntity cc = ReadCheckConstraint(dr, compatWith2000, out tableID);
               // Rows arrive ordered by parent object ID, so a change of ID starts the next table's
               // list. Without that ordering, a table seen again would get a fresh list that
               // replaces the one stored for it.
@@ -344,9 +344,9 @@ ORDER BY parent_object_id, parent_column_id";
       return null;
     }
 
-    protected CheckConstraint ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
+    protected CheckConstraintEntity ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
     {
-      CheckConstraint cc = new CheckConstraint();
+      CheckConstraintEntity cc = new CheckConstraintEntity();
       cc.AssignDatabase(Context);
       cc.Name = dr.GetString(0);
       cc.ID = dr.GetInt32(1);
@@ -378,7 +378,7 @@ ORDER BY parent_object_id, parent_column_id";
       return cc;
     }
 
-    protected object LinkCheckConstraints(LoadTask asyncAction)
+    protected object LinkCheckConstraints(AsyncTask asyncAction)
     {
       LoadContext context = LoadContext.GetContext(asyncAction);
       Dictionary<int, DbEntityCollection> checkConstraintList = (Dictionary<int, DbEntityCollection>)context.GetData("check_constraints");
@@ -396,17 +396,17 @@ ORDER BY parent_object_id, parent_column_id";
             // The collection is marked read-only before it is handed to the table, so the table
             // receives the finished list.
             item.Value.IsReadOnly = true;
-            TableEntity table = (TableEntity)entity;
+            SqlTable table = (SqlTable)entity;
             table.SetCheckConstraints(item.Value);
 
-            foreach (CheckConstraint checkConstraint in item.Value)
+            foreach (CheckConstraintEntity checkConstraint in item.Value)
             {
               // A zero index marks a constraint that is not bound to a single column, so only
               // positive values are resolved to a column by ID.
               if (checkConstraint.GetIndexInKeysCollection() > 0)
               {
                 // 0 can be for table level constraints
-                checkConstraint.SetColumn((ColumnDefinition)table.GetColumns().GetEntityByID(checkConstraint.GetIndexInKeysCollection()));
+                checkConstraint.SetColumn((SqlColumn)table.GetColumns().GetEntityByID(checkConstraint.GetIndexInKeysCollection()));
               }
               checkConstraint.Parent = table;
             }
@@ -421,7 +421,7 @@ ORDER BY parent_object_id, parent_column_id";
 
     #region Databases
 
-    public Database FindTable(string databaseName)
+    public SqlDatabase FindTable(string databaseName)
     {
       // An empty name is rejected with the same exception type as null.
       if (string.IsNullOrEmpty(databaseName))
@@ -547,7 +547,7 @@ FROM sys.databases WITH (NOLOCK)";
             // from this login.
             if (!dr.Read())
               throw new InvalidOperationException(string.Format("The database '{0}' does not exist or is not accessible.", databaseName));
-            Database db = ReadDatabase(dr, isSQLServer2000, isSQLServer2005, isSQLServer2008);
+            SqlDatabase db = ReadDatabase(dr, isSQLServer2000, isSQLServer2005, isSQLServer2008);
             db.Parent = serverInfo;
             PrepareCommand(cmd, db);
             // Any earlier entry with the same ID is removed before the new one is added, so the
@@ -594,7 +594,7 @@ FROM sys.databases WITH (NOLOCK)";
       }
     }
 
-    public IList<Database> GetTables()
+    public IList<SqlDatabase> GetTables()
     {
       Devart.Parallel.IAsyncTask task = GetSaveTask();
       // This blocks the caller until the load finishes. A faulted task is rethrown with its inner
@@ -604,9 +604,9 @@ FROM sys.databases WITH (NOLOCK)";
       if (task.GetStatus() == Devart.Parallel.TaskState.Faulted)
         throw new InvalidOperationException("Failed read databases.", task.GetException());
       IDbEntityCollection databases = serverInfo.GetDatabases();
-      List<Database> result = new List<Database>(databases.Count);
+      List<SqlDatabase> result = new List<SqlDatabase>(databases.Count);
       for (int i = 0; i < databases.Count; i++)
-        result.Add((Database)databases[i]);
+        result.Add((SqlDatabase)databases[i]);
       return result;
     }
 
@@ -616,8 +616,8 @@ FROM sys.databases WITH (NOLOCK)";
       lock (this)
       {
         EnsureNoConcurrentRead();
-        CompositeTask serverRoot = new CompositeTask(new Func<CompositeTask, object>(ProgressTracker.ComputeWeightedProgress));
-        LoadTask readServerInfoTask = null;
+        TaskJob serverRoot = new TaskJob(new Func<TaskJob, object>(ProgressTracker.ComputeWeightedProgress));
+        AsyncTask readServerInfoTask = null;
 
         // Server info is loaded only on first use.
         if (serverInfo == null)
@@ -626,7 +626,7 @@ FROM sys.databases WITH (NOLOCK)";
           serverRoot.AddChild(readServerInfoTask);
         }
         
-        LoadTask result = CreateDatabasesTask();
+        AsyncTask result = CreateDatabasesTask();
         serverRoot.AddChild(result);
 
         if (readServerInfoTask != null)
@@ -642,24 +642,24 @@ FROM sys.databases WITH (NOLOCK)";
       }
     }
 
-    protected LoadTask CreateDatabasesTask()
+    protected AsyncTask CreateDatabasesTask()
     {
       // When no scheduler is set, the default scheduler is used.
-      LoadTask readDatabasesAction = new LoadTask(new Func<LoadTask, object>(LoadDatabases), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetDefault());
+      AsyncTask readDatabasesAction = new AsyncTask(new Func<AsyncTask, object>(LoadDatabases), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetDefault());
       ProgressTracker.Attach(readDatabasesAction, 20f);
       return readDatabasesAction;
     }
 
-    private LoadTask CreateEditionTask()
+    private AsyncTask CreateEditionTask()
     {
-      LoadTask action = new LoadTask(new Func<LoadTask, object>(LoadDatabaseEdition), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetDefault());
+      AsyncTask action = new AsyncTask(new Func<AsyncTask, object>(LoadDatabaseEdition), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetDefault());
       ProgressTracker.Attach(action, 20f);
       return action;
     }
 
-    private object LoadDatabaseEdition(LoadTask asyncAction)
+    private object LoadDatabaseEdition(AsyncTask asyncAction)
     {
-      Database db = LoadContext.GetContext(asyncAction).Schema;
+      SqlDatabase db = LoadContext.GetContext(asyncAction).Schema;
       SqlConnection conn = OpenConnection2();
       try
       {
@@ -728,7 +728,7 @@ FROM sys.databases WITH (NOLOCK)";
       return null;
     }
 
-    protected object LoadDatabases(LoadTask asyncAction)
+    protected object LoadDatabases(AsyncTask asyncAction)
     {
       SqlConnection conn = OpenConnection2();
       try
@@ -866,7 +866,7 @@ FROM sys.databases WITH (NOLOCK)";
             databaseCollection.IsReadOnly = false;
             while (dr.Read())
             {
-              Database db = ReadDatabase(dr, isSql2000, isSql2005, isSql2008);
+              SqlDatabase db = ReadDatabase(dr, isSql2000, isSql2005, isSql2008);
               db.Parent = serverInfo;
               databaseCollection.Add(db);
               ProgressTracker.SetProgress(asyncAction, (float)(++processedRecords) / maxRecords);
@@ -886,7 +886,7 @@ FROM sys.databases WITH (NOLOCK)";
             dr.Close();
           }
           // Only a full read gets here, because every stop request returns earlier.
-          foreach (Database db in serverInfo.GetDatabases())
+          foreach (SqlDatabase db in serverInfo.GetDatabases())
           {
             PrepareCommand(cmd, db);
           }

@@ -23,9 +23,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// is null, the method returns a ColumnTypeInfo whose Value is DBNull and whose Type is not
     /// set.
     /// </summary>
-    protected ColumnTypeInfo ReadVariantValue(SqlDataReader reader, int offset)
+    protected ParameterSpec ReadVariantValue(SqlDataReader reader, int offset)
     {
-      ColumnTypeInfo variant = new ColumnTypeInfo();
+      ParameterSpec variant = new ParameterSpec();
       variant.Value = DBNull.Value;
       int typeNameOffset = offset;
       int offsetNextWithOffset = offset + 4;
@@ -194,7 +194,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Returns true only when the table list is loaded and at least one table has not yet had its
     /// foreign keys loaded; if the table list is not available it returns false.
     /// </summary>
-    protected bool HasTablesWithoutForeignKeys(Database database)
+    protected bool HasTablesWithoutForeignKeys(SqlDatabase database)
     {
       if (database.IsPartAvailable("Tables"))
       {
@@ -211,39 +211,39 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #endregion Utils
 
-    protected LoadTask CreateForeignKeysTask()
+    protected AsyncTask CreateForeignKeysTask()
     {
-      LoadTask task = new LoadTask(LoadForeignKeys, ProgressTracker.GetTrackerOf, Scheduler);
+      AsyncTask task = new AsyncTask(LoadForeignKeys, ProgressTracker.GetTrackerOf, Scheduler);
       ProgressTracker.Attach(task, 100);
       return task;
     }
 
-    protected LoadTask CreateAttachForeignKeyCollectionsTask()
+    protected AsyncTask CreateAttachForeignKeyCollectionsTask()
     {
       // Linking steps run on the default scheduler and carry a progress weight of 10; the query
       // steps run on Scheduler and carry 100.
-      LoadTask task = new LoadTask(AttachForeignKeyCollections, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask task = new AsyncTask(AttachForeignKeyCollections, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
       ProgressTracker.Attach(task, 10);
       return task;
     }
 
-    protected LoadTask CreateForeignKeyColumnsTask()
+    protected AsyncTask CreateForeignKeyColumnsTask()
     {
-      LoadTask task = new LoadTask(LoadForeignKeyColumns, ProgressTracker.GetTrackerOf, Scheduler);
+      AsyncTask task = new AsyncTask(LoadForeignKeyColumns, ProgressTracker.GetTrackerOf, Scheduler);
       ProgressTracker.Attach(task, 100);
       return task;
     }
 
-    protected LoadTask CreateLinkForeignKeyColumnsTask()
+    protected AsyncTask CreateLinkForeignKeyColumnsTask()
     {
-      LoadTask task = new LoadTask(LinkForeignKeyColumns, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask task = new AsyncTask(LinkForeignKeyColumns, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
       ProgressTracker.Attach(task, 10);
       return task;
     }
 
     #region AsyncTaskEntryPoint
 
-    protected object LoadForeignKeys(LoadTask task)
+    protected object LoadForeignKeys(AsyncTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -330,7 +330,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               while (reader.Read())
               {
                 int tableID;
-                ForeignKeyEntity fkey = ReadForeignKey(reader, isOldVersion, out tableID);
+                SqlForeignKey fkey = ReadForeignKey(reader, isOldVersion, out tableID);
                 // Rows are ordered by parent table ID, so a change of ID means the previous table
                 // has no more keys; grouping by change only works while that ORDER BY is kept.
                 if (currentParentObjectID != tableID)
@@ -374,7 +374,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return null;
     }
 
-    protected object AttachForeignKeyCollections(LoadTask task)
+    protected object AttachForeignKeyCollections(AsyncTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -414,7 +414,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           {
             for (int i = 0; i < fkeysForTable.Count; i++)
             {
-              ((EntityBase)fkeysForTable[i]).Parent = table;
+              ((ServerEntity)fkeysForTable[i]).Parent = table;
             }
           }else
           {
@@ -423,7 +423,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             fkeysForTable = new DbEntityCollection();
           }
           
-          ((TableEntity)table).SetupForeignKeys(fkeysForTable);
+          ((SqlTable)table).SetupForeignKeys(fkeysForTable);
         }
       }
 
@@ -431,7 +431,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
 
 
-    protected object LoadForeignKeyColumns(LoadTask task)
+    protected object LoadForeignKeyColumns(AsyncTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -506,7 +506,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               while (reader.Read())
               {
                 int tableID, fkID;
-                ForeignKeyColumnEntity fkColumn = ReadForeignKeyColumn(reader, out tableID, out fkID);
+                ForeignKeyColumn fkColumn = ReadForeignKeyColumn(reader, out tableID, out fkID);
                 // Rows arrive sorted by table, then key, then column ordinal, so each table and
                 // each key appears as one contiguous run. Add throws on a duplicate ID if that
                 // ordering is lost.
@@ -554,7 +554,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return null;
     }
 
-    protected object LinkForeignKeyColumns(LoadTask task)
+    protected object LinkForeignKeyColumns(AsyncTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -573,7 +573,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         DbEntityCollection fkeysInTable = tablePair.Value;
         for (int keyIx = 0; keyIx < fkeysInTable.Count; keyIx++)
         {
-          ForeignKeyEntity foreignKey = (ForeignKeyEntity)fkeysInTable[keyIx];
+          SqlForeignKey foreignKey = (SqlForeignKey)fkeysInTable[keyIx];
           DbEntityCollection references;
           // Key lookups use the key's object ID, which equals the constraint ID column that
           // ReadForeignKeyColumn returns as fkID.
@@ -582,7 +582,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
           for (int i = 0; i < references.Count; i++)
           {
-            ((EntityBase)references[i]).Parent = foreignKey;
+            ((ServerEntity)references[i]).Parent = foreignKey;
           }
 
           foreignKey.SetupColumns(references);
@@ -600,10 +600,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Expects five columns in query order: table ID, constraint ID, column ordinal, parent column
     /// ID, referenced column ID. The ordinal becomes the column entity's ID.
     /// </summary>
-    protected ForeignKeyColumnEntity ReadForeignKeyColumn(SqlDataReader reader, out int tableID, out int fkID)
+    protected ForeignKeyColumn ReadForeignKeyColumn(SqlDataReader reader, out int tableID, out int fkID)
     {
       int readIndex = 0;
-      ForeignKeyColumnEntity foreignKeyColumn = new ForeignKeyColumnEntity();
+      ForeignKeyColumn foreignKeyColumn = new ForeignKeyColumn();
 
       foreignKeyColumn.Init(Context);
 
@@ -620,10 +620,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Column order must match the selected query. Both queries share the first five columns; after
     /// that the old query has one status column and the newer one has six.
     /// </summary>
-    protected ForeignKeyEntity ReadForeignKey(SqlDataReader reader, bool isMSSQL2000, out int tableID)
+    protected SqlForeignKey ReadForeignKey(SqlDataReader reader, bool isMSSQL2000, out int tableID)
     {
       int readIndex = 0;
-      ForeignKeyEntity fkey = new ForeignKeyEntity();
+      SqlForeignKey fkey = new SqlForeignKey();
       fkey.Init(Context);
 
       tableID = Convert.ToInt32(reader.GetValue(readIndex++));
@@ -677,54 +677,54 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region AS
 
-    protected LoadTask CreateLoadColumnsTask()
+    protected AsyncTask CreateLoadColumnsTask()
     {
-      LoadTask asyncTask = new LoadTask(ReadIndexes, ProgressTracker.GetTrackerOf, Scheduler);
+      AsyncTask asyncTask = new AsyncTask(ReadIndexes, ProgressTracker.GetTrackerOf, Scheduler);
 
       ProgressTracker.Attach(asyncTask, 100);
 
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadIndexesTask()
+    protected AsyncTask CreateLoadIndexesTask()
     {
-      LoadTask asyncTask = new LoadTask(LinkIndexesToParents, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask asyncTask = new AsyncTask(LinkIndexesToParents, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
 
       ProgressTracker.Attach(asyncTask, 10);
 
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadKeysTask()
+    protected AsyncTask CreateLoadKeysTask()
     {
-      LoadTask asyncTask = new LoadTask(ReadIndexColumns, ProgressTracker.GetTrackerOf, Scheduler);
+      AsyncTask asyncTask = new AsyncTask(ReadIndexColumns, ProgressTracker.GetTrackerOf, Scheduler);
 
       ProgressTracker.Attach(asyncTask, 100);
 
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadDependenciesTask()
+    protected AsyncTask CreateLoadDependenciesTask()
     {
-      LoadTask asyncTask = new LoadTask(AttachColumnsToIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask asyncTask = new AsyncTask(AttachColumnsToIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
 
       ProgressTracker.Attach(asyncTask, 10);
 
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadDependencyGraphTask()
+    protected AsyncTask CreateLoadDependencyGraphTask()
     {
-      LoadTask asyncTask = new LoadTask(ReadFullTextIndexes, ProgressTracker.GetTrackerOf, Scheduler);
+      AsyncTask asyncTask = new AsyncTask(ReadFullTextIndexes, ProgressTracker.GetTrackerOf, Scheduler);
 
       ProgressTracker.Attach(asyncTask, 20);
 
       return asyncTask;
     }
 
-    protected LoadTask CreateFinalizeTask()
+    protected AsyncTask CreateFinalizeTask()
     {
-      LoadTask asyncTask = new LoadTask(AttachFullTextIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask asyncTask = new AsyncTask(AttachFullTextIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
 
       ProgressTracker.Attach(asyncTask, 1);
 

@@ -12,7 +12,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// stores them under "indexes" for later link steps. Primary-key and unique-constraint indexes
 	/// also yield constraint entities, added to the context once the connection is released.
 	/// </summary>
-	protected object ReadIndexes(LoadTask task) {
+	protected object ReadIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = new Dictionary<int, DbEntityCollection>();
 		// The dictionary is published before any query runs, so a cancelled or empty load still
@@ -60,19 +60,19 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							bool hasConstraintIndex;
 							SqlIndex index = ReadIndex(reader, isVersion8, out objectId, out hasConstraintIndex);
 							if(index.EntityType == "Index") {
-								var indexEntity = (IndexEntity)(object)index;
+								var indexEntity = (Index)(object)index;
 								if(indexEntity.IsPrimaryKey() || indexEntity.IsUniqueConstraint())
 									constraints.Add(indexEntity.GetConstraint());
 							}
-							ConstraintIndex constraintIndex = null;
+							FullTextIndex constraintIndex = null;
 							// An index backing a key constraint gets a second ConstraintIndex
 							// entry in the same collection, flagged as a constraint and wrapping
 							// the original index.
 							if(hasConstraintIndex) {
-								constraintIndex = new ConstraintIndex();
-								((EntityBase)constraintIndex).SetServerInfo(Context);
+								constraintIndex = new FullTextIndex();
+								((ServerEntity)constraintIndex).SetServerInfo(Context);
 								((SqlIndex)constraintIndex).SetIsConstraint(true);
-								constraintIndex.SetIndex((IndexEntity)(object)index);
+								constraintIndex.SetIndex((Index)(object)index);
 							}
 							if(lastObjectId != objectId) {
 								lastObjectId = objectId;
@@ -180,7 +180,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// primary-key and unique indexes. A parent with no indexes still gets empty collections, so
 	/// its indexes are set and never left unset.
 	/// </summary>
-	protected object LinkIndexesToParents(LoadTask task) {
+	protected object LinkIndexesToParents(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = (Dictionary<int, DbEntityCollection>)context.GetValue("indexes");
 		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
@@ -203,9 +203,9 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 				DbEntityCollection constraints = null;
 				for(int i = 0; i < objectIndexes.Count; i++) {
 					((DbEntity)objectIndexes[i]).Parent = parent;
-					var indexEntity = objectIndexes[i] as IndexEntity;
+					var indexEntity = objectIndexes[i] as Index;
 					if(indexEntity != null && (indexEntity.IsPrimaryKey() || indexEntity.IsUniqueConstraint())) {
-						IndexConstraint constraint = indexEntity.GetConstraint();
+						UniqueKey constraint = indexEntity.GetConstraint();
 						((DbEntity)constraint).Parent = parent;
 						// Initialize runs only after the parent is set on the constraint.
 						constraint.Initialize();
@@ -216,7 +216,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						constraints.IsReadOnly = true;
 					}
 				}
-				var table = parent as TableEntity;
+				var table = parent as SqlTable;
 				if(table != null) {
 					table.SetIndexes(objectIndexes);
 					// Tables always get a constraint collection, empty when no key indexes exist;
@@ -236,7 +236,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// Reads index columns grouped first by object ID and then by index ID, stored under
 	/// "indexescolumns".
 	/// </summary>
-	protected object ReadIndexColumns(LoadTask task) {
+	protected object ReadIndexColumns(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
 		context.SetValue("indexescolumns", indexColumns);
@@ -303,7 +303,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// columns is treated as corrupt metadata and throws, except full-text entries, which get their
 	/// columns in ReadFullTextIndexes.
 	/// </summary>
-	protected object AttachColumnsToIndexes(LoadTask task) {
+	protected object AttachColumnsToIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = (Dictionary<int, DbEntityCollection>)context.GetValue("indexes");
 		var indexColumns = (Dictionary<int, Dictionary<int, DbEntityCollection>>)context.GetValue("indexescolumns");
@@ -338,9 +338,9 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// Reads one full-text index per table, kept by object ID under "ftindexes", then its columns.
 	/// The 0.3 and 0.7 progress shares split the two queries.
 	/// </summary>
-	protected object ReadFullTextIndexes(LoadTask task) {
+	protected object ReadFullTextIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var fullTextIndexes = new Dictionary<int, ConstraintIndex>();
+		var fullTextIndexes = new Dictionary<int, FullTextIndex>();
 		context.SetValue("ftindexes", fullTextIndexes);
 		SqlConnection connection = OpenConnection2();
 		try {
@@ -362,7 +362,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						return null;
 					while(reader.Read()) {
 						int objectId;
-						ConstraintIndex fullTextIndex = ReadConstraint(reader, out objectId);
+						FullTextIndex fullTextIndex = ReadConstraint(reader, out objectId);
 						// Add throws if one object ID appears twice, so the code assumes at most
 						// one full-text index per table.
 						fullTextIndexes.Add(objectId, fullTextIndex);
@@ -384,10 +384,10 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							return null;
 						int lastObjectId = -1;
 						DbEntityCollection columns = null;
-						ConstraintIndex fullTextIndex = null;
+						FullTextIndex fullTextIndex = null;
 						while(reader.Read()) {
 							int objectId;
-							FullTextIndex column = ReadKeyColumn(reader, out objectId);
+							FullTextColumn column = ReadKeyColumn(reader, out objectId);
 							// Columns are grouped by consecutive object ID, following the ORDER
 							// BY; a column whose table has no full-text index throws.
 							if(objectId != lastObjectId) {
@@ -421,23 +421,23 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// cached are skipped, and any parent found is assumed to be a TableEntity whose constraint
 	/// collection is already set by LinkIndexesToParents.
 	/// </summary>
-	protected object AttachFullTextIndexes(LoadTask task) {
+	protected object AttachFullTextIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var fullTextIndexes = (Dictionary<int, ConstraintIndex>)context.GetValue("ftindexes");
+		var fullTextIndexes = (Dictionary<int, FullTextIndex>)context.GetValue("ftindexes");
 		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
 		if(fullTextIndexes.Count == 0)
 			return null;
 		lock(parents) {
 			int processed = 0;
-			foreach(KeyValuePair<int, ConstraintIndex> pair in fullTextIndexes) {
+			foreach(KeyValuePair<int, FullTextIndex> pair in fullTextIndexes) {
 				ProgressTracker.SetProgress(task, (float)processed++ / fullTextIndexes.Count);
 				if(task.IsCancelled())
 					return null;
-				ConstraintIndex fullTextIndex = pair.Value;
+				FullTextIndex fullTextIndex = pair.Value;
 				IDbEntity parent;
 				if(parents.TryGetValue(pair.Key, out parent)) {
 					((DbEntity)fullTextIndex).Parent = parent;
-					var constraints = (DbEntityCollection)((TableEntity)parent).GetConstraints();
+					var constraints = (DbEntityCollection)((SqlTable)parent).GetConstraints();
 					// The table's constraint collection is locked separately while it is briefly
 					// made writable.
 					lock(constraints) {

@@ -83,7 +83,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
     if (typeOrdinal == 1 || typeOrdinal == 2)
     {
-      IndexEntity index = new IndexEntity();
+      Index index = new Index();
       index.Source = this.Context;
       index.ID = parentId;
       index.Name = name;
@@ -108,7 +108,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // rows, continuing from the current ordinal. Other rows need not supply them.
       if (isPrimaryKey)
       {
-        IndexConstraint constraint = new PrimaryKeyConstraint();
+        UniqueKey constraint = new PrimaryKey();
         constraint.Source = this.Context;
         // The older format has no separate constraint name, so the index name is reused, and
         // whether the name is system generated comes from bit 4 of a flags column.
@@ -130,7 +130,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
       else if (isUniqueConstraint)
       {
-        IndexConstraint constraint = new IndexConstraint();
+        UniqueKey constraint = new UniqueKey();
         constraint.Source = this.Context;
         if (isSqlServer2000)
         {
@@ -154,7 +154,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (typeOrdinal == 3)
     {
-      XmlIndex index = new XmlIndex();
+      XmlIndexEntity index = new XmlIndexEntity();
       index.Source = this.Context;
       index.ID = parentId;
       index.Name = name;
@@ -165,7 +165,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (typeOrdinal == 5 || typeOrdinal == 6)
     {
-      ColumnstoreIndex index = new ColumnstoreIndex();
+      ColumnStoreIndex index = new ColumnStoreIndex();
       index.Source = this.Context;
       index.ID = parentId;
       index.Name = name;
@@ -182,11 +182,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Column order: id, index ID, name, secondary type, parent ID, disabled flag, fill factor,
   /// padded, row locks, page locks. A secondary type other than NULL, V, P or R throws.
   /// </summary>
-  protected XmlIndex ReadXmlIndex(SqlDataReader reader, out int id)
+  protected XmlIndexEntity ReadXmlIndex(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
-    XmlIndex index = new XmlIndex();
+    XmlIndexEntity index = new XmlIndexEntity();
     index.Source = this.Context;
     index.ID = Convert.ToInt32(reader.GetValue(ordinal++));
     index.Name = reader.GetString(ordinal++);
@@ -299,10 +299,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Column order: id, index ID, enabled flag.
   /// </summary>
-  protected ConstraintIndex ReadConstraint(SqlDataReader reader, out int id)
+  protected FullTextIndex ReadConstraint(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
-    ConstraintIndex info = new ConstraintIndex();
+    FullTextIndex info = new FullTextIndex();
     info.Source = this.Context;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
     info.IndexId = Convert.ToInt32(reader.GetValue(ordinal++));
@@ -314,10 +314,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Column order: id, key index ID, stoplist ID (may be NULL), catalog ID.
   /// </summary>
-  protected FullTextIndex ReadKeyColumn(SqlDataReader reader, out int id)
+  protected FullTextColumn ReadKeyColumn(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
-    FullTextIndex info = new FullTextIndex();
+    FullTextColumn info = new FullTextColumn();
     info.Source = this.Context;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
     info.KeyIndexId = Convert.ToInt32(reader.GetValue(ordinal++));
@@ -411,22 +411,22 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Adds the schema load only when the database has no schemas yet.
   /// </summary>
-  protected void LoadSchemasIfMissing(CompositeTask builder, Database source)
+  protected void LoadSchemasIfMissing(TaskJob builder, SqlDatabase source)
   {
     if (!source.IsPartAvailable("Schemas"))
       builder.AddTask(CreateSchemaLoadTask());
   }
 
-  protected LoadTask CreateSchemaLoadTask()
+  protected AsyncTask CreateSchemaLoadTask()
   {
-    LoadTask task = new LoadTask(LoadSchemas, ProgressTracker.GetTrackerOf, this.Scheduler);
+    AsyncTask task = new AsyncTask(LoadSchemas, ProgressTracker.GetTrackerOf, this.Scheduler);
     ProgressTracker.Attach(task, 25f);
     return task;
   }
 
-  protected LoadTask CreateUserLoadTask()
+  protected AsyncTask CreateUserLoadTask()
   {
-    LoadTask task = new LoadTask(ResolveReferences, ProgressTracker.GetTrackerOf, this.Scheduler);
+    AsyncTask task = new AsyncTask(ResolveReferences, ProgressTracker.GetTrackerOf, this.Scheduler);
     return task;
   }
 
@@ -435,21 +435,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// SchemaId -1, or with an ID or name not in the schema list, are left unlinked. Routines are
   /// walked under a lock on the shared entity cache.
   /// </summary>
-  protected object ResolveReferences(LoadTask task)
+  protected object ResolveReferences(AsyncTask task)
   {
     LoadContext info = LoadContext.GetContext(task);
-    Database source = info.Schema;
+    SqlDatabase source = info.Schema;
     IDbEntityCollection schemas = source.GetBaseSchemas();
     Dictionary<int, IDbEntity> dictionary = info.GetEntityCache(ColumnKeySet.Routine);
     lock (dictionary)
     {
       foreach (IDbEntity entity in dictionary.Values)
       {
-        EntityWithParent element = entity as EntityWithParent;
+        SchemaObject element = entity as SchemaObject;
         if (element == null || element.SchemaId == -1)
           continue;
 
-        DbSchema schema = schemas.GetEntityByID(element.SchemaId) as DbSchema;
+        DatabaseSchema schema = schemas.GetEntityByID(element.SchemaId) as DatabaseSchema;
         if (schema == null)
           continue;
 
@@ -459,13 +459,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (source.IsPartAvailable("Types"))
     {
-      foreach (DataType type in source.Types)
+      foreach (DataTypeBase type in source.Types)
       {
-        EntityWithParent element = type;
+        SchemaObject element = type;
         if (element == null || element.SchemaId == -1)
           continue;
 
-        DbSchema schema = schemas.GetEntityByID(element.SchemaId) as DbSchema;
+        DatabaseSchema schema = schemas.GetEntityByID(element.SchemaId) as DatabaseSchema;
         if (schema == null)
           continue;
         element.SetSchema(schema);
@@ -473,15 +473,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
 
     // Lookup by name for users and roles. Add throws if two schemas share a name.
-    Dictionary<string, DbSchema> schemasByName = new Dictionary<string, DbSchema>(((ICollection<IDbEntity>)schemas).Count);
-    foreach (DbSchema schema in schemas)
+    Dictionary<string, DatabaseSchema> schemasByName = new Dictionary<string, DatabaseSchema>(((ICollection<IDbEntity>)schemas).Count);
+    foreach (DatabaseSchema schema in schemas)
       schemasByName.Add(schema.Name, schema);
 
     if (source.IsPartAvailable("Users"))
     {
-      foreach (Schema user in source.Users)
+      foreach (DatabaseUser user in source.Users)
       {
-        DbSchema schema;
+        DatabaseSchema schema;
         // Only users without database access get their default schema linked here.
         if (!user.HasDbAccess && user.IsPartAvailable("DefaultSchema") && schemasByName.TryGetValue(user.DefaultSchemaName, out schema))
           user.SetSchema(schema);
@@ -494,7 +494,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       {
         if (role.IsPartAvailable("DefaultSchema"))
         {
-          DbSchema schema;
+          DatabaseSchema schema;
           if (schemasByName.TryGetValue(role.DefaultSchemaName, out schema))
             role.SetSchema(schema);
         }
@@ -509,10 +509,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// result stores an empty collection, so the part still counts as loaded. On abort the method
   /// returns without storing anything.
   /// </summary>
-  protected object LoadSchemas(LoadTask task)
+  protected object LoadSchemas(AsyncTask task)
   {
     LoadContext taskInfo = LoadContext.GetContext(task);
-    Database source = taskInfo.Schema;
+    SqlDatabase source = taskInfo.Schema;
 
     SqlConnection connection = this.OpenConnection2();
     try
@@ -569,7 +569,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           schemas.IsReadOnly = false;
           while (reader.Read())
           {
-            DbSchema schema = new DbSchema();
+            DatabaseSchema schema = new DatabaseSchema();
             schema.Source = this.Context;
             schema.Parent = source;
             schema.ID = Convert.ToInt64(reader.GetValue(0));
@@ -612,11 +612,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Sequences are loaded only on servers the version check reports as 2012 or later, and only if
   /// not already present. The database is passed through task data slot 0.
   /// </summary>
-  protected void LoadSequencesIfMissing(CompositeTask builder, Database source)
+  protected void LoadSequencesIfMissing(TaskJob builder, SqlDatabase source)
   {
     if (SqlServerUtils.Is2012OrLater(this.serverInfo2.Version) && !source.IsPartAvailable("Sequences"))
     {
-      LoadTask task = new LoadTask(LoadSequences, ProgressTracker.GetTrackerOf, this.Scheduler);
+      AsyncTask task = new AsyncTask(LoadSequences, ProgressTracker.GetTrackerOf, this.Scheduler);
       ProgressTracker.Attach(task, 20f);
       task.Data[0] = source;
       builder.AddTask(task);
@@ -627,9 +627,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Same pattern as the schema load: count, then read with fractional progress, storing an empty
   /// collection when there are none.
   /// </summary>
-  protected object LoadSequences(LoadTask task)
+  protected object LoadSequences(AsyncTask task)
   {
-    Database source = (Database)task.Data[0];
+    SqlDatabase source = (SqlDatabase)task.Data[0];
     SqlConnection connection = this.OpenConnection2();
     try
     {
@@ -681,7 +681,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           sequences.IsReadOnly = false;
           while (reader.Read())
           {
-            SqlSequence sequence = ReadSequence(reader);
+            Sequence sequence = ReadSequence(reader);
             sequence.Parent = source;
             sequences.Add(sequence);
 
@@ -710,9 +710,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Columns are read by the fixed positions of the sequence SELECT above.
   /// </summary>
-  protected SqlSequence ReadSequence(SqlDataReader reader)
+  protected Sequence ReadSequence(SqlDataReader reader)
   {
-    SqlSequence sequence = new SqlSequence();
+    Sequence sequence = new Sequence();
     sequence.Source = this.Context;
     sequence.SchemaId = Convert.ToInt32(reader.GetValue(0));
     sequence.ID = Convert.ToInt32(reader.GetValue(1));
@@ -725,9 +725,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return sequence;
   }
 
-  #region ServerInfo
+  #region SqlServerVersionInfo
 
-  internal ConnectionInfo GetServerInfoField()
+  internal SqlServerInfo GetServerInfoField()
   {
     return this.serverInfo;
   }
@@ -736,7 +736,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Blocks until the server information task finishes when nothing is cached yet. A failed task is
   /// rethrown with its exception attached.
   /// </summary>
-  public ConnectionInfo GetInfo()
+  public SqlServerInfo GetInfo()
   {
     if (this.serverInfo == null)
     {
@@ -760,7 +760,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       this.EnsureNoConcurrentRead();
 
-      LoadTask operation = this.CreateServerInfoTask();
+      AsyncTask operation = this.CreateServerInfoTask();
       this.currentTask = operation;
 
       operation.Start();
@@ -771,7 +771,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Azure servers get their collation list from a static table by version instead of a query task.
   /// </summary>
-  protected void LoadCollationsIfMissing(CompositeTask builder, ConnectionInfo source)
+  protected void LoadCollationsIfMissing(TaskJob builder, SqlServerInfo source)
   {
     if (source.IsPartAvailable("SupportedCollations"))
       return;
@@ -791,7 +791,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// The backup folder is not read for Azure.
   /// </summary>
-  protected void LoadBackupDirectoryIfMissing(CompositeTask builder, ConnectionInfo source)
+  protected void LoadBackupDirectoryIfMissing(TaskJob builder, SqlServerInfo source)
   {
     if (!source.IsPartAvailable("BackupDirectory") && this.serverInfo2.Edition != SqlServerEditions.Azure)
       builder.AddTask(CreateBackupDirectoryTask());
@@ -801,22 +801,22 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Server info runs before the tuned scheduler exists, so a new default scheduler is used when
   /// none is set yet.
   /// </summary>
-  protected LoadTask CreateServerInfoTask()
+  protected AsyncTask CreateServerInfoTask()
   {
-    LoadTask task = new LoadTask(new Func<LoadTask, object>(this.LoadServerInfo), ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadServerInfo), ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
     return task;
   }
 
-  protected LoadTask CreateCollationTask()
+  protected AsyncTask CreateCollationTask()
   {
-    LoadTask task = new LoadTask(LoadCollationNames, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    AsyncTask task = new AsyncTask(LoadCollationNames, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
     ProgressTracker.Attach(task, 10f);
     return task;
   }
 
-  protected LoadTask CreateBackupDirectoryTask()
+  protected AsyncTask CreateBackupDirectoryTask()
   {
-    LoadTask task = new LoadTask(ReadBackupDirectory, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    AsyncTask task = new AsyncTask(ReadBackupDirectory, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
     ProgressTracker.Attach(task, 10f);
     return task;
   }
@@ -825,9 +825,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Reads version and edition first, because the edition decides whether host queries run at all.
   /// It ends by replacing the scheduler with one sized to the server.
   /// </summary>
-  protected object LoadServerInfo(LoadTask task)
+  protected object LoadServerInfo(AsyncTask task)
   {
-    ConnectionInfo serverInfo = new ConnectionInfo();
+    SqlServerInfo serverInfo = new SqlServerInfo();
     bool isSingleUser;
     int maxConnections;
 
@@ -858,8 +858,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             throw new InvalidOperationException("Could not read server version.");
 
           Version version = new Version(versionReader.GetString(0));
-          SqlServerEditions serverEdition = ServerInfo.ParseEdition(versionReader.GetString(1));
-          this.serverInfo2 = new ServerInfo(version, serverEdition);
+          SqlServerEditions serverEdition = SqlServerVersionInfo.ParseEdition(versionReader.GetString(1));
+          this.serverInfo2 = new SqlServerVersionInfo(version, serverEdition);
           serverInfo.Source = this.serverInfo2;
         }
         finally
@@ -1001,7 +1001,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Loads every collation name from fn_helpcollations. An empty result still stores an empty set.
   /// </summary>
-  protected object LoadCollationNames(LoadTask task)
+  protected object LoadCollationNames(AsyncTask task)
   {
     SqlConnection connection = this.OpenConnection2();
     try

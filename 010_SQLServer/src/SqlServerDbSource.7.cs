@@ -12,7 +12,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Any error from the registry query is swallowed, so the backup directory is left unchanged
 	/// and the method still returns null. The connection is always released.
 	/// </summary>
-	protected object ReadBackupDirectory(LoadTask asyncTask)
+	protected object ReadBackupDirectory(AsyncTask asyncTask)
 	{
 		SqlConnection connection = OpenConnection2();
 		try
@@ -95,21 +95,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		return null;
 	}
 
-	protected LoadTask CreateLoadTablesTask()
+	protected AsyncTask CreateLoadTablesTask()
 	{
-		LoadTask asyncTask = new LoadTask(LoadTables, ProgressTracker.GetTrackerOf, Scheduler);
+		AsyncTask asyncTask = new AsyncTask(LoadTables, ProgressTracker.GetTrackerOf, Scheduler);
 		ProgressTracker.Attach(asyncTask, 200f);
 		return asyncTask;
 	}
 
-	protected LoadTask CreateLoadFunctionsTask()
+	protected AsyncTask CreateLoadFunctionsTask()
 	{
-		LoadTask asyncTask = new LoadTask(LoadFunctions, ProgressTracker.GetTrackerOf, Scheduler);
+		AsyncTask asyncTask = new AsyncTask(LoadFunctions, ProgressTracker.GetTrackerOf, Scheduler);
 		ProgressTracker.Attach(asyncTask, 20f);
 		return asyncTask;
 	}
 
-	protected object LoadTables(LoadTask asyncTask_)
+	protected object LoadTables(AsyncTask asyncTask_)
 	{
 		LoadContext taskData = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection sqlSchemas = new DbEntityCollection();
@@ -240,7 +240,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 					sqlSchemas.IsReadOnly = false;
 					while (reader.Read())
 					{
-						TableEntity sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
+						SqlTable sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
 						sqlSchema.Parent = taskData.Schema;
 						sqlSchemas.Add(sqlSchema);
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
@@ -268,7 +268,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		return null;
 	}
 
-	protected object LoadFunctions(LoadTask asyncTask_)
+	protected object LoadFunctions(AsyncTask asyncTask_)
 	{
 		LoadContext taskData = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection procedures = new DbEntityCollection();
@@ -325,7 +325,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 					{
 						// Table-valued functions are kept as TableEntity objects with only ID,
 						// name and parent set.
-						TableEntity procedure = new TableEntity();
+						SqlTable procedure = new SqlTable();
 						procedure.Assign(Context);
 
 						procedure.ID = Convert.ToInt32(reader.GetValue(0));
@@ -356,10 +356,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Reads one row of the LoadTables query. The column order here must match the SELECT chosen
 	/// for the same server version.
 	/// </summary>
-	protected TableEntity ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
+	protected SqlTable ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
 	{
 		int i = 0;
-		TableEntity sqlSchema = new TableEntity();
+		SqlTable sqlSchema = new SqlTable();
 		sqlSchema.Assign(Context);
 
 		sqlSchema.SetUID(Convert.ToInt32(reader.GetValue(i++)));
@@ -425,7 +425,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Returns true when triggers are missing for the database or for any loaded table or view.
 	/// Tables and views that aren't loaded yet are not checked.
 	/// </summary>
-	protected bool NeedsTriggers(Database taskData)
+	protected bool NeedsTriggers(SqlDatabase taskData)
 	{
 		if (!taskData.IsPartAvailable("Triggers"))
 			return true;
@@ -455,17 +455,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
 	#region Triggers
 
-	protected LoadTask CreateLoadTriggersTask()
+	protected AsyncTask CreateLoadTriggersTask()
 	{
-		LoadTask asyncTask = new LoadTask(LoadTriggers, ProgressTracker.GetTrackerOf,
+		AsyncTask asyncTask = new AsyncTask(LoadTriggers, ProgressTracker.GetTrackerOf,
 			Scheduler);
 		ProgressTracker.Attach(asyncTask, 15f);
 		return asyncTask;
 	}
 
-	protected LoadTask CreateLoadTriggerEventsTask()
+	protected AsyncTask CreateLoadTriggerEventsTask()
 	{
-		LoadTask asyncTask = new LoadTask(LoadTriggerEvents, ProgressTracker.GetTrackerOf,
+		AsyncTask asyncTask = new AsyncTask(LoadTriggerEvents, ProgressTracker.GetTrackerOf,
 			Scheduler);
 		ProgressTracker.Attach(asyncTask, 15f);
 		return asyncTask;
@@ -475,9 +475,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Assigning triggers only rearranges objects already in memory, so it runs on the default
 	/// scheduler rather than on Scheduler, which the query tasks use.
 	/// </summary>
-	protected LoadTask CreateAssignTriggersTask()
+	protected AsyncTask CreateAssignTriggersTask()
 	{
-		LoadTask asyncTask = new LoadTask(AssignTriggers, ProgressTracker.GetTrackerOf,
+		AsyncTask asyncTask = new AsyncTask(AssignTriggers, ProgressTracker.GetTrackerOf,
 			TaskScheduler.GetDefault());
 		ProgressTracker.Attach(asyncTask, 1f);
 		return asyncTask;
@@ -489,13 +489,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// map. Both maps are put into the context before any query runs, so AssignTriggers and
 	/// LoadTriggerEvents find them even when this method returns early or finds no rows.
 	/// </summary>
-	private object LoadTriggers(LoadTask asyncTask_)
+	private object LoadTriggers(AsyncTask asyncTask_)
 	{
-		Dictionary<int, Trigger> all = new Dictionary<int, Trigger>();
+		Dictionary<int, DmlTrigger> all = new Dictionary<int, DmlTrigger>();
 		Dictionary<int, DbEntityCollection> grouped = new Dictionary<int, DbEntityCollection>();
 
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
-		Database database = ctx.Schema;
+		SqlDatabase database = ctx.Schema;
 		ctx.SetItem("groupped_triggers", grouped);
 		ctx.SetItem("triggers", all);
 
@@ -559,7 +559,7 @@ ORDER BY tr.parent_id ASC";
 					while (reader.Read())
 					{
 						int parentIDBoxed;
-						Trigger trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
+						DmlTrigger trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
 						trigger.Definitions = ctx.Definitions;
 
 						if (parentID != parentIDBoxed)
@@ -599,10 +599,10 @@ ORDER BY tr.parent_id ASC";
 	/// object id. Database-level triggers all report -1, which is the key AssignTriggers looks up
 	/// for the database.
 	/// </summary>
-	private Trigger ReadTrigger(SqlDataReader reader, Database taskData,
+	private DmlTrigger ReadTrigger(SqlDataReader reader, SqlDatabase taskData,
 		bool isSql2000, out int parentId)
 	{
-		Trigger trigger = null;
+		DmlTrigger trigger = null;
 		if (isSql2000)
 		{
 			parentId = reader.GetInt32(0);
@@ -670,10 +670,10 @@ ORDER BY tr.parent_id ASC";
 	/// gets a triggers collection, empty when the map has no group for its id, so its "Triggers"
 	/// part becomes available.
 	/// </summary>
-	private object AssignTriggers(LoadTask asyncTask_)
+	private object AssignTriggers(AsyncTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
-		Database database = ctx.Schema;
+		SqlDatabase database = ctx.Schema;
 		Dictionary<int, DbEntityCollection> grouped = (Dictionary<int, DbEntityCollection>)ctx.GetItem("groupped_triggers");
 
 		DbEntityCollection database_ddlTriggers;
@@ -694,7 +694,7 @@ ORDER BY tr.parent_id ASC";
 			IDbEntityCollection tables = database.GetTables();
 			for (int i = 0; i < tables.Count; i++)
 			{
-				TableEntity t = (TableEntity)tables[i];
+				SqlTable t = (SqlTable)tables[i];
 
 				DbEntityCollection table_dmlTriggers;
 				if (!grouped.TryGetValue((int)t.ID, out table_dmlTriggers))
@@ -745,11 +745,11 @@ ORDER BY tr.parent_id ASC";
 	/// "triggers" map or the indexer throws. Rows for one trigger don't need to be adjacent,
 	/// because the lookup repeats whenever the id changes.
 	/// </summary>
-	private object LoadTriggerEvents(LoadTask asyncTask_)
+	private object LoadTriggerEvents(AsyncTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
-		Database database = ctx.Schema;
-		Dictionary<int, Trigger> triggers = (Dictionary<int, Trigger>)ctx.GetItem("triggers");
+		SqlDatabase database = ctx.Schema;
+		Dictionary<int, DmlTrigger> triggers = (Dictionary<int, DmlTrigger>)ctx.GetItem("triggers");
 
 		SqlConnection connection = OpenConnection2();
 		try
@@ -789,7 +789,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 					}
 
 					int parentID = -1;
-					Trigger trigger = null;
+					DmlTrigger trigger = null;
 					while (reader.Read())
 					{
 						int parentIDBoxed = reader.GetInt32(0);
@@ -847,7 +847,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// Collations are loaded at most once per server, keyed on the server's "Types" part. User
 	/// types are loaded per database, keyed on the database's "Types" part.
 	/// </summary>
-	protected void AddTypeTasks(CompositeTask chockManager, Database database)
+	protected void AddTypeTasks(TaskJob chockManager, SqlDatabase database)
 	{
 		if (!serverInfo.IsPartAvailable("Types"))
 		{
@@ -860,17 +860,17 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		}
 	}
 
-	protected LoadTask CreateLoadCollationsTask()
+	protected AsyncTask CreateLoadCollationsTask()
 	{
-		LoadTask asyncTask = new LoadTask(LoadCollations, ProgressTracker.GetTrackerOf,
+		AsyncTask asyncTask = new AsyncTask(LoadCollations, ProgressTracker.GetTrackerOf,
 			TaskScheduler.GetDefault());
 		ProgressTracker.Attach(asyncTask, 0.01f);
 		return asyncTask;
 	}
 
-	protected LoadTask CreateLoadUserTypesTask()
+	protected AsyncTask CreateLoadUserTypesTask()
 	{
-		LoadTask asyncTask = new LoadTask(LoadUserTypes, ProgressTracker.GetTrackerOf,
+		AsyncTask asyncTask = new AsyncTask(LoadUserTypes, ProgressTracker.GetTrackerOf,
 			Scheduler);
 		ProgressTracker.Attach(asyncTask, 25f);
 		return asyncTask;
@@ -880,9 +880,9 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// Linking table types needs no connection, so it uses the default scheduler like the other
 	/// in-memory steps.
 	/// </summary>
-	protected LoadTask CreateLoadSystemTypesTask()
+	protected AsyncTask CreateLoadSystemTypesTask()
 	{
-		LoadTask asyncTask = new LoadTask(LinkTableTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+		AsyncTask asyncTask = new AsyncTask(LinkTableTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
 		ProgressTracker.Attach(asyncTask, 1f);
 		return asyncTask;
 	}
@@ -890,7 +890,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// <summary>
 	/// The collation name is passed only when the tracker has one, and null otherwise.
 	/// </summary>
-	protected object LoadCollations(LoadTask asyncTask_)
+	protected object LoadCollations(AsyncTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection sqlTypes = BuildSystemDataTypes(ctx.Connection,
@@ -900,7 +900,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		return null;
 	}
 
-	protected object LoadUserTypes(LoadTask asyncTask_)
+	protected object LoadUserTypes(AsyncTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 
@@ -1026,7 +1026,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 					userTypes.IsReadOnly = false;
 					while (reader.Read())
 					{
-						DataType sqlType = ReadDataType(reader, isSql2000, true);
+						DataTypeBase sqlType = ReadDataType(reader, isSql2000, true);
 						sqlType.Parent = ctx.Schema;
 						userTypes.Add(sqlType);
 

@@ -13,7 +13,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Binds each table type to its internal table. Tables must already be in the constraint entity
     /// cache, so this step has to run after tables are loaded.
     /// </summary>
-    protected object LinkTableTypes(LoadTask task)
+    protected object LinkTableTypes(AsyncTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
         IDbEntityCollection dataTypes = context.Schema.GetDataTypes();
@@ -25,12 +25,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             {
                 if (entity.EntityType != "TableType")
                     continue;
-                TableTypeEntity tableType = (TableTypeEntity)entity;
+                TableType tableType = (TableType)entity;
                 IDbEntity table = null;
                 // A table type whose table is not in the cache stops the whole step with an
                 // exception instead of being left unbound.
                 if (tables.TryGetValue(tableType.GetTableId(), out table))
-                    tableType.SetTable((TableEntity)table);
+                    tableType.SetTable((SqlTable)table);
                 else
                     throw new DbEntityNotFoundException(tableType.GetTableId(), string.Format("The internal table for table type with ID={0} could not be found.", tableType.GetTableId()));
             }
@@ -43,10 +43,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// the SELECT exactly. Legacy rows have no assembly or table-type flags and no rule column, so
     /// on a legacy server every type is read as built-in.
     /// </summary>
-    protected DataType ReadDataType(SqlDataReader reader, bool isLegacy, bool isUserDefined)
+    protected DataTypeBase ReadDataType(SqlDataReader reader, bool isLegacy, bool isUserDefined)
     {
         int index = 0;
-        DataType dataType;
+        DataTypeBase dataType;
         int systemTypeId = Convert.ToInt32(reader.GetValue(index++));
         int userTypeId = Convert.ToInt32(reader.GetValue(index++));
         int schemaId = Convert.ToInt32(reader.GetValue(index++));
@@ -65,7 +65,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         if (isAssemblyType)
         {
-            ClrDataType clrType = new ClrDataType();
+            ClrType clrType = new ClrType();
             dataType = clrType;
             // Defaults to -1 so that a NULL length also ends up as int.MaxValue in the check
             // below.
@@ -92,7 +92,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else if (isTableType)
         {
-            TableTypeEntity tableType = new TableTypeEntity();
+            TableType tableType = new TableType();
             dataType = tableType;
             // Skips the eleven columns that only the other branches read. The table id is the
             // column after them.
@@ -102,7 +102,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else
         {
-            BuiltInDataType builtInType = new BuiltInDataType();
+            PrimitiveType builtInType = new PrimitiveType();
             dataType = builtInType;
             long maxLength = 0L;
             if (!reader.IsDBNull(index))
@@ -156,7 +156,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// newer servers are added only when the version allows them. The returned collection is
     /// read-only.
     /// </summary>
-    protected DbEntityCollection BuildSystemDataTypes(ServerInfo serverInfo, string collation)
+    protected DbEntityCollection BuildSystemDataTypes(SqlServerVersionInfo serverInfo, string collation)
     {
         // Without a collation, string types get the default collation named here.
         if (collation == null)
@@ -216,16 +216,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// example, geometry gets its own id but the system type id of Udt. All of these types go into
     /// schema id 4.
     /// </summary>
-    protected DataType CreateDataType(string name, SqlDataType type, SqlDataType baseType, int length, bool nullable, int precision, int scale, string collation, Version version)
+    protected DataTypeBase CreateDataType(string name, SqlDataType type, SqlDataType baseType, int length, bool nullable, int precision, int scale, string collation, Version version)
     {
-        DataType dataType;
+        DataTypeBase dataType;
         int schemaId = 4;
         // These three types are built as assembly types bound to the spatial and hierarchy
         // classes. Every other type becomes a built-in type.
         bool isClrType = type == SqlDataType.HierarchyId || type == SqlDataType.Geometry || type == SqlDataType.Geography;
         if (isClrType)
         {
-            ClrDataType clrType = new ClrDataType();
+            ClrType clrType = new ClrType();
             dataType = clrType;
             string assemblyVersion = "10.0.0.0";
             if (ServerVersions.IsSql2012OrLater(version))
@@ -255,7 +255,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else
         {
-            BuiltInDataType builtInType = new BuiltInDataType();
+            PrimitiveType builtInType = new PrimitiveType();
             dataType = builtInType;
             builtInType.SetNullable(nullable);
             builtInType.SetMaxLength(length);
@@ -273,9 +273,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         return dataType;
     }
 
-    protected LoadTask CreateViewsTask()
+    protected AsyncTask CreateViewsTask()
     {
-        LoadTask task = new LoadTask(new Func<LoadTask, object>(this.LoadViews), new Func<LoadTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadViews), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
         // Attaches a progress weight of 80 for this step.
         ProgressTracker.Attach(task, 80f);
         return task;
@@ -285,7 +285,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Loads all views of the schema. Every cancel check returns null without publishing the views,
     /// so a cancelled load never sets a partial collection.
     /// </summary>
-    protected object LoadViews(LoadTask task)
+    protected object LoadViews(AsyncTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
         DbEntityCollection views = new DbEntityCollection();
@@ -449,21 +449,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Adds the load step only on SQL Server 2005 or later, not on Azure, and only when the
     /// database does not already have this part.
     /// </summary>
-    protected void LoadXmlSchemaCollectionsIfNeeded(CompositeTask task, Database database)
+    protected void LoadXmlSchemaCollectionsIfNeeded(TaskJob task, SqlDatabase database)
     {
         if (ServerVersions.IsSql2005OrLater(this.serverInfo2.GetVersion()) && this.serverInfo2.GetEdition() != SqlServerEditions.Azure && !database.IsPartAvailable("XmlSchemaCollections"))
             task.AddTask(this.CreateXmlSchemaCollectionsTask());
     }
 
-    protected LoadTask CreateXmlSchemaCollectionsTask()
+    protected AsyncTask CreateXmlSchemaCollectionsTask()
     {
-        LoadTask task = new LoadTask(new Func<LoadTask, object>(this.LoadXmlSchemaCollections), new Func<LoadTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadXmlSchemaCollections), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
         // Attaches a progress weight of 25 for this step.
         ProgressTracker.Attach(task, 25f);
         return task;
     }
 
-    protected object LoadXmlSchemaCollections(LoadTask task)
+    protected object LoadXmlSchemaCollections(AsyncTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
         SqlConnection sqlConnection = this.OpenConnection2();
@@ -504,7 +504,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                     collections.IsReadOnly = false;
                     while (reader.Read())
                     {
-                        XmlSchemaCollectionEntity collection = this.ReadXmlSchemaCollection(reader);
+                        SqlXmlSchemaCollection collection = this.ReadXmlSchemaCollection(reader);
                         collection.Parent = context.Schema;
                         collection.Definitions = context.Definitions;
                         collections.Add(collection);
@@ -542,10 +542,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// <summary>
     /// Reads one row by column position. The checksum column is required and must not be NULL.
     /// </summary>
-    protected XmlSchemaCollectionEntity ReadXmlSchemaCollection(SqlDataReader reader)
+    protected SqlXmlSchemaCollection ReadXmlSchemaCollection(SqlDataReader reader)
     {
         int index = 0;
-        XmlSchemaCollectionEntity collection = new XmlSchemaCollectionEntity();
+        SqlXmlSchemaCollection collection = new SqlXmlSchemaCollection();
         collection.SetServerInfo(this.Context);
         collection.SetSchemaId(Convert.ToInt32(reader.GetValue(index++)));
         collection.ID = Convert.ToInt32(reader.GetValue(index++));
@@ -561,7 +561,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     public SqlServerDbSource()
     {
         // Starts with a default server version and edition until a real server is known.
-        this.Context = new ServerInfo(ServerVersions.DefaultVersion, SqlServerEditions.Express);
+        this.Context = new SqlServerVersionInfo(ServerVersions.DefaultVersion, SqlServerEditions.Express);
         this.connection = new SqlConnection();
         // Subscribes to state changes. Dispose removes this handler.
         this.connection.StateChange += new StateChangeEventHandler(this.OnStateChange);

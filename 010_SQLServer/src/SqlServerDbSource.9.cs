@@ -260,7 +260,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  internal void UseDatabase(Database database, SqlCommand command)
+  internal void UseDatabase(SqlDatabase database, SqlCommand command)
   {
     if (database == null)
       throw new ArgumentNullException("database");
@@ -309,16 +309,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  protected LoadTask CreateLoginsTask()
+  protected AsyncTask CreateLoginsTask()
   {
     // Every loader reports a weighted share of overall progress. A weight of 25 makes these steps
     // count equally.
-    LoadTask task = new LoadTask(LoadLogins, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadLogins, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  private object LoadLogins(LoadTask task)
+  private object LoadLogins(AsyncTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
     if (isLegacyServer) throw new NotImplementedException();
@@ -457,30 +457,30 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return login;
   }
 
-  protected LoadTask CreateUsersTask()
+  protected AsyncTask CreateUsersTask()
   {
-    LoadTask task = new LoadTask(LoadDatabasePrincipals, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadDatabasePrincipals, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected LoadTask CreateLoginLinkTask()
+  protected AsyncTask CreateLoginLinkTask()
   {
-    LoadTask task = new LoadTask(LinkLogins, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LinkLogins, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected LoadTask CreateRoleMembersTask()
+  protected AsyncTask CreateRoleMembersTask()
   {
-    LoadTask task = new LoadTask(LoadRoleMembers, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadRoleMembers, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected LoadTask CreateReferencesTask()
+  protected AsyncTask CreateReferencesTask()
   {
-    LoadTask task = new LoadTask(ResolveObjectReferences, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(ResolveObjectReferences, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
@@ -489,10 +489,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Owner IDs were read as numbers during earlier loads. This step must run after principals are
   /// loaded so that each ID resolves through the context. An ID of -1 means no owner.
   /// </summary>
-  private object ResolveObjectReferences(LoadTask task)
+  private object ResolveObjectReferences(AsyncTask task)
   {
     LoadContext context = LoadContext.GetContext(task);
-    Database database = context.Schema;
+    SqlDatabase database = context.Schema;
 
     ResolveParts(context, "DatabaseRoles");
     ResolveParts(context, "Schemas");
@@ -506,7 +506,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (database.IsPartAvailable("Functions"))
     {
-      foreach (RoutineEntity routine in database.GetFunctions())
+      foreach (SqlFunction routine in database.GetFunctions())
       {
         if (routine.GetPrincipalId() != -1)
           routine.SetPrincipal(context.GetPrincipal(routine.GetPrincipalId()));
@@ -524,8 +524,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // The triggers entry must already be in the common data. The loader that stores it runs before
     // this step.
-    var triggers = (Dictionary<int, Trigger>)context.GetCommonData("triggers");
-    foreach (Trigger trigger in triggers.Values)
+    var triggers = (Dictionary<int, DmlTrigger>)context.GetCommonData("triggers");
+    foreach (DmlTrigger trigger in triggers.Values)
     {
       if (trigger.GetParentId() != -1)
         trigger.SetParent(context.GetPrincipal(trigger.GetParentId()));
@@ -538,7 +538,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     if (context.Schema.IsPartAvailable(collectionName))
     {
-      foreach (DbObject schemaObject in (IDbEntityCollection)context.Schema.GetPart(collectionName))
+      foreach (SqlObjectBase schemaObject in (IDbEntityCollection)context.Schema.GetPart(collectionName))
       {
         if (schemaObject.GetOwnerId() != -1)
           schemaObject.SetOwner(context.GetPrincipal(schemaObject.GetOwnerId()));
@@ -546,13 +546,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  private object LoadDatabasePrincipals(LoadTask task)
+  private object LoadDatabasePrincipals(AsyncTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
     if (isLegacyServer) throw new NotImplementedException();
 
     LoadContext context = LoadContext.GetContext(task);
-    Database database = context.Schema;
+    SqlDatabase database = context.Schema;
     SqlConnection connection = OpenConnection2();
 
     try
@@ -629,7 +629,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             }
             else
             {
-              Schema schema = ReadSchema(reader, isLegacyServer);
+              DatabaseUser schema = ReadSchema(reader, isLegacyServer);
               schema.Parent = database;
               schemas.Add(schema);
             }
@@ -683,10 +683,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return null;
   }
 
-  private object LinkLogins(LoadTask task)
+  private object LinkLogins(AsyncTask task)
   {
     LoadContext context = LoadContext.GetContext(task);
-    Database database = context.Schema;
+    SqlDatabase database = context.Schema;
 
     // Login linking runs only on Azure with loaded, non-empty logins. Users and logins are matched
     // by SID, since principal IDs differ between master and the user database.
@@ -701,7 +701,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
 
       Login match;
-      foreach (Schema user in database.GetSchemas())
+      foreach (DatabaseUser user in database.GetSchemas())
       {
         if (user.IsPartAvailable("SID") && ids.TryGetValue(SidKeyConverter.ToKey(user.GetSid()), out match))
           user.SetLogin(match);
@@ -711,13 +711,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return null;
   }
 
-  private object LoadRoleMembers(LoadTask task)
+  private object LoadRoleMembers(AsyncTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
     if (isLegacyServer) throw new NotImplementedException();
 
     LoadContext context = LoadContext.GetContext(task);
-    Database database = context.Schema;
+    SqlDatabase database = context.Schema;
     SqlConnection connection = OpenConnection2();
 
     try
@@ -821,9 +821,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return null;
   }
 
-  private Schema ReadSchema(SqlDataReader reader, bool isLegacyServer)
+  private DatabaseUser ReadSchema(SqlDataReader reader, bool isLegacyServer)
   {
-    Schema schema = new Schema();
+    DatabaseUser schema = new DatabaseUser();
     schema.SetContext(Context);
 
     schema.Name = reader.GetString(0);
@@ -872,14 +872,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return role;
   }
 
-  protected LoadTask CreatePermissionsTask()
+  protected AsyncTask CreatePermissionsTask()
   {
-    LoadTask task = new LoadTask(LoadPermissions, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadPermissions, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  private object LoadPermissions(LoadTask task)
+  private object LoadPermissions(AsyncTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
     if (isLegacyServer) throw new NotImplementedException();
@@ -949,7 +949,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
               Permission permission = new Permission();
               permission.SetClass(permissionClass);
-              permission.SetTarget((EntityBase)securable);
+              permission.SetTarget((ServerEntity)securable);
               permission.SetGrantee(context.GetPrincipal(reader.GetInt32(3)));
               permission.SetGrantor(context.GetPrincipal(reader.GetInt32(4)));
               permission.Name = reader.GetString(5);
@@ -1000,7 +1000,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   private static IHasPermissions FindPermissionTarget(LoadContext context, PermissionClass permissionClass, int majorId, int minorId)
   {
-    DbObject target;
+    SqlObjectBase target;
     switch (permissionClass)
     {
       case PermissionClass.Assembly:
@@ -1020,14 +1020,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       case PermissionClass.MessageType:
         return null;
       case PermissionClass.ObjectOrColumn:
-        target = context.GetEntityByID<DbObject>(ColumnKeySet.Routine, majorId);
+        target = context.GetEntityByID<SqlObjectBase>(ColumnKeySet.Routine, majorId);
 
         if ((target != null) && (minorId > 0))
         {
-          if (target is RoutineEntity)
-            target = ((RoutineEntity)target).GetReturnTable().GetColumns().GetEntityByID(minorId) as DbObject;
+          if (target is SqlFunction)
+            target = ((SqlFunction)target).GetReturnTable().GetColumns().GetEntityByID(minorId) as SqlObjectBase;
 
-          target = ((IDbTableEntity)target).Columns.GetEntityByID(minorId) as DbObject;
+          target = ((IDbTableEntity)target).Columns.GetEntityByID(minorId) as SqlObjectBase;
         }
         return target;
       case PermissionClass.RemoteServiceBinding:
@@ -1051,16 +1051,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  protected LoadTask CreateObjectsTask()
+  protected AsyncTask CreateObjectsTask()
   {
-    LoadTask task = new LoadTask(LoadRoutines, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadRoutines, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected LoadTask CreateDefaultsTask()
+  protected AsyncTask CreateDefaultsTask()
   {
-    LoadTask task = new LoadTask(LoadParameters, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadParameters, ProgressTracker.ComputeWeightedProgress, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
@@ -1068,23 +1068,23 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// No progress weight is attached, so this step does not move the weighted total.
   /// </summary>
-  protected LoadTask CreateEmptyTask()
+  protected AsyncTask CreateEmptyTask()
   {
-    LoadTask task = new LoadTask(LinkParameters, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LinkParameters, ProgressTracker.ComputeWeightedProgress, Scheduler);
     return task;
   }
 
-  protected LoadTask CreateCompletionTask()
+  protected AsyncTask CreateCompletionTask()
   {
-    LoadTask task = new LoadTask(BindParameterTypes, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(BindParameterTypes, ProgressTracker.ComputeWeightedProgress, Scheduler);
     return task;
   }
 
-  protected LoadTask CreateSourceTask()
+  protected AsyncTask CreateSourceTask()
   {
     // This step uses the default scheduler, not the source scheduler. A weight of 1 makes it a
     // negligible share of total progress.
-    LoadTask task = new LoadTask(BindTableFunctionTables, ProgressTracker.ComputeWeightedProgress, TaskScheduler.GetDefault());
+    AsyncTask task = new AsyncTask(BindTableFunctionTables, ProgressTracker.ComputeWeightedProgress, TaskScheduler.GetDefault());
     ProgressTracker.Attach(task, 1);
     return task;
   }

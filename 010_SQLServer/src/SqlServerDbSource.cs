@@ -15,45 +15,45 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   #region Protected Methods
 
   // Creates a task that fills Column objects
-  protected LoadTask CreateColumnLoadTask()
+  protected AsyncTask CreateColumnLoadTask()
   {
     // The weights passed to Attach set this task's share of total progress: 1000 here against 20
     // for each linking task.
-    LoadTask task = new LoadTask(LoadColumns, ProgressTracker.GetTrackerOf, Scheduler);
+    AsyncTask task = new AsyncTask(LoadColumns, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 1000);
 
     return task;
   }
 
   // Creates a task that attaches columns to their tables and views
-  protected LoadTask CreateTypeLoadTask()
+  protected AsyncTask CreateTypeLoadTask()
   {
-    LoadTask task = new LoadTask(AttachColumnsToTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
+    AsyncTask task = new AsyncTask(AttachColumnsToTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
     ProgressTracker.Attach(task, 20);
 
     return task;
   }
 
   // Creates a task that fills Column.DataType property
-  protected LoadTask CreateDataTypeLinkTask()
+  protected AsyncTask CreateDataTypeLinkTask()
   {
-    LoadTask task = new LoadTask(ResolveColumnTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
+    AsyncTask task = new AsyncTask(ResolveColumnTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
     ProgressTracker.Attach(task, 20);
 
     return task;
   }
 
   // Creates a task that applies defaults and rules to columns
-  protected LoadTask CreateDefaultRuleTask()
+  protected AsyncTask CreateDefaultRuleTask()
   {
-    LoadTask task = new LoadTask(ApplyDefaultsAndRules, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
+    AsyncTask task = new AsyncTask(ApplyDefaultsAndRules, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
     ProgressTracker.Attach(task, 20);
 
     return task;
   }
 
   // Creates column objects and groups them by table ID
-  protected object LoadColumns(LoadTask asyncTask)
+  protected object LoadColumns(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = new Dictionary<int, DbEntityCollection>();
@@ -225,7 +225,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           while (reader.Read())
           {
             int tableID;
-            ColumnDefinition column = ReadColumn(reader, isMsSql2005, isMsSql2008, out tableID);
+            SqlColumn column = ReadColumn(reader, isMsSql2005, isMsSql2008, out tableID);
 
             // We expect that columns are sorted by table ID and column number
 
@@ -273,7 +273,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Attaches column collections to their tables and views
-  protected object AttachColumnsToTables(LoadTask asyncTask)
+  protected object AttachColumnsToTables(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData.GetValue("columns");
@@ -302,9 +302,9 @@ ORDER BY c.object_id ASC, c.column_id ASC";
         // skipped, and its columns stay unattached.
         if (dataTypes.TryGetValue(tableID, out owner))
         {
-          if (owner is TableEntity)
+          if (owner is SqlTable)
           {
-            TableEntity table = (TableEntity)owner;
+            SqlTable table = (SqlTable)owner;
             table.SetColumns(columnCollection);
             AssignParent(table, columnCollection);
           }
@@ -321,7 +321,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Fills Column.DataType property
-  protected object ResolveColumnTypes(LoadTask asyncTask)
+  protected object ResolveColumnTypes(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData.GetValue("columns");
@@ -340,7 +340,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
         DbEntityCollection columnCollection = columnsPair.Value;
 
-        foreach (ColumnDefinition column in columnCollection)
+        foreach (SqlColumn column in columnCollection)
         {
           IDbEntity dataType;
           // Every column must resolve to a cached data type. A missing ID stops the whole task
@@ -348,7 +348,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           if (!defaults.TryGetValue(column.GetDataTypeID(), out dataType))
             throw new DbEntityNotFoundException(column.GetDataTypeID(), String.Format("The data type with ID={0} could not be found.", column.GetDataTypeID()));
 
-          column.SetDataType((DataType)dataType);
+          column.SetDataType((DataTypeBase)dataType);
         }
       }
     }
@@ -356,7 +356,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Fills column defaults and rules
-  protected object ApplyDefaultsAndRules(LoadTask asyncTask)
+  protected object ApplyDefaultsAndRules(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData.GetValue("columns");
@@ -379,7 +379,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
         DbEntityCollection columnCollection = columnsPair.Value;
 
-        foreach (ColumnDefinition column in columnCollection)
+        foreach (SqlColumn column in columnCollection)
         {
           IDbEntity column_default;
           if (getDefault && column.HasDefault())
@@ -408,14 +408,14 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Reads Column from DataReader
-  private ColumnDefinition ReadColumn(SqlDataReader reader, bool isMsSql2005, bool isMsSql2008, out int tableID)
+  private SqlColumn ReadColumn(SqlDataReader reader, bool isMsSql2005, bool isMsSql2008, out int tableID)
   {
     // The ordinal i must match the SELECT list of the query chosen for this server version.
     // Adding, removing or reordering a selected column means changing the reads below in the same
     // order.
     int i = 0;
 
-    ColumnDefinition column = new ColumnDefinition();
+    SqlColumn column = new SqlColumn();
     column.SetSource(Context);
 
     tableID = Convert.ToInt32(reader.GetValue(i++));
@@ -589,7 +589,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Creates and starts the task for retrieving metadata.
-  protected IAsyncTask StartLoad(Database database, LoadOptions options)
+  protected IAsyncTask StartLoad(SqlDatabase database, LoadOptions options)
   {
     // Locking on this instance serializes starting a load. RunSynchronously runs the task on the
     // calling thread before the method returns.

@@ -8,7 +8,7 @@ using Devart.SchemaCompare.SQLServer.Actions;
 /// </summary>
 internal sealed class AnsiWrappedScript : ScriptAction
 {
-  internal AnsiWrappedScript(Function function)
+  internal AnsiWrappedScript(SqlFunction function)
     : base((IDbEntity) function)
   {
   }

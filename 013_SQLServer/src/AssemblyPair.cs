@@ -6,12 +6,12 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two SystemEntityFilter objects with property and permission sub-mappings.
 /// </summary>
-public sealed class AssemblyPair : EntityPair<SystemEntityFilter>, ISyncPair
+public sealed class AssemblyPair : EntityPair<DatabaseUser>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal AssemblyPair(UsersMapping owner, SystemEntityFilter source, SystemEntityFilter target)
+  internal AssemblyPair(UsersMapping owner, DatabaseUser source, DatabaseUser target)
     : base((IMapping) owner, source, target)
   {
     // New and copied pairs both get fresh sub-mappings.

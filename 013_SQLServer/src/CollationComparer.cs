@@ -34,17 +34,17 @@ internal sealed class CollationComparer
         this.ignoreUnderscores = ignoreUnderscores;
         if (string.Equals(language, "bin", StringComparison.OrdinalIgnoreCase))
         {
-            this.sortMode = SortMode.Binary;
+            this.sortMode = SortMode.Bin;
         }
         else
         {
             if (string.Equals(language, "bin2", StringComparison.OrdinalIgnoreCase))
             {
-                this.sortMode = SortMode.BinaryCodePoint;
+                this.sortMode = SortMode.Bin2;
             }
             else
             {
-                this.sortMode = SortMode.Culture;
+                this.sortMode = SortMode.Normal;
                 if (string.Equals(language, "inv", StringComparison.OrdinalIgnoreCase))
                     this.compareInfo = CompareInfo.GetCompareInfo(string.Empty);
                 else
@@ -80,9 +80,9 @@ internal sealed class CollationComparer
         // checks handle the binary modes.
         if (this.compareInfo != null)
             return new ByteKey(this.compareInfo.GetSortKey(source, this.compareOptions).KeyData);
-        if (this.sortMode == SortMode.Binary)
+        if (this.sortMode == SortMode.Bin)
             return new ByteKey(CollationComparer.GetBinaryBytes(source));
-        if (this.sortMode == SortMode.BinaryCodePoint)
+        if (this.sortMode == SortMode.Bin2)
             return new ByteKey(CollationComparer.GetCodePointBytes(source));
         throw new InvalidOperationException("Invalid sort mode.");
     }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs the columns of a table; the parent is any IPair, though GetParent casts it to TablePair4.
 /// </summary>
-public sealed class ColumnMapping : SqlEntityMapping<ColumnPair, Column>
+public sealed class ColumnMapping : SqlEntityMapping<ColumnPair, SqlColumn>
 {
     internal ColumnMapping(SyncOptions description, IPair owner)
         : base(description, owner)
@@ -26,7 +26,7 @@ public sealed class ColumnMapping : SqlEntityMapping<ColumnPair, Column>
         this.parent = owner;
     }
 
-    protected override ColumnPair CreatePair(Column source, Column target)
+    protected override ColumnPair CreatePair(SqlColumn source, SqlColumn target)
     {
         ColumnPair pair = new ColumnPair(this, source, target);
         return pair;

@@ -6,7 +6,7 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs a source and target column; its only child mapping covers extended properties.
 /// </summary>
-public sealed class ColumnPair : EntityPair<Column>, ISyncPair
+public sealed class ColumnPair : EntityPair<SqlColumn>, ISyncPair
 {
 	private ExtendedPropertyMapping syncMapping;
 
@@ -34,7 +34,7 @@ public sealed class ColumnPair : EntityPair<Column>, ISyncPair
 		syncMapping = value;
 	}
 
-	internal ColumnPair(ColumnMapping mapping, Column source, Column target)
+	internal ColumnPair(ColumnMapping mapping, SqlColumn source, SqlColumn target)
 		: base((IMapping)mapping, source, target)
 	{
 		syncMapping = new ExtendedPropertyMapping(mapping.OptionsStorage, this);

@@ -11,7 +11,7 @@ internal sealed class CreateDatabase : ScriptAction
 {
   private bool splitForAzure;
 
-  internal CreateDatabase(Database database)
+  internal CreateDatabase(SqlDatabase database)
     : base((IDbEntity) database)
   {
   }
@@ -63,7 +63,7 @@ internal sealed class CreateDatabase : ScriptAction
     output.Append(this.GetCommandText(context, database, context.Language.Version, context.Language.Edition));
   }
 
-  private string GetCommandText(ScriptContext context, Database database, Version version, SqlServerEditions edition)
+  private string GetCommandText(ScriptContext context, SqlDatabase database, Version version, SqlServerEditions edition)
   {
     StringBuilder stringBuilder = new StringBuilder();
     stringBuilder.Append("CREATE DATABASE ").Append(context.QuoteIdentifier(((DbEntity) database).Name));

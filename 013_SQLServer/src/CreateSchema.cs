@@ -9,7 +9,7 @@ internal sealed class CreateSchema : ScriptAction
 {
   private OwnedAction owner;
 
-  internal CreateSchema(Schema schema)
+  internal CreateSchema(DatabaseSchema schema)
     : base((IDbEntity) schema)
   {
   }

@@ -63,7 +63,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
             DependencyCollector sourceCollector = (DependencyCollector)null;
             // The connection is handed back in finally even if building or running the collector
             // throws.
-            SqlConnection sourceConnection = ((SqlSchemaSource)this.source).o();
+            SqlConnection sourceConnection = ((SqlSchemaSource)this.source).OpenConnection2();
             try
             {
                 sourceCollector = new DependencyCollector(sourceConnection, pair.Source);
@@ -71,7 +71,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
             }
             finally
             {
-                ((ConnectionOwner)(SqlSchemaSource)this.source).b(sourceConnection);
+                ((SqlServerDbSource)(SqlSchemaSource)this.source).ReleaseConnection(sourceConnection);
                 if (sourceCollector != null)
                     sourceCollector.Dispose();
             }
@@ -80,7 +80,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
         if (pair.Target == null)
             return;
         DependencyCollector targetCollector = (DependencyCollector)null;
-        SqlConnection targetConnection = ((SqlSchemaSource)this.target).o();
+        SqlConnection targetConnection = ((SqlSchemaSource)this.target).OpenConnection2();
         try
         {
             targetCollector = new DependencyCollector(targetConnection, pair.Target);
@@ -88,7 +88,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
         }
         finally
         {
-            ((ConnectionOwner)(SqlSchemaSource)this.target).b(targetConnection);
+            ((SqlServerDbSource)(SqlSchemaSource)this.target).ReleaseConnection(targetConnection);
             if (targetCollector != null)
                 targetCollector.Dispose();
         }
@@ -126,7 +126,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
     /// Schema mapping is refreshed first with true, then the database mapping with false; the
     /// database pairs depend on the schema pair.
     /// </summary>
-    private object RunMapping(BackgroundTask task)
+    private object RunMapping(AsyncTask task)
     {
         this.mapping.GetParent().GetSchemaMapping().RefreshMappings(task, true);
         this.mapping.RefreshMappings(task, false);

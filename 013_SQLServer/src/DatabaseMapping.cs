@@ -1,5 +1,6 @@
 using Devart.Compare;
 using Devart.DbEntities;
+using Devart.Parallel;
 using Devart.SchemaCompare.SQLServer;
 using System;
 using System.Collections.Generic;
@@ -7,7 +8,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Holds the single pair of databases under a CompositePair.
 /// </summary>
-public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, Database>
+public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, SqlDatabase>
 {
     internal DatabaseMapping(SyncOptions description, CompositePair owner)
         : base(description, owner)
@@ -22,14 +23,14 @@ public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, Database>
     /// <summary>
     /// Only one database pair is allowed; a second Map call throws instead of adding a pair.
     /// </summary>
-    public override TablePair3 Map(Database source, Database target)
+    public override TablePair3 Map(SqlDatabase source, SqlDatabase target)
     {
         if (base.Count > 0)
             throw new InvalidOperationException("Database mapping can contain only one pair for now.");
         return (TablePair3)base.Map(source, target);
     }
 
-    internal void RestorePair(TablePair3 pair, Database source, Database target)
+    internal void RestorePair(TablePair3 pair, SqlDatabase source, SqlDatabase target)
     {
         base.RestorePair(pair, source, target);
     }
@@ -38,14 +39,14 @@ public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, Database>
     /// Clears the pair's constraint and index mappings before unmapping it, so no child pairs
     /// outlive their parent.
     /// </summary>
-    protected override void Parent(TablePair3 pair)
+    protected override void UnmapInternal(TablePair3 pair)
     {
         pair.ConstraintMapping().Clear();
         pair.IndexMapping().Clear();
         base.UnmapInternal(pair);
     }
 
-    protected override TablePair3 CreatePair(Database source, Database target)
+    protected override TablePair3 CreatePair(SqlDatabase source, SqlDatabase target)
     {
         return new TablePair3(this, source, target);
     }
@@ -53,7 +54,7 @@ public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, Database>
     /// <summary>
     /// Remapping through a background task is refused with the same single-pair error.
     /// </summary>
-    protected internal override void Parent(BackgroundTask task)
+    protected internal override void PerformMapping(IAsyncTask task)
     {
         throw new InvalidOperationException("Database mapping can contain only one pair for now.");
     }

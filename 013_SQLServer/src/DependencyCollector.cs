@@ -15,13 +15,13 @@ internal sealed class DependencyCollector : IDisposable
 
 	private const AccessFlags NoAccess = AccessFlags.None;
 
-	private Database database;
+	private SqlDatabase database;
 
 	private SqlConnection connection;
 
 	private List<DependencyLink> links;
 
-	internal DependencyCollector(SqlConnection connection, Database database)
+	internal DependencyCollector(SqlConnection connection, SqlDatabase database)
 	{
 		this.database = database;
 		this.connection = connection;
@@ -81,7 +81,7 @@ internal sealed class DependencyCollector : IDisposable
 	/// Every owned object depends on its parent and, when present, its owner, and its permissions
 	/// are linked as well.
 	/// </summary>
-	private void AddOwnedEntityLinks(OwnedEntity entity)
+	private void AddOwnedEntityLinks(SqlObjectBase entity)
 	{
 		AddLink((IDbEntity)entity, ((DbEntity)entity).Parent, AccessFlags.None, ObjectKind2.View);
 		if (entity.HasOwner())
@@ -112,7 +112,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 	}
 
-	private void AddParameterLinks(OwnedEntity routine)
+	private void AddParameterLinks(SqlObjectBase routine)
 	{
 		if (!((DbEntity)routine).IsPartAvailable("Parameters"))
 		{
@@ -144,12 +144,12 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection indexes = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Indexes");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)indexes)
 		{
-			Index index = (Index)item;
+			SqlIndex index = (SqlIndex)item;
 			// Indexes that back a primary or unique key are skipped here; the key constraint
 			// itself is linked in CollectTables.
 			if (((DbEntity)index).EntityType == "Index")
 			{
-				IndexDefinition definition = (IndexDefinition)(object)index;
+				Index definition = (Index)(object)index;
 				if (definition.IsPrimaryKey() || definition.IsUniqueKey())
 				{
 					continue;
@@ -384,7 +384,7 @@ internal sealed class DependencyCollector : IDisposable
 					AddOwnedEntityLinks((OwnedEntity)uniqueKey);
 					// Unique keys link to the index columns of their backing index, not to the
 					// table columns directly.
-					foreach (IndexColumn indexColumn in (IEnumerable<IDbEntity>)((Index)uniqueKey.KeyIndex()).IndexColumns())
+					foreach (IndexColumn indexColumn in (IEnumerable<IDbEntity>)((SqlIndex)uniqueKey.KeyIndex()).IndexColumns())
 					{
 						AddLink((IDbEntity)uniqueKey, (IDbEntity)indexColumn, AccessFlags.None, ObjectKind2.Partition);
 					}
@@ -408,7 +408,7 @@ internal sealed class DependencyCollector : IDisposable
 				{
 					ForeignKey foreignKey = (ForeignKey)item4;
 					AddOwnedEntityLinks((OwnedEntity)foreignKey);
-					IndexDefinition referencedIndex = foreignKey.ReferencedIndex();
+					Index referencedIndex = foreignKey.ReferencedIndex();
 					// When the referenced index backs a primary or unique key, the foreign key
 					// depends on that constraint. Otherwise it depends on the plain unique index.
 					if (referencedIndex.IsPrimaryKey() || referencedIndex.IsUniqueKey())

@@ -11,7 +11,7 @@ internal sealed class DropDatabase : ScriptAction
   private bool withAzureBranch;
   private bool azureOnly;
 
-  internal DropDatabase(Database database)
+  internal DropDatabase(SqlDatabase database)
     : base(database)
   {
   }

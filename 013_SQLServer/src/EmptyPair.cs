@@ -3,9 +3,9 @@ using Devart.Compare;
 /// <summary>
 /// Pair for extended property entities. It has no child mappings, so AddMappings adds nothing.
 /// </summary>
-public sealed class EmptyPair : EntityPair<ExtendedPropertyEntity>
+public sealed class EmptyPair : EntityPair<SqlExtendedProperty>
 {
-  internal EmptyPair(IMapping owner, ExtendedPropertyEntity source, ExtendedPropertyEntity target)
+  internal EmptyPair(IMapping owner, SqlExtendedProperty source, SqlExtendedProperty target)
     : base(owner, source, target)
   {
   }

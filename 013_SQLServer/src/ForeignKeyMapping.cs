@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs foreign keys of tables; the parent is expected to be a TablePair4.
 /// </summary>
-public sealed class ForeignKeyMapping : SqlEntityMapping<SynonymPair, ForeignKey>
+public sealed class ForeignKeyMapping : SqlEntityMapping<SynonymPair, SqlForeignKey>
 {
     internal ForeignKeyMapping(SyncOptions description, TablePair4 owner)
         : base(description, owner)
@@ -23,7 +23,7 @@ public sealed class ForeignKeyMapping : SqlEntityMapping<SynonymPair, ForeignKey
         this.parent = owner;
     }
 
-    protected override SynonymPair CreatePair(ForeignKey source, ForeignKey target)
+    protected override SynonymPair CreatePair(SqlForeignKey source, SqlForeignKey target)
     {
         return new SynonymPair(this, source, target);
     }

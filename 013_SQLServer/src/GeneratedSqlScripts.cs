@@ -226,6 +226,23 @@ internal static class SqlFormatter {
 
 	private static string HexDigits = "0123456789ABCDEF";
 }
+
+/// <summary>
+/// Writes GRANT, DENY or REVOKE for one permission. Database permissions have no ON clause; a
+/// permission granted WITH GRANT OPTION keeps it.
+/// </summary>
+internal static class PermissionScript
+{
+	internal static void Write(IScriptOutput output, ScriptContext context, Permission permission, string objectTypeKeyword, string verb)
+	{
+		output.Append(verb).Append(" ").Append(permission.Name);
+		if (objectTypeKeyword != "DATABASE")
+			output.Append(" ON ").Append(objectTypeKeyword).Append("::").Append(context.QualifiedName(permission.Entity));
+		output.Append(verb == "REVOKE" ? " FROM " : " TO ").Append(context.QuoteIdentifier(permission.Grantee.Name));
+		if (permission.State == ConstraintCode.WriteObject)
+			output.Append(" WITH GRANT OPTION");
+	}
+}
 internal sealed class AddRoleMemberAction : ScriptAction
 {
 	private DatabaseRole role;
@@ -250,6 +267,11 @@ internal sealed class AddRoleMemberAction : ScriptAction
 	{
 		get { return role; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		output.Append("EXEC sp_addrolemember ").Append(SqlFormatter.QuoteString(role.Name)).Append(", ").Append(SqlFormatter.QuoteString(Entity.Name));
+	}
 }
 internal sealed class OwnedAction : ScriptAction
 {
@@ -257,7 +279,7 @@ internal sealed class OwnedAction : ScriptAction
 
 	private string objectTypeKeyword;
 
-	internal OwnedAction(OwnedEntity entity, IPrincipal owner)
+	internal OwnedAction(SqlObjectBase entity, IPrincipal owner)
 		: base(entity)
 	{
 		this.owner = owner;
@@ -283,10 +305,16 @@ internal sealed class OwnedAction : ScriptAction
 	{
 		get { return owner; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		output.Append("ALTER AUTHORIZATION ON ").Append(objectTypeKeyword).Append("::").Append(context.QualifiedName(Entity));
+		output.Append(" TO ").Append(context.QuoteIdentifier(owner.Name));
+	}
 }
 internal sealed class DisableLoginAction : ScriptAction
 {
-	internal DisableLoginAction(LoginEntity login)
+	internal DisableLoginAction(Login login)
 		: base(login)
 	{
 	}
@@ -308,7 +336,7 @@ internal sealed class DisableLoginAction : ScriptAction
 }
 internal sealed class EnableLoginAction : ScriptAction
 {
-	internal EnableLoginAction(LoginEntity login)
+	internal EnableLoginAction(Login login)
 		: base(login)
 	{
 	}
@@ -344,6 +372,19 @@ internal sealed class PlaceholderAction : ScriptAction
 	{
 		get { return PairSide.Source; }
 	}
+
+	/// <summary>
+	/// The application role password cannot be read back, so a fixed placeholder password is
+	/// written, as for logins.
+	/// </summary>
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		ApplicationRole role = (ApplicationRole)Entity;
+		output.Append("CREATE APPLICATION ROLE ").Append(context.QuoteIdentifier(role.Name));
+		output.Append(" WITH PASSWORD = ").Append(SqlFormatter.QuoteString("p@ssw0rd"));
+		if (role.IsPartAvailable("DefaultSchema"))
+			output.Append(", DEFAULT_SCHEMA = ").Append(context.QuoteIdentifier(role.DefaultSchema));
+	}
 }
 internal sealed class SchemaAction : ScriptAction
 {
@@ -374,6 +415,13 @@ internal sealed class SchemaAction : ScriptAction
 		get { return owner; }
 		set { owner = value; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		output.Append("CREATE ROLE ").Append(context.QuoteIdentifier(Entity.Name));
+		if (owner != null)
+			output.Append(" AUTHORIZATION ").Append(context.QuoteIdentifier(owner.Owner.Name));
+	}
 }
 internal sealed class CreateLoginAction : ScriptAction
 {
@@ -381,7 +429,11 @@ internal sealed class CreateLoginAction : ScriptAction
 
 	private bool editionBranch;
 
-	internal CreateLoginAction(LoginEntity login)
+	private bool includeSid;
+
+	private bool includePassword;
+
+	internal CreateLoginAction(Login login)
 		: base(login)
 	{
 	}
@@ -408,17 +460,39 @@ internal sealed class CreateLoginAction : ScriptAction
 		set { editionBranch = value; }
 	}
 
-	private string BuildCreateLogin(LoginEntity login, ScriptContext context, Version version, SqlServerEditions edition)
+	internal void SetIncludeSid(bool value)
+	{
+		includeSid = value;
+	}
+
+	internal void SetIncludePassword(bool value)
+	{
+		includePassword = value;
+	}
+
+	/// <summary>
+	/// With IfNotExists the statement runs only when no server principal has the login's name.
+	/// </summary>
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		Login login = (Login)Entity;
+		string statement = BuildCreateLogin(login, context, context.Language.Version, context.Language.Edition);
+		if (ifNotExists)
+			output.Append("IF NOT EXISTS (SELECT * FROM sys.server_principals WHERE name = ").Append(SqlFormatter.QuoteString(login.Name)).Append(")").Append(context.NewLine);
+		output.Append(statement);
+	}
+
+	private string BuildCreateLogin(Login login, ScriptContext context, Version version, SqlServerEditions edition)
 	{
 		StringBuilder stringBuilder = new StringBuilder();
 		// On SQLAzure, anything other than a SQL Server login aborts the action before any text is
 		// built.
-		if (edition == SqlServerEditions.SQLAzure && login.c() != PrincipalType.SQLLogin)
+		if (edition == SqlServerEditions.Azure && login.c() != PrincipalType.SQLLogin)
 		{
 			throw new ActionException(this, "SQL Azure has no support for logins other than 'SQL Server Login'.");
 		}
 		stringBuilder.Append("CREATE LOGIN ").Append(context.QualifiedName(login));
-		if (edition == SqlServerEditions.SQLAzure)
+		if (edition == SqlServerEditions.Azure)
 		{
 			string text = ((((DbEntity)login).IsPartAvailable("Password") ? login.n() : "p@ssw0rd"));
 			stringBuilder.Append(" WITH PASSWORD = ").Append(SqlFormatter.QuoteString(text));
@@ -453,7 +527,7 @@ internal sealed class CreateLoginAction : ScriptAction
 			{
 				// A SID longer than 16 bytes keeps only its last 16. For example, a 28-byte SID
 				// uses offset 12 and emits "0x" plus 32 digits.
-				if (edition != SqlServerEditions.SQLAzure && login.e().Length > 16)
+				if (edition != SqlServerEditions.Azure && login.e().Length > 16)
 				{
 					stringBuilder.Append(", SID = ").Append(SqlFormatter.ToHexString(login.e(), login.e().Length - 16, 16));
 				}
@@ -520,7 +594,7 @@ internal sealed class CreateLoginAction : ScriptAction
 }
 internal sealed class CreateUserAction : ScriptAction
 {
-	internal CreateUserAction(SystemEntityFilter user)
+	internal CreateUserAction(DatabaseUser user)
 		: base(user)
 	{
 	}
@@ -534,12 +608,32 @@ internal sealed class CreateUserAction : ScriptAction
 	{
 		get { return PairSide.Source; }
 	}
+
+	/// <summary>
+	/// A user mapped to a login is created FOR LOGIN; a SQL user without a login is created
+	/// WITHOUT LOGIN.
+	/// </summary>
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		DatabaseUser user = (DatabaseUser)Entity;
+		output.Append("CREATE USER ").Append(context.QuoteIdentifier(user.Name));
+		if (user.IsPartAvailable("LoginRef"))
+			output.Append(" FOR LOGIN ").Append(context.QuoteIdentifier(user.LoginRef.Name));
+		else if (user.IsPartAvailable("Certificate"))
+			output.Append(" FOR CERTIFICATE ").Append(context.QuoteIdentifier(user.Certificate));
+		else if (user.IsPartAvailable("AsymmetricKey"))
+			output.Append(" FOR ASYMMETRIC KEY ").Append(context.QuoteIdentifier(user.AsymmetricKey));
+		else if (user.UserType == ObjectTypeCode.SystemTable)
+			output.Append(" WITHOUT LOGIN");
+		if (user.IsPartAvailable("DefaultSchema"))
+			output.Append(" WITH DEFAULT_SCHEMA = ").Append(context.QuoteIdentifier(user.DefaultSchema));
+	}
 }
 internal sealed class DropObjectAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal DropObjectAction(ComparableEntity permission)
+	internal DropObjectAction(Permission permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.e().EntityType);
@@ -554,12 +648,17 @@ internal sealed class DropObjectAction : ScriptAction
 	{
 		get { return PairSide.Source; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		PermissionScript.Write(output, context, (Permission)Entity, objectTypeKeyword, "DENY");
+	}
 }
 internal sealed class CreateObjectAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal CreateObjectAction(ComparableEntity permission)
+	internal CreateObjectAction(Permission permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.e().EntityType);
@@ -574,12 +673,17 @@ internal sealed class CreateObjectAction : ScriptAction
 	{
 		get { return PairSide.Source; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		PermissionScript.Write(output, context, (Permission)Entity, objectTypeKeyword, "GRANT");
+	}
 }
 internal sealed class AlterObjectAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal AlterObjectAction(ComparableEntity permission)
+	internal AlterObjectAction(Permission permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.e().EntityType);
@@ -593,6 +697,11 @@ internal sealed class AlterObjectAction : ScriptAction
 	internal override PairSide Category
 	{
 		get { return PairSide.Source; }
+	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		PermissionScript.Write(output, context, (Permission)Entity, objectTypeKeyword, "REVOKE");
 	}
 }
 internal sealed class CreateSynonymAction : ScriptAction
@@ -611,6 +720,12 @@ internal sealed class CreateSynonymAction : ScriptAction
 	{
 		get { return PairSide.Source; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		Synonym synonym = (Synonym)Entity;
+		output.Append("CREATE SYNONYM ").Append(context.QualifiedName(synonym)).Append(" FOR ").Append(synonym.EntityName);
+	}
 }
 internal sealed class SetTableOptionAction : ScriptAction
 {
@@ -618,7 +733,7 @@ internal sealed class SetTableOptionAction : ScriptAction
 
 	private string optionValue;
 
-	internal SetTableOptionAction(Table table, string optionName, string optionValue)
+	internal SetTableOptionAction(SqlTable table, string optionName, string optionValue)
 		: base(table)
 	{
 		// An empty string is rejected like null. The value is checked first, so when both are
@@ -649,10 +764,16 @@ internal sealed class SetTableOptionAction : ScriptAction
 	{
 		get { return PairSide.Both; }
 	}
+
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		output.Append("EXEC sp_tableoption ").Append(SqlFormatter.QuoteString(context.QualifiedName(Entity)));
+		output.Append(", ").Append(SqlFormatter.QuoteString(optionName)).Append(", ").Append(SqlFormatter.QuoteString(optionValue));
+	}
 }
 internal sealed class CheckConstraintModel : ScriptAction
 {
-	internal CheckConstraintModel(CheckConstraint constraint)
+	internal CheckConstraintModel(CheckConstraintEntity constraint)
 		: base(constraint)
 	{
 	}
@@ -672,10 +793,17 @@ internal sealed class CheckConstraintModel : ScriptAction
 		get { return true; }
 	}
 
+	internal override void WriteScript(IScriptOutput output, ScriptContext context)
+	{
+		output.Append("ALTER TABLE ").Append(context.QualifiedName(Entity.Parent)).Append(context.NewLine);
+		output.Append(context.Indentation).Append("ADD ");
+		WriteConstraint(output, context);
+	}
+
 	internal void WriteConstraint(IScriptOutput output, ScriptContext context)
 	{
 		// Azure output never gets NOT FOR REPLICATION, whatever g() returns.
-		bool isAzure = context.Language.b() == SqlServerEditions.SQLAzure;
+		bool isAzure = context.Language.Edition == SqlServerEditions.Azure;
 		CheckConstraint checkConstraint = (CheckConstraint)Entity;
 		// The CONSTRAINT name clause is written only when i() is false; otherwise the check is
 		// emitted without a name.

@@ -7,19 +7,19 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs indexes, leaving out those IsComparableIndex rejects.
 /// </summary>
-public sealed class IndexMapping : SqlEntityMapping<IndexPair, Index>
+public sealed class IndexMapping : SqlEntityMapping<IndexPair, SqlIndex>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use.
     /// </summary>
-    private static Func<Index, bool> indexFilter;
+    private static Func<SqlIndex, bool> indexFilter;
 
     internal IndexMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override IndexPair CreatePair(Index source, Index target)
+    protected override IndexPair CreatePair(SqlIndex source, SqlIndex target)
     {
         IndexPair pair = new IndexPair(this, source, target);
         return pair;
@@ -34,17 +34,17 @@ public sealed class IndexMapping : SqlEntityMapping<IndexPair, Index>
         sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Indexes") || !owner.Source.IsPartAvailable("Indexes")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Indexes");
         targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Indexes") || !owner.Target.IsPartAvailable("Indexes")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Indexes");
         if (IndexMapping.indexFilter == null)
-            IndexMapping.indexFilter = new Func<Index, bool>(IndexMapping.IsComparableIndex);
-        Func<Index, bool> func;
+            IndexMapping.indexFilter = new Func<SqlIndex, bool>(IndexMapping.IsComparableIndex);
+        Func<SqlIndex, bool> func;
         if (sourceEntities != null)
         {
             func = IndexMapping.indexFilter;
-            sourceEntities = SqlEntityMapping<IndexPair, Index>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<IndexPair, SqlIndex>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = IndexMapping.indexFilter;
-            targetEntities = SqlEntityMapping<IndexPair, Index>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<IndexPair, SqlIndex>.FilterEntities(targetEntities, func);
         }
     }
 
@@ -52,8 +52,8 @@ public sealed class IndexMapping : SqlEntityMapping<IndexPair, Index>
     /// Any Index that is not an IndexDefinition is always kept; a definition is kept only when both
     /// i() and s() are false.
     /// </summary>
-    private static bool IsComparableIndex(Index index)
+    private static bool IsComparableIndex(SqlIndex index)
     {
-        return !(index is IndexDefinition) || !((IndexDefinition)index).i() && !((IndexDefinition)index).s();
+        return !(index is Index) || !((Index)index).i() && !((Index)index).s();
     }
 }

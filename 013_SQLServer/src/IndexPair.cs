@@ -7,15 +7,15 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Index objects. It has no child mappings.
 /// </summary>
-public sealed class IndexPair : EntityPair<Index>, ISyncPair
+public sealed class IndexPair : EntityPair<SqlIndex>, ISyncPair
 {
-  internal IndexPair(IndexMapping owner, Index source, Index target)
+  internal IndexPair(IndexMapping owner, SqlIndex source, SqlIndex target)
     : base((IMapping) owner, source, target)
   {
   }
 
   internal IndexPair(IndexMapping owner, IndexPair pair)
-    : base((IMapping) owner, (EntityPair<Index>) pair)
+    : base((IMapping) owner, (EntityPair<SqlIndex>) pair)
   {
   }
 
@@ -34,7 +34,7 @@ public sealed class IndexPair : EntityPair<Index>, ISyncPair
     // The entity type string chooses the script. Any value other than "Index" or "SpatialIndex"
     // throws, and nothing is added for it.
     if (((DbEntity) base.Source).EntityType == "Index")
-      actions.Add((ScriptAction) new IndexScript((IndexDefinition) base.Source));
+      actions.Add((ScriptAction) new IndexScript((Index) base.Source));
     else if (((DbEntity) base.Source).EntityType == "SpatialIndex")
       actions.Add((ScriptAction) new SpatialIndexScript((SpatialIndexModel) base.Source));
     else

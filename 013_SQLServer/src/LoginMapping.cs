@@ -7,12 +7,12 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs server logins under a CompositePair, skipping logins that cannot be compared.
 /// </summary>
-public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
+public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use.
     /// </summary>
-    private static Func<LoginEntity, bool> loginFilter;
+    private static Func<Login, bool> loginFilter;
 
     internal LoginMapping(SyncOptions description, CompositePair owner)
         : base(description, owner)
@@ -29,7 +29,7 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
         this.parent = owner;
     }
 
-    protected override StatisticsPair CreatePair(LoginEntity source, LoginEntity target)
+    protected override StatisticsPair CreatePair(Login source, Login target)
     {
         return new StatisticsPair(this, source, target);
     }
@@ -61,7 +61,7 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
     /// Windows groups and Windows logins are dropped, as are "sa" and any name starting with "##",
     /// for example "##MS_Agent##".
     /// </summary>
-    private static bool IsComparableLogin(LoginEntity login)
+    private static bool IsComparableLogin(Login login)
     {
         // Name comparison is ordinal and case-sensitive, so "SA" passes this filter.
         return login.c() != PrincipalType.WindowsGroup && login.c() != PrincipalType.WindowsLogin && ((DbEntity)login).Name != "sa" && !((DbEntity)login).Name.StartsWith("##");

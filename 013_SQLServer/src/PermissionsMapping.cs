@@ -4,13 +4,13 @@ using Devart.SchemaCompare.SQLServer;
 using System;
 using System.Collections.Generic;
 
-public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, ComparableEntity>
+public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, Permission>
 {
     internal PermissionsMapping(SyncOptions optionsStorage, IPair parent) : base(optionsStorage, parent)
     {
     }
 
-    protected override SqlEntityPair CreatePair(ComparableEntity source, ComparableEntity target)
+    protected override SqlEntityPair CreatePair(Permission source, Permission target)
     {
         return new SqlEntityPair(this, source, target);
     }

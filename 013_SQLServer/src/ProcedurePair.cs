@@ -6,12 +6,12 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Schema objects with property and permission sub-mappings.
 /// </summary>
-public sealed class ProcedurePair : EntityPair<Schema>, ISyncPair
+public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping permissionsMapping;
 
-  internal ProcedurePair(SchemaMapping owner, Schema source, Schema target)
+  internal ProcedurePair(SchemaMapping owner, DatabaseSchema source, DatabaseSchema target)
     : base((IMapping) owner, source, target)
   {
     // Reads the owner back through GetOwner, which needs the base constructor to have stored it

@@ -7,12 +7,12 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs schemas, dropping those whose names Schema.d accepts.
 /// </summary>
-public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, Schema>
+public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSchema>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use without locking.
     /// </summary>
-    private static Func<Schema, bool> schemaFilter;
+    private static Func<DatabaseSchema, bool> schemaFilter;
 
     internal SchemaMapping(SyncOptions description, TablePair3 owner)
         : base(description, owner)
@@ -29,7 +29,7 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, Schema>
         this.parent = owner;
     }
 
-    protected override ProcedurePair CreatePair(Schema source, Schema target)
+    protected override ProcedurePair CreatePair(DatabaseSchema source, DatabaseSchema target)
     {
         return new ProcedurePair(this, source, target);
     }
@@ -62,7 +62,7 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, Schema>
     /// The decision rests only on the name, so a user schema sharing a name Schema.d accepts is
     /// dropped too.
     /// </summary>
-    private static bool IsUserSchema(Schema schema)
+    private static bool IsUserSchema(DatabaseSchema schema)
     {
         return !Schema.d(((DbEntity)schema).Name);
     }

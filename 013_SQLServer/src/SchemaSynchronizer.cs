@@ -1,6 +1,7 @@
 using Devart.Compare;
 using Devart.DbSources.SQLServer;
 using Devart.Parallel;
+using Devart.Foundation.SQLServer;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -16,9 +17,9 @@ public sealed class SchemaSynchronizer
 {
 	private DatabaseComparison comparison;
 
-	private BackgroundTask prepareTask;
+	private AsyncTask prepareTask;
 
-	private BackgroundTask syncTask;
+	private AsyncTask syncTask;
 
 	private ScriptGenerator generator;
 
@@ -88,7 +89,7 @@ public sealed class SchemaSynchronizer
 	/// <summary>
 	/// The policy is restored to Merge even when loading fails.
 	/// </summary>
-	private object fOpenDatabase(BackgroundTask task)
+	private object fOpenDatabase(AsyncTask task)
 	{
 		try
 		{
@@ -115,7 +116,7 @@ public sealed class SchemaSynchronizer
 	/// <summary>
 	/// Pairs are compared lazily and cached until GetSchema(true) clears them.
 	/// </summary>
-	private void GetDatabase(BackgroundTask task)
+	private void GetDatabase(AsyncTask task)
 	{
 		if (this.pairs == null)
 		{
@@ -142,9 +143,9 @@ public sealed class SchemaSynchronizer
 	private void OnSynchronizeCompleted(object sender, EventArgs e)
 	{
 		ComparisonReport report = (ComparisonReport)this.syncTask.f();
-		if (report != null && !report.IsSuccessful() && this.comparison.GetTarget().b() == ai.l)
+		if (report != null && !report.IsSuccessful() && ((SqlServerDbSource)this.comparison.GetTarget()).CurrentState == System.Data.ConnectionState.Open)
 		{
-			this.comparison.GetTarget().g();
+			this.comparison.GetTarget().Disconnect();
 		}
 		this.syncTask = null;
 		this.writer = null;
@@ -166,7 +167,7 @@ public sealed class SchemaSynchronizer
 	/// <summary>
 	/// Option checks run before any work, so bad settings fail without touching the target.
 	/// </summary>
-	private object fCompare(BackgroundTask task)
+	private object fCompare(AsyncTask task)
 	{
 		try
 		{
@@ -453,7 +454,7 @@ public sealed class SchemaSynchronizer
 		SyncOptions options = comparison.GetMapping().OptionsStorage;
 		ISqlDbSource target = comparison.GetTarget();
 		MappingFlags result = default(MappingFlags);
-		result.Options = ((DatabaseContext)target.h()).a1();
+		result.Options = ((ServerEntity)((SqlServerDbSource)target).GetServerInfoField()).a1();
 		result.IsTarget = options.quoteNames.Get(pair);
 		result.IsNew = options.fullKeywords.Get(pair);
 		if (forDatabase)
@@ -482,8 +483,8 @@ public sealed class SchemaSynchronizer
 		output.Append(" *  Script created at ");
 		output.Append(DateTime.Now.ToShortDateString()).Append(" ");
 		output.Append(DateTime.Now.ToShortTimeString()).Append("\r\n");
-		output.Append(" *  This will modify ").Append(NameFormatter.d(pair.Target.Name));
-		output.Append(" to synchronize it with ").Append(NameFormatter.d(pair.Source.Name)).Append("\r\n");
+		output.Append(" *  This will modify ").Append(SqlIdentifier.Quote(pair.Target.Name));
+		output.Append(" to synchronize it with ").Append(SqlIdentifier.Quote(pair.Source.Name)).Append("\r\n");
 		Version version = base.GetType().Assembly.GetName().Version;
 		output.Append(" *  Schema synchronization engine for SQL Server v");
 		output.Append(string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Devart.DbEntities;
+using Devart.Foundation.SQLServer;
 
 /// <summary>
 /// Per-script state: formatting settings and the session options already written, so repeated SET
@@ -10,7 +11,7 @@ using Devart.DbEntities;
 internal sealed class ScriptContext
 {
   private const string indentation = "\t";
-  private IResultSink language;
+  private SqlServerVersionInfo language;
   private NumberFormatInfo numberFormat;
   private Dictionary<string, SessionOption> options = new Dictionary<string, SessionOption>();
 
@@ -29,7 +30,7 @@ internal sealed class ScriptContext
     this.options.Clear();
   }
 
-  internal IResultSink Language
+  internal SqlServerVersionInfo Language
   {
     get
     {
@@ -67,7 +68,7 @@ internal sealed class ScriptContext
 
   internal string QuoteIdentifier(string name)
   {
-    return NameFormatter.Quote(name);
+    return SqlIdentifier.Quote(name);
   }
 
   internal string QualifiedName(IDbEntity entity)

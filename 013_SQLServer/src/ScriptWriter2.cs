@@ -201,7 +201,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 
   #region Script writing
 
-  public override void BeginSection(IResultSink options, Action acquired)
+  public override void BeginSection(SqlServerVersionInfo options, Action acquired)
   {
     this.progressOptions = options;
     this.onAcquire = acquired;
@@ -410,7 +410,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     return position;
   }
 
-  public override bool IsAborted
+  public override bool IsCancelled
   {
     get { return this.isAborted; }
   }
@@ -464,7 +464,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     return buffer;
   }
 
-  private object WriterMethod(BackgroundTask task)
+  private object WriterMethod(AsyncTask task)
   {
     try
     {

@@ -104,7 +104,7 @@ internal enum AccessFlags
 
 internal struct MappingFlags
 {
-  public IResultSink Options;
+  public SqlServerVersionInfo Options;
   public bool IsSource;
   public bool IsTarget;
   public bool IsNew;

@@ -7,12 +7,12 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Function objects and carries both extended-property and permission sub-mappings.
 /// </summary>
-public sealed class SequencePair : EntityPair<Function>, ISyncPair
+public sealed class SequencePair : EntityPair<SqlFunction>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal SequencePair(FunctionMapping owner, Function source, Function target)
+  internal SequencePair(FunctionMapping owner, SqlFunction source, SqlFunction target)
     : base((IMapping) owner, source, target)
   {
     // Both constructors build fresh sub-mappings from the owner's option storage.

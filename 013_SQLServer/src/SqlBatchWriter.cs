@@ -11,17 +11,17 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
 
   private const int CapacityIncrement = 0x400000;
 
-  private ConnectionOwner _liveSource;
+  private SqlServerDbSource _liveSource;
   private SqlConnection _connection;
   private char[] _query;
   private int _scriptLength;
   private CommandSlot[] _commands;
-  private BackgroundTask _scheduler;
+  private AsyncTask _scheduler;
 
   private bool _deleteFiles;
   private bool _continueOnError;
 
-  private IResultSink _executor;
+  private SqlServerVersionInfo _executor;
   private Action _executorAction;
 
   private IList<ScriptAction> _scripts;
@@ -43,7 +43,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
   private int _cmdReaderPos;
   private int _cmdWriterPos;
 
-  public SqlBatchWriter(ConnectionOwner liveSource, int commandTimeout) {
+  public SqlBatchWriter(SqlServerDbSource liveSource, int commandTimeout) {
 
     if (liveSource == null)
       throw new ArgumentNullException("liveSource");
@@ -79,18 +79,18 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       }
 
       _connection.InfoMessage -= new SqlInfoMessageEventHandler(ConnectionInfoMessage);
-      _liveSource.ReturnConnection(_connection);
+      _liveSource.ReleaseConnection(_connection);
       _connection = null;
     }
 
     if (string.IsNullOrEmpty(database)) {
-      _connection = _liveSource.GetConnection();
+      _connection = _liveSource.OpenConnection2();
     }
     else {
       // When switching to a named database, the owner's connection is closed and a new one is
       // opened for that database instead of reusing the pooled one.
-      _liveSource.Close();
-      _connection = _liveSource.OpenConnection(database);
+      _liveSource.Disconnect();
+      _connection = _liveSource.CreateConnectionForDatabase(database);
     }
 
     _connection.InfoMessage += new SqlInfoMessageEventHandler(ConnectionInfoMessage);
@@ -110,7 +110,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
     set { _continueOnError = value; }
   }
 
-  public override void BeginSection(IResultSink executor, Action action) {
+  public override void BeginSection(SqlServerVersionInfo executor, Action action) {
     _executor = executor;
     _executorAction = action;
   }
@@ -360,7 +360,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
         }
       }
 
-      _liveSource.ReturnConnection(_connection);
+      _liveSource.ReleaseConnection(_connection);
       _connection = null;
     }
   }
@@ -402,7 +402,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
     return item;
   }
 
-  private object ExecutorProc(BackgroundTask sender) {
+  private object ExecutorProc(AsyncTask sender) {
 
     try {
 

@@ -2,9 +2,9 @@ using Devart.Compare;
 using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
-public sealed class SqlEntityPair : EntityPair<ComparableEntity>, ISyncPair
+public sealed class SqlEntityPair : EntityPair<Permission>, ISyncPair
 {
-    internal SqlEntityPair(IMapping parent, ComparableEntity source, ComparableEntity target) : base(parent, source, target)
+    internal SqlEntityPair(IMapping parent, Permission source, Permission target) : base(parent, source, target)
     {
     }
 
@@ -12,7 +12,7 @@ public sealed class SqlEntityPair : EntityPair<ComparableEntity>, ISyncPair
     {
     }
 
-    public override void Complete(IList<IMapping> children)
+    public override void AddMappings(IList<IMapping> children)
     {
     }
 

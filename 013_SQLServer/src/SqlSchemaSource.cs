@@ -1,13 +1,13 @@
 using System;
 using Devart.SchemaCompare.SQLServer;
 
-public sealed class SqlSchemaSource : ConnectionOwner, ISqlSchemaSource
+public sealed class SqlSchemaSource : SqlServerDbSource, ISqlSchemaSource
 {
   ///<summary>
   /// Reads the source model from SQL Server database.
   ///</summary>
   ///<param name="targetDbEntity">the target database or null.</param>
-  public void Load(Database targetDbEntity)
+  public void Load(SqlDatabase targetDbEntity)
   {
     // A null database is rejected before any read begins.
     if (targetDbEntity == null)
@@ -29,13 +29,13 @@ public sealed class SqlSchemaSource : ConnectionOwner, ISqlSchemaSource
   /// Reads the source model from SQL Server database asynchronously.
   ///</summary>
   ///<param name="targetDbEntity">the target database or null.</param>
-  public Devart.Parallel.IAsyncTask LoadAsync(Database targetDbEntity)
+  public Devart.Parallel.IAsyncTask LoadAsync(SqlDatabase targetDbEntity)
   {
     if (targetDbEntity == null)
       throw new ArgumentNullException("targetDatabase");
 
     // A fresh context is made for each load, so no state is shared between calls.
-    ConnectionOwner.a ctx = new ConnectionOwner.a();
-    return base.b(targetDbEntity, ctx);
+    LoadOptions ctx = new LoadOptions();
+    return base.StartLoad(targetDbEntity, ctx);
   }
 }

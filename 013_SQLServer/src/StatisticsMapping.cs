@@ -6,13 +6,13 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the statistics of a table pair.
 /// </summary>
-public sealed class StatisticsMapping : SqlEntityMapping<UserPair, Statistic>
+public sealed class StatisticsMapping : SqlEntityMapping<UserPair, Statistics>
 {
 	internal StatisticsMapping(SyncOptions options, IPair parent) : base(options, parent)
 	{
 	}
 
-	protected override UserPair CreatePair(Statistic source, Statistic target)
+	protected override UserPair CreatePair(Statistics source, Statistics target)
 	{
 		return new UserPair(this, source, target);
 	}

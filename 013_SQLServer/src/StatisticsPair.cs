@@ -5,9 +5,9 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two LoginEntity objects and scripts the source login.
 /// </summary>
-public sealed class StatisticsPair : EntityPair<LoginEntity>, ISyncPair
+public sealed class StatisticsPair : EntityPair<Login>, ISyncPair
 {
-  internal StatisticsPair(LoginMapping owner, LoginEntity source, LoginEntity target)
+  internal StatisticsPair(LoginMapping owner, Login source, Login target)
     : base((IMapping) owner, source, target)
   {
   }

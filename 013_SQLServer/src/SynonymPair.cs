@@ -6,11 +6,11 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two ForeignKey objects and scripts only the source key.
 /// </summary>
-public sealed class SynonymPair : EntityPair<ForeignKey>, ISyncPair
+public sealed class SynonymPair : EntityPair<SqlForeignKey>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal SynonymPair(ForeignKeyMapping owner, ForeignKey source, ForeignKey target)
+  internal SynonymPair(ForeignKeyMapping owner, SqlForeignKey source, SqlForeignKey target)
     : base((IMapping) owner, source, target)
   {
     // Separate property mapping per pair, including pairs copied from another pair.

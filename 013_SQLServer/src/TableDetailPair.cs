@@ -7,12 +7,12 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two UserType objects. Table types are scripted with their columns and constraints.
 /// </summary>
-public sealed class TableDetailPair : EntityPair<UserType>, ISyncPair
+public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal TableDetailPair(TypesMapping owner, UserType source, UserType target)
+  internal TableDetailPair(TypesMapping owner, DataTypeBase source, DataTypeBase target)
     : base((IMapping) owner, source, target)
   {
     this.Initialize(owner);

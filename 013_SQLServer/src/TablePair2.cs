@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// Pairs a source and target RoutineModel and owns the child mappings for its indexes, statistics,
 /// triggers, extended properties and permissions.
 /// </summary>
-public sealed class TablePair2 : EntityPair<RoutineModel>, Devart.SchemaCompare.SQLServer.ISyncPair
+public sealed class TablePair2 : EntityPair<ViewEntity>, Devart.SchemaCompare.SQLServer.ISyncPair
 {
     private IndexMapping indexMapping;
     private StatisticsMapping statisticsMapping;
@@ -16,7 +16,7 @@ public sealed class TablePair2 : EntityPair<RoutineModel>, Devart.SchemaCompare.
     private ExtendedPropertyMapping extendedPropertyMapping;
     private PermissionsMapping permissionsMapping;
 
-    internal TablePair2(ViewsMapping owner, RoutineModel source, RoutineModel target)
+    internal TablePair2(ViewsMapping owner, ViewEntity source, ViewEntity target)
         : base(owner, source, target)
     {
         // Both constructors build fresh child mappings, so a pair copied from another pair does
@@ -45,7 +45,7 @@ public sealed class TablePair2 : EntityPair<RoutineModel>, Devart.SchemaCompare.
     /// Adds the five child mappings in a fixed order; callers that walk the list see indexes first
     /// and permissions last.
     /// </summary>
-    public override void CollectMappings(IList<IMapping> mappings)
+    public override void AddMappings(IList<IMapping> mappings)
     {
         mappings.Add(this.indexMapping);
         mappings.Add(this.statisticsMapping);

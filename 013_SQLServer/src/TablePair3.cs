@@ -7,7 +7,7 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs a source and target database and holds one child mapping per kind of database object.
 /// </summary>
-public sealed class TablePair3 : EntityPair<Database>, ISyncPair
+public sealed class TablePair3 : EntityPair<SqlDatabase>, ISyncPair
 {
 	private UsersMapping usersMapping;
 
@@ -187,7 +187,7 @@ public sealed class TablePair3 : EntityPair<Database>, ISyncPair
 		permissionsMapping = value;
 	}
 
-	internal TablePair3(DatabaseMapping mapping, Database source, Database target)
+	internal TablePair3(DatabaseMapping mapping, SqlDatabase source, SqlDatabase target)
 		: base((IMapping)mapping, source, target)
 	{
 		InitializeMappings(mapping);

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 /// Pairs a source table with a target table and holds one child mapping for each kind of table
 /// part.
 /// </summary>
-public sealed class TablePair4 : EntityPair<Table>, ISyncPair
+public sealed class TablePair4 : EntityPair<SqlTable>, ISyncPair
 {
 	private ColumnMapping columns;
 
@@ -39,7 +39,7 @@ public sealed class TablePair4 : EntityPair<Table>, ISyncPair
 		base.owner = owner;
 	}
 
-	internal TablePair4(TablesMapping owner, Table source, Table target) : base(owner, source, target)
+	internal TablePair4(TablesMapping owner, SqlTable source, SqlTable target) : base(owner, source, target)
 	{
 		this.Initialize(owner);
 	}

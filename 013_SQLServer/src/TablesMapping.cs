@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the tables under a TablePair3 parent.
 /// </summary>
-public sealed class TablesMapping : SqlEntityMapping<TablePair4, Table>
+public sealed class TablesMapping : SqlEntityMapping<TablePair4, SqlTable>
 {
 	public TablePair3 Parent()
 	{
@@ -26,14 +26,14 @@ public sealed class TablesMapping : SqlEntityMapping<TablePair4, Table>
 	/// Column and index mappings are cleared before the pair is unmapped, so that no child state
 	/// remains on it.
 	/// </summary>
-	protected override void Parent(TablePair4 pair)
+	protected override void UnmapInternal(TablePair4 pair)
 	{
 		pair.Columns().Clear();
 		pair.Indexes().Clear();
 		base.UnmapInternal(pair);
 	}
 
-	protected override TablePair4 CreatePair(Table source, Table target)
+	protected override TablePair4 CreatePair(SqlTable source, SqlTable target)
 	{
 		return new TablePair4(this, source, target);
 	}

@@ -6,14 +6,14 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs table-level triggers; the parent is any IPair that exposes a Triggers part.
 /// </summary>
-public sealed class TriggerMapping : SqlEntityMapping<ViewPair, Trigger>
+public sealed class TriggerMapping : SqlEntityMapping<ViewPair, DmlTrigger>
 {
     internal TriggerMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override ViewPair CreatePair(Trigger source, Trigger target)
+    protected override ViewPair CreatePair(DmlTrigger source, DmlTrigger target)
     {
         return new ViewPair(this, source, target);
     }

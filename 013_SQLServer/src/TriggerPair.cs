@@ -7,11 +7,11 @@ using Devart.SchemaCompare.SQLServer;
 /// Pairs two DatabaseTrigger objects and scripts the source trigger's definition, disabled state
 /// and firing order.
 /// </summary>
-public sealed class TriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
+public sealed class TriggerPair : EntityPair<DdlTrigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal TriggerPair(DatabaseTriggerMapping owner, DatabaseTrigger source, DatabaseTrigger target)
+  internal TriggerPair(DatabaseTriggerMapping owner, DdlTrigger source, DdlTrigger target)
     : base((IMapping) owner, source, target)
   {
     // Each pair gets its own property mapping, built from the owner's option storage.

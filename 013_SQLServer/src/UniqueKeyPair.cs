@@ -6,11 +6,11 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two KeyConstraintModel objects. Only extended properties sit under the pair.
 /// </summary>
-public sealed class UniqueKeyPair : EntityPair<KeyConstraintModel>, ISyncPair
+public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal UniqueKeyPair(UniqueKeysMapping owner, KeyConstraintModel source, KeyConstraintModel target)
+  internal UniqueKeyPair(UniqueKeysMapping owner, UniqueKey source, UniqueKey target)
     : base((IMapping) owner, source, target)
   {
     // Separate property mapping per pair, including copied pairs.

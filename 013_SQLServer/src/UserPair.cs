@@ -5,9 +5,9 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Statistic objects and scripts only the source statistic. It has no child mappings.
 /// </summary>
-public sealed class UserPair : EntityPair<Statistic>, ISyncPair
+public sealed class UserPair : EntityPair<Statistics>, ISyncPair
 {
-  internal UserPair(StatisticsMapping owner, Statistic source, Statistic target)
+  internal UserPair(StatisticsMapping owner, Statistics source, Statistics target)
     : base((IMapping) owner, source, target)
   {
   }

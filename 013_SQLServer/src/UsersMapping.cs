@@ -7,9 +7,9 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps users, leaving out system entities on both sides.
 /// </summary>
-public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, SystemEntityFilter>
+public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, DatabaseUser>
 {
-	private static Func<SystemEntityFilter, bool> userFilter;
+	private static Func<DatabaseUser, bool> userFilter;
 
 	public TablePair3 Parent()
 	{
@@ -25,7 +25,7 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, SystemEntityFi
 		base.parent = parent;
 	}
 
-	protected override AssemblyPair CreatePair(SystemEntityFilter source, SystemEntityFilter target)
+	protected override AssemblyPair CreatePair(DatabaseUser source, DatabaseUser target)
 	{
 		return new AssemblyPair(this, source, target);
 	}
@@ -58,7 +58,7 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, SystemEntityFi
 	/// <summary>
 	/// Keeps an entity only when SystemEntityFilter.d rejects its name.
 	/// </summary>
-	private static bool IsNotSystem(SystemEntityFilter entity)
+	private static bool IsNotSystem(DatabaseUser entity)
 	{
 		return !SystemEntityFilter.d(entity.Name);
 	}

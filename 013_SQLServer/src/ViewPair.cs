@@ -7,11 +7,11 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Trigger objects; the scripted steps are the same as in TriggerPair.
 /// </summary>
-public sealed class ViewPair : EntityPair<Trigger>, ISyncPair
+public sealed class ViewPair : EntityPair<DmlTrigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal ViewPair(TriggerMapping owner, Trigger source, Trigger target)
+  internal ViewPair(TriggerMapping owner, DmlTrigger source, DmlTrigger target)
     : base((IMapping) owner, source, target)
   {
     // A new property mapping per pair keeps copied pairs from sharing state.

@@ -35,11 +35,11 @@ internal sealed class DefaultConstraintScript : ScriptAction
   {
     // The edition value is read and discarded here; only the database type below decides whether
     // the script can be written.
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
     // Only SQL Server targets are scripted; any other target type stops the whole action with
     // NotImplementedException.
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -84,7 +84,7 @@ internal sealed class DefaultConstraintScript : ScriptAction
 /// </summary>
 internal sealed class ForeignKeyScript : ScriptAction
 {
-  internal ForeignKeyScript(ForeignKey parent) : base(parent) { }
+  internal ForeignKeyScript(SqlForeignKey parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -103,9 +103,9 @@ internal sealed class ForeignKeyScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -120,7 +120,7 @@ internal sealed class ForeignKeyScript : ScriptAction
   /// </summary>
   internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
   {
-    bool isSqlServer2000 = settings.Language.getTargetDbEdition() == SqlServerEditions.n;
+    bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.Language.Version);
     ForeignKey forKey = (ForeignKey)Entity;
 
     if (!forKey.m())
@@ -166,7 +166,7 @@ internal sealed class ForeignKeyScript : ScriptAction
       output.Append(FormatReferentialAction(forKey.d()));
     }
 
-    // NOT FOR REPLICATION is suppressed for the edition compared against SqlServerEditions.n even
+    // NOT FOR REPLICATION is suppressed for SQL Server 2000 targets even
     // when the key has the flag.
     if (!isSqlServer2000 && forKey.j())
     {
@@ -178,7 +178,7 @@ internal sealed class ForeignKeyScript : ScriptAction
   /// Only CASCADE, SET NULL and SET DEFAULT are accepted; any other value, including nh.a, throws
   /// InvalidOperationException.
   /// </summary>
-  private static string FormatReferentialAction(nh action)
+  private static string FormatReferentialAction(ReplicationMode action)
   {
     switch (action)
     {
@@ -196,7 +196,7 @@ internal sealed class ForeignKeyScript : ScriptAction
 /// </summary>
 internal sealed class IndexScript : ScriptAction
 {
-  internal IndexScript(IndexDefinition parent) : base(parent) { }
+  internal IndexScript(Index parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -210,13 +210,13 @@ internal sealed class IndexScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    IndexDefinition indexParent = (IndexDefinition)Entity;
+    Index indexParent = (Index)Entity;
 
     output.Append("CREATE ");
 
@@ -245,7 +245,7 @@ internal sealed class IndexScript : ScriptAction
     output.Append(settings.QualifiedName(indexParent.Parent));
     output.Append(" (");
 
-    IDbEntityCollection columns = ((Index)indexParent).y();
+    IDbEntityCollection columns = ((SqlIndex)indexParent).y();
 
     int includeColumns = 0;
     int indexColumns = 0;
@@ -345,7 +345,7 @@ internal sealed class IndexScript : ScriptAction
 /// </summary>
 internal sealed class KeyConstraintScript : ScriptAction
 {
-  internal KeyConstraintScript(KeyConstraintModel parent) : base(parent) { }
+  internal KeyConstraintScript(UniqueKey parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -364,9 +364,9 @@ internal sealed class KeyConstraintScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -380,7 +380,7 @@ internal sealed class KeyConstraintScript : ScriptAction
     KeyConstraintModel pk = (KeyConstraintModel)Entity;
     // The kind (primary key or unique) and clustering come from the backing index, while the
     // column list comes from the constraint itself.
-    IndexDefinition ind = pk.c();
+    Index ind = pk.c();
 
     if (!pk.g())
     {
@@ -448,7 +448,7 @@ internal sealed class ColumnScript : ScriptAction
 {
   private DefaultConstraintScript defaultConstraint;
 
-  internal ColumnScript(Column parent) : base(parent) { }
+  internal ColumnScript(SqlColumn parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -473,9 +473,9 @@ internal sealed class ColumnScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -584,7 +584,7 @@ internal sealed class ColumnScript : ScriptAction
 /// </summary>
 internal sealed class SpatialIndexScript : ScriptAction
 {
-  internal SpatialIndexScript(SpatialIndexModel parent) : base(parent) { }
+  internal SpatialIndexScript(SpatialIndex parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -598,8 +598,8 @@ internal sealed class SpatialIndexScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    bool isSqlServer2000 = settings.Language.getTargetDbEdition() == SqlServerEditions.n;
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -613,7 +613,7 @@ internal sealed class SpatialIndexScript : ScriptAction
     output.Append("ON ");
     output.Append(settings.QualifiedName(si.Parent));
     // A spatial index has one column; an empty column list throws here.
-    IndexColumn singleColumn = (IndexColumn)((Index)si).y()[0];
+    IndexColumn singleColumn = (IndexColumn)((SqlIndex)si).y()[0];
     output.Append(" (").Append(settings.QuoteIdentifier(singleColumn.a().Name)).Append(")");
     // Indentation follows the column list with no newline, so USING stays on the same line as ON.
     output.Append(settings.Indentation);
@@ -695,7 +695,7 @@ internal sealed class SpatialIndexScript : ScriptAction
 /// </summary>
 internal sealed class StatisticsScript : ScriptAction
 {
-  internal StatisticsScript(Statistic parent) : base(parent) { }
+  internal StatisticsScript(Statistics parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -714,9 +714,9 @@ internal sealed class StatisticsScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -784,7 +784,7 @@ internal sealed class TableScript : ScriptAction
   private List<CheckConstraintModel> checkConstraints;
   private List<DefaultConstraintScript> defaultConstraints;
 
-  internal TableScript(Table parent) : base(parent) { }
+  internal TableScript(SqlTable parent) : base(parent) { }
 
   internal override bool IsDeferred
   {
@@ -863,9 +863,9 @@ internal sealed class TableScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -984,7 +984,7 @@ internal sealed class TableScript : ScriptAction
 /// </summary>
 internal sealed class DisableIndexScript : ScriptAction
 {
-  internal DisableIndexScript(Index parent) : base(parent) { }
+  internal DisableIndexScript(SqlIndex parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -998,13 +998,13 @@ internal sealed class DisableIndexScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    Index indexParent = (Index)Entity;
+    SqlIndex indexParent = (SqlIndex)Entity;
 
     output.Append("ALTER INDEX ");
     output.Append(settings.QuoteIdentifier(indexParent.Name));
@@ -1019,7 +1019,7 @@ internal sealed class DisableIndexScript : ScriptAction
 /// </summary>
 internal sealed class ObjectDefinitionScript : ScriptAction
 {
-  internal ObjectDefinitionScript(TriggerModel parent) : base(parent) { }
+  internal ObjectDefinitionScript(SqlModule parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1033,9 +1033,9 @@ internal sealed class ObjectDefinitionScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1062,7 +1062,7 @@ internal sealed class ObjectDefinitionScript : ScriptAction
 
 internal sealed class DisableTriggerScript : ScriptAction
 {
-  internal DisableTriggerScript(TriggerModel parent) : base(parent) { }
+  internal DisableTriggerScript(SqlModule parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1076,9 +1076,9 @@ internal sealed class DisableTriggerScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1111,7 +1111,7 @@ internal sealed class TriggerOrderScript : ScriptAction
   private bool isFirst;
   private string statementType;
 
-  internal TriggerOrderScript(TriggerModel parent, bool isFirst, string statementType) : base(parent)
+  internal TriggerOrderScript(SqlModule parent, bool isFirst, string statementType) : base(parent)
   {
     this.isFirst = isFirst;
     this.statementType = statementType;
@@ -1129,9 +1129,9 @@ internal sealed class TriggerOrderScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1163,7 +1163,7 @@ internal sealed class UserTypeScript : ScriptAction
 {
   private TableScript tableScript;
 
-  internal UserTypeScript(UserType parent, TableScript cta) : base(parent)
+  internal UserTypeScript(DataTypeBase parent, TableScript cta) : base(parent)
   {
     this.tableScript = cta;
   }
@@ -1185,9 +1185,9 @@ internal sealed class UserTypeScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1224,7 +1224,7 @@ internal sealed class UserTypeScript : ScriptAction
 /// </summary>
 internal sealed class RoutineDefinitionScript : ScriptAction
 {
-  internal RoutineDefinitionScript(RoutineModel parent) : base(parent) { }
+  internal RoutineDefinitionScript(ViewEntity parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1238,9 +1238,9 @@ internal sealed class RoutineDefinitionScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    settings.Language.getTargetDbEdition();
+    _ = settings.Language.Edition;
 
-    bool isSqlServer = bi.g(settings.Language.getTargetDbType());
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 

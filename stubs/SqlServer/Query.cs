@@ -346,7 +346,7 @@ namespace SqlServerStandIn
         case NumericLiteral nl: return decimal.Parse(nl.Value, Inv);
         case RealLiteral rl: return double.Parse(rl.Value, Inv);
         case MoneyLiteral ml: return decimal.Parse(ml.Value.TrimStart('$'), Inv);
-        case BinaryLiteral bl: return Convert.FromHexString(bl.Value.Substring(2).Length % 2 == 1 ? "0" + bl.Value.Substring(2) : bl.Value.Substring(2));
+        case BinaryLiteral bl: return System.Convert.FromHexString(bl.Value.Substring(2).Length % 2 == 1 ? "0" + bl.Value.Substring(2) : bl.Value.Substring(2));
         case NullLiteral: return null;
         case ParenthesisExpression p: return Eval(p.Expression, c);
         case CastCall cc: return Cast(cc.Parameter, SqlType.FromRef(cc.DataType), c);
@@ -497,7 +497,7 @@ namespace SqlServerStandIn
         case "SUBSTRING": { var v = Str(A(0)); if (v == null) return null; int st = System.Convert.ToInt32(A(1)) - 1, ln = System.Convert.ToInt32(A(2)); st = Math.Max(0, st); return st >= v.Length ? "" : v.Substring(st, Math.Min(ln, v.Length - st)); }
         case "REPLACE": return Str(A(0))?.Replace(Str(A(1)), Str(A(2)), StringComparison.OrdinalIgnoreCase);
         case "CHARINDEX": return (Str(A(1))?.IndexOf(Str(A(0)), StringComparison.OrdinalIgnoreCase) ?? -1) + 1;
-        case "ABS": return A(0) switch { int i => Math.Abs(i), long l => Math.Abs(l), decimal d => Math.Abs(d), double d => Math.Abs(d), var o => o };
+        case "ABS": return A(0) switch { int i => Math.Abs(i), long l2 => Math.Abs(l2), decimal d => Math.Abs(d), double d2 => Math.Abs(d2), var o => o };
         case "OBJECT_ID": { var v = Str(A(0)); return v == null ? null : s.ObjectId(v); }
         case "OBJECT_NAME": case "OBJECT_SCHEMA_NAME":
           {
@@ -594,7 +594,7 @@ namespace SqlServerStandIn
     public static string Str(object v) => v switch
     {
       null => null, string s => s, DateTime d => d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd", Inv) : d.ToString("yyyy-MM-dd HH:mm:ss.fff", Inv),
-      bool b => b ? "1" : "0", byte[] b => "0x" + Convert.ToHexString(b), double d => d.ToString("R", Inv), float f => f.ToString("R", Inv), IFormattable f => f.ToString(null, Inv), _ => v.ToString()
+      bool b => b ? "1" : "0", byte[] b => "0x" + System.Convert.ToHexString(b), double d => d.ToString("R", Inv), float f => f.ToString("R", Inv), IFormattable f => f.ToString(null, Inv), _ => v.ToString()
     };
 
     public static int Compare(object a, object b, bool bin = false)
@@ -656,15 +656,15 @@ namespace SqlServerStandIn
             }
           case "varbinary": case "binary": case "image": case "timestamp":
             {
-              byte[] b = v switch
+              byte[] bb = v switch
               {
                 byte[] x => x, string s => Encoding.Latin1.GetBytes(s), int i => BitConverter.GetBytes(i).Reverse().ToArray(),
                 long l => BitConverter.GetBytes(l).Reverse().ToArray(), short sh => BitConverter.GetBytes(sh).Reverse().ToArray(), byte by => new[] { by }, Guid gd => gd.ToByteArray(),
                 decimal dd => BitConverter.GetBytes((long)dd).Reverse().ToArray(), _ => throw new InvalidCastException()
               };
-              if (t.Len > 0 && b.Length > t.Len) b = b.Take(t.Len).ToArray();
-              if (t.Name == "binary" && t.Len > b.Length) b = b.Concat(new byte[t.Len - b.Length]).ToArray();
-              return b;
+              if (t.Len > 0 && bb.Length > t.Len) bb = bb.Take(t.Len).ToArray();
+              if (t.Name == "binary" && t.Len > bb.Length) bb = bb.Concat(new byte[t.Len - bb.Length]).ToArray();
+              return bb;
             }
           case "sql_variant": return v;
           default: return v;

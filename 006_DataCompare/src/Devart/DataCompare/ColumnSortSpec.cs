@@ -25,7 +25,7 @@ namespace Devart.DataCompare
 		/// <summary>
 		/// Defaults to no sort order, no length limit, position -1 and no alias.
 		/// </summary>
-		internal ColumnSortSpec(string qualifiedName, IDbEntity column, int ordinal) : this(qualifiedName, column, ordinal, SortOrder.None, null, -1L, null)
+		internal ColumnSortSpec(string qualifiedName, IDbEntity column, int ordinal) : this(qualifiedName, column, ordinal, SortOrder.NotApplicable, null, -1L, null)
 		{
 		}
 

@@ -47,6 +47,11 @@ namespace Devart.Foundation
     string LastEvents { get;}
 
     /// <summary>
+    /// Gets the tracing level; messages above it are not written.
+    /// </summary>
+    TraceLevel Level { get; }
+
+    /// <summary>
     /// Maintains an error with the specified message.
     /// </summary>
     /// <param name="message">The message.</param>

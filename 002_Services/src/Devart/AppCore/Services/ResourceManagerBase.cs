@@ -35,8 +35,8 @@ namespace Devart.AppCore.Services
       this.resources = new Dictionary<string, ResourceManager>();
       this.itemCache = new Dictionary<string, Dictionary<string, T>>();
 
-      if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Verbose))
-        tracer.WriteVerbose("'{0}' created.", name);
+      if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Verbose))
+        tracer.LogVerboseFormat("'{0}' created.", name);
     }
 
     #endregion
@@ -48,15 +48,15 @@ namespace Devart.AppCore.Services
       if (null == tree)
         throw new ArgumentNullException("tree");
 
-      if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Verbose))
-        tracer.WriteVerbose("'{0}' initialization started.", this.name);
+      if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Verbose))
+        tracer.LogVerboseFormat("'{0}' initialization started.", this.name);
 
       IDataNode node;
       // A missing or empty node is only traced; the manager stays usable through RegisterSet.
       if (tree.TryGetNode(null, treePath, out node) == false || node.Items.Count == 0)
       {
-        if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Warning))
-          tracer.WriteWarning("Node '{0}' is empty.", treePath);
+        if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Warning))
+          tracer.LogWarningFormat("Node '{0}' is empty.", treePath);
       }
       else
       {
@@ -64,34 +64,34 @@ namespace Devart.AppCore.Services
         {
           // Items of another container type are skipped with a warning, so one tree node can hold
           // mixed items.
-          if (string.Equals(item.Container, itemType, StringComparison.OrdinalIgnoreCase) == false)
+          if (string.Equals(item.Name, itemType, StringComparison.OrdinalIgnoreCase) == false)
           {
-            if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Warning))
-              tracer.WriteWarning("Unknow data item '{0}'.", item.Container);
+            if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Warning))
+              tracer.LogWarningFormat("Unknow data item '{0}'.", item.Name);
             continue;
           }
 
           string setID;
-          if (item.TryGetStringAttribute("id", out setID) == false)
+          if (item.TryGetValue("id", out setID) == false)
           {
-            if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Warning))
-              tracer.WriteWarning("Invalid '{0}' data item. 'ID' attribute is not found. Owner: '{1}'.", item.Container, item.Owner);
+            if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Warning))
+              tracer.LogWarningFormat("Invalid '{0}' data item. 'ID' attribute is not found. Owner: '{1}'.", item.Name, item.Owner);
             continue;
           }
 
           string baseName;
-          if (item.TryGetStringAttribute("basename", out baseName) == false)
+          if (item.TryGetValue("basename", out baseName) == false)
           {
-            if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Warning))
-              tracer.WriteWarning("Invalid '{0}' data item. 'BaseName' attribute is not found. Owner: '{1}'.", item.Container, item.Owner);
+            if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Warning))
+              tracer.LogWarningFormat("Invalid '{0}' data item. 'BaseName' attribute is not found. Owner: '{1}'.", item.Name, item.Owner);
             continue;
           }
 
           string assembly;
-          if (item.TryGetStringAttribute("assembly", out assembly) == false)
+          if (item.TryGetValue("assembly", out assembly) == false)
           {
-            if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Warning))
-              tracer.WriteWarning("Invalid '{0}' data item. 'Assembly' attribute is not found. Owner: '{1}'.", item.Container, item.Owner);
+            if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Warning))
+              tracer.LogWarningFormat("Invalid '{0}' data item. 'Assembly' attribute is not found. Owner: '{1}'.", item.Name, item.Owner);
             continue;
           }
 
@@ -99,20 +99,20 @@ namespace Devart.AppCore.Services
           // RegisterSet, which throws.
           if (resourceSets.ContainsKey(setID))
           {
-            if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Warning))
-              tracer.WriteWarning("The resource set '{0}' is already registered.", setID);
+            if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Warning))
+              tracer.LogWarningFormat("The resource set '{0}' is already registered.", setID);
             continue;
           }
 
           resourceSets.Add(setID, new ResourceSetInfo(setID, baseName, assembly));
 
-          if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Verbose))
-            tracer.WriteVerbose("The resource set '{0}' was successfully registered.", setID);
+          if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Verbose))
+            tracer.LogVerboseFormat("The resource set '{0}' was successfully registered.", setID);
         }
       }
 
-      if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Verbose))
-        tracer.WriteVerbose("'{0}' initialization finished.", this.name);
+      if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Verbose))
+        tracer.LogVerboseFormat("'{0}' initialization finished.", this.name);
     }
 
     /// <summary>
@@ -155,8 +155,8 @@ namespace Devart.AppCore.Services
 
       resourceSets.Add(setID, new ResourceSetInfo(setID, baseName, assembly));
 
-      if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Verbose))
-        tracer.WriteVerbose("The resource set '{0}' was successfully registered at runtime.", setID);
+      if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Verbose))
+        tracer.LogVerboseFormat("The resource set '{0}' was successfully registered at runtime.", setID);
     }
 
     #endregion
@@ -247,8 +247,8 @@ namespace Devart.AppCore.Services
         }
         catch (Exception ex)
         {
-          if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Error))
-            tracer.WriteError("Failed to load the resource '{0}' from set '{1}': {2} ({3})", new object[]
+          if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Error))
+            tracer.LogErrorFormat("Failed to load the resource '{0}' from set '{1}': {2} ({3})", new object[]
             {
               name,
               setID,
@@ -322,8 +322,8 @@ namespace Devart.AppCore.Services
       }
       catch (Exception ex)
       {
-        if ((tracer != null) && (tracer.TraceLevel >= TraceLevel.Error))
-          tracer.WriteError("Failed to load the resource assembly '{0}': {1} ({2})", new object[]
+        if ((tracer != null) && (tracer.Level >= Devart.Foundation.TraceLevel.Error))
+          tracer.LogErrorFormat("Failed to load the resource assembly '{0}': {1} ({2})", new object[]
           {
             assemblyName,
             ex.Message,

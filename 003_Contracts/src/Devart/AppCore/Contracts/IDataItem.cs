@@ -11,7 +11,7 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets the item type.
     /// </summary>
-    string Type { get; }
+    string Name { get; }
 
 
     /// <summary>

@@ -33,7 +33,7 @@ namespace Devart.AppCore.Contracts
     /// Gets a list of subnodes specified for a current node.
     /// </summary>
     /// <exception cref="NotSupportedException">An attempt was made to modify a read-only collection.</exception>
-    IList<IDataNode> SubNodes { get; }
+    IList<IDataNode> Nodes { get; }
 
 
     /// <summary>

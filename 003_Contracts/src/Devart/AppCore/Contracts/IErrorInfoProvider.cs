@@ -10,7 +10,7 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Returns how the error should be resolved.
     /// </summary>
-    ErrorResolution GetResolution(Exception exc, object sender);
+    ErrorResolution GetErrorKind(Exception exc, object sender);
 
 
     /// <summary>
@@ -19,7 +19,7 @@ namespace Devart.AppCore.Contracts
     /// <returns>
     /// A string that describes an exception.
     /// </returns>
-    string GetMessage(Exception exc, object sender);
+    string GetInnerMessage(Exception exc, object sender);
 
 
     /// <summary>
@@ -29,12 +29,12 @@ namespace Devart.AppCore.Contracts
 
 
     /// <summary>
-    /// Creates an error report.
+    /// Creates one section of an error report.
     /// </summary>
     /// <returns>
     /// A string that contains an error report.
     /// </returns>
-    string FormatReport(ErrorSeverity severity, Exception exc, object sender, IProductInfo licInfo);
+    string BuildReport(ErrorReportKind kind, Exception exc, object sender, IProductInfo licInfo);
   }
 }
 
@@ -68,4 +68,21 @@ public enum ErrorResolution
   Notify = 2,
   Rethrow = 4,
   Terminate = 5,
+  CustomHandle = 6,
+  DisplayMessage = 7,
+  Cancel = 8,
+  Unknown = 9,
+}
+
+/// <summary>
+/// The sections of an error report, in the order they appear in it.
+/// </summary>
+public enum ErrorReportKind
+{
+  ProductInformation = 0,
+  Description = 1,
+  ExceptionDetails = 2,
+  Environment = 3,
+  OperationSystem = 4,
+  Miscellaneous = 5,
 }

@@ -9,23 +9,23 @@ namespace Devart.AppCore.Contracts
   public interface IExceptionHandler
   {
     /// <summary>
-    /// Handles an exception.
+    /// Shows a message about an exception.
     /// </summary>
-    /// <param name="context">The string that describes the operation in which an exception was caught.</param>
+    /// <param name="context">The message text.</param>
     /// <param name="exc">The exception to handle.</param>
     /// <param name="sender">The source of the exception.</param>
-    void HandleException(string context, Exception exc, object sender);
+    void ShowMessage(string context, Exception exc, object sender);
 
 
     /// <summary>
-    /// Handles an exception with the specified product information.
+    /// Reports an exception with the specified product information.
     /// </summary>
-    /// <param name="context">The string that describes the operation in which an exception was caught.</param>
+    /// <param name="context">The error report text.</param>
     /// <param name="exc">The exception to handle.</param>
     /// <param name="sender">The source of the exception.</param>
     /// <param name="licInfo">Product information.</param>
     /// <param name="infoProviders">Additional providers of error information.</param>
-    void HandleExceptionWithReport(string context, Exception exc, object sender, IProductInfo licInfo,
+    void SendReport(string context, Exception exc, object sender, IProductInfo licInfo,
         IList<IErrorInfoProvider> infoProviders);
   }
 }

@@ -11,7 +11,7 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets the list of currently connected error info providers.
     /// </summary>
-    IList<IErrorInfoProvider> InfoProviders { get; }
+    IList<IErrorInfoProvider> Providers { get; }
 
 
     /// <summary>
@@ -32,9 +32,9 @@ namespace Devart.AppCore.Contracts
 
 
     /// <summary>
-    /// Tries to handle an exception.
+    /// Handles an exception; returns true when it was handled.
     /// </summary>
-    bool TryHandle(Exception exc, object sender);
+    bool HandleException(Exception exc, object sender);
 
 
     /// <summary>

@@ -81,21 +81,21 @@ namespace Devart.AppCore.Contracts
 
 
     /// <summary>
-    /// Resets the values of the given option set.
+    /// Marks the given option set as changed and raises OptionChanged for it.
     /// </summary>
-    void ResetOptionSet(string setID);
+    void RefreshOptions(string setID);
 
 
     /// <summary>
-    /// Persists only the given set; SaveAllOptions persists every set.
+    /// Persists only the given set; a null or empty id persists every set.
     /// </summary>
-    void SaveOptionSet(string setID);
+    void SaveOptions(string setID);
 
 
     /// <summary>
-    /// Persists all option sets.
+    /// Reloads the option sets whose files were changed outside the application.
     /// </summary>
-    void SaveAllOptions();
+    void CheckForChanges();
 
 
     /// <summary>

@@ -16,40 +16,40 @@ namespace Devart.AppCore.Contracts
 
 
     /// <summary>
-    /// Checks if the plugin can be loaded.
+    /// Checks if the plugin is registered.
     /// </summary>
     /// <param name="pluginID">The identifier of the plugin.</param>
     /// <returns>
-    /// <see langword="true"/>, if the plugin can be loaded; otherwise, <see langword="false"/>.
+    /// <see langword="true"/>, if the plugin is registered; otherwise, <see langword="false"/>.
     /// </returns>
-    bool CanLoad(string pluginID);
+    bool IsRegistered(string pluginID);
 
 
     /// <summary>
-    /// Checks if the plugin can be unloaded.
+    /// Checks if the plugin is known and turned on.
     /// </summary>
     /// <param name="pluginID">The identifier of the plugin.</param>
     /// <returns>
-    /// <see langword="true"/>, if the plugin can be unloaded; otherwise, <see langword="false"/>.
+    /// <see langword="true"/>, if the plugin is enabled; otherwise, <see langword="false"/>.
     /// </returns>
-    bool CanUnload(string pluginID);
+    bool IsEnabled(string pluginID);
 
 
     /// <summary>
-    /// Gets the plugin instance.
+    /// Loads the plugin if needed and returns its instance.
     /// </summary>
     /// <param name="pluginID">The identifier of the plugin.</param>
     /// <returns>
     /// The plugin instance.
     /// </returns>
-    IPlugin GetPlugin(string pluginID);
+    IPlugin Load(string pluginID);
 
 
     /// <summary>
     /// Unloads the plugin.
     /// </summary>
     /// <param name="pluginID">The identifier of the plugin.</param>
-    void UnloadPlugin(string pluginID);
+    void Unload(string pluginID);
 
 
     /// <summary>

@@ -10,7 +10,7 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets the product owner.
     /// </summary>
-    string Company { get; }
+    string GetCompany();
 
 
     /// <summary>
@@ -19,43 +19,43 @@ namespace Devart.AppCore.Contracts
     /// <remarks>
     /// Usually, it is an executable file name without path and extension.
     /// </remarks>
-    string Name { get; }
+    string GetName();
 
 
     /// <summary>
     /// Gets the product title.
     /// </summary>
-    string Title { get; }
+    string GetTitle();
 
 
     /// <summary>
     /// Gets the product version.
     /// </summary>
-    Version Version { get; }
+    Version GetVersion();
 
 
     /// <summary>
     /// Gets the product level.
     /// </summary>
-    ProductLevel Level { get; }
+    ProductLevel GetLevel();
 
 
     /// <summary>
     /// Gets the copyright string.
     /// </summary>
-    string Copyright { get; }
+    string GetCopyright();
 
 
     /// <summary>
     /// Gets the URL of the update info.
     /// </summary>
-    string UpdateInfoURL { get; }
+    string GetUpdateInfoURL();
 
 
     /// <summary>
     /// Gets the URL news feed.
     /// </summary>
-    string NewsFeedURL { get; }
+    string GetNewsFeedURL();
   }
 
 
@@ -110,5 +110,10 @@ namespace Devart.AppCore.Contracts
     /// SP3.
     /// </summary>
     SP3 = 7,
+
+    /// <summary>
+    /// Standard Express.
+    /// </summary>
+    StandardExpress = 8,
   }
 }

@@ -1,19 +1,14 @@
 namespace Devart.AppCore.Contracts
 {
   /// <summary>
-  /// Strings are registered per plugin and platform and then looked up by resource id.
+  /// String sets are registered by set id (assembly and resource base name) and then looked up by
+  /// set id and name, or by the key "setID.name".
   /// </summary>
   public interface IStringResourceManager
   {
-    void RegisterString(string pluginID, string platform, string resourcePath);
-
-
-    string GetString(string pluginID, string resourceID);
-
-
-    string GetString(string resourceID);
-
-
-    string GetStringWithDefault(string resourceID, string pluginID, string platform);
+    void RegisterSet(string setID, string assembly, string baseName);
+    string Get(string setID, string name);
+    string GetByKey(string fullName);
+    string GetOrDefault(string setID, string name, string defaultString);
   }
 }

@@ -4,11 +4,11 @@ namespace Devart.DbSources.SQLServer {
 
         void Disconnect();
 
-        ConnectionInfo GetInfo();
+        SqlServerInfo GetInfo();
 
-        Database FindTable(string name);
+        SqlDatabase FindTable(string name);
 
-        System.Collections.Generic.IList<Database> GetTables();
+        System.Collections.Generic.IList<SqlDatabase> GetTables();
 
         Devart.Parallel.IAsyncTask GetLoadTask();
 

@@ -7,13 +7,13 @@ using Devart.Parallel;
 using Devart.DbEntities;
 using Devart.DbEntities.SQLServer;
 
-namespace Devart.DbSources.SQLServer {
+using Devart.DbSources.SQLServer;
 	public partial class SqlServerDbSource : ISqlDbSourceInternal {
 		protected class LoadContext : IDisposable {
 			public LoadOptions Filters;
-			public ServerInfo Connection;
-			public ConnectionInfo Tracker;
-			public Database Schema;
+			public SqlServerVersionInfo Connection;
+			public SqlServerInfo Tracker;
+			public SqlDatabase Schema;
 			internal DefinitionCache Definitions;
 			Dictionary<int, IDbEntity>[] EntityCaches;
 			Hashtable Items;
@@ -213,11 +213,11 @@ namespace Devart.DbSources.SQLServer {
 		protected static readonly string ObjectIdColumn = "ObjectID";
 		private static readonly string InstanceNameKey = "instance_name";
 		private static readonly string ServerCapabilities = "instance_id";
-		private object LoadRoutines(LoadTask task) {
+		private object LoadRoutines(AsyncTask task) {
 			bool flag = global::bi.j(this.serverInfo2.a());
 			Dictionary<long, DbEntity> dictionary = new Dictionary<long, DbEntity>();
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
-			Database database = cxt.Schema;
+			SqlDatabase database = cxt.Schema;
 			SqlConnection sqlConnection = this.OpenConnection2();
 			try {
 				// Cancellation is checked after the connection opens, after the count, after the
@@ -259,7 +259,7 @@ namespace Devart.DbSources.SQLServer {
 							// Only FN, IF and TF become functions; every other type the query lets
 							// through (P, RF) is built as a procedure.
 							if (type == "FN" || type == "IF" || type == "TF") {
-								RoutineEntity dbFunction = this.CreateRoutine(sqlDataReader, database, type, flag);
+								SqlFunction dbFunction = this.CreateRoutine(sqlDataReader, database, type, flag);
 								// One routine can appear on several rows when
 								// sys.numbered_procedures has more than one entry for its
 								// object_id. Only the first row per object_id is kept, and later
@@ -312,7 +312,7 @@ namespace Devart.DbSources.SQLServer {
 			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.d());
 			return null;
 		}
-		private object LoadParameters(LoadTask task) {
+		private object LoadParameters(AsyncTask task) {
 			bool flag2 = global::bi.e(this.serverInfo2.a());
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
@@ -356,7 +356,7 @@ namespace Devart.DbSources.SQLServer {
 								}
 								((DbEntityCollection)dbEntityCollection).IsReadOnly = false;
 							}
-							RoutineParameter parameter = this.CreateParameter(sqlDataReader, flag2);
+							ParameterEntity parameter = this.CreateParameter(sqlDataReader, flag2);
 							dbEntityCollection.Add(parameter);
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
 							if (task.s()) {
@@ -379,7 +379,7 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return null;
 		}
-		private object LinkParameters(LoadTask task) {
+		private object LinkParameters(AsyncTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			// Reads the map that LoadParameters stored under "parameters", so that step has to
 			// finish first. Parameters whose object_id has no cached routine are left unattached.
@@ -401,7 +401,7 @@ namespace Devart.DbSources.SQLServer {
 								procedure.a(current.Value);
 								AssignParent(procedure, current.Value);
 							} else {
-								RoutineEntity dbFunction = dbEntity as RoutineEntity;
+								SqlFunction dbFunction = dbEntity as SqlFunction;
 								if (dbFunction != null) {
 									dbFunction.a(current.Value);
 									AssignParent(dbFunction, current.Value);
@@ -415,17 +415,17 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return null;
 		}
-		private object BindParameterTypes(LoadTask task) {
+		private object BindParameterTypes(AsyncTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["parameters"];
 			Dictionary<int, IDbEntity> typeCache = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Table);
 			Monitor.Enter(typeCache);
 			try {
 				foreach (DbEntityCollection current in dictionary.Values) {
-					foreach (RoutineParameter parameter in current) {
+					foreach (ParameterEntity parameter in current) {
 						// The indexer throws if a parameter's type id is not in the type cache, so
 						// the types have to be cached before this step runs.
-						parameter.a((DataType)typeCache[parameter.a()]);
+						parameter.a((DataTypeBase)typeCache[parameter.a()]);
 					}
 				}
 			} finally {
@@ -433,7 +433,7 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return null;
 		}
-		private object BindTableFunctionTables(LoadTask task) {
+		private object BindTableFunctionTables(AsyncTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			IDbEntityCollection functions = (IDbEntityCollection)cxt.Schema.ar();
 			Dictionary<int, IDbEntity> dictionary = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
@@ -442,7 +442,7 @@ namespace Devart.DbSources.SQLServer {
 				IEnumerator<IDbEntity> enumerator = ((IEnumerable<IDbEntity>)functions).GetEnumerator();
 				try {
 					while (enumerator.MoveNext()) {
-						RoutineEntity dbFunction = (RoutineEntity)enumerator.Current;
+						SqlFunction dbFunction = (SqlFunction)enumerator.Current;
 						// Scalar functions have no internal table and are passed over.
 						if (dbFunction.b() == RoutineKind.sql_inline_table_valued_function || dbFunction.b() == RoutineKind.sql_table_valued_function) {
 							IDbEntity table = null;
@@ -450,7 +450,7 @@ namespace Devart.DbSources.SQLServer {
 							// under their own ID; a missing entry aborts binding with
 							// DbEntityNotFoundException.
 							if (dictionary.TryGetValue((int)((DbEntity)dbFunction).ID, out table)) {
-								dbFunction.a((TableEntity)table);
+								dbFunction.a((SqlTable)table);
 							} else {
 								throw new DbEntityNotFoundException((object)((DbEntity)dbFunction).ID, string.Format("The internal table for table function with ID={0} could not be found.", (object)((DbEntity)dbFunction).ID));
 							}
@@ -466,9 +466,9 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return null;
 		}
-		private RoutineEntity CreateRoutine(SqlDataReader reader, Database database, string type, bool isLegacy) {
-			RoutineEntity routine = new RoutineEntity();
-			((EntityBase)routine).a(this.Context);
+		private SqlFunction CreateRoutine(SqlDataReader reader, SqlDatabase database, string type, bool isLegacy) {
+			SqlFunction routine = new SqlFunction();
+			((ServerEntity)routine).a(this.Context);
 			if (type == "FN") {
 				routine.a(RoutineKind.sql_scalar_function);
 			} else if (type == "IF") {
@@ -483,9 +483,9 @@ namespace Devart.DbSources.SQLServer {
 			// principal_id is NULL for objects that keep their schema owner, so it is set only
 			// when present.
 			if (!reader.IsDBNull(3)) {
-				((DbObject)routine).h(reader.GetInt32(3));
+				((SqlObjectBase)routine).h(reader.GetInt32(3));
 			}
-			((EntityWithParent)routine).f(reader.GetInt32(4));
+			((SchemaObject)routine).f(reader.GetInt32(4));
 			// Column 5 is a bit flag that is 1 when sm.definition is NULL, so it is never NULL
 			// itself. Testing IsDBNull on it is therefore always false.
 			routine.a(reader.IsDBNull(5));
@@ -497,15 +497,15 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return routine;
 		}
-		private Procedure CreateProcedure(SqlDataReader reader, Database database, bool isLegacy) {
+		private Procedure CreateProcedure(SqlDataReader reader, SqlDatabase database, bool isLegacy) {
 			Procedure result = new Procedure();
-			((EntityBase)result).a(this.Context);
+			((ServerEntity)result).a(this.Context);
 			((DbEntity)result).Name = reader.GetString(1);
 			((DbEntity)result).ID = (long)reader.GetInt32(2);
 			if (!reader.IsDBNull(3)) {
-				((DbObject)result).h(reader.GetInt32(3));
+				((SqlObjectBase)result).h(reader.GetInt32(3));
 			}
-			((EntityWithParent)result).f(reader.GetInt32(4));
+			((SchemaObject)result).f(reader.GetInt32(4));
 			result.a(reader.IsDBNull(5));
 			result.d(reader.GetBoolean(6));
 			result.c(reader.GetBoolean(7));
@@ -519,9 +519,9 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return result;
 		}
-		private RoutineParameter CreateParameter(SqlDataReader reader, bool readReadOnly) {
-			RoutineParameter parameter = new RoutineParameter();
-			((EntityBase)parameter).a(this.Context);
+		private ParameterEntity CreateParameter(SqlDataReader reader, bool readReadOnly) {
+			ParameterEntity parameter = new ParameterEntity();
+			((ServerEntity)parameter).a(this.Context);
 			if (!reader.IsDBNull(1)) {
 				parameter.Name = reader.GetString(1);
 			}
@@ -553,13 +553,13 @@ namespace Devart.DbSources.SQLServer {
 			parameter.a(num);
 			return parameter;
 		}
-		protected LoadTask CreateLoadTask() {
+		protected AsyncTask CreateLoadTask() {
 			// Each load task reports weighted progress; 25 is its weight in the combined progress.
-			LoadTask result = new LoadTask(new Func<LoadTask, object>(this.LoadModuleDefinitions), new Func<LoadTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadModuleDefinitions), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
-		private object LoadModuleDefinitions(LoadTask task) {
+		private object LoadModuleDefinitions(AsyncTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			DefinitionCache definitions = cxt.Definitions;
 			SqlConnection sqlConnection = this.OpenConnection2();
@@ -641,17 +641,17 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return null;
 		}
-		protected LoadTask CreateDefaultConstraintsTask() {
-			LoadTask result = new LoadTask(new Func<LoadTask, object>(this.LoadDefaultConstraints), new Func<LoadTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+		protected AsyncTask CreateDefaultConstraintsTask() {
+			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
-		protected LoadTask CreateBindConstraintsTask() {
-			LoadTask result = new LoadTask(new Func<LoadTask, object>(this.BindDefaultConstraints), new Func<LoadTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+		protected AsyncTask CreateBindConstraintsTask() {
+			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.BindDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
-		private object LoadDefaultConstraints(LoadTask task) {
+		private object LoadDefaultConstraints(AsyncTask task) {
 			bool flag = global::bi.j(this.serverInfo2.a());
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
@@ -744,7 +744,7 @@ namespace Devart.DbSources.SQLServer {
 			}
 			return null;
 		}
-		private object BindDefaultConstraints(LoadTask task) {
+		private object BindDefaultConstraints(AsyncTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["default_constraints"];
 			Dictionary<int, IDbEntity> dictionary2 = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
@@ -759,12 +759,12 @@ namespace Devart.DbSources.SQLServer {
 						// get no table.
 						if (dictionary2.TryGetValue(current.Key, out dbEntity)) {
 							((DbEntityCollection)current.Value).IsReadOnly = true;
-							TableEntity table = (TableEntity)dbEntity;
+							SqlTable table = (SqlTable)dbEntity;
 							table.d(current.Value);
 							foreach (DefaultConstraint constraint in current.Value) {
 								// parent_column_id (or colid on the legacy path) is looked up
 								// among the table's columns by ID.
-								constraint.a((ColumnDefinition)table.w().GetEntityByID((long)constraint.e()));
+								constraint.a((SqlColumn)table.w().GetEntityByID((long)constraint.e()));
 								((DbEntity)constraint).Parent = table;
 							}
 						}
@@ -778,4 +778,3 @@ namespace Devart.DbSources.SQLServer {
 			return null;
 		}
 	}
-}

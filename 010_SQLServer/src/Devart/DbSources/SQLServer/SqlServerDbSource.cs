@@ -1,8 +1,7 @@
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 
-namespace Devart.DbSources.SQLServer
-{
+using Devart.DbSources.SQLServer;
   public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
   
@@ -1341,11 +1340,10 @@ namespace Devart.DbSources.SQLServer
   private SqlConnection connection;
   private bool IsInitialized;
   private bool IsAsync;
-  protected ConnectionInfo serverInfo;
-  protected ServerInfo serverInfo2;
-  protected ServerInfo Context;
+  protected SqlServerInfo serverInfo;
+  protected SqlServerVersionInfo serverInfo2;
+  protected SqlServerVersionInfo Context;
   protected TaskScheduler Scheduler;
   protected Devart.Parallel.IAsyncTask currentTask;
 
   }
-}

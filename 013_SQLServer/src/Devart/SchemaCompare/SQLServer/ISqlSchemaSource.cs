@@ -8,7 +8,7 @@ namespace Devart.SchemaCompare.SQLServer
   /// </summary>
   public interface ISqlSchemaSource : ISqlDbSource
   {
-    void Load(Database db);
-    IAsyncTask LoadAsync(Database db);
+    void Load(SqlDatabase db);
+    IAsyncTask LoadAsync(SqlDatabase db);
   }
 }

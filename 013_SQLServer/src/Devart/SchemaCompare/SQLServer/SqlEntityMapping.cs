@@ -2,6 +2,8 @@ namespace Devart.SchemaCompare.SQLServer
 {
     using Devart.Compare;
     using Devart.DbEntities;
+    using Devart.Foundation.SQLServer;
+    using Devart.Parallel;
     using System;
     using System.Collections.Generic;
 
@@ -19,12 +21,20 @@ namespace Devart.SchemaCompare.SQLServer
         /// <summary>
         /// Reads both sides' entity lists and maps them in one step.
         /// </summary>
-        protected internal override void Parent(BackgroundTask task)
+        protected internal override void PerformMapping(IAsyncTask task)
         {
             IList<IDbEntity> result;
             IList<IDbEntity> list2;
             this.GetPermissionParts(out result, out list2);
             this.MapEntities(result, list2, task);
+        }
+
+        protected override int EstimateObjectsCount()
+        {
+            IList<IDbEntity> result;
+            IList<IDbEntity> list2;
+            this.GetPermissionParts(out result, out list2);
+            return (result == null ? 0 : result.Count) + (list2 == null ? 0 : list2.Count);
         }
 
         internal SyncOptions OptionsStorage
@@ -72,7 +82,7 @@ namespace Devart.SchemaCompare.SQLServer
         /// Null and empty lists are treated alike. One-sided lists map each entity against a
         /// default partner; two non-empty lists throw.
         /// </summary>
-        protected void MapEntities(IList<IDbEntity> sourceEntities, IList<IDbEntity> targetEntities, BackgroundTask task)
+        protected void MapEntities(IList<IDbEntity> sourceEntities, IList<IDbEntity> targetEntities, IAsyncTask task)
         {
             bool flag = (sourceEntities == null) || (sourceEntities.Count == 0);
             bool flag2 = (targetEntities == null) || (targetEntities.Count == 0);
@@ -112,7 +122,7 @@ namespace Devart.SchemaCompare.SQLServer
         /// Breadth-first walk: each refreshed mapping appends its pairs' child mappings to the
         /// queue, and a cancelled task stops the walk between entries.
         /// </summary>
-        internal void RefreshMappings(BackgroundTask task, bool includeSelf)
+        internal void RefreshMappings(AsyncTask task, bool includeSelf)
         {
             List<MappingHolder> entries = new List<MappingHolder>();
             int index = 0;
@@ -125,7 +135,7 @@ namespace Devart.SchemaCompare.SQLServer
                 // Without self, only the children are queued, so this mapping is not refreshed.
                 PrepareRefreshList(this, entries);
             }
-            while ((index < entries.Count) && !task.s())
+            while ((index < entries.Count) && task.State != TaskState.Cancelled)
             {
                 MappingHolder entry = entries[index];
                 IMappingInternal mapping = (IMappingInternal) entry.mapping;
@@ -164,33 +174,35 @@ namespace Devart.SchemaCompare.SQLServer
             }
         }
 
-        protected override string[] ParseName(string nameString)
+        protected override string[] SplitName(string nameString)
         {
-            return NameFormatter.a(nameString);
+            string schema, name;
+            NameParser.ParseIdentifier(nameString, out schema, out name);
+            return schema == null ? new string[] { name } : new string[] { schema, name };
         }
 
         /// <summary>
         /// Uses only the last two parts, so a three-part name loses its first part.
         /// </summary>
-        protected override string Qualify(string[] parts)
+        protected override string GetEntityNameForPairID(string[] parts)
         {
             string name = parts[parts.Length - 1];
             string str2 = (parts.Length > 1) ? parts[parts.Length - 2] : null;
             if (str2 == null)
             {
-                return NameFormatter.e(name);
+                return SqlIdentifier.Quote(name);
             }
-            return (NameFormatter.e(str2) + "." + NameFormatter.e(name));
+            return (SqlIdentifier.Quote(str2) + "." + SqlIdentifier.Quote(name));
         }
 
-        protected override string Parent(TEntity entity)
+        protected override string GetEntityNameForPairID(TEntity entity)
         {
             SchemaObject name = entity as SchemaObject;
             if (name != null)
             {
-                return (NameFormatter.e(name.aa()) + "." + NameFormatter.e(((DbEntity) name).Name));
+                return (SqlIdentifier.Quote(name.aa()) + "." + SqlIdentifier.Quote(((DbEntity) name).Name));
             }
-            return NameFormatter.e(entity.Name);
+            return SqlIdentifier.Quote(entity.Name);
         }
     }
 }

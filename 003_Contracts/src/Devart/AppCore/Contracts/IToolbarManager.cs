@@ -1,0 +1,9 @@
+namespace Devart.AppCore.Contracts
+{
+  /// <summary>
+  /// Specifies the behavior of an entity that manages toolbars.
+  /// </summary>
+  public interface IToolbarManager
+  {
+  }
+}

@@ -1,0 +1,9 @@
+global using Devart.Compare;
+global using Devart.DataCompare;
+global using Devart.DbEntities;
+global using Devart.DbEntities.SQLServer;
+global using Devart.DbSources.SQLServer;
+global using Devart.Foundation;
+global using Devart.Foundation.SQLServer;
+global using Devart.Parallel;
+global using Devart.Streams;

@@ -4,9 +4,9 @@ using Devart.AppCore.Contracts;
 public delegate void DocumentReloadedHandler(IDocument document);
 
 /// <summary>
-/// The stage tells at which point of the life cycle the load failed.
+/// The reason tells at which point of loading the plugin failed.
 /// </summary>
-public delegate void PluginLoadFailedHandler(string pluginID, PluginLoadStage stage, Exception exc);
+public delegate void PluginLoadFailedHandler(string pluginID, PluginLoadFailureReason reason, Exception exc);
 
 public delegate void DocumentMonikerChangedHandler(IDocument document, string oldMoniker, string newMoniker);
 

@@ -54,10 +54,10 @@ using System.Data;
       if (dataReader == null)
         throw new ArgumentNullException("dataReader");
 
-      rowWeight = side.bufferIndex;
-      rowCost = side.columnCount;
+      rowWeight = side.DataSize;
+      rowCost = side.AllSharedSize;
       // A negative count means unknown and is treated as 0 rows expected.
-      lastRecordIndex = side.lastRecordIndex < 0L ? 0L : side.lastRecordIndex;
+      lastRecordIndex = side.RowCount < 0L ? 0L : side.RowCount;
       recordSize = 0;
       states = new ColumnState[columns.Length];
       int fixedCount = 0;
@@ -76,8 +76,8 @@ using System.Data;
         state.serializer = valueSerializer;
         state.size = layout.columns[columnIndex].size;
         state.width = valueSerializer.GetWidth();
-        state.statColumn = side.sizes[i];
-        state.statIndex = side.offsets[i];
+        state.statColumn = side.CompareOffsets[i];
+        state.statIndex = side.OrderByOffsets[i];
         recordSize += valueSerializer.GetWidth();
         if (!layout.columns[columnIndex].isVariable)
           fixedCount++;

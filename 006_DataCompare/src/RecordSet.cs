@@ -8,71 +8,71 @@ using Devart.Compare;
   /// </summary>
   internal sealed class ComparePair : IDisposable
   {
-    internal IPair pair;
-    internal PairSide sourceState;
-    internal PairSide targetState;
-    internal TableCompareResult pairComparer;
-    internal ProgressInfo stats;
-    internal volatile bool finished;
-    internal int rowIndex;
-    internal int blockIndex;
-    internal int startRow;
-    internal int endRow;
-    internal List<IPair> pendingPairs;
-    internal ValueComparer[] valueComparers;
-    internal DataSynchronizer result;
+    internal IPair Pair;
+    internal PairSide Source;
+    internal PairSide Target;
+    internal TableCompareResult Result;
+    internal ProgressInfo Progress;
+    internal volatile bool IsCancelRequested;
+    internal int ColumnsTotalCount;
+    internal int ColumnsIndexCount;
+    internal int ColumnsCompareCount;
+    internal int ColumnsOtherCount;
+    internal List<IPair> KeyIndexColumns;
+    internal ValueComparer[] KeyColumnComparers;
+    internal DataSynchronizer UnmatchedKeyPolicyImplementation;
 
     internal ComparePair(IPair tablePair)
     {
-      this.pair = tablePair;
-      this.pairComparer = new TableCompareResult(tablePair);
-      this.stats = new ProgressInfo();
-      this.sourceState = new PairSide();
-      this.targetState = new PairSide();
+      this.Pair = tablePair;
+      this.Result = new TableCompareResult(tablePair);
+      this.Progress = new ProgressInfo();
+      this.Source = new PairSide();
+      this.Target = new PairSide();
     }
 
     public void Dispose()
     {
-      if (this.sourceState != null)
+      if (this.Source != null)
       {
-        this.sourceState.Dispose();
-        this.sourceState = null;
+        this.Source.Dispose();
+        this.Source = null;
       }
-      if (this.targetState != null)
+      if (this.Target != null)
       {
-        this.targetState.Dispose();
-        this.targetState = null;
+        this.Target.Dispose();
+        this.Target = null;
       }
     }
   }
 
   /// <summary>
-  /// Per-side reader state; lastRecordIndex is -1 until a row count is known.
+  /// Per-side reader state; RowCount is -1 until a row count is known.
   /// </summary>
   internal sealed class PairSide : IDisposable
   {
-    internal TableDescriptor cache;
-    internal TableSourceBase reader;
-    internal RecordSerializer serializer;
-    internal ValueComparer[] comparers;
-    internal long lastRecordIndex;
-    internal int bufferIndex;
-    internal int columnCount;
-    internal int[] offsets;
-    internal int[] sizes;
-    internal long position;
+    internal TableDescriptor Query;
+    internal TableSourceBase Command;
+    internal RecordSerializer Serializer;
+    internal ValueComparer[] UniqueComparers;
+    internal long RowCount;
+    internal int DataSize;
+    internal int AllSharedSize;
+    internal int[] OrderByOffsets;
+    internal int[] CompareOffsets;
+    internal long ExecuteReaderWork;
 
     internal PairSide()
     {
-      lastRecordIndex = -1;
+      RowCount = -1;
     }
 
     public void Dispose()
     {
-      if (reader != null)
+      if (Command != null)
       {
-        reader.Dispose();
-        reader = null;
+        Command.Dispose();
+        Command = null;
       }
     }
   }

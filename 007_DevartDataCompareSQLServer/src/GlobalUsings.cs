@@ -7,3 +7,4 @@ global using Devart.Foundation;
 global using Devart.Foundation.SQLServer;
 global using Devart.Parallel;
 global using Devart.Streams;
+global using SortOrder = Devart.DbEntities.SortOrder;

@@ -13,6 +13,14 @@ namespace Devart.DataCompare.SQLServer
 	/// <summary>
 	/// Represents a data source of a SQL Server database.
 	/// </summary>
+	/// <summary>
+	/// Kind of a data source; a project stores it by name.
+	/// </summary>
+	public enum SqlDataSourceType
+	{
+		LiveDB,
+	}
+
 	public interface ISqlDataSource : ISqlDbSource
 	{
 		/// <summary>

@@ -24,7 +24,7 @@ namespace Devart.DataCompare.SQLServer
 
 		IAsyncTask StartSyncPrepare(SqlDatabase targetDatabase, bool isSourceSide);
 
-		SqlCommand CreateSelectCommand(int commandTimeout);
+		TableSourceBase CreateSelectCommand(int commandTimeout);
 
 		/// <summary>
 		/// Returns counts keyed by table; forceRead asks for fresh counts rather than earlier ones.

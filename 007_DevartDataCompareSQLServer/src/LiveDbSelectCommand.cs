@@ -8,15 +8,15 @@ using Devart.DbEntities.SQLServer;
 namespace Devart.DataCompare.SQLServer
 {
     /// <summary>
-    /// Builds and runs one SELECT for a QueryStatement on a secondary connection, and can run it
+    /// Builds and runs one SELECT for a TableDescriptor on a secondary connection, and can run it
     /// again with a new query once the last reader is closed.
     /// </summary>
-    internal sealed class LiveDbSelectCommand : IAsyncReader
+    internal sealed class LiveDbSelectCommand : TableSourceBase
     {
         #region Member vars...
 
-        private SqlConnectionAdapter dataSource;
-        private QueryStatement query;
+        private ISqlScriptTarget dataSource;
+        private TableDescriptor query;
         private string selectStatement;
 
         private SqlConnection connection;
@@ -29,7 +29,7 @@ namespace Devart.DataCompare.SQLServer
 
         #region .ctors and Dispose...
 
-        public LiveDbSelectCommand(SqlConnectionAdapter dataSource, int commandTimeout)
+        public LiveDbSelectCommand(ISqlScriptTarget dataSource, int commandTimeout)
         {
             this.dataSource = dataSource;
             this.commandTimeout = commandTimeout;
@@ -37,13 +37,13 @@ namespace Devart.DataCompare.SQLServer
 
         #endregion
 
-        #region Interface IAsyncReader methods...
+        #region TableSourceBase methods...
 
         /// <summary>
         /// The statement text is built when the query is set, so an invalid query fails here and
         /// not at execution.
         /// </summary>
-        public override QueryStatement Query
+        public override TableDescriptor Table
         {
             get { return query; }
             set
@@ -56,7 +56,7 @@ namespace Devart.DataCompare.SQLServer
             }
         }
 
-        public override IDataReader ExecuteReader()
+        public override IDataReader GetReader()
         {
             CheckIfNotDisposed();
             CheckIfReaderClosed();
@@ -64,12 +64,7 @@ namespace Devart.DataCompare.SQLServer
             if (string.IsNullOrEmpty(selectStatement))
                 throw new InvalidOperationException("The SELECT query is not specified, nothing to execute.");
 
-            // The first run borrows a secondary connection; later runs reopen the connection they
-            // kept.
-            if (connection == null)
-                connection = dataSource.GetSecondaryConnection();
-            else
-                connection.Open();
+            Open();
 
             if (command == null)
             {
@@ -96,8 +91,8 @@ namespace Devart.DataCompare.SQLServer
             // must happen before the caller reads any row.
             for (int i = 0; i < query.Columns.Count; i++)
             {
-                QueryColumn column = query.Columns[i];
-                if (column.Type == 0 && ((SqlColumn)column.Entity).Type == SqlDataType.XML)
+                ColumnSortSpec column = query.Columns[i];
+                if (column.Type == 0 && ((SqlColumn)column.Column).Type == SqlDataType.XML)
                 {
                     XmlServices.TreatXmlAsVarBinaryMax(reader, i);
                 }
@@ -106,7 +101,19 @@ namespace Devart.DataCompare.SQLServer
             return reader;
         }
 
-        public override void Cancel()
+        /// <summary>
+        /// The first run borrows a secondary connection; later runs reopen the connection they
+        /// kept.
+        /// </summary>
+        public override void Open()
+        {
+            if (connection == null)
+                connection = dataSource.GetSecondaryConnection();
+            else
+                connection.Open();
+        }
+
+        public void Cancel()
         {
             if (command != null)
                 command.Cancel();
@@ -173,7 +180,7 @@ namespace Devart.DataCompare.SQLServer
                 throw new InvalidOperationException("A previously executed reader was not closed.");
         }
 
-        private string ComposeSelectStatement(QueryStatement query)
+        private string ComposeSelectStatement(TableDescriptor query)
         {
             // Check if the query contains columns.
             if (query.Columns.Count == 0)
@@ -184,7 +191,7 @@ namespace Devart.DataCompare.SQLServer
             StringBuilder sb = new StringBuilder();
 
             // Check if the server supports 'USE' statement.
-            if (dataSource.Provider.Edition != SqlServerEditions.SqlAzure)
+            if (dataSource.ServerInfo.Edition != SqlServerEditions.SqlAzure)
             {
                 IDbEntity database = query.Table.Parent;
                 sb.Append("USE ").Append(SqlIdentifier.Quote(database.Name)).AppendLine();
@@ -202,8 +209,8 @@ namespace Devart.DataCompare.SQLServer
                     sb.Append(", ");
 
                 // Write the column expression and check attributes.
-                QueryColumn column = query.Columns[i];
-                string expr = column.Expression;
+                ColumnSortSpec column = query.Columns[i];
+                string expr = column.QualifiedName;
 
                 switch (column.Type)
                 {
@@ -273,7 +280,7 @@ namespace Devart.DataCompare.SQLServer
                 }
 
                 // Process ORDER BY clause.
-                if (column.Order != SortOrder.None)
+                if (column.Order != SortOrder.NotApplicable)
                 {
                     if (sbOrder.Length > 0)
                         sbOrder.Append(", ");
@@ -288,7 +295,7 @@ namespace Devart.DataCompare.SQLServer
                         sbOrder.Append(column.Collate);
                     }
 
-                    if (column.Order == SortOrder.Asc)
+                    if (column.Order == SortOrder.Ascending)
                         sbOrder.Append(" ASC");
                     else
                         sbOrder.Append(" DESC");
@@ -297,7 +304,7 @@ namespace Devart.DataCompare.SQLServer
 
             // Write 'FROM' keyword and table name.
             sb.Append(" FROM ");
-            sb.Append(query.TableName);
+            sb.Append(query.QualifiedName);
             // NOLOCK reads without taking shared locks, so rows may reflect uncommitted changes.
             sb.Append(" WITH (NOLOCK)");
 
@@ -318,7 +325,7 @@ namespace Devart.DataCompare.SQLServer
             return sb.ToString();
         }
 
-        private static void AppendSizeArgument(StringBuilder sb, QueryColumn column, string expr)
+        private static void AppendSizeArgument(StringBuilder sb, ColumnSortSpec column, string expr)
         {
             if (column.ResultType != null)
             {
@@ -335,28 +342,28 @@ namespace Devart.DataCompare.SQLServer
             sb.Append(")");
         }
 
-        private static string GetResultTypeDefinition(QueryColumn column)
+        private static string GetResultTypeDefinition(ColumnSortSpec column)
         {
             SqlDataType type = (SqlDataType)column.ResultType.Value;
 
             switch (type)
             {
                 case SqlDataType.Binary:
-                    return String.Format("BINARY({0})", column.Size);
+                    return String.Format("BINARY({0})", column.MaxLength);
                 case SqlDataType.VarBinary:
                     // Sizes above 8000 bytes for varbinary, or 4000 characters for nvarchar, need
                     // MAX, because those are the largest explicit lengths.
-                    if (column.Size > 8000)
+                    if (column.MaxLength > 8000)
                         return "VARBINARY(MAX)";
                     else
-                        return String.Format("VARBINARY({0})", column.Size);
+                        return String.Format("VARBINARY({0})", column.MaxLength);
                 case SqlDataType.NVarChar:
-                    if (column.Size > 4000)
+                    if (column.MaxLength > 4000)
                         return "NVARCHAR(MAX)";
                     else
-                        return String.Format("NVARCHAR({0})", column.Size);
+                        return String.Format("NVARCHAR({0})", column.MaxLength);
                 case SqlDataType.NChar:
-                    return String.Format("NCHAR({0})", column.Size);
+                    return String.Format("NCHAR({0})", column.MaxLength);
                 case SqlDataType.NText:
                     return "NTEXT";
                 default:

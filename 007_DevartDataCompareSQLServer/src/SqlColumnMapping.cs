@@ -62,7 +62,7 @@ namespace Devart.DataCompare.SQLServer
             pair.UpdateWarnings();
         }
 
-        protected internal override void PerformMapping(AsyncTask asyncTask)
+        protected internal override void PerformMapping(IAsyncTask asyncTask)
         {
             var tableParent = GetParent<SqlTablePair>();
 

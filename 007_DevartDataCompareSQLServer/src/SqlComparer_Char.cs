@@ -56,11 +56,11 @@ namespace Devart.DataCompare.SQLServer {
         }
 
         internal unsafe override void FinalizeSource(bool storeData) {
-            SqlValueSerializer.FinalizeValue(sourcePointer, (object[])opts.sourceCompareData, sourceOffset, opts.sourceFieldLength, opts.encryption, opts.compression, opts, storeData);
+            SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
         }
 
         internal unsafe override void FinalizeTarget(bool storeData) {
-            SqlValueSerializer.FinalizeValue(targetPointer, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts, storeData);
+            SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
         }
     }
 }

@@ -93,9 +93,9 @@ namespace Devart.DataCompare.SQLServer {
                     sStream = overrideSourceStream;
                 } else {
                     // The final true argument is passed the same way to both streams.
-                    sStream = new SqlSerializerStream(sourcePointer, (object[])opts.sourceCompareData, sourceOffset, opts.sourceFieldLength, opts.encryption, opts.compression, opts.serializerContext, true);
+                    sStream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, true);
                 }
-                tStream = new SqlSerializerStream(targetPointer, (object[])opts.targetCompareData, targetOffset, opts.targetFieldLength, opts.encryption, opts.decompression, opts.serializerContext, true);
+                tStream = new SqlSerializerStream(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, true);
                 byte[] sb = new byte[4096];
                 byte[] tb = new byte[4096];
                 while (true) {
@@ -145,7 +145,7 @@ namespace Devart.DataCompare.SQLServer {
             // when the source came from an override stream, since the source slot holds no
             // serialized text then.
             if (overrideSourceStream == null) {
-                SqlValueSerializer.CopyValueReference(targetPointer, sourcePointer, opts.serializerContext);
+                SqlValueSerializer.CopyValueReference(targetPointer, sourcePointer, context.DataCache);
             }
             return ValueCompareResult.Equal;
         }

@@ -40,7 +40,7 @@ namespace Devart.DataCompare.SQLServer
 
 		internal unsafe override void FinalizeSource(bool storeData)
 		{
-			SqlValueSerializer.FinalizeValue(sourcePointer, (object[])buffer.objectPtr, element, buffer.objectDataOffset, buffer.dataTypeOffset, buffer.keyLengthOffset, buffer, storeData);
+			SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
 		}
 		
 		unsafe bool GetSourceGuid(out Guid value)

@@ -57,7 +57,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				unsafe
 				{
-					using (Stream stream = new SqlSerializerStream(sourcePointer, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, comparer.streamStringType, true))
+					using (Stream stream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, true))
 					{
 						using (StreamReader reader = new StreamReader(stream, Encoding.Unicode))
 						{
@@ -80,13 +80,37 @@ namespace Devart.DataCompare.SQLServer
 			return true;
 		}
 
+		/// <summary>
+		/// Equal when the source text is exactly the text the target XML renders to.
+		/// </summary>
+		public override unsafe ValueCompareResult Compare()
+		{
+			SimpleTextWriter targetText = GetXML(targetPointer, context.ValueObjects, targetOffset, textWriter2);
+			using (Stream stream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, true))
+			{
+				if (stream.Length != targetText.charCount * 2)
+					return ValueCompareResult.Different;
+				byte[] buffer = context.GetBytes(4096);
+				int position = 0;
+				int read;
+				while ((read = stream.Read(buffer, 0, 4096)) > 0)
+				{
+					for (int i = 0; i < read; i++)
+						if (buffer[i] != targetText.charBuffer[position + i])
+							return ValueCompareResult.Different;
+					position += read;
+				}
+			}
+			return ValueCompareResult.Equal;
+		}
+
 		internal override unsafe void FinalizeSource(bool storeData)
 		{
 			unsafe
 			{
 				// Character source data is finalized as plain text, not through the XML rendering
 				// path.
-				SqlValueSerializer.FinalizeValue(sourcePointer, (object[])comparer.srcValues, srcValueIndex, comparer.srcStream, comparer.binStream, comparer.srcStringStream, this.comparer, storeData);
+				SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
 			}
 		}
 	}

@@ -24,10 +24,10 @@ namespace Devart.DataCompare.SQLServer {
                 if (SqlValueSerializer.GetDataLength(this.sourcePointer + 4) > this.targetMaxBytes)
                     return (ValueCompareResult.Different | ValueCompareResult.Incompatible);
                 
-            (new SqlSerializerStream(this.sourcePointer + 4, (object[]) this.Info.SourceKeys, this.m_SourceType, this.Info.SrcNullValue,
-                                     this.Info.SrcConv, this.Info.TgtConv, this.Info.Context, true)).Dispose();
-            (new SqlSerializerStream(this.targetPointer + 4, (object[]) this.Info.TargetKeys, this.m_TargetType, this.Info.TgtNullValue,
-                                     this.Info.SrcConv, this.Info.KeyConvs, this.Info.Context, true)).Dispose();
+            (new SqlSerializerStream(this.sourcePointer + 4, context.KeyValues, sourceOffset, SourceStreamedValues,
+                                     context, true)).Dispose();
+            (new SqlSerializerStream(this.targetPointer + 4, context.ValueObjects, targetOffset, TargetStreamedValues,
+                                     context, true)).Dispose();
                           
             // The first four bytes of each buffer hold the checksum as an int; the value data
             // starts at offset 4.
@@ -52,11 +52,11 @@ namespace Devart.DataCompare.SQLServer {
         }
         
         internal override unsafe void FinalizeSource(bool storeData) {
-            SqlValueSerializer.FinalizeValue(this.sourcePointer + 4, (object[]) Info.SourceKeys, m_SourceType, Info.SrcNullValue, Info.SrcConv, Info.TgtConv, Info, storeData);
+            SqlValueSerializer.FinalizeValue(this.sourcePointer + 4, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
         }
 
         internal override unsafe void FinalizeTarget(bool storeData) {
-            SqlValueSerializer.FinalizeValue(this.targetPointer + 4, (object[])Info.TargetKeys, m_TargetType, Info.TgtNullValue, Info.SrcConv, Info.KeyConvs, Info, storeData);
+            SqlValueSerializer.FinalizeValue(this.targetPointer + 4, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
         }
 
     }

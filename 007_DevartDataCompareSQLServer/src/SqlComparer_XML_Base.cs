@@ -86,11 +86,11 @@ namespace Devart.DataCompare.SQLServer
 							// The copy routine is chosen by pointer size.
 							if (IntPtr.Size > 4)
 							{
-								MemoryHelper.CopyMemory64((byte*)(pSrcBuffer + index), (byte*)(((short*)pDstBuffer) + charCount), (int)(count * 2));
+								MemoryCopy.CopyBlock64Bit((byte*)(pSrcBuffer + index), (byte*)(((short*)pDstBuffer) + charCount), (int)(count * 2));
 							}
 							else
 							{
-								MemoryHelper.CopyMemory32((byte*)(pSrcBuffer + index), (byte*)(((short*)pDstBuffer) + charCount), (int)(count * 2));
+								MemoryCopy.CopyBlock32Bit((byte*)(pSrcBuffer + index), (byte*)(((short*)pDstBuffer) + charCount), (int)(count * 2));
 							};
 						}
 					};
@@ -113,11 +113,11 @@ namespace Devart.DataCompare.SQLServer
 						{
 							if (IntPtr.Size > 4)
 							{
-								MemoryHelper.CopyMemory64((byte*)pSrcBuffer, (byte*)(((short*)pDstBuffer) + charCount), (int)(value.Length * 2));
+								MemoryCopy.CopyBlock64Bit((byte*)pSrcBuffer, (byte*)(((short*)pDstBuffer) + charCount), (int)(value.Length * 2));
 							}
 							else
 							{
-								MemoryHelper.CopyMemory32((byte*)pSrcBuffer, (byte*)(((short*)pDstBuffer) + charCount), (int)(value.Length * 2));
+								MemoryCopy.CopyBlock32Bit((byte*)pSrcBuffer, (byte*)(((short*)pDstBuffer) + charCount), (int)(value.Length * 2));
 							};
 						}
 					};
@@ -152,7 +152,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				if (storeData)
 				{
-					StoreXmlValue(sourcePointer, (object[])comparer.srcValues, srcValueIndex, textWriter1);
+					StoreXmlValue(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
 				};
 			}
 		}
@@ -163,7 +163,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				if (storeData)
 				{
-					StoreXmlValue(targetPointer, (object[])comparer.trgValues, trgValueIndex, textWriter2);
+					StoreXmlValue(targetPointer, context.ValueObjects, targetOffset, textWriter2);
 				};
 			}
 		}
@@ -196,7 +196,7 @@ namespace Devart.DataCompare.SQLServer
 				int dataLength = renderedXml.charCount * 2;
 				// The header layout is 1 mask byte, then a 4-byte length at offset 1, then an
 				// 8-byte stream position at offset 5.
-				Stream memStream = comparer.GetUserStream();
+				Stream memStream = context.DataStream;
 
 				// Write info mask
 				*pValue = 4;

@@ -16,17 +16,17 @@ namespace Devart.DataCompare.SQLServer
       get { return this.TargetTypeDesc.MaxBytes < int.MaxValue; }
     }
 
-    public override ValueCompareResult Compare()
+    public override unsafe ValueCompareResult Compare()
     {
-      int xmlLength = (int) SqlValueSerializer.GetDataLength(sourceValue);
-      int sourceDataLength = (int) SqlValueSerializer.GetDataLength(targetValue);
+      int xmlLength = (int) SqlValueSerializer.GetDataLength(sourcePointer);
+      int sourceDataLength = (int) SqlValueSerializer.GetDataLength(targetPointer);
       // An empty target cannot equal a non-empty XML source.
       if (sourceDataLength == 0 && xmlLength != 0)
       {
         return ValueCompareResult.Different;
       }
 
-      SimpleTextWriter sourceTextWriter = GetXML(sourceValue, (object[]) context.SourceBuffers, sourceConnectionType, textWriter1);
+      SimpleTextWriter sourceTextWriter = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
 
       // For targets under 131072 bytes the stored length is trusted as a cheap pre-check; each
       // UTF-16 char is 2 bytes, so 100 chars must give 200 bytes.
@@ -35,7 +35,7 @@ namespace Devart.DataCompare.SQLServer
         return ValueCompareResult.Different;
       } 
 
-      using (Stream targetStream = new SqlSerializerStream(targetValue, (object[]) context.TargetBuffers, targetConnectionType, context.ProviderUtils, context.Params, context.TargetComparer, context.Owner, true))
+      using (Stream targetStream = new SqlSerializerStream(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, true))
       {       
         // Source text longer than the target column allows is reported before any byte comparison.
         if (sourceTextWriter.charCount > TargetTypeDesc.MaxLength)
@@ -47,7 +47,7 @@ namespace Devart.DataCompare.SQLServer
           return ValueCompareResult.Different;
         }
         int bufLen = 4096;
-        var bytes = context.GetBuffer(bufLen);
+        var bytes = context.GetBytes(bufLen);
 
         unsafe
         {
@@ -83,16 +83,16 @@ namespace Devart.DataCompare.SQLServer
       return ValueCompareResult.Equal;
     }
 
-    public override bool CheckXmlLength()
+    public override unsafe bool CheckCompatibility()
     {
-      var sourceTextWriter = GetXML(sourceValue, (object[]) context.SourceBuffers, sourceConnectionType, textWriter1);
+      var sourceTextWriter = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
       // True when the XML text fits within the target column's maximum length in characters.
       return sourceTextWriter.charCount <= TargetTypeDesc.MaxLength;
     }
 
     internal override void FinalizeTarget(bool storeData)
     {
-      SqlValueSerializer.FinalizeValue(targetValue, (object[]) context.TargetBuffers, targetConnectionType, context.ProviderUtils, context.Params, context.TargetComparer, context, storeData);
+      SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
     }
   }
 

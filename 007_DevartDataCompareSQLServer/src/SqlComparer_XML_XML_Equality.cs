@@ -18,5 +18,20 @@ namespace Devart.DataCompare.SQLServer
 				return false;
 			}
 		}
+
+		/// <summary>
+		/// Equal when both values render to the same XML text.
+		/// </summary>
+		public override unsafe ValueCompareResult Compare()
+		{
+			SimpleTextWriter sourceText = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
+			SimpleTextWriter targetText = GetXML(targetPointer, context.ValueObjects, targetOffset, textWriter2);
+			if (sourceText.charCount != targetText.charCount)
+				return ValueCompareResult.Different;
+			for (int i = 0; i < sourceText.charCount * 2; i++)
+				if (sourceText.charBuffer[i] != targetText.charBuffer[i])
+					return ValueCompareResult.Different;
+			return ValueCompareResult.Equal;
+		}
 	}
 }

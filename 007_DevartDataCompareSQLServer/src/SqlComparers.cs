@@ -453,7 +453,7 @@ namespace Devart.DataCompare.SQLServer
 			// The ordering is always reported. Incompatible is only ORed in as an extra flag, so
 			// callers can see both the order and the overflow.
 			if (canBeIncompatible)
-				if (!Compatible())
+				if (!CheckCompatibility())
 					result |= ValueCompareResult.Incompatible;
 
 			return result;
@@ -865,7 +865,7 @@ namespace Devart.DataCompare.SQLServer
 			else
 				result = ValueCompareResult.Equal;
 
-			if (!Compatible())
+			if (!CheckCompatibility())
 				result |= ValueCompareResult.Incompatible;
 
 			return result;
@@ -923,7 +923,7 @@ namespace Devart.DataCompare.SQLServer
 
 			// The range check uses the float constants, independent of the conversion above. It
 			// adds Incompatible beside the ordering.
-			if (!Compatible())
+			if (!CheckCompatibility())
 				result |= ValueCompareResult.Incompatible;
 
 			return result;
@@ -977,7 +977,7 @@ namespace Devart.DataCompare.SQLServer
 			else
 				result = ValueCompareResult.Equal;
 
-			if (!Compatible())
+			if (!CheckCompatibility())
 				result |= ValueCompareResult.Incompatible;
 
 			return result;
@@ -1272,7 +1272,7 @@ namespace Devart.DataCompare.SQLServer
 				result = ValueCompareResult.Equal;
 
 			if (canBeIncompatible)
-				if (!Compatible())
+				if (!CheckCompatibility())
 					result |= ValueCompareResult.Incompatible;
 
 			return result;
@@ -1731,7 +1731,7 @@ namespace Devart.DataCompare.SQLServer
 				result = ValueCompareResult.Equal;
 
 			if (canBeIncompatible)
-				if (!Compatible())
+				if (!CheckCompatibility())
 					result |= ValueCompareResult.Incompatible;
 
 			return result;

@@ -1242,7 +1242,7 @@ namespace Devart.DataCompare.SQLServer
         if (indexColumn.IsDeleted)
           continue;
 
-        if (indexColumn.SortOrder != SortOrder.Unspecified)
+        if (indexColumn.SortOrder != SortOrder.NotApplicable)
           if (!columnMapping.IsMapped(indexColumn.Column))
             return false;
       }

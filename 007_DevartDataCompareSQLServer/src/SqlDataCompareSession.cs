@@ -656,36 +656,36 @@ namespace Devart.DataCompare.SQLServer
         var tablePair = (SqlTablePair)pairs[i].Pair;
         // A table missing from the row count result is marked -1 and receives a fixed estimate
         // after the loop.
-        if (!sourceRowCounts.TryGetValue(tablePair.Source, out pair.Source.OrigRecordsCount))
+        if (!sourceRowCounts.TryGetValue(tablePair.Source, out pair.Source.RowCount))
         {
-          pair.Source.OrigRecordsCount = -1;
+          pair.Source.RowCount = -1;
           sourceKnownZeroRowCounts.Add(pair);
         }
         else
         {
-          pair.Result.SourceRowsCount = pair.Source.OrigRecordsCount;
+          pair.Result.SourceRowsCount = pair.Source.RowCount;
         }
-        if (!targetRowCounts.TryGetValue(tablePair.Target, out pair.Target.OrigRecordsCount))
+        if (!targetRowCounts.TryGetValue(tablePair.Target, out pair.Target.RowCount))
         {
-          pair.Target.OrigRecordsCount = -1;
+          pair.Target.RowCount = -1;
           targetKnownZeroRowCounts.Add(pair);
         }
         else
         {
-          pair.Result.TargetRowsCount = pair.Target.OrigRecordsCount;
+          pair.Result.TargetRowsCount = pair.Target.RowCount;
         }
 
         bool sourceTablePairIsPreferable = false;
-        if (pair.Source.OrigRecordsCount >= 0 && pair.Target.OrigRecordsCount >= 0)
+        if (pair.Source.RowCount >= 0 && pair.Target.RowCount >= 0)
         {
           // The side with more rows is used to shape the queries only when both counts are known.
-          sourceTablePairIsPreferable = (pair.Source.OrigRecordsCount > pair.Target.OrigRecordsCount);
+          sourceTablePairIsPreferable = (pair.Source.RowCount > pair.Target.RowCount);
         }
         SelectQueryBuilder.BuildQueries(tablePair, pair.KeyIndexColumns, sourceTablePairIsPreferable, out pair.Source.Query, out pair.Target.Query);
         WorkEstimator.Estimate(pair);
 
-        this.doneProgress.SourceWorkEstimatedOverall += pair.Progress.SourceWorkEstimatedOverall;
-        this.doneProgress.TargetWorkEstimatedOverall += pair.Progress.TargetWorkEstimatedOverall;
+        this.doneProgress.LeftTotal += pair.Progress.LeftTotal;
+        this.doneProgress.RightTotal += pair.Progress.RightTotal;
       }
 
       // Put some customized estimation for tables with unknown row counts:
@@ -696,17 +696,17 @@ namespace Devart.DataCompare.SQLServer
         // Example: an estimate of 6e9 over 3 of 4 pairs gives 6e9 * 3 / 4 = 4.5e9. A share below
         // 1e9 is raised to 1e9.
         if (sourceKnownZeroRowCounts.Count != pairs.Count)
-          workEstimated = this.doneProgress.SourceWorkEstimatedOverall * sourceKnownZeroRowCounts.Count / pairs.Count;
+          workEstimated = this.doneProgress.LeftTotal * sourceKnownZeroRowCounts.Count / pairs.Count;
         if (workEstimated < 1000000000L)
           workEstimated = 1000000000L;
 
         for (int i = 0; i < sourceKnownZeroRowCounts.Count; i++)
         {
           var pair = sourceKnownZeroRowCounts[i];
-          pair.Progress.SourceWorkEstimated = workEstimated;
-          pair.Progress.SourceWorkEstimatedOverall += workEstimated;
+          pair.Progress.LeftAdded = workEstimated;
+          pair.Progress.LeftTotal += workEstimated;
 
-          this.doneProgress.SourceWorkEstimatedOverall += workEstimated;
+          this.doneProgress.LeftTotal += workEstimated;
         }
       }
 
@@ -715,7 +715,7 @@ namespace Devart.DataCompare.SQLServer
       {
         long workEstimated = 0;
         if (targetKnownZeroRowCounts.Count != pairs.Count)
-          workEstimated = this.doneProgress.TargetWorkEstimatedOverall * targetKnownZeroRowCounts.Count / pairs.Count;
+          workEstimated = this.doneProgress.RightTotal * targetKnownZeroRowCounts.Count / pairs.Count;
 
         if (workEstimated < 1000000000L)
           workEstimated = 1000000000L;
@@ -723,10 +723,10 @@ namespace Devart.DataCompare.SQLServer
         for (int i = 0; i < targetKnownZeroRowCounts.Count; i++)
         {
           var pair = targetKnownZeroRowCounts[i];
-          pair.Progress.TargetWorkEstimated = workEstimated;
-          pair.Progress.TargetWorkEstimatedOverall += workEstimated;
+          pair.Progress.RightAdded = workEstimated;
+          pair.Progress.RightTotal += workEstimated;
 
-          this.doneProgress.TargetWorkEstimatedOverall += workEstimated;
+          this.doneProgress.RightTotal += workEstimated;
         }
       }
     }
@@ -828,7 +828,7 @@ namespace Devart.DataCompare.SQLServer
           if (scriptingMode)
           {
             pair.Result.TransitDataCache = new TransitDataCache(pair.Source);
-            pair.Result.Timing.RecordsCount = pair.Source.OrigRecordsCount;
+            pair.Result.Timing.RecordsCount = pair.Source.RowCount;
 
             var sourceCommand = ((ISqlDataSourceInternal)this.project.Source).CreateSelectCommand(commandTimeout);
             sourceCommand.SqlText = pair.Source.Query;
@@ -857,8 +857,8 @@ namespace Devart.DataCompare.SQLServer
             targetReadingTask = this.CreateRecordsReadingTask(pair, targetReadyEvent, pair.Target, targetComparer, pair.Target.Serializer);
 
             // let readers 'start'
-            pair.Progress.SourceWorkDone += 100L;
-            pair.Progress.TargetWorkDone += 100L;
+            pair.Progress.LeftProcessed += 100L;
+            pair.Progress.RightProcessed += 100L;
             pair.Progress.State = TaskState.Starting;
 
             sourceReadingTask.Start();
@@ -920,8 +920,8 @@ namespace Devart.DataCompare.SQLServer
             pair.Progress.State = TaskState.Done;
             // Adds the whole estimate at once, so a finished pair reports all of its estimated
             // work as done.
-            pair.Progress.SourceWorkDone += 10L + pair.Progress.SourceWorkEstimated;
-            pair.Progress.TargetWorkDone += 10L + pair.Progress.TargetWorkEstimated;
+            pair.Progress.LeftProcessed += 10L + pair.Progress.LeftAdded;
+            pair.Progress.RightProcessed += 10L + pair.Progress.RightAdded;
           }
         }
         catch (Exception error)
@@ -991,9 +991,9 @@ namespace Devart.DataCompare.SQLServer
           reader = command.ExecuteReader();
         
         if (isSource)
-          pair.Progress.SourceWorkDone += side.ExecuteReaderWork;
+          pair.Progress.LeftProcessed += side.ExecuteReaderWork;
         else
-          pair.Progress.TargetWorkDone += side.ExecuteReaderWork;
+          pair.Progress.RightProcessed += side.ExecuteReaderWork;
 
         comparer.ReadRecords(reader, serializer);
       }
@@ -1119,25 +1119,25 @@ namespace Devart.DataCompare.SQLServer
       accountResults = RecordFlags.All;
     }
 
-    private IList<SortOrder> GetKeyPairsSortOrder(SqlPreparedQuery query, ValueSerializer[] serializers)
+    private IList<SortOrder> GetKeyPairsSortOrder(TableDescriptor query, ValueSerializer[] serializers)
     {
       var result = new List<SortOrder>();
       // Walks the ORDER BY entries; index advances only past unsorted entries, and the list stops
       // at the first serializer whose values are all unsorted.
       for (int i = 0, index = 0; i < serializers.Length; i++)
       {
-        var sortOrder = SortOrder.Unspecified;
+        var sortOrder = SortOrder.NotApplicable;
         for (int k = 0; k < serializers[i].ValueCount; k++)
-          if (query.OrderByList[index].Order != SortOrder.Unspecified)
+          if (query.Columns[index].Order != SortOrder.NotApplicable)
           {
-            sortOrder = query.OrderByList[index].Order;
+            sortOrder = query.Columns[index].Order;
             break;
           }
           else
           {
             ++index;
           }
-        if (sortOrder == SortOrder.Unspecified)
+        if (sortOrder == SortOrder.NotApplicable)
           break;
         result.Add(sortOrder);
       }
@@ -1187,31 +1187,31 @@ namespace Devart.DataCompare.SQLServer
       lock (this.syncObject)
       {
         this.currentProgress.State = this.doneProgress.State;
-        this.currentProgress.SourceWorkDone = this.doneProgress.SourceWorkDone;
-        this.currentProgress.TargetWorkDone = this.doneProgress.TargetWorkDone;
-        this.currentProgress.SourceRecordsFetched = this.doneProgress.SourceRecordsFetched;
-        this.currentProgress.TargetRecordsFetched = this.doneProgress.TargetRecordsFetched;
-        this.currentProgress.SourceWorkDoneOverall = this.doneProgress.SourceWorkDoneOverall;
-        this.currentProgress.TargetWorkDoneOverall = this.doneProgress.TargetWorkDoneOverall;
-        this.currentProgress.SourceWorkEstimatedOverall = this.doneProgress.SourceWorkEstimatedOverall;
-        this.currentProgress.TargetWorkEstimatedOverall = this.doneProgress.TargetWorkEstimatedOverall;
-        this.currentProgress.SourceWorkDelta = this.doneProgress.SourceWorkDelta;
-        this.currentProgress.TargetWorkDelta = this.doneProgress.TargetWorkDelta;
+        this.currentProgress.LeftProcessed = this.doneProgress.LeftProcessed;
+        this.currentProgress.RightProcessed = this.doneProgress.RightProcessed;
+        this.currentProgress.UpdateCount = this.doneProgress.UpdateCount;
+        this.currentProgress.UnchangedCount = this.doneProgress.UnchangedCount;
+        this.currentProgress.SpareCountA = this.doneProgress.SpareCountA;
+        this.currentProgress.SpareCountB = this.doneProgress.SpareCountB;
+        this.currentProgress.LeftTotal = this.doneProgress.LeftTotal;
+        this.currentProgress.RightTotal = this.doneProgress.RightTotal;
+        this.currentProgress.InsertCount = this.doneProgress.InsertCount;
+        this.currentProgress.DeleteCount = this.doneProgress.DeleteCount;
         for (int i = 0; i < this.comparingPairs.Count; i++)
         {
           var webPairProgress = this.comparingPairs[i].Progress;
-          currentProgress.SourceWorkDone += webPairProgress.SourceWorkDone;
-          currentProgress.TargetWorkDone += webPairProgress.TargetWorkDone;
-          currentProgress.SourceRecordsFetched += webPairProgress.SourceRecordsFetched;
-          currentProgress.TargetRecordsFetched += webPairProgress.TargetRecordsFetched;
-          currentProgress.SourceWorkDoneOverall += webPairProgress.SourceWorkDoneOverall;
-          currentProgress.TargetWorkDoneOverall += webPairProgress.TargetWorkDoneOverall;
+          currentProgress.LeftProcessed += webPairProgress.LeftProcessed;
+          currentProgress.RightProcessed += webPairProgress.RightProcessed;
+          currentProgress.UpdateCount += webPairProgress.UpdateCount;
+          currentProgress.UnchangedCount += webPairProgress.UnchangedCount;
+          currentProgress.SpareCountA += webPairProgress.SpareCountA;
+          currentProgress.SpareCountB += webPairProgress.SpareCountB;
           // A running pair's delta is added to the estimated total as well, matching what
           // UpdateDoneProgress adds for finished pairs.
-          currentProgress.SourceWorkEstimatedOverall += webPairProgress.SourceWorkDelta;
-          currentProgress.TargetWorkEstimatedOverall += webPairProgress.TargetWorkDelta;
-          currentProgress.SourceWorkDelta += webPairProgress.SourceWorkDelta;
-          currentProgress.TargetWorkDelta += webPairProgress.TargetWorkDelta;
+          currentProgress.LeftTotal += webPairProgress.InsertCount;
+          currentProgress.RightTotal += webPairProgress.DeleteCount;
+          currentProgress.InsertCount += webPairProgress.InsertCount;
+          currentProgress.DeleteCount += webPairProgress.DeleteCount;
         }
       }
       return this.currentProgress;
@@ -1223,18 +1223,18 @@ namespace Devart.DataCompare.SQLServer
       // allows the same thread to enter again.
       lock (this.syncObject)
       {
-        this.doneProgress.SourceRecordsFetched += pairProgress.SourceRecordsFetched;
-        this.doneProgress.TargetRecordsFetched += pairProgress.TargetRecordsFetched;
-        this.doneProgress.SourceWorkDoneOverall += pairProgress.SourceWorkDoneOverall;
-        this.doneProgress.TargetWorkDoneOverall += pairProgress.TargetWorkDoneOverall;
+        this.doneProgress.UpdateCount += pairProgress.UpdateCount;
+        this.doneProgress.UnchangedCount += pairProgress.UnchangedCount;
+        this.doneProgress.SpareCountA += pairProgress.SpareCountA;
+        this.doneProgress.SpareCountB += pairProgress.SpareCountB;
         // A finished pair counts its whole estimate as done; an unfinished pair has its estimate
         // set to its done work before this.
-        this.doneProgress.SourceWorkDone += pairProgress.SourceWorkEstimatedOverall;
-        this.doneProgress.TargetWorkDone += pairProgress.TargetWorkEstimatedOverall;
-        this.doneProgress.SourceWorkEstimatedOverall += pairProgress.SourceWorkDelta;
-        this.doneProgress.TargetWorkEstimatedOverall += pairProgress.TargetWorkDelta;
-        this.doneProgress.SourceWorkDelta += pairProgress.SourceWorkDelta;
-        this.doneProgress.TargetWorkDelta += pairProgress.TargetWorkDelta;
+        this.doneProgress.LeftProcessed += pairProgress.LeftTotal;
+        this.doneProgress.RightProcessed += pairProgress.RightTotal;
+        this.doneProgress.LeftTotal += pairProgress.InsertCount;
+        this.doneProgress.RightTotal += pairProgress.DeleteCount;
+        this.doneProgress.InsertCount += pairProgress.InsertCount;
+        this.doneProgress.DeleteCount += pairProgress.DeleteCount;
       }
     }
 
@@ -1271,10 +1271,10 @@ namespace Devart.DataCompare.SQLServer
       // becomes the delta. Example: 300 done of 1000 estimated gives a delta of -700.
       if (pair.Progress.State != TaskState.Done)
       {
-        pair.Progress.SourceWorkDelta = pair.Progress.SourceWorkDone - pair.Progress.SourceWorkEstimatedOverall;
-        pair.Progress.SourceWorkEstimatedOverall = pair.Progress.SourceWorkDone;
-        pair.Progress.TargetWorkDelta = pair.Progress.TargetWorkDone - pair.Progress.TargetWorkEstimatedOverall;
-        pair.Progress.TargetWorkEstimatedOverall = pair.Progress.TargetWorkDone;
+        pair.Progress.InsertCount = pair.Progress.LeftProcessed - pair.Progress.LeftTotal;
+        pair.Progress.LeftTotal = pair.Progress.LeftProcessed;
+        pair.Progress.DeleteCount = pair.Progress.RightProcessed - pair.Progress.RightTotal;
+        pair.Progress.RightTotal = pair.Progress.RightProcessed;
       }
       else
       {

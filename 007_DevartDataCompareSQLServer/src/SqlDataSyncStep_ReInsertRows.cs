@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer
         /// <summary>
         /// RecordCount reads this selection, not one taken from Result.
         /// </summary>
-        internal SqlTableSelection Selection;
+        internal IndexSet Selection;
         internal Index KeyIndex;
 
         internal SqlDataSyncStep_ReInsertRows()

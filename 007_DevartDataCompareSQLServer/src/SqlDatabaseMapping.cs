@@ -50,9 +50,17 @@ namespace Devart.DataCompare.SQLServer
 		/// <summary>
 		/// Databases are never matched automatically; the single pair must be supplied through Map.
 		/// </summary>
-		protected internal override void PerformMapping(AsyncTask asyncTask)
+		protected internal override void PerformMapping(IAsyncTask asyncTask)
 		{
 			throw new InvalidOperationException("Database mapping can contain only one pair for now.");
+		}
+
+		/// <summary>
+		/// Nothing is matched automatically, so mapping has no objects to count.
+		/// </summary>
+		protected override int EstimateObjectsCount()
+		{
+			return 0;
 		}
 	}
 }

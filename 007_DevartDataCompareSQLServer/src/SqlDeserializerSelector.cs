@@ -10,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
         /// Maps a column's SQL type to a reader for its cached bytes; a reader exists for each
         /// system type, and any other type throws.
         /// </summary>
-        public static SqlValueDeserializer SelectDeserializer(bool isKey, ref SqlDataTypeDescriptor typeDesc, global::TableColumn column)
+        public static SqlValueDeserializer SelectDeserializer(bool isKey, ref SqlDataTypeDescriptor typeDesc, SqlColumn column)
         {
             SqlValueDeserializer deserializer = null;
             var dataType = typeDesc.Type;
@@ -143,7 +143,7 @@ namespace Devart.DataCompare.SQLServer
                     {
                         // sql_variant needs the owning Server entity, found from the column's
                         // ancestors.
-                        deserializer = new SqlDeserializer_Variant(ExtensionsForIDbEntity.FindParent<global::ServerEntity>((IDbEntity)column, "Server"));
+                        deserializer = new SqlDeserializer_Variant(ExtensionsForIDbEntity.FindParent<SqlServerInfo>((IDbEntity)column, "Server"));
                         break;
                     }
             }

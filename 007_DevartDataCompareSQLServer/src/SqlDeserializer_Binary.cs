@@ -15,17 +15,17 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe long GetDataLength()
         {
             // Length comes from the buffer itself, not the declared size.
-            return SqlValueSerializer.GetDataLength(Buffer.Pointer);
+            return SqlValueSerializer.GetDataLength(context.current);
         }
 
         internal override unsafe object GetValue()
         {
-            return base.DeserializeBytes(Buffer.Pointer);
+            return base.DeserializeBytes(context.current);
         }
 
         internal override unsafe Stream GetStream()
         {
-            return base.CreateByteStream(Buffer.Pointer);
+            return base.CreateByteStream(context.current);
         }
     }
 }

@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_DateTimeOffset : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Ten cached bytes: a 2-byte offset followed by an 8-byte date/time value.
-            return new global::CacheInfo(10, true, IsNullable);
+            return new ColumnDescriptor(10, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -24,7 +24,7 @@ namespace Devart.DataCompare.SQLServer
         {
             global::System.DateTimeOffset dateTimeOffset = default(global::System.DateTimeOffset);
             byte* ptr = (byte*)((void*)(&dateTimeOffset));
-            byte* ptr2 = Buffer.Pointer;
+            byte* ptr2 = context.current;
             *(short*)ptr = *(short*)ptr2;
             ptr += global::System.IntPtr.Size;
             ptr2 = ptr2 + 2;

@@ -5,9 +5,9 @@ namespace Devart.DataCompare.SQLServer
         /// <summary>
         /// The 20-byte slot is the size of a SqlDecimal struct.
         /// </summary>
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
-            return new global::CacheInfo(20, true, IsNullable);
+            return new ColumnDescriptor(20, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -17,11 +17,11 @@ namespace Devart.DataCompare.SQLServer
         {
             // Copies 20 raw bytes straight into a SqlDecimal, so the cache must hold the struct's
             // exact in-memory image.
-            return *(global::System.Data.SqlTypes.SqlDecimal*)Buffer.Pointer;
+            return *(global::System.Data.SqlTypes.SqlDecimal*)context.current;
         }
         internal override unsafe global::System.Data.SqlTypes.SqlDecimal GetSqlDecimal()
         {
-            return *(global::System.Data.SqlTypes.SqlDecimal*)Buffer.Pointer;
+            return *(global::System.Data.SqlTypes.SqlDecimal*)context.current;
         }
     }
 }

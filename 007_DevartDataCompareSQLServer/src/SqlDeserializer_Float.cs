@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_Float : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Eight-byte fixed slot for a double.
-            return new global::CacheInfo(8, true, IsNullable);
+            return new ColumnDescriptor(8, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -14,11 +14,11 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe object GetValue()
         {
             // Reads the 8 cached bytes as an IEEE double in the machine's byte order.
-            return *(double*)Buffer.Pointer;
+            return *(double*)context.current;
         }
         internal override unsafe double GetDouble()
         {
-            return *(double*)Buffer.Pointer;
+            return *(double*)context.current;
         }
     }
 }

@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_Guid : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Sixteen-byte fixed slot for a Guid.
-            return new global::CacheInfo(16, true, IsNullable);
+            return new ColumnDescriptor(16, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -15,11 +15,11 @@ namespace Devart.DataCompare.SQLServer
         {
             // Reinterprets 16 cached bytes as a Guid, so the bytes must be in .NET Guid order, not
             // string order.
-            return *(global::System.Guid*)Buffer.Pointer;
+            return *(global::System.Guid*)context.current;
         }
         internal override unsafe global::System.Guid GetGuid()
         {
-            return *(global::System.Guid*)Buffer.Pointer;
+            return *(global::System.Guid*)context.current;
         }
     }
 }

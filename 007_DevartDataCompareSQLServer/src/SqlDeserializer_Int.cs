@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_Int : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Four-byte fixed slot for an int.
-            return new global::CacheInfo(4, true, IsNullable);
+            return new ColumnDescriptor(4, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -14,11 +14,11 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe object GetValue()
         {
             // Reads 4 cached bytes as a little-endian int on x86/x64.
-            return *(int*)Buffer.Pointer;
+            return *(int*)context.current;
         }
         internal override unsafe int GetInt32()
         {
-            return *(int*)Buffer.Pointer;
+            return *(int*)context.current;
         }
     }
 }

@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_Real : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Four-byte fixed slot for a float.
-            return new global::CacheInfo(4, true, IsNullable);
+            return new ColumnDescriptor(4, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -14,11 +14,11 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe object GetValue()
         {
             // Reads 4 cached bytes as an IEEE single-precision float.
-            return *(float*)Buffer.Pointer;
+            return *(float*)context.current;
         }
         internal override unsafe float GetSingle()
         {
-            return *(float*)Buffer.Pointer;
+            return *(float*)context.current;
         }
     }
 }

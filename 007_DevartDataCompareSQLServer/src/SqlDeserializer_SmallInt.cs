@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_SmallInt : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Two-byte fixed slot for a smallint.
-            return new global::CacheInfo(2, true, IsNullable);
+            return new ColumnDescriptor(2, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -14,11 +14,11 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe object GetValue()
         {
             // Reads 2 cached bytes as a signed 16-bit value.
-            return *(short*)Buffer.Pointer;
+            return *(short*)context.current;
         }
         internal override unsafe short GetInt16()
         {
-            return *(short*)Buffer.Pointer;
+            return *(short*)context.current;
         }
     }
 }

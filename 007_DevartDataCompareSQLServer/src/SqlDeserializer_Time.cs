@@ -4,10 +4,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_Time : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // Eight-byte fixed slot for a TimeSpan's ticks.
-            return new global::CacheInfo(8, true, IsNullable);
+            return new ColumnDescriptor(8, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -16,11 +16,11 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe object GetValue()
         {
             // The cached long is a tick count of 100 ns units, so 10,000,000 ticks is one second.
-            return new TimeSpan(*(long*)((void*)Buffer.Pointer));
+            return new TimeSpan(*(long*)((void*)context.current));
         }
         internal override unsafe TimeSpan GetTimeSpan()
         {
-            return new TimeSpan(*(long*)((void*)Buffer.Pointer));
+            return new TimeSpan(*(long*)((void*)context.current));
         }
     }
 }

@@ -2,10 +2,10 @@ namespace Devart.DataCompare.SQLServer
 {
     internal sealed class SqlDeserializer_TinyInt : SqlValueDeserializer
     {
-        internal override global::CacheInfo GetCacheInfo()
+        internal override ColumnDescriptor GetCacheInfo()
         {
             // One-byte fixed slot for a tinyint.
-            return new global::CacheInfo(1, true, IsNullable);
+            return new ColumnDescriptor(1, true, IsNullable);
         }
         internal override long GetDataLength()
         {
@@ -14,11 +14,11 @@ namespace Devart.DataCompare.SQLServer
         internal override unsafe object GetValue()
         {
             // Single unsigned byte, giving the range 0 to 255 for tinyint.
-            return *Buffer.Pointer;
+            return *context.current;
         }
         internal override unsafe byte GetByte()
         {
-            return *Buffer.Pointer;
+            return *context.current;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     private Dictionary<int, string> collationMap;
 
-    internal SqlDeserializer_Variant(SQLServer server)
+    internal SqlDeserializer_Variant(SqlServerInfo server)
     {
       // When the server cannot list its collations, the map stays null. Character types then get
       // no collation lookup.
@@ -36,15 +36,15 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    internal override SqlValueCacheInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
-      return new SqlValueCacheInfo(32, true, typeof(object));
+      return new ColumnDescriptor(32, true, IsNullable);
     }
 
     internal override unsafe object GetValue()
     {
       // Every accessor first reads the 2-byte base-type tag at offset 0, then steps past it.
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       garray += 2;
       switch (basicType)
@@ -119,7 +119,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe byte GetByte()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       // Each typed getter reads inline only when the tag matches its own type. Otherwise it defers
       // to the base implementation, which decides whether a conversion or an error follows.
@@ -133,7 +133,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe short GetInt16()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.SmallInt)
       {
@@ -145,7 +145,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe int GetInt32()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Integer)
       {
@@ -157,7 +157,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe long GetInt64()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.BigInt)
       {
@@ -169,7 +169,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe float GetSingle()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Real)
       {
@@ -181,7 +181,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe double GetDouble()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Float)
       {
@@ -193,7 +193,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe SqlMoney GetSqlMoney()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Money || basicType == SqlDataType.SmallMoney)
       {
@@ -207,7 +207,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe SqlDecimal GetSqlDecimal()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Numeric || basicType == SqlDataType.Decimal)
       {
@@ -220,7 +220,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe Guid GetGuid()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.UniqueIdentifier)
       {
@@ -232,7 +232,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe DateTime GetDateTime()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.DateTime   ||
           basicType == SqlDataType.DateTime2  ||
@@ -248,7 +248,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe DateTimeOffset GetDateTimeOffset()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.DateTimeOffset)
       {
@@ -265,7 +265,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe TimeSpan GetTimeSpan()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Time)
       {
@@ -282,7 +282,7 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     internal override unsafe long GetDataLength()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       switch (basicType)
       {
@@ -345,7 +345,7 @@ namespace Devart.DataCompare.SQLServer
     {
       SqlDataTypeDescriptor descr = new SqlDataTypeDescriptor();
 
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       descr.Type = (SqlDataType)(*(Int16*)garray);
 
       switch (descr.Type)
@@ -500,7 +500,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override unsafe Stream GetStream()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       switch (basicType)
       {
@@ -528,7 +528,7 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     protected override unsafe int GetStringDataOffset()
     {
-      byte* garrayData = this.fBuffer.ArrayData; byte* garray = garrayData;
+      byte* garrayData = context.current; byte* garray = garrayData;
       SqlDataType basicType = (SqlDataType)*(Int16*)garray;
       if (basicType == SqlDataType.Binary ||
           basicType == SqlDataType.VarBinary)

@@ -46,7 +46,7 @@ namespace Devart.DataCompare.SQLServer
 		/// Pairs indexes of one table pair by key columns, not by index name. Every source and
 		/// target index is reported to progress exactly once, matched or not.
 		/// </summary>
-		protected internal override void PerformMapping(AsyncTask asyncTask)
+		protected internal override void PerformMapping(IAsyncTask asyncTask)
 		{
 			Clear();
 
@@ -168,11 +168,11 @@ namespace Devart.DataCompare.SQLServer
 			for (int i = 0, o1 = 0, o2 = 0; i < sourceColumnsCount; i++)
 			{
 				IndexColumn sourceColumn = (IndexColumn)sourceIndex.Columns[o1];
-				while (sourceColumn.IsIncludeColumn || sourceColumn.SortOrder == SortOrder.None)
+				while (sourceColumn.IsIncludeColumn || sourceColumn.SortOrder == SortOrder.NotApplicable)
 					sourceColumn = (IndexColumn)sourceIndex.Columns[++o1];
 
 				IndexColumn targetColumn = (IndexColumn)targetIndex.Columns[o2];
-				while (targetColumn.IsIncludeColumn || targetColumn.SortOrder == SortOrder.None)
+				while (targetColumn.IsIncludeColumn || targetColumn.SortOrder == SortOrder.NotApplicable)
 					targetColumn = (IndexColumn)targetIndex.Columns[++o2];
 
 				string sourceColumnName = sourceColumn.SourceColumn.Name;
@@ -242,7 +242,7 @@ namespace Devart.DataCompare.SQLServer
 				IndexColumn column = (IndexColumn)index.Columns[i];
 				if (!column.IsIncludeColumn)
 				{
-					if (column.SortOrder == SortOrder.None)
+					if (column.SortOrder == SortOrder.NotApplicable)
 						return false;
 
 					columnsCount++;

@@ -1172,9 +1172,9 @@ namespace Devart.DataCompare.SQLServer
               // lookup through GetColumns.
               c.Parent = curIndex;
               // XML and spatial indexes have no key order. Any descending flag read for their
-              // columns is replaced with SortOrder.None.
+              // columns is replaced with SortOrder.NotApplicable.
               if (curIndex.EntityType == "XmlIndex" || curIndex.EntityType == "SpatialIndex")
-                c.SortOrder = DbModel.SortOrder.None;
+                c.SortOrder = DbModel.SortOrder.NotApplicable;
               indexColumns.IsReadOnly = false;
               indexColumns.Add(c);
               indexColumns.IsReadOnly = true;
@@ -1601,7 +1601,7 @@ namespace Devart.DataCompare.SQLServer
               }
               c.Parent = curIndex;
               if (curIndex.EntityType == "XmlIndex")
-                c.SortOrder = DbModel.SortOrder.None;
+                c.SortOrder = DbModel.SortOrder.NotApplicable;
               indexColumns.IsReadOnly = false;
               indexColumns.Add(c);
               indexColumns.IsReadOnly = true;
@@ -1636,7 +1636,7 @@ namespace Devart.DataCompare.SQLServer
       return new SqlLiveDbDataSource();
     }
 
-    global::SqlSelectCommandBase ISqlDataSourceInternal.CreateSelectCommand(int commandTimeout)
+    TableSourceBase ISqlDataSourceInternal.CreateSelectCommand(int commandTimeout)
     {
       return new LiveDbSelectCommand(this, commandTimeout);
     }

@@ -14,7 +14,7 @@ namespace Devart.DataCompare.SQLServer
 		protected readonly RecordReadingContext context;
 
 		internal SqlRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading,
-			StreamKind streamKind, RecordCacheInfo cacheInfo)
+			CacheStreamKind streamKind, RecordLayout cacheInfo)
 		{
 			if (dataCache == null)
 				throw new ArgumentNullException("dataCache");
@@ -25,7 +25,7 @@ namespace Devart.DataCompare.SQLServer
 			// and any access that needs the buffer fails.
 			if (recordCount > 0)
 			{
-				dataStream = dataCache.GetDataStream((int)streamKind, true, sequentialReading);
+				dataStream = dataCache.OpenStreamWithOptions((int)streamKind, true, sequentialReading);
 				// Example: a RecordSize of 40 with 3 records requires exactly 120 bytes in the
 				// stream.
 				if (dataStream.Length > 0 && (dataStream.Length % cacheInfo.RecordSize != 0))
@@ -34,7 +34,7 @@ namespace Devart.DataCompare.SQLServer
 				if (dataStream.Length != recordCount * cacheInfo.RecordSize)
 					throw new InvalidOperationException("The size of data stream does not coicide with record count multiplied by record size.");
 
-				sharedLobStream = dataCache.GetDataStream((int)StreamKind.SharedLob, false, false);
+				sharedLobStream = dataCache.OpenStreamWithOptions((int)CacheStreamKind.Keys, false, false);
 				context = new RecordReadingContext(dataCache, sharedLobStream, cacheInfo);
 				// -1 marks "before the first record"; Read must be called once before values can
 				// be used.
@@ -66,7 +66,7 @@ namespace Devart.DataCompare.SQLServer
 				{
           // Seek method is very slow on file streams, so move within stream only in a special case
           if (position == -1  ||  value < position  ||  value - position != 1)
-            dataStream.Seek(value * context.CacheInfo.RecordSize, SeekOrigin.Begin);
+            dataStream.Seek(value * context.CacheInfo.totalSize, SeekOrigin.Begin);
 					// Each move loads one whole record into context.Buffer, which the value
 					// readers then read from.
 					dataStream.Read(context.Buffer, 0, context.Buffer.Length);
@@ -80,7 +80,7 @@ namespace Devart.DataCompare.SQLServer
 			get { return count; }
 		}
     
-		public bool Read()
+		public bool Advance()
 		{
 			// Stops at the last record; from -1 the first call moves to record 0.
 			if (count == 0 || position == count - 1)
@@ -128,15 +128,15 @@ namespace Devart.DataCompare.SQLServer
     private int[] incompatibilityFlagBitIndexes;
 
     internal SqlOneSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
-      StreamKind streamKind, IValueDeserializer[] deserializers, 
+      CacheStreamKind streamKind, SqlValueDeserializer[] deserializers, 
       SqlDataTypeDescriptor[] typeDescriptors, int[] incompatibilityFlagBitIndexes)
-			: base(recordCount, dataCache, sequentialReading, streamKind, GetCacheInfo(deserializers, streamKind == StreamKind.Changed))
+			: base(recordCount, dataCache, sequentialReading, streamKind, GetCacheInfo(deserializers, streamKind == CacheStreamKind.Right))
     {
       // Only the Changed stream carries incompatibility flags, and its cache layout adds room for
       // them.
-      this.canBeIncompatible = streamKind == StreamKind.Changed;
+      this.canBeIncompatible = streamKind == CacheStreamKind.Right;
       this.incompatibilityFlagBitIndexes = incompatibilityFlagBitIndexes;
-      this.valueReader = new SqlValueReader(this, context, deserializers, typeDescriptors, context.CacheInfo.Columns);
+      this.valueReader = new SqlValueReader(this, context, deserializers, typeDescriptors, context.CacheInfo.columns);
     }
 
     public int FieldCount
@@ -151,19 +151,19 @@ namespace Devart.DataCompare.SQLServer
       return valueReader.IsNull(fieldIndex);
     }
 
-    public object this[int fieldIndex]
+    public object GetValue(int fieldIndex)
     {
-      get { return valueReader[fieldIndex]; }
+      return valueReader.GetValue(fieldIndex);
     }
 
-    public long GetLobLength(int fieldIndex)
+    public long GetLength(int fieldIndex)
     {
-      return valueReader.GetLobLength(fieldIndex);
+      return valueReader.GetLength(fieldIndex);
     }
 
-    public Stream GetLobStream(int fieldIndex)
+    public Stream GetStream(int fieldIndex)
     {
-      return valueReader.GetLobStream(fieldIndex);
+      return valueReader.GetStream(fieldIndex);
     }
 
     public int GetChecksum(int fieldIndex)
@@ -185,7 +185,7 @@ namespace Devart.DataCompare.SQLServer
 
     #region Implementation of IOneSideRecordReader
 
-    public bool Compatible(int fieldIndex)
+    public bool HasValue(int fieldIndex)
     {
       EnsureInitialized();
       CheckFieldIndex(fieldIndex);
@@ -198,7 +198,7 @@ namespace Devart.DataCompare.SQLServer
           return true;
         // Bit n sits in byte n >> 3 at bit n & 7; for bit 10 that is byte 1, bit 2 of the flag
         // area. A set bit means compatible.
-        return ((context.Buffer[context.CacheInfo.IncompatibleFlagsOffset + (flagBitIndex >> 3)] & (byte)(1 << (flagBitIndex & 0x7))) != 0);
+        return ((context.Buffer[context.CacheInfo.dataEnd + (flagBitIndex >> 3)] & (byte)(1 << (flagBitIndex & 0x7))) != 0);
       }
       return true;
     }
@@ -216,20 +216,20 @@ namespace Devart.DataCompare.SQLServer
 
     private void CheckFieldIndex(int fieldIndex)
     {
-      if (fieldIndex < 0 || fieldIndex >= context.CacheInfo.Columns.Length)
+      if (fieldIndex < 0 || fieldIndex >= context.CacheInfo.columns.Length)
         throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
     }
 
-    private static RecordCacheInfo GetCacheInfo(IValueDeserializer[] deserializers, bool canBeIncompatible)
+    private static RecordLayout GetCacheInfo(SqlValueDeserializer[] deserializers, bool canBeIncompatible)
     {
       if (deserializers == null)
         throw new ArgumentNullException("deserializers");
 
-      DataColumnInfo[] cacheColumns = new DataColumnInfo[deserializers.Length];
+      ColumnDescriptor[] cacheColumns = new ColumnDescriptor[deserializers.Length];
       for (int i = 0; i < deserializers.Length; i++)
-        cacheColumns[i] = deserializers[i].GetCacheColumn();
+        cacheColumns[i] = deserializers[i].GetCacheInfo();
 
-      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
+      RecordLayout cacheInfo = new RecordLayout(cacheColumns);
       // The extra flag area gets one bit per column.
       if (canBeIncompatible)
         cacheInfo = cacheInfo.GetIncompatibleInfo(deserializers.Length);
@@ -249,14 +249,14 @@ namespace Devart.DataCompare.SQLServer
     private SqlValueReader targetReader;
 
     internal SqlTwoSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
-      StreamKind streamKind, int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers, 
+      CacheStreamKind streamKind, int keyColumnCount, SqlValueDeserializer[] sourceDeserializers, SqlValueDeserializer[] targetDeserializers, 
       SqlDataTypeDescriptor[] sourceTypeDescriptors, SqlDataTypeDescriptor[] targetTypeDescriptors)
 			: base(recordCount, dataCache, sequentialReading, streamKind, 
-      GetCacheInfo(keyColumnCount, sourceDeserializers, targetDeserializers, streamKind == StreamKind.Interlaced))
+      GetCacheInfo(keyColumnCount, sourceDeserializers, targetDeserializers, streamKind == CacheStreamKind.Metadata))
     {
       this.keyColumnCount = keyColumnCount;
       this.columnCount = sourceDeserializers.Length;
-      this.canBeDifferent = streamKind == StreamKind.Interlaced;
+      this.canBeDifferent = streamKind == CacheStreamKind.Metadata;
       // Key columns are stored once and read with the target deserializers, so the source array
       // gets the target ones for keys; this changes the caller's array.
       ReplaceKeyDeserializers(keyColumnCount, sourceDeserializers, targetDeserializers);
@@ -275,7 +275,7 @@ namespace Devart.DataCompare.SQLServer
       get { return targetReader; }
     }
 
-    public bool Same(int fieldIndex)
+    public bool IsColumnDifferent(int fieldIndex)
     {
       EnsureInitialized();
       CheckFieldIndex(fieldIndex);
@@ -285,9 +285,9 @@ namespace Devart.DataCompare.SQLServer
       if (canBeDifferent && fieldIndex >= keyColumnCount)
       {
         fieldIndex -= keyColumnCount;
-        return ((context.Buffer[context.CacheInfo.IncompatibleFlagsOffset + (fieldIndex >> 3)] & (byte)(1 << (fieldIndex & 0x7))) == 0);
+        return ((context.Buffer[context.CacheInfo.dataEnd + (fieldIndex >> 3)] & (byte)(1 << (fieldIndex & 0x7))) != 0);
       }
-      return true;
+      return false;
     }
 
     private void CheckFieldIndex(int fieldIndex)
@@ -296,14 +296,14 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
     }
 
-    private static void ReplaceKeyDeserializers(int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers)
+    private static void ReplaceKeyDeserializers(int keyColumnCount, SqlValueDeserializer[] sourceDeserializers, SqlValueDeserializer[] targetDeserializers)
     {
       for (int i = 0; i < keyColumnCount; i++)
         sourceDeserializers[i] = targetDeserializers[i];
     }
     
-    private static RecordCacheInfo GetCacheInfo(int keyColumnCount, IValueDeserializer[] sourceDeserializers,
-      IValueDeserializer[] targetDeserializers, bool canBeDifferent)
+    private static RecordLayout GetCacheInfo(int keyColumnCount, SqlValueDeserializer[] sourceDeserializers,
+      SqlValueDeserializer[] targetDeserializers, bool canBeDifferent)
     {
       if (sourceDeserializers == null)
         throw new ArgumentNullException("sourceDeserializers");
@@ -315,23 +315,23 @@ namespace Devart.DataCompare.SQLServer
       int nonKeyColumnCount = keyAndTargetColumnCount - keyColumnCount;
       // Layout is keys first, then each non-key column as a source, target pair. Example: 2 keys
       // and 5 target columns give 2 + 3 * 2 = 8 cache columns.
-      DataColumnInfo[] cacheColumns = new DataColumnInfo[keyColumnCount + nonKeyColumnCount * 2];
+      ColumnDescriptor[] cacheColumns = new ColumnDescriptor[keyColumnCount + nonKeyColumnCount * 2];
 
       for (int i = 0; i < keyColumnCount; i++)
-        cacheColumns[i] = targetDeserializers[i].GetCacheColumn();
+        cacheColumns[i] = targetDeserializers[i].GetCacheInfo();
 
       int sourceIndex = keyColumnCount;
       int cacheIndex = keyColumnCount;
       for (; sourceIndex < keyAndTargetColumnCount; )
       {
-        cacheColumns[cacheIndex] = sourceDeserializers[sourceIndex].GetCacheColumn();
+        cacheColumns[cacheIndex] = sourceDeserializers[sourceIndex].GetCacheInfo();
         cacheIndex++;
-        cacheColumns[cacheIndex] = targetDeserializers[sourceIndex].GetCacheColumn();
+        cacheColumns[cacheIndex] = targetDeserializers[sourceIndex].GetCacheInfo();
         cacheIndex++;
         sourceIndex++;
       }
 
-      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
+      RecordLayout cacheInfo = new RecordLayout(cacheColumns);
       // Flags cover only non-key columns; with none, no flag area is added.
       if (canBeDifferent && nonKeyColumnCount > 0)
         cacheInfo = cacheInfo.GetIncompatibleInfo(nonKeyColumnCount);
@@ -339,12 +339,12 @@ namespace Devart.DataCompare.SQLServer
       return cacheInfo;
     }
 
-    private DataColumnInfo[] GetColumns(bool source)
+    private ColumnDescriptor[] GetColumns(bool source)
     {
-      DataColumnInfo[] columnInfos = new DataColumnInfo[this.columnCount];
+      ColumnDescriptor[] columnInfos = new ColumnDescriptor[this.columnCount];
 
       for (int i = 0; i < keyColumnCount; i++)
-        columnInfos[i] = context.CacheInfo.Columns[i];
+        columnInfos[i] = context.CacheInfo.columns[i];
 
       // Source values sit at even offsets after the keys and target values one later, so stepping
       // by 2 picks one side. Example: with 2 keys, source uses cache columns 2, 4, 6 and target 3,
@@ -355,7 +355,7 @@ namespace Devart.DataCompare.SQLServer
 
       for (int i = keyColumnCount; i < this.columnCount; i++)
       {
-        columnInfos[i] = context.CacheInfo.Columns[sourceOffset];
+        columnInfos[i] = context.CacheInfo.columns[sourceOffset];
         sourceOffset += 2;
       }
 

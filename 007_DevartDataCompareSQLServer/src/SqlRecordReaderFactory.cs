@@ -22,7 +22,7 @@ namespace Devart.DataCompare.SQLServer
     /// Throws InvalidOperationException when the matching Cache*Records option is off, because
     /// nothing of that kind was cached. Throws ArgumentException for an unknown kind.
     /// </summary>
-    public IRecordReader CreateRecordReader(TableCompareResult result, IDataCache dataCache, RecordReaderKind readerKind, bool sequentialReading)
+    public IRecordReader CreateReader(TableCompareResult result, IDataCache dataCache, RecordReaderKind readerKind, bool sequentialReading)
     {
       if (result == null)
         throw new ArgumentNullException("result");
@@ -148,11 +148,11 @@ namespace Devart.DataCompare.SQLServer
     /// Builds one deserializer per cached column, in mapping order. The array must line up index
     /// for index with GetDataTypeDescriptors, which applies the same skip.
     /// </summary>
-    private static DataCacheValueDeserializer[] SelectDeserializers(SqlTablePair tablePair, bool source)
+    private static SqlValueDeserializer[] SelectDeserializers(SqlTablePair tablePair, bool source)
     {
       SqlDataCompareOptionsStorage optionsStorage = tablePair.Owner.OptionsStorage;
 
-      List<DataCacheValueDeserializer> deserializers = new List<DataCacheValueDeserializer>();
+      List<SqlValueDeserializer> deserializers = new List<SqlValueDeserializer>();
 
       // When overwrite is on, no column is treated as a key for deserialization, whatever the
       // per-column key option says.
@@ -197,20 +197,20 @@ namespace Devart.DataCompare.SQLServer
       return descriptors.ToArray();
     }
 
-    private static CompareStreamKind ReaderKindToStreamKind(RecordReaderKind readerKind)
+    private static CacheStreamKind ReaderKindToStreamKind(RecordReaderKind readerKind)
     {
       switch (readerKind)
       {
         case RecordReaderKind.Different:
-          return CompareStreamKind.Different;
+          return CacheStreamKind.Metadata;
         case RecordReaderKind.Equal:
-          return CompareStreamKind.Equal;
+          return CacheStreamKind.Data;
         case RecordReaderKind.SourceOnly:
-          return CompareStreamKind.SourceOnly;
+          return CacheStreamKind.Hash;
         case RecordReaderKind.Incompatible:
-          return CompareStreamKind.Incompatible;
+          return CacheStreamKind.Right;
         case RecordReaderKind.TargetOnly:
-          return CompareStreamKind.TargetOnly;
+          return CacheStreamKind.Left;
       }
 
       throw new ArgumentException(string.Format("Unknown record reader kind '{0}'.", (int)readerKind));

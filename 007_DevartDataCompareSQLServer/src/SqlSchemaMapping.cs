@@ -48,7 +48,7 @@ namespace Devart.DataCompare.SQLServer
 		/// still present under the same sort keys; other schemas pair by equal sort key of their
 		/// names.
 		/// </summary>
-		protected internal override void PerformMapping(AsyncTask asyncTask)
+		protected internal override void PerformMapping(IAsyncTask asyncTask)
 		{
 			IMappingProgress progress = (IMappingProgress)asyncTask.SourceArgument;
 			SqlDatabasePair databasePair = GetParent<SqlDatabasePair>();

@@ -16,7 +16,7 @@ namespace Devart.DataCompare.SQLServer
                                         
     public const int DefaultBufferSize = 4 * 1024 * 1024;
 
-    public SqlScriptExecutor(LiveSource liveSource, int commandTimeout) {
+    public SqlScriptExecutor(ISqlScriptTarget liveSource, int commandTimeout) {
       if (liveSource == null) throw new ArgumentNullException("liveSource");
       this.liveSource = liveSource;
 
@@ -161,9 +161,9 @@ namespace Devart.DataCompare.SQLServer
         fixed (char* data = codeSnippet) {
           fixed (char* dataPtr = curQuery) {
             if (IntPtr.Size > 4)
-              MemUtils.CopyMemory64((byte*)data, (byte*)(&dataPtr[curQueryLength]), codeSnippet.Length * 2);
+              MemoryCopy.CopyBlock64Bit((byte*)data, (byte*)(&dataPtr[curQueryLength]), codeSnippet.Length * 2);
             else
-              MemUtils.CopyMemory((byte*)data, (byte*)(&dataPtr[curQueryLength]), codeSnippet.Length * 2);
+              MemoryCopy.CopyBlock((byte*)data, (byte*)(&dataPtr[curQueryLength]), codeSnippet.Length * 2);
           }
         }
       }
@@ -198,9 +198,9 @@ namespace Devart.DataCompare.SQLServer
             // The copy starts at codeSnippet[offset]; the caller must keep offset + count within
             // the source array, because nothing checks it here.
             if (IntPtr.Size > 4)
-              MemUtils.CopyMemory64((byte*)(&data[offset]), (byte*)(&dataPtr[curQueryLength]), count * 2);
+              MemoryCopy.CopyBlock64Bit((byte*)(&data[offset]), (byte*)(&dataPtr[curQueryLength]), count * 2);
             else
-              MemUtils.CopyMemory((byte*)(&data[offset]), (byte*)(&dataPtr[curQueryLength]), count * 2);
+              MemoryCopy.CopyBlock((byte*)(&data[offset]), (byte*)(&dataPtr[curQueryLength]), count * 2);
           }
         }
       }
@@ -634,7 +634,7 @@ namespace Devart.DataCompare.SQLServer
     private bool continueOnError;
 
     // object to work with
-    private LiveSource liveSource;
+    private ISqlScriptTarget liveSource;
     private SqlConnection connection;
     // query buffer
     private char[] curQuery;
@@ -719,7 +719,7 @@ namespace Devart.DataCompare.SQLServer
 
       Stream output;
       if (!zipFile)
-        output = new FileStream(filePath, appendOutput ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, MemoryUtils.CalcBestBufferSize(filePath));
+        output = new FileStream(filePath, appendOutput ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, MemoryCopy.CalcBestBufferSize(filePath));
       else {
 
         this.packageObject = packageObject;
@@ -927,9 +927,9 @@ namespace Devart.DataCompare.SQLServer
         fixed (char* data = codeSnippet) {
           fixed (char* dataPtr = currentWriteBuffer.Query) {
             if (IntPtr.Size > 4)
-              MemUtils.CopyMemory64((byte*)data, (byte*) (&dataPtr[currentWriteBuffer.QueryLength]), codeSnippet.Length * 2);
+              MemoryCopy.CopyBlock64Bit((byte*)data, (byte*) (&dataPtr[currentWriteBuffer.QueryLength]), codeSnippet.Length * 2);
             else
-              MemUtils.CopyMemory((byte*)data, (byte*)(&dataPtr[currentWriteBuffer.QueryLength]), codeSnippet.Length * 2);
+              MemoryCopy.CopyBlock((byte*)data, (byte*)(&dataPtr[currentWriteBuffer.QueryLength]), codeSnippet.Length * 2);
           }
         }
       }
@@ -970,9 +970,9 @@ namespace Devart.DataCompare.SQLServer
         fixed (char* data = codeSnippet) {
           fixed (char* dataPtr = currentWriteBuffer.Query) {
             if (IntPtr.Size > 4)
-              MemUtils.CopyMemory64((byte*)(&data[offset]), (byte*)(&dataPtr[currentWriteBuffer.QueryLength]), count * 2);
+              MemoryCopy.CopyBlock64Bit((byte*)(&data[offset]), (byte*)(&dataPtr[currentWriteBuffer.QueryLength]), count * 2);
             else
-              MemUtils.CopyMemory((byte*)(&data[offset]), (byte*)(&dataPtr[currentWriteBuffer.QueryLength]), count * 2);
+              MemoryCopy.CopyBlock((byte*)(&data[offset]), (byte*)(&dataPtr[currentWriteBuffer.QueryLength]), count * 2);
           }
         }
       }

@@ -400,9 +400,9 @@ namespace Devart.DataCompare.SQLServer
           // is shared across all properties of this batch.
           if (this.settings.ServerInfo.Edition != SqlServerEditions.Azure && ((DbEntity) stepfkc.ForeignKey).IsPartSupportedAndAvailable("ExtendedProperties"))
           {
-            IDbEntityCollection extendedProperties = ((ISqlExtendedPropertyBearer) stepfkc.ForeignKey).ExtendedProperties;
+            IDbEntityCollection extendedProperties = ((ISupportExtendedProperties) stepfkc.ForeignKey).ExtendedProperties;
             bool variableDeclared = false;
-            foreach (ISqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
+            foreach (SqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
             {
               this.scriptConsumer.BeginStatement();
               this.scriptConsumer.Out(this.GenerateDDL_AddExtendedProperty(extensionProp, this.settings.ServerInfo.Version, false, ref variableDeclared));
@@ -470,12 +470,12 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.EndStatement();
           if (this.settings.ServerInfo.Edition != SqlServerEditions.Azure && ((DbEntity) stepidc.Index).IsPartSupportedAndAvailable("ExtendedProperties"))
           {
-            IDbEntityCollection extendedProperties = ((ISqlExtendedPropertyBearer) stepidc.Index).ExtendedProperties;
+            IDbEntityCollection extendedProperties = ((ISupportExtendedProperties) stepidc.Index).ExtendedProperties;
             bool variableDeclared = false;
             // Only for XML indexes on exactly SQL Server 2005, properties are added only when
             // missing, because they may already exist once the index is created.
             bool checkExistent = ((DbEntity) stepidc.Index).EntityType == "XmlIndex" && SystemExtensions.IsSqlServer2005Exact(this.settings.ServerInfo.Version);
-            foreach (ISqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
+            foreach (SqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
             {
               this.scriptConsumer.BeginStatement();
               this.scriptConsumer.Out(this.GenerateDDL_AddExtendedProperty(extensionProp, this.settings.ServerInfo.Version, checkExistent, ref variableDeclared));
@@ -1458,7 +1458,7 @@ namespace Devart.DataCompare.SQLServer
     /// restore are first CAST into a sql_variant variable, declared once per batch. Ints, and
     /// strings whose length and collation match the defaults, are passed as literals.
     /// </summary>
-    private string GenerateDDL_AddExtendedProperty(ISqlExtendedProperty prop, Version serverVersion, bool checkExistent, ref bool variableDeclared)
+    private string GenerateDDL_AddExtendedProperty(SqlExtendedProperty prop, Version serverVersion, bool checkExistent, ref bool variableDeclared)
     {
       if (prop == null)
         throw new ArgumentNullException("prop");
@@ -1466,30 +1466,30 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("serverVersion");
       StringBuilder stringBuilder = new StringBuilder();
       string name = ((DbEntity) prop).Name;
-      VariantKey variantKey = prop.Value;
-      bool flag1 = variantKey.value == null || variantKey.value == DBNull.Value;
+      ParameterSpec variantKey = prop.Value;
+      bool flag1 = variantKey.Value == null || variantKey.Value == DBNull.Value;
       bool flag2 = false;
-      if (!flag1 && variantKey.data_type != SqlDataType.Integer)
+      if (!flag1 && variantKey.DataType != SqlDataType.Integer)
       {
         flag2 = true;
-        if (variantKey.data_type == SqlDataType.VarChar)
+        if (variantKey.DataType == SqlDataType.VarChar)
         {
           // varchar length is counted in bytes and nvarchar length in characters times 2. A length
           // that matches means the literal alone gives the same type.
-          if (((string) variantKey.value).Length == variantKey.actual_len)
+          if (((string) variantKey.Value).Length == variantKey.Size)
             flag2 = false;
         }
-        else if (variantKey.data_type == SqlDataType.NVarChar && ((string) variantKey.value).Length * 2 == variantKey.actual_len)
+        else if (variantKey.DataType == SqlDataType.NVarChar && ((string) variantKey.Value).Length * 2 == variantKey.Size)
           flag2 = false;
-        if (!flag2 && (variantKey.data_type == SqlDataType.Char || variantKey.data_type == SqlDataType.NChar || (variantKey.data_type == SqlDataType.VarChar || variantKey.data_type == SqlDataType.NVarChar)))
+        if (!flag2 && (variantKey.DataType == SqlDataType.Char || variantKey.DataType == SqlDataType.NChar || (variantKey.DataType == SqlDataType.VarChar || variantKey.DataType == SqlDataType.NVarChar)))
         {
           SqlDatabase database = ExtensionsForIDbEntity.FindParent<SqlDatabase>((IDbEntity) prop, "Database");
           // A collation equal to the database default is dropped, so the literal does not carry a
           // COLLATE clause.
-          if (database.Collation == variantKey.c_collation)
+          if (database.Collation == variantKey.Name)
           {
             flag2 = false;
-            variantKey.c_collation = (string) null;
+            variantKey.Name = (string) null;
           }
         }
       }
@@ -1615,64 +1615,64 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private static string PrintVariantValue(VariantKey value)
+    private static string PrintVariantValue(ParameterSpec value)
     {
-      switch (value.data_type)
+      switch (value.DataType)
       {
         case SqlDataType.Bit:
-          if (!(bool) value.value)
+          if (!(bool) value.Value)
             return "0";
           return "1";
         case SqlDataType.TinyInt:
-          return ((byte) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((byte) value.Value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.SmallInt:
-          return ((short) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((short) value.Value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.Integer:
-          return ((int) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((int) value.Value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.BigInt:
-          return ((long) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((long) value.Value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.Decimal:
         case SqlDataType.Numeric:
-          return ((SqlDecimal) value.value).ToString();
+          return ((SqlDecimal) value.Value).ToString();
         case SqlDataType.Real:
-          return ((float) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((float) value.Value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.Float:
-          return ((double) value.value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((double) value.Value).ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.Money:
         case SqlDataType.SmallMoney:
-          return ((SqlMoney) value.value).ToDecimal().ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
+          return ((SqlMoney) value.Value).ToDecimal().ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo);
         case SqlDataType.Time:
-          return "'" + ((TimeSpan) value.value).ToString() + "'";
+          return "'" + ((TimeSpan) value.Value).ToString() + "'";
         case SqlDataType.Date:
-          return "'" + SqlDateTimeFormatter.DateToString((DateTime) value.value) + "'";
+          return "'" + SqlDateTimeFormatter.DateToString((DateTime) value.Value) + "'";
         case SqlDataType.SmallDateTime:
         case SqlDataType.DateTime2:
         case SqlDataType.DateTime:
-          return "'" + SqlDateTimeFormatter.DateTimeToString((DateTime) value.value, SqlDateTimeFormatter.TimeRoundingFromDataType(value.data_type, value.scale)) + "'";
+          return "'" + SqlDateTimeFormatter.DateTimeToString((DateTime) value.Value, SqlDateTimeFormatter.TimeRoundingFromDataType(value.DataType, value.Scale)) + "'";
         case SqlDataType.DateTimeOffset:
-          return "'" + SqlDateTimeFormatter.DateTimeOffsetToString((DateTimeOffset) value.value, SqlDateTimeFormatter.TimeRoundingFromDataType(value.data_type, value.scale)) + "'";
+          return "'" + SqlDateTimeFormatter.DateTimeOffsetToString((DateTimeOffset) value.Value, SqlDateTimeFormatter.TimeRoundingFromDataType(value.DataType, value.Scale)) + "'";
         case SqlDataType.UniqueIdentifier:
-          return "'" + ((Guid) value.value).ToString("D") + "'";
+          return "'" + ((Guid) value.Value).ToString("D") + "'";
         case SqlDataType.VarChar:
         case SqlDataType.Char:
-          return "'" + SqlScriptGenerator.DoubleSingleQuotes((string) value.value) + (string.IsNullOrEmpty(value.c_collation) ? "'" : "' COLLATE " + value.c_collation);
+          return "'" + SqlScriptGenerator.DoubleSingleQuotes((string) value.Value) + (string.IsNullOrEmpty(value.Name) ? "'" : "' COLLATE " + value.Name);
         case SqlDataType.NVarChar:
         case SqlDataType.NChar:
-          return "N'" + SqlScriptGenerator.DoubleSingleQuotes((string) value.value) + (string.IsNullOrEmpty(value.c_collation) ? "'" : "' COLLATE " + value.c_collation);
+          return "N'" + SqlScriptGenerator.DoubleSingleQuotes((string) value.Value) + (string.IsNullOrEmpty(value.Name) ? "'" : "' COLLATE " + value.Name);
         case SqlDataType.VarBinary:
         case SqlDataType.Binary:
-          return SqlScriptGenerator.PrintBytes((byte[]) value.value);
+          return SqlScriptGenerator.PrintBytes((byte[]) value.Value);
         default:
           throw new InvalidOperationException(string.Format((IFormatProvider) CultureInfo.InvariantCulture, "Invalid data type of '{0}' for sql_variant value.", new object[1]
           {
-            (object) value.data_type
+            (object) value.DataType
           }));
       }
     }
 
-    private static string PrintVariantDataType(VariantKey value)
+    private static string PrintVariantDataType(ParameterSpec value)
     {
-      switch (value.data_type)
+      switch (value.DataType)
       {
         case SqlDataType.Bit:
           return "bit";
@@ -1685,9 +1685,9 @@ namespace Devart.DataCompare.SQLServer
         case SqlDataType.BigInt:
           return "bigint";
         case SqlDataType.Decimal:
-          return "decimal(" + (object) value.precision + "," + (object) value.scale + ")";
+          return "decimal(" + (object) value.Precision + "," + (object) value.Scale + ")";
         case SqlDataType.Numeric:
-          return "numeric(" + (object) value.precision + "," + (object) value.scale + ")";
+          return "numeric(" + (object) value.Precision + "," + (object) value.Scale + ")";
         case SqlDataType.Real:
           return "real";
         case SqlDataType.Float:
@@ -1697,7 +1697,7 @@ namespace Devart.DataCompare.SQLServer
         case SqlDataType.Money:
           return "money";
         case SqlDataType.Time:
-          return "time(" + (object) value.scale + ")";
+          return "time(" + (object) value.Scale + ")";
         case SqlDataType.Date:
           return "date";
         case SqlDataType.SmallDateTime:
@@ -1705,29 +1705,29 @@ namespace Devart.DataCompare.SQLServer
         case SqlDataType.DateTime:
           return "datetime";
         case SqlDataType.DateTime2:
-          return "datetime2(" + (object) value.scale + ")";
+          return "datetime2(" + (object) value.Scale + ")";
         case SqlDataType.DateTimeOffset:
-          return "datetimeoffset(" + (object) value.scale + ")";
+          return "datetimeoffset(" + (object) value.Scale + ")";
         case SqlDataType.UniqueIdentifier:
           return "uniqueidentifier";
         case SqlDataType.VarChar:
-          return "varchar(" + (object) value.actual_len + ")";
+          return "varchar(" + (object) value.Size + ")";
         case SqlDataType.VarBinary:
-          return "varbinary(" + (object) value.actual_len + ")";
+          return "varbinary(" + (object) value.Size + ")";
         case SqlDataType.Char:
-          return "char(" + (object) value.actual_len + ")";
+          return "char(" + (object) value.Size + ")";
         case SqlDataType.NChar:
           // nchar and nvarchar lengths are stored in bytes, so they are halved to get characters.
           // Example: actual_len 20 gives nvarchar(10).
-          return "nchar(" + (object) (value.actual_len >> 1) + ")";
+          return "nchar(" + (object) (value.Size >> 1) + ")";
         case SqlDataType.NVarChar:
-          return "nvarchar(" + (object) (value.actual_len >> 1) + ")";
+          return "nvarchar(" + (object) (value.Size >> 1) + ")";
         case SqlDataType.Binary:
-          return "binary(" + (object) value.actual_len + ")";
+          return "binary(" + (object) value.Size + ")";
         default:
           throw new InvalidOperationException(string.Format((IFormatProvider) CultureInfo.InvariantCulture, "Invalid data type of '{0}' for sql_variant value.", new object[1]
           {
-            (object) value.data_type
+            (object) value.DataType
           }));
       }
     }

@@ -350,21 +350,21 @@ namespace Devart.DataCompare.SQLServer
     /// The estimate counts every table and view plus their columns and indexes on both sides.
     /// Filters are not considered, so the estimate can be larger than the work actually reported.
     /// </summary>
-    private static int CountObjectsToMap(sqlDatabase database)
+    private static int CountObjectsToMap(SqlDatabase database)
     {
       int count = 0;
 
       if (database.IsPartAvailable("Tables"))
       {
         count += database.Tables.Count;
-        foreach (sqlTable table in (IEnumerable<IDbEntity>) database.Tables)
+        foreach (SqlTable table in (IEnumerable<IDbEntity>) database.Tables)
           count += CountObjectsToMap(table);
       }
 
       if (database.IsPartAvailable("Views"))
       {
         count += database.Views.Count;
-        foreach (sqlView view in (IEnumerable<IDbEntity>) database.Views)
+        foreach (ViewEntity view in (IEnumerable<IDbEntity>) database.Views)
           count += CountObjectsToMap(view);
       }
 

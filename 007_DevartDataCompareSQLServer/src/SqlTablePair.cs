@@ -148,10 +148,10 @@ namespace Devart.DataCompare.SQLServer
                         IndexColumn scol = (IndexColumn)sourceIndex.Columns[si];
                         // The inner skip advances si with no bound check, so a trailing computed
                         // or unsorted column makes the indexer run past the end of the list.
-                        while (scol.IsComputed || scol.SortOrder == SortOrder.NotApplied)
+                        while (scol.IsComputed || scol.SortOrder == SortOrder.NotApplicable)
                             scol = (IndexColumn)sourceIndex.Columns[++si];
                         IndexColumn tcol = (IndexColumn)targetIndex.Columns[ti];
-                        while (tcol.IsComputed || tcol.SortOrder == SortOrder.NotApplied)
+                        while (tcol.IsComputed || tcol.SortOrder == SortOrder.NotApplicable)
                             tcol = (IndexColumn)targetIndex.Columns[++ti];
 
                         // Add throws if two index positions resolve to the same source column.

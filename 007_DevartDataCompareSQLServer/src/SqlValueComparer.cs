@@ -21,7 +21,7 @@ namespace Devart.DataCompare.SQLServer
   /// <summary>
   /// SQL Server data type of one side of a column pair, as the comparers and serializers see it.
   /// </summary>
-  internal struct SqlDataTypeDescriptor
+  public struct SqlDataTypeDescriptor
   {
     public SqlDataType Type;
     public long MaxBytes;
@@ -65,6 +65,19 @@ namespace Devart.DataCompare.SQLServer
 
     protected virtual void Configure()
     {
+    }
+
+    /// <summary>
+    /// Values of this column too large for the record, in read order, on the source side.
+    /// </summary>
+    protected SegmentListWriter SourceStreamedValues
+    {
+      get { return ((SqlValueSerializer)context.LeftSource.GetSerializer().columns[context.CurrentRow]).ValuesDataStreamWriter; }
+    }
+
+    protected SegmentListWriter TargetStreamedValues
+    {
+      get { return ((SqlValueSerializer)context.RightSource.GetSerializer().columns[context.CurrentRow]).ValuesDataStreamWriter; }
     }
 
     public sealed override CompareFlags CreateComparer()

@@ -10,8 +10,35 @@ namespace Devart.DataCompare.SQLServer
   /// Base for SQL Server cache decoders. Each one reads through context.current, which the value
   /// reader sets just before the call.
   /// </summary>
-  unsafe internal abstract class SqlValueDeserializer : DataCacheValueDeserializer
+  unsafe internal abstract class SqlValueDeserializer : FieldValue
   {
+    internal RecordReadingContext context;
+    internal bool IsNullable;
+
+    internal abstract ColumnDescriptor GetCacheInfo();
+
+    /// <summary>
+    /// Length of the value at context.current, in bytes.
+    /// </summary>
+    internal abstract long GetDataLength();
+
+    internal abstract object GetValue();
+
+    internal sealed override ColumnDescriptor GetDataType()
+    {
+      return GetCacheInfo();
+    }
+
+    internal sealed override long GetOrdinal()
+    {
+      return GetDataLength();
+    }
+
+    internal sealed override object GetRawValue()
+    {
+      return GetValue();
+    }
+
     #region Procserver functions
 
     /// <summary>
@@ -52,7 +79,7 @@ namespace Devart.DataCompare.SQLServer
         byte[] inMemoryBytes = new byte[header >> 1];
 
         fixed (byte* pBytes = inMemoryBytes)
-          MemoryHelper.Copy(pData + sizeof(short), pBytes, inMemoryBytes.Length);
+          MemoryCopy.CopyBlock(pData + sizeof(short), pBytes, inMemoryBytes.Length);
 
         return inMemoryBytes;
       }
@@ -84,7 +111,7 @@ namespace Devart.DataCompare.SQLServer
 
       int streamSetIndex = *(int*)(pData + 8);
 
-      Stream stream = context.multiStreamPool.CreateStream(streamSetIndex);
+      Stream stream = context.multiStreamPool.GetStream(streamSetIndex);
       try
       {
         // A single Read call fills the whole array, so this relies on the stream returning every
@@ -132,7 +159,7 @@ namespace Devart.DataCompare.SQLServer
             throw new OutOfMemoryException(string.Format("No enough memory to read a text of {0} bytes.", dataSize));
 
           int streamSetIndex = *(int*)(pData + 8);
-          Stream stream = context.multiStreamPool.CreateStream(streamSetIndex);
+          Stream stream = context.multiStreamPool.GetStream(streamSetIndex);
           try
           {
             result = ReadStringFromStream(stream, (int)dataSize);
@@ -172,7 +199,7 @@ namespace Devart.DataCompare.SQLServer
             // The number of bytes actually read is not checked, so a short read leaves zero chars
             // in the result.
             stream.Read(buffer, 0, toRead);
-            MemoryHelper.Copy(pBuffer, (byte*)pCurrent, toRead);
+            MemoryCopy.CopyBlock(pBuffer, (byte*)pCurrent, toRead);
 
             remaining -= toRead;
             pCurrent += (toRead >> 1);
@@ -187,7 +214,7 @@ namespace Devart.DataCompare.SQLServer
     {
       byte[] bytes = new byte[length];
       fixed (byte* pBytes = bytes)
-        MemoryHelper.Copy(pData, pBytes, length);
+        MemoryCopy.CopyBlock(pData, pBytes, length);
 
       MemoryStream result = new MemoryStream(bytes, false);
       return result;
@@ -209,12 +236,12 @@ namespace Devart.DataCompare.SQLServer
 
         // The row stream is shared between readers, yet this stream is returned without holding
         // the lock.
-        return new StoredValueStream(context.rowsDataPool, streamOffset, rowLength, false);
+        return new SegmentStream(context.rowsDataPool, streamOffset, rowLength, false);
       }
       else
       {
         int streamSetIndex = *(int*)(pData + 8);
-        return context.multiStreamPool.CreateStream(streamSetIndex);
+        return context.multiStreamPool.GetStream(streamSetIndex);
       }
     }
 
@@ -249,7 +276,7 @@ namespace Devart.DataCompare.SQLServer
       if ((*pData & 1) != 0)
       {
         fixed (char* pDestination = charBuffer)
-          MemoryHelper.Copy((byte*)((short*)(pData + sizeof(short)) + position), (byte*)(pDestination + offset), count * sizeof(char));
+          MemoryCopy.CopyBlock((byte*)((short*)(pData + sizeof(short)) + position), (byte*)(pDestination + offset), count * sizeof(char));
 
         return count;
       }
@@ -264,7 +291,7 @@ namespace Devart.DataCompare.SQLServer
       if ((*pData & 1) != 0)
       {
         fixed (byte* pDestination = byteBuffer)
-          MemoryHelper.Copy(pData + sizeof(short) + position, pDestination + offset, count);
+          MemoryCopy.CopyBlock(pData + sizeof(short) + position, pDestination + offset, count);
 
         return count;
       }
@@ -301,11 +328,11 @@ namespace Devart.DataCompare.SQLServer
       this.dataSize = dataSize;
     }
 
-    #region IValueDeserializer Members
+    #region SqlValueDeserializer Members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
-      return new SqlCacheColumnInfo(dataSize, false, nullValueIndex);
+      return new ColumnDescriptor(dataSize, false, IsNullable);
     }
 
     #endregion
@@ -331,7 +358,7 @@ namespace Devart.DataCompare.SQLServer
       return SqlValueSerializer.GetDataLength(context.current + 0);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       byte* pData = context.current + 0;
       return DeserializeChars(pData);
@@ -370,7 +397,7 @@ namespace Devart.DataCompare.SQLServer
       return SqlValueSerializer.GetDataLength(context.current + 4);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       byte* pData = context.current + 4;
       return DeserializeBytes(pData);
@@ -406,7 +433,7 @@ namespace Devart.DataCompare.SQLServer
       return SqlValueSerializer.GetDataLength(context.current + 0);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       byte* pData = context.current + 0;
       return DeserializeChars(pData);
@@ -442,7 +469,7 @@ namespace Devart.DataCompare.SQLServer
       return SqlValueSerializer.GetDataLength(context.current + 4);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       byte* pData = context.current + 4;
       return DeserializeChars(pData);
@@ -478,7 +505,7 @@ namespace Devart.DataCompare.SQLServer
       return SqlValueSerializer.GetDataLength(context.current + 0);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       byte* pData = context.current + 0;
       return DeserializeBytes(pData);
@@ -504,9 +531,9 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
-      return new SqlCacheColumnInfo(8, true, nullValueIndex);
+      return new ColumnDescriptor(8, true, IsNullable);
     }
 
     internal override long GetDataLength()
@@ -514,7 +541,7 @@ namespace Devart.DataCompare.SQLServer
       return sizeof(long);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       return *(long*)context.current;
     }
@@ -534,9 +561,9 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
-      return new SqlCacheColumnInfo(1, true, nullValueIndex);
+      return new ColumnDescriptor(1, true, IsNullable);
     }
 
     internal override long GetDataLength()
@@ -544,7 +571,7 @@ namespace Devart.DataCompare.SQLServer
       return 1;
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       return *context.current;
     }
@@ -567,9 +594,9 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
-      return new SqlCacheColumnInfo(8, true, nullValueIndex);
+      return new ColumnDescriptor(8, true, IsNullable);
     }
 
     internal override long GetDataLength()
@@ -577,7 +604,7 @@ namespace Devart.DataCompare.SQLServer
       return sizeof(long);
     }
 
-    internal override object Deserialize()
+    internal override object GetValue()
     {
       // Stored as DateTime ticks, so it round-trips without conversion.
       return new DateTime(*(long*)context.current);

@@ -8,22 +8,22 @@ namespace Devart.DataCompare.SQLServer
 
   /// <summary>
   /// Reads field values of the current cached row. Every accessor points context.current at the
-  /// column's bytes inside context.data and clears it afterwards, because deserializers read
+  /// column's bytes inside context.Buffer and clears it afterwards, because deserializers read
   /// through that pointer.
   /// </summary>
   internal sealed class SqlValueReader : IFastSqlValueReader, IProvideFastSqlValueReader
   {
     private SqlRecordReader owner;
-    private SqlReadingContext context;
+    private RecordReadingContext context;
     private SqlValueDeserializer[] deserializers;
     private SqlDataTypeDescriptor[] typeDescriptors;
-    private SqlCacheColumnInfo[] columns;
+    private ColumnDescriptor[] columns;
 
     /// <summary>
     /// The deserializers are also registered on the shared context. A later reader built on the
     /// same context replaces them.
     /// </summary>
-    internal SqlValueReader(SqlRecordReader owner, SqlReadingContext context, DataCacheValueDeserializer[] deserializers, SqlDataTypeDescriptor[] typeDescriptors, SqlCacheColumnInfo[] columns)
+    internal SqlValueReader(SqlRecordReader owner, RecordReadingContext context, SqlValueDeserializer[] deserializers, SqlDataTypeDescriptor[] typeDescriptors, ColumnDescriptor[] columns)
     {
       this.owner = owner;
       this.typeDescriptors = typeDescriptors;
@@ -54,10 +54,6 @@ namespace Devart.DataCompare.SQLServer
 
     #region IValueReader Members
 
-    int IValueReader.GetFieldCount()
-    {
-      return FieldCount;
-    }
 
     /// <summary>
     /// The checked accessors make sure the owner has loaded a row and validate the index. The Fast_
@@ -76,17 +72,17 @@ namespace Devart.DataCompare.SQLServer
 
       CheckFieldIndex(fieldIndex);
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       if (IsNull(columnInfo))
         return DBNull.Value;
 
-      // Pinning context.data keeps the pointer valid while it is used. context.current is only
+      // Pinning context.Buffer keeps the pointer valid while it is used. context.current is only
       // meaningful inside this block and is reset before the array can move.
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         SqlValueDeserializer deserializer = deserializers[fieldIndex];
-        context.current = pData + columnInfo.dataOffset;
-        object result = deserializer.Deserialize();
+        context.current = pData + columnInfo.offset;
+        object result = deserializer.GetValue();
         context.current = null;
         return result;
       }
@@ -98,15 +94,15 @@ namespace Devart.DataCompare.SQLServer
 
       CheckFieldIndex(fieldIndex);
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       // Null values report a length of 0. A zero length alone does not mean the value is null.
       if (IsNull(columnInfo))
         return 0;
       
       SqlValueDeserializer deserializer = deserializers[fieldIndex];
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
-        context.current = pData + columnInfo.dataOffset;
+        context.current = pData + columnInfo.offset;
         long result = deserializer.GetDataLength();
         context.current = null;
         return result;
@@ -119,15 +115,15 @@ namespace Devart.DataCompare.SQLServer
 
       CheckFieldIndex(fieldIndex);
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       if (IsNull(columnInfo))
         return null;
 
       Stream result;
       SqlValueDeserializer deserializer = deserializers[fieldIndex];
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
-        context.current = pData + columnInfo.dataOffset;
+        context.current = pData + columnInfo.offset;
         result = deserializer.GetStream();
         context.current = null;
       }
@@ -140,10 +136,10 @@ namespace Devart.DataCompare.SQLServer
     /// nullFlagIndex 11 tests bit 3 of byte 1. Columns that are not nullable are never treated as
     /// null.
     /// </summary>
-    private bool IsNull(SqlCacheColumnInfo info)
+    private bool IsNull(ColumnDescriptor info)
     {
       return info.nullable &&
-        ((context.data[info.nullFlagIndex >> 3] & (byte)(1 << (info.nullFlagIndex & 7))) != 0);
+        ((context.Buffer[info.nullFlagIndex >> 3] & (byte)(1 << (info.nullFlagIndex & 7))) != 0);
     }
 
     /// <summary>
@@ -166,15 +162,15 @@ namespace Devart.DataCompare.SQLServer
           throw new InvalidOperationException(string.Format("No binary checksum is stored for values in field #{0}.", fieldIndex));
       }
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       
       if (IsNull(columnInfo))
         return -1;
 
       int checksum;
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
-        context.current = pData + columnInfo.dataOffset;
+        context.current = pData + columnInfo.offset;
         if (deser != null)
           checksum = deser.GetCheckSum();
         else
@@ -204,12 +200,12 @@ namespace Devart.DataCompare.SQLServer
       // A null variant returns a default descriptor rather than throwing.
       SqlDataTypeDescriptor result = new SqlDataTypeDescriptor();
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       if (!IsNull(columnInfo))
       {
-        fixed (byte* pData = context.data)
+        fixed (byte* pData = context.Buffer)
         {
-          context.current = pData + columnInfo.dataOffset;
+          context.current = pData + columnInfo.offset;
           result = deser.GetDataType();
           context.current = null;
         }
@@ -241,12 +237,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe byte Fast_GetBit(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         byte result = deserializer.GetByte();
@@ -257,12 +253,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe byte Fast_GetTinyInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _compressors = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _compressors[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         byte result = deserializer.GetByte();
@@ -273,15 +269,15 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe short Fast_GetSmallInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
-        short result = deserializer.GetSmallInt();
+        short result = deserializer.GetInt16();
         context.current = null;
         return result;
       }
@@ -289,15 +285,15 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe int Fast_GetInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
-        int result = deserializer.GetInt();
+        int result = deserializer.GetInt32();
         context.current = null;
         return result;
       }
@@ -305,12 +301,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe long Fast_GetBigInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         long result = deserializer.GetInt64();
@@ -321,15 +317,15 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe float Fast_GetReal(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
-        float result = deserializer.GetFloat();
+        float result = deserializer.GetSingle();
         context.current = null;
         return result;
       }
@@ -337,12 +333,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe double Fast_GetFloat(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         double result = deserializer.GetDouble();
@@ -353,12 +349,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe SqlDecimal Fast_GetDecimal(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         SqlDecimal result = deserializer.GetSqlDecimal();
@@ -369,12 +365,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe SqlMoney Fast_GetMoney(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         SqlMoney result = deserializer.GetSqlMoney();
@@ -385,12 +381,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe Guid Fast_GetGuid(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         Guid result = deserializer.GetGuid();
@@ -401,12 +397,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe TimeSpan Fast_GetTimeSpan(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         TimeSpan result = deserializer.GetTimeSpan();
@@ -417,12 +413,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe DateTime Fast_GetDateTime(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         DateTime result = deserializer.GetDateTime();
@@ -433,12 +429,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe DateTimeOffset Fast_GetDateTimeOffset(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         DateTimeOffset result = deserializer.GetDateTimeOffset();
@@ -458,12 +454,12 @@ namespace Devart.DataCompare.SQLServer
 
       if (deser == null)
         deserVarChar = deserializers[fieldIndex] as SqlDeserializer_VarChar_Checksum;
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
 
       int checksum;
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
-        context.current = pData + columnInfo.dataOffset;
+        context.current = pData + columnInfo.offset;
         if (deser != null)
           checksum = deser.GetCheckSum();
         else
@@ -476,12 +472,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe long Fast_GetLength(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         long result = deserializer.GetDataLength();
@@ -492,12 +488,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe Stream Fast_GetStream(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         Stream result = deserializer.GetStream();
@@ -508,12 +504,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe SqlDataTypeDescriptor Fast_GetVariantType(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         SqlDataTypeDescriptor result = ((SqlDeserializer_Variant)deserializer).GetDataType();
@@ -528,12 +524,12 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     public unsafe int Fast_GetResidence(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].dataOffset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + offset;
         int result = deserializer.GetResidence();
@@ -548,12 +544,12 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     public unsafe int Fast_GetChars(int fieldIndex, int position, char[] charBuffer, int offset, int count)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
       int _offset = _columns[fieldIndex].dataOffset;
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + _offset;
         int result = deserializer.GetChars(position, charBuffer, offset, count);
@@ -564,12 +560,12 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe int Fast_GetBytes(int fieldIndex, int position, byte[] byteBuffer, int offset, int count)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
       int _offset = _columns[fieldIndex].dataOffset;
 
-      fixed (byte* pData = context.data)
+      fixed (byte* pData = context.Buffer)
       {
         context.current = pData + _offset;
         int result = deserializer.GetBytes(position, byteBuffer, offset, count);

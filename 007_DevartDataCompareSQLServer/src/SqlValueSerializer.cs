@@ -28,7 +28,7 @@ namespace Devart.DataCompare.SQLServer
 		/// <summary>
 		/// Writer of the values too large for the record and its object slots.
 		/// </summary>
-		internal SegmentListWriter ValuesDataStreamWriter;
+		internal SegmentListWriter ValuesDataStreamWriter = new SegmentListWriter();
 
 		/// <summary>
 		/// Number of object slots the column takes in the record's object array.
@@ -326,11 +326,11 @@ namespace Devart.DataCompare.SQLServer
 						{
 							if (IntPtr.Size > 4)
 							{
-								MemoryUtils.CopyMemory64((byte*)ptr3, ptr4, num3 << 1);
+								MemoryCopy.CopyBlock64Bit((byte*)ptr3, ptr4, num3 << 1);
 							}
 							else
 							{
-								MemoryUtils.CopyMemory((byte*)ptr3, ptr4, num3 << 1);
+								MemoryCopy.CopyBlock((byte*)ptr3, ptr4, num3 << 1);
 							}
 						}
 					}
@@ -369,7 +369,7 @@ namespace Devart.DataCompare.SQLServer
 		/// Writes a non-inline, non-streamed value to the lookup stream once and records its
 		/// position. Already-written values are released when storeData is false.
 		/// </summary>
-		internal unsafe static void FinalizeValue(byte* pValue, object[] values, int valueIndex, SegmentListWriter recordsReader, int columnIndex, byte* pRecord, ValueLookupContext context, bool storeData)
+		internal unsafe static void FinalizeValue(byte* pValue, object[] values, int valueIndex, SegmentListWriter streamedValues, MergeContext context, bool storeData)
 		{
 			byte b = *pValue;
 			if ((b & 1) != 0)
@@ -380,13 +380,13 @@ namespace Devart.DataCompare.SQLServer
 			{
 				if (!storeData)
 				{
-					SqlValueSerializer.DismissValue(pValue, context.CacheManager);
+					SqlValueSerializer.DismissValue(pValue, context.DataCache);
 				}
 				return;
 			}
 			if ((b & 2) != 0)
 			{
-				using (SqlSerializerStream sqlSerializerStream = new SqlSerializerStream(pValue, values, valueIndex, recordsReader, columnIndex, pRecord, context.CacheManager, storeData))
+				using (SqlSerializerStream sqlSerializerStream = new SqlSerializerStream(pValue, values, valueIndex, streamedValues, context, storeData))
 				{
 					sqlSerializerStream.Close();
 				}
@@ -396,7 +396,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				return;
 			}
-			System.IO.Stream valueLookupStream = context.GetValueLookupStream();
+			System.IO.Stream valueLookupStream = context.DataStream;
 			*(long*)(pValue + 4) = valueLookupStream.Position;
 			*pValue = (byte)(b | 4);
 			byte[] array = values[valueIndex] as byte[];
@@ -405,18 +405,18 @@ namespace Devart.DataCompare.SQLServer
 			{
 				string s = (string)values[valueIndex];
 				num = s.Length << 1;
-				array = context.GetBufferForWriteToValuesStream(num);
+				array = context.GetBytes(num);
 				fixed (byte* dst = array)
 				{
 					fixed (char* src = s)
 					{
 						if (IntPtr.Size > 4)
 						{
-							MemoryUtils.CopyMemory64((byte*)src, dst, num);
+							MemoryCopy.CopyBlock64Bit((byte*)src, dst, num);
 						}
 						else
 						{
-							MemoryUtils.CopyMemory((byte*)src, dst, num);
+							MemoryCopy.CopyBlock((byte*)src, dst, num);
 						}
 					}
 				}
@@ -477,7 +477,7 @@ namespace Devart.DataCompare.SQLServer
 				return;
 			}
 			int position = *(int*)(pValue + 8);
-			cache.Dismiss(position);
+			cache.ReleaseStream(position);
 			// Clears bit 4 so the same position is never dismissed twice.
 			b ^= 4;
 			*pValue = b;

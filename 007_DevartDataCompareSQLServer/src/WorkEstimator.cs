@@ -20,25 +20,25 @@ namespace Devart.DataCompare.SQLServer
         /// </summary>
         internal static void Estimate(ComparePair compPair)
         {
-            // Both sides get arrays of this length, so KeyPairs, IntervalWidths and each side's
+            // Both sides get arrays of this length, so KeyIndexColumns, IntervalWidths and each side's
             // TableKey.Keys must hold at least this many entries.
-            var colCount = compPair.SharedParentKeyPairCount;
+            var colCount = compPair.ColumnsIndexCount;
 
-            compPair.TableSide1.OrderByOffsets = new int[colCount];
-            compPair.TableSide1.CompareOffsets = new int[colCount];
-            compPair.TableSide1.AllSharedSize = 0;
-            compPair.TableSide1.DataSize = 0;
-            compPair.TableSide2.OrderByOffsets = new int[colCount];
-            compPair.TableSide2.CompareOffsets = new int[colCount];
-            compPair.TableSide2.AllSharedSize = 0;
-            compPair.TableSide2.DataSize = 0;
+            compPair.Source.OrderByOffsets = new int[colCount];
+            compPair.Source.CompareOffsets = new int[colCount];
+            compPair.Source.AllSharedSize = 0;
+            compPair.Source.DataSize = 0;
+            compPair.Target.OrderByOffsets = new int[colCount];
+            compPair.Target.CompareOffsets = new int[colCount];
+            compPair.Target.AllSharedSize = 0;
+            compPair.Target.DataSize = 0;
 
             for (int i = 0; i < colCount; i++)
             {
-                SqlColumnPair colPair = (SqlColumnPair)compPair.KeyPairs[i];
+                SqlColumnPair colPair = (SqlColumnPair)compPair.KeyIndexColumns[i];
 
                 // source table side...
-                PairSide table = compPair.TableSide1;
+                PairSide table = compPair.Source;
                 SqlColumnKey key = table.TableKey.Keys[i].GetColumnKey();
                 // The interval end is scaled to a fixed-point fraction of 1024, so an end of 0.5
                 // gives 512.
@@ -65,7 +65,7 @@ namespace Devart.DataCompare.SQLServer
                 }
 
                 // target table side...
-                table = compPair.TableSide2;
+                table = compPair.Target;
                 key = table.TableKey.Keys[i].GetColumnKey();
                 // The target side scales by the interval start, where the source side uses the
                 // end.
@@ -94,11 +94,11 @@ namespace Devart.DataCompare.SQLServer
 
         /// <summary>
         /// Returns sort, copy and fixed overhead for one side, and stores the sort part in
-        /// LocalWork.
+        /// ExecuteReaderWork.
         /// </summary>
         private static long ComputeTotalWork(ComparePair compPair, bool isSourceSide)
         {
-            PairSide table = isSourceSide ? compPair.TableSide1 : compPair.TableSide2;
+            PairSide table = isSourceSide ? compPair.Source : compPair.Target;
             long sortWork = 0, copyWork;
             int offset = 0;
 
@@ -127,7 +127,7 @@ namespace Devart.DataCompare.SQLServer
             else
                 copyWork = 0;
 
-            table.LocalWork = sortWork;
+            table.ExecuteReaderWork = sortWork;
 
             return sortWork + copyWork + TableSidePreparationWork + TableSideFinalizationWork;
         }
@@ -139,7 +139,7 @@ namespace Devart.DataCompare.SQLServer
         /// <param name="isSourceSide">true to estimate source side work, false - target side.</param>
         private static long GetSortWork(ComparePair compPair, bool isSourceSide)
         {
-            PairSide table = isSourceSide ? compPair.TableSide1 : compPair.TableSide2;
+            PairSide table = isSourceSide ? compPair.Source : compPair.Target;
             long rowCount = table.RowCount;
 
             // No sorting for an empty or unknown table.
@@ -151,11 +151,11 @@ namespace Devart.DataCompare.SQLServer
             int compareSize = 0;
             // Only preserved key pairs count toward the sort cost, unlike Estimate, which walks
             // all shared pairs.
-            int count = compPair.PreservedKeyPairCount;
+            int count = compPair.ColumnsIndexCount;
 
             for (int i = 0; i < count; i++)
             {
-                SqlColumnPair colPair = (SqlColumnPair)compPair.KeyPairs[i];
+                SqlColumnPair colPair = (SqlColumnPair)compPair.KeyIndexColumns[i];
                 SqlColumnKey colKey = keys[i].GetColumnKey();
 
                 int keyWidth = (int)(widths[i].End * 1024f); // interval multiplier

@@ -245,4 +245,29 @@ public static class SqlServerVersions
         return version >= SqlServerVersions.Sql2012Start;
     }
     #endregion
+
+    #region Used by the metadata reader
+    /// <summary>The version assumed before a server has been read.</summary>
+    public static readonly System.Version DefaultVersion = SqlServerVersions.Sql2012Start;
+
+    /// <summary>SQL Azure (first release) reports version 10.25.x; other servers are told by edition.</summary>
+    public static bool IsAzure(System.Version version)
+    {
+        if (version == null)
+            throw new ArgumentNullException("version");
+        return version.Major == 10 && version.Minor == 25;
+    }
+
+    /// <summary>sys.partitions has data_compression from 2008 on.</summary>
+    public static bool LacksDataCompression(System.Version version)
+    {
+        return !IsSql2008OrLater(version);
+    }
+
+    /// <summary>Partition schemes and sys.partitions exist from 2005 on.</summary>
+    public static bool SupportsPartitions(System.Version version)
+    {
+        return IsSql2005OrLater(version);
+    }
+    #endregion
 }

@@ -8,7 +8,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 	public DefinitionCache() {
 		this.slots = new System.Collections.Generic.Dictionary<long, DefinitionCache.CacheSlot>();
 		this.stream = new System.IO.MemoryStream();
-		this.writer = new PassThroughStream(this.stream, false);
+		this.writer = new DelegatingStream(this.stream);
 	}
 	
 	public void Store(Devart.DbEntities.IDbEntity entity, string definition) {
@@ -24,7 +24,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 	private void GetKeyParts(Devart.DbEntities.IDbEntity entity, out int id, out int subId) {
 		if (entity.EntityType == "NumberedProcedure") {
 			Devart.DbEntities.SQLServer.INumberedProcedure numberedProcedure = (Devart.DbEntities.SQLServer.INumberedProcedure)entity;
-			subId = numberedProcedure.a();
+			subId = numberedProcedure.ProcNumber;
 			id = (int)entity.Parent.ID;
 			return;
 		}
@@ -36,7 +36,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 		if (entity.EntityType == "XmlSchemaCollection") {
 			SqlXmlSchemaCollection schemaCollection = (SqlXmlSchemaCollection)entity;
 			subId = (int)schemaCollection.ID;
-			id = schemaCollection.ac();
+			id = schemaCollection.Sequence;
 			return;
 		}
 		id = (int)entity.ID;
@@ -77,7 +77,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 			{
 				fixed (char* ptr2 = value)
 				{
-					CharByteCopier.a((byte*)ptr2, ptr, num);
+					MemoryCopy.CopyBlock((byte*)ptr2, ptr, num);
 				}
 			}
 			this.writer.Write(this.buffer, 0, num);
@@ -97,7 +97,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 			this.writer = null;
 			// The reader starts at offset zero of the same stream that the writer filled.
 			this.stream.Position = 0L;
-			this.reader = new ReadStream(this.stream, false);
+			this.reader = new DelegatingStream(this.stream);
 		}
 	}
 	

@@ -11,7 +11,7 @@ internal sealed class ProgressTracker {
     }
 
     public Devart.Parallel.TaskState GetState() {
-        return task.GetState();
+        return task.State;
     }
 
     public float GetProgress() {
@@ -23,12 +23,12 @@ internal sealed class ProgressTracker {
         tracker.task = asyncTask;
         tracker.weight = taskWeight;
         // A second attach on the same task replaces the earlier tracker.
-        asyncTask.GetProperties()[TrackerKey] = tracker;
+        asyncTask.Items[TrackerKey] = tracker;
     }
 
     internal static void SetProgress(Devart.Parallel.IAsyncTask asyncTask, float value) {
         // Tasks without an attached tracker are silently skipped.
-        ProgressTracker tracker = asyncTask.GetProperties()[TrackerKey] as ProgressTracker;
+        ProgressTracker tracker = asyncTask.Items[TrackerKey] as ProgressTracker;
         if (tracker != null) {
             // Values are clamped into 0..1, so 1.4 is stored as 1.
             tracker.progress = value < 0f ? 0f : value > 1f ? 1f : value;
@@ -36,7 +36,7 @@ internal sealed class ProgressTracker {
     }
 
     internal static object GetTrackerOf(Devart.Parallel.IAsyncTask asyncTask) {
-        return asyncTask.GetProperties()[TrackerKey];
+        return asyncTask.Items[TrackerKey];
     }
 
     /// <summary>
@@ -48,14 +48,14 @@ internal sealed class ProgressTracker {
         ProgressTracker result = new ProgressTracker();
         float totalWeight = 0f;
         float weightedSum = 0f;
-        for (int index = 0; index < compositeTask.GetSubtasks().Count; index++) {
-            Devart.Parallel.IAsyncTask subtask = compositeTask.GetSubtasks()[index];
-            ProgressTracker tracker = subtask.GetProperties()[TrackerKey] as ProgressTracker;
+        for (int index = 0; index < compositeTask.Tasks.Count; index++) {
+            Devart.Parallel.IAsyncTask subtask = compositeTask.Tasks[index];
+            ProgressTracker tracker = subtask.Items[TrackerKey] as ProgressTracker;
             if (tracker != null && !(tracker.weight <= 0f)) {
                 float value = tracker.progress;
                 // A completed sub-task counts as fully done even if its last reported progress was
                 // lower.
-                if (subtask.GetState() == Devart.Parallel.TaskState.Completed) {
+                if (subtask.State == Devart.Parallel.TaskState.Completed) {
                     value = 1f;
                 }
                 totalWeight += tracker.weight;

@@ -22,7 +22,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     ((DbEntity) ns).Name = reader.GetString(1);
     ns.SetCompatibilityLevel(Convert.ToInt32(reader.GetValue(2)));
     // A null collation becomes an empty string.
-    ns.SetCollation(reader.IsDBNull(3) ? string.Empty : reader.GetString(3));
+    ns.SetCollationName(reader.IsDBNull(3) ? string.Empty : reader.GetString(3));
     int num = Convert.ToInt32(reader.GetValue(4));
     if (shortCatalog) {
       // In the short catalog the status is a bit mask, and the first matching bit wins. For
@@ -39,89 +39,89 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         ns.SetState(SqlDatabaseStates.Online);
       // Read-only is an independent bit and can be set alongside any state.
       if ((num & 1024) != 0)
-        ns.SetReadOnly(true);
+        ns.SetIsReadOnly(true);
     }
     else {
       // The full catalog returns the state as a value that maps directly onto SqlDatabaseStates.
       ns.SetState((SqlDatabaseStates) num);
-      // A null recovery model is stored as 0.
+      // A null source database id is stored as 0.
       if (reader.IsDBNull(5))
-        ns.SetRecoveryModel(0);
+        ns.SetSnapshotSourceId(0);
       else
-        ns.SetRecoveryModel(Convert.ToInt32(reader.GetValue(5)));
-      ns.SetReadOnly(Convert.ToBoolean(reader.GetValue(6)));
+        ns.SetSnapshotSourceId(Convert.ToInt32(reader.GetValue(5)));
+      ns.SetIsReadOnly(Convert.ToBoolean(reader.GetValue(6)));
       if (!reader.IsDBNull(7)) {
         byte[] array = (byte[]) reader.GetValue(7);
       }
       if (!reader.IsDBNull(8))
-        ns.SetSortOrder((SqlSortOrder) (int) reader.GetByte(8));
+        ns.SetUserAccess((TargetKind) (int) reader.GetByte(8));
       // Each option column that is null counts as off, so only true values set a flag.
-      ColumnFlags databaseOptions = 0;
+      PermissionFlags databaseOptions = 0;
       if (!reader.IsDBNull(9) && reader.GetBoolean(9))
-        databaseOptions |= ColumnFlags.Ansi_NULL_Default;
+        databaseOptions |= PermissionFlags.Select;
       if (!reader.IsDBNull(10) && reader.GetBoolean(10))
-        databaseOptions |= ColumnFlags.Cursor_Close_On_Commit;
+        databaseOptions |= PermissionFlags.Insert;
       if (!reader.IsDBNull(11) && reader.GetBoolean(11))
-        databaseOptions |= ColumnFlags.Ansi_NULLS;
+        databaseOptions |= PermissionFlags.Update;
       if (!reader.IsDBNull(12) && reader.GetBoolean(12))
-        databaseOptions |= ColumnFlags.Ansi_Padding;
+        databaseOptions |= PermissionFlags.Delete;
       if (!reader.IsDBNull(13) && reader.GetBoolean(13))
-        databaseOptions |= ColumnFlags.Ansi_Warnings;
-      ns.SetColumnFlags(databaseOptions);
+        databaseOptions |= PermissionFlags.Execute;
+      ns.SetAutoOptions(databaseOptions);
       if (!reader.IsDBNull(14))
-        ns.SetColumnKind((SqlColumnKind) (int) reader.GetByte(14));
+        ns.SetSnapshotIsolationState((ServerRole) (int) reader.GetByte(14));
       if (!reader.IsDBNull(15))
-        ns.SetAutoClose(reader.GetBoolean(15));
+        ns.SetReadCommittedSnapshot(reader.GetBoolean(15));
       if (!reader.IsDBNull(16))
-        ns.SetKeyType((SqlKeyType) (int) reader.GetByte(16));
+        ns.SetRecoveryModel((AccessLevel) (int) reader.GetByte(16));
       if (!reader.IsDBNull(17))
-        ns.SetOrderType((SqlOrderType) (int) reader.GetByte(17));
-      IndexFlags databasePermissions = 0;
+        ns.SetPageVerifyOptions((IndexKind) (int) reader.GetByte(17));
+      ObjectAttributes databasePermissions = 0;
       if (!reader.IsDBNull(18) && reader.GetBoolean(18))
-        databasePermissions |= IndexFlags.Select;
+        databasePermissions |= ObjectAttributes.Flag1;
       if (!reader.IsDBNull(19) && reader.GetBoolean(19))
-        databasePermissions |= IndexFlags.Insert;
+        databasePermissions |= ObjectAttributes.Flag2;
       if (!reader.IsDBNull(20) && reader.GetBoolean(20))
-        databasePermissions |= IndexFlags.Delete;
+        databasePermissions |= ObjectAttributes.Flag4;
       if (!reader.IsDBNull(21) && reader.GetBoolean(21))
-        databasePermissions |= IndexFlags.Update;
+        databasePermissions |= ObjectAttributes.Flag8;
       if (!reader.IsDBNull(22) && reader.GetBoolean(22))
-        databasePermissions |= IndexFlags.References;
+        databasePermissions |= ObjectAttributes.Flag16;
       if (!reader.IsDBNull(23) && reader.GetBoolean(23))
-        databasePermissions |= IndexFlags.Create_Schema;
+        databasePermissions |= ObjectAttributes.Flag32;
       if (!reader.IsDBNull(24) && reader.GetBoolean(24))
-        databasePermissions |= IndexFlags.Create_Table;
+        databasePermissions |= ObjectAttributes.Flag64;
       if (!reader.IsDBNull(25) && reader.GetBoolean(25))
-        databasePermissions |= IndexFlags.Create_Default;
+        databasePermissions |= ObjectAttributes.Flag128;
       if (!reader.IsDBNull(26) && reader.GetBoolean(26))
-        databasePermissions |= IndexFlags.Create_Function;
-      ns.SetIndexFlags(databasePermissions);
-      FileGroupFlags databaseReadablePermissions = 0;
+        databasePermissions |= ObjectAttributes.Flag256;
+      ns.SetSqlOptions(databasePermissions);
+      AccessFlags databaseReadablePermissions = 0;
       if (!reader.IsDBNull(27) && reader.GetBoolean(27))
-        databaseReadablePermissions |= FileGroupFlags.All_Data;
+        databaseReadablePermissions |= AccessFlags.Read;
       if (!reader.IsDBNull(28) && reader.GetBoolean(28))
-        databaseReadablePermissions |= FileGroupFlags.All_Local_Messages;
-      ns.SetFileGroupFlags(databaseReadablePermissions);
+        databaseReadablePermissions |= AccessFlags.Write;
+      ns.SetCursorOptions(databaseReadablePermissions);
       if (!reader.IsDBNull(29))
-        ns.SetAutoShrink(reader.GetBoolean(29));
-      PartitionFlags databaseWritablePermissions = 0;
+        ns.SetIsFulltextEnabled(reader.GetBoolean(29));
+      ExecutionFlags databaseWritablePermissions = 0;
       if (!reader.IsDBNull(30) && reader.GetBoolean(30))
-        databaseWritablePermissions |= PartitionFlags.All_Data;
+        databaseWritablePermissions |= ExecutionFlags.Read;
       if (!reader.IsDBNull(31) && reader.GetBoolean(31))
-        databaseWritablePermissions |= PartitionFlags.All_Local_Messages;
-      ns.SetPartitionFlags(databaseWritablePermissions);
+        databaseWritablePermissions |= ExecutionFlags.Write;
+      ns.SetExternalAccessOptions(databaseWritablePermissions);
       if (!reader.IsDBNull(32))
-        ns.SetToggleState(reader.GetBoolean(32) ? ToggleState.On : ToggleState.Off);
+        ns.SetParameterizationMode(reader.GetBoolean(32) ? ToggleMode.On : ToggleMode.Off);
       // Columns 33 to 35 are read without a null check, so they must be non-null.
-      ns.SetUniqueId(reader.GetGuid(33));
-      ns.SetCachable(reader.GetBoolean(34));
-      ns.SetFullTextEnabled(reader.GetBoolean(35));
+      ns.SetServiceBrokerId(reader.GetGuid(33));
+      ns.SetIsBrokerEnabled(reader.GetBoolean(34));
+      ns.SetIsDateCorrelationOn(reader.GetBoolean(35));
       // Columns 36 and 37 are read only when loadVersion is set.
       if (loadVersion) {
         if (!reader.IsDBNull(36))
-          ns.SetTrustworthy(reader.GetBoolean(36));
+          ns.SetIsEncrypted(reader.GetBoolean(36));
         if (!reader.IsDBNull(37))
-          ns.SetExternalActivationEnabled(reader.GetBoolean(37));
+          ns.SetHonorBrokerPriority(reader.GetBoolean(37));
       }
     }
     return ns;
@@ -134,14 +134,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// Adds the tasks that load file groups, partition schemes and partitions.
   /// </summary>
   protected void AddStorageTasks(TaskJob task, SqlDatabase parent) {
-    // Azure SQL Database V2 is skipped entirely, so no storage tasks are added for it.
-    if (serverInfo2.GetEdition() != SqlServerEditions.SqlAzureDatabaseV2) {
+    // Azure SQL Database is skipped entirely, so no storage tasks are added for it.
+    if (serverInfo2.Edition != SqlServerEditions.Azure) {
       // The file group task also fills partition schemes, because both come from one data space
       // query. It must run if either part is missing.
-      if (!((DbEntity) parent).IsPartAvailable("FileGroups") || (ServerVersions.SupportsPartitions(serverInfo2.GetVersion()) && !((DbEntity) parent).IsPartAvailable("PartitionSchemes")))
-        task.Add(CreateFileGroupTask());
-      if (ServerVersions.SupportsPartitions(serverInfo2.GetVersion()) && !((DbEntity) parent).IsPartAvailable("Partitions"))
-        task.Add(CreatePartitionTask());
+      if (!((DbEntity) parent).IsPartAvailable("FileGroups") || (SqlServerVersions.SupportsPartitions(serverInfo2.Version) && !((DbEntity) parent).IsPartAvailable("PartitionSchemes")))
+        task.AddTask(CreateFileGroupTask());
+      if (SqlServerVersions.SupportsPartitions(serverInfo2.Version) && !((DbEntity) parent).IsPartAvailable("Partitions"))
+        task.AddTask(CreatePartitionTask());
     }
   }
 
@@ -171,22 +171,22 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     LoadContext loadContext = LoadContext.GetContext((IAsyncTask) task);
     SqlConnection sqlConnection = OpenConnection2();
     try {
-    if (task.IsCancelled())
+    if ((task.State == TaskState.Cancelled))
       return (object) null;
     SqlCommand sqlCommand = sqlConnection.CreateCommand();
     try {
       this.UseDatabase(loadContext.Schema, sqlCommand);
-      bool flag = ServerVersions.IsLegacyCatalog(serverInfo2.GetVersion());
+      bool flag = SqlServerVersions.IsSql2000(serverInfo2.Version);
       sqlCommand.CommandText = flag ? "SELECT groupid, groupname, status FROM sysfilegroups WITH(NOLOCK)" : "SELECT\r\n  RTRIM(ds.type),\r\n  ds.data_space_id,\r\n  ds.name,\r\n  ds.is_default,\r\n  fg.filegroup_guid,\r\n  fg.is_read_only,\r\n  ps.function_id\r\nFROM sys.data_spaces ds WITH(NOLOCK)\r\nLEFT OUTER JOIN sys.filegroups fg WITH(NOLOCK)\r\n  ON ds.data_space_id = fg.data_space_id\r\nLEFT OUTER JOIN sys.partition_schemes ps WITH(NOLOCK)\r\n  ON ds.data_space_id = ps.data_space_id\r\nORDER BY ds.data_space_id ASC";
       // The row count serves only as the denominator for progress reporting.
       int num = this.CountRows(sqlCommand);
-      if (task.IsCancelled())
+      if ((task.State == TaskState.Cancelled))
         return (object) null;
       // Both collections are set even when there are no rows, so the parts end up assigned, though
       // empty.
       if (num == 0) {
-        loadContext.Schema.Set_FileGroups((IDbEntityCollection) new DbEntityCollection());
-        loadContext.Schema.Set_PartitionSchemes((IDbEntityCollection) new DbEntityCollection());
+        loadContext.Schema.SetFileGroups((IDbEntityCollection) new DbEntityCollection());
+        loadContext.Schema.SetPartitionSchemes((IDbEntityCollection) new DbEntityCollection());
         return (object) null;
       }
       int num2 = 0;
@@ -194,7 +194,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       try {
         // A cancelled task returns before any collection is set, so the schema's parts stay as
         // they were.
-        if (task.IsCancelled()) {
+        if ((task.State == TaskState.Cancelled)) {
           sqlCommand.Dispose();
           return (object) null;
         }
@@ -219,16 +219,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
           // Progress is the fraction of counted rows read so far. For example, the 3rd row of 12
           // reports 0.25.
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++num2) / (float) num);
-          if (task.IsCancelled()) {
+          if ((task.State == TaskState.Cancelled)) {
             sqlCommand.Dispose();
             return (object) null;
           }
         }
         // Collections are locked read-only before being published to the schema.
         dbEntityCollection.IsReadOnly = true;
-        loadContext.Schema.Set_FileGroups((IDbEntityCollection) dbEntityCollection);
+        loadContext.Schema.SetFileGroups((IDbEntityCollection) dbEntityCollection);
         dbEntityCollection2.IsReadOnly = true;
-        loadContext.Schema.Set_PartitionSchemes((IDbEntityCollection) dbEntityCollection2);
+        loadContext.Schema.SetPartitionSchemes((IDbEntityCollection) dbEntityCollection2);
       }
       finally {
         if (sqlDataReader != null)
@@ -254,28 +254,28 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     LoadContext loadContext = LoadContext.GetContext((IAsyncTask) task);
     SqlConnection sqlConnection = OpenConnection2();
     try {
-    if (task.IsCancelled())
+    if ((task.State == TaskState.Cancelled))
       return (object) null;
     SqlCommand sqlCommand = sqlConnection.CreateCommand();
     try {
       this.UseDatabase(loadContext.Schema, sqlCommand);
       // The older query has no data_compression column, and the same flag tells ReadPartition not
       // to read column 4.
-      bool flag = ServerVersions.LacksDataCompression(serverInfo2.GetVersion());
+      bool flag = SqlServerVersions.LacksDataCompression(serverInfo2.Version);
       // Index ID 0 is excluded and only user tables and views are kept. Rows are ordered by
       // object, index and partition number.
       sqlCommand.CommandText = flag ? "SELECT\r\n  p.partition_id,\r\n  p.partition_number,\r\n  p.object_id,\r\n  p.index_id\r\nFROM sys.partitions p WITH(NOLOCK)\r\nJOIN sys.objects o WITH(NOLOCK)\r\n  ON p.object_id = o.object_id\r\nWHERE p.index_id <> 0 AND RTRIM(o.type) IN ('U', 'V')\r\nORDER BY p.object_id ASC, p.index_id ASC, p.partition_number ASC" : "SELECT\r\n  p.partition_id,\r\n  p.partition_number,\r\n  p.object_id,\r\n  p.index_id,\r\n  p.data_compression\r\nFROM sys.partitions p WITH(NOLOCK)\r\nJOIN sys.objects o WITH(NOLOCK)\r\n  ON p.object_id = o.object_id\r\nWHERE p.index_id <> 0 AND RTRIM(o.type) IN ('U', 'V')\r\nORDER BY p.object_id ASC, p.index_id ASC, p.partition_number ASC";
       int num = this.CountRows(sqlCommand);
-      if (task.IsCancelled())
+      if ((task.State == TaskState.Cancelled))
         return (object) null;
       if (num == 0) {
-        loadContext.Schema.Set_Partitions((IDbEntityCollection) new DbEntityCollection());
+        loadContext.Schema.SetPartitions((IDbEntityCollection) new DbEntityCollection());
         return (object) null;
       }
       int num2 = 0;
       SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
       try {
-        if (task.IsCancelled()) {
+        if ((task.State == TaskState.Cancelled)) {
           sqlCommand.Dispose();
           return (object) null;
         }
@@ -286,13 +286,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
           ((DbEntity) sqlPartition).Parent = (IDbEntity) loadContext.Schema;
           dbEntityCollection.Add((IDbEntity) sqlPartition);
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++num2) / (float) num);
-          if (task.IsCancelled()) {
+          if ((task.State == TaskState.Cancelled)) {
             sqlCommand.Dispose();
             return (object) null;
           }
         }
         dbEntityCollection.IsReadOnly = true;
-        loadContext.Schema.Set_Partitions((IDbEntityCollection) dbEntityCollection);
+        loadContext.Schema.SetPartitions((IDbEntityCollection) dbEntityCollection);
       }
       finally {
         if (sqlDataReader != null)
@@ -321,10 +321,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     int num = Convert.ToInt32(reader.GetValue(2));
     // In the legacy status, bit 16 marks the default file group and bit 8 marks read-only. For
     // example, status 24 sets both.
-    sqlFileGroup.SetDefault((num & 16) != 0);
-    sqlFileGroup.SetReadOnly((num & 8) != 0);
+    sqlFileGroup.SetIsDefault((num & 16) != 0);
+    sqlFileGroup.SetIsReadOnly((num & 8) != 0);
     // Rows from the legacy file group table are always marked as not file stream.
-    sqlFileGroup.SetFileStream(false);
+    sqlFileGroup.SetIsFilestreamGroup(false);
     return sqlFileGroup;
   }
 
@@ -353,11 +353,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     ((ServerEntity) sqlFileGroup).SetServerInfo(this.Context);
     ((DbEntity) sqlFileGroup).ID = (long) Convert.ToInt32(reader.GetValue(1));
     ((DbEntity) sqlFileGroup).Name = reader.GetString(2);
-    sqlFileGroup.SetDefault(Convert.ToBoolean(reader.GetValue(3)));
+    sqlFileGroup.SetIsDefault(Convert.ToBoolean(reader.GetValue(3)));
     // The GUID comes from a left join and may be null.
     if (!reader.IsDBNull(4))
       sqlFileGroup.SetGuid(reader.GetGuid(4));
-    sqlFileGroup.SetReadOnly(Convert.ToBoolean(reader.GetValue(5)));
+    sqlFileGroup.SetIsReadOnly(Convert.ToBoolean(reader.GetValue(5)));
     return (SqlContainedObject) sqlFileGroup;
   }
 
@@ -368,11 +368,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     TablePartition sqlPartition = new TablePartition();
     ((ServerEntity) sqlPartition).SetServerInfo(this.Context);
     ((DbEntity) sqlPartition).ID = Convert.ToInt64(reader.GetValue(0));
-    sqlPartition.SetPartitionNumber(Convert.ToInt32(reader.GetValue(1)));
-    sqlPartition.SetObjectId(Convert.ToInt32(reader.GetValue(2)));
+    sqlPartition.SetOrdinal(Convert.ToInt32(reader.GetValue(1)));
+    sqlPartition.SetTableId(Convert.ToInt32(reader.GetValue(2)));
     sqlPartition.SetIndexId(Convert.ToInt32(reader.GetValue(3)));
     // Without the compression column, every partition reports no compression.
-    sqlPartition.SetCompression(noDataCompression ? CompressionType.None : (CompressionType) Convert.ToInt32(reader.GetValue(4)));
+    sqlPartition.SetDataCompression(noDataCompression ? SourceRole.Primary : (SourceRole) Convert.ToInt32(reader.GetValue(4)));
     return sqlPartition;
   }
 
@@ -382,26 +382,26 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <param name="task" >Asynchronous task</param>
   /// <returns>null</returns>
   protected object LoadExtendedProperties(AsyncTask task) {
-    TaskJob owner = (TaskJob) task.GetState()[0];
-    SqlDatabase database = (SqlDatabase) task.GetState()[1];
+    TaskJob owner = (TaskJob) task.Items[0];
+    SqlDatabase database = (SqlDatabase) task.Items[1];
     var objectProperties = new Dictionary<int, DbEntityCollection>();
     var indexProperties = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
     // Storage slots 83 and 84 are how the dictionaries reach LinkChildObjects. They are stored
     // before the connection opens, so they are present even when this method returns early on
     // cancellation or zero rows.
-    lock (owner.GetStorage()) {
-      owner.GetStorage()[83] = objectProperties;
-      owner.GetStorage()[84] = indexProperties;
+    lock (owner.Data) {
+      owner.Data[83] = objectProperties;
+      owner.Data[84] = indexProperties;
     }
 
     SqlConnection sqlConnection = OpenConnection2();
     try {
-    if (task.IsCancelled())
+    if ((task.State == TaskState.Cancelled))
       return null;
     SqlCommand sqlCommand = sqlConnection.CreateCommand();
     try {
       UseDatabase(database, sqlCommand);
-      bool legacyCatalog = ServerVersions.IsLegacyCatalog(serverInfo2.GetVersion());
+      bool legacyCatalog = SqlServerVersions.IsSql2000(serverInfo2.Version);
       // Legacy and current queries return the same column order, so ReadExtendedProperty reads
       // both by position. Only the class numbers differ: 3 and 6 in the legacy query, 1 and 7 in
       // the current one.
@@ -441,7 +441,7 @@ LEFT OUTER JOIN sys.objects o WITH(NOLOCK)
  ON e.major_id = o.object_id AND type IN ('F','PK','UQ')
 WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
       int count = this.CountRows(sqlCommand);
-      if (task.IsCancelled())
+      if ((task.State == TaskState.Cancelled))
         return null;
       // With no rows, the dictionaries stay empty but still stored, so linking assigns empty
       // collections.
@@ -450,7 +450,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
       int loadedAll = 0;
       SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
       try {
-        if (task.IsCancelled()) {
+        if ((task.State == TaskState.Cancelled)) {
           sqlCommand.Dispose();
           return null;
         }
@@ -491,7 +491,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
 
           // Progress counts every row read, including rows that were not filed.
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++loadedAll) / (float) count);
-          if (!task.IsCancelled())
+          if (!(task.State == TaskState.Cancelled))
             continue;
           sqlCommand.Dispose();
           return null;
@@ -519,23 +519,23 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
   /// <param name="task" >Asynchronous task</param>
   /// <returns>null</returns>
   protected object LinkChildObjects(AsyncTask task) {
-    TaskJob owner = (TaskJob) task.GetState()[0];
-    SqlDatabase database = (SqlDatabase) task.GetState()[1];
+    TaskJob owner = (TaskJob) task.Items[0];
+    SqlDatabase database = (SqlDatabase) task.Items[1];
     Dictionary<int, DbEntityCollection> objectProperties;
     Dictionary<int, Dictionary<int, DbEntityCollection>> indexProperties;
     // This relies on LoadExtendedProperties having run first and filled slots 83 and 84. If it has
     // not, the casts yield null and the lookups below fail.
-    lock (owner.GetStorage()) {
-      objectProperties = (Dictionary<int, DbEntityCollection>) owner.GetStorage()[83];
-      indexProperties = (Dictionary<int, Dictionary<int, DbEntityCollection>>) owner.GetStorage()[84];
+    lock (owner.Data) {
+      objectProperties = (Dictionary<int, DbEntityCollection>) owner.Data[83];
+      indexProperties = (Dictionary<int, Dictionary<int, DbEntityCollection>>) owner.Data[84];
     }
 
     if (((DbEntity) database).IsPartAvailable("Tables")) {
-      IDbEntityCollection dbEntityCollections = database.Get_Tables();
+      IDbEntityCollection dbEntityCollections = database.Tables;
       for (int i = 0; i < dbEntityCollections.Count; i++) {
         SqlTable sqlTable = (SqlTable) dbEntityCollections[i];
         if (((DbEntity) sqlTable).IsPartAvailable("UniqueKeys")) {
-          IDbEntityCollection uniqueKeys = sqlTable.Get_UniqueKeys();
+          IDbEntityCollection uniqueKeys = sqlTable.UniqueKeys;
           for (int k = 0; k < uniqueKeys.Count; k++) {
             UniqueKey sqlUniqueKey = (UniqueKey) uniqueKeys[k];
             DbEntityCollection properties;
@@ -550,12 +550,12 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlUniqueKey;
             }
 
-            ((SqlObjectBase) sqlUniqueKey).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlUniqueKey).SetExtendedProperties((IDbEntityCollection) properties);
           }
         }
 
         if (((DbEntity) sqlTable).IsPartAvailable("ForeignKeys")) {
-          IDbEntityCollection foreignKeys = sqlTable.Get_ForeignKeys();
+          IDbEntityCollection foreignKeys = sqlTable.ForeignKeys;
           for (int m = 0; m < foreignKeys.Count; m++) {
             SqlForeignKey sqlForeignKey = (SqlForeignKey) foreignKeys[m];
             DbEntityCollection properties;
@@ -566,12 +566,12 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlForeignKey;
             }
 
-            ((SqlObjectBase) sqlForeignKey).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlForeignKey).SetExtendedProperties((IDbEntityCollection) properties);
           }
         }
 
         if (((DbEntity) sqlTable).IsPartAvailable("Indexes")) {
-          IDbEntityCollection indices = sqlTable.Get_Indices();
+          IDbEntityCollection indices = sqlTable.Indexes;
           // When the table has no index properties at all, this leaves the dictionary null, and
           // the null check below then gives each index an empty collection.
           indexProperties.TryGetValue((int) ((DbEntity) sqlTable).ID, out var extendedPropertyOfRelatedEntity);
@@ -588,18 +588,18 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlIndex;
             }
 
-            ((SqlObjectBase) sqlIndex).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlIndex).SetExtendedProperties((IDbEntityCollection) properties);
           }
         }
       }
     }
 
     if (((DbEntity) database).IsPartAvailable("Views")) {
-      IDbEntityCollection dbEntityCollections = database.Get_Views();
+      IDbEntityCollection dbEntityCollections = database.Views;
       for (int i = 0; i < dbEntityCollections.Count; i++) {
         ViewEntity sqlView = (ViewEntity) dbEntityCollections[i];
         if (((DbEntity) sqlView).IsPartAvailable("Indexes")) {
-          IDbEntityCollection indexes = sqlView.Get_Indexes();
+          IDbEntityCollection indexes = ((IDbTableEntity)sqlView).Indexes;
           indexProperties.TryGetValue((int) ((DbEntity) sqlView).ID, out var extendedPropertyOfRelatedEntity);
           for (int k = 0; k < indexes.Count; k++) {
             SqlIndex sqlIndex = (SqlIndex) indexes[k];
@@ -612,7 +612,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
                 ((DbEntity) properties[index]).Parent = (IDbEntity) sqlIndex;
             }
 
-            ((SqlObjectBase) sqlIndex).SetEntityExtendedPropertyCollection((IDbEntityCollection) properties);
+            ((SqlObjectBase) sqlIndex).SetExtendedProperties((IDbEntityCollection) properties);
           }
         }
       }

@@ -45,8 +45,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       };
 
     // The edition task is added only when the server edition is Azure.
-    if (serverInfo2.GetEdition() == SqlServerEditions.SQLAzure)
-      async.Add(CreateEditionTask());
+    if (serverInfo2.Edition == SqlServerEditions.Azure)
+      async.AddTask(CreateEditionTask());
 
     // Each loader variable stays null when its kind is not allowed. The dependency section below
     // checks these nulls, so a skipped kind adds no edge.
@@ -55,10 +55,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("Login"))
     {
       loginLoader = CreateLoginsTask();
-      async.Add(loginLoader);
+      async.AddTask(loginLoader);
 
       loginObjectPermissionLoader = CreateLoginLinkTask();
-      async.Add(loginObjectPermissionLoader);
+      async.AddTask(loginObjectPermissionLoader);
     }
 
     AsyncTask userLoader = null;
@@ -66,10 +66,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("User") || settings.IsAllowed("DatabaseRole") || settings.IsAllowed("ApplicationRole"))
     {
       userLoader = CreateUsersTask();
-      async.Add(userLoader);
+      async.AddTask(userLoader);
 
       userPermissionLoader = CreateReferencesTask();
-      async.Add(userPermissionLoader);
+      async.AddTask(userPermissionLoader);
     }
     else
     {
@@ -77,20 +77,20 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // are put into the Principal cache. This lets the tasks that do run still resolve principals
       // by id.
       if (targetDatabase.IsPartSupportedAndAvailable("Users"))
-        state.AddEntities(ColumnKeySet.Principal, targetDatabase.GetUsers());
+        state.AddEntities(ColumnKeySet.Principal, targetDatabase.Users);
 
       if (targetDatabase.IsPartSupportedAndAvailable("DatabaseRoles"))
-        state.AddEntities(ColumnKeySet.Principal, targetDatabase.GetDatabaseRoles());
+        state.AddEntities(ColumnKeySet.Principal, targetDatabase.DatabaseRoles);
 
       if (targetDatabase.IsPartSupportedAndAvailable("ApplicationRoles"))
-        state.AddEntities(ColumnKeySet.Principal, targetDatabase.GetApplicationRoles());
+        state.AddEntities(ColumnKeySet.Principal, targetDatabase.ApplicationRoles);
     }
 
     AsyncTask userRoleMemberLoader = null;
     if (settings.IsAllowed("DatabaseRole") || settings.IsAllowed("ApplicationRole"))
     {
       userRoleMemberLoader = CreateRoleMembersTask();
-      async.Add(userRoleMemberLoader);
+      async.AddTask(userRoleMemberLoader);
     }
 
     AsyncTask schemaLoader = null;
@@ -98,34 +98,34 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("Schema"))
     {
       schemaLoader = CreateSchemaLoadTask();
-      async.Add(schemaLoader);
+      async.AddTask(schemaLoader);
 
       schemaPermissionLoader = CreateUserLoadTask();
-      async.Add(schemaPermissionLoader);
+      async.AddTask(schemaPermissionLoader);
     }
 
     AsyncTask definitionsLoader = null;
     if (settings.IsAllowed("Definition"))
     {
       definitionsLoader = CreateLoadTask();
-      async.Add(definitionsLoader);
+      async.AddTask(definitionsLoader);
     }
 
     AsyncTask procedureLoader = null;
     if (settings.IsAllowed("Procedure") || settings.IsAllowed("Function"))
     {
       procedureLoader = CreateObjectsTask();
-      async.Add(procedureLoader);
+      async.AddTask(procedureLoader);
     }
     else
     {
       // When routines are not reloaded, the procedures and functions already held by the database
       // go into the Routine cache so later lookups still find them.
       if (targetDatabase.IsPartSupportedAndAvailable("Procedures"))
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetProcedures());
+        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Procedures);
 
       if (targetDatabase.IsPartSupportedAndAvailable("Functions"))
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetFunctions());
+        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Functions);
     }
 
     AsyncTask parameterLoader = null;
@@ -134,38 +134,38 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("Parameter"))
     {
       parameterLoader = CreateDefaultsTask();
-      async.Add(parameterLoader);
+      async.AddTask(parameterLoader);
 
       parameterExtPropertyLoader = CreateEmptyTask();
-      async.Add(parameterExtPropertyLoader);
+      async.AddTask(parameterExtPropertyLoader);
 
       parameterBodyLoader = CreateCompletionTask();
-      async.Add(parameterBodyLoader);
+      async.AddTask(parameterBodyLoader);
     }
 
     AsyncTask functionLoader = null;
     if (settings.IsAllowed("Function"))
     {
       functionLoader = CreateSourceTask();
-      async.Add(functionLoader);
+      async.AddTask(functionLoader);
     }
 
     AsyncTask synonymLoader = null;
     if (settings.IsAllowed("Synonym"))
     {
       synonymLoader = CreateStatisticsTask();
-      async.Add(synonymLoader);
+      async.AddTask(synonymLoader);
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Synonyms"))
     {
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetSynonyms());
+        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Synonyms);
     }
 
     AsyncTask typeLoader = null;
     if (settings.IsAllowed("PrimitiveType"))
     {
       typeLoader = CreateLoadCollationsTask();
-      async.Add(typeLoader);
+      async.AddTask(typeLoader);
     }
 
     // Both tasks in this block are created under the "PrimitiveType" setting, as is typeLoader
@@ -175,33 +175,33 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("PrimitiveType"))
     {
       extPropertyLoader = CreateLoadUserTypesTask();
-      async.Add(extPropertyLoader);
+      async.AddTask(extPropertyLoader);
 
       permissionLoader = CreateLoadSystemTypesTask();
-      async.Add(permissionLoader);
+      async.AddTask(permissionLoader);
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Types"))
     {
-        state.AddEntities(ColumnKeySet.Table, targetDatabase.GetTypes());
+        state.AddEntities(ColumnKeySet.Table, targetDatabase.Types);
     }
 
     AsyncTask tableLoader = null;
     if (settings.IsAllowed("Table"))
     {
-      tableLoader = CreateTablesTask();
-      async.Add(tableLoader);
+      tableLoader = CreateLoadTablesTask();
+      async.AddTask(tableLoader);
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Tables"))
     {
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetTables());
-        state.AddEntities(ColumnKeySet.Constraint, targetDatabase.GetTables());
+        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Tables);
+        state.AddEntities(ColumnKeySet.Constraint, targetDatabase.Tables);
     }
 
     AsyncTask tableTypeColumnLoader = null;
     if (settings.IsAllowed("PrimitiveType") || settings.IsAllowed("Function"))
     {
       tableTypeColumnLoader = CreateLoadFunctionsTask();
-      async.Add(tableTypeColumnLoader);
+      async.AddTask(tableTypeColumnLoader);
     }
     else
     {
@@ -211,15 +211,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // entry.
       if (targetDatabase.IsPartSupportedAndAvailable("Types"))
       {
-        foreach (DataTypeBase type in targetDatabase.GetTypes())
+        foreach (DataTypeBase type in targetDatabase.Types)
         {
           if (type.EntityType == "TableType")
           {
             TableType tableType = (TableType)type;
             try
             {
-              if (tableType.GetTable() != null)
-                  state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)tableType.GetTable());
+              if (tableType.GetOwner2() != null)
+                  state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)tableType.GetOwner2());
             }
             catch (DbEntityNotFoundException)
             {
@@ -230,12 +230,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
       if (targetDatabase.IsPartSupportedAndAvailable("Functions"))
       {
-        foreach (SqlFunction function in targetDatabase.GetFunctions())
+        foreach (SqlFunction function in targetDatabase.Functions)
         {
           try
           {
-            if (function.GetTableType() != null)
-                state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)function.GetTableType());
+            if (function.OutputTable() != null)
+                state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)function.OutputTable());
           }
           catch (DbEntityNotFoundException)
           {
@@ -248,13 +248,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("View"))
     {
       viewLoader = CreateViewsTask();
-      async.Add(viewLoader);
+      async.AddTask(viewLoader);
 
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Views"))
     {
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.GetViews());
-        state.AddEntities(ColumnKeySet.Constraint, targetDatabase.GetViews());
+        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Views);
+        state.AddEntities(ColumnKeySet.Constraint, targetDatabase.Views);
     }
 
     AsyncTask columnLoader = null;
@@ -264,23 +264,23 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("Column"))
     {
       columnLoader = CreateColumnLoadTask();
-      async.Add(columnLoader);
+      async.AddTask(columnLoader);
 
       columnExtPropertyLoader = CreateTypeLoadTask();
-      async.Add(columnExtPropertyLoader);
+      async.AddTask(columnExtPropertyLoader);
 
       // Linking columns to data types is added only when types are loaded too, since it depends on
       // the type loaders.
       if (settings.IsAllowed("PrimitiveType"))
       {
         columnTypeLoader = CreateDataTypeLinkTask();
-        async.Add(columnTypeLoader);
+        async.AddTask(columnTypeLoader);
       }
 
       if (settings.IsAllowed("Default") || settings.IsAllowed("Rule"))
       {
         columnRestrictionLoader = CreateDefaultRuleTask();
-        async.Add(columnRestrictionLoader);
+        async.AddTask(columnRestrictionLoader);
       }
     }
 
@@ -289,10 +289,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("DefaultConstraint"))
     {
       defaultConstraintLoader = CreateDefaultConstraintsTask();
-      async.Add(defaultConstraintLoader);
+      async.AddTask(defaultConstraintLoader);
 
       defaultConstraintExtPropertyLoader = CreateBindConstraintsTask();
-      async.Add(defaultConstraintExtPropertyLoader);
+      async.AddTask(defaultConstraintExtPropertyLoader);
     }
 
     AsyncTask checkConstraintLoader = null;
@@ -300,10 +300,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("CheckConstraint"))
     {
       checkConstraintLoader = CreateCheckConstraintsTask();
-      async.Add(checkConstraintLoader);
+      async.AddTask(checkConstraintLoader);
 
       checkConstraintExtPropertyLoader = CreateCheckConstraintsLinkTask();
-      async.Add(checkConstraintExtPropertyLoader);
+      async.AddTask(checkConstraintExtPropertyLoader);
     }
 
     AsyncTask indexLoader = null;
@@ -316,25 +316,25 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       settings.IsAllowed("SpatialIndex") || settings.IsAllowed("ColumnStoreIndex"))
     {
       indexLoader = CreateLoadColumnsTask();
-      async.Add(indexLoader);
+      async.AddTask(indexLoader);
 
       indexColumnLoader = CreateLoadIndexesTask();
-      async.Add(indexColumnLoader);
+      async.AddTask(indexColumnLoader);
 
       indexExtPropertyLoader = CreateLoadKeysTask();
-      async.Add(indexExtPropertyLoader);
+      async.AddTask(indexExtPropertyLoader);
 
       indexCompressionLoader = CreateLoadDependenciesTask();
-      async.Add(indexCompressionLoader);
+      async.AddTask(indexCompressionLoader);
 
       // Full-text indexes are read only from SQL Server 2005 or later and never from Azure.
-      if (settings.IsAllowed("FullTextIndex") && SqlServerSchema.IsSQLServer2005OrHigher(serverInfo2.GetVersion()) && serverInfo2.GetEdition() != SqlServerEditions.SQLAzure)
+      if (settings.IsAllowed("FullTextIndex") && SqlServerVersions.IsSql2005OrLater(serverInfo2.Version) && serverInfo2.Edition != SqlServerEditions.Azure)
       {
         fullTextIndexLoader = CreateLoadDependencyGraphTask();
-        async.Add(fullTextIndexLoader);
+        async.AddTask(fullTextIndexLoader);
 
         fullTextIndexColumnLoader = CreateFinalizeTask();
-        async.Add(fullTextIndexColumnLoader);
+        async.AddTask(fullTextIndexColumnLoader);
       }
     }
 
@@ -345,16 +345,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("Statistics"))
     {
         statisticLoader = CreateStatisticsLoadTask();
-      async.Add(statisticLoader);
+      async.AddTask(statisticLoader);
 
       statisticColumnLoader = CreateStatisticsLinkTask();
-      async.Add(statisticColumnLoader);
+      async.AddTask(statisticColumnLoader);
 
       statisticColumnExtPropertyLoader = CreateStatsColumnsLoadTask();
-      async.Add(statisticColumnExtPropertyLoader);
+      async.AddTask(statisticColumnExtPropertyLoader);
 
       statisticColumnDefinitionLoader = CreateStatsColumnsLinkTask();
-      async.Add(statisticColumnDefinitionLoader);
+      async.AddTask(statisticColumnDefinitionLoader);
     }
 
     AsyncTask foreignKeyLoader = null;
@@ -364,16 +364,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("ForeignKey"))
     {
       foreignKeyLoader = CreateForeignKeysTask();
-      async.Add(foreignKeyLoader);
+      async.AddTask(foreignKeyLoader);
 
       foreignKeyColumnLoader = CreateAttachForeignKeyCollectionsTask();
-      async.Add(foreignKeyColumnLoader);
+      async.AddTask(foreignKeyColumnLoader);
 
       foreignKeyExtPropertyLoader = CreateForeignKeyColumnsTask();
-      async.Add(foreignKeyExtPropertyLoader);
+      async.AddTask(foreignKeyExtPropertyLoader);
 
       foreignKeyDeleteActionLoader = CreateLinkForeignKeyColumnsTask();
-      async.Add(foreignKeyDeleteActionLoader);
+      async.AddTask(foreignKeyDeleteActionLoader);
     }
 
     AsyncTask triggerLoader = null;
@@ -382,33 +382,33 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("DmlTrigger") || settings.IsAllowed("DdlTrigger"))
     {
       triggerLoader = CreateLoadTriggersTask();
-      async.Add(triggerLoader);
+      async.AddTask(triggerLoader);
 
       // The trigger events task is added only from SQL Server 2005 or later. Its dependency edge
       // below is added only when the task exists.
-      if (SqlServerSchema.IsSQLServer2005OrHigher(serverInfo2.GetVersion()))
+      if (SqlServerVersions.IsSql2005OrLater(serverInfo2.Version))
       {
           triggerBodyLoader = CreateLoadTriggerEventsTask();
-          async.Add(triggerBodyLoader);
+          async.AddTask(triggerBodyLoader);
       }
 
       triggerExtPropertyLoader = CreateAssignTriggersTask();
-      async.Add(triggerExtPropertyLoader);
+      async.AddTask(triggerExtPropertyLoader);
     }
 
     AsyncTask schemaCollectionLoader = null;
-    if (SqlServerSchema.IsSQLServer2005OrHigher(serverInfo2.GetVersion()) &&
-      serverInfo2.GetEdition() != SqlServerEditions.SQLAzure && settings.IsAllowed("XmlSchemaCollection"))
+    if (SqlServerVersions.IsSql2005OrLater(serverInfo2.Version) &&
+      serverInfo2.Edition != SqlServerEditions.Azure && settings.IsAllowed("XmlSchemaCollection"))
     {
         schemaCollectionLoader = CreateXmlSchemaCollectionsTask();
-      async.Add(schemaCollectionLoader);
+      async.AddTask(schemaCollectionLoader);
     }
 
     AsyncTask permissionLoader1 = null;
     if (settings.IsAllowed("Permission"))
     {
         permissionLoader1 = CreatePermissionsTask();
-      async.Add(permissionLoader1);
+      async.AddTask(permissionLoader1);
     }
 
     // The partition, partition scheme and file group tasks are added together when any one of the
@@ -428,81 +428,81 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       // columnLoader is not null here, because columnExtPropertyLoader is created only in the same
       // "Column" block.
-      async.Add(columnExtPropertyLoader, columnLoader);
+      async.AddDependency(columnExtPropertyLoader, columnLoader);
 
       if (tableLoader != null)
-        async.Add(columnExtPropertyLoader, tableLoader);
+        async.AddDependency(columnExtPropertyLoader, tableLoader);
 
       if (tableTypeColumnLoader != null)
-        async.Add(columnExtPropertyLoader, tableTypeColumnLoader);
+        async.AddDependency(columnExtPropertyLoader, tableTypeColumnLoader);
 
       if (viewLoader != null)
-        async.Add(columnExtPropertyLoader, viewLoader);
+        async.AddDependency(columnExtPropertyLoader, viewLoader);
     }
 
     if (columnTypeLoader != null)
     {
-      async.Add(columnTypeLoader, columnLoader);
+      async.AddDependency(columnTypeLoader, columnLoader);
 
       if (typeLoader != null)
-        async.Add(columnTypeLoader, typeLoader);
+        async.AddDependency(columnTypeLoader, typeLoader);
 
       if (extPropertyLoader != null)
-        async.Add(columnTypeLoader, extPropertyLoader);
+        async.AddDependency(columnTypeLoader, extPropertyLoader);
     }
 
     if (columnRestrictionLoader != null)
     {
-      async.Add(columnRestrictionLoader, columnLoader);
+      async.AddDependency(columnRestrictionLoader, columnLoader);
     }
 
     // Default constraint linking waits for every source of owner objects and columns: tables,
     // table-type tables and the column pass.
     if (defaultConstraintExtPropertyLoader != null)
     {
-      async.Add(defaultConstraintExtPropertyLoader, defaultConstraintLoader);
+      async.AddDependency(defaultConstraintExtPropertyLoader, defaultConstraintLoader);
 
       if (tableLoader != null)
-        async.Add(defaultConstraintExtPropertyLoader, tableLoader);
+        async.AddDependency(defaultConstraintExtPropertyLoader, tableLoader);
 
       if (tableTypeColumnLoader != null)
-        async.Add(defaultConstraintExtPropertyLoader, tableTypeColumnLoader);
+        async.AddDependency(defaultConstraintExtPropertyLoader, tableTypeColumnLoader);
 
       if (columnExtPropertyLoader != null)
-        async.Add(defaultConstraintExtPropertyLoader, columnExtPropertyLoader);
+        async.AddDependency(defaultConstraintExtPropertyLoader, columnExtPropertyLoader);
     }
 
     if (checkConstraintExtPropertyLoader != null)
     {
-      async.Add(checkConstraintExtPropertyLoader, checkConstraintLoader);
+      async.AddDependency(checkConstraintExtPropertyLoader, checkConstraintLoader);
 
       if (tableLoader != null)
-        async.Add(checkConstraintExtPropertyLoader, tableLoader);
+        async.AddDependency(checkConstraintExtPropertyLoader, tableLoader);
 
       if (tableTypeColumnLoader != null)
-        async.Add(checkConstraintExtPropertyLoader, tableTypeColumnLoader);
+        async.AddDependency(checkConstraintExtPropertyLoader, tableTypeColumnLoader);
 
       if (columnExtPropertyLoader != null)
-        async.Add(checkConstraintExtPropertyLoader, columnExtPropertyLoader);
+        async.AddDependency(checkConstraintExtPropertyLoader, columnExtPropertyLoader);
     }
 
     // Index linking waits for every loader that may produce an owner object: tables, views, user
     // types and routines.
     if (indexColumnLoader != null)
     {
-      async.Add(indexColumnLoader, indexLoader);
+      async.AddDependency(indexColumnLoader, indexLoader);
 
       if (tableLoader != null)
-        async.Add(indexColumnLoader, tableLoader);
+        async.AddDependency(indexColumnLoader, tableLoader);
 
       if (viewLoader != null)
-        async.Add(indexColumnLoader, viewLoader);
+        async.AddDependency(indexColumnLoader, viewLoader);
 
       if (extPropertyLoader != null)
-        async.Add(indexColumnLoader, extPropertyLoader);
+        async.AddDependency(indexColumnLoader, extPropertyLoader);
 
       if (procedureLoader != null)
-        async.Add(indexColumnLoader, procedureLoader);
+        async.AddDependency(indexColumnLoader, procedureLoader);
     }
 
     // indexExtPropertyLoader is always set when indexCompressionLoader is, since both come from
@@ -510,160 +510,160 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (indexCompressionLoader != null)
     {
       if (indexLoader != null)
-        async.Add(indexCompressionLoader, indexLoader);
+        async.AddDependency(indexCompressionLoader, indexLoader);
 
-      async.Add(indexCompressionLoader, indexExtPropertyLoader);
+      async.AddDependency(indexCompressionLoader, indexExtPropertyLoader);
     }
 
     if (fullTextIndexColumnLoader != null)
     {
-      async.Add(fullTextIndexColumnLoader, fullTextIndexLoader);
+      async.AddDependency(fullTextIndexColumnLoader, fullTextIndexLoader);
       if (indexColumnLoader != null)
-        async.Add(fullTextIndexColumnLoader, indexColumnLoader);
+        async.AddDependency(fullTextIndexColumnLoader, indexColumnLoader);
     }
 
     // Statistics linking needs the Constraint cache filled by the table, view and routine loaders.
     // Owners missing from that cache are skipped silently in LinkStatistics.
     if (statisticColumnLoader != null)
     {
-      async.Add(statisticColumnLoader, statisticLoader);
+      async.AddDependency(statisticColumnLoader, statisticLoader);
       if (tableLoader != null)
-        async.Add(statisticColumnLoader, tableLoader);
+        async.AddDependency(statisticColumnLoader, tableLoader);
 
       if (viewLoader != null)
-        async.Add(statisticColumnLoader, viewLoader);
+        async.AddDependency(statisticColumnLoader, viewLoader);
 
       if (procedureLoader != null)
-        async.Add(statisticColumnLoader, procedureLoader);
+        async.AddDependency(statisticColumnLoader, procedureLoader);
     }
 
     // This pass waits for both the statistics load and the statistic-column load.
     if (statisticColumnDefinitionLoader != null)
     {
       if (statisticLoader != null)
-        async.Add(statisticColumnDefinitionLoader, statisticLoader);
+        async.AddDependency(statisticColumnDefinitionLoader, statisticLoader);
 
-      async.Add(statisticColumnDefinitionLoader, statisticColumnExtPropertyLoader);
+      async.AddDependency(statisticColumnDefinitionLoader, statisticColumnExtPropertyLoader);
     }
 
     if (foreignKeyColumnLoader != null)
     {
-      async.Add(foreignKeyColumnLoader, foreignKeyLoader);
+      async.AddDependency(foreignKeyColumnLoader, foreignKeyLoader);
       if (tableLoader != null)
-        async.Add(foreignKeyColumnLoader, tableLoader);
+        async.AddDependency(foreignKeyColumnLoader, tableLoader);
     }
 
     if (foreignKeyDeleteActionLoader != null)
     {
-      async.Add(foreignKeyDeleteActionLoader, foreignKeyExtPropertyLoader);
+      async.AddDependency(foreignKeyDeleteActionLoader, foreignKeyExtPropertyLoader);
       if (foreignKeyLoader != null)
-        async.Add(foreignKeyDeleteActionLoader, foreignKeyLoader);
+        async.AddDependency(foreignKeyDeleteActionLoader, foreignKeyLoader);
     }
 
     // extPropertyLoader is set whenever permissionLoader is, since both are created under
     // "PrimitiveType".
     if (permissionLoader != null)
     {
-      async.Add(permissionLoader, extPropertyLoader);
+      async.AddDependency(permissionLoader, extPropertyLoader);
       if (tableTypeColumnLoader != null)
-        async.Add(permissionLoader, tableTypeColumnLoader);
+        async.AddDependency(permissionLoader, tableTypeColumnLoader);
     }
 
     if (loginObjectPermissionLoader != null)
     {
-      async.Add(loginObjectPermissionLoader, loginLoader);
+      async.AddDependency(loginObjectPermissionLoader, loginLoader);
       if (userLoader != null)
-        async.Add(loginObjectPermissionLoader, userLoader);
+        async.AddDependency(loginObjectPermissionLoader, userLoader);
     }
 
     if (userRoleMemberLoader != null && userLoader != null)
     {
-      async.Add(userRoleMemberLoader, userLoader);
+      async.AddDependency(userRoleMemberLoader, userLoader);
     }
 
     // procedureLoader may be null here, when only "Parameter" is allowed. Add receives that null
     // as it stands.
     if (parameterExtPropertyLoader != null)
     {
-      async.Add(parameterExtPropertyLoader, procedureLoader);
-      async.Add(parameterExtPropertyLoader, parameterLoader);
+      async.AddDependency(parameterExtPropertyLoader, procedureLoader);
+      async.AddDependency(parameterExtPropertyLoader, parameterLoader);
     }
 
     if (parameterBodyLoader != null)
     {
-      async.Add(parameterBodyLoader, parameterLoader);
+      async.AddDependency(parameterBodyLoader, parameterLoader);
 
       if (typeLoader != null)
-        async.Add(parameterBodyLoader, typeLoader);
+        async.AddDependency(parameterBodyLoader, typeLoader);
 
       if (extPropertyLoader != null)
-        async.Add(parameterBodyLoader, extPropertyLoader);
+        async.AddDependency(parameterBodyLoader, extPropertyLoader);
     }
 
     if (functionLoader != null)
     {
       if (procedureLoader != null)
-        async.Add(functionLoader, procedureLoader);
+        async.AddDependency(functionLoader, procedureLoader);
 
       if (tableTypeColumnLoader != null)
-        async.Add(functionLoader, tableTypeColumnLoader);
+        async.AddDependency(functionLoader, tableTypeColumnLoader);
     }
 
     if (triggerBodyLoader != null)
     {
-        async.Add(triggerBodyLoader, triggerLoader);
+        async.AddDependency(triggerBodyLoader, triggerLoader);
     }
 
     if (triggerExtPropertyLoader != null)
     {
-        async.Add(triggerExtPropertyLoader, triggerLoader);
+        async.AddDependency(triggerExtPropertyLoader, triggerLoader);
     }
 
     // Schema-level linking waits for every loader that creates schema-owned objects, so each
     // object's schema can be resolved.
     if (schemaPermissionLoader != null)
     {
-      async.Add(schemaPermissionLoader, schemaLoader);
+      async.AddDependency(schemaPermissionLoader, schemaLoader);
 
       if (procedureLoader != null)
-        async.Add(schemaPermissionLoader, procedureLoader);
+        async.AddDependency(schemaPermissionLoader, procedureLoader);
 
       if (tableLoader != null)
-        async.Add(schemaPermissionLoader, tableLoader);
+        async.AddDependency(schemaPermissionLoader, tableLoader);
 
       if (viewLoader != null)
-        async.Add(schemaPermissionLoader, viewLoader);
+        async.AddDependency(schemaPermissionLoader, viewLoader);
 
       if (synonymLoader != null)
-        async.Add(schemaPermissionLoader, synonymLoader);
+        async.AddDependency(schemaPermissionLoader, synonymLoader);
 
       if (extPropertyLoader != null)
-        async.Add(schemaPermissionLoader, extPropertyLoader);
+        async.AddDependency(schemaPermissionLoader, extPropertyLoader);
     }
 
     if (userPermissionLoader != null)
     {
-      async.Add(userPermissionLoader, userLoader);
+      async.AddDependency(userPermissionLoader, userLoader);
       if (schemaLoader != null)
-        async.Add(userPermissionLoader, schemaLoader);
+        async.AddDependency(userPermissionLoader, schemaLoader);
 
       if (procedureLoader != null)
-        async.Add(userPermissionLoader, procedureLoader);
+        async.AddDependency(userPermissionLoader, procedureLoader);
 
       if (triggerLoader != null)
-        async.Add(userPermissionLoader, triggerLoader);
+        async.AddDependency(userPermissionLoader, triggerLoader);
 
       if (tableLoader != null)
-        async.Add(userPermissionLoader, tableLoader);
+        async.AddDependency(userPermissionLoader, tableLoader);
 
       if (viewLoader != null)
-        async.Add(userPermissionLoader, viewLoader);
+        async.AddDependency(userPermissionLoader, viewLoader);
 
       if (synonymLoader != null)
-        async.Add(userPermissionLoader, synonymLoader);
+        async.AddDependency(userPermissionLoader, synonymLoader);
 
       if (extPropertyLoader != null)
-        async.Add(userPermissionLoader, extPropertyLoader);
+        async.AddDependency(userPermissionLoader, extPropertyLoader);
     }
 
     // Permissions are resolved last: they wait for every loader whose objects can be a grantee or
@@ -671,48 +671,48 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (permissionLoader1 != null)
     {
       if (userLoader != null)
-        async.Add(permissionLoader1, userLoader);
+        async.AddDependency(permissionLoader1, userLoader);
 
       if (loginLoader != null)
-        async.Add(permissionLoader1, loginLoader);
+        async.AddDependency(permissionLoader1, loginLoader);
 
       if (schemaLoader != null)
-        async.Add(permissionLoader1, schemaLoader);
+        async.AddDependency(permissionLoader1, schemaLoader);
 
       if (procedureLoader != null)
-        async.Add(permissionLoader1, procedureLoader);
+        async.AddDependency(permissionLoader1, procedureLoader);
 
       if (triggerLoader != null)
-        async.Add(permissionLoader1, triggerLoader);
+        async.AddDependency(permissionLoader1, triggerLoader);
 
       if (tableLoader != null)
-        async.Add(permissionLoader1, tableLoader);
+        async.AddDependency(permissionLoader1, tableLoader);
 
       if (synonymLoader != null)
-        async.Add(permissionLoader1, synonymLoader);
+        async.AddDependency(permissionLoader1, synonymLoader);
 
       if (viewLoader != null)
-        async.Add(permissionLoader1, viewLoader);
+        async.AddDependency(permissionLoader1, viewLoader);
 
       if (extPropertyLoader != null)
-        async.Add(permissionLoader1, extPropertyLoader);
+        async.AddDependency(permissionLoader1, extPropertyLoader);
 
       if (columnLoader != null)
-        async.Add(permissionLoader1, columnLoader);
+        async.AddDependency(permissionLoader1, columnLoader);
 
       if (columnExtPropertyLoader != null)
-        async.Add(permissionLoader1, columnExtPropertyLoader);
+        async.AddDependency(permissionLoader1, columnExtPropertyLoader);
 
       if (schemaCollectionLoader != null)
-        async.Add(permissionLoader1, schemaCollectionLoader);
+        async.AddDependency(permissionLoader1, schemaCollectionLoader);
 
       if (functionLoader != null)
-        async.Add(permissionLoader1, functionLoader);
+        async.AddDependency(permissionLoader1, functionLoader);
     }
 
     // Attaches the shared context to every subtask and to the composite, so each one can reach it
     // through LoadContext.GetContext.
-    foreach (IAsyncTask extTask in async.GetTasks())
+    foreach (IAsyncTask extTask in async.Tasks)
       state.Attach(extTask);
 
     state.Attach(async);
@@ -762,7 +762,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   protected AsyncTask CreateStatisticsLinkTask()
   {
-    AsyncTask result = new AsyncTask(LinkStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+    AsyncTask result = new AsyncTask(LinkStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(result, 1);
     return result;
   }
@@ -776,7 +776,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   protected AsyncTask CreateStatsColumnsLinkTask()
   {
-    AsyncTask result = new AsyncTask(LoadStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+    AsyncTask result = new AsyncTask(LoadStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(result, 1);
     return result;
   }
@@ -790,21 +790,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = new Dictionary<int, DbEntityCollection>();
-    state.Set("statistics", (object)statistics);
+    state["statistics"] = (object)statistics;
 
     SqlConnection cnn = OpenConnection2();
     try
     {
-      if (async.IsAborted())
+      if ((async.State == TaskState.Cancelled))
         return null;
       using (SqlCommand command = cnn.CreateCommand())
       {
         UseDatabase(state.Schema, command);
-        if (async.IsAborted())
+        if ((async.State == TaskState.Cancelled))
           return null;
 
-        bool azure = SqlServerSchema.IsAzure(serverInfo2.GetVersion());
-        bool sqlServer2008OrHigher = SqlServerSchema.IsSQLServer2008OrHigher(serverInfo2.GetVersion());
+        bool azure = SqlServerVersions.IsAzure(serverInfo2.Version);
+        bool sqlServer2008OrHigher = SqlServerVersions.IsSql2008OrLater(serverInfo2.Version);
 
         // This branch throws when the server is Azure.
         if (azure)
@@ -847,7 +847,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         // The row count is taken first so progress can be shown as a fraction. When there are no
         // rows, the method returns without reading.
         int total = CountRows(command);
-        if (async.IsAborted())
+        if ((async.State == TaskState.Cancelled))
           return null;
         if (total == 0)
           return null;
@@ -859,7 +859,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           int last = -1;
           DbEntityCollection collection = null;
 
-          if (async.IsAborted())
+          if ((async.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -888,7 +888,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             ProgressTracker.SetProgress(async, (n += 1) / (float)total);
 
-            if (async.IsAborted())
+            if ((async.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -913,7 +913,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   protected object LinkStatistics(AsyncTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
-    Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)state.Get("statistics");
+    Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)state["statistics"];
     Dictionary<int, IDbEntity> objects = state.GetEntityCache(ColumnKeySet.Constraint);
 
     lock (objects)
@@ -921,7 +921,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       int i = 0;
       foreach (KeyValuePair<int, DbEntityCollection> pair in statistics)
       {
-        if (async.IsAborted())
+        if ((async.State == TaskState.Cancelled))
           return null;
 
         // Progress is measured before each item, so it runs from 0 up to (count-1)/count. For
@@ -945,7 +945,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             ViewEntity view = objectEntity as ViewEntity;
             if (view != null)
             {
-              view.SetStatistics(collection);
+              view.Statistics = collection;
               AssignParent(view, collection);
             }
           }
@@ -964,20 +964,20 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, Dictionary<int, DbEntityCollection>> statisticColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
-    state.Set("statscolumns", (object)statisticColumns);
+    state["statscolumns"] = (object)statisticColumns;
 
     SqlConnection cnn = OpenConnection2();
     try
     {
-      if (async.IsAborted())
+      if ((async.State == TaskState.Cancelled))
         return null;
       using (SqlCommand command = cnn.CreateCommand())
       {
         UseDatabase(state.Schema, command);
-        if (async.IsAborted())
+        if ((async.State == TaskState.Cancelled))
           return null;
 
-        bool azure = SqlServerSchema.IsAzure(serverInfo2.GetVersion());
+        bool azure = SqlServerVersions.IsAzure(serverInfo2.Version);
 
         if (azure)
           throw new NotImplementedException();
@@ -1002,7 +1002,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           "  c.stats_column_id ASC";
 
         int total = CountRows(command);
-        if (async.IsAborted())
+        if ((async.State == TaskState.Cancelled))
           return null;
         if (total == 0)
           return null;
@@ -1011,7 +1011,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         using (SqlDataReader reader = command.ExecuteReader())
         {
-          if (async.IsAborted())
+          if ((async.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -1055,7 +1055,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             ProgressTracker.SetProgress(async, (n += 1) / (float)total);
 
-            if (async.IsAborted())
+            if ((async.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;

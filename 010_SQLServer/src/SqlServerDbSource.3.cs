@@ -14,8 +14,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     protected object LoadStatistics(AsyncTask asyncAction)
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
-      Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)exportData.GetData("statistics");
-      Dictionary<int, Dictionary<int, DbEntityCollection>> statsColumns = (Dictionary<int, Dictionary<int, DbEntityCollection>>)exportData.GetData("statscolumns");
+      Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)exportData["statistics"];
+      Dictionary<int, Dictionary<int, DbEntityCollection>> statsColumns = (Dictionary<int, Dictionary<int, DbEntityCollection>>)exportData["statscolumns"];
       foreach (KeyValuePair<int, DbEntityCollection> item in statistics)
       {
         int tableID = item.Key;
@@ -33,7 +33,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           if (!columnsKeyedByStatID.TryGetValue((int)stat.ID, out statColumns))
             throw new MetadataIntegrityException(string.Format("No columns was read for the statistics [{0}] (ID={1}) in the table/view with ID={2}.", stat.Name, stat.ID, tableID));
           AssignParent(stat, statColumns);
-          stat.SetColumns(statColumns);
+          stat.Columns = statColumns;
         }
       }
       return null;
@@ -49,7 +49,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       int index = 0;
 
       Statistics statistics = new Statistics();
-      statistics.AssignDatabase(Context);
+      statistics.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(dr.GetValue(index++));
       statistics.ID = Convert.ToInt32(dr.GetValue(index++));
@@ -58,17 +58,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       if (isSQLServer2005)
         throw new NotImplementedException();
       if (!dr.IsDBNull(index))
-        statistics.SetAutomaticRecomputation(Convert.ToBoolean(dr.GetValue(index)));
+        statistics.NoRecompute = Convert.ToBoolean(dr.GetValue(index));
       index++;
       // The auto-created and filter columns are read only when the server is not 2008. The query
       // must return them in exactly that case.
       if (!isSQLServer2008)
       {
         if (!dr.IsDBNull(index))
-          statistics.SetAutoCreated(Convert.ToBoolean(dr.GetValue(index)));
+          statistics.HasFilter = (Convert.ToBoolean(dr.GetValue(index)));
         index++;
         if (!dr.IsDBNull(index))
-          statistics.SetFilterDefinition(dr.GetString(index));
+          statistics.Filter = dr.GetString(index);
         index++;
       }
       return statistics;
@@ -81,13 +81,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       tableID = Convert.ToInt32(dr.GetValue(index++));
       statisticsID = Convert.ToInt32(dr.GetValue(index++));
       IndexColumn statColumn = new IndexColumn();
-      statColumn.AssignDatabase(Context);
+      statColumn.SetServerInfo(Context);
       statColumn.ID = Convert.ToInt32(dr.GetValue(index++));
-      statColumn.SetPosition(Convert.ToInt32(dr.GetValue(index++)));
+      statColumn.SetSortOrderIndex(Convert.ToInt32(dr.GetValue(index++)));
       // The statistic column rows carry no sort or include data, so every column is fixed as
       // ascending and not included.
       statColumn.SetSortOrder(Devart.DbEntities.SortOrder.Ascending);
-      statColumn.SetIncluded(false);
+      statColumn.SetIsIncluded(false);
       return statColumn;
     }
 
@@ -111,13 +111,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       SqlConnection conn = OpenConnection2();
       try
       {
-        if (asyncAction.IsStopRequested())
+        if ((asyncAction.State == TaskState.Cancelled))
           return null;
         using (SqlCommand cmd = conn.CreateCommand())
         {
           UseDatabase(exportData.Schema, cmd);
 
-          if (asyncAction.IsStopRequested())
+          if ((asyncAction.State == TaskState.Cancelled))
             return null;
 
           cmd.CommandText = @"SELECT
@@ -133,7 +133,7 @@ WHERE is_ms_shipped = 0";
           // whole. For example, the 3rd of 12 rows reports 0.25.
           int maxRecords = CountRows(cmd);
 
-          if (asyncAction.IsStopRequested())
+          if ((asyncAction.State == TaskState.Cancelled))
             return null;
           // An empty but set collection marks synonyms as loaded, so they are not read again.
           if (maxRecords == 0)
@@ -146,7 +146,7 @@ WHERE is_ms_shipped = 0";
           {
             // A stop request after the reader opens returns without setting synonyms, so the
             // database keeps its earlier state.
-            if (asyncAction.IsStopRequested())
+            if ((asyncAction.State == TaskState.Cancelled))
             {
               cmd.Dispose();
               return null;
@@ -159,7 +159,7 @@ WHERE is_ms_shipped = 0";
               synonym.Parent = database;
               synonyms.Add(synonym);
               ProgressTracker.SetProgress(asyncAction, (float)(++processedRecords) / maxRecords);
-              if (asyncAction.IsStopRequested())
+              if ((asyncAction.State == TaskState.Cancelled))
               {
                 cmd.Dispose();
                 return null;
@@ -177,22 +177,22 @@ WHERE is_ms_shipped = 0";
       }
 
       // This runs only after a full read, because every stop path returns before reaching it.
-      exportData.AddEntities(ColumnKeySet.Routine, database.GetSynonyms());
+      exportData.AddEntities(ColumnKeySet.Routine, database.Synonyms);
       return null;
     }
 
     private Synonym ReadSynonym(SqlDataReader dr)
     {
       Synonym synonym = new Synonym();
-      synonym.AssignDatabase(Context);
+      synonym.SetServerInfo(Context);
 
       synonym.Name = dr.GetString(0);
       synonym.ID = dr.GetInt32(1);
       // principal_id may be null in the catalog, so it is set only when a value is present.
       if (!dr.IsDBNull(2))
-        synonym.SetPrincipalID(dr.GetInt32(2));
-      synonym.SetSchemaID(dr.GetInt32(3));
-      synonym.SetBaseObjectName(dr.GetString(4));
+        synonym.SetEntityId(dr.GetInt32(2));
+      synonym.SetSchemaId(dr.GetInt32(3));
+      synonym.EntityName = dr.GetString(4);
       return synonym;
     }
     #endregion
@@ -206,7 +206,7 @@ WHERE is_ms_shipped = 0";
       bool isPartAvailable = false;
       if (sourceDatabase.IsPartAvailable("Tables"))
       {
-        IDbEntityCollection list = sourceDatabase.GetTables();
+        IDbEntityCollection list = sourceDatabase.Tables;
         for (int i = 0; i < list.Count; i++)
         {
           if (!list[i].IsPartAvailable("CheckConstraints"))
@@ -240,21 +240,21 @@ WHERE is_ms_shipped = 0";
       Dictionary<int, DbEntityCollection> checkConstraintList = new Dictionary<int, DbEntityCollection>();
       // The dictionary is registered before any early return. LinkCheckConstraints can then always
       // fetch it, and it is empty if the load was stopped or found no rows.
-      context.SetData("check_constraints", checkConstraintList);
+      context["check_constraints"] = checkConstraintList;
       SqlConnection conn = OpenConnection2();
       try
       {
-        if (asyncAction.IsStopRequested())
+        if ((asyncAction.State == TaskState.Cancelled))
           return null;
 
         using (SqlCommand cmd = conn.CreateCommand())
         {
           UseDatabase(db, cmd);
-          if (asyncAction.IsStopRequested())
+          if ((asyncAction.State == TaskState.Cancelled))
             return null;
           // The 2000 query returns only five columns, and ReadCheckConstraint must be given the
           // same flag so that it reads the matching layout.
-          bool compatWith2000 = SqlServerVersions.IsSql2000(serverInfo2.GetServerVersion());
+          bool compatWith2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
 
           cmd.CommandText =  compatWith2000 ?
             @"SELECT
@@ -284,7 +284,7 @@ FROM sys.check_constraints WITH (NOLOCK)
 ORDER BY parent_object_id, parent_column_id";
           int maxRecords = CountRows(cmd);
 
-          if (asyncAction.IsStopRequested())
+          if ((asyncAction.State == TaskState.Cancelled))
             return null;
 
           // Unlike synonyms, an empty result assigns nothing to the tables here. Tables with no
@@ -296,7 +296,7 @@ ORDER BY parent_object_id, parent_column_id";
 
           using (SqlDataReader dr = cmd.ExecuteReader())
           {
-            if (asyncAction.IsStopRequested())
+            if ((asyncAction.State == TaskState.Cancelled))
             {
               cmd.Dispose();
               return null;
@@ -324,7 +324,7 @@ ORDER BY parent_object_id, parent_column_id";
               temp.Add(cc);
               temp.IsReadOnly = true;
               ProgressTracker.SetProgress(asyncAction, (float)(++processedRecords) / maxRecords);
-              if (asyncAction.IsStopRequested())
+              if ((asyncAction.State == TaskState.Cancelled))
               {
                 cmd.Dispose();
                 return null;
@@ -347,33 +347,33 @@ ORDER BY parent_object_id, parent_column_id";
     protected CheckConstraintEntity ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
     {
       CheckConstraintEntity cc = new CheckConstraintEntity();
-      cc.AssignDatabase(Context);
+      cc.SetServerInfo(Context);
       cc.Name = dr.GetString(0);
       cc.ID = dr.GetInt32(1);
       tableID = dr.GetInt32(2);
       // The column position is stored through the keys-collection index. LinkCheckConstraints
       // later turns it into a column reference, and 0 there means the constraint is not bound to
       // one column.
-      cc.SetIndexInKeysCollection(Convert.ToInt32(dr.GetValue(3)));
+      cc.ColumnId = Convert.ToInt32(dr.GetValue(3));
       if (isSql2000)
       {
         // On the 2000 catalog there are no separate flag columns, so the state is taken from the
         // status bit mask. Bit 256 set means disabled, and bit 4 set means system-named. The other
         // 2005+ properties stay at their defaults here.
         int flags = Convert.ToInt32(dr.GetValue(4));
-        cc.SetEnabled((flags & 256) == 0);
-        cc.SetSystemNamed((flags & 4) != 0);
+        cc.IsEnabled = (flags & 256) == 0;
+        cc.IsSystemNamed = (flags & 4) != 0;
       }
       else
       {
-        cc.SetEnabled(!dr.GetBoolean(4));
-        cc.SetNotForReplication(dr.GetBoolean(5));
-        cc.SetWithNoCheck(dr.GetBoolean(6));
+        cc.IsEnabled = !dr.GetBoolean(4);
+        cc.IsNotForReplication = dr.GetBoolean(5);
+        cc.IsNotTrusted = dr.GetBoolean(6);
         if (!dr.IsDBNull(7))
-          cc.SetCheckExpression(dr.GetString(7));
+          cc.Expression = dr.GetString(7);
         if (!dr.IsDBNull(8))
-          cc.SetUsesDatabaseCollation(dr.GetBoolean(8));
-        cc.SetSystemNamed(dr.GetBoolean(9));
+          cc.UsesDatabaseCollation = dr.GetBoolean(8);
+        cc.IsSystemNamed = dr.GetBoolean(9);
       }
       return cc;
     }
@@ -381,7 +381,7 @@ ORDER BY parent_object_id, parent_column_id";
     protected object LinkCheckConstraints(AsyncTask asyncAction)
     {
       LoadContext context = LoadContext.GetContext(asyncAction);
-      Dictionary<int, DbEntityCollection> checkConstraintList = (Dictionary<int, DbEntityCollection>)context.GetData("check_constraints");
+      Dictionary<int, DbEntityCollection> checkConstraintList = (Dictionary<int, DbEntityCollection>)context["check_constraints"];
       // The cache is shared with other load tasks. The lock keeps it from changing while table IDs
       // are looked up. Check constraints whose table is not in the cache are skipped without an
       // error.
@@ -403,10 +403,10 @@ ORDER BY parent_object_id, parent_column_id";
             {
               // A zero index marks a constraint that is not bound to a single column, so only
               // positive values are resolved to a column by ID.
-              if (checkConstraint.GetIndexInKeysCollection() > 0)
+              if (checkConstraint.ColumnId > 0)
               {
                 // 0 can be for table level constraints
-                checkConstraint.SetColumn((SqlColumn)table.GetColumns().GetEntityByID(checkConstraint.GetIndexInKeysCollection()));
+                checkConstraint.Column = (SqlColumn)table.Columns.GetEntityByID(checkConstraint.ColumnId);
               }
               checkConstraint.Parent = table;
             }
@@ -434,9 +434,9 @@ ORDER BY parent_object_id, parent_column_id";
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          bool isSQLServer2000 = SqlServerVersions.IsSql2000(serverInfo2.GetServerVersion());
-          bool isSQLServer2005 = SqlServerVersions.IsSql2005(serverInfo2.GetServerVersion());
-          bool isSQLServer2008 = SqlServerVersions.IsSql2008(serverInfo2.GetServerVersion());
+          bool isSQLServer2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
+          bool isSQLServer2005 = SqlServerVersions.IsSql2005(serverInfo2.Version);
+          bool isSQLServer2008 = SqlServerVersions.IsSql2008(serverInfo2.Version);
           string sql = null;
           if (isSQLServer2000)
           {
@@ -558,7 +558,7 @@ FROM sys.databases WITH (NOLOCK)";
               DbEntityCollection databaseCollection;
               if (serverInfo.IsPartAvailable("Databases"))
               {
-                databaseCollection = (DbEntityCollection)serverInfo.GetDatabases();
+                databaseCollection = (DbEntityCollection)serverInfo.Databases;
                 lock (databaseCollection)
                 {
                   IDbEntity dbEntity = databaseCollection.GetEntityByID(db.ID);
@@ -575,7 +575,7 @@ FROM sys.databases WITH (NOLOCK)";
                 // If databases were never loaded, a new collection holding only this database
                 // becomes the server's list.
                 databaseCollection = new DbEntityCollection();
-                serverInfo.Prepare(databaseCollection);
+                serverInfo.SetDatabases(databaseCollection);
               }
               lock (databaseCollection)
               {
@@ -601,9 +601,9 @@ FROM sys.databases WITH (NOLOCK)";
       // exception.
       if (!((System.IAsyncResult)task).IsCompleted)
         ((System.IAsyncResult)task).AsyncWaitHandle.WaitOne();
-      if (task.GetStatus() == Devart.Parallel.TaskState.Faulted)
-        throw new InvalidOperationException("Failed read databases.", task.GetException());
-      IDbEntityCollection databases = serverInfo.GetDatabases();
+      if (task.State == Devart.Parallel.TaskState.Faulted)
+        throw new InvalidOperationException("Failed read databases.", task.Error);
+      IDbEntityCollection databases = serverInfo.Databases;
       List<SqlDatabase> result = new List<SqlDatabase>(databases.Count);
       for (int i = 0; i < databases.Count; i++)
         result.Add((SqlDatabase)databases[i]);
@@ -623,17 +623,17 @@ FROM sys.databases WITH (NOLOCK)";
         if (serverInfo == null)
         {
           readServerInfoTask = CreateServerInfoTask();
-          serverRoot.AddChild(readServerInfoTask);
+          serverRoot.AddTask(readServerInfoTask);
         }
         
         AsyncTask result = CreateDatabasesTask();
-        serverRoot.AddChild(result);
+        serverRoot.AddTask(result);
 
         if (readServerInfoTask != null)
         {
           // When server info is loaded, the databases task is sequenced with it. LoadDatabases
           // reads the server version, so it needs that info first.
-          serverRoot.AddSequence(result, readServerInfoTask);
+          serverRoot.AddDependency(result, readServerInfoTask);
         }
 
         currentTask = serverRoot;
@@ -645,14 +645,14 @@ FROM sys.databases WITH (NOLOCK)";
     protected AsyncTask CreateDatabasesTask()
     {
       // When no scheduler is set, the default scheduler is used.
-      AsyncTask readDatabasesAction = new AsyncTask(new Func<AsyncTask, object>(LoadDatabases), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetDefault());
+      AsyncTask readDatabasesAction = new AsyncTask(new Func<AsyncTask, object>(LoadDatabases), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetCoreScheduler());
       ProgressTracker.Attach(readDatabasesAction, 20f);
       return readDatabasesAction;
     }
 
     private AsyncTask CreateEditionTask()
     {
-      AsyncTask action = new AsyncTask(new Func<AsyncTask, object>(LoadDatabaseEdition), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetDefault());
+      AsyncTask action = new AsyncTask(new Func<AsyncTask, object>(LoadDatabaseEdition), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetCoreScheduler());
       ProgressTracker.Attach(action, 20f);
       return action;
     }
@@ -682,10 +682,10 @@ FROM sys.databases WITH (NOLOCK)";
                 switch (str)
                 {
                   case "web":
-                    db.SetEdition(DatabaseEdition.Web);
+                    db.SetEdition((ToggleState)0);
                     break;
                   case "business":
-                    db.SetEdition(DatabaseEdition.Business);
+                    db.SetEdition((ToggleState)1);
                     break;
                   }
               }
@@ -698,22 +698,22 @@ FROM sys.databases WITH (NOLOCK)";
                 switch (size)
                 {
                   case 1073741824:
-                    db.SetMaxSizeTier(MaxSizeTier.Size1Gb);
+                    db.SetMaxSize((CollectionKind)0);
                     break;
                   case 5368709120:
-                    db.SetMaxSizeTier(MaxSizeTier.Size5Gb);
+                    db.SetMaxSize((CollectionKind)1);
                     break;
                   case 10737418240:
-                    db.SetMaxSizeTier(MaxSizeTier.Size10Gb);
+                    db.SetMaxSize((CollectionKind)2);
                     break;
                   case 21474836480:
-                    db.SetMaxSizeTier(MaxSizeTier.Size20Gb);
+                    db.SetMaxSize((CollectionKind)3);
                     break;
                   case 32212254720:
-                    db.SetMaxSizeTier(MaxSizeTier.Size30Gb);
+                    db.SetMaxSize((CollectionKind)4);
                     break;
                   case 42949672960:
-                    db.SetMaxSizeTier(MaxSizeTier.Size40Gb);
+                    db.SetMaxSize((CollectionKind)5);
                     break;
                 }
               }
@@ -733,15 +733,15 @@ FROM sys.databases WITH (NOLOCK)";
       SqlConnection conn = OpenConnection2();
       try
       {
-        if (asyncAction.IsStopRequested())
+        if ((asyncAction.State == TaskState.Cancelled))
           return null;
 
         SqlCommand cmd = conn.CreateCommand();
         try
         {
-          bool isSql2000 = SqlServerVersions.IsSql2000(serverInfo2.GetServerVersion());
-          bool isSql2005 = SqlServerVersions.IsSql2005(serverInfo2.GetServerVersion());
-          bool isSql2008 = SqlServerVersions.IsSql2008(serverInfo2.GetServerVersion());
+          bool isSql2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
+          bool isSql2005 = SqlServerVersions.IsSql2005(serverInfo2.Version);
+          bool isSql2008 = SqlServerVersions.IsSql2008(serverInfo2.Version);
           string sql = null;
           if (isSql2000)
           {
@@ -845,19 +845,19 @@ FROM sys.databases WITH (NOLOCK)";
           // The query is ordered by name, so the collection is built in name order.
           cmd.CommandText = sql + @"ORDER BY name ASC";
           int maxRecords = CountRows(cmd);
-          if (asyncAction.IsStopRequested())
+          if ((asyncAction.State == TaskState.Cancelled))
             return null;
           // Zero rows still prepares an empty collection, so the databases part counts as loaded.
           if (maxRecords == 0)
           {
-            serverInfo.Prepare(new DbEntityCollection());
+            serverInfo.SetDatabases(new DbEntityCollection());
             return null;
           }
           int processedRecords = 0;
           SqlDataReader dr = cmd.ExecuteReader();
           try
           {
-            if (asyncAction.IsStopRequested())
+            if ((asyncAction.State == TaskState.Cancelled))
             {
               cmd.Dispose();
               return null;
@@ -870,14 +870,14 @@ FROM sys.databases WITH (NOLOCK)";
               db.Parent = serverInfo;
               databaseCollection.Add(db);
               ProgressTracker.SetProgress(asyncAction, (float)(++processedRecords) / maxRecords);
-              if (asyncAction.IsStopRequested())
+              if ((asyncAction.State == TaskState.Cancelled))
               {
                 cmd.Dispose();
                 return null;
               }
             }
             databaseCollection.IsReadOnly = true;
-            serverInfo.Prepare(databaseCollection);
+            serverInfo.SetDatabases(databaseCollection);
           }
           finally
           {
@@ -886,7 +886,7 @@ FROM sys.databases WITH (NOLOCK)";
             dr.Close();
           }
           // Only a full read gets here, because every stop request returns earlier.
-          foreach (SqlDatabase db in serverInfo.GetDatabases())
+          foreach (SqlDatabase db in serverInfo.Databases)
           {
             PrepareCommand(cmd, db);
           }

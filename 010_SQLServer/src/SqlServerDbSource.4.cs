@@ -44,140 +44,140 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       switch (sqlScriptType)
       {
         case "bit":
-          variant.Type = SqlDataType.Bit;
+          variant.DataType = SqlDataType.Bit;
           variant.Value = reader.GetBoolean(valueOffset);
           break;
 
         case "tinyint":
-          variant.Type = SqlDataType.TinyInt;
+          variant.DataType = SqlDataType.TinyInt;
           variant.Value = reader.GetByte(valueOffset);
           break;
 
         case "smallint":
-          variant.Type = SqlDataType.SmallInt;
+          variant.DataType = SqlDataType.SmallInt;
           variant.Value = reader.GetInt16(valueOffset);
           break;
 
         case "int":
-          variant.Type = SqlDataType.Int;
+          variant.DataType = SqlDataType.Integer;
           variant.Value = reader.GetInt32(valueOffset);
           break;
 
         case "bigint":
-          variant.Type = SqlDataType.BigInt;
+          variant.DataType = SqlDataType.BigInt;
           variant.Value = reader.GetInt64(valueOffset);
           break;
 
         case "smallmoney":
-          variant.Type = SqlDataType.SmallMoney;
+          variant.DataType = SqlDataType.SmallMoney;
           variant.Value = reader.GetSqlMoney(valueOffset);
           break;
 
         case "money":
-          variant.Type = SqlDataType.Money;
+          variant.DataType = SqlDataType.Money;
           variant.Value = reader.GetSqlMoney(valueOffset);
           break;
 
         case "numeric":
-          variant.Type = SqlDataType.Numeric;
+          variant.DataType = SqlDataType.Numeric;
           variant.Precision = reader.GetInt32(offsetNextWithPrecision);
           variant.Scale = reader.GetInt32(offsetNextWithScale);
           variant.Value = reader.GetSqlDecimal(valueOffset);
           break;
 
         case "decimal":
-          variant.Type = SqlDataType.Decimal;
+          variant.DataType = SqlDataType.Decimal;
           variant.Precision = reader.GetInt32(offsetNextWithPrecision);
           variant.Scale = reader.GetInt32(offsetNextWithScale);
           variant.Value = reader.GetSqlDecimal(valueOffset);
           break;
 
         case "real":
-          variant.Type = SqlDataType.Real;
+          variant.DataType = SqlDataType.Real;
           variant.Value = reader.GetFloat(valueOffset);
           break;
 
         case "float":
-          variant.Type = SqlDataType.Float;
+          variant.DataType = SqlDataType.Float;
           variant.Value = reader.GetDouble(valueOffset);
           break;
 
         case "uniqueidentifier":
-          variant.Type = SqlDataType.UniqueIdentifier;
+          variant.DataType = SqlDataType.UniqueIdentifier;
           variant.Value = reader.GetGuid(valueOffset);
           break;
 
         case "time":
-          variant.Type = SqlDataType.Time;
+          variant.DataType = SqlDataType.Time;
           variant.Scale = reader.GetInt32(offsetNextWithScale);
           // The time value is stored as TimeSpan ticks and not as a TimeSpan.
           variant.Value = reader.GetTimeSpan(valueOffset).Ticks;
           break;
 
         case "date":
-          variant.Type = SqlDataType.Date;
+          variant.DataType = SqlDataType.Date;
           variant.Value = reader.GetDateTime(valueOffset);
           break;
 
         case "smalldatetime":
-          variant.Type = SqlDataType.SmallDateTime;
+          variant.DataType = SqlDataType.SmallDateTime;
           variant.Value = reader.GetDateTime(valueOffset);
           break;
 
         case "datetime":
-          variant.Type = SqlDataType.DateTime;
+          variant.DataType = SqlDataType.DateTime;
           variant.Value = reader.GetDateTime(valueOffset);
           break;
 
         case "datetime2":
-          variant.Type = SqlDataType.DateTime2;
+          variant.DataType = SqlDataType.DateTime2;
           variant.Scale = reader.GetInt32(offsetNextWithScale);
           variant.Value = reader.GetDateTime(valueOffset);
           break;
 
         case "datetimeoffset":
-          variant.Type = SqlDataType.DateTimeOffset;
+          variant.DataType = SqlDataType.DateTimeOffset;
           variant.Scale = reader.GetInt32(offsetNextWithScale);
           variant.Value = reader.GetDateTimeOffset(valueOffset);
           break;
 
         case "binary":
-          variant.Type = SqlDataType.Binary;
+          variant.DataType = SqlDataType.Binary;
           variant.Size = reader.GetInt32(offsetNextWithoutOffset);
           variant.Value = reader.GetSqlBinary(valueOffset).Value;
           break;
 
         case "varbinary":
-          variant.Type = SqlDataType.VarBinary;
+          variant.DataType = SqlDataType.VarBinary;
           variant.Size = reader.GetInt32(offsetNextWithoutOffset);
           variant.Value = reader.GetSqlBinary(valueOffset).Value;
           break;
 
         case "char":
-          variant.Type = SqlDataType.Char;
+          variant.DataType = SqlDataType.Char;
           variant.Size = reader.GetInt32(offsetNextWithoutOffset);
-          variant.Culture = reader.GetSqlString(offsetNextWithOffset).Value;
+          variant.Name = reader.GetSqlString(offsetNextWithOffset).Value;
           variant.Value = reader.GetSqlString(valueOffset).Value;
           break;
 
         case "nchar":
-          variant.Type = SqlDataType.NChar;
+          variant.DataType = SqlDataType.NChar;
           variant.Size = reader.GetInt32(offsetNextWithoutOffset);
-          variant.Culture = reader.GetSqlString(offsetNextWithOffset).Value;
+          variant.Name = reader.GetSqlString(offsetNextWithOffset).Value;
           variant.Value = reader.GetSqlString(valueOffset).Value;
           break;
 
         case "varchar":
-          variant.Type = SqlDataType.VarChar;
+          variant.DataType = SqlDataType.VarChar;
           variant.Size = reader.GetInt32(offsetNextWithoutOffset);
-          variant.Culture = reader.GetSqlString(offsetNextWithOffset).Value;
+          variant.Name = reader.GetSqlString(offsetNextWithOffset).Value;
           variant.Value = reader.GetSqlString(valueOffset).Value;
           break;
 
         case "nvarchar":
-          variant.Type = SqlDataType.NVarChar;
+          variant.DataType = SqlDataType.NVarChar;
           variant.Size = reader.GetInt32(offsetNextWithoutOffset);
-          variant.Culture = reader.GetSqlString(offsetNextWithOffset).Value;
+          variant.Name = reader.GetSqlString(offsetNextWithOffset).Value;
           variant.Value = reader.GetSqlString(valueOffset).Value;
           break;
 
@@ -198,7 +198,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       if (database.IsPartAvailable("Tables"))
       {
-        IList<IDbEntity> tables = database.GetTables();
+        IList<IDbEntity> tables = database.Tables;
         for (int i = 0; i < tables.Count; i++)
         {
           if (!tables[i].IsPartAvailable("ForeignKeys"))
@@ -222,7 +222,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       // Linking steps run on the default scheduler and carry a progress weight of 10; the query
       // steps run on Scheduler and carry 100.
-      AsyncTask task = new AsyncTask(AttachForeignKeyCollections, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask task = new AsyncTask(AttachForeignKeyCollections, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
       ProgressTracker.Attach(task, 10);
       return task;
     }
@@ -236,7 +236,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     protected AsyncTask CreateLinkForeignKeyColumnsTask()
     {
-      AsyncTask task = new AsyncTask(LinkForeignKeyColumns, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask task = new AsyncTask(LinkForeignKeyColumns, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
       ProgressTracker.Attach(task, 10);
       return task;
     }
@@ -251,24 +251,24 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // The map is stored in the context before any rows are read. AttachForeignKeyCollections and
       // LinkForeignKeyColumns read it back under the key "foreignkeys" and get an empty map if
       // loading stopped early.
-      context.SetUserState("foreignkeys", foreignKeysByTableID);
+      context["foreignkeys"] = foreignKeysByTableID;
 
       // The connection is released in the finally block on every path, including the early returns
       // taken when the task is aborted.
       SqlConnection conn = OpenConnection2();
       try
       {
-        if (task.IsAborted())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         using (SqlCommand comm = conn.CreateCommand())
         {
             UseDatabase(context.Schema, comm);
 
-            if (task.IsAborted())
+            if ((task.State == TaskState.Cancelled))
               return null;
 
-            bool isOldVersion = SqlSourceUtils.IsMSSQL2000(serverInfo2.GetServerVersion());
+            bool isOldVersion = SqlServerVersions.IsSql2000(serverInfo2.Version);
 
             if (isOldVersion)
               comm.CommandText =
@@ -308,7 +308,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             // denominator. When it is zero the task returns early and leaves the per-table map
             // empty.
             int total = CountRows(comm);
-            if (task.IsAborted())
+            if ((task.State == TaskState.Cancelled))
               return null;
 
             if (total == 0)
@@ -317,7 +317,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             int completed = 0;
             using (SqlDataReader reader = comm.ExecuteReader())
             {
-              if (task.IsAborted())
+              if ((task.State == TaskState.Cancelled))
               {
                 comm.Dispose();
                 return null;
@@ -349,7 +349,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 // Progress is a fraction in 0..1; with 40 rows, the tenth row reports 10 / 40 =
                 // 0.25.
                 ProgressTracker.SetProgress(task, ++completed / (float)total);
-                if (task.IsAborted())
+                if ((task.State == TaskState.Cancelled))
                 {
                   comm.Dispose();
                   return null;
@@ -368,7 +368,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // point, so no partial set is added.
       foreach (var item in foreignKeysByTableID.Values)
       {
-        context.AddEntities(ColumnKeySet.Objects, item);
+        context.AddEntities(ColumnKeySet.Routine, item);
       }
 
       return null;
@@ -378,9 +378,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       LoadContext context = LoadContext.GetContext(task);
 
-      Dictionary<int, DbEntityCollection> fkeysByTableID = (Dictionary<int, DbEntityCollection>)context.GetUserState("foreignkeys");
+      Dictionary<int, DbEntityCollection> fkeysByTableID = (Dictionary<int, DbEntityCollection>)context["foreignkeys"];
 
-      Dictionary<int, IDbEntity> tablesWithoutFkeys = context.GetEntityCache(ColumnKeySet.Dependencies);
+      Dictionary<int, IDbEntity> tablesWithoutFkeys = context.GetEntityCache(ColumnKeySet.Constraint);
 
       // The shared entity cache is locked for the whole pass so the set of tables cannot change
       // while keys are being attached.
@@ -393,13 +393,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         foreach (KeyValuePair<int, IDbEntity> pair in tablesWithoutFkeys)
         {
-          if (task.IsAborted())
+          if ((task.State == TaskState.Cancelled))
             return null;
 
           // Progress is reported before the table is handled, so it reaches (Count-1)/Count at the
           // last table, never 1.
           ProgressTracker.SetProgress(task, index++ / (float)tablesWithoutFkeys.Count);
-          if (task.IsAborted())
+          if ((task.State == TaskState.Cancelled))
             return null;
 
           int tableID = pair.Key;
@@ -423,7 +423,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             fkeysForTable = new DbEntityCollection();
           }
           
-          ((SqlTable)table).SetupForeignKeys(fkeysForTable);
+          ((SqlTable)table).SetForeignKeys(fkeysForTable);
         }
       }
 
@@ -438,22 +438,22 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       Dictionary<int, Dictionary<int, DbEntityCollection>> fkcolumnsByTableID = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
       // The map is stored before reading so LinkForeignKeyColumns can find it under "fkcolumns"
       // even when no rows were returned.
-      context.SetUserState("fkcolumns", fkcolumnsByTableID);
+      context["fkcolumns"] = fkcolumnsByTableID;
 
       SqlConnection conn = OpenConnection2();
       try
       {
-        if (task.IsAborted())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         using (SqlCommand comm = conn.CreateCommand())
         {
             UseDatabase(context.Schema, comm);
 
-            if (task.IsAborted())
+            if ((task.State == TaskState.Cancelled))
               return null;
 
-            bool isOldVersion = SqlSourceUtils.IsMSSQL2000(serverInfo2.GetServerVersion());
+            bool isOldVersion = SqlServerVersions.IsSql2000(serverInfo2.Version);
 
             if (isOldVersion)
             comm.CommandText =
@@ -483,7 +483,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 "  constraint_column_id ASC";
 
             int total = CountRows(comm);
-            if (task.IsAborted())
+            if ((task.State == TaskState.Cancelled))
               return null;
 
             if (total == 0)
@@ -492,7 +492,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             int completed = 0;
             using (SqlDataReader reader = comm.ExecuteReader())
             {
-              if (task.IsAborted())
+              if ((task.State == TaskState.Cancelled))
               {
                 comm.Dispose();
                 return null;
@@ -536,7 +536,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 columnsInCurrentFK.IsReadOnly = true;
 
                 ProgressTracker.SetProgress(task, ++completed / (float)total);
-                if (task.IsAborted())
+                if ((task.State == TaskState.Cancelled))
                 {
                   comm.Dispose();
                   return null;
@@ -558,8 +558,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       LoadContext context = LoadContext.GetContext(task);
 
-      Dictionary<int, DbEntityCollection> fkeysByTableID = (Dictionary<int, DbEntityCollection>)context.GetUserState("foreignkeys");
-      Dictionary<int, Dictionary<int, DbEntityCollection>> fkcolumnsByTableID = (Dictionary<int, Dictionary<int, DbEntityCollection>>)context.GetUserState("fkcolumns");
+      Dictionary<int, DbEntityCollection> fkeysByTableID = (Dictionary<int, DbEntityCollection>)context["foreignkeys"];
+      Dictionary<int, Dictionary<int, DbEntityCollection>> fkcolumnsByTableID = (Dictionary<int, Dictionary<int, DbEntityCollection>>)context["fkcolumns"];
 
       // Every loaded foreign key must have at least one column row. A table or key missing from
       // the column map means the two queries saw different metadata, and that case throws.
@@ -585,7 +585,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             ((ServerEntity)references[i]).Parent = foreignKey;
           }
 
-          foreignKey.SetupColumns(references);
+          foreignKey.SetColumns(references);
         }
       }
 
@@ -605,14 +605,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       int readIndex = 0;
       ForeignKeyColumn foreignKeyColumn = new ForeignKeyColumn();
 
-      foreignKeyColumn.Init(Context);
+      foreignKeyColumn.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(reader.GetValue(readIndex++));
       fkID = Convert.ToInt32(reader.GetValue(readIndex++));
 
       foreignKeyColumn.ID = Convert.ToInt32(reader.GetValue(readIndex++));
-      foreignKeyColumn.SetColumnID(Convert.ToInt32(reader.GetValue(readIndex++)));
-      foreignKeyColumn.SetReferencedColumnID(Convert.ToInt32(reader.GetValue(readIndex++)));
+      foreignKeyColumn.SetParentColumnId(Convert.ToInt32(reader.GetValue(readIndex++)));
+      foreignKeyColumn.SetReferencedColumnId(Convert.ToInt32(reader.GetValue(readIndex++)));
       return foreignKeyColumn;
     }
 
@@ -624,7 +624,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       int readIndex = 0;
       SqlForeignKey fkey = new SqlForeignKey();
-      fkey.Init(Context);
+      fkey.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(reader.GetValue(readIndex++));
       fkey.ID = Convert.ToInt32(reader.GetValue(readIndex++));
@@ -632,11 +632,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // A null referenced table or index ID is skipped, and the index still advances so that later
       // columns stay aligned.
       if (!reader.IsDBNull(readIndex))
-        fkey.SetReferencedTableID(Convert.ToInt32(reader.GetValue(readIndex)));
+        fkey.SetTableId(Convert.ToInt32(reader.GetValue(readIndex)));
       readIndex++;
 
       if (!reader.IsDBNull(readIndex))
-        fkey.SetIndexID(Convert.ToInt32(reader.GetValue(readIndex)));
+        fkey.SetIndexId(Convert.ToInt32(reader.GetValue(readIndex)));
       readIndex++;
 
       if (isMSSQL2000)
@@ -646,30 +646,30 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         // replication or cascade.
         int flags = Convert.ToInt32(reader.GetValue(readIndex++));
 
-        fkey.SetSystemNamed((flags & 4) != 0);
-        fkey.SetEnabled((flags & 256) == 0);
-        fkey.SetForReplication((flags & 1024) != 0);
-        fkey.SetTrusted((flags & 2048) != 0);
-        fkey.SetDeleteAction((flags & 4096) != 0 ? ReferentialAction.Cascade : ReferentialAction.NoAction);
-        fkey.SetUpdateAction((flags & 8192) != 0 ? ReferentialAction.Cascade : ReferentialAction.NoAction);
+        fkey.SetIsSystemNamed((flags & 4) != 0);
+        fkey.SetIsEnabled((flags & 256) == 0);
+        fkey.SetIsNotForReplication((flags & 1024) != 0);
+        fkey.SetIsNotTrusted((flags & 2048) == 0);
+        fkey.SetDeleteAction((flags & 4096) != 0 ? (ReplicationMode)1 : ReplicationMode.None);
+        fkey.SetUpdateAction((flags & 8192) != 0 ? (ReplicationMode)1 : ReplicationMode.None);
       }
       else
       {
-        // Delete and update actions are cast straight to ReferentialAction, so that enum's numeric
+        // Delete and update actions are cast straight to ReplicationMode, so that enum's numeric
         // values must match the server's referential action codes.
         if (!reader.IsDBNull(readIndex))
-          fkey.SetDeleteAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
+          fkey.SetDeleteAction((ReplicationMode)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
         if (!reader.IsDBNull(readIndex))
-          fkey.SetUpdateAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
+          fkey.SetUpdateAction((ReplicationMode)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
         // The newer columns are negated flags (is_not_for_replication, is_disabled,
         // is_not_trusted), so each value is inverted before it is stored; is_system_named is taken
         // as is.
-        fkey.SetForReplication(!Convert.ToBoolean(reader.GetValue(readIndex++)));
-        fkey.SetEnabled(!Convert.ToBoolean(reader.GetValue(readIndex++)));
-        fkey.SetTrusted(!Convert.ToBoolean(reader.GetValue(readIndex++)));
-        fkey.SetSystemNamed(Convert.ToBoolean(reader.GetValue(readIndex++)));
+        fkey.SetIsNotForReplication(!Convert.ToBoolean(reader.GetValue(readIndex++)));
+        fkey.SetIsEnabled(!Convert.ToBoolean(reader.GetValue(readIndex++)));
+        fkey.SetIsNotTrusted(Convert.ToBoolean(reader.GetValue(readIndex++)));
+        fkey.SetIsSystemNamed(Convert.ToBoolean(reader.GetValue(readIndex++)));
       }
       return fkey;
     }
@@ -688,7 +688,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     protected AsyncTask CreateLoadIndexesTask()
     {
-      AsyncTask asyncTask = new AsyncTask(LinkIndexesToParents, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask asyncTask = new AsyncTask(LinkIndexesToParents, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
       ProgressTracker.Attach(asyncTask, 10);
 
@@ -706,7 +706,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     protected AsyncTask CreateLoadDependenciesTask()
     {
-      AsyncTask asyncTask = new AsyncTask(AttachColumnsToIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask asyncTask = new AsyncTask(AttachColumnsToIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
       ProgressTracker.Attach(asyncTask, 10);
 
@@ -724,7 +724,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     protected AsyncTask CreateFinalizeTask()
     {
-      AsyncTask asyncTask = new AsyncTask(AttachFullTextIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+      AsyncTask asyncTask = new AsyncTask(AttachFullTextIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
       ProgressTracker.Attach(asyncTask, 1);
 

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using Devart.DbEntities;
 using Devart.DbEntities.SQLServer;
 using Devart.DbSources.SQLServer;
+using Devart.Parallel;
 
 public partial class SqlServerDbSource: ISqlDbSourceInternal {
 
@@ -17,19 +18,19 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 		var indexes = new Dictionary<int, DbEntityCollection>();
 		// The dictionary is published before any query runs, so a cancelled or empty load still
 		// leaves an empty map for the later steps to read.
-		context.SetValue("indexes", indexes);
+		context["indexes"] = indexes;
 		var constraints = new DbEntityCollection();
 		constraints.IsReadOnly = false;
 		SqlConnection connection = OpenConnection2();
 		try {
-			if(task.IsCancelled())
+			if((task.State == TaskState.Cancelled))
 				return null;
 			using(SqlCommand command = connection.CreateCommand()) {
 				UseDatabase(context.Schema, command);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
-				bool isVersion8 = SqlServerVersions.IsVersion8(serverInfo2.GetVersion());
-				bool isVersion9 = SqlServerVersions.IsVersion9(serverInfo2.GetVersion());
+				bool isVersion8 = SqlServerVersions.IsSql2000(serverInfo2.Version);
+				bool isVersion9 = SqlServerVersions.IsSql2005(serverInfo2.Version);
 				// Version 8 reads the legacy system tables and returns a different column layout,
 				// which is why ReadIndex is told which branch ran. Version 9 selects a constant 0
 				// and NULL where later versions return has_filter and filter_definition, keeping
@@ -42,12 +43,12 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 				// The row count is taken first so progress can be a fraction of a known total;
 				// with zero rows the reader is never opened.
 				int count = CountRows(command);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				if(count > 0) {
 					int processed = 0;
 					using(SqlDataReader reader = command.ExecuteReader()) {
-						if(task.IsCancelled())
+						if((task.State == TaskState.Cancelled))
 							return null;
 						// Grouping relies on the ORDER BY object and index ID: a new collection
 						// starts whenever the object ID changes, so unsorted rows would split one
@@ -61,8 +62,8 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							SqlIndex index = ReadIndex(reader, isVersion8, out objectId, out hasConstraintIndex);
 							if(index.EntityType == "Index") {
 								var indexEntity = (Index)(object)index;
-								if(indexEntity.IsPrimaryKey() || indexEntity.IsUniqueConstraint())
-									constraints.Add(indexEntity.GetConstraint());
+								if(indexEntity.IsPrimaryKey || indexEntity.IsUniqueKey)
+									constraints.Add(indexEntity.KeyReference);
 							}
 							FullTextIndex constraintIndex = null;
 							// An index backing a key constraint gets a second ConstraintIndex
@@ -71,8 +72,8 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							if(hasConstraintIndex) {
 								constraintIndex = new FullTextIndex();
 								((ServerEntity)constraintIndex).SetServerInfo(Context);
-								((SqlIndex)constraintIndex).SetIsConstraint(true);
-								constraintIndex.SetIndex((Index)(object)index);
+								((SqlIndex)constraintIndex).SetIsEnabled(true);
+								constraintIndex.SetKeyIndex((Index)(object)index);
 							}
 							if(lastObjectId != objectId) {
 								lastObjectId = objectId;
@@ -90,21 +91,21 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							// and spatial indexes 0.99 to 1. For example, 45 of 90 regular rows
 							// reports 0.45.
 							ProgressTracker.SetProgress(task, (float)++processed / count * 0.9f);
-							if(task.IsCancelled())
+							if((task.State == TaskState.Cancelled))
 								return null;
 						}
 					}
 				}
 				// XML indexes are skipped on Azure editions and on versions without support.
-				if(SqlServerVersions.SupportsXmlIndexes(serverInfo2.GetVersion()) && serverInfo2.GetEdition() != SqlServerEditions.Azure) {
+				if(SqlServerVersions.IsSql2005OrLater(serverInfo2.Version) && serverInfo2.Edition != SqlServerEditions.Azure) {
 					command.CommandText = "SELECT\r\n object_id,\r\n index_id,\r\n name,\r\n secondary_type,\r\n using_xml_index_id,\r\n is_disabled,\r\n fill_factor,\r\n is_padded,\r\n allow_row_locks,\r\n allow_page_locks\r\nFROM sys.xml_indexes WITH(NOLOCK)\r\nORDER BY object_id ASC, index_id ASC";
 					count = CountRows(command);
-					if(task.IsCancelled())
+					if((task.State == TaskState.Cancelled))
 						return null;
 					if(count > 0) {
 						int processed = 0;
 						using(SqlDataReader reader = command.ExecuteReader()) {
-							if(task.IsCancelled())
+							if((task.State == TaskState.Cancelled))
 								return null;
 							int lastObjectId = -1;
 							DbEntityCollection objectIndexes = null;
@@ -125,21 +126,21 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 								objectIndexes.Add(index);
 								objectIndexes.IsReadOnly = true;
 								ProgressTracker.SetProgress(task, 0.9f + (float)++processed / count * 0.09f);
-								if(task.IsCancelled())
+								if((task.State == TaskState.Cancelled))
 									return null;
 							}
 						}
 					}
 				}
-				if(SqlServerVersions.SupportsSpatialIndexes(serverInfo2.GetVersion())) {
+				if(SqlServerVersions.IsSql2008OrLater(serverInfo2.Version)) {
 					command.CommandText = "SELECT\r\n i.object_id,\r\n i.index_id,\r\n i.name,\r\n i.spatial_index_type,\r\n t.tessellation_scheme,\r\n t.bounding_box_xmin,\r\n t.bounding_box_ymin,\r\n t.bounding_box_xmax,\r\n t.bounding_box_ymax,\r\n t.level_1_grid,\r\n t.level_2_grid,\r\n t.level_3_grid,\r\n t.level_4_grid,\r\n t.cells_per_object,\r\n i.is_disabled,\r\n i.fill_factor,\r\n i.is_padded,\r\n i.allow_row_locks,\r\n i.allow_page_locks,\r\n i.data_space_id,\r\n s.no_recompute\r\nFROM sys.spatial_indexes i WITH(NOLOCK)\r\nJOIN sys.spatial_index_tessellations t WITH(NOLOCK)\r\n  ON i.object_id = t.object_id AND i.index_id = t.index_id\r\nLEFT OUTER JOIN sys.objects o WITH(NOLOCK)\r\n  ON i.object_id = o.parent_object_id\r\n  AND o.name = N'extended_index_' + CAST(o.parent_object_id AS nvarchar(10)) + N'_' + CAST(i.index_id AS nvarchar(10))\r\nLEFT OUTER JOIN sys.stats s WITH(NOLOCK)\r\n  ON o.object_id = s.object_id AND i.name = s.name\r\nORDER BY i.object_id ASC, i.index_id ASC";
 					count = CountRows(command);
-					if(task.IsCancelled())
+					if((task.State == TaskState.Cancelled))
 						return null;
 					if(count > 0) {
 						int processed = 0;
 						using(SqlDataReader reader = command.ExecuteReader()) {
-							if(task.IsCancelled())
+							if((task.State == TaskState.Cancelled))
 								return null;
 							int lastObjectId = -1;
 							DbEntityCollection objectIndexes = null;
@@ -157,7 +158,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 								objectIndexes.Add(index);
 								objectIndexes.IsReadOnly = true;
 								ProgressTracker.SetProgress(task, 0.99f + (float)++processed / count * 0.01f);
-								if(task.IsCancelled())
+								if((task.State == TaskState.Cancelled))
 									return null;
 							}
 						}
@@ -182,7 +183,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// </summary>
 	protected object LinkIndexesToParents(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var indexes = (Dictionary<int, DbEntityCollection>)context.GetValue("indexes");
+		var indexes = (Dictionary<int, DbEntityCollection>)context["indexes"];
 		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
 		// The parent cache is locked for the whole pass because other load steps share it.
 		lock(parents) {
@@ -190,11 +191,11 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 				return null;
 			int processed = 0;
 			foreach(KeyValuePair<int, IDbEntity> pair in parents) {
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				// Progress is reported before the increment, so it runs from 0 up to (n-1)/n.
 				ProgressTracker.SetProgress(task, (float)processed++ / parents.Count);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				IDbEntity parent = pair.Value;
 				DbEntityCollection objectIndexes;
@@ -204,11 +205,11 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 				for(int i = 0; i < objectIndexes.Count; i++) {
 					((DbEntity)objectIndexes[i]).Parent = parent;
 					var indexEntity = objectIndexes[i] as Index;
-					if(indexEntity != null && (indexEntity.IsPrimaryKey() || indexEntity.IsUniqueConstraint())) {
-						UniqueKey constraint = indexEntity.GetConstraint();
+					if(indexEntity != null && (indexEntity.IsPrimaryKey || indexEntity.IsUniqueKey)) {
+						UniqueKey constraint = indexEntity.KeyReference;
 						((DbEntity)constraint).Parent = parent;
 						// Initialize runs only after the parent is set on the constraint.
-						constraint.Initialize();
+						constraint.InitColumnsWindow();
 						if(constraints == null)
 							constraints = new DbEntityCollection();
 						constraints.IsReadOnly = false;
@@ -221,11 +222,11 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 					table.SetIndexes(objectIndexes);
 					// Tables always get a constraint collection, empty when no key indexes exist;
 					// views take indexes only.
-					table.SetConstraints(constraints ?? new DbEntityCollection());
+					table.SetUniqueKeys(constraints ?? new DbEntityCollection());
 				} else {
 					var view = parent as ViewEntity;
 					if(view != null)
-						view.SetIndexes(objectIndexes);
+						view.Indexes = objectIndexes;
 				}
 			}
 		}
@@ -239,27 +240,27 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	protected object ReadIndexColumns(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
-		context.SetValue("indexescolumns", indexColumns);
+		context["indexescolumns"] = indexColumns;
 		SqlConnection connection = OpenConnection2();
 		try {
-			if(task.IsCancelled())
+			if((task.State == TaskState.Cancelled))
 				return null;
 			using(SqlCommand command = connection.CreateCommand()) {
 				UseDatabase(context.Schema, command);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
-				bool isVersion8 = SqlServerVersions.IsVersion8(serverInfo2.GetVersion());
+				bool isVersion8 = SqlServerVersions.IsSql2000(serverInfo2.Version);
 				command.CommandText = isVersion8
 					? "SELECT\r\n  k.id,\r\n  k.indid,\r\n  k.keyno,\r\n  k.colid,\r\n  INDEXKEY_PROPERTY(k.id, k.indid, k.keyno, 'IsDescending')\r\nFROM sysindexkeys k WITH(NOLOCK)\r\nJOIN sysindexes i WITH(NOLOCK)\r\n  ON k.id = i.id AND k.indid = i.indid\r\nJOIN sysobjects o WITH(NOLOCK)\r\n  ON k.id = o.id\r\nWHERE k.indid > 0 AND k.indid <> 255 AND (i.status & 0x00000020) = 0\r\n AND (o.status & 0x80000000) = 0 AND RTRIM(o.xtype) IN ('U','V','IF','TF')\r\nORDER BY\r\n  k.id ASC,\r\n  k.indid ASC,\r\n  k.keyno ASC"
 					: "SELECT\r\n  c.object_id,\r\n  c.index_id,\r\n  c.index_column_id,\r\n  c.column_id,\r\n  c.is_descending_key,\r\n  c.is_included_column,\r\n  c.partition_ordinal\r\nFROM sys.index_columns c WITH(NOLOCK)\r\nJOIN sys.objects o WITH(NOLOCK)\r\n  ON c.object_id = o.object_id\r\nWHERE\r\n  RTRIM(o.type) IN ('U','V','IF','TT','FT','TF')\r\nORDER BY\r\n  c.object_id,\r\n  c.index_id,\r\n  c.key_ordinal";
 				int count = CountRows(command);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				if(count == 0)
 					return null;
 				int processed = 0;
 				using(SqlDataReader reader = command.ExecuteReader()) {
-					if(task.IsCancelled())
+					if((task.State == TaskState.Cancelled))
 						return null;
 					int lastObjectId = -1;
 					int lastIndexId = -1;
@@ -287,7 +288,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						columns.Add(column);
 						columns.IsReadOnly = true;
 						ProgressTracker.SetProgress(task, (float)++processed / count);
-						if(task.IsCancelled())
+						if((task.State == TaskState.Cancelled))
 							return null;
 					}
 				}
@@ -305,8 +306,8 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// </summary>
 	protected object AttachColumnsToIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var indexes = (Dictionary<int, DbEntityCollection>)context.GetValue("indexes");
-		var indexColumns = (Dictionary<int, Dictionary<int, DbEntityCollection>>)context.GetValue("indexescolumns");
+		var indexes = (Dictionary<int, DbEntityCollection>)context["indexes"];
+		var indexColumns = (Dictionary<int, Dictionary<int, DbEntityCollection>>)context["indexescolumns"];
 		foreach(KeyValuePair<int, DbEntityCollection> pair in indexes) {
 			int objectId = pair.Key;
 			DbEntityCollection objectIndexes = pair.Value;
@@ -341,24 +342,24 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	protected object ReadFullTextIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var fullTextIndexes = new Dictionary<int, FullTextIndex>();
-		context.SetValue("ftindexes", fullTextIndexes);
+		context["ftindexes"] = fullTextIndexes;
 		SqlConnection connection = OpenConnection2();
 		try {
-			if(task.IsCancelled())
+			if((task.State == TaskState.Cancelled))
 				return null;
 			using(SqlCommand command = connection.CreateCommand()) {
 				UseDatabase(context.Schema, command);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				command.CommandText = "SELECT\r\n  object_id,\r\n  unique_index_id,\r\n  is_enabled\r\nFROM sys.fulltext_indexes WITH(NOLOCK)";
 				int count = CountRows(command);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				if(count == 0)
 					return null;
 				int processed = 0;
 				using(SqlDataReader reader = command.ExecuteReader()) {
-					if(task.IsCancelled())
+					if((task.State == TaskState.Cancelled))
 						return null;
 					while(reader.Read()) {
 						int objectId;
@@ -367,20 +368,20 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						// one full-text index per table.
 						fullTextIndexes.Add(objectId, fullTextIndex);
 						ProgressTracker.SetProgress(task, (float)++processed / count * 0.3f);
-						if(task.IsCancelled())
+						if((task.State == TaskState.Cancelled))
 							return null;
 					}
 				}
 				if(count > 0) {
 					command.CommandText = "SELECT\r\n  object_id,\r\n  column_id,\r\n  type_column_id,\r\n  language_id\r\nFROM sys.fulltext_index_columns WITH(NOLOCK)\r\nORDER BY object_id ASC";
 					count = CountRows(command);
-					if(task.IsCancelled())
+					if((task.State == TaskState.Cancelled))
 						return null;
 					if(count == 0)
 						return null;
 					processed = 0;
 					using(SqlDataReader reader = command.ExecuteReader()) {
-						if(task.IsCancelled())
+						if((task.State == TaskState.Cancelled))
 							return null;
 						int lastObjectId = -1;
 						DbEntityCollection columns = null;
@@ -404,7 +405,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							columns.Add(column);
 							columns.IsReadOnly = true;
 							ProgressTracker.SetProgress(task, 0.3f + (float)++processed / count * 0.7f);
-							if(task.IsCancelled())
+							if((task.State == TaskState.Cancelled))
 								return null;
 						}
 					}
@@ -423,7 +424,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// </summary>
 	protected object AttachFullTextIndexes(AsyncTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var fullTextIndexes = (Dictionary<int, FullTextIndex>)context.GetValue("ftindexes");
+		var fullTextIndexes = (Dictionary<int, FullTextIndex>)context["ftindexes"];
 		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
 		if(fullTextIndexes.Count == 0)
 			return null;
@@ -431,13 +432,13 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 			int processed = 0;
 			foreach(KeyValuePair<int, FullTextIndex> pair in fullTextIndexes) {
 				ProgressTracker.SetProgress(task, (float)processed++ / fullTextIndexes.Count);
-				if(task.IsCancelled())
+				if((task.State == TaskState.Cancelled))
 					return null;
 				FullTextIndex fullTextIndex = pair.Value;
 				IDbEntity parent;
 				if(parents.TryGetValue(pair.Key, out parent)) {
 					((DbEntity)fullTextIndex).Parent = parent;
-					var constraints = (DbEntityCollection)((SqlTable)parent).GetConstraints();
+					var constraints = (DbEntityCollection)((SqlTable)parent).UniqueKeys;
 					// The table's constraint collection is locked separately while it is briefly
 					// made writable.
 					lock(constraints) {

@@ -84,32 +84,32 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (typeOrdinal == 1 || typeOrdinal == 2)
     {
       Index index = new Index();
-      index.Source = this.Context;
+      index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
 
-      index.Enabled = isEnabled;
-      index.IsClustered = typeOrdinal == 1;
-      index.IsUnique = isUnique;
-      index.IsPrimaryKey = isPrimaryKey;
-      index.IsUniqueConstraint = isUniqueConstraint;
-      index.HasFilter = hasFilter;
-      index.FilterDefinition = filterDefinition;
-      index.FillFactor = fillFactor;
-      index.IsPadded = isPadded;
-      index.IgnoreDupKey = ignoreDupKey;
-      index.AllowRowLocks = allowRowLocks;
-      index.AllowPageLocks = allowPageLocks;
-      index.NoRecompute = noRecompute;
-      index.DataSpaceId = dataSpaceId;
-      index.CompleteLoad();
+      index.SetIsEnabled(isEnabled);
+      index.SetIsClustered(typeOrdinal == 1);
+      index.SetIsUnique(isUnique);
+      index.SetIsPrimaryKey(isPrimaryKey);
+      index.SetIsUniqueKey(isUniqueConstraint);
+      index.SetHasFilter(hasFilter);
+      index.SetFilter(filterDefinition);
+      index.SetFillFactor(fillFactor);
+      index.SetIsPadded(isPadded);
+      index.SetIgnoreDupKey(ignoreDupKey);
+      index.SetAllowRowLocks(allowRowLocks);
+      index.SetAllowPageLocks(allowPageLocks);
+      index.SetStatisticsNoRecompute(noRecompute);
+      index.SetFileGroupId(dataSpaceId);
+      index.CreatePartitionWindow();
 
       // Constraint columns follow the index columns only for primary key or unique constraint
       // rows, continuing from the current ordinal. Other rows need not supply them.
       if (isPrimaryKey)
       {
         UniqueKey constraint = new PrimaryKey();
-        constraint.Source = this.Context;
+        constraint.SetServerInfo(this.Context);
         // The older format has no separate constraint name, so the index name is reused, and
         // whether the name is system generated comes from bit 4 of a flags column.
         if (isSqlServer2000)
@@ -117,36 +117,36 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
           constraint.Name = index.Name;
           int constraintFlags = Convert.ToInt32(reader.GetValue(ordinal++));
-          constraint.IsSystemNamed = (constraintFlags & 4) != 0;
+          constraint.SetIsSystemNamed((constraintFlags & 4) != 0);
         }
         else
         {
           constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
           constraint.Name = reader.GetString(ordinal++);
-          constraint.IsSystemNamed = Convert.ToBoolean(reader.GetValue(ordinal++));
+          constraint.SetIsSystemNamed(Convert.ToBoolean(reader.GetValue(ordinal++)));
         }
-        constraint.Index = index;
-        index.Constraint = constraint;
+        constraint.SetIndexReference(index);
+        index.SetKeyReference(constraint);
       }
       else if (isUniqueConstraint)
       {
         UniqueKey constraint = new UniqueKey();
-        constraint.Source = this.Context;
+        constraint.SetServerInfo(this.Context);
         if (isSqlServer2000)
         {
           constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
           constraint.Name = index.Name;
           int constraintFlags = Convert.ToInt32(reader.GetValue(ordinal++));
-          constraint.IsSystemNamed = (constraintFlags & 4) != 0;
+          constraint.SetIsSystemNamed((constraintFlags & 4) != 0);
         }
         else
         {
           constraint.ID = Convert.ToInt32(reader.GetValue(ordinal++));
           constraint.Name = reader.GetString(ordinal++);
-          constraint.IsSystemNamed = Convert.ToBoolean(reader.GetValue(ordinal++));
+          constraint.SetIsSystemNamed(Convert.ToBoolean(reader.GetValue(ordinal++)));
         }
-        constraint.Index = index;
-        index.Constraint = constraint;
+        constraint.SetIndexReference(index);
+        index.SetKeyReference(constraint);
       }
 
       return index;
@@ -155,10 +155,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (typeOrdinal == 3)
     {
       XmlIndexEntity index = new XmlIndexEntity();
-      index.Source = this.Context;
+      index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
-      index.Enabled = isEnabled;
+      index.SetIsEnabled(isEnabled);
 
       return index;
     }
@@ -166,11 +166,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (typeOrdinal == 5 || typeOrdinal == 6)
     {
       ColumnStoreIndex index = new ColumnStoreIndex();
-      index.Source = this.Context;
+      index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
-      index.Enabled = isEnabled;
-      index.IsClustered = typeOrdinal == 5;
+      index.SetIsEnabled(isEnabled);
+      index.SetIsClustered(typeOrdinal == 5);
 
       return index;
     }
@@ -187,27 +187,27 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     int ordinal = 0;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
     XmlIndexEntity index = new XmlIndexEntity();
-    index.Source = this.Context;
+    index.SetServerInfo(this.Context);
     index.ID = Convert.ToInt32(reader.GetValue(ordinal++));
     index.Name = reader.GetString(ordinal++);
     string secondaryIndexType = reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
     ordinal++;
     if (secondaryIndexType == null)
-      index.SecondaryType = SecondaryXmlIndexType.NotSpecified;
+      index.Type = SourceKind.Unknown;
     else if (secondaryIndexType == "V")
-      index.SecondaryType = SecondaryXmlIndexType.Value;
+      index.Type = SourceKind.Script;
     else if (secondaryIndexType == "P")
-      index.SecondaryType = SecondaryXmlIndexType.Path;
+      index.Type = SourceKind.Metadata;
     else if (secondaryIndexType == "R")
-      index.SecondaryType = SecondaryXmlIndexType.Property;
+      index.Type = SourceKind.Archive;
     else
       throw new InvalidOperationException(string.Format("Unknown secondary XML index type of '{0}'.", secondaryIndexType));
     // The parent ID stays unset when NULL, as it is for primary XML indexes with no secondary
     // type.
     if (!reader.IsDBNull(ordinal))
-      index.ParentId = Convert.ToInt32(reader.GetValue(ordinal));
+      index.PrimaryIndexId = Convert.ToInt32(reader.GetValue(ordinal));
     ordinal++;
-    index.Enabled = !Convert.ToBoolean(reader.GetValue(ordinal++));
+    index.SetIsEnabled(!Convert.ToBoolean(reader.GetValue(ordinal++)));
     index.FillFactor = Convert.ToInt32(reader.GetValue(ordinal++));
     index.IsPadded = Convert.ToBoolean(reader.GetValue(ordinal++));
     index.AllowRowLocks = Convert.ToBoolean(reader.GetValue(ordinal++));
@@ -220,77 +220,77 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Reads one table row by fixed column position. Each of the four offset columns may be NULL and
   /// then leaves its property unset, but the ordinal still advances past it.
   /// </summary>
-  protected SqlTable ReadTable(SqlDataReader reader, out int id)
+  protected SpatialIndex ReadTable(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
-    SqlTable table = new SqlTable();
-    table.Source = this.Context;
+    SpatialIndex table = new SpatialIndex();
+    table.SetServerInfo(this.Context);
     table.ID = Convert.ToInt32(reader.GetValue(ordinal++));
     table.Name = reader.GetString(ordinal++);
-    table.TableType = (TableType)Convert.ToInt32(reader.GetValue(ordinal++));
-    table.Definition = reader.GetString(ordinal++);
+    table.SetSpatialType((EncryptionMode)Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetTesselationScheme(reader.GetString(ordinal++));
     if (!reader.IsDBNull(ordinal))
-      table.StartDataOffset = Convert.ToDouble(reader.GetValue(ordinal));
+      table.SetBBoxXMin(Convert.ToDouble(reader.GetValue(ordinal)));
     ordinal++;
     if (!reader.IsDBNull(ordinal))
-      table.StartIndexOffset = Convert.ToDouble(reader.GetValue(ordinal));
+      table.SetBBoxYMin(Convert.ToDouble(reader.GetValue(ordinal)));
     ordinal++;
     if (!reader.IsDBNull(ordinal))
-      table.BlobStartOffset = Convert.ToDouble(reader.GetValue(ordinal));
+      table.SetBBoxXMax(Convert.ToDouble(reader.GetValue(ordinal)));
     ordinal++;
     if (!reader.IsDBNull(ordinal))
-      table.StartUniqueOffset = Convert.ToDouble(reader.GetValue(ordinal));
+      table.SetBBoxYMax(Convert.ToDouble(reader.GetValue(ordinal)));
     ordinal++;
-    table.DataSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
-    table.IndexSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
-    table.BlobSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
-    table.UniqueIndexSize = (OptionState)Convert.ToInt32(reader.GetValue(ordinal++));
-    table.RowCount = Convert.ToInt32(reader.GetValue(ordinal++));
-    table.Enabled = !Convert.ToBoolean(reader.GetValue(ordinal++));
-    table.PartitionNumber = Convert.ToInt32(reader.GetValue(ordinal++));
-    table.IsMemoryOptimized = Convert.ToBoolean(reader.GetValue(ordinal++));
-    table.DurabilitySpecified = Convert.ToBoolean(reader.GetValue(ordinal++));
-    table.IsSchemaOnly = Convert.ToBoolean(reader.GetValue(ordinal++));
-    table.DataFileIndex = Convert.ToInt32(reader.GetValue(ordinal++));
-    table.IsExternal = Convert.ToBoolean(reader.GetValue(ordinal++));
+    table.SetDensity1((DefinitionFlags)Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetDensity2((DefinitionFlags)Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetDensity3((DefinitionFlags)Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetDensity4((DefinitionFlags)Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetCellsPerObject(Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetIsEnabled(!Convert.ToBoolean(reader.GetValue(ordinal++)));
+    table.SetFillFactor(Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetIsPadded(Convert.ToBoolean(reader.GetValue(ordinal++)));
+    table.SetAllowRowLocks(Convert.ToBoolean(reader.GetValue(ordinal++)));
+    table.SetAllowPageLocks(Convert.ToBoolean(reader.GetValue(ordinal++)));
+    table.SetFileGroupId(Convert.ToInt32(reader.GetValue(ordinal++)));
+    table.SetStatisticsNoRecompute(Convert.ToBoolean(reader.GetValue(ordinal++)));
 
-    // Row counts are refreshed automatically only on servers the version check reports as 2012 or
+    // Partitions are set up only on servers the version check reports as 2012 or
     // later.
-    if (SqlServerUtils.Is2012OrLater(this.serverInfo2.Version))
-      table.UpdateRowsCountAutomatically();
+    if (SqlServerVersions.IsSql2012OrLater(this.serverInfo2.Version))
+      table.InitializePartitions();
 
     return table;
   }
 
   /// <summary>
-  /// The older format returns only the first five columns and never marks a column as full-text.
-  /// The newer format adds the full-text flag and language ID. A NULL sort flag leaves SortOrder at
+  /// The older format returns only the first five columns and never marks a column as included.
+  /// The newer format adds the included flag and partition ordinal. A NULL sort flag leaves SortOrder at
   /// its default.
   /// </summary>
   protected IndexColumn ReadIndexColumn2(SqlDataReader reader, bool isSqlServer2000, out int id, out int indexId)
   {
     int ordinal = 0;
     IndexColumn ic = new IndexColumn();
-    ic.Source = this.Context;
+    ic.SetServerInfo(this.Context);
     id = Convert.ToInt32(reader.GetValue(ordinal++));
     indexId = Convert.ToInt32(reader.GetValue(ordinal++));
     ic.ID = Convert.ToInt32(reader.GetValue(ordinal++));
-    ic.Position = Convert.ToInt32(reader.GetValue(ordinal++));
+    ic.SetColumnId(Convert.ToInt32(reader.GetValue(ordinal++)));
     if (!reader.IsDBNull(ordinal))
-      ic.SortOrder = Convert.ToBoolean(reader.GetValue(ordinal)) ? Devart.DbEntities.SortOrder.Descending : Devart.DbEntities.SortOrder.Ascending;
+      ic.SetSortOrder(Convert.ToBoolean(reader.GetValue(ordinal)) ? Devart.DbEntities.SortOrder.Descending : Devart.DbEntities.SortOrder.Ascending);
     ordinal++;
     if (isSqlServer2000)
     {
-      ic.IsFullTextIndexColumn = false;
+      ic.SetIsIncluded(false);
     }
     else
     {
       if (!reader.IsDBNull(ordinal))
-        ic.IsFullTextIndexColumn = Convert.ToBoolean(reader.GetValue(ordinal));
+        ic.SetIsIncluded(Convert.ToBoolean(reader.GetValue(ordinal)));
       ordinal++;
 
-      ic.FullTextLanguageId = Convert.ToInt32(reader.GetValue(ordinal++));
+      ic.SetSortOrderIndex(Convert.ToInt32(reader.GetValue(ordinal++)));
     }
 
     return ic;
@@ -303,28 +303,28 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     int ordinal = 0;
     FullTextIndex info = new FullTextIndex();
-    info.Source = this.Context;
+    info.SetServerInfo(this.Context);
     id = Convert.ToInt32(reader.GetValue(ordinal++));
-    info.IndexId = Convert.ToInt32(reader.GetValue(ordinal++));
-    info.Enabled = Convert.ToBoolean(reader.GetValue(ordinal++));
+    info.SetKeyIndexId(Convert.ToInt32(reader.GetValue(ordinal++)));
+    info.SetIsEnabled(Convert.ToBoolean(reader.GetValue(ordinal++)));
 
     return info;
   }
 
   /// <summary>
-  /// Column order: id, key index ID, stoplist ID (may be NULL), catalog ID.
+  /// Column order: id, column ID, type column ID (may be NULL), language ID.
   /// </summary>
   protected FullTextColumn ReadKeyColumn(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     FullTextColumn info = new FullTextColumn();
-    info.Source = this.Context;
+    info.SetServerInfo(this.Context);
     id = Convert.ToInt32(reader.GetValue(ordinal++));
-    info.KeyIndexId = Convert.ToInt32(reader.GetValue(ordinal++));
+    info.ID = Convert.ToInt32(reader.GetValue(ordinal++));
     if (!reader.IsDBNull(ordinal))
-      info.StopListId = Convert.ToInt32(reader.GetValue(ordinal));
+      info.SetTypeColumnId(Convert.ToInt32(reader.GetValue(ordinal)));
     ordinal++;
-    info.CatalogId = Convert.ToInt32(reader.GetValue(ordinal++));
+    info.SetLanguageId(Convert.ToInt32(reader.GetValue(ordinal++)));
 
     return info;
   }
@@ -439,17 +439,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     LoadContext info = LoadContext.GetContext(task);
     SqlDatabase source = info.Schema;
-    IDbEntityCollection schemas = source.GetBaseSchemas();
+    IDbEntityCollection schemas = source.Schemas;
     Dictionary<int, IDbEntity> dictionary = info.GetEntityCache(ColumnKeySet.Routine);
     lock (dictionary)
     {
       foreach (IDbEntity entity in dictionary.Values)
       {
         SchemaObject element = entity as SchemaObject;
-        if (element == null || element.SchemaId == -1)
+        if (element == null || element.GetSchemaId() == -1)
           continue;
 
-        DatabaseSchema schema = schemas.GetEntityByID(element.SchemaId) as DatabaseSchema;
+        DatabaseSchema schema = schemas.GetEntityByID(element.GetSchemaId()) as DatabaseSchema;
         if (schema == null)
           continue;
 
@@ -462,10 +462,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       foreach (DataTypeBase type in source.Types)
       {
         SchemaObject element = type;
-        if (element == null || element.SchemaId == -1)
+        if (element == null || element.GetSchemaId() == -1)
           continue;
 
-        DatabaseSchema schema = schemas.GetEntityByID(element.SchemaId) as DatabaseSchema;
+        DatabaseSchema schema = schemas.GetEntityByID(element.GetSchemaId()) as DatabaseSchema;
         if (schema == null)
           continue;
         element.SetSchema(schema);
@@ -482,21 +482,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       foreach (DatabaseUser user in source.Users)
       {
         DatabaseSchema schema;
-        // Only users without database access get their default schema linked here.
-        if (!user.HasDbAccess && user.IsPartAvailable("DefaultSchema") && schemasByName.TryGetValue(user.DefaultSchemaName, out schema))
-          user.SetSchema(schema);
+        // Each user with a known default schema gets it linked here.
+        if (user.IsPartAvailable("DefaultSchema") && schemasByName.TryGetValue(user.DefaultSchema, out schema))
+          user.SetDefaultSchemaRef(schema);
       }
     }
 
     if (source.IsPartAvailable("ApplicationRoles"))
     {
-      foreach (DatabaseUser role in source.Roles)
+      foreach (ApplicationRole role in source.ApplicationRoles)
       {
         if (role.IsPartAvailable("DefaultSchema"))
         {
           DatabaseSchema schema;
-          if (schemasByName.TryGetValue(role.DefaultSchemaName, out schema))
-            role.SetSchema(schema);
+          if (schemasByName.TryGetValue(role.DefaultSchema, out schema))
+            role.SetDefaultSchemaRef(schema);
         }
       }
     }
@@ -517,20 +517,20 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     SqlConnection connection = this.OpenConnection2();
     try
     {
-      if (task.CheckAborting())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       using (SqlCommand command = connection.CreateCommand())
       {
         this.UseDatabase(source, command);
 
-        if (task.CheckAborting())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         // The server version picks the catalog: sysusers for the older format, sys.schemas
         // otherwise. Only sys.schemas supplies the principal ID read in column 2.
-        bool useSql2000Format = SqlServerUtils.Is2000(this.serverInfo2.Version);
-        bool sys90 = SqlServerUtils.Is2012OrLater(this.serverInfo2.Version);
+        bool useSql2000Format = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
+        bool sys90 = SqlServerVersions.IsSql2012OrLater(this.serverInfo2.Version);
 
         // read the list of schemas
 
@@ -546,12 +546,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         int count = this.CountRows(command);
 
-        if (task.CheckAborting())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         if (count == 0)
         {
-          source.SetBaseSchemas(new DbEntityCollection());
+          source.SetSchemas(new DbEntityCollection());
           return null;
         }
 
@@ -559,7 +559,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         using (SqlDataReader reader =
           command.ExecuteReader())
         {
-          if (task.CheckAborting())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -570,24 +570,24 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           while (reader.Read())
           {
             DatabaseSchema schema = new DatabaseSchema();
-            schema.Source = this.Context;
+            schema.SetServerInfo(this.Context);
             schema.Parent = source;
             schema.ID = Convert.ToInt64(reader.GetValue(0));
             schema.Name = reader.GetString(1);
             if (!useSql2000Format)
-              schema.DatabasePrincipalId = reader.GetInt32(2);
+              schema.SetEntityId(reader.GetInt32(2));
 
-            schema.IsCached();
-            schema.UpdateObjectsCount();
+            schema.CreateTablesWindow();
+            schema.CreateViewsWindow();
 
             if (sys90)
-              schema.UpdateHasTables();
+              schema.CreateSequencesWindow();
 
             schemas.Add(schema);
 
             ProgressTracker.SetProgress(task, ((float)++progress)/((float)count));
 
-            if (task.CheckAborting())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -596,7 +596,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
           // The collection is made read-only before it is published to the database.
           schemas.IsReadOnly = true;
-          source.SetBaseSchemas(schemas);
+          source.SetSchemas(schemas);
         }
       }
     }
@@ -614,11 +614,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   protected void LoadSequencesIfMissing(TaskJob builder, SqlDatabase source)
   {
-    if (SqlServerUtils.Is2012OrLater(this.serverInfo2.Version) && !source.IsPartAvailable("Sequences"))
+    if (SqlServerVersions.IsSql2012OrLater(this.serverInfo2.Version) && !source.IsPartAvailable("Sequences"))
     {
       AsyncTask task = new AsyncTask(LoadSequences, ProgressTracker.GetTrackerOf, this.Scheduler);
       ProgressTracker.Attach(task, 20f);
-      task.Data[0] = source;
+      task.Items[0] = source;
       builder.AddTask(task);
     }
   }
@@ -629,11 +629,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   protected object LoadSequences(AsyncTask task)
   {
-    SqlDatabase source = (SqlDatabase)task.Data[0];
+    SqlDatabase source = (SqlDatabase)task.Items[0];
     SqlConnection connection = this.OpenConnection2();
     try
     {
-      if (task.CheckAborting())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       using (SqlCommand command = connection.CreateCommand())
@@ -658,7 +658,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         int count = this.CountRows(command);
 
-        if (task.CheckAborting())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         if (count == 0)
@@ -671,7 +671,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         using (SqlDataReader reader =
           command.ExecuteReader())
         {
-          if (task.CheckAborting())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -687,7 +687,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             ProgressTracker.SetProgress(task, ((float)++progress)/((float)count));
 
-            if (task.CheckAborting())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -713,15 +713,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   protected Sequence ReadSequence(SqlDataReader reader)
   {
     Sequence sequence = new Sequence();
-    sequence.Source = this.Context;
-    sequence.SchemaId = Convert.ToInt32(reader.GetValue(0));
+    sequence.SetServerInfo(this.Context);
+    sequence.SetSchemaId(Convert.ToInt32(reader.GetValue(0)));
     sequence.ID = Convert.ToInt32(reader.GetValue(1));
-    sequence.SchemaName = reader.GetString(2);
+    sequence.SetSchemaName(reader.GetString(2));
     sequence.Name = reader.GetString(3);
-    sequence.CurrentValue = this.ReadDecimal(reader, 4);
+    sequence.CurValue = this.ReadDecimal(reader, 4);
     sequence.Precision = Convert.ToInt32(reader.GetValue(5));
-    sequence.SystemTypeId = Convert.ToInt32(reader.GetValue(6));
-    sequence.UserTypeId = Convert.ToInt32(reader.GetValue(7));
+    sequence.TypeCode = Convert.ToInt32(reader.GetValue(6));
+    sequence.TypeId = Convert.ToInt32(reader.GetValue(7));
     return sequence;
   }
 
@@ -743,8 +743,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       IAsyncTask operation = GetLoadTask();
       if (!((IAsyncResult)operation).IsCompleted)
         ((IAsyncResult)operation).AsyncWaitHandle.WaitOne();
-      if (operation.State == TaskState.Failed)
-        throw new InvalidOperationException("Failed read server.", operation.Exception);
+      if (operation.State == TaskState.Faulted)
+        throw new InvalidOperationException("Failed read server.", operation.Error);
     }
 
     return this.serverInfo;
@@ -783,7 +783,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
 
     HashSet<string> collations = new HashSet<string>();
-    foreach (string collation in AzureCollations.GetSupported(this.serverInfo2.Version))
+    foreach (string collation in SqlCollations.GetCollations(this.serverInfo2.Version))
       collations.Add(collation);
     source.SetSupportedCollations(collations);
   }
@@ -803,20 +803,20 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   protected AsyncTask CreateServerInfoTask()
   {
-    AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadServerInfo), ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadServerInfo), ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.GetCoreScheduler());
     return task;
   }
 
   protected AsyncTask CreateCollationTask()
   {
-    AsyncTask task = new AsyncTask(LoadCollationNames, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    AsyncTask task = new AsyncTask(LoadCollationNames, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(task, 10f);
     return task;
   }
 
   protected AsyncTask CreateBackupDirectoryTask()
   {
-    AsyncTask task = new AsyncTask(ReadBackupDirectory, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.Create());
+    AsyncTask task = new AsyncTask(ReadBackupDirectory, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(task, 10f);
     return task;
   }
@@ -834,7 +834,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     SqlConnection connection = this.OpenConnection2();
     try
     {
-      if (task.CheckAborting())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       SqlCommand command = connection.CreateCommand();
@@ -848,7 +848,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         SqlDataReader versionReader = command.ExecuteReader();
         try
         {
-          if (task.CheckAborting())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -860,7 +860,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           Version version = new Version(versionReader.GetString(0));
           SqlServerEditions serverEdition = SqlServerVersionInfo.ParseEdition(versionReader.GetString(1));
           this.serverInfo2 = new SqlServerVersionInfo(version, serverEdition);
-          serverInfo.Source = this.serverInfo2;
+          serverInfo.SetServerInfo(this.serverInfo2);
         }
         finally
         {
@@ -881,7 +881,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           SqlDataReader reader = command.ExecuteReader();
           try
           {
-            if (task.CheckAborting())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -890,9 +890,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             if (!reader.Read())
               throw new InvalidOperationException("Could not read server information.");
 
-            serverInfo.SetDefaultCollation(reader.IsDBNull(0) ? string.Empty : reader.GetString(0));
-            serverInfo.SetName(reader.IsDBNull(1) ? string.Empty : reader.GetString(1));
-            serverInfo.SetInstance(reader.IsDBNull(2) ? string.Empty : reader.GetString(2));
+            serverInfo.SetCollationName(reader.IsDBNull(0) ? string.Empty : reader.GetString(0));
+            serverInfo.SetMachineName(reader.IsDBNull(1) ? string.Empty : reader.GetString(1));
+            serverInfo.SetInstanceName(reader.IsDBNull(2) ? string.Empty : reader.GetString(2));
             isSingleUser = !reader.IsDBNull(3) && Convert.ToBoolean(reader.GetValue(3));
             // A NULL connection limit is treated as 32767.
             maxConnections = reader.IsDBNull(4) ? 32767 : Convert.ToInt32(reader.GetValue(4));
@@ -912,7 +912,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           SqlDataReader xpReader = command.ExecuteReader();
           try
           {
-            if (task.CheckAborting())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -930,11 +930,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                   serverInfo.SetProcessorCount(Convert.ToInt32(xpReader.GetValue(valueOrdinal)));
                   break;
                 case "PhysicalMemory":
-                  serverInfo.SetMemoryCount(Convert.ToInt32(xpReader.GetValue(valueOrdinal)));
+                  serverInfo.SetPhysicalMemory(Convert.ToInt32(xpReader.GetValue(valueOrdinal)));
                   break;
               }
 
-              if (task.CheckAborting())
+              if ((task.State == TaskState.Cancelled))
               {
                 command.Dispose();
                 return null;
@@ -954,11 +954,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           string hostname = this.connection.DataSource;
           int j = hostname.IndexOf('.');
 
-          serverInfo.SetDefaultCollation("SQL_Latin1_General_CP1_CI_AS");
-          serverInfo.SetName(hostname.Substring(j + 1));
-          serverInfo.SetInstance(hostname.Substring(0, j));
+          serverInfo.SetCollationName("SQL_Latin1_General_CP1_CI_AS");
+          serverInfo.SetMachineName(hostname.Substring(j + 1));
+          serverInfo.SetInstanceName(hostname.Substring(0, j));
           serverInfo.SetProcessorCount(1);
-          serverInfo.SetMemoryCount(-1);
+          serverInfo.SetPhysicalMemory(-1);
 
           maxConnections = 1;
           isSingleUser = false;
@@ -988,7 +988,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       recommendedConcurrentTaskLimit = 1;
     else
     {
-      recommendedConcurrentTaskLimit = Math.Min(TaskScheduler.Default.MaxThreadCount + 1, serverInfo.ProcessorCount);
+      recommendedConcurrentTaskLimit = Math.Min(TaskScheduler.GetCoreScheduler().ThreadCount + 1, serverInfo.ProcessorCount);
       if (recommendedConcurrentTaskLimit > maxConnections)
         recommendedConcurrentTaskLimit = maxConnections;
     }
@@ -1006,7 +1006,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     SqlConnection connection = this.OpenConnection2();
     try
     {
-      if (task.CheckAborting())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       SqlCommand command = connection.CreateCommand();
@@ -1015,7 +1015,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         command.CommandText = "SELECT name FROM ::fn_helpcollations()";
         var count = this.CountRows(command);
 
-        if (task.CheckAborting())
+        if ((task.State == TaskState.Cancelled))
         {
           command.Dispose();
           return null;
@@ -1031,7 +1031,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         using (SqlDataReader reader =
           command.ExecuteReader())
         {
-          if (task.CheckAborting())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -1046,7 +1046,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             ProgressTracker.SetProgress(task, ((float)++progress)/((float)count));
 
-            if (task.CheckAborting())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;

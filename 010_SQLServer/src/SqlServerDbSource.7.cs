@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using Devart.DbEntities;
 using Devart.DbSources.SQLServer;
+using Devart.Parallel;
 
 public partial class SqlServerDbSource : ISqlDbSourceInternal
 {
@@ -17,14 +18,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		SqlConnection connection = OpenConnection2();
 		try
 		{
-			if (asyncTask.IsStopping())
+			if ((asyncTask.State == TaskState.Cancelled))
 			{
 				return null;
 			}
 
 			using (SqlCommand command = connection.CreateCommand())
 			{
-				string instanceName = serverInfo.GetInstanceName();
+				string instanceName = serverInfo.InstanceName;
 				// A null or empty instance name means the default instance, which is looked up
 				// under the name MSSQLSERVER.
 				bool isDefaultInstance = string.IsNullOrEmpty(instanceName);
@@ -32,7 +33,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				{
 					instanceName = "MSSQLSERVER";
 				}
-				if (MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion()))
+				if (SqlServerVersions.IsSql2000(serverInfo2.Version))
 				{
 					if (isDefaultInstance)
 					{
@@ -69,7 +70,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				{
 					using (SqlDataReader reader = command.ExecuteReader())
 					{
-						if (asyncTask.IsStopping())
+						if ((asyncTask.State == TaskState.Cancelled))
 						{
 							return null;
 						}
@@ -117,21 +118,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		SqlConnection connection = OpenConnection2();
 		try
 		{
-			if (asyncTask_.IsStopping())
+			if ((asyncTask_.State == TaskState.Cancelled))
 			{
 				return null;
 			}
 			using (SqlCommand command = connection.CreateCommand())
 			{
 				UseDatabase(taskData.Schema, command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
 
-				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
-				bool isSql2005 = MsSqlDbEntityExtensions.IsSql2005(serverInfo2.GetVersion());
-				bool isSql2008 = MsSqlDbEntityExtensions.IsSql2008(serverInfo2.GetVersion());
+				bool isSql2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
+				bool isSql2005 = SqlServerVersions.IsSql2005(serverInfo2.Version);
+				bool isSql2008 = SqlServerVersions.IsSql2008(serverInfo2.Version);
 				if (isSql2000)
 				{
 					command.CommandText =
@@ -215,7 +216,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				// rows the progress is 0.25. A zero total returns before the reader opens, which
 				// also keeps the division from being 0/0.
 				int total = CountRows(command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
@@ -231,7 +232,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				int part = 0;
 				using (SqlDataReader reader = command.ExecuteReader())
 				{
-					if (asyncTask_.IsStopping())
+					if ((asyncTask_.State == TaskState.Cancelled))
 					{
 						command.Dispose();
 						return null;
@@ -244,7 +245,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 						sqlSchema.Parent = taskData.Schema;
 						sqlSchemas.Add(sqlSchema);
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
-						if (asyncTask_.IsStopping())
+						if ((asyncTask_.State == TaskState.Cancelled))
 						{
 							command.Dispose();
 							return null;
@@ -277,19 +278,19 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		SqlConnection connection = OpenConnection2();
 		try
 		{
-			if (asyncTask_.IsStopping())
+			if ((asyncTask_.State == TaskState.Cancelled))
 			{
 				return null;
 			}
 			using (SqlCommand command = connection.CreateCommand())
 			{
 				UseDatabase(taskData.Schema, command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
 
-				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
+				bool isSql2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
 
 				if (isSql2000)
 				{
@@ -302,7 +303,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				}
 
 				int total = CountRows(command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
@@ -315,7 +316,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				int part = 0;
 				using (SqlDataReader reader = command.ExecuteReader())
 				{
-					if (asyncTask_.IsStopping())
+					if ((asyncTask_.State == TaskState.Cancelled))
 					{
 						command.Dispose();
 						return null;
@@ -326,14 +327,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 						// Table-valued functions are kept as TableEntity objects with only ID,
 						// name and parent set.
 						SqlTable procedure = new SqlTable();
-						procedure.Assign(Context);
+						procedure.SetServerInfo(Context);
 
 						procedure.ID = Convert.ToInt32(reader.GetValue(0));
 						procedure.Name = reader.GetString(1);
 						procedure.Parent = taskData.Schema;
 						procedures.Add(procedure);
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
-						if (asyncTask_.IsStopping())
+						if ((asyncTask_.State == TaskState.Cancelled))
 						{
 							command.Dispose();
 							return null;
@@ -360,11 +361,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	{
 		int i = 0;
 		SqlTable sqlSchema = new SqlTable();
-		sqlSchema.Assign(Context);
+		sqlSchema.SetServerInfo(Context);
 
-		sqlSchema.SetUID(Convert.ToInt32(reader.GetValue(i++)));
+		sqlSchema.SetSchemaId(Convert.ToInt32(reader.GetValue(i++)));
 		sqlSchema.ID = Convert.ToInt32(reader.GetValue(i++));
-		sqlSchema.SetOwner(reader.GetString(i++));
+		sqlSchema.SetSchemaName(reader.GetString(i++));
 		sqlSchema.Name = reader.GetString(i++);
 
 		// The fifth column is read as a bit set whose bits 0x01, 0x02 and 0x80 give the published,
@@ -372,50 +373,50 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		if (isSql2000)
 		{
 			int status = Convert.ToInt32(reader.GetValue(i++));
-			sqlSchema.SetPublished((status & 0x01) == 0 ? false : true);
-			sqlSchema.SetSyncTranSubscribed((status & 0x02) == 0 ? false : true);
-			sqlSchema.SetMergePublished((status & 0x80) == 0 ? false : true);
+			sqlSchema.SetIsPublished((status & 0x01) == 0 ? false : true);
+			sqlSchema.SetIsSyncTranSubscribed((status & 0x02) == 0 ? false : true);
+			sqlSchema.SetIsMergePublished((status & 0x80) == 0 ? false : true);
 		}
 		else
 		{
 			// Nullable columns still advance the index when NULL, so every later column is read at
 			// its own position.
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetOwnerID(Convert.ToInt32(reader.GetValue(i++)));
+				sqlSchema.SetEntityId(Convert.ToInt32(reader.GetValue(i++)));
 			else
 				i++;
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetCreationDate(Convert.ToDateTime(reader.GetValue(i)));
+				sqlSchema.SetCreateDate(Convert.ToDateTime(reader.GetValue(i)));
 			i++;
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetModificationDate(Convert.ToDateTime(reader.GetValue(i)));
+				sqlSchema.SetModifyDate(Convert.ToDateTime(reader.GetValue(i)));
 			i++;
-			sqlSchema.SetPublished(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetSchemaPublished(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetIsPublished(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetIsSchemaPublished(Convert.ToBoolean(reader.GetValue(i++)));
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetLobDataSpaceID(Convert.ToInt32(reader.GetValue(i++)));
+				sqlSchema.SetSchemaId2(Convert.ToInt32(reader.GetValue(i++)));
 			else
 				i++;
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetFileStreamDataSpaceID(Convert.ToInt32(reader.GetValue(i++)));
+				sqlSchema.SetOwnerId(Convert.ToInt32(reader.GetValue(i++)));
 			else
 				i++;
 			sqlSchema.SetLockOnBulkLoad(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetANSINulls(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetReplicated(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetReplicationFilter(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetMergePublished(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetSyncTranSubscribed(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetIsCheckedBulkLoad(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetUsesAnsiNulls(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetIsReplicated(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetHasReplicationFilter(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetIsMergePublished(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetIsSyncTranSubscribed(Convert.ToBoolean(reader.GetValue(i++)));
+			sqlSchema.SetHasUncheckedAssemblyData(Convert.ToBoolean(reader.GetValue(i++)));
 			sqlSchema.SetTextInRowLimit(Convert.ToInt32(reader.GetValue(i++)));
 			sqlSchema.SetLargeValueTypesOutOfRow(Convert.ToBoolean(reader.GetValue(i++)));
 
 			// Only the 2008-and-later query has these two extra columns. The lock escalation
-			// number is cast straight to ObjectKind.
+			// number is cast straight to ExecutionState.
 			if (!isSql2005)
 			{
-				sqlSchema.SetIsTracked(Convert.ToBoolean(reader.GetValue(i++)));
-				sqlSchema.SetLockEscalation((ObjectKind)Convert.ToInt32(reader.GetValue(i++)));
+				sqlSchema.SetIsTrackedByCdc(Convert.ToBoolean(reader.GetValue(i++)));
+				sqlSchema.SetLockEscalation((ExecutionState)Convert.ToInt32(reader.GetValue(i++)));
 			}
 		}
 		return sqlSchema;
@@ -432,7 +433,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
 		if (taskData.IsPartAvailable("Tables"))
 		{
-			IDbEntityCollection tables = taskData.GetTables();
+			IDbEntityCollection tables = taskData.Tables;
 			for (int i = 0; i < tables.Count; i++)
 			{
 				if (!tables[i].IsPartAvailable("Triggers"))
@@ -442,7 +443,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
 		if (taskData.IsPartAvailable("Views"))
 		{
-			IDbEntityCollection views = taskData.GetViews();
+			IDbEntityCollection views = taskData.Views;
 			for (int i = 0; i < views.Count; i++)
 			{
 				if (!views[i].IsPartAvailable("Triggers"))
@@ -478,7 +479,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	protected AsyncTask CreateAssignTriggersTask()
 	{
 		AsyncTask asyncTask = new AsyncTask(AssignTriggers, ProgressTracker.GetTrackerOf,
-			TaskScheduler.GetDefault());
+			TaskScheduler.GetCoreScheduler());
 		ProgressTracker.Attach(asyncTask, 1f);
 		return asyncTask;
 	}
@@ -491,18 +492,18 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// </summary>
 	private object LoadTriggers(AsyncTask asyncTask_)
 	{
-		Dictionary<int, DmlTrigger> all = new Dictionary<int, DmlTrigger>();
+		Dictionary<int, SqlModule> all = new Dictionary<int, SqlModule>();
 		Dictionary<int, DbEntityCollection> grouped = new Dictionary<int, DbEntityCollection>();
 
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		SqlDatabase database = ctx.Schema;
-		ctx.SetItem("groupped_triggers", grouped);
-		ctx.SetItem("triggers", all);
+		ctx["groupped_triggers"] = grouped;
+		ctx["triggers"] = all;
 
 		SqlConnection connection = OpenConnection2();
 		try
 		{
-			if (asyncTask_.IsStopping())
+			if ((asyncTask_.State == TaskState.Cancelled))
 			{
 				return null;
 			}
@@ -510,7 +511,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 			{
 				UseDatabase(database, command);
 
-				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
+				bool isSql2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
 				command.CommandText = isSql2000 ? @"SELECT
   parent_obj,
   id,
@@ -535,7 +536,7 @@ JOIN sys.sql_modules sm WITH (NOLOCK) ON sm.[object_id] = tr.[object_id]
 WHERE tr.is_ms_shipped = 0
 ORDER BY tr.parent_id ASC";
 				int total = CountRows(command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
@@ -547,7 +548,7 @@ ORDER BY tr.parent_id ASC";
 				int part = 0;
 				using (SqlDataReader reader = command.ExecuteReader())
 				{
-					if (asyncTask_.IsStopping())
+					if ((asyncTask_.State == TaskState.Cancelled))
 					{
 						return null;
 					}
@@ -559,8 +560,8 @@ ORDER BY tr.parent_id ASC";
 					while (reader.Read())
 					{
 						int parentIDBoxed;
-						DmlTrigger trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
-						trigger.Definitions = ctx.Definitions;
+						SqlModule trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
+						trigger.definition = ctx.Definitions;
 
 						if (parentID != parentIDBoxed)
 						{
@@ -578,7 +579,7 @@ ORDER BY tr.parent_id ASC";
 						all.Add((int)trigger.ID, trigger);
 
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
-						if (asyncTask_.IsStopping())
+						if ((asyncTask_.State == TaskState.Cancelled))
 						{
 							command.Dispose();
 							return null;
@@ -599,10 +600,10 @@ ORDER BY tr.parent_id ASC";
 	/// object id. Database-level triggers all report -1, which is the key AssignTriggers looks up
 	/// for the database.
 	/// </summary>
-	private DmlTrigger ReadTrigger(SqlDataReader reader, SqlDatabase taskData,
+	private SqlModule ReadTrigger(SqlDataReader reader, SqlDatabase taskData,
 		bool isSql2000, out int parentId)
 	{
-		DmlTrigger trigger = null;
+		SqlModule trigger = null;
 		if (isSql2000)
 		{
 			parentId = reader.GetInt32(0);
@@ -615,14 +616,14 @@ ORDER BY tr.parent_id ASC";
 
 			// These status bits from sysobjects give the firing type, the disabled flag and the
 			// Insert, Update and Delete events. Only the events whose bit is set are added.
-			dml.SetTriggerType((status & 0x2000) != 0 ? TriggerState.InsteadOf : TriggerState.After);
-			dml.SetEnabled((status & 0x800) == 0);
+			dml.SetKind((status & 0x2000) != 0 ? BoolState.True : BoolState.False);
+			dml.SetIsEnabled((status & 0x800) == 0);
 			if ((status & 0x100) != 0)
-				dml.GetEvents().Add(((TriggerEventSource)TriggerEventType.Insert).GetName());
+				dml.Events.Add(EventTypeCatalog.Insert.Name);
 			if ((status & 0x200) != 0)
-				dml.GetEvents().Add(((TriggerEventSource)TriggerEventType.Update).GetName());
+				dml.Events.Add(EventTypeCatalog.Update.Name);
 			if ((status & 0x400) != 0)
-				dml.GetEvents().Add(((TriggerEventSource)TriggerEventType.Delete).GetName());
+				dml.Events.Add(EventTypeCatalog.Delete.Name);
 		}
 		else
 		{
@@ -649,19 +650,19 @@ ORDER BY tr.parent_id ASC";
 			trigger.Name = reader.GetString(3);
 			// Columns 2 to 10 follow the non-2000 SELECT order, and any change to that query must
 			// keep these indexes in step.
-			trigger.SetTriggerType(reader.GetBoolean(4) ? TriggerState.InsteadOf : TriggerState.After);
+			trigger.SetKind(reader.GetBoolean(4) ? BoolState.True : BoolState.False);
 			// The server reports is_disabled, so the flag is inverted to get the enabled state.
-			trigger.SetEnabled(!(reader.GetBoolean(5)));
+			trigger.SetIsEnabled(!(reader.GetBoolean(5)));
 			// Column 6 is 1 when sys.sql_modules has no definition text for the trigger.
-			trigger.SetIsNotDefinition(reader.GetBoolean(6));
+			trigger.SetIsEncrypted(reader.GetBoolean(6));
 			if (!reader.IsDBNull(7))
-				trigger.SetExecuteAs(reader.GetInt32(7));
-			trigger.SetSchemaBound(reader.GetBoolean(8));
-			trigger.SetANSINulls(reader.GetBoolean(9));
-			trigger.SetQuotedIdentifier(reader.GetBoolean(10));
+				trigger.SetLocalId(reader.GetInt32(7));
+			trigger.SetIsSchemaBound(reader.GetBoolean(8));
+			trigger.SetUsesAnsiNulls(reader.GetBoolean(9));
+			trigger.SetUsesQuotedIdentifier(reader.GetBoolean(10));
 		}
 
-		trigger.Assign(Context);
+		trigger.SetServerInfo(Context);
 		return trigger;
 	}
 
@@ -674,7 +675,7 @@ ORDER BY tr.parent_id ASC";
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		SqlDatabase database = ctx.Schema;
-		Dictionary<int, DbEntityCollection> grouped = (Dictionary<int, DbEntityCollection>)ctx.GetItem("groupped_triggers");
+		Dictionary<int, DbEntityCollection> grouped = (Dictionary<int, DbEntityCollection>)ctx["groupped_triggers"];
 
 		DbEntityCollection database_ddlTriggers;
 		// -1 is the group key ReadTrigger gives to database-level triggers.
@@ -691,7 +692,7 @@ ORDER BY tr.parent_id ASC";
 
 		if (database.IsPartAvailable("Tables"))
 		{
-			IDbEntityCollection tables = database.GetTables();
+			IDbEntityCollection tables = database.Tables;
 			for (int i = 0; i < tables.Count; i++)
 			{
 				SqlTable t = (SqlTable)tables[i];
@@ -715,7 +716,7 @@ ORDER BY tr.parent_id ASC";
 
 		if (database.IsPartAvailable("Views"))
 		{
-			IDbEntityCollection views = database.GetViews();
+			IDbEntityCollection views = database.Views;
 			for (int i = 0; i < views.Count; i++)
 			{
 				ViewEntity v = (ViewEntity)views[i];
@@ -733,7 +734,7 @@ ORDER BY tr.parent_id ASC";
 					}
 				}
 
-				v.SetTriggers(view_dmlTriggers);
+				v.Triggers = view_dmlTriggers;
 			}
 		}
 
@@ -749,12 +750,12 @@ ORDER BY tr.parent_id ASC";
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		SqlDatabase database = ctx.Schema;
-		Dictionary<int, DmlTrigger> triggers = (Dictionary<int, DmlTrigger>)ctx.GetItem("triggers");
+		Dictionary<int, SqlModule> triggers = (Dictionary<int, SqlModule>)ctx["triggers"];
 
 		SqlConnection connection = OpenConnection2();
 		try
 		{
-			if (asyncTask_.IsStopping())
+			if ((asyncTask_.State == TaskState.Cancelled))
 			{
 				return null;
 			}
@@ -770,7 +771,7 @@ ORDER BY tr.parent_id ASC";
 	,te.is_last
 FROM sys.trigger_events te WITH (NOLOCK)";
 				int total = CountRows(command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
@@ -782,14 +783,14 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 				int part = 0;
 				using (SqlDataReader reader = command.ExecuteReader())
 				{
-					if (asyncTask_.IsStopping())
+					if ((asyncTask_.State == TaskState.Cancelled))
 					{
 						command.Dispose();
 						return null;
 					}
 
 					int parentID = -1;
-					DmlTrigger trigger = null;
+					SqlModule trigger = null;
 					while (reader.Read())
 					{
 						int parentIDBoxed = reader.GetInt32(0);
@@ -809,23 +810,23 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 						{
 							if (!trigger.IsPartAvailable("FirstEvents"))
 								trigger.SetFirstEvents(new List<string>());
-							trigger.GetFirstEvents().Add(type_desc);
+							trigger.FirstEvents.Add(type_desc);
 						}
 						else if (is_last)
 						{
 							if (!trigger.IsPartAvailable("LastEvents"))
 								trigger.SetLastEvents(new List<string>());
-							trigger.GetLastEvents().Add(type_desc);
+							trigger.LastEvents.Add(type_desc);
 						}
 						else
 						{
 							if (!trigger.IsPartAvailable("Events"))
 								trigger.SetEvents(new List<string>());
-							trigger.GetEvents().Add(type_desc);
+							trigger.Events.Add(type_desc);
 						}
 
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
-						if (asyncTask_.IsStopping())
+						if ((asyncTask_.State == TaskState.Cancelled))
 						{
 							command.Dispose();
 							return null;
@@ -851,19 +852,19 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	{
 		if (!serverInfo.IsPartAvailable("Types"))
 		{
-			chockManager.AddTaskDependency(CreateLoadCollationsTask());
+			chockManager.AddTask(CreateLoadCollationsTask());
 		}
 
 		if (!database.IsPartAvailable("Types"))
 		{
-			chockManager.AddTaskDependency(CreateLoadUserTypesTask());
+			chockManager.AddTask(CreateLoadUserTypesTask());
 		}
 	}
 
 	protected AsyncTask CreateLoadCollationsTask()
 	{
 		AsyncTask asyncTask = new AsyncTask(LoadCollations, ProgressTracker.GetTrackerOf,
-			TaskScheduler.GetDefault());
+			TaskScheduler.GetCoreScheduler());
 		ProgressTracker.Attach(asyncTask, 0.01f);
 		return asyncTask;
 	}
@@ -882,7 +883,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// </summary>
 	protected AsyncTask CreateLoadSystemTypesTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LinkTableTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetDefault());
+		AsyncTask asyncTask = new AsyncTask(LinkTableTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 		ProgressTracker.Attach(asyncTask, 1f);
 		return asyncTask;
 	}
@@ -894,8 +895,8 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection sqlTypes = BuildSystemDataTypes(ctx.Connection,
-			ctx.Tracker.IsPartAvailable("CollationName") ? ctx.Tracker.GetCollationName() : null);
-		ctx.Tracker.SetDataTypes(sqlTypes);
+			ctx.Tracker.IsPartAvailable("CollationName") ? ctx.Tracker.CollationName : null);
+		ctx.Tracker.SetTypes(sqlTypes);
 		ctx.AddEntities(ColumnKeySet.Table, sqlTypes);
 		return null;
 	}
@@ -908,7 +909,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		SqlConnection connection = OpenConnection2();
 		try
 		{
-			if (asyncTask_.IsStopping())
+			if ((asyncTask_.State == TaskState.Cancelled))
 			{
 				return null;
 			}
@@ -916,13 +917,13 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 			using (SqlCommand command = connection.CreateCommand())
 			{
 				UseDatabase(ctx.Schema, command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
 
-				bool isSql2000 = MsSqlDbEntityExtensions.IsSql2000(serverInfo2.GetVersion());
-				bool isSql2005 = MsSqlDbEntityExtensions.IsSql2005(serverInfo2.GetVersion());
+				bool isSql2000 = SqlServerVersions.IsSql2000(serverInfo2.Version);
+				bool isSql2005 = SqlServerVersions.IsSql2005(serverInfo2.Version);
 				if (isSql2000)
 				{
 					command.CommandText = @"SELECT
@@ -1000,7 +1001,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 				}
 
 				int total = CountRows(command);
-				if (asyncTask_.IsStopping())
+				if ((asyncTask_.State == TaskState.Cancelled))
 				{
 					return null;
 				}
@@ -1008,14 +1009,14 @@ ORDER BY t.schema_id ASC, t.name ASC";
 				// loaded.
 				if (total == 0)
 				{
-					ctx.Schema.SetUserDataTypes(new DbEntityCollection());
+					ctx.Schema.SetTypes(new DbEntityCollection());
 					return null; //Empty.
 				}
 
 				int part = 0;
 				using (SqlDataReader reader = command.ExecuteReader())
 				{
-					if (asyncTask_.IsStopping())
+					if ((asyncTask_.State == TaskState.Cancelled))
 					{
 						command.Dispose();
 						return null;
@@ -1031,7 +1032,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 						userTypes.Add(sqlType);
 
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
-						if (asyncTask_.IsStopping())
+						if ((asyncTask_.State == TaskState.Cancelled))
 						{
 							command.Dispose();
 							return null;
@@ -1045,7 +1046,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 		{
 			ReleaseConnection(connection);
 		}
-		ctx.Schema.SetUserDataTypes(userTypes);
+		ctx.Schema.SetTypes(userTypes);
 		ctx.AddEntities(ColumnKeySet.Table, userTypes);
 		return null;
 	}

@@ -16,7 +16,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     protected object LinkTableTypes(AsyncTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
-        IDbEntityCollection dataTypes = context.Schema.GetDataTypes();
+        IDbEntityCollection dataTypes = context.Schema.Types;
         Dictionary<int, IDbEntity> tables = context.GetEntityCache(ColumnKeySet.Constraint);
         // The cache is shared with other load tasks, so it stays locked while it is read.
         lock (tables)
@@ -29,10 +29,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 IDbEntity table = null;
                 // A table type whose table is not in the cache stops the whole step with an
                 // exception instead of being left unbound.
-                if (tables.TryGetValue(tableType.GetTableId(), out table))
-                    tableType.SetTable((SqlTable)table);
+                if (tables.TryGetValue(tableType.Id, out table))
+                    tableType.SetOwner((SqlTable)table);
                 else
-                    throw new DbEntityNotFoundException(tableType.GetTableId(), string.Format("The internal table for table type with ID={0} could not be found.", tableType.GetTableId()));
+                    throw new DbEntityNotFoundException(tableType.Id, string.Format("The internal table for table type with ID={0} could not be found.", tableType.Id));
             }
         }
         return null;
@@ -75,19 +75,19 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             ++index;
             if (maxLength < 0L)
                 maxLength = int.MaxValue;
-            clrType.SetMaxLength(maxLength);
+            clrType.MaxLength = maxLength;
             // Skips six columns that only the built-in branch reads, so that the assembly id lands
             // on the column the query puts after them.
             index += 6;
-            clrType.SetAssemblyId(Convert.ToInt32(reader.GetValue(index++)));
+            clrType.SetDefaultState(Convert.ToInt32(reader.GetValue(index++)));
             if (!reader.IsDBNull(index))
-                clrType.SetAssemblyClass(reader.GetString(index));
+                clrType.TypeFullName = reader.GetString(index);
             ++index;
             if (!reader.IsDBNull(index))
-                clrType.SetBinaryOrdered(Convert.ToBoolean(reader.GetValue(index)));
+                clrType.IsBinaryOrdered = Convert.ToBoolean(reader.GetValue(index));
             ++index;
             if (!reader.IsDBNull(index))
-                clrType.SetFixedLength(Convert.ToBoolean(reader.GetValue(index)));
+                clrType.IsFixedLength = Convert.ToBoolean(reader.GetValue(index));
             ++index;
         }
         else if (isTableType)
@@ -97,7 +97,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             // Skips the eleven columns that only the other branches read. The table id is the
             // column after them.
             index += 11;
-            tableType.SetTableId(Convert.ToInt32(reader.GetValue(index)));
+            tableType.Id = Convert.ToInt32(reader.GetValue(index));
             ++index;
         }
         else
@@ -116,27 +116,27 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             // the column held.
             if (systemTypeId == 34 || systemTypeId == 35 || systemTypeId == 99)
                 maxLength = int.MaxValue;
-            builtInType.SetMaxLength(maxLength);
+            builtInType.MaxLength = maxLength;
             int precision = 0;
             if (!reader.IsDBNull(index))
                 precision = Convert.ToInt32(reader.GetValue(index));
             ++index;
-            builtInType.SetPrecision(precision);
+            builtInType.Precision = precision;
             int scale = 0;
             if (!reader.IsDBNull(index))
                 scale = Convert.ToInt32(reader.GetValue(index));
             ++index;
-            builtInType.SetScale(scale);
-            builtInType.SetCollation(reader.IsDBNull(index) ? string.Empty : reader.GetString(index));
+            builtInType.Scale = scale;
+            builtInType.CollationName = reader.IsDBNull(index) ? string.Empty : reader.GetString(index);
             ++index;
-            builtInType.SetNullable(Convert.ToBoolean(reader.GetValue(index++)));
-            builtInType.SetDefaultObjectId(reader.IsDBNull(index) ? 0 : Convert.ToInt32(reader.GetValue(index)));
+            builtInType.IsNullable = Convert.ToBoolean(reader.GetValue(index++));
+            builtInType.SetDefaultState(reader.IsDBNull(index) ? 0 : Convert.ToInt32(reader.GetValue(index)));
             ++index;
             // Only the newer query returns a rule column. Reading it on a legacy row would run
             // past the last column.
             if (!isLegacy)
             {
-                builtInType.SetRuleObjectId(reader.IsDBNull(index) ? 0 : Convert.ToInt32(reader.GetValue(index)));
+                builtInType.SetRuleState(reader.IsDBNull(index) ? 0 : Convert.ToInt32(reader.GetValue(index)));
                 ++index;
             }
         }
@@ -145,7 +145,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         dataType.SetServerInfo(this.Context);
         dataType.ID = userTypeId;
         dataType.SetSystemTypeId(systemTypeId);
-        dataType.SetUserDefined(isUserDefined);
+        dataType.SetIsUserDefined(isUserDefined);
         dataType.Name = name;
         dataType.SetSchemaId(schemaId);
         return dataType;
@@ -163,50 +163,50 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             collation = "SQL_Latin1_General_CP1_CI_AS";
         DbEntityCollection types = new DbEntityCollection();
         types.IsReadOnly = false;
-        types.Add(this.CreateDataType("bigint", SqlDataType.BigInt, SqlDataType.BigInt, 8, true, 19, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("binary", SqlDataType.Binary, SqlDataType.Binary, 8000, true, 0, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("bit", SqlDataType.Bit, SqlDataType.Bit, 1, true, 1, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("char", SqlDataType.Char, SqlDataType.Char, 8000, true, 0, 0, collation, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("date", SqlDataType.Date, SqlDataType.Date, 3, true, 10, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("datetime", SqlDataType.DateTime, SqlDataType.DateTime, 8, true, 23, 3, null, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("datetime2", SqlDataType.DateTime2, SqlDataType.DateTime2, 8, true, 27, 7, null, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("datetimeoffset", SqlDataType.DateTimeOffset, SqlDataType.DateTimeOffset, 10, true, 34, 7, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("decimal", SqlDataType.Decimal, SqlDataType.Decimal, 17, true, 38, 38, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("float", SqlDataType.Float, SqlDataType.Float, 8, true, 53, 0, null, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("geography", SqlDataType.Geography, SqlDataType.Udt, int.MaxValue, true, 0, 0, null, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("geometry", SqlDataType.Geometry, SqlDataType.Udt, int.MaxValue, true, 0, 0, null, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("hierarchyid", SqlDataType.HierarchyId, SqlDataType.Udt, 892, true, 0, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("image", SqlDataType.Image, SqlDataType.Image, int.MaxValue, true, 0, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("int", SqlDataType.Int, SqlDataType.Int, 4, true, 10, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("money", SqlDataType.Money, SqlDataType.Money, 8, true, 19, 4, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("nchar", SqlDataType.NChar, SqlDataType.NChar, 8000, true, 0, 0, collation, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("ntext", SqlDataType.NText, SqlDataType.NText, int.MaxValue, true, 0, 0, collation, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("numeric", SqlDataType.Numeric, SqlDataType.Numeric, 17, true, 38, 38, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("nvarchar", SqlDataType.NVarChar, SqlDataType.NVarChar, 8000, true, 0, 0, collation, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("real", SqlDataType.Real, SqlDataType.Real, 4, true, 24, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("smalldatetime", SqlDataType.SmallDateTime, SqlDataType.SmallDateTime, 4, true, 16, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("smallint", SqlDataType.SmallInt, SqlDataType.SmallInt, 2, true, 5, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("smallmoney", SqlDataType.SmallMoney, SqlDataType.SmallMoney, 4, true, 10, 4, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("sql_variant", SqlDataType.Variant, SqlDataType.Variant, 8016, true, 0, 0, null, serverInfo.GetVersion()));
+        types.Add(this.CreateDataType("bigint", SqlDataType.BigInt, SqlDataType.BigInt, 8, true, 19, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("binary", SqlDataType.Binary, SqlDataType.Binary, 8000, true, 0, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("bit", SqlDataType.Bit, SqlDataType.Bit, 1, true, 1, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("char", SqlDataType.Char, SqlDataType.Char, 8000, true, 0, 0, collation, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("date", SqlDataType.Date, SqlDataType.Date, 3, true, 10, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("datetime", SqlDataType.DateTime, SqlDataType.DateTime, 8, true, 23, 3, null, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("datetime2", SqlDataType.DateTime2, SqlDataType.DateTime2, 8, true, 27, 7, null, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("datetimeoffset", SqlDataType.DateTimeOffset, SqlDataType.DateTimeOffset, 10, true, 34, 7, null, serverInfo.Version));
+        types.Add(this.CreateDataType("decimal", SqlDataType.Decimal, SqlDataType.Decimal, 17, true, 38, 38, null, serverInfo.Version));
+        types.Add(this.CreateDataType("float", SqlDataType.Float, SqlDataType.Float, 8, true, 53, 0, null, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("geography", SqlDataType.Geography, SqlDataType.CLR, int.MaxValue, true, 0, 0, null, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("geometry", SqlDataType.Geometry, SqlDataType.CLR, int.MaxValue, true, 0, 0, null, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("hierarchyid", SqlDataType.HierarchyID, SqlDataType.CLR, 892, true, 0, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("image", SqlDataType.Image, SqlDataType.Image, int.MaxValue, true, 0, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("int", SqlDataType.Integer, SqlDataType.Integer, 4, true, 10, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("money", SqlDataType.Money, SqlDataType.Money, 8, true, 19, 4, null, serverInfo.Version));
+        types.Add(this.CreateDataType("nchar", SqlDataType.NChar, SqlDataType.NChar, 8000, true, 0, 0, collation, serverInfo.Version));
+        types.Add(this.CreateDataType("ntext", SqlDataType.NText, SqlDataType.NText, int.MaxValue, true, 0, 0, collation, serverInfo.Version));
+        types.Add(this.CreateDataType("numeric", SqlDataType.Numeric, SqlDataType.Numeric, 17, true, 38, 38, null, serverInfo.Version));
+        types.Add(this.CreateDataType("nvarchar", SqlDataType.NVarChar, SqlDataType.NVarChar, 8000, true, 0, 0, collation, serverInfo.Version));
+        types.Add(this.CreateDataType("real", SqlDataType.Real, SqlDataType.Real, 4, true, 24, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("smalldatetime", SqlDataType.SmallDateTime, SqlDataType.SmallDateTime, 4, true, 16, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("smallint", SqlDataType.SmallInt, SqlDataType.SmallInt, 2, true, 5, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("smallmoney", SqlDataType.SmallMoney, SqlDataType.SmallMoney, 4, true, 10, 4, null, serverInfo.Version));
+        types.Add(this.CreateDataType("sql_variant", SqlDataType.Variant, SqlDataType.Variant, 8016, true, 0, 0, null, serverInfo.Version));
         // sysname is stored as its own type but has nvarchar as its base type, and it is created
         // as not nullable.
-        types.Add(this.CreateDataType("sysname", SqlDataType.SysName, SqlDataType.NVarChar, 256, false, 0, 0, collation, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("text", SqlDataType.Text, SqlDataType.Text, int.MaxValue, true, 0, 0, collation, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2008OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("time", SqlDataType.Time, SqlDataType.Time, 5, true, 16, 7, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("timestamp", SqlDataType.Timestamp, SqlDataType.Timestamp, 8, false, 0, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("tinyint", SqlDataType.TinyInt, SqlDataType.TinyInt, 1, true, 3, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("uniqueidentifier", SqlDataType.UniqueIdentifier, SqlDataType.UniqueIdentifier, 16, true, 0, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("varbinary", SqlDataType.VarBinary, SqlDataType.VarBinary, 8000, true, 0, 0, null, serverInfo.GetVersion()));
-        types.Add(this.CreateDataType("varchar", SqlDataType.VarChar, SqlDataType.VarChar, 8000, true, 0, 0, collation, serverInfo.GetVersion()));
-        if (ServerVersions.IsSql2005OrLater(serverInfo.GetVersion()))
-            types.Add(this.CreateDataType("xml", SqlDataType.Xml, SqlDataType.Xml, int.MaxValue, true, 0, 0, null, serverInfo.GetVersion()));
+        types.Add(this.CreateDataType("sysname", SqlDataType.SysName, SqlDataType.NVarChar, 256, false, 0, 0, collation, serverInfo.Version));
+        types.Add(this.CreateDataType("text", SqlDataType.Text, SqlDataType.Text, int.MaxValue, true, 0, 0, collation, serverInfo.Version));
+        if (SqlServerVersions.IsSql2008OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("time", SqlDataType.Time, SqlDataType.Time, 5, true, 16, 7, null, serverInfo.Version));
+        types.Add(this.CreateDataType("timestamp", SqlDataType.TimeStamp, SqlDataType.TimeStamp, 8, false, 0, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("tinyint", SqlDataType.TinyInt, SqlDataType.TinyInt, 1, true, 3, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("uniqueidentifier", SqlDataType.UniqueIdentifier, SqlDataType.UniqueIdentifier, 16, true, 0, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("varbinary", SqlDataType.VarBinary, SqlDataType.VarBinary, 8000, true, 0, 0, null, serverInfo.Version));
+        types.Add(this.CreateDataType("varchar", SqlDataType.VarChar, SqlDataType.VarChar, 8000, true, 0, 0, collation, serverInfo.Version));
+        if (SqlServerVersions.IsSql2005OrLater(serverInfo.Version))
+            types.Add(this.CreateDataType("xml", SqlDataType.XML, SqlDataType.XML, int.MaxValue, true, 0, 0, null, serverInfo.Version));
         types.IsReadOnly = true;
         return types;
     }
@@ -222,52 +222,52 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         int schemaId = 4;
         // These three types are built as assembly types bound to the spatial and hierarchy
         // classes. Every other type becomes a built-in type.
-        bool isClrType = type == SqlDataType.HierarchyId || type == SqlDataType.Geometry || type == SqlDataType.Geography;
+        bool isClrType = type == SqlDataType.HierarchyID || type == SqlDataType.Geometry || type == SqlDataType.Geography;
         if (isClrType)
         {
             ClrType clrType = new ClrType();
             dataType = clrType;
             string assemblyVersion = "10.0.0.0";
-            if (ServerVersions.IsSql2012OrLater(version))
+            if (SqlServerVersions.IsSql2012OrLater(version))
                 assemblyVersion = "11.0.0.0";
-            clrType.SetMaxLength(length);
-            clrType.SetAssemblyId(1);
-            if (type == SqlDataType.HierarchyId)
+            clrType.MaxLength = length;
+            clrType.SetDefaultState(1);
+            if (type == SqlDataType.HierarchyID)
             {
-                clrType.SetAssemblyQualifiedName("Microsoft.SqlServer.Types.SqlHierarchyId, Microsoft.SqlServer.Types, Version=" + assemblyVersion + ", Culture=neutral, PublicKeyToken=89845dcd8080cc91");
-                clrType.SetAssemblyClass("Microsoft.SqlServer.Types.SqlHierarchyId");
+                clrType.TypeQualifiedName = "Microsoft.SqlServer.Types.SqlHierarchyId, Microsoft.SqlServer.Types, Version=" + assemblyVersion + ", Culture=neutral, PublicKeyToken=89845dcd8080cc91";
+                clrType.TypeFullName = "Microsoft.SqlServer.Types.SqlHierarchyId";
                 // Only hierarchyid is marked binary ordered. Geometry and geography are not.
-                clrType.SetBinaryOrdered(true);
+                clrType.IsBinaryOrdered = true;
             }
             else if (type == SqlDataType.Geometry)
             {
-                clrType.SetAssemblyQualifiedName("Microsoft.SqlServer.Types.SqlGeometry, Microsoft.SqlServer.Types, Version=" + assemblyVersion + ", Culture=neutral, PublicKeyToken=89845dcd8080cc91");
-                clrType.SetAssemblyClass("Microsoft.SqlServer.Types.SqlGeometry");
-                clrType.SetBinaryOrdered(false);
+                clrType.TypeQualifiedName = "Microsoft.SqlServer.Types.SqlGeometry, Microsoft.SqlServer.Types, Version=" + assemblyVersion + ", Culture=neutral, PublicKeyToken=89845dcd8080cc91";
+                clrType.TypeFullName = "Microsoft.SqlServer.Types.SqlGeometry";
+                clrType.IsBinaryOrdered = false;
             }
             else if (type == SqlDataType.Geography)
             {
-                clrType.SetAssemblyQualifiedName("Microsoft.SqlServer.Types.SqlGeography, Microsoft.SqlServer.Types, Version=" + assemblyVersion + ", Culture=neutral, PublicKeyToken=89845dcd8080cc91");
-                clrType.SetAssemblyClass("Microsoft.SqlServer.Types.SqlGeography");
-                clrType.SetBinaryOrdered(false);
+                clrType.TypeQualifiedName = "Microsoft.SqlServer.Types.SqlGeography, Microsoft.SqlServer.Types, Version=" + assemblyVersion + ", Culture=neutral, PublicKeyToken=89845dcd8080cc91";
+                clrType.TypeFullName = "Microsoft.SqlServer.Types.SqlGeography";
+                clrType.IsBinaryOrdered = false;
             }
-            clrType.SetFixedLength(false);
+            clrType.IsFixedLength = false;
         }
         else
         {
             PrimitiveType builtInType = new PrimitiveType();
             dataType = builtInType;
-            builtInType.SetNullable(nullable);
-            builtInType.SetMaxLength(length);
-            builtInType.SetPrecision(precision);
-            builtInType.SetScale(scale);
-            builtInType.SetCollation(collation);
-            builtInType.SetDefaultObjectId(0);
+            builtInType.IsNullable = nullable;
+            builtInType.MaxLength = length;
+            builtInType.Precision = precision;
+            builtInType.Scale = scale;
+            builtInType.CollationName = collation;
+            builtInType.SetDefaultState(0);
         }
         dataType.SetServerInfo(this.Context);
         dataType.ID = (long)type;
         dataType.SetSystemTypeId((int)baseType);
-        dataType.SetUserDefined(false);
+        dataType.SetIsUserDefined(false);
         dataType.Name = name;
         dataType.SetSchemaId(schemaId);
         return dataType;
@@ -275,7 +275,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     protected AsyncTask CreateViewsTask()
     {
-        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadViews), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadViews), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
         // Attaches a progress weight of 80 for this step.
         ProgressTracker.Attach(task, 80f);
         return task;
@@ -292,18 +292,18 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         SqlConnection sqlConnection = this.OpenConnection2();
         try
         {
-            if (task.IsCanceled())
+            if ((task.State == TaskState.Cancelled))
                 return null;
             SqlCommand command = sqlConnection.CreateCommand();
             try
             {
                 this.UseDatabase(context.Schema, command);
-                if (task.IsCanceled())
+                if ((task.State == TaskState.Cancelled))
                     return null;
                 // The query and the column layout that ReadView expects depend on these two flags.
                 // Servers newer than SQL Server 2005 also return the CDC tracking column.
-                bool isSql2000 = ServerVersions.IsSql2000(this.serverInfo2.GetVersion());
-                bool isSql2005 = ServerVersions.IsSql2005(this.serverInfo2.GetVersion());
+                bool isSql2000 = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
+                bool isSql2005 = SqlServerVersions.IsSql2005(this.serverInfo2.Version);
                 if (isSql2000)
                 {
                     // Excludes objects whose status has the high bit set and keeps only objects of
@@ -321,7 +321,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 // The rows are counted first so that progress can be given as a fraction. For
                 // example, after 40 of 200 rows the progress is 0.2.
                 int total = this.CountRows(command);
-                if (task.IsCanceled())
+                if ((task.State == TaskState.Cancelled))
                     return null;
                 // With no rows an empty collection is still set, so later steps see views as
                 // loaded. In this case the views are not added to the entity caches.
@@ -334,7 +334,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 SqlDataReader reader = command.ExecuteReader();
                 try
                 {
-                    if (task.IsCanceled())
+                    if ((task.State == TaskState.Cancelled))
                     {
                         command.Dispose();
                         return null;
@@ -344,11 +344,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                     {
                         ViewEntity view = this.ReadView(reader, isSql2000, isSql2005);
                         view.Parent = context.Schema;
-                        view.Definitions = context.Definitions;
+                        view.definition = context.Definitions;
                         views.Add(view);
                         // Progress rises from just above 0 to 1 over the rows that are read.
                         ProgressTracker.SetProgress(task, (float)(++done) / (float)total);
-                        if (task.IsCanceled())
+                        if ((task.State == TaskState.Cancelled))
                         {
                             command.Dispose();
                             return null;
@@ -398,16 +398,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         if (isSql2000)
         {
             int status = Convert.ToInt32(reader.GetValue(index++));
-            view.SetHasOpaqueMetadata((status & 32768) != 0);
-            view.SetWithCheckOption((status & 524288) == 0);
-            view.SetSchemaBound((status & 67108864) != 0);
+            view.HasOpaqueMetadata = (status & 32768) != 0;
+            view.WithCheckOption = (status & 524288) == 0;
+            view.IsSchemaBound = (status & 67108864) != 0;
         }
         else
         {
             // NULL columns leave the property at its default. The five replication flags below are
             // read without a NULL check.
             if (!reader.IsDBNull(index))
-                view.SetPrincipalId(Convert.ToInt32(reader.GetValue(index)));
+                view.SetEntityId(Convert.ToInt32(reader.GetValue(index)));
             ++index;
             if (!reader.IsDBNull(index))
                 view.SetCreateDate(Convert.ToDateTime(reader.GetValue(index)));
@@ -416,31 +416,31 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 view.SetModifyDate(Convert.ToDateTime(reader.GetValue(index)));
             ++index;
             if (!reader.IsDBNull(index))
-                view.SetHasOpaqueMetadata(Convert.ToBoolean(reader.GetValue(index)));
+                view.HasOpaqueMetadata = Convert.ToBoolean(reader.GetValue(index));
             ++index;
             if (!reader.IsDBNull(index))
-                view.SetWithCheckOption(Convert.ToBoolean(reader.GetValue(index)));
+                view.WithCheckOption = Convert.ToBoolean(reader.GetValue(index));
             ++index;
             if (!reader.IsDBNull(index))
-                view.SetUsesAnsiNulls(Convert.ToBoolean(reader.GetValue(index)));
+                view.UsesAnsiNulls = Convert.ToBoolean(reader.GetValue(index));
             ++index;
             if (!reader.IsDBNull(index))
-                view.SetUsesQuotedIdentifier(Convert.ToBoolean(reader.GetValue(index)));
+                view.UsesQuotedIdentifier = Convert.ToBoolean(reader.GetValue(index));
             ++index;
             if (!reader.IsDBNull(index))
-                view.SetSchemaBound(Convert.ToBoolean(reader.GetValue(index)));
+                view.IsSchemaBound = Convert.ToBoolean(reader.GetValue(index));
             ++index;
             if (!reader.IsDBNull(index))
-                view.SetUsesDatabaseCollation(Convert.ToBoolean(reader.GetValue(index)));
+                view.UsesDatabaseCollation = Convert.ToBoolean(reader.GetValue(index));
             ++index;
-            view.SetPublished(Convert.ToBoolean(reader.GetValue(index++)));
-            view.SetSchemaPublished(Convert.ToBoolean(reader.GetValue(index++)));
-            view.SetReplicated(Convert.ToBoolean(reader.GetValue(index++)));
-            view.SetHasReplicationFilter(Convert.ToBoolean(reader.GetValue(index++)));
-            view.SetHasUncheckedAssemblyData(Convert.ToBoolean(reader.GetValue(index++)));
+            view.IsPublished = Convert.ToBoolean(reader.GetValue(index++));
+            view.IsSchemaPublished = Convert.ToBoolean(reader.GetValue(index++));
+            view.IsReplicated = Convert.ToBoolean(reader.GetValue(index++));
+            view.HasReplicationFilter = Convert.ToBoolean(reader.GetValue(index++));
+            view.HasUncheckedAssemblyData = Convert.ToBoolean(reader.GetValue(index++));
             // Only the query for servers after SQL Server 2005 returns this column.
             if (!isSql2005)
-                view.SetTrackedByCdc(Convert.ToBoolean(reader.GetValue(index++)));
+                view.IsTrackedByCDC = Convert.ToBoolean(reader.GetValue(index++));
         }
         return view;
     }
@@ -451,13 +451,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// </summary>
     protected void LoadXmlSchemaCollectionsIfNeeded(TaskJob task, SqlDatabase database)
     {
-        if (ServerVersions.IsSql2005OrLater(this.serverInfo2.GetVersion()) && this.serverInfo2.GetEdition() != SqlServerEditions.Azure && !database.IsPartAvailable("XmlSchemaCollections"))
+        if (SqlServerVersions.IsSql2005OrLater(this.serverInfo2.Version) && this.serverInfo2.Edition != SqlServerEditions.Azure && !database.IsPartAvailable("XmlSchemaCollections"))
             task.AddTask(this.CreateXmlSchemaCollectionsTask());
     }
 
     protected AsyncTask CreateXmlSchemaCollectionsTask()
     {
-        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadXmlSchemaCollections), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadXmlSchemaCollections), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
         // Attaches a progress weight of 25 for this step.
         ProgressTracker.Attach(task, 25f);
         return task;
@@ -469,20 +469,20 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         SqlConnection sqlConnection = this.OpenConnection2();
         try
         {
-            if (task.IsCanceled())
+            if ((task.State == TaskState.Cancelled))
                 return null;
             SqlCommand command = sqlConnection.CreateCommand();
             try
             {
                 this.UseDatabase(context.Schema, command);
-                if (task.IsCanceled())
+                if ((task.State == TaskState.Cancelled))
                     return null;
                 // Only collection ids above 0xFFFF are read. The checksum is taken over the
                 // namespace text, with an empty string when there is none, so two collections can
                 // be compared without loading their content.
                 command.CommandText = "SELECT\r\n  x.schema_id,\r\n  x.xml_collection_id,\r\n  s.name,\r\n  x.name,\r\n  x.principal_id,\r\n  BINARY_CHECKSUM(CAST(COALESCE(XML_SCHEMA_NAMESPACE(s.name, x.name), '') AS NVARCHAR(max)))\r\nFROM sys.xml_schema_collections x WITH(NOLOCK)\r\nJOIN sys.schemas s WITH(NOLOCK)\r\n  ON x.schema_id = s.schema_id\r\nWHERE\r\n  x.xml_collection_id > 0xFFFF\r\nORDER BY\r\n  s.name ASC,\r\n  x.name ASC";
                 int total = this.CountRows(command);
-                if (task.IsCanceled())
+                if ((task.State == TaskState.Cancelled))
                     return null;
                 if (total == 0)
                 {
@@ -495,7 +495,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 SqlDataReader reader = command.ExecuteReader();
                 try
                 {
-                    if (task.IsCanceled())
+                    if ((task.State == TaskState.Cancelled))
                     {
                         command.Dispose();
                         return null;
@@ -506,10 +506,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                     {
                         SqlXmlSchemaCollection collection = this.ReadXmlSchemaCollection(reader);
                         collection.Parent = context.Schema;
-                        collection.Definitions = context.Definitions;
+                        collection.definition = context.Definitions;
                         collections.Add(collection);
                         ProgressTracker.SetProgress(task, (float)(++done) / (float)total);
-                        if (task.IsCanceled())
+                        if ((task.State == TaskState.Cancelled))
                         {
                             command.Dispose();
                             return null;
@@ -552,16 +552,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         collection.SetSchemaName(reader.GetString(index++));
         collection.Name = reader.GetString(index++);
         if (!reader.IsDBNull(index))
-            collection.SetPrincipalId(Convert.ToInt32(reader.GetValue(index)));
+            collection.SetEntityId(Convert.ToInt32(reader.GetValue(index)));
         ++index;
-        collection.SetChecksum(Convert.ToInt32(reader.GetValue(index++)));
+        collection.SetSequence(Convert.ToInt32(reader.GetValue(index++)));
         return collection;
     }
 
     public SqlServerDbSource()
     {
         // Starts with a default server version and edition until a real server is known.
-        this.Context = new SqlServerVersionInfo(ServerVersions.DefaultVersion, SqlServerEditions.Express);
+        this.Context = new SqlServerVersionInfo(SqlServerVersions.DefaultVersion, SqlServerEditions.Express);
         this.connection = new SqlConnection();
         // Subscribes to state changes. Dispose removes this handler.
         this.connection.StateChange += new StateChangeEventHandler(this.OnStateChange);
@@ -642,7 +642,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         {
             if (this.currentTask != null && this.currentTask.IsCompleted)
                 this.currentTask = null;
-            if (this.currentTask != null && this.currentTask.GetState() == TaskState.Pending)
+            if (this.currentTask != null && this.currentTask.State == TaskState.Running)
             {
                 this.currentTask.Cancel();
                 this.currentTask = null;

@@ -27,10 +27,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       // When IsEnabled() is false, the password is left out entirely. Otherwise it is kept, and
       // encrypted only on request, as when WriteXml persists it.
-      if (!IsEnabled())
+      if (!IsEnabled)
         connectionStringBuilder.Remove("Password");
       else if (encryptPassword)
-        connectionStringBuilder.Password = PasswordCipher.Encrypt(connectionStringBuilder.Password);
+        connectionStringBuilder.Password = StringCipher.Encrypt(connectionStringBuilder.Password);
     }
     return connectionStringBuilder.ToString();
   }
@@ -81,7 +81,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     if (string.IsNullOrEmpty(connectionString))
       return;
-    // The password is written encrypted. ReadXml reverses this with PasswordCipher.Decrypt.
+    // The password is written encrypted. ReadXml reverses this with StringCipher.Decrypt.
     xml.WriteElementString("Connection", BuildConnectionString(true));
   }
 
@@ -111,14 +111,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               // is not set.
               try
               {
-                builder.Password = PasswordCipher.Decrypt(builder.Password);
-                IsEnabled(true);
+                builder.Password = StringCipher.Decrypt(builder.Password);
+                IsEnabled = true;
               }
               catch
               {
               }
             }
-            ConnectionString(builder.ToString());
+            ConnectionString = builder.ToString();
           }
           else
             throw new InvalidOperationException(string.Format("Unknown XML element '{0}'.", xml.LocalName));
@@ -268,7 +268,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       throw new ArgumentNullException("command");
     // Azure cannot switch databases with USE, so the command must already target the requested
     // database. An empty current database is treated as master.
-    if (serverInfo.GetEdition() == SqlServerEditions.SqlAzure)
+    if (serverInfo.Edition == SqlServerEditions.Azure)
     {
       string database2 = connection.Database;
       if (string.IsNullOrEmpty(database2))
@@ -313,17 +313,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     // Every loader reports a weighted share of overall progress. A weight of 25 makes these steps
     // count equally.
-    AsyncTask task = new AsyncTask(LoadLogins, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadLogins, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
   private object LoadLogins(AsyncTask task)
   {
-    bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
+    bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
 
-    bool isSQLAzure = serverInfo.GetEdition() == SqlServerEditions.SqlAzure;
+    bool isSQLAzure = serverInfo.Edition == SqlServerEditions.Azure;
     // On Azure, logins are visible only from master, and the shared connection cannot switch
     // there. So a separate connection is created, and it is closed rather than released in the
     // finally block.
@@ -332,7 +332,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     try
     {
 
-      if (task.IsCanceled())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       if (connection.State == ConnectionState.Closed)
@@ -354,7 +354,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         // of 200 rows gives 0.2.
         int count = CountRows(command);
 
-        if (task.IsCanceled())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         // With no rows, an empty collection is still set, so later steps see logins as loaded
@@ -370,7 +370,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         try
         {
-          if (task.IsCanceled())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -388,7 +388,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             entities.Add(login);
             ProgressTracker.SetProgress(task, (float)(++loaded) / (float)count);
 
-            if (task.IsCanceled())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -424,7 +424,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   private Login ReadLogin(SqlDataReader reader, bool isLegacyServer)
   {
     Login login = new Login();
-    login.SetContext(Context);
+    login.SetServerInfo(Context);
 
     login.Name = reader.GetString(0);
     login.ID = reader.GetInt32(1);
@@ -433,11 +433,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       login.SetSid((byte[])reader[2]);
 
     // The type column is a short code. Its first character is cast straight to ObjectType.
-    login.SetType((ObjectType)reader.GetString(3)[0]);
+    login.SetLoginType((ObjectCodeLetters)reader.GetString(3)[0]);
 
     // The column is is_disabled, so it is negated to get Enabled.
     if (!reader.IsDBNull(4))
-      login.SetEnabled(!reader.GetBoolean(4));
+      login.SetIsEnabled(!reader.GetBoolean(4));
 
     if (!reader.IsDBNull(5))
       login.SetDefaultDatabase(reader.GetString(5));
@@ -446,10 +446,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       login.SetDefaultLanguage(reader.GetString(6));
 
     if (!reader.IsDBNull(7))
-      login.SetPolicyChecked(reader.GetBoolean(7));
+      login.SetCheckPolicy(reader.GetBoolean(7));
 
     if (!reader.IsDBNull(8))
-      login.SetExpirationChecked(reader.GetBoolean(8));
+      login.SetCheckExpiration(reader.GetBoolean(8));
 
     if (!reader.IsDBNull(9))
       login.SetPasswordHash((byte[])reader[9]);
@@ -459,28 +459,28 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   protected AsyncTask CreateUsersTask()
   {
-    AsyncTask task = new AsyncTask(LoadDatabasePrincipals, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadDatabasePrincipals, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
   protected AsyncTask CreateLoginLinkTask()
   {
-    AsyncTask task = new AsyncTask(LinkLogins, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LinkLogins, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
   protected AsyncTask CreateRoleMembersTask()
   {
-    AsyncTask task = new AsyncTask(LoadRoleMembers, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadRoleMembers, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
   protected AsyncTask CreateReferencesTask()
   {
-    AsyncTask task = new AsyncTask(ResolveObjectReferences, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(ResolveObjectReferences, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
@@ -506,29 +506,29 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (database.IsPartAvailable("Functions"))
     {
-      foreach (SqlFunction routine in database.GetFunctions())
+      foreach (SqlFunction routine in database.Functions)
       {
-        if (routine.GetPrincipalId() != -1)
-          routine.SetPrincipal(context.GetPrincipal(routine.GetPrincipalId()));
+        if (routine.Ordinal() != -1)
+          routine.SetExecuteAsPrincipal(context.GetPrincipal(routine.Ordinal()));
       }
     }
 
     if (database.IsPartAvailable("Proceures"))
     {
-      foreach (Procedure procedure in database.GetProcedures())
+      foreach (Procedure procedure in database.Procedures)
       {
-        if (procedure.GetPrincipalId() != -1)
-          procedure.SetPrincipal(context.GetPrincipal(procedure.GetPrincipalId()));
+        if (procedure.ProcedureId != 0)
+          procedure.ExecuteAsPrincipal = context.GetPrincipal(procedure.ProcedureId);
       }
     }
 
     // The triggers entry must already be in the common data. The loader that stores it runs before
     // this step.
-    var triggers = (Dictionary<int, DmlTrigger>)context.GetCommonData("triggers");
-    foreach (DmlTrigger trigger in triggers.Values)
+    var triggers = (Dictionary<int, SqlModule>)context["triggers"];
+    foreach (SqlModule trigger in triggers.Values)
     {
-      if (trigger.GetParentId() != -1)
-        trigger.SetParent(context.GetPrincipal(trigger.GetParentId()));
+      if (trigger.LocalId != -1)
+        trigger.SetExecuteAsPrincipal(context.GetPrincipal(trigger.LocalId));
     }
 
     return null;
@@ -540,15 +540,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       foreach (SqlObjectBase schemaObject in (IDbEntityCollection)context.Schema.GetPart(collectionName))
       {
-        if (schemaObject.GetOwnerId() != -1)
-          schemaObject.SetOwner(context.GetPrincipal(schemaObject.GetOwnerId()));
+        if (schemaObject.GetEntityId() != -1)
+          schemaObject.SetOwner(context.GetPrincipal(schemaObject.GetEntityId()));
       }
     }
   }
 
   private object LoadDatabasePrincipals(AsyncTask task)
   {
-    bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
+    bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
 
     LoadContext context = LoadContext.GetContext(task);
@@ -558,7 +558,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     try
     {
 
-      if (task.IsCanceled())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       SqlCommand command = connection.CreateCommand();
@@ -571,7 +571,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         command.CommandText = "SELECT\r\n  name\r\n ,principal_id\r\n ,[type]\r\n ,default_schema_name\r\n ,owning_principal_id\r\n ,is_fixed_role\r\n ,[sid]\r\nFROM sys.database_principals WITH (NOLOCK)\r\nORDER BY name";
         int count = CountRows(command);
 
-        if (task.IsCanceled())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         // An empty result still sets all three collections, so dependent steps can enumerate them.
@@ -579,7 +579,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         {
           database.SetSchemas(new DbEntityCollection());
           database.SetDatabaseRoles(new DbEntityCollection());
-          database.SetRoles(new DbEntityCollection());
+          database.SetApplicationRoles(new DbEntityCollection());
           return null;
         }
 
@@ -588,7 +588,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         try
         {
-          if (task.IsCanceled())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -636,7 +636,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             ProgressTracker.SetProgress(task, (float)(++loaded) / (float)count);
 
-            if (task.IsCanceled())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -654,7 +654,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           databaseRoles.IsReadOnly = true;
 
           database.SetSchemas(schemas);
-          database.SetRoles(roles);
+          database.SetApplicationRoles(roles);
           database.SetDatabaseRoles(databaseRoles);
         }
         finally
@@ -676,9 +676,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Principals are registered in the context only after the connection is released, for lookups
     // by later tasks such as permissions and owners.
-    context.AddEntities(ColumnKeySet.Principal, database.GetSchemas());
-    context.AddEntities(ColumnKeySet.Principal, database.GetRoles());
-    context.AddEntities(ColumnKeySet.Principal, database.GetDatabaseRoles());
+    context.AddEntities(ColumnKeySet.Principal, database.Users);
+    context.AddEntities(ColumnKeySet.Principal, database.DatabaseRoles);
+    context.AddEntities(ColumnKeySet.Principal, database.DatabaseRoles);
 
     return null;
   }
@@ -690,21 +690,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Login linking runs only on Azure with loaded, non-empty logins. Users and logins are matched
     // by SID, since principal IDs differ between master and the user database.
-    if ((serverInfo.GetEdition() == SqlServerEditions.SqlAzure) && (serverInfo.IsPartAvailable("Logins")) && (((ICollection<IDbEntity>)serverInfo.GetLogins()).Count > 0))
+    if ((serverInfo.Edition == SqlServerEditions.Azure) && (serverInfo.IsPartAvailable("Logins")) && (((ICollection<IDbEntity>)serverInfo.Logins).Count > 0))
     {
-      Dictionary<int, Login> ids = new Dictionary<int, Login>(((ICollection<IDbEntity>)serverInfo.GetLogins()).Count);
+      Dictionary<int, Login> ids = new Dictionary<int, Login>(((ICollection<IDbEntity>)serverInfo.Logins).Count);
 
-      foreach (Login login in serverInfo.GetLogins())
+      foreach (Login login in serverInfo.Logins)
       {
         // Two logins mapping to the same SID key would make Add throw.
-        ids.Add(SidKeyConverter.ToKey(login.GetSid()), login);
+        ids.Add(HashHelper.ComputeHash(login.Sid), login);
       }
 
       Login match;
-      foreach (DatabaseUser user in database.GetSchemas())
+      foreach (DatabaseUser user in database.Users)
       {
-        if (user.IsPartAvailable("SID") && ids.TryGetValue(SidKeyConverter.ToKey(user.GetSid()), out match))
-          user.SetLogin(match);
+        if (user.IsPartAvailable("SID") && ids.TryGetValue(HashHelper.ComputeHash(user.Sid), out match))
+          user.SetLoginRef(match);
       }
     }
 
@@ -713,7 +713,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   private object LoadRoleMembers(AsyncTask task)
   {
-    bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
+    bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
 
     LoadContext context = LoadContext.GetContext(task);
@@ -722,7 +722,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     try
     {
-      if (task.IsCanceled())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       SqlCommand command = connection.CreateCommand();
@@ -733,7 +733,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         command.CommandText = "SELECT\r\n  role_principal_id\r\n ,member_principal_id\r\nFROM sys.database_role_members WITH (NOLOCK)";
         int count = CountRows(command);
 
-        if (task.IsCanceled())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         if (count == 0)
@@ -744,7 +744,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         try
         {
-          if (task.IsCanceled())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -759,11 +759,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             // A member may be a user, a database role or a login. Rows whose member is not found
             // are skipped but still count toward progress.
-            IPrincipal member = database.GetSchemas().GetEntityByID(memberId) as IPrincipal;
+            IPrincipal member = database.Users.GetEntityByID(memberId) as IPrincipal;
             if (member == null)
-              member = database.GetDatabaseRoles().GetEntityByID(memberId) as IPrincipal;
+              member = database.DatabaseRoles.GetEntityByID(memberId) as IPrincipal;
             if (member == null)
-              member = serverInfo.GetLogins().GetEntityByID(memberId) as IPrincipal;
+              member = serverInfo.Logins.GetEntityByID(memberId) as IPrincipal;
 
             if (member != null)
             {
@@ -781,7 +781,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             ProgressTracker.SetProgress(task, (float)(++loaded) / (float)count);
 
-            if (task.IsCanceled())
+            if ((task.State == TaskState.Cancelled))
             {
               command.Dispose();
               return null;
@@ -792,7 +792,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           // frozen before it is assigned.
           foreach (KeyValuePair<int, DbEntityCollection> pair in membersMap)
           {
-            DatabaseRole role = database.GetDatabaseRoles().GetEntityByID(pair.Key) as DatabaseRole;
+            DatabaseRole role = database.DatabaseRoles.GetEntityByID(pair.Key) as DatabaseRole;
 
             if (role != null)
             {
@@ -824,11 +824,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   private DatabaseUser ReadSchema(SqlDataReader reader, bool isLegacyServer)
   {
     DatabaseUser schema = new DatabaseUser();
-    schema.SetContext(Context);
+    schema.SetServerInfo(Context);
 
     schema.Name = reader.GetString(0);
     schema.ID = reader.GetInt32(1);
-    schema.SetLoginType((LoginType)reader.GetString(2)[0]);
+    schema.SetUserType((ObjectTypeCode)reader.GetString(2)[0]);
 
     if (!reader.IsDBNull(3))
       schema.SetDefaultSchema(reader.GetString(3));
@@ -838,7 +838,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // These four built-in names are flagged as fixed regardless of case.
     string schemaName = schema.Name.ToLower();
-    schema.SetFixed((schemaName == "dbo") ||
+    schema.SetIsDisabled((schemaName == "dbo") ||
                     (schemaName == "guest") ||
                     (schemaName == "sys") ||
                     (schemaName == "information_schema"));
@@ -848,12 +848,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   private DatabaseRole ReadDatabaseRole(SqlDataReader reader, bool isLegacyServer, out long ownerId)
   {
     DatabaseRole role = new DatabaseRole();
-    role.SetContext(Context);
+    role.SetServerInfo(Context);
 
     role.Name = reader.GetString(0);
     role.ID = reader.GetInt32(1);
     ownerId = reader.GetInt32(4);
-    role.SetFixedRole(reader.GetBoolean(5));
+    role.SetIsFixed(reader.GetBoolean(5));
 
     return role;
   }
@@ -861,7 +861,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   private DatabaseUser ReadUser(SqlDataReader reader, bool isLegacyServer)
   {
     DatabaseUser role = new DatabaseUser();
-    role.SetContext(Context);
+    role.SetServerInfo(Context);
 
     role.Name = reader.GetString(0);
     role.ID = reader.GetInt32(1);
@@ -874,14 +874,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   protected AsyncTask CreatePermissionsTask()
   {
-    AsyncTask task = new AsyncTask(LoadPermissions, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadPermissions, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
   private object LoadPermissions(AsyncTask task)
   {
-    bool isLegacyServer = SqlServerVersions.IsLegacy(serverInfo2.GetVersion());
+    bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
 
     LoadContext context = LoadContext.GetContext(task);
@@ -890,7 +890,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     try
     {
 
-      if (task.IsCanceled())
+      if ((task.State == TaskState.Cancelled))
         return null;
 
       SqlCommand command = connection.CreateCommand();
@@ -904,7 +904,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         command.CommandText = "SELECT\r\n  class\r\n ,major_id\r\n ,minor_id\r\n ,grantee_principal_id\r\n ,grantor_principal_id\r\n ,permission_name\r\n ,[state]\r\nFROM sys.database_permissions WITH (NOLOCK)\r\nWHERE major_id >= 0";
         int count = CountRows(command);
 
-        if (task.IsCanceled())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         if (count == 0)
@@ -916,7 +916,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         try
         {
-          if (task.IsCanceled())
+          if ((task.State == TaskState.Cancelled))
           {
             command.Dispose();
             return null;
@@ -948,18 +948,18 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               }
 
               Permission permission = new Permission();
-              permission.SetClass(permissionClass);
-              permission.SetTarget((ServerEntity)securable);
+              permission.SetClassOfObject((SqlTypeCode)permissionClass);
+              permission.SetEntity((ServerEntity)securable);
               permission.SetGrantee(context.GetPrincipal(reader.GetInt32(3)));
               permission.SetGrantor(context.GetPrincipal(reader.GetInt32(4)));
               permission.Name = reader.GetString(5);
-              permission.SetState((PermissionState)reader.GetString(6)[0]);
+              permission.SetState((ConstraintCode)reader.GetString(6)[0]);
 
               permissionsList.Add(permission);
 
               ProgressTracker.SetProgress(task, (float)(++loaded) / (float)count);
 
-              if (task.IsCanceled())
+              if ((task.State == TaskState.Cancelled))
               {
                 command.Dispose();
                 return null;
@@ -1025,7 +1025,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         if ((target != null) && (minorId > 0))
         {
           if (target is SqlFunction)
-            target = ((SqlFunction)target).GetReturnTable().GetColumns().GetEntityByID(minorId) as SqlObjectBase;
+            target = ((SqlFunction)target).OutputTable().Columns.GetEntityByID(minorId) as SqlObjectBase;
 
           target = ((IDbTableEntity)target).Columns.GetEntityByID(minorId) as SqlObjectBase;
         }
@@ -1035,7 +1035,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       case PermissionClass.Route:
         return null;
       case PermissionClass.Schema:
-        return context.Schema.GetDbSchemas().GetEntityByID(majorId) as IHasPermissions;
+        return context.Schema.Schemas.GetEntityByID(majorId) as IHasPermissions;
       case PermissionClass.Service:
         return null;
       case PermissionClass.ServiceContract:
@@ -1043,7 +1043,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       case PermissionClass.SymmetricKey:
         return null;
       case PermissionClass.Type:
-        return context.Schema.GetTypes().GetEntityByID(majorId) as IHasPermissions;
+        return context.Schema.Types.GetEntityByID(majorId) as IHasPermissions;
       case PermissionClass.XmlSchemaCollection:
         return null;
       default:
@@ -1053,14 +1053,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   protected AsyncTask CreateObjectsTask()
   {
-    AsyncTask task = new AsyncTask(LoadRoutines, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadRoutines, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
   protected AsyncTask CreateDefaultsTask()
   {
-    AsyncTask task = new AsyncTask(LoadParameters, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LoadParameters, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
@@ -1070,13 +1070,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   protected AsyncTask CreateEmptyTask()
   {
-    AsyncTask task = new AsyncTask(LinkParameters, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(LinkParameters, ProgressTracker.GetTrackerOf, Scheduler);
     return task;
   }
 
   protected AsyncTask CreateCompletionTask()
   {
-    AsyncTask task = new AsyncTask(BindParameterTypes, ProgressTracker.ComputeWeightedProgress, Scheduler);
+    AsyncTask task = new AsyncTask(BindParameterTypes, ProgressTracker.GetTrackerOf, Scheduler);
     return task;
   }
 
@@ -1084,7 +1084,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     // This step uses the default scheduler, not the source scheduler. A weight of 1 makes it a
     // negligible share of total progress.
-    AsyncTask task = new AsyncTask(BindTableFunctionTables, ProgressTracker.ComputeWeightedProgress, TaskScheduler.GetDefault());
+    AsyncTask task = new AsyncTask(BindTableFunctionTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(task, 1);
     return task;
   }

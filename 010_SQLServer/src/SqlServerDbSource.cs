@@ -28,7 +28,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   // Creates a task that attaches columns to their tables and views
   protected AsyncTask CreateTypeLoadTask()
   {
-    AsyncTask task = new AsyncTask(AttachColumnsToTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
+    AsyncTask task = new AsyncTask(AttachColumnsToTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);
 
     return task;
@@ -37,7 +37,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   // Creates a task that fills Column.DataType property
   protected AsyncTask CreateDataTypeLinkTask()
   {
-    AsyncTask task = new AsyncTask(ResolveColumnTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
+    AsyncTask task = new AsyncTask(ResolveColumnTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);
 
     return task;
@@ -46,7 +46,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   // Creates a task that applies defaults and rules to columns
   protected AsyncTask CreateDefaultRuleTask()
   {
-    AsyncTask task = new AsyncTask(ApplyDefaultsAndRules, ProgressTracker.GetTrackerOf, TaskScheduler.GetBlocking());
+    AsyncTask task = new AsyncTask(ApplyDefaultsAndRules, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);
 
     return task;
@@ -59,12 +59,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     Dictionary<int, DbEntityCollection> columns = new Dictionary<int, DbEntityCollection>();
     // The dictionary is stored in the shared context before any early return. The later tasks read
     // it under the "columns" key and iterate it, even when it stays empty.
-    tasksCustomData.Add("columns", columns);
+    tasksCustomData["columns"] = columns;
 
     SqlConnection connection = OpenConnection2();
     try
     {
-      if (asyncTask.IsCancellationRequested())
+      if ((asyncTask.State == TaskState.Cancelled))
         return null;
 
       SqlCommand cmd = connection.CreateCommand();
@@ -72,13 +72,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       {
         UseDatabase(tasksCustomData.Schema, cmd);
 
-        if (asyncTask.IsCancellationRequested())
+        if ((asyncTask.State == TaskState.Cancelled))
           return null;
 
         // The first matching version check picks the query. The last branch covers every other
         // version and selects is_sparse and is_column_set.
-        bool isMsSql2005 = SqlServerVersion.IsMsSql2005(serverInfo2.GetVersion());
-        bool isMsSql2008 = SqlServerVersion.IsMsSql2008(serverInfo2.GetVersion());
+        bool isMsSql2005 = SqlServerVersions.IsSql2005(serverInfo2.Version);
+        bool isMsSql2008 = SqlServerVersions.IsSql2008(serverInfo2.Version);
 
         if (isMsSql2005)
         {
@@ -203,7 +203,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
         // When it is zero the method returns at once, leaving the dictionary empty.
         int recordsCount = CountRows(cmd);
 
-        if (asyncTask.IsCancellationRequested())
+        if ((asyncTask.State == TaskState.Cancelled))
           return null;
 
         if (recordsCount == 0)
@@ -216,7 +216,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           int previousCollectionID = -1;
           DbEntityCollection collection = null;
 
-          if (asyncTask.IsCancellationRequested())
+          if ((asyncTask.State == TaskState.Cancelled))
           {
             cmd.Dispose();
             return null;
@@ -247,7 +247,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
             // Progress is the fraction of rows read so far. For example, the 250th row of 1000
             // reports 0.25.
             ProgressTracker.SetProgress(asyncTask, (float)(++readCount) / recordsCount);
-            if (asyncTask.IsCancellationRequested())
+            if ((asyncTask.State == TaskState.Cancelled))
             {
               cmd.Dispose();
               return null;
@@ -276,9 +276,9 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   protected object AttachColumnsToTables(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
-    Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData.GetValue("columns");
+    Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
 
-    Dictionary<int, IDbEntity> dataTypes = tasksCustomData.GetEntityCache(ColumnKeySet.Dependencies);
+    Dictionary<int, IDbEntity> dataTypes = tasksCustomData.GetEntityCache(ColumnKeySet.Constraint);
     // The entity cache is locked for the whole pass so that the lookups do not interleave with
     // other users of the same cache.
     lock (dataTypes)
@@ -286,7 +286,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
       int fetchedTablesCount = 0;
       foreach (KeyValuePair<int, DbEntityCollection> columnsPair in columns)
       {
-        if (asyncTask.IsCancellationRequested())
+        if ((asyncTask.State == TaskState.Cancelled))
           return null;
 
         // Progress is set before the counter is increased. For n tables the reports run from 0 up
@@ -311,7 +311,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           else if (owner is ViewEntity)
           {
             ViewEntity view = (ViewEntity)owner;
-            view.SetColumns(columnCollection);
+            view.Columns = columnCollection;
             AssignParent(view, columnCollection);
           }
         }
@@ -324,15 +324,15 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   protected object ResolveColumnTypes(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
-    Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData.GetValue("columns");
+    Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
 
-    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(ColumnKeySet.Types);
+    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(ColumnKeySet.Table);
     lock (defaults)
     {
       int fetchedTablesCount = 0;
       foreach (KeyValuePair<int, DbEntityCollection> columnsPair in columns)
       {
-        if (asyncTask.IsCancellationRequested())
+        if ((asyncTask.State == TaskState.Cancelled))
           return null;
       
         ProgressTracker.SetProgress(asyncTask, fetchedTablesCount/(float)columns.Count);
@@ -345,10 +345,10 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           IDbEntity dataType;
           // Every column must resolve to a cached data type. A missing ID stops the whole task
           // with an exception instead of leaving DataType unset.
-          if (!defaults.TryGetValue(column.GetDataTypeID(), out dataType))
-            throw new DbEntityNotFoundException(column.GetDataTypeID(), String.Format("The data type with ID={0} could not be found.", column.GetDataTypeID()));
+          if (!defaults.TryGetValue(column.DataTypeId, out dataType))
+            throw new DbEntityNotFoundException(column.DataTypeId, String.Format("The data type with ID={0} could not be found.", column.DataTypeId));
 
-          column.SetDataType((DataTypeBase)dataType);
+          column.TypeRef = (DataTypeBase)dataType;
         }
       }
     }
@@ -359,9 +359,9 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   protected object ApplyDefaultsAndRules(AsyncTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
-    Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData.GetValue("columns");
+    Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
 
-    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(ColumnKeySet.Objects);
+    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(ColumnKeySet.Routine);
     // The Default and Rule filters are read once. When a filter is off, those links are never
     // resolved, even for columns that have IDs.
     bool getDefault = tasksCustomData.Filters.IsAllowed("Default");
@@ -371,7 +371,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
       int fetchedTablesCount = 0;
       foreach (KeyValuePair<int, DbEntityCollection> columnsPair in columns)
       {
-        if (asyncTask.IsCancellationRequested())
+        if ((asyncTask.State == TaskState.Cancelled))
           return null;
 
         ProgressTracker.SetProgress(asyncTask, fetchedTablesCount/(float)columns.Count);
@@ -382,23 +382,23 @@ ORDER BY c.object_id ASC, c.column_id ASC";
         foreach (SqlColumn column in columnCollection)
         {
           IDbEntity column_default;
-          if (getDefault && column.HasDefault())
+          if (getDefault && column.HasDefault)
           {
             // A default ID that is not in the cache leaves the column unchanged. An ID that
             // resolves to an entity other than a Default resets the default ID to -1.
-            if (defaults.TryGetValue(column.GetDefaultID(), out column_default))
+            if (defaults.TryGetValue(column.DefaultId, out column_default))
             {
               if (column_default.EntityType == "Default")
-                column.SetDefault((DefaultDefinition)column_default);
+                column.DefaultRef = (DefaultObject)column_default;
               else
-                column.SetDefaultID(-1);
+                column.DefaultId = -1;
             }
           }
-          if (getRule && column.HasRule())
+          if (getRule && column.HasRule)
           {
-            if (defaults.TryGetValue(column.GetRuleID(), out column_default))
+            if (defaults.TryGetValue(column.RuleId, out column_default))
             {
-              column.SetRule((RuleDefinition)column_default);
+              column.RuleRef = (Rule)column_default;
             }
           }
         }
@@ -416,50 +416,50 @@ ORDER BY c.object_id ASC, c.column_id ASC";
     int i = 0;
 
     SqlColumn column = new SqlColumn();
-    column.SetSource(Context);
+    column.SetServerInfo(Context);
 
     tableID = Convert.ToInt32(reader.GetValue(i++));
 
     column.ID = Convert.ToInt32(reader.GetValue(i++));   // id, should be distinct
     column.Name = reader.GetString(i++);
 
-    column.SetSystemTypeId(Convert.ToInt32(reader.GetValue(i++)));                                          //xtype
-    column.SetUserTypeId(Convert.ToInt32(reader.GetValue(i++)));                                            //xusertype
+    column.BaseDataTypeId = Convert.ToInt32(reader.GetValue(i++));                                          //xtype
+    column.DataTypeId = Convert.ToInt32(reader.GetValue(i++));                                            //xusertype
     // This variable holds the column length rather than its scale. It stays 0 when the length is
     // NULL and is passed to SetLength at the end.
     long scale = 0;
     if (!reader.IsDBNull(i))
       scale = Convert.ToInt64(reader.GetValue(i));  //length
     i++;
-    column.SetPrecision(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i))); //xprec
+    column.Precision = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)); //xprec
     i++;
-    column.SetScale(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)));  //xscale
+    column.Scale = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i));  //xscale
     i++;
-    column.SetCollationName(reader.IsDBNull(i) ? String.Empty : reader.GetString(i));        // collation
+    column.CollationName = reader.IsDBNull(i) ? String.Empty : reader.GetString(i);        // collation
     i++;
-    column.SetIsNullable(Convert.ToBoolean(reader.GetValue(i)));                                            // isnullable
+    column.IsNullable = Convert.ToBoolean(reader.GetValue(i));                                            // isnullable
     i++;
     if (isMsSql2005)
     {
       // On this version the default and rule IDs come from cdefault and domain. NULL becomes 0.
-      column.SetDefaultID(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)));                    // cdefault
+      column.DefaultId = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i));                    // cdefault
       i++;
-      column.SetRuleID(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)));                       // domain
+      column.RuleId = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i));                       // domain
       i++;
       int status = Convert.ToInt32(reader.GetValue(i++));                                                    // status
 
-      column.SetIsAnsiPadded((status & 0x00000010) != 0);                                                   // CMPCOL_STAT_ANSIPAD
-      column.SetIsComputed((status & 0x00000040) != 0);
-      column.SetIsPersisted(false);
+      column.IsAnsiPadded = (status & 0x00000010) != 0;                                                   // CMPCOL_STAT_ANSIPAD
+      column.IsComputed = (status & 0x00000040) != 0;
+      column.IsPersisted = false;
 
-      column.SetIsIdentity((status & 0x00000080) != 0);                                                     // CMPCOL_STAT_IDENTITY
-      column.SetIsRowGuidCol(false);
+      column.IsIdentity = (status & 0x00000080) != 0;                                                     // CMPCOL_STAT_IDENTITY
+      column.IsRowGuid = false;
 
-      column.SetIsFileStream(false);
-      column.SetIsXmlDocument(false);
-      column.SetXmlCollectionID(0);
-      column.SetIsSparse(false);
-      column.SetIsColumnSet(false);
+      column.IsFileStream = false;
+      column.IsXmlDocument = false;
+      column.XmlSchemaCollectionId = 0;
+      column.IsSparse = false;
+      column.IsColumnSet = false;
 
       // The autoval value is read as 12 bytes, that is three 32-bit integers in machine byte
       // order: last value at offset 0, step at 4 and seed at 8. The buffer has 16 bytes, so the
@@ -473,9 +473,9 @@ ORDER BY c.object_id ASC, c.column_id ASC";
         {
           fixed (byte *pDecimals = decimals)
           {
-            column.SetLastValue(*(int *)(pDecimals));
-            column.SetStep(*(int *)(pDecimals+4));
-            column.SetSeed(*(int *)(pDecimals+8));
+            column.IdentityValue = *(int *)(pDecimals);
+            column.IdentityIncrement = *(int *)(pDecimals+4);
+            column.IdentitySeed = *(int *)(pDecimals+8);
           }
         }
       }
@@ -483,62 +483,62 @@ ORDER BY c.object_id ASC, c.column_id ASC";
     }
     else
     {
-      column.SetIsAnsiPadded(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsAnsiPadded = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsRowGuidCol(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsRowGuid = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsIdentity(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsIdentity = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsComputed(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsComputed = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsFileStream(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsFileStream = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsReplicated(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsReplicated = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsNonSqlSubscribed(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsNonSqlSubscribed = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsMergePublished(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsMergePublished = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsDtsReplicated(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsDtsReplicated = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsXmlDocument(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsXmlDocument = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetXmlCollectionID(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)));
+      column.XmlSchemaCollectionId = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i));
       i++;
-      column.SetDefaultID(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)));   // default_object_id
+      column.DefaultId = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i));   // default_object_id
       i++;
-      column.SetRuleID(reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i)));      // rule_object_id
+      column.RuleId = reader.IsDBNull(i) ? 0 : Convert.ToInt32(reader.GetValue(i));      // rule_object_id
       i++;
       // The 2008 query does not select is_sparse or is_column_set, so i is not advanced here. Both
       // flags are forced to false.
       if (isMsSql2008)
       {
-        column.SetIsSparse(false);
-        column.SetIsColumnSet(false);
+        column.IsSparse = false;
+        column.IsColumnSet = false;
       }
       else
       {
-        column.SetIsSparse(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i))); // is_sparse
+        column.IsSparse = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)); // is_sparse
         i++;
-        column.SetIsColumnSet(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i))); // is_column_set
+        column.IsColumnSet = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)); // is_column_set
         i++;
       }
 
-      column.SetSeed(reader.IsDBNull(i) ? (SqlDecimal)0 : this.ReadDecimal(reader, i));         // SEED
+      column.IdentitySeed = reader.IsDBNull(i) ? (SqlDecimal)0 : this.ReadDecimal(reader, i);         // SEED
       i++;
-      column.SetStep(reader.IsDBNull(i) ? (SqlDecimal)0 : this.ReadDecimal(reader, i));         // STEP
+      column.IdentityIncrement = reader.IsDBNull(i) ? (SqlDecimal)0 : this.ReadDecimal(reader, i);         // STEP
       i++;
-      column.SetLastValue(reader.IsDBNull(i) ? (SqlDecimal)0 : this.ReadDecimal(reader, i));    // LAST VALUE
+      column.IdentityValue = reader.IsDBNull(i) ? (SqlDecimal)0 : this.ReadDecimal(reader, i);    // LAST VALUE
       i++;
-      column.SetIsNotForReplication(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));      // NOT FOR REPLICATION
+      column.IsNotForReplication = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));      // NOT FOR REPLICATION
       i++;
 
-      column.SetComputedDefinition(reader.IsDBNull(i) ? String.Empty : reader.GetString(i));
+      column.Expression = reader.IsDBNull(i) ? String.Empty : reader.GetString(i);
       i++;
       // A NULL here, as for a column that is not computed, counts as using the database collation.
-      column.SetIsDatabaseCollation(reader.IsDBNull(i) || Convert.ToBoolean(reader.GetValue(i)));
+      column.UsesDatabaseCollation = reader.IsDBNull(i) || Convert.ToBoolean(reader.GetValue(i));
       i++;
-      column.SetIsPersisted(!reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i)));
+      column.IsPersisted = !reader.IsDBNull(i) && Convert.ToBoolean(reader.GetValue(i));
       i++;
     }
 
@@ -548,14 +548,14 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
     // These system type IDs get int.MaxValue and XML gets Int64.MaxValue, whatever length the
     // catalog reports.
-    if (column.GetSystemTypeId() == 34
-      || column.GetSystemTypeId() == 35
-      || column.GetSystemTypeId() == 99)
+    if (column.BaseDataTypeId == 34
+      || column.BaseDataTypeId == 35
+      || column.BaseDataTypeId == 99)
       scale = int.MaxValue;
-    else if (column.IsXml())
+    else if (column.HasXmlSchema)
       scale = Int64.MaxValue;
 
-    column.SetLength(scale);
+    column.MaxLength = scale;
 
     return column;
   }
@@ -601,7 +601,8 @@ ORDER BY c.object_id ASC, c.column_id ASC";
       var task = CreateLoadTask(database, options);
       this.currentTask = task;
 
-      task.RunSynchronously();
+      task.Start();
+      task.AsyncWaitHandle.WaitOne();
 
       return task;
     }

@@ -238,6 +238,14 @@ public sealed class SegmentStream : Stream
 
 public static class MemoryCopy
 {
+  /// <summary>
+  /// Buffer size for writing a script file at the given path: 64 KB.
+  /// </summary>
+  public static int CalcBestBufferSize(string path)
+  {
+    return 65536;
+  }
+
   public static unsafe void CopyBlock32Bit(byte* src, byte* dest, int count)
   {
     int width = count >> 2;

@@ -276,7 +276,7 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public void CreateDirectory(String path)
     {
-        Directory.SetCurrentDirectory(path);
+        Directory.CreateDirectory(path);
     }
 
     public Boolean DirectoryExists(String path)
@@ -286,7 +286,7 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public DirectoryInfo GetDirectoryInfo(String path)
     {
-        return Directory.CreateDirectory(path);
+        return new DirectoryInfo(path);
     }
 
     public DirectoryInfo CreateDirectory(String path, DirectorySecurity directorySecurity)

@@ -17,34 +17,34 @@ internal sealed class ActionGrouper
         {
             ScriptAction action = actions[i];
             // The last action has no followers to fold in.
-            if (!action.IsDeferred() || (i >= (actions.Count - 1)))
+            if (!action.IsDeferred || (i >= (actions.Count - 1)))
             {
                 continue;
             }
             int startIndex = i + 1;
-            if (action.Kind() == ActionKind.Epilogue)
+            if (action.Kind == ActionKind.Epilogue)
             {
                 // Removes at most one matching default constraint itself, so no range removal
                 // follows.
                 this.Process((ColumnScript) action, actions, startIndex);
                 continue;
             }
-            if (!actions[startIndex].IsDeferred())
+            if (!actions[startIndex].IsDeferred)
             {
                 continue;
             }
             int count = startIndex;
-            if (action.Kind() == ActionKind.Prologue)
+            if (action.Kind == ActionKind.Prologue)
             {
                 // Each Process overload returns the index one past the last absorbed action, and
                 // the range between is removed.
                 count = this.Process((TableScript) action, actions, startIndex);
             }
-            else if (action.Kind() == ActionKind.Data)
+            else if (action.Kind == ActionKind.Data)
             {
                 count = this.Process((SchemaAction) action, actions, startIndex);
             }
-            else if (action.Kind() == ActionKind.Encoding)
+            else if (action.Kind == ActionKind.Encoding)
             {
                 count = this.Process((CreateSchema) action, actions, startIndex);
             }
@@ -62,35 +62,35 @@ internal sealed class ActionGrouper
     /// </summary>
     private int Process(TableScript parentOp, List<ScriptAction> actions, int index)
     {
-        IDbEntity dbEntity = parentOp.Entity();
+        IDbEntity dbEntity = parentOp.Entity;
         int num = index;
         List<ScriptAction> list = null;
         while (num < actions.Count)
         {
             ScriptAction item = actions[num];
-            if (((item.Entity() != null) && item.Entity().IsPartSupported("Parent")) && (item.Entity().IsPartAvailable("Parent") && ((object) item.Entity().Parent == (object) dbEntity)))
+            if (((item.Entity != null) && item.Entity.IsPartSupported("Parent")) && (item.Entity.IsPartAvailable("Parent") && ((object) item.Entity.Parent == (object) dbEntity)))
             {
-                if (item.Kind() == ActionKind.Epilogue)
+                if (item.Kind == ActionKind.Epilogue)
                 {
-                    parentOp.Columns().Add((ColumnScript) item);
+                    parentOp.Columns.Add((ColumnScript) item);
                 }
-                else if (item.Kind() == ActionKind.Boundary)
+                else if (item.Kind == ActionKind.Boundary)
                 {
-                    parentOp.DefaultConstraints().Add((DefaultConstraintScript) item);
+                    parentOp.DefaultConstraints.Add((DefaultConstraintScript) item);
                 }
-                else if (item.Kind() == ActionKind.Terminator)
+                else if (item.Kind == ActionKind.Terminator)
                 {
-                    parentOp.CheckConstraints().Add((CheckConstraintModel) item);
+                    parentOp.CheckConstraints.Add((CheckConstraintModel) item);
                 }
-                else if (item.Kind() == ActionKind.Padding)
+                else if (item.Kind == ActionKind.Padding)
                 {
-                    parentOp.KeyConstraints().Add((KeyConstraintScript) item);
+                    parentOp.KeyConstraints.Add((KeyConstraintScript) item);
                 }
-                else if (item.Kind() == ActionKind.Trailer)
+                else if (item.Kind == ActionKind.Trailer)
                 {
-                    parentOp.ForeignKeys().Add((ForeignKeyScript) item);
+                    parentOp.ForeignKeys.Add((ForeignKeyScript) item);
                 }
-                else if ((item.Kind() == ActionKind.Spacer) || (item.Kind() == ActionKind.Cursor))
+                else if ((item.Kind == ActionKind.Spacer) || (item.Kind == ActionKind.Cursor))
                 {
                     if (list == null)
                     {
@@ -105,7 +105,7 @@ internal sealed class ActionGrouper
             }
             else
             {
-                if (((item.Kind() != ActionKind.Abort) && (item.Kind() != ActionKind.Server)) || (item.Entity() != dbEntity))
+                if (((item.Kind != ActionKind.Abort) && (item.Kind != ActionKind.Server)) || (item.Entity != dbEntity))
                 {
                     break;
                 }
@@ -130,9 +130,9 @@ internal sealed class ActionGrouper
     {
         ScriptAction action = actions[index];
         // Absorbs only an immediately following Server action on the same entity.
-        if ((action.Kind() == ActionKind.Server) && (action.Entity() == schemaAction.Entity()))
+        if ((action.Kind == ActionKind.Server) && (action.Entity == schemaAction.Entity))
         {
-            schemaAction.a((OwnedAction) action);
+            schemaAction.Owner = (OwnedAction) action;
             index++;
         }
         return index;
@@ -141,9 +141,9 @@ internal sealed class ActionGrouper
     private int Process(CreateSchema createSchema, List<ScriptAction> actions, int index)
     {
         ScriptAction action = actions[index];
-        if ((action.Kind() == ActionKind.Server) && (action.Entity() == createSchema.Entity()))
+        if ((action.Kind == ActionKind.Server) && (action.Entity == createSchema.Entity))
         {
-            createSchema.Owner((OwnedAction) action);
+            createSchema.Owner = (OwnedAction) action;
             index++;
         }
         return index;
@@ -158,9 +158,9 @@ internal sealed class ActionGrouper
         for (int i = startIndex; i < actions.Count; i++)
         {
             ScriptAction action = actions[i];
-            if ((action.Kind() == ActionKind.Boundary) && ((object) ((DefaultConstraint) action.Entity()).a() == (object) parentOp.Entity()))
+            if ((action.Kind == ActionKind.Boundary) && ((object) ((DefaultConstraint) action.Entity).ColumnRef() == (object) parentOp.Entity))
             {
-                parentOp.DefaultConstraint((DefaultConstraintScript) action);
+                parentOp.DefaultConstraint = (DefaultConstraintScript) action;
                 actions.RemoveAt(i);
                 return;
             }

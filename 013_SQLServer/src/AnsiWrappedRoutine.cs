@@ -3,7 +3,7 @@ using Devart.DbEntities;
 using Devart.SchemaCompare.SQLServer.Actions;
 
 /// <summary>
-/// Same as for functions: procedure options from AnsiSettings, then the definition.
+/// Same as for functions: ANSI_NULLS and QUOTED_IDENTIFIER from the procedure, then the definition.
 /// </summary>
 internal sealed class AnsiWrappedRoutine : ScriptAction
 {
@@ -30,15 +30,15 @@ internal sealed class AnsiWrappedRoutine : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerInstance.IsSquallOrHigher(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     Procedure procedure = (Procedure) this.Entity;
-    // Both options take the one AnsiSettings flag and always share a state.
+    // Both options are read from the procedure.
     SessionOption[] options = new SessionOption[2];
-    options[0] = new SessionOption(SessionOptionNames.AnsiNulls, procedure.AnsiSettings);
-    options[1] = new SessionOption(SessionOptionNames.QuotedIdentifier, procedure.AnsiSettings);
-    SqlServerBuilder.AppendExecStatement(output, context, options);
+    options[0] = new SessionOption(SessionOptionNames.AnsiNulls, procedure.UsesAnsiNulls);
+    options[1] = new SessionOption(SessionOptionNames.QuotedIdentifier, procedure.UsesQuotedIdentifier);
+    SqlFormatter.ExecuteScript(output, context, options);
     output.Append(procedure.Definition);
   }
 }

@@ -3,7 +3,7 @@ using Devart.DbEntities;
 using Devart.SchemaCompare.SQLServer.Actions;
 
 /// <summary>
-/// Sets ANSI_NULLS and QUOTED_IDENTIFIER from the function's AnsiSettings, then writes its
+/// Sets ANSI_NULLS and QUOTED_IDENTIFIER from the function's settings, then writes its
 /// definition.
 /// </summary>
 internal sealed class AnsiWrappedScript : ScriptAction
@@ -31,15 +31,15 @@ internal sealed class AnsiWrappedScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerInstance.IsSquallOrHigher(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
-    Function function = (Function) this.Entity;
-    // Both options follow the single AnsiSettings flag, so they always go on or off together.
+    SqlFunction function = (SqlFunction) this.Entity;
+    // Both options are read from the function.
     SessionOption[] options = new SessionOption[2];
-    options[0] = new SessionOption(SessionOptionNames.AnsiNulls, function.AnsiSettings);
-    options[1] = new SessionOption(SessionOptionNames.QuotedIdentifier, function.AnsiSettings);
-    SqlServerBuilder.AppendExecStatement(output, context, options);
-    output.Append(function.Definition);
+    options[0] = new SessionOption(SessionOptionNames.AnsiNulls, function.UsesAnsiNulls());
+    options[1] = new SessionOption(SessionOptionNames.QuotedIdentifier, function.UsesQuotedIdentifier());
+    SqlFormatter.ExecuteScript(output, context, options);
+    output.Append(function.Definition());
   }
 }

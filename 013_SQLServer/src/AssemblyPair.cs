@@ -19,7 +19,7 @@ public sealed class AssemblyPair : EntityPair<DatabaseUser>, ISyncPair
   }
 
   internal AssemblyPair(UsersMapping owner, AssemblyPair pair)
-    : base((IMapping) owner, (EntityPair<SystemEntityFilter>) pair)
+    : base((IMapping) owner, (EntityPair<DatabaseUser>) pair)
   {
     this.Initialize(owner);
   }
@@ -74,6 +74,6 @@ public sealed class AssemblyPair : EntityPair<DatabaseUser>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new AssemblyScript(base.Source));
+    actions.Add((ScriptAction) new CreateUserAction(base.Source));
   }
 }

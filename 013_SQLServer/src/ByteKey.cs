@@ -24,7 +24,7 @@ public sealed class ByteKey
 		{
 			fixed (byte* ptr = this.bytes)
 			{
-				this.hashCode = c3.a(ptr, this.bytes.Length);
+				this.hashCode = HashHelper.ComputeHash(ptr, this.bytes.Length);
 			}
 			this.hashComputed = true;
 		}

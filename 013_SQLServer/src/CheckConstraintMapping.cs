@@ -34,7 +34,7 @@ public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPai
     protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
     {
         TablePair4 owner = this.GetParent();
-        sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Source.n();
-        targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Target.n();
+        sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Source.CheckConstraints;
+        targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Target.CheckConstraints;
     }
 }

@@ -44,7 +44,7 @@ public sealed class CheckConstraintPair : EntityPair<CheckConstraintEntity>, ISy
 	}
 
 	internal CheckConstraintPair(CheckConstraintMapping mapping, CheckConstraintPair other)
-		: base((IMapping)mapping, (EntityPair<CheckConstraint>)other)
+		: base((IMapping)mapping, (EntityPair<CheckConstraintEntity>)other)
 	{
 		InitializeMappings(mapping);
 	}

@@ -41,7 +41,7 @@ public sealed class ColumnPair : EntityPair<SqlColumn>, ISyncPair
 	}
 
 	internal ColumnPair(ColumnMapping mapping, ColumnPair other)
-		: base((IMapping)mapping, (EntityPair<Column>)other)
+		: base((IMapping)mapping, (EntityPair<SqlColumn>)other)
 	{
 		syncMapping = new ExtendedPropertyMapping(mapping.OptionsStorage, this);
 	}

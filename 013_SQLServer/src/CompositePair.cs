@@ -15,8 +15,8 @@ public sealed class CompositePair : IPair, IPairInternal
   {
     this.schemaPair = pair;
     // Both top-level mappings get this pair as their parent.
-    this.schemaMapping = new LoginMapping(options, (IPair) this);
-    this.targetMapping = new DatabaseMapping(options, (IPair) this);
+    this.schemaMapping = new LoginMapping(options, this);
+    this.targetMapping = new DatabaseMapping(options, this);
   }
 
   public void AddMappings(System.Collections.Generic.IList<IMapping> mappings)

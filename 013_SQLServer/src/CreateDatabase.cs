@@ -46,18 +46,18 @@ internal sealed class CreateDatabase : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerInstance.IsSquallOrHigher(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
-    Database database = (Database) this.Entity;
+    SqlDatabase database = (SqlDatabase) this.Entity;
     // Both branches are written and the server's own Edition property picks one, so one script
     // works on either target.
     if (this.SplitForAzure)
     {
       output.Append("IF (CAST(SERVERPROPERTY('Edition') AS nvarchar(128)) LIKE '%Azure%')").Append(context.NewLine);
-      output.Append(context.Indentation).Append(SqlServerBuilder.WrapInExec(this.GetCommandText(context, database, context.Language.Version, EditionValues.Azure))).Append(context.NewLine);
+      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetCommandText(context, database, context.Language.Version, EditionValues.Azure))).Append(context.NewLine);
       output.Append("ELSE").Append(context.NewLine);
-      output.Append(context.Indentation).Append(SqlServerBuilder.WrapInExec(this.GetCommandText(context, database, context.Language.Version, EditionValues.OnPremise)));
+      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetCommandText(context, database, context.Language.Version, EditionValues.OnPremise)));
       return;
     }
     output.Append(this.GetCommandText(context, database, context.Language.Version, context.Language.Edition));
@@ -75,27 +75,27 @@ internal sealed class CreateDatabase : ScriptAction
       // The assignment records whether EDITION was written, so MAXSIZE knows whether it needs a
       // comma.
       if (flag = ((DbEntity) database).IsPartAvailable("Edition"))
-        stringBuilder.Append("EDITION = ").Append(database.Edition == Edition.Web ? "'web'" : "'business'");
+        stringBuilder.Append("EDITION = ").Append(database.Edition == ToggleState.Off ? "'web'" : "'business'");
       if (((DbEntity) database).IsPartAvailable("MaxSize"))
       {
         if (flag)
           stringBuilder.Append(", ");
         stringBuilder.Append("MAXSIZE = ");
-        SizeUnits maxSize = database.MaxSize;
+        CollectionKind maxSize = database.MaxSize;
         // A MaxSize outside the listed units writes no number, leaving "MAXSIZE =  GB".
-        if (maxSize == SizeUnits.GB1)
+        if (maxSize == CollectionKind.Tables)
           stringBuilder.Append("1");
-        else if (maxSize == SizeUnits.GB5)
+        else if (maxSize == CollectionKind.Views)
           stringBuilder.Append("5");
-        else if (maxSize == SizeUnits.GB10)
+        else if (maxSize == CollectionKind.Procedures)
           stringBuilder.Append("10");
-        else if (maxSize == SizeUnits.GB20)
+        else if (maxSize == CollectionKind.Functions)
           stringBuilder.Append("20");
-        else if (maxSize == SizeUnits.GB30)
+        else if (maxSize == CollectionKind.Triggers)
           stringBuilder.Append("30");
-        else if (maxSize == SizeUnits.GB40)
+        else if (maxSize == CollectionKind.Indexes)
           stringBuilder.Append("40");
-        else if (maxSize == SizeUnits.GB50)
+        else if (maxSize == CollectionKind.Constraints)
           stringBuilder.Append("50");
         stringBuilder.Append(" GB");
       }

@@ -52,12 +52,12 @@ internal sealed class CreateSchema : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerInstance.IsSquallOrHigher(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     output.Append("CREATE SCHEMA ").Append(context.QuoteIdentifier(this.Entity.Name));
     // Without an owner the clause is left out and the server decides ownership.
     if (this.owner != null)
-      output.Append(" AUTHORIZATION ").Append(context.QuoteIdentifier(((IDbEntity) this.owner.Principal).Name));
+      output.Append(" AUTHORIZATION ").Append(context.QuoteIdentifier(((IDbEntity) this.owner.Owner).Name));
   }
 }

@@ -111,14 +111,14 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
         System.Threading.Thread.Sleep(1);
         if (!task.IsCompleted)
             task.AsyncWaitHandle.WaitOne();
-        if (task.a() == Devart.Parallel.TaskState.Faulted)
-            throw new InvalidOperationException("Failed to map objects.", task.c());
+        if (task.State == Devart.Parallel.TaskState.Faulted)
+            throw new InvalidOperationException("Failed to map objects.", task.Error);
     }
 
     public Devart.Parallel.IAsyncTask StartMapping()
     {
-        BackgroundTask task = new BackgroundTask(new Func<BackgroundTask, object>(this.RunMapping), TaskFactory.c());
-        task.r();
+        AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.RunMapping), TaskScheduler.GetCoreScheduler());
+        task.Start();
         return (Devart.Parallel.IAsyncTask)task;
     }
 

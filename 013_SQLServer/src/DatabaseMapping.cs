@@ -65,7 +65,7 @@ public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, SqlDatabase>
     protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
     {
         CompositePair owner = this.GetParent();
-        sourceEntities = (owner.GetSourceEntity() == null || !((DbEntity)owner.GetSourceEntity()).IsPartAvailable("Databases")) ? (IList<IDbEntity>)null : owner.GetSourceEntity().j();
-        targetEntities = (owner.GetTargetEntity() == null || !((DbEntity)owner.GetTargetEntity()).IsPartAvailable("Databases")) ? (IList<IDbEntity>)null : owner.GetTargetEntity().j();
+        sourceEntities = (owner.GetSourceEntity() == null || !((DbEntity)owner.GetSourceEntity()).IsPartAvailable("Databases")) ? (IList<IDbEntity>)null : owner.GetSourceEntity().Databases;
+        targetEntities = (owner.GetTargetEntity() == null || !((DbEntity)owner.GetTargetEntity()).IsPartAvailable("Databases")) ? (IList<IDbEntity>)null : owner.GetTargetEntity().Databases;
     }
 }

@@ -64,6 +64,6 @@ public sealed class DatabaseRoleMapping : SqlEntityMapping<TablePair, DatabaseRo
     /// </summary>
     private static bool IsUserRole(DatabaseRole role)
     {
-        return !role.c() && !DatabaseRole.d(((DbEntity)role).Name);
+        return !role.IsFixed && !DatabaseRole.IsFixedRoleName(((DbEntity)role).Name);
     }
 }

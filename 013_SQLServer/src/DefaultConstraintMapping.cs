@@ -34,7 +34,7 @@ public sealed class DefaultConstraintMapping : SqlEntityMapping<DefaultConstrain
     protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
     {
         TablePair4 owner = this.GetParent();
-        sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Source.d();
-        targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Target.d();
+        sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Source.DefaultConstraints;
+        targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Target.DefaultConstraints;
     }
 }

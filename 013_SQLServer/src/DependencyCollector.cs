@@ -84,7 +84,7 @@ internal sealed class DependencyCollector : IDisposable
 	private void AddOwnedEntityLinks(SqlObjectBase entity)
 	{
 		AddLink((IDbEntity)entity, ((DbEntity)entity).Parent, AccessFlags.None, ObjectKind2.View);
-		if (entity.HasOwner())
+		if (((DbEntity)entity).IsPartSupportedAndAvailable("Owner"))
 		{
 			AddLink((IDbEntity)entity, "Owner", AccessFlags.None, ObjectKind2.Column);
 		}
@@ -93,8 +93,8 @@ internal sealed class DependencyCollector : IDisposable
 
 	private void AddSchemaObjectLinks(SchemaObject entity)
 	{
-		AddOwnedEntityLinks((OwnedEntity)entity);
-		AddLink((IDbEntity)entity, (IDbEntity)entity.Schema(), AccessFlags.None, ObjectKind2.Constraint);
+		AddOwnedEntityLinks((SqlObjectBase)entity);
+		AddLink((IDbEntity)entity, (IDbEntity)entity.GetSchema(), AccessFlags.None, ObjectKind2.Constraint);
 	}
 
 	private void AddPermissionLinks(IHasPermissions entity)
@@ -104,7 +104,7 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (ComparableEntity permission in (IEnumerable<IDbEntity>)entity.a())
+		foreach (Permission permission in (IEnumerable<IDbEntity>)entity.Permissions)
 		{
 			AddLink((IDbEntity)permission, "GranteeRef", AccessFlags.Write, ObjectKind2.Assembly);
 			AddLink((IDbEntity)permission, "GrantorRef", AccessFlags.None, ObjectKind2.Rule);
@@ -121,16 +121,16 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection parameters = (IDbEntityCollection)(object)((DbEntity)routine).GetPart("Parameters");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)parameters)
 		{
-			Parameter parameter = (Parameter)item;
+			ParameterEntity parameter = (ParameterEntity)item;
 			// Only user-defined parameter types create a dependency; built-in types need no
 			// ordering.
-			if (((DbEntity)parameter).IsPartAvailable("TypeRef") && parameter.DataType().IsUserDefined())
+			if (((DbEntity)parameter).IsPartAvailable("TypeRef") && parameter.TypeRef.GetIsUserDefined())
 			{
-				AddLink((IDbEntity)routine, (IDbEntity)parameter.DataType(), AccessFlags.None, ObjectKind2.Procedure);
+				AddLink((IDbEntity)routine, (IDbEntity)parameter.TypeRef, AccessFlags.None, ObjectKind2.Procedure);
 			}
 			if (((DbEntity)parameter).IsPartAvailable("XmlSchemaCollectionRef"))
 			{
-				AddLink((IDbEntity)routine, (IDbEntity)parameter.XmlSchemaCollection(), AccessFlags.None, ObjectKind2.Function);
+				AddLink((IDbEntity)routine, (IDbEntity)parameter.XmlSchemaCollectionRef, AccessFlags.None, ObjectKind2.Function);
 			}
 		}
 	}
@@ -150,15 +150,15 @@ internal sealed class DependencyCollector : IDisposable
 			if (((DbEntity)index).EntityType == "Index")
 			{
 				Index definition = (Index)(object)index;
-				if (definition.IsPrimaryKey() || definition.IsUniqueKey())
+				if (definition.IsPrimaryKey || definition.IsUniqueKey)
 				{
 					continue;
 				}
 			}
-			AddOwnedEntityLinks((OwnedEntity)index);
-			foreach (IndexColumn column in (IEnumerable<IDbEntity>)index.IndexColumns())
+			AddOwnedEntityLinks((SqlObjectBase)index);
+			foreach (IndexColumn column in (IEnumerable<IDbEntity>)index.Columns)
 			{
-				AddLink((IDbEntity)index, (IDbEntity)column.Column(), AccessFlags.None, ObjectKind2.Partition);
+				AddLink((IDbEntity)index, (IDbEntity)column.Column, AccessFlags.None, ObjectKind2.Partition);
 			}
 		}
 	}
@@ -172,11 +172,11 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection statistics = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Statistics");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)statistics)
 		{
-			Statistic statistic = (Statistic)item;
+			Statistics statistic = (Statistics)item;
 			AddLink((IDbEntity)statistic, ((DbEntity)statistic).Parent, AccessFlags.None, ObjectKind2.View);
-			foreach (IndexColumn column in (IEnumerable<IDbEntity>)statistic.StatisticColumns())
+			foreach (IndexColumn column in (IEnumerable<IDbEntity>)statistic.Columns)
 			{
-				AddLink((IDbEntity)statistic, (IDbEntity)column.Column(), AccessFlags.None, ObjectKind2.Partition);
+				AddLink((IDbEntity)statistic, (IDbEntity)column.Column, AccessFlags.None, ObjectKind2.Partition);
 			}
 		}
 	}
@@ -190,13 +190,13 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection triggers = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Triggers");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)triggers)
 		{
-			Trigger trigger = (Trigger)item;
-			AddOwnedEntityLinks((OwnedEntity)trigger);
+			DmlTrigger trigger = (DmlTrigger)item;
+			AddOwnedEntityLinks((SqlObjectBase)trigger);
 			if (((DbEntity)trigger).IsPartAvailable("ExecuteAsPrincipalRef"))
 			{
 				// Only triggers with a loaded execute-as principal get this link; the principal
 				// must exist before the trigger.
-				AddLink((IDbEntity)trigger, (IDbEntity)((TriggerModel)trigger).ExecuteAsPrincipal(), AccessFlags.None, ObjectKind2.Trigger);
+				AddLink((IDbEntity)trigger, (IDbEntity)((SqlModule)trigger).ExecuteAsPrincipal, AccessFlags.None, ObjectKind2.Trigger);
 			}
 		}
 	}
@@ -207,10 +207,10 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Triggers())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Triggers)
 		{
-			DatabaseTrigger trigger = (DatabaseTrigger)item;
-			AddOwnedEntityLinks((OwnedEntity)trigger);
+			DdlTrigger trigger = (DdlTrigger)item;
+			AddOwnedEntityLinks((SqlObjectBase)trigger);
 			// Unlike table triggers, this relies on AddLink's own part check for the execute-as
 			// reference.
 			AddLink((IDbEntity)trigger, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
@@ -221,23 +221,23 @@ internal sealed class DependencyCollector : IDisposable
 	{
 		if (((DbEntity)database).IsPartAvailable("Users"))
 		{
-			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Users())
+			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Users)
 			{
-				SystemEntityFilter user = (SystemEntityFilter)item;
-				AddOwnedEntityLinks((OwnedEntity)user);
+				DatabaseUser user = (DatabaseUser)item;
+				AddOwnedEntityLinks((SqlObjectBase)user);
 				AddLink((IDbEntity)user, "LoginRef", AccessFlags.Write, ObjectKind2.Synonym);
 				AddLink((IDbEntity)user, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.User);
 			}
 		}
 		if (((DbEntity)database).IsPartAvailable("DatabaseRoles"))
 		{
-			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.DatabaseRoles())
+			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.DatabaseRoles)
 			{
 				DatabaseRole role = (DatabaseRole)item;
-				AddOwnedEntityLinks((OwnedEntity)role);
+				AddOwnedEntityLinks((SqlObjectBase)role);
 				if (((DbEntity)role).IsPartAvailable("Members"))
 				{
-					foreach (IPrincipal member in (IEnumerable<IDbEntity>)role.Members())
+					foreach (IPrincipal member in (IEnumerable<IDbEntity>)role.Members)
 					{
 						// The link runs from member to role, so each member is recorded as
 						// depending on the role it belongs to.
@@ -250,10 +250,10 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.ApplicationRoles())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.ApplicationRoles)
 		{
 			ApplicationRole applicationRole = (ApplicationRole)item;
-			AddOwnedEntityLinks((OwnedEntity)applicationRole);
+			AddOwnedEntityLinks((SqlObjectBase)applicationRole);
 			AddLink((IDbEntity)applicationRole, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.Column);
 		}
 	}
@@ -264,10 +264,10 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Schemas())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Schemas)
 		{
-			Schema schema = (Schema)item;
-			AddOwnedEntityLinks((OwnedEntity)schema);
+			DatabaseSchema schema = (DatabaseSchema)item;
+			AddOwnedEntityLinks((SqlObjectBase)schema);
 		}
 	}
 
@@ -277,7 +277,7 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Synonyms())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Synonyms)
 		{
 			Synonym synonym = (Synonym)item;
 			AddSchemaObjectLinks((SchemaObject)synonym);
@@ -291,9 +291,9 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Types())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Types)
 		{
-			UserType userType = (UserType)item;
+			DataTypeBase userType = (DataTypeBase)item;
 			AddSchemaObjectLinks((SchemaObject)userType);
 		}
 	}
@@ -304,12 +304,12 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Functions())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Functions)
 		{
-			Function function = (Function)item;
+			SqlFunction function = (SqlFunction)item;
 			AddSchemaObjectLinks((SchemaObject)function);
 			AddLink((IDbEntity)function, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
-			AddParameterLinks((OwnedEntity)function);
+			AddParameterLinks((SqlObjectBase)function);
 		}
 	}
 
@@ -321,12 +321,12 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Procedures())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Procedures)
 		{
 			Procedure procedure = (Procedure)item;
 			AddSchemaObjectLinks((SchemaObject)procedure);
 			AddLink((IDbEntity)procedure, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
-			AddParameterLinks((OwnedEntity)procedure);
+			AddParameterLinks((SqlObjectBase)procedure);
 		}
 	}
 
@@ -336,9 +336,9 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Views())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Views)
 		{
-			RoutineModel view = (RoutineModel)item;
+			ViewEntity view = (ViewEntity)item;
 			AddSchemaObjectLinks((SchemaObject)view);
 			AddIndexLinks((IDbTableEntity)view);
 			AddStatisticLinks((IDbTableEntity)view);
@@ -349,15 +349,15 @@ internal sealed class DependencyCollector : IDisposable
 			{
 				continue;
 			}
-			foreach (IDbEntity item2 in (IEnumerable<IDbEntity>)view.ViewColumns())
+			foreach (IDbEntity item2 in (IEnumerable<IDbEntity>)((IDbTableEntity)view).Columns)
 			{
-				Column column = (Column)item2;
+				SqlColumn column = (SqlColumn)item2;
 				AddPermissionLinks((IHasPermissions)column);
-				if (column.DataType().IsUserDefined())
+				if (column.TypeRef.GetIsUserDefined())
 				{
 					// The link starts from the view rather than the column, so the user type must
 					// exist before the view.
-					AddLink((IDbEntity)view, (IDbEntity)column.DataType(), AccessFlags.None, ObjectKind2.Schema);
+					AddLink((IDbEntity)view, (IDbEntity)column.TypeRef, AccessFlags.None, ObjectKind2.Schema);
 				}
 			}
 		}
@@ -369,22 +369,22 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			return;
 		}
-		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Tables())
+		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Tables)
 		{
-			Table table = (Table)item;
+			SqlTable table = (SqlTable)item;
 			AddSchemaObjectLinks((SchemaObject)table);
 			AddIndexLinks((IDbTableEntity)table);
 			AddStatisticLinks((IDbTableEntity)table);
 			AddTriggerLinks((IDbTableEntity)table);
 			if (((DbEntity)table).IsPartAvailable("UniqueKeys"))
 			{
-				foreach (IDbEntity item2 in (IEnumerable<IDbEntity>)table.UniqueKeys())
+				foreach (IDbEntity item2 in (IEnumerable<IDbEntity>)table.UniqueKeys)
 				{
-					KeyConstraintModel uniqueKey = (KeyConstraintModel)item2;
-					AddOwnedEntityLinks((OwnedEntity)uniqueKey);
+					UniqueKey uniqueKey = (UniqueKey)item2;
+					AddOwnedEntityLinks((SqlObjectBase)uniqueKey);
 					// Unique keys link to the index columns of their backing index, not to the
 					// table columns directly.
-					foreach (IndexColumn indexColumn in (IEnumerable<IDbEntity>)((SqlIndex)uniqueKey.KeyIndex()).IndexColumns())
+					foreach (IndexColumn indexColumn in (IEnumerable<IDbEntity>)((SqlIndex)uniqueKey.IndexReference).Columns)
 					{
 						AddLink((IDbEntity)uniqueKey, (IDbEntity)indexColumn, AccessFlags.None, ObjectKind2.Partition);
 					}
@@ -392,34 +392,34 @@ internal sealed class DependencyCollector : IDisposable
 			}
 			if (((DbEntity)table).IsPartAvailable("Columns"))
 			{
-				foreach (IDbEntity item3 in (IEnumerable<IDbEntity>)table.TableColumns())
+				foreach (IDbEntity item3 in (IEnumerable<IDbEntity>)table.Columns)
 				{
-					Column column = (Column)item3;
-					AddOwnedEntityLinks((OwnedEntity)column);
-					if (column.DataType().IsUserDefined())
+					SqlColumn column = (SqlColumn)item3;
+					AddOwnedEntityLinks((SqlObjectBase)column);
+					if (column.TypeRef.GetIsUserDefined())
 					{
-						AddLink((IDbEntity)column, (IDbEntity)column.DataType(), AccessFlags.None, ObjectKind2.Schema);
+						AddLink((IDbEntity)column, (IDbEntity)column.TypeRef, AccessFlags.None, ObjectKind2.Schema);
 					}
 				}
 			}
 			if (((DbEntity)table).IsPartAvailable("ForeignKeys"))
 			{
-				foreach (IDbEntity item4 in (IEnumerable<IDbEntity>)table.ForeignKeys())
+				foreach (IDbEntity item4 in (IEnumerable<IDbEntity>)table.ForeignKeys)
 				{
-					ForeignKey foreignKey = (ForeignKey)item4;
-					AddOwnedEntityLinks((OwnedEntity)foreignKey);
-					Index referencedIndex = foreignKey.ReferencedIndex();
+					SqlForeignKey foreignKey = (SqlForeignKey)item4;
+					AddOwnedEntityLinks((SqlObjectBase)foreignKey);
+					Index referencedIndex = foreignKey.Index;
 					// When the referenced index backs a primary or unique key, the foreign key
 					// depends on that constraint. Otherwise it depends on the plain unique index.
-					if (referencedIndex.IsPrimaryKey() || referencedIndex.IsUniqueKey())
+					if (referencedIndex.IsPrimaryKey || referencedIndex.IsUniqueKey)
 					{
-						AddLink((IDbEntity)foreignKey, (IDbEntity)referencedIndex.KeyConstraint(), AccessFlags.None, ObjectKind2.Database);
+						AddLink((IDbEntity)foreignKey, (IDbEntity)referencedIndex.KeyReference, AccessFlags.None, ObjectKind2.Database);
 					}
 					else
 					{
 						AddLink((IDbEntity)foreignKey, (IDbEntity)referencedIndex, AccessFlags.None, ObjectKind2.Database);
 					}
-					foreach (ForeignKeyColumn referencedColumn in (IEnumerable<IDbEntity>)foreignKey.ReferencedColumns())
+					foreach (ForeignKeyColumn referencedColumn in (IEnumerable<IDbEntity>)foreignKey.Columns)
 					{
 						AddLink((IDbEntity)foreignKey, (IDbEntity)referencedColumn, AccessFlags.None, ObjectKind2.Login);
 					}
@@ -427,26 +427,26 @@ internal sealed class DependencyCollector : IDisposable
 			}
 			if (((DbEntity)table).IsPartAvailable("DefaultConstraints"))
 			{
-				foreach (IDbEntity item5 in (IEnumerable<IDbEntity>)table.DefaultConstraints())
+				foreach (IDbEntity item5 in (IEnumerable<IDbEntity>)table.DefaultConstraints)
 				{
 					DefaultConstraint defaultConstraint = (DefaultConstraint)item5;
-					AddOwnedEntityLinks((OwnedEntity)defaultConstraint);
-					AddLink((IDbEntity)defaultConstraint, (IDbEntity)defaultConstraint.Column(), AccessFlags.None, ObjectKind2.Server);
+					AddOwnedEntityLinks((SqlObjectBase)defaultConstraint);
+					AddLink((IDbEntity)defaultConstraint, (IDbEntity)defaultConstraint.ColumnRef(), AccessFlags.None, ObjectKind2.Server);
 				}
 			}
 			if (!((DbEntity)table).IsPartAvailable("CheckConstraints"))
 			{
 				continue;
 			}
-			foreach (IDbEntity item6 in (IEnumerable<IDbEntity>)table.CheckConstraints())
+			foreach (IDbEntity item6 in (IEnumerable<IDbEntity>)table.CheckConstraints)
 			{
-				CheckConstraint checkConstraint = (CheckConstraint)item6;
-				AddOwnedEntityLinks((OwnedEntity)checkConstraint);
+				CheckConstraintEntity checkConstraint = (CheckConstraintEntity)item6;
+				AddOwnedEntityLinks((SqlObjectBase)checkConstraint);
 				// Only a check constraint with at least one column gets a column link; table-level
 				// checks get none here.
-				if (checkConstraint.ColumnCount() > 0)
+				if (!checkConstraint.IsTableLevel)
 				{
-					AddLink((IDbEntity)checkConstraint, (IDbEntity)checkConstraint.Column(), AccessFlags.None, ObjectKind2.Script);
+					AddLink((IDbEntity)checkConstraint, (IDbEntity)checkConstraint.Column, AccessFlags.None, ObjectKind2.Script);
 				}
 			}
 		}
@@ -456,7 +456,7 @@ internal sealed class DependencyCollector : IDisposable
 	{
 		// Older servers lack sys.sql_expression_dependencies, so no expression links are added for
 		// them.
-		if (!ServerVersions.SupportsExpressionDependencies(((DatabaseContext)database).ServerInfo().Version()))
+		if (!SqlServerVersions.IsSql2008OrLater(((ServerEntity)database).GetServerInfo().Version))
 		{
 			return;
 		}
@@ -509,7 +509,7 @@ internal sealed class DependencyCollector : IDisposable
 							entities.TryGetValue(referencingId, out referencing);
 							break;
 						case 12:
-							referencing = database.Triggers().GetEntityByID(referencingId);
+							referencing = database.Triggers.GetEntityByID(referencingId);
 							break;
 					}
 					if (referencing == null)
@@ -533,7 +533,7 @@ internal sealed class DependencyCollector : IDisposable
 							}
 							break;
 						case 12:
-							referenced = database.Triggers().GetEntityByID(referencedId);
+							referenced = database.Triggers.GetEntityByID(referencedId);
 							break;
 					}
 					if (referenced == null)
@@ -544,10 +544,10 @@ internal sealed class DependencyCollector : IDisposable
 					{
 						case "Table":
 						{
-							Table table = (Table)referencing;
+							SqlTable table = (SqlTable)referencing;
 							// For a table the reference comes from a computed column, so the link
 							// is attached to that column.
-							IDbEntity column = table.TableColumns().GetEntityByID(referencingMinorId);
+							IDbEntity column = table.Columns.GetEntityByID(referencingMinorId);
 							if (column != null)
 							{
 								AddLink(column, referenced, AccessFlags.None, ObjectKind2.Extension);
@@ -556,10 +556,10 @@ internal sealed class DependencyCollector : IDisposable
 						}
 						case "CheckConstraint":
 						{
-							CheckConstraint checkConstraint = (CheckConstraint)referencing;
+							CheckConstraintEntity checkConstraint = (CheckConstraintEntity)referencing;
 							// A column check that refers only to its own column is skipped, since
 							// CollectTables already linked that column.
-							if (checkConstraint.ColumnCount() >= 1 && ReferenceEquals(checkConstraint.Column(), referenced))
+							if (!checkConstraint.IsTableLevel && ReferenceEquals(checkConstraint.Column, referenced))
 							{
 								break;
 							}
@@ -578,10 +578,10 @@ internal sealed class DependencyCollector : IDisposable
 							break;
 						case "Function":
 						{
-							Function function = (Function)referencing;
+							SqlFunction function = (SqlFunction)referencing;
 							// Example: a non-schema-bound inline or multi-statement table function
 							// gets Write, and a scalar one gets Read | Write.
-							AccessFlags flags = isSchemaBound ? AccessFlags.None : ((function.FunctionKind() == FunctionType.InlineTable || function.FunctionKind() == FunctionType.MultiStatementTable) ? AccessFlags.Write : AccessFlags.Read | AccessFlags.Write);
+							AccessFlags flags = isSchemaBound ? AccessFlags.None : ((function.FunctionType() == ObjectKind.View || function.FunctionType() == ObjectKind.Procedure) ? AccessFlags.Write : AccessFlags.Read | AccessFlags.Write);
 							AddLink(referencing, referenced, flags, ObjectKind2.Role);
 							break;
 						}

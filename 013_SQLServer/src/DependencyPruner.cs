@@ -15,15 +15,15 @@ internal static class DependencyPruner
             {
                 continue;
             }
-            ScriptAction dependant = dependencyNode.First();
-            dependant.Dependents().Remove(dependencyNode);
-            if (!dependencyNode.IsMultiDependency())
+            ScriptAction dependant = dependencyNode.First;
+            dependant.Dependents.Remove(dependencyNode);
+            if (!dependencyNode.IsMultiDependency)
             {
                 continue;
             }
-            for (int j = 0; j < dependencyNode.Dependencies().Count; j++)
+            for (int j = 0; j < dependencyNode.Dependencies.Count; j++)
             {
-                dependant.Dependents().Remove(dependencyNode.Dependencies()[j]);
+                dependant.Dependents.Remove(dependencyNode.Dependencies[j]);
             }
         }
     }
@@ -31,11 +31,11 @@ internal static class DependencyPruner
     private static bool CheckNode(ActionDependency node)
     {
         int num;
-        if (node.IsMultiDependency())
+        if (node.IsMultiDependency)
         {
-            for (num = 0; num < node.Dependencies().Count; num++)
+            for (num = 0; num < node.Dependencies.Count; num++)
             {
-                if (!CheckNode(node.Dependencies()[num]))
+                if (!CheckNode(node.Dependencies[num]))
                 {
                     return false;
                 }
@@ -43,11 +43,11 @@ internal static class DependencyPruner
             return true;
         }
         // A leaf dependency without an option is never pruned.
-        if (node.Option() == null)
+        if (node.Option == null)
         {
             return false;
         }
-        ObjectKind2 type = node.Option().c();
+        ObjectKind2 type = node.Option.Kind();
         return (((type == ObjectKind2.Comment) || (type == ObjectKind2.Extension)) || (type == ObjectKind2.Role));
     }
 }

@@ -27,17 +27,17 @@ internal static class DependencySorter
             SortState item2 = dictionary[sourceAction];
             item2.IsVisited = true;
             // Not yet released; it is re-queued once a prerequisite bumps its count.
-            if ((sourceAction.Dependents() != null) && (item2.ResolvedCount != sourceAction.Dependents().Count))
+            if ((sourceAction.Dependents != null) && (item2.ResolvedCount != sourceAction.Dependents.Count))
             {
                 continue;
             }
             list3.Add(sourceAction);
-            if (sourceAction.Prerequisites() != null)
+            if (sourceAction.Prerequisites != null)
             {
-                for (int j = 0; j < sourceAction.Prerequisites().Count; j++)
+                for (int j = 0; j < sourceAction.Prerequisites.Count; j++)
                 {
-                    ActionDependency node = sourceAction.Prerequisites()[j];
-                    ScriptAction action2 = node.First();
+                    ActionDependency node = sourceAction.Prerequisites[j];
+                    ScriptAction action2 = node.First;
                     SortState item3 = dictionary[action2];
                     item3.ResolvedCount++;
                     // The visited flag stops an action from being queued twice before it is

@@ -71,14 +71,14 @@ internal sealed class DropDatabase : ScriptAction
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
     bool isAzure = context.Language.Edition == EditionValues.Azure;
-    bool isSquallOrHigher = SqlServerInstance.IsSquallOrHigher(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     string name = this.Entity.Name;
     // The guard opens a BEGIN block that is closed by END below; inner statements are then
     // indented one extra level.
     if (this.WrapInExistenceCheck)
-      output.Append("IF EXISTS (SELECT name FROM sys.databases WHERE name = ").Append(SqlServerBuilder.QuoteLiteral(name)).Append(") BEGIN").Append(context.NewLine);
+      output.Append("IF EXISTS (SELECT name FROM sys.databases WHERE name = ").Append(SqlFormatter.QuoteString(name)).Append(") BEGIN").Append(context.NewLine);
     if (this.WithAzureBranch)
     {
       // AzureOnly leaves the edition choice to the server at run time, so history is deleted only
@@ -90,7 +90,7 @@ internal sealed class DropDatabase : ScriptAction
         output.Append("IF (CAST(SERVERPROPERTY('Edition') AS nvarchar(128)) NOT LIKE '%Azure%')").Append(context.NewLine);
         if (this.WrapInExistenceCheck)
           output.Append(context.Indentation);
-        output.Append(context.Indentation).Append(SqlServerBuilder.WrapInExec(this.GetDeleteHistoryText(name))).Append(context.NewLine);
+        output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetDeleteHistoryText(name))).Append(context.NewLine);
       }
       else if (!isAzure)
       {
@@ -102,7 +102,7 @@ internal sealed class DropDatabase : ScriptAction
     if (this.WrapInExistenceCheck)
     {
       // Inside the IF block the drop goes through WrapInExec.
-      output.Append(context.Indentation).Append(SqlServerBuilder.WrapInExec(this.GetDropText(name, context))).Append(context.NewLine);
+      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetDropText(name, context))).Append(context.NewLine);
       output.Append("END");
       return;
     }
@@ -111,7 +111,7 @@ internal sealed class DropDatabase : ScriptAction
 
   private string GetDeleteHistoryText(string name)
   {
-    return "EXEC msdb.dbo.sp_delete_database_backuphistory " + SqlServerBuilder.QuoteLiteral(name);
+    return "EXEC msdb.dbo.sp_delete_database_backuphistory " + SqlFormatter.QuoteString(name);
   }
 
   private string GetDropText(string name, ScriptContext context)

@@ -11,7 +11,7 @@ public sealed class EmptyPair : EntityPair<SqlExtendedProperty>
   }
 
   internal EmptyPair(IMapping owner, EmptyPair pair)
-    : base(owner, (EntityPair<ExtendedPropertyEntity>) pair)
+    : base(owner, (EntityPair<SqlExtendedProperty>) pair)
   {
   }
 

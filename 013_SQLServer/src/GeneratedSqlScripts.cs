@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using Devart.DbEntities;
 using Devart.DbEntities.SQLServer;
@@ -140,7 +141,7 @@ internal static class SqlFormatter {
 				return "DECIMAL(" + precision + "," + scale + ")";
 			case SqlDataType.Image:
 				return "IMAGE";
-			case SqlDataType.Int:
+			case SqlDataType.Integer:
 				return "INT";
 			case SqlDataType.Money:
 				return "MONEY";
@@ -192,15 +193,15 @@ internal static class SqlFormatter {
 				return "SQL_VARIANT";
 			case SqlDataType.SysName:
 				return "SYSNAME";
-			case SqlDataType.ROWVERSION:
+			case SqlDataType.RowVersion:
 				return "ROWVERSION";
 			case SqlDataType.XML:
 				return "XML";
 			case SqlDataType.HierarchyID:
 				return "HIERARCHYID";
-			case SqlDataType.GEOMETRY:
+			case SqlDataType.Geometry:
 				return "GEOMETRY";
-			case SqlDataType.GEOGRAPHY:
+			case SqlDataType.Geography:
 				return "GEOGRAPHY";
 			default:
 				throw new NotSupportedException("Specified data type is not supported '" + dataType.ToString() + "'.");
@@ -213,7 +214,7 @@ internal static class SqlFormatter {
 	internal static void ExecuteScript(IScriptOutput output, ScriptContext context, params SessionOption[] options)
 	{
 		SetOptions setOptions = new SetOptions();
-		setOptions.Options.AddRange(options);
+		((List<SessionOption>)setOptions.Options).AddRange(options);
 		int batchLength = output.BatchLength;
 		setOptions.WriteScript(output, context);
 		// The batch is ended only if writing changed its length, so an empty batch is never closed
@@ -487,23 +488,23 @@ internal sealed class CreateLoginAction : ScriptAction
 		StringBuilder stringBuilder = new StringBuilder();
 		// On SQLAzure, anything other than a SQL Server login aborts the action before any text is
 		// built.
-		if (edition == SqlServerEditions.Azure && login.c() != PrincipalType.SQLLogin)
+		if (edition == SqlServerEditions.Azure && login.LoginType != ObjectCodeLetters.SystemTable)
 		{
 			throw new ActionException(this, "SQL Azure has no support for logins other than 'SQL Server Login'.");
 		}
 		stringBuilder.Append("CREATE LOGIN ").Append(context.QualifiedName(login));
 		if (edition == SqlServerEditions.Azure)
 		{
-			string text = ((((DbEntity)login).IsPartAvailable("Password") ? login.n() : "p@ssw0rd"));
+			string text = ((((DbEntity)login).IsPartAvailable("Password") ? login.Password : "p@ssw0rd"));
 			stringBuilder.Append(" WITH PASSWORD = ").Append(SqlFormatter.QuoteString(text));
 		}
-		else if (login.c() == PrincipalType.SQLLogin)
+		else if (login.LoginType == ObjectCodeLetters.SystemTable)
 		{
 			// A stored hash takes precedence over a plain password and is emitted as a hex literal
 			// with HASHED.
 			if (((DbEntity)login).IsPartAvailable("PasswordHash"))
 			{
-				stringBuilder.Append(" WITH PASSWORD = ").Append(SqlFormatter.ToHexString(login.b())).Append(" HASHED");
+				stringBuilder.Append(" WITH PASSWORD = ").Append(SqlFormatter.ToHexString(login.PasswordHash)).Append(" HASHED");
 			}
 			else
 			{
@@ -513,7 +514,7 @@ internal sealed class CreateLoginAction : ScriptAction
 				string value = "p@ssw0rd";
 				if (((DbEntity)login).IsPartAvailable("Password"))
 				{
-					value = login.n();
+					value = login.Password;
 					flag = false;
 				}
 				stringBuilder.Append(" WITH PASSWORD = ").Append(SqlFormatter.QuoteString(value));
@@ -527,37 +528,37 @@ internal sealed class CreateLoginAction : ScriptAction
 			{
 				// A SID longer than 16 bytes keeps only its last 16. For example, a 28-byte SID
 				// uses offset 12 and emits "0x" plus 32 digits.
-				if (edition != SqlServerEditions.Azure && login.e().Length > 16)
+				if (edition != SqlServerEditions.Azure && login.Sid.Length > 16)
 				{
-					stringBuilder.Append(", SID = ").Append(SqlFormatter.ToHexString(login.e(), login.e().Length - 16, 16));
+					stringBuilder.Append(", SID = ").Append(SqlFormatter.ToHexString(login.Sid, login.Sid.Length - 16, 16));
 				}
 				else
 				{
-					stringBuilder.Append(", SID = ").Append(SqlFormatter.ToHexString(login.e()));
+					stringBuilder.Append(", SID = ").Append(SqlFormatter.ToHexString(login.Sid));
 				}
 			}
 			if (((DbEntity)login).IsPartAvailable("DefaultDatabase"))
 			{
-				stringBuilder.Append(", DEFAULT_DATABASE = ").Append(context.QuoteIdentifier(login.i()));
+				stringBuilder.Append(", DEFAULT_DATABASE = ").Append(context.QuoteIdentifier(login.DefaultDatabase));
 			}
 			if (((DbEntity)login).IsPartAvailable("DefaultLanguage"))
 			{
-				stringBuilder.Append(", DEFAULT_LANGUAGE = ").Append(context.QuoteIdentifier(login.j()));
+				stringBuilder.Append(", DEFAULT_LANGUAGE = ").Append(context.QuoteIdentifier(login.DefaultLanguage));
 			}
 			if (((DbEntity)login).IsPartAvailable("CheckExpiration"))
 			{
-				stringBuilder.Append(", CHECK_EXPIRATION = ").Append(SqlFormatter.ToOnOff(login.m()));
+				stringBuilder.Append(", CHECK_EXPIRATION = ").Append(SqlFormatter.ToOnOff(login.CheckExpiration));
 			}
 			if (((DbEntity)login).IsPartAvailable("CheckPolicy"))
 			{
-				stringBuilder.Append(", CHECK_POLICY = ").Append(SqlFormatter.ToOnOff(login.f()));
+				stringBuilder.Append(", CHECK_POLICY = ").Append(SqlFormatter.ToOnOff(login.CheckPolicy));
 			}
 			if (((DbEntity)login).IsPartAvailable("Credential"))
 			{
-				stringBuilder.Append(", CREDENTIAL = ").Append(context.QuoteIdentifier(login.h()));
+				stringBuilder.Append(", CREDENTIAL = ").Append(context.QuoteIdentifier(login.Credential));
 			}
 		}
-		else if (login.c() == PrincipalType.WindowsUserLogin || login.c() == PrincipalType.WindowsGroupLogin)
+		else if (login.LoginType == ObjectCodeLetters.UserTable || login.LoginType == ObjectCodeLetters.GroupObject)
 		{
 			stringBuilder.Append(" FROM WINDOWS");
 			// flag2 records whether WITH has already been written, so DEFAULT_LANGUAGE either
@@ -566,7 +567,7 @@ internal sealed class CreateLoginAction : ScriptAction
 			bool flag2 = false;
 			if (flag2 = ((DbEntity)login).IsPartAvailable("DefaultDatabase"))
 			{
-				stringBuilder.Append(" WITH DEFAULT_DATABASE = ").Append(context.QuoteIdentifier(login.i()));
+				stringBuilder.Append(" WITH DEFAULT_DATABASE = ").Append(context.QuoteIdentifier(login.DefaultDatabase));
 			}
 			if (((DbEntity)login).IsPartAvailable("DefaultLanguage"))
 			{
@@ -578,16 +579,16 @@ internal sealed class CreateLoginAction : ScriptAction
 				{
 					stringBuilder.Append(" WITH");
 				}
-				stringBuilder.Append(" DEFAULT_LANGUAGE = ").Append(context.QuoteIdentifier(login.j()));
+				stringBuilder.Append(" DEFAULT_LANGUAGE = ").Append(context.QuoteIdentifier(login.DefaultLanguage));
 			}
 		}
-		else if (login.c() == PrincipalType.CertificateMappedLogin)
+		else if (login.LoginType == ObjectCodeLetters.CheckConstraint)
 		{
-			stringBuilder.Append(" FROM CERTIFICATE ").Append(context.QuoteIdentifier(login.k()));
+			stringBuilder.Append(" FROM CERTIFICATE ").Append(context.QuoteIdentifier(login.Certificate));
 		}
-		else if (login.c() == PrincipalType.AsymmetricKeyMappedLogin)
+		else if (login.LoginType == ObjectCodeLetters.KeyConstraint)
 		{
-			stringBuilder.Append(" FROM ASYMMETRIC KEY ").Append(context.QuoteIdentifier(login.k()));
+			stringBuilder.Append(" FROM ASYMMETRIC KEY ").Append(context.QuoteIdentifier(login.AsymmetricKey));
 		}
 		return stringBuilder.ToString();
 	}
@@ -636,7 +637,7 @@ internal sealed class DropObjectAction : ScriptAction
 	internal DropObjectAction(Permission permission)
 		: base(permission)
 	{
-		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.e().EntityType);
+		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
 	}
 
 	internal override ActionKind Kind
@@ -661,7 +662,7 @@ internal sealed class CreateObjectAction : ScriptAction
 	internal CreateObjectAction(Permission permission)
 		: base(permission)
 	{
-		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.e().EntityType);
+		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
 	}
 
 	internal override ActionKind Kind
@@ -686,7 +687,7 @@ internal sealed class AlterObjectAction : ScriptAction
 	internal AlterObjectAction(Permission permission)
 		: base(permission)
 	{
-		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.e().EntityType);
+		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
 	}
 
 	internal override ActionKind Kind
@@ -802,23 +803,23 @@ internal sealed class CheckConstraintModel : ScriptAction
 
 	internal void WriteConstraint(IScriptOutput output, ScriptContext context)
 	{
-		// Azure output never gets NOT FOR REPLICATION, whatever g() returns.
+		// Azure output never gets NOT FOR REPLICATION, whatever IsNotForReplication says.
 		bool isAzure = context.Language.Edition == SqlServerEditions.Azure;
-		CheckConstraint checkConstraint = (CheckConstraint)Entity;
-		// The CONSTRAINT name clause is written only when i() is false; otherwise the check is
+		CheckConstraintEntity checkConstraint = (CheckConstraintEntity)Entity;
+		// The CONSTRAINT name clause is written only when IsSystemNamed is false; otherwise the check is
 		// emitted without a name.
-		if (!checkConstraint.i())
+		if (!checkConstraint.IsSystemNamed)
 		{
 			output.Append("CONSTRAINT ");
 			output.Append(context.QuoteIdentifier(((DbEntity)checkConstraint).Name));
 			output.Append(" ");
 		}
 		output.Append("CHECK ");
-		if (!isAzure && checkConstraint.g())
+		if (!isAzure && checkConstraint.IsNotForReplication)
 		{
 			output.Append(" NOT FOR REPLICATION");
 		}
-		// The expression text from h() is appended verbatim after CHECK.
-		output.Append(checkConstraint.h());
+		// The expression text is appended verbatim after CHECK.
+		output.Append(checkConstraint.Expression);
 	}
 }

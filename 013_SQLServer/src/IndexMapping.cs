@@ -49,11 +49,11 @@ public sealed class IndexMapping : SqlEntityMapping<IndexPair, SqlIndex>
     }
 
     /// <summary>
-    /// Any Index that is not an IndexDefinition is always kept; a definition is kept only when both
-    /// i() and s() are false.
+    /// Any SqlIndex that is not an Index is always kept; an Index is kept only when it backs
+    /// neither a primary key nor a unique key.
     /// </summary>
     private static bool IsComparableIndex(SqlIndex index)
     {
-        return !(index is Index) || !((Index)index).i() && !((Index)index).s();
+        return !(index is Index) || !((Index)index).IsPrimaryKey && !((Index)index).IsUniqueKey;
     }
 }

@@ -43,17 +43,17 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
         sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Logins") || !owner.Source.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Logins");
         targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Logins") || !owner.Target.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Logins");
         if (LoginMapping.loginFilter == null)
-            LoginMapping.loginFilter = new Func<LoginEntity, bool>(LoginMapping.IsComparableLogin);
-        Func<LoginEntity, bool> func;
+            LoginMapping.loginFilter = new Func<Login, bool>(LoginMapping.IsComparableLogin);
+        Func<Login, bool> func;
         if (sourceEntities != null)
         {
             func = LoginMapping.loginFilter;
-            sourceEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<StatisticsPair, Login>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = LoginMapping.loginFilter;
-            targetEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<StatisticsPair, Login>.FilterEntities(targetEntities, func);
         }
     }
 
@@ -64,6 +64,6 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
     private static bool IsComparableLogin(Login login)
     {
         // Name comparison is ordinal and case-sensitive, so "SA" passes this filter.
-        return login.c() != PrincipalType.WindowsGroup && login.c() != PrincipalType.WindowsLogin && ((DbEntity)login).Name != "sa" && !((DbEntity)login).Name.StartsWith("##");
+        return login.LoginType != ObjectCodeLetters.GroupObject && login.LoginType != ObjectCodeLetters.UserTable && ((DbEntity)login).Name != "sa" && !((DbEntity)login).Name.StartsWith("##");
     }
 }

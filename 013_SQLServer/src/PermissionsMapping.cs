@@ -40,14 +40,14 @@ public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, Permiss
         }
         // Keeps only permissions whose name passes neither the system-entity check nor the
         // database-role check.
-        Func<ComparableEntity, bool> predicate = x => !SystemEntityFilter.d(((IDbEntity)x.a()).Name) && !DatabaseRole.d(((IDbEntity)x.a()).Name);
+        Func<Permission, bool> predicate = x => !DatabaseUser.IsBuiltInSchema(((IDbEntity)x.Grantee).Name) && !DatabaseRole.IsFixedRoleName(((IDbEntity)x.Grantee).Name);
         if (srcEntities != null)
         {
-            srcEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(srcEntities, predicate);
+            srcEntities = SqlEntityMapping<SqlEntityPair, Permission>.FilterEntities(srcEntities, predicate);
         }
         if (tgtEntities != null)
         {
-            tgtEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(tgtEntities, predicate);
+            tgtEntities = SqlEntityMapping<SqlEntityPair, Permission>.FilterEntities(tgtEntities, predicate);
         }
     }
 }

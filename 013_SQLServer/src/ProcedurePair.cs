@@ -20,7 +20,7 @@ public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
   }
 
   internal ProcedurePair(SchemaMapping owner, ProcedurePair pair)
-    : base((IMapping) owner, (EntityPair<Schema>) pair)
+    : base((IMapping) owner, (EntityPair<DatabaseSchema>) pair)
   {
     this.Initialize(this.GetOwner());
   }
@@ -68,6 +68,6 @@ public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
     actions.Add((ScriptAction) new CreateSchema(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -22,7 +22,7 @@ internal static class SchemaComparer
 
     // Walks the whole pair tree from the mapping root, so every pair gets a statement list before
     // any transform runs.
-    FillPairNodeMapping((IPair)comparison.GetMapping().a(), context);
+    FillPairNodeMapping(((IMapping)comparison.GetMapping()).ParentPair, context);
 
     TransformEntityTree(context);
     AddConstraintCheckAndEnable(context);
@@ -59,24 +59,24 @@ internal static class SchemaComparer
     for (int i = 0; i < inputRelations.Count; i++)
     {
       DependencyLink inputRelation = inputRelations[i];
-      if (inputRelation.Source != null)
+      if (inputRelation.Source() != null)
       {
         IList<DependencyLink> pairRelations;
-        if (!context.sourceStatements.TryGetValue(inputRelation.Source, out pairRelations))
+        if (!context.sourceStatements.TryGetValue(inputRelation.Source(), out pairRelations))
         {
           pairRelations = new List<DependencyLink>(1);
-          context.sourceStatements[inputRelation.Source] = pairRelations;
+          context.sourceStatements[inputRelation.Source()] = pairRelations;
         }
         pairRelations.Add(inputRelation);
       }
 
-      if (inputRelation.Target != null)
+      if (inputRelation.Target() != null)
       {
         IList<DependencyLink> pairRelations;
-        if (!context.targetStatements.TryGetValue(inputRelation.Target, out pairRelations))
+        if (!context.targetStatements.TryGetValue(inputRelation.Target(), out pairRelations))
         {
           pairRelations = new List<DependencyLink>(1);
-          context.targetStatements[inputRelation.Target] = pairRelations;
+          context.targetStatements[inputRelation.Target()] = pairRelations;
         }
         pairRelations.Add(inputRelation);
       }
@@ -118,7 +118,7 @@ internal static class SchemaComparer
     for (int i = 0; i < context.lists.Count; i++)
     {
       PairStatementList node = context.lists[i];
-      ISyncPair entityPair = node.Pair as ISyncPair;
+      ISyncPair entityPair = node.Pair() as ISyncPair;
       if (entityPair != null)
       {
         entityPair.ApplyTo(node, context, marker);
@@ -150,7 +150,7 @@ internal static class SchemaComparer
             {
               DependencyLink ignoreDependency = ignoreDependencies[j];
               IPair pair;
-              if (ignoreDependency.Target != null && context.pairByEntity.TryGetValue(ignoreDependency.Target, out pair))
+              if (ignoreDependency.Target() != null && context.pairByEntity.TryGetValue(ignoreDependency.Target(), out pair))
               {
                 // The indexer throws if the pair has no list. FillPairNodeMapping gives every
                 // mapped pair one.
@@ -158,7 +158,7 @@ internal static class SchemaComparer
                 for (int k = 0; k < memberPairNode.Count; k++)
                 {
                   ScriptAction targetCommand = memberPairNode[k];
-                  if (targetCommand.Category == PairSide.Source && targetCommand.Entity == ignoreDependency.Target)
+                  if (targetCommand.Category == PairSide.Source && targetCommand.Entity == ignoreDependency.Target())
                   {
                     command.AddDependent(targetCommand, ignoreDependency);
                     break;

@@ -44,17 +44,17 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSche
         sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Schemas") || !owner.Source.IsPartAvailable("Schemas")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Schemas");
         targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Schemas") || !owner.Target.IsPartAvailable("Schemas")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Schemas");
         if (SchemaMapping.schemaFilter == null)
-            SchemaMapping.schemaFilter = new Func<Schema, bool>(SchemaMapping.IsUserSchema);
-        Func<Schema, bool> func;
+            SchemaMapping.schemaFilter = new Func<DatabaseSchema, bool>(SchemaMapping.IsUserSchema);
+        Func<DatabaseSchema, bool> func;
         if (sourceEntities != null)
         {
             func = SchemaMapping.schemaFilter;
-            sourceEntities = SqlEntityMapping<ProcedurePair, Schema>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<ProcedurePair, DatabaseSchema>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = SchemaMapping.schemaFilter;
-            targetEntities = SqlEntityMapping<ProcedurePair, Schema>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<ProcedurePair, DatabaseSchema>.FilterEntities(targetEntities, func);
         }
     }
 
@@ -64,6 +64,6 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSche
     /// </summary>
     private static bool IsUserSchema(DatabaseSchema schema)
     {
-        return !Schema.d(((DbEntity)schema).Name);
+        return !DatabaseSchema.IsUserSchemaName(((DbEntity)schema).Name);
     }
 }

@@ -56,18 +56,18 @@ public sealed class SchemaSynchronizer
 	/// </summary>
 	public IAsyncTask StartPrepare()
 	{
-		this.statistics.Policy(SyncOperation.None);
+		this.statistics.Policy = SyncOperation.None;
 		this.progress = 0f;
-		this.prepareTask = new BackgroundTask(this.fOpenDatabase);
-		this.prepareTask.a(new EventHandler(this.OnPrepareCompleted));
-		this.prepareTask.r();
+		this.prepareTask = new AsyncTask(this.fOpenDatabase);
+		this.prepareTask.AddCompletedHandler(new EventHandler(this.OnPrepareCompleted));
+		this.prepareTask.Start();
 		return this.prepareTask;
 	}
 
 	private void OnPrepareCompleted(object sender, EventArgs e)
 	{
 		this.prepareTask = null;
-		this.statistics.Policy(SyncOperation.Merge);
+		this.statistics.Policy = SyncOperation.Merge;
 	}
 
 	/// <summary>
@@ -80,9 +80,9 @@ public sealed class SchemaSynchronizer
 		{
 			asyncTask.AsyncWaitHandle.WaitOne();
 		}
-		if (asyncTask.a() == (TaskState)5)
+		if (asyncTask.State == TaskState.Faulted)
 		{
-			throw new InvalidOperationException("Preparation failed.", asyncTask.c());
+			throw new InvalidOperationException("Preparation failed.", asyncTask.Error);
 		}
 	}
 
@@ -93,12 +93,12 @@ public sealed class SchemaSynchronizer
 	{
 		try
 		{
-			this.statistics.Policy(SyncOperation.Create);
+			this.statistics.Policy = SyncOperation.Create;
 			this.GetDatabase(task);
 		}
 		finally
 		{
-			this.statistics.Policy(SyncOperation.Merge);
+			this.statistics.Policy = SyncOperation.Merge;
 		}
 		return null;
 	}
@@ -126,13 +126,13 @@ public sealed class SchemaSynchronizer
 
 	public IAsyncTask StartSynchronize()
 	{
-		this.statistics.Policy(SyncOperation.None);
+		this.statistics.Policy = SyncOperation.None;
 		this.progress = 0f;
 		this.issues = new List<ReportIssue>();
 		this.startTime = DateTime.Now;
-		this.syncTask = new BackgroundTask(this.fCompare);
-		this.syncTask.a(new EventHandler(this.OnSynchronizeCompleted));
-		this.syncTask.r();
+		this.syncTask = new AsyncTask(this.fCompare);
+		this.syncTask.AddCompletedHandler(new EventHandler(this.OnSynchronizeCompleted));
+		this.syncTask.Start();
 		return this.syncTask;
 	}
 
@@ -142,8 +142,8 @@ public sealed class SchemaSynchronizer
 	/// </summary>
 	private void OnSynchronizeCompleted(object sender, EventArgs e)
 	{
-		ComparisonReport report = (ComparisonReport)this.syncTask.f();
-		if (report != null && !report.IsSuccessful() && ((SqlServerDbSource)this.comparison.GetTarget()).CurrentState == System.Data.ConnectionState.Open)
+		ComparisonReport report = (ComparisonReport)this.syncTask.Result;
+		if (report != null && !report.IsSuccessful && ((SqlServerDbSource)this.comparison.GetTarget()).CurrentState == System.Data.ConnectionState.Open)
 		{
 			this.comparison.GetTarget().Disconnect();
 		}
@@ -151,7 +151,7 @@ public sealed class SchemaSynchronizer
 		this.writer = null;
 		this.generator = null;
 		this.issues = null;
-		this.statistics.Policy(SyncOperation.Merge);
+		this.statistics.Policy = SyncOperation.Merge;
 	}
 
 	public ComparisonReport Synchronize()
@@ -161,7 +161,7 @@ public sealed class SchemaSynchronizer
 		{
 			asyncTask.AsyncWaitHandle.WaitOne();
 		}
-		return (ComparisonReport)asyncTask.b();
+		return (ComparisonReport)asyncTask.Result;
 	}
 
 	/// <summary>
@@ -222,27 +222,27 @@ public sealed class SchemaSynchronizer
 				zipOutput = options.zipOutput.Get(pair);
 				appendOutput = options.appendOutput.Get(pair);
 			}
-			if (!task.s())
+			if (task.State != TaskState.Cancelled)
 			{
-				this.statistics.Policy(SyncOperation.Create);
+				this.statistics.Policy = SyncOperation.Create;
 				this.GetDatabase(task);
 				// The small step marks the comparison as done. The two writing steps add 0.92 and
 				// 0.079 when both run, or 0.999 alone, so the total reaches 1.0.
 				this.progress += 0.001f;
-				if (this.pairs.Items().Count == 0)
+				if (this.pairs.Items.Count == 0)
 				{
 					throw new InvalidOperationException("Nothing to synchronize.");
 				}
-				if (!task.s())
+				if (task.State != TaskState.Cancelled)
 				{
 					this.generator = new ScriptGenerator();
 					this.generator.errorHandler = new ErrorHandler(this.OnScriptError);
 					if (syncDatabase)
 					{
 						this.stepWeight = (saveScript ? 0.92f : 0.999f);
-						this.statistics.Policy(SyncOperation.Drop);
+						this.statistics.Policy = SyncOperation.Drop;
 						MappingFlags flags = SchemaSynchronizer.CreateOptions(this.comparison, true);
-						ConnectionOwner connection = (ConnectionOwner)this.comparison.GetTarget();
+						SqlServerDbSource connection = (SqlServerDbSource)this.comparison.GetTarget();
 						int timeout = options.commandTimeout.Get(pair);
 						try
 						{
@@ -259,7 +259,7 @@ public sealed class SchemaSynchronizer
 							batchWriter.ContinueOnError = options.noTransaction.Get(pair);
 							try
 							{
-								this.generator.Generate(this.pairs.Items(), flags, batchWriter);
+								this.generator.Generate(this.pairs.Items, flags, batchWriter);
 							}
 							finally
 							{
@@ -279,14 +279,14 @@ public sealed class SchemaSynchronizer
 						}
 						this.progress += this.stepWeight;
 					}
-					if (!task.s())
+					if (task.State != TaskState.Cancelled)
 					{
 						if (saveScript)
 						{
 							this.stepWeight = (syncDatabase ? 0.079f : 0.999f);
 							// When both outputs run, the file pass is reported with the Skip
 							// policy.
-							this.statistics.Policy(syncDatabase ? SyncOperation.Skip : SyncOperation.Drop);
+							this.statistics.Policy = syncDatabase ? SyncOperation.Skip : SyncOperation.Drop;
 							MappingFlags flags = SchemaSynchronizer.CreateOptions(this.comparison, false);
 							ScriptWriter2 fileWriter = new ScriptWriter2(directory, fileName, true, encoding, appendOutput, zipOutput, this.outputTarget);
 							object obj = this;
@@ -296,7 +296,7 @@ public sealed class SchemaSynchronizer
 							}
 							try
 							{
-								this.generator.Generate(this.pairs.Items(), flags, fileWriter);
+								this.generator.Generate(this.pairs.Items, flags, fileWriter);
 							}
 							finally
 							{
@@ -317,8 +317,8 @@ public sealed class SchemaSynchronizer
 		catch (Exception exception)
 		{
 			ReportIssue issue = new ReportIssue();
-			issue.Exception(exception);
-			issue.IsWarning(true);
+			issue.Exception = exception;
+			issue.IsWarning = true;
 			this.issues.Add(issue);
 			if (this.messageHandler != null)
 			{
@@ -333,18 +333,18 @@ public sealed class SchemaSynchronizer
 			this.Cancel();
 		}
 		ComparisonReport report = new ComparisonReport();
-		report.Duration(DateTime.Now - this.startTime);
-		report.Errors(new ReadOnlyCollection<ReportIssue>(this.issues));
-		report.IsCanceled(task.s());
+		report.Duration = DateTime.Now - this.startTime;
+		report.Errors = new ReadOnlyCollection<ReportIssue>(this.issues);
+		report.IsCanceled = task.State == TaskState.Cancelled;
 		// A cancel caused by an error counts as a failure rather than a user cancel, so the
 		// canceled flag is cleared when any issue is a warning.
-		if (report.IsCanceled() && this.issues.Count > 0)
+		if (report.IsCanceled && this.issues.Count > 0)
 		{
 			for (int i = 0; i < this.issues.Count; i++)
 			{
-				if (this.issues[i].IsWarning())
+				if (this.issues[i].IsWarning)
 				{
-					report.IsCanceled(false);
+					report.IsCanceled = false;
 					break;
 				}
 			}
@@ -358,16 +358,16 @@ public sealed class SchemaSynchronizer
 	/// </summary>
 	public void Cancel()
 	{
-		this.statistics.Policy(SyncOperation.Skip);
+		this.statistics.Policy = SyncOperation.Skip;
 		IAsyncTask task = this.syncTask;
 		if (task != null)
 		{
-			task.f();
+			task.Cancel();
 		}
 		task = this.prepareTask;
 		if (task != null)
 		{
-			task.f();
+			task.Cancel();
 		}
 		ScriptGenerator scriptGenerator = this.generator;
 		if (scriptGenerator != null)
@@ -388,26 +388,26 @@ public sealed class SchemaSynchronizer
 			if (this.writer != null)
 			{
 				ScriptPosition position = this.writer.CurrentBatch();
-				this.statistics.Items(position.Actions);
-				this.statistics.LastItem(position.CurrentAction);
-				this.statistics.TotalBytes((this.statistics.LastItem() == null) ? 0L : this.statistics.LastItem().Weight());
-				this.statistics.ProcessedBytes((this.statistics.LastItem() == null) ? 0L : position.Offset);
-				this.statistics.Progress(this.progress + position.Progress * this.stepWeight);
+				this.statistics.Items = position.Actions;
+				this.statistics.LastItem = position.CurrentAction;
+				this.statistics.TotalBytes = (this.statistics.LastItem == null) ? 0L : this.statistics.LastItem.Weight;
+				this.statistics.ProcessedBytes = (this.statistics.LastItem == null) ? 0L : position.Offset;
+				this.statistics.Progress = this.progress + position.Progress * this.stepWeight;
 			}
 			else
 			{
-				this.statistics.LastItem(null);
-				this.statistics.TotalBytes(0L);
-				this.statistics.ProcessedBytes(0L);
-				this.statistics.Progress(this.progress);
+				this.statistics.LastItem = null;
+				this.statistics.TotalBytes = 0L;
+				this.statistics.ProcessedBytes = 0L;
+				this.statistics.Progress = this.progress;
 			}
 			SyncStatistics snapshot = new SyncStatistics();
-			snapshot.Policy(this.statistics.Policy());
-			snapshot.Items(this.statistics.Items());
-			snapshot.LastItem(this.statistics.LastItem());
-			snapshot.ProcessedBytes(this.statistics.ProcessedBytes());
-			snapshot.TotalBytes(this.statistics.TotalBytes());
-			snapshot.Progress(this.statistics.Progress());
+			snapshot.Policy = this.statistics.Policy;
+			snapshot.Items = this.statistics.Items;
+			snapshot.LastItem = this.statistics.LastItem;
+			snapshot.ProcessedBytes = this.statistics.ProcessedBytes;
+			snapshot.TotalBytes = this.statistics.TotalBytes;
+			snapshot.Progress = this.statistics.Progress;
 			return snapshot;
 		}
 	}
@@ -454,7 +454,7 @@ public sealed class SchemaSynchronizer
 		SyncOptions options = comparison.GetMapping().OptionsStorage;
 		ISqlDbSource target = comparison.GetTarget();
 		MappingFlags result = default(MappingFlags);
-		result.Options = ((ServerEntity)((SqlServerDbSource)target).GetServerInfoField()).a1();
+		result.Options = ((ServerEntity)((SqlServerDbSource)target).GetServerInfoField()).GetServerInfo();
 		result.IsTarget = options.quoteNames.Get(pair);
 		result.IsNew = options.fullKeywords.Get(pair);
 		if (forDatabase)
@@ -498,9 +498,9 @@ public sealed class SchemaSynchronizer
 	private void OnScriptError(ScriptWriter output, Exception exception, ScriptAction action, bool canContinue)
 	{
 		ReportIssue issue = new ReportIssue();
-		issue.Exception(exception);
-		issue.Item(action);
-		issue.IsWarning(!canContinue);
+		issue.Exception = exception;
+		issue.Item = action;
+		issue.IsWarning = !canContinue;
 		this.issues.Add(issue);
 		if (this.messageHandler != null)
 		{

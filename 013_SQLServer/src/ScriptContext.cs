@@ -79,7 +79,7 @@ internal sealed class ScriptContext
     if (entity.IsPartSupported("SchemaRef"))
     {
       SchemaObject schemaObject = (SchemaObject) entity;
-      name = this.QuoteIdentifier(schemaObject.SchemaName) + "." + name;
+      name = this.QuoteIdentifier(schemaObject.GetSchemaName()) + "." + name;
     }
     return name;
   }

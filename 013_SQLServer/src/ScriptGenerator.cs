@@ -49,7 +49,7 @@ internal sealed class ScriptGenerator
         {
             ScriptContext outputcontext = new ScriptContext();
             outputcontext.State = new global::ScriptContext();
-            outputcontext.State.Language(flags.Options);
+            outputcontext.State.Language = flags.Options;
             this.m_output.BeginSection(this.m_flags.Options, outputcontext.Finish);
             this.m_output.WriteActions(this.m_statementData);
             int num = -1;

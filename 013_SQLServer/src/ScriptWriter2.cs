@@ -4,6 +4,7 @@ using System.Text;
 using System.IO;
 using System.Threading;
 using Devart.Parallel;
+using Devart.Streams;
 
 internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 {
@@ -38,9 +39,9 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
         string zipPath = Path.Combine(targetPath, Path.ChangeExtension(fileName, ".zip"));
         PrepareForWrite(zipPath);
         // With append, OpenOrCreate keeps the existing archive instead of truncating it.
-        ZipArchive zipOutput = new ZipArchive(File.Open(zipPath, append ? FileMode.OpenOrCreate : FileMode.Create));
-        zipOutput.c(9);
-        zipOutput.a(CompressionLevel.Deflate);
+        ZipStream zipOutput = new ZipStream(File.Open(zipPath, append ? FileMode.OpenOrCreate : FileMode.Create));
+        zipOutput.SetCompressionLevel(9);
+        zipOutput.SetCompressionMethod(CompressionMethod.Deflated);
         this.zipArchive = zipOutput;
         this.ownsZipArchive = true;
       }
@@ -78,8 +79,8 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     this.buffers = new WriteBuffer[3];
     for (int i = 0; i < buffers.Length; i++)
       this.buffers[i] = new WriteBuffer();
-    this.backgroundTask = new BackgroundTask(new Func<BackgroundTask, object>(this.WriterMethod));
-    this.backgroundTask.r();
+    this.backgroundTask = new AsyncTask(new Func<AsyncTask, object>(this.WriterMethod));
+    this.backgroundTask.Start();
   }
 
   #endregion
@@ -148,7 +149,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
       string path = Path.Combine(this.outputFolder, name);
       PrepareForWrite(path);
       stream = new FileStream(path, append ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write,
-        FileShare.Read, FileBufferSizes.a(path));
+        FileShare.Read, MemoryUtils.CalcBestBufferSize(path));
       // With append, writing continues at the end of the existing file.
       stream.Position = stream.Length;
     }
@@ -173,10 +174,9 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 
     if (this.zipArchive != null)
     {
-      ZipEntryName entry = new ZipEntryName(name);
-      ZipArchive archive = (ZipArchive)this.zipArchive;
-      archive.b(entry);
-      stream = new ZipEntryStream(archive);
+      ZipStream archive = (ZipStream)this.zipArchive;
+      archive.AddEntry(name);
+      stream = new DelegatingStream(archive);
     }
 
     this.writer = new StreamWriter(stream, this.encoding);
@@ -353,9 +353,9 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     fixed (char* target = this.currentBuffer.chars)
     {
       if (IntPtr.Size > 4)
-        MemoryCopier.b((byte*)source, (byte*)(target + this.currentBuffer.length), text.Length * 2);
+        MemoryCopy.CopyBlock64Bit((byte*)source, (byte*)(target + this.currentBuffer.length), text.Length * 2);
       else
-        MemoryCopier.c((byte*)source, (byte*)(target + this.currentBuffer.length), text.Length * 2);
+        MemoryCopy.CopyBlock32Bit((byte*)source, (byte*)(target + this.currentBuffer.length), text.Length * 2);
     }
 
     this.currentBuffer.length += text.Length;
@@ -371,9 +371,9 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     fixed (char* target = this.currentBuffer.chars)
     {
       if (IntPtr.Size > 4)
-        MemoryCopier.b((byte*)(source + index), (byte*)(target + this.currentBuffer.length), count * 2);
+        MemoryCopy.CopyBlock64Bit((byte*)(source + index), (byte*)(target + this.currentBuffer.length), count * 2);
       else
-        MemoryCopier.c((byte*)(source + index), (byte*)(target + this.currentBuffer.length), count * 2);
+        MemoryCopy.CopyBlock32Bit((byte*)(source + index), (byte*)(target + this.currentBuffer.length), count * 2);
     }
 
     this.currentBuffer.length += count;
@@ -417,7 +417,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 
   public override void Cancel()
   {
-    this.backgroundTask.u();
+    this.backgroundTask.Cancel();
     this.isAborted = true;
   }
 
@@ -428,14 +428,14 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
       this.currentBuffer.MarkFull();
       this.currentBuffer = null;
     }
-    if (this.backgroundTask != null && this.backgroundTask.q() == TaskState.Running)
+    if (this.backgroundTask != null && this.backgroundTask.State == TaskState.Running)
     {
       WriteBuffer last = NextFillBuffer();
       // A length of -1 is the stop signal for WriterMethod.
       last.length = -1;
       last.MarkFull();
-      if (!this.backgroundTask.i())
-        this.backgroundTask.j().WaitOne();
+      if (!this.backgroundTask.IsCompleted)
+        this.backgroundTask.AsyncWaitHandle.WaitOne();
     }
   }
 
@@ -468,11 +468,11 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
   {
     try
     {
-      while (!task.s())
+      while (task.State != TaskState.Cancelled)
       {
         WriteBuffer buffer = NextWriteBuffer();
         // Stops on the sentinel or on cancel.
-        if (buffer.length < 0 || task.s())
+        if (buffer.length < 0 || task.State == TaskState.Cancelled)
           break;
 
         try

@@ -94,14 +94,6 @@ internal enum DefaultMode
   Default
 }
 
-[Flags]
-internal enum AccessFlags
-{
-  None = 0,
-  Read = 1,
-  Write = 2
-}
-
 internal struct MappingFlags
 {
   public SqlServerVersionInfo Options;

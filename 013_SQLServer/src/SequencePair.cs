@@ -20,7 +20,7 @@ public sealed class SequencePair : EntityPair<SqlFunction>, ISyncPair
   }
 
   internal SequencePair(FunctionMapping owner, SequencePair pair)
-    : base((IMapping) owner, (EntityPair<Function>) pair)
+    : base((IMapping) owner, (EntityPair<SqlFunction>) pair)
   {
     this.Initialize(owner);
   }
@@ -79,6 +79,6 @@ public sealed class SequencePair : EntityPair<SqlFunction>, ISyncPair
     // Without the "Owner" part only the definition is scripted.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -58,7 +58,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       _commands[i].Command.CommandTimeout = commandTimeout;
     }
 
-    _scheduler = new BackgroundTask(ExecutorProc);
+    _scheduler = new AsyncTask(ExecutorProc);
     _scheduler.Start();
 
     Init(null);
@@ -119,7 +119,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
 
     long totalCount = 0L;
     for (int i = 0; i < scripts.Count; i++) {
-      totalCount += scripts[i].Weight();
+      totalCount += scripts[i].Weight;
     }
 
     _scripts = scripts;
@@ -127,8 +127,8 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
   }
 
   public override void WriteAction(ScriptAction script) {
-    if (script.Kind() == ActionKind.Header) {
-      Init(((UseDatabase)script).DatabaseName());
+    if (script.Kind == ActionKind.Header) {
+      Init(((UseDatabase)script).DatabaseName);
     }
 
     _script = script;
@@ -225,9 +225,9 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       fixed (char* pStr2 = _query) {
         // The byte count is twice the character count because .NET chars are UTF-16.
         if (IntPtr.Size > 4)
-          MemoryCopier.CopyBytes64((byte*)pStr1, (byte*)(pStr2 + _scriptLength), commandText.Length * 2);
+          MemoryCopy.CopyBlock64Bit((byte*)pStr1, (byte*)(pStr2 + _scriptLength), commandText.Length * 2);
         else
-          MemoryCopier.CopyBytes32((byte*)pStr1, (byte*)(pStr2 + _scriptLength), commandText.Length * 2);
+          MemoryCopy.CopyBlock32Bit((byte*)pStr1, (byte*)(pStr2 + _scriptLength), commandText.Length * 2);
       }
     }
 
@@ -258,9 +258,9 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       fixed (char* pStr1 = commandText)
       fixed (char* pStr2 = _query) {
         if (IntPtr.Size > 4)
-          MemoryCopier.CopyBytes64((byte*)(pStr1 + startIndex), (byte*)(pStr2 + _scriptLength), length * 2);
+          MemoryCopy.CopyBlock64Bit((byte*)(pStr1 + startIndex), (byte*)(pStr2 + _scriptLength), length * 2);
         else
-          MemoryCopier.CopyBytes32((byte*)(pStr1 + startIndex), (byte*)(pStr2 + _scriptLength), length * 2);
+          MemoryCopy.CopyBlock32Bit((byte*)(pStr1 + startIndex), (byte*)(pStr2 + _scriptLength), length * 2);
       }
     }
 
@@ -317,7 +317,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
   }
 
   public override void BeginBatch() {
-    if (!_abortCallback && _scheduler != null && _scheduler.State == TaskState.Waiting) {
+    if (!_abortCallback && _scheduler != null && _scheduler.State == TaskState.Running) {
       CommandSlot item = GetEmptyCommand();
 
       item.Script = null;
@@ -336,7 +336,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       try {
         item.Submit();
         if (!_scheduler.IsCompleted)
-          _scheduler.Completed.WaitOne();
+          _scheduler.AsyncWaitHandle.WaitOne();
       }
       finally {
         _abortCallback = abort;
@@ -497,7 +497,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
           return false;
 
         // Errors in footer actions are never ignored, even when ContinueOnError is set.
-        bool ignore = ContinueOnError && item.Script.Kind() != ActionKind.Footer;
+        bool ignore = ContinueOnError && item.Script.Kind != ActionKind.Footer;
 
         if (ErrorHandler != null) {
           string commandText = cmd.CommandText;
@@ -545,7 +545,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
     // "42 ..." (up to 50 chars, no comma, 1–3 leading digits then a space, value 0–100) moves
     // Progress proportionally inside the batch's span. For example, 50 with span 100..300 gives
     // 200.
-    if (_currentCommand != null && _currentCommand.Script != null && _currentCommand.Script.Kind() == ActionKind.NoExecOn) {
+    if (_currentCommand != null && _currentCommand.Script != null && _currentCommand.Script.Kind == ActionKind.NoExecOn) {
       string s = e.Message;
       StringReader reader = new StringReader(s);
       string s1;

@@ -20,17 +20,17 @@ public sealed class SqlEntityPair : EntityPair<Permission>, ISyncPair
     {
         // The privilege kind of the source permission alone picks the action; the target is never
         // consulted here.
-        ObjectKind privilege = base.Source.f();
+        ConstraintCode privilege = base.Source.State;
         // Any other kind, including an unrecognised one, adds no action.
-        if ((privilege == ObjectKind.Grant) || (privilege == ObjectKind.GrantWith))
+        if ((privilege == ConstraintCode.GroupObject) || (privilege == ConstraintCode.WriteObject))
         {
             actions.Add(new CreateObjectAction(base.Source));
         }
-        else if (privilege == ObjectKind.Deny)
+        else if (privilege == ConstraintCode.DefaultObject)
         {
             actions.Add(new DropObjectAction(base.Source));
         }
-        else if (privilege == ObjectKind.Revoke)
+        else if (privilege == ConstraintCode.RuleObject)
         {
             actions.Add(new AlterObjectAction(base.Source));
         }

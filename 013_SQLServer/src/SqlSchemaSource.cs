@@ -17,11 +17,11 @@ public sealed class SqlSchemaSource : SqlServerDbSource, ISqlSchemaSource
     // Blocks the caller until the asynchronous read ends; a task already finished skips the wait.
     if (!task.IsCompleted)
       task.AsyncWaitHandle.WaitOne();
-    // A task in state TaskState.e is rethrown with its stored exception as the inner exception;
+    // A faulted task is rethrown with its stored exception as the inner exception;
     // other end states return normally.
-    if (task.a() == Devart.Parallel.TaskState.e)
+    if (task.State == Devart.Parallel.TaskState.Faulted)
     {
-      throw new InvalidOperationException("Failed read object model.", task.c());
+      throw new InvalidOperationException("Failed read object model.", task.Error);
     }
   }
 

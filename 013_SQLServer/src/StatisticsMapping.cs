@@ -24,7 +24,7 @@ public sealed class StatisticsMapping : SqlEntityMapping<UserPair, Statistics>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		IPair parent = base.parent;
-		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Statistics") || !parent.Source.IsPartAvailable("Statistics")) ? null : parent.Source.GetPart("Statistics"));
-		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Statistics") || !parent.Target.IsPartAvailable("Statistics")) ? null : parent.Target.GetPart("Statistics"));
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Statistics") || !parent.Source.IsPartAvailable("Statistics")) ? null : (IList<IDbEntity>)parent.Source.GetPart("Statistics"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Statistics") || !parent.Target.IsPartAvailable("Statistics")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Statistics"));
 	}
 }

@@ -13,7 +13,7 @@ public sealed class StatisticsPair : EntityPair<Login>, ISyncPair
   }
 
   internal StatisticsPair(LoginMapping owner, StatisticsPair pair)
-    : base((IMapping) owner, (EntityPair<LoginEntity>) pair)
+    : base((IMapping) owner, (EntityPair<Login>) pair)
   {
   }
 
@@ -33,14 +33,14 @@ public sealed class StatisticsPair : EntityPair<Login>, ISyncPair
 
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    CreateLoginScript script = new CreateLoginScript(base.Source);
+    CreateLoginAction script = new CreateLoginAction(base.Source);
     // The script carries the SID and password so the target login matches the source.
     script.SetIncludeSid(true);
     script.SetIncludePassword(true);
     actions.Add((ScriptAction) script);
     // A disabled source also gets a disable action after the create.
-    if (base.Source.IsEnabled())
+    if (base.Source.IsEnabled)
       return;
-    actions.Add((ScriptAction) new DisableLoginScript(base.Source));
+    actions.Add((ScriptAction) new DisableLoginAction(base.Source));
   }
 }

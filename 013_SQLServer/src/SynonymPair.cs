@@ -18,7 +18,7 @@ public sealed class SynonymPair : EntityPair<SqlForeignKey>, ISyncPair
   }
 
   internal SynonymPair(ForeignKeyMapping owner, SynonymPair pair)
-    : base((IMapping) owner, (EntityPair<ForeignKey>) pair)
+    : base((IMapping) owner, (EntityPair<SqlForeignKey>) pair)
   {
     this.Initialize(owner);
   }

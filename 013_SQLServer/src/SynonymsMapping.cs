@@ -34,7 +34,7 @@ public sealed class SynonymsMapping : SqlEntityMapping<RolePair, Synonym>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		IPair parent = base.parent;
-		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Synonyms") || !parent.Source.IsPartAvailable("Synonyms")) ? null : parent.Source.GetPart("Synonyms"));
-		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Synonyms") || !parent.Target.IsPartAvailable("Synonyms")) ? null : parent.Target.GetPart("Synonyms"));
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Synonyms") || !parent.Source.IsPartAvailable("Synonyms")) ? null : (IList<IDbEntity>)parent.Source.GetPart("Synonyms"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Synonyms") || !parent.Target.IsPartAvailable("Synonyms")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Synonyms"));
 	}
 }

@@ -19,7 +19,7 @@ public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
   }
 
   internal TableDetailPair(TypesMapping owner, TableDetailPair pair)
-    : base((IMapping) owner, (EntityPair<UserType>) pair)
+    : base((IMapping) owner, (EntityPair<DataTypeBase>) pair)
   {
     this.Initialize(owner);
   }
@@ -69,29 +69,29 @@ public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
     // Only table-kind types carry a table; every other kind passes a null table script.
-    if (base.Source.GetKind() == UserTypeKind.Table)
+    if (base.Source.GetTypeCategory() == ColumnRole.Table2)
     {
-      TableTypeEntity tableType = (TableTypeEntity) base.Source;
-      Table table = tableType.GetTable();
+      TableType tableType = (TableType) base.Source;
+      SqlTable table = tableType.GetOwner2();
       TableScript tableScript = new TableScript(table);
       // All columns are always added; constraint groups are added only when their part was loaded.
-      foreach (Column column in table.GetColumns())
-        tableScript.Columns().Add(new ColumnScript(column));
+      foreach (SqlColumn column in table.Columns)
+        tableScript.Columns.Add(new ColumnScript(column));
       // Missing parts add nothing, so the table script then has no constraints of that kind.
       if (((DbEntity) table).IsPartAvailable("CheckConstraints"))
       {
-        foreach (CheckConstraint constraint in table.GetCheckConstraints())
-          tableScript.CheckConstraints().Add(new CheckConstraintModel(constraint));
+        foreach (CheckConstraintEntity constraint in table.CheckConstraints)
+          tableScript.CheckConstraints.Add(new CheckConstraintModel(constraint));
       }
       if (((DbEntity) table).IsPartAvailable("DefaultConstraints"))
       {
-        foreach (DefaultConstraint constraint in table.GetDefaultConstraints())
-          tableScript.DefaultConstraints().Add(new DefaultConstraintScript(constraint));
+        foreach (DefaultConstraint constraint in table.DefaultConstraints)
+          tableScript.DefaultConstraints.Add(new DefaultConstraintScript(constraint));
       }
       if (((DbEntity) table).IsPartAvailable("UniqueKeys"))
       {
-        foreach (KeyConstraintModel key in table.GetUniqueKeys())
-          tableScript.KeyConstraints().Add(new KeyConstraintScript(key));
+        foreach (UniqueKey key in table.UniqueKeys)
+          tableScript.KeyConstraints.Add(new KeyConstraintScript(key));
       }
       // A single action carries the whole table definition.
       actions.Add((ScriptAction) new UserTypeScript(tableType, tableScript));
@@ -101,6 +101,6 @@ public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
     // The owner action comes after the type exists and only when the "Owner" part was loaded.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

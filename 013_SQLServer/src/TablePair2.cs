@@ -115,6 +115,6 @@ public sealed class TablePair2 : EntityPair<ViewEntity>, Devart.SchemaCompare.SQ
         actions.Add(new RoutineDefinitionScript(base.Source));
         // Checks availability only, not support, before reading the owner through az().
         if (((DbEntity)base.Source).IsPartAvailable("Owner"))
-            actions.Add(new OwnedAction(base.Source, ((OwnedEntity)base.Source).az()));
+            actions.Add(new OwnedAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
     }
 }

@@ -194,7 +194,7 @@ public sealed class TablePair3 : EntityPair<SqlDatabase>, ISyncPair
 	}
 
 	internal TablePair3(DatabaseMapping mapping, TablePair3 other)
-		: base((IMapping)mapping, (EntityPair<Database>)other)
+		: base((IMapping)mapping, (EntityPair<SqlDatabase>)other)
 	{
 		InitializeMappings(mapping);
 	}
@@ -244,18 +244,18 @@ public sealed class TablePair3 : EntityPair<SqlDatabase>, ISyncPair
 		// The drop is wrapped in an existence check and marked Azure-only, so it acts only on the
 		// Azure branch.
 		DropDatabase dropDatabase = new DropDatabase(base.Source);
-		dropDatabase.WrapInExistenceCheck(true);
-		dropDatabase.WithAzureBranch(true);
-		dropDatabase.AzureOnly(true);
+		dropDatabase.WrapInExistenceCheck = true;
+		dropDatabase.WithAzureBranch = true;
+		dropDatabase.AzureOnly = true;
 		actions.Add(dropDatabase);
 		// The create runs after the drop, so a recreated database starts from scratch.
 		CreateDatabase createDatabase = new CreateDatabase(base.Source);
-		createDatabase.SplitForAzure(true);
+		createDatabase.SplitForAzure = true;
 		actions.Add(createDatabase);
 		// An ownership action is added only when the owner part is loaded.
 		if (((DbEntity)base.Source).IsPartAvailable("Owner"))
 		{
-			actions.Add(new OwnedAction(base.Source, ((OwnedEntity)base.Source).Owner()));
+			actions.Add(new OwnedAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
 		}
 	}
 }

@@ -159,21 +159,21 @@ public sealed class TablePair4 : EntityPair<SqlTable>, ISyncPair
 		actions.Add(new TableScript(base.Source));
 		if (base.Source.IsPartAvailable("Owner"))
 		{
-			actions.Add(new OwnedAction(base.Source, ((OwnedEntity)base.Source).az()));
+			actions.Add(new OwnedAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
 		}
-		if (base.Source.IsPartAvailable("LockOnBulkLoad") && base.Source.p())
+		if (base.Source.IsPartAvailable("LockOnBulkLoad") && base.Source.LockOnBulkLoad)
 		{
-			actions.Add(new hw(base.Source, "table lock on bulk load", "1"));
+			actions.Add(new SetTableOptionAction(base.Source, "table lock on bulk load", "1"));
 		}
 		// The text in row option is emitted only for a positive limit, so zero or a negative value
 		// adds nothing.
-		if (base.Source.IsPartAvailable("TextInRowLimit") && base.Source.x() > 0)
+		if (base.Source.IsPartAvailable("TextInRowLimit") && base.Source.TextInRowLimit > 0)
 		{
-			actions.Add(new hw(base.Source, "text in row", base.Source.x().ToString()));
+			actions.Add(new SetTableOptionAction(base.Source, "text in row", base.Source.TextInRowLimit.ToString()));
 		}
-		if (base.Source.IsPartAvailable("LargeValueTypesOutOfRow") && base.Source.s())
+		if (base.Source.IsPartAvailable("LargeValueTypesOutOfRow") && base.Source.LargeValueTypesOutOfRow)
 		{
-			actions.Add(new hw(base.Source, "large value types out of row", "1"));
+			actions.Add(new SetTableOptionAction(base.Source, "large value types out of row", "1"));
 		}
 	}
 }

@@ -45,7 +45,7 @@ public sealed class TablesMapping : SqlEntityMapping<TablePair4, SqlTable>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		IPair parent = base.parent;
-		sourceParts = ((parent.Source == null || !parent.Source.IsPartAvailable("Tables")) ? null : parent.Source.GetPart("Tables"));
-		targetParts = ((parent.Target == null || !parent.Target.IsPartAvailable("Tables")) ? null : parent.Target.GetPart("Tables"));
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartAvailable("Tables")) ? null : (IList<IDbEntity>)parent.Source.GetPart("Tables"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartAvailable("Tables")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Tables"));
 	}
 }

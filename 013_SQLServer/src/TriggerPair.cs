@@ -19,7 +19,7 @@ public sealed class TriggerPair : EntityPair<DdlTrigger>, ISyncPair
   }
 
   internal TriggerPair(DatabaseTriggerMapping owner, TriggerPair pair)
-    : base((IMapping) owner, (EntityPair<DatabaseTrigger>) pair)
+    : base((IMapping) owner, (EntityPair<DdlTrigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }
@@ -58,18 +58,18 @@ public sealed class TriggerPair : EntityPair<DdlTrigger>, ISyncPair
     actions.Add((ScriptAction) new ObjectDefinitionScript(base.Source));
     // A disable action is added only for a trigger that is not enabled; enabled triggers need
     // none.
-    if (!((TriggerModel) base.Source).IsEnabled())
+    if (!((SqlModule) base.Source).IsEnabled)
       actions.Add((ScriptAction) new DisableTriggerScript(base.Source));
     // Order actions are added only when the event lists were loaded. Each event name yields one
     // action.
     if (((DbEntity) base.Source).IsPartAvailable("FirstEvents"))
     {
-      foreach (string eventName in ((TriggerModel) base.Source).GetFirstEvents())
+      foreach (string eventName in ((SqlModule) base.Source).FirstEvents)
         actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
     }
     if (!((DbEntity) base.Source).IsPartAvailable("LastEvents"))
       return;
-    foreach (string eventName in ((TriggerModel) base.Source).GetLastEvents())
+    foreach (string eventName in ((SqlModule) base.Source).LastEvents)
       actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
   }
 }

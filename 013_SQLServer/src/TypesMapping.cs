@@ -33,7 +33,7 @@ public sealed class TypesMapping : SqlEntityMapping<TableDetailPair, DataTypeBas
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		IPair parent = base.parent;
-		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Types") || !parent.Source.IsPartAvailable("Types")) ? null : parent.Source.GetPart("Types"));
-		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Types") || !parent.Target.IsPartAvailable("Types")) ? null : parent.Target.GetPart("Types"));
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Types") || !parent.Source.IsPartAvailable("Types")) ? null : (IList<IDbEntity>)parent.Source.GetPart("Types"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Types") || !parent.Target.IsPartAvailable("Types")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Types"));
 	}
 }

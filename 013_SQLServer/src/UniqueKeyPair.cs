@@ -18,7 +18,7 @@ public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
   }
 
   internal UniqueKeyPair(UniqueKeysMapping owner, UniqueKeyPair pair)
-    : base((IMapping) owner, (EntityPair<KeyConstraintModel>) pair)
+    : base((IMapping) owner, (EntityPair<UniqueKey>) pair)
   {
     this.Initialize(owner);
   }

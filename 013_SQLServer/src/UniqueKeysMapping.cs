@@ -34,7 +34,7 @@ public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, UniqueKe
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		TablePair4 pair = this.Pair();
-		sourceParts = ((pair.Source == null || !pair.Source.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Source.j());
-		targetParts = ((pair.Target == null || !pair.Target.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Target.j());
+		sourceParts = ((pair.Source == null || !pair.Source.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Source.UniqueKeys);
+		targetParts = ((pair.Target == null || !pair.Target.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Target.UniqueKeys);
 	}
 }

@@ -13,7 +13,7 @@ public sealed class UserPair : EntityPair<Statistics>, ISyncPair
   }
 
   internal UserPair(StatisticsMapping owner, UserPair pair)
-    : base((IMapping) owner, (EntityPair<Statistic>) pair)
+    : base((IMapping) owner, (EntityPair<Statistics>) pair)
   {
   }
 

@@ -37,21 +37,21 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, DatabaseUser>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		IPair parent = base.parent;
-		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Users") || !parent.Source.IsPartAvailable("Users")) ? null : parent.Source.GetPart("Users"));
-		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Users") || !parent.Target.IsPartAvailable("Users")) ? null : parent.Target.GetPart("Users"));
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Users") || !parent.Source.IsPartAvailable("Users")) ? null : (IList<IDbEntity>)parent.Source.GetPart("Users"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Users") || !parent.Target.IsPartAvailable("Users")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Users"));
 		if (UsersMapping.userFilter == null)
 		{
-			UsersMapping.userFilter = new Func<SystemEntityFilter, bool>(UsersMapping.IsNotSystem);
+			UsersMapping.userFilter = new Func<DatabaseUser, bool>(UsersMapping.IsNotSystem);
 		}
-		Func<SystemEntityFilter, bool> filter = UsersMapping.userFilter;
+		Func<DatabaseUser, bool> filter = UsersMapping.userFilter;
 		// Null sides stay null, so a missing part is never filtered into an empty list.
 		if (sourceParts != null)
 		{
-			sourceParts = SqlEntityMapping<AssemblyPair, SystemEntityFilter>.FilterEntities(sourceParts, filter);
+			sourceParts = SqlEntityMapping<AssemblyPair, DatabaseUser>.FilterEntities(sourceParts, filter);
 		}
 		if (targetParts != null)
 		{
-			targetParts = SqlEntityMapping<AssemblyPair, SystemEntityFilter>.FilterEntities(targetParts, filter);
+			targetParts = SqlEntityMapping<AssemblyPair, DatabaseUser>.FilterEntities(targetParts, filter);
 		}
 	}
 
@@ -60,6 +60,6 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, DatabaseUser>
 	/// </summary>
 	private static bool IsNotSystem(DatabaseUser entity)
 	{
-		return !SystemEntityFilter.d(entity.Name);
+		return !DatabaseUser.IsBuiltInSchema(entity.Name);
 	}
 }

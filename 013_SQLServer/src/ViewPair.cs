@@ -19,7 +19,7 @@ public sealed class ViewPair : EntityPair<DmlTrigger>, ISyncPair
   }
 
   internal ViewPair(TriggerMapping owner, ViewPair pair)
-    : base((IMapping) owner, (EntityPair<Trigger>) pair)
+    : base((IMapping) owner, (EntityPair<DmlTrigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }
@@ -56,17 +56,17 @@ public sealed class ViewPair : EntityPair<DmlTrigger>, ISyncPair
   {
     actions.Add((ScriptAction) new ObjectDefinitionScript(base.Source));
     // The disable action is added only when the source is not enabled.
-    if (!((TriggerModel) base.Source).IsEnabled())
+    if (!((SqlModule) base.Source).IsEnabled)
       actions.Add((ScriptAction) new DisableTriggerScript(base.Source));
     // First and last event lists are each scripted only when their part was loaded.
     if (((DbEntity) base.Source).IsPartAvailable("FirstEvents"))
     {
-      foreach (string eventName in ((TriggerModel) base.Source).GetFirstEvents())
+      foreach (string eventName in ((SqlModule) base.Source).FirstEvents)
         actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
     }
     if (!((DbEntity) base.Source).IsPartAvailable("LastEvents"))
       return;
-    foreach (string eventName in ((TriggerModel) base.Source).GetLastEvents())
+    foreach (string eventName in ((SqlModule) base.Source).LastEvents)
       actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
   }
 }

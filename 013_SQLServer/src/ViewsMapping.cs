@@ -33,7 +33,7 @@ public sealed class ViewsMapping : SqlEntityMapping<TablePair2, ViewEntity>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
 		IPair parent = base.parent;
-		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Views") || !parent.Source.IsPartAvailable("Views")) ? null : parent.Source.GetPart("Views"));
-		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Views") || !parent.Target.IsPartAvailable("Views")) ? null : parent.Target.GetPart("Views"));
+		sourceParts = ((parent.Source == null || !parent.Source.IsPartSupported("Views") || !parent.Source.IsPartAvailable("Views")) ? null : (IList<IDbEntity>)parent.Source.GetPart("Views"));
+		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Views") || !parent.Target.IsPartAvailable("Views")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Views"));
 	}
 }

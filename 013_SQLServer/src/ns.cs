@@ -63,7 +63,7 @@ internal sealed class DefaultConstraintScript : ScriptAction
 
     // When this flag is set no CONSTRAINT name is written, leaving the server to name the
     // constraint.
-    if (!constr.d())
+    if (!constr.IsSystemNamed())
     {
       output.Append("CONSTRAINT ");
       output.Append(settings.QuoteIdentifier(constr.Name));
@@ -71,10 +71,10 @@ internal sealed class DefaultConstraintScript : ScriptAction
     }
 
     output.Append("DEFAULT ");
-    output.Append(constr.c());
+    output.Append(constr.Expression());
 
     if (includeEntityName)
-      output.Append(" FOR ").Append(settings.QuoteIdentifier(constr.a().Name));
+      output.Append(" FOR ").Append(settings.QuoteIdentifier(constr.ColumnRef().Name));
   }
 }
 
@@ -121,9 +121,9 @@ internal sealed class ForeignKeyScript : ScriptAction
   internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
   {
     bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.Language.Version);
-    ForeignKey forKey = (ForeignKey)Entity;
+    SqlForeignKey forKey = (SqlForeignKey)Entity;
 
-    if (!forKey.m())
+    if (!forKey.IsSystemNamed)
     {
       output.Append("CONSTRAINT ");
       output.Append(settings.QuoteIdentifier(forKey.Name));
@@ -132,43 +132,43 @@ internal sealed class ForeignKeyScript : ScriptAction
 
     output.Append("FOREIGN KEY ");
     output.Append("(");
-    IDbEntityCollection childCols = forKey.i();
+    IDbEntityCollection childCols = forKey.Columns;
     for (int i = 0; i < childCols.Count; i++)
     {
       if (i > 0) output.Append(",");
       ForeignKeyColumn keyColumn = (ForeignKeyColumn)childCols[i];
-      output.Append(settings.QuoteIdentifier(keyColumn.d().Name));
+      output.Append(settings.QuoteIdentifier(keyColumn.ParentColumn().Name));
     }
     output.Append(")");
 
     output.Append(" REFERENCES ");
-    output.Append(settings.QualifiedName(forKey.k()));
+    output.Append(settings.QualifiedName(forKey.Table));
     output.Append(" (");
     for (int i = 0; i < childCols.Count; i++)
     {
       if (i > 0) output.Append(",");
       ForeignKeyColumn keyColumn = (ForeignKeyColumn)childCols[i];
-      output.Append(settings.QuoteIdentifier(keyColumn.a().Name));
+      output.Append(settings.QuoteIdentifier(keyColumn.ReferencedColumn().Name));
     }
     output.Append(")");
 
     // The nh.a action is the default and is omitted; every other value must map in
     // FormatReferentialAction or scripting throws.
-    if (forKey.e() != nh.a)
+    if (forKey.DeleteAction != ReplicationMode.None)
     {
       output.Append(" ON DELETE ");
-      output.Append(FormatReferentialAction(forKey.e()));
+      output.Append(FormatReferentialAction(forKey.DeleteAction));
     }
 
-    if (forKey.d() != nh.a)
+    if (forKey.UpdateAction != ReplicationMode.None)
     {
       output.Append(" ON UPDATE ");
-      output.Append(FormatReferentialAction(forKey.d()));
+      output.Append(FormatReferentialAction(forKey.UpdateAction));
     }
 
     // NOT FOR REPLICATION is suppressed for SQL Server 2000 targets even
     // when the key has the flag.
-    if (!isSqlServer2000 && forKey.j())
+    if (!isSqlServer2000 && forKey.IsNotForReplication)
     {
       output.Append(" NOT FOR REPLICATION");
     }
@@ -182,9 +182,9 @@ internal sealed class ForeignKeyScript : ScriptAction
   {
     switch (action)
     {
-      case nh.b: return "CASCADE";
-      case nh.c: return "SET NULL";
-      case nh.d: return "SET DEFAULT";
+      case ReplicationMode.Snapshot: return "CASCADE";
+      case ReplicationMode.Transactional: return "SET NULL";
+      case ReplicationMode.Merge: return "SET DEFAULT";
       default: throw new InvalidOperationException(string.Format("Invalid referential action of {0}.", action));
     }
   }
@@ -220,12 +220,12 @@ internal sealed class IndexScript : ScriptAction
 
     output.Append("CREATE ");
 
-    if (indexParent.r())
+    if (indexParent.IsUnique)
     {
       output.Append("UNIQUE ");
     }
 
-    if (indexParent.u())
+    if (indexParent.IsClustered)
     {
       output.Append("CLUSTERED ");
     }
@@ -245,7 +245,7 @@ internal sealed class IndexScript : ScriptAction
     output.Append(settings.QualifiedName(indexParent.Parent));
     output.Append(" (");
 
-    IDbEntityCollection columns = ((SqlIndex)indexParent).y();
+    IDbEntityCollection columns = ((SqlIndex)indexParent).Columns;
 
     int includeColumns = 0;
     int indexColumns = 0;
@@ -257,7 +257,7 @@ internal sealed class IndexScript : ScriptAction
     {
       IndexColumn column = (IndexColumn)columns[i];
 
-      if (column.c())
+      if (column.IsIncluded)
       {
         includeColumns++;
         continue;
@@ -266,8 +266,8 @@ internal sealed class IndexScript : ScriptAction
       if (indexColumns > 0)
         output.Append(", ");
 
-      output.Append(settings.QuoteIdentifier(column.a().Name));
-      if (column.g() == Devart.DbEntities.SortOrder.b)
+      output.Append(settings.QuoteIdentifier(column.Column.Name));
+      if (column.SortOrder == Devart.DbEntities.SortOrder.Descending)
       {
         output.Append(" DESC");
       }
@@ -288,13 +288,13 @@ internal sealed class IndexScript : ScriptAction
       {
         IndexColumn column = (IndexColumn)columns[i];
 
-        if (!column.c())
+        if (!column.IsIncluded)
           continue;
 
         if (indexColumns > 0)
           output.Append(", ");
 
-        output.Append(settings.QuoteIdentifier(column.a().Name));
+        output.Append(settings.QuoteIdentifier(column.Column.Name));
         indexColumns++;
         includeColumns--;
       }
@@ -302,22 +302,22 @@ internal sealed class IndexScript : ScriptAction
     }
 
     // filter
-    if (indexParent.d())
+    if (indexParent.HasFilter)
     {
       output.Append(settings.NewLine);
       output.Append(settings.Indentation);
       output.Append("WHERE ");
-      output.Append(indexParent.c());
+      output.Append(indexParent.Filter);
     }
 
     // add index properties
     List<string> idxProperties = new List<string>();
-    if (indexParent.b())
+    if (indexParent.IgnoreDupKey)
     {
       idxProperties.Add("IGNORE_DUP_KEY = ON");
     }
 
-    if (indexParent.p())
+    if (indexParent.StatisticsNoRecompute)
     {
       idxProperties.Add("STATISTICS_NORECOMPUTE = ON");
     }
@@ -377,19 +377,19 @@ internal sealed class KeyConstraintScript : ScriptAction
 
   internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
   {
-    KeyConstraintModel pk = (KeyConstraintModel)Entity;
+    UniqueKey pk = (UniqueKey)Entity;
     // The kind (primary key or unique) and clustering come from the backing index, while the
     // column list comes from the constraint itself.
-    Index ind = pk.c();
+    Index ind = pk.IndexReference;
 
-    if (!pk.g())
+    if (!pk.IsSystemNamed)
     {
       output.Append("CONSTRAINT ");
       output.Append(settings.QuoteIdentifier(pk.Name));
       output.Append(" ");
     }
 
-    if (ind.i())
+    if (ind.IsPrimaryKey)
     {
       output.Append("PRIMARY KEY ");
     }
@@ -398,7 +398,7 @@ internal sealed class KeyConstraintScript : ScriptAction
       output.Append("UNIQUE ");
     }
 
-    if (ind.u())
+    if (ind.IsClustered)
     {
       output.Append("CLUSTERED ");
     }
@@ -408,14 +408,14 @@ internal sealed class KeyConstraintScript : ScriptAction
     }
 
     output.Append("(");
-    IDbEntityCollection columns = pk.f();
+    IDbEntityCollection columns = pk.Columns;
     for (int i = 0; i < columns.Count; i++)
     {
       if (i > 0) output.Append(",");
       IndexColumn column = (IndexColumn)columns[i];
-      output.Append(settings.QuoteIdentifier(column.a().Name));
+      output.Append(settings.QuoteIdentifier(column.Column.Name));
 
-      if (column.g() == Devart.DbEntities.SortOrder.b)
+      if (column.SortOrder == Devart.DbEntities.SortOrder.Descending)
       {
         output.Append(" DESC");
       }
@@ -424,14 +424,14 @@ internal sealed class KeyConstraintScript : ScriptAction
 
     // Options are joined by hand: the comma goes in only when both are on, e.g. " WITH
     // (IGNORE_DUP_KEY = ON, STATISTICS_NORECOMPUTE = ON)".
-    if (ind.b() || ind.p())
+    if (ind.IgnoreDupKey || ind.StatisticsNoRecompute)
     {
       output.Append(" WITH (");
-      if (ind.b())
+      if (ind.IgnoreDupKey)
         output.Append("IGNORE_DUP_KEY = ON");
-      if (ind.p())
+      if (ind.StatisticsNoRecompute)
       {
-        if (ind.b())
+        if (ind.IgnoreDupKey)
           output.Append(", ");
         output.Append("STATISTICS_NORECOMPUTE = ON");
       }
@@ -486,38 +486,38 @@ internal sealed class ColumnScript : ScriptAction
 
   internal void WriteColumnBody(IScriptOutput output, ScriptContext settings)
   {
-    Column column = (Column)Entity;
+    SqlColumn column = (SqlColumn)Entity;
 
     output.Append(settings.QuoteIdentifier(Entity.Name));
     output.Append(" ");
 
     // A computed column writes only its expression; type, collation, identity and default are not
     // written for it.
-    if (column.ab())
+    if (column.IsComputed)
     {
       // computed column
       output.Append("AS ");
-      output.Append(column.y());
-      if (column.e())
+      output.Append(column.Expression);
+      if (column.IsPersisted)
       {
         output.Append(" PERSISTED");
         // NOT NULL is added only to persisted computed columns; a non-persisted one gets no
         // nullability clause.
-        if (!column.ae())
+        if (!column.IsNullable)
           output.Append(" NOT NULL");
       }
     }
     else
     {
       // regular column
-      if (!column.g().r())
+      if (!column.TypeRef.GetIsUserDefined())
       {
-        output.Append(gk.a(column.g().u(), column.ag(), column.q(), column.p()));
+        output.Append(SqlFormatter.GetSqlTypeName(column.TypeRef.GetDataType(), column.Precision, column.Scale, column.MaxLength));
       }
       else
       {
         // user-defined type as a data type
-        output.Append(settings.QualifiedName(column.g()));
+        output.Append(settings.QualifiedName(column.TypeRef));
       }
 
       // COLLATE is written only when the column's collation differs from the database's; when the
@@ -526,21 +526,21 @@ internal sealed class ColumnScript : ScriptAction
       if (column.IsPartAvailable("CollationName"))
       {
         // add collate
-        string collateName = column.ak();
+        string collateName = column.CollationName;
         if (!string.IsNullOrEmpty(collateName))
         {
           string databaseCollationName = null;
           // FindParent is used without a null check, so a column outside a Database entity fails
           // here when it has a collation.
-          Database parentDatabase = column.FindParent<Database>("Database");
+          SqlDatabase parentDatabase = column.FindParent<SqlDatabase>("Database");
           if (parentDatabase.IsPartAvailable("CollationName"))
-            databaseCollationName = parentDatabase.an();
+            databaseCollationName = parentDatabase.CollationName;
           if (collateName != databaseCollationName)
-            output.Append(" COLLATE ").Append(column.ak());
+            output.Append(" COLLATE ").Append(column.CollationName);
         }
       }
 
-      if (column.ae())
+      if (column.IsNullable)
       {
         output.Append(" NULL");
       }
@@ -549,19 +549,19 @@ internal sealed class ColumnScript : ScriptAction
         output.Append(" NOT NULL");
       }
 
-      if (column.aa())
+      if (column.IsIdentity)
       {
         // identity
         output.Append(" IDENTITY");
         // The default seed and increment of 1,1 give a bare IDENTITY. Seed 10, step 1 gives
         // "IDENTITY(10)", which SQL Server reads as seed 10 with step 1. Step 5 gives
         // "IDENTITY(seed,5)".
-        if (column.n() != 1 || column.z() != 1)
+        if (column.IdentitySeed != 1 || column.IdentityIncrement != 1)
         {
           output.Append("(");
-          output.Append(column.n().ToString());
-          if (column.z() != 1)
-            output.Append(",").Append(column.z().ToString());
+          output.Append(column.IdentitySeed.ToString());
+          if (column.IdentityIncrement != 1)
+            output.Append(",").Append(column.IdentityIncrement.ToString());
           output.Append(")");
         }
       }
@@ -603,7 +603,7 @@ internal sealed class SpatialIndexScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    SpatialIndexModel si = (SpatialIndexModel)Entity;
+    SpatialIndex si = (SpatialIndex)Entity;
 
     output.Append("CREATE SPATIAL INDEX ").Append(settings.QuoteIdentifier(si.Name));
     output.Append(settings.NewLine);
@@ -613,63 +613,63 @@ internal sealed class SpatialIndexScript : ScriptAction
     output.Append("ON ");
     output.Append(settings.QualifiedName(si.Parent));
     // A spatial index has one column; an empty column list throws here.
-    IndexColumn singleColumn = (IndexColumn)((SqlIndex)si).y()[0];
-    output.Append(" (").Append(settings.QuoteIdentifier(singleColumn.a().Name)).Append(")");
+    IndexColumn singleColumn = (IndexColumn)((SqlIndex)si).Columns[0];
+    output.Append(" (").Append(settings.QuoteIdentifier(singleColumn.Column.Name)).Append(")");
     // Indentation follows the column list with no newline, so USING stays on the same line as ON.
     output.Append(settings.Indentation);
 
     // USING clause
-    output.Append("USING ").Append(si.q());
+    output.Append("USING ").Append(si.TesselationScheme());
 
     // BOUNDING_BOX clause
     List<string> settingStrings = new List<string>();
     // Coordinates are formatted with the context's NumberFormat so the decimal separator does not
     // follow the machine culture.
-    if (si.x() == g7.b)
+    if (si.SpatialType() == EncryptionMode.Enabled)
     {
       StringBuilder boundingBox = new StringBuilder("BOUNDING_BOX = (");
-      boundingBox.Append(si.v().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
-      boundingBox.Append(si.w().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
-      boundingBox.Append(si.n().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
-      boundingBox.Append(si.p().ToString((IFormatProvider)settings.NumberFormat)).Append(')');
+      boundingBox.Append(si.BBoxXMin().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
+      boundingBox.Append(si.BBoxYMin().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
+      boundingBox.Append(si.BBoxXMax().ToString((IFormatProvider)settings.NumberFormat)).Append(',');
+      boundingBox.Append(si.BBoxYMax().ToString((IFormatProvider)settings.NumberFormat)).Append(')');
       settingStrings.Add(boundingBox.ToString());
     }
 
     // GRIDS clause
-    if (si.q() != bc.b && si.q() != bc.d)
+    if (si.TesselationScheme() != SpatialGridNames.GeometryAutoGrid && si.TesselationScheme() != SpatialGridNames.GeographyAutoGrid)
     {
-      if (si.j() != dn.d || si.b() != dn.d ||
-        si.e() != dn.d || si.h() != dn.d)
+      if (si.Density1() != DefinitionFlags.SchemaBound || si.Density2() != DefinitionFlags.SchemaBound ||
+        si.Density3() != DefinitionFlags.SchemaBound || si.Density4() != DefinitionFlags.SchemaBound)
       {
         StringBuilder gridSizes = new StringBuilder("GRIDS = (");
-        gridSizes.Append(hj.a(si.j())).Append(',');
-        gridSizes.Append(hj.a(si.b())).Append(',');
-        gridSizes.Append(hj.a(si.e())).Append(',');
-        gridSizes.Append(hj.a(si.h())).Append(')');
+        gridSizes.Append(GetGridDensity(si.Density1())).Append(',');
+        gridSizes.Append(GetGridDensity(si.Density2())).Append(',');
+        gridSizes.Append(GetGridDensity(si.Density3())).Append(',');
+        gridSizes.Append(GetGridDensity(si.Density4())).Append(')');
         settingStrings.Add(gridSizes.ToString());
       }
     }
 
     // CELLS_PER_OBJECT
-    if (si.f() != 16)
+    if (si.CellsPerObject() != 16)
     {
-      settingStrings.Add("CELLS_PER_OBJECT = " + si.f());
+      settingStrings.Add("CELLS_PER_OBJECT = " + si.CellsPerObject());
     }
 
     // FILLFACTOR
-    if (!isSqlServer2000 && si.m() > 0)
+    if (!isSqlServer2000 && si.FillFactor() > 0)
     {
-      settingStrings.Add("FILLFACTOR = " + si.m());
+      settingStrings.Add("FILLFACTOR = " + si.FillFactor());
     }
 
     // PAD_INDEX
-    if (!isSqlServer2000 && si.d())
+    if (!isSqlServer2000 && si.IsPadded())
     {
       settingStrings.Add("PAD_INDEX = ON");
     }
 
     // STATISTICS_NORECOMPUTE
-    if (si.r())
+    if (si.StatisticsNoRecompute())
     {
       settingStrings.Add("STATISTICS_NORECOMPUTE = ON");
     }
@@ -686,6 +686,20 @@ internal sealed class SpatialIndexScript : ScriptAction
         output.Append(settingStrings[i]);
       }
       output.Append(")");
+    }
+  }
+
+  /// <summary>
+  /// Grid densities are stored as cell counts per level: 16 is LOW, 64 MEDIUM, 256 HIGH.
+  /// </summary>
+  private static string GetGridDensity(DefinitionFlags density)
+  {
+    switch (density)
+    {
+      case DefinitionFlags.Encrypted: return "LOW";
+      case DefinitionFlags.SchemaBound: return "MEDIUM";
+      case DefinitionFlags.Replicated: return "HIGH";
+      default: throw new InvalidOperationException(string.Format("Invalid grid density of {0}.", density));
     }
   }
 }
@@ -720,7 +734,7 @@ internal sealed class StatisticsScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    Statistic si = (Statistic)Entity;
+    Statistics si = (Statistics)Entity;
 
     // STATISTICS name
     output.Append("CREATE STATISTICS ");
@@ -730,21 +744,21 @@ internal sealed class StatisticsScript : ScriptAction
     // ON clause
     output.Append("ON ").Append(settings.QualifiedName(Entity.Parent));
     output.Append(" (");
-    IDbEntityCollection columns = si.c();
+    IDbEntityCollection columns = si.Columns;
     for (int i = 0; i < columns.Count; i++)
     {
       if (i > 0) output.Append(",");
       IndexColumn colRef = (IndexColumn)columns[i];
-      output.Append(settings.QuoteIdentifier(colRef.a().Name));
+      output.Append(settings.QuoteIdentifier(colRef.Column.Name));
     }
     output.Append(")");
 
     // WHERE clause
-    if (si.g())
+    if (si.HasFilter)
     {
       output.Append(settings.NewLine);
       output.Append(settings.Indentation);
-      output.Append("WHERE ").Append(si.a());
+      output.Append("WHERE ").Append(si.Filter);
     }
 
     // WITH clause
@@ -753,14 +767,14 @@ internal sealed class StatisticsScript : ScriptAction
     output.Append("WITH ");
     // Percent sampling at 100 is written as FULLSCAN; otherwise a percent or row count follows,
     // e.g. 50 in row mode gives "SAMPLE 50 ROWS".
-    if (si.e() == ce.b && si.d() == 100)
+    if (si.SampleKind == ActivationMode.Automatic && si.SampleValue == 100)
     {
       output.Append("FULLSCAN");
     }
     else
     {
-      output.Append("SAMPLE ").Append(si.d().ToString());
-      if (si.e() == ce.b)
+      output.Append("SAMPLE ").Append(si.SampleValue.ToString());
+      if (si.SampleKind == ActivationMode.Automatic)
       {
         output.Append(" PERCENT");
       }
@@ -874,11 +888,11 @@ internal sealed class TableScript : ScriptAction
     if (columns == null || columns.Count == 0)
       throw new ActionException(this, "'CreateTable' action has no columns to create.");
 
-    Table table = (Table)Entity;
+    SqlTable table = (SqlTable)Entity;
 
     // The ANSI_NULLS setting saved with the table is written before CREATE TABLE, since the
     // setting in effect at creation time sticks to the table.
-    gk.a(output, settings, new SessionOption[] { new SessionOption(SessionOptionNames.AnsiNulls, table.v()) });
+    SqlFormatter.ExecuteScript(output, settings, new SessionOption[] { new SessionOption(SessionOptionNames.AnsiNulls, table.UsesAnsiNulls) });
     output.Append("CREATE TABLE ").Append(settings.QualifiedName(table)).Append(" (").Append(settings.NewLine);
     WriteConstraints(output, settings);
     output.Append(")");
@@ -910,7 +924,7 @@ internal sealed class TableScript : ScriptAction
         DefaultConstraint constr = (DefaultConstraint)action.Entity;
 
         // Dictionary.Add throws if two default constraints point to the same column.
-        columnToDefaultConstr.Add(constr.a(), action);
+        columnToDefaultConstr.Add(constr.ColumnRef(), action);
       }
     }
 
@@ -947,7 +961,7 @@ internal sealed class TableScript : ScriptAction
       {
         output.Append(",").Append(settings.NewLine);
         output.Append(settings.Indentation);
-        action.b(output, settings);
+        action.WriteConstraint(output, settings);
       }
     }
   }
@@ -1039,24 +1053,23 @@ internal sealed class ObjectDefinitionScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    TriggerModel trig = (TriggerModel)Entity;
+    SqlModule trig = (SqlModule)Entity;
 
-    // Triggers for which this flag is set cannot be scripted and throw NotImplementedException.
-    if (trig.t())
+    // CLR triggers cannot be scripted and throw NotImplementedException.
+    if (trig.HasClrAssembly)
       throw new NotImplementedException();
 
-    // ANSI_NULLS and QUOTED_IDENTIFIER are both set from the same flag, so the two are always
-    // written with the same value.
-    gk.a(
+    // ANSI_NULLS and QUOTED_IDENTIFIER are set from the trigger's own settings.
+    SqlFormatter.ExecuteScript(
       output,
       settings,
       new SessionOption[]
       {
-        new SessionOption(SessionOptionNames.AnsiNulls, trig.p()),
-        new SessionOption(SessionOptionNames.QuotedIdentifier, trig.p())
+        new SessionOption(SessionOptionNames.AnsiNulls, trig.UsesAnsiNulls),
+        new SessionOption(SessionOptionNames.QuotedIdentifier, trig.UsesQuotedIdentifier)
       }
       );
-    output.Append(trig.m());
+    output.Append(trig.Definition);
   }
 }
 
@@ -1082,9 +1095,9 @@ internal sealed class DisableTriggerScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    TriggerModel st = (TriggerModel)Entity;
+    SqlModule st = (SqlModule)Entity;
 
-    if (st.t())
+    if (st.HasClrAssembly)
       throw new NotImplementedException();
 
     output.Append("DISABLE TRIGGER ");
@@ -1135,18 +1148,18 @@ internal sealed class TriggerOrderScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    TriggerModel st = (TriggerModel)Entity;
+    SqlModule st = (SqlModule)Entity;
 
-    if (st.t())
+    if (st.HasClrAssembly)
       throw new NotImplementedException();
 
     // The name and statement type are written as string literals through gk.c, since the procedure
     // takes them as string arguments.
-    output.Append("EXEC sp_settriggerorder ").Append(gk.c(st.Name)).Append(", ");
+    output.Append("EXEC sp_settriggerorder ").Append(SqlFormatter.QuoteString(st.Name)).Append(", ");
     output.Append(isFirst ?
       "'First'"
       : "'Last'"
-    ).Append(", ").Append(gk.c(statementType));
+    ).Append(", ").Append(SqlFormatter.QuoteString(statementType));
     // DDL triggers need the 'DATABASE' namespace argument; table triggers leave it out.
     if (st.EntityType == "DdlTrigger")
     {
@@ -1191,24 +1204,24 @@ internal sealed class UserTypeScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    UserType udt = (UserType)Entity;
+    DataTypeBase udt = (DataTypeBase)Entity;
 
-    // Types of kind hi.b cannot be scripted. A kind other than hi.a or hi.c writes only "CREATE
+    // CLR types cannot be scripted. A kind other than Primitive or Table2 writes only "CREATE
     // TYPE name".
-    if (udt.b() == hi.b)
+    if (udt.GetTypeCategory() == ColumnRole.Clr)
       throw new NotImplementedException();
 
     output.Append("CREATE TYPE ").Append(settings.QualifiedName(Entity));
-    if (udt.b() == hi.a)
+    if (udt.GetTypeCategory() == ColumnRole.Primitive)
     {
-      av dataType = (av)Entity;
-      output.Append(" FROM ").Append(gk.a(((UserType)dataType).s(), dataType.j(), dataType.f(), dataType.h()));
-      if (!dataType.i())
+      PrimitiveType dataType = (PrimitiveType)Entity;
+      output.Append(" FROM ").Append(SqlFormatter.GetSqlTypeName(((DataTypeBase)dataType).GetBaseDataType(), dataType.Precision, dataType.Scale, dataType.MaxLength));
+      if (!dataType.IsNullable)
       {
         output.Append(" NOT NULL");
       }
     }
-    else if (udt.b() == hi.c)
+    else if (udt.GetTypeCategory() == ColumnRole.Table2)
     {
       // tableScript is read without a null check, so a table type must be built with a TableScript
       // that has columns.
@@ -1244,19 +1257,19 @@ internal sealed class RoutineDefinitionScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    RoutineModel view = (RoutineModel)Entity;
+    ViewEntity view = (ViewEntity)Entity;
 
-    // Both settings take the same flag, as for triggers.
-    gk.a(
+    // Both settings are read from the view, as for triggers.
+    SqlFormatter.ExecuteScript(
         output,
         settings,
         new SessionOption[]
         {
-          new SessionOption(SessionOptionNames.AnsiNulls, view.t()),
-          new SessionOption(SessionOptionNames.QuotedIdentifier, view.t())
+          new SessionOption(SessionOptionNames.AnsiNulls, view.UsesAnsiNulls),
+          new SessionOption(SessionOptionNames.QuotedIdentifier, view.UsesQuotedIdentifier)
         }
         );
-    output.Append(view.m());
+    output.Append(view.Definition);
   }
 }
 #endregion

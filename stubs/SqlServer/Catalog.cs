@@ -239,7 +239,7 @@ namespace SqlServerStandIn
             foreach (var i in t.Indexes)
               yield return R("object_id", t.Id, "name", i.Name, "index_id", i.Id, "type", i.Type, "type_desc", i.Type == 1 ? "CLUSTERED" : "NONCLUSTERED", "is_unique", i.IsUnique,
                 "data_space_id", 1, "ignore_dup_key", i.IgnoreDup, "is_primary_key", i.IsPK, "is_unique_constraint", i.IsUQ, "allow_row_locks", true, "allow_page_locks", true,
-                "has_filter", i.Filter != null, "filter_definition", i.Filter);
+                "has_filter", i.Filter != null, "filter_definition", i.Filter, "is_disabled", i.Disabled);
           }
           break;
         case "index_columns":

@@ -77,7 +77,7 @@ namespace SqlServerStandIn
   class IndexCol { public int ColId; public bool Desc, Included; }
   class Index
   {
-    public int Id; public string Name; public byte Type; public bool IsPK, IsUQ, IsUnique, IgnoreDup, NoRecompute, SysNamed;
+    public int Id; public string Name; public byte Type; public bool IsPK, IsUQ, IsUnique, IgnoreDup, NoRecompute, SysNamed, Disabled;
     public int ConstraintId; public string Filter; public List<IndexCol> Cols = new();
     public Index Clone() { var c = (Index)MemberwiseClone(); c.Cols = new(Cols); return c; }
   }

@@ -14,7 +14,7 @@ namespace SqlServerStandIn
   class ConsoleOut : IOut
   {
     public void Result(Rel rel) { }
-    public void Done(ushort status, long count, bool inProc) { }
+    public void Done(ushort status, long count, bool inProc, bool select = true) { }
     public void Error(SqlError e) => Console.Error.WriteLine($"seed: error {e.Number}: {e.Message}");
     public void Info(int number, string msg) { }
     public void EnvDatabase(string newDb, string oldDb) { }

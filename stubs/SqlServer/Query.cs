@@ -264,7 +264,7 @@ namespace SqlServerStandIn
     static SqlType Infer(object v) => v switch
     {
       null => SqlType.Int, int => SqlType.Int, long => SqlType.BigInt, short => SqlType.SmallInt, byte => SqlType.TinyInt, bool => SqlType.Bit,
-      decimal d => DecType(d), double => SqlType.Float, float => new SqlType("real"), DateTime => SqlType.DateTime, Guid => SqlType.Guid,
+      decimal d => DecType(d), double => SqlType.Float, TimeSpan => new SqlType("time", 0, 0, 7), float => new SqlType("real"), DateTime => SqlType.DateTime, Guid => SqlType.Guid,
       byte[] b => new SqlType("varbinary", b.Length > 8000 ? -1 : Math.Max(1, b.Length)), string s => new SqlType("nvarchar", s.Length > 4000 ? -1 : Math.Max(1, s.Length)),
       _ => SqlType.NMax
     };
@@ -301,6 +301,7 @@ namespace SqlServerStandIn
           {
             var l = TypeOf(b.FirstExpression, c); var r = TypeOf(b.SecondExpression, c);
             if (l == null || r == null) return null;
+            if (l.IsBinary && r.IsBinary) return new SqlType("varbinary", l.IsMax || r.IsMax || l.Len + r.Len > 8000 ? -1 : l.Len + r.Len);
             if (l.IsString || r.IsString) return new SqlType(l.IsUnicode || r.IsUnicode ? "nvarchar" : "varchar", l.IsMax || r.IsMax ? -1 : Math.Min(4000, l.Len + r.Len));
             string[] prec = { "float", "real", "money", "decimal", "numeric", "bigint", "int", "smallint", "tinyint", "bit" };
             var w = Array.IndexOf(prec, l.Name) <= Array.IndexOf(prec, r.Name) ? l : r;
@@ -317,7 +318,8 @@ namespace SqlServerStandIn
               case "LEN": case "DATALENGTH": return A(0)?.IsMax == true ? SqlType.BigInt : SqlType.Int;
               case "COUNT_BIG": return SqlType.BigInt;
               case "SUM": var st = A(0); return st == null ? null : st.Name is "decimal" or "numeric" ? new SqlType("numeric", 0, 38, st.ScaleOf) : st.Name is "tinyint" or "smallint" or "bit" ? SqlType.Int : st;
-              case "MIN": case "MAX": case "ISNULL": case "RTRIM": case "LTRIM": case "UPPER": case "LOWER": case "REPLACE": case "SUBSTRING": case "ABS": return A(0);
+              case "YEAR": case "MONTH": case "DAY": case "DATEPART": return SqlType.Int;
+              case "MIN": case "MAX": case "ISNULL": case "REPLICATE": case "RTRIM": case "LTRIM": case "UPPER": case "LOWER": case "REPLACE": case "SUBSTRING": case "ABS": return A(0);
               case "OBJECT_NAME": case "OBJECT_SCHEMA_NAME": case "DB_NAME": case "SCHEMA_NAME": case "USER_NAME": case "SUSER_SNAME": return SqlType.SysName;
               case "GETDATE": case "GETUTCDATE": return SqlType.DateTime;
               case "SYSDATETIME": return new SqlType("datetime2", 0, 0, 7);
@@ -327,6 +329,8 @@ namespace SqlServerStandIn
             }
             return null;
           }
+        case LeftFunctionCall lf: return TypeOf(lf.Parameters[0], c);
+        case RightFunctionCall rf: return TypeOf(rf.Parameters[0], c);
         case ScalarSubquery sq: { var r = Run(sq.QueryExpression, c.S, c); return r.Types.Count > 0 ? r.Types[0] : null; }
         default: return null;
       }
@@ -350,7 +354,15 @@ namespace SqlServerStandIn
         case NullLiteral: return null;
         case ParenthesisExpression p: return Eval(p.Expression, c);
         case CastCall cc: return Cast(cc.Parameter, SqlType.FromRef(cc.DataType), c);
-        case ConvertCall cv: return Cast(cv.Parameter, SqlType.FromRef(cv.DataType), c);
+        case ConvertCall cv:
+          {
+            var t = SqlType.FromRef(cv.DataType); int style = cv.Style == null ? 0 : System.Convert.ToInt32(Eval(cv.Style, c));
+            var cvv = Eval(cv.Parameter, c);
+            if (t.IsString && cvv is DateTime dt && style != 0) return Convert(dt.ToString(style switch { 108 => "HH:mm:ss", 112 => "yyyyMMdd", 126 => "yyyy-MM-ddTHH:mm:ss.fff", 121 => "yyyy-MM-dd HH:mm:ss.fff", _ => "yyyy-MM-dd HH:mm:ss" }, Inv), t);
+            if (t.IsString && cvv is byte[] bin && style is 1 or 2) return Convert((style == 1 ? "0x" : "") + System.Convert.ToHexString(bin), t);
+            if (t.IsBinary && cvv is string hex && style is 1 or 2) return Convert(System.Convert.FromHexString(hex.StartsWith("0x") ? hex[2..] : hex), t);
+            return Cast(cv.Parameter, t, c);
+          }
         case UnaryExpression u:
           {
             var x = Eval(u.Expression, c);
@@ -385,6 +397,8 @@ namespace SqlServerStandIn
             return r.Rows.Count == 0 ? null : r.Rows[0][0];
           }
         case FunctionCall f: return Func(f, c);
+        case LeftFunctionCall lf: { var lv = Str(Eval(lf.Parameters[0], c)); return lv?.Substring(0, Math.Min(lv.Length, System.Convert.ToInt32(Eval(lf.Parameters[1], c)))); }
+        case RightFunctionCall rf: { var rv = Str(Eval(rf.Parameters[0], c)); int k = System.Convert.ToInt32(Eval(rf.Parameters[1], c)); return rv?.Substring(Math.Max(0, rv.Length - k)); }
         default: throw new SqlError(40000, "Unsupported expression " + e.GetType().Name);
       }
     }
@@ -495,6 +509,16 @@ namespace SqlServerStandIn
             return Len(t, len);
           }
         case "SUBSTRING": { var v = Str(A(0)); if (v == null) return null; int st = System.Convert.ToInt32(A(1)) - 1, ln = System.Convert.ToInt32(A(2)); st = Math.Max(0, st); return st >= v.Length ? "" : v.Substring(st, Math.Min(ln, v.Length - st)); }
+        case "YEAR": return A(0) == null ? null : ((DateTime)Convert(A(0), SqlType.DateTime)).Year;
+        case "MONTH": return A(0) == null ? null : ((DateTime)Convert(A(0), SqlType.DateTime)).Month;
+        case "DAY": return A(0) == null ? null : ((DateTime)Convert(A(0), SqlType.DateTime)).Day;
+        case "DATEPART":
+          {
+            var d = A(1); if (d == null) return null; var dt = (DateTime)Convert(d, SqlType.DateTime);
+            return (ps[0] is ColumnReferenceExpression part ? part.MultiPartIdentifier.Identifiers[0].Value : Str(A(0))).ToLowerInvariant() switch
+            { "year" or "yy" or "yyyy" => dt.Year, "month" or "mm" or "m" => dt.Month, "day" or "dd" or "d" => dt.Day, "hour" or "hh" => dt.Hour, "minute" or "mi" or "n" => dt.Minute, "second" or "ss" or "s" => dt.Second, _ => dt.Millisecond };
+          }
+        case "REPLICATE": { var v = Str(A(0)); return v == null ? null : string.Concat(Enumerable.Repeat(v, System.Convert.ToInt32(A(1)))); }
         case "REPLACE": return Str(A(0))?.Replace(Str(A(1)), Str(A(2)), StringComparison.OrdinalIgnoreCase);
         case "CHARINDEX": return (Str(A(1))?.IndexOf(Str(A(0)), StringComparison.OrdinalIgnoreCase) ?? -1) + 1;
         case "ABS": return A(0) switch { int i => Math.Abs(i), long l2 => Math.Abs(l2), decimal d => Math.Abs(d), double d2 => Math.Abs(d2), var o => o };
@@ -513,7 +537,8 @@ namespace SqlServerStandIn
         case "GETDATE": case "SYSDATETIME": return DateTime.Now;
         case "GETUTCDATE": case "SYSUTCDATETIME": return DateTime.UtcNow;
         case "NEWID": return Guid.NewGuid();
-        case "SCOPE_IDENTITY": case "IDENT_CURRENT": return s.LastIdentity == null ? null : (decimal)s.LastIdentity.Value;
+        case "SCOPE_IDENTITY": return s.LastIdentity == null ? null : (decimal)s.LastIdentity.Value;
+        case "IDENT_CURRENT": { var id = s.ObjectId(Str(A(0))); var t = s.Db.Tables.FirstOrDefault(x => id is int i && x.Id == i); return t?.LastIdentity == null ? null : (decimal)t.LastIdentity.Value; }
         case "XML_SCHEMA_NAMESPACE": return null;
         case "BINARY_CHECKSUM": case "CHECKSUM": return 0;
         case "PATHNAME": return null;
@@ -603,7 +628,7 @@ namespace SqlServerStandIn
       if (a is bool ab) a = ab ? 1 : 0;
       if (b is bool bb) b = bb ? 1 : 0;
       if (a is string sa && b is string sb2)
-        return bin ? string.CompareOrdinal(sa.TrimEnd(' '), sb2.TrimEnd(' ')) : string.Compare(sa.TrimEnd(' '), sb2.TrimEnd(' '), StringComparison.OrdinalIgnoreCase);
+        return bin ? string.CompareOrdinal(sa.TrimEnd(' '), sb2.TrimEnd(' ')) : string.CompareOrdinal(sa.TrimEnd(' ').ToLowerInvariant(), sb2.TrimEnd(' ').ToLowerInvariant());
       if (IsNum(a) && IsNum(b))
         return a is double || b is double || a is float || b is float ? System.Convert.ToDouble(a, Inv).CompareTo(System.Convert.ToDouble(b, Inv)) : System.Convert.ToDecimal(a, Inv).CompareTo(System.Convert.ToDecimal(b, Inv));
       if (a is DateTime || b is DateTime) return ((DateTime)Convert(a, SqlType.DateTime)).CompareTo((DateTime)Convert(b, SqlType.DateTime));
@@ -645,6 +670,7 @@ namespace SqlServerStandIn
               DateTime d = v switch { DateTime dt => dt, string s9 => DateTime.Parse(s9.Trim(), Inv, DateTimeStyles.AllowWhiteSpaces), _ => new DateTime(1900, 1, 1).AddDays(System.Convert.ToDouble(v, Inv)) };
               return t.Name == "date" ? d.Date : t.Name == "datetime" ? new DateTime(d.Year, d.Month, d.Day).AddTicks((long)Math.Round(d.TimeOfDay.Ticks / 33333.3333) * 10000000 / 300) : d;
             }
+          case "time": return v is TimeSpan ? v : v is DateTime tdt ? tdt.TimeOfDay : TimeSpan.Parse(Str(v).Trim(), Inv);
           case "uniqueidentifier": return v is Guid ? v : v is byte[] g ? new Guid(g) : Guid.Parse(Str(v).Trim('{', '}', ' '));
           case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext": case "xml": case "sysname":
             {

@@ -12,7 +12,7 @@ namespace SqlServerStandIn
   interface IOut
   {
     void Result(Rel rel);
-    void Done(ushort status, long count, bool inProc);
+    void Done(ushort status, long count, bool inProc, bool select = true);
     void Error(SqlError e);
     void Info(int number, string msg);
     void EnvDatabase(string newDb, string oldDb);
@@ -94,6 +94,8 @@ namespace SqlServerStandIn
         ushort status = 0;
         try { Run(sql, false); }
         catch (SqlError e) { Fail(e); status = Err; }
+        catch (ReturnSignal) { }
+        catch (Exception e) when (e is not IOException) { Fail(new SqlError(50000, "Stand-in failure: " + e.Message)); status = Err; }
         Out.Done(status, 0, false);
       }
     }
@@ -118,7 +120,7 @@ namespace SqlServerStandIn
       if (st is BeginEndBlockStatement be) { foreach (var s in be.StatementList.Statements) Exec(s, inProc); return; }
       long? count = Statement(st, inProc);
       Error = 0;
-      if (count != null) { RowCount = (int)count.Value; Out.Done((ushort)(More | (NoCount ? 0 : Count)), count.Value, inProc || depth > 0); }
+      if (count != null) { RowCount = (int)count.Value; Out.Done((ushort)(More | (NoCount ? 0 : Count)), count.Value, inProc || depth > 0, st is SelectStatement); }
     }
 
     /// <summary>Executes one statement; returns the row count to report, or null.</summary>
@@ -143,7 +145,12 @@ namespace SqlServerStandIn
           return null;
         case SetCommandStatement: case SetTransactionIsolationLevelStatement: case SetStatisticsStatement: case SetRowCountStatement: case SetOffsetsStatement:
         case SetTextSizeStatement: case SetErrorLevelStatement: case PrintStatement: case AlterTableTriggerModificationStatement: case CreateLoginStatement: case CreateUserStatement:
-        case AlterRoleStatement:
+        case AlterRoleStatement: case CreateRoleStatement: case AlterAuthorizationStatement: case AlterLoginStatement: case GrantStatement: case DenyStatement:
+        case RevokeStatement: case AlterTableSetStatement: case CreateTypeStatement: case UpdateStatisticsStatement:
+          return null;
+        case AlterIndexStatement ai:
+          foreach (var ix in GetTable(ai.OnName).Indexes.Where(i => ai.All || Table.Eq(i.Name, ai.Name?.Value)))
+            if (ai.AlterIndexType is AlterIndexType.Disable or AlterIndexType.Rebuild) ix.Disabled = ai.AlterIndexType == AlterIndexType.Disable;
           return null;
         case SetIdentityInsertStatement si: GetTable(si.Table).IdentityInsert = si.IsOn; return null;
         case UseStatement us:
@@ -299,6 +306,8 @@ namespace SqlServerStandIn
         ushort status = 0;
         try { Proc.Call(this, proc, ps); }
         catch (SqlError e) { Fail(e); status = Err; }
+        catch (ReturnSignal) { }
+        catch (Exception e) when (e is not IOException) { Fail(new SqlError(50000, "Stand-in failure: " + e.Message)); status = Err; }
         Out.EndProc(status);
       }
     }

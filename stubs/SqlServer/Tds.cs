@@ -81,7 +81,7 @@ namespace SqlServerStandIn
     public void Error(SqlError e) => Message(0xAA, e.Number, e.Class, e.Message);
     public void Info(int number, string msg) => Message(0xAB, number, 0, msg);
 
-    public void Done(ushort status, long count, bool inProc) { w.Write(inProc ? (byte)0xFF : (byte)0xFD); w.Write(status); w.Write((ushort)0xC1); w.Write(count); }
+    public void Done(ushort status, long count, bool inProc, bool select = true) { w.Write(inProc ? (byte)0xFF : (byte)0xFD); w.Write(status); w.Write((ushort)(select ? 0xC1 : 0xC3)); w.Write(count); }
     public void EndProc(ushort status) { w.Write((byte)0x79); w.Write(0); w.Write((byte)0xFE); w.Write(status); w.Write((ushort)0xE0); w.Write(0L); }
     public void Attention() { w.Write((byte)0xFD); w.Write((ushort)0x20); w.Write((ushort)0); w.Write(0L); }
 
@@ -125,6 +125,7 @@ namespace SqlServerStandIn
         case "datetime": w.Write((byte)0x6F); w.Write((byte)8); break;
         case "date": w.Write((byte)0x28); break;
         case "datetime2": w.Write((byte)0x2A); w.Write(t.Scale); break;
+        case "time": w.Write((byte)0x29); w.Write(t.Scale); break;
         case "uniqueidentifier": w.Write((byte)0x24); w.Write((byte)16); break;
         case "sql_variant": w.Write((byte)0x62); w.Write(8009); break;
         case "xml": w.Write((byte)0xF1); w.Write((byte)0); break;
@@ -193,6 +194,13 @@ namespace SqlServerStandIn
             long ticks = dt.TimeOfDay.Ticks / (long)Math.Pow(10, 7 - t.Scale);
             for (int i = 0; i < tl; i++) w.Write((byte)(ticks >> (8 * i)));
             Date3(dt); break;
+          }
+        case "time":
+          {
+            int tl = t.Scale <= 2 ? 3 : t.Scale <= 4 ? 4 : 5; if (len) w.Write((byte)tl);
+            long ticks = ((TimeSpan)v).Ticks / (long)Math.Pow(10, 7 - t.Scale);
+            for (int i = 0; i < tl; i++) w.Write((byte)(ticks >> (8 * i)));
+            break;
           }
         case "uniqueidentifier": if (len) w.Write((byte)16); w.Write(((Guid)v).ToByteArray()); break;
         default: throw new SqlError(40000, "Type not supported on the wire: " + t.Name);

@@ -43,9 +43,9 @@ namespace Tests.DataCompare
       for (int i = 0; i < rows.Length; i += 2)
         table.Rows.Add(rows[i], rows[i + 1]);
       // The side is taken from a ComparePair so that the name PairSide, which 013 also declares, is not needed.
-      var side = new ComparePair(null).sourceState;
-      side.sizes = new int[2];
-      side.offsets = new int[2];
+      var side = new ComparePair(null).Source;
+      side.CompareOffsets = new int[2];
+      side.OrderByOffsets = new int[2];
       RecordSerializer serializer = new RecordSerializer(new ValueSerializer[] { new IntSerializer(), new IntSerializer() }, side, progress, isSource);
       RecordProducer producer = new RecordProducer();
       producer.Start(table.CreateDataReader(), serializer);

@@ -218,14 +218,14 @@ namespace Devart.AppCore.Wpf
 			if (dataTree == null)
 				throw new ArgumentNullException("dataTree");
 
-			if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Debug)
-				_tracer.Debug("Initializing command manager...");
+			if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				_tracer.LogVerbose("Initializing command manager...");
 
 			IDataNode commandsNode;
 			if (!dataTree.TryFindNode(null, "/UI/commands", out commandsNode))
 			{
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-					_tracer.Error("The data tree does not contain commands node.");
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+					_tracer.LogError("The data tree does not contain commands node.");
 
 				return;
 			}
@@ -249,15 +249,15 @@ namespace Devart.AppCore.Wpf
 								text = value;
 							else
 							{
-								if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-									_tracer.Error("A command group item #{0} has unknown key-value pair '{1}'='{2}'.", i, key, value);
+								if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+									_tracer.LogErrorFormat("A command group item #{0} has unknown key-value pair '{1}'='{2}'.", i, key, value);
 							}
 						}
 
 						if (string.IsNullOrEmpty(name))
 						{
-							if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-								_tracer.Error("A command group item #{0} doesn't have an ID.", i);
+							if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+								_tracer.LogErrorFormat("A command group item #{0} doesn't have an ID.", i);
 
 							continue;
 						}
@@ -272,8 +272,8 @@ namespace Devart.AppCore.Wpf
 					}
 					else
 					{
-						if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-							_tracer.Error("Unknwon item '{0}' in the commands node.", item.Name);
+						if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+							_tracer.LogErrorFormat("Unknwon item '{0}' in the commands node.", item.Name);
 					}
 				}
 			}
@@ -301,8 +301,8 @@ namespace Devart.AppCore.Wpf
 							IDataItem item = node.Items[j];
 							if (!item.Name.Equals("Command", StringComparison.OrdinalIgnoreCase))
 							{
-								if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-									_tracer.Error("An unknown item '{0}' in the commands definition node.", item.Name);
+								if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+									_tracer.LogErrorFormat("An unknown item '{0}' in the commands definition node.", item.Name);
 
 								continue;
 							}
@@ -335,8 +335,8 @@ namespace Devart.AppCore.Wpf
 									}
 									else
 									{
-										if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-											_tracer.Error("A command item #{0} of group '{1}' has invalid value '{2}' for '{3}'.", j, groupName, value, key);
+										if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+											_tracer.LogErrorFormat("A command item #{0} of group '{1}' has invalid value '{2}' for '{3}'.", j, groupName, value, key);
 									}
 								}
 								else if (key.Equals("checked", StringComparison.OrdinalIgnoreCase))
@@ -348,8 +348,8 @@ namespace Devart.AppCore.Wpf
 									}
 									else
 									{
-										if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-											_tracer.Error("A command item #{0} of group '{1}' has invalid value '{2}' for '{3}'.", j, groupName, value, key);
+										if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+											_tracer.LogErrorFormat("A command item #{0} of group '{1}' has invalid value '{2}' for '{3}'.", j, groupName, value, key);
 									}
 								}
 								else if (key.Equals("visible", StringComparison.OrdinalIgnoreCase))
@@ -361,21 +361,21 @@ namespace Devart.AppCore.Wpf
 									}
 									else
 									{
-										if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-											_tracer.Error("A command item #{0} of group '{1}' has invalid value '{2}' for '{3}'.", j, groupName, value, key);
+										if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+											_tracer.LogErrorFormat("A command item #{0} of group '{1}' has invalid value '{2}' for '{3}'.", j, groupName, value, key);
 									}
 								}
 								else
 								{
-									if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-										_tracer.Error("A command item #{0} of group '{1}' has unknown key-value pair '{2}'='{3}'.", j, groupName, key, value);
+									if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+										_tracer.LogErrorFormat("A command item #{0} of group '{1}' has unknown key-value pair '{2}'='{3}'.", j, groupName, key, value);
 								}
 							}
 
 							if (string.IsNullOrEmpty(name))
 							{
-								if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-									_tracer.Error("A command item #{0} of group '{1}' doesn't have an ID.", j, groupName);
+								if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+									_tracer.LogErrorFormat("A command item #{0} of group '{1}' doesn't have an ID.", j, groupName);
 
 								continue;
 							}
@@ -388,20 +388,20 @@ namespace Devart.AppCore.Wpf
 								success++;
 						}
 
-						if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Debug)
-							_tracer.Debug("{0} of {1} commands were registered in the group '{2}'.", success, count, groupName);
+						if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+							_tracer.LogVerboseFormat("{0} of {1} commands were registered in the group '{2}'.", success, count, groupName);
 					}
 					else
 					{
-						if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-							_tracer.Error("The command group node '{0}' does not contain command definitions.", groupName);
+						if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+							_tracer.LogErrorFormat("The command group node '{0}' does not contain command definitions.", groupName);
 					}
 				}
 			}
 			else
 			{
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Errors)
-					_tracer.Error("The commands node does not contain group nodes.");
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
+					_tracer.LogError("The commands node does not contain group nodes.");
 			}
 		}
 
@@ -430,8 +430,8 @@ namespace Devart.AppCore.Wpf
 				if (throwOnError)
 					throw new ArgumentNullException("groupName");
 
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Detailed)
-					_tracer.Detailed("A command group name cannot be empty.");
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					_tracer.LogVerbose("A command group name cannot be empty.");
 
 				return false;
 			}
@@ -441,9 +441,9 @@ namespace Devart.AppCore.Wpf
 				if (throwOnError)
 					throw new ArgumentException(string.Format("The command group '{0}' is already registered.", groupName), "groupName");
 
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Detailed)
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 				{
-					_tracer.Detailed("The command group '{0}' is already registered.", groupName);
+					_tracer.LogVerboseFormat("The command group '{0}' is already registered.", groupName);
 				}
 				return false;
 			}
@@ -452,8 +452,8 @@ namespace Devart.AppCore.Wpf
 			CommandGroup group = new CommandGroup(pluginID, groupName, string.IsNullOrEmpty(text) ? groupName : text, _sr);
 			_commandGroups.Add(group.Name, group);
 
-			if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Debug)
-				_tracer.Debug("The command group '{0}' successfully registered.", groupName);
+			if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				_tracer.LogVerboseFormat("The command group '{0}' successfully registered.", groupName);
 
 			return true;
 		}
@@ -470,8 +470,8 @@ namespace Devart.AppCore.Wpf
 				if (throwOnError)
 					throw new ArgumentNullException("pluginId");
 
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Detailed)
-					_tracer.Detailed("A plugin ID for a command cannot be empty.");
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					_tracer.LogVerbose("A plugin ID for a command cannot be empty.");
 
 				return null;
 			}
@@ -481,8 +481,8 @@ namespace Devart.AppCore.Wpf
 				if (throwOnError)
 					throw new ArgumentNullException("groupName");
 
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Detailed)
-					_tracer.Detailed("A group name for a command cannot be empty.");
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					_tracer.LogVerbose("A group name for a command cannot be empty.");
 
 				return null;
 			}
@@ -492,8 +492,8 @@ namespace Devart.AppCore.Wpf
 				if (throwOnError)
 					throw new ArgumentNullException("commandName");
 
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Detailed)
-					_tracer.Detailed("A command name cannot be empty.");
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					_tracer.LogVerbose("A command name cannot be empty.");
 
 				return null;
 			}
@@ -504,8 +504,8 @@ namespace Devart.AppCore.Wpf
 				if (throwOnError)
 					throw new ArgumentException(string.Format("The command '{0}' is already registered.", command.UID), "commandUID");
 
-				if (_tracer != null && _tracer.TraceLevel >= TraceLevel.Detailed)
-					_tracer.Detailed("The command '{0}' is already registered.", command.UID);
+				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					_tracer.LogVerboseFormat("The command '{0}' is already registered.", command.UID);
 
 				return null;
 			}

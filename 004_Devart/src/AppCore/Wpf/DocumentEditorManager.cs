@@ -66,8 +66,8 @@ namespace Devart.AppCore.Wpf {
                 throw new ArgumentNullException("dataTree");
             }
             //
-            if (_tracer != null && _tracer.Level >= TraceLevel.Verbose) {
-                _tracer.Debug("Initialize the editor manager.");
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose) {
+                _tracer.LogVerbose("Initialize the editor manager.");
             }
             IDataNode editorsNode;
             // A tree without an "Editors" node only logs a debug message, and nothing is
@@ -101,25 +101,25 @@ namespace Devart.AppCore.Wpf {
                                 }
                                 else {
                                     // Unknown
-                                    if (_tracer != null && _tracer.Level >= TraceLevel.Warning) {
-                                        _tracer.Warning("A data item '{0}' has unknown value name '{1}' (Owner:{2}).", item.Name, valueName, item.Owner);
+                                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Warning) {
+                                        _tracer.LogWarningFormat("A data item '{0}' has unknown value name '{1}' (Owner:{2}).", item.Name, valueName, item.Owner);
                                     }
                                 }
                             }
                             //
                             if (string.IsNullOrEmpty(editorID)) {
-                                if (_tracer != null && _tracer.Level >= TraceLevel.Error) {
-                                    _tracer.Error("A data item '{0}' must have 'ID' value (Owner:{1}).", item.Name, item.Owner);
+                                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error) {
+                                    _tracer.LogErrorFormat("A data item '{0}' must have 'ID' value (Owner:{1}).", item.Name, item.Owner);
                                 }
                             }
                             else if (string.IsNullOrEmpty(extension)) {
-                                if (_tracer != null && _tracer.Level >= TraceLevel.Error) {
-                                    _tracer.Error("A data item '{0}' must have 'Extension' value (Owner:{1}).", item.Name, item.Owner);
+                                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error) {
+                                    _tracer.LogErrorFormat("A data item '{0}' must have 'Extension' value (Owner:{1}).", item.Name, item.Owner);
                                 }
                             }
                             else if (_editors.ContainsKey(editorID)) {
-                                if (_tracer != null && _tracer.Level >= TraceLevel.Error) {
-                                    _tracer.Error("The editor with ID '{0}' is already registered.", editorID);
+                                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error) {
+                                    _tracer.LogErrorFormat("The editor with ID '{0}' is already registered.", editorID);
                                 }
                             }
                             else {
@@ -156,16 +156,16 @@ namespace Devart.AppCore.Wpf {
                                     documentTypes.Add(documentType);
                                 }
                                 else {
-                                    if (_tracer != null && _tracer.Level >= TraceLevel.Warning) {
-                                       _tracer.Warning("The document manager has unknown implementation. A document type and factory will not be registered for editor '{0}'.", editorID);
+                                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Warning) {
+                                       _tracer.LogWarningFormat("The document manager has unknown implementation. A document type and factory will not be registered for editor '{0}'.", editorID);
                                     }
                                 }
                             }
                         }
                         else {
                             // Unknown
-                            if (_tracer != null && _tracer.Level >= TraceLevel.Warning) {
-                                _tracer.Warning("Unknown data item with type '{0}' (Owner:{1}).", item.Name, item.Owner);
+                            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Warning) {
+                                _tracer.LogWarningFormat("Unknown data item with type '{0}' (Owner:{1}).", item.Name, item.Owner);
                             }
                         }
                     }
@@ -186,19 +186,19 @@ namespace Devart.AppCore.Wpf {
                     }
                 }
                 else {
-                    if (_tracer != null && _tracer.Level >= TraceLevel.Warning) {
-                        _tracer.Warning("The document manager has unknown implementation. All factories will not be registered.");
+                    if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Warning) {
+                        _tracer.LogWarning("The document manager has unknown implementation. All factories will not be registered.");
                     }
                 }
             }
             else {
-                if (_tracer != null && _tracer.Level >= TraceLevel.Verbose) {
-                    _tracer.Debug("The 'Editors' node does not exist in the data tree.");
+                if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose) {
+                    _tracer.LogVerbose("The 'Editors' node does not exist in the data tree.");
                 }
             }
             //
-            if (_tracer != null && _tracer.Level >= TraceLevel.Verbose) {
-                _tracer.Debug("The editor manager initialized.");
+            if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose) {
+                _tracer.LogVerbose("The editor manager initialized.");
             }
         }
 

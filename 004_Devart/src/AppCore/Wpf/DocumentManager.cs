@@ -30,8 +30,8 @@ namespace Devart.AppCore.Wpf {
 		public void Initialize(IDataTree configuration) {
 			if(configuration == null)
 				throw new ArgumentNullException("dataTree");
-			if(tracer != null && tracer.Level >= TraceLevel.DebugInfo)
-				tracer.Debug("The document manager initialized.");
+			if(tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				tracer.LogVerbose("The document manager initialized.");
 		}
 
 		/// <summary>
@@ -278,8 +278,8 @@ namespace Devart.AppCore.Wpf {
 				runningDocument.Locks.Add(lockHolder);
 				lockCount = runningDocument.Locks.Count;
 				lockHolders.Add(lockHolder, document);
-				if(tracer != null && tracer.Level >= TraceLevel.DebugInfo)
-					tracer.Debug("A document of type '{0}' with moniker '{1}' is locked by a lock holder of type '{2}'. Total lock count is {3}.", document.GetType().FullName, document.Moniker, lockHolder.GetType().FullName, lockCount);
+				if(tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					tracer.LogVerboseFormat("A document of type '{0}' with moniker '{1}' is locked by a lock holder of type '{2}'. Total lock count is {3}.", document.GetType().FullName, document.Moniker, lockHolder.GetType().FullName, lockCount);
 				// Subscribe only on the first lock so the handler is attached once per running
 				// document. The matching detach happens when the count drops back to 0.
 				if(lockCount == 1)
@@ -310,8 +310,8 @@ namespace Devart.AppCore.Wpf {
 				runningDocument.Locks.Remove(lockHolder);
 				lockCount = runningDocument.Locks.Count;
 				lockHolders.Remove(lockHolder);
-				if(tracer != null && tracer.Level >= TraceLevel.DebugInfo)
-					tracer.Debug("A document of type '{0}' with moniker '{1}' is unlocked by a lock holder of type '{2}'. Total lock count is {3}.", document.GetType().FullName, document.Moniker, lockHolder.GetType().FullName, lockCount);
+				if(tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					tracer.LogVerboseFormat("A document of type '{0}' with moniker '{1}' is unlocked by a lock holder of type '{2}'. Total lock count is {3}.", document.GetType().FullName, document.Moniker, lockHolder.GetType().FullName, lockCount);
 				// The last lock is gone, so the document stops being tracked. Disposal follows
 				// after the lock is released.
 				if(lockCount == 0) {

@@ -84,8 +84,8 @@ namespace Devart.AppCore.Wpf
 
       // Content of any other kind still gets its window shown; the trace call is made only when a
       // tracer exists and its level is Debug or finer.
-      if (m_fineTracer != null && m_fineTracer.Level >= TraceLevel.Debug)
-        m_fineTracer.WriteLine("The window content has unknown derivation. The window will be activated, but focusing on the editor is not guaranteed. (EditorType={0}; DocumentType={1}; ContentType={2})", m_editor.TypeName, m_editor.Document.Type, m_window.Content.GetType().FullName);
+      if (m_fineTracer != null && m_fineTracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+        m_fineTracer.LogVerboseFormat("The window content has unknown derivation. The window will be activated, but focusing on the editor is not guaranteed. (EditorType={0}; DocumentType={1}; ContentType={2})", m_editor.TypeName, m_editor.Document.Type, m_window.Content.GetType().FullName);
       m_window.Show();
     }
 

@@ -86,8 +86,8 @@ namespace Devart.AppCore.Wpf {
           // Any registry failure is only traced; closing the window must not fail because state
           // could not be saved.
           ITracer tracer = serviceProvider.GetService<ITracer>();
-          if (tracer.Level >= TraceLevel.Error) {
-            tracer.TraceError(String.Format("Unable to write the state of main window to registry: " + exception.Message));
+          if (tracer.Level >= Devart.Foundation.TraceLevel.Error) {
+            tracer.LogError(String.Format("Unable to write the state of main window to registry: " + exception.Message));
           }
         } finally {
           if (state != null) {
@@ -151,8 +151,8 @@ namespace Devart.AppCore.Wpf {
           }
         } catch (Exception exception) {
           ITracer tracer = serviceProvider.GetService<ITracer>();
-          if (tracer.Level >= TraceLevel.Error) {
-            tracer.TraceError(String.Format("Unable to read the state of main window from registry: " + exception.Message));
+          if (tracer.Level >= Devart.Foundation.TraceLevel.Error) {
+            tracer.LogError(String.Format("Unable to read the state of main window from registry: " + exception.Message));
           }
         } finally {
           if (state != null) {
@@ -180,12 +180,12 @@ namespace Devart.AppCore.Wpf {
             value = 4;
           Grid mainGrid = (Grid)FindName("mainGrid");
           mainGrid.LayoutTransform = new ScaleTransform(value, value);
-          if (tracer != null && tracer.Level >= TraceLevel.Verbose)
-            tracer.TraceVerbose("The master scale set to {0}.", value);
+          if (tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+            tracer.LogVerboseFormat("The master scale set to {0}.", value);
         } catch (Exception ex) {
           // A bad value is only traced; the window then runs unscaled.
-          if (tracer != null && tracer.Level >= TraceLevel.Warning)
-            tracer.TraceWarning("The value '{0}' cannot designate the master scale: {1} ({2})", scale, ex.Message, ex.GetType().Name);
+          if (tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Warning)
+            tracer.LogWarningFormat("The value '{0}' cannot designate the master scale: {1} ({2})", scale, ex.Message, ex.GetType().Name);
         }
       }
     }

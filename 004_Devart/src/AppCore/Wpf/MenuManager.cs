@@ -42,8 +42,8 @@ namespace Devart.AppCore.Wpf
 
             // Unsubscribed in Finish, which also removes this manager from the update service.
             UIUpdateService.Current.EndUpdate += new EventHandler(this.Finish);
-            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Debug)
-                m_tracer.Trace("Menu manager created.");
+            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                m_tracer.LogVerbose("Menu manager created.");
         }
 
         #endregion Constructors
@@ -107,15 +107,15 @@ namespace Devart.AppCore.Wpf
 
         internal void BuildMainMenu(Menu mainMenu)
         {
-            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Debug)
-                m_tracer.Trace("Main menu building stared.");
+            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                m_tracer.LogVerbose("Main menu building stared.");
 
             m_mainMenues.Add(mainMenu);
 
             this.BuildMenu(MenuManager.MainMenuPath, mainMenu, false, false);
 
-            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Debug)
-                m_tracer.Trace("Main menu building finished.");
+            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+                m_tracer.LogVerbose("Main menu building finished.");
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Devart.AppCore.Wpf
             {
                 string message = string.Format("Registration of menu '{0}' is absent.", name);
                 if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Warning)
-                    m_tracer.Warning(message);
+                    m_tracer.LogWarning(message);
 
                 if (isThrow)
                     throw new InvalidOperationException(message);
@@ -150,7 +150,7 @@ namespace Devart.AppCore.Wpf
             {
                 string message = string.Format("Registration of menu '{0}' is invalid.", menuNode.GetName());
                 if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Warning)
-                    m_tracer.Warning(message);
+                    m_tracer.LogWarning(message);
 
                 if (isThrow)
                     throw new InvalidOperationException(message);
@@ -288,7 +288,7 @@ namespace Devart.AppCore.Wpf
                     if (menuItemsIDs.Contains(s))
                     {
                         if (m_tracer != null && m_tracer.Level >= Foundation.TraceLevel.Warning)
-                            m_tracer.Warning("Menu item has duplicate id '{0}'. Type: '{1}', Owner: '{2}'.", s, menuItem.GetTypeName(), menuItem.GetOwnerName());
+                            m_tracer.LogWarningFormat("Menu item has duplicate id '{0}'. Type: '{1}', Owner: '{2}'.", s, menuItem.GetTypeName(), menuItem.GetOwnerName());
                         continue;
                     }
                     menuItemsIDs.Add(s);

@@ -54,8 +54,8 @@ namespace Devart.AppCore.Wpf
 			pluginManager.AddPlugin(SHELL_PLUGIN_ID, this);
 			InitializeCommands();
 
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("Shell successfully initialized.");
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("Shell successfully initialized.");
 		}
 
 		private bool ChooseSaveAction(System.Collections.Generic.IList<SaveEntryGroup> dirtyDocuments, out Devart.AppCore.Contracts.SaveAction saveAction)
@@ -321,7 +321,7 @@ namespace Devart.AppCore.Wpf
 			}
 			catch (Exception e)
 			{
-				if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
+				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
 					Devart.Foundation.TraceUtils.TraceError(lm_tracer, String.Format("Failed to open file '{0}'.", moniker), e);
 
 				throw;
@@ -353,7 +353,7 @@ namespace Devart.AppCore.Wpf
 			}
 			catch (Exception e)
 			{
-				if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
+				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
 					Devart.Foundation.TraceUtils.TraceError(lm_tracer, String.Format("Failed to create new editor for moniker '{0}'.", moniker), e);
 
 				throw;
@@ -601,14 +601,14 @@ namespace Devart.AppCore.Wpf
 
 		internal void OnLoaded()
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("The main window loaded.");
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("The main window loaded.");
 		}
 
 		internal void OnActivate()
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("The main window activated.");
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("The main window activated.");
 
 			try
 			{
@@ -625,14 +625,14 @@ namespace Devart.AppCore.Wpf
 
 		internal void OnDeactivate()
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("The main window deactivated.");
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("The main window deactivated.");
 		}
 
 		internal void OnClosing(CancelEventArgs e)
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("The main window is being closed...");
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("The main window is being closed...");
 
 			try
 			{
@@ -640,8 +640,8 @@ namespace Devart.AppCore.Wpf
 				{
 					e.Cancel = true;
 
-					if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-						lm_tracer.TraceInformation("The closing was canceled.");
+					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+						lm_tracer.LogInfo("The closing was canceled.");
 				}
 			}
 			catch (System.Exception error)
@@ -652,8 +652,8 @@ namespace Devart.AppCore.Wpf
 
 		internal void OnClosed()
 		{
-			if ( lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("The main window closed.");
+			if ( lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("The main window closed.");
 		}
 
 		private Devart.AppCore.Contracts.IDocumentEditor GetActiveEditor(Devart.AppCore.Contracts.IWindow window, bool throwIfNotExists)
@@ -700,8 +700,8 @@ namespace Devart.AppCore.Wpf
 
 		private bool CloseDocumentWindows()
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("Closing all document windows and document editors...");
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfo("Closing all document windows and document editors...");
 
 			Devart.AppCore.Contracts.IWindowManager windows = lm_uiCore.GetWindowManager();
 			Devart.AppCore.Contracts.IDocumentManager documents = lm_uiCore.GetDocumentManager();
@@ -905,8 +905,8 @@ namespace Devart.AppCore.Wpf
 
 		private bool NotifyGroup(SaveEntryGroup group)
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("Request save document '{0}' of type '{1}' with save action '{2}'.", group.Document.Moniker, group.Document.GetType().FullName, group.Action);
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfoFormat("Request save document '{0}' of type '{1}' with save action '{2}'.", group.Document.Moniker, group.Document.GetType().FullName, group.Action);
 
 			if (group.Action == Devart.AppCore.Contracts.SaveAction.None)
 				return true;
@@ -947,8 +947,8 @@ namespace Devart.AppCore.Wpf
 						return false;
 				}
 
-				if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-					lm_tracer.TraceInformation("Do save a file document of type '{0}' to the file '{1}' in '{2}' format.", fileDocument.GetType().FullName, path, factory);
+				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					lm_tracer.LogInfoFormat("Do save a file document of type '{0}' to the file '{1}' in '{2}' format.", fileDocument.GetType().FullName, path, factory);
 
 				fileDocument.Save(path, factory, group.SaveParameters);
 			}
@@ -967,8 +967,8 @@ namespace Devart.AppCore.Wpf
 
 			try
 			{
-				if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-					lm_tracer.TraceInformation("Do save a non-file document of type '{0}'.", group.Document.GetType().FullName);
+				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+					lm_tracer.LogInfoFormat("Do save a non-file document of type '{0}'.", group.Document.GetType().FullName);
 
 				group.Document.Save(group.SaveParameters);
 			}
@@ -982,8 +982,8 @@ namespace Devart.AppCore.Wpf
 
 		private bool RequestSave(SaveEntryGroup group)
 		{
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("Close editors and/or free lock holders for a document with moniker '{0}'.", group.Document.Moniker);
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfoFormat("Close editors and/or free lock holders for a document with moniker '{0}'.", group.Document.Moniker);
 
 			Devart.AppCore.Contracts.IDocumentManager documents = lm_uiCore.GetDocumentManager();
 
@@ -1175,14 +1175,14 @@ namespace Devart.AppCore.Wpf
 		{
 			if (String.IsNullOrEmpty(moniker))
 			{
-				if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-					lm_tracer.TraceError("An empty moniker was passed to 'OpenEditor' method.");
+				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+					lm_tracer.LogError("An empty moniker was passed to 'OpenEditor' method.");
 
 				throw new ArgumentNullException("moniker");
 			}
 
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-				lm_tracer.TraceInformation("Request to open editor for '{0}'.", moniker);
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+				lm_tracer.LogInfoFormat("Request to open editor for '{0}'.", moniker);
 
 			Devart.AppCore.Contracts.IDocumentManager documents = lm_uiCore.GetDocumentManager();
 			if (documents == null)
@@ -1203,24 +1203,24 @@ namespace Devart.AppCore.Wpf
 				{
 					string text_MonikerUsedText = String.Format("A new document with moniker '{0}' cannot be created, because another document with the same moniker already exists.", moniker);
 
-					if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-						lm_tracer.TraceInformation(text_MonikerUsedText);
+					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+						lm_tracer.LogInfo(text_MonikerUsedText);
 
 					throw new System.InvalidOperationException(text_MonikerUsedText);
 				}
 
 				else
 				{
-					if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-						lm_tracer.TraceInformation("A document by moniker '{0}' has locks.", moniker);
+					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+						lm_tracer.LogInfoFormat("A document by moniker '{0}' has locks.", moniker);
 
 					System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetDocumentHolders(document);
 					foreach (Devart.AppCore.Contracts.IDocumentLockHolder holder in holders)
 					{
 						if (holder is Devart.AppCore.Contracts.ILockDocumentEdit)
 						{
-							if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-								lm_tracer.TraceInformation("Activate an existing editor for a document by moniker '{0}'.", moniker);
+							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+								lm_tracer.LogInfoFormat("Activate an existing editor for a document by moniker '{0}'.", moniker);
 
 							holder.ActivateLock();
 
@@ -1254,16 +1254,16 @@ namespace Devart.AppCore.Wpf
 				System.Collections.Generic.IList<Devart.AppCore.Contracts.EditorFactoryInfo> suggestions = editors.GetSuggestedEditors(documentType, moniker);
 				if (suggestions == null || suggestions.Count == 0)
 				{
-					if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Info)
-						lm_tracer.TraceWarning("No editors suggested for document type '{0}' and moniker '{1}'.", documentType, moniker);
+					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Information)
+						lm_tracer.LogWarningFormat("No editors suggested for document type '{0}' and moniker '{1}'.", documentType, moniker);
 
 					continue;
 				}
 	
 				if (!String.IsNullOrEmpty(editorName))
 				{
-					if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Verbose)
-						lm_tracer.TraceInformation("Looking for desired editor '{0}'.", editorName);
+					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+						lm_tracer.LogInfoFormat("Looking for desired editor '{0}'.", editorName);
 
 					for (int i = suggestions.Count - 1; i >= 0; i--)
 					{
@@ -1273,8 +1273,8 @@ namespace Devart.AppCore.Wpf
 
 					if (suggestions.Count == 0)
 					{
-						if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Info)
-							lm_tracer.TraceWarning("The target editor '{0}' was not suggested for document type '{1}' with moniker '{2}'.", editorName, documentType, moniker);
+						if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Information)
+							lm_tracer.LogWarningFormat("The target editor '{0}' was not suggested for document type '{1}' with moniker '{2}'.", editorName, documentType, moniker);
 
 						continue;
 					}
@@ -1298,8 +1298,8 @@ namespace Devart.AppCore.Wpf
 					System.Collections.Generic.IList<string> factories = documents.GetSuggestedDocumentFactories(documentType);
 					if (factories == null || factories.Count == 0)
 					{
-						if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Info)
-							lm_tracer.TraceWarning("The suggested document type '{0}' has no factory to create it.", documentType);
+						if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Information)
+							lm_tracer.LogWarningFormat("The suggested document type '{0}' has no factory to create it.", documentType);
 
 						continue;
 					}
@@ -1314,8 +1314,8 @@ namespace Devart.AppCore.Wpf
 						}
 						catch (Exception e)
 						{
-							if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-								lm_tracer.TraceError("Failed to retrieve the document factory '{0}': {1} ({2})", factoryName, e.Message, e.GetType().Name);
+							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+								lm_tracer.LogErrorFormat("Failed to retrieve the document factory '{0}': {1} ({2})", factoryName, e.Message, e.GetType().Name);
 
 							last_error = e;
 
@@ -1331,8 +1331,8 @@ namespace Devart.AppCore.Wpf
 						}
 						catch (Exception e)
 						{
-							if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-								lm_tracer.TraceError("The document factory '{0}' failed to create document of type '{1}' with moniker '{2}': {3} ({4})", factoryName, documentType, moniker, e.Message, e.GetType().Name);
+							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+								lm_tracer.LogErrorFormat("The document factory '{0}' failed to create document of type '{1}' with moniker '{2}': {3} ({4})", factoryName, documentType, moniker, e.Message, e.GetType().Name);
 
 							last_error = e;
 						}
@@ -1340,8 +1340,8 @@ namespace Devart.AppCore.Wpf
 
 					if (targetDoc == null)
 					{
-						if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-							lm_tracer.TraceError("All suggested document factories failed to create document of type '{0}' with moniker '{1}'.", documentType, moniker);
+						if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+							lm_tracer.LogErrorFormat("All suggested document factories failed to create document of type '{0}' with moniker '{1}'.", documentType, moniker);
 
 						continue;
 					}
@@ -1363,8 +1363,8 @@ namespace Devart.AppCore.Wpf
 						}
 						catch (Exception e)
 						{
-							if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-								lm_tracer.TraceError("Failed to retrieve the editor factory '{0}': {1} ({2})", factoryInfo.Name, e.Message, e.GetType().Name);
+							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+								lm_tracer.LogErrorFormat("Failed to retrieve the editor factory '{0}': {1} ({2})", factoryInfo.Name, e.Message, e.GetType().Name);
 
 							last_error = e;
 
@@ -1378,8 +1378,8 @@ namespace Devart.AppCore.Wpf
 						}
 						catch (Exception e)
 						{
-							if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-								lm_tracer.TraceError("The editor factory '{0}' failed to create the editor of type '{1}' for a document '{2}' with moniker '{3}': {4} ({5})", factoryInfo.Name, factoryInfo.EditorId, documentType, moniker, e.Message, e.GetType().Name);
+							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+								lm_tracer.LogErrorFormat("The editor factory '{0}' failed to create the editor of type '{1}' for a document '{2}' with moniker '{3}': {4} ({5})", factoryInfo.Name, factoryInfo.EditorId, documentType, moniker, e.Message, e.GetType().Name);
 
 							last_error = e;
 						}
@@ -1387,8 +1387,8 @@ namespace Devart.AppCore.Wpf
 
 					if (editor == null)
 					{
-						if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-							lm_tracer.TraceError("All suggested editor factories failed to create an editor for a document of type '{0}' with moniker '{1}'.", documentType, moniker);
+						if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+							lm_tracer.LogErrorFormat("All suggested editor factories failed to create an editor for a document of type '{0}' with moniker '{1}'.", documentType, moniker);
 
 						continue;
 					}
@@ -1441,8 +1441,8 @@ namespace Devart.AppCore.Wpf
 				? String.Format("The editor for moniker '{0}' could not be opened.", moniker)
 				: String.Format("A document with moniker '{0}' could not be opened with editor '{1}'.", moniker, editorName);
 
-			if (lm_tracer != null && lm_tracer.TraceLevel >= Devart.Foundation.TraceLevel.Critical)
-				lm_tracer.TraceError(text_OpenFailedFormat);
+			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+				lm_tracer.LogError(text_OpenFailedFormat);
 
 			throw new InvalidOperationException(text_OpenFailedFormat, last_error);
 		}

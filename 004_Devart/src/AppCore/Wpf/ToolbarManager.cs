@@ -26,8 +26,8 @@ namespace Devart.AppCore.Wpf
 
       if (m_tracer != null)
       {
-        if (m_tracer.Level >= SourceLevels.Verbose)
-          m_tracer.WriteLine("Toolbar manager created.");
+        if (m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+          m_tracer.LogVerbose("Toolbar manager created.");
       }
     }
 
@@ -100,15 +100,15 @@ namespace Devart.AppCore.Wpf
 
     internal void Init(System.Windows.Controls.ToolBarTray toolbarTray)
     {
-      if (m_tracer != null && m_tracer.Level >= SourceLevels.Verbose)
-        m_tracer.WriteLine("Toolbars building stared.");
+      if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+        m_tracer.LogVerbose("Toolbars building stared.");
       IDataNode toolbars;
       // A missing or empty toolbars node means no toolbars are built; this is traced but not an
       // error.
       if (!this.Tree.FindNode(null, ri_ToolbarsPath, out toolbars) || toolbars.Items.Count == 0)
       {
-        if (m_tracer != null && m_tracer.Level >= SourceLevels.Critical)
-          m_tracer.WriteLine("Registration of toolbars '{0}' is absent.", ri_ToolbarsPath);
+        if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          m_tracer.LogVerboseFormat("Registration of toolbars '{0}' is absent.", ri_ToolbarsPath);
         return;
       }
       List<string> processed = new List<string>(toolbars.Items.Count);
@@ -123,8 +123,8 @@ namespace Devart.AppCore.Wpf
         defaultID = defaultID.ToLowerInvariant();
         if (processed.Contains(defaultID))
         {
-          if (m_tracer != null && m_tracer.Level >= SourceLevels.Critical)
-            m_tracer.WriteLine("Toolbar item has duplicate id '{0}'. Owner: '{1}'.",
+          if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+            m_tracer.LogVerboseFormat("Toolbar item has duplicate id '{0}'. Owner: '{1}'.",
               defaultID, item.Owner);
           continue;
         }
@@ -135,8 +135,8 @@ namespace Devart.AppCore.Wpf
           // The lowered id is also the child node name under the toolbars node.
           if (!this.Tree.FindNode(toolbars, defaultID, out toolbar))
           {
-            if (m_tracer != null && m_tracer.Level >= SourceLevels.Critical)
-              m_tracer.WriteLine("Toolbar node '{0}' is missing", defaultID);
+            if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+              m_tracer.LogVerboseFormat("Toolbar node '{0}' is missing", defaultID);
             continue;
           }
           System.Windows.Controls.ToolBar control = this.CreateToolbar(toolbar);
@@ -151,8 +151,8 @@ namespace Devart.AppCore.Wpf
           }
         }
       }
-      if (m_tracer != null && m_tracer.Level >= SourceLevels.Verbose)
-        m_tracer.WriteLine("Toolbars building finished.");
+      if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
+        m_tracer.LogVerbose("Toolbars building finished.");
     }
 
     /// <summary>
@@ -178,8 +178,8 @@ namespace Devart.AppCore.Wpf
       List<IDataItem> items = this.GetToolbarItems(node);
       if (items.Count == 0)
       {
-        if (m_tracer != null && m_tracer.Level >= SourceLevels.Critical)
-          m_tracer.WriteLine("Registration of toolbar '{0}' is invalid.", node.Path);
+        if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Error)
+          m_tracer.LogVerboseFormat("Registration of toolbar '{0}' is invalid.", node.Path);
         return null;
       }
       System.Windows.Controls.ToolBar control = new System.Windows.Controls.ToolBar();
@@ -208,15 +208,15 @@ namespace Devart.AppCore.Wpf
       band = bandIndex = 0;
       if (!item.GetValue("id", out id) || string.IsNullOrEmpty(id))
       {
-        if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-          m_tracer.WriteLine("Invalid toolbar item (owner '{0}'): 'id' attribute is missing or empty.",
+        if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+          m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'id' attribute is missing or empty.",
             item.Owner);
         return false;
       }
       // A missing text is only traced; the item is still accepted.
       if (!item.GetValue("text", out textString) || string.IsNullOrEmpty(textString))
-        if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-          m_tracer.WriteLine("Invalid toolbar item (owner '{0}'): 'text' attribute is missing or empty.",
+        if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+          m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'text' attribute is missing or empty.",
             item.Owner);
       string value;
       if (item.GetValue("band", out value))
@@ -225,15 +225,15 @@ namespace Devart.AppCore.Wpf
         // value is clamped to 0.
         if (!int.TryParse(value, out band))
         {
-          if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-            m_tracer.WriteLine("Invalid toolbar item (owner '{0}'): 'band' attribute is invalid.",
+          if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+            m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'band' attribute is invalid.",
               item.Owner);
         }
         else if (band < 0)
         {
           band = 0;
-          if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-            m_tracer.WriteLine("Invalid toolbar item (owner '{0}'): 'band' attribute must be a non negative value.",
+          if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+            m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'band' attribute must be a non negative value.",
               item.Owner);
         }
       }
@@ -241,15 +241,15 @@ namespace Devart.AppCore.Wpf
       {
         if (!int.TryParse(value, out bandIndex))
         {
-          if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-            m_tracer.WriteLine("Invalid toolbar item (owner '{0}'): 'bandindex' attribute is invalid.",
+          if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+            m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'bandindex' attribute is invalid.",
               item.Owner);
         }
         else if (bandIndex < 0)
         {
           bandIndex = 0;
-          if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-            m_tracer.WriteLine("Invalid toolbar item (owner '{0}'): 'bandIndex' attribute must be a non negative value.",
+          if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+            m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'bandIndex' attribute must be a non negative value.",
               item.Owner);
         }
       }
@@ -379,8 +379,8 @@ namespace Devart.AppCore.Wpf
       string id;
       if (!item.GetValue("id", out id) || string.IsNullOrEmpty(id))
       {
-        if ((m_tracer != null) && (m_tracer.Level >= SourceLevels.Critical))
-          m_tracer.WriteLine("Invalid data item (owner '{0}', type '{1}'): 'id' attribute is missing or empty.",
+        if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
+          m_tracer.LogVerboseFormat("Invalid data item (owner '{0}', type '{1}'): 'id' attribute is missing or empty.",
             item.Owner, item.ItemType);
         return null;
       }

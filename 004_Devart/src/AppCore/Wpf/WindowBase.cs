@@ -85,9 +85,9 @@ namespace Devart.AppCore.Wpf
                     {
                     }
                 }
-                else if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                else if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("The window content of type '{0}' doesn't implement IDisposable.", this.content.GetType().FullName);
+                    this.tracer.LogWarningFormat("The window content of type '{0}' doesn't implement IDisposable.", this.content.GetType().FullName);
                 }
 
                 this.content = null;

@@ -56,9 +56,9 @@ namespace Devart.AppCore.Wpf
             this.documentWindows = new List<IWindow>();
             this.documentWindowsProxy = new ReadOnlyCollection<IWindow>(this.documentWindows);
 
-            if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+            if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
             {
-                this.tracer.TraceDebug("Window manager created.");
+                this.tracer.LogVerbose("Window manager created.");
             }
         }
 
@@ -202,9 +202,9 @@ namespace Devart.AppCore.Wpf
             documentWindow.DockContent.DockContentClosing += this.DockContent_DockContentClosing;
             documentWindow.DockContent.DockContentClose += this.DockContent_DockContentClose;
 
-            if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+            if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
             {
-                this.tracer.TraceDebug("A document window with content of type '{0}' is created.", content.GetType().FullName);
+                this.tracer.LogVerboseFormat("A document window with content of type '{0}' is created.", content.GetType().FullName);
             }
 
             return documentWindow;
@@ -217,17 +217,17 @@ namespace Devart.AppCore.Wpf
             IDocumentWindowContent content = documentWindow.Content as IDocumentWindowContent;
             if (content != null)
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
                 {
-                    this.tracer.TraceDebug("Closing a document window with content of type '{0}'...", content.GetType().FullName);
+                    this.tracer.LogVerboseFormat("Closing a document window with content of type '{0}'...", content.GetType().FullName);
                 }
 
                 // The content may veto the close. Returning false from Close keeps the tab open.
                 e.Cancel = !content.Close();
 
-                if (e.Cancel && this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+                if (e.Cancel && this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
                 {
-                    this.tracer.TraceDebug("A document window closing with content of type '{0}' was canceled.", content.GetType().FullName);
+                    this.tracer.LogVerboseFormat("A document window closing with content of type '{0}' was canceled.", content.GetType().FullName);
                 }
             }
         }
@@ -240,9 +240,9 @@ namespace Devart.AppCore.Wpf
             DocumentWindow documentWindow = (DocumentWindow)dockContent.Tag;
             this.documentWindows.Remove(documentWindow);
 
-            if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+            if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
             {
-                this.tracer.TraceDebug("A document window with content of type '{0}' is closed.", documentWindow.Content.GetType().FullName);
+                this.tracer.LogVerboseFormat("A document window with content of type '{0}' is closed.", documentWindow.Content.GetType().FullName);
             }
 
             documentWindow.Dispose();
@@ -306,9 +306,9 @@ namespace Devart.AppCore.Wpf
                 string message = string.Format("Can't create toolwindow content. Plugin service 'IToolWindowContentFactory' is not loaded. Plugin ID: '{0}', toolwindow ID: '{1}'",
                     windowInfo.PluginID, windowInfo.ID);
 
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Error)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
                 {
-                    this.tracer.TraceError(message);
+                    this.tracer.LogError(message);
                 }
 
                 ((ToolWindow)this.toolWindows[windowInfo.ID]).SetError(message);
@@ -334,9 +334,9 @@ namespace Devart.AppCore.Wpf
                         windowInfo.PluginID, windowInfo.ID);
                 }
 
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Error)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
                 {
-                    this.tracer.TraceError(errorMessage);
+                    this.tracer.LogError(errorMessage);
                 }
 
                 ((ToolWindow)this.toolWindows[windowInfo.ID]).SetError(errorMessage);
@@ -351,9 +351,9 @@ namespace Devart.AppCore.Wpf
             {
                 errorMessage = x.Message + Environment.NewLine + x.StackTrace;
 
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Error)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
                 {
-                    this.tracer.TraceError(errorMessage);
+                    this.tracer.LogError(errorMessage);
                 }
 
                 ((ToolWindow)this.toolWindows[windowInfo.ID]).SetError(errorMessage);
@@ -392,10 +392,10 @@ namespace Devart.AppCore.Wpf
             }
             catch (Exception x)
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Error)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Error)
                 {
-                    this.tracer.TraceError("Layout saving failed:");
-                    this.tracer.TraceError(x.Message);
+                    this.tracer.LogError("Layout saving failed:");
+                    this.tracer.LogError(x.Message);
                 }
             }
         }
@@ -421,10 +421,10 @@ namespace Devart.AppCore.Wpf
             }
             catch (Exception x)
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("Default layout is not loaded.");
-                    this.tracer.TraceWarning(x.Message);
+                    this.tracer.LogWarning("Default layout is not loaded.");
+                    this.tracer.LogWarning(x.Message);
                 }
 
                 return null;
@@ -450,9 +450,9 @@ namespace Devart.AppCore.Wpf
 
         internal void LoadToolWindows()
         {
-            if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+            if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
             {
-                this.tracer.TraceDebug("Window manager initialization started.");
+                this.tracer.LogVerbose("Window manager initialization started.");
             }
 
             IDataNode toolWindowsRegistration;
@@ -460,9 +460,9 @@ namespace Devart.AppCore.Wpf
             // creates none.
             if (!this.Tree.TryGetNode(null, defaultToolWindowToolBarIDPrefix, out toolWindowsRegistration) || toolWindowsRegistration.Items.Count == 0)
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("Registration of toolwindows '{0}' is absent.", defaultToolWindowToolBarIDPrefix);
+                    this.tracer.LogWarningFormat("Registration of toolwindows '{0}' is absent.", defaultToolWindowToolBarIDPrefix);
                 }
 
                 return;
@@ -479,9 +479,9 @@ namespace Devart.AppCore.Wpf
                 // The first registration of an ID wins, and later ones are only logged.
                 if (this.toolWindowsInfo.ContainsKey(windowInfo.ID))
                 {
-                    if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                    if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                     {
-                        this.tracer.TraceWarning("Duplicate toolwindow id '{0}'.", windowInfo.ID);
+                        this.tracer.LogWarningFormat("Duplicate toolwindow id '{0}'.", windowInfo.ID);
                     }
                 }
                 else
@@ -490,9 +490,9 @@ namespace Devart.AppCore.Wpf
                 }
             }
 
-            if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Debug)
+            if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
             {
-                this.tracer.TraceDebug("Window manager initialization finished.");
+                this.tracer.LogVerbose("Window manager initialization finished.");
             }
         }
 
@@ -505,9 +505,9 @@ namespace Devart.AppCore.Wpf
             string id;
             if (!dataItem.TryGetAttributeValue("id", out id) || string.IsNullOrEmpty(id))
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("Invalid toolwindow item (owner '{0}'): 'id' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'id' attribute is missing or empty.", dataItem.OwnerID);
                 }
 
                 return false;
@@ -516,27 +516,27 @@ namespace Devart.AppCore.Wpf
             string title;
             if (!dataItem.TryGetAttributeValue("title", out title) || string.IsNullOrEmpty(title))
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("Invalid toolwindow item (owner '{0}'): 'title' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'title' attribute is missing or empty.", dataItem.OwnerID);
                 }
             }
 
             string tabText;
             if (!dataItem.TryGetAttributeValue("tabtext", out tabText) || string.IsNullOrEmpty(tabText))
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("Invalid toolwindow item (owner '{0}'): 'tabtext' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'tabtext' attribute is missing or empty.", dataItem.OwnerID);
                 }
             }
 
             string iconPath;
             if (!dataItem.TryGetAttributeValue("icon", out iconPath) || string.IsNullOrEmpty(iconPath))
             {
-                if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.TraceWarning("Invalid toolwindow item (owner '{0}'): 'icon' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'icon' attribute is missing or empty.", dataItem.OwnerID);
                 }
             }
 
@@ -552,10 +552,10 @@ namespace Devart.AppCore.Wpf
                 }
                 catch (ArgumentException x)
                 {
-                    if (this.tracer != null && this.tracer.TraceLevel >= TraceLevel.Warning)
+                    if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                     {
-                        this.tracer.TraceWarning("Invalid toolwindow item (owner '{0}'): 'defaultposition' attribute value is invalid ('{1}').", dataItem.OwnerID, positionString);
-                        this.tracer.TraceWarning(x.Message);
+                        this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'defaultposition' attribute value is invalid ('{1}').", dataItem.OwnerID, positionString);
+                        this.tracer.LogWarning(x.Message);
                     }
                 }
             }

@@ -23,6 +23,22 @@ namespace Devart.DataCompare
 		internal long Position;
 
 		/// <summary>
+		/// What the select list reads from the column: 0 the value, else a property of it (its
+		/// length, a sql_variant property or the FILESTREAM path).
+		/// </summary>
+		internal int Type;
+
+		/// <summary>
+		/// SQL type the value is cast to, or null to read it as it is.
+		/// </summary>
+		internal int? ResultType;
+
+		/// <summary>
+		/// Collation the column is ordered by, or null for its own.
+		/// </summary>
+		internal string Collate;
+
+		/// <summary>
 		/// Defaults to no sort order, no length limit, position -1 and no alias.
 		/// </summary>
 		internal ColumnSortSpec(string qualifiedName, IDbEntity column, int ordinal) : this(qualifiedName, column, ordinal, SortOrder.NotApplicable, null, -1L, null)

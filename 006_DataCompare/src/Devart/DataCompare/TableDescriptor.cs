@@ -19,6 +19,11 @@ namespace Devart.DataCompare
 
 		internal readonly string Alias;
 
+		/// <summary>
+		/// Condition of the WHERE clause, or null to read every row.
+		/// </summary>
+		internal string Restriction;
+
 		internal TableDescriptor(string qualifiedName, IDbTableEntity table, IDbEntity parent, string alias)
 		{
 			if (table == null)

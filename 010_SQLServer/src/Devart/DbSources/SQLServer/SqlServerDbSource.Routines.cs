@@ -18,7 +18,7 @@ using Devart.DbSources.SQLServer;
 			Dictionary<int, IDbEntity>[] EntityCaches;
 			Hashtable Items;
 			public LoadContext() {
-				this.EntityCaches = new Dictionary<int, IDbEntity>[4];
+				this.EntityCaches = new Dictionary<int, IDbEntity>[5];
 				this.Items = new Hashtable();
 			}
 			/// <summary>
@@ -137,10 +137,10 @@ using Devart.DbSources.SQLServer;
 			/// it back and returns null if nothing was attached.
 			/// </summary>
 			public static void SetContext(IAsyncTask task, SqlServerDbSource.LoadContext context) {
-				task.d()["cxt"] = context;
+				task.Items["cxt"] = context;
 			}
 			public static SqlServerDbSource.LoadContext GetContext(IAsyncTask task) {
-				return (SqlServerDbSource.LoadContext)task.d()["cxt"];
+				return (SqlServerDbSource.LoadContext)task.Items["cxt"];
 			}
 		}
 		protected class LoadOptions {
@@ -214,7 +214,7 @@ using Devart.DbSources.SQLServer;
 		private static readonly string InstanceNameKey = "instance_name";
 		private static readonly string ServerCapabilities = "instance_id";
 		private object LoadRoutines(AsyncTask task) {
-			bool flag = global::bi.j(this.serverInfo2.a());
+			bool flag = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
 			Dictionary<long, DbEntity> dictionary = new Dictionary<long, DbEntity>();
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			SqlDatabase database = cxt.Schema;
@@ -223,7 +223,7 @@ using Devart.DbSources.SQLServer;
 				// Cancellation is checked after the connection opens, after the count, after the
 				// reader opens and after each row. A cancelled load returns null and leaves the
 				// database collections untouched.
-				if (task.s()) {
+				if ((task.State == TaskState.Cancelled)) {
 					return null;
 				}
 				SqlCommand sqlCommand = sqlConnection.CreateCommand();
@@ -231,20 +231,20 @@ using Devart.DbSources.SQLServer;
 					this.UseDatabase(cxt.Schema, sqlCommand);
 					sqlCommand.CommandText = "SELECT\r\n  so.[type]\r\n ,so.name\r\n ,so.[object_id]\r\n ,so.principal_id\r\n ,so.[schema_id]\r\n ,CASE WHEN sm.[definition] IS NULL THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END \r\n ,sm.uses_ansi_nulls\r\n ,sm.uses_quoted_identifier\r\n ,sm.is_schema_bound\r\n ,sm.execute_as_principal_id\r\n ,nm.procedure_number\r\nFROM sys.objects so WITH (NOLOCK)\r\nLEFT JOIN sys.sql_modules sm WITH (NOLOCK) ON sm.[object_id] = so.[object_id]\r\nLEFT JOIN sys.numbered_procedures nm WITH (NOLOCK) ON nm.[object_id] = so.[object_id]\r\nWHERE so.is_ms_shipped = 0 AND RTRIM(so.[type]) IN ('FN', 'IF', 'TF', 'P', 'RF')";
 					int num = this.CountRows(sqlCommand);
-					if (task.s()) {
+					if ((task.State == TaskState.Cancelled)) {
 						return null;
 					}
 					// With no rows, both collections are still set to empty ones, so later steps
 					// that read them never find them unset.
 					if (num == 0) {
-						database.i(new DbEntityCollection());
-						database.g(new DbEntityCollection());
+						database.SetFunctions(new DbEntityCollection());
+						database.SetProcedures(new DbEntityCollection());
 						return null;
 					}
 					int num2 = 0;
 					SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
 					try {
-						if (task.s()) {
+						if ((task.State == TaskState.Cancelled)) {
 							// The command is disposed early when cancelled; the finally block
 							// disposes it again.
 							sqlCommand.Dispose();
@@ -268,7 +268,7 @@ using Devart.DbSources.SQLServer;
 									continue;
 								}
 								((DbEntity)dbFunction).Parent = database;
-								dbFunction.j = cxt.Definitions;
+								dbFunction.definition = cxt.Definitions;
 								dbEntityCollection.Add(dbFunction);
 								dictionary[((DbEntity)dbFunction).ID] = (DbEntity)dbFunction;
 							} else {
@@ -277,22 +277,22 @@ using Devart.DbSources.SQLServer;
 									continue;
 								}
 								((DbEntity)procedure).Parent = database;
-								procedure.j = cxt.Definitions;
+								procedure.definition = cxt.Definitions;
 								dbEntityCollection2.Add(procedure);
 								dictionary[((DbEntity)procedure).ID] = (DbEntity)procedure;
 							}
 							// Progress is the share of rows read so far out of the count from
 							// CountRows, running up toward 1.
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
-							if (task.s()) {
+							if ((task.State == TaskState.Cancelled)) {
 								sqlCommand.Dispose();
 								return null;
 							}
 						}
 						((DbEntityCollection)dbEntityCollection).IsReadOnly = true;
 						((DbEntityCollection)dbEntityCollection2).IsReadOnly = true;
-						database.i(dbEntityCollection);
-						database.g(dbEntityCollection2);
+						database.SetFunctions(dbEntityCollection);
+						database.SetProcedures(dbEntityCollection2);
 					} finally {
 						if (sqlDataReader != null) {
 							((IDisposable)sqlDataReader).Dispose();
@@ -308,18 +308,18 @@ using Devart.DbSources.SQLServer;
 			}
 			// The routine cache is filled only after the connection is released and both
 			// collections are final. LinkParameters looks routines up by object_id in this cache.
-			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.ar());
-			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.d());
+			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.Functions);
+			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.Procedures);
 			return null;
 		}
 		private object LoadParameters(AsyncTask task) {
-			bool flag2 = global::bi.e(this.serverInfo2.a());
+			bool flag2 = SqlServerVersions.IsSql2008OrLater(this.serverInfo2.Version);
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
 			cxt["parameters"] = dictionary;
 			SqlConnection sqlConnection = this.OpenConnection2();
 			try {
-				if (task.s()) {
+				if ((task.State == TaskState.Cancelled)) {
 					return null;
 				}
 				SqlCommand sqlCommand = sqlConnection.CreateCommand();
@@ -327,7 +327,7 @@ using Devart.DbSources.SQLServer;
 					this.UseDatabase(cxt.Schema, sqlCommand);
 					sqlCommand.CommandText = "SELECT\r\n  [object_id]\r\n ,[name]\r\n ,parameter_id\r\n ,system_type_id\r\n ,user_type_id\r\n ,max_length\r\n ,[precision]\r\n ,scale\r\n ,is_output\r\n ,is_cursor_ref\r\n --,has_default_value\r\n ,is_xml_document\r\n --,default_value\r\n --,xml_collection_id\r\n ,is_readonly\r\nFROM sys.parameters WITH (NOLOCK)\r\nORDER BY [object_id]";
 					int num = this.CountRows(sqlCommand);
-					if (task.s()) {
+					if ((task.State == TaskState.Cancelled)) {
 						return null;
 					}
 					if (num == 0) {
@@ -339,7 +339,7 @@ using Devart.DbSources.SQLServer;
 					int num3 = -1;
 					SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
 					try {
-						if (task.s()) {
+						if ((task.State == TaskState.Cancelled)) {
 							sqlCommand.Dispose();
 							return null;
 						}
@@ -359,7 +359,7 @@ using Devart.DbSources.SQLServer;
 							ParameterEntity parameter = this.CreateParameter(sqlDataReader, flag2);
 							dbEntityCollection.Add(parameter);
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
-							if (task.s()) {
+							if ((task.State == TaskState.Cancelled)) {
 								sqlCommand.Dispose();
 								return null;
 							}
@@ -398,12 +398,12 @@ using Devart.DbSources.SQLServer;
 							// tested as a procedure first and then as a function.
 							Procedure procedure = dbEntity as Procedure;
 							if (procedure != null) {
-								procedure.a(current.Value);
+								procedure.Parameters = current.Value;
 								AssignParent(procedure, current.Value);
 							} else {
 								SqlFunction dbFunction = dbEntity as SqlFunction;
 								if (dbFunction != null) {
-									dbFunction.a(current.Value);
+									dbFunction.SetParameters(current.Value);
 									AssignParent(dbFunction, current.Value);
 								}
 							}
@@ -425,7 +425,7 @@ using Devart.DbSources.SQLServer;
 					foreach (ParameterEntity parameter in current) {
 						// The indexer throws if a parameter's type id is not in the type cache, so
 						// the types have to be cached before this step runs.
-						parameter.a((DataTypeBase)typeCache[parameter.a()]);
+						parameter.TypeRef = (DataTypeBase)typeCache[parameter.Ordinal];
 					}
 				}
 			} finally {
@@ -435,7 +435,7 @@ using Devart.DbSources.SQLServer;
 		}
 		private object BindTableFunctionTables(AsyncTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
-			IDbEntityCollection functions = (IDbEntityCollection)cxt.Schema.ar();
+			IDbEntityCollection functions = (IDbEntityCollection)cxt.Schema.Functions;
 			Dictionary<int, IDbEntity> dictionary = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
 			Monitor.Enter(dictionary);
 			try {
@@ -444,13 +444,13 @@ using Devart.DbSources.SQLServer;
 					while (enumerator.MoveNext()) {
 						SqlFunction dbFunction = (SqlFunction)enumerator.Current;
 						// Scalar functions have no internal table and are passed over.
-						if (dbFunction.b() == RoutineKind.sql_inline_table_valued_function || dbFunction.b() == RoutineKind.sql_table_valued_function) {
+						if (dbFunction.FunctionType() == (ObjectKind)2 || dbFunction.FunctionType() == (ObjectKind)3) {
 							IDbEntity table = null;
 							// Table-valued functions must find their internal table in this cache
 							// under their own ID; a missing entry aborts binding with
 							// DbEntityNotFoundException.
 							if (dictionary.TryGetValue((int)((DbEntity)dbFunction).ID, out table)) {
-								dbFunction.a((SqlTable)table);
+								dbFunction.SetOutputTable((SqlTable)table);
 							} else {
 								throw new DbEntityNotFoundException((object)((DbEntity)dbFunction).ID, string.Format("The internal table for table function with ID={0} could not be found.", (object)((DbEntity)dbFunction).ID));
 							}
@@ -468,77 +468,77 @@ using Devart.DbSources.SQLServer;
 		}
 		private SqlFunction CreateRoutine(SqlDataReader reader, SqlDatabase database, string type, bool isLegacy) {
 			SqlFunction routine = new SqlFunction();
-			((ServerEntity)routine).a(this.Context);
+			((ServerEntity)routine).SetServerInfo(this.Context);
 			if (type == "FN") {
-				routine.a(RoutineKind.sql_scalar_function);
+				routine.SetFunctionType((ObjectKind)1);
 			} else if (type == "IF") {
-				routine.a(RoutineKind.sql_inline_table_valued_function);
+				routine.SetFunctionType((ObjectKind)2);
 			} else if (type == "TF") {
-				routine.a(RoutineKind.sql_table_valued_function);
+				routine.SetFunctionType((ObjectKind)3);
 			} else {
-				routine.a(RoutineKind.Unknown);
+				routine.SetFunctionType(ObjectKind.Unknown);
 			}
 			routine.Name = reader.GetString(1);
 			((DbEntity)routine).ID = (long)reader.GetInt32(2);
 			// principal_id is NULL for objects that keep their schema owner, so it is set only
 			// when present.
 			if (!reader.IsDBNull(3)) {
-				((SqlObjectBase)routine).h(reader.GetInt32(3));
+				((SqlObjectBase)routine).SetEntityId(reader.GetInt32(3));
 			}
-			((SchemaObject)routine).f(reader.GetInt32(4));
-			// Column 5 is a bit flag that is 1 when sm.definition is NULL, so it is never NULL
-			// itself. Testing IsDBNull on it is therefore always false.
-			routine.a(reader.IsDBNull(5));
-			routine.d(reader.GetBoolean(6));
-			routine.c(reader.GetBoolean(7));
-			routine.b(reader.GetBoolean(8));
+			((SchemaObject)routine).SetSchemaId(reader.GetInt32(4));
+			// Column 5 is a bit flag that is 1 when sm.definition is NULL, that is, when the
+			// module text is encrypted.
+			routine.SetIsEncrypted(reader.GetBoolean(5));
+			routine.SetUsesAnsiNulls(reader.GetBoolean(6));
+			routine.SetUsesQuotedIdentifier(reader.GetBoolean(7));
+			routine.SetIsSchemaBound(reader.GetBoolean(8));
 			if (!reader.IsDBNull(9)) {
-				routine.a(reader.GetInt32(9));
+				routine.SetOrdinal(reader.GetInt32(9));
 			}
 			return routine;
 		}
 		private Procedure CreateProcedure(SqlDataReader reader, SqlDatabase database, bool isLegacy) {
 			Procedure result = new Procedure();
-			((ServerEntity)result).a(this.Context);
+			((ServerEntity)result).SetServerInfo(this.Context);
 			((DbEntity)result).Name = reader.GetString(1);
 			((DbEntity)result).ID = (long)reader.GetInt32(2);
 			if (!reader.IsDBNull(3)) {
-				((SqlObjectBase)result).h(reader.GetInt32(3));
+				((SqlObjectBase)result).SetEntityId(reader.GetInt32(3));
 			}
-			((SchemaObject)result).f(reader.GetInt32(4));
-			result.a(reader.IsDBNull(5));
-			result.d(reader.GetBoolean(6));
-			result.c(reader.GetBoolean(7));
-			result.b(reader.GetBoolean(8));
+			((SchemaObject)result).SetSchemaId(reader.GetInt32(4));
+			result.IsEncrypted = reader.GetBoolean(5);
+			result.UsesAnsiNulls = reader.GetBoolean(6);
+			result.UsesQuotedIdentifier = reader.GetBoolean(7);
+			result.IsSchemaBound = reader.GetBoolean(8);
 			if (!reader.IsDBNull(9)) {
-				result.a(reader.GetInt32(9));
+				result.ProcedureId = reader.GetInt32(9);
 			}
 			if (!reader.IsDBNull(10)) {
 				// procedure_number is a smallint and is NULL for procedures that are not numbered.
-				result.b((int)reader.GetInt16(10));
+				result.ProcNumber = (int)reader.GetInt16(10);
 			}
 			return result;
 		}
 		private ParameterEntity CreateParameter(SqlDataReader reader, bool readReadOnly) {
 			ParameterEntity parameter = new ParameterEntity();
-			((ServerEntity)parameter).a(this.Context);
+			((ServerEntity)parameter).SetServerInfo(this.Context);
 			if (!reader.IsDBNull(1)) {
 				parameter.Name = reader.GetString(1);
 			}
 			((DbEntity)parameter).ID = (long)reader.GetInt32(2);
-			parameter.c((int)reader.GetByte(3));
-			parameter.d(reader.GetInt32(4));
+			parameter.ResultOrdinal = (int)reader.GetByte(3);
+			parameter.Ordinal = reader.GetInt32(4);
 			// max_length is read as a smallint and widened to long before the adjustments below.
 			long num = (long)reader.GetInt16(5);
-			parameter.b((int)reader.GetByte(6));
-			parameter.a((int)reader.GetByte(7));
-			parameter.a(reader.GetBoolean(8));
-			parameter.d(reader.GetBoolean(9));
-			parameter.c(reader.GetBoolean(10));
+			parameter.Precision = (int)reader.GetByte(6);
+			parameter.Scale = (int)reader.GetByte(7);
+			parameter.IsOutput = reader.GetBoolean(8);
+			parameter.IsCursorRef = reader.GetBoolean(9);
+			parameter.IsXmlDocument = reader.GetBoolean(10);
 			// Column 11 (is_readonly) is read only when the flag is set; otherwise the parameter
 			// keeps its default for that property.
 			if (readReadOnly) {
-				parameter.b(reader.GetBoolean(11));
+				parameter.IsReadOnly = reader.GetBoolean(11);
 			}
 			// A negative max_length is stored as int.MaxValue, so later length checks see the
 			// largest value rather than a negative one.
@@ -547,15 +547,15 @@ using Devart.DbSources.SQLServer;
 			}
 			// These type ids always get a length of int.MaxValue, whatever max_length the catalog
 			// reports.
-			if (parameter.j() == 34 || parameter.j() == 35 || parameter.j() == 99) {
+			if (parameter.ResultOrdinal == 34 || parameter.ResultOrdinal == 35 || parameter.ResultOrdinal == 99) {
 				num = 2147483647L;
 			}
-			parameter.a(num);
+			parameter.MaxLength = num;
 			return parameter;
 		}
 		protected AsyncTask CreateLoadTask() {
 			// Each load task reports weighted progress; 25 is its weight in the combined progress.
-			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadModuleDefinitions), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadModuleDefinitions), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
@@ -564,7 +564,7 @@ using Devart.DbSources.SQLServer;
 			DefinitionCache definitions = cxt.Definitions;
 			SqlConnection sqlConnection = this.OpenConnection2();
 			try {
-				if (task.s()) {
+				if ((task.State == TaskState.Cancelled)) {
 					return null;
 				}
 				SqlCommand sqlCommand = sqlConnection.CreateCommand();
@@ -583,7 +583,7 @@ using Devart.DbSources.SQLServer;
 					// The XML schema branch is joined to the module branch with UNION, so both
 					// must return the same three columns, definition, major_id and minor_id, in
 					// the same order and with compatible types.
-					if (this.serverInfo2.b() != (SqlServerEditions)14 && global::bi.g(this.serverInfo2.a()) && (((DbEntity)cxt.Schema).IsPartAvailable("XmlSchemaCollections") || cxt.Filters.IsAllowed("XmlSchemaCollection"))) {
+					if (this.serverInfo2.Edition != (SqlServerEditions)14 && SqlServerVersions.IsSql2005OrLater(this.serverInfo2.Version) && (((DbEntity)cxt.Schema).IsPartAvailable("XmlSchemaCollections") || cxt.Filters.IsAllowed("XmlSchemaCollection"))) {
 						if (text.Length != 0) {
 							text += "\r\nUNION\r\n";
 						}
@@ -593,7 +593,7 @@ using Devart.DbSources.SQLServer;
 					}
 					sqlCommand.CommandText = text;
 					int num = this.CountRows(sqlCommand);
-					if (task.s()) {
+					if ((task.State == TaskState.Cancelled)) {
 						return null;
 					}
 					// Zero rows also covers the case where neither branch was added.
@@ -603,7 +603,7 @@ using Devart.DbSources.SQLServer;
 					int num2 = 0;
 					SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
 					try {
-						if (task.s()) {
+						if ((task.State == TaskState.Cancelled)) {
 							sqlCommand.Dispose();
 							return null;
 						}
@@ -621,7 +621,7 @@ using Devart.DbSources.SQLServer;
 								definitions.WriteValue(num3, minorPart, definition);
 							}
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
-							if (task.s()) {
+							if ((task.State == TaskState.Cancelled)) {
 								sqlCommand.Dispose();
 								return null;
 							}
@@ -642,29 +642,29 @@ using Devart.DbSources.SQLServer;
 			return null;
 		}
 		protected AsyncTask CreateDefaultConstraintsTask() {
-			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
 		protected AsyncTask CreateBindConstraintsTask() {
-			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.BindDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.ComputeWeightedProgress), this.Scheduler);
+			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.BindDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
 		private object LoadDefaultConstraints(AsyncTask task) {
-			bool flag = global::bi.j(this.serverInfo2.a());
+			bool flag = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
 			cxt["default_constraints"] = dictionary;
 			SqlConnection sqlConnection = this.OpenConnection2();
 			try {
-				if (task.s()) {
+				if ((task.State == TaskState.Cancelled)) {
 					return null;
 				}
 				SqlCommand sqlCommand = sqlConnection.CreateCommand();
 				try {
 					this.UseDatabase(cxt.Schema, sqlCommand);
-					if (task.s()) {
+					if ((task.State == TaskState.Cancelled)) {
 						return null;
 					}
 					// The two queries return different columns: the legacy one reads sysobjects
@@ -672,7 +672,7 @@ using Devart.DbSources.SQLServer;
 					// the same in both.
 					sqlCommand.CommandText = (flag ? "SELECT\r\n o.name,\r\n o.id,\r\n o.parent_obj,\r\n c.colid,\r\n o.status\r\nFROM sysobjects o WITH(NOLOCK)\r\nJOIN sysconstraints c WITH(NOLOCK)\r\n  ON o.id = c.constid\r\nWHERE RTRIM(xtype)='D'\r\nORDER BY o.parent_obj ASC, o.name ASC" : "SELECT\r\n  name\r\n ,[object_id]\r\n ,parent_object_id\r\n ,parent_column_id\r\n ,[definition]\r\n ,is_system_named\r\nFROM sys.default_constraints WITH (NOLOCK)\r\nORDER BY parent_object_id, parent_column_id");
 					int num = this.CountRows(sqlCommand);
-					if (task.s()) {
+					if ((task.State == TaskState.Cancelled)) {
 						return null;
 					}
 					if (num == 0) {
@@ -681,7 +681,7 @@ using Devart.DbSources.SQLServer;
 					int num2 = 0;
 					SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
 					try {
-						if (task.s()) {
+						if ((task.State == TaskState.Cancelled)) {
 							sqlCommand.Dispose();
 							return null;
 						}
@@ -692,18 +692,18 @@ using Devart.DbSources.SQLServer;
 							((DbEntity)constraint).Name = sqlDataReader.GetString(0);
 							((DbEntity)constraint).ID = (long)sqlDataReader.GetInt32(1);
 							int parentId = sqlDataReader.GetInt32(2);
-							constraint.a(Convert.ToInt32(sqlDataReader.GetValue(3)));
+							constraint.SetColumnId(Convert.ToInt32(sqlDataReader.GetValue(3)));
 							// The legacy query returns a status column instead of definition and
 							// is_system_named, so the system-named flag is taken from bit 4 of
 							// status and no definition text is read.
 							if (flag) {
 								int num4 = Convert.ToInt32(sqlDataReader.GetValue(4));
-								constraint.a((num4 & 4) != 0);
+								constraint.SetIsSystemNamed((num4 & 4) != 0);
 							} else {
 								if (!sqlDataReader.IsDBNull(4)) {
-									constraint.d(sqlDataReader.GetString(4));
+									constraint.SetExpression(sqlDataReader.GetString(4));
 								}
-								constraint.a(sqlDataReader.GetBoolean(5));
+								constraint.SetIsSystemNamed(sqlDataReader.GetBoolean(5));
 							}
 							// Same grouping as for parameters: rows are ordered by
 							// parent_object_id, so constraints of one table are contiguous and
@@ -717,7 +717,7 @@ using Devart.DbSources.SQLServer;
 							}
 							dbEntityCollection.Add(constraint);
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
-							if (task.s()) {
+							if ((task.State == TaskState.Cancelled)) {
 								sqlCommand.Dispose();
 								return null;
 							}
@@ -760,11 +760,11 @@ using Devart.DbSources.SQLServer;
 						if (dictionary2.TryGetValue(current.Key, out dbEntity)) {
 							((DbEntityCollection)current.Value).IsReadOnly = true;
 							SqlTable table = (SqlTable)dbEntity;
-							table.d(current.Value);
+							table.SetDefaultConstraints(current.Value);
 							foreach (DefaultConstraint constraint in current.Value) {
 								// parent_column_id (or colid on the legacy path) is looked up
 								// among the table's columns by ID.
-								constraint.a((SqlColumn)table.w().GetEntityByID((long)constraint.e()));
+								constraint.SetColumnRef((SqlColumn)table.Columns.GetEntityByID((long)constraint.ColumnId()));
 								((DbEntity)constraint).Parent = table;
 							}
 						}

@@ -200,7 +200,7 @@ namespace Devart.SchemaCompare.SQLServer
             SchemaObject name = entity as SchemaObject;
             if (name != null)
             {
-                return (SqlIdentifier.Quote(name.aa()) + "." + SqlIdentifier.Quote(((DbEntity) name).Name));
+                return (SqlIdentifier.Quote(name.GetSchemaName()) + "." + SqlIdentifier.Quote(((DbEntity) name).Name));
             }
             return SqlIdentifier.Quote(entity.Name);
         }

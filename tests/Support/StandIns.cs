@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests.Support
+{
+  /// <summary>
+  /// Starts the stand-ins of stubs/ on 127.0.0.1 for the tests and stops them when disposed.
+  /// </summary>
+  public sealed class StandIn : IDisposable
+  {
+    public const string Login = "sa";
+    public const string Password = "Passw0rd!";
+
+    private readonly Process process;
+
+    private StandIn(Process process, int port)
+    {
+      this.process = process;
+      Port = port;
+    }
+
+    public int Port { get; private set; }
+
+    /// <summary>The Data Source of the SQL Server stand-in (with a dot, as the Azure path expects).</summary>
+    public string Server { get { return "127.0.0.1," + Port; } }
+
+    public static string RepoRoot
+    {
+      get
+      {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "AzBackup.slnx")))
+          dir = Path.GetDirectoryName(dir);
+        return dir;
+      }
+    }
+
+    public static string DataFile(string name)
+    {
+      return Path.Combine(RepoRoot, "tests", "data", name);
+    }
+
+    /// <summary>
+    /// Starts the SQL Server stand-in; edition is "azure" or "local", seed a file of tests/data or null.
+    /// The certificate is made (and trusted) by stubs/SqlServer/make-cert.sh in AZBACKUP_CERT_DIR.
+    /// </summary>
+    public static StandIn StartSqlServer(string edition, string seed)
+    {
+      string certDir = Environment.GetEnvironmentVariable("AZBACKUP_CERT_DIR") ?? Path.Combine(Path.GetTempPath(), "azbackup-cert");
+      if (!File.Exists(Path.Combine(certDir, "stand-in.pfx")))
+        Run("sh", Path.Combine(RepoRoot, "stubs", "SqlServer", "make-cert.sh"), certDir);
+      List<string> args = new List<string> { Program("SqlServer", "SqlServerStandIn"), "--port", "0", "--edition", edition,
+        "--cert", Path.Combine(certDir, "stand-in.pfx"), "--login", Login + ":" + Password };
+      if (seed != null)
+      {
+        args.Add("--seed");
+        args.Add(DataFile(seed));
+      }
+      return Start("dotnet", args, "listening on ");
+    }
+
+    internal static string Program(string folder, string assembly)
+    {
+      // The stand-ins are built beside the tests, in the same configuration.
+      string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+      return Path.Combine(RepoRoot, "stubs", folder, "bin", config, "net10.0", assembly + ".dll");
+    }
+
+    internal static StandIn Start(string file, IEnumerable<string> args, string readyPrefix)
+    {
+      ProcessStartInfo info = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+      foreach (string arg in args)
+        info.ArgumentList.Add(arg);
+      Process process = Process.Start(info);
+      process.ErrorDataReceived += (s, e) => { };
+      process.BeginErrorReadLine();
+      string line;
+      while ((line = process.StandardOutput.ReadLine()) != null)
+      {
+        int at = line.IndexOf(readyPrefix, StringComparison.Ordinal);
+        if (at >= 0)
+        {
+          process.OutputDataReceived += (s, e) => { };
+          process.BeginOutputReadLine();
+          return new StandIn(process, int.Parse(line.Substring(at + readyPrefix.Length).Trim()));
+        }
+      }
+      throw new InvalidOperationException(file + " " + string.Join(" ", args) + " ended before it was ready.");
+    }
+
+    private static void Run(string file, params string[] args)
+    {
+      ProcessStartInfo info = new ProcessStartInfo(file) { UseShellExecute = false, RedirectStandardOutput = true };
+      foreach (string arg in args)
+        info.ArgumentList.Add(arg);
+      using (Process process = Process.Start(info))
+      {
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+          throw new InvalidOperationException(file + " failed with exit code " + process.ExitCode);
+      }
+    }
+
+    public void Dispose()
+    {
+      try
+      {
+        if (!process.HasExited)
+          process.Kill(true);
+      }
+      catch (InvalidOperationException)
+      {
+      }
+      process.Dispose();
+    }
+  }
+}

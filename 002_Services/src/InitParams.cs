@@ -11,4 +11,8 @@ public sealed class InitParams
    public string ProductFolder;
    public string SettingsFolder;
    public string LanguageCode;
+   /// <summary>
+   /// The registry key under HKEY_CURRENT_USER where the main window keeps its state.
+   /// </summary>
+   public string StartupData;
 }

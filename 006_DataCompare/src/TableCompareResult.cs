@@ -35,6 +35,11 @@ public sealed class TableCompareResult : IDisposable
   internal IndexSet primaryRange;
   internal IndexSet secondaryRange;
   internal IndexSet tertiaryRange;
+
+  /// <summary>
+  /// Step of the comparison where error was raised.
+  /// </summary>
+  internal ErrorCallStackPoint ErrorSource;
   #endregion
 
   #region Constructors
@@ -149,4 +154,17 @@ public sealed class TableCompareResult : IDisposable
     readerFactory = null;
   }
   #endregion
+}
+
+/// <summary>
+/// Step of a table pair comparison where an error was raised.
+/// </summary>
+public enum ErrorCallStackPoint
+{
+  None,
+  SettingsValidation,
+  ColumnMapping,
+  SourceDataReader,
+  TargetDataReader,
+  TransitDataCacheAccess,
 }

@@ -191,7 +191,7 @@ namespace Devart.DataCompare.SQLServer
             StringBuilder sb = new StringBuilder();
 
             // Check if the server supports 'USE' statement.
-            if (dataSource.ServerInfo.Edition != SqlServerEditions.SqlAzure)
+            if (dataSource.ServerInfo.Edition != SqlServerEditions.Azure)
             {
                 IDbEntity database = query.Table.Parent;
                 sb.Append("USE ").Append(SqlIdentifier.Quote(database.Name)).AppendLine();

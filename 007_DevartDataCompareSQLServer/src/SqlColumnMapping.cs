@@ -113,18 +113,18 @@ namespace Devart.DataCompare.SQLServer
                 }
             }
 
-            if (asyncTask.IsCancellationRequested())
+            if ((asyncTask.State == TaskState.Cancelled)())
                 return;
 
             var sourceColumns = FilterColumnsCollection(tableParent.Source.Columns, preservedSourceKeys, sortKeyProvider, asyncTask);
-            if (asyncTask.IsCancellationRequested())
+            if ((asyncTask.State == TaskState.Cancelled)())
                 return;
 
             var targetColumns = FilterColumnsCollection(tableParent.Target.Columns, preservedTargetKeys, sortKeyProvider, asyncTask);
-            if (asyncTask.IsCancellationRequested())
+            if ((asyncTask.State == TaskState.Cancelled)())
                 return;
 
-            var progress = (IMappingProgress)asyncTask.UserState[0];
+            var progress = (IMappingProgress)asyncTask.Items[0];
 
             foreach (KeyValuePair<SqlSortKey, SqlColumn> e in sourceColumns)
             {
@@ -251,7 +251,7 @@ namespace Devart.DataCompare.SQLServer
                 return res;
             }
 
-            IMappingProgress progress = (IMappingProgress)asyncTask.UserState[0];
+            IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
 
             Regex columnFilter = null;
             if (useColumnFilter)
@@ -281,7 +281,7 @@ namespace Devart.DataCompare.SQLServer
                     if (list != null)
                     {
                         // The blacklist is matched against the unquoted name.
-                        string lowColumnName = SqlNameHelper.Instance.Unquote(column.Name);
+                        string lowColumnName = SqlIdentifier.Unquote(column.Name);
                         reject |= list != null && list.Contains(lowColumnName);
                     }
 

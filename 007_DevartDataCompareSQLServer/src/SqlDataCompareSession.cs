@@ -145,7 +145,7 @@ namespace Devart.DataCompare.SQLServer
       }
 
       // Runs the main routine on the calling thread and blocks until the result is ready.
-      return (DataCompareResult)this.mainTask.DoTask();
+      return (DataCompareResult)this.mainTask.RunSynchronously();
     }
 
     /// <summary>
@@ -163,7 +163,7 @@ namespace Devart.DataCompare.SQLServer
           // Only a run that has not finished is moved to Cancelling, so a final Done or Error
           // state is never overwritten.
           if (this.doneProgress.State == TaskState.Starting || this.doneProgress.State == TaskState.Running)
-            this.doneProgress.State = TaskState.Cancelling;
+            this.doneProgress.CurrentState = TaskState.Cancelled;
 
           for (int i = 0; i < this.comparingPairs.Count; i++)
             this.CancelPairComparison(this.comparingPairs[i]);
@@ -177,10 +177,10 @@ namespace Devart.DataCompare.SQLServer
 
       // Pairs already finished or being cancelled are left alone; the state is read outside the
       // lock, so a concurrent change may slip through.
-      if (pair.Progress.State == TaskState.Done ||
-        pair.Progress.State == TaskState.Cancelling ||
+      if (pair.Progress.State == TaskState.Completed ||
         pair.Progress.State == TaskState.Cancelled ||
-        pair.Progress.State == TaskState.Error)
+        pair.Progress.State == TaskState.Aborted ||
+        pair.Progress.State == TaskState.Faulted)
       {
         return;
       }
@@ -200,7 +200,7 @@ namespace Devart.DataCompare.SQLServer
           {
             this.queuedPairs.RemoveAt(i);
             this.OnTableComparisonStarted(pair);
-            pair.Progress.State = TaskState.Cancelled;
+            pair.Progress.CurrentState = TaskState.Aborted;
             this.OnTableComparisonFinished(pair);
           }
         }
@@ -248,7 +248,7 @@ namespace Devart.DataCompare.SQLServer
     {
       if (this.mainTask != null)
       {
-        if (!this.mainTask.IsIdle)
+        if (this.mainTask.State != TaskState.Created)
           throw new InvalidOperationException("The comparison session is in progress.");
         else
           throw new InvalidOperationException("The comparison session is completed and cannot be re-used.");
@@ -261,7 +261,7 @@ namespace Devart.DataCompare.SQLServer
       // progress.
       var mainTask = new AsyncTask(this.MainTaskRoutine, this.GetMainTaskState);
       // Slot 0 holds the selected pairs; null means that every pair not excluded is compared.
-      mainTask.State[0] = selectedTablePairs;
+      mainTask.Items[0] = selectedTablePairs;
       return mainTask;
     }
 
@@ -269,10 +269,10 @@ namespace Devart.DataCompare.SQLServer
     {
       try
       {
-        this.doneProgress.State = TaskState.Starting;
-        this.sessionResult.Timing.StartTime = DateTime.Now;
+        this.doneProgress.CurrentState = TaskState.Starting;
+        this.sessionResult.statistics.startTime = DateTime.Now;
 
-        var pairsToCompare = task.State[0] as IList<SqlTablePair>;
+        var pairsToCompare = task.Items[0] as IList<SqlTablePair>;
         if (pairsToCompare == null)
           pairsToCompare = this.GetTablePairListToCompare();
 
@@ -289,7 +289,7 @@ namespace Devart.DataCompare.SQLServer
 
           this.allPairs.Add(pair);
           this.pairsMap.Add(tablePair, pair);
-          this.sessionResult.Add(pair.Result);
+          ((IList<TableCompareResult>)this.sessionResult).Add(pair.Result);
         }
 
         // Counts pairs that passed validation; a pair that failed is set to Error and is no longer
@@ -306,7 +306,7 @@ namespace Devart.DataCompare.SQLServer
             for (; i < this.allPairs.Count; i++)
             {
               this.OnTableComparisonStarted(this.allPairs[i]);
-              this.allPairs[i].Progress.State = TaskState.Cancelled;
+              this.allPairs[i].Progress.CurrentState = TaskState.Aborted;
               this.OnTableComparisonFinished(this.allPairs[i]);
             }
             return this.sessionResult;
@@ -320,8 +320,8 @@ namespace Devart.DataCompare.SQLServer
           catch (Exception error)
           {
             this.OnTableComparisonStarted(pair);
-            pair.Progress.State = TaskState.Error;
-            pair.Result.Error = error;
+            pair.Progress.CurrentState = TaskState.Faulted;
+            pair.Result.error = error;
             pair.Result.ErrorSource = ErrorCallStackPoint.SettingsValidation;
             this.OnTableComparisonFinished(pair);
             continue;
@@ -337,7 +337,7 @@ namespace Devart.DataCompare.SQLServer
         for (int i = this.allPairs.Count - 1; i >= 0; i--)
         {
           var pair = this.allPairs[i];
-          if (pair.Progress.State == TaskState.Idle)
+          if (pair.Progress.State == TaskState.Created)
           {
             try
             {
@@ -353,8 +353,8 @@ namespace Devart.DataCompare.SQLServer
             catch (Exception error)
             {
               this.OnTableComparisonStarted(pair);
-              pair.Progress.State = TaskState.Error;
-              pair.Result.Error = error;
+              pair.Progress.CurrentState = TaskState.Faulted;
+              pair.Result.error = error;
               pair.Result.ErrorSource = ErrorCallStackPoint.ColumnMapping;
               this.OnTableComparisonFinished(pair);
             }
@@ -379,23 +379,23 @@ namespace Devart.DataCompare.SQLServer
 
         // Set before the workers start, so a Cancel during startup sees Running and moves to
         // Cancelling.
-        this.doneProgress.State = TaskState.Running;
+        this.doneProgress.CurrentState = TaskState.Running;
         for (int i = 0; i < parallelComparisonsCount; i++)
           this.compareTasks[i].Start();
 
         // Blocks until every worker has run out of queued pairs or stopped.
         for (int i = 0; i < parallelComparisonsCount; i++)
-          this.compareTasks[i].ExecutionIsCompleteEvent.WaitOne();
+          this.compareTasks[i].AsyncWaitHandle.WaitOne();
 
-        this.doneProgress.State = TaskState.Done;
+        this.doneProgress.CurrentState = TaskState.Completed;
 
-        this.sessionResult.State = TaskState.Done;
+        this.sessionResult.state = TaskState.Completed;
       }
       catch (Exception error)
       {
-        this.doneProgress.State = TaskState.Error;
-        this.sessionResult.State = TaskState.Error;
-        this.sessionResult.Error = error;
+        this.doneProgress.CurrentState = TaskState.Faulted;
+        this.sessionResult.state = TaskState.Faulted;
+        this.sessionResult.error = error;
         throw;
       }
       finally
@@ -403,23 +403,23 @@ namespace Devart.DataCompare.SQLServer
         // A requested cancel wins over Done or Error, whatever the routine ended with.
         if (this.IsCancelRequested)
         {
-          this.doneProgress.State = TaskState.Cancelled;
-          this.sessionResult.State = TaskState.Cancelled;
+          this.doneProgress.CurrentState = TaskState.Aborted;
+          this.sessionResult.state = TaskState.Aborted;
         }
         // Pairs still queued after a failure or cancel are reported as cancelled, so every pair
         // receives a finished event.
-        if (this.sessionResult.State != TaskState.Done && this.queuedPairs != null)
+        if (this.sessionResult.state != TaskState.Completed && this.queuedPairs != null)
         {
           for (int i = this.queuedPairs.Count - 1; i >= 0; i--)
           {
             var pair = this.queuedPairs[i];
             this.OnTableComparisonStarted(pair);
-            pair.Progress.State = TaskState.Cancelled;
+            pair.Progress.CurrentState = TaskState.Aborted;
             this.OnTableComparisonFinished(pair);
           }
         }
-        this.sessionResult.Timing.FinishTime = DateTime.Now;
-        this.sessionResult.FinalizeState();
+        this.sessionResult.statistics.endTime = DateTime.Now;
+        this.sessionResult.ResetStatistics();
       }
       return this.sessionResult;
     }
@@ -434,7 +434,7 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     private bool IsCancelRequested
     {
-      get { return this.mainTask != null && this.mainTask.IsCancelRequested; }
+      get { return this.mainTask != null && this.mainTask.State == TaskState.Cancelled; }
     }
 
     private ComparePair GetComparePair(SqlTablePair tablePair)
@@ -518,18 +518,18 @@ namespace Devart.DataCompare.SQLServer
         int targetIndex1 = 0;
         while (sourceIndex1 < sourceIndex.Columns.Count)
         {
-          var sourceIndexColumn = sourceIndex.Columns[sourceIndex1];
+          var sourceIndexColumn = (IndexColumn)sourceIndex.Columns[sourceIndex1];
           // Reading past the last column throws ArgumentOutOfRangeException when an index ends
           // with hidden columns.
-          while (sourceIndexColumn.IsHidden)
-            sourceIndexColumn = sourceIndex.Columns[++sourceIndex1];
+          while (sourceIndexColumn.IsIncluded)
+            sourceIndexColumn = (IndexColumn)sourceIndex.Columns[++sourceIndex1];
 
-          var targetIndexColumn = targetIndex.Columns[targetIndex1];
-          while (targetIndexColumn.IsHidden)
-            targetIndexColumn = targetIndex.Columns[++targetIndex1];
+          var targetIndexColumn = (IndexColumn)targetIndex.Columns[targetIndex1];
+          while (targetIndexColumn.IsIncluded)
+            targetIndexColumn = (IndexColumn)targetIndex.Columns[++targetIndex1];
 
-          var sourcePair = tablePair.ColumnMapping.GetPair(sourceIndexColumn.BaseColumn);
-          var targetPair = tablePair.ColumnMapping.GetPair(targetIndexColumn.BaseColumn);
+          var sourcePair = tablePair.ColumnMapping.GetPair(sourceIndexColumn.Column);
+          var targetPair = tablePair.ColumnMapping.GetPair(targetIndexColumn.Column);
           if (sourcePair != targetPair)
             throw new InvalidOperationException(string.Format("The mapping of key columns doe not correspond to the selected key index pair."));
 
@@ -610,9 +610,9 @@ namespace Devart.DataCompare.SQLServer
 
           for (int i = 0; i < keyIndexPair.Source.Columns.Count; i++)
           {
-            var indexColumn = keyIndexPair.Source.Columns[i];
-            if (!indexColumn.IsHidden)
-              orderTable[indexColumn.BaseColumn] = i;
+            var indexColumn = (IndexColumn)keyIndexPair.Source.Columns[i];
+            if (!indexColumn.IsIncluded)
+              orderTable[indexColumn.Column] = i;
           }
         }
       }
@@ -663,7 +663,7 @@ namespace Devart.DataCompare.SQLServer
         }
         else
         {
-          pair.Result.SourceRowsCount = pair.Source.RowCount;
+          pair.Result.sourceRowLimit = pair.Source.RowCount;
         }
         if (!targetRowCounts.TryGetValue(tablePair.Target, out pair.Target.RowCount))
         {
@@ -672,7 +672,7 @@ namespace Devart.DataCompare.SQLServer
         }
         else
         {
-          pair.Result.TargetRowsCount = pair.Target.RowCount;
+          pair.Result.targetRowLimit = pair.Target.RowCount;
         }
 
         bool sourceTablePairIsPreferable = false;
@@ -786,8 +786,8 @@ namespace Devart.DataCompare.SQLServer
           // remaining queue is reported as cancelled.
           lock (this.syncObject)
           {
-            this.doneProgress.State = TaskState.Error;
-            this.sessionResult.Error = error;
+            this.doneProgress.CurrentState = TaskState.Faulted;
+            this.sessionResult.error = error;
 
             for (int i = 0; i < this.comparingPairs.Count; i++)
               this.CancelPairComparison(this.comparingPairs[i]);
@@ -795,7 +795,7 @@ namespace Devart.DataCompare.SQLServer
             for (int i = this.queuedPairs.Count - 1; i >= 0; i--)
             {
               this.OnTableComparisonStarted(this.queuedPairs[i]);
-              this.queuedPairs[i].Progress.State = TaskState.Cancelled;
+              this.queuedPairs[i].Progress.CurrentState = TaskState.Aborted;
               this.OnTableComparisonFinished(this.queuedPairs[i]);
             }
           }
@@ -809,7 +809,7 @@ namespace Devart.DataCompare.SQLServer
           if (this.IsCancelRequested)
           {
             this.OnTableComparisonStarted(pair);
-            pair.Progress.State = TaskState.Cancelled;
+            pair.Progress.CurrentState = TaskState.Aborted;
             this.OnTableComparisonFinished(pair);
             return null;
           }
@@ -827,24 +827,24 @@ namespace Devart.DataCompare.SQLServer
           // iteration and no reader task is started here.
           if (scriptingMode)
           {
-            pair.Result.TransitDataCache = new TransitDataCache(pair.Source);
-            pair.Result.Timing.RecordsCount = pair.Source.RowCount;
+            pair.Result.cache = new TransitDataCache(pair.Source);
+            pair.Result.GetStatistics().sourceRecords = pair.Source.RowCount;
 
             var sourceCommand = ((ISqlDataSourceInternal)this.project.Source).CreateSelectCommand(commandTimeout);
-            sourceCommand.SqlText = pair.Source.Query;
+            sourceCommand.Table = pair.Source.Query;
             pair.Source.Command = sourceCommand;
 
-            pair.Result.StoreOptions = RecordFlags.SourceOnly;
-            pair.Result.AccountOptions = RecordFlags.SourceOnly;
+            pair.Result.sourceFlags = RecordFlags.Indexed;
+            pair.Result.targetFlags = RecordFlags.Indexed;
 
-            pair.Progress.State = TaskState.Running;
+            pair.Progress.CurrentState = TaskState.Running;
           }
           else
           {
             var sourceCommand = ((ISqlDataSourceInternal)this.project.Source).CreateSelectCommand(commandTimeout);
             var targetCommand = ((ISqlDataSourceInternal)this.project.Target).CreateSelectCommand(commandTimeout);
-            sourceCommand.SqlText = pair.Source.Query;
-            targetCommand.SqlText = pair.Target.Query;
+            sourceCommand.Table = pair.Source.Query;
+            targetCommand.Table = pair.Target.Query;
             pair.Source.Command = sourceCommand;
             pair.Target.Command = targetCommand;
 
@@ -859,7 +859,7 @@ namespace Devart.DataCompare.SQLServer
             // let readers 'start'
             pair.Progress.LeftProcessed += 100L;
             pair.Progress.RightProcessed += 100L;
-            pair.Progress.State = TaskState.Starting;
+            pair.Progress.CurrentState = TaskState.Starting;
 
             sourceReadingTask.Start();
             targetReadingTask.Start();
@@ -868,27 +868,27 @@ namespace Devart.DataCompare.SQLServer
             WaitHandle.WaitAll(waitHandles);
 
             // A reader error was already stored on the pair by ReadRecordsRoutine.
-            if (pair.IsCancelRequested || pair.Progress.State == TaskState.Error)
+            if (pair.IsCancelRequested || pair.Progress.State == TaskState.Faulted)
               continue;
 
             string cacheDirectory = tablePair.Owner.OptionsStorage.CacheDirectory.Get(tablePair);
             bool compressCache = tablePair.Owner.OptionsStorage.CompressCache.Get(tablePair);
             bool inMemoryCache = tablePair.Owner.OptionsStorage.InMemoryCache.Get(tablePair);
 
-            pair.Result.TransitDataCache = new TempDataCache(cacheDirectory, compressCache, inMemoryCache);
-            var keyPairsSortOrder = GetKeyPairsSortOrder(pair.Target.Query, pair.Target.Serializer.Serializers);
+            pair.Result.cache = new TempDataCache(cacheDirectory, compressCache, inMemoryCache);
+            var keyPairsSortOrder = GetKeyPairsSortOrder(pair.Target.Query, pair.Target.Serializer.columns);
 
             RecordFlags storeResults;
             RecordFlags accountResults;
             GetStoreAndAccountResults(tablePair, out storeResults, out accountResults);
-            pair.Result.StoreOptions = storeResults;
-            pair.Result.AccountOptions = accountResults;
+            pair.Result.sourceFlags = storeResults;
+            pair.Result.targetFlags = accountResults;
 
             pair.UnmatchedKeyPolicyImplementation = new DataSynchronizer(
               pair.ColumnsIndexCount,
               pair.ColumnsCompareCount,
               pair.ColumnsOtherCount,
-              pair.Result.TransitDataCache,
+              pair.Result.cache,
               sourceComparer,
               targetComparer,
               pair.KeyColumnComparers,
@@ -897,27 +897,27 @@ namespace Devart.DataCompare.SQLServer
               pair.Target.UniqueComparers,
               storeResults,
               accountResults,
-              pair.Result.Timing,
+              pair.Result.GetStatistics(),
               pair.Progress);
 
-            pair.Progress.State = TaskState.Running;
-            pair.UnmatchedKeyPolicyImplementation.CompareAll();
+            pair.Progress.CurrentState = TaskState.Running;
+            pair.UnmatchedKeyPolicyImplementation.Merge();
 
             // Stops the readers when the comparison ended because of a cancel, so the waits below
             // can return.
             if (pair.IsCancelRequested)
             {
-              sourceComparer.AbortRecordsReading();
-              targetComparer.AbortRecordsReading();
+              sourceComparer.Stop();
+              targetComparer.Stop();
             }
 
-            sourceReadingTask.ExecutionIsCompleteEvent.WaitOne();
-            targetReadingTask.ExecutionIsCompleteEvent.WaitOne();
+            sourceReadingTask.AsyncWaitHandle.WaitOne();
+            targetReadingTask.AsyncWaitHandle.WaitOne();
           }
           // comparison completed
           if (pair.Progress.State == TaskState.Running)
           {
-            pair.Progress.State = TaskState.Done;
+            pair.Progress.CurrentState = TaskState.Completed;
             // Adds the whole estimate at once, so a finished pair reports all of its estimated
             // work as done.
             pair.Progress.LeftProcessed += 10L + pair.Progress.LeftAdded;
@@ -926,17 +926,17 @@ namespace Devart.DataCompare.SQLServer
         }
         catch (Exception error)
         {
-          try { sourceComparer.AbortRecordsReading(); }
+          try { sourceComparer.Stop(); }
           catch { /* do nothing indeed */ }
-          try { targetComparer.AbortRecordsReading(); }
+          try { targetComparer.Stop(); }
           catch { /* do nothing indeed */ }
 
           // An error during a cancel, or after a reader already failed, does not replace the first
           // stored error.
-          if (!pair.IsCancelRequested && pair.Progress.State != TaskState.Error)
+          if (!pair.IsCancelRequested && pair.Progress.State != TaskState.Faulted)
           {
-            pair.Progress.State = TaskState.Error;
-            pair.Result.Error = error;
+            pair.Progress.CurrentState = TaskState.Faulted;
+            pair.Result.error = error;
             if (error is IOException || error is UnauthorizedAccessException)
               pair.Result.ErrorSource = ErrorCallStackPoint.TransitDataCacheAccess;
           }
@@ -950,7 +950,7 @@ namespace Devart.DataCompare.SQLServer
             pair.Source.Command = null;
           pair.Target.Command = null;
           if (pair.IsCancelRequested)
-            pair.Progress.State = TaskState.Cancelled;
+            pair.Progress.CurrentState = TaskState.Aborted;
 
           this.OnTableComparisonFinished(pair);
         }
@@ -962,22 +962,22 @@ namespace Devart.DataCompare.SQLServer
     private AsyncTask CreateRecordsReadingTask(ComparePair pair, AutoResetEvent readyEvent, PairSide side, RecordProducer recordsReader, RecordSerializer recordSerializer)
     {
       var task = new AsyncTask(this.ReadRecordsRoutine);
-      task.State[0] = readyEvent;
-      task.State[1] = pair;
-      task.State[2] = side;
-      task.State[3] = recordsReader;
-      task.State[4] = recordSerializer;
+      task.Items[0] = readyEvent;
+      task.Items[1] = pair;
+      task.Items[2] = side;
+      task.Items[3] = recordsReader;
+      task.Items[4] = recordSerializer;
       return task;
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
     private object ReadRecordsRoutine(AsyncTask task)
     {
-      var readyEvent = (AutoResetEvent)task.State[0];
-      var pair = (ComparePair)task.State[1];
-      var side = (PairSide)task.State[2];
-      var comparer = (RecordProducer)task.State[3];
-      var serializer = (RecordSerializer)task.State[4];
+      var readyEvent = (AutoResetEvent)task.Items[0];
+      var pair = (ComparePair)task.Items[1];
+      var side = (PairSide)task.Items[2];
+      var comparer = (RecordProducer)task.Items[3];
+      var serializer = (RecordSerializer)task.Items[4];
       var command = side.Command;
 
       var tablePair = (SqlTablePair)pair.Pair;
@@ -988,21 +988,21 @@ namespace Devart.DataCompare.SQLServer
         if(!isSource && tablePair.Owner.OptionsStorage.Overwrite.Get(pair.Pair))
           reader = new DataReaderStub();
         else
-          reader = command.ExecuteReader();
+          reader = command.GetReader();
         
         if (isSource)
           pair.Progress.LeftProcessed += side.ExecuteReaderWork;
         else
           pair.Progress.RightProcessed += side.ExecuteReaderWork;
 
-        comparer.ReadRecords(reader, serializer);
+        comparer.Start(reader, serializer);
       }
       catch (Exception error)
       {
         if(!pair.IsCancelRequested)
         {
-          pair.Progress.State = TaskState.Error;
-          pair.Result.Error = error;
+          pair.Progress.CurrentState = TaskState.Faulted;
+          pair.Result.error = error;
           if (error is IOException || error is UnauthorizedAccessException)
             pair.Result.ErrorSource = ErrorCallStackPoint.TransitDataCacheAccess;
           else
@@ -1020,14 +1020,14 @@ namespace Devart.DataCompare.SQLServer
       }
       try
       {
-        comparer.ExecuteEnd();
+        comparer.Run();
       }
       catch (Exception error)
       {
         if (!pair.IsCancelRequested)
         {
-          pair.Progress.State = TaskState.Error;
-          pair.Result.Error = error;
+          pair.Progress.CurrentState = TaskState.Faulted;
+          pair.Result.error = error;
           // The error source is set only when the error is tagged as coming from the data reader.
           if (error.Data[typeof(object)] == typeof(IDataReader))
             pair.Result.ErrorSource = isSource ? ErrorCallStackPoint.SourceDataReader : ErrorCallStackPoint.TargetDataReader;
@@ -1050,7 +1050,7 @@ namespace Devart.DataCompare.SQLServer
       // The flag is set before the abort, so code that sees the failure of the cancelled command
       // treats it as a cancel and not as an error.
       pair.IsCancelRequested = true;
-      pair.Progress.State = TaskState.Cancelling;
+      pair.Progress.CurrentState = TaskState.Cancelled;
 
       AbortPairComparison(pair);
     }
@@ -1058,11 +1058,11 @@ namespace Devart.DataCompare.SQLServer
     private void AbortPairComparison(ComparePair pair)
     {
       if (pair.UnmatchedKeyPolicyImplementation != null)
-        pair.UnmatchedKeyPolicyImplementation.Abort();
+        pair.UnmatchedKeyPolicyImplementation.Cancel();
       if (pair.Source.Command != null)
-        pair.Source.Command.Cancel();
+        ((LiveDbSelectCommand)pair.Source.Command).Cancel();
       if (pair.Target.Command != null)
-        pair.Target.Command.Cancel();
+        ((LiveDbSelectCommand)pair.Target.Command).Cancel();
     }
 
     private ComparePair DequeuePairToCompare()
@@ -1096,27 +1096,27 @@ namespace Devart.DataCompare.SQLServer
     private static void GetStoreAndAccountResults(SqlTablePair tablePair, out RecordFlags storeResults, out RecordFlags accountResults)
     {
       var settings = tablePair.Owner.OptionsStorage;
-      storeResults = RecordFlags.None;
+      storeResults = default(RecordFlags);
       // With overwrite only source rows are stored; incompatible rows and source and target errors
       // are added in every case.
       if (settings.Overwrite.Get(tablePair))
-        storeResults = RecordFlags.SourceOnly;
+        storeResults = RecordFlags.Indexed;
       else
       {
         if (settings.ShowIdentical.Get(tablePair))
-          storeResults |= RecordFlags.Identical;
+          storeResults |= RecordFlags.Key;
         if (settings.ShowDifferent.Get(tablePair))
-          storeResults |= RecordFlags.Different;
+          storeResults |= RecordFlags.Nullable;
         if (settings.ShowSourceOnly.Get(tablePair))
-          storeResults |= RecordFlags.SourceOnly;
+          storeResults |= RecordFlags.Indexed;
         if (settings.ShowTargetOnly.Get(tablePair))
-          storeResults |= RecordFlags.TargetOnly;
+          storeResults |= RecordFlags.Compressed;
       }
 
       if (settings.ShowIncompatible.Get(tablePair))
-        storeResults |= RecordFlags.Incompatible;
-      storeResults |= RecordFlags.SourceError | RecordFlags.TargetError;
-      accountResults = RecordFlags.All;
+        storeResults |= RecordFlags.Cached;
+      storeResults |= RecordFlags.Buffered | RecordFlags.Sorted;
+      accountResults = RecordFlags.Key | RecordFlags.Nullable | RecordFlags.Indexed | RecordFlags.Compressed | RecordFlags.Cached;
     }
 
     private IList<SortOrder> GetKeyPairsSortOrder(TableDescriptor query, ValueSerializer[] serializers)
@@ -1127,7 +1127,7 @@ namespace Devart.DataCompare.SQLServer
       for (int i = 0, index = 0; i < serializers.Length; i++)
       {
         var sortOrder = SortOrder.NotApplicable;
-        for (int k = 0; k < serializers[i].ValueCount; k++)
+        for (int k = 0; k < serializers[i].GetStride(); k++)
           if (query.Columns[index].Order != SortOrder.NotApplicable)
           {
             sortOrder = query.Columns[index].Order;
@@ -1186,7 +1186,7 @@ namespace Devart.DataCompare.SQLServer
     {
       lock (this.syncObject)
       {
-        this.currentProgress.State = this.doneProgress.State;
+        this.currentProgress.CurrentState = this.doneProgress.CurrentState;
         this.currentProgress.LeftProcessed = this.doneProgress.LeftProcessed;
         this.currentProgress.RightProcessed = this.doneProgress.RightProcessed;
         this.currentProgress.UpdateCount = this.doneProgress.UpdateCount;
@@ -1242,12 +1242,12 @@ namespace Devart.DataCompare.SQLServer
     {
       // Resets the state so that a pair that is started and then cancelled at once still passes
       // through Idle.
-      pair.Progress.State = TaskState.Idle;
+      pair.Progress.CurrentState = TaskState.Created;
       lock (this.syncObject)
       {
         this.comparingPairs.Add(pair);
       }
-      pair.Result.Timing.StartTime = DateTime.Now;
+      pair.Result.GetStatistics().startTime = DateTime.Now;
       var tableCompareProgressed = this.TableCompareStarted;
       if (tableCompareProgressed != null)
       {
@@ -1261,15 +1261,15 @@ namespace Devart.DataCompare.SQLServer
 
     private void OnTableComparisonFinished(ComparePair pair)
     {
-      pair.Result.Timing.FinishTime = DateTime.Now;
-      pair.Result.Timing.ElapsedTime = pair.Result.Timing.FinishTime - pair.Result.Timing.StartTime;
-      pair.Result.State = pair.Progress.State;
+      pair.Result.GetStatistics().endTime = DateTime.Now;
+      pair.Result.GetStatistics().duration = pair.Result.GetStatistics().endTime - pair.Result.GetStatistics().startTime;
+      pair.Result.state = pair.Progress.State;
 
-      pair.Result.RecordSerializer = SqlRecordReaderFactory.Instance;
+      pair.Result.readerFactory = SqlRecordReaderFactory.Instance;
 
       // An unfinished pair's estimate is lowered to the work it actually did, and the difference
       // becomes the delta. Example: 300 done of 1000 estimated gives a delta of -700.
-      if (pair.Progress.State != TaskState.Done)
+      if (pair.Progress.State != TaskState.Completed)
       {
         pair.Progress.InsertCount = pair.Progress.LeftProcessed - pair.Progress.LeftTotal;
         pair.Progress.LeftTotal = pair.Progress.LeftProcessed;
@@ -1278,7 +1278,7 @@ namespace Devart.DataCompare.SQLServer
       }
       else
       {
-        pair.Result.FinalizeState();
+        pair.Result.CreateRanges();
       }
       
       lock (this.syncObject)

@@ -80,8 +80,8 @@ namespace Devart.DataCompare.SQLServer
       if (target == null) throw new ArgumentNullException("target");
       this.source = source;
       this.target = target;
-      ((SqlDataSourcePair)this.mapping.ParentPair).Source = source;
-      ((SqlDataSourcePair)this.mapping.ParentPair).Target = target;
+      ((SqlDataSourcePair)((IMapping)this.mapping).ParentPair).Source = source;
+      ((SqlDataSourcePair)((IMapping)this.mapping).ParentPair).Target = target;
     }
 
     /// <summary>
@@ -124,7 +124,7 @@ namespace Devart.DataCompare.SQLServer
       Dictionary<IPair, IPair> pairsTable = new Dictionary<IPair, IPair>();
       // The root pair is registered before the loop since options may refer to it as well as to
       // nested pairs.
-      pairsTable.Add(mapping.ParentPair, newProject.mapping.ParentPair);
+      pairsTable.Add(((IMapping)mapping).ParentPair, ((IMapping)newProject.mapping).ParentPair);
       foreach (SqlDatabasePair dbPair in mapping) {
         SqlDatabasePair newDbPair = new SqlDatabasePair(newProject.Mapping, dbPair);
         newProject.Mapping.InternalAdd(newDbPair);

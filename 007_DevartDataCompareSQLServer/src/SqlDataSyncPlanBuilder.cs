@@ -32,8 +32,8 @@ namespace Devart.DataCompare.SQLServer
             if (compareResult == null)
                 throw new ArgumentNullException("compareResult");
 
-            DbConnectionSource dbConnectionSource = ((IDbEntity)project.Target.EntitySet).Source;
-            bool isAzure = SqlServerUtils.IsAzure(dbConnectionSource.SqlServerVersion);
+            SqlServerVersionInfo serverInfo = project.Mapping[0].Target.GetServerInfo();
+            bool isAzure = serverInfo.Edition == SqlServerEditions.Azure;
             SqlDataCompareOptionsStorage optionsStorage = project.Mapping.OptionsStorage;
             SqlDatabasePair databasePair = project.Mapping[0];
 
@@ -41,9 +41,9 @@ namespace Devart.DataCompare.SQLServer
             List<SqlTablePair> allTablePairs = new List<SqlTablePair>(tableCount);
             for (int i = 0; i < compareResult.Count; i++)
             {
-                TableCompareResult entry = compareResult[i];
+                TableCompareResult entry = ((IList<TableCompareResult>)compareResult)[i];
 
-                SqlTablePair tablePair = (SqlTablePair)entry.Pair;
+                SqlTablePair tablePair = (SqlTablePair)entry.GetPair();
                 // Only tables chosen for sync are planned. The list is read back through
                 // GetResult, so the entries are looked up by pair and not by position.
                 if (tablePair.Owner.OptionsStorage.Sync.Get(tablePair))
@@ -66,7 +66,7 @@ namespace Devart.DataCompare.SQLServer
             stepDependencies.Add(new Dependency<SqlDataSyncStep>(reInserts, updates));
             stepDependencies.Add(new Dependency<SqlDataSyncStep>(inserts, reInserts));
 
-            Dictionary<HierarchicalEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateSteps = new Dictionary<HierarchicalEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
+            Dictionary<IDbEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateSteps = new Dictionary<IDbEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
 
             for (int i = 0; i < allTablePairs.Count; i++)
             {
@@ -87,42 +87,24 @@ namespace Devart.DataCompare.SQLServer
                 }
                 else
                 {
-                    if ((entry.Operations & CompareOperations.Delete) != 0)
-                    {
-                        tableInfo.RowsToDelete = (entry.TargetTableCounters == null) ? 0 : entry.TargetTableCounters.ExistentRowsNumber();
-                    }
+                    tableInfo.RowsToDelete = entry.GetStatistics().targetOnlyRowCount;
 
-                    if ((entry.Operations & CompareOperations.Update) != 0)
-                    {
-                        tableInfo.RowsToUpdate = (entry.SourceRowCounters == null) ? 0 : entry.SourceRowCounters.ExistentRowsNumber();
-                    }
+                    tableInfo.RowsToUpdate = entry.GetStatistics().differentRowCount;
                 }
 
-                if ((entry.Operations & CompareOperations.Insert) != 0)
-                {
-                    tableInfo.RowsToInsert = (entry.SourceTableCounters == null) ? 0 : entry.SourceTableCounters.ExistentRowsNumber();
-                }
+                tableInfo.RowsToInsert = entry.GetStatistics().sourceOnlyRowCount;
 
                 // The existing row count is needed to turn a full delete into a truncate and to
                 // size automatic index dropping. Without a target filter it can be worked out from
-                // the hash counters, but only when every one of these four tests ran.
-                if (entry.ExistentRowsNumber != null)
+                // the compare counters: every target row is equal, different or target-only.
+                if (entry.targetRowLimit != null)
                 {
-                    tableInfo.ExistentRows = entry.ExistentRowsNumber;
+                    tableInfo.ExistentRows = entry.targetRowLimit;
                 }
                 else if ((string.IsNullOrEmpty(optionsStorage.TargetWhereClause.Get(tablePair)) && (overwrite == false)))
                 {
-                    const TableCompareOperations minimalTestsRequiredForExistentRowsNumberEvaluation = TableCompareOperations.TargetDatasetHash
-                        | TableCompareOperations.TargetKeyHash
-                        | TableCompareOperations.SourceTargetKeyHash
-                        | TableCompareOperations.SourceTargetStructHash;
-
-                    if ((entry.TableCompareOperations & minimalTestsRequiredForExistentRowsNumberEvaluation) ==
-                        minimalTestsRequiredForExistentRowsNumberEvaluation)
-                    {
-                        tableInfo.ExistentRows = entry.TargetRowCounters.RowsCounterOnly + entry.TargetRowCounters.HashKeysCounter +
-                          entry.TargetRowCounters.MissingHashKeysOnly + entry.TargetRowCounters.DeleteHashKeysCounter;
-                    }
+                    tableInfo.ExistentRows = entry.GetStatistics().rowCount + entry.GetStatistics().differentRowCount +
+                      entry.GetStatistics().targetOnlyRowCount;
                 }
 
                 // Deleting every row is done as a truncate.
@@ -147,7 +129,7 @@ namespace Devart.DataCompare.SQLServer
 
                         if (!optionsStorage.Sync.IsDefined(columnPair) || optionsStorage.Sync.Get(columnPair))
                         {
-                            if (((IDbEntity)columnPair.Target).IsAutogenerated() && (entry.SourceRowCounters.ColumnCounters[j] > 0))
+                            if (columnPair.Target.IsIdentity && (entry.GetStatistics().columns[j].Rows > 0))
                             {
                                 if (!optionsStorage.Sync.IsDefined(columnPair) || optionsStorage.Sync.Get(columnPair))
                                 {
@@ -190,7 +172,7 @@ namespace Devart.DataCompare.SQLServer
                     {
                         deleteStep = new SqlDataSyncStep_DeleteRows();
                         deleteStep.Result = entry;
-                        deleteStep.Weight = entry.TargetTableCounters.ExistentRowsNumber();
+                        deleteStep.Weight = entry.GetStatistics().targetOnlyRowCount;
                         tableSteps.DeleteStep = deleteStep;
                         tableSteps.Steps.Add(deleteStep);
                         stepDependencies.Add(new Dependency<SqlDataSyncStep>(deleteStep, deletes));
@@ -201,7 +183,7 @@ namespace Devart.DataCompare.SQLServer
                     {
                         updateStep = new SqlDataSyncStep_UpdateRows();
                         updateStep.Result = entry;
-                        updateStep.Weight = entry.SourceRowCounters.ExistentRowsNumber();
+                        updateStep.Weight = entry.GetStatistics().differentRowCount;
                         tableSteps.UpdateStep = updateStep;
                         tableSteps.Steps.Add(updateStep);
                         stepDependencies.Add(new Dependency<SqlDataSyncStep>(updateStep, updates));
@@ -222,7 +204,7 @@ namespace Devart.DataCompare.SQLServer
                     {
                         insertStep = new SqlDataSyncStep_InsertRows();
                         insertStep.Result = entry;
-                        insertStep.Weight = entry.SourceTableCounters.ExistentRowsNumber();
+                        insertStep.Weight = entry.GetStatistics().sourceOnlyRowCount;
                         tableSteps.InsertStep = insertStep;
                         tableSteps.Steps.Add(insertStep);
                         stepDependencies.Add(new Dependency<SqlDataSyncStep>(insertStep, reInserts));
@@ -256,7 +238,7 @@ namespace Devart.DataCompare.SQLServer
                                 keyColumns.Add(columnPair.Target);
                             }
 
-                            IndexEntity keyIndex = null;
+                            Index keyIndex = null;
 
                             // Looks for an enabled unique index made only of key columns (included
                             // columns don't count) that deletes and updates can use to find rows.
@@ -270,7 +252,7 @@ namespace Devart.DataCompare.SQLServer
                                     Index testIndex = indexes[j] as Index;
                                     if (testIndex == null)
                                         continue;
-                                    if (!testIndex.IsUnique || testIndex.IsDisabled)
+                                    if (!testIndex.IsUnique || !testIndex.IsEnabled)
                                         continue;
 
                                     if (testIndex.IsPrimaryKey)
@@ -297,9 +279,9 @@ namespace Devart.DataCompare.SQLServer
                                     for (int j = orderedIndexes.Count - 1; j >= 0; j--)
                                     {
                                         Index testIndex = orderedIndexes[j];
-                                        for (int k = 0; k < testIndex.ColumnList.Count; k++)
+                                        for (int k = 0; k < testIndex.Columns.Count; k++)
                                         {
-                                            SqlIndexColumnEntity indexColumn = (SqlIndexColumnEntity)testIndex.ColumnList[k];
+                                            IndexColumn indexColumn = (IndexColumn)testIndex.Columns[k];
                                             if (!indexColumn.IsIncluded && !keyColumns.Contains(indexColumn.Column))
                                             {
                                                 orderedIndexes.RemoveAt(j);
@@ -366,10 +348,10 @@ namespace Devart.DataCompare.SQLServer
                             Dictionary<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateFullTextSteps = new Dictionary<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
                             List<KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>> unresolvedFullTextIndexes = new List<KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>>();
 
-                            SqlFullTextCatalogEntity fullTextCatalog = null;
-                            // Finds the first full-text catalog entry. Indexes owned by it are
-                            // managed with the catalog and are not dropped on their own.
-                            for (int j = 0; (fullTextCatalog == null) && (j < indexes.Count); fullTextCatalog = indexes[j] as SqlFullTextCatalogEntity, j++) ;
+                            FullTextIndex fullTextCatalog = null;
+                            // Finds the full-text index. Its key index is managed with it and is
+                            // not dropped on its own.
+                            for (int j = 0; (fullTextCatalog == null) && (j < indexes.Count); fullTextCatalog = indexes[j] as FullTextIndex, j++) ;
 
                             for (int j = 0; j < indexes.Count; j++)
                             {
@@ -378,7 +360,7 @@ namespace Devart.DataCompare.SQLServer
                                 if (index.EntityType == "FullTextIndex")
                                     continue;
 
-                                if ((fullTextCatalog != null) && (fullTextCatalog.ID == index.OwnerID))
+                                if ((fullTextCatalog != null) && (fullTextCatalog.KeyIndex == index))
                                     continue;
 
                                 if (dropIndexes)
@@ -390,12 +372,12 @@ namespace Devart.DataCompare.SQLServer
                                         // DropClusteredIndexes allows it. Unique constraints on
                                         // timestamped tables are always kept.
                                         if ((tableIndex.IsPrimaryKey && !optionsStorage.DropClusteredIndexes.Get(tablePair)) ||
-                                            (tableIndex.IsUniqueConstraint && ((SqlTable)tableIndex.Parent).IsTimestamped))
+                                            (tableIndex.IsUniqueKey && ((SqlTable)tableIndex.Parent).IsTimestamped()))
                                             continue;
 
                                         // A unique index on a single timestamp column is kept when
                                         // the table has any timestamp column.
-                                        if (tableIndex.IsUnique && (tableIndex.ColumnList.Count == 1) && ((SqlIndexColumnEntity)tableIndex.ColumnList[0]).Column.IsTimestamp())
+                                        if (tableIndex.IsUnique && (tableIndex.Columns.Count == 1) && ((IndexColumn)tableIndex.Columns[0]).Column.IsTimestamp())
                                         {
                                             bool timestampNotNull = false;
                                             IDbEntityCollection columns = (IDbEntityCollection)tableIndex.Parent.GetPart("Columns");
@@ -455,40 +437,29 @@ namespace Devart.DataCompare.SQLServer
                                     FullTextIndex fullTextIndex = index as FullTextIndex;
                                     if (fullTextIndex != null)
                                     {
-                                        // A full-text index with manual change tracking is ordered
-                                        // against the index named in its ChangeTrackingInfo. That
-                                        // index must be in dropCreateFullTextSteps, or the lookup
-                                        // below throws.
-                                        if (fullTextIndex.ChangeTrackingMode != SqlFullTextIndexChangeTrackingMode.Manual)
-                                        {
-                                            dropCreateFullTextSteps.Add(fullTextIndex, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep));
-                                        }
-                                        else
-                                        {
-                                            unresolvedFullTextIndexes.Add(new KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>(fullTextIndex.ChangeTrackingInfo, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep)));
-                                        }
+                                        dropCreateFullTextSteps.Add(fullTextIndex, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep));
                                     }
                                     else
                                     {
                                         Index constraint = index as Index;
-                                        if ((constraint != null) && ((constraint.IsUniqueConstraint || constraint.IsPrimaryKeyConstraint) &&
-                                            (constraint.GetNameScope().IsIndex() && optionsStorage.SafeDropSystemNamed.Get(tablePair))))
+                                        if ((constraint != null) && ((constraint.IsUniqueKey || constraint.IsPrimaryKey) &&
+                                            (constraint.KeyReference != null && constraint.KeyReference.IsSystemNamed && optionsStorage.SafeDropSystemNamed.Get(tablePair))))
                                         {
                                             dropStep.SafeDrop = true;
                                         }
                                     }
                                 }
-                                else if (!index.IsDisabled && (index.EntityType == "SpatialIndex"))
+                                else if (index.IsEnabled && (index.EntityType == "SpatialIndex"))
                                 {
                                     bool enableIndex = tableInfo.Truncate || (tableInfo.RowsToDelete > 0) || (tableInfo.RowsToInsert > 0);
                                     if (!enableIndex && (tableInfo.RowsToUpdate > 0))
                                     {
-                                        int updateIndex = keyColumns.IndexOf(((SqlIndexColumnEntity)index.ColumnList[0]).Column);
+                                        int updateIndex = keyColumns.IndexOf(((IndexColumn)index.Columns[0]).Column);
                                         // updateIndex is a position in keyColumns, which is the
                                         // same as a column position because key columns are taken
                                         // from the start of the mapping.
                                         enableIndex = (updateIndex >= 0)
-                                            && (entry.SourceRowCounters.ColumnCounters[updateIndex] > 0)
+                                            && (entry.GetStatistics().columns[updateIndex].Rows > 0)
                                             && (optionsStorage.Sync.IsDefined(tablePair.ColumnMapping[updateIndex]) == false || optionsStorage.Sync.Get(tablePair.ColumnMapping[updateIndex]));
                                     }
                                     if (enableIndex)
@@ -541,7 +512,7 @@ namespace Devart.DataCompare.SQLServer
                     if (((IDbEntity)tablePair.Target).EntityType == "Table")
                     {
                         // On Azure, reseeding happens only when SafeAzureSupport is on.
-                        if ((dbConnectionSource.SqlServerEdition != SqlServerEditions.SQLAzure) || safeAzureSupport)
+                        if ((serverInfo.Edition != SqlServerEditions.Azure) || safeAzureSupport)
                         {
                             YesNoAuto reseedIdentity = optionsStorage.ReseedIdentity.Get(tablePair);
                             if (reseedIdentity != YesNoAuto.No)
@@ -551,7 +522,7 @@ namespace Devart.DataCompare.SQLServer
                                 for (int j = 0; j < tableColumns.Count; j++)
                                 {
                                     SqlColumn column = (SqlColumn)tableColumns[j];
-                                    if (column.IsAutogenerated())
+                                    if (column.IsIdentity)
                                     {
                                         identityColumn = column;
                                         break;
@@ -589,9 +560,9 @@ namespace Devart.DataCompare.SQLServer
                                     if (reseedMethod == ReseedMethods.SourceCopy)
                                     {
                                         SqlColumnPair columnPair = tablePair.ColumnMapping.GetPair(identityColumn);
-                                        if ((columnPair != null) && columnPair.Source.IsAutogenerated() && ((IDbEntity)columnPair.Source).IsPartAvailable("IdentityValue"))
+                                        if ((columnPair != null) && columnPair.Source.IsIdentity && ((IDbEntity)columnPair.Source).IsPartAvailable("IdentityValue"))
                                         {
-                                            reseedStep.Value = columnPair.Source.GetIdentityValue();
+                                            reseedStep.Value = columnPair.Source.IdentityValue;
                                         } // otherwise it still will go here but check skipped
                                     }
                                     tableSteps.Steps.Add(reseedStep);
@@ -610,42 +581,42 @@ namespace Devart.DataCompare.SQLServer
                         if (!isAzure || ((IDbEntity)tablePair.Target).EntityType == "Table")
                         {
                             IDbEntityCollection triggers = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("Triggers");
-                            List<SqlTriggerEntity> triggersToEdit = null;
+                            List<DmlTrigger> triggersToEdit = null;
                             for (int j = 0; j < triggers.Count; j++)
                             {
-                                SqlTriggerEntity trigger = (SqlTriggerEntity)triggers[j];
+                                DmlTrigger trigger = (DmlTrigger)triggers[j];
                                 if (trigger.IsEnabled)
                                 {
                                     if (disableTriggers == YesNoAuto.Yes)
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
                                     else if (((tableInfo.Truncate || (tableInfo.RowsToDelete > 0)) || tableInfo.PossibleReInserts) &&
-                                        trigger.IsEventSupported(TriggerEvents.Delete))
+                                        trigger.IsEventSupported(EventTypeCatalog.Delete.Name))
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
-                                    else if ((tableInfo.RowsToUpdate > 0) && trigger.IsEventSupported(TriggerEvents.Update))
+                                    else if ((tableInfo.RowsToUpdate > 0) && trigger.IsEventSupported(EventTypeCatalog.Update.Name))
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
-                                    else if (((tableInfo.RowsToInsert > 0) || tableInfo.PossibleReInserts) && trigger.IsEventSupported(TriggerEvents.Insert))
+                                    else if (((tableInfo.RowsToInsert > 0) || tableInfo.PossibleReInserts) && trigger.IsEventSupported(EventTypeCatalog.Insert.Name))
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
@@ -655,7 +626,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 for (int j = 0; j < triggersToEdit.Count; j++)
                                 {
-                                    SqlTriggerEntity trigger = triggersToEdit[j];
+                                    DmlTrigger trigger = triggersToEdit[j];
 
                                     SqlDataSyncStep_DisableDMLTrigger disableTrigger = new SqlDataSyncStep_DisableDMLTrigger();
                                     disableTrigger.Trigger = trigger;
@@ -681,8 +652,8 @@ namespace Devart.DataCompare.SQLServer
                         IDbEntityCollection constraints = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("CheckConstraints");
                         for (int j = 0; j < constraints.Count; j++)
                         {
-                            SqlCheckConstraintEntity constraint = (SqlCheckConstraintEntity)constraints[j];
-                            if (constraint.Enabled)
+                            CheckConstraintEntity constraint = (CheckConstraintEntity)constraints[j];
+                            if (constraint.IsEnabled)
                             {
                                 SqlDataSyncStep_DisableCheckConstraint disableConstraintStep = new SqlDataSyncStep_DisableCheckConstraint();
                                 disableConstraintStep.Constraint = constraint;
@@ -725,7 +696,7 @@ namespace Devart.DataCompare.SQLServer
 
                         YesNoAuto dropForeignKeysOption = optionsStorage.DropForeignKeys.Get(tablePair ?? (IPair)databasePair);
 
-                        IDbEntityCollection fkeys = ((IDbEntity)table).ForeignKeys;
+                        IDbEntityCollection fkeys = ((SqlTable)table).ForeignKeys;
 
                         for (int j = 0; j < fkeys.Count; j++)
                         {
@@ -737,8 +708,8 @@ namespace Devart.DataCompare.SQLServer
                             // is then only dropped if an option calls for it.
                             try
                             {
-                                refTable = fkey.RefTable;
-                                refPrimaryKey = fkey.RefPrimaryKey;
+                                refTable = fkey.Table;
+                                refPrimaryKey = fkey.Index;
                             }
                             catch (DbEntityException)
                             {
@@ -771,7 +742,7 @@ namespace Devart.DataCompare.SQLServer
                             // In Auto mode a key is dropped when NO ACTION rules would block
                             // updates or deletes in the referenced table, and for a self-reference
                             // on any change to the table.
-                            if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && (fkey.UpdateRule == SqlConstraintReferentialAction.NoAction))
+                            if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && (fkey.UpdateAction == ReplicationMode.None))
                             {
                                 if ((refTable != null) && (refTableSteps != null) && (refTableSteps.Info.RowsToUpdate > 0))
                                 {
@@ -779,7 +750,7 @@ namespace Devart.DataCompare.SQLServer
                                 }
                             }
 
-                            if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && (fkey.DeleteRule == SqlConstraintReferentialAction.NoAction))
+                            if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && (fkey.DeleteAction == ReplicationMode.None))
                             {
                                 if ((refTable != null) && (refTableSteps != null))
                                 {
@@ -807,7 +778,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 SqlDataSyncStep_DropForeignKey dropStep = new SqlDataSyncStep_DropForeignKey();
                                 dropStep.ForeignKey = fkey;
-                                if (fkey.IsSystemNamed() && optionsStorage.SafeDropSystemNamed.Get(tablePair ?? (IPair)databasePair))
+                                if (fkey.IsSystemNamed && optionsStorage.SafeDropSystemNamed.Get(tablePair ?? (IPair)databasePair))
                                 {
                                     dropStep.SafeDrop = true;
                                 }
@@ -874,13 +845,13 @@ namespace Devart.DataCompare.SQLServer
 
                     SqlDataSyncStep_DropForeignKey dropStep = new SqlDataSyncStep_DropForeignKey();
                     dropStep.ForeignKey = fkey;
-                    if (fkey.IsSystemNamed() && optionsStorage.SafeDropSystemNamed.Get(tableSteps.Result.Pair))
+                    if (fkey.IsSystemNamed && optionsStorage.SafeDropSystemNamed.Get(tableSteps.Result.GetPair()))
                     {
                         dropStep.SafeDrop = true;
                     }
                     SqlDataSyncStep_CreateForeignKey createStep = new SqlDataSyncStep_CreateForeignKey();
                     createStep.ForeignKey = fkey;
-                    createStep.WithCheck = optionsStorage.ReenableWithCheck.Get(tableSteps.Result.Pair);
+                    createStep.WithCheck = optionsStorage.ReenableWithCheck.Get(tableSteps.Result.GetPair());
                     tableSteps.Steps.Add(dropStep);
                     tableSteps.Steps.Add(createStep);
 
@@ -894,7 +865,7 @@ namespace Devart.DataCompare.SQLServer
                     targetTableStepsMap.TryGetValue((SqlTable)((IDbEntity)fkey).Parent, out parentSteps);
 
                     TableSteps refTableSteps;
-                    targetTableStepsMap.TryGetValue((SqlTable)fkey.RefTable, out refTableSteps);
+                    targetTableStepsMap.TryGetValue((SqlTable)fkey.Table, out refTableSteps);
 
                     if (parentSteps != null && refTableSteps != null)
                     {
@@ -978,7 +949,7 @@ namespace Devart.DataCompare.SQLServer
                 setupSessionStep.OnOptions.Add("QUOTED_IDENTIFIER");
                 setupSessionStep.OnOptions.Add("NOCOUNT");
                 // These two options are left out of the ON list on Azure.
-                if (dbConnectionSource.SqlServerEdition != SqlServerEditions.SQLAzure)
+                if (serverInfo.Edition != SqlServerEditions.Azure)
                 {
                     setupSessionStep.OnOptions.Add("CONCAT_NULL_YIELDS_NULL");
                     setupSessionStep.OnOptions.Add("ANSI_NULLS");
@@ -994,7 +965,7 @@ namespace Devart.DataCompare.SQLServer
                 if (optionsStorage.BackupDatabase.Get(databasePair))
                 {
                     // Azure makes a database copy instead of a backup file.
-                    if (dbConnectionSource.SqlServerEdition == SqlServerEditions.SQLAzure)
+                    if (serverInfo.Edition == SqlServerEditions.Azure)
                     {
                         SqlDataSyncStep_CopyDatabase copyStep = new SqlDataSyncStep_CopyDatabase();
                         copyStep.DatabaseName = ((IDbEntity)databasePair.Target).Name;
@@ -1028,7 +999,7 @@ namespace Devart.DataCompare.SQLServer
                     syncSteps.Insert(firstStepIndex++, beginTransactionStep);
                 }
 
-                if (SqlServerUtils.IsSupportedSequences(dbConnectionSource.SqlServerVersion))
+                if (SqlServerVersions.IsSql2012OrLater(serverInfo.Version))
                 {
                     for (int i = 0; i < databasePair.SequenceMapping.Count; i++)
                     {
@@ -1037,7 +1008,7 @@ namespace Devart.DataCompare.SQLServer
                         {
                             SqlDataSyncStep_RestartSequence restartSeqStep = new SqlDataSyncStep_RestartSequence();
                             restartSeqStep.Sequence = sequencePair.Target;
-                            restartSeqStep.Value = sequencePair.Source.CurrentValue;
+                            restartSeqStep.Value = sequencePair.Source.CurValue;
                             syncSteps.Add(restartSeqStep);
                         }
                     }
@@ -1064,35 +1035,35 @@ namespace Devart.DataCompare.SQLServer
                                 case SqlDataSyncStepType.DisableCheckConstraint:
                                 case SqlDataSyncStepType.EnableCheckConstraint:
                                 case SqlDataSyncStepType.ReseedIdentity:
-                                    requiredEvent = NamingConvention.AlterTableEvent;
+                                    requiredEvent = EventTypeCatalog.AlterTable.Name;
                                     break;
                                 case SqlDataSyncStepType.DropIndex:
-                                    requiredEvent = NamingConvention.DropIndexEvent;
+                                    requiredEvent = EventTypeCatalog.DropIndex.Name;
                                     break;
                                 case SqlDataSyncStepType.CreateIndex:
                                     switch (((IDbEntity)((SqlDataSyncStep_CreateIndex)step).Index).EntityType)
                                     {
                                         case "Index":
-                                            requiredEvent = NamingConvention.CreateIndexEvent;
+                                            requiredEvent = EventTypeCatalog.CreateIndex.Name;
                                             break;
                                         case "XmlIndex":
-                                            requiredEvent = NamingConvention.CreateXmlIndexEvent;
+                                            requiredEvent = EventTypeCatalog.CreateXmlIndex.Name;
                                             break;
                                         case "SpatialIndex":
-                                            requiredEvent = NamingConvention.CreateSpatialIndexEvent;
+                                            requiredEvent = EventTypeCatalog.CreateSpatialIndex.Name;
                                             break;
                                     }
                                     break;
                                 case SqlDataSyncStepType.DisableIndex:
                                 case SqlDataSyncStepType.EnableIndex:
-                                    requiredEvent = NamingConvention.AlterIndexEvent;
+                                    requiredEvent = EventTypeCatalog.AlterIndex.Name;
                                     break;
                                 case SqlDataSyncStepType.DisableDMLTrigger:
                                 case SqlDataSyncStepType.EnableDMLTrigger:
-                                    requiredEvent = NamingConvention.AlterTriggerEvent;
+                                    requiredEvent = EventTypeCatalog.AlterTrigger.Name;
                                     break;
                                 case SqlDataSyncStepType.RestartSequence:
-                                    requiredEvent = NamingConvention.AlterSequenceEvent;
+                                    requiredEvent = EventTypeCatalog.AlterSequence.Name;
                                     break;
                             }
                             if (requiredEvent != null && !requiredEvents.Contains(requiredEvent))
@@ -1102,10 +1073,10 @@ namespace Devart.DataCompare.SQLServer
                         }
                     }
                     IDbEntityCollection triggers = databasePair.Target.Triggers;
-                    List<SqlDDLTriggerEntity> triggersToEdit = null;
+                    List<DdlTrigger> triggersToEdit = null;
                     for (int j = 0; j < triggers.Count; j++)
                     {
-                        SqlDDLTriggerEntity trigger = (SqlDDLTriggerEntity)triggers[j];
+                        DdlTrigger trigger = (DdlTrigger)triggers[j];
                         if (trigger.IsEnabled)
                         {
                             bool includeInEdit = false;
@@ -1131,12 +1102,12 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 if (triggersToEdit == null)
                                 {
-                                    triggersToEdit = new List<SqlDDLTriggerEntity>();
+                                    triggersToEdit = new List<DdlTrigger>();
                                 }
                                 // Triggers that react to ALTER TRIGGER are disabled first and
                                 // enabled last, so disabling or enabling the other triggers
                                 // doesn't fire them.
-                                if (trigger.IsEventSupported(NamingConvention.AlterTriggerEvent))
+                                if (trigger.IsEventSupported(EventTypeCatalog.AlterTrigger.Name))
                                 {
                                     triggersToEdit.Insert(0, trigger); // to be disabled first and enabled last
                                 }
@@ -1151,7 +1122,7 @@ namespace Devart.DataCompare.SQLServer
                     {
                         for (int j = 0; j < triggersToEdit.Count; j++)
                         {
-                            SqlDDLTriggerEntity trigger = triggersToEdit[j];
+                            DdlTrigger trigger = triggersToEdit[j];
 
                             SqlDataSyncStep_DisableDDLTrigger step = new SqlDataSyncStep_DisableDDLTrigger();
                             step.Trigger = trigger;
@@ -1159,7 +1130,7 @@ namespace Devart.DataCompare.SQLServer
                         }
                         for (int j = triggersToEdit.Count - 1; j >= 0; j--)
                         {
-                            SqlDDLTriggerEntity trigger = triggersToEdit[j];
+                            DdlTrigger trigger = triggersToEdit[j];
 
                             SqlDataSyncStep_EnableDDLTrigger step = new SqlDataSyncStep_EnableDDLTrigger();
                             step.Trigger = trigger;

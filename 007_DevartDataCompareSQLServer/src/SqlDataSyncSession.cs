@@ -88,7 +88,7 @@ namespace Devart.DataCompare.SQLServer
 			// sets the stage to Complete, so GetProgress and Cancel see no stale prepare state
 			// afterwards.
 			this.prepareTask = new AsyncTask(TaskRoutine_Prepare);
-			this.prepareTask.Completed += new EventHandler(prepareTask_Completed);
+			this.prepareTask.AddCompletedHandler(new EventHandler(prepareTask_Completed));
 			this.prepareTask.Start();
 
 			return this.prepareTask;
@@ -120,7 +120,7 @@ namespace Devart.DataCompare.SQLServer
 			if (!task.IsCompleted)
 				task.AsyncWaitHandle.WaitOne();
 			if (task.State == TaskState.Faulted)
-				throw new InvalidOperationException("Preparation failed.", task.Exception);
+				throw new InvalidOperationException("Preparation failed.", task.Error);
 		}
 
 		private object TaskRoutine_Prepare(AsyncTask task)
@@ -148,12 +148,12 @@ namespace Devart.DataCompare.SQLServer
 						{
 							// On cancel both prepare tasks are disposed and null is returned
 							// without building a plan; the caller sees no fault.
-							if (task.IsCanceling)
+							if (task.State == TaskState.Cancelled)
 							{
 								if (this.sourcePrepareTask != null)
-									this.sourcePrepareTask.Dispose();
+									this.sourcePrepareTask.Cancel();
 								if (this.targetPrepareTask != null)
-									this.targetPrepareTask.Dispose();
+									this.targetPrepareTask.Cancel();
 								return null;
 							}
 
@@ -168,8 +168,8 @@ namespace Devart.DataCompare.SQLServer
 									if (this.sourcePrepareTask.State == TaskState.Faulted)
 									{
 										if (this.targetPrepareTask != null)
-											this.targetPrepareTask.Dispose();
-										throw new Exception("Source preparation failed.", this.sourcePrepareTask.Exception);
+											this.targetPrepareTask.Cancel();
+										throw new Exception("Source preparation failed.", this.sourcePrepareTask.Error);
 									}
 									tasksCompleted++;
 								}
@@ -183,8 +183,8 @@ namespace Devart.DataCompare.SQLServer
 									if (this.targetPrepareTask.State == TaskState.Faulted)
 									{
 										if (this.sourcePrepareTask != null)
-											this.sourcePrepareTask.Dispose();
-										throw new Exception("Target preparation failed.", this.targetPrepareTask.Exception);
+											this.sourcePrepareTask.Cancel();
+										throw new Exception("Target preparation failed.", this.targetPrepareTask.Error);
 									}
 									tasksCompleted++;
 								}
@@ -273,7 +273,7 @@ namespace Devart.DataCompare.SQLServer
 			this.startTimestamp = DateTime.Now;
 
 			this.syncTask = new AsyncTask(this.TaskRoutine_Synchronize);
-			this.syncTask.Completed += new EventHandler(this.syncTask_Completed);
+			this.syncTask.AddCompletedHandler(new EventHandler(this.syncTask_Completed));
 			this.syncTask.Start();
 
 			return this.syncTask;
@@ -286,10 +286,10 @@ namespace Devart.DataCompare.SQLServer
 			SqlDataSyncSessionResult syncResult = (SqlDataSyncSessionResult)this.syncTask.Result;
 			if (syncResult != null
 				&& !syncResult.IsSucceeded
-				&& this.project.Target.ConnectionState == ConnectionState.Open)
+				&& this.project.Target.IsConnected())
 			{
 				// Closing connection on error
-				this.project.Target.Close();
+				this.project.Target.Disconnect();
 			}
 
 			this.syncTask = null;
@@ -391,7 +391,7 @@ namespace Devart.DataCompare.SQLServer
 					append = options.AppendOutput.Get(dbPair);
 				}
 
-				if (!task.IsCanceling)
+				if (task.State != TaskState.Cancelled)
 				{
 					// Prepare
 
@@ -404,7 +404,7 @@ namespace Devart.DataCompare.SQLServer
 
 					// An empty plan produces no script and no database changes; the run still
 					// finishes as a success.
-					if (this.syncPlan.Steps.Count != 0 && !task.IsCanceling)
+					if (this.syncPlan.Steps.Count != 0 && task.State != TaskState.Cancelled)
 					{
 						this.scriptGenerator = new SqlScriptGenerator();
 						this.scriptGenerator.ErrorHandler = new SqlScriptConsumeErrorHandler(this.ScriptGenerator_Error);
@@ -477,12 +477,12 @@ namespace Devart.DataCompare.SQLServer
 
 						// Build sync script
 
-						if (!task.IsCanceling && buildScript)
+						if (task.State != TaskState.Cancelled && buildScript)
 						{
 							this.stateProgressMultiplier = modifyDB ? 0.079f : 0.999f;
 							// When only a script is saved, that phase reports the ModifyDatabase
 							// stage.
-							this.progress.Stage = modifyDB ? SqlDataSyncStage.SaveSyncScript : SqlDataSyncStage.ModifyDatabase;
+							this.progress.Stage = modifyDB ? SqlDataSyncStage.SaveScriptCopy : SqlDataSyncStage.ModifyDatabase;
 
 							SqlScriptGeneratorSettings settings = GetScriptGeneratorSettings(this.project, false);
 							// After direct execution, the script reuses LOB files already written
@@ -514,7 +514,7 @@ namespace Devart.DataCompare.SQLServer
 
 								// A script canceled halfway is deleted so that no partial file is
 								// left; output going into a package object is left alone.
-								if (task.IsCanceling
+								if (task.State == TaskState.Cancelled
 									&& this.packageObject == null)
 								{
 									try
@@ -559,7 +559,7 @@ namespace Devart.DataCompare.SQLServer
 			SqlDataSyncSessionResult syncResult = new SqlDataSyncSessionResult();
 			syncResult.TotalTime = DateTime.Now - this.startTimestamp;
 			syncResult.Errors = this.errors.AsReadOnly();
-			syncResult.IsCanceled = task.IsCanceling;
+			syncResult.IsCanceled = task.State == TaskState.Cancelled;
 			// Cancel is also used internally to abort on a critical error, so a cancel with a
 			// critical error recorded is reported as a failure instead of a user cancel.
 			if (syncResult.IsCanceled && errors.Count > 0)
@@ -594,19 +594,19 @@ namespace Devart.DataCompare.SQLServer
 			// null on another thread between the check and the call.
 			if ((task = this.syncTask) != null)
 			{
-				task.Dispose();
+				task.Cancel();
 			}
 			if ((task = this.sourcePrepareTask) != null)
 			{
-				task.Dispose();
+				task.Cancel();
 			}
 			if ((task = this.targetPrepareTask) != null)
 			{
-				task.Dispose();
+				task.Cancel();
 			}
 			if ((task = this.prepareTask) != null)
 			{
-				task.Dispose();
+				task.Cancel();
 			}
 			SqlScriptGenerator generator;
 			if ((generator = this.scriptGenerator) != null)
@@ -654,11 +654,11 @@ namespace Devart.DataCompare.SQLServer
 					// used instead.
 					if (this.sourcePrepareTask != null && this.targetPrepareTask != null)
 					{
-						ProgressTask srcTask = (ProgressTask)this.sourcePrepareTask.AsyncState;
-						ProgressTask dstTask = (ProgressTask)this.targetPrepareTask.AsyncState;
+						ProgressTracker srcTask = (ProgressTracker)this.sourcePrepareTask.AsyncState;
+						ProgressTracker dstTask = (ProgressTracker)this.targetPrepareTask.AsyncState;
 						if (srcTask != null && dstTask != null)
 						{
-							this.progress.TotalProgress = (srcTask.ProgressVolume + dstTask.ProgressVolume) * 0.5f;
+							this.progress.TotalProgress = (srcTask.GetProgress() + dstTask.GetProgress()) * 0.5f;
 						}
 					}
 					else
@@ -723,22 +723,20 @@ namespace Devart.DataCompare.SQLServer
 
 			ISqlDbSource target = project.Target;
 			var settings = new SqlScriptGeneratorSettings();
-			settings.ServerInfo = ((SqlConnectionInfo)target.ConnectionInfo).ServerInfo;
+			settings.ServerInfo = dbPair.Target.GetServerInfo();
 			// Packet sizes in the options are in kilobytes; for example 64 becomes 65536 bytes.
 			settings.PacketSize = options.PacketSize.Get(dbPair) * 1024;
 			settings.MaxPacketSize = options.MaxPacketSize.Get(dbPair) * 1024;
 			settings.BatchDelete = options.BatchDelete.Get(dbPair);
 			// Batch inserts are used only if the target server version supports row constructors.
-			settings.BatchInsert = options.BatchInsert.Get(dbPair) && SqlServerVersionInfo.SupportRowConstructors(settings.ServerInfo.Version);
+			settings.BatchInsert = options.BatchInsert.Get(dbPair) && SqlServerVersions.IsSql2008OrLater(settings.ServerInfo.Version);
 			settings.DeleteInsteadTruncate = options.NoTruncate.Get(dbPair);
 			settings.OmitColumnList = options.OmitColumns.Get(dbPair);
 			settings.QuoteNames = options.QuoteNames.Get(dbPair);
 			settings.NoChunkUpdates = options.NoChunkUpdates.Get(dbPair);
 			settings.FullKeywords = options.FullKeywords.Get(dbPair);
-			// On SQL Server Compact 3.5, LOBs always stay inline. long.MaxValue as the threshold
-			// means no value is moved to a file.
-			if (options.LobsViaFiles.Get(dbPair)
-					&& settings.ServerInfo.Edition != SqlServerEditions.Compact35)
+			// long.MaxValue as the threshold means no value is moved to a file.
+			if (options.LobsViaFiles.Get(dbPair))
 			{
 				// The widening to long happens before multiplying so that large kilobyte
 				// thresholds do not overflow int.

@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The index entity.
         /// </value>
-        public Index Index { get; internal set; }
+        public SqlIndex Index { get; internal set; }
 
         /// <summary>
         /// Gets the value indicating whether the index is sorted in the TempDB database.

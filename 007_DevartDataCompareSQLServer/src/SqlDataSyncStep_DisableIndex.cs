@@ -31,6 +31,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The index entity.
         /// </value>
-        public Index Index { get; internal set; }
+        public SqlIndex Index { get; internal set; }
     }
 }

@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The index entity.
         /// </value>
-        public Index Index { get; internal set; }
+        public SqlIndex Index { get; internal set; }
 
         /// <summary>
         /// This flag is internal, so it is not visible outside the assembly.

@@ -39,8 +39,8 @@ namespace Devart.DataCompare.SQLServer
         Clear();
         return;
       }
-      IMappingProgress progress = (IMappingProgress)asyncTask.Parameters["progress"];
-      IPair parentPair = ParentPair;
+      IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
+      IPair parentPair = parent;
       string nameLang = OptionsStorage.NameCompareLanguage.Get(parentPair);
       StringCompareStyles nameCompareStyle = OptionsStorage.NameCompareStyle.Get(parentPair);
       // Whitespace and underscore options are off here, so only names that match under the
@@ -52,7 +52,7 @@ namespace Devart.DataCompare.SQLServer
       // Walks backward so that UnmapAt can remove at index i without shifting the pairs still to
       // be visited.
       for (int i = Count; --i >= 0; ) {
-        if (asyncTask.IsCanceled)
+        if ((asyncTask.State == TaskState.Cancelled))
           return;
         TPair pair = this[i];
         SqlSortKey sourceKey = sortKeyProvider.GetSortKey(pair.Source.Name);
@@ -61,7 +61,7 @@ namespace Devart.DataCompare.SQLServer
           UnmapAt(pair, i);
           continue;
         }
-        if (asyncTask.IsCanceled)
+        if ((asyncTask.State == TaskState.Cancelled))
           return;
         SqlSortKey targetKey = sortKeyProvider.GetSortKey(pair.Target.Name);
         int targetKeyIndex = FindKeyIndex(targetKeys, targetKey);
@@ -69,7 +69,7 @@ namespace Devart.DataCompare.SQLServer
           UnmapAt(pair, i);
           continue;
         }
-        if (asyncTask.IsCanceled)
+        if ((asyncTask.State == TaskState.Cancelled))
           return;
         RestorePair(pair, sourceKeys[sourceKeyIndex].Value, targetKeys[targetKeyIndex].Value);
         // Counts two because each kept pair stands for one source and one target object.
@@ -82,7 +82,7 @@ namespace Devart.DataCompare.SQLServer
     /// every entity, progress is reported exactly once, whether it is mapped or left over.
     /// </summary>
     protected void MapEntities(IList<IDbEntity> sourceEntities, IList<IDbEntity> targetEntities, IAsyncTask asyncTask) {
-      IMappingProgress progress = (IMappingProgress)asyncTask.Parameters["progress"];
+      IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
 
       // Nothing can be paired, so the other side's entities are all reported as done.
       if (sourceEntities.Count == 0) {
@@ -99,7 +99,7 @@ namespace Devart.DataCompare.SQLServer
         return;
       }
 
-      IPair parentPair = ParentPair;
+      IPair parentPair = parent;
       string nameLang = OptionsStorage.NameCompareLanguage.Get(parentPair);
       StringCompareStyles nameCompareStyle = OptionsStorage.NameCompareStyle.Get(parentPair);
       bool ignoreWhitespace = OptionsStorage.IgnoreWhitespace.Get(parentPair);
@@ -107,15 +107,15 @@ namespace Devart.DataCompare.SQLServer
       SqlSortKeyProvider sortKeyProvider = new SqlSortKeyProvider(nameLang, nameCompareStyle, ignoreWhitespace, ignoreUnderscores);
 
       List<KeyValuePair<SqlSortKey, TEntity>> sourceKeys = GetSortKeys(sourceEntities, sortKeyProvider, true);
-      if (asyncTask.IsCanceled)
+      if ((asyncTask.State == TaskState.Cancelled))
         return;
       List<KeyValuePair<SqlSortKey, TEntity>> targetKeys = GetSortKeys(targetEntities, sortKeyProvider, true);
-      if (asyncTask.IsCanceled)
+      if ((asyncTask.State == TaskState.Cancelled))
         return;
 
       int targetIndex = 0;
       for (int sourceIndex = 0; sourceIndex < sourceKeys.Count; sourceIndex++) {
-        if (asyncTask.IsCanceled)
+        if ((asyncTask.State == TaskState.Cancelled))
           return;
         SqlSortKey sourceKey = sourceKeys[sourceIndex].Key;
         if (sourceKey == null)
@@ -124,7 +124,7 @@ namespace Devart.DataCompare.SQLServer
         // targetIndex is not reset between sources; since both lists are sorted, targets below the
         // current source key can never match a later source.
         for (; targetIndex < targetKeys.Count; targetIndex++) {
-          if (asyncTask.IsCanceled)
+          if ((asyncTask.State == TaskState.Cancelled))
             return;
           SqlSortKey targetKey = targetKeys[targetIndex].Key;
           if (targetKey == null)
@@ -222,16 +222,18 @@ namespace Devart.DataCompare.SQLServer
     }
 
     protected override string[] SplitName(string fullName) {
-      return Utility.Split(fullName);
+      string schema, name;
+      NameParser.ParseIdentifier(fullName, out schema, out name);
+      return schema == null ? new string[] { name } : new string[] { schema, name };
     }
 
     protected override string GetEntityNameForPairID(string[] names) {
       // Only the last name part is used, so the ID does not depend on the qualifying parts.
-      return Utility.GetFullName(names[(names.Length - 1)]);
+      return SqlIdentifier.Quote(names[(names.Length - 1)]);
     }
 
     protected override string GetEntityNameForPairID(TEntity entity) {
-      return Utility.GetFullName(entity.Name);
+      return SqlIdentifier.Quote(entity.Name);
     }
     #endregion Protected method
   }

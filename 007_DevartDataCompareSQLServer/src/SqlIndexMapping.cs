@@ -50,7 +50,7 @@ namespace Devart.DataCompare.SQLServer
 		{
 			Clear();
 
-			IMappingProgress progress = (IMappingProgress)asyncTask.SourceArgument;
+			IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
 			SqlTablePair tablePair = GetParent<SqlTablePair>();
 
 			IList<IDbEntity> sourceIndexes = null;
@@ -80,9 +80,9 @@ namespace Devart.DataCompare.SQLServer
 			// mapping by name
 			for (int i = 0; i < sourceIndexes.Count; i++)
 			{
-				if (asyncTask.TransitedToFinalState)
+				if ((asyncTask.State == TaskState.Cancelled))
 					return;
-				progress.OnProgress();
+				progress.OnProgress(1);
 
 				SqlIndex sourceIndex = sourceIndexes[i] as SqlIndex;
 				// Memory indexes are skipped; an index without any columns throws rather than
@@ -92,7 +92,7 @@ namespace Devart.DataCompare.SQLServer
 
 				for (int j = 0; j < targetIndexes.Count; j++)
 				{
-					if (asyncTask.TransitedToFinalState)
+					if ((asyncTask.State == TaskState.Cancelled))
 						return;
 
 					SqlIndex targetIndex = targetIndexes[j] as SqlIndex;
@@ -104,7 +104,7 @@ namespace Devart.DataCompare.SQLServer
 					Map(sourceIndex, targetIndex);
 					// Reports the matched target index; the source was reported before the inner
 					// loop.
-					progress.OnProgress();
+					progress.OnProgress(1);
 					break;
 				}
 			}
@@ -168,15 +168,15 @@ namespace Devart.DataCompare.SQLServer
 			for (int i = 0, o1 = 0, o2 = 0; i < sourceColumnsCount; i++)
 			{
 				IndexColumn sourceColumn = (IndexColumn)sourceIndex.Columns[o1];
-				while (sourceColumn.IsIncludeColumn || sourceColumn.SortOrder == SortOrder.NotApplicable)
+				while (sourceColumn.IsIncluded || sourceColumn.SortOrder == SortOrder.NotApplicable)
 					sourceColumn = (IndexColumn)sourceIndex.Columns[++o1];
 
 				IndexColumn targetColumn = (IndexColumn)targetIndex.Columns[o2];
-				while (targetColumn.IsIncludeColumn || targetColumn.SortOrder == SortOrder.NotApplicable)
+				while (targetColumn.IsIncluded || targetColumn.SortOrder == SortOrder.NotApplicable)
 					targetColumn = (IndexColumn)targetIndex.Columns[++o2];
 
-				string sourceColumnName = sourceColumn.SourceColumn.Name;
-				string targetColumnName = targetColumn.SourceColumn.Name;
+				string sourceColumnName = sourceColumn.Column.Name;
+				string targetColumnName = targetColumn.Column.Name;
 
 				if (!string.Equals(sourceColumnName, targetColumnName, StringComparison.Ordinal))
 					return false;
@@ -194,8 +194,8 @@ namespace Devart.DataCompare.SQLServer
 						return false;
 				}
 
-				SqlDataType sourceColumnType = sourceColumn.SourceColumn.DataType;
-				SqlDataType targetColumnType = targetColumn.SourceColumn.DataType;
+				SqlDataType sourceColumnType = sourceColumn.Column.DataType;
+				SqlDataType targetColumnType = targetColumn.Column.DataType;
 
 				// Timestamp is compared as binary, so a timestamp key can pair with a binary key
 				// in the same group.
@@ -240,7 +240,7 @@ namespace Devart.DataCompare.SQLServer
 			for (int i = 0; i < index.Columns.Count; i++)
 			{
 				IndexColumn column = (IndexColumn)index.Columns[i];
-				if (!column.IsIncludeColumn)
+				if (!column.IsIncluded)
 				{
 					if (column.SortOrder == SortOrder.NotApplicable)
 						return false;

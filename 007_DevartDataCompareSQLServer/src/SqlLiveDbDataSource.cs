@@ -11,7 +11,7 @@ namespace Devart.DataCompare.SQLServer
   using SqlDbModel = Devart.DbEntities.SQLServer;
 
   public sealed class SqlLiveDbDataSource
-    : global::SqlDataSourceBase,
+    : SqlServerDbSource,
     ISqlDataSourceInternal
   {
     /// <summary>
@@ -394,8 +394,8 @@ namespace Devart.DataCompare.SQLServer
       TaskJob job;
       bool lockWasTaken = false;
       AsyncTask task;
-      global::SqlDataSourceBase.ReadParameters params2000;
-      global::SqlDataSourceBase.TaskSetup taskFactoryParam;
+      SqlServerDbSource.ReadParameters params2000;
+      SqlServerDbSource.TaskSetup taskFactoryParam;
       // The lock on this makes CheckState, job setup and the CurrentJob assignment happen as one
       // step against other start calls.
       System.Threading.Monitor.Enter(this, ref lockWasTaken);
@@ -416,8 +416,8 @@ namespace Devart.DataCompare.SQLServer
           job.AddTask(task);
         }
 
-        params2000 = new global::SqlDataSourceBase.ReadParameters();
-        taskFactoryParam = new global::SqlDataSourceBase.TaskSetup();
+        params2000 = new SqlServerDbSource.ReadParameters();
+        taskFactoryParam = new SqlServerDbSource.TaskSetup();
         taskFactoryParam.WorkProcedure = base.WorkProcedure;
         taskFactoryParam.Server = base.ServerEntity;
         taskFactoryParam.Database = targetDatabase;
@@ -636,7 +636,7 @@ namespace Devart.DataCompare.SQLServer
           "targetDatabase");
       const string Schema = "Schema";
 
-      global::SqlDataSourceBase.ReadParameters prms = new global::SqlDataSourceBase.ReadParameters();
+      SqlServerDbSource.ReadParameters prms = new SqlServerDbSource.ReadParameters();
       prms.Add(Schema);
       return (TaskJob)base.StartReadMetadata(targetDatabase, prms);
     }
@@ -685,7 +685,7 @@ namespace Devart.DataCompare.SQLServer
         const string PartitionFunction = "PartitionFunction";
         const string FileGroup = "FileGroup";
         const string BackupDirectory = "BackupDirectory";
-        global::SqlDataSourceBase.ReadParameters prms = new global::SqlDataSourceBase.ReadParameters();
+        SqlServerDbSource.ReadParameters prms = new SqlServerDbSource.ReadParameters();
         prms.Add(CheckConstraint);
         prms.Add(DefaultConstraint);
         prms.Add(ForeignKey);
@@ -771,7 +771,7 @@ namespace Devart.DataCompare.SQLServer
       job.AddDependency(task4, task3);
 
       // Read full-text indexes
-      if (!isSQL2000 && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.SQLAzureV12)
+      if (!isSQL2000 && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.Azure)
       {
         AsyncTask task5 = new AsyncTask(TaskRoutine_ReadTableFulltextIndex, base.Scheduler);
         task5.Data.Add(0, job);
@@ -910,7 +910,7 @@ namespace Devart.DataCompare.SQLServer
           bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
           bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
           cmd.CommandText = isSQL2000 ? SingleEntityColumnsQuery2000 : (isSQL2005 ? SingleEntityColumnsQuery2005 : SingleEntityColumnsQuery);
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -956,7 +956,7 @@ namespace Devart.DataCompare.SQLServer
           bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
           bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesQuery2000 : (isSQL2005 ? SingleEntityIndexesQuery2005 : SingleEntityIndexesQuery);
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -1020,7 +1020,7 @@ namespace Devart.DataCompare.SQLServer
           }
 
           // Read XML indexes
-          if (global::SqlServerVersion.SupportsXmlIndexes(base.ServerInfo.GetVersion()) && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.SQLAzureV12)
+          if (global::SqlServerVersion.SupportsXmlIndexes(base.ServerInfo.GetVersion()) && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.Azure)
           {
             cmd.CommandText = ObjectXmlIndexesQuery;
             using (SqlDataReader reader = cmd.ExecuteReader())
@@ -1131,7 +1131,7 @@ namespace Devart.DataCompare.SQLServer
           base.PrepareCommand(targetDatabase, cmd);
           bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesColumnsQuery2000 : SingleEntityIndexesColumnsQuery;
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -1209,7 +1209,7 @@ namespace Devart.DataCompare.SQLServer
           // The full-text query has no 2000 variant. This task is added only for servers newer
           // than 2000 that are not Azure SQL Database V12.
           cmd.CommandText = SingleTableFullTextIndexQuery;
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentTableId;
@@ -1453,7 +1453,7 @@ namespace Devart.DataCompare.SQLServer
           bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
           bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
           cmd.CommandText = isSQL2000 ? SingleEntityColumnsQuery2000 : (isSQL2005 ? SingleEntityColumnsQuery2005 : SingleEntityColumnsQuery);
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)view.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)view.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -1496,7 +1496,7 @@ namespace Devart.DataCompare.SQLServer
           bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
           bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesQuery2000 : (isSQL2005 ? SingleEntityIndexesQuery2005 : SingleEntityIndexesQuery);
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)view.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)view.ID);
           DbModel.DbEntityCollection indexes = new DbModel.DbEntityCollection();
           view.SetIndexes(indexes);
           using (SqlDataReader reader = cmd.ExecuteReader())
@@ -1572,7 +1572,7 @@ namespace Devart.DataCompare.SQLServer
           base.PrepareCommand(targetDatabase, cmd);
           bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesColumnsQuery2000 : SingleEntityIndexesColumnsQuery;
-          cmd.Parameters.AddWithValue(global::SqlDataSourceBase.ObjectIdParameter, (int)view.ID);
+          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)view.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -1631,7 +1631,7 @@ namespace Devart.DataCompare.SQLServer
       return result;
     }
 
-    protected override global::SqlDataSourceBase NewInstance()
+    protected override SqlServerDbSource CreateInstance()
     {
       return new SqlLiveDbDataSource();
     }
@@ -1691,7 +1691,7 @@ namespace Devart.DataCompare.SQLServer
 
       // On Azure SQL Database V12 the counts are read with COUNT_BIG over the real rows. This
       // happens only when forceRead is set; otherwise the returned dictionary stays empty.
-      if (base.ServerInfo.GetEdition() == SqlDbModel.SqlServerEditions.SQLAzureV12)
+      if (base.ServerInfo.GetEdition() == SqlDbModel.SqlServerEditions.Azure)
       {
         // For ADB execute SELECT .. FROM UNION ALL SELECT for all tables
         if (forceRead)
@@ -1844,7 +1844,7 @@ namespace Devart.DataCompare.SQLServer
       const string FullTextIndex = "FullTextIndex";
       const string XmlSchemaCollection = "XmlSchemaCollection";
 
-      global::SqlDataSourceBase.ReadParameters prms;
+      SqlServerDbSource.ReadParameters prms;
       bool lockWasTaken = false;
       try
       {
@@ -1858,7 +1858,7 @@ namespace Devart.DataCompare.SQLServer
           throw new ArgumentException("The specified database does not belong to this data source.",
             "targetDatabase");
 
-        prms = new global::SqlDataSourceBase.ReadParameters();
+        prms = new SqlServerDbSource.ReadParameters();
 
         // Collations, schemas and types are always read, because the table, view and column
         // entities below refer to them.

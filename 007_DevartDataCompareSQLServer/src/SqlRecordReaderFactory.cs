@@ -42,7 +42,7 @@ namespace Devart.DataCompare.SQLServer
           {
             // A cleared flag means no packets of this kind exist, so the caller is stopped before
             // reading an empty or foreign pool.
-            if ((options & RecordFlags.CacheEqualRecords) == 0)
+            if ((options & RecordFlags.Key) == 0)
               throw new InvalidOperationException("Caching of equal records has been disabled by option.");
 
             // Equal rows store both sides, so each side gets its own deserializers and
@@ -58,7 +58,7 @@ namespace Devart.DataCompare.SQLServer
 
         case RecordReaderKind.Different:
           {
-            if ((options & RecordFlags.CacheDifferentRecords) == 0)
+            if ((options & RecordFlags.Nullable) == 0)
               throw new InvalidOperationException("Caching of different records has been disabled by option.");
 
             return new SqlTwoSideRecordReader((DbStreamPool)result.StreamPools.DifferentPacketPool,
@@ -72,7 +72,7 @@ namespace Devart.DataCompare.SQLServer
 
         case RecordReaderKind.SourceOnly:
           {
-            if ((options & RecordFlags.CacheSourceOnlyRecords) == 0)
+            if ((options & RecordFlags.Indexed) == 0)
               throw new InvalidOperationException("Caching of source only records has been disabled by option.");
 
             // A transit cache holds live data rather than packets, so source-only rows from it are
@@ -92,7 +92,7 @@ namespace Devart.DataCompare.SQLServer
 
         case RecordReaderKind.TargetOnly:
           {
-            if ((options & RecordFlags.CacheTargetOnlyRecords) == 0)
+            if ((options & RecordFlags.Compressed) == 0)
               throw new InvalidOperationException("Caching of target only records has been disabled by option.");
 
             // Target-only rows are decoded with the target column types, not the source types.
@@ -106,7 +106,7 @@ namespace Devart.DataCompare.SQLServer
 
         case RecordReaderKind.Incompatible:
           {
-            if ((options & RecordFlags.CacheIncompatibleRecords) == 0)
+            if ((options & RecordFlags.Cached) == 0)
               throw new InvalidOperationException("Caching of incompatible records has been disabled by option.");
 
             // Incompatible rows are decoded with source types. The bit index map tells which

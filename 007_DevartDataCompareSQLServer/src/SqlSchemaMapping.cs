@@ -50,7 +50,7 @@ namespace Devart.DataCompare.SQLServer
 		/// </summary>
 		protected internal override void PerformMapping(IAsyncTask asyncTask)
 		{
-			IMappingProgress progress = (IMappingProgress)asyncTask.SourceArgument;
+			IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
 			SqlDatabasePair databasePair = GetParent<SqlDatabasePair>();
 
 			if (!((DbEntity)databasePair.Source).IsPartAvailable("Schemas"))
@@ -113,13 +113,13 @@ namespace Devart.DataCompare.SQLServer
 				}
 			}
 
-			if (asyncTask.TransitedToFinalState)
+			if ((asyncTask.State == TaskState.Cancelled))
 				return;
 			Dictionary<SqlSortKey, DatabaseSchema> sourceSchemas = FilterSchemasCollection(databasePair.Source.Schemas, excludeSourceList, skp, asyncTask);
-			if (asyncTask.TransitedToFinalState)
+			if ((asyncTask.State == TaskState.Cancelled))
 				return;
 			Dictionary<SqlSortKey, DatabaseSchema> targetSchemas = FilterSchemasCollection(databasePair.Target.Schemas, excludeTargetList, skp, asyncTask);
-			if (asyncTask.TransitedToFinalState)
+			if ((asyncTask.State == TaskState.Cancelled))
 				return;
 
 			foreach (KeyValuePair<SqlSortKey, DatabaseSchema> sourcePair in sourceSchemas)
@@ -171,7 +171,7 @@ namespace Devart.DataCompare.SQLServer
 					{
 						// Unmatched source schemas count once; unmatched target schemas are not
 						// reported here.
-						progress.OnProgress();
+						progress.OnProgress(1);
 					}
 				}
 			}
@@ -245,7 +245,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 			}
 
-			IMappingProgress progress = (IMappingProgress)asyncTask.SourceArgument;
+			IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
 			for (int i = 0; i < originalCollection.Count; i++)
 			{
 				DatabaseSchema schema = (DatabaseSchema)originalCollection[i];
@@ -255,9 +255,8 @@ namespace Devart.DataCompare.SQLServer
 				{
 					if (!skipSchema && blacklist != null)
 					{
-						// The blacklist is matched against the schema name after
-						// SqlIdentifierHelper.ApplyCase.
-						string upperName = SqlIdentifierHelper.ApplyCase(schema.Name);
+						// The blacklist is matched against the upper-case schema name.
+						string upperName = schema.Name.ToUpperInvariant();
 						if (blacklist.Contains(upperName))
 							skipSchema = true;
 					}
@@ -274,7 +273,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 				else
 				{
-					progress.OnProgress();
+					progress.OnProgress(1);
 				}
 			}
 			return dict;

@@ -34,7 +34,7 @@ namespace Devart.DataCompare.SQLServer
       }
 
       execTask = new AsyncTask(ExecuteRoutine);
-      execTask.Run();
+      execTask.Start();
 
       allLobFiles = new List<string>();
     }
@@ -262,7 +262,7 @@ namespace Devart.DataCompare.SQLServer
     public override void Close() {
       // An empty batch is queued only while the execution thread is waiting, which wakes it up and
       // makes it leave its loop.
-      if (!isCanceled && execTask != null && execTask.State == TaskState.WaitingForIncomingData) {
+      if (!isCanceled && execTask != null && execTask.State == TaskState.Running) {
         ExecBatch execBatch = NextSetupBatch();
         execBatch.Step = null;
         execBatch.StartProgress = 0;
@@ -764,7 +764,7 @@ namespace Devart.DataCompare.SQLServer
       for (int i = 0; i < this.writeBuffers.Length; i++)
         this.writeBuffers[i] = new Buffer();
       this.writeTask = new AsyncTask(WriteRoutine);
-      this.writeTask.Run();
+      this.writeTask.Start();
     }
 
     public override void Dispose() {
@@ -1019,14 +1019,14 @@ namespace Devart.DataCompare.SQLServer
 
       // An empty buffer is the stop signal for WriteRoutine. Close then waits until every queued
       // buffer has been written.
-      if (writeTask != null && writeTask.State == TaskState.WaitingForIncomingData) {
+      if (writeTask != null && writeTask.State == TaskState.Running) {
         // closing write operations
         Buffer buffer = NextSetupBuffer();
         buffer.QueryLength = 0;
         buffer.OnSetupDone();
         
-        if (!writeTask.IsFinished)
-          writeTask.FinishedEvent.WaitOne();
+        if (!writeTask.IsCompleted)
+          writeTask.AsyncWaitHandle.WaitOne();
       }
 
       if (isCanceled) {
@@ -1062,10 +1062,10 @@ namespace Devart.DataCompare.SQLServer
 
     private object WriteRoutine(AsyncTask task) {
       try {
-        while (!task.IsTerminated) {
+        while (task.State != TaskState.Cancelled) {
           Buffer buffer = NextWriteBuffer();
           // An empty buffer means shutdown.
-          if (buffer.QueryLength == 0 || task.IsTerminated)
+          if (buffer.QueryLength == 0 || task.State == TaskState.Cancelled)
             break;
 
           try {

@@ -214,7 +214,7 @@ namespace Devart.DataCompare.SQLServer
           // For 2005 and later, sys.syslanguages is used. Older servers read
           // master.dbo.syslanguages and use the TOP without brackets. When no alias matches the
           // LCID, the session language stays unchanged.
-          if (SystemExtensions.IsSqlServer2005(this.settings.ServerInfo.Version))
+          if (SqlServerVersions.IsSql2005OrLater(this.settings.ServerInfo.Version))
             str1 = string.Format("DECLARE @lang sysname\r\nSELECT TOP(1) @lang = Alias FROM sys.syslanguages WHERE lcid = {0}\r\nIF @lang IS NOT NULL SET LANGUAGE @lang", (object) stepsetup.LanguageLCID);
           else
             str1 = string.Format("DECLARE @lang sysname\r\nSELECT TOP 1 @lang = Alias FROM master.dbo.syslanguages WHERE lcid = {0}\r\nIF @lang IS NOT NULL SET LANGUAGE @lang", (object) stepsetup.LanguageLCID);
@@ -368,18 +368,18 @@ namespace Devart.DataCompare.SQLServer
           // that differs between databases. Names shorter than 8 characters throw here.
           if (stepfkd.SafeDrop)
           {
-            if (SystemExtensions.IsSqlServer2000(this.settings.ServerInfo.Version))
+            if (SqlServerVersions.IsSql2000(this.settings.ServerInfo.Version))
               throw new NotImplementedException("Safe foreign key dropping is not implemented for SQL Server 2000.");
             SqlTable fkTable = (SqlTable) fk.Parent;
-            SqlTable referencedTable = fk.ReferencedTable;
+            SqlTable referencedTable = fk.Table;
             // The drop runs through dynamic SQL, because the constraint name is known only once
             // the script is running.
             this.scriptConsumer.Out("DECLARE @constraintName sysname;\r\nSELECT TOP(1) @constraintName = name\r\nFROM sys.foreign_keys WITH(NOLOCK)\r\nWHERE is_system_named <> 0").Out(Environment.NewLine);
             this.scriptConsumer.Out("  AND name LIKE N'").Out(fk.Name.Substring(0, fk.Name.Length - 8)).Out("%'").Out(Environment.NewLine);
             this.scriptConsumer.Out("  AND OBJECT_NAME(parent_object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(fkTable.Name)).Out("'").Out(Environment.NewLine);
-            this.scriptConsumer.Out("  AND OBJECT_SCHEMA_NAME(parent_object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(fkTable.Schema)).Out("'").Out(Environment.NewLine);
+            this.scriptConsumer.Out("  AND OBJECT_SCHEMA_NAME(parent_object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(fkTable.GetSchemaName())).Out("'").Out(Environment.NewLine);
             this.scriptConsumer.Out("  AND OBJECT_NAME(referenced_object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(referencedTable.Name)).Out("'").Out(Environment.NewLine);
-            this.scriptConsumer.Out("  AND OBJECT_SCHEMA_NAME(referenced_object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(referencedTable.Schema)).Out("';").Out(Environment.NewLine);
+            this.scriptConsumer.Out("  AND OBJECT_SCHEMA_NAME(referenced_object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(referencedTable.GetSchemaName())).Out("';").Out(Environment.NewLine);
             this.scriptConsumer.Out("IF @constraintName IS NOT NULL BEGIN\r\n  DECLARE @statement nvarchar(256);\r\n  SET @statement = N'ALTER TABLE ");
             this.scriptConsumer.Out(SqlScriptGenerator.DoubleSingleQuotes(this.QualifyName((IDbEntity) fkTable)));
             this.scriptConsumer.Out(" DROP CONSTRAINT ' + @constraintName;\r\n  EXEC sp_executesql @statement;\r\nEND;");
@@ -436,7 +436,7 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.BeginStatement();
           if (stepidd.SafeDrop)
           {
-            if (SystemExtensions.IsSqlServer2000(this.settings.ServerInfo.Version))
+            if (SqlServerVersions.IsSql2000(this.settings.ServerInfo.Version))
               throw new NotImplementedException("Safe index dropping is not implemented for SQL Server 2000.");
             SqlIndex tableIndex = (SqlIndex) stepidd.Index;
             SqlTable table = (SqlTable) tableIndex.Parent;
@@ -451,7 +451,7 @@ namespace Devart.DataCompare.SQLServer
             // matching by pattern.
             this.scriptConsumer.Out("  AND name LIKE N'").Out(tableIndex.Name.Substring(0, tableIndex.Name.Length - 8)).Out("%'").Out(Environment.NewLine);
             this.scriptConsumer.Out("  AND OBJECT_NAME(object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(table.Name)).Out("'").Out(Environment.NewLine);
-            this.scriptConsumer.Out("  AND OBJECT_SCHEMA_NAME(object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(table.Schema)).Out("';").Out(Environment.NewLine);
+            this.scriptConsumer.Out("  AND OBJECT_SCHEMA_NAME(object_id) = N'").Out(SqlScriptGenerator.DoubleSingleQuotes(table.GetSchemaName())).Out("';").Out(Environment.NewLine);
             this.scriptConsumer.Out("IF @constraintName IS NOT NULL BEGIN\r\n  DECLARE @statement nvarchar(256);\r\n  SET @statement = N'ALTER TABLE ");
             this.scriptConsumer.Out(SqlScriptGenerator.DoubleSingleQuotes(this.QualifyName((IDbEntity) table)));
             this.scriptConsumer.Out(" DROP CONSTRAINT ' + @constraintName;\r\n  EXEC sp_executesql @statement;\r\nEND;");
@@ -474,7 +474,7 @@ namespace Devart.DataCompare.SQLServer
             bool variableDeclared = false;
             // Only for XML indexes on exactly SQL Server 2005, properties are added only when
             // missing, because they may already exist once the index is created.
-            bool checkExistent = ((DbEntity) stepidc.Index).EntityType == "XmlIndex" && SystemExtensions.IsSqlServer2005Exact(this.settings.ServerInfo.Version);
+            bool checkExistent = ((DbEntity) stepidc.Index).EntityType == "XmlIndex" && SqlServerVersions.IsSql2005(this.settings.ServerInfo.Version);
             foreach (SqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
             {
               this.scriptConsumer.BeginStatement();
@@ -511,7 +511,7 @@ namespace Devart.DataCompare.SQLServer
           if (stepttt.Table is SqlTable)
           {
             SqlTable sqlTable = (SqlTable) stepttt.Table;
-            string str3 = this.QualifyName(sqlTable.Schema);
+            string str3 = this.QualifyName(sqlTable.GetSchemaName());
             string str4 = this.QualifyName(sqlTable.Name);
             string str5 = str3 + '.' + str4;
             // OBJECT_ID guards against the object not existing. TRUNCATE is used for tables unless
@@ -525,7 +525,7 @@ namespace Devart.DataCompare.SQLServer
           else
           {
             ViewEntity sqlView = (ViewEntity) stepttt.Table;
-            string str3 = this.QualifyName(sqlView.Schema);
+            string str3 = this.QualifyName(sqlView.GetSchemaName());
             string str4 = this.QualifyName(sqlView.Name);
             string str5 = str3 + '.' + str4;
             stringBuilder1.Append("IF OBJECT_ID('").Append(str5).Append("') IS NOT NULL ");
@@ -570,7 +570,7 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.BeginBatch();
           this.scriptConsumer.BeginStatement();
           StringBuilder reseedStmt = new StringBuilder("DBCC CHECKIDENT (");
-          string qualifiedName1 = this.QualifyName(((SchemaObject) stepIdentity.Table).Schema);
+          string qualifiedName1 = this.QualifyName(((SchemaObject) stepIdentity.Table).GetSchemaName());
           string qualifiedTableName = this.QualifyName(((DbEntity) stepIdentity.Table).Name);
           reseedStmt.Append('\'').Append(SqlScriptGenerator.DoubleSingleQuotes(qualifiedName1)).Append('.').Append(SqlScriptGenerator.DoubleSingleQuotes(qualifiedTableName)).Append('\'');
           reseedStmt.Append(", RESEED");
@@ -595,7 +595,7 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.BeginBatch();
           this.scriptConsumer.BeginStatement();
           StringBuilder stringBuilder2 = new StringBuilder("ALTER SEQUENCE ");
-          string str6 = this.QualifyName(((SchemaObject) stepRestartSequence.Sequence).Schema);
+          string str6 = this.QualifyName(((SchemaObject) stepRestartSequence.Sequence).GetSchemaName());
           string str7 = this.QualifyName(((DbEntity) stepRestartSequence.Sequence).Name);
           stringBuilder2.Append(str6).Append('.').Append(str7);
           stringBuilder2.Append(" RESTART WITH ").Append(stepRestartSequence.Value.ToString());
@@ -644,7 +644,7 @@ namespace Devart.DataCompare.SQLServer
       if (entity.IsPartSupported("SchemaRef"))
       {
         SchemaObject sqlObject = (SchemaObject) entity;
-        name = this.QualifyName(sqlObject.Schema) + "." + name;
+        name = this.QualifyName(sqlObject.GetSchemaName()) + "." + name;
       }
       return name;
     }
@@ -826,13 +826,13 @@ namespace Devart.DataCompare.SQLServer
       SqlTable sqlTable1 = ((DbEntity) trigger).Parent as SqlTable;
       ViewEntity sqlView = ((DbEntity) trigger).Parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
+      string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       string qualifiedName1 = this.QualifyName(name1);
       string qualifiedName2 = this.QualifyName(name2);
       string qualifiedName3 = this.QualifyName(((DbEntity) trigger).Name);
       StringBuilder stringBuilder = new StringBuilder();
       // SQL Server 2000 has only the ALTER TABLE form, which cannot target views.
-      if (SystemExtensions.IsSqlServer2000(serverVersion))
+      if (SqlServerVersions.IsSql2000(serverVersion))
       {
         if (sqlView != null)
           throw new InvalidOperationException("A DML trigger on view cannot be disabled under SQL Server 2000.");
@@ -856,12 +856,12 @@ namespace Devart.DataCompare.SQLServer
       SqlTable sqlTable1 = ((DbEntity) trigger).Parent as SqlTable;
       ViewEntity sqlView = ((DbEntity) trigger).Parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
+      string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       string qualifiedName1 = this.QualifyName(name1);
       string qualifiedName2 = this.QualifyName(name2);
       string qualifiedName3 = this.QualifyName(((DbEntity) trigger).Name);
       StringBuilder stringBuilder = new StringBuilder();
-      if (SystemExtensions.IsSqlServer2000(serverVersion))
+      if (SqlServerVersions.IsSql2000(serverVersion))
       {
         if (sqlView != null)
           throw new InvalidOperationException("A DML trigger on view cannot be disabled under SQL Server 2000.");
@@ -908,7 +908,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("constraint");
       SqlTable parent = (SqlTable) ((DbEntity) constraint).Parent;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) parent).Schema)).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) parent).GetSchemaName())).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  NOCHECK CONSTRAINT ").Append(this.QualifyName(((DbEntity) constraint).Name));
       return stringBuilder.ToString();
@@ -920,7 +920,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("constraint");
       SqlTable parent = (SqlTable) ((DbEntity) constraint).Parent;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) parent).Schema)).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) parent).GetSchemaName())).Append('.').Append(this.QualifyName(((DbEntity) parent).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  WITH ");
       if (checkExistentData)
@@ -937,7 +937,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("fk");
       SqlTable sqlTable = (SqlTable) ((DbEntity) fk).Parent;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable).GetSchemaName())).Append('.').Append(this.QualifyName(((DbEntity) sqlTable).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  DROP CONSTRAINT ").Append(this.QualifyName(((DbEntity) fk).Name));
       return stringBuilder.ToString();
@@ -948,10 +948,10 @@ namespace Devart.DataCompare.SQLServer
       if (fk == null)
         throw new ArgumentNullException("fk");
       SqlTable sqlTable1 = (SqlTable) ((DbEntity) fk).Parent;
-      SqlTable sqlTable2 = fk.ReferencedTable;
+      SqlTable sqlTable2 = fk.Table;
       IDbEntityCollection columns = fk.ColumnReferences;
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable1).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable1).Name));
+      stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable1).GetSchemaName())).Append('.').Append(this.QualifyName(((DbEntity) sqlTable1).Name));
       stringBuilder.AppendLine();
       stringBuilder.Append("  WITH ");
       if (checkExistentData)
@@ -971,7 +971,7 @@ namespace Devart.DataCompare.SQLServer
       }
       stringBuilder.Append(")");
       stringBuilder.AppendLine();
-      stringBuilder.Append("  REFERENCES ").Append(this.QualifyName(((SchemaObject) sqlTable2).Schema)).Append('.').Append(this.QualifyName(((DbEntity) sqlTable2).Name));
+      stringBuilder.Append("  REFERENCES ").Append(this.QualifyName(((SchemaObject) sqlTable2).GetSchemaName())).Append('.').Append(this.QualifyName(((DbEntity) sqlTable2).Name));
       stringBuilder.Append(" (");
       for (int index = 0; index < ((ICollection<IDbEntity>) columns).Count; ++index)
       {
@@ -1037,13 +1037,13 @@ namespace Devart.DataCompare.SQLServer
     {
       if (index == null)
         throw new ArgumentNullException("index");
-      if (SystemExtensions.IsSqlServer2000(serverVersion))
+      if (SqlServerVersions.IsSql2000(serverVersion))
         throw new InvalidOperationException("Index disabling is not supported in SQL Server 2000.");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
       ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ALTER INDEX ");
       stringBuilder.Append(this.QualifyName(((DbEntity) index).Name));
@@ -1057,13 +1057,13 @@ namespace Devart.DataCompare.SQLServer
     {
       if (index == null)
         throw new ArgumentNullException("index");
-      if (SystemExtensions.IsSqlServer2000(serverVersion))
+      if (SqlServerVersions.IsSql2000(serverVersion))
         throw new InvalidOperationException("Index rebuilding is not supported in SQL Server 2000.");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
       ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ALTER INDEX ");
       stringBuilder.Append(this.QualifyName(((DbEntity) index).Name));
@@ -1083,7 +1083,7 @@ namespace Devart.DataCompare.SQLServer
       SqlTable sqlTable1 = parent as SqlTable;
       ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
       SqlIndex sqlIndex = index as SqlIndex;
       // Primary and unique keys are constraints, so they are dropped with ALTER TABLE under the
@@ -1098,7 +1098,7 @@ namespace Devart.DataCompare.SQLServer
       else
       {
         stringBuilder.Append("DROP INDEX ");
-        if (SystemExtensions.IsSqlServer2005(serverVersion))
+        if (SqlServerVersions.IsSql2005OrLater(serverVersion))
         {
           stringBuilder.Append(this.QualifyName(((DbEntity) index).Name));
           stringBuilder.Append(" ON ");
@@ -1123,7 +1123,7 @@ namespace Devart.DataCompare.SQLServer
       SqlTable sqlTable1 = parent as SqlTable;
       ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
-      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).Schema : ((SchemaObject) sqlView).Schema;
+      string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
       SqlIndex sqlIndex = index as SqlIndex;
       XmlIndexEntity sqlXmlIndex = index as XmlIndexEntity;
@@ -1240,7 +1240,7 @@ namespace Devart.DataCompare.SQLServer
       if (spatialIndex != null)
         stringBuilder.Append(" USING ").Append(spatialIndex.Tessellation);
       List<string> withOptions = new List<string>();
-      bool useShortFormWith = SystemExtensions.IsSqlServer2000(serverVersion);
+      bool useShortFormWith = SqlServerVersions.IsSql2000(serverVersion);
       if (sqlIndex != null)
       {
         if (serverEdition != SqlServerEditions.Azure && sqlIndex.FillFactor > 0)
@@ -1305,12 +1305,12 @@ namespace Devart.DataCompare.SQLServer
         if (sqlIndex != null && !sqlIndex.AllowPageLocks || sqlXmlIndex != null && !sqlXmlIndex.AllowPageLocks || spatialIndex != null && !spatialIndex.AllowPageLocks)
           withOptions.Add("ALLOW_PAGE_LOCKS = OFF");
         IDbEntityCollection dbEntityCollection = (IDbEntityCollection) null;
-        if (sqlIndex != null && SystemExtensions.IsSqlServer2008(serverVersion))
+        if (sqlIndex != null && SqlServerVersions.IsSql2008OrLater(serverVersion))
         {
           if (((DbEntity) sqlIndex).IsPartSupportedAndAvailable("Partitions"))
             dbEntityCollection = sqlIndex.Partitions;
         }
-        else if (spatialIndex != null && SystemExtensions.IsSqlServer2014(serverVersion) && ((DbEntity) spatialIndex).IsPartSupportedAndAvailable("Partitions"))
+        else if (spatialIndex != null && serverVersion.Major >= 12 && ((DbEntity) spatialIndex).IsPartSupportedAndAvailable("Partitions"))
           dbEntityCollection = spatialIndex.Partitions;
         if (dbEntityCollection != null && ((ICollection<IDbEntity>) dbEntityCollection).Count > 0)
         {
@@ -1502,7 +1502,7 @@ namespace Devart.DataCompare.SQLServer
         }
         // Declaring and assigning in one statement needs 2008 or later. Older servers get a
         // separate SET.
-        if (serverVersion >= SystemExtensions.Version2008)
+        if (serverVersion >= SqlServerVersions.Sql2008Start)
           stringBuilder.Append(" = ");
         else
           stringBuilder.AppendLine().Append("SET @var_value = ");
@@ -1586,10 +1586,10 @@ namespace Devart.DataCompare.SQLServer
           IDbEntity dbEntity = targetEntity;
           SqlTable sqlTable = (SqlTable) dbEntity.Parent;
           List<KeyValuePair<string, string>> keyValuePairList1 = new List<KeyValuePair<string, string>>(3);
-          if (serverVersion >= SystemExtensions.Version2005)
-            keyValuePairList1.Add(new KeyValuePair<string, string>("SCHEMA", ((SchemaObject) sqlTable).Schema));
+          if (serverVersion >= SqlServerVersions.Sql2005Start)
+            keyValuePairList1.Add(new KeyValuePair<string, string>("SCHEMA", ((SchemaObject) sqlTable).GetSchemaName()));
           else
-            keyValuePairList1.Add(new KeyValuePair<string, string>("USER", ((SchemaObject) sqlTable).Schema));
+            keyValuePairList1.Add(new KeyValuePair<string, string>("USER", ((SchemaObject) sqlTable).GetSchemaName()));
           keyValuePairList1.Add(new KeyValuePair<string, string>("TABLE", sqlTable.Name));
           keyValuePairList1.Add(new KeyValuePair<string, string>("INDEX", dbEntity.Name));
           return keyValuePairList1;
@@ -1600,10 +1600,10 @@ namespace Devart.DataCompare.SQLServer
           SqlForeignKey sqlConstraint = (SqlForeignKey) targetEntity;
           SqlTable parent = (SqlTable) ((DbEntity) sqlConstraint).Parent;
           List<KeyValuePair<string, string>> keyValuePairList2 = new List<KeyValuePair<string, string>>(3);
-          if (serverVersion >= SystemExtensions.Version2005)
-            keyValuePairList2.Add(new KeyValuePair<string, string>("SCHEMA", ((SchemaObject) parent).Schema));
+          if (serverVersion >= SqlServerVersions.Sql2005Start)
+            keyValuePairList2.Add(new KeyValuePair<string, string>("SCHEMA", ((SchemaObject) parent).GetSchemaName()));
           else
-            keyValuePairList2.Add(new KeyValuePair<string, string>("USER", ((SchemaObject) parent).Schema));
+            keyValuePairList2.Add(new KeyValuePair<string, string>("USER", ((SchemaObject) parent).GetSchemaName()));
           keyValuePairList2.Add(new KeyValuePair<string, string>("TABLE", ((DbEntity) parent).Name));
           keyValuePairList2.Add(new KeyValuePair<string, string>("CONSTRAINT", ((DbEntity) sqlConstraint).Name));
           return keyValuePairList2;
@@ -2347,9 +2347,9 @@ namespace Devart.DataCompare.SQLServer
       ViewEntity sqlView = targetTable as ViewEntity;
       string qualifiedName1;
       if (sqlTable != null)
-        qualifiedName1 = this.QualifyName(((SchemaObject) sqlTable).Schema) + "." + this.QualifyName(((DbEntity) sqlTable).Name);
+        qualifiedName1 = this.QualifyName(((SchemaObject) sqlTable).GetSchemaName()) + "." + this.QualifyName(((DbEntity) sqlTable).Name);
       else if (sqlView != null)
-        qualifiedName1 = this.QualifyName(((SchemaObject) sqlView).Schema) + "." + this.QualifyName(((DbEntity) sqlView).Name);
+        qualifiedName1 = this.QualifyName(((SchemaObject) sqlView).GetSchemaName()) + "." + this.QualifyName(((DbEntity) sqlView).Name);
       else
         throw new ArgumentException("Only SqlTable and ViewEntity are supported.", "targetTable");
       return qualifiedName1;
@@ -2429,7 +2429,7 @@ namespace Devart.DataCompare.SQLServer
     private SqlScriptGenerator.ValuePrintInfo GetPrintInfo(SqlColumn sourceColumn, SqlColumn targetColumn, SqlDataTypeDescriptor sourceType, SqlDataTypeDescriptor targetType, int readerIndex, bool valueForCondition, bool isComparisonKey)
     {
       SqlScriptGenerator.ValuePrintInfo valuePrintInfo = new SqlScriptGenerator.ValuePrintInfo();
-      valuePrintInfo.SourceColumn = sourceColumn;
+      valuePrintInfo.Column = sourceColumn;
       valuePrintInfo.TargetColumn = targetColumn;
       valuePrintInfo.SourceType = sourceType;
       valuePrintInfo.TargetType = targetType;
@@ -3431,7 +3431,7 @@ namespace Devart.DataCompare.SQLServer
       else
       {
         SqlDataTypeDescriptor variantType = context.Reader.Fast_GetVariantType(info.ReaderIndex);
-        SqlScriptGenerator.ValuePrintInfo printInfo = this.GetPrintInfo(info.SourceColumn, info.TargetColumn, variantType, info.TargetType, info.ReaderIndex, info.IsCondition, info.IsComparisonKey);
+        SqlScriptGenerator.ValuePrintInfo printInfo = this.GetPrintInfo(info.Column, info.TargetColumn, variantType, info.TargetType, info.ReaderIndex, info.IsCondition, info.IsComparisonKey);
         printInfo.Print(ref printInfo, context);
       }
     }

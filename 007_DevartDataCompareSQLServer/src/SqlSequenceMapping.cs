@@ -43,21 +43,21 @@ namespace Devart.DataCompare.SQLServer
     /// inside the paired schemas.
     /// </summary>
     protected internal override void PerformMapping(IAsyncTask asyncTask) {
-      IMappingProgress progress = (IMappingProgress)asyncTask.Parameters["progress"];
+      IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
       SqlDatabasePair parentPair = GetParent<SqlDatabasePair>();
       if (Count > 0) {
         RestoreSequences(progress);
       }
-      if (asyncTask.IsCanceled) return;
+      if ((asyncTask.State == TaskState.Cancelled)) return;
 
       for (int index = 0; index < parentPair.SchemaMapping.Count; index++) {
-        if (asyncTask.IsCanceled) return;
+        if ((asyncTask.State == TaskState.Cancelled)) return;
         SqlSchemaPair schemaPair = parentPair.SchemaMapping[index];
         // Sequences are mapped only where both schemas have them loaded.
         if (schemaPair.Source.IsPartAvailable("Sequences") && schemaPair.Target.IsPartAvailable("Sequences")) {
           MapEntities(schemaPair.Source.Sequences, schemaPair.Target.Sequences, asyncTask);
         }
-        if (asyncTask.IsCanceled) return;
+        if ((asyncTask.State == TaskState.Cancelled)) return;
       }
     }
 
@@ -132,7 +132,7 @@ namespace Devart.DataCompare.SQLServer
 
     private static string GetFullName(Sequence sequence) {
       // Example: schema "dbo" and sequence "Seq1" give "dbo.Seq1".
-      return ((DatabaseSchema)sequence.Schema).Name + "." + sequence.Name;
+      return sequence.GetSchema().Name + "." + sequence.Name;
     }
 
     /// <summary>

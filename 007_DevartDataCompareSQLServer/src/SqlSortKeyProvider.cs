@@ -233,7 +233,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				fixed (byte* ptr = keyData)
 				{
-					hashCode = HashHelpers.ComputeHashCode(ptr, keyData.Length);
+					hashCode = HashHelper.ComputeHash(ptr, keyData.Length);
 				}
 				hashCodeComputed = true;
 			}

@@ -97,7 +97,7 @@ namespace Devart.DataCompare.SQLServer
       // Old pairs are indexed by sort key before the databases are re-read, so a pairing survives
       // a refresh when both names still produce the same keys. When two old pairs share a key, the
       // one nearer the start of the list wins because the loop runs backwards.
-      for (int i = oldMappingPairs.Count - 1; i >= 0 && !asyncTask.Canceled; i--)
+      for (int i = oldMappingPairs.Count - 1; i >= 0 && asyncTask.State != TaskState.Cancelled; i--)
       {
         SqlTablePair pair = oldMappingPairs[i];
         IDbTableEntity source = pair.Source;
@@ -242,7 +242,7 @@ namespace Devart.DataCompare.SQLServer
       }
 
       IMappingProgress mappingProgress = (IMappingProgress)asyncTask.State[0];
-      for (int i = 0; i < originalCollection.Count && !asyncTask.Canceled; i++)
+      for (int i = 0; i < originalCollection.Count && asyncTask.State != TaskState.Cancelled; i++)
       {
         IDbTableEntity table = (IDbTableEntity)originalCollection[i];
 
@@ -256,12 +256,12 @@ namespace Devart.DataCompare.SQLServer
           if (!tableExcludeByFilter && ((schemaMapping != null)))
           {
             string schemaName = null;
-            sqlTable tableEntity = table as sqlTable;
+            SqlTable tableEntity = table as SqlTable;
             if (tableEntity != null)
               schemaName = tableEntity.Schema;
             else
             {
-              sqlView viewEntity = table as sqlView;
+              ViewEntity viewEntity = table as ViewEntity;
               if (viewEntity != null)
                 schemaName = viewEntity.Schema;
             }
@@ -276,15 +276,15 @@ namespace Devart.DataCompare.SQLServer
           {
             // Blacklist entries are compared as "schema.name" after the names pass through
             // GetMtNameByOracle. The blacklist uses the real schema, not the mapped one.
-            string name = DbEnvironment.GetMtNameByOracle(table.Name);
-            sqlTable tableEntity = table as sqlTable;
+            string name = table.Name;
+            SqlTable tableEntity = table as SqlTable;
             if (tableEntity != null)
-              name = DbEnvironment.GetMtNameByOracle(tableEntity.Schema) + '.' + name;
+              name = tableEntity.Schema + '.' + name;
             else
             {
-              sqlView viewEntity = table as sqlView;
+              ViewEntity viewEntity = table as ViewEntity;
               if (viewEntity != null)
-                name = DbEnvironment.GetMtNameByOracle(viewEntity.Schema) + '.' + name;
+                name = viewEntity.Schema + '.' + name;
             }
             if (tablesBlackList.Contains(name))
               tableExcludeByFilter = true;
@@ -318,7 +318,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (entityType == "Table")
       {
-        string schemaName = ((sqlTable) tableEntity).Schema;
+        string schemaName = ((SqlTable) tableEntity).Schema;
         string newSchemaName;
         if (schemaMapping != null && schemaMapping.TryGetValue(schemaName, out newSchemaName))
           schemaName = newSchemaName;
@@ -327,7 +327,7 @@ namespace Devart.DataCompare.SQLServer
       }
       else if (entityType == "View")
       {
-        string schemaName = ((sqlView) tableEntity).Schema;
+        string schemaName = ((ViewEntity) tableEntity).Schema;
         string newSchemaName;
         if (schemaMapping != null && schemaMapping.TryGetValue(schemaName, out newSchemaName))
           schemaName = newSchemaName;
@@ -400,18 +400,18 @@ namespace Devart.DataCompare.SQLServer
       // single-element array gives an unqualified name, as for a custom query.
       string schemaName = names.Length > 1 ? names[names.Length - 2] : null;
       if (schemaName == null)
-        return DbEnvironment.EscapeNameBrackets(name);
-      return DbEnvironment.EscapeNameBrackets(schemaName) + '.' + DbEnvironment.EscapeNameBrackets(name);
+        return SqlIdentifier.Quote(name);
+      return SqlIdentifier.Quote(schemaName) + '.' + SqlIdentifier.Quote(name);
     }
 
     protected override string GetEntityNameForPairID(IDbTableEntity entity)
     {
-      if (entity is sqlTable)
-        return DbEnvironment.EscapeNameBrackets(((sqlTable)entity).Schema) + '.' + DbEnvironment.EscapeNameBrackets(((sqlTable)entity).Name);
-      else if (entity is sqlView)
-        return DbEnvironment.EscapeNameBrackets(((sqlView)entity).Schema) + '.' + DbEnvironment.EscapeNameBrackets(((sqlView)entity).Name);
+      if (entity is SqlTable)
+        return SqlIdentifier.Quote(((SqlTable)entity).Schema) + '.' + SqlIdentifier.Quote(((SqlTable)entity).Name);
+      else if (entity is ViewEntity)
+        return SqlIdentifier.Quote(((ViewEntity)entity).Schema) + '.' + SqlIdentifier.Quote(((ViewEntity)entity).Name);
       else
-        return DbEnvironment.EscapeNameBrackets(entity.Name);
+        return SqlIdentifier.Quote(entity.Name);
     }
   }
 }

@@ -24,7 +24,7 @@ namespace Devart.DataCompare.SQLServer
             try
             {
                 if (!reader.IsEmptyElement)
-                    ReadRootPairContent(reader, mapping, mapping.ParentPair);
+                    ReadRootPairContent(reader, mapping, ((IMapping)mapping).ParentPair);
             }
             finally
             {
@@ -224,11 +224,15 @@ namespace Devart.DataCompare.SQLServer
             if (string.IsNullOrEmpty(type) ||
                 string.Equals(type, "Table", StringComparison.OrdinalIgnoreCase))
             {
-                return new SqlTable() { Name = name, SchemaName = schemaName };
+                SqlTable table = new SqlTable() { Name = name };
+                table.SetSchemaName(schemaName);
+                return table;
             }
             if (string.Equals(type, "View", StringComparison.OrdinalIgnoreCase))
             {
-                return new ViewEntity() { Name = name, SchemaName = schemaName };
+                ViewEntity view = new ViewEntity() { Name = name };
+                view.SetSchemaName(schemaName);
+                return view;
             }
             throw new ArgumentException(String.Format("Unknown table entity type of '{0}'.", type));
         }

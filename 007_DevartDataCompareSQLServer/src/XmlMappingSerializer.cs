@@ -40,7 +40,7 @@ namespace Devart.DataCompare.SQLServer
                     // Root-level options are written first so they precede all DatabasePair
                     // elements.
                     this.pairsToSerialize = GetPairsToSerialize(this.groupedPairs);
-                    SerializePairOptions(writer, mapping.ParentPair);
+                    SerializePairOptions(writer, ((IMapping)mapping).ParentPair);
                 }
                 else
                 {
@@ -192,7 +192,7 @@ namespace Devart.DataCompare.SQLServer
                     // parent pair.
                     if (p.Owner == null)
                         break;
-                    p = p.Owner.ParentPair;
+                    p = ((IMapping)p.Owner).ParentPair;
                 }
                 while (p != null);
             }
@@ -203,9 +203,9 @@ namespace Devart.DataCompare.SQLServer
         private static string GetSchemaName(IDbTableEntity tableEntity)
         {
             if (tableEntity.EntityType == "Table")
-                return ((SqlTable)tableEntity).SchemaName;
+                return ((SqlTable)tableEntity).GetSchemaName();
             else if (tableEntity.EntityType == "View")
-                return ((ViewEntity)tableEntity).SchemaName;
+                return ((ViewEntity)tableEntity).GetSchemaName();
             // Entity types other than Table and View have no schema name.
             return string.Empty;
         }

@@ -128,7 +128,7 @@ namespace Devart.DataCompare.SQLServer
             {
                 while (!xmlReader.EOF)
                 {
-                    XmlCharStream.WriteXmlElement(xmlReader, writer, false);
+                    writer.WriteNode(xmlReader, false);
                 }
             }
         }

@@ -34,7 +34,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 			return;
 		}
 		if (entity.EntityType == "XmlSchemaCollection") {
-			SqlXmlSchemaCollection schemaCollection = (SqlXmlSchemaCollection)entity;
+			XmlSchemaCollectionEntity schemaCollection = (XmlSchemaCollectionEntity)entity;
 			subId = (int)schemaCollection.ID;
 			id = schemaCollection.Sequence;
 			return;

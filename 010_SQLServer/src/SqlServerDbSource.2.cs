@@ -34,7 +34,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Progress of the composite is weighted from each subtask's attached weight. OnTaskCompleted
     // runs when the whole graph ends, including on abort.
-    TaskJob async = new TaskJob(ProgressTracker.ComputeWeightedProgress, OnTaskCompleted);
+    CompositeTask async = new CompositeTask(ProgressTracker.ComputeWeightedProgress, OnTaskCompleted);
     LoadContext state = new LoadContext
       {
         Connection = Context,
@@ -50,8 +50,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Each loader variable stays null when its kind is not allowed. The dependency section below
     // checks these nulls, so a skipped kind adds no edge.
-    AsyncTask loginLoader = null;
-    AsyncTask loginObjectPermissionLoader = null;
+    LoadTask loginLoader = null;
+    LoadTask loginObjectPermissionLoader = null;
     if (settings.IsAllowed("Login"))
     {
       loginLoader = CreateLoginsTask();
@@ -61,8 +61,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(loginObjectPermissionLoader);
     }
 
-    AsyncTask userLoader = null;
-    AsyncTask userPermissionLoader = null;
+    LoadTask userLoader = null;
+    LoadTask userPermissionLoader = null;
     if (settings.IsAllowed("User") || settings.IsAllowed("DatabaseRole") || settings.IsAllowed("ApplicationRole"))
     {
       userLoader = CreateUsersTask();
@@ -86,15 +86,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Principal, targetDatabase.ApplicationRoles);
     }
 
-    AsyncTask userRoleMemberLoader = null;
+    LoadTask userRoleMemberLoader = null;
     if (settings.IsAllowed("DatabaseRole") || settings.IsAllowed("ApplicationRole"))
     {
       userRoleMemberLoader = CreateRoleMembersTask();
       async.AddTask(userRoleMemberLoader);
     }
 
-    AsyncTask schemaLoader = null;
-    AsyncTask schemaPermissionLoader = null;
+    LoadTask schemaLoader = null;
+    LoadTask schemaPermissionLoader = null;
     if (settings.IsAllowed("Schema"))
     {
       schemaLoader = CreateSchemaLoadTask();
@@ -104,14 +104,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(schemaPermissionLoader);
     }
 
-    AsyncTask definitionsLoader = null;
+    LoadTask definitionsLoader = null;
     if (settings.IsAllowed("Definition"))
     {
       definitionsLoader = CreateLoadTask();
       async.AddTask(definitionsLoader);
     }
 
-    AsyncTask procedureLoader = null;
+    LoadTask procedureLoader = null;
     if (settings.IsAllowed("Procedure") || settings.IsAllowed("Function"))
     {
       procedureLoader = CreateObjectsTask();
@@ -128,9 +128,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Routine, targetDatabase.Functions);
     }
 
-    AsyncTask parameterLoader = null;
-    AsyncTask parameterExtPropertyLoader = null;
-    AsyncTask parameterBodyLoader = null;
+    LoadTask parameterLoader = null;
+    LoadTask parameterExtPropertyLoader = null;
+    LoadTask parameterBodyLoader = null;
     if (settings.IsAllowed("Parameter"))
     {
       parameterLoader = CreateDefaultsTask();
@@ -143,14 +143,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(parameterBodyLoader);
     }
 
-    AsyncTask functionLoader = null;
+    LoadTask functionLoader = null;
     if (settings.IsAllowed("Function"))
     {
       functionLoader = CreateSourceTask();
       async.AddTask(functionLoader);
     }
 
-    AsyncTask synonymLoader = null;
+    LoadTask synonymLoader = null;
     if (settings.IsAllowed("Synonym"))
     {
       synonymLoader = CreateStatisticsTask();
@@ -161,7 +161,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Routine, targetDatabase.Synonyms);
     }
 
-    AsyncTask typeLoader = null;
+    LoadTask typeLoader = null;
     if (settings.IsAllowed("PrimitiveType"))
     {
       typeLoader = CreateLoadCollationsTask();
@@ -170,8 +170,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Both tasks in this block are created under the "PrimitiveType" setting, as is typeLoader
     // above.
-    AsyncTask extPropertyLoader = null;
-    AsyncTask permissionLoader = null;
+    LoadTask extPropertyLoader = null;
+    LoadTask permissionLoader = null;
     if (settings.IsAllowed("PrimitiveType"))
     {
       extPropertyLoader = CreateLoadUserTypesTask();
@@ -185,7 +185,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Table, targetDatabase.Types);
     }
 
-    AsyncTask tableLoader = null;
+    LoadTask tableLoader = null;
     if (settings.IsAllowed("Table"))
     {
       tableLoader = CreateLoadTablesTask();
@@ -197,7 +197,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Constraint, targetDatabase.Tables);
     }
 
-    AsyncTask tableTypeColumnLoader = null;
+    LoadTask tableTypeColumnLoader = null;
     if (settings.IsAllowed("PrimitiveType") || settings.IsAllowed("Function"))
     {
       tableTypeColumnLoader = CreateLoadFunctionsTask();
@@ -215,7 +215,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         {
           if (type.EntityType == "TableType")
           {
-            TableType tableType = (TableType)type;
+            TableTypeEntity tableType = (TableTypeEntity)type;
             try
             {
               if (tableType.GetOwner2() != null)
@@ -244,7 +244,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
     }
 
-    AsyncTask viewLoader = null;
+    LoadTask viewLoader = null;
     if (settings.IsAllowed("View"))
     {
       viewLoader = CreateViewsTask();
@@ -257,10 +257,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         state.AddEntities(ColumnKeySet.Constraint, targetDatabase.Views);
     }
 
-    AsyncTask columnLoader = null;
-    AsyncTask columnExtPropertyLoader = null;
-    AsyncTask columnTypeLoader = null;
-    AsyncTask columnRestrictionLoader = null;
+    LoadTask columnLoader = null;
+    LoadTask columnExtPropertyLoader = null;
+    LoadTask columnTypeLoader = null;
+    LoadTask columnRestrictionLoader = null;
     if (settings.IsAllowed("Column"))
     {
       columnLoader = CreateColumnLoadTask();
@@ -284,8 +284,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
     }
 
-    AsyncTask defaultConstraintLoader = null;
-    AsyncTask defaultConstraintExtPropertyLoader = null;
+    LoadTask defaultConstraintLoader = null;
+    LoadTask defaultConstraintExtPropertyLoader = null;
     if (settings.IsAllowed("DefaultConstraint"))
     {
       defaultConstraintLoader = CreateDefaultConstraintsTask();
@@ -295,8 +295,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(defaultConstraintExtPropertyLoader);
     }
 
-    AsyncTask checkConstraintLoader = null;
-    AsyncTask checkConstraintExtPropertyLoader = null;
+    LoadTask checkConstraintLoader = null;
+    LoadTask checkConstraintExtPropertyLoader = null;
     if (settings.IsAllowed("CheckConstraint"))
     {
       checkConstraintLoader = CreateCheckConstraintsTask();
@@ -306,12 +306,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(checkConstraintExtPropertyLoader);
     }
 
-    AsyncTask indexLoader = null;
-    AsyncTask indexColumnLoader = null;
-    AsyncTask indexExtPropertyLoader = null;
-    AsyncTask indexCompressionLoader = null;
-    AsyncTask fullTextIndexLoader = null;
-    AsyncTask fullTextIndexColumnLoader = null;
+    LoadTask indexLoader = null;
+    LoadTask indexColumnLoader = null;
+    LoadTask indexExtPropertyLoader = null;
+    LoadTask indexCompressionLoader = null;
+    LoadTask fullTextIndexLoader = null;
+    LoadTask fullTextIndexColumnLoader = null;
     if (settings.IsAllowed("Index") || settings.IsAllowed("XmlIndex") ||
       settings.IsAllowed("SpatialIndex") || settings.IsAllowed("ColumnStoreIndex"))
     {
@@ -338,10 +338,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
     }
 
-    AsyncTask statisticLoader = null;
-    AsyncTask statisticColumnLoader = null;
-    AsyncTask statisticColumnExtPropertyLoader = null;
-    AsyncTask statisticColumnDefinitionLoader = null;
+    LoadTask statisticLoader = null;
+    LoadTask statisticColumnLoader = null;
+    LoadTask statisticColumnExtPropertyLoader = null;
+    LoadTask statisticColumnDefinitionLoader = null;
     if (settings.IsAllowed("Statistics"))
     {
         statisticLoader = CreateStatisticsLoadTask();
@@ -357,10 +357,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(statisticColumnDefinitionLoader);
     }
 
-    AsyncTask foreignKeyLoader = null;
-    AsyncTask foreignKeyColumnLoader = null;
-    AsyncTask foreignKeyExtPropertyLoader = null;
-    AsyncTask foreignKeyDeleteActionLoader = null;
+    LoadTask foreignKeyLoader = null;
+    LoadTask foreignKeyColumnLoader = null;
+    LoadTask foreignKeyExtPropertyLoader = null;
+    LoadTask foreignKeyDeleteActionLoader = null;
     if (settings.IsAllowed("ForeignKey"))
     {
       foreignKeyLoader = CreateForeignKeysTask();
@@ -376,9 +376,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(foreignKeyDeleteActionLoader);
     }
 
-    AsyncTask triggerLoader = null;
-    AsyncTask triggerBodyLoader = null;
-    AsyncTask triggerExtPropertyLoader = null;
+    LoadTask triggerLoader = null;
+    LoadTask triggerBodyLoader = null;
+    LoadTask triggerExtPropertyLoader = null;
     if (settings.IsAllowed("DmlTrigger") || settings.IsAllowed("DdlTrigger"))
     {
       triggerLoader = CreateLoadTriggersTask();
@@ -396,7 +396,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(triggerExtPropertyLoader);
     }
 
-    AsyncTask schemaCollectionLoader = null;
+    LoadTask schemaCollectionLoader = null;
     if (SqlServerVersions.IsSql2005OrLater(serverInfo2.Version) &&
       serverInfo2.Edition != SqlServerEditions.Azure && settings.IsAllowed("XmlSchemaCollection"))
     {
@@ -404,7 +404,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       async.AddTask(schemaCollectionLoader);
     }
 
-    AsyncTask permissionLoader1 = null;
+    LoadTask permissionLoader1 = null;
     if (settings.IsAllowed("Permission"))
     {
         permissionLoader1 = CreatePermissionsTask();
@@ -724,7 +724,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Runs once the whole graph ends. The definition cache is always told to finish writing, but it
   /// is disposed only when the graph was not aborted. The context is always disposed.
   /// </summary>
-  private void OnTaskCompleted(TaskJob async, TaskState completedReason)
+  private void OnTaskCompleted(CompositeTask async, TaskState completedReason)
   {
       LoadContext s = LoadContext.GetContext(async);
 
@@ -753,28 +753,28 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// The statistics query gets weight 10 and runs on this source's Scheduler. The link steps get
   /// weight 1 and run on the default scheduler, because they only work on memory.
   /// </summary>
-  protected AsyncTask CreateStatisticsLoadTask()
+  protected LoadTask CreateStatisticsLoadTask()
   {
-      AsyncTask result = new AsyncTask(LoadStatistics2, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask result = new LoadTask(LoadStatistics2, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(result, 10);
     return result;
   }
 
-  protected AsyncTask CreateStatisticsLinkTask()
+  protected LoadTask CreateStatisticsLinkTask()
   {
     AsyncTask result = new AsyncTask(LinkStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(result, 1);
     return result;
   }
 
-  protected AsyncTask CreateStatsColumnsLoadTask()
+  protected LoadTask CreateStatsColumnsLoadTask()
   {
-    AsyncTask result = new AsyncTask(LoadStatsColumns, ProgressTracker.GetTrackerOf, Scheduler);
+    LoadTask result = new LoadTask(LoadStatsColumns, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(result, 10);
     return result;
   }
 
-  protected AsyncTask CreateStatsColumnsLinkTask()
+  protected LoadTask CreateStatsColumnsLinkTask()
   {
     AsyncTask result = new AsyncTask(LoadStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(result, 1);
@@ -786,7 +786,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// object id, into the "statistics" context entry. The dictionary is stored before any query
   /// runs, so LinkStatistics gets a dictionary even after an early return; it may be empty.
   /// </summary>
-  protected object LoadStatistics2(AsyncTask async)
+  protected object LoadStatistics2(LoadTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = new Dictionary<int, DbEntityCollection>();
@@ -868,7 +868,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           while (reader.Read())
           {
             int scope;
-            Statistics entity = ReadStatistic(reader, azure, sqlServer2008OrHigher, out scope);
+            Statistic entity = ReadStatistic(reader, azure, sqlServer2008OrHigher, out scope);
 
             // Rows are ordered by object_id, so a change in owner id starts a new collection. Each
             // owner gets exactly one collection.
@@ -910,7 +910,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// the parent of each statistic. Owners that are not found, or that are neither a table nor a
   /// view, are skipped. The lock is held on the shared cache dictionary while linking.
   /// </summary>
-  protected object LinkStatistics(AsyncTask async)
+  protected object LinkStatistics(LoadTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)state["statistics"];
@@ -934,7 +934,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         IDbEntity objectEntity;
         if (objects.TryGetValue(scope, out objectEntity))
         {
-          SqlTable table = objectEntity as SqlTable;
+          TableEntity table = objectEntity as TableEntity;
           if (table != null)
           {
             table.SetStatistics(collection);
@@ -960,7 +960,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// object id, then stats id, then the column collection. The column order follows
   /// stats_column_id.
   /// </summary>
-  protected object LoadStatsColumns(AsyncTask async)
+  protected object LoadStatsColumns(LoadTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, Dictionary<int, DbEntityCollection>> statisticColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();

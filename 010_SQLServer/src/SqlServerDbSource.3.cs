@@ -11,7 +11,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region LoadStatistics
 
-    protected object LoadStatistics(AsyncTask asyncAction)
+    protected object LoadStatistics(LoadTask asyncAction)
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
       Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)exportData["statistics"];
@@ -28,7 +28,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           throw new MetadataIntegrityException(string.Format("No columns was read for statistics in a table/view with ID={0}.", tableID));
         for (int i = 0; i < tableStatistics.Count; i++)
         {
-          Statistics stat = (Statistics)tableStatistics[i];
+          Statistic stat = (Statistic)tableStatistics[i];
           DbEntityCollection statColumns;
           if (!columnsKeyedByStatID.TryGetValue((int)stat.ID, out statColumns))
             throw new MetadataIntegrityException(string.Format("No columns was read for the statistics [{0}] (ID={1}) in the table/view with ID={2}.", stat.Name, stat.ID, tableID));
@@ -44,11 +44,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// The index must advance even when a value is null, or the later reads would shift by one
     /// column.
     /// </summary>
-    private Statistics ReadStatistic(SqlDataReader dr, bool isSQLServer2005, bool isSQLServer2008, out int tableID)
+    private Statistic ReadStatistic(SqlDataReader dr, bool isSQLServer2005, bool isSQLServer2008, out int tableID)
     {
       int index = 0;
 
-      Statistics statistics = new Statistics();
+      Statistic statistics = new Statistic();
       statistics.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(dr.GetValue(index++));
@@ -97,14 +97,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// <summary>
     /// Despite its name, this builds the synonyms loading task with a progress weight of 25.
     /// </summary>
-    protected AsyncTask CreateStatisticsTask()
+    protected LoadTask CreateStatisticsTask()
     {
-      AsyncTask synonymsTask = new AsyncTask(new Func<AsyncTask, object>(this.LoadSynonyms), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+      LoadTask synonymsTask = new LoadTask(new Func<LoadTask, object>(this.LoadSynonyms), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(synonymsTask, 25f);
       return synonymsTask;
     }
 
-    private object LoadSynonyms(AsyncTask asyncAction)
+    private object LoadSynonyms(LoadTask asyncAction)
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
       SqlDatabase database = exportData.Schema;
@@ -219,21 +219,21 @@ WHERE is_ms_shipped = 0";
       return isPartAvailable;
     }
 
-    protected AsyncTask CreateCheckConstraintsTask()
+    protected LoadTask CreateCheckConstraintsTask()
     {
-      AsyncTask readCheckConstraintTask = new AsyncTask(new Func<AsyncTask, object>(LoadCheckConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+      LoadTask readCheckConstraintTask = new LoadTask(new Func<LoadTask, object>(LoadCheckConstraints), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(readCheckConstraintTask, 25f);
       return readCheckConstraintTask;
     }
 
-    protected AsyncTask CreateCheckConstraintsLinkTask()
+    protected LoadTask CreateCheckConstraintsLinkTask()
     {
-      AsyncTask linkCheckConstraintTask = new AsyncTask(new Func<AsyncTask, object>(LinkCheckConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
+      LoadTask linkCheckConstraintTask = new LoadTask(new Func<LoadTask, object>(LinkCheckConstraints), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(linkCheckConstraintTask, 25f);
       return linkCheckConstraintTask;
     }
 
-    protected object LoadCheckConstraints(AsyncTask asyncAction)
+    protected object LoadCheckConstraints(LoadTask asyncAction)
     {
       LoadContext context = LoadContext.GetContext(asyncAction);
       SqlDatabase db = context.Schema;
@@ -308,7 +308,7 @@ ORDER BY parent_object_id, parent_column_id";
             DbEntityCollection temp = null;
             while (dr.Read())
             {
-              CheckConstraintEntity cc = ReadCheckConstraint(dr, compatWith2000, out tableID);
+              CheckConstraint cc = ReadCheckConstraint(dr, compatWith2000, out tableID);
               // Rows arrive ordered by parent object ID, so a change of ID starts the next table's
               // list. Without that ordering, a table seen again would get a fresh list that
               // replaces the one stored for it.
@@ -344,9 +344,9 @@ ORDER BY parent_object_id, parent_column_id";
       return null;
     }
 
-    protected CheckConstraintEntity ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
+    protected CheckConstraint ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
     {
-      CheckConstraintEntity cc = new CheckConstraintEntity();
+      CheckConstraint cc = new CheckConstraint();
       cc.SetServerInfo(Context);
       cc.Name = dr.GetString(0);
       cc.ID = dr.GetInt32(1);
@@ -378,7 +378,7 @@ ORDER BY parent_object_id, parent_column_id";
       return cc;
     }
 
-    protected object LinkCheckConstraints(AsyncTask asyncAction)
+    protected object LinkCheckConstraints(LoadTask asyncAction)
     {
       LoadContext context = LoadContext.GetContext(asyncAction);
       Dictionary<int, DbEntityCollection> checkConstraintList = (Dictionary<int, DbEntityCollection>)context["check_constraints"];
@@ -396,10 +396,10 @@ ORDER BY parent_object_id, parent_column_id";
             // The collection is marked read-only before it is handed to the table, so the table
             // receives the finished list.
             item.Value.IsReadOnly = true;
-            SqlTable table = (SqlTable)entity;
+            TableEntity table = (TableEntity)entity;
             table.SetCheckConstraints(item.Value);
 
-            foreach (CheckConstraintEntity checkConstraint in item.Value)
+            foreach (CheckConstraint checkConstraint in item.Value)
             {
               // A zero index marks a constraint that is not bound to a single column, so only
               // positive values are resolved to a column by ID.
@@ -616,8 +616,8 @@ FROM sys.databases WITH (NOLOCK)";
       lock (this)
       {
         EnsureNoConcurrentRead();
-        TaskJob serverRoot = new TaskJob(new Func<TaskJob, object>(ProgressTracker.ComputeWeightedProgress));
-        AsyncTask readServerInfoTask = null;
+        CompositeTask serverRoot = new CompositeTask(new Func<CompositeTask, object>(ProgressTracker.ComputeWeightedProgress));
+        LoadTask readServerInfoTask = null;
 
         // Server info is loaded only on first use.
         if (serverInfo == null)
@@ -626,7 +626,7 @@ FROM sys.databases WITH (NOLOCK)";
           serverRoot.AddTask(readServerInfoTask);
         }
         
-        AsyncTask result = CreateDatabasesTask();
+        LoadTask result = CreateDatabasesTask();
         serverRoot.AddTask(result);
 
         if (readServerInfoTask != null)
@@ -642,7 +642,7 @@ FROM sys.databases WITH (NOLOCK)";
       }
     }
 
-    protected AsyncTask CreateDatabasesTask()
+    protected LoadTask CreateDatabasesTask()
     {
       // When no scheduler is set, the default scheduler is used.
       AsyncTask readDatabasesAction = new AsyncTask(new Func<AsyncTask, object>(LoadDatabases), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetCoreScheduler());
@@ -650,14 +650,14 @@ FROM sys.databases WITH (NOLOCK)";
       return readDatabasesAction;
     }
 
-    private AsyncTask CreateEditionTask()
+    private LoadTask CreateEditionTask()
     {
       AsyncTask action = new AsyncTask(new Func<AsyncTask, object>(LoadDatabaseEdition), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), Scheduler ?? TaskScheduler.GetCoreScheduler());
       ProgressTracker.Attach(action, 20f);
       return action;
     }
 
-    private object LoadDatabaseEdition(AsyncTask asyncAction)
+    private object LoadDatabaseEdition(LoadTask asyncAction)
     {
       SqlDatabase db = LoadContext.GetContext(asyncAction).Schema;
       SqlConnection conn = OpenConnection2();
@@ -728,7 +728,7 @@ FROM sys.databases WITH (NOLOCK)";
       return null;
     }
 
-    protected object LoadDatabases(AsyncTask asyncAction)
+    protected object LoadDatabases(LoadTask asyncAction)
     {
       SqlConnection conn = OpenConnection2();
       try

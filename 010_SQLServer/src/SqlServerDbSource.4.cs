@@ -23,9 +23,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// is null, the method returns a ColumnTypeInfo whose Value is DBNull and whose Type is not
     /// set.
     /// </summary>
-    protected ParameterSpec ReadVariantValue(SqlDataReader reader, int offset)
+    protected ColumnTypeInfo ReadVariantValue(SqlDataReader reader, int offset)
     {
-      ParameterSpec variant = new ParameterSpec();
+      ColumnTypeInfo variant = new ColumnTypeInfo();
       variant.Value = DBNull.Value;
       int typeNameOffset = offset;
       int offsetNextWithOffset = offset + 4;
@@ -211,14 +211,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #endregion Utils
 
-    protected AsyncTask CreateForeignKeysTask()
+    protected LoadTask CreateForeignKeysTask()
     {
-      AsyncTask task = new AsyncTask(LoadForeignKeys, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask task = new LoadTask(LoadForeignKeys, ProgressTracker.GetTrackerOf, Scheduler);
       ProgressTracker.Attach(task, 100);
       return task;
     }
 
-    protected AsyncTask CreateAttachForeignKeyCollectionsTask()
+    protected LoadTask CreateAttachForeignKeyCollectionsTask()
     {
       // Linking steps run on the default scheduler and carry a progress weight of 10; the query
       // steps run on Scheduler and carry 100.
@@ -227,14 +227,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return task;
     }
 
-    protected AsyncTask CreateForeignKeyColumnsTask()
+    protected LoadTask CreateForeignKeyColumnsTask()
     {
-      AsyncTask task = new AsyncTask(LoadForeignKeyColumns, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask task = new LoadTask(LoadForeignKeyColumns, ProgressTracker.GetTrackerOf, Scheduler);
       ProgressTracker.Attach(task, 100);
       return task;
     }
 
-    protected AsyncTask CreateLinkForeignKeyColumnsTask()
+    protected LoadTask CreateLinkForeignKeyColumnsTask()
     {
       AsyncTask task = new AsyncTask(LinkForeignKeyColumns, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
       ProgressTracker.Attach(task, 10);
@@ -243,7 +243,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region AsyncTaskEntryPoint
 
-    protected object LoadForeignKeys(AsyncTask task)
+    protected object LoadForeignKeys(LoadTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -330,7 +330,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               while (reader.Read())
               {
                 int tableID;
-                SqlForeignKey fkey = ReadForeignKey(reader, isOldVersion, out tableID);
+                ForeignKeyEntity fkey = ReadForeignKey(reader, isOldVersion, out tableID);
                 // Rows are ordered by parent table ID, so a change of ID means the previous table
                 // has no more keys; grouping by change only works while that ORDER BY is kept.
                 if (currentParentObjectID != tableID)
@@ -374,7 +374,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return null;
     }
 
-    protected object AttachForeignKeyCollections(AsyncTask task)
+    protected object AttachForeignKeyCollections(LoadTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -414,7 +414,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           {
             for (int i = 0; i < fkeysForTable.Count; i++)
             {
-              ((ServerEntity)fkeysForTable[i]).Parent = table;
+              ((EntityBase)fkeysForTable[i]).Parent = table;
             }
           }else
           {
@@ -431,7 +431,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
 
 
-    protected object LoadForeignKeyColumns(AsyncTask task)
+    protected object LoadForeignKeyColumns(LoadTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -506,7 +506,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               while (reader.Read())
               {
                 int tableID, fkID;
-                ForeignKeyColumn fkColumn = ReadForeignKeyColumn(reader, out tableID, out fkID);
+                ForeignKeyColumnEntity fkColumn = ReadForeignKeyColumn(reader, out tableID, out fkID);
                 // Rows arrive sorted by table, then key, then column ordinal, so each table and
                 // each key appears as one contiguous run. Add throws on a duplicate ID if that
                 // ordering is lost.
@@ -554,7 +554,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return null;
     }
 
-    protected object LinkForeignKeyColumns(AsyncTask task)
+    protected object LinkForeignKeyColumns(LoadTask task)
     {
       LoadContext context = LoadContext.GetContext(task);
 
@@ -573,7 +573,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         DbEntityCollection fkeysInTable = tablePair.Value;
         for (int keyIx = 0; keyIx < fkeysInTable.Count; keyIx++)
         {
-          SqlForeignKey foreignKey = (SqlForeignKey)fkeysInTable[keyIx];
+          ForeignKeyEntity foreignKey = (ForeignKeyEntity)fkeysInTable[keyIx];
           DbEntityCollection references;
           // Key lookups use the key's object ID, which equals the constraint ID column that
           // ReadForeignKeyColumn returns as fkID.
@@ -582,7 +582,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
           for (int i = 0; i < references.Count; i++)
           {
-            ((ServerEntity)references[i]).Parent = foreignKey;
+            ((EntityBase)references[i]).Parent = foreignKey;
           }
 
           foreignKey.SetColumns(references);
@@ -600,10 +600,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Expects five columns in query order: table ID, constraint ID, column ordinal, parent column
     /// ID, referenced column ID. The ordinal becomes the column entity's ID.
     /// </summary>
-    protected ForeignKeyColumn ReadForeignKeyColumn(SqlDataReader reader, out int tableID, out int fkID)
+    protected ForeignKeyColumnEntity ReadForeignKeyColumn(SqlDataReader reader, out int tableID, out int fkID)
     {
       int readIndex = 0;
-      ForeignKeyColumn foreignKeyColumn = new ForeignKeyColumn();
+      ForeignKeyColumnEntity foreignKeyColumn = new ForeignKeyColumnEntity();
 
       foreignKeyColumn.SetServerInfo(Context);
 
@@ -620,10 +620,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Column order must match the selected query. Both queries share the first five columns; after
     /// that the old query has one status column and the newer one has six.
     /// </summary>
-    protected SqlForeignKey ReadForeignKey(SqlDataReader reader, bool isMSSQL2000, out int tableID)
+    protected ForeignKeyEntity ReadForeignKey(SqlDataReader reader, bool isMSSQL2000, out int tableID)
     {
       int readIndex = 0;
-      SqlForeignKey fkey = new SqlForeignKey();
+      ForeignKeyEntity fkey = new ForeignKeyEntity();
       fkey.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(reader.GetValue(readIndex++));
@@ -655,13 +655,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
       else
       {
-        // Delete and update actions are cast straight to ReplicationMode, so that enum's numeric
+        // Delete and update actions are cast straight to ReferentialAction, so that enum's numeric
         // values must match the server's referential action codes.
         if (!reader.IsDBNull(readIndex))
-          fkey.SetDeleteAction((ReplicationMode)Convert.ToInt32(reader.GetValue(readIndex)));
+          fkey.SetDeleteAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
         if (!reader.IsDBNull(readIndex))
-          fkey.SetUpdateAction((ReplicationMode)Convert.ToInt32(reader.GetValue(readIndex)));
+          fkey.SetUpdateAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
         // The newer columns are negated flags (is_not_for_replication, is_disabled,
         // is_not_trusted), so each value is inverted before it is stored; is_system_named is taken
@@ -677,16 +677,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region AS
 
-    protected AsyncTask CreateLoadColumnsTask()
+    protected LoadTask CreateLoadColumnsTask()
     {
-      AsyncTask asyncTask = new AsyncTask(ReadIndexes, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask asyncTask = new LoadTask(ReadIndexes, ProgressTracker.GetTrackerOf, Scheduler);
 
       ProgressTracker.Attach(asyncTask, 100);
 
       return asyncTask;
     }
 
-    protected AsyncTask CreateLoadIndexesTask()
+    protected LoadTask CreateLoadIndexesTask()
     {
       AsyncTask asyncTask = new AsyncTask(LinkIndexesToParents, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
@@ -695,16 +695,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected AsyncTask CreateLoadKeysTask()
+    protected LoadTask CreateLoadKeysTask()
     {
-      AsyncTask asyncTask = new AsyncTask(ReadIndexColumns, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask asyncTask = new LoadTask(ReadIndexColumns, ProgressTracker.GetTrackerOf, Scheduler);
 
       ProgressTracker.Attach(asyncTask, 100);
 
       return asyncTask;
     }
 
-    protected AsyncTask CreateLoadDependenciesTask()
+    protected LoadTask CreateLoadDependenciesTask()
     {
       AsyncTask asyncTask = new AsyncTask(AttachColumnsToIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
@@ -713,16 +713,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected AsyncTask CreateLoadDependencyGraphTask()
+    protected LoadTask CreateLoadDependencyGraphTask()
     {
-      AsyncTask asyncTask = new AsyncTask(ReadFullTextIndexes, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask asyncTask = new LoadTask(ReadFullTextIndexes, ProgressTracker.GetTrackerOf, Scheduler);
 
       ProgressTracker.Attach(asyncTask, 20);
 
       return asyncTask;
     }
 
-    protected AsyncTask CreateFinalizeTask()
+    protected LoadTask CreateFinalizeTask()
     {
       AsyncTask asyncTask = new AsyncTask(AttachFullTextIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 

@@ -13,7 +13,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// stores them under "indexes" for later link steps. Primary-key and unique-constraint indexes
 	/// also yield constraint entities, added to the context once the connection is released.
 	/// </summary>
-	protected object ReadIndexes(AsyncTask task) {
+	protected object ReadIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = new Dictionary<int, DbEntityCollection>();
 		// The dictionary is published before any query runs, so a cancelled or empty load still
@@ -65,13 +65,13 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 								if(indexEntity.IsPrimaryKey || indexEntity.IsUniqueKey)
 									constraints.Add(indexEntity.KeyReference);
 							}
-							FullTextIndex constraintIndex = null;
+							ConstraintIndex constraintIndex = null;
 							// An index backing a key constraint gets a second ConstraintIndex
 							// entry in the same collection, flagged as a constraint and wrapping
 							// the original index.
 							if(hasConstraintIndex) {
-								constraintIndex = new FullTextIndex();
-								((ServerEntity)constraintIndex).SetServerInfo(Context);
+								constraintIndex = new ConstraintIndex();
+								((EntityBase)constraintIndex).SetServerInfo(Context);
 								((SqlIndex)constraintIndex).SetIsEnabled(true);
 								constraintIndex.SetKeyIndex((Index)(object)index);
 							}
@@ -181,7 +181,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// primary-key and unique indexes. A parent with no indexes still gets empty collections, so
 	/// its indexes are set and never left unset.
 	/// </summary>
-	protected object LinkIndexesToParents(AsyncTask task) {
+	protected object LinkIndexesToParents(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = (Dictionary<int, DbEntityCollection>)context["indexes"];
 		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
@@ -217,7 +217,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						constraints.IsReadOnly = true;
 					}
 				}
-				var table = parent as SqlTable;
+				var table = parent as TableEntity;
 				if(table != null) {
 					table.SetIndexes(objectIndexes);
 					// Tables always get a constraint collection, empty when no key indexes exist;
@@ -237,7 +237,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// Reads index columns grouped first by object ID and then by index ID, stored under
 	/// "indexescolumns".
 	/// </summary>
-	protected object ReadIndexColumns(AsyncTask task) {
+	protected object ReadIndexColumns(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
 		context["indexescolumns"] = indexColumns;
@@ -304,7 +304,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// columns is treated as corrupt metadata and throws, except full-text entries, which get their
 	/// columns in ReadFullTextIndexes.
 	/// </summary>
-	protected object AttachColumnsToIndexes(AsyncTask task) {
+	protected object AttachColumnsToIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = (Dictionary<int, DbEntityCollection>)context["indexes"];
 		var indexColumns = (Dictionary<int, Dictionary<int, DbEntityCollection>>)context["indexescolumns"];
@@ -339,9 +339,9 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// Reads one full-text index per table, kept by object ID under "ftindexes", then its columns.
 	/// The 0.3 and 0.7 progress shares split the two queries.
 	/// </summary>
-	protected object ReadFullTextIndexes(AsyncTask task) {
+	protected object ReadFullTextIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var fullTextIndexes = new Dictionary<int, FullTextIndex>();
+		var fullTextIndexes = new Dictionary<int, ConstraintIndex>();
 		context["ftindexes"] = fullTextIndexes;
 		SqlConnection connection = OpenConnection2();
 		try {
@@ -363,7 +363,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						return null;
 					while(reader.Read()) {
 						int objectId;
-						FullTextIndex fullTextIndex = ReadConstraint(reader, out objectId);
+						ConstraintIndex fullTextIndex = ReadConstraint(reader, out objectId);
 						// Add throws if one object ID appears twice, so the code assumes at most
 						// one full-text index per table.
 						fullTextIndexes.Add(objectId, fullTextIndex);
@@ -385,7 +385,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							return null;
 						int lastObjectId = -1;
 						DbEntityCollection columns = null;
-						FullTextIndex fullTextIndex = null;
+						ConstraintIndex fullTextIndex = null;
 						while(reader.Read()) {
 							int objectId;
 							FullTextColumn column = ReadKeyColumn(reader, out objectId);
@@ -422,7 +422,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// cached are skipped, and any parent found is assumed to be a TableEntity whose constraint
 	/// collection is already set by LinkIndexesToParents.
 	/// </summary>
-	protected object AttachFullTextIndexes(AsyncTask task) {
+	protected object AttachFullTextIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var fullTextIndexes = (Dictionary<int, FullTextIndex>)context["ftindexes"];
 		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
@@ -430,11 +430,11 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 			return null;
 		lock(parents) {
 			int processed = 0;
-			foreach(KeyValuePair<int, FullTextIndex> pair in fullTextIndexes) {
+			foreach(KeyValuePair<int, ConstraintIndex> pair in fullTextIndexes) {
 				ProgressTracker.SetProgress(task, (float)processed++ / fullTextIndexes.Count);
 				if((task.State == TaskState.Cancelled))
 					return null;
-				FullTextIndex fullTextIndex = pair.Value;
+				ConstraintIndex fullTextIndex = pair.Value;
 				IDbEntity parent;
 				if(parents.TryGetValue(pair.Key, out parent)) {
 					((DbEntity)fullTextIndex).Parent = parent;

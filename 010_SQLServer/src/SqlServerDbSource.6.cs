@@ -108,7 +108,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // rows, continuing from the current ordinal. Other rows need not supply them.
       if (isPrimaryKey)
       {
-        UniqueKey constraint = new PrimaryKey();
+        IndexConstraint constraint = new PrimaryKeyConstraint();
         constraint.SetServerInfo(this.Context);
         // The older format has no separate constraint name, so the index name is reused, and
         // whether the name is system generated comes from bit 4 of a flags column.
@@ -130,7 +130,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
       else if (isUniqueConstraint)
       {
-        UniqueKey constraint = new UniqueKey();
+        IndexConstraint constraint = new IndexConstraint();
         constraint.SetServerInfo(this.Context);
         if (isSqlServer2000)
         {
@@ -154,7 +154,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (typeOrdinal == 3)
     {
-      XmlIndexEntity index = new XmlIndexEntity();
+      XmlIndex index = new XmlIndex();
       index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
@@ -165,7 +165,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (typeOrdinal == 5 || typeOrdinal == 6)
     {
-      ColumnStoreIndex index = new ColumnStoreIndex();
+      ColumnstoreIndex index = new ColumnstoreIndex();
       index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
@@ -182,11 +182,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Column order: id, index ID, name, secondary type, parent ID, disabled flag, fill factor,
   /// padded, row locks, page locks. A secondary type other than NULL, V, P or R throws.
   /// </summary>
-  protected XmlIndexEntity ReadXmlIndex(SqlDataReader reader, out int id)
+  protected XmlIndex ReadXmlIndex(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
-    XmlIndexEntity index = new XmlIndexEntity();
+    XmlIndex index = new XmlIndex();
     index.SetServerInfo(this.Context);
     index.ID = Convert.ToInt32(reader.GetValue(ordinal++));
     index.Name = reader.GetString(ordinal++);
@@ -299,10 +299,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Column order: id, index ID, enabled flag.
   /// </summary>
-  protected FullTextIndex ReadConstraint(SqlDataReader reader, out int id)
+  protected ConstraintIndex ReadConstraint(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
-    FullTextIndex info = new FullTextIndex();
+    ConstraintIndex info = new ConstraintIndex();
     info.SetServerInfo(this.Context);
     id = Convert.ToInt32(reader.GetValue(ordinal++));
     info.SetKeyIndexId(Convert.ToInt32(reader.GetValue(ordinal++)));
@@ -417,16 +417,16 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       builder.AddTask(CreateSchemaLoadTask());
   }
 
-  protected AsyncTask CreateSchemaLoadTask()
+  protected LoadTask CreateSchemaLoadTask()
   {
-    AsyncTask task = new AsyncTask(LoadSchemas, ProgressTracker.GetTrackerOf, this.Scheduler);
+    LoadTask task = new LoadTask(LoadSchemas, ProgressTracker.GetTrackerOf, this.Scheduler);
     ProgressTracker.Attach(task, 25f);
     return task;
   }
 
-  protected AsyncTask CreateUserLoadTask()
+  protected LoadTask CreateUserLoadTask()
   {
-    AsyncTask task = new AsyncTask(ResolveReferences, ProgressTracker.GetTrackerOf, this.Scheduler);
+    LoadTask task = new LoadTask(ResolveReferences, ProgressTracker.GetTrackerOf, this.Scheduler);
     return task;
   }
 
@@ -435,7 +435,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// SchemaId -1, or with an ID or name not in the schema list, are left unlinked. Routines are
   /// walked under a lock on the shared entity cache.
   /// </summary>
-  protected object ResolveReferences(AsyncTask task)
+  protected object ResolveReferences(LoadTask task)
   {
     LoadContext info = LoadContext.GetContext(task);
     SqlDatabase source = info.Schema;
@@ -445,7 +445,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       foreach (IDbEntity entity in dictionary.Values)
       {
-        SchemaObject element = entity as SchemaObject;
+        EntityWithParent element = entity as EntityWithParent;
         if (element == null || element.GetSchemaId() == -1)
           continue;
 
@@ -459,9 +459,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (source.IsPartAvailable("Types"))
     {
-      foreach (DataTypeBase type in source.Types)
+      foreach (DataType type in source.Types)
       {
-        SchemaObject element = type;
+        EntityWithParent element = type;
         if (element == null || element.GetSchemaId() == -1)
           continue;
 
@@ -473,15 +473,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
 
     // Lookup by name for users and roles. Add throws if two schemas share a name.
-    Dictionary<string, DatabaseSchema> schemasByName = new Dictionary<string, DatabaseSchema>(((ICollection<IDbEntity>)schemas).Count);
-    foreach (DatabaseSchema schema in schemas)
+    Dictionary<string, DbSchema> schemasByName = new Dictionary<string, DbSchema>(((ICollection<IDbEntity>)schemas).Count);
+    foreach (DbSchema schema in schemas)
       schemasByName.Add(schema.Name, schema);
 
     if (source.IsPartAvailable("Users"))
     {
       foreach (DatabaseUser user in source.Users)
       {
-        DatabaseSchema schema;
+        DbSchema schema;
         // Each user with a known default schema gets it linked here.
         if (user.IsPartAvailable("DefaultSchema") && schemasByName.TryGetValue(user.DefaultSchema, out schema))
           user.SetDefaultSchemaRef(schema);
@@ -494,7 +494,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       {
         if (role.IsPartAvailable("DefaultSchema"))
         {
-          DatabaseSchema schema;
+          DbSchema schema;
           if (schemasByName.TryGetValue(role.DefaultSchema, out schema))
             role.SetDefaultSchemaRef(schema);
         }
@@ -509,7 +509,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// result stores an empty collection, so the part still counts as loaded. On abort the method
   /// returns without storing anything.
   /// </summary>
-  protected object LoadSchemas(AsyncTask task)
+  protected object LoadSchemas(LoadTask task)
   {
     LoadContext taskInfo = LoadContext.GetContext(task);
     SqlDatabase source = taskInfo.Schema;
@@ -569,7 +569,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           schemas.IsReadOnly = false;
           while (reader.Read())
           {
-            DatabaseSchema schema = new DatabaseSchema();
+            DbSchema schema = new DbSchema();
             schema.SetServerInfo(this.Context);
             schema.Parent = source;
             schema.ID = Convert.ToInt64(reader.GetValue(0));
@@ -616,7 +616,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     if (SqlServerVersions.IsSql2012OrLater(this.serverInfo2.Version) && !source.IsPartAvailable("Sequences"))
     {
-      AsyncTask task = new AsyncTask(LoadSequences, ProgressTracker.GetTrackerOf, this.Scheduler);
+      LoadTask task = new LoadTask(LoadSequences, ProgressTracker.GetTrackerOf, this.Scheduler);
       ProgressTracker.Attach(task, 20f);
       task.Items[0] = source;
       builder.AddTask(task);
@@ -627,7 +627,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Same pattern as the schema load: count, then read with fractional progress, storing an empty
   /// collection when there are none.
   /// </summary>
-  protected object LoadSequences(AsyncTask task)
+  protected object LoadSequences(LoadTask task)
   {
     SqlDatabase source = (SqlDatabase)task.Items[0];
     SqlConnection connection = this.OpenConnection2();
@@ -681,7 +681,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           sequences.IsReadOnly = false;
           while (reader.Read())
           {
-            Sequence sequence = ReadSequence(reader);
+            SqlSequence sequence = ReadSequence(reader);
             sequence.Parent = source;
             sequences.Add(sequence);
 
@@ -710,9 +710,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Columns are read by the fixed positions of the sequence SELECT above.
   /// </summary>
-  protected Sequence ReadSequence(SqlDataReader reader)
+  protected SqlSequence ReadSequence(SqlDataReader reader)
   {
-    Sequence sequence = new Sequence();
+    SqlSequence sequence = new SqlSequence();
     sequence.SetServerInfo(this.Context);
     sequence.SetSchemaId(Convert.ToInt32(reader.GetValue(0)));
     sequence.ID = Convert.ToInt32(reader.GetValue(1));
@@ -725,7 +725,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return sequence;
   }
 
-  #region SqlServerVersionInfo
+  #region ServerInfo
 
   internal SqlServerInfo GetServerInfoField()
   {
@@ -760,7 +760,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       this.EnsureNoConcurrentRead();
 
-      AsyncTask operation = this.CreateServerInfoTask();
+      LoadTask operation = this.CreateServerInfoTask();
       this.currentTask = operation;
 
       operation.Start();
@@ -801,20 +801,20 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Server info runs before the tuned scheduler exists, so a new default scheduler is used when
   /// none is set yet.
   /// </summary>
-  protected AsyncTask CreateServerInfoTask()
+  protected LoadTask CreateServerInfoTask()
   {
     AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadServerInfo), ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.GetCoreScheduler());
     return task;
   }
 
-  protected AsyncTask CreateCollationTask()
+  protected LoadTask CreateCollationTask()
   {
     AsyncTask task = new AsyncTask(LoadCollationNames, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(task, 10f);
     return task;
   }
 
-  protected AsyncTask CreateBackupDirectoryTask()
+  protected LoadTask CreateBackupDirectoryTask()
   {
     AsyncTask task = new AsyncTask(ReadBackupDirectory, ProgressTracker.GetTrackerOf, this.Scheduler ?? TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(task, 10f);
@@ -825,7 +825,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Reads version and edition first, because the edition decides whether host queries run at all.
   /// It ends by replacing the scheduler with one sized to the server.
   /// </summary>
-  protected object LoadServerInfo(AsyncTask task)
+  protected object LoadServerInfo(LoadTask task)
   {
     SqlServerInfo serverInfo = new SqlServerInfo();
     bool isSingleUser;
@@ -858,8 +858,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             throw new InvalidOperationException("Could not read server version.");
 
           Version version = new Version(versionReader.GetString(0));
-          SqlServerEditions serverEdition = SqlServerVersionInfo.ParseEdition(versionReader.GetString(1));
-          this.serverInfo2 = new SqlServerVersionInfo(version, serverEdition);
+          SqlServerEditions serverEdition = ServerInfo.ParseEdition(versionReader.GetString(1));
+          this.serverInfo2 = new ServerInfo(version, serverEdition);
           serverInfo.SetServerInfo(this.serverInfo2);
         }
         finally
@@ -1001,7 +1001,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Loads every collation name from fn_helpcollations. An empty result still stores an empty set.
   /// </summary>
-  protected object LoadCollationNames(AsyncTask task)
+  protected object LoadCollationNames(LoadTask task)
   {
     SqlConnection connection = this.OpenConnection2();
     try

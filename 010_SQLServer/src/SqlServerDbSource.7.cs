@@ -13,7 +13,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Any error from the registry query is swallowed, so the backup directory is left unchanged
 	/// and the method still returns null. The connection is always released.
 	/// </summary>
-	protected object ReadBackupDirectory(AsyncTask asyncTask)
+	protected object ReadBackupDirectory(LoadTask asyncTask)
 	{
 		SqlConnection connection = OpenConnection2();
 		try
@@ -96,21 +96,21 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		return null;
 	}
 
-	protected AsyncTask CreateLoadTablesTask()
+	protected LoadTask CreateLoadTablesTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LoadTables, ProgressTracker.GetTrackerOf, Scheduler);
+		LoadTask asyncTask = new LoadTask(LoadTables, ProgressTracker.GetTrackerOf, Scheduler);
 		ProgressTracker.Attach(asyncTask, 200f);
 		return asyncTask;
 	}
 
-	protected AsyncTask CreateLoadFunctionsTask()
+	protected LoadTask CreateLoadFunctionsTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LoadFunctions, ProgressTracker.GetTrackerOf, Scheduler);
+		LoadTask asyncTask = new LoadTask(LoadFunctions, ProgressTracker.GetTrackerOf, Scheduler);
 		ProgressTracker.Attach(asyncTask, 20f);
 		return asyncTask;
 	}
 
-	protected object LoadTables(AsyncTask asyncTask_)
+	protected object LoadTables(LoadTask asyncTask_)
 	{
 		LoadContext taskData = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection sqlSchemas = new DbEntityCollection();
@@ -241,7 +241,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 					sqlSchemas.IsReadOnly = false;
 					while (reader.Read())
 					{
-						SqlTable sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
+						TableEntity sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
 						sqlSchema.Parent = taskData.Schema;
 						sqlSchemas.Add(sqlSchema);
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
@@ -269,7 +269,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		return null;
 	}
 
-	protected object LoadFunctions(AsyncTask asyncTask_)
+	protected object LoadFunctions(LoadTask asyncTask_)
 	{
 		LoadContext taskData = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection procedures = new DbEntityCollection();
@@ -326,7 +326,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 					{
 						// Table-valued functions are kept as TableEntity objects with only ID,
 						// name and parent set.
-						SqlTable procedure = new SqlTable();
+						TableEntity procedure = new TableEntity();
 						procedure.SetServerInfo(Context);
 
 						procedure.ID = Convert.ToInt32(reader.GetValue(0));
@@ -357,10 +357,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Reads one row of the LoadTables query. The column order here must match the SELECT chosen
 	/// for the same server version.
 	/// </summary>
-	protected SqlTable ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
+	protected TableEntity ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
 	{
 		int i = 0;
-		SqlTable sqlSchema = new SqlTable();
+		TableEntity sqlSchema = new TableEntity();
 		sqlSchema.SetServerInfo(Context);
 
 		sqlSchema.SetSchemaId(Convert.ToInt32(reader.GetValue(i++)));
@@ -456,17 +456,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
 	#region Triggers
 
-	protected AsyncTask CreateLoadTriggersTask()
+	protected LoadTask CreateLoadTriggersTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LoadTriggers, ProgressTracker.GetTrackerOf,
+		LoadTask asyncTask = new LoadTask(LoadTriggers, ProgressTracker.GetTrackerOf,
 			Scheduler);
 		ProgressTracker.Attach(asyncTask, 15f);
 		return asyncTask;
 	}
 
-	protected AsyncTask CreateLoadTriggerEventsTask()
+	protected LoadTask CreateLoadTriggerEventsTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LoadTriggerEvents, ProgressTracker.GetTrackerOf,
+		LoadTask asyncTask = new LoadTask(LoadTriggerEvents, ProgressTracker.GetTrackerOf,
 			Scheduler);
 		ProgressTracker.Attach(asyncTask, 15f);
 		return asyncTask;
@@ -476,9 +476,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Assigning triggers only rearranges objects already in memory, so it runs on the default
 	/// scheduler rather than on Scheduler, which the query tasks use.
 	/// </summary>
-	protected AsyncTask CreateAssignTriggersTask()
+	protected LoadTask CreateAssignTriggersTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(AssignTriggers, ProgressTracker.GetTrackerOf,
+		LoadTask asyncTask = new LoadTask(AssignTriggers, ProgressTracker.GetTrackerOf,
 			TaskScheduler.GetCoreScheduler());
 		ProgressTracker.Attach(asyncTask, 1f);
 		return asyncTask;
@@ -490,9 +490,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// map. Both maps are put into the context before any query runs, so AssignTriggers and
 	/// LoadTriggerEvents find them even when this method returns early or finds no rows.
 	/// </summary>
-	private object LoadTriggers(AsyncTask asyncTask_)
+	private object LoadTriggers(LoadTask asyncTask_)
 	{
-		Dictionary<int, SqlModule> all = new Dictionary<int, SqlModule>();
+		Dictionary<int, Trigger> all = new Dictionary<int, Trigger>();
 		Dictionary<int, DbEntityCollection> grouped = new Dictionary<int, DbEntityCollection>();
 
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
@@ -560,7 +560,7 @@ ORDER BY tr.parent_id ASC";
 					while (reader.Read())
 					{
 						int parentIDBoxed;
-						SqlModule trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
+						Trigger trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
 						trigger.definition = ctx.Definitions;
 
 						if (parentID != parentIDBoxed)
@@ -603,7 +603,7 @@ ORDER BY tr.parent_id ASC";
 	private SqlModule ReadTrigger(SqlDataReader reader, SqlDatabase taskData,
 		bool isSql2000, out int parentId)
 	{
-		SqlModule trigger = null;
+		Trigger trigger = null;
 		if (isSql2000)
 		{
 			parentId = reader.GetInt32(0);
@@ -671,7 +671,7 @@ ORDER BY tr.parent_id ASC";
 	/// gets a triggers collection, empty when the map has no group for its id, so its "Triggers"
 	/// part becomes available.
 	/// </summary>
-	private object AssignTriggers(AsyncTask asyncTask_)
+	private object AssignTriggers(LoadTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		SqlDatabase database = ctx.Schema;
@@ -695,7 +695,7 @@ ORDER BY tr.parent_id ASC";
 			IDbEntityCollection tables = database.Tables;
 			for (int i = 0; i < tables.Count; i++)
 			{
-				SqlTable t = (SqlTable)tables[i];
+				TableEntity t = (TableEntity)tables[i];
 
 				DbEntityCollection table_dmlTriggers;
 				if (!grouped.TryGetValue((int)t.ID, out table_dmlTriggers))
@@ -746,7 +746,7 @@ ORDER BY tr.parent_id ASC";
 	/// "triggers" map or the indexer throws. Rows for one trigger don't need to be adjacent,
 	/// because the lookup repeats whenever the id changes.
 	/// </summary>
-	private object LoadTriggerEvents(AsyncTask asyncTask_)
+	private object LoadTriggerEvents(LoadTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		SqlDatabase database = ctx.Schema;
@@ -790,7 +790,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 					}
 
 					int parentID = -1;
-					SqlModule trigger = null;
+					Trigger trigger = null;
 					while (reader.Read())
 					{
 						int parentIDBoxed = reader.GetInt32(0);
@@ -861,17 +861,17 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		}
 	}
 
-	protected AsyncTask CreateLoadCollationsTask()
+	protected LoadTask CreateLoadCollationsTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LoadCollations, ProgressTracker.GetTrackerOf,
+		LoadTask asyncTask = new LoadTask(LoadCollations, ProgressTracker.GetTrackerOf,
 			TaskScheduler.GetCoreScheduler());
 		ProgressTracker.Attach(asyncTask, 0.01f);
 		return asyncTask;
 	}
 
-	protected AsyncTask CreateLoadUserTypesTask()
+	protected LoadTask CreateLoadUserTypesTask()
 	{
-		AsyncTask asyncTask = new AsyncTask(LoadUserTypes, ProgressTracker.GetTrackerOf,
+		LoadTask asyncTask = new LoadTask(LoadUserTypes, ProgressTracker.GetTrackerOf,
 			Scheduler);
 		ProgressTracker.Attach(asyncTask, 25f);
 		return asyncTask;
@@ -881,7 +881,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// Linking table types needs no connection, so it uses the default scheduler like the other
 	/// in-memory steps.
 	/// </summary>
-	protected AsyncTask CreateLoadSystemTypesTask()
+	protected LoadTask CreateLoadSystemTypesTask()
 	{
 		AsyncTask asyncTask = new AsyncTask(LinkTableTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 		ProgressTracker.Attach(asyncTask, 1f);
@@ -891,7 +891,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// <summary>
 	/// The collation name is passed only when the tracker has one, and null otherwise.
 	/// </summary>
-	protected object LoadCollations(AsyncTask asyncTask_)
+	protected object LoadCollations(LoadTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection sqlTypes = BuildSystemDataTypes(ctx.Connection,
@@ -901,7 +901,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		return null;
 	}
 
-	protected object LoadUserTypes(AsyncTask asyncTask_)
+	protected object LoadUserTypes(LoadTask asyncTask_)
 	{
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 
@@ -1027,7 +1027,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 					userTypes.IsReadOnly = false;
 					while (reader.Read())
 					{
-						DataTypeBase sqlType = ReadDataType(reader, isSql2000, true);
+						DataType sqlType = ReadDataType(reader, isSql2000, true);
 						sqlType.Parent = ctx.Schema;
 						userTypes.Add(sqlType);
 

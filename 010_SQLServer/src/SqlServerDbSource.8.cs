@@ -13,7 +13,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Binds each table type to its internal table. Tables must already be in the constraint entity
     /// cache, so this step has to run after tables are loaded.
     /// </summary>
-    protected object LinkTableTypes(AsyncTask task)
+    protected object LinkTableTypes(LoadTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
         IDbEntityCollection dataTypes = context.Schema.Types;
@@ -25,7 +25,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             {
                 if (entity.EntityType != "TableType")
                     continue;
-                TableType tableType = (TableType)entity;
+                TableTypeEntity tableType = (TableTypeEntity)entity;
                 IDbEntity table = null;
                 // A table type whose table is not in the cache stops the whole step with an
                 // exception instead of being left unbound.
@@ -43,10 +43,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// the SELECT exactly. Legacy rows have no assembly or table-type flags and no rule column, so
     /// on a legacy server every type is read as built-in.
     /// </summary>
-    protected DataTypeBase ReadDataType(SqlDataReader reader, bool isLegacy, bool isUserDefined)
+    protected DataType ReadDataType(SqlDataReader reader, bool isLegacy, bool isUserDefined)
     {
         int index = 0;
-        DataTypeBase dataType;
+        DataType dataType;
         int systemTypeId = Convert.ToInt32(reader.GetValue(index++));
         int userTypeId = Convert.ToInt32(reader.GetValue(index++));
         int schemaId = Convert.ToInt32(reader.GetValue(index++));
@@ -65,7 +65,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         if (isAssemblyType)
         {
-            ClrType clrType = new ClrType();
+            ClrDataType clrType = new ClrDataType();
             dataType = clrType;
             // Defaults to -1 so that a NULL length also ends up as int.MaxValue in the check
             // below.
@@ -92,7 +92,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else if (isTableType)
         {
-            TableType tableType = new TableType();
+            TableTypeEntity tableType = new TableTypeEntity();
             dataType = tableType;
             // Skips the eleven columns that only the other branches read. The table id is the
             // column after them.
@@ -102,7 +102,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else
         {
-            PrimitiveType builtInType = new PrimitiveType();
+            BuiltInDataType builtInType = new BuiltInDataType();
             dataType = builtInType;
             long maxLength = 0L;
             if (!reader.IsDBNull(index))
@@ -156,7 +156,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// newer servers are added only when the version allows them. The returned collection is
     /// read-only.
     /// </summary>
-    protected DbEntityCollection BuildSystemDataTypes(SqlServerVersionInfo serverInfo, string collation)
+    protected DbEntityCollection BuildSystemDataTypes(ServerInfo serverInfo, string collation)
     {
         // Without a collation, string types get the default collation named here.
         if (collation == null)
@@ -216,19 +216,19 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// example, geometry gets its own id but the system type id of Udt. All of these types go into
     /// schema id 4.
     /// </summary>
-    protected DataTypeBase CreateDataType(string name, SqlDataType type, SqlDataType baseType, int length, bool nullable, int precision, int scale, string collation, Version version)
+    protected DataType CreateDataType(string name, SqlDataType type, SqlDataType baseType, int length, bool nullable, int precision, int scale, string collation, Version version)
     {
-        DataTypeBase dataType;
+        DataType dataType;
         int schemaId = 4;
         // These three types are built as assembly types bound to the spatial and hierarchy
         // classes. Every other type becomes a built-in type.
         bool isClrType = type == SqlDataType.HierarchyID || type == SqlDataType.Geometry || type == SqlDataType.Geography;
         if (isClrType)
         {
-            ClrType clrType = new ClrType();
+            ClrDataType clrType = new ClrDataType();
             dataType = clrType;
             string assemblyVersion = "10.0.0.0";
-            if (SqlServerVersions.IsSql2012OrLater(version))
+            if (ServerVersions.IsSql2012OrLater(version))
                 assemblyVersion = "11.0.0.0";
             clrType.MaxLength = length;
             clrType.SetDefaultState(1);
@@ -255,7 +255,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else
         {
-            PrimitiveType builtInType = new PrimitiveType();
+            BuiltInDataType builtInType = new BuiltInDataType();
             dataType = builtInType;
             builtInType.IsNullable = nullable;
             builtInType.MaxLength = length;
@@ -273,7 +273,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         return dataType;
     }
 
-    protected AsyncTask CreateViewsTask()
+    protected LoadTask CreateViewsTask()
     {
         AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadViews), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
         // Attaches a progress weight of 80 for this step.
@@ -285,7 +285,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Loads all views of the schema. Every cancel check returns null without publishing the views,
     /// so a cancelled load never sets a partial collection.
     /// </summary>
-    protected object LoadViews(AsyncTask task)
+    protected object LoadViews(LoadTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
         DbEntityCollection views = new DbEntityCollection();
@@ -455,7 +455,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             task.AddTask(this.CreateXmlSchemaCollectionsTask());
     }
 
-    protected AsyncTask CreateXmlSchemaCollectionsTask()
+    protected LoadTask CreateXmlSchemaCollectionsTask()
     {
         AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(this.LoadXmlSchemaCollections), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
         // Attaches a progress weight of 25 for this step.
@@ -463,7 +463,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         return task;
     }
 
-    protected object LoadXmlSchemaCollections(AsyncTask task)
+    protected object LoadXmlSchemaCollections(LoadTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
         SqlConnection sqlConnection = this.OpenConnection2();
@@ -504,7 +504,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                     collections.IsReadOnly = false;
                     while (reader.Read())
                     {
-                        SqlXmlSchemaCollection collection = this.ReadXmlSchemaCollection(reader);
+                        XmlSchemaCollectionEntity collection = this.ReadXmlSchemaCollection(reader);
                         collection.Parent = context.Schema;
                         collection.definition = context.Definitions;
                         collections.Add(collection);
@@ -542,10 +542,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// <summary>
     /// Reads one row by column position. The checksum column is required and must not be NULL.
     /// </summary>
-    protected SqlXmlSchemaCollection ReadXmlSchemaCollection(SqlDataReader reader)
+    protected XmlSchemaCollectionEntity ReadXmlSchemaCollection(SqlDataReader reader)
     {
         int index = 0;
-        SqlXmlSchemaCollection collection = new SqlXmlSchemaCollection();
+        XmlSchemaCollectionEntity collection = new XmlSchemaCollectionEntity();
         collection.SetServerInfo(this.Context);
         collection.SetSchemaId(Convert.ToInt32(reader.GetValue(index++)));
         collection.ID = Convert.ToInt32(reader.GetValue(index++));
@@ -561,7 +561,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     public SqlServerDbSource()
     {
         // Starts with a default server version and edition until a real server is known.
-        this.Context = new SqlServerVersionInfo(SqlServerVersions.DefaultVersion, SqlServerEditions.Express);
+        this.Context = new ServerInfo(ServerVersions.DefaultVersion, SqlServerEditions.Express);
         this.connection = new SqlConnection();
         // Subscribes to state changes. Dispose removes this handler.
         this.connection.StateChange += new StateChangeEventHandler(this.OnStateChange);

@@ -30,7 +30,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       if (!IsEnabled)
         connectionStringBuilder.Remove("Password");
       else if (encryptPassword)
-        connectionStringBuilder.Password = StringCipher.Encrypt(connectionStringBuilder.Password);
+        connectionStringBuilder.Password = PasswordCipher.Encrypt(connectionStringBuilder.Password);
     }
     return connectionStringBuilder.ToString();
   }
@@ -81,7 +81,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     if (string.IsNullOrEmpty(connectionString))
       return;
-    // The password is written encrypted. ReadXml reverses this with StringCipher.Decrypt.
+    // The password is written encrypted. ReadXml reverses this with PasswordCipher.Decrypt.
     xml.WriteElementString("Connection", BuildConnectionString(true));
   }
 
@@ -111,7 +111,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               // is not set.
               try
               {
-                builder.Password = StringCipher.Decrypt(builder.Password);
+                builder.Password = PasswordCipher.Decrypt(builder.Password);
                 IsEnabled = true;
               }
               catch
@@ -309,7 +309,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  protected AsyncTask CreateLoginsTask()
+  protected LoadTask CreateLoginsTask()
   {
     // Every loader reports a weighted share of overall progress. A weight of 25 makes these steps
     // count equally.
@@ -318,7 +318,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return task;
   }
 
-  private object LoadLogins(AsyncTask task)
+  private object LoadLogins(LoadTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
@@ -457,28 +457,28 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return login;
   }
 
-  protected AsyncTask CreateUsersTask()
+  protected LoadTask CreateUsersTask()
   {
     AsyncTask task = new AsyncTask(LoadDatabasePrincipals, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected AsyncTask CreateLoginLinkTask()
+  protected LoadTask CreateLoginLinkTask()
   {
     AsyncTask task = new AsyncTask(LinkLogins, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected AsyncTask CreateRoleMembersTask()
+  protected LoadTask CreateRoleMembersTask()
   {
     AsyncTask task = new AsyncTask(LoadRoleMembers, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected AsyncTask CreateReferencesTask()
+  protected LoadTask CreateReferencesTask()
   {
     AsyncTask task = new AsyncTask(ResolveObjectReferences, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
@@ -489,7 +489,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Owner IDs were read as numbers during earlier loads. This step must run after principals are
   /// loaded so that each ID resolves through the context. An ID of -1 means no owner.
   /// </summary>
-  private object ResolveObjectReferences(AsyncTask task)
+  private object ResolveObjectReferences(LoadTask task)
   {
     LoadContext context = LoadContext.GetContext(task);
     SqlDatabase database = context.Schema;
@@ -525,7 +525,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     // The triggers entry must already be in the common data. The loader that stores it runs before
     // this step.
     var triggers = (Dictionary<int, SqlModule>)context["triggers"];
-    foreach (SqlModule trigger in triggers.Values)
+    foreach (Trigger trigger in triggers.Values)
     {
       if (trigger.LocalId != -1)
         trigger.SetExecuteAsPrincipal(context.GetPrincipal(trigger.LocalId));
@@ -546,7 +546,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  private object LoadDatabasePrincipals(AsyncTask task)
+  private object LoadDatabasePrincipals(LoadTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
@@ -683,7 +683,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return null;
   }
 
-  private object LinkLogins(AsyncTask task)
+  private object LinkLogins(LoadTask task)
   {
     LoadContext context = LoadContext.GetContext(task);
     SqlDatabase database = context.Schema;
@@ -711,7 +711,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return null;
   }
 
-  private object LoadRoleMembers(AsyncTask task)
+  private object LoadRoleMembers(LoadTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
@@ -872,14 +872,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return role;
   }
 
-  protected AsyncTask CreatePermissionsTask()
+  protected LoadTask CreatePermissionsTask()
   {
     AsyncTask task = new AsyncTask(LoadPermissions, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  private object LoadPermissions(AsyncTask task)
+  private object LoadPermissions(LoadTask task)
   {
     bool isLegacyServer = SqlServerVersions.IsSql2000(serverInfo2.Version);
     if (isLegacyServer) throw new NotImplementedException();
@@ -953,7 +953,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               permission.SetGrantee(context.GetPrincipal(reader.GetInt32(3)));
               permission.SetGrantor(context.GetPrincipal(reader.GetInt32(4)));
               permission.Name = reader.GetString(5);
-              permission.SetState((ConstraintCode)reader.GetString(6)[0]);
+              permission.SetState((PermissionState)reader.GetString(6)[0]);
 
               permissionsList.Add(permission);
 
@@ -1024,7 +1024,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         if ((target != null) && (minorId > 0))
         {
-          if (target is SqlFunction)
+          if (target is RoutineEntity)
             target = ((SqlFunction)target).OutputTable().Columns.GetEntityByID(minorId) as SqlObjectBase;
 
           target = ((IDbTableEntity)target).Columns.GetEntityByID(minorId) as SqlObjectBase;
@@ -1051,14 +1051,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  protected AsyncTask CreateObjectsTask()
+  protected LoadTask CreateObjectsTask()
   {
     AsyncTask task = new AsyncTask(LoadRoutines, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected AsyncTask CreateDefaultsTask()
+  protected LoadTask CreateDefaultsTask()
   {
     AsyncTask task = new AsyncTask(LoadParameters, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
@@ -1068,19 +1068,19 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// No progress weight is attached, so this step does not move the weighted total.
   /// </summary>
-  protected AsyncTask CreateEmptyTask()
+  protected LoadTask CreateEmptyTask()
   {
     AsyncTask task = new AsyncTask(LinkParameters, ProgressTracker.GetTrackerOf, Scheduler);
     return task;
   }
 
-  protected AsyncTask CreateCompletionTask()
+  protected LoadTask CreateCompletionTask()
   {
     AsyncTask task = new AsyncTask(BindParameterTypes, ProgressTracker.GetTrackerOf, Scheduler);
     return task;
   }
 
-  protected AsyncTask CreateSourceTask()
+  protected LoadTask CreateSourceTask()
   {
     // This step uses the default scheduler, not the source scheduler. A weight of 1 makes it a
     // negligible share of total progress.

@@ -15,18 +15,18 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   #region Protected Methods
 
   // Creates a task that fills Column objects
-  protected AsyncTask CreateColumnLoadTask()
+  protected LoadTask CreateColumnLoadTask()
   {
     // The weights passed to Attach set this task's share of total progress: 1000 here against 20
     // for each linking task.
-    AsyncTask task = new AsyncTask(LoadColumns, ProgressTracker.GetTrackerOf, Scheduler);
+    LoadTask task = new LoadTask(LoadColumns, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 1000);
 
     return task;
   }
 
   // Creates a task that attaches columns to their tables and views
-  protected AsyncTask CreateTypeLoadTask()
+  protected LoadTask CreateTypeLoadTask()
   {
     AsyncTask task = new AsyncTask(AttachColumnsToTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);
@@ -35,7 +35,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   }
 
   // Creates a task that fills Column.DataType property
-  protected AsyncTask CreateDataTypeLinkTask()
+  protected LoadTask CreateDataTypeLinkTask()
   {
     AsyncTask task = new AsyncTask(ResolveColumnTypes, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);
@@ -44,7 +44,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   }
 
   // Creates a task that applies defaults and rules to columns
-  protected AsyncTask CreateDefaultRuleTask()
+  protected LoadTask CreateDefaultRuleTask()
   {
     AsyncTask task = new AsyncTask(ApplyDefaultsAndRules, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);
@@ -53,7 +53,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   }
 
   // Creates column objects and groups them by table ID
-  protected object LoadColumns(AsyncTask asyncTask)
+  protected object LoadColumns(LoadTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = new Dictionary<int, DbEntityCollection>();
@@ -225,7 +225,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           while (reader.Read())
           {
             int tableID;
-            SqlColumn column = ReadColumn(reader, isMsSql2005, isMsSql2008, out tableID);
+            ColumnDefinition column = ReadColumn(reader, isMsSql2005, isMsSql2008, out tableID);
 
             // We expect that columns are sorted by table ID and column number
 
@@ -273,7 +273,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Attaches column collections to their tables and views
-  protected object AttachColumnsToTables(AsyncTask asyncTask)
+  protected object AttachColumnsToTables(LoadTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
@@ -302,9 +302,9 @@ ORDER BY c.object_id ASC, c.column_id ASC";
         // skipped, and its columns stay unattached.
         if (dataTypes.TryGetValue(tableID, out owner))
         {
-          if (owner is SqlTable)
+          if (owner is TableEntity)
           {
-            SqlTable table = (SqlTable)owner;
+            TableEntity table = (TableEntity)owner;
             table.SetColumns(columnCollection);
             AssignParent(table, columnCollection);
           }
@@ -321,7 +321,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Fills Column.DataType property
-  protected object ResolveColumnTypes(AsyncTask asyncTask)
+  protected object ResolveColumnTypes(LoadTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
@@ -340,7 +340,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
         DbEntityCollection columnCollection = columnsPair.Value;
 
-        foreach (SqlColumn column in columnCollection)
+        foreach (ColumnDefinition column in columnCollection)
         {
           IDbEntity dataType;
           // Every column must resolve to a cached data type. A missing ID stops the whole task
@@ -356,7 +356,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Fills column defaults and rules
-  protected object ApplyDefaultsAndRules(AsyncTask asyncTask)
+  protected object ApplyDefaultsAndRules(LoadTask asyncTask)
   {
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
@@ -379,7 +379,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
         DbEntityCollection columnCollection = columnsPair.Value;
 
-        foreach (SqlColumn column in columnCollection)
+        foreach (ColumnDefinition column in columnCollection)
         {
           IDbEntity column_default;
           if (getDefault && column.HasDefault)
@@ -408,14 +408,14 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Reads Column from DataReader
-  private SqlColumn ReadColumn(SqlDataReader reader, bool isMsSql2005, bool isMsSql2008, out int tableID)
+  private ColumnDefinition ReadColumn(SqlDataReader reader, bool isMsSql2005, bool isMsSql2008, out int tableID)
   {
     // The ordinal i must match the SELECT list of the query chosen for this server version.
     // Adding, removing or reordering a selected column means changing the reads below in the same
     // order.
     int i = 0;
 
-    SqlColumn column = new SqlColumn();
+    ColumnDefinition column = new ColumnDefinition();
     column.SetServerInfo(Context);
 
     tableID = Convert.ToInt32(reader.GetValue(i++));

@@ -71,7 +71,7 @@ public sealed class SchemaSynchronizer
 	}
 
 	/// <summary>
-	/// Blocks until preparation ends and throws when the task finishes in state 5.
+	/// Blocks until preparation ends and throws when the task faulted.
 	/// </summary>
 	public void Prepare()
 	{
@@ -137,7 +137,7 @@ public sealed class SchemaSynchronizer
 	}
 
 	/// <summary>
-	/// When a run that did not succeed leaves the target in state ai.l, g() is called on it.
+	/// When a run that did not succeed leaves the target connection open, it is disconnected.
 	/// Per-run state is then cleared.
 	/// </summary>
 	private void OnSynchronizeCompleted(object sender, EventArgs e)

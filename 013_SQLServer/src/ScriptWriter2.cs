@@ -149,7 +149,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
       string path = Path.Combine(this.outputFolder, name);
       PrepareForWrite(path);
       stream = new FileStream(path, append ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write,
-        FileShare.Read, MemoryUtils.CalcBestBufferSize(path));
+        FileShare.Read, MemoryCopy.CalcBestBufferSize(path));
       // With append, writing continues at the end of the existing file.
       stream.Position = stream.Length;
     }

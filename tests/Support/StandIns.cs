@@ -64,7 +64,7 @@ namespace Tests.Support
     internal static string Program(string folder, string assembly)
     {
       // The stand-ins are built beside the tests, in the same configuration.
-      string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+      string config = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
       return Path.Combine(RepoRoot, "stubs", folder, "bin", config, "net10.0", assembly + ".dll");
     }
 
@@ -82,8 +82,7 @@ namespace Tests.Support
         int at = line.IndexOf(readyPrefix, StringComparison.Ordinal);
         if (at >= 0)
         {
-          process.OutputDataReceived += (s, e) => { };
-          process.BeginOutputReadLine();
+          System.Threading.Tasks.Task.Run(() => process.StandardOutput.ReadToEnd());
           return new StandIn(process, int.Parse(line.Substring(at + readyPrefix.Length).Trim()));
         }
       }

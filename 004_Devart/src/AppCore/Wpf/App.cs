@@ -8,25 +8,25 @@ namespace Devart.AppCore.Wpf
 {
   internal struct CommandState
   {
-    internal string Icon;
-    internal string Name;
-    internal bool IsAvailable;
-    internal bool IsChecked;
-    internal bool IsEnabled;
+    internal string txt;
+    internal string hnt;
+    internal bool visible;
+    internal bool isChecked;
+    internal bool enabled;
   }
 
   /// <summary>
-  /// One bit per CommandState field, so several changes combine; Name and IsEnabled together give
+  /// One bit per CommandState field, so several changes combine; Hint and Enabled together give
   /// 18.
   /// </summary>
   [Flags]
   internal enum CommandStateChanges
   {
     None = 0,
-    Icon = 1,
-    Name = 2,
-    IsAvailable = 4,
-    IsChecked = 8,
-    IsEnabled = 16,
+    Text = 1,
+    Hint = 2,
+    Visible = 4,
+    Checked = 8,
+    Enabled = 16,
   }
 }

@@ -147,7 +147,7 @@ namespace Devart.AppCore.Wpf
 
 			// Only commands registered at runtime can be removed; the cast assumes every stored
 			// command is a Command, which holds for this class.
-			if (!((Command)cmd).IsDynamic)
+			if (!((Command)cmd).ProxyIcon)
 				throw new ArgumentException(string.Format("The command '{0}' cannot be removed, because it was not added at runtime.", commandUID));
 
 			_commands.Remove(cmd.UID);
@@ -164,8 +164,8 @@ namespace Devart.AppCore.Wpf
 				// A registered plug-in service is bound at once; otherwise the adapter gets the
 				// factory, so the lookup runs later through ServiceFactory and fails there if the
 				// service still does not exist.
-				if (_plugins != null && _plugins.DoesServiceExist(command.PluginID))
-					target = new DelegateTargetAdapter(_plugins.RequireService(command.PluginID));
+				if (_plugins != null && _plugins.IsLoaded(command.PluginID))
+					target = new DelegateTargetAdapter(_plugins.Load(command.PluginID));
 				else
 					target = new DelegateTargetAdapter(_serviceFactory, command.PluginID);
 
@@ -184,7 +184,7 @@ namespace Devart.AppCore.Wpf
 			// flags.
 			Command cmd = command as Command;
 			if (cmd != null)
-				cmd.UpdateStates();
+				cmd.Refresh();
 
 			// Filters run first; the first that returns true handles the command and the plug-in
 			// target is skipped.
@@ -222,7 +222,7 @@ namespace Devart.AppCore.Wpf
 				_tracer.LogVerbose("Initializing command manager...");
 
 			IDataNode commandsNode;
-			if (!dataTree.TryFindNode(null, "/UI/commands", out commandsNode))
+			if (!dataTree.TryGetNode(null, "/UI/commands", out commandsNode))
 			{
 				if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
 					_tracer.LogError("The data tree does not contain commands node.");
@@ -240,9 +240,9 @@ namespace Devart.AppCore.Wpf
 					{
 						string name = null;
 						string text = null;
-						foreach (string key in item.Keys)
+						foreach (string key in item.ValueNames)
 						{
-							string value = item[key];
+							string value = item.GetValue(key);
 							if (key.Equals("name", StringComparison.OrdinalIgnoreCase))
 								name = value;
 							else if (key.Equals("text", StringComparison.OrdinalIgnoreCase))
@@ -266,7 +266,7 @@ namespace Devart.AppCore.Wpf
 						if (text == null)
 							text = name;
 
-						string pluginID = item.PluginID;
+						string pluginID = item.Owner;
 
 						RegisterCommandGroupCore(pluginID, name, text, false);
 					}
@@ -313,9 +313,9 @@ namespace Devart.AppCore.Wpf
 							string hint = null;
 							string icon = null;
 							CommandFlags flags = CommandFlags.None;
-							foreach (string key in item.Keys)
+							foreach (string key in item.ValueNames)
 							{
-								string value = item[key];
+								string value = item.GetValue(key);
 								if (key.Equals("name", StringComparison.OrdinalIgnoreCase))
 									name = value;
 								else if (key.Equals("text", StringComparison.OrdinalIgnoreCase))
@@ -380,7 +380,7 @@ namespace Devart.AppCore.Wpf
 								continue;
 							}
 
-							string pluginID = item.PluginID;
+							string pluginID = item.Owner;
 
 							// Registered with throwOnError false, so a duplicate or an empty
 							// plug-in ID returns null and is only counted as a failure.
@@ -525,7 +525,7 @@ namespace Devart.AppCore.Wpf
 			if (_plugins == null)
 				throw new InvalidOperationException("The Plugin Manager is not initialized.");
 
-			return _plugins.RequireService(pid);
+			return _plugins.Load(pid);
 		}
 
 		#endregion Methods
@@ -591,11 +591,9 @@ namespace Devart.AppCore.Wpf
 			RegisterCommandGroup(groupName, text);
 		}
 
-		ICommand ICommandManager.RegisterCommand(string commandUID, string pluginID, string text, string hint, string icon, PluginCommandFlags flags)
+		ICommand ICommandManager.RegisterCommand(string commandUID, string pluginID, string text, string hint, string icon, CommandFlags flags)
 		{
-			// The interface flags are cast straight to CommandFlags, so both enums must keep the
-			// same values.
-			return RegisterCommand(commandUID, pluginID, text, hint, icon, (CommandFlags)flags);
+			return RegisterCommand(commandUID, pluginID, text, hint, icon, flags);
 		}
 
 		void ICommandManager.UnregisterCommand(string commandUID)

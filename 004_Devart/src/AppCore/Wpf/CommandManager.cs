@@ -55,8 +55,8 @@ namespace Devart.AppCore.Wpf {
     internal void Refresh() {
       this.txt = null;
       this.hnt = null;
-      this.visible = (((int)flags & (int)CommandFlags.Invisible) != (int)CommandFlags.Invisible);
-      this.enabled = (((int)flags & (int)CommandFlags.Disable) != (int)CommandFlags.Disable);
+      this.visible = (((int)flags & (int)CommandFlags.Hidden) != (int)CommandFlags.Hidden);
+      this.enabled = (((int)flags & (int)CommandFlags.Disabled) != (int)CommandFlags.Disabled);
       this.isChecked = (((int)flags & (int)CommandFlags.Checked) == (int)CommandFlags.Checked);
     }
 
@@ -110,7 +110,7 @@ namespace Devart.AppCore.Wpf {
     private string GetString(string tag) {
       string value = null;
       if (this.strResManager != null) {
-        value = this.strResManager.GetString(tag);
+        value = this.strResManager.GetByKey(tag);
       }
       if (value == null) {
         value = tag ?? string.Empty;
@@ -268,7 +268,7 @@ namespace Devart.AppCore.Wpf {
       get {
         if (this.text == null) {
           if (this.strResManager != null) {
-            this.text = this.strResManager.GetString(this.textTag);
+            this.text = this.strResManager.GetByKey(this.textTag);
           }
           if (this.text == null) {
             this.text = this.textTag ?? string.Empty;

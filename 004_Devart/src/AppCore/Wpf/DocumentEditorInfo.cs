@@ -34,7 +34,7 @@ namespace Devart.AppCore.Wpf {
 		private string GetResourceString(string key) {
 			string value = null;
 			if(stringResourceManager != null)
-				value = stringResourceManager.GetString(key);
+				value = stringResourceManager.GetByKey(key);
 			if(value == null)
 				value = key ?? String.Empty;
 			return value;

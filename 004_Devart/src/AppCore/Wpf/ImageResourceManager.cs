@@ -123,7 +123,7 @@ namespace Devart.AppCore.Wpf
 
         #region Methods
 
-        protected override BitmapImage ProcessRawResource(ResourceManager resManager, string resourceKey, CultureInfo culture)
+        protected override BitmapImage LoadValue(ResourceManager resManager, string resourceKey, CultureInfo culture)
         {
             Stream s = resManager.GetStream(resourceKey, culture);
             if (s == null)

@@ -30,13 +30,13 @@ namespace Devart.AppCore.Wpf
     internal void Update()
     {
       // Targets are rebuilt only when the window reference changes, so the same window keeps one
-      // SimpleCommandTarget between timer ticks.
-      IWindow mainWindow = m_windows.Main;
-      IWindow popupWindow = m_windows.Popup;
+      // DelegateTargetAdapter between timer ticks.
+      IWindow mainWindow = m_windows.GetMainWindow();
+      IWindow popupWindow = m_windows.GetActiveWindow();
       if (mainWindow != null)
       {
         if (!object.ReferenceEquals(m_windowMain, mainWindow))
-          m_mainCommands = new SimpleCommandTarget(mainWindow.View);
+          m_mainCommands = new DelegateTargetAdapter(mainWindow.GetContent().View);
         //else the reference is the same, use existing
       }
       //handle other cases of mainWindow
@@ -48,7 +48,7 @@ namespace Devart.AppCore.Wpf
       if ((popupWindow != null) && (!object.ReferenceEquals(mainWindow, popupWindow)))
       {
         if (!object.ReferenceEquals(m_windowPopup, popupWindow))
-          m_popupCommands = new SimpleCommandTarget(popupWindow.View);
+          m_popupCommands = new DelegateTargetAdapter(popupWindow.GetContent().View);
         //else the reference is the same, use existing
       }
       //handle other cases of popupWindow
@@ -68,11 +68,9 @@ namespace Devart.AppCore.Wpf
     /// <returns>True if given command has been updated, false otherwise.</returns>
     public bool UpdateCommand(ICommand command, object parameter, object arg)
     {
-      // Filters are read through IFilterCommands, so the command manager must implement it or the
-      // cast throws.
-      for (int i = 0; i < ((IFilterCommands)m_commands).Filters.Count; i++)
+      for (int i = 0; i < m_commands.CommandFilterList.Count; i++)
       {
-        if (((IFilterCommands)m_commands).Filters[i].UpdateCommand(command, parameter, arg))
+        if (m_commands.CommandFilterList[i].UpdateCommand(command, parameter, arg))
           return true;
       }
       if (m_mainCommands != null && m_mainCommands.UpdateCommand(command, parameter, arg))
@@ -81,7 +79,7 @@ namespace Devart.AppCore.Wpf
         return true;
       // This is the fallback. GetTarget is expected to return a target for any command because the
       // result is not null-checked.
-      return m_commands.GetTarget(command).UpdateCommand(command, parameter, arg);
+      return m_commands.GetCommandTarget(command).UpdateCommand(command, parameter, arg);
     }
 
     /// <summary>
@@ -91,18 +89,18 @@ namespace Devart.AppCore.Wpf
     /// <param name="parameter">The parameter for the command.</param>
     /// <param name="arg">The argument for the command.</param>
     /// <returns>True if given command has been executed, false otherwise.</returns>
-    public bool HandleCommand(ICommand command, object parameter, object arg)
+    public bool ProcessCommand(ICommand command, object parameter, object arg)
     {
-      for (int i = 0; i < ((IFilterCommands)m_commands).Filters.Count; i++)
+      for (int i = 0; i < m_commands.CommandFilterList.Count; i++)
       {
-        if (((IFilterCommands)m_commands).Filters[i].HandleCommand(command, parameter, arg))
+        if (m_commands.CommandFilterList[i].ProcessCommand(command, parameter, arg))
           return true;
       }
-      if (m_mainCommands != null && m_mainCommands.HandleCommand(command, parameter, arg))
+      if (m_mainCommands != null && m_mainCommands.ProcessCommand(command, parameter, arg))
         return true;
-      if (m_popupCommands != null && m_popupCommands.HandleCommand(command, parameter, arg))
+      if (m_popupCommands != null && m_popupCommands.ProcessCommand(command, parameter, arg))
         return true;
-      return m_commands.GetTarget(command).HandleCommand(command, parameter, arg);
+      return m_commands.GetCommandTarget(command).ProcessCommand(command, parameter, arg);
     }
   }
 }

@@ -260,8 +260,8 @@ namespace Devart.AppCore.Wpf {
       get { return null; }
     }
 
-    IWindowContent IWindow.Content {
-      get { return this.Content; }
+    IWindowContent IWindow.GetContent() {
+      return this.Content;
     }
 
     public bool CloseWindow() {

@@ -40,8 +40,8 @@ namespace Devart.AppCore.Wpf
             m_tracer = m_serviceProvider.GetService<ITracer>();
             m_mainMenues = new List<ItemsControl>();
 
-            // Unsubscribed in Finish, which also removes this manager from the update service.
-            UIUpdateService.Current.EndUpdate += new EventHandler(this.Finish);
+            // Unsubscribed in Finish, which also registers this manager with the update service.
+            UIUpdateService.Current.UpdaterRequired += new EventHandler(this.Finish);
             if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
                 m_tracer.LogVerbose("Menu manager created.");
         }
@@ -127,7 +127,7 @@ namespace Devart.AppCore.Wpf
             IDataTree dataTree = m_serviceProvider.GetService<IDataTree>(true);
 
             IDataNode menuNode;
-            if (!dataTree.GetNode(null, name, out menuNode) || menuNode.GetItems().Count == 0)
+            if (!dataTree.TryGetNode(null, name, out menuNode) || menuNode.Items.Count == 0)
             {
                 string message = string.Format("Registration of menu '{0}' is absent.", name);
                 if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Warning)
@@ -148,7 +148,7 @@ namespace Devart.AppCore.Wpf
 
             if (menuItems.Count == 0)
             {
-                string message = string.Format("Registration of menu '{0}' is invalid.", menuNode.GetName());
+                string message = string.Format("Registration of menu '{0}' is invalid.", menuNode.Name);
                 if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                     m_tracer.LogWarning(message);
 
@@ -161,7 +161,7 @@ namespace Devart.AppCore.Wpf
             // Groups are hundreds of "position": 150 and 199 share group 1, 210 starts group 2 and
             // gets a separator before it.
             if (isDynamic)
-                groupPosition = Int32.Parse(menuItems[0].GetValue("position", "0")) / 100;
+                groupPosition = Int32.Parse(menuItems[0].GetValueOrDefault("position", "0")) / 100;
 
             ICommandManager commandManager = m_serviceProvider.GetService<ICommandManager>(true);
             IStringResourceManager stringResourceManager = m_serviceProvider.GetService<IStringResourceManager>(true);
@@ -170,18 +170,18 @@ namespace Devart.AppCore.Wpf
             {
                 MenuItem mi = new MenuItem();
                 
-                string value = menuItem.GetValue("command", string.Empty);
+                string value = menuItem.GetValueOrDefault("command", string.Empty);
                 ICommand command;
-                if (commandManager.GetCommand(value, out command))
+                if (commandManager.TryFindCommandByUID(value, out command))
                 {
                     mi.Tag = command;
-                    mi.Icon = GetScaleableImage(command.IconID);
+                    mi.Icon = GetScaleableImage(command.Icon);
                     mi.Click += new RoutedEventHandler(OnMenuItemClick);
                 }
                 else
                 {
-                    mi.Header = stringResourceManager.GetError(menuItem.GetValue("text", value));
-                    mi.Icon = GetScaleableImage(menuItem.GetValue("icon", null));
+                    mi.Header = stringResourceManager.GetByKey(menuItem.GetValueOrDefault("text", value));
+                    mi.Icon = GetScaleableImage(menuItem.GetValueOrDefault("icon", null));
                 }
 
                 IDataTree dataTree = m_serviceProvider.GetService<IDataTree>(true);
@@ -197,7 +197,7 @@ namespace Devart.AppCore.Wpf
                 // add group separator if required
                 if (isDynamic)
                 {
-                    int p = Int32.Parse(menuItem.GetValue("position", "0")) / 100;
+                    int p = Int32.Parse(menuItem.GetValueOrDefault("position", "0")) / 100;
                     if (p > groupPosition)
                     {
                         groupPosition = p;
@@ -208,7 +208,7 @@ namespace Devart.AppCore.Wpf
                 menu.Items.Add(mi);
             }
 
-            UpdateMenu(menu, UIUpdateService.Current.Target);
+            UpdateMenu(menu, UIUpdateService.Current.GetCommandTarget());
         }
 
         private object GetScaleableImage(string imageID)
@@ -227,11 +227,11 @@ namespace Devart.AppCore.Wpf
 
         private bool IsMenuItemCreationAllowed(IDataItem menuItem)
         {
-            if (String.Equals(menuItem.GetTypeName(), "button", StringComparison.OrdinalIgnoreCase) ||
-                String.Equals(menuItem.GetTypeName(), "submenu", StringComparison.OrdinalIgnoreCase))
+            if (String.Equals(menuItem.Name, "button", StringComparison.OrdinalIgnoreCase) ||
+                String.Equals(menuItem.Name, "submenu", StringComparison.OrdinalIgnoreCase))
             {
-                if (!String.IsNullOrEmpty(menuItem.GetValue("text", null)) ||
-                   !String.IsNullOrEmpty(menuItem.GetValue("command", null)))
+                if (!String.IsNullOrEmpty(menuItem.GetValueOrDefault("text", null)) ||
+                   !String.IsNullOrEmpty(menuItem.GetValueOrDefault("command", null)))
                 {
                     string value;
                     int pos;
@@ -250,15 +250,15 @@ namespace Devart.AppCore.Wpf
         private IDataNode GetSubMenu(IDataTree dataTree, IDataNode menuNode, IDataItem menuItem)
         {
             // determine presence of node with the same name
-            if (menuNode.GetNodes().Count > 0)
+            if (menuNode.Nodes.Count > 0)
             {
-                string value = menuItem.GetValue("id", string.Empty);
-                if (!string.IsNullOrEmpty(value) && String.Equals(menuItem.GetTypeName(), "submenu", StringComparison.OrdinalIgnoreCase))
+                string value = menuItem.GetValueOrDefault("id", string.Empty);
+                if (!string.IsNullOrEmpty(value) && String.Equals(menuItem.Name, "submenu", StringComparison.OrdinalIgnoreCase))
                 {
                     IDataNode node;
-                    if (dataTree.GetNode(menuNode, value, out node))
+                    if (dataTree.TryGetNode(menuNode, value, out node))
                     {
-                        foreach (IDataItem subMenuItem in node.GetItems())
+                        foreach (IDataItem subMenuItem in node.Items)
                         {
                             if (this.IsMenuItemCreationAllowed(subMenuItem))
                                 return node;
@@ -278,7 +278,7 @@ namespace Devart.AppCore.Wpf
             List<string> menuItemsIDs = null;
             List<IDataItem> menuItems = new List<IDataItem>();
             string s;
-            foreach (IDataItem menuItem in menuNode.GetItems())
+            foreach (IDataItem menuItem in menuNode.Items)
             {
                 if (menuItem.TryGetValue("id", out s) && !string.IsNullOrEmpty(s))
                 {
@@ -288,7 +288,7 @@ namespace Devart.AppCore.Wpf
                     if (menuItemsIDs.Contains(s))
                     {
                         if (m_tracer != null && m_tracer.Level >= Foundation.TraceLevel.Warning)
-                            m_tracer.LogWarningFormat("Menu item has duplicate id '{0}'. Type: '{1}', Owner: '{2}'.", s, menuItem.GetTypeName(), menuItem.GetOwnerName());
+                            m_tracer.LogWarningFormat("Menu item has duplicate id '{0}'. Type: '{1}', Owner: '{2}'.", s, menuItem.Name, menuItem.Owner);
                         continue;
                     }
                     menuItemsIDs.Add(s);
@@ -303,8 +303,8 @@ namespace Devart.AppCore.Wpf
                 {
                     // Positions are non-negative ints from IsMenuItemCreationAllowed, so the
                     // difference cannot overflow; unset positions sort as 0.
-                    return Int32.Parse(left.GetValue("position", "0"))
-                        - Int32.Parse(right.GetValue("position", "0"));
+                    return Int32.Parse(left.GetValueOrDefault("position", "0"))
+                        - Int32.Parse(right.GetValueOrDefault("position", "0"));
                 });
             }
             return menuItems;
@@ -322,7 +322,7 @@ namespace Devart.AppCore.Wpf
                 this.BuildMenu(subMenuNode, menuItem, true, false);
             }
             else
-                this.UpdateMenu(menuItem, UIUpdateService.Current.Target);
+                this.UpdateMenu(menuItem, UIUpdateService.Current.GetCommandTarget());
         }
 
         private void OnMenuItemClick(object sender, RoutedEventArgs e)
@@ -331,12 +331,12 @@ namespace Devart.AppCore.Wpf
             if (menuItem != null)
             {
                 ICommand command = (ICommand)menuItem.Tag;
-                ICommandTarget target = UIUpdateService.Current.Target;
-                target.DoCommand(command, null, null);
+                ICommandTarget target = UIUpdateService.Current.GetCommandTarget();
+                target.ProcessCommand(command, null, null);
             }
         }
 
-        public void UpdateMenues(ICommandTarget target)
+        public void UpdateUI(ICommandTarget target)
         {
             for (int i = 0; i < m_mainMenues.Count; i++)
                 this.UpdateMenu(m_mainMenues[i], target);
@@ -380,16 +380,16 @@ namespace Devart.AppCore.Wpf
             {
                 Command wpfCommand = command as Command;
                 if (wpfCommand != null)
-                    wpfCommand.Update();
+                    wpfCommand.Refresh();
 
                 if (target != null)
                     target.UpdateCommand(command, null, null);
 
-                menuItem.Header = command.CaptionText;
-                menuItem.IsChecked = command.IsChecked;
-                menuItem.IsEnabled = command.IsEnabled;
+                menuItem.Header = command.Text;
+                menuItem.IsChecked = command.Checked;
+                menuItem.IsEnabled = command.Enabled;
 
-                if (command.IsVisible)
+                if (command.Visible)
                     menuItem.Visibility = Visibility.Visible;
                 else
                     menuItem.Visibility = Visibility.Collapsed;
@@ -401,12 +401,12 @@ namespace Devart.AppCore.Wpf
         #region IUIUpdate Members
 
         /// <summary>
-        /// Runs once: the handler removes itself on the first EndUpdate.
+        /// Runs once: the handler removes itself on the first UpdaterRequired.
         /// </summary>
         private void Finish(object sender, EventArgs e)
         {
-            UIUpdateService.Current.EndUpdate -= new EventHandler(this.Finish);
-            UIUpdateService.Current.RemoveUpdateInterface(this);
+            UIUpdateService.Current.UpdaterRequired -= new EventHandler(this.Finish);
+            UIUpdateService.Current.AddUIUpdate(this);
         }
 
         #endregion IUIUpdate Members

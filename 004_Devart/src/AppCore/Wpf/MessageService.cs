@@ -44,7 +44,7 @@ namespace Devart.AppCore.Wpf
     {
       if (this.stringResource != null)
       {
-        text = this.stringResource.Format(text); 
+        text = this.stringResource.GetByKey(text); 
       }
       MessageBox.Show(OwnerWindow, text, caption, MessageBoxButton.OK, MessageBoxImage.Information);
     }
@@ -53,7 +53,7 @@ namespace Devart.AppCore.Wpf
     {
       if (this.stringResource != null)
       {
-        text = this.stringResource.Format(text);
+        text = this.stringResource.GetByKey(text);
       }
       MessageBox.Show(OwnerWindow, text, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
     }
@@ -70,7 +70,7 @@ namespace Devart.AppCore.Wpf
     {
       if (this.stringResource != null)
       {
-        text = this.stringResource.Format(text);
+        text = this.stringResource.GetByKey(text);
       }
       MessageBox.Show(OwnerWindow, text, caption, MessageBoxButton.OK, MessageBoxImage.Error);
     }
@@ -79,7 +79,7 @@ namespace Devart.AppCore.Wpf
     {
       if (this.stringResource != null)
       {
-        text = this.stringResource.Format(text);
+        text = this.stringResource.GetByKey(text);
       }
       // The window is disposed after it closes; its int result is returned unchanged.
       using (MessageWindow messageWindow = new MessageWindow(services))
@@ -92,7 +92,7 @@ namespace Devart.AppCore.Wpf
     {
       if (this.stringResource != null)
       {
-        text = this.stringResource.Format(text);
+        text = this.stringResource.GetByKey(text);
       }
       // True only when the user picks Yes.
       return (MessageBoxResult.Yes ==

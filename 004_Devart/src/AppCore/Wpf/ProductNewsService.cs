@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Devart.AppCore.Contracts;
-using Devart.AppCore.Parallel;
 using System.Xml;
 using System.ServiceModel.Syndication;
 using Devart.Foundation;
@@ -12,7 +11,7 @@ namespace Devart.AppCore.Wpf
 {
   sealed class ProductNewsService : IProductNewsService
   {
-    private TaskContext m_taskContext;
+    private AsyncTask m_taskContext;
     private ProductNewsPanel m_productNewsPanel;
     private Action<SyndicationFeed> m_updateNewsPanelDelegate;
 
@@ -32,26 +31,26 @@ namespace Devart.AppCore.Wpf
         throw new InvalidOperationException("Reading of news simultaneously for several products isn't supported.");
       if (productInfo == null)
         throw new ArgumentNullException("productInfo");
-      m_taskContext= new TaskContext(GetNews);
-      m_taskContext.Sync = WpfSyncInvoke.Current;
+      m_taskContext= new AsyncTask(GetNews);
+      m_taskContext.SetSynchronizingObject(WpfSyncInvoke.Current);
       // The product is handed to the background delegate through the context values rather than a
       // field.
-      m_taskContext.Values["product"] = productInfo;
-      m_taskContext.Complete += OnCheckForNewsComplete;
+      m_taskContext.Items["product"] = productInfo;
+      m_taskContext.AddCompletedHandler(OnCheckForNewsComplete);
       m_taskContext.Start();
     }
 
     /// <summary>
-    /// Runs off the UI thread; the feed is read from the product's Href and returned as the task
+    /// Runs off the UI thread; the feed is read from the product's news feed URL and returned as the task
     /// value.
     /// </summary>
-    private object GetNews(TaskContext context)
+    private object GetNews(AsyncTask context)
     {
-      IProductInfo product = context.Values["product"] as IProductInfo;
+      IProductInfo product = context.Items["product"] as IProductInfo;
       if (product == null)
         throw new InvalidOperationException("Invalid update task.");
 
-      XmlTextReader reader = new XmlTextReader(product.Href);
+      XmlTextReader reader = new XmlTextReader(product.GetNewsFeedURL());
       // DTD declarations in the feed are skipped instead of making the load fail.
       reader.DtdProcessing = DtdProcessing.Ignore;
       return SyndicationFeed.Load(reader);
@@ -61,17 +60,17 @@ namespace Devart.AppCore.Wpf
     {
       // Unsubscribing first keeps this context from calling the handler again if it completes a
       // second time.
-      m_taskContext.Complete -= OnCheckForNewsComplete;
-      if (m_taskContext.Value != null)
+      m_taskContext.RemoveCompletedHandler(OnCheckForNewsComplete);
+      if (m_taskContext.Result != null)
       {
-        SyndicationFeed syndication = (SyndicationFeed)m_taskContext.Value;
+        SyndicationFeed syndication = (SyndicationFeed)m_taskContext.Result;
         SyndicationItem newstitle = syndication.Items.FirstOrDefault();
         // A feed with no items leaves the panel hidden.
         if (newstitle != null)
         {
           // The update is queued on the panel's dispatcher because it sets dependency properties
           // and visibility.
-          m_productNewsPanel.Dispatcher.BeginInvoke(m_updateNewsPanelDelegate, m_taskContext.Value);
+          m_productNewsPanel.Dispatcher.BeginInvoke(m_updateNewsPanelDelegate, m_taskContext.Result);
         }
       }
 

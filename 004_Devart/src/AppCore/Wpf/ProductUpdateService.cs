@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Controls;
 using Devart.AppCore.Contracts;
-using Devart.AppCore.Parallel;
 using Devart.Parallel;
 
 namespace Devart.AppCore.Wpf
@@ -23,10 +22,10 @@ namespace Devart.AppCore.Wpf
         throw new ArgumentNullException("productInfo");
       // The task result is produced by the static overload below, which returns false, meaning no
       // update found. Completion is marshalled through the WPF sync invoker.
-      AsyncFunc task = new AsyncFunc(new Func<AsyncFunc, object>(CheckForUpdates));
-      task.Invoker = WpfSyncInvoke.Current;
+      AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(CheckForUpdates));
+      task.SetSynchronizingObject(WpfSyncInvoke.Current);
       // The product info is stored under the "product" key for the worker to read.
-      task.AsyncState[ri_ProductInfo] = productInfo;
+      task.Items[ri_ProductInfo] = productInfo;
       task.Start();
       return task;
     }
@@ -37,7 +36,7 @@ namespace Devart.AppCore.Wpf
       m_view.ShowOptions(task);
     }
 
-    private static object CheckForUpdates(AsyncFunc task)
+    private static object CheckForUpdates(AsyncTask task)
     {
       return false;
     }

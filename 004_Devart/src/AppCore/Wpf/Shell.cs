@@ -17,8 +17,8 @@ namespace Devart.AppCore.Wpf
 		internal const string SHELL_PLUGIN_ID = "Shell";
 		private Devart.Foundation.ITracer lm_tracer = null;
 		private ShellCommandTarget lm_commandTarget = null;
-		private UICore lm_uiCore = null;
-		private AppCoreManager lm_manager = null;
+		private ShellServiceProvider lm_uiCore = null;
+		private CoreServiceProvider lm_manager = null;
 		internal ChooseSaveActionDelegate ChooseSaveActionDelegate = null;
 		internal ChooseFilePathDelegate ChooseFilePathDelegate = null;
 
@@ -34,7 +34,7 @@ namespace Devart.AppCore.Wpf
 		/// <exception cref="System.ArgumentNullException"><paramref name="dataTree"/> is <b>null</b>.</exception>
 		/// <exception cref="System.ArgumentNullException"><paramref name="uiCore"/> is <b>null</b>.</exception>
 		/// <exception cref="System.InvalidOperationException">A error occured during the initialization.</exception>
-		public void Initialize(Devart.AppCore.Contracts.IDataTree dataTree, UICore uiCore)
+		public void Initialize(Devart.AppCore.Contracts.IDataTree dataTree, ShellServiceProvider uiCore)
 		{
 			if (dataTree == null)
 				throw new ArgumentNullException("dataTree");
@@ -43,15 +43,15 @@ namespace Devart.AppCore.Wpf
 				throw new ArgumentNullException("uiCore");
 
 			lm_uiCore = uiCore;
-			lm_manager = (AppCoreManager)uiCore.GetPluginManager(typeof(AppCoreManager));
+			lm_manager = (CoreServiceProvider)uiCore.GetService(typeof(CoreServiceProvider));
 
 			lm_tracer = lm_manager.GetTracer();
 
-			Devart.AppCore.Contracts.IPluginManager pluginManager = lm_manager.GetService();
+			Devart.AppCore.Contracts.IPluginManager pluginManager = lm_manager.GetPluginManager();
 			if (pluginManager == null)
 				throw new System.InvalidOperationException("The plugin manager is not available.");
 
-			pluginManager.AddPlugin(SHELL_PLUGIN_ID, this);
+			pluginManager.RegisterPlugin(SHELL_PLUGIN_ID, this);
 			InitializeCommands();
 
 			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
@@ -114,7 +114,7 @@ namespace Devart.AppCore.Wpf
 				if (ext[0] != '.')
 					ext = '.' + ext;
 
-				string description = stringManager.GetString(info.Name);
+				string description = stringManager.GetByKey(info.Name);
 
 				if (filter.Length > 0)
 					filter.Append('|');
@@ -162,29 +162,29 @@ namespace Devart.AppCore.Wpf
 			if (commands == null)
 				throw new System.InvalidOperationException("The command manager is not available.");
 
-			stringManager.RegisterStringResources("StandardCommands", "Devart.AppCore.UI", "Devart.Strings.StandardCommands");
-			imageManager.RegisterImageResources("StandardIcons", "Devart.AppCore.UI", "Devart.Images.StandardIcons");
+			stringManager.RegisterSet("StandardCommands", "Devart.AppCore.UI", "Devart.Strings.StandardCommands");
+			imageManager.RegisterSet("StandardIcons", "Devart.AppCore.UI", "Devart.Images.StandardIcons");
 
-			commands.RegisterCommandClass("StandardCommands", String.Empty);
+			commands.RegisterCommandGroup("StandardCommands", String.Empty);
 
-			commands.AddCommand("Standard.Open", SHELL_PLUGIN_ID, "StandardCommands.Open_Text", "StandardCommands.Open_Hint", "StandardIcons.Open", Devart.AppCore.Contracts.CommandStyle.Normal);
-			commands.AddCommand("Standard.Save", SHELL_PLUGIN_ID, "StandardCommands.Save_Text", "StandardCommands.Save_Hint", "StandardIcons.Save", Devart.AppCore.Contracts.CommandStyle.ShowText);
-			commands.AddCommand("Standard.SaveAs", SHELL_PLUGIN_ID, "StandardCommands.SaveAs_Text", "StandardCommands.SaveAs_Hint", String.Empty, Devart.AppCore.Contracts.CommandStyle.ShowText);
-			commands.AddCommand("Standard.Close", SHELL_PLUGIN_ID, "StandardCommands.Close_Text", "StandardCommands.Close_Hint", String.Empty, Devart.AppCore.Contracts.CommandStyle.ShowText);
-			commands.AddCommand("Standard.CloseAll", SHELL_PLUGIN_ID, "StandardCommands.CloseAll_Text", "StandardCommands.CloseAll_Hint", String.Empty, Devart.AppCore.Contracts.CommandStyle.ShowText);
-			commands.AddCommand("Standard.Exit", SHELL_PLUGIN_ID, "StandardCommands.Exit_Text", "StandardCommands.Exit_Hint", String.Empty, Devart.AppCore.Contracts.CommandStyle.Normal);
-			commands.AddCommand("Standard.Cut", SHELL_PLUGIN_ID, "StandardCommands.Cut_Text", "StandardCommands.Cut_Hint", "StandardIcons.Cut", Devart.AppCore.Contracts.CommandStyle.Normal);
-			commands.AddCommand("Standard.Copy", SHELL_PLUGIN_ID, "StandardCommands.Copy_Text", "StandardCommands.Copy_Hint", "StandardIcons.Copy", Devart.AppCore.Contracts.CommandStyle.Normal);
-			commands.AddCommand("Standard.Paste", SHELL_PLUGIN_ID, "StandardCommands.Paste_Text", "StandardCommands.Paste_Hint", "StandardIcons.Paste", Devart.AppCore.Contracts.CommandStyle.Normal);
+			commands.RegisterCommand("Standard.Open", SHELL_PLUGIN_ID, "StandardCommands.Open_Text", "StandardCommands.Open_Hint", "StandardIcons.Open", CommandFlags.None);
+			commands.RegisterCommand("Standard.Save", SHELL_PLUGIN_ID, "StandardCommands.Save_Text", "StandardCommands.Save_Hint", "StandardIcons.Save", CommandFlags.None);
+			commands.RegisterCommand("Standard.SaveAs", SHELL_PLUGIN_ID, "StandardCommands.SaveAs_Text", "StandardCommands.SaveAs_Hint", String.Empty, CommandFlags.None);
+			commands.RegisterCommand("Standard.Close", SHELL_PLUGIN_ID, "StandardCommands.Close_Text", "StandardCommands.Close_Hint", String.Empty, CommandFlags.None);
+			commands.RegisterCommand("Standard.CloseAll", SHELL_PLUGIN_ID, "StandardCommands.CloseAll_Text", "StandardCommands.CloseAll_Hint", String.Empty, CommandFlags.None);
+			commands.RegisterCommand("Standard.Exit", SHELL_PLUGIN_ID, "StandardCommands.Exit_Text", "StandardCommands.Exit_Hint", String.Empty, CommandFlags.None);
+			commands.RegisterCommand("Standard.Cut", SHELL_PLUGIN_ID, "StandardCommands.Cut_Text", "StandardCommands.Cut_Hint", "StandardIcons.Cut", CommandFlags.None);
+			commands.RegisterCommand("Standard.Copy", SHELL_PLUGIN_ID, "StandardCommands.Copy_Text", "StandardCommands.Copy_Hint", "StandardIcons.Copy", CommandFlags.None);
+			commands.RegisterCommand("Standard.Paste", SHELL_PLUGIN_ID, "StandardCommands.Paste_Text", "StandardCommands.Paste_Hint", "StandardIcons.Paste", CommandFlags.None);
 
 			ShellCommandTarget target = new ShellCommandTarget();
 
-			target.RegisterCommand("Standard.Open", new UpdateCommandDelegate(OnOpen));
-			target.RegisterCommand("Standard.Save", new UpdateCommandDelegate(OnSaveActiveWindow), new UpdateCommandStateDelegate(OnUpdateSaveActiveWindow));
-			target.RegisterCommand("Standard.SaveAs", new UpdateCommandDelegate(OnSaveActiveWindowAs), new UpdateCommandStateDelegate(OnUpdateSaveActiveWindowAs));
-			target.RegisterCommand("Standard.Close", new UpdateCommandDelegate(OnCloseActiveWindow), new UpdateCommandStateDelegate(OnUpdateCloseActiveWindow));
-			target.RegisterCommand("Standard.CloseAll", new UpdateCommandDelegate(OnCloseAll), new UpdateCommandStateDelegate(OnUpdateCloseAll));
-			target.RegisterCommand("Standard.Exit", new UpdateCommandDelegate(OnExit));
+			target.RegisterCommand("Standard.Open", new CommandQueryHandler(OnOpen));
+			target.RegisterCommand("Standard.Save", new CommandQueryHandler(OnSaveActiveWindow), new CommandStateHandler(OnUpdateSaveActiveWindow));
+			target.RegisterCommand("Standard.SaveAs", new CommandQueryHandler(OnSaveActiveWindowAs), new CommandStateHandler(OnUpdateSaveActiveWindowAs));
+			target.RegisterCommand("Standard.Close", new CommandQueryHandler(OnCloseActiveWindow), new CommandStateHandler(OnUpdateCloseActiveWindow));
+			target.RegisterCommand("Standard.CloseAll", new CommandQueryHandler(OnCloseAll), new CommandStateHandler(OnUpdateCloseAll));
+			target.RegisterCommand("Standard.Exit", new CommandQueryHandler(OnExit));
 
 			this.lm_commandTarget = target;
 		}
@@ -210,8 +210,8 @@ namespace Devart.AppCore.Wpf
 
 				if (editor != null)
 				{
-					command.Available = true;
-					command.Text = String.Format(lm_manager.GetStringResourceManager().GetString("StandardCommands.Save_TextFormat"), editor.Document.DisplayName);
+					command.Enabled = true;
+					command.Text = String.Format(lm_manager.GetStringResourceManager().GetByKey("StandardCommands.Save_TextFormat"), editor.Document.Name);
 				}
 			}
 
@@ -234,8 +234,8 @@ namespace Devart.AppCore.Wpf
 
 				if (fileDocument != null)
 				{
-					command.Available = true;
-					command.Text = String.Format(lm_manager.GetStringResourceManager().GetString("StandardCommands.SaveAs_TextFormat"), editor.Document.DisplayName);
+					command.Enabled = true;
+					command.Text = String.Format(lm_manager.GetStringResourceManager().GetByKey("StandardCommands.SaveAs_TextFormat"), editor.Document.Name);
 				}
 			}
 
@@ -251,20 +251,20 @@ namespace Devart.AppCore.Wpf
 		private bool OnUpdateCloseActiveWindow(Devart.AppCore.Contracts.ICommand command, object commandParameter, object updateParameter)
 		{
 			Devart.AppCore.Contracts.IWindow activeWindow = lm_uiCore.GetWindowManager().GetActiveWindow();
-			command.Available = activeWindow != null;
+			command.Enabled = activeWindow != null;
 
 			return true;
 		}
 
 		private bool OnCloseAll(Devart.AppCore.Contracts.ICommand command, object commandParameter, object updateParameter)
 		{
-			CloseAndCommit(lm_uiCore.GetWindowManager().GetWindows());
+			CloseAndCommit(lm_uiCore.GetWindowManager().GetOpenedWindows());
 			return true;
 		}
 
 		private bool OnUpdateCloseAll(Devart.AppCore.Contracts.ICommand command, object commandParameter, object updateParameter)
 		{
-			command.Available = lm_uiCore.GetWindowManager().GetWindows().Count > 0;
+			command.Enabled = lm_uiCore.GetWindowManager().GetOpenedWindows().Count > 0;
 			return true;
 		}
 
@@ -322,7 +322,7 @@ namespace Devart.AppCore.Wpf
 			catch (Exception e)
 			{
 				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
-					Devart.Foundation.TraceUtils.TraceError(lm_tracer, String.Format("Failed to open file '{0}'.", moniker), e);
+					TracerExtensions.TraceCriticalException(lm_tracer, String.Format("Failed to open file '{0}'.", moniker), e);
 
 				throw;
 			}
@@ -354,7 +354,7 @@ namespace Devart.AppCore.Wpf
 			catch (Exception e)
 			{
 				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
-					Devart.Foundation.TraceUtils.TraceError(lm_tracer, String.Format("Failed to create new editor for moniker '{0}'.", moniker), e);
+					TracerExtensions.TraceCriticalException(lm_tracer, String.Format("Failed to create new editor for moniker '{0}'.", moniker), e);
 
 				throw;
 			}

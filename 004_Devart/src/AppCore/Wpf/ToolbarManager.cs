@@ -18,7 +18,7 @@ namespace Devart.AppCore.Wpf
         throw new ArgumentNullException("serviceProvider");
       m_serviceProvider = serviceProvider;
       // The tracer is optional; every trace call below checks it for null.
-      m_tracer = ServiceProvider.GetService<ITracer>(serviceProvider);
+      m_tracer = ServiceProviderExtensions.GetService<ITracer>(serviceProvider);
       m_toolbars = new List<System.Windows.Controls.ToolBar>();
       // The manager subscribes until the update service starts, then registers itself once; see
       // Toolbar_UIUpdaterRequired.
@@ -39,7 +39,7 @@ namespace Devart.AppCore.Wpf
       get
       {
         if (m_tree == null)
-          m_tree = Devart.AppCore.ServiceProvider.GetService<IDataTree>(m_serviceProvider, true);
+          m_tree = ServiceProviderExtensions.GetService<IDataTree>(m_serviceProvider, true);
         return m_tree;
       }
     }
@@ -52,7 +52,7 @@ namespace Devart.AppCore.Wpf
       get
       {
         if (m_commands == null)
-          m_commands = Devart.AppCore.ServiceProvider.GetService<ICommandManager>(m_serviceProvider, true);
+          m_commands = ServiceProviderExtensions.GetService<ICommandManager>(m_serviceProvider, true);
         return m_commands;
       }
     }
@@ -65,7 +65,7 @@ namespace Devart.AppCore.Wpf
       get
       {
         if (m_resources == null)
-          m_resources = Devart.AppCore.ServiceProvider.GetService<IStringResourceManager>(m_serviceProvider, true);
+          m_resources = ServiceProviderExtensions.GetService<IStringResourceManager>(m_serviceProvider, true);
         return m_resources;
       }
     }
@@ -78,7 +78,7 @@ namespace Devart.AppCore.Wpf
       get
       {
         if (m_menus == null)
-          m_menus = (MenuManager)Devart.AppCore.ServiceProvider.GetService<IMenuManager>(m_serviceProvider, true);
+          m_menus = (MenuManager)ServiceProviderExtensions.GetService<IMenuManager>(m_serviceProvider, true);
         return m_menus;
       }
     }
@@ -105,7 +105,7 @@ namespace Devart.AppCore.Wpf
       IDataNode toolbars;
       // A missing or empty toolbars node means no toolbars are built; this is traced but not an
       // error.
-      if (!this.Tree.FindNode(null, ri_ToolbarsPath, out toolbars) || toolbars.Items.Count == 0)
+      if (!this.Tree.TryGetNode(null, ri_ToolbarsPath, out toolbars) || toolbars.Items.Count == 0)
       {
         if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Error)
           m_tracer.LogVerboseFormat("Registration of toolbars '{0}' is absent.", ri_ToolbarsPath);
@@ -133,7 +133,7 @@ namespace Devart.AppCore.Wpf
           processed.Add(defaultID);
           IDataNode toolbar;
           // The lowered id is also the child node name under the toolbars node.
-          if (!this.Tree.FindNode(toolbars, defaultID, out toolbar))
+          if (!this.Tree.TryGetNode(toolbars, defaultID, out toolbar))
           {
             if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Error)
               m_tracer.LogVerboseFormat("Toolbar node '{0}' is missing", defaultID);
@@ -163,7 +163,7 @@ namespace Devart.AppCore.Wpf
     {
       toolbar = null;
       IDataNode toolbarNode;
-      if (!this.Tree.FindNode(null, uri, out toolbarNode))
+      if (!this.Tree.TryGetNode(null, uri, out toolbarNode))
         return false;
       // Every call builds and tracks a new toolbar, even for the same URI, and returns true even
       // when no toolbar was built.
@@ -186,10 +186,10 @@ namespace Devart.AppCore.Wpf
       // Positions are grouped by hundreds. For example, 110 and 150 share group 1, and 210 starts
       // group 2, so a separator is added before it. Items are already sorted and validated by
       // GetToolbarItems.
-      int separatorGroup = int.Parse(items[0].GetValue("position", "0")) / 100;
+      int separatorGroup = int.Parse(items[0].GetValueOrDefault("position", "0")) / 100;
       foreach (IDataItem item in items)
       {
-        int group = int.Parse(item.GetValue("position", "0")) / 100;
+        int group = int.Parse(item.GetValueOrDefault("position", "0")) / 100;
         if (group > separatorGroup)
         {
           separatorGroup = group;
@@ -206,7 +206,7 @@ namespace Devart.AppCore.Wpf
     {
       id = textString = string.Empty;
       band = bandIndex = 0;
-      if (!item.GetValue("id", out id) || string.IsNullOrEmpty(id))
+      if (!item.TryGetValue("id", out id) || string.IsNullOrEmpty(id))
       {
         if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
           m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'id' attribute is missing or empty.",
@@ -214,12 +214,12 @@ namespace Devart.AppCore.Wpf
         return false;
       }
       // A missing text is only traced; the item is still accepted.
-      if (!item.GetValue("text", out textString) || string.IsNullOrEmpty(textString))
+      if (!item.TryGetValue("text", out textString) || string.IsNullOrEmpty(textString))
         if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
           m_tracer.LogVerboseFormat("Invalid toolbar item (owner '{0}'): 'text' attribute is missing or empty.",
             item.Owner);
       string value;
-      if (item.GetValue("band", out value))
+      if (item.TryGetValue("band", out value))
       {
         // An unparsable value leaves band at 0 because TryParse writes 0 on failure. A negative
         // value is clamped to 0.
@@ -237,7 +237,7 @@ namespace Devart.AppCore.Wpf
               item.Owner);
         }
       }
-      if (item.GetValue("bandindex", out value))
+      if (item.TryGetValue("bandindex", out value))
       {
         if (!int.TryParse(value, out bandIndex))
         {
@@ -258,7 +258,7 @@ namespace Devart.AppCore.Wpf
 
     private bool CheckToolbarButton(IDataItem item)
     {
-      switch (item.ItemType.ToLowerInvariant())
+      switch (item.Name.ToLowerInvariant())
       {
         case ri_Button:
         case ri_SplitButton:
@@ -274,16 +274,16 @@ namespace Devart.AppCore.Wpf
     private bool CheckVisibleItem(IDataItem item)
     {
       string svalue;
-      if (item.GetValue("position", out svalue))
+      if (item.TryGetValue("position", out svalue))
       {
         int uivalue;
         if (!int.TryParse(svalue, out uivalue) || (uivalue < 0))
           return false;
       }
       bool bvalue;
-      if (item.GetValue("visible", out svalue) && !bool.TryParse(svalue, out bvalue))
+      if (item.TryGetValue("visible", out svalue) && !bool.TryParse(svalue, out bvalue))
         return false;
-      if (item.GetValue("enabled", out svalue) && !bool.TryParse(svalue, out bvalue))
+      if (item.TryGetValue("enabled", out svalue) && !bool.TryParse(svalue, out bvalue))
         return false;
       return true;
     }
@@ -292,15 +292,15 @@ namespace Devart.AppCore.Wpf
     {
       //one of these values must be present - app can work without any, but there's totally no point
       //in displaying toolbar buttons that have no text, no command and no icons
-      if (string.IsNullOrEmpty(item.GetValue("text", (string)null)) && 
-        string.IsNullOrEmpty(item.GetValue("command", (string)null)) &&
-        string.IsNullOrEmpty(item.GetValue("icon", (string)null)))
+      if (string.IsNullOrEmpty(item.GetValueOrDefault("text", (string)null)) && 
+        string.IsNullOrEmpty(item.GetValueOrDefault("command", (string)null)) &&
+        string.IsNullOrEmpty(item.GetValueOrDefault("icon", (string)null)))
           return false;
       string svalue;
       bool bvalue;
-      if (item.GetValue("showicon", out svalue) && !bool.TryParse(svalue, out bvalue))
+      if (item.TryGetValue("showicon", out svalue) && !bool.TryParse(svalue, out bvalue))
         return false;
-      if (item.GetValue("showtext", out svalue) && !bool.TryParse(svalue, out bvalue))
+      if (item.TryGetValue("showtext", out svalue) && !bool.TryParse(svalue, out bvalue))
         return false;
       return true;
     }
@@ -309,8 +309,8 @@ namespace Devart.AppCore.Wpf
     {
       // Subtraction stays in range because CheckVisibleItem rejects negative positions, so both
       // values are between 0 and int.MaxValue.
-      return int.Parse(item1.GetValue("position", "0")) -
-        int.Parse(item2.GetValue("position", "0"));
+      return int.Parse(item1.GetValueOrDefault("position", "0")) -
+        int.Parse(item2.GetValueOrDefault("position", "0"));
     }
 
     private System.Collections.Generic.List<IDataItem> GetToolbarItems(IDataNode node)
@@ -330,7 +330,7 @@ namespace Devart.AppCore.Wpf
 
     private System.Windows.UIElement CreateToolbarNode(IDataItem item, IDataNode owner)
     {
-      switch (item.ItemType.ToLowerInvariant())
+      switch (item.Name.ToLowerInvariant())
       {
         case ri_Button:
           return this.CreateToolbarButton(item);
@@ -339,7 +339,7 @@ namespace Devart.AppCore.Wpf
         case ri_SplitButton:
           return this.CreateToolbarSplitButton(item, owner);
         default:
-          throw new NotSupportedException(string.Format("Unkwnown toolbar item type '{0}'", item.ItemType));
+          throw new NotSupportedException(string.Format("Unkwnown toolbar item type '{0}'", item.Name));
       }
     }
 
@@ -377,45 +377,45 @@ namespace Devart.AppCore.Wpf
     private ContextMenu GetMenu(IDataItem item, IDataNode owner)
     {
       string id;
-      if (!item.GetValue("id", out id) || string.IsNullOrEmpty(id))
+      if (!item.TryGetValue("id", out id) || string.IsNullOrEmpty(id))
       {
         if ((m_tracer != null) && (m_tracer.Level >= Devart.Foundation.TraceLevel.Error))
           m_tracer.LogVerboseFormat("Invalid data item (owner '{0}', type '{1}'): 'id' attribute is missing or empty.",
-            item.Owner, item.ItemType);
+            item.Owner, item.Name);
         return null;
       }
       ContextMenu result = new ContextMenu();
       // The menu path is the toolbar node path plus the item id, for example
       // "/UI/Toolbars/std/open" for id "open".
-      this.Menus.HandleMenu(owner.Path + "/" + id, result, true, false);
+      this.Menus.BuildMenu(owner.Path + "/" + id, result, true, false);
       return result;
     }
 
     private void ConfigureToolbarButton(ToolbarButton button, IDataItem item)
     {
       //properly configure button state
-      button.IsEnabled =  bool.Parse(item.GetValue("enabled", "true"));
-      if (!bool.Parse(item.GetValue("visible", "true")))
+      button.IsEnabled =  bool.Parse(item.GetValueOrDefault("enabled", "true"));
+      if (!bool.Parse(item.GetValueOrDefault("visible", "true")))
         button.Visibility = System.Windows.Visibility.Collapsed;
-      button.ShowIcon = bool.Parse(item.GetValue("showicon", "true"));
+      button.ShowIcon = bool.Parse(item.GetValueOrDefault("showicon", "true"));
       // By default a button shows its icon and hides its text.
-      button.ShowText = bool.Parse(item.GetValue("showtext", "false"));
+      button.ShowText = bool.Parse(item.GetValueOrDefault("showtext", "false"));
       //properly configure button content
-      string IDString = item.GetValue("command", string.Empty);
+      string IDString = item.GetValueOrDefault("command", string.Empty);
       ICommand command;
       // A registered command overrides the item's own icon, text and hint.
-      if (this.Commands.Find(IDString, out command))
+      if (this.Commands.TryFindCommandByUID(IDString, out command))
       {
         button.Tag = command;
-        button.Icon = this.GetScaleableImage(command.Bitmap);
-        button.Text = this.SR.GetString(command.TextString);
-        button.ToolTip = this.SR.GetString(command.TooltipString);
+        button.Icon = this.GetScaleableImage(command.Icon);
+        button.Text = this.SR.GetByKey(command.Text);
+        button.ToolTip = this.SR.GetByKey(command.Hint);
       }
       else
       {
-        button.Icon = this.GetScaleableImage(item.GetValue("icon", (string)null));
-        button.Text = this.SR.GetString(item.GetValue("text", (string)null));
-        button.ToolTip = this.SR.GetString(item.GetValue("hint", (string)null));
+        button.Icon = this.GetScaleableImage(item.GetValueOrDefault("icon", (string)null));
+        button.Text = this.SR.GetByKey(item.GetValueOrDefault("text", (string)null));
+        button.ToolTip = this.SR.GetByKey(item.GetValueOrDefault("hint", (string)null));
       }
       // The tooltip still shows when the command is disabled.
       ToolTipService.SetShowOnDisabled(button, true);
@@ -447,7 +447,7 @@ namespace Devart.AppCore.Wpf
       {
         ICommand command = (ICommand)button.Tag;
         ICommandTarget target = UIUpdateService.Current.GetCommandTarget();
-        target.HandleCommand(command, null, null);
+        target.ProcessCommand(command, null, null);
       }
     }
 
@@ -480,13 +480,13 @@ namespace Devart.AppCore.Wpf
       {
         Command SyncCommand = command as Command;
         if (SyncCommand != null)
-          SyncCommand.SyncState();
+          SyncCommand.Refresh();
         if (target != null)
           target.UpdateCommand(command, null, null);
         // Text and tooltip are reread on every update so commands can change their captions at run
         // time.
-        button.Text = this.SR.GetString(command.TextString);
-        button.ToolTip = this.SR.GetString(command.TooltipString);
+        button.Text = this.SR.GetByKey(command.Text);
+        button.ToolTip = this.SR.GetByKey(command.Hint);
         button.IsChecked = command.Checked;
         button.IsEnabled = command.Enabled;
       }

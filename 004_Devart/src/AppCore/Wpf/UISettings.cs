@@ -10,15 +10,22 @@ namespace Devart.AppCore.Wpf
         public bool HideDocumentTabs = false;
         public string DefaultLayoutPath;
         public string DefaultLayoutAssembly;
-        public MainWindowsSettings MainWindows = new MainWindowsSettings();
+        public bool CustomStartup;
+        public bool ShowSplashScreen;
+        public MainWindowsSettings MainWindow = new MainWindowsSettings();
     }
 
     public sealed class MainWindowsSettings
     {
+        public string Title;
         public string ImagePath;
         public int DefaultWidth = 800;
         public int DefaultHeight = 600;
+        public int MinWidth;
+        public int MinHeight;
         public bool CenterOnScreen = true;
+        public bool ShowMaximized;
+        public bool ResizeMode = true;
     }
 
 }

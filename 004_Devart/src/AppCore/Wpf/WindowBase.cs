@@ -147,7 +147,7 @@ namespace Devart.AppCore.Wpf
                 return stringResourceID ?? string.Empty;
             }
 
-            return this.resourceManager.GetString(stringResourceID);
+            return this.resourceManager.GetByKey(stringResourceID);
         }
 
         protected virtual void UpdateDockContent(IWindowContent content, DockContent dockContent)

@@ -503,40 +503,40 @@ namespace Devart.AppCore.Wpf
             windowInfo = null;
 
             string id;
-            if (!dataItem.TryGetAttributeValue("id", out id) || string.IsNullOrEmpty(id))
+            if (!dataItem.TryGetValue("id", out id) || string.IsNullOrEmpty(id))
             {
                 if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'id' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'id' attribute is missing or empty.", dataItem.Owner);
                 }
 
                 return false;
             }
 
             string title;
-            if (!dataItem.TryGetAttributeValue("title", out title) || string.IsNullOrEmpty(title))
+            if (!dataItem.TryGetValue("title", out title) || string.IsNullOrEmpty(title))
             {
                 if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'title' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'title' attribute is missing or empty.", dataItem.Owner);
                 }
             }
 
             string tabText;
-            if (!dataItem.TryGetAttributeValue("tabtext", out tabText) || string.IsNullOrEmpty(tabText))
+            if (!dataItem.TryGetValue("tabtext", out tabText) || string.IsNullOrEmpty(tabText))
             {
                 if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'tabtext' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'tabtext' attribute is missing or empty.", dataItem.Owner);
                 }
             }
 
             string iconPath;
-            if (!dataItem.TryGetAttributeValue("icon", out iconPath) || string.IsNullOrEmpty(iconPath))
+            if (!dataItem.TryGetValue("icon", out iconPath) || string.IsNullOrEmpty(iconPath))
             {
                 if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                 {
-                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'icon' attribute is missing or empty.", dataItem.OwnerID);
+                    this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'icon' attribute is missing or empty.", dataItem.Owner);
                 }
             }
 
@@ -544,7 +544,7 @@ namespace Devart.AppCore.Wpf
             // Position defaults to Left, and an unparsable value is logged and keeps Left.
             // Enum.Parse also accepts numeric strings that are not defined members.
             DockPosition position = DockPosition.Left;
-            if (dataItem.TryGetAttributeValue("position", out positionString) && !string.IsNullOrEmpty(positionString))
+            if (dataItem.TryGetValue("position", out positionString) && !string.IsNullOrEmpty(positionString))
             {
                 try
                 {
@@ -554,7 +554,7 @@ namespace Devart.AppCore.Wpf
                 {
                     if (this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                     {
-                        this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'defaultposition' attribute value is invalid ('{1}').", dataItem.OwnerID, positionString);
+                        this.tracer.LogWarningFormat("Invalid toolwindow item (owner '{0}'): 'defaultposition' attribute value is invalid ('{1}').", dataItem.Owner, positionString);
                         this.tracer.LogWarning(x.Message);
                     }
                 }
@@ -563,7 +563,7 @@ namespace Devart.AppCore.Wpf
             // The close button defaults to shown, and any value other than "true" or "false", in
             // any case, keeps it shown.
             bool showCloseButton = true;
-            if (dataItem.TryGetAttributeValue("closebutton", out positionString) && !string.IsNullOrEmpty(positionString))
+            if (dataItem.TryGetValue("closebutton", out positionString) && !string.IsNullOrEmpty(positionString))
             {
                 if (!bool.TryParse(positionString, out showCloseButton))
                 {
@@ -571,7 +571,7 @@ namespace Devart.AppCore.Wpf
                 }
             }
 
-            windowInfo = new ToolWindowInfo(dataItem.OwnerID, id, title, tabText, iconPath, position, showCloseButton);
+            windowInfo = new ToolWindowInfo(dataItem.Owner, id, title, tabText, iconPath, position, showCloseButton);
             return true;
         }
 

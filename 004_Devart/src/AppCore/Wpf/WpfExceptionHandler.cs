@@ -58,13 +58,13 @@ namespace Devart.AppCore.Wpf
         /// Plain message without a report; falls back to a bare MessageBox when no IMessageService
         /// is registered.
         /// </summary>
-        public void HandleException(string caption, Exception e, object sender)
+        public void ShowMessage(string caption, Exception e, object sender)
         {
             IMessageService messageService = m_serviceProvider.GetService<IMessageService>(false);
 
             if (messageService != null)
             {
-                messageService.ShowMessageBox(caption);
+                messageService.ShowMessage(caption);
             }
             else
             {
@@ -77,7 +77,7 @@ namespace Devart.AppCore.Wpf
             }
         }
 
-        public void HandleException(string caption, Exception e, object sender, IProductInfo productInfo, IList<IErrorInfoProvider> errorInfoProviders)
+        public void SendReport(string errorReport, Exception e, object sender, IProductInfo productInfo, IList<IErrorInfoProvider> errorInfoProviders)
         {
             object data = e.Data["IsTerminating"];
             // The flag is read from Exception.Data; a missing entry or a non-Boolean value counts
@@ -85,10 +85,10 @@ namespace Devart.AppCore.Wpf
             bool isTerminating = (data != null && (data is Boolean) && (bool)data == true);
 
             IErrorInfoProvider errorInfoProvider = null;
-            string errorReport = ExceptionService.GetErrorReport(e, sender, errorInfoProviders, ref errorInfoProvider);
+            string errorMessage = ExceptionService.ResolveMessage(e, sender, errorInfoProviders, ref errorInfoProvider);
             DateTime timestamp = DateTime.Now;
 
-            ExceptionBox exceptionBox = new ExceptionBox(productInfo, errorReport, caption, isTerminating, timestamp);
+            ExceptionBox exceptionBox = new ExceptionBox(productInfo, errorMessage, errorReport, isTerminating, timestamp);
 
             if (System.Windows.Application.Current != null)
                 exceptionBox.Owner = System.Windows.Application.Current.MainWindow;
@@ -177,10 +177,10 @@ namespace Devart.AppCore.Wpf
                     // non-empty.
                     if (tracer != null && tracer.Level != Devart.Foundation.TraceLevel.Off)
                     {
-                        string log = tracer.ExportLog();
+                        string log = tracer.FilePath;
                         if (!string.IsNullOrEmpty(log))
                         {
-                            string traceLogContent = tracer.GetLogAsText();
+                            string traceLogContent = tracer.LastEvents;
 
                             // Both files share one timestamp, e.g.
                             // error_report_2024_01_31_09_05_07 and
@@ -197,7 +197,7 @@ namespace Devart.AppCore.Wpf
 
                 string to = "support@vendor.example";
                 string toName = "Product Support Team";
-                string subject = "Error report for " + productInfo.FullName;
+                string subject = "Error report for " + productInfo.GetTitle();
 
                 bool isCancelRequest = false;
                 bool isException = false;
@@ -257,7 +257,7 @@ namespace Devart.AppCore.Wpf
                 {
                     e.Cancel = true;
                     Exception newException = new Exception("Failed to send an e-mail. Please, copy the error report content and send it manually to " + to + ". Thank you for the assistance.");
-                    this.HandleException(newException.Message, newException, this);
+                    this.ShowMessage(newException.Message, newException, this);
                     return;
                 }
             }

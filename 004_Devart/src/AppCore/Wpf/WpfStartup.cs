@@ -19,8 +19,8 @@ namespace Devart.AppCore.Wpf
     private InitParams initParams;
     private LoadParams loadParams;
 
-    private ServiceBus serviceBus;
-    private ServiceContainer serviceContainer;
+    private CoreServiceProvider serviceBus;
+    private ShellServiceProvider serviceContainer;
 
     /// <summary>
     /// Runs the message loop on the calling thread and returns only after the application exits. A
@@ -41,23 +41,23 @@ namespace Devart.AppCore.Wpf
         if (loadParams == null)
           throw new ArgumentNullException(@"loadParams");
 
-        serviceBus = new ServiceBus();
-        serviceContainer = new ServiceContainer(serviceBus);
+        serviceBus = new CoreServiceProvider();
+        serviceContainer = new ShellServiceProvider(serviceBus);
 
         // Installed on the current dispatcher before any service is built, so exceptions raised by
         // later setup steps reach it.
         WpfExceptionHandler exceptionHandler = new WpfExceptionHandler(serviceContainer);
-        exceptionHandler.SetupDispatcher(Dispatcher.CurrentDispatcher);
+        exceptionHandler.Initialize(Dispatcher.CurrentDispatcher);
         initParams.ExceptionHandler = exceptionHandler;
 
-        // Environment services come from both parameter objects; initParams is registered first.
-        ServiceContainerImpl container = new ServiceContainerImpl(serviceContainer);
-        container.RegisterEnvironmentServices(initParams);
-        container.RegisterEnvironmentServices(loadParams);
+        // The application core is set up from both parameter objects; initParams comes first.
+        ApplicationCoreLoader container = new ApplicationCoreLoader(serviceContainer);
+        container.Initialize(initParams);
+        container.Load(loadParams);
         
-        serviceContainer.RegisterInstance<IProductUpdateService>
+        serviceContainer.SetProductUpdateService
           (new ProductUpdateService());
-        serviceContainer.RegisterInstance<IProductNewsService>
+        serviceContainer.SetProductNewsService
           (new ProductNewsService());
 
         // The message service is registered before the managers. The shell is set up last and
@@ -97,9 +97,9 @@ namespace Devart.AppCore.Wpf
 
       try
       {
-        CoreApplication application = new CoreApplication();
+        Application application = new Application();
         MainWindow mainWnd = new MainWindow(serviceContainer, initParams.StartupData);
-        ((WindowManager) serviceContainer.Windows).MainWindow = mainWnd;
+        ((WindowManager) serviceContainer.GetWindowManager()).MainWindow = mainWnd;
         
         Assembly entryAssembly = Assembly.GetEntryAssembly();
         // The resource name is "Devart." plus the entry assembly name plus ".Properties.App.ico";
@@ -110,13 +110,13 @@ namespace Devart.AppCore.Wpf
           mainWnd.Icon = frame;
         }
 
-        mainWnd.Title = settings.General.ApplicationName;
-        mainWnd.MinWidth = settings.General.MinWidth;
-        mainWnd.MinHeight = settings.General.MinHeight;
+        mainWnd.Title = settings.MainWindow.Title;
+        mainWnd.MinWidth = settings.MainWindow.MinWidth;
+        mainWnd.MinHeight = settings.MainWindow.MinHeight;
 
         // When the ResizeMode setting is false, the window cannot be resized; otherwise WPF's
         // default applies.
-        if (!settings.General.ResizeMode)
+        if (!settings.MainWindow.ResizeMode)
           mainWnd.ResizeMode = ResizeMode.NoResize;
 
         application.Run(mainWnd);
@@ -125,22 +125,22 @@ namespace Devart.AppCore.Wpf
       {
         // Runs even if Run throws. Resources are saved before any service is disposed, and the
         // resource manager itself is disposed last.
-        if (serviceBus.ResourceManager != null)
-          serviceBus.ResourceManager.Save(null);
+        if (serviceBus.GetOptionManager() != null)
+          serviceBus.GetOptionManager().SaveOptions(null);
 
         // UI updates are shut down before the services they might touch are disposed.
-        UIUpdateService.Current.Shutdown();
+        UIUpdateService.Current.Close();
 
-        DisposeService(serviceContainer.CommandManager);
-        DisposeService(serviceContainer.Windows);
-        DisposeService(serviceContainer.Shell);
-        DisposeService(serviceContainer.Documents);
-        DisposeService(serviceContainer.DocumentEditors);
-        DisposeService(serviceContainer.Menus);
-        DisposeService(serviceBus.ResourceManager);
+        DisposeService(serviceContainer.GetCommandManager());
+        DisposeService(serviceContainer.GetWindowManager());
+        DisposeService(serviceContainer.GetShell());
+        DisposeService(serviceContainer.GetDocumentManager());
+        DisposeService(serviceContainer.GetDocumentEditorManager());
+        DisposeService(serviceContainer.GetMenuManager());
+        DisposeService(serviceBus.GetOptionManager());
 
         // Unloads the environment after every service has been disposed.
-        new EnvironmentUnloadOperation().Execute(serviceBus, null);
+        new CoreUnloader().Unload(serviceBus, null);
       }
     }
 
@@ -155,67 +155,67 @@ namespace Devart.AppCore.Wpf
     private void SetupImageResourceManager()
     {
       ImageResourceManager imageResourceManager =
-        new ImageResourceManager(serviceBus.WorkingPath);
-      imageResourceManager.SetupDispatcher(serviceBus.Dispatcher);
-      serviceContainer.RegisterInstance<IImageResourceManager>
+        new ImageResourceManager(serviceBus.GetTracer());
+      imageResourceManager.Initialize(serviceBus.GetDataTree());
+      serviceContainer.SetImageResourceManager
         (imageResourceManager);
 
-      ImageProviderMediator.Instance.RegisterResourceManager(imageResourceManager);
+      ImageProviderMediator.Instance.Initialize(imageResourceManager);
     }
 
     private void SetupCommandManager()
     {
-      CommandManager commandManager = new CommandManager(serviceBus.WorkingPath, serviceBus.StringResources, serviceBus.SessionState);
-      commandManager.SetupDispatcher(serviceBus.Dispatcher);
+      CommandManager commandManager = new CommandManager(serviceBus.GetTracer(), serviceBus.GetStringResourceManager(), serviceBus.GetPluginManager());
+      commandManager.LoadCommands(serviceBus.GetDataTree());
 
-      serviceContainer.RegisterInstance<ICommandManager>
+      serviceContainer.SetCommandManager
         (commandManager);
     }
 
     private void SetupMenuManager()
     {
       MenuManager menuManager = new MenuManager(serviceContainer);
-      serviceContainer.RegisterInstance<IMenuManager>
+      serviceContainer.SetMenuManager
         (menuManager);
     }
 
     private void SetupToolbarManager()
     {
       ToolbarManager toolbarManager = new ToolbarManager(serviceContainer);
-      serviceContainer.RegisterInstance<IToolbarManager>
+      serviceContainer.SetToolbarManager
         (toolbarManager);
     }
 
     private void SetupWindowManager()
     {
       WindowManager windowManager = new WindowManager(settings, serviceContainer);
-      windowManager.LoadDockFactories();
-      serviceContainer.RegisterInstance<IWindowManager>
+      windowManager.LoadToolWindows();
+      serviceContainer.SetWindowManager
         (windowManager);
     }
 
     private void SetupDocumentManager()
     {
       // Registered as a factory method rather than a built instance; the key argument is not used.
-      serviceBus.Services.RegisterService<IDocumentManager>(CreateDocumentManager);
+      serviceBus.GetServiceManager().RegisterService<IDocumentManager>(CreateDocumentManager);
     }
 
     private void SetupDocumentEditorManager()
     {
-      serviceBus.Services.RegisterService<IDocumentEditorManager>(CreateDocumentEditorManager);
+      serviceBus.GetServiceManager().RegisterService<IDocumentEditorManager>(CreateDocumentEditorManager);
     }
 
     private void SetupShell()
     {
       Shell shell = new Shell();
-      shell.Setup(serviceBus.Dispatcher, serviceContainer);
+      shell.Initialize(serviceBus.GetDataTree(), serviceContainer);
 
-      serviceContainer.RegisterInstance<IShell>(shell);
+      serviceContainer.SetShell(shell);
     }
 
     private void SetupMessageService()
     {
-      serviceBus.Services.RegisterService<IMessageService>(CreateMessageService);
+      serviceBus.GetServiceManager().RegisterService<IMessageService>(CreateMessageService);
     }
 
     /// <summary>
@@ -235,8 +235,8 @@ namespace Devart.AppCore.Wpf
     private object CreateDocumentManager(string key)
     {
       DocumentManager documentManager =
-        new DocumentManager(serviceBus.WorkingPath, serviceBus.Services);
-      documentManager.SetupDispatcher(serviceBus.Dispatcher);
+        new DocumentManager(serviceBus.GetTracer(), serviceBus.GetServiceManager());
+      documentManager.Initialize(serviceBus.GetDataTree());
 
       return documentManager;
     }
@@ -245,14 +245,14 @@ namespace Devart.AppCore.Wpf
     {
       DocumentEditorManager documentEditorManager =
         new DocumentEditorManager(serviceContainer);
-      documentEditorManager.SetupDispatcher(serviceBus.Dispatcher);
+      documentEditorManager.Initialize(serviceBus.GetDataTree());
 
       return documentEditorManager;
     }
 
     private object CreateMessageService(string key)
     {
-      return new MessageService(serviceBus, serviceBus.StringResources, settings.General.ApplicationName);
+      return new MessageService(serviceBus, serviceBus.GetStringResourceManager(), settings.MainWindow.Title);
     }
   }
 }

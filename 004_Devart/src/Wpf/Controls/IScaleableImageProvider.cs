@@ -6,10 +6,10 @@ namespace Devart.Wpf.Controls
   public interface IScaleableImageProvider
   {
     /// <summary>
-    /// Size is passed by ref in PathToImageSource, so the provider may change the caller's value.
+    /// The scale is passed by ref in GetValue, so the provider may change the caller's value.
     /// </summary>
-    double Scale(string path, double size);
-    Size PathToSize(string path);
-    ImageSource PathToImageSource(string path, ref double size);
+    double CustomSpacing(string key, double pairWidth);
+    Size GetSize(string key);
+    ImageSource GetValue(string key, ref double scaleFactor);
   }
 }

@@ -56,7 +56,7 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets or sets a value indicating whether the command is visible.
     /// </summary>
-    bool Visible { get; set; }
+    bool Visible { get; }
 
 
     /// <summary>

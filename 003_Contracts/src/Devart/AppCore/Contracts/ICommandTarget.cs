@@ -14,7 +14,7 @@ namespace Devart.AppCore.Contracts
     /// <returns>
     /// <see langword="true"/>, if the target has processed the command; <see langword="false"/>, if the command processing should be continued.
     /// </returns>
-    bool TryExecute(ICommand command, object parameter, object sender);
+    bool ProcessCommand(ICommand command, object parameter, object sender);
 
 
     /// <summary>
@@ -23,6 +23,6 @@ namespace Devart.AppCore.Contracts
     /// <param name="command">The target command.</param>
     /// <param name="parameter">An auxiliary command parameter.</param>
     /// <param name="sender">The source of the command.</param>
-    bool CanExecute(ICommand command, object parameter, object sender);
+    bool UpdateCommand(ICommand command, object parameter, object sender);
   }
 }

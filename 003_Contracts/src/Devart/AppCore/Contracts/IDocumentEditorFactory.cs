@@ -8,6 +8,6 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// editorID selects which editor the factory builds for the document.
     /// </summary>
-    IDocumentEditor CreateEditor(string editorID, IDocument document);
+    IDocumentEditor CreateDocumentEditor(string editorID, IDocument document);
   }
 }

@@ -8,13 +8,13 @@ namespace Devart.AppCore.Contracts
   [ContractIdAttribute("Editors")]
   public interface IDocumentEditorManager
   {
-    IList<EditorInfo> GetEditors(string documentFactoryID, string documentType);
+    IList<EditorInfo> QueryEditors(string documentType, string documentMoniker);
 
 
     IDocumentEditorFactory GetEditorFactory(string factoryID);
 
 
-    IDocumentEditorFactory GetDefaultEditorFactory(string factoryID);
+    IDocumentEditorFactory GetEditorFactoryByEditor(string editorID);
 
 
     IDocumentEditorInfo GetEditorInfo(string editorID);

@@ -10,11 +10,11 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Selects document editors for the specified document.
     /// </summary>
-    /// <param name="documentFactoryID">The unique identifier of a document factory that created the document.</param>
     /// <param name="documentType">The document type.</param>
+    /// <param name="documentMoniker">The document moniker.</param>
     /// <returns>
     /// A list of document editor information.
     /// </returns>
-    IList<EditorInfo> SelectEditors(string documentFactoryID, string documentType);
+    IList<EditorInfo> QueryEditors(string documentType, string documentMoniker);
   }
 }

@@ -6,16 +6,16 @@ namespace Devart.AppCore.Contracts
   public interface IDocumentLockHolder
   {
     /// <summary>
-    /// Gets a value indicating whether the lock is held.
+    /// Gets a value indicating whether the holder can release the lock now.
     /// </summary>
-    /// <returns><see langword="true"/> if the lock is held; otherwise, <see langword="false"/>.</returns>
-    bool IsLocked();
+    /// <returns><see langword="true"/> if the lock can be released; otherwise, <see langword="false"/>.</returns>
+    bool CanUnlock();
 
 
     /// <summary>
-    /// Lock and Unlock change the state that IsLocked reports.
+    /// Activate brings the holder (for example its window) to the front; Unlock releases the lock.
     /// </summary>
-    void Lock();
+    void Activate();
 
 
     void Unlock();

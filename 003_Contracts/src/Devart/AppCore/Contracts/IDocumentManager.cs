@@ -9,21 +9,21 @@ namespace Devart.AppCore.Contracts
   public interface IDocumentManager
   {
     /// <summary>
-    /// Gets the monikers for the specified document type.
+    /// Gets the document types detected for the specified moniker.
     /// </summary>
-    IList<string> GetMonikers(string documentType);
+    IList<string> GetDocumentTypes(string moniker);
 
 
     /// <summary>
-    /// Gets the document names within a group.
+    /// Gets the ids of the factories that create documents of the specified type.
     /// </summary>
-    IList<string> GetDocumentNames(string groupID);
+    IList<string> GetAvailableFactories(string documentType);
 
 
     /// <summary>
     /// Returns a document factory.
     /// </summary>
-    IDocumentFactory GetDocumentFactory(string factoryID);
+    IDocumentFactory GetFactory(string factoryID);
 
 
     /// <summary>
@@ -35,13 +35,13 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Registers a lock holder for the specified document.
     /// </summary>
-    void RegisterLock(IDocument document, IDocumentLockHolder data);
+    void LockDocument(IDocument document, IDocumentLockHolder lockHolder);
 
 
     /// <summary>
     /// Releases a lock holder.
     /// </summary>
-    void ReleaseLock(IDocumentLockHolder lockHolder);
+    void UnlockDocument(IDocumentLockHolder lockHolder);
 
 
     /// <summary>
@@ -53,24 +53,24 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets a list of lock holders for the specified document.
     /// </summary>
-    IList<IDocumentLockHolder> GetLocks(IDocument document);
+    IList<IDocumentLockHolder> GetLockHolders(IDocument document);
 
 
     /// <summary>
     /// Occurs when a document is locked.
     /// </summary>
-    event DocumentLockedHandler DocumentLocked;
+    event DocumentLockedHandler DocumentLockAcquired;
 
 
     /// <summary>
     /// Occurs when a document is unlocked.
     /// </summary>
-    event DocumentUnlockedHandler DocumentUnlocked;
+    event DocumentUnlockedHandler DocumentLockReleased;
 
 
     /// <summary>
-    /// Occurs when a document is renamed.
+    /// Occurs when the title of a document changes.
     /// </summary>
-    event DocumentRenamedHandler DocumentRenamed;
+    event DocumentRenamedHandler DocumentKindChanged;
   }
 }

@@ -17,13 +17,13 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets a value indicating whether the document has modifications that are not saved yet.
     /// </summary>
-    bool Modified { get; }
+    bool IsModified { get; }
 
 
     /// <summary>
-    /// Gets a value indicating whether the document is locked and cannot be edited.
+    /// Gets a value indicating whether the document is read-only and cannot be edited.
     /// </summary>
-    bool Locked { get; }
+    bool IsReadOnly { get; }
 
 
     /// <summary>
@@ -36,6 +36,6 @@ namespace Devart.AppCore.Contracts
     /// Determines whether the window can be closed.
     /// </summary>
     /// <returns><see langword="true"/>, if window can be closed; otherwise, <see langword="false"/>.</returns>
-    bool CanClose();
+    bool OnClosing();
   }
 }

@@ -19,7 +19,7 @@ namespace Devart.AppCore.Contracts
     /// <para>2) Namespace inside an assembly that contain the plugin implementation class, e.g., "MyNamespace.Plugin.Images"; all images will be extracted from the specified namespace, or one level below;</para>
     /// <para>3) Namespace inside any other assembly using the assembly pattern, e.g., "MyAssembly::MyNamespace.Plugin.Images"; all images will be extracted from the specified namespace, or one level below;</para>
     /// </param>
-    void RegisterImage(string pluginID, string uiPlatform, string resourcePath);
+    void RegisterSet(string setID, string assembly, string baseName);
 
 
     /// <summary>
@@ -30,7 +30,7 @@ namespace Devart.AppCore.Contracts
     /// <returns>
     /// A resource image.
     /// </returns>
-    object GetImage(string resourceId, string prefferedUIPlatform);
+    object GetImage(string resourceId, string culture);
 
 
     /// <summary>
@@ -51,7 +51,7 @@ namespace Devart.AppCore.Contracts
     /// <returns>
     /// A resource image.
     /// </returns>
-    object GetScaledImage(string resourceId, ref double scaleFactor);
+    object GetImage(string resourceId, ref double scaleFactor);
 
 
     /// <summary>
@@ -62,6 +62,6 @@ namespace Devart.AppCore.Contracts
     /// <returns>
     /// A resource image.
     /// </returns>
-    object GetImageVariant(string resourceId, string prefferedUIPlatform);
+    object GetRawImage(string resourceId, string culture);
   }
 }

@@ -8,6 +8,6 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// menuIndex selects the menu and commandIndex the position of the command inside it.
     /// </summary>
-    void InsertMenuItem(string commandID, int menuIndex, int commandIndex);
+    void PopUpMenu(string name, int x, int y);
   }
 }

@@ -8,10 +8,13 @@ namespace Devart.AppCore.Contracts
   [ContractIdAttribute("Messages")]
   public interface IMessageService
   {
-    void ShowInfo(string message);
+    void ShowMessage(string message);
 
 
     void ShowWarning(string message);
+
+
+    void ShowExclamation(string message);
 
 
     void ShowError(string message);
@@ -20,9 +23,9 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Unlike the other methods, this one returns an int result from the dialog.
     /// </summary>
-    int ShowException(string message, Exception exc, string licInfo);
+    int ShowErrorWithException(string message, Exception exc, string command);
 
 
-    bool Confirm(string question);
+    bool ShowYesNoQuestion(string question);
   }
 }

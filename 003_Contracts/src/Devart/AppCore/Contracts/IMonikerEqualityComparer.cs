@@ -3,8 +3,8 @@ namespace Devart.AppCore.Contracts
   public interface IMonikerEqualityComparer
   {
     /// <summary>
-    /// Compares a moniker against a document across a rename from oldMoniker to newMoniker.
+    /// Tells whether the moniker names the document, given the document's title and moniker.
     /// </summary>
-    bool AreMonikersEqual(IDocument document, string moniker, string oldMoniker, string newMoniker);
+    bool AreEqual(IDocument document, string documentTitle, string documentMoniker, string moniker);
   }
 }

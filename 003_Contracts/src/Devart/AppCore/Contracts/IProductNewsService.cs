@@ -6,6 +6,6 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Takes the product info, whose NewsFeedURL names the feed.
     /// </summary>
-    void ShowNews(IProductInfo productInfo);
+    void UpdateNews(IProductInfo productInfo);
   }
 }

@@ -17,6 +17,6 @@ namespace Devart.AppCore.Contracts
 
 
     /// <summary>Processes the asynchronous check for product updates started by a previous call to the <see cref="CheckForUpdates">CheckForUpdates</see> method.</summary>
-    void ProcessUpdateTask(IAsyncTask checkResult);
+    void ShowOptions(IAsyncTask checkResult);
   }
 }

@@ -8,56 +8,39 @@ namespace Devart.AppCore.Contracts
   public interface IShell
   {
     /// <summary>
-    /// Looks a window up by its title.
+    /// Opens the document detected under the moniker in a suitable editor.
     /// </summary>
-    IWindow FindWindow(string title);
+    IWindow Open(string moniker);
 
     /// <summary>
-    /// factoryID and moniker identify the document to open in the window.
+    /// Creates a document of the given type under the moniker and opens it in the given editor
+    /// (null for any editor).
     /// </summary>
-    IWindow OpenWindow(string factoryID, string moniker, string title, Dictionary<string, object> openParams);
-
+    IWindow Open(string moniker, string documentTypeName, string editorName, Dictionary<string, object> properties);
 
     /// <summary>
-    /// Each CloseWindow and SaveWindow overload returns false when the operation did not complete
-    /// for the window.
+    /// Each Close overload saves the window's document as the save action says and returns false
+    /// when the operation did not complete for the window.
     /// </summary>
-    bool CloseWindow(IWindow window);
+    bool Close(IWindow window);
+    bool Close(IWindow window, SaveAction preferredSaving);
+    bool Close(IWindow window, SaveAction preferredSaving, Dictionary<string, object> saveProperties);
+    bool Close(IList<IWindow> windows);
+    bool Close(IList<IWindow> windows, SaveAction preferredSaving);
 
-
-    bool CloseWindow(IWindow window, SaveAction saveAction);
-
-
-    bool CloseWindow(IWindow window, SaveAction saveAction, Dictionary<string, object> saveParams);
-
-
-    bool CloseWindows(IList<IWindow> windows);
-
-
-    bool CloseWindows(IList<IWindow> windows, SaveAction saveAction);
-
-
-    bool SaveWindow(IWindow window);
-
-
-    bool SaveWindow(IWindow window, SaveAction saveAction);
-
-
-    bool SaveWindow(IWindow window, SaveAction saveAction, Dictionary<string, object> saveParams);
-
-
-    bool SaveWindows(IList<IWindow> windows);
-
-
-    bool SaveWindows(IList<IWindow> windows, SaveAction saveAction);
-
+    /// <summary>
+    /// Each CloseAndCommit overload saves as Close does and then closes the window.
+    /// </summary>
+    bool CloseAndCommit(IWindow window);
+    bool CloseAndCommit(IWindow window, SaveAction preferredSaving);
+    bool CloseAndCommit(IWindow window, SaveAction preferredSaving, Dictionary<string, object> saveProperties);
+    bool CloseAndCommit(IList<IWindow> windows);
+    bool CloseAndCommit(IList<IWindow> windows, SaveAction preferredSaving);
 
     /// <summary>
     /// Closes every window; the result is false when not all of them closed.
     /// </summary>
     bool CloseAll();
-
-
-    bool CloseAll(SaveAction saveAction);
+    bool CloseAll(SaveAction preferredSaving);
   }
 }

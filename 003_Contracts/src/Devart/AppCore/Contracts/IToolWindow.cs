@@ -3,8 +3,8 @@ namespace Devart.AppCore.Contracts
   public interface IToolWindow : IWindow
   {
     /// <summary>
-    /// Brings the tool window to the front.
+    /// Shows the tool window and selects it.
     /// </summary>
-    void Activate();
+    new void Show();
   }
 }

@@ -1,16 +1,16 @@
 namespace Devart.AppCore.Contracts
 {
   /// <summary>
-  /// CanClose lets the content veto closing.
+  /// Close returns false when the content vetoes closing.
   /// </summary>
   public interface IWindow
   {
-    IWindowContent Content { get; }
+    IWindowContent GetContent();
 
 
     void Show();
 
 
-    bool CanClose();
+    bool Close();
   }
 }

@@ -16,12 +16,12 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Gets the content of the window.
     /// </summary>
-    object VisualContent { get; }
+    object View { get; }
 
 
     /// <summary>
-    /// Occurs when one or more properties of a window have been changed.
+    /// Occurs when the title (or another part of the window header) has changed.
     /// </summary>
-    event EventHandler StateChanged;
+    event EventHandler TitleChanged;
   }
 }

@@ -8,30 +8,19 @@ namespace Devart.AppCore.Contracts
   public interface IWindowManager
   {
     /// <summary>
-    /// MainWindow, ActiveWindow and ActiveDocumentWindow are separate properties and may refer to
-    /// different windows.
+    /// The main, active and active document windows are separate and may refer to different
+    /// windows.
     /// </summary>
-    IWindow MainWindow { get; }
-
-
-    IWindow ActiveWindow { get; }
-
-
-    IWindow ActiveDocumentWindow { get; }
-
-
-    IList<IWindow> OpenedWindows { get; }
-
+    IWindow GetMainWindow();
+    IWindow GetActiveWindow();
+    IWindow GetActiveDocumentWindow();
+    IList<IWindow> GetOpenedWindows();
 
     /// <summary>
-    /// bSetFocus decides whether the shown tool window also takes keyboard focus.
+    /// show decides between the plain window show and the tool window show, which also selects it.
     /// </summary>
-    void ShowToolWindow(string windowID, bool bSetFocus);
-
-
+    void ShowToolWindow(string windowID, bool show);
     IToolWindow GetToolWindow(string windowID);
-
-
-    IWindow OpenDocumentWindow(IDocumentWindowContent content);
+    IWindow OpenDocument(IDocumentWindowContent content);
   }
 }

@@ -15,6 +15,8 @@ namespace Devart.DbSources.SQLServer {
         Devart.Parallel.IAsyncTask GetSaveTask();
 
         bool IsConnected();
+
+        string ConnectionString { get; set; }
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ using Devart.DbSources.SQLServer;
 	public partial class SqlServerDbSource : ISqlDbSourceInternal {
 		protected class LoadContext : IDisposable {
 			public LoadOptions Filters;
-			public SqlServerVersionInfo Connection;
+			public ServerInfo Connection;
 			public SqlServerInfo Tracker;
 			public SqlDatabase Schema;
 			internal DefinitionCache Definitions;
@@ -213,7 +213,7 @@ using Devart.DbSources.SQLServer;
 		protected static readonly string ObjectIdColumn = "ObjectID";
 		private static readonly string InstanceNameKey = "instance_name";
 		private static readonly string ServerCapabilities = "instance_id";
-		private object LoadRoutines(AsyncTask task) {
+		private object LoadRoutines(LoadTask task) {
 			bool flag = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
 			Dictionary<long, DbEntity> dictionary = new Dictionary<long, DbEntity>();
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
@@ -259,7 +259,7 @@ using Devart.DbSources.SQLServer;
 							// Only FN, IF and TF become functions; every other type the query lets
 							// through (P, RF) is built as a procedure.
 							if (type == "FN" || type == "IF" || type == "TF") {
-								SqlFunction dbFunction = this.CreateRoutine(sqlDataReader, database, type, flag);
+								RoutineEntity dbFunction = this.CreateRoutine(sqlDataReader, database, type, flag);
 								// One routine can appear on several rows when
 								// sys.numbered_procedures has more than one entry for its
 								// object_id. Only the first row per object_id is kept, and later
@@ -312,7 +312,7 @@ using Devart.DbSources.SQLServer;
 			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.Procedures);
 			return null;
 		}
-		private object LoadParameters(AsyncTask task) {
+		private object LoadParameters(LoadTask task) {
 			bool flag2 = SqlServerVersions.IsSql2008OrLater(this.serverInfo2.Version);
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
@@ -356,7 +356,7 @@ using Devart.DbSources.SQLServer;
 								}
 								((DbEntityCollection)dbEntityCollection).IsReadOnly = false;
 							}
-							ParameterEntity parameter = this.CreateParameter(sqlDataReader, flag2);
+							RoutineParameter parameter = this.CreateParameter(sqlDataReader, flag2);
 							dbEntityCollection.Add(parameter);
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
 							if ((task.State == TaskState.Cancelled)) {
@@ -379,7 +379,7 @@ using Devart.DbSources.SQLServer;
 			}
 			return null;
 		}
-		private object LinkParameters(AsyncTask task) {
+		private object LinkParameters(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			// Reads the map that LoadParameters stored under "parameters", so that step has to
 			// finish first. Parameters whose object_id has no cached routine are left unattached.
@@ -401,7 +401,7 @@ using Devart.DbSources.SQLServer;
 								procedure.Parameters = current.Value;
 								AssignParent(procedure, current.Value);
 							} else {
-								SqlFunction dbFunction = dbEntity as SqlFunction;
+								RoutineEntity dbFunction = dbEntity as RoutineEntity;
 								if (dbFunction != null) {
 									dbFunction.SetParameters(current.Value);
 									AssignParent(dbFunction, current.Value);
@@ -415,14 +415,14 @@ using Devart.DbSources.SQLServer;
 			}
 			return null;
 		}
-		private object BindParameterTypes(AsyncTask task) {
+		private object BindParameterTypes(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["parameters"];
 			Dictionary<int, IDbEntity> typeCache = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Table);
 			Monitor.Enter(typeCache);
 			try {
 				foreach (DbEntityCollection current in dictionary.Values) {
-					foreach (ParameterEntity parameter in current) {
+					foreach (RoutineParameter parameter in current) {
 						// The indexer throws if a parameter's type id is not in the type cache, so
 						// the types have to be cached before this step runs.
 						parameter.TypeRef = (DataTypeBase)typeCache[parameter.Ordinal];
@@ -433,7 +433,7 @@ using Devart.DbSources.SQLServer;
 			}
 			return null;
 		}
-		private object BindTableFunctionTables(AsyncTask task) {
+		private object BindTableFunctionTables(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			IDbEntityCollection functions = (IDbEntityCollection)cxt.Schema.Functions;
 			Dictionary<int, IDbEntity> dictionary = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
@@ -442,7 +442,7 @@ using Devart.DbSources.SQLServer;
 				IEnumerator<IDbEntity> enumerator = ((IEnumerable<IDbEntity>)functions).GetEnumerator();
 				try {
 					while (enumerator.MoveNext()) {
-						SqlFunction dbFunction = (SqlFunction)enumerator.Current;
+						RoutineEntity dbFunction = (RoutineEntity)enumerator.Current;
 						// Scalar functions have no internal table and are passed over.
 						if (dbFunction.FunctionType() == (ObjectKind)2 || dbFunction.FunctionType() == (ObjectKind)3) {
 							IDbEntity table = null;
@@ -467,7 +467,7 @@ using Devart.DbSources.SQLServer;
 			return null;
 		}
 		private SqlFunction CreateRoutine(SqlDataReader reader, SqlDatabase database, string type, bool isLegacy) {
-			SqlFunction routine = new SqlFunction();
+			RoutineEntity routine = new RoutineEntity();
 			((ServerEntity)routine).SetServerInfo(this.Context);
 			if (type == "FN") {
 				routine.SetFunctionType((ObjectKind)1);
@@ -519,8 +519,8 @@ using Devart.DbSources.SQLServer;
 			}
 			return result;
 		}
-		private ParameterEntity CreateParameter(SqlDataReader reader, bool readReadOnly) {
-			ParameterEntity parameter = new ParameterEntity();
+		private RoutineParameter CreateParameter(SqlDataReader reader, bool readReadOnly) {
+			RoutineParameter parameter = new RoutineParameter();
 			((ServerEntity)parameter).SetServerInfo(this.Context);
 			if (!reader.IsDBNull(1)) {
 				parameter.Name = reader.GetString(1);
@@ -553,13 +553,13 @@ using Devart.DbSources.SQLServer;
 			parameter.MaxLength = num;
 			return parameter;
 		}
-		protected AsyncTask CreateLoadTask() {
+		protected LoadTask CreateLoadTask() {
 			// Each load task reports weighted progress; 25 is its weight in the combined progress.
 			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadModuleDefinitions), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
-		private object LoadModuleDefinitions(AsyncTask task) {
+		private object LoadModuleDefinitions(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			DefinitionCache definitions = cxt.Definitions;
 			SqlConnection sqlConnection = this.OpenConnection2();
@@ -641,17 +641,17 @@ using Devart.DbSources.SQLServer;
 			}
 			return null;
 		}
-		protected AsyncTask CreateDefaultConstraintsTask() {
+		protected LoadTask CreateDefaultConstraintsTask() {
 			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.LoadDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
-		protected AsyncTask CreateBindConstraintsTask() {
+		protected LoadTask CreateBindConstraintsTask() {
 			AsyncTask result = new AsyncTask(new Func<AsyncTask, object>(this.BindDefaultConstraints), new Func<AsyncTask, object>(ProgressTracker.GetTrackerOf), this.Scheduler);
 			ProgressTracker.Attach(result, 25f);
 			return result;
 		}
-		private object LoadDefaultConstraints(AsyncTask task) {
+		private object LoadDefaultConstraints(LoadTask task) {
 			bool flag = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
@@ -744,7 +744,7 @@ using Devart.DbSources.SQLServer;
 			}
 			return null;
 		}
-		private object BindDefaultConstraints(AsyncTask task) {
+		private object BindDefaultConstraints(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["default_constraints"];
 			Dictionary<int, IDbEntity> dictionary2 = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
@@ -759,7 +759,7 @@ using Devart.DbSources.SQLServer;
 						// get no table.
 						if (dictionary2.TryGetValue(current.Key, out dbEntity)) {
 							((DbEntityCollection)current.Value).IsReadOnly = true;
-							SqlTable table = (SqlTable)dbEntity;
+							TableEntity table = (TableEntity)dbEntity;
 							table.SetDefaultConstraints(current.Value);
 							foreach (DefaultConstraint constraint in current.Value) {
 								// parent_column_id (or colid on the legacy path) is looked up

@@ -1,0 +1,2 @@
+// Names the code uses for types declared under other names.
+global using EnumerationTask = global::AsyncTask;

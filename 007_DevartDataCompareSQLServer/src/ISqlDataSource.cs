@@ -23,6 +23,8 @@ namespace Devart.DataCompare.SQLServer
 
 	public interface ISqlDataSource : ISqlDbSource
 	{
+		SqlDataSourceType SourceType { get; }
+
 		/// <summary>
 		/// Reads data tables for specified database.
 		/// </summary>

@@ -13,6 +13,11 @@ namespace Devart.DataCompare.SQLServer
 
     SqlConnection GetConnection();
 
+    /// <summary>
+    /// A new, closed connection to another database of the same server.
+    /// </summary>
+    SqlConnection GetConnection(string initialDatabase);
+
     void ReleaseConnection(SqlConnection connection);
 
     SqlConnection GetSecondaryConnection();

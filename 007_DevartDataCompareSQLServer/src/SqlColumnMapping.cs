@@ -113,15 +113,15 @@ namespace Devart.DataCompare.SQLServer
                 }
             }
 
-            if ((asyncTask.State == TaskState.Cancelled)())
+            if ((asyncTask.State == TaskState.Cancelled))
                 return;
 
             var sourceColumns = FilterColumnsCollection(tableParent.Source.Columns, preservedSourceKeys, sortKeyProvider, asyncTask);
-            if ((asyncTask.State == TaskState.Cancelled)())
+            if ((asyncTask.State == TaskState.Cancelled))
                 return;
 
             var targetColumns = FilterColumnsCollection(tableParent.Target.Columns, preservedTargetKeys, sortKeyProvider, asyncTask);
-            if ((asyncTask.State == TaskState.Cancelled)())
+            if ((asyncTask.State == TaskState.Cancelled))
                 return;
 
             var progress = (IMappingProgress)asyncTask.Items[0];
@@ -216,7 +216,7 @@ namespace Devart.DataCompare.SQLServer
         /// </summary>
         private Dictionary<SqlSortKey, SqlColumn> FilterColumnsCollection(
             IList<IDbEntity> originalCollection, HashSet<SqlSortKey> exceptionList,
-            SqlSortKeyProvider sortKeyProvider, AsyncTask asyncTask)
+            SqlSortKeyProvider sortKeyProvider, IAsyncTask asyncTask)
         {
             Dictionary<SqlSortKey, SqlColumn> res = new Dictionary<SqlSortKey, SqlColumn>();
 
@@ -243,7 +243,7 @@ namespace Devart.DataCompare.SQLServer
                 for (int i = 0; i < originalCollection.Count; i++)
                 {
                     SqlColumn column = (SqlColumn)originalCollection[i];
-                    if (column.IsForeign)
+                    if (column.IsColumnSet)
                         continue;
                     var sortKey = sortKeyProvider.GetSortKey(column.Name);
                     res[sortKey] = column;
@@ -271,7 +271,7 @@ namespace Devart.DataCompare.SQLServer
             for (int i = 0; i < originalCollection.Count; i++)
             {
                 SqlColumn column = (SqlColumn)originalCollection[i];
-                if (column.IsForeign)
+                if (column.IsColumnSet)
                     continue;
 
                 var sortKey = sortKeyProvider.GetSortKey(column.Name);
@@ -293,8 +293,8 @@ namespace Devart.DataCompare.SQLServer
                     reject |= excludeGUID && !column.IsRowGuid && column.DataType == SqlDataType.UniqueIdentifier;
                     reject |= excludeComputed && column.IsComputed;
                     // Columns longer than 8000 also count as large objects here.
-                    reject |= excludeLOB && (column.IsLargeObject || column.MaximumLength > 8000);
-                    reject |= excludeFileStream && column.IsLargeObject;
+                    reject |= excludeLOB && (column.MaxLength >= int.MaxValue || column.MaxLength > 8000);
+                    reject |= excludeFileStream && column.IsFileStream;
                     if (!reject && columnFilter != null)
                     {
                         // A column is excluded when its name matches the filter pattern.

@@ -112,7 +112,7 @@ namespace Devart.DataCompare.SQLServer
                 return ComparisonKeyErrors.InvalidModel;
 
             // Check FILESTREAM data type.
-            if (Source.IsFilestream || Target.IsFilestream)
+            if (Source.IsFileStream || Target.IsFileStream)
                 return ComparisonKeyErrors.FilestreamsNotSortable;
 
             // The derived result types are compared, not the original types, because both sides
@@ -154,10 +154,10 @@ namespace Devart.DataCompare.SQLServer
                 // must map to the same character set.
                 if (!sourceIsUnicode)
                 {
-                    SqlCollationInfo sourceColl = SqlCollationInfo.GetCollation(ResultSourceType.Collation);
-                    SqlCollationInfo targetColl = SqlCollationInfo.GetCollation(ResultTargetType.Collation);
+                    Collation sourceColl = Collation.GetOrCreate(ResultSourceType.Collation);
+                    Collation targetColl = Collation.GetOrCreate(ResultTargetType.Collation);
 
-                    if (sourceColl.CharSetId != targetColl.CharSetId)
+                    if (sourceColl.CodePage != targetColl.CodePage)
                         return ComparisonKeyErrors.LargeDifferentCharSets;
                 }
             }

@@ -16,7 +16,7 @@ namespace Devart.DataCompare.SQLServer
       {
         // The unchecked cast keeps the bit pattern. Only the test against zero follows, so the
         // sign does not matter.
-        var xx = unchecked((UInt64)*(Int64*)sourcePointer);
+        var xx = unchecked((UInt64)(*(Int64*)sourcePointer));
         var yy = *(byte*)targetPointer;
 
         // A zero BIGINT orders before a set bit. Two zeros fall through to ValueCompareResult.Equal.

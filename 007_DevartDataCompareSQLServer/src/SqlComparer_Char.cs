@@ -30,15 +30,15 @@ namespace Devart.DataCompare.SQLServer {
                 // Binary collations map to the sentinels; the others take their LCID and
                 // insensitivity flags.
                 if(useDefaults){
-                    SqlCollationInfo orderInfo=SqlCollationInfo.Get(collation);
-                    if(orderInfo.GetBinaryKind()==CollationBinaryKind.Binary)lcid=LCID_BIN;
-                    else if(orderInfo.GetBinaryKind()==CollationBinaryKind.Binary2)lcid=LCID_BIN2;
-                    else lcid=orderInfo.GetLCID();
+                    Collation orderInfo=Collation.GetOrCreate(collation);
+                    if(orderInfo.SortOrder==SourceOrigin.External)lcid=LCID_BIN;
+                    else if(orderInfo.SortOrder==SourceOrigin.Generated)lcid=LCID_BIN2;
+                    else lcid=orderInfo.Lcid;
                     style=StringCompareStyles.None;
-                    if(!orderInfo.IsCaseSensitive())style|=StringCompareStyles.IgnoreCase;
-                    if(!orderInfo.IsAccentSensitive())style|=StringCompareStyles.IgnoreAccents;
-                    if(!orderInfo.IsKanaSensitive())style|=StringCompareStyles.IgnoreKanaType;
-                    if(!orderInfo.IsWidthSensitive())style|=StringCompareStyles.IgnoreWidth;
+                    if(!orderInfo.IsCaseSensitive)style|=StringCompareStyles.IgnoreCase;
+                    if(!orderInfo.IsAccentSensitive)style|=StringCompareStyles.IgnoreAccents;
+                    if(!orderInfo.IsKanaSensitive)style|=StringCompareStyles.IgnoreKanaType;
+                    if(!orderInfo.IsWidthSensitive)style|=StringCompareStyles.IgnoreWidth;
                 }
                 bool trimSpaces=false;
                 // Fixed-length char or nchar on either side always ignores trailing padding; for

@@ -45,7 +45,7 @@ namespace Devart.DataCompare.SQLServer {
             if ((compareLCID == LCID_BIN) || (compareLCID == LCID_BIN2)) {
                 // Code-page buffers matter only for non-Unicode keys that have a known collation.
                 if (IsKey && (!String.IsNullOrEmpty(originalCollation)) && (!SqlDataTypeConversion.IsUnicode(sourceType)) && (!SqlDataTypeConversion.IsUnicode(targetType))) {
-                    int encodingCodePage = SqlCollationInfo.Get(originalCollation).GetCodePage();
+                    int encodingCodePage = Collation.GetOrCreate(originalCollation).CodePage;
                     try {
                         encoding = Encoding.GetEncoding(encodingCodePage);
                         // Caps buffer sizing at 65536 characters so that max-length columns do not
@@ -148,6 +148,55 @@ namespace Devart.DataCompare.SQLServer {
                 SqlValueSerializer.CopyValueReference(targetPointer, sourcePointer, context.DataCache);
             }
             return ValueCompareResult.Equal;
+        }
+
+        /// <summary>
+        /// Compares the source text, or overrideSourceValue in its place, with the target text.
+        /// Binary collations order by UTF-16 code units, or by the bytes of the code page for
+        /// non-Unicode keys; the others order by the culture rules set up in Configure.
+        /// </summary>
+        unsafe protected ValueCompareResult Compare(string overrideSourceValue) {
+            if (compareInfo == null && !ignoreTrailingSpaces && encoding == null) {
+                return CompareStreams(overrideSourceValue == null ? null : new MemoryStream(Encoding.Unicode.GetBytes(overrideSourceValue), false));
+            }
+            string source = overrideSourceValue ?? ReadText(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues);
+            string target = ReadText(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues);
+            if (ignoreTrailingSpaces) {
+                source = source.TrimEnd(' ');
+                target = target.TrimEnd(' ');
+            }
+            int result;
+            if (compareInfo != null) {
+                result = compareInfo.Compare(source, target, compareOptions);
+            } else if (encoding != null) {
+                int sourceLength = encoding.GetBytes(source, 0, source.Length, sourceEncodedChars = EnsureLength(sourceEncodedChars, encoding.GetMaxByteCount(source.Length)), 0);
+                int targetLength = encoding.GetBytes(target, 0, target.Length, targetEncodedChars = EnsureLength(targetEncodedChars, encoding.GetMaxByteCount(target.Length)), 0);
+                result = 0;
+                for (int i = 0; i < sourceLength && i < targetLength && result == 0; i++) {
+                    result = sourceEncodedChars[i].CompareTo(targetEncodedChars[i]);
+                }
+                if (result == 0) {
+                    result = sourceLength.CompareTo(targetLength);
+                }
+            } else {
+                result = string.CompareOrdinal(source, target);
+            }
+            return result < 0 ? ValueCompareResult.Less : result > 0 ? ValueCompareResult.Greater : ValueCompareResult.Equal;
+        }
+
+        private static byte[] EnsureLength(byte[] buffer, int length) {
+            if (buffer == null || buffer.Length < length) {
+                Array.Resize(ref buffer, length);
+            }
+            return buffer;
+        }
+
+        private unsafe string ReadText(byte* value, object[] values, int valueIndex, SegmentListWriter streamedValues) {
+            using (Stream stream = new SqlSerializerStream(value, values, valueIndex, streamedValues, context, true)) {
+                MemoryStream text = new MemoryStream();
+                stream.CopyTo(text);
+                return Encoding.Unicode.GetString(text.GetBuffer(), 0, (int)text.Length);
+            }
         }
 
         protected unsafe bool CheckCompatibility(string overrideSourceValue) {

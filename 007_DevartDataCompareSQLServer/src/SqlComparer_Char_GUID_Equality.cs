@@ -54,7 +54,7 @@ namespace Devart.DataCompare.SQLServer
 			if (size < 26 || size > 40)
 				return false;
 
-			string src = (string)((object[])buffer.objectPtr)[element];
+			string src = (string)context.KeyValues[sourceOffset];
 			// A non-string element throws instead of returning false.
 			if (src == null)
 				throw new InvalidOperationException("A source value must be a string to convert into GUID.");

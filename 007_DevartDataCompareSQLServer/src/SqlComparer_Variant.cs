@@ -16,7 +16,7 @@ namespace Devart.DataCompare.SQLServer
 		private bool sourceIsVariant;
 		private bool targetIsVariant;
 
-		private ValueComparer[] comparerMatrix;
+		private SqlValueComparer[] comparerMatrix;
 
 
 		public override bool CanBeIncompatible
@@ -39,7 +39,7 @@ namespace Devart.DataCompare.SQLServer
 			int srcCount = sourceIsVariant ? DataTypeCount : 1;
 			int trgCount = targetIsVariant ? DataTypeCount : 1;
 			// Lazily filled cache with one comparer per pair of real types, built in GetComparer.
-			comparerMatrix = new ValueComparer[srcCount * trgCount];
+			comparerMatrix = new SqlValueComparer[srcCount * trgCount];
 		}
 
 
@@ -57,13 +57,13 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 				if (sourceIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, (object[])comparer.srcValues, this.srcValueIndex, ref srcTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.KeyValues, sourceOffset, ref srcTypeDesc);
 				};
 
 				SqlDataTypeDescriptor trgTypeDesc = TargetTypeDesc;
 				if (targetIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, (object[])comparer.trgValues, this.trgValueIndex, ref trgTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, context.ValueObjects, targetOffset, ref trgTypeDesc);
 				};
 
 
@@ -85,15 +85,15 @@ namespace Devart.DataCompare.SQLServer
 						else
 							if (srcSortChart == VariantSortChart[(int)SqlDataType.Char])
 							{
-								SqlCollation srcCollation = SqlCollation.Parse(srcTypeDesc.Collation);
-								SqlCollation trgCollation = SqlCollation.Parse(trgTypeDesc.Collation);
+								Collation srcCollation = Collation.GetOrCreate(srcTypeDesc.Collation);
+								Collation trgCollation = Collation.GetOrCreate(trgTypeDesc.Collation);
 
-								if (srcCollation.LCID < trgCollation.LCID)
+								if (srcCollation.Lcid < trgCollation.Lcid)
 								{
 									return ValueCompareResult.Less;
 								}
 								else
-									if (srcCollation.LCID > trgCollation.LCID)
+									if (srcCollation.Lcid > trgCollation.Lcid)
 									{
 										return ValueCompareResult.Greater;
 									}
@@ -108,22 +108,22 @@ namespace Devart.DataCompare.SQLServer
 												return ValueCompareResult.Greater;
 											}
 											else
-												if (srcCollation.CompareFlags < trgCollation.CompareFlags)
+												if (srcCollation.CompareOptions < trgCollation.CompareOptions)
 												{
 													return ValueCompareResult.Less;
 												}
 												else
-													if (srcCollation.CompareFlags > trgCollation.CompareFlags)
+													if (srcCollation.CompareOptions > trgCollation.CompareOptions)
 													{
 														return ValueCompareResult.Greater;
 													}
 													else
-														if (srcCollation.LabelBits < trgCollation.LabelBits)
+														if (srcCollation.Version < trgCollation.Version)
 														{
 															return ValueCompareResult.Less;
 														}
 														else
-															if (srcCollation.LabelBits > trgCollation.LabelBits)
+															if (srcCollation.Version > trgCollation.Version)
 															{
 																return ValueCompareResult.Greater;
 															};
@@ -131,13 +131,13 @@ namespace Devart.DataCompare.SQLServer
 				};
 
 				// Compare values of different data types
-				ValueComparer valueComparer = GetComparer(ref srcTypeDesc, ref trgTypeDesc);
+				SqlValueComparer valueComparer = GetComparer(ref srcTypeDesc, ref trgTypeDesc);
 
 				return valueComparer.Compare() & ~ValueCompareResult.Incompatible;
 			}
 		}
 
-		private unsafe ValueComparer GetComparer(ref SqlDataTypeDescriptor srcTypeDesc, ref SqlDataTypeDescriptor trgTypeDesc)
+		private unsafe SqlValueComparer GetComparer(ref SqlDataTypeDescriptor srcTypeDesc, ref SqlDataTypeDescriptor trgTypeDesc)
 		{
 			int srcTypeIndex = 0;
 			if (sourceIsVariant)
@@ -158,12 +158,12 @@ namespace Devart.DataCompare.SQLServer
 			// 3 and target index 2 give 3 + 2 * DataTypeCount.
 			int index = srcTypeIndex + trgTypeIndex * trgOffset;
 
-			ValueComparer valueComparer = comparerMatrix[index];
+			SqlValueComparer valueComparer = comparerMatrix[index];
 			if (valueComparer == null)
 			{
 				// The selected comparer is cached, so it is created only once per pair of real
 				// types.
-				valueComparer = SqlComparerSelector.SelectComparer(ColumnPair, IsKey, IsEquality, ref srcTypeDesc, ref trgTypeDesc);
+				valueComparer = SqlComparerSelector.SelectComparer(ColumnPair, IsKey, IsEqualityComparer, ref srcTypeDesc, ref trgTypeDesc);
 				if (valueComparer == null)
 				{
 					// Types can't be compared
@@ -192,7 +192,7 @@ namespace Devart.DataCompare.SQLServer
 					};
 					// A variant side shifts the object slot by one, because the inner value's
 					// extra data follows the variant's own slot.
-					valueComparer.Setup(this.comparer, pCurrentValue1, pCurrentValue2, srcValueIndex + (sourceIsVariant ? 1 : 0), trgValueIndex + (targetIsVariant ? 1 : 0));
+					valueComparer.Bind(this.context, pCurrentValue1, pCurrentValue2, sourceOffset + (sourceIsVariant ? 1 : 0), targetOffset + (targetIsVariant ? 1 : 0));
 				};
 				comparerMatrix[index] = valueComparer;
 			}
@@ -204,7 +204,7 @@ namespace Devart.DataCompare.SQLServer
 					// A cached comparer is reused, but it is reconfigured with the current
 					// descriptors, because details such as length or collation can differ between
 					// rows of the same type.
-					svValueComparer.Reconfigure(ref srcTypeDesc, ref trgTypeDesc);
+					svValueComparer.Setup(IsKey, IsEqualityComparer, ColumnPair, ref srcTypeDesc, ref trgTypeDesc);
 				};
 			};
 
@@ -217,7 +217,7 @@ namespace Devart.DataCompare.SQLServer
 			SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 			if (sourceIsVariant)
 			{
-				SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, (object[])comparer.srcValues, srcValueIndex, ref srcTypeDesc);
+				SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.KeyValues, sourceOffset, ref srcTypeDesc);
 			};
 
 			// When the target is a variant, only size limits matter. A variant source always fits,
@@ -250,7 +250,7 @@ namespace Devart.DataCompare.SQLServer
 
 			// When the target is a plain column, the check is delegated to the comparer for the
 			// real source type. It applies only if that comparer can report incompatibility.
-			ValueComparer valueComparer = GetComparer(ref srcTypeDesc, ref trgTypeDesc);
+			SqlValueComparer valueComparer = GetComparer(ref srcTypeDesc, ref trgTypeDesc);
 
 			return !valueComparer.CanBeIncompatible || valueComparer.CheckCompatibility();
 		}
@@ -264,7 +264,7 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 				if (sourceIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, (object[])comparer.srcValues, srcValueIndex, ref srcTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.KeyValues, sourceOffset, ref srcTypeDesc);
 				};
 				// Only variable-length values, and the fixed-size binary, char and nchar types,
 				// have data to finalize.
@@ -275,7 +275,7 @@ namespace Devart.DataCompare.SQLServer
 					{
 						pCurrentValue += SqlSerializer_Variant.GetValueDataOffset(srcTypeDesc.Type);
 					};
-					SqlValueSerializer.FinalizeValue(pCurrentValue, (object[])comparer.srcValues, srcValueIndex + (sourceIsVariant ? 1 : 0), comparer.srcStream, comparer.binStream, comparer.srcStringStream, this.comparer, storeData);
+					SqlValueSerializer.FinalizeValue(pCurrentValue, context.KeyValues, sourceOffset + (sourceIsVariant ? 1 : 0), SourceStreamedValues, context, storeData);
 				};
 			}
 		}
@@ -288,7 +288,7 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor trgTypeDesc = TargetTypeDesc;
 				if (targetIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, (object[])comparer.trgValues, this.trgValueIndex, ref trgTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, context.ValueObjects, targetOffset, ref trgTypeDesc);
 				};
 				// This mirrors FinalizeSource for the target side, including the variant header
 				// offset and the shifted object slot.
@@ -299,7 +299,7 @@ namespace Devart.DataCompare.SQLServer
 					{
 						pCurrentValue += SqlSerializer_Variant.GetValueDataOffset(trgTypeDesc.Type);
 					};
-					SqlValueSerializer.FinalizeValue(pCurrentValue, (object[])comparer.trgValues, trgValueIndex + (targetIsVariant ? 1 : 0), comparer.trgStream, comparer.binStream, comparer.trgStringStream, this.comparer, storeData);
+					SqlValueSerializer.FinalizeValue(pCurrentValue, context.ValueObjects, targetOffset + (targetIsVariant ? 1 : 0), TargetStreamedValues, context, storeData);
 				};
 			}
 		}

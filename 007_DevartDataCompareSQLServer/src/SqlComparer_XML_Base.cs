@@ -194,18 +194,16 @@ namespace Devart.DataCompare.SQLServer
 
 				// Store the data
 				int dataLength = renderedXml.charCount * 2;
-				// The header layout is 1 mask byte, then a 4-byte length at offset 1, then an
-				// 8-byte stream position at offset 5.
+				// The header is the one the deserializers read: the length in the upper 24 bits of
+				// the first int with the mask byte below it, then the 8-byte stream position at
+				// offset 4.
 				Stream memStream = context.DataStream;
 
-				// Write info mask
-				*pValue = 4;
-
-				// Reserve 4 bytes for the data length
-				*((int*)(pValue + 1)) = dataLength;
+				// Write info mask and data length
+				*((int*)pValue) = (dataLength << 8) | 4;
 
 				// Write "position" of the value
-				*((long*)(pValue + 5)) = memStream.Position;
+				*((long*)(pValue + 4)) = memStream.Position;
 
 				// Write data
 				memStream.Write(renderedXml.charBuffer, 0, dataLength);

@@ -90,7 +90,7 @@ namespace Devart.DataCompare.SQLServer
       return sourceTextWriter.charCount <= TargetTypeDesc.MaxLength;
     }
 
-    internal override void FinalizeTarget(bool storeData)
+    internal override unsafe void FinalizeTarget(bool storeData)
     {
       SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
     }

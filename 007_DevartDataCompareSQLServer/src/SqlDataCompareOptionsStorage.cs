@@ -893,13 +893,13 @@ namespace Devart.DataCompare.SQLServer
       if (string.IsNullOrEmpty(collation))
         return "inv";
 
-      CollationInfo collationInfo = CollationInfo.Parse(collation);
+      Collation collationInfo = Collation.GetOrCreate(collation);
 
-      switch (collationInfo.GetDefaultCollation())
+      switch (collationInfo.SortOrder)
       {
-      case DefaultCollations.Binary:
+      case SourceOrigin.External:
         return "bin";
-      case DefaultCollations.Binary2:
+      case SourceOrigin.Generated:
         return "bin2";
       }
 
@@ -907,7 +907,7 @@ namespace Devart.DataCompare.SQLServer
       // the invariant language instead of failing the default lookup.
       try
       {
-        return CultureInfo.GetCultureInfo(collationInfo.GetLCID()).Name;
+        return CultureInfo.GetCultureInfo(collationInfo.Lcid).Name;
       }
       catch
       {
@@ -935,18 +935,18 @@ namespace Devart.DataCompare.SQLServer
       }
       else
       {
-        CollationInfo collationInfo = CollationInfo.Parse(collation);
+        Collation collationInfo = Collation.GetOrCreate(collation);
 
-        if (!collationInfo.IsCaseSensitive())
+        if (!collationInfo.IsCaseSensitive)
           styles |= StringCompareStyles.IgnoreCase;
 
-        if (!collationInfo.IsAccentSensitive())
+        if (!collationInfo.IsAccentSensitive)
           styles |= StringCompareStyles.IgnoreAccents;
 
-        if (!collationInfo.IsKanaSensitive())
+        if (!collationInfo.IsKanaSensitive)
           styles |= StringCompareStyles.IgnoreKanaType;
 
-        if (!collationInfo.IsWidthSensitive())
+        if (!collationInfo.IsWidthSensitive)
           styles |= StringCompareStyles.IgnoreWidth;
       }
 
@@ -964,19 +964,19 @@ namespace Devart.DataCompare.SQLServer
       if (string.IsNullOrEmpty(collation))
         return "inv";
 
-      CollationInfo collationInfo = CollationInfo.Parse(collation);
+      Collation collationInfo = Collation.GetOrCreate(collation);
 
-      switch (collationInfo.GetDefaultCollation())
+      switch (collationInfo.SortOrder)
       {
-      case DefaultCollations.Binary:
+      case SourceOrigin.External:
         return "bin";
-      case DefaultCollations.Binary2:
+      case SourceOrigin.Generated:
         return "bin2";
       }
 
       try
       {
-        return CultureInfo.GetCultureInfo(collationInfo.GetLCID()).Name;
+        return CultureInfo.GetCultureInfo(collationInfo.Lcid).Name;
       }
       catch
       {
@@ -1000,18 +1000,18 @@ namespace Devart.DataCompare.SQLServer
       }
       else
       {
-        CollationInfo collationInfo = CollationInfo.Parse(collation);
+        Collation collationInfo = Collation.GetOrCreate(collation);
 
-        if (!collationInfo.IsCaseSensitive())
+        if (!collationInfo.IsCaseSensitive)
           styles |= StringCompareStyles.IgnoreCase;
 
-        if (!collationInfo.IsAccentSensitive())
+        if (!collationInfo.IsAccentSensitive)
           styles |= StringCompareStyles.IgnoreAccents;
 
-        if (!collationInfo.IsKanaSensitive())
+        if (!collationInfo.IsKanaSensitive)
           styles |= StringCompareStyles.IgnoreKanaType;
 
-        if (!collationInfo.IsWidthSensitive())
+        if (!collationInfo.IsWidthSensitive)
           styles |= StringCompareStyles.IgnoreWidth;
       }
 
@@ -1054,10 +1054,10 @@ namespace Devart.DataCompare.SQLServer
             SqlDataSourcePair dataSourcePair = pair as SqlDataSourcePair;
             if (dataSourcePair != null)
             {
-              SqlServer server = dataSourcePair.Target as SqlServer;
+              ISqlDataSource server = dataSourcePair.Target as ISqlDataSource;
               if (server != null)
               {
-                SqlInstance instance = server.Instance;
+                SqlServerInfo instance = server.GetInfo();
                 if (instance != null && instance.IsPartAvailable("CollationName"))
                   return instance.CollationName;
               }
@@ -1191,13 +1191,13 @@ namespace Devart.DataCompare.SQLServer
 
     static bool IsIndexColumn(SqlIndex index, SqlColumn column)
     {
-      for (int i = 0; i < index.IndexColumns.Count; i++)
+      for (int i = 0; i < index.Columns.Count; i++)
       {
-        IndexColumn indexColumn = index.IndexColumns[i];
+        IndexColumn indexColumn = (IndexColumn)index.Columns[i];
 
         // Compares by reference, so the column must be the same object the index points to, not
         // just one with the same name.
-        if (!indexColumn.IsDeleted && ReferenceEquals(indexColumn.Column, column))
+        if (indexColumn.Column != null && ReferenceEquals(indexColumn.Column, column))
           return true;
       }
 
@@ -1230,16 +1230,16 @@ namespace Devart.DataCompare.SQLServer
 
 
     /// <summary>
-    /// Columns with an unspecified sort order are not required to be mapped. Only deleted columns
-    /// and ordered index columns are checked.
+    /// Columns with an unspecified sort order are not required to be mapped. Index columns whose
+    /// column no longer exists are skipped.
     /// </summary>
     static bool AreAllIndexColumnMapped(SqlColumnMapping columnMapping, SqlIndex idx)
     {
-      for (int i = 0; i < idx.IndexColumns.Count; i++)
+      for (int i = 0; i < idx.Columns.Count; i++)
       {
-        IndexColumn indexColumn = idx.IndexColumns[i];
+        IndexColumn indexColumn = (IndexColumn)idx.Columns[i];
 
-        if (indexColumn.IsDeleted)
+        if (indexColumn.Column == null)
           continue;
 
         if (indexColumn.SortOrder != SortOrder.NotApplicable)
@@ -1348,7 +1348,7 @@ namespace Devart.DataCompare.SQLServer
 
       SqlDataTypeGroup sourceGroup = SqlDataTypeConversion.GetDataTypeGroup(sourceDataType);
       SqlDataTypeGroup targetGroup = SqlDataTypeConversion.GetDataTypeGroup(targetDataType);
-      if (sourceGroup != SqlDataTypeGroup.Exact || targetGroup != SqlDataTypeGroup.Exact)
+      if (sourceGroup != SqlDataTypeGroup.Numeric || targetGroup != SqlDataTypeGroup.Numeric)
       {
         return 0;
       }
@@ -1525,16 +1525,16 @@ namespace Devart.DataCompare.SQLServer
 
         int maxSourceLevel, maxTargetLevel;
 
-        SqlServer source = (SqlServer)dataSourcePair.Source;
-        SqlServer target = (SqlServer)dataSourcePair.Target;
+        ISqlDataSource source = (ISqlDataSource)dataSourcePair.Source;
+        ISqlDataSource target = (ISqlDataSource)dataSourcePair.Target;
 
-        SqlInstance sourceInstance = source.Instance;
-        SqlInstance targetInstance = target.Instance;
+        SqlServerInfo sourceInstance = source.GetInfo();
+        SqlServerInfo targetInstance = target.GetInfo();
 
         // When the server instance is unknown, the local processor count stands in, so that side
         // imposes no extra limit.
-        maxSourceLevel = sourceInstance != null ? sourceInstance.CPUCount : maxLevel;
-        maxTargetLevel = targetInstance != null ? targetInstance.CPUCount : maxLevel;
+        maxSourceLevel = sourceInstance != null ? sourceInstance.ProcessorCount : maxLevel;
+        maxTargetLevel = targetInstance != null ? targetInstance.ProcessorCount : maxLevel;
 
         // 1–2 processors give 1 and 3 give 2. Otherwise Overwrite allows three quarters, else
         // half. For example, 8 processors give 6 with Overwrite and 4 without.
@@ -1769,7 +1769,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (dataSourcePair != null)
       {
-        SqlInstance instance = dataSourcePair.Target.Instance;
+        SqlServerInfo instance = dataSourcePair.Target.GetInfo();
 
         if (instance.IsPartAvailable("BackupDirectory"))
           return instance.BackupDirectory;
@@ -1790,7 +1790,7 @@ namespace Devart.DataCompare.SQLServer
         return string.Empty;
 
       StringBuilder sb = new StringBuilder(databasePair.Target.Name);
-      SqlInstance instance = (SqlInstance)databasePair.Target.Parent;
+      SqlServerInfo instance = (SqlServerInfo)databasePair.Target.Parent;
 
       if (instance.Edition == SqlServerEditions.Azure)
       {
@@ -1836,7 +1836,7 @@ namespace Devart.DataCompare.SQLServer
         SqlColumn col = columnPair.Target;
         if (col.BaseDataType == SqlDataType.TimeStamp)
           return false;
-        if (col.IsRowVersion)
+        if (col.IsTimestamp())
           return false;
       }
 

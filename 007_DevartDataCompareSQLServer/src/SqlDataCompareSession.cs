@@ -986,7 +986,7 @@ namespace Devart.DataCompare.SQLServer
       try
       {
         if(!isSource && tablePair.Owner.OptionsStorage.Overwrite.Get(pair.Pair))
-          reader = new DataReaderStub();
+          reader = new DataTableReader(new DataTable());
         else
           reader = command.GetReader();
         

@@ -205,13 +205,13 @@ namespace Devart.DataCompare.SQLServer
         writer.WriteStartElement(XmlTagSource);
         {
           writer.WriteAttributeString(XmlAttrType, SqlDataSourceTypeToString(source.SourceType));
-          ((ISqlDbSourceInternal)source).Write(writer);
+          ((ISqlDbSourceInternal)source).WriteXml(writer);
         }
         writer.WriteEndElement();
 
         writer.WriteStartElement(XmlTagTarget);
         writer.WriteAttributeString(XmlAttrType, SqlDataSourceTypeToString(target.SourceType));
-        ((ISqlDbSourceInternal)target).Write(writer);
+        ((ISqlDbSourceInternal)target).WriteXml(writer);
         writer.WriteEndElement();
 
         // Mapping, general options and table specific options.
@@ -274,12 +274,12 @@ namespace Devart.DataCompare.SQLServer
       ReadToElement(reader, XmlTagSource);
       EnsureElementName(reader.LocalName, XmlTagSource);
       ISqlDataSource source = CreateSqlDataSource(ReadRequiredAttribute(reader, XmlAttrType));
-      ((ISqlDbSourceInternal)source).Read(reader);
+      ((ISqlDbSourceInternal)source).ReadXml(reader);
 
       ReadToElement(reader, XmlTagTarget);
       EnsureElementName(reader.LocalName, XmlTagTarget);
       ISqlDataSource target = CreateSqlDataSource(ReadRequiredAttribute(reader, XmlAttrType));
-      ((ISqlDbSourceInternal)target).Read(reader);
+      ((ISqlDbSourceInternal)target).ReadXml(reader);
 
       // ReadToElement takes whichever element comes next, so the mapping must directly follow
       // Target.

@@ -360,7 +360,7 @@ namespace Devart.DataCompare.SQLServer
                                 if (index.EntityType == "FullTextIndex")
                                     continue;
 
-                                if ((fullTextCatalog != null) && (fullTextCatalog.KeyIndex == index))
+                                if ((fullTextCatalog != null) && (fullTextCatalog.KeyIndex() == index))
                                     continue;
 
                                 if (dropIndexes)

@@ -42,7 +42,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The table entity.
         /// </value>
-        public IDbTableEntity Table { get { return ((SqlTablePair)Result.Pair).Target; } }
+        public IDbTableEntity Table { get { return ((SqlTablePair)Result.GetPair()).Target; } }
 
         /// <summary>
         /// Gets the total count of records that will be inserted into the specified table.
@@ -50,6 +50,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The total count of records that will be inserted into the specified table.
         /// </value>
-        public long RecordCount { get { return Result.SourceSelection.RecordCount; } }
+        public long RecordCount { get { return Result.secondaryRange.Count; } }
     }
 }

@@ -13,7 +13,7 @@ namespace Devart.DataCompare.SQLServer
     internal sealed class SqlDataSyncStep_ReInsertRows : SqlDataSyncStep
     {
         /// <summary>
-        /// Table reads Result.Pair, so it throws if Result is still null.
+        /// Table reads Result.GetPair(), so it throws if Result is still null.
         /// </summary>
         internal TableCompareResult Result;
         /// <summary>
@@ -31,8 +31,8 @@ namespace Devart.DataCompare.SQLServer
         /// </summary>
         public override SqlDataSyncStepType Type { get { return SqlDataSyncStepType.ReInsertRows; } }
 
-        public IDbTableEntity Table { get { return ((SqlTablePair)Result.Pair).Target; } }
+        public IDbTableEntity Table { get { return ((SqlTablePair)Result.GetPair()).Target; } }
 
-        public long RecordCount { get { return Selection.RecordCount; } }
+        public long RecordCount { get { return Selection.Count; } }
     }
 }

@@ -46,7 +46,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The table entity.
         /// </value>
-        public IDbTableEntity Table { get { return ((SqlTablePair)Result.Pair).Target; } }
+        public IDbTableEntity Table { get { return ((SqlTablePair)Result.GetPair()).Target; } }
 
         /// <summary>
         /// Gets the total count of records that will be updated in the specified table.
@@ -54,6 +54,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The total count of records that will be updated in the specified table.
         /// </value>
-        public long RecordCount { get { return Result.DifferentSelection.RecordCount; } }
+        public long RecordCount { get { return Result.primaryRange.Count; } }
     }
 }

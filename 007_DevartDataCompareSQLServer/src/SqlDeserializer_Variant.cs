@@ -45,7 +45,7 @@ namespace Devart.DataCompare.SQLServer
     {
       // Every accessor first reads the 2-byte base-type tag at offset 0, then steps past it.
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       garray += 2;
       switch (basicType)
       {
@@ -120,7 +120,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe byte GetByte()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       // Each typed getter reads inline only when the tag matches its own type. Otherwise it defers
       // to the base implementation, which decides whether a conversion or an error follows.
       if (basicType == SqlDataType.TinyInt || basicType == SqlDataType.Bit)
@@ -134,7 +134,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe short GetInt16()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.SmallInt)
       {
         garray += 2;
@@ -146,7 +146,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe int GetInt32()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Integer)
       {
         garray += 2;
@@ -158,7 +158,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe long GetInt64()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.BigInt)
       {
         garray += 2;
@@ -170,7 +170,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe float GetSingle()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Real)
       {
         garray += 2;
@@ -182,7 +182,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe double GetDouble()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Float)
       {
         garray += 2;
@@ -194,7 +194,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe SqlMoney GetSqlMoney()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Money || basicType == SqlDataType.SmallMoney)
       {
         garray += 2;
@@ -208,7 +208,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe SqlDecimal GetSqlDecimal()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Numeric || basicType == SqlDataType.Decimal)
       {
         garray += 2;
@@ -221,7 +221,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe Guid GetGuid()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.UniqueIdentifier)
       {
         garray += 2;
@@ -233,7 +233,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe DateTime GetDateTime()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.DateTime   ||
           basicType == SqlDataType.DateTime2  ||
           basicType == SqlDataType.Date       ||
@@ -249,7 +249,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe DateTimeOffset GetDateTimeOffset()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.DateTimeOffset)
       {
         garray += 2;
@@ -266,7 +266,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe TimeSpan GetTimeSpan()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Time)
       {
         garray += 2;
@@ -283,7 +283,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe long GetDataLength()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       switch (basicType)
       {
         case SqlDataType.Bit:
@@ -501,7 +501,7 @@ namespace Devart.DataCompare.SQLServer
     internal override unsafe Stream GetStream()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       switch (basicType)
       {
         case SqlDataType.VarBinary:
@@ -516,7 +516,7 @@ namespace Devart.DataCompare.SQLServer
           garray += 8;
           // Skips the tag, the collation hash and the maximum length. Text types are returned as a
           // text stream over the same bytes.
-          return new TextStream(CreateByteStream(garray), true);
+          return new CharStreamAdapter(CreateByteStream(garray), true);
       }
       // Only binary and character base types can be streamed.
       throw new NotSupportedException();
@@ -529,7 +529,7 @@ namespace Devart.DataCompare.SQLServer
     protected override unsafe int GetStringDataOffset()
     {
       byte* garrayData = context.current; byte* garray = garrayData;
-      SqlDataType basicType = (SqlDataType)*(Int16*)garray;
+      SqlDataType basicType = (SqlDataType)(*(Int16*)garray);
       if (basicType == SqlDataType.Binary ||
           basicType == SqlDataType.VarBinary)
         return 4;

@@ -85,7 +85,7 @@ namespace Devart.DataCompare.SQLServer
 				progress.OnProgress(1);
 
 				SqlIndex sourceIndex = sourceIndexes[i] as SqlIndex;
-				// Memory indexes are skipped; an index without any columns throws rather than
+				// Non-relational indexes are skipped; an index without any columns throws rather than
 				// being skipped.
 				if (sourceIndex == null || !IsIndexValidForMapping(sourceIndex))
 					continue;
@@ -131,7 +131,9 @@ namespace Devart.DataCompare.SQLServer
 
 		private bool IsIndexValidForMapping(SqlIndex index)
 		{
-			if (index.IsMemoryIndex)
+			// Only relational indexes order rows by their columns; xml, spatial and full-text
+			// indexes are not mapped.
+			if (!(index is Index))
 				return false;
 
 			if (index.Columns.Count == 0)

@@ -360,6 +360,11 @@ namespace Devart.DataCompare.SQLServer
       "WHERE par.index_id < 2 and obj.is_ms_shipped = 0 and par.[rows] is not null\r\n" +
       "GROUP BY par.[object_id]";
 
+    public SqlDataSourceType SourceType
+    {
+      get { return SqlDataSourceType.LiveDB; }
+    }
+
     internal void RefreshCustomQueries(global::SqlDatabase targetDatabase,
       IList<CustomQuery> queryObjects)
     {
@@ -1163,7 +1168,7 @@ namespace Devart.DataCompare.SQLServer
                 if (curIndex == null)
                   throw new DbModel.MetadataIntegrityException(
                     String.Format("An index with ID={0} could not be found in table [{1}].[{2}] with ID={3}.",
-                    _indexId, table.Schema, table.Name, table.ID));
+                    _indexId, table.GetSchemaName(), table.Name, table.ID));
                 indexColumns = new DbModel.DbEntityCollection();
                 curIndex.SetColumns(indexColumns);
               }
@@ -1589,7 +1594,7 @@ namespace Devart.DataCompare.SQLServer
                 if (curIndex == null)
                   throw new DbModel.MetadataIntegrityException(
                     String.Format("An index with ID={0} could not be found in view [{1}].[{2}] with ID={3}.",
-                    _indexId, view.Schema, view.Name, view.ID));
+                    _indexId, view.GetSchemaName(), view.Name, view.ID));
                 indexColumns = new DbModel.DbEntityCollection();
                 curIndex.SetColumns(indexColumns);
               }
@@ -1650,9 +1655,9 @@ namespace Devart.DataCompare.SQLServer
       // Only tables and views can be counted. Any other entity type yields -1 instead of an
       // exception.
       if (table.EntityType == "Table")
-        tableName = global::SqlIdentifier.QuoteName(((global::SqlTable)table).Schema) + "." + global::SqlIdentifier.QuoteName(table.Name);
+        tableName = global::SqlIdentifier.QuoteName(((global::SqlTable)table).GetSchemaName()) + "." + global::SqlIdentifier.QuoteName(table.Name);
       else if (table.EntityType == "View")
-        tableName = global::SqlIdentifier.QuoteName(((global::ViewEntity)table).Schema) + "." + global::SqlIdentifier.QuoteName(table.Name);
+        tableName = global::SqlIdentifier.QuoteName(((global::ViewEntity)table).GetSchemaName()) + "." + global::SqlIdentifier.QuoteName(table.Name);
       else
         return -1;
 
@@ -1720,7 +1725,7 @@ namespace Devart.DataCompare.SQLServer
             // COUNT_BIG returns bigint, so a count above the int range still fits the Int64 read
             // below.
             sb.Append("SELECT COUNT_BIG(*) FROM ");
-            sb.Append(global::SqlIdentifier.QuoteName(tableInfo != null ? tableInfo.Schema : viewInfo.Schema));
+            sb.Append(global::SqlIdentifier.QuoteName(tableInfo != null ? tableInfo.GetSchemaName() : viewInfo.GetSchemaName()));
             sb.Append('.');
             sb.Append(global::SqlIdentifier.QuoteName(tableInfo != null ? tableInfo.Name : viewInfo.Name));
           }

@@ -28,10 +28,10 @@ namespace Devart.DataCompare.SQLServer
 				dataStream = dataCache.OpenStreamWithOptions((int)streamKind, true, sequentialReading);
 				// Example: a RecordSize of 40 with 3 records requires exactly 120 bytes in the
 				// stream.
-				if (dataStream.Length > 0 && (dataStream.Length % cacheInfo.RecordSize != 0))
+				if (dataStream.Length > 0 && (dataStream.Length % cacheInfo.totalSize != 0))
 					throw new InvalidOperationException("The size of data stream must be multiple of record size.");
 
-				if (dataStream.Length != recordCount * cacheInfo.RecordSize)
+				if (dataStream.Length != recordCount * cacheInfo.totalSize)
 					throw new InvalidOperationException("The size of data stream does not coicide with record count multiplied by record size.");
 
 				sharedLobStream = dataCache.OpenStreamWithOptions((int)CacheStreamKind.Keys, false, false);
@@ -232,7 +232,7 @@ namespace Devart.DataCompare.SQLServer
       RecordLayout cacheInfo = new RecordLayout(cacheColumns);
       // The extra flag area gets one bit per column.
       if (canBeIncompatible)
-        cacheInfo = cacheInfo.GetIncompatibleInfo(deserializers.Length);
+        cacheInfo = cacheInfo.WithPrefix(deserializers.Length);
 
       return cacheInfo;
     }
@@ -334,7 +334,7 @@ namespace Devart.DataCompare.SQLServer
       RecordLayout cacheInfo = new RecordLayout(cacheColumns);
       // Flags cover only non-key columns; with none, no flag area is added.
       if (canBeDifferent && nonKeyColumnCount > 0)
-        cacheInfo = cacheInfo.GetIncompatibleInfo(nonKeyColumnCount);
+        cacheInfo = cacheInfo.WithPrefix(nonKeyColumnCount);
         
       return cacheInfo;
     }

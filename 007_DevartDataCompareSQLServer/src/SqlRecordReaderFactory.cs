@@ -31,8 +31,8 @@ namespace Devart.DataCompare.SQLServer
 
       // Assumes the result was produced by the SQL Server comparer; any other bounds type makes
       // this cast throw.
-      SqlTablePair tablePair = (SqlTablePair)result.DataBounds;
-      RecordFlags options = result.Options;
+      SqlTablePair tablePair = (SqlTablePair)result.GetPair();
+      RecordFlags options = result.sourceFlags;
 
       switch (readerKind)
       {
@@ -47,7 +47,7 @@ namespace Devart.DataCompare.SQLServer
 
             // Equal rows store both sides, so each side gets its own deserializers and
             // descriptors. The key column count comes first in the argument list.
-            return new SqlTwoSideRecordReader((DbStreamPool)result.StreamPools.EqualPacketPool, 
+            return new SqlTwoSideRecordReader(result.GetStatistics().rowCount, 
               dataCache, sequentialReading, ReaderKindToStreamKind(readerKind),
               GetKeyColumnCount(tablePair), SelectDeserializers(tablePair, true), SelectDeserializers(tablePair, false),
               GetDataTypeDescriptors(tablePair, true), GetDataTypeDescriptors(tablePair, false));
@@ -61,7 +61,7 @@ namespace Devart.DataCompare.SQLServer
             if ((options & RecordFlags.Nullable) == 0)
               throw new InvalidOperationException("Caching of different records has been disabled by option.");
 
-            return new SqlTwoSideRecordReader((DbStreamPool)result.StreamPools.DifferentPacketPool,
+            return new SqlTwoSideRecordReader(result.GetStatistics().differentRowCount,
               dataCache, sequentialReading, ReaderKindToStreamKind(readerKind),
               GetKeyColumnCount(tablePair), SelectDeserializers(tablePair, true), SelectDeserializers(tablePair, false),
               GetDataTypeDescriptors(tablePair, true), GetDataTypeDescriptors(tablePair, false));
@@ -79,10 +79,10 @@ namespace Devart.DataCompare.SQLServer
             // read directly from the table side it names.
             TransitDataCache specificDataCache = dataCache as TransitDataCache;
             if (specificDataCache != null)
-              return new SqlDirectRecordReader((SqlTablePair)result.DataBounds, specificDataCache.tableSide);
+              return new SqlDirectRecordReader((SqlTablePair)result.GetPair(), specificDataCache.tableSide);
 
             // A null compatibility map means every column of the row is present in the cache.
-            return new SqlOneSideRecordReader((DbStreamPool)result.StreamPools.SinglePacketsPool, 
+            return new SqlOneSideRecordReader(result.GetStatistics().sourceOnlyRowCount, 
               dataCache, sequentialReading, ReaderKindToStreamKind(readerKind),
               SelectDeserializers(tablePair, true), GetDataTypeDescriptors(tablePair, true), null);
           }
@@ -96,7 +96,7 @@ namespace Devart.DataCompare.SQLServer
               throw new InvalidOperationException("Caching of target only records has been disabled by option.");
 
             // Target-only rows are decoded with the target column types, not the source types.
-            return new SqlOneSideRecordReader((DbStreamPool)result.StreamPools.SecondSinglePacketsPool, dataCache,
+            return new SqlOneSideRecordReader(result.GetStatistics().targetOnlyRowCount, dataCache,
               sequentialReading, ReaderKindToStreamKind(readerKind), 
               SelectDeserializers(tablePair, false), GetDataTypeDescriptors(tablePair, false), null);
           }
@@ -111,7 +111,7 @@ namespace Devart.DataCompare.SQLServer
 
             // Incompatible rows are decoded with source types. The bit index map tells which
             // columns carry a compatibility flag.
-            return new SqlOneSideRecordReader((DbStreamPool) result.StreamPools.IncompatiblePool, dataCache, 
+            return new SqlOneSideRecordReader(result.GetStatistics().identicalRowCount, dataCache, 
               sequentialReading, ReaderKindToStreamKind(readerKind), 
               SelectDeserializers(tablePair, true), GetDataTypeDescriptors(tablePair, true), GetCompatibilityFlagBitIndexes(tablePair));
           }
@@ -235,9 +235,9 @@ namespace Devart.DataCompare.SQLServer
         bool key = isKey.GetLocalOrDefault(tablePairColumn);
         // Only the comparer's type-compatibility check is used here. The selector may also update
         // the result types through ref.
-        IValueComparer comparer = SqlComparerSelector.SelectComparer(tablePairColumn, key, !key, ref tablePairColumn.ResultSourceType, ref tablePairColumn.ResultTargetType);
+        SqlValueComparer comparer = SqlComparerSelector.SelectComparer(tablePairColumn, key, !key, ref tablePairColumn.ResultSourceType, ref tablePairColumn.ResultTargetType);
 
-        if (comparer.CheckTypeCompatibility())
+        if (comparer.CanBeIncompatible)
           compatibilityFlagBitIndexes[i] = j++;
         else
           compatibilityFlagBitIndexes[i] = -1;

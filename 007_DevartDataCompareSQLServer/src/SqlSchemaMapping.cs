@@ -204,7 +204,7 @@ namespace Devart.DataCompare.SQLServer
 		/// Returns schemas keyed by sort key; a later schema with the same key replaces an earlier
 		/// one. Every schema left out is reported to progress.
 		/// </summary>
-		private Dictionary<SqlSortKey, DatabaseSchema> FilterSchemasCollection(IList<IDbEntity> originalCollection, HashSet<SqlSortKey> exceptionList, SqlSortKeyProvider sortKeyProvider, AsyncTask asyncTask)
+		private Dictionary<SqlSortKey, DatabaseSchema> FilterSchemasCollection(IList<IDbEntity> originalCollection, HashSet<SqlSortKey> exceptionList, SqlSortKeyProvider sortKeyProvider, IAsyncTask asyncTask)
 		{
 			Dictionary<SqlSortKey, DatabaseSchema> dict = new Dictionary<SqlSortKey, DatabaseSchema>();
 

@@ -1755,9 +1755,9 @@ namespace Devart.DataCompare.SQLServer
     private void GenerateInserts(SqlDataSyncStep_InsertRows step)
     {
       IDbTableEntity table = step.Table;
-      SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
-      IndexSet selection = step.Result.SourceOnly;
-      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.SourceOnly, selection.Count == selection.KeyCount))
+      SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
+      IndexSet selection = step.Result.secondaryRange;
+      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.SourceOnly, selection.Count == selection.Capacity))
         this.GenerateInserts(step.Result, table, tablePair, selection, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, step.KeyIndex);
     }
 
@@ -1768,7 +1768,7 @@ namespace Devart.DataCompare.SQLServer
     private void GenerateReInserts(SqlDataSyncStep_ReInsertRows step)
     {
       IDbTableEntity table = step.Table;
-      SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
+      SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
       IndexSet selection = step.Selection;
       using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.Both, false))
       {
@@ -2068,10 +2068,10 @@ namespace Devart.DataCompare.SQLServer
     private void GenerateDeletes(SqlDataSyncStep_DeleteRows step)
     {
       IDbTableEntity table = step.Table;
-      SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
-      IndexSet targetOnly = step.Result.TargetOnly;
+      SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
+      IndexSet targetOnly = step.Result.tertiaryRange;
       SqlIndex keyIndex = step.KeyIndex;
-      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.KeyCount))
+      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.Capacity))
         this.GenerateDeletes(step.Result, table, tablePair, targetOnly, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, keyIndex);
     }
 
@@ -2123,9 +2123,9 @@ namespace Devart.DataCompare.SQLServer
     private SqlDataSyncStep_ReInsertRows GenerateUpdates(SqlDataSyncStep_UpdateRows step)
     {
       IDbTableEntity table = step.Table;
-      SqlTablePair tablePair = (SqlTablePair) step.Result.Owner;
+      SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
       IndexSet keys = step.Result.Both;
-      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).GetRecordReader(RecordReaderKind.Both, keys.Count == keys.KeyCount))
+      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).GetRecordReader(RecordReaderKind.Both, keys.Count == keys.Capacity))
       {
         SqlIndex keyIndex = step.KeyIndex;
         return this.GenerateUpdates(step.Result, table, tablePair, keys, twoSideRecordReader, keyIndex);
@@ -2197,9 +2197,9 @@ namespace Devart.DataCompare.SQLServer
               recordsInsertRow = new SqlDataSyncStep_ReInsertRows();
               // The re-insert selection is created only when first needed, so null is returned
               // when no row needs re-inserting.
-              recordsInsertRow.Selection = new IndexSet(selectedRows.KeyCount, false);
+              recordsInsertRow.Selection = new IndexSet(selectedRows.Capacity, false);
             }
-            recordsInsertRow.Selection.Add(rowIndex, true);
+            recordsInsertRow.Selection.SetIndex(rowIndex, true);
             if (this.scriptConsumer.CurrentBatchSize == 0)
               this.scriptConsumer.BeginBatch();
             if (this.scriptConsumer.CurrentStatementSize == 0)
@@ -3412,7 +3412,7 @@ namespace Devart.DataCompare.SQLServer
         // A string source going into a uniqueidentifier target is parsed and normalised to the "D"
         // format. A malformed string throws here, and that fails the whole step. Prefix and suffix
         // are not applied on this path.
-        string str = (string) context.Reader.Fast_GetString(info.ReaderIndex);
+        string str = (string) context.Reader.GetValue(info.ReaderIndex);
         Guid guid = new Guid(str);
         context.Consumer.Out("'").Out(guid.ToString("D")).Out("'");
       }

@@ -112,7 +112,7 @@ namespace Devart.DataCompare.SQLServer
         optionsMapByTargetKey[targetKey] = new KeyValuePair<SqlTablePair, SqlSortKey>(pair, sourceKey);
 
         bool tablePreserve = false;
-        if ((this.OptionsStorage.Preserve.GetLocal(pair, ref tablePreserve))
+        if ((this.OptionsStorage.Preserve.GetLocal(pair, out tablePreserve))
           && tablePreserve)
         {
           preservationListSource.Add(sourceKey);
@@ -138,7 +138,7 @@ namespace Devart.DataCompare.SQLServer
         FilterTablesCollection(targetTables, parent.Target.Views, preservationListTarget,
           sortKeyProvider, schemaMappingTarget, asyncTask);
 
-      IMappingProgress mappingProgress = (IMappingProgress)asyncTask.State[0];
+      IMappingProgress mappingProgress = (IMappingProgress)asyncTask.Items[0];
       foreach (KeyValuePair<SqlSortKey, IDbTableEntity> sourcePair in sourceTables)
       {
         SqlSortKey sourceKey = sourcePair.Key;
@@ -241,7 +241,7 @@ namespace Devart.DataCompare.SQLServer
         }
       }
 
-      IMappingProgress mappingProgress = (IMappingProgress)asyncTask.State[0];
+      IMappingProgress mappingProgress = (IMappingProgress)asyncTask.Items[0];
       for (int i = 0; i < originalCollection.Count && asyncTask.State != TaskState.Cancelled; i++)
       {
         IDbTableEntity table = (IDbTableEntity)originalCollection[i];
@@ -258,12 +258,12 @@ namespace Devart.DataCompare.SQLServer
             string schemaName = null;
             SqlTable tableEntity = table as SqlTable;
             if (tableEntity != null)
-              schemaName = tableEntity.Schema;
+              schemaName = tableEntity.GetSchemaName();
             else
             {
               ViewEntity viewEntity = table as ViewEntity;
               if (viewEntity != null)
-                schemaName = viewEntity.Schema;
+                schemaName = viewEntity.GetSchemaName();
             }
 
             // Only tables and views carry a schema. Custom queries have no schema and are never
@@ -279,12 +279,12 @@ namespace Devart.DataCompare.SQLServer
             string name = table.Name;
             SqlTable tableEntity = table as SqlTable;
             if (tableEntity != null)
-              name = tableEntity.Schema + '.' + name;
+              name = tableEntity.GetSchemaName() + '.' + name;
             else
             {
               ViewEntity viewEntity = table as ViewEntity;
               if (viewEntity != null)
-                name = viewEntity.Schema + '.' + name;
+                name = viewEntity.GetSchemaName() + '.' + name;
             }
             if (tablesBlackList.Contains(name))
               tableExcludeByFilter = true;
@@ -318,7 +318,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (entityType == "Table")
       {
-        string schemaName = ((SqlTable) tableEntity).Schema;
+        string schemaName = ((SqlTable) tableEntity).GetSchemaName();
         string newSchemaName;
         if (schemaMapping != null && schemaMapping.TryGetValue(schemaName, out newSchemaName))
           schemaName = newSchemaName;
@@ -327,7 +327,7 @@ namespace Devart.DataCompare.SQLServer
       }
       else if (entityType == "View")
       {
-        string schemaName = ((ViewEntity) tableEntity).Schema;
+        string schemaName = ((ViewEntity) tableEntity).GetSchemaName();
         string newSchemaName;
         if (schemaMapping != null && schemaMapping.TryGetValue(schemaName, out newSchemaName))
           schemaName = newSchemaName;
@@ -407,9 +407,9 @@ namespace Devart.DataCompare.SQLServer
     protected override string GetEntityNameForPairID(IDbTableEntity entity)
     {
       if (entity is SqlTable)
-        return SqlIdentifier.Quote(((SqlTable)entity).Schema) + '.' + SqlIdentifier.Quote(((SqlTable)entity).Name);
+        return SqlIdentifier.Quote(((SqlTable)entity).GetSchemaName()) + '.' + SqlIdentifier.Quote(((SqlTable)entity).Name);
       else if (entity is ViewEntity)
-        return SqlIdentifier.Quote(((ViewEntity)entity).Schema) + '.' + SqlIdentifier.Quote(((ViewEntity)entity).Name);
+        return SqlIdentifier.Quote(((ViewEntity)entity).GetSchemaName()) + '.' + SqlIdentifier.Quote(((ViewEntity)entity).Name);
       else
         return SqlIdentifier.Quote(entity.Name);
     }

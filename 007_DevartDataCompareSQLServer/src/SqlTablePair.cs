@@ -148,14 +148,14 @@ namespace Devart.DataCompare.SQLServer
                         IndexColumn scol = (IndexColumn)sourceIndex.Columns[si];
                         // The inner skip advances si with no bound check, so a trailing computed
                         // or unsorted column makes the indexer run past the end of the list.
-                        while (scol.IsComputed || scol.SortOrder == SortOrder.NotApplicable)
+                        while (scol.Column.IsComputed || scol.SortOrder == Devart.DbEntities.SortOrder.NotApplicable)
                             scol = (IndexColumn)sourceIndex.Columns[++si];
                         IndexColumn tcol = (IndexColumn)targetIndex.Columns[ti];
-                        while (tcol.IsComputed || tcol.SortOrder == SortOrder.NotApplicable)
+                        while (tcol.Column.IsComputed || tcol.SortOrder == Devart.DbEntities.SortOrder.NotApplicable)
                             tcol = (IndexColumn)targetIndex.Columns[++ti];
 
                         // Add throws if two index positions resolve to the same source column.
-                        keyIndexColumns.Add(scol.SqlColumn, tcol.SqlColumn);
+                        keyIndexColumns.Add(scol.Column, tcol.Column);
                     }
                 }
             }

@@ -47,12 +47,12 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     internal virtual SqlDecimal GetSqlDecimal()
     {
-      return (SqlDecimal)(decimal)Convert.ChangeType(Deserialize(), TypeCode.Decimal);
+      return (SqlDecimal)(decimal)Convert.ChangeType(GetValue(), TypeCode.Decimal);
     }
 
     internal virtual SqlMoney GetSqlMoney()
     {
-      return (SqlMoney)(decimal)Convert.ChangeType(Deserialize(), TypeCode.Decimal);
+      return (SqlMoney)(decimal)Convert.ChangeType(GetValue(), TypeCode.Decimal);
     }
 
     internal virtual Stream GetStream()
@@ -369,7 +369,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new AttachableStream(CreateByteStream(context.current), true);
+      return new CharStreamAdapter(CreateByteStream(context.current), true);
     }
     #endregion
   }
@@ -445,7 +445,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new AttachableStream(CreateByteStream(context.current), true);
+      return new CharStreamAdapter(CreateByteStream(context.current), true);
     }
     #endregion
   }
@@ -481,7 +481,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new AttachableStream(CreateByteStream(context.current + 4), true);
+      return new CharStreamAdapter(CreateByteStream(context.current + 4), true);
     }
 
     protected override int GetStringDataOffset()

@@ -138,8 +138,8 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     private bool IsNull(ColumnDescriptor info)
     {
-      return info.nullable &&
-        ((context.Buffer[info.nullFlagIndex >> 3] & (byte)(1 << (info.nullFlagIndex & 7))) != 0);
+      return info.isKey &&
+        ((context.Buffer[info.index >> 3] & (byte)(1 << (info.index & 7))) != 0);
     }
 
     /// <summary>
@@ -239,7 +239,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -255,7 +255,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _compressors = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _compressors[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -271,7 +271,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -287,7 +287,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -303,7 +303,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -319,7 +319,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -335,7 +335,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -351,7 +351,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -367,7 +367,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -383,7 +383,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -399,7 +399,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -415,7 +415,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -431,7 +431,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -474,7 +474,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -490,7 +490,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -506,7 +506,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -526,7 +526,7 @@ namespace Devart.DataCompare.SQLServer
     {
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
-      int offset = _columns[fieldIndex].dataOffset;
+      int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
 
       fixed (byte* pData = context.Buffer)
@@ -547,7 +547,7 @@ namespace Devart.DataCompare.SQLServer
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
-      int _offset = _columns[fieldIndex].dataOffset;
+      int _offset = _columns[fieldIndex].offset;
 
       fixed (byte* pData = context.Buffer)
       {
@@ -563,7 +563,7 @@ namespace Devart.DataCompare.SQLServer
       ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
-      int _offset = _columns[fieldIndex].dataOffset;
+      int _offset = _columns[fieldIndex].offset;
 
       fixed (byte* pData = context.Buffer)
       {

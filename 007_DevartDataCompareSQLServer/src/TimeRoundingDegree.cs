@@ -41,9 +41,13 @@ namespace Devart.DataCompare.SQLServer
 		/// HH:MM:SS.mmm
 		/// </summary>
 		Millisecond = 8,
+		HundredMicroseconds = 9,
+		TenMicroseconds = 10,
 		/// <summary>
 		/// HH:MM:SS.mmmmmm
 		/// </summary>
-		Microsecond = 11
+		Microsecond = 11,
+		HundredNanoseconds = 12,
+		TenNanoseconds = 13
 	}
 }

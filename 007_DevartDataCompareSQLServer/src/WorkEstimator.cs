@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Devart.DbEntities;
 using Devart.DbEntities.SQLServer;
 
@@ -20,8 +21,8 @@ namespace Devart.DataCompare.SQLServer
         /// </summary>
         internal static void Estimate(ComparePair compPair)
         {
-            // Both sides get arrays of this length, so KeyIndexColumns, IntervalWidths and each side's
-            // TableKey.Keys must hold at least this many entries.
+            // Both sides get arrays of this length, so KeyIndexColumns and each side's query columns
+            // must hold at least this many entries. The key columns come first in the queries.
             var colCount = compPair.ColumnsIndexCount;
 
             compPair.Source.OrderByOffsets = new int[colCount];
@@ -39,13 +40,13 @@ namespace Devart.DataCompare.SQLServer
 
                 // source table side...
                 PairSide table = compPair.Source;
-                SqlColumnKey key = table.TableKey.Keys[i].GetColumnKey();
-                // The interval end is scaled to a fixed-point fraction of 1024, so an end of 0.5
-                // gives 512.
-                int orderWidth = (int)(compPair.IntervalWidths[i].End * 1024f);
-                // Ordered keys use their measured maximum byte width; others fall back to a
-                // per-type average, which is 0 for fixed-size types.
-                int avgBytes = key.IsOrdered ? key.ActualMaxBytes : GetAvgBytes(colPair.ResultSourceType);
+                ColumnSortSpec key = table.Query.Columns[i];
+                // The share of the key range that is read, as a fixed-point fraction of 1024; the
+                // whole range is read, which gives 1024.
+                int orderWidth = 1024;
+                // Ordered keys use their maximum byte width; others fall back to a per-type
+                // average, which is 0 for fixed-size types.
+                int avgBytes = key.Order != SortOrder.NotApplicable ? key.MaxLength.GetValueOrDefault() : GetAvgBytes(colPair.ResultSourceType);
                 // TableSideFinalizationWork is 10, so this shifts right by 10 and divides by 1024,
                 // undoing the fixed-point scale: 200 bytes at width 512 gives 100.
                 int cmpWidth = avgBytes * orderWidth >> TableSideFinalizationWork;
@@ -55,7 +56,7 @@ namespace Devart.DataCompare.SQLServer
 
                 // Ordered keys add to the shared size; unordered keys instead record their own
                 // compare offset, which otherwise stays 0.
-                if (key.IsOrdered)
+                if (key.Order != SortOrder.NotApplicable)
                 {
                     table.AllSharedSize += cmpWidth;
                 }
@@ -66,17 +67,15 @@ namespace Devart.DataCompare.SQLServer
 
                 // target table side...
                 table = compPair.Target;
-                key = table.TableKey.Keys[i].GetColumnKey();
-                // The target side scales by the interval start, where the source side uses the
-                // end.
-                orderWidth = (int)(compPair.IntervalWidths[i].Start * 1024f);
-                avgBytes = key.IsOrdered ? key.ActualMaxBytes : GetAvgBytes(colPair.ResultTargetType);
+                key = table.Query.Columns[i];
+                orderWidth = 1024;
+                avgBytes = key.Order != SortOrder.NotApplicable ? key.MaxLength.GetValueOrDefault() : GetAvgBytes(colPair.ResultTargetType);
                 cmpWidth = avgBytes * orderWidth >> TableSideFinalizationWork;
 
                 table.OrderByOffsets[i] = orderWidth;
                 table.DataSize += cmpWidth;
 
-                if (key.IsOrdered)
+                if (key.Order != SortOrder.NotApplicable)
                 {
                     table.AllSharedSize += cmpWidth;
                 }
@@ -88,8 +87,8 @@ namespace Devart.DataCompare.SQLServer
 
             // This runs after the loop because ComputeTotalWork adds to the sizes the loop has
             // just summed.
-            compPair.Estimation.TotalStepsWork1 = ComputeTotalWork(compPair, true);
-            compPair.Estimation.TotalStepsWork2 = ComputeTotalWork(compPair, false);
+            compPair.Progress.LeftTotal = compPair.Progress.LeftAdded = ComputeTotalWork(compPair, true);
+            compPair.Progress.RightTotal = compPair.Progress.RightAdded = ComputeTotalWork(compPair, false);
         }
 
         /// <summary>
@@ -104,9 +103,9 @@ namespace Devart.DataCompare.SQLServer
 
             // A side read through an index needs no sort; a non-clustered index adds a fixed 20 to
             // each row size instead.
-            if (table.TableRef.EntityRef != null)
+            if (table.Query.Parent is Index)
             {
-                if (!((SqlIndex)table.TableRef.EntityRef).IsClustered)
+                if (!((Index)table.Query.Parent).IsClustered)
                     offset = 20;
             }
             else
@@ -146,8 +145,7 @@ namespace Devart.DataCompare.SQLServer
             if (rowCount <= 0)
                 return 0;
 
-            SqlTableKeyColumn[] keys = table.TableKey.Keys;
-            KeyInterval[] widths = table.IntervalWidths;
+            List<ColumnSortSpec> keys = table.Query.Columns;
             int compareSize = 0;
             // Only preserved key pairs count toward the sort cost, unlike Estimate, which walks
             // all shared pairs.
@@ -156,10 +154,10 @@ namespace Devart.DataCompare.SQLServer
             for (int i = 0; i < count; i++)
             {
                 SqlColumnPair colPair = (SqlColumnPair)compPair.KeyIndexColumns[i];
-                SqlColumnKey colKey = keys[i].GetColumnKey();
+                ColumnSortSpec colKey = keys[i];
 
-                int keyWidth = (int)(widths[i].End * 1024f); // interval multiplier
-                int avgBytes = colKey.IsOrdered ? colKey.ActualMaxBytes : GetAvgBytes(isSourceSide ?
+                int keyWidth = 1024; // interval multiplier: the whole key range
+                int avgBytes = colKey.Order != SortOrder.NotApplicable ? colKey.MaxLength.GetValueOrDefault() : GetAvgBytes(isSourceSide ?
                     colPair.ResultSourceType : colPair.ResultTargetType);
                 int cmpSize = avgBytes * keyWidth >> TableSideFinalizationWork;
 

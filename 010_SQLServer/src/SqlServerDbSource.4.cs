@@ -648,7 +648,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         fkey.SetIsSystemNamed((flags & 4) != 0);
         fkey.SetIsEnabled((flags & 256) == 0);
-        fkey.SetIsNotForReplication((flags & 1024) != 0);
+        fkey.SetIsNotForReplication((flags & 1024) == 0);
         fkey.SetIsNotTrusted((flags & 2048) == 0);
         fkey.SetDeleteAction((flags & 4096) != 0 ? (ReplicationMode)1 : ReplicationMode.None);
         fkey.SetUpdateAction((flags & 8192) != 0 ? (ReplicationMode)1 : ReplicationMode.None);
@@ -663,10 +663,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         if (!reader.IsDBNull(readIndex))
           fkey.SetUpdateAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
-        // The newer columns are negated flags (is_not_for_replication, is_disabled,
-        // is_not_trusted), so each value is inverted before it is stored; is_system_named is taken
-        // as is.
-        fkey.SetIsNotForReplication(!Convert.ToBoolean(reader.GetValue(readIndex++)));
+        // Of the newer flag columns only is_disabled is inverted (into IsEnabled); the others are
+        // taken as is.
+        fkey.SetIsNotForReplication(Convert.ToBoolean(reader.GetValue(readIndex++)));
         fkey.SetIsEnabled(!Convert.ToBoolean(reader.GetValue(readIndex++)));
         fkey.SetIsNotTrusted(Convert.ToBoolean(reader.GetValue(readIndex++)));
         fkey.SetIsSystemNamed(Convert.ToBoolean(reader.GetValue(readIndex++)));

@@ -577,7 +577,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         // An empty result still sets all three collections, so dependent steps can enumerate them.
         if (count == 0)
         {
-          database.SetSchemas(new DbEntityCollection());
+          database.SetUsers(new DbEntityCollection());
           database.SetDatabaseRoles(new DbEntityCollection());
           database.SetApplicationRoles(new DbEntityCollection());
           return null;
@@ -653,7 +653,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           roles.IsReadOnly = true;
           databaseRoles.IsReadOnly = true;
 
-          database.SetSchemas(schemas);
+          database.SetUsers(schemas);
           database.SetApplicationRoles(roles);
           database.SetDatabaseRoles(databaseRoles);
         }
@@ -677,7 +677,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     // Principals are registered in the context only after the connection is released, for lookups
     // by later tasks such as permissions and owners.
     context.AddEntities(ColumnKeySet.Principal, database.Users);
-    context.AddEntities(ColumnKeySet.Principal, database.DatabaseRoles);
+    context.AddEntities(ColumnKeySet.Principal, database.ApplicationRoles);
     context.AddEntities(ColumnKeySet.Principal, database.DatabaseRoles);
 
     return null;

@@ -61,6 +61,51 @@ namespace Tests.Support
       return Start("dotnet", args, "listening on ");
     }
 
+    /// <summary>Starts the remote backup service stand-in; every request it decodes goes to logFile.</summary>
+    public static StandIn StartBackupService(string logFile)
+    {
+      return Start("dotnet", new[] { Program("BackupService", "BackupService"), "--port", "0", "--log", logFile }, "listening on ");
+    }
+
+    /// <summary>Starts the DAC export service stand-in; every request body goes to logFile.</summary>
+    public static StandIn StartDacService(string logFile)
+    {
+      return Start("dotnet", new[] { Program("DacService", "DacServiceStandIn"), "--port", "0", "--log", logFile }, "listening on ");
+    }
+
+    /// <summary>
+    /// Starts Azurite (stubs/azurite) on a free port with the test account; Endpoint is the value
+    /// for AZBACKUP_BLOB_ENDPOINT.
+    /// </summary>
+    public static StandIn StartAzurite()
+    {
+      System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+      ProcessStartInfo info = new ProcessStartInfo("bash") { RedirectStandardOutput = true, UseShellExecute = false };
+      info.ArgumentList.Add(Path.Combine(RepoRoot, "stubs", "azurite", "start.sh"));
+      info.ArgumentList.Add(port.ToString());
+      info.Environment["AZURITE_ACCOUNTS"] = AzuriteAccount + ":" + AzuriteKey;
+      int pid = 0;
+      using (Process script = Process.Start(info))
+      {
+        string line;
+        while ((line = script.StandardOutput.ReadLine()) != null)
+          if (line.StartsWith("AZURITE_PID="))
+            pid = int.Parse(line.Substring("AZURITE_PID=".Length));
+        script.WaitForExit();
+        if (script.ExitCode != 0 || pid == 0)
+          throw new InvalidOperationException("Azurite did not start.");
+      }
+      return new StandIn(Process.GetProcessById(pid), port);
+    }
+
+    public const string AzuriteAccount = "azbackuptest";
+    public static readonly string AzuriteKey = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("azbackup-test-account-key"));
+
+    public string BlobEndpoint { get { return "http://127.0.0.1:" + Port + "/{0}"; } }
+
     internal static string Program(string folder, string assembly)
     {
       // The stand-ins are built beside the tests, in the same configuration.

@@ -147,7 +147,7 @@ namespace Devart.AppCore.Wpf {
                                     if (extension[0] != '.') {
                                         extension = "." + extension;
                                     }
-                                    documentManager.RegisterDocumentTypeDetector(new GenericDocumentTypeDetector(documentType, @".*\" + extension + "$", true));
+                                    documentManager.RegisterTypeDetector(new GenericDocumentTypeDetector(documentType, @".*\" + extension + "$", true));
                                     //
                                     List<string> documentTypes;
                                     if (!documentTypesByFactory.TryGetValue(pluginID, out documentTypes)) {
@@ -180,8 +180,8 @@ namespace Devart.AppCore.Wpf {
                         List<string> documentTypes = pair.Value;
                         // Register a factory
                         string factoryID = "GenericDocumentFactory-" + pluginID;
-                        if (!documentManager.IsDocumentFactoryRegistered(factoryID)) {
-                            documentManager.RegisterDocumentFactory(factoryID, pluginID, documentTypes);
+                        if (!documentManager.HasFactory(factoryID)) {
+                            documentManager.RegisterFactory(factoryID, pluginID, documentTypes);
                         }
                     }
                 }

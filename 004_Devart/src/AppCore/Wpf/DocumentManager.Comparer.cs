@@ -16,7 +16,7 @@ namespace Devart.AppCore.Wpf {
 		/// not be a real path. Path.GetFullPath throws on a malformed path.
 		/// </summary>
 		public bool AreEqual(IDocument document, string documentTitle, string documentMoniker, string moniker) {
-			if(!document.IsNewDocument)
+			if(!document.IsNew)
 				documentMoniker = Path.GetFullPath(documentMoniker);
 			moniker = Path.GetFullPath(moniker);
 			return String.Equals(documentMoniker, moniker, StringComparison.CurrentCultureIgnoreCase);

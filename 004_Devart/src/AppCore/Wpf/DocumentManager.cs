@@ -55,12 +55,12 @@ namespace Devart.AppCore.Wpf {
 		}
 
 		private void AttachToEvents(RunningDocument runningDocument) {
-			runningDocument.Document.DocumentTitleDirtyChanged += new DocumentDirtyEventHandler(OnDocumentTitleDirtyChanged);
+			runningDocument.Document.NameChanged += new DocumentNameChangedHandler(CallDocumentKindChanged);
 		}
 
 		private void DetachFromEvents(RunningDocument runningDocument) {
 			IDocument document = runningDocument.Document;
-			document.DocumentTitleDirtyChanged -= new DocumentDirtyEventHandler(OnDocumentTitleDirtyChanged);
+			document.NameChanged -= new DocumentNameChangedHandler(CallDocumentKindChanged);
 		}
 
 		private void CallDocumentKindChanged(IDocument document, string oldKind, string newKind) {
@@ -185,7 +185,7 @@ namespace Devart.AppCore.Wpf {
 			List<string> result = new List<string>();
 			for(int i=0; i<typeDetectors.Count; i++) {
 				IDocumentTypeDetector detector = typeDetectors[i].GetDetector();
-				IList<string> detectedTypes = detector.GetDocumentTypes(moniker);
+				IList<string> detectedTypes = detector.DetectDocumentTypes(moniker);
 				if(detectedTypes != null && detectedTypes.Count > 0) {
 					for(int j=0; j<detectedTypes.Count; j++) {
 						string documentType = detectedTypes[j];
@@ -226,7 +226,7 @@ namespace Devart.AppCore.Wpf {
 			DocumentFactoryHolder holder;
 			if(!factories.TryGetValue(factoryID, out holder))
 				throw new ArgumentException(String.Format("The document factory '{0}' is not registered.", factoryID));
-			return holder.GetFactory();
+			return holder.GetInstance();
 		}
 
 		IDocumentFactory IDocumentManager.GetFactory(string factoryID) {
@@ -275,8 +275,8 @@ namespace Devart.AppCore.Wpf {
 				// The running entry is created on the first lock, so an unlocked document never
 				// appears in runningDocuments.
 				RunningDocument runningDocument = GetRunningDocument(document, true);
-				runningDocument.Locks.Add(lockHolder);
-				lockCount = runningDocument.Locks.Count;
+				runningDocument.Holders.Add(lockHolder);
+				lockCount = runningDocument.Holders.Count;
 				lockHolders.Add(lockHolder, document);
 				if(tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 					tracer.LogVerboseFormat("A document of type '{0}' with moniker '{1}' is locked by a lock holder of type '{2}'. Total lock count is {3}.", document.GetType().FullName, document.Moniker, lockHolder.GetType().FullName, lockCount);
@@ -307,8 +307,8 @@ namespace Devart.AppCore.Wpf {
 				// Not null here. Every entry in lockHolders was added together with a running
 				// document's lock.
 				runningDocument = GetRunningDocument(document, false);
-				runningDocument.Locks.Remove(lockHolder);
-				lockCount = runningDocument.Locks.Count;
+				runningDocument.Holders.Remove(lockHolder);
+				lockCount = runningDocument.Holders.Count;
 				lockHolders.Remove(lockHolder);
 				if(tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 					tracer.LogVerboseFormat("A document of type '{0}' with moniker '{1}' is unlocked by a lock holder of type '{2}'. Total lock count is {3}.", document.GetType().FullName, document.Moniker, lockHolder.GetType().FullName, lockCount);
@@ -342,7 +342,7 @@ namespace Devart.AppCore.Wpf {
 				for(int i=0; i<runningDocuments.Count; i++) {
 					IDocument document = runningDocuments[i].Document;
 					IMonikerEqualityComparer comparer = GetMonikerEqualityComparer(document);
-					if(comparer.AreEqual(document, document.Title, document.Moniker, moniker))
+					if(comparer.AreEqual(document, document.Name, document.Moniker, moniker))
 						return document;
 				}
 			}
@@ -363,7 +363,7 @@ namespace Devart.AppCore.Wpf {
 				RunningDocument runningDocument = GetRunningDocument(document, false);
 				if(runningDocument == null)
 					return null;
-				return new List<IDocumentLockHolder>(runningDocument.Locks);
+				return new List<IDocumentLockHolder>(runningDocument.Holders);
 			}
 		}
 

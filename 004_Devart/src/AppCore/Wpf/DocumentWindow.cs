@@ -21,17 +21,17 @@ namespace Devart.AppCore.Wpf
         {
             base.UpdateDockContent(content, dockContent);
 
-            dockContent.TabText = base.GetText(content.GetTitle());
+            dockContent.TabText = base.GetText(content.Title);
             // The content is cast to IDocumentWindowContent here, so any other content type throws
             // before the null-checked branch below is reached.
-            dockContent.Icon = ((IDocumentWindowContent)content).GetIcon();
+            dockContent.Icon = ((IDocumentWindowContent)content).Icon;
 
             IDocumentWindowContent documentContent = content as IDocumentWindowContent;
             if (documentContent != null)
             {
-                dockContent.IsModified = documentContent.IsModified();
+                dockContent.IsModified = documentContent.IsModified;
 
-                dockContent.Description = base.GetText(documentContent.GetDescription());
+                dockContent.Description = base.GetText(documentContent.ToolTip);
             }
         }
 

@@ -115,7 +115,7 @@ namespace Devart.AppCore.Wpf {
 
         private void InitializeUI(IProductInfo appInfo, string errorMessage, bool canRestartApp) {
             DataContext = this;
-            SetValue(AppNameProperty, appInfo.GetProductTitle());
+            SetValue(AppNameProperty, appInfo.GetTitle());
             SetValue(ErrorMessageProperty, errorMessage ?? string.Empty);
             // CanRestartApp is the inverse of canRestartApp, which the constructor documents as
             // the initial value of the restart option. It drives the checkbox's IsEnabled, so the

@@ -55,7 +55,7 @@ namespace Devart.AppCore.Wpf
 			if (_imageSources == null)
 				throw new InvalidOperationException("The image manager is not defined.");
 
-			ImageSource source = (ImageSource)_imageSources.GetImageSource(key, ref scaleFactor);
+			ImageSource source = (ImageSource)_imageSources.GetImage(key, ref scaleFactor);
 			return source;
 		}
 

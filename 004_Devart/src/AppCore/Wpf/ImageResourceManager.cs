@@ -47,7 +47,8 @@ namespace Devart.AppCore.Wpf
 
         public object GetRawImage(string composedName, string culture)
         {
-            return GetRawResource(composedName, culture, true);
+            string setID, name;
+            return TrySplitKey(composedName, out setID, out name) ? GetResource(setID, name, true) : null;
         }
 
         object IImageResourceManager.GetRawImage(string composedName, string culture)
@@ -57,12 +58,13 @@ namespace Devart.AppCore.Wpf
 
         public object GetImage(string composedName, string culture)
         {
-            return GetRawResource(composedName, culture, false);
+            string setID, name;
+            return TrySplitKey(composedName, out setID, out name) ? GetResource(setID, name, false) : null;
         }
 
         public object GetImage(string composedName)
         {
-            return GetResource(composedName);
+            return GetByKey(composedName);
         }
 
         /// <summary>
@@ -76,7 +78,7 @@ namespace Devart.AppCore.Wpf
 
             string assembly;
             string resourceKey;
-            if (!TryParseName(composedName, out assembly, out resourceKey))
+            if (!TrySplitKey(composedName, out assembly, out resourceKey))
                 return null;
 
             List<ImageScaleInfo> imageScaleSet = GetImageScaleSet(assembly, resourceKey);
@@ -97,7 +99,7 @@ namespace Devart.AppCore.Wpf
 
             for (int i = idx; i < imageScaleSet.Count; i++)
             {
-                object img = GetResource(assembly, imageScaleSet[i].ResourceKey);
+                object img = GetResource(assembly, imageScaleSet[i].ResourceKey, false);
                 if (img != null)
                 {
                     scale = imageScaleSet[i].Scale * 0.01;
@@ -108,7 +110,7 @@ namespace Devart.AppCore.Wpf
             // down.
             for (int i = idx - 1; i >= 0; i--)
             {
-                object img = GetResource(assembly, imageScaleSet[i].ResourceKey);
+                object img = GetResource(assembly, imageScaleSet[i].ResourceKey, false);
                 if (img != null)
                 {
                     scale = imageScaleSet[i].Scale * 0.01;
@@ -154,11 +156,11 @@ namespace Devart.AppCore.Wpf
                 return imageScales;
             }
 
-            ResourceManager resManager = GetRawResourceManager(assembly, false);
+            ResourceManager resManager = GetManager(assembly, false);
             if (resManager == null)
                 return null;
 
-            ResourceSet resSet = resManager.GetResourceSet(this.ResourceCulture, true, true);
+            ResourceSet resSet = resManager.GetResourceSet(GetCulture(), true, true);
             if (resSet == null)
                 return null;
 

@@ -63,21 +63,21 @@ namespace Devart.AppCore.Wpf
     {
       if (m_window == null)
         throw new InvalidOperationException("The window is not defined.");
-      if (m_window.Content == null)
+      if (m_window.GetContent() == null)
         throw new InvalidOperationException("The window does not have a content.");
 
-      ISingleViewEditorContent singleView = m_window.Content as ISingleViewEditorContent;
+      ISingleViewEditorContent singleView = m_window.GetContent() as ISingleViewEditorContent;
       if (singleView != null)
       {
         m_window.Show();
         return;
       }
 
-      IMultiViewEditorContent multiView = m_window.Content as IMultiViewEditorContent;
+      IMultiViewEditorContent multiView = m_window.GetContent() as IMultiViewEditorContent;
       if (multiView != null)
       {
         // A multi-view window is first switched to this editor so it is the view brought forward.
-        multiView.SwitchToView(m_editor);
+        multiView.ActiveView = m_editor;
         m_window.Show();
         return;
       }
@@ -85,7 +85,7 @@ namespace Devart.AppCore.Wpf
       // Content of any other kind still gets its window shown; the trace call is made only when a
       // tracer exists and its level is Debug or finer.
       if (m_fineTracer != null && m_fineTracer.Level >= Devart.Foundation.TraceLevel.Verbose)
-        m_fineTracer.LogVerboseFormat("The window content has unknown derivation. The window will be activated, but focusing on the editor is not guaranteed. (EditorType={0}; DocumentType={1}; ContentType={2})", m_editor.TypeName, m_editor.Document.Type, m_window.Content.GetType().FullName);
+        m_fineTracer.LogVerboseFormat("The window content has unknown derivation. The window will be activated, but focusing on the editor is not guaranteed. (EditorType={0}; DocumentType={1}; ContentType={2})", m_editor.EditorID, m_editor.Document.Type, m_window.GetContent().GetType().FullName);
       m_window.Show();
     }
 

@@ -44,16 +44,16 @@ namespace Devart.AppCore.Wpf {
       Closing += new CancelEventHandler(Window_Closing);
       Closed += new EventHandler(Window_Closed);
       MenuManager menuManager = (MenuManager)serviceProvider.GetService(typeof(IMenuManager));
-      menuManager.AttachMenu(this.menu);
+      menuManager.BuildMainMenu(this.menu);
       ToolbarManager toolbarManager = (ToolbarManager)serviceProvider.GetService(typeof(IToolbarManager));
-      toolbarManager.AttachToolBarTray(this.toolBarTray);
+      toolbarManager.Init(this.toolBarTray);
       WindowManager windowManager = (WindowManager)serviceProvider.GetService(typeof(IWindowManager));
-      windowManager.AttachDockManager(this.layoutManager);
+      windowManager.Initialize(this.layoutManager);
       UIUpdateService.Current.Init(this, serviceProvider.GetService(typeof(ICommandManager)) as ICommandManager, serviceProvider.GetService(typeof(IWindowManager)) as IWindowManager);
       ProductUpdateService productUpdateService = (ProductUpdateService)serviceProvider.GetService<IProductUpdateService>();
       productUpdateService.Init(this.productUpdater);
       ProductNewsService productNewsService = (ProductNewsService)serviceProvider.GetService<IProductNewsService>();
-      productNewsService.Init(this.productNews);
+      productNewsService.Initialize(this.productNews);
     }
 
     public object GetService(Type serviceType) {
@@ -201,7 +201,7 @@ namespace Devart.AppCore.Wpf {
       Deactivated += new EventHandler(Window_Deactivated);
       Shell shell = serviceProvider.GetService(typeof(IShell)) as Shell;
       if (shell != null) {
-        shell.Init();
+        shell.OnLoaded();
         // Activated may already have fired before these handlers were attached, so the current
         // activation is replayed to the shell.
         if (IsActive) {
@@ -229,7 +229,7 @@ namespace Devart.AppCore.Wpf {
       location = GetMainControlLocation(this, new Point(Left, Top));
       Shell shell = serviceProvider.GetService(typeof(IShell)) as Shell;
       if (shell != null) {
-        shell.Close(e);
+        shell.OnClosing(e);
       }
     }
 
@@ -247,7 +247,7 @@ namespace Devart.AppCore.Wpf {
       Deactivated -= new EventHandler(Window_Deactivated);
       Shell shell = serviceProvider.GetService(typeof(IShell)) as Shell;
       if (shell != null) {
-        shell.Free();
+        shell.OnClosed();
       }
     }
 

@@ -84,7 +84,7 @@ namespace Devart.AppCore.Wpf
       // The window is disposed after it closes; its int result is returned unchanged.
       using (MessageWindow messageWindow = new MessageWindow(services))
       {
-        return messageWindow.ShowErrorWithException(OwnerWindow, text, caption, exception, command);
+        return messageWindow.ShowMessage(OwnerWindow, text, caption, exception, command);
       }
     }
 

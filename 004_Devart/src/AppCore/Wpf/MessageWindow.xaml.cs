@@ -61,7 +61,7 @@ namespace Devart.AppCore.Wpf
 
             // The cast requires the registered IExceptionService to be ExceptionService.
             ExceptionService exceptionService = (ExceptionService)m_serviceProvider.GetService<IExceptionService>();
-            string errorReport = exceptionService.GetErrorReport(e, null);
+            string errorReport = exceptionService.BuildErrorMessage(e, null);
             // The details expander is shown only when a report text is produced.
             if (string.IsNullOrEmpty(errorReport))
             {

@@ -33,7 +33,7 @@ namespace Devart.AppCore.Wpf
     public void ShowOptions(IAsyncTask task)
     {
       // This requires Init to have been called first, or m_view is null.
-      m_view.ShowOptions(task);
+      m_view.Display(task);
     }
 
     private static object CheckForUpdates(AsyncTask task)

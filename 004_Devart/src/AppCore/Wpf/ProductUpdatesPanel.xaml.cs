@@ -39,7 +39,7 @@ namespace Devart.AppCore.Wpf
             SetValue(ShowIconProperty, false);
             SetValue(ShowDownloadLinkProperty, false);
             SetValue(DescriptionProperty, "Checking for updates...");
-            updateTask.Completed += this.updateTask_Completed;
+            updateTask.AddCompletedHandler(this.updateTask_Completed);
             this.SetVisibility(true);
         }
 
@@ -63,25 +63,25 @@ namespace Devart.AppCore.Wpf
         private void updateTask_Completed(object sender, EventArgs e)
         {
             IAsyncTask task = (IAsyncTask)sender;
-            task.Completed -= this.updateTask_Completed;
+            task.RemoveCompletedHandler(this.updateTask_Completed);
 
             this.SetValue(ShowIconProperty, true);
 
-            if (task.Exception != null)
+            if (task.Error != null)
             {
                 statusIcon.Template = (ControlTemplate)FindResource("ErrorIconTemplate");
-                SetValue(DescriptionProperty, task.Exception.Message);
+                SetValue(DescriptionProperty, task.Error.Message);
             }
             else if (task.Result is bool && (bool)task.Result)
             {
                 // If the task data has no "url" string, downloadUrl is null and the Download link
                 // does nothing.
-                downloadUrl = task.Data["url"] as string;
+                downloadUrl = task.Items["url"] as string;
 
                 statusIcon.Template = (ControlTemplate)FindResource("NewIconTemplate");
                 SetValue(ShowDownloadLinkProperty, true);
 
-                SetValue(DescriptionProperty, string.Format("New version {0} is available.", task.Data["display"]));
+                SetValue(DescriptionProperty, string.Format("New version {0} is available.", task.Items["display"]));
             }
             else
             {

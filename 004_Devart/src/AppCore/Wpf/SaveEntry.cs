@@ -4,7 +4,7 @@ namespace Devart.AppCore.Wpf
 {
   /// <summary>
   /// One open window's part in a save: its editor, document, lock holder and the action chosen for
-  /// it. DockClosed records whether its docked panel was already closed.
+  /// it. ForceCloseAll records whether its window is closed once the document is saved.
   /// </summary>
   internal sealed class SaveEntry
   {
@@ -12,8 +12,8 @@ namespace Devart.AppCore.Wpf
     public Devart.AppCore.Contracts.IDocumentEditor Editor;
     public Devart.AppCore.Contracts.IDocument Document;
     public Devart.AppCore.Contracts.IDocumentLockHolder Holder;
-    public Devart.AppCore.Contracts.SaveAction SaveAction;
-    public Dictionary<string, object> Data;
-    public bool DockClosed;
+    public Devart.AppCore.Contracts.SaveAction Action;
+    public Dictionary<string, object> SaveProperties;
+    public bool ForceCloseAll;
   }
 }

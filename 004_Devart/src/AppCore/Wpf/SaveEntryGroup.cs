@@ -10,7 +10,7 @@ namespace Devart.AppCore.Wpf
   {
     public List<SaveEntry> Entries = new List<SaveEntry>();
     public Devart.AppCore.Contracts.IDocument Document;
-    public Devart.AppCore.Contracts.SaveAction SaveAction;
-    public Dictionary<string, object> Data;
+    public Devart.AppCore.Contracts.SaveAction Action;
+    public Dictionary<string, object> SaveParameters;
   }
 }

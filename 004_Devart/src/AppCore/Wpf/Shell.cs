@@ -60,7 +60,7 @@ namespace Devart.AppCore.Wpf
 
 		private bool ChooseSaveAction(System.Collections.Generic.IList<SaveEntryGroup> dirtyDocuments, out Devart.AppCore.Contracts.SaveAction saveAction)
 		{
-			saveAction = Devart.AppCore.Contracts.SaveAction.None;
+			saveAction = Devart.AppCore.Contracts.SaveAction.Discard;
 
 			System.Text.StringBuilder builder = new System.Text.StringBuilder();
 
@@ -87,8 +87,8 @@ namespace Devart.AppCore.Wpf
 		{
 			Devart.AppCore.Contracts.IFileDocument fileDocument = (Devart.AppCore.Contracts.IFileDocument)group.Document;
 
-			string defaultFactory = fileDocument.SaveOptions.FactoryName;
-			System.Collections.Generic.IList<Devart.AppCore.Contracts.SaveFileTypeInfo> supported = fileDocument.SupportedFormats;
+			string defaultFactory = fileDocument.CurrentFormat.Name;
+			System.Collections.Generic.IList<FileFormat> supported = fileDocument.SupportedFileFormats;
 
 			if (supported == null || supported.Count == 0)
 				throw new System.InvalidOperationException(String.Format("A file document of type '{0}' returned an empty lits of supported formats.", fileDocument.GetType().FullName));
@@ -102,15 +102,15 @@ namespace Devart.AppCore.Wpf
 
 			for (int i = 0; i < supported.Count; i++)
 			{
-				Devart.AppCore.Contracts.SaveFileTypeInfo info = supported[i];
+				FileFormat info = supported[i];
 
-				if (String.IsNullOrEmpty(info.FileExtension))
+				if (String.IsNullOrEmpty(info.Extension))
 					throw new System.InvalidOperationException(String.Format("A file document of type '{0}' returned a format with empty extension.", fileDocument.GetType().FullName));
 
 				if (String.IsNullOrEmpty(info.Name))
 					throw new System.InvalidOperationException(String.Format("A file document of type '{0}' returned a format with empty name.", fileDocument.GetType()));
 
-				string ext = info.FileExtension;
+				string ext = info.Extension;
 				if (ext[0] != '.')
 					ext = '.' + ext;
 
@@ -121,7 +121,7 @@ namespace Devart.AppCore.Wpf
 
 				filter.Append(description).Append(" (*").Append(ext).Append(")|*").Append(ext);
 
-				if (String.Equals(info.FactoryName, defaultFactory, StringComparison.InvariantCultureIgnoreCase))
+				if (String.Equals(info.Name, defaultFactory, StringComparison.InvariantCultureIgnoreCase))
 					defaultIndex = i;
 			}
 
@@ -143,7 +143,7 @@ namespace Devart.AppCore.Wpf
 			}
 
 			path = dlgSaveFile.FileName;
-			factory = supported[dlgSaveFile.FilterIndex - 1].FactoryName;
+			factory = supported[dlgSaveFile.FilterIndex - 1].Name;
 
 			return true;
 		}
@@ -220,7 +220,7 @@ namespace Devart.AppCore.Wpf
 
 		private bool OnSaveActiveWindowAs(Devart.AppCore.Contracts.ICommand command, object commandParamater, object updateParameter)
 		{
-			Close(lm_uiCore.GetWindowManager().GetActiveWindow(), Devart.AppCore.Contracts.SaveAction.SaveAs);
+			Close(lm_uiCore.GetWindowManager().GetActiveWindow(), Devart.AppCore.Contracts.SaveAction.ChooseDestination);
 			return true;
 		}
 
@@ -399,7 +399,7 @@ namespace Devart.AppCore.Wpf
 		/// </exception>
 		public bool Close(Devart.AppCore.Contracts.IWindow window, Devart.AppCore.Contracts.SaveAction preferredSaving, System.Collections.Generic.Dictionary<string, object> saveProperties)
 		{
-			if (preferredSaving == Devart.AppCore.Contracts.SaveAction.None)
+			if (preferredSaving == Devart.AppCore.Contracts.SaveAction.Discard)
 				return true;
 
 			Devart.AppCore.Contracts.IDocumentEditor editor = GetActiveEditor(window, true);
@@ -436,7 +436,7 @@ namespace Devart.AppCore.Wpf
 			if (windows == null)
 				throw new ArgumentNullException("windows");
 
-			if (preferredSaving == Devart.AppCore.Contracts.SaveAction.None)
+			if (preferredSaving == Devart.AppCore.Contracts.SaveAction.Discard)
 				return true;
 
 			List<SaveEntry> entries = new List<SaveEntry>();
@@ -596,7 +596,7 @@ namespace Devart.AppCore.Wpf
 			if (windows == null)
 				throw new InvalidOperationException("The window manager is not initialized.");
 
-			return CloseAndCommit(windows.GetWindows(), preferredSaving);
+			return CloseAndCommit(windows.GetOpenedWindows(), preferredSaving);
 		}
 
 		internal void OnLoaded()
@@ -615,11 +615,11 @@ namespace Devart.AppCore.Wpf
 				Devart.AppCore.Contracts.IOptionManager optionManager = lm_manager.GetOptionManager();
 
 				if (optionManager != null)
-					optionManager.ProcessAll();
+					optionManager.CheckForChanges();
 			}
 			catch (System.Exception error)
 			{
-				lm_manager.GetErrorHandler().HandleError(error, this);
+				lm_manager.GetExceptionService().HandleException(error, this);
 			}
 		}
 
@@ -646,7 +646,7 @@ namespace Devart.AppCore.Wpf
 			}
 			catch (System.Exception error)
 			{
-				lm_manager.GetErrorHandler().HandleError(error, this);
+				lm_manager.GetExceptionService().HandleException(error, this);
 			}
 		}
 
@@ -661,7 +661,7 @@ namespace Devart.AppCore.Wpf
 			if (window == null)
 				throw new ArgumentNullException("window");
 
-			Devart.AppCore.Contracts.IWindowContent content = window.Content;
+			Devart.AppCore.Contracts.IWindowContent content = window.GetContent();
 			if (content == null)
 			{
 				if (throwIfNotExists)
@@ -708,7 +708,7 @@ namespace Devart.AppCore.Wpf
 
 			List<SaveEntry> dirties = new List<SaveEntry>();
 
-			foreach (Devart.AppCore.Contracts.IWindow window in windows.GetWindows())
+			foreach (Devart.AppCore.Contracts.IWindow window in windows.GetOpenedWindows())
 			{
 				Devart.AppCore.Contracts.IDocumentEditor editor = GetActiveEditor(window, false);
 				SaveEntry entry = new SaveEntry { Window = window, Editor = editor, Document = (editor != null) ? editor.Document : null, Action = GetPreferredAction(window), ForceCloseAll = true};
@@ -718,9 +718,9 @@ namespace Devart.AppCore.Wpf
 				dirties.Add(entry);
 			}
 
-			foreach (Devart.AppCore.Contracts.IDocument document in documents.GetRegisteredDocuments())
+			foreach (Devart.AppCore.Contracts.IDocument document in documents.HeldDocuments)
 			{
-				System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetDocumentHolders(document);
+				System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetLockHolders(document);
 
 				foreach (Devart.AppCore.Contracts.IDocumentLockHolder holder in holders)
 				{
@@ -788,7 +788,7 @@ namespace Devart.AppCore.Wpf
 
 			foreach (SaveEntryGroup group in groupMap.Values)
 			{
-				System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetDocumentHolders(group.Document);
+				System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetLockHolders(group.Document);
 
 				if (holders != null && holders.Count > 0 && group.Action == Devart.AppCore.Contracts.SaveAction.Prompt)
 				{
@@ -801,7 +801,7 @@ namespace Devart.AppCore.Wpf
 					}
 
 					if (matches != holders.Count)
-						group.Action = Devart.AppCore.Contracts.SaveAction.None;
+						group.Action = Devart.AppCore.Contracts.SaveAction.Discard;
 				}
 			}
 
@@ -842,10 +842,10 @@ namespace Devart.AppCore.Wpf
 			{
 				if (group.Action == Devart.AppCore.Contracts.SaveAction.Prompt)
 				{
-					if (group.Document.IsDirty)
+					if (group.Document.IsModified)
 						toReport.Add(group);
 					else
-						group.Action = Devart.AppCore.Contracts.SaveAction.None;
+						group.Action = Devart.AppCore.Contracts.SaveAction.Discard;
 				}
 			}
 
@@ -870,7 +870,7 @@ namespace Devart.AppCore.Wpf
 				{
 						case Devart.AppCore.Contracts.SaveAction.Save:
 						case Devart.AppCore.Contracts.SaveAction.Force:
-						case Devart.AppCore.Contracts.SaveAction.None:
+						case Devart.AppCore.Contracts.SaveAction.Discard:
 							break;
 
 						default:
@@ -908,17 +908,17 @@ namespace Devart.AppCore.Wpf
 			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 				lm_tracer.LogInfoFormat("Request save document '{0}' of type '{1}' with save action '{2}'.", group.Document.Moniker, group.Document.GetType().FullName, group.Action);
 
-			if (group.Action == Devart.AppCore.Contracts.SaveAction.None)
+			if (group.Action == Devart.AppCore.Contracts.SaveAction.Discard)
 				return true;
 
-			if (group.Action != Devart.AppCore.Contracts.SaveAction.Save && group.Action != Devart.AppCore.Contracts.SaveAction.Force && group.Action != Devart.AppCore.Contracts.SaveAction.SaveAs)
+			if (group.Action != Devart.AppCore.Contracts.SaveAction.Save && group.Action != Devart.AppCore.Contracts.SaveAction.Force && group.Action != Devart.AppCore.Contracts.SaveAction.ChooseDestination)
 				throw new System.InvalidOperationException(String.Format("The save action must be either 'Save' or 'Force', but not '{0}'.", group.Action));
 
 			Devart.AppCore.Contracts.IDocument document = group.Document;
 			if (document == null)
 				return true;
 
-			if (group.Action == Devart.AppCore.Contracts.SaveAction.Save && !document.IsDirty && !document.IsReadOnly)
+			if (group.Action == Devart.AppCore.Contracts.SaveAction.Save && !document.IsModified && !document.IsNew)
 				return true;
 
 			Devart.AppCore.Contracts.IFileDocument fileDocument = document as Devart.AppCore.Contracts.IFileDocument;
@@ -933,9 +933,9 @@ namespace Devart.AppCore.Wpf
 			Devart.AppCore.Contracts.IFileDocument fileDocument = (Devart.AppCore.Contracts.IFileDocument)group.Document;
 
 			string path = fileDocument.Moniker;
-			string factory = fileDocument.SaveOptions.FactoryName;
+			string factory = fileDocument.CurrentFormat.Name;
 
-			bool isExportToFile = fileDocument.IsReadOnly || group.Action == Devart.AppCore.Contracts.SaveAction.SaveAs;
+			bool isExportToFile = fileDocument.IsNew || group.Action == Devart.AppCore.Contracts.SaveAction.ChooseDestination;
 			try
 			{
 				if (isExportToFile)
@@ -950,7 +950,7 @@ namespace Devart.AppCore.Wpf
 				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 					lm_tracer.LogInfoFormat("Do save a file document of type '{0}' to the file '{1}' in '{2}' format.", fileDocument.GetType().FullName, path, factory);
 
-				fileDocument.Save(path, factory, group.SaveParameters);
+				fileDocument.SaveAs(path, factory, group.SaveParameters);
 			}
 			catch (OperationCanceledException)
 			{
@@ -962,7 +962,7 @@ namespace Devart.AppCore.Wpf
 
 		private bool SaveNonFileDocument(SaveEntryGroup group)
 		{
-			if (group.Action == Devart.AppCore.Contracts.SaveAction.SaveAs)
+			if (group.Action == Devart.AppCore.Contracts.SaveAction.ChooseDestination)
 				throw new System.NotSupportedException("Unsupported save action. Unable to choose a new destination for a non-file document.");
 
 			try
@@ -997,7 +997,7 @@ namespace Devart.AppCore.Wpf
 						{
 							Devart.AppCore.Contracts.SaveAction savedText = GetPreferredAction(entry.Window);
 
-							SetPreferredAction(entry.Window, Devart.AppCore.Contracts.SaveAction.None);
+							SetPreferredAction(entry.Window, Devart.AppCore.Contracts.SaveAction.Discard);
 
 							try
 							{
@@ -1018,7 +1018,7 @@ namespace Devart.AppCore.Wpf
 					{
 						try
 						{
-							documents.RemoveDocumentHolder(entry.Holder);
+							documents.UnlockDocument(entry.Holder);
 						}
 						catch (OperationCanceledException)
 						{
@@ -1031,33 +1031,47 @@ namespace Devart.AppCore.Wpf
 			return true;
 		}
 
+		/// <summary>
+		/// Releases every lock on a document so that the document manager drops it.
+		/// </summary>
+		private void RemoveDocument(Devart.AppCore.Contracts.IDocument document)
+		{
+			Devart.AppCore.Contracts.IDocumentManager documents = lm_uiCore.GetDocumentManager();
+			IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetLockHolders(document);
+			if (holders != null)
+			{
+				foreach (Devart.AppCore.Contracts.IDocumentLockHolder holder in holders)
+					documents.UnlockDocument(holder);
+			}
+		}
+
 		private Devart.AppCore.Contracts.SaveAction GetPreferredAction(Devart.AppCore.Contracts.IWindow window)
 		{
-			Devart.AppCore.Contracts.ISingleViewEditorContent singleViewContent = window.Content as Devart.AppCore.Contracts.ISingleViewEditorContent;
+			Devart.AppCore.Contracts.ISingleViewEditorContent singleViewContent = window.GetContent() as Devart.AppCore.Contracts.ISingleViewEditorContent;
 			if (singleViewContent != null)
-				return singleViewContent.PreferredAction;
+				return singleViewContent.SaveActionOnClose;
 
-			Devart.AppCore.Contracts.IMultiViewEditorContent multiViewContent = window.Content as Devart.AppCore.Contracts.IMultiViewEditorContent;
+			Devart.AppCore.Contracts.IMultiViewEditorContent multiViewContent = window.GetContent() as Devart.AppCore.Contracts.IMultiViewEditorContent;
 			if (multiViewContent != null)
-				return multiViewContent.PreferredAction;
+				return multiViewContent.SaveActionOnClose;
 
 			return Devart.AppCore.Contracts.SaveAction.Prompt;
 		}
 
 		private void SetPreferredAction(Devart.AppCore.Contracts.IWindow window, Devart.AppCore.Contracts.SaveAction action)
 		{
-			Devart.AppCore.Contracts.ISingleViewEditorContent singleViewContent = window.Content as Devart.AppCore.Contracts.ISingleViewEditorContent;
+			Devart.AppCore.Contracts.ISingleViewEditorContent singleViewContent = window.GetContent() as Devart.AppCore.Contracts.ISingleViewEditorContent;
 			if (singleViewContent != null)
 			{
-				singleViewContent.PreferredAction = action;
+				singleViewContent.SaveActionOnClose = action;
 
 				return;
 			}
 
-			Devart.AppCore.Contracts.IMultiViewEditorContent multiViewContent = window.Content as Devart.AppCore.Contracts.IMultiViewEditorContent;
+			Devart.AppCore.Contracts.IMultiViewEditorContent multiViewContent = window.GetContent() as Devart.AppCore.Contracts.IMultiViewEditorContent;
 			if (multiViewContent != null)
 			{
-				multiViewContent.PreferredAction = action;
+				multiViewContent.SaveActionOnClose = action;
 
 				return;
 			}
@@ -1075,7 +1089,7 @@ namespace Devart.AppCore.Wpf
 			if (manager == null)
 				throw new InvalidOperationException("The document manager is not available.");
 
-			IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = manager.GetDocumentHolders(group.Document);
+			IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = manager.GetLockHolders(group.Document);
 			if (holders == null || holders.Count == 0)
 				return;
 
@@ -1126,7 +1140,7 @@ namespace Devart.AppCore.Wpf
 			if (entry.Editor == null)
 				return;
 
-			System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = lm_uiCore.GetDocumentManager().GetDocumentHolders(entry.Document);
+			System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = lm_uiCore.GetDocumentManager().GetLockHolders(entry.Document);
 			if (holders == null || holders.Count == 0)
 				return;
 
@@ -1188,7 +1202,7 @@ namespace Devart.AppCore.Wpf
 			if (documents == null)
 				throw new System.InvalidOperationException("The document manager is not available.");
 
-			Devart.AppCore.Contracts.IDocumentEditorManager editors = lm_uiCore.GetEditorManager();
+			Devart.AppCore.Contracts.IDocumentEditorManager editors = lm_uiCore.GetDocumentEditorManager();
 			if (editors == null)
 				throw new System.InvalidOperationException("The editor manager is not available.");
 
@@ -1196,7 +1210,7 @@ namespace Devart.AppCore.Wpf
 			if (windows == null)
 				throw new System.InvalidOperationException("The window manager is not available.");
 
-			Devart.AppCore.Contracts.IDocument document = documents.GetRegisteredDocument(moniker);
+			Devart.AppCore.Contracts.IDocument document = documents.GetDocument(moniker);
 			if (document != null)
 			{
 				if (createNewDocument)
@@ -1214,7 +1228,7 @@ namespace Devart.AppCore.Wpf
 					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 						lm_tracer.LogInfoFormat("A document by moniker '{0}' has locks.", moniker);
 
-					System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetDocumentHolders(document);
+					System.Collections.Generic.IList<Devart.AppCore.Contracts.IDocumentLockHolder> holders = documents.GetLockHolders(document);
 					foreach (Devart.AppCore.Contracts.IDocumentLockHolder holder in holders)
 					{
 						if (holder is Devart.AppCore.Contracts.ILockDocumentEdit)
@@ -1222,7 +1236,7 @@ namespace Devart.AppCore.Wpf
 							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 								lm_tracer.LogInfoFormat("Activate an existing editor for a document by moniker '{0}'.", moniker);
 
-							holder.ActivateLock();
+							holder.Activate();
 
 							return ((Devart.AppCore.Contracts.ILockDocumentEdit)holder).Window;
 						}
@@ -1233,14 +1247,14 @@ namespace Devart.AppCore.Wpf
 			System.Collections.Generic.List<string> documentTypes = new System.Collections.Generic.List<string>();
 
 			// Detect the document types by the moniker
-			System.Collections.Generic.IList<string> detected = documents.GetSuggestedDocumentTypes(moniker);
+			System.Collections.Generic.IList<string> detected = documents.GetDocumentTypes(moniker);
 			if (detected != null && detected.Count > 0)
 				documentTypes.AddRange(detected);
 
 			if (document != null)
 			{
-				documentTypes.Remove(document.DocumentTypeName);
-				documentTypes.Insert(0, document.DocumentTypeName);
+				documentTypes.Remove(document.Type);
+				documentTypes.Insert(0, document.Type);
 			}
 
 			if (documentTypes == null || documentTypes.Count == 0)
@@ -1251,7 +1265,7 @@ namespace Devart.AppCore.Wpf
 			// Find a suitable editor factory and ask it to open the document in the editor
 			foreach (string documentType in documentTypes)
 			{
-				System.Collections.Generic.IList<Devart.AppCore.Contracts.EditorFactoryInfo> suggestions = editors.GetSuggestedEditors(documentType, moniker);
+				System.Collections.Generic.IList<Devart.AppCore.Contracts.EditorInfo> suggestions = editors.QueryEditors(documentType, moniker);
 				if (suggestions == null || suggestions.Count == 0)
 				{
 					if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Information)
@@ -1283,7 +1297,7 @@ namespace Devart.AppCore.Wpf
 				bool needClose = false;
 				Devart.AppCore.Contracts.IDocument targetDoc = null;
 
-				if (document != null && document.DocumentTypeName == documentType)
+				if (document != null && document.Type == documentType)
 				{
 					targetDoc = document;
 				}
@@ -1295,7 +1309,7 @@ namespace Devart.AppCore.Wpf
 
 				if (targetDoc == null)
 				{
-					System.Collections.Generic.IList<string> factories = documents.GetSuggestedDocumentFactories(documentType);
+					System.Collections.Generic.IList<string> factories = documents.GetAvailableFactories(documentType);
 					if (factories == null || factories.Count == 0)
 					{
 						if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Information)
@@ -1310,7 +1324,7 @@ namespace Devart.AppCore.Wpf
 						
 						try
 						{
-							factory = documents.GetDocumentFactory(factoryName);
+							factory = documents.GetFactory(factoryName);
 						}
 						catch (Exception e)
 						{
@@ -1352,9 +1366,9 @@ namespace Devart.AppCore.Wpf
 					Devart.AppCore.Contracts.IDocumentEditorInfo factoryInfo = null;
 					Devart.AppCore.Contracts.IDocumentEditor editor = null;
 
-					foreach (Devart.AppCore.Contracts.EditorFactoryInfo info in suggestions)
+					foreach (Devart.AppCore.Contracts.EditorInfo info in suggestions)
 					{
-						factoryInfo = editors.GetEditorFactoryInfo(info.Name);
+						factoryInfo = editors.GetEditorInfo(info.Name);
 						Devart.AppCore.Contracts.IDocumentEditorFactory factory = null;
 
 						try
@@ -1373,13 +1387,13 @@ namespace Devart.AppCore.Wpf
 					
 						try
 						{
-							editor = factory.CreateEditor(factoryInfo.EditorId, targetDoc);
+							editor = factory.CreateDocumentEditor(factoryInfo.EditorID, targetDoc);
 							break;
 						}
 						catch (Exception e)
 						{
 							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
-								lm_tracer.LogErrorFormat("The editor factory '{0}' failed to create the editor of type '{1}' for a document '{2}' with moniker '{3}': {4} ({5})", factoryInfo.Name, factoryInfo.EditorId, documentType, moniker, e.Message, e.GetType().Name);
+								lm_tracer.LogErrorFormat("The editor factory '{0}' failed to create the editor of type '{1}' for a document '{2}' with moniker '{3}': {4} ({5})", factoryInfo.Name, factoryInfo.EditorID, documentType, moniker, e.Message, e.GetType().Name);
 
 							last_error = e;
 						}
@@ -1400,12 +1414,12 @@ namespace Devart.AppCore.Wpf
 					try
 					{
 						editLock = new LockDocumentEdit(editor, lm_manager.GetTracer());
-						documents.AddDocumentHolder(targetDoc, editLock);
+						documents.LockDocument(targetDoc, editLock);
 						haveInsertedLock = true;
 
 						windowContent = new SingleViewEditorContent(editLock, editor, factoryInfo, lm_uiCore.GetDocumentManager(), this);
 
-						Devart.AppCore.Contracts.IWindow activeWindow = windows.AddWindow(windowContent);
+						Devart.AppCore.Contracts.IWindow activeWindow = windows.OpenDocument(windowContent);
 						editLock.Window = activeWindow;
 						activeWindow.Show();
 
@@ -1418,7 +1432,7 @@ namespace Devart.AppCore.Wpf
 						if (editLock != null)
 						{
 							if (haveInsertedLock)
-								documents.RemoveDocumentHolder(editLock);
+								documents.UnlockDocument(editLock);
 
 							DisposeOnException(editLock);
 						}
@@ -1458,7 +1472,7 @@ namespace Devart.AppCore.Wpf
 				}
 				catch (Exception e)
 				{
-					lm_manager.GetErrorHandler().HandleError(e, this);
+					lm_manager.GetExceptionService().HandleException(e, this);
 				}
 			}
 		}

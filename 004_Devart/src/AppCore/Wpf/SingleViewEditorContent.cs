@@ -39,7 +39,7 @@ namespace Devart.AppCore.Wpf
       m_lockHolder = lockHolder;
       m_editor = editor;
       m_editorInfo = editorInfo;
-      // New panels ask before closing. Callers can set Undefined to skip the save step in
+      // New panels ask before closing. Callers can set Discard to skip the save step in
       // OnClosing.
       SaveActionOnClose = SaveAction.Prompt;
       m_documents = documents;
@@ -61,7 +61,7 @@ namespace Devart.AppCore.Wpf
       // The lock holder is released only once, because the field is nulled after release. A second
       // Dispose skips this step.
       if (m_lockHolder != null)
-        m_documents.ReleaseHolder(m_lockHolder);
+        m_documents.UnlockDocument(m_lockHolder);
       m_lockHolder = null;
       m_editor = null;
       m_editorInfo = null;
@@ -76,11 +76,11 @@ namespace Devart.AppCore.Wpf
       m_document = document;
       // Every document change below is turned into TitleChanged, because the panel header shows
       // the title, modified mark, icon and tooltip together.
-      document.DocumentLocationChanged += new InvokeDocumentChanging<string,string>(Document_DocumentLocationChanged);
-      document.DocumentModifiedChanged += new InvokeDocumentChanged(Document_DocumentModifiedChanged);
-      document.DocumentTitleChanged += new InvokeDocumentChanging<string, string>(Document_DocumentTitleChanged);
-      document.DocumentIconChanged += Document_DocumentIconChanged;
-      document.DocumentToolTipChanged += new InvokeDocumentChanged(Document_DocumentToolTipChanged);
+      document.MonikerChanged += new DocumentMonikerChangedHandler(Document_DocumentLocationChanged);
+      document.ModifiedChanged += new DocumentDataChangedHandler(Document_DocumentModifiedChanged);
+      document.NameChanged += new DocumentNameChangedHandler(Document_DocumentTitleChanged);
+      document.Reloaded += Document_DocumentIconChanged;
+      document.Saved += new DocumentSavedHandler(Document_DocumentToolTipChanged);
     }
     
     private void DetachDocument()
@@ -89,11 +89,11 @@ namespace Devart.AppCore.Wpf
       {
         // Removing a new delegate works because delegate equality compares the target and the
         // method, so it matches the one added in AttachDocument.
-        m_document.DocumentLocationChanged -= new InvokeDocumentChanging<string, string>(Document_DocumentLocationChanged);
-        m_document.DocumentModifiedChanged -= new InvokeDocumentChanged(Document_DocumentModifiedChanged);
-        m_document.DocumentTitleChanged -= new InvokeDocumentChanging<string, string>(Document_DocumentTitleChanged);
-        m_document.DocumentIconChanged -= Document_DocumentIconChanged;
-        m_document.DocumentToolTipChanged -= new InvokeDocumentChanged(Document_DocumentToolTipChanged);
+        m_document.MonikerChanged -= new DocumentMonikerChangedHandler(Document_DocumentLocationChanged);
+        m_document.ModifiedChanged -= new DocumentDataChangedHandler(Document_DocumentModifiedChanged);
+        m_document.NameChanged -= new DocumentNameChangedHandler(Document_DocumentTitleChanged);
+        m_document.Reloaded -= Document_DocumentIconChanged;
+        m_document.Saved -= new DocumentSavedHandler(Document_DocumentToolTipChanged);
       }
       m_document = null;
     }
@@ -119,7 +119,7 @@ namespace Devart.AppCore.Wpf
       FireTitleChanged();
     }
     
-    private void Document_DocumentModifiedChanged(IDocument document)
+    private void Document_DocumentModifiedChanged(IDocument document, object data)
     {
       FireTitleChanged();
     }
@@ -169,6 +169,7 @@ namespace Devart.AppCore.Wpf
     SaveAction ISingleViewEditorContent.SaveActionOnClose
     {
       get { return this.SaveActionOnClose; }
+      set { this.SaveActionOnClose = value; }
     }
 
     /// <summary>
@@ -201,7 +202,7 @@ namespace Devart.AppCore.Wpf
     public string Title
     {
       // This throws after Dispose, because DetachDocument nulls m_document.
-      get { return m_document.Title; }
+      get { return m_document.Name; }
     }
     
     /// <summary>
@@ -210,7 +211,7 @@ namespace Devart.AppCore.Wpf
     /// <returns>The tool tip for the contained document.</returns>
     public string ToolTip
     {
-      get {return m_document.ToolTip;}
+      get {return m_document.Moniker;}
     }
 
     /// <summary>
@@ -219,7 +220,7 @@ namespace Devart.AppCore.Wpf
     /// <returns>The view for the contained document.</returns>
     public object View
     {
-      get { return m_editor.View; }
+      get { return m_editor.VisualContent; }
     }
 
     /// <summary>
@@ -230,13 +231,13 @@ namespace Devart.AppCore.Wpf
     {
       // The editor first commits pending input; a refusal cancels the close before any save prompt
       // appears.
-      if (!m_editor.AcceptChanges())
+      if (!m_editor.Validate())
         return false;
-      // Undefined skips the save step entirely. A false result from DoSave, such as a cancelled
+      // Discard skips the save step entirely. A false result from Close, such as a cancelled
       // prompt, keeps the panel open.
-      if (SaveActionOnClose != SaveAction.Undefined && m_shell != null)
+      if (SaveActionOnClose != SaveAction.Discard && m_shell != null)
       {
-        if (!m_shell.DoSave(m_lockHolder.Holder, SaveActionOnClose))
+        if (!m_shell.Close(m_lockHolder.Window, SaveActionOnClose))
           return false;
       }
       return true;

@@ -59,7 +59,7 @@ namespace Devart.AppCore.Wpf
         {
             base.UpdateDockContent(content, dockContent);
 
-            dockContent.TabText = this.GetText(((IToolWindowContent)content).GetTabText());
+            dockContent.TabText = this.GetText(((IToolWindowContent)content).TabText);
         }
 
         protected override DockContent CreateDockContent()

@@ -64,7 +64,7 @@ namespace Devart.AppCore.Wpf
         #endregion
 
         /// <summary>
-        /// Dispose unhooks ContentChanged before disposing the content so that no title updates
+        /// Dispose unhooks TitleChanged before disposing the content so that no title updates
         /// reach a window being torn down. Exceptions from the content's Dispose are swallowed so
         /// that teardown always finishes.
         /// </summary>
@@ -72,7 +72,7 @@ namespace Devart.AppCore.Wpf
         {
             if (this.content != null)
             {
-                this.content.ContentChanged -= this.content_ContentChanged;
+                this.content.TitleChanged -= this.content_ContentChanged;
 
                 IDisposable disposable = this.content as IDisposable;
                 if (disposable != null)
@@ -119,13 +119,13 @@ namespace Devart.AppCore.Wpf
 
         /// <summary>
         /// The view is assigned before subscribing and before the first UpdateDockContent. A
-        /// content whose GetView throws is therefore left stored but not subscribed.
+        /// content whose View throws is therefore left stored but not subscribed.
         /// </summary>
         internal void SetContent(IWindowContent content)
         {
             this.content = content;
-            this.dockContent.Content = content.GetView();
-            content.ContentChanged += this.content_ContentChanged;
+            this.dockContent.Content = content.View;
+            content.TitleChanged += this.content_ContentChanged;
             this.UpdateDockContent(content, this.dockContent);
         }
 
@@ -152,7 +152,7 @@ namespace Devart.AppCore.Wpf
 
         protected virtual void UpdateDockContent(IWindowContent content, DockContent dockContent)
         {
-            dockContent.Title = this.GetText(content.GetTitle());
+            dockContent.Title = this.GetText(content.Title);
         }
 
         protected abstract DockContent CreateDockContent();

@@ -223,7 +223,7 @@ namespace Devart.AppCore.Wpf
                 }
 
                 // The content may veto the close. Returning false from Close keeps the tab open.
-                e.Cancel = !content.Close();
+                e.Cancel = !content.OnClosing();
 
                 if (e.Cancel && this.tracer != null && this.tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
                 {
@@ -265,7 +265,7 @@ namespace Devart.AppCore.Wpf
                 this.toolWindows.Add(info.ID, toolWindow);
 
                 ToolBar toolBar;
-                if (this.Toolbars.TryGetToolBar(defaultToolWindowToolBarIDPrefix + "/" + info.ID + "/" + "ToolBar", out toolBar))
+                if (this.Toolbars.FindToolbar(defaultToolWindowToolBarIDPrefix + "/" + info.ID + "/" + "ToolBar", out toolBar))
                 {
                     if (Application.Current != null)
                     {

@@ -210,7 +210,7 @@ namespace Devart.AppCore.Wpf
                 {
                     // A user abort in the mail client keeps the dialog open; any other MAPI error
                     // falls through to direct sending.
-                    if (me.ErrorCode == MapiUserAbort)
+                    if (me.ResultCode == MapiUserAbort)
                         isCancelRequest = true;
                     else
                         isException = true;

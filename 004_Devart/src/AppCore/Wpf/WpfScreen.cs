@@ -49,11 +49,11 @@ namespace Devart.AppCore.Wpf
         NativeMethods.GetMonitorInfo(new HandleRef(null, hmonitor), monitorInfo);
         // The native rectangle holds edges, not a size: left 1920, top 0, right 3840, bottom 1080
         // gives width 1920, height 1080.
-        this.bounds = Rectangle.FromLTRB(monitorInfo.Rect.left, monitorInfo.Rect.top, monitorInfo.Rect.right, monitorInfo.Rect.bottom);
-        this.primary = ((monitorInfo.Flags & MONITORINFOF_PRIMARY) != 0);
+        this.bounds = Rectangle.FromLTRB(monitorInfo.rcMonitor.left, monitorInfo.rcMonitor.top, monitorInfo.rcMonitor.right, monitorInfo.rcMonitor.bottom);
+        this.primary = ((monitorInfo.dwFlags & MONITORINFOF_PRIMARY) != 0);
         // The device name is a fixed, NUL-padded buffer; new char[1] holds '\0', so the trailing
         // padding is trimmed.
-        this.deviceName = new string(monitorInfo.DeviceName).TrimEnd(new char[1]);
+        this.deviceName = new string(monitorInfo.szDevice).TrimEnd(new char[1]);
       }
     }
 
@@ -103,10 +103,10 @@ namespace Devart.AppCore.Wpf
             MonitorEnumCallback callback = new MonitorEnumCallback();
             NativeMethods.MonitorEnumProc lpfnEnum = new NativeMethods.MonitorEnumProc(callback.Callback);
             NativeMethods.EnumDisplayMonitors(NativeMethods.NullHandleRef, null, lpfnEnum, IntPtr.Zero);
-            if (callback.Screens.Count > 0)
+            if (callback.Monitors.Count > 0)
             {
-              WpfScreen[] screens = new WpfScreen[callback.Screens.Count];
-              callback.Screens.CopyTo((Array) screens, 0);
+              WpfScreen[] screens = new WpfScreen[callback.Monitors.Count];
+              callback.Monitors.CopyTo((Array) screens, 0);
               WpfScreen.allScreens = screens;
             }
             else

@@ -98,6 +98,7 @@ namespace Devart.AppCore.Wpf
       try
       {
         Application application = new Application();
+        application.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/Devart.Foundation;component/Themes/Shell.xaml", UriKind.Relative) });
         MainWindow mainWnd = new MainWindow(serviceContainer, initParams.StartupData);
         ((WindowManager) serviceContainer.GetWindowManager()).MainWindow = mainWnd;
         

@@ -24,6 +24,8 @@ namespace Devart.Wpf.Docking
     private DockControl dockControl;
     private DockPane pane;
     private DockPosition dockPosition = DockPosition.Unknown;
+    private bool isModified;
+    private string description;
 
     static DockContent()
     {
@@ -64,6 +66,24 @@ namespace Devart.Wpf.Docking
     {
       get { return (bool)GetValue(ShowCloseButtonProperty); }
       set { SetValue(ShowCloseButtonProperty, value); }
+    }
+
+    /// <summary>
+    /// Marks the tab of a content with unsaved changes.
+    /// </summary>
+    public bool IsModified
+    {
+      get { return this.isModified; }
+      set { this.isModified = value; UpdateHeader(); }
+    }
+
+    /// <summary>
+    /// The tooltip of the tab; the title when not set.
+    /// </summary>
+    public string Description
+    {
+      get { return this.description; }
+      set { this.description = value; UpdateHeader(); }
     }
 
     public bool HideOnPerformClose { get; set; }
@@ -239,8 +259,8 @@ namespace Devart.Wpf.Docking
     {
       if (this.TabItem != null)
       {
-        this.TabItem.Header = this.TabText ?? this.Title;
-        this.TabItem.ToolTip = this.Title;
+        this.TabItem.Header = (this.TabText ?? this.Title) + (this.isModified ? "*" : string.Empty);
+        this.TabItem.ToolTip = this.description ?? this.Title;
       }
     }
 

@@ -63,14 +63,14 @@ namespace Devart.AppCore.Contracts
     /// Loads the document state.
     /// </summary>
     /// <param name="openFormatParams">Parameters that should be supplied to the format while opening a document.</param>
-    void LoadState(Dictionary<string, object> openFormatParams);
+    void Load(Dictionary<string, object> openFormatParams);
 
 
     /// <summary>
     /// Saves the document state.
     /// </summary>
     /// <param name="saveFormatParams">Parameters that should be supplied to the format while saving a document.</param>
-    void SaveState(Dictionary<string, object> saveFormatParams);
+    void Save(Dictionary<string, object> saveFormatParams);
 
 
     /// <summary>
@@ -92,9 +92,9 @@ namespace Devart.AppCore.Contracts
 
 
     /// <summary>
-    /// Occurs after the document data has been changed.
+    /// Occurs when the modified state of the document changes.
     /// </summary>
-    event DocumentDataChangedHandler DataChanged;
+    event DocumentDataChangedHandler ModifiedChanged;
 
 
     /// <summary>

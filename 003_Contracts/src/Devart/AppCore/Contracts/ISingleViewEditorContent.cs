@@ -10,6 +10,6 @@ namespace Devart.AppCore.Contracts
     IDocumentEditor Editor { get; }
 
 
-    SaveAction SaveActionOnClose { get; }
+    SaveAction SaveActionOnClose { get; set; }
   }
 }

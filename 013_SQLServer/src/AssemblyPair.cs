@@ -6,12 +6,12 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two SystemEntityFilter objects with property and permission sub-mappings.
 /// </summary>
-public sealed class AssemblyPair : EntityPair<DatabaseUser>, ISyncPair
+public sealed class AssemblyPair : EntityPair<SystemEntityFilter>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal AssemblyPair(UsersMapping owner, DatabaseUser source, DatabaseUser target)
+  internal AssemblyPair(UsersMapping owner, SystemEntityFilter source, SystemEntityFilter target)
     : base((IMapping) owner, source, target)
   {
     // New and copied pairs both get fresh sub-mappings.
@@ -19,7 +19,7 @@ public sealed class AssemblyPair : EntityPair<DatabaseUser>, ISyncPair
   }
 
   internal AssemblyPair(UsersMapping owner, AssemblyPair pair)
-    : base((IMapping) owner, (EntityPair<DatabaseUser>) pair)
+    : base((IMapping) owner, (EntityPair<SystemEntityFilter>) pair)
   {
     this.Initialize(owner);
   }
@@ -74,6 +74,6 @@ public sealed class AssemblyPair : EntityPair<DatabaseUser>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new CreateUserAction(base.Source));
+    actions.Add((ScriptAction) new AssemblyScript(base.Source));
   }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs check constraints of the tables held by a TablePair4 parent.
 /// </summary>
-public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPair, CheckConstraintEntity>
+public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPair, CheckConstraint>
 {
     internal CheckConstraintMapping(SyncOptions description, TablePair4 owner)
         : base(description, owner)
@@ -22,7 +22,7 @@ public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPai
         this.parent = owner;
     }
 
-    protected override CheckConstraintPair CreatePair(CheckConstraintEntity source, CheckConstraintEntity target)
+    protected override CheckConstraintPair CreatePair(CheckConstraint source, CheckConstraint target)
     {
         return new CheckConstraintPair(this, source, target);
     }

@@ -54,12 +54,12 @@ public sealed class CompositePair : IPair, IPairInternal
   /// Source and target are read through the held SchemaPair at each call, so replacing its schemas
   /// changes what these return.
   /// </summary>
-  public SqlServerInfo GetSourceEntity()
+  public DatabaseModel GetSourceEntity()
   {
     return this.schemaPair.GetSourceSchema().GetInfo();
   }
 
-  public SqlServerInfo GetTargetEntity()
+  public DatabaseModel GetTargetEntity()
   {
     return this.schemaPair.GetTargetSchema().GetInfo();
   }

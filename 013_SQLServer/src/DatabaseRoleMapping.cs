@@ -60,7 +60,7 @@ public sealed class DatabaseRoleMapping : SqlEntityMapping<TablePair, DatabaseRo
     }
 
     /// <summary>
-    /// A role is kept only when c() is false and d() rejects its name.
+    /// A role is kept only when it is not fixed and IsFixedRoleName rejects its name.
     /// </summary>
     private static bool IsUserRole(DatabaseRole role)
     {

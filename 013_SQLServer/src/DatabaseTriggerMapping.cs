@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs database-level triggers under a TablePair3 parent.
 /// </summary>
-public sealed class DatabaseTriggerMapping : SqlEntityMapping<TriggerPair, DdlTrigger>
+public sealed class DatabaseTriggerMapping : SqlEntityMapping<TriggerPair, DatabaseTrigger>
 {
     internal DatabaseTriggerMapping(SyncOptions description, TablePair3 owner)
         : base(description, owner)
@@ -23,7 +23,7 @@ public sealed class DatabaseTriggerMapping : SqlEntityMapping<TriggerPair, DdlTr
         this.parent = owner;
     }
 
-    protected override TriggerPair CreatePair(DdlTrigger source, DdlTrigger target)
+    protected override TriggerPair CreatePair(DatabaseTrigger source, DatabaseTrigger target)
     {
         return new TriggerPair(this, source, target);
     }

@@ -81,7 +81,7 @@ internal sealed class DependencyCollector : IDisposable
 	/// Every owned object depends on its parent and, when present, its owner, and its permissions
 	/// are linked as well.
 	/// </summary>
-	private void AddOwnedEntityLinks(SqlObjectBase entity)
+	private void AddOwnedEntityLinks(OwnedEntity entity)
 	{
 		AddLink((IDbEntity)entity, ((DbEntity)entity).Parent, AccessFlags.None, ObjectKind2.View);
 		if (((DbEntity)entity).IsPartSupportedAndAvailable("Owner"))
@@ -93,7 +93,7 @@ internal sealed class DependencyCollector : IDisposable
 
 	private void AddSchemaObjectLinks(SchemaObject entity)
 	{
-		AddOwnedEntityLinks((SqlObjectBase)entity);
+		AddOwnedEntityLinks((OwnedEntity)entity);
 		AddLink((IDbEntity)entity, (IDbEntity)entity.GetSchema(), AccessFlags.None, ObjectKind2.Constraint);
 	}
 
@@ -112,7 +112,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 	}
 
-	private void AddParameterLinks(SqlObjectBase routine)
+	private void AddParameterLinks(OwnedEntity routine)
 	{
 		if (!((DbEntity)routine).IsPartAvailable("Parameters"))
 		{
@@ -121,7 +121,7 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection parameters = (IDbEntityCollection)(object)((DbEntity)routine).GetPart("Parameters");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)parameters)
 		{
-			ParameterEntity parameter = (ParameterEntity)item;
+			Parameter parameter = (Parameter)item;
 			// Only user-defined parameter types create a dependency; built-in types need no
 			// ordering.
 			if (((DbEntity)parameter).IsPartAvailable("TypeRef") && parameter.TypeRef.GetIsUserDefined())
@@ -155,7 +155,7 @@ internal sealed class DependencyCollector : IDisposable
 					continue;
 				}
 			}
-			AddOwnedEntityLinks((SqlObjectBase)index);
+			AddOwnedEntityLinks((OwnedEntity)index);
 			foreach (IndexColumn column in (IEnumerable<IDbEntity>)index.Columns)
 			{
 				AddLink((IDbEntity)index, (IDbEntity)column.Column, AccessFlags.None, ObjectKind2.Partition);
@@ -172,7 +172,7 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection statistics = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Statistics");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)statistics)
 		{
-			Statistics statistic = (Statistics)item;
+			Statistic statistic = (Statistic)item;
 			AddLink((IDbEntity)statistic, ((DbEntity)statistic).Parent, AccessFlags.None, ObjectKind2.View);
 			foreach (IndexColumn column in (IEnumerable<IDbEntity>)statistic.Columns)
 			{
@@ -190,8 +190,8 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection triggers = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Triggers");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)triggers)
 		{
-			DmlTrigger trigger = (DmlTrigger)item;
-			AddOwnedEntityLinks((SqlObjectBase)trigger);
+			Trigger trigger = (Trigger)item;
+			AddOwnedEntityLinks((OwnedEntity)trigger);
 			if (((DbEntity)trigger).IsPartAvailable("ExecuteAsPrincipalRef"))
 			{
 				// Only triggers with a loaded execute-as principal get this link; the principal
@@ -209,8 +209,8 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Triggers)
 		{
-			DdlTrigger trigger = (DdlTrigger)item;
-			AddOwnedEntityLinks((SqlObjectBase)trigger);
+			DatabaseTrigger trigger = (DatabaseTrigger)item;
+			AddOwnedEntityLinks((OwnedEntity)trigger);
 			// Unlike table triggers, this relies on AddLink's own part check for the execute-as
 			// reference.
 			AddLink((IDbEntity)trigger, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
@@ -223,8 +223,8 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Users)
 			{
-				DatabaseUser user = (DatabaseUser)item;
-				AddOwnedEntityLinks((SqlObjectBase)user);
+				SystemEntityFilter user = (SystemEntityFilter)item;
+				AddOwnedEntityLinks((OwnedEntity)user);
 				AddLink((IDbEntity)user, "LoginRef", AccessFlags.Write, ObjectKind2.Synonym);
 				AddLink((IDbEntity)user, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.User);
 			}
@@ -234,7 +234,7 @@ internal sealed class DependencyCollector : IDisposable
 			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.DatabaseRoles)
 			{
 				DatabaseRole role = (DatabaseRole)item;
-				AddOwnedEntityLinks((SqlObjectBase)role);
+				AddOwnedEntityLinks((OwnedEntity)role);
 				if (((DbEntity)role).IsPartAvailable("Members"))
 				{
 					foreach (IPrincipal member in (IEnumerable<IDbEntity>)role.Members)
@@ -253,7 +253,7 @@ internal sealed class DependencyCollector : IDisposable
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.ApplicationRoles)
 		{
 			ApplicationRole applicationRole = (ApplicationRole)item;
-			AddOwnedEntityLinks((SqlObjectBase)applicationRole);
+			AddOwnedEntityLinks((OwnedEntity)applicationRole);
 			AddLink((IDbEntity)applicationRole, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.Column);
 		}
 	}
@@ -267,7 +267,7 @@ internal sealed class DependencyCollector : IDisposable
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Schemas)
 		{
 			DatabaseSchema schema = (DatabaseSchema)item;
-			AddOwnedEntityLinks((SqlObjectBase)schema);
+			AddOwnedEntityLinks((OwnedEntity)schema);
 		}
 	}
 
@@ -293,7 +293,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Types)
 		{
-			DataTypeBase userType = (DataTypeBase)item;
+			UserType userType = (UserType)item;
 			AddSchemaObjectLinks((SchemaObject)userType);
 		}
 	}
@@ -306,10 +306,10 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Functions)
 		{
-			SqlFunction function = (SqlFunction)item;
+			Function function = (Function)item;
 			AddSchemaObjectLinks((SchemaObject)function);
 			AddLink((IDbEntity)function, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
-			AddParameterLinks((SqlObjectBase)function);
+			AddParameterLinks((OwnedEntity)function);
 		}
 	}
 
@@ -326,7 +326,7 @@ internal sealed class DependencyCollector : IDisposable
 			Procedure procedure = (Procedure)item;
 			AddSchemaObjectLinks((SchemaObject)procedure);
 			AddLink((IDbEntity)procedure, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
-			AddParameterLinks((SqlObjectBase)procedure);
+			AddParameterLinks((OwnedEntity)procedure);
 		}
 	}
 
@@ -338,7 +338,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Views)
 		{
-			ViewEntity view = (ViewEntity)item;
+			RoutineModel view = (RoutineModel)item;
 			AddSchemaObjectLinks((SchemaObject)view);
 			AddIndexLinks((IDbTableEntity)view);
 			AddStatisticLinks((IDbTableEntity)view);
@@ -380,8 +380,8 @@ internal sealed class DependencyCollector : IDisposable
 			{
 				foreach (IDbEntity item2 in (IEnumerable<IDbEntity>)table.UniqueKeys)
 				{
-					UniqueKey uniqueKey = (UniqueKey)item2;
-					AddOwnedEntityLinks((SqlObjectBase)uniqueKey);
+					KeyConstraintModel uniqueKey = (KeyConstraintModel)item2;
+					AddOwnedEntityLinks((OwnedEntity)uniqueKey);
 					// Unique keys link to the index columns of their backing index, not to the
 					// table columns directly.
 					foreach (IndexColumn indexColumn in (IEnumerable<IDbEntity>)((SqlIndex)uniqueKey.IndexReference).Columns)
@@ -395,7 +395,7 @@ internal sealed class DependencyCollector : IDisposable
 				foreach (IDbEntity item3 in (IEnumerable<IDbEntity>)table.Columns)
 				{
 					SqlColumn column = (SqlColumn)item3;
-					AddOwnedEntityLinks((SqlObjectBase)column);
+					AddOwnedEntityLinks((OwnedEntity)column);
 					if (column.TypeRef.GetIsUserDefined())
 					{
 						AddLink((IDbEntity)column, (IDbEntity)column.TypeRef, AccessFlags.None, ObjectKind2.Schema);
@@ -407,7 +407,7 @@ internal sealed class DependencyCollector : IDisposable
 				foreach (IDbEntity item4 in (IEnumerable<IDbEntity>)table.ForeignKeys)
 				{
 					SqlForeignKey foreignKey = (SqlForeignKey)item4;
-					AddOwnedEntityLinks((SqlObjectBase)foreignKey);
+					AddOwnedEntityLinks((OwnedEntity)foreignKey);
 					Index referencedIndex = foreignKey.Index;
 					// When the referenced index backs a primary or unique key, the foreign key
 					// depends on that constraint. Otherwise it depends on the plain unique index.
@@ -430,7 +430,7 @@ internal sealed class DependencyCollector : IDisposable
 				foreach (IDbEntity item5 in (IEnumerable<IDbEntity>)table.DefaultConstraints)
 				{
 					DefaultConstraint defaultConstraint = (DefaultConstraint)item5;
-					AddOwnedEntityLinks((SqlObjectBase)defaultConstraint);
+					AddOwnedEntityLinks((OwnedEntity)defaultConstraint);
 					AddLink((IDbEntity)defaultConstraint, (IDbEntity)defaultConstraint.ColumnRef(), AccessFlags.None, ObjectKind2.Server);
 				}
 			}
@@ -440,8 +440,8 @@ internal sealed class DependencyCollector : IDisposable
 			}
 			foreach (IDbEntity item6 in (IEnumerable<IDbEntity>)table.CheckConstraints)
 			{
-				CheckConstraintEntity checkConstraint = (CheckConstraintEntity)item6;
-				AddOwnedEntityLinks((SqlObjectBase)checkConstraint);
+				CheckConstraint checkConstraint = (CheckConstraint)item6;
+				AddOwnedEntityLinks((OwnedEntity)checkConstraint);
 				// Only a check constraint with at least one column gets a column link; table-level
 				// checks get none here.
 				if (!checkConstraint.IsTableLevel)
@@ -556,7 +556,7 @@ internal sealed class DependencyCollector : IDisposable
 						}
 						case "CheckConstraint":
 						{
-							CheckConstraintEntity checkConstraint = (CheckConstraintEntity)referencing;
+							CheckConstraint checkConstraint = (CheckConstraint)referencing;
 							// A column check that refers only to its own column is skipped, since
 							// CollectTables already linked that column.
 							if (!checkConstraint.IsTableLevel && ReferenceEquals(checkConstraint.Column, referenced))
@@ -578,7 +578,7 @@ internal sealed class DependencyCollector : IDisposable
 							break;
 						case "Function":
 						{
-							SqlFunction function = (SqlFunction)referencing;
+							Function function = (Function)referencing;
 							// Example: a non-schema-bound inline or multi-statement table function
 							// gets Write, and a scalar one gets Read | Write.
 							AccessFlags flags = isSchemaBound ? AccessFlags.None : ((function.FunctionType() == ObjectKind.View || function.FunctionType() == ObjectKind.Procedure) ? AccessFlags.Write : AccessFlags.Read | AccessFlags.Write);

@@ -3,15 +3,15 @@ using Devart.Compare;
 /// <summary>
 /// Pair for extended property entities. It has no child mappings, so AddMappings adds nothing.
 /// </summary>
-public sealed class EmptyPair : EntityPair<SqlExtendedProperty>
+public sealed class EmptyPair : EntityPair<ExtendedPropertyEntity>
 {
-  internal EmptyPair(IMapping owner, SqlExtendedProperty source, SqlExtendedProperty target)
+  internal EmptyPair(IMapping owner, ExtendedPropertyEntity source, ExtendedPropertyEntity target)
     : base(owner, source, target)
   {
   }
 
   internal EmptyPair(IMapping owner, EmptyPair pair)
-    : base(owner, (EntityPair<SqlExtendedProperty>) pair)
+    : base(owner, (EntityPair<ExtendedPropertyEntity>) pair)
   {
   }
 

@@ -6,14 +6,14 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs extended properties of whatever parent entity owns this mapping.
 /// </summary>
-public sealed class ExtendedPropertyMapping : SqlEntityMapping<EmptyPair, SqlExtendedProperty>
+public sealed class ExtendedPropertyMapping : SqlEntityMapping<EmptyPair, ExtendedPropertyEntity>
 {
     internal ExtendedPropertyMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override EmptyPair CreatePair(SqlExtendedProperty source, SqlExtendedProperty target)
+    protected override EmptyPair CreatePair(ExtendedPropertyEntity source, ExtendedPropertyEntity target)
     {
         return new EmptyPair((IMapping)this, source, target);
     }

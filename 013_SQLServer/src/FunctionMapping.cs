@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs user functions under a database pair.
 /// </summary>
-public sealed class FunctionMapping : SqlEntityMapping<SequencePair, SqlFunction>
+public sealed class FunctionMapping : SqlEntityMapping<SequencePair, Function>
 {
     internal FunctionMapping(SyncOptions description, TablePair3 owner)
         : base(description, owner)
@@ -23,7 +23,7 @@ public sealed class FunctionMapping : SqlEntityMapping<SequencePair, SqlFunction
         this.parent = owner;
     }
 
-    protected override SequencePair CreatePair(SqlFunction source, SqlFunction target)
+    protected override SequencePair CreatePair(Function source, Function target)
     {
         return new SequencePair(this, source, target);
     }

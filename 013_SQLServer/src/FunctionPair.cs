@@ -78,6 +78,6 @@ public sealed class FunctionPair : EntityPair<Procedure>, ISyncPair
     actions.Add((ScriptAction) new AnsiWrappedRoutine(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

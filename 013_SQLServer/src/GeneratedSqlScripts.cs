@@ -280,7 +280,7 @@ internal sealed class OwnedAction : ScriptAction
 
 	private string objectTypeKeyword;
 
-	internal OwnedAction(SqlObjectBase entity, IPrincipal owner)
+	internal OwnedAction(OwnedEntity entity, IPrincipal owner)
 		: base(entity)
 	{
 		this.owner = owner;
@@ -315,7 +315,7 @@ internal sealed class OwnedAction : ScriptAction
 }
 internal sealed class DisableLoginAction : ScriptAction
 {
-	internal DisableLoginAction(Login login)
+	internal DisableLoginAction(LoginEntity login)
 		: base(login)
 	{
 	}
@@ -337,7 +337,7 @@ internal sealed class DisableLoginAction : ScriptAction
 }
 internal sealed class EnableLoginAction : ScriptAction
 {
-	internal EnableLoginAction(Login login)
+	internal EnableLoginAction(LoginEntity login)
 		: base(login)
 	{
 	}
@@ -595,7 +595,7 @@ internal sealed class CreateLoginAction : ScriptAction
 }
 internal sealed class CreateUserAction : ScriptAction
 {
-	internal CreateUserAction(DatabaseUser user)
+	internal CreateUserAction(SystemEntityFilter user)
 		: base(user)
 	{
 	}
@@ -634,7 +634,7 @@ internal sealed class DropObjectAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal DropObjectAction(Permission permission)
+	internal DropObjectAction(ComparableEntity permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
@@ -659,7 +659,7 @@ internal sealed class CreateObjectAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal CreateObjectAction(Permission permission)
+	internal CreateObjectAction(ComparableEntity permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
@@ -684,7 +684,7 @@ internal sealed class AlterObjectAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal AlterObjectAction(Permission permission)
+	internal AlterObjectAction(ComparableEntity permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
@@ -774,7 +774,7 @@ internal sealed class SetTableOptionAction : ScriptAction
 }
 internal sealed class CheckConstraintModel : ScriptAction
 {
-	internal CheckConstraintModel(CheckConstraintEntity constraint)
+	internal CheckConstraintModel(CheckConstraint constraint)
 		: base(constraint)
 	{
 	}
@@ -805,7 +805,7 @@ internal sealed class CheckConstraintModel : ScriptAction
 	{
 		// Azure output never gets NOT FOR REPLICATION, whatever IsNotForReplication says.
 		bool isAzure = context.Language.Edition == SqlServerEditions.Azure;
-		CheckConstraintEntity checkConstraint = (CheckConstraintEntity)Entity;
+		CheckConstraint checkConstraint = (CheckConstraint)Entity;
 		// The CONSTRAINT name clause is written only when IsSystemNamed is false; otherwise the check is
 		// emitted without a name.
 		if (!checkConstraint.IsSystemNamed)

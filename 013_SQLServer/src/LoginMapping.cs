@@ -7,12 +7,12 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs server logins under a CompositePair, skipping logins that cannot be compared.
 /// </summary>
-public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
+public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use.
     /// </summary>
-    private static Func<Login, bool> loginFilter;
+    private static Func<LoginEntity, bool> loginFilter;
 
     internal LoginMapping(SyncOptions description, CompositePair owner)
         : base(description, owner)
@@ -29,7 +29,7 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
         this.parent = owner;
     }
 
-    protected override StatisticsPair CreatePair(Login source, Login target)
+    protected override StatisticsPair CreatePair(LoginEntity source, LoginEntity target)
     {
         return new StatisticsPair(this, source, target);
     }
@@ -43,17 +43,17 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
         sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Logins") || !owner.Source.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Logins");
         targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Logins") || !owner.Target.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Logins");
         if (LoginMapping.loginFilter == null)
-            LoginMapping.loginFilter = new Func<Login, bool>(LoginMapping.IsComparableLogin);
-        Func<Login, bool> func;
+            LoginMapping.loginFilter = new Func<LoginEntity, bool>(LoginMapping.IsComparableLogin);
+        Func<LoginEntity, bool> func;
         if (sourceEntities != null)
         {
             func = LoginMapping.loginFilter;
-            sourceEntities = SqlEntityMapping<StatisticsPair, Login>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = LoginMapping.loginFilter;
-            targetEntities = SqlEntityMapping<StatisticsPair, Login>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(targetEntities, func);
         }
     }
 
@@ -61,7 +61,7 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, Login>
     /// Windows groups and Windows logins are dropped, as are "sa" and any name starting with "##",
     /// for example "##MS_Agent##".
     /// </summary>
-    private static bool IsComparableLogin(Login login)
+    private static bool IsComparableLogin(LoginEntity login)
     {
         // Name comparison is ordinal and case-sensitive, so "SA" passes this filter.
         return login.LoginType != ObjectCodeLetters.GroupObject && login.LoginType != ObjectCodeLetters.UserTable && ((DbEntity)login).Name != "sa" && !((DbEntity)login).Name.StartsWith("##");

@@ -4,13 +4,13 @@ using Devart.SchemaCompare.SQLServer;
 using System;
 using System.Collections.Generic;
 
-public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, Permission>
+public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, ComparableEntity>
 {
     internal PermissionsMapping(SyncOptions optionsStorage, IPair parent) : base(optionsStorage, parent)
     {
     }
 
-    protected override SqlEntityPair CreatePair(Permission source, Permission target)
+    protected override SqlEntityPair CreatePair(ComparableEntity source, ComparableEntity target)
     {
         return new SqlEntityPair(this, source, target);
     }
@@ -43,11 +43,11 @@ public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, Permiss
         Func<Permission, bool> predicate = x => !DatabaseUser.IsBuiltInSchema(((IDbEntity)x.Grantee).Name) && !DatabaseRole.IsFixedRoleName(((IDbEntity)x.Grantee).Name);
         if (srcEntities != null)
         {
-            srcEntities = SqlEntityMapping<SqlEntityPair, Permission>.FilterEntities(srcEntities, predicate);
+            srcEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(srcEntities, predicate);
         }
         if (tgtEntities != null)
         {
-            tgtEntities = SqlEntityMapping<SqlEntityPair, Permission>.FilterEntities(tgtEntities, predicate);
+            tgtEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(tgtEntities, predicate);
         }
     }
 }

@@ -68,6 +68,6 @@ public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
     actions.Add((ScriptAction) new CreateSchema(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

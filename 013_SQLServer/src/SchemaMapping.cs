@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs schemas, dropping those whose names Schema.d accepts.
+/// Pairs schemas, dropping those whose names DatabaseSchema.IsUserSchemaName accepts.
 /// </summary>
 public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSchema>
 {
@@ -59,7 +59,7 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSche
     }
 
     /// <summary>
-    /// The decision rests only on the name, so a user schema sharing a name Schema.d accepts is
+    /// The decision rests only on the name, so a user schema sharing a name IsUserSchemaName accepts is
     /// dropped too.
     /// </summary>
     private static bool IsUserSchema(DatabaseSchema schema)

@@ -242,7 +242,7 @@ public sealed class SchemaSynchronizer
 						this.stepWeight = (saveScript ? 0.92f : 0.999f);
 						this.statistics.Policy = SyncOperation.Drop;
 						MappingFlags flags = SchemaSynchronizer.CreateOptions(this.comparison, true);
-						SqlServerDbSource connection = (SqlServerDbSource)this.comparison.GetTarget();
+						ConnectionOwner connection = (ConnectionOwner)this.comparison.GetTarget();
 						int timeout = options.commandTimeout.Get(pair);
 						try
 						{

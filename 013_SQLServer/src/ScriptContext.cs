@@ -11,7 +11,7 @@ using Devart.Foundation.SQLServer;
 internal sealed class ScriptContext
 {
   private const string indentation = "\t";
-  private SqlServerVersionInfo language;
+  private IResultSink language;
   private NumberFormatInfo numberFormat;
   private Dictionary<string, SessionOption> options = new Dictionary<string, SessionOption>();
 
@@ -30,7 +30,7 @@ internal sealed class ScriptContext
     this.options.Clear();
   }
 
-  internal SqlServerVersionInfo Language
+  internal IResultSink Language
   {
     get
     {
@@ -68,7 +68,7 @@ internal sealed class ScriptContext
 
   internal string QuoteIdentifier(string name)
   {
-    return SqlIdentifier.Quote(name);
+    return NameFormatter.Quote(name);
   }
 
   internal string QualifiedName(IDbEntity entity)

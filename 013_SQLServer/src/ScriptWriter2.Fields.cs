@@ -44,11 +44,6 @@ internal sealed partial class ScriptWriter2
   private long bytesWritten;
   private long totalBytes;
 
-  private ErrorHandler onError
-  {
-    get { return this.ErrorHandler; }
-  }
-
   private sealed partial class WriteBuffer
   {
     public char[] chars;

@@ -39,7 +39,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
         string zipPath = Path.Combine(targetPath, Path.ChangeExtension(fileName, ".zip"));
         PrepareForWrite(zipPath);
         // With append, OpenOrCreate keeps the existing archive instead of truncating it.
-        ZipStream zipOutput = new ZipStream(File.Open(zipPath, append ? FileMode.OpenOrCreate : FileMode.Create));
+        ZipArchive zipOutput = new ZipArchive(File.Open(zipPath, append ? FileMode.OpenOrCreate : FileMode.Create));
         zipOutput.SetCompressionLevel(9);
         zipOutput.SetCompressionMethod(CompressionMethod.Deflated);
         this.zipArchive = zipOutput;
@@ -201,7 +201,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 
   #region Script writing
 
-  public override void BeginSection(SqlServerVersionInfo options, Action acquired)
+  public override void BeginSection(IResultSink options, Action acquired)
   {
     this.progressOptions = options;
     this.onAcquire = acquired;
@@ -428,7 +428,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
       this.currentBuffer.MarkFull();
       this.currentBuffer = null;
     }
-    if (this.backgroundTask != null && this.backgroundTask.State == TaskState.Running)
+    if (this.backgroundTask != null && (this.backgroundTask.State == TaskState.Starting || this.backgroundTask.State == TaskState.Running))
     {
       WriteBuffer last = NextFillBuffer();
       // A length of -1 is the stop signal for WriterMethod.
@@ -488,8 +488,8 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
             buffer.MarkEmpty();
             return null;
           }
-          if (this.onError != null)
-            this.onError(this, ex, buffer.item, false);
+          if (this.ErrorHandler != null)
+            this.ErrorHandler(this, ex, buffer.item, false);
           Cancel();
           buffer.MarkEmpty();
           break;
@@ -505,8 +505,8 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     }
     catch (Exception ex)
     {
-      if (this.onError != null)
-        this.onError(this, ex, null, false);
+      if (this.ErrorHandler != null)
+        this.ErrorHandler(this, ex, null, false);
       Cancel();
     }
     return null;

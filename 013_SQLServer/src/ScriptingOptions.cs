@@ -96,7 +96,7 @@ internal enum DefaultMode
 
 internal struct MappingFlags
 {
-  public SqlServerVersionInfo Options;
+  public IResultSink Options;
   public bool IsSource;
   public bool IsTarget;
   public bool IsNew;

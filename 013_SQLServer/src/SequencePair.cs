@@ -7,12 +7,12 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Function objects and carries both extended-property and permission sub-mappings.
 /// </summary>
-public sealed class SequencePair : EntityPair<SqlFunction>, ISyncPair
+public sealed class SequencePair : EntityPair<Function>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal SequencePair(FunctionMapping owner, SqlFunction source, SqlFunction target)
+  internal SequencePair(FunctionMapping owner, Function source, Function target)
     : base((IMapping) owner, source, target)
   {
     // Both constructors build fresh sub-mappings from the owner's option storage.
@@ -20,7 +20,7 @@ public sealed class SequencePair : EntityPair<SqlFunction>, ISyncPair
   }
 
   internal SequencePair(FunctionMapping owner, SequencePair pair)
-    : base((IMapping) owner, (EntityPair<SqlFunction>) pair)
+    : base((IMapping) owner, (EntityPair<Function>) pair)
   {
     this.Initialize(owner);
   }
@@ -79,6 +79,6 @@ public sealed class SequencePair : EntityPair<SqlFunction>, ISyncPair
     // Without the "Owner" part only the definition is scripted.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

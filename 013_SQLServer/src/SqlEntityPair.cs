@@ -2,9 +2,9 @@ using Devart.Compare;
 using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
-public sealed class SqlEntityPair : EntityPair<Permission>, ISyncPair
+public sealed class SqlEntityPair : EntityPair<ComparableEntity>, ISyncPair
 {
-    internal SqlEntityPair(IMapping parent, Permission source, Permission target) : base(parent, source, target)
+    internal SqlEntityPair(IMapping parent, ComparableEntity source, ComparableEntity target) : base(parent, source, target)
     {
     }
 

@@ -1,7 +1,7 @@
 using System;
 using Devart.SchemaCompare.SQLServer;
 
-public sealed class SqlSchemaSource : SqlServerDbSource, ISqlSchemaSource
+public sealed class SqlSchemaSource : ConnectionOwner, ISqlSchemaSource
 {
   ///<summary>
   /// Reads the source model from SQL Server database.

@@ -6,13 +6,13 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the statistics of a table pair.
 /// </summary>
-public sealed class StatisticsMapping : SqlEntityMapping<UserPair, Statistics>
+public sealed class StatisticsMapping : SqlEntityMapping<UserPair, Statistic>
 {
 	internal StatisticsMapping(SyncOptions options, IPair parent) : base(options, parent)
 	{
 	}
 
-	protected override UserPair CreatePair(Statistics source, Statistics target)
+	protected override UserPair CreatePair(Statistic source, Statistic target)
 	{
 		return new UserPair(this, source, target);
 	}

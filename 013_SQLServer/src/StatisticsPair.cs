@@ -5,15 +5,15 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two LoginEntity objects and scripts the source login.
 /// </summary>
-public sealed class StatisticsPair : EntityPair<Login>, ISyncPair
+public sealed class StatisticsPair : EntityPair<LoginEntity>, ISyncPair
 {
-  internal StatisticsPair(LoginMapping owner, Login source, Login target)
+  internal StatisticsPair(LoginMapping owner, LoginEntity source, LoginEntity target)
     : base((IMapping) owner, source, target)
   {
   }
 
   internal StatisticsPair(LoginMapping owner, StatisticsPair pair)
-    : base((IMapping) owner, (EntityPair<Login>) pair)
+    : base((IMapping) owner, (EntityPair<LoginEntity>) pair)
   {
   }
 
@@ -33,7 +33,7 @@ public sealed class StatisticsPair : EntityPair<Login>, ISyncPair
 
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    CreateLoginAction script = new CreateLoginAction(base.Source);
+    CreateLoginScript script = new CreateLoginScript(base.Source);
     // The script carries the SID and password so the target login matches the source.
     script.SetIncludeSid(true);
     script.SetIncludePassword(true);
@@ -41,6 +41,6 @@ public sealed class StatisticsPair : EntityPair<Login>, ISyncPair
     // A disabled source also gets a disable action after the create.
     if (base.Source.IsEnabled)
       return;
-    actions.Add((ScriptAction) new DisableLoginAction(base.Source));
+    actions.Add((ScriptAction) new DisableLoginScript(base.Source));
   }
 }

@@ -7,19 +7,19 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two UserType objects. Table types are scripted with their columns and constraints.
 /// </summary>
-public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
+public sealed class TableDetailPair : EntityPair<UserType>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal TableDetailPair(TypesMapping owner, DataTypeBase source, DataTypeBase target)
+  internal TableDetailPair(TypesMapping owner, UserType source, UserType target)
     : base((IMapping) owner, source, target)
   {
     this.Initialize(owner);
   }
 
   internal TableDetailPair(TypesMapping owner, TableDetailPair pair)
-    : base((IMapping) owner, (EntityPair<DataTypeBase>) pair)
+    : base((IMapping) owner, (EntityPair<UserType>) pair)
   {
     this.Initialize(owner);
   }
@@ -71,7 +71,7 @@ public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
     // Only table-kind types carry a table; every other kind passes a null table script.
     if (base.Source.GetTypeCategory() == ColumnRole.Table2)
     {
-      TableType tableType = (TableType) base.Source;
+      TableTypeEntity tableType = (TableTypeEntity) base.Source;
       SqlTable table = tableType.GetOwner2();
       TableScript tableScript = new TableScript(table);
       // All columns are always added; constraint groups are added only when their part was loaded.
@@ -101,6 +101,6 @@ public sealed class TableDetailPair : EntityPair<DataTypeBase>, ISyncPair
     // The owner action comes after the type exists and only when the "Owner" part was loaded.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

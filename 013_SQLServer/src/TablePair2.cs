@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// Pairs a source and target RoutineModel and owns the child mappings for its indexes, statistics,
 /// triggers, extended properties and permissions.
 /// </summary>
-public sealed class TablePair2 : EntityPair<ViewEntity>, Devart.SchemaCompare.SQLServer.ISyncPair
+public sealed class TablePair2 : EntityPair<RoutineModel>, Devart.SchemaCompare.SQLServer.ISyncPair
 {
     private IndexMapping indexMapping;
     private StatisticsMapping statisticsMapping;
@@ -16,7 +16,7 @@ public sealed class TablePair2 : EntityPair<ViewEntity>, Devart.SchemaCompare.SQ
     private ExtendedPropertyMapping extendedPropertyMapping;
     private PermissionsMapping permissionsMapping;
 
-    internal TablePair2(ViewsMapping owner, ViewEntity source, ViewEntity target)
+    internal TablePair2(ViewsMapping owner, RoutineModel source, RoutineModel target)
         : base(owner, source, target)
     {
         // Both constructors build fresh child mappings, so a pair copied from another pair does
@@ -113,7 +113,7 @@ public sealed class TablePair2 : EntityPair<ViewEntity>, Devart.SchemaCompare.SQ
     void Devart.SchemaCompare.SQLServer.ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker tracker, EmptyMarker marker)
     {
         actions.Add(new RoutineDefinitionScript(base.Source));
-        // Checks availability only, not support, before reading the owner through az().
+        // Checks availability only, not support, before reading the owner through GetOwner().
         if (((DbEntity)base.Source).IsPartAvailable("Owner"))
             actions.Add(new OwnedAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
     }

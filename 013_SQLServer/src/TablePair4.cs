@@ -163,7 +163,7 @@ public sealed class TablePair4 : EntityPair<SqlTable>, ISyncPair
 		}
 		if (base.Source.IsPartAvailable("LockOnBulkLoad") && base.Source.LockOnBulkLoad)
 		{
-			actions.Add(new SetTableOptionAction(base.Source, "table lock on bulk load", "1"));
+			actions.Add(new hw(base.Source, "table lock on bulk load", "1"));
 		}
 		// The text in row option is emitted only for a positive limit, so zero or a negative value
 		// adds nothing.
@@ -173,7 +173,7 @@ public sealed class TablePair4 : EntityPair<SqlTable>, ISyncPair
 		}
 		if (base.Source.IsPartAvailable("LargeValueTypesOutOfRow") && base.Source.LargeValueTypesOutOfRow)
 		{
-			actions.Add(new SetTableOptionAction(base.Source, "large value types out of row", "1"));
+			actions.Add(new hw(base.Source, "large value types out of row", "1"));
 		}
 	}
 }

@@ -6,14 +6,14 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs table-level triggers; the parent is any IPair that exposes a Triggers part.
 /// </summary>
-public sealed class TriggerMapping : SqlEntityMapping<ViewPair, DmlTrigger>
+public sealed class TriggerMapping : SqlEntityMapping<ViewPair, Trigger>
 {
     internal TriggerMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override ViewPair CreatePair(DmlTrigger source, DmlTrigger target)
+    protected override ViewPair CreatePair(Trigger source, Trigger target)
     {
         return new ViewPair(this, source, target);
     }

@@ -7,11 +7,11 @@ using Devart.SchemaCompare.SQLServer;
 /// Pairs two DatabaseTrigger objects and scripts the source trigger's definition, disabled state
 /// and firing order.
 /// </summary>
-public sealed class TriggerPair : EntityPair<DdlTrigger>, ISyncPair
+public sealed class TriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal TriggerPair(DatabaseTriggerMapping owner, DdlTrigger source, DdlTrigger target)
+  internal TriggerPair(DatabaseTriggerMapping owner, DatabaseTrigger source, DatabaseTrigger target)
     : base((IMapping) owner, source, target)
   {
     // Each pair gets its own property mapping, built from the owner's option storage.
@@ -19,7 +19,7 @@ public sealed class TriggerPair : EntityPair<DdlTrigger>, ISyncPair
   }
 
   internal TriggerPair(DatabaseTriggerMapping owner, TriggerPair pair)
-    : base((IMapping) owner, (EntityPair<DdlTrigger>) pair)
+    : base((IMapping) owner, (EntityPair<DatabaseTrigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }

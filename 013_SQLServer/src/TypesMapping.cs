@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps user-defined types under a TablePair3 parent.
 /// </summary>
-public sealed class TypesMapping : SqlEntityMapping<TableDetailPair, DataTypeBase>
+public sealed class TypesMapping : SqlEntityMapping<TableDetailPair, UserType>
 {
 	public TablePair3 Parent()
 	{
@@ -22,7 +22,7 @@ public sealed class TypesMapping : SqlEntityMapping<TableDetailPair, DataTypeBas
 		base.parent = parent;
 	}
 
-	protected override TableDetailPair CreatePair(DataTypeBase source, DataTypeBase target)
+	protected override TableDetailPair CreatePair(UserType source, UserType target)
 	{
 		return new TableDetailPair(this, source, target);
 	}

@@ -6,11 +6,11 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two KeyConstraintModel objects. Only extended properties sit under the pair.
 /// </summary>
-public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
+public sealed class UniqueKeyPair : EntityPair<KeyConstraintModel>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal UniqueKeyPair(UniqueKeysMapping owner, UniqueKey source, UniqueKey target)
+  internal UniqueKeyPair(UniqueKeysMapping owner, KeyConstraintModel source, KeyConstraintModel target)
     : base((IMapping) owner, source, target)
   {
     // Separate property mapping per pair, including copied pairs.
@@ -18,7 +18,7 @@ public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
   }
 
   internal UniqueKeyPair(UniqueKeysMapping owner, UniqueKeyPair pair)
-    : base((IMapping) owner, (EntityPair<UniqueKey>) pair)
+    : base((IMapping) owner, (EntityPair<KeyConstraintModel>) pair)
   {
     this.Initialize(owner);
   }

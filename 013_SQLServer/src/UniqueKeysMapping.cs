@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the unique keys of a table pair.
 /// </summary>
-public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, UniqueKey>
+public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, KeyConstraintModel>
 {
 	public TablePair4 Pair()
 	{
@@ -22,13 +22,13 @@ public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, UniqueKe
 		base.parent = parent;
 	}
 
-	protected override UniqueKeyPair CreatePair(UniqueKey source, UniqueKey target)
+	protected override UniqueKeyPair CreatePair(KeyConstraintModel source, KeyConstraintModel target)
 	{
 		return new UniqueKeyPair(this, source, target);
 	}
 
 	/// <summary>
-	/// The keys come from j() on each side, and only when the UniqueKeys part is supported and
+	/// The keys come from UniqueKeys on each side, and only when the UniqueKeys part is supported and
 	/// available; otherwise that side is null.
 	/// </summary>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)

@@ -5,15 +5,15 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Statistic objects and scripts only the source statistic. It has no child mappings.
 /// </summary>
-public sealed class UserPair : EntityPair<Statistics>, ISyncPair
+public sealed class UserPair : EntityPair<Statistic>, ISyncPair
 {
-  internal UserPair(StatisticsMapping owner, Statistics source, Statistics target)
+  internal UserPair(StatisticsMapping owner, Statistic source, Statistic target)
     : base((IMapping) owner, source, target)
   {
   }
 
   internal UserPair(StatisticsMapping owner, UserPair pair)
-    : base((IMapping) owner, (EntityPair<Statistics>) pair)
+    : base((IMapping) owner, (EntityPair<Statistic>) pair)
   {
   }
 

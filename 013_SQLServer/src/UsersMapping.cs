@@ -7,9 +7,9 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps users, leaving out system entities on both sides.
 /// </summary>
-public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, DatabaseUser>
+public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, SystemEntityFilter>
 {
-	private static Func<DatabaseUser, bool> userFilter;
+	private static Func<SystemEntityFilter, bool> userFilter;
 
 	public TablePair3 Parent()
 	{
@@ -25,7 +25,7 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, DatabaseUser>
 		base.parent = parent;
 	}
 
-	protected override AssemblyPair CreatePair(DatabaseUser source, DatabaseUser target)
+	protected override AssemblyPair CreatePair(SystemEntityFilter source, SystemEntityFilter target)
 	{
 		return new AssemblyPair(this, source, target);
 	}
@@ -41,24 +41,24 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, DatabaseUser>
 		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Users") || !parent.Target.IsPartAvailable("Users")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Users"));
 		if (UsersMapping.userFilter == null)
 		{
-			UsersMapping.userFilter = new Func<DatabaseUser, bool>(UsersMapping.IsNotSystem);
+			UsersMapping.userFilter = new Func<SystemEntityFilter, bool>(UsersMapping.IsNotSystem);
 		}
-		Func<DatabaseUser, bool> filter = UsersMapping.userFilter;
+		Func<SystemEntityFilter, bool> filter = UsersMapping.userFilter;
 		// Null sides stay null, so a missing part is never filtered into an empty list.
 		if (sourceParts != null)
 		{
-			sourceParts = SqlEntityMapping<AssemblyPair, DatabaseUser>.FilterEntities(sourceParts, filter);
+			sourceParts = SqlEntityMapping<AssemblyPair, SystemEntityFilter>.FilterEntities(sourceParts, filter);
 		}
 		if (targetParts != null)
 		{
-			targetParts = SqlEntityMapping<AssemblyPair, DatabaseUser>.FilterEntities(targetParts, filter);
+			targetParts = SqlEntityMapping<AssemblyPair, SystemEntityFilter>.FilterEntities(targetParts, filter);
 		}
 	}
 
 	/// <summary>
-	/// Keeps an entity only when SystemEntityFilter.d rejects its name.
+	/// Keeps an entity only when DatabaseUser.IsBuiltInSchema rejects its name.
 	/// </summary>
-	private static bool IsNotSystem(DatabaseUser entity)
+	private static bool IsNotSystem(SystemEntityFilter entity)
 	{
 		return !DatabaseUser.IsBuiltInSchema(entity.Name);
 	}

@@ -7,11 +7,11 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two Trigger objects; the scripted steps are the same as in TriggerPair.
 /// </summary>
-public sealed class ViewPair : EntityPair<DmlTrigger>, ISyncPair
+public sealed class ViewPair : EntityPair<Trigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal ViewPair(TriggerMapping owner, DmlTrigger source, DmlTrigger target)
+  internal ViewPair(TriggerMapping owner, Trigger source, Trigger target)
     : base((IMapping) owner, source, target)
   {
     // A new property mapping per pair keeps copied pairs from sharing state.
@@ -19,7 +19,7 @@ public sealed class ViewPair : EntityPair<DmlTrigger>, ISyncPair
   }
 
   internal ViewPair(TriggerMapping owner, ViewPair pair)
-    : base((IMapping) owner, (EntityPair<DmlTrigger>) pair)
+    : base((IMapping) owner, (EntityPair<Trigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }

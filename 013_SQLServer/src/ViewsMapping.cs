@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps views under a TablePair3 parent.
 /// </summary>
-public sealed class ViewsMapping : SqlEntityMapping<TablePair2, ViewEntity>
+public sealed class ViewsMapping : SqlEntityMapping<TablePair2, RoutineModel>
 {
 	public TablePair3 Parent()
 	{
@@ -22,7 +22,7 @@ public sealed class ViewsMapping : SqlEntityMapping<TablePair2, ViewEntity>
 		base.parent = parent;
 	}
 
-	protected override TablePair2 CreatePair(ViewEntity source, ViewEntity target)
+	protected override TablePair2 CreatePair(RoutineModel source, RoutineModel target)
 	{
 		return new TablePair2(this, source, target);
 	}

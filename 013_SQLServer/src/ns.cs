@@ -152,7 +152,7 @@ internal sealed class ForeignKeyScript : ScriptAction
     }
     output.Append(")");
 
-    // The nh.a action is the default and is omitted; every other value must map in
+    // NO ACTION (ReplicationMode.None) is the default and is omitted; every other value must map in
     // FormatReferentialAction or scripting throws.
     if (forKey.DeleteAction != ReplicationMode.None)
     {
@@ -175,10 +175,10 @@ internal sealed class ForeignKeyScript : ScriptAction
   }
 
   /// <summary>
-  /// Only CASCADE, SET NULL and SET DEFAULT are accepted; any other value, including nh.a, throws
+  /// Only CASCADE, SET NULL and SET DEFAULT are accepted; any other value, including None, throws
   /// InvalidOperationException.
   /// </summary>
-  private static string FormatReferentialAction(ReplicationMode action)
+  private static string FormatReferentialAction(nh action)
   {
     switch (action)
     {
@@ -345,7 +345,7 @@ internal sealed class IndexScript : ScriptAction
 /// </summary>
 internal sealed class KeyConstraintScript : ScriptAction
 {
-  internal KeyConstraintScript(UniqueKey parent) : base(parent) { }
+  internal KeyConstraintScript(KeyConstraintModel parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -377,7 +377,7 @@ internal sealed class KeyConstraintScript : ScriptAction
 
   internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
   {
-    UniqueKey pk = (UniqueKey)Entity;
+    KeyConstraintModel pk = (KeyConstraintModel)Entity;
     // The kind (primary key or unique) and clustering come from the backing index, while the
     // column list comes from the constraint itself.
     Index ind = pk.IndexReference;
@@ -553,15 +553,13 @@ internal sealed class ColumnScript : ScriptAction
       {
         // identity
         output.Append(" IDENTITY");
-        // The default seed and increment of 1,1 give a bare IDENTITY. Seed 10, step 1 gives
-        // "IDENTITY(10)", which SQL Server reads as seed 10 with step 1. Step 5 gives
-        // "IDENTITY(seed,5)".
+        // The default seed and increment of 1,1 give a bare IDENTITY; any other pair is written
+        // whole, e.g. seed 10, step 1 gives "IDENTITY(10,1)" (SQL Server needs both values).
         if (column.IdentitySeed != 1 || column.IdentityIncrement != 1)
         {
           output.Append("(");
           output.Append(column.IdentitySeed.ToString());
-          if (column.IdentityIncrement != 1)
-            output.Append(",").Append(column.IdentityIncrement.ToString());
+          output.Append(",").Append(column.IdentityIncrement.ToString());
           output.Append(")");
         }
       }
@@ -584,7 +582,7 @@ internal sealed class ColumnScript : ScriptAction
 /// </summary>
 internal sealed class SpatialIndexScript : ScriptAction
 {
-  internal SpatialIndexScript(SpatialIndex parent) : base(parent) { }
+  internal SpatialIndexScript(SpatialIndexModel parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -603,7 +601,7 @@ internal sealed class SpatialIndexScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    SpatialIndex si = (SpatialIndex)Entity;
+    SpatialIndexModel si = (SpatialIndexModel)Entity;
 
     output.Append("CREATE SPATIAL INDEX ").Append(settings.QuoteIdentifier(si.Name));
     output.Append(settings.NewLine);
@@ -709,7 +707,7 @@ internal sealed class SpatialIndexScript : ScriptAction
 /// </summary>
 internal sealed class StatisticsScript : ScriptAction
 {
-  internal StatisticsScript(Statistics parent) : base(parent) { }
+  internal StatisticsScript(Statistic parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -734,7 +732,7 @@ internal sealed class StatisticsScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    Statistics si = (Statistics)Entity;
+    Statistic si = (Statistic)Entity;
 
     // STATISTICS name
     output.Append("CREATE STATISTICS ");
@@ -1033,7 +1031,7 @@ internal sealed class DisableIndexScript : ScriptAction
 /// </summary>
 internal sealed class ObjectDefinitionScript : ScriptAction
 {
-  internal ObjectDefinitionScript(SqlModule parent) : base(parent) { }
+  internal ObjectDefinitionScript(TriggerModel parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1053,7 +1051,7 @@ internal sealed class ObjectDefinitionScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    SqlModule trig = (SqlModule)Entity;
+    TriggerModel trig = (TriggerModel)Entity;
 
     // CLR triggers cannot be scripted and throw NotImplementedException.
     if (trig.HasClrAssembly)
@@ -1075,7 +1073,7 @@ internal sealed class ObjectDefinitionScript : ScriptAction
 
 internal sealed class DisableTriggerScript : ScriptAction
 {
-  internal DisableTriggerScript(SqlModule parent) : base(parent) { }
+  internal DisableTriggerScript(TriggerModel parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1095,7 +1093,7 @@ internal sealed class DisableTriggerScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    SqlModule st = (SqlModule)Entity;
+    TriggerModel st = (TriggerModel)Entity;
 
     if (st.HasClrAssembly)
       throw new NotImplementedException();
@@ -1124,7 +1122,7 @@ internal sealed class TriggerOrderScript : ScriptAction
   private bool isFirst;
   private string statementType;
 
-  internal TriggerOrderScript(SqlModule parent, bool isFirst, string statementType) : base(parent)
+  internal TriggerOrderScript(TriggerModel parent, bool isFirst, string statementType) : base(parent)
   {
     this.isFirst = isFirst;
     this.statementType = statementType;
@@ -1148,12 +1146,12 @@ internal sealed class TriggerOrderScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    SqlModule st = (SqlModule)Entity;
+    TriggerModel st = (TriggerModel)Entity;
 
     if (st.HasClrAssembly)
       throw new NotImplementedException();
 
-    // The name and statement type are written as string literals through gk.c, since the procedure
+    // The name and statement type are written as string literals through SqlFormatter.QuoteString, since the procedure
     // takes them as string arguments.
     output.Append("EXEC sp_settriggerorder ").Append(SqlFormatter.QuoteString(st.Name)).Append(", ");
     output.Append(isFirst ?
@@ -1176,7 +1174,7 @@ internal sealed class UserTypeScript : ScriptAction
 {
   private TableScript tableScript;
 
-  internal UserTypeScript(DataTypeBase parent, TableScript cta) : base(parent)
+  internal UserTypeScript(UserType parent, TableScript cta) : base(parent)
   {
     this.tableScript = cta;
   }
@@ -1204,7 +1202,7 @@ internal sealed class UserTypeScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    DataTypeBase udt = (DataTypeBase)Entity;
+    UserType udt = (UserType)Entity;
 
     // CLR types cannot be scripted. A kind other than Primitive or Table2 writes only "CREATE
     // TYPE name".
@@ -1214,7 +1212,7 @@ internal sealed class UserTypeScript : ScriptAction
     output.Append("CREATE TYPE ").Append(settings.QualifiedName(Entity));
     if (udt.GetTypeCategory() == ColumnRole.Primitive)
     {
-      PrimitiveType dataType = (PrimitiveType)Entity;
+      av dataType = (av)Entity;
       output.Append(" FROM ").Append(SqlFormatter.GetSqlTypeName(((DataTypeBase)dataType).GetBaseDataType(), dataType.Precision, dataType.Scale, dataType.MaxLength));
       if (!dataType.IsNullable)
       {
@@ -1237,7 +1235,7 @@ internal sealed class UserTypeScript : ScriptAction
 /// </summary>
 internal sealed class RoutineDefinitionScript : ScriptAction
 {
-  internal RoutineDefinitionScript(ViewEntity parent) : base(parent) { }
+  internal RoutineDefinitionScript(RoutineModel parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1257,7 +1255,7 @@ internal sealed class RoutineDefinitionScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    ViewEntity view = (ViewEntity)Entity;
+    RoutineModel view = (RoutineModel)Entity;
 
     // Both settings are read from the view, as for triggers.
     SqlFormatter.ExecuteScript(

@@ -223,7 +223,7 @@ static class AzureBackupCommand
 						{
 
 
-							destination = BackupTarget.LocalSqlServer;
+							destination = BackupTarget.Server;
 
 
 							// The value is consumed only when it is one of LS, DS, AS or BF;
@@ -240,7 +240,7 @@ static class AzureBackupCommand
 						{
 
 
-							destination = BackupTarget.DevartAzureBackupService;
+							destination = BackupTarget.DevartService;
 
 
 							t++;
@@ -255,7 +255,7 @@ static class AzureBackupCommand
 						{
 
 
-							destination = BackupTarget.AzureExportImportService;
+							destination = BackupTarget.DACService;
 
 
 							t++;
@@ -270,7 +270,7 @@ static class AzureBackupCommand
 						{
 
 
-							destination = BackupTarget.BackupFile;
+							destination = BackupTarget.Script;
 
 
 							t++;
@@ -1311,43 +1311,43 @@ static class AzureBackupCommand
 		{
 
 
-			settings.SetBackupTarget(destination.Value);
+			settings.Target = destination.Value;
 
 
 		}
 
 
-		settings.GetAzureConnection().SetServer(server);
+		settings.SourceSettings.Label = server;
 
 
-		settings.GetAzureConnection().SetUserId(login);
+		settings.SourceSettings.Title = login;
 
 
-		settings.GetAzureConnection().SetPassword(password);
+		settings.SourceSettings.Summary = password;
 
 
-		settings.GetAzureConnection().SetDatabase(database);
+		settings.SourceSettings.Category = database;
 
 
 		// The -o path is split into file name and folder, e.g. "C:\MyDB.zip" gives "MyDB.zip" and
 		// "C:\". With no -o both parts are null.
-		settings.GetBackupFile().SetFileName(System.IO.Path.GetFileName(backupName));
+		settings.StorageSettings.SetDatabase(System.IO.Path.GetFileName(backupName));
 
 
-		settings.GetBackupFile().SetFolder(System.IO.Path.GetDirectoryName(backupName));
+		settings.StorageSettings.SetHost(System.IO.Path.GetDirectoryName(backupName));
 
 
-		settings.GetBackupFile().SetEnabled(true);
+		settings.StorageSettings.SetUseEncryption(true);
 
 
-		settings.GetBlobStorage().SetName(storageName);
+		settings.CloudSettings.SetUserName(storageName);
 
 
-		settings.GetBlobStorage().SetAccessKey(accessKey);
+		settings.CloudSettings.SetPassword(accessKey);
 
 
 		// The shared-key setting starts as true and is replaced only when -sk was given.
-		settings.GetBlobStorage().SetUseSharedKey(true);
+		settings.CloudSettings.SetRememberMe(true);
 
 
 		if (useSharedKey != null)
@@ -1356,13 +1356,13 @@ static class AzureBackupCommand
 		{
 
 
-			settings.GetBlobStorage().SetUseSharedKey(useSharedKey.Value);
+			settings.CloudSettings.SetRememberMe(useSharedKey.Value);
 
 
 		}
 
 
-		settings.GetLocalConnection().SetServer(localServer);
+		settings.TargetSettings.Label = localServer;
 
 
 		// With Windows authentication the local login and password are never passed on, even if
@@ -1373,16 +1373,16 @@ static class AzureBackupCommand
 		{
 
 
-			settings.GetLocalConnection().SetUserId(localLogin);
+			settings.TargetSettings.Title = localLogin;
 
 
-			settings.GetLocalConnection().SetPassword(localPassword);
+			settings.TargetSettings.Summary = localPassword;
 
 
 		}
 
 
-		settings.GetLocalConnection().SetDatabase(localDatabase);
+		settings.TargetSettings.Category = localDatabase;
 
 
 		if (encrypt != null && encrypt.Value)
@@ -1391,12 +1391,12 @@ static class AzureBackupCommand
 		{
 
 
-			ConnectionStringBuilder localConnection = settings.GetLocalConnection();
+			StringHolder localConnection = settings.TargetSettings;
 
 
 			// Each appended option ends with ";" so both can be chained; with -lN and -lC the text
 			// grows by "Encrypt=True;TrustServerCertificate=True;".
-			localConnection.SetOptions(localConnection.GetOptions() + "Encrypt=True;");
+			localConnection.Reference = localConnection.Reference + "Encrypt=True;";
 
 
 		}
@@ -1408,10 +1408,10 @@ static class AzureBackupCommand
 		{
 
 
-			ConnectionStringBuilder localConnection = settings.GetLocalConnection();
+			StringHolder localConnection = settings.TargetSettings;
 
 
-			localConnection.SetOptions(localConnection.GetOptions() + "TrustServerCertificate=True;");
+			localConnection.Reference = localConnection.Reference + "TrustServerCertificate=True;";
 
 
 		}
@@ -1424,10 +1424,10 @@ static class AzureBackupCommand
 		{
 
 
-			settings.SetIncludeData(false);
+			settings.IncludeData = false;
 
 
-			settings.SetIncludeSchema(true);
+			settings.IncludeSchema = true;
 
 
 		}
@@ -1439,19 +1439,19 @@ static class AzureBackupCommand
 		{
 
 
-			settings.SetIncludeSchema(false);
+			settings.IncludeSchema = false;
 
 
-			settings.SetIncludeData(true);
+			settings.IncludeData = true;
 
 
 		}
 
 
-		settings.SetTransactional(transactional != null && transactional.Value);
+		settings.UseTempCopy = transactional != null && transactional.Value;
 
 
-		settings.GetService().SetAddress(serviceAddress);
+		settings.ServiceSettings.SetAddress(serviceAddress);
 
 
 		try
@@ -1474,7 +1474,7 @@ static class AzureBackupCommand
 			}
 
 
-			settings.Validate();
+			settings.ValidateSettings();
 
 
 		}
@@ -1498,7 +1498,7 @@ static class AzureBackupCommand
 		Console.Write("This will backup ");
 
 
-		if (settings.IncludesSchema() && settings.IncludesData())
+		if (settings.IncludeSchema && settings.IncludeData)
 
 
 		{
@@ -1510,7 +1510,7 @@ static class AzureBackupCommand
 		}
 
 
-		else if (settings.IncludesSchema())
+		else if (settings.IncludeSchema)
 
 
 		{
@@ -1522,7 +1522,7 @@ static class AzureBackupCommand
 		}
 
 
-		else if (settings.IncludesData())
+		else if (settings.IncludeData)
 
 
 		{
@@ -1600,7 +1600,7 @@ static class AzureBackupCommand
 			{
 
 
-				settings.Start();
+				settings.StartBackup();
 
 
 			}
@@ -1626,7 +1626,7 @@ static class AzureBackupCommand
 			Console.CancelKeyPress += OnCancelKeyPress;
 
 
-			BackupStage stage = BackupStage.None;
+			ProgressStage stage = ProgressStage.None;
 
 
 			int column = 0;
@@ -1641,7 +1641,7 @@ static class AzureBackupCommand
 			{
 
 
-				BackupProgress progress = settings.GetProgress();
+				var progress = settings.ProgressSnapshot;
 
 
 				if (progress.GetStage() != stage)
@@ -1650,7 +1650,7 @@ static class AzureBackupCommand
 				{
 
 
-					if (stage != BackupStage.None)
+					if (stage != ProgressStage.None)
 
 
 					{
@@ -1685,7 +1685,7 @@ static class AzureBackupCommand
 					{
 
 
-						case BackupStage.CreatingTemporaryCopy:
+						case ProgressStage.TempCopy:
 
 
 							Console.Write("Creating temporary copy:  ");
@@ -1694,7 +1694,7 @@ static class AzureBackupCommand
 							break;
 
 
-						case BackupStage.ReadingBackupList:
+						case ProgressStage.SchemaRead:
 
 
 							Console.Write("Reading database objects: ");
@@ -1703,7 +1703,7 @@ static class AzureBackupCommand
 							break;
 
 
-						case BackupStage.ExportingData:
+						case ProgressStage.DataReadForRestore:
 
 
 							Console.Write("Downloading table data:   ");
@@ -1712,7 +1712,7 @@ static class AzureBackupCommand
 							break;
 
 
-						case BackupStage.EstimatingWorkToDo:
+						case ProgressStage.DataRead:
 
 
 							Console.Write("Estimating work to do:    ");
@@ -1721,7 +1721,7 @@ static class AzureBackupCommand
 							break;
 
 
-						case BackupStage.GeneratingScript:
+						case ProgressStage.CopyingToCloud:
 
 
 							Console.Write("Generating backup script: ");
@@ -1730,7 +1730,7 @@ static class AzureBackupCommand
 							break;
 
 
-						case BackupStage.CopyingToLocalServer:
+						case ProgressStage.BackupToDatabase:
 
 
 							Console.Write("Copying to local server:  ");
@@ -1753,7 +1753,7 @@ static class AzureBackupCommand
 
 				// Without cursor control no percentage is printed, since it could not be
 				// overwritten.
-				if (canMoveCursor && stage != BackupStage.None)
+				if (canMoveCursor && stage != ProgressStage.None)
 
 
 				{
@@ -1762,7 +1762,7 @@ static class AzureBackupCommand
 					Console.CursorLeft = column;
 
 
-					Console.Write(progress.GetPercent().ToString("N1") + "%");
+					Console.Write(progress.GetStagePercent().ToString("N1") + "%");
 
 
 				}
@@ -1771,12 +1771,12 @@ static class AzureBackupCommand
 			}
 
 
-			BackupResult result = settings.GetResult();
+			JobRecord result = settings.GetResult;
 
 
 			// The last stage is closed with the final outcome, padded to the same width as the
 			// progress text.
-			if (stage != BackupStage.None)
+			if (stage != ProgressStage.None)
 
 
 			{
@@ -1794,7 +1794,7 @@ static class AzureBackupCommand
 				}
 
 
-				Console.Write(result.IsCanceled() ? "Canceled" : (result.IsSucceeded() ? "OK    " : "Failed"));
+				Console.Write(result.GetIsFaulted() ? "Canceled" : (result.GetIsCompleted() ? "OK    " : "Failed"));
 
 
 				WriteDateTime();

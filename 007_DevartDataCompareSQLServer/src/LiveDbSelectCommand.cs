@@ -56,6 +56,14 @@ namespace Devart.DataCompare.SQLServer
             }
         }
 
+        /// <summary>
+        /// The statement built for the current Table.
+        /// </summary>
+        internal string SelectStatement
+        {
+            get { return selectStatement; }
+        }
+
         public override IDataReader GetReader()
         {
             CheckIfNotDisposed();

@@ -828,7 +828,10 @@ namespace Devart.DataCompare.SQLServer
           if (scriptingMode)
           {
             pair.Result.cache = new TransitDataCache(pair.Source);
+            // Every source row is scripted as an insert, so the rows count as source-only; the
+            // sync plan and the one-side reader size themselves by this counter.
             pair.Result.GetStatistics().sourceRecords = pair.Source.RowCount;
+            pair.Result.GetStatistics().sourceOnlyRowCount = pair.Source.RowCount;
 
             var sourceCommand = ((ISqlDataSourceInternal)this.project.Source).CreateSelectCommand(commandTimeout);
             sourceCommand.Table = pair.Source.Query;
@@ -1280,7 +1283,16 @@ namespace Devart.DataCompare.SQLServer
       {
         pair.Result.CreateRanges();
       }
-      
+
+      PairStatistics statistics = pair.Result.GetStatistics();
+      if (pair.Progress.State == TaskState.Completed)
+        pair.Result.comparisonStatus = statistics.differentRowCount != 0 || statistics.sourceOnlyRowCount != 0 || statistics.targetOnlyRowCount != 0
+          ? ComparisonStatus.Compared : ComparisonStatus.Identical;
+      else if (pair.Progress.State == TaskState.Faulted)
+        pair.Result.comparisonStatus = ComparisonStatus.Failed;
+      else
+        pair.Result.comparisonStatus = ComparisonStatus.Skipped;
+
       lock (this.syncObject)
       {
         // Removing and adding to the totals under one lock keeps the pair from being counted twice

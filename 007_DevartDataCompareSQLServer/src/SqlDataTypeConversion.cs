@@ -93,7 +93,9 @@ namespace Devart.DataCompare.SQLServer
       result.MaxBytes = column.MaxLength;
       result.MaxLength = IsUnicode(result.Type) && column.MaxLength < int.MaxValue ? column.MaxLength / 2 : column.MaxLength;
       result.Precision = column.Precision;
-      result.Scale = column.Scale;
+      // Approximate numbers have no scale; -1 tells the script printer not to cut their digits
+      // (the server reports scale 0 for them).
+      result.Scale = result.Type == SqlDataType.Real || result.Type == SqlDataType.Float ? -1 : column.Scale;
       result.Collation = GetDataTypeGroup(result.Type) == SqlDataTypeGroup.Textual ? column.CollationName : null;
       result.IsNullable = column.IsNullable;
       result.IsFixed = GetDataTypeGroup(result.Type) != SqlDataTypeGroup.Textual && GetDataTypeGroup(result.Type) != SqlDataTypeGroup.Binary &&

@@ -12,7 +12,7 @@ namespace Devart.DataCompare.SQLServer
 
   public sealed class SqlLiveDbDataSource
     : SqlServerDbSource,
-    ISqlDataSourceInternal
+    ISqlDataSourceInternal, ISqlScriptTarget
   {
     /// <summary>
     /// Column order must match ReadTable. Ordinals 0 to 3 are schema id, object id, schema name and
@@ -360,9 +360,87 @@ namespace Devart.DataCompare.SQLServer
       "WHERE par.index_id < 2 and obj.is_ms_shipped = 0 and par.[rows] is not null\r\n" +
       "GROUP BY par.[object_id]";
 
+    /// <summary>
+    /// Name of the parameter that the single-object queries take the object id in.
+    /// </summary>
+    private const string ObjectIdParameter = "@ObjectID";
+
     public SqlDataSourceType SourceType
     {
       get { return SqlDataSourceType.LiveDB; }
+    }
+
+    SqlServerVersionInfo ISqlScriptTarget.ServerInfo
+    {
+      get { return base.serverInfo2; }
+    }
+
+    SqlConnection ISqlScriptTarget.GetConnection()
+    {
+      return base.OpenConnection2();
+    }
+
+    SqlConnection ISqlScriptTarget.GetConnection(string initialDatabase)
+    {
+      return base.CreateConnectionForDatabase(initialDatabase);
+    }
+
+    void ISqlScriptTarget.ReleaseConnection(SqlConnection connection)
+    {
+      base.ReleaseConnection(connection);
+    }
+
+    /// <summary>
+    /// A connection of its own, for a long read beside the shared connection.
+    /// </summary>
+    SqlConnection ISqlScriptTarget.GetSecondaryConnection()
+    {
+      // The public connection string leaves the password out, so the connection is built from the
+      // stored one, keeping its initial catalog.
+      string database = new SqlConnectionStringBuilder(((ISqlDbSource)this).ConnectionString).InitialCatalog;
+      SqlConnection connection = base.CreateConnectionForDatabase(database ?? string.Empty);
+      connection.Open();
+      return connection;
+    }
+
+    void ISqlScriptTarget.FreeSecondaryConnection(SqlConnection connection)
+    {
+      connection.Dispose();
+    }
+
+    /// <summary>
+    /// Adds the server parts the object's entities refer to, when they are not read yet.
+    /// </summary>
+    private void AttachServerTasks(TaskJob job, global::SqlServerInfo server)
+    {
+      base.LoadCollationsIfMissing(job, server);
+    }
+
+    /// <summary>
+    /// Adds the database parts the object's entities refer to, when they are not read yet.
+    /// </summary>
+    private void AttachDatabaseTasks(TaskJob job, global::SqlDatabase targetDatabase)
+    {
+      base.LoadSchemasIfMissing(job, targetDatabase);
+      base.AddTypeTasks(job, targetDatabase);
+      base.LoadXmlSchemaCollectionsIfNeeded(job, targetDatabase);
+    }
+
+    /// <summary>
+    /// Gives every task of the job the context the loader tasks read: this source's server and
+    /// the database.
+    /// </summary>
+    private void AttachFinalTasks(TaskJob job, global::SqlDatabase targetDatabase)
+    {
+      LoadContext context = new LoadContext();
+      context.Connection = base.serverInfo2;
+      context.Tracker = base.GetInfo();
+      context.Schema = targetDatabase;
+      context.Filters = new LoadOptions();
+      context.Definitions = new DefinitionCache();
+      foreach (Devart.Parallel.IAsyncTask subTask in job.Tasks)
+        LoadContext.SetContext(subTask, context);
+      LoadContext.SetContext(job, context);
     }
 
     internal void RefreshCustomQueries(global::SqlDatabase targetDatabase,
@@ -392,48 +470,49 @@ namespace Devart.DataCompare.SQLServer
       // Every entry point accepts only a database whose Parent is this data source's server
       // entity, compared by reference. An equal database from another source is rejected.
       if (!(targetDatabase.IsPartAvailable("Parent") &&
-        ReferenceEquals(targetDatabase.Parent, base.ServerEntity)))
+        ReferenceEquals(targetDatabase.Parent, base.GetInfo())))
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
 
       TaskJob job;
       bool lockWasTaken = false;
       AsyncTask task;
-      SqlServerDbSource.ReadParameters params2000;
-      SqlServerDbSource.TaskSetup taskFactoryParam;
+      LoadOptions params2000;
+      LoadContext taskFactoryParam;
       // The lock on this makes CheckState, job setup and the CurrentJob assignment happen as one
       // step against other start calls.
       System.Threading.Monitor.Enter(this, ref lockWasTaken);
       try
       {
-        base.CheckState();
-        job = new TaskJob(global::TaskRoutines.None);
+        base.EnsureNoConcurrentRead();
+        job = new TaskJob();
         // Types are read first only if the server does not have them yet. The column routine then
         // has nothing to wait for.
-        if (!base.ServerEntity.IsPartAvailable("Types"))
-          job.AddTask(base.CreateReadTypesTask());
+        if (!base.GetInfo().IsPartAvailable("Types"))
+          base.AddTypeTasks(job, targetDatabase);
 
         foreach (CustomQuery queryObject in queryObjects)
         {
-          task = new AsyncTask(TaskRoutine_RefreshQueryColumns, global::TaskRoutines.None, base.Scheduler);
-          task.Data[0] = targetDatabase;
-          task.Data[1] = queryObject;
+          task = new AsyncTask(TaskRoutine_RefreshQueryColumns, base.Scheduler);
+          task.Items[0] = targetDatabase;
+          task.Items[1] = queryObject;
           job.AddTask(task);
         }
 
-        params2000 = new SqlServerDbSource.ReadParameters();
-        taskFactoryParam = new SqlServerDbSource.TaskSetup();
-        taskFactoryParam.WorkProcedure = base.WorkProcedure;
-        taskFactoryParam.Server = base.ServerEntity;
-        taskFactoryParam.Database = targetDatabase;
-        taskFactoryParam.Parameters = params2000;
+        params2000 = new LoadOptions();
+        taskFactoryParam = new LoadContext();
+        taskFactoryParam.Connection = base.serverInfo2;
+        taskFactoryParam.Tracker = base.GetInfo();
+        taskFactoryParam.Schema = targetDatabase;
+        taskFactoryParam.Filters = params2000;
+        taskFactoryParam.Definitions = new DefinitionCache();
 
         // Each subtask and the job itself share one TaskSetup, so all of them run against the same
         // server, database and work procedure.
         foreach (Devart.Parallel.IAsyncTask subTask in job.Tasks)
-          taskFactoryParam.Setup(subTask);
-        taskFactoryParam.Setup(job);
-        base.CurrentJob = job;
+          LoadContext.SetContext(subTask, taskFactoryParam);
+        LoadContext.SetContext(job, taskFactoryParam);
+        base.currentTask = job;
         job.Start();
       }
       finally
@@ -446,8 +525,8 @@ namespace Devart.DataCompare.SQLServer
 
     private object TaskRoutine_RefreshQueryColumns(AsyncTask task)
     {
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[0];
-      CustomQuery queryInfo = (CustomQuery)task.Data[1];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[0];
+      CustomQuery queryInfo = (CustomQuery)task.Items[1];
 
       DbModel.DbEntityCollection columns = new DbModel.DbEntityCollection();
       columns.IsReadOnly = false;
@@ -455,18 +534,18 @@ namespace Devart.DataCompare.SQLServer
       // therefore leaves it null instead of partly filled.
       queryInfo.Columns = null;
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         // A cancelled task returns null without assigning Columns, so the query keeps a null
         // column list.
-        if (task.IsCancelled())
+        if ((task.State == TaskState.Cancelled))
           return null;
 
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          if (task.IsCancelled())
+          base.UseDatabase(targetDatabase, cmd);
+          if ((task.State == TaskState.Cancelled))
             return null;
 
           // With FMTONLY ON the server returns only the result-set metadata and does not run the
@@ -487,18 +566,18 @@ namespace Devart.DataCompare.SQLServer
             {
               bool isUnicode;
               global::SqlColumn column = new global::SqlColumn();
-              column.WorkProcedure = this.WorkProcedure;
+              column.SetServerInfo(this.serverInfo2);
               // A result column has no catalog ID, so its 1-based or 0-based ordinal from the
               // schema table serves as its ID within the query.
               column.Parent = (DbModel.IDbEntity)queryInfo;
               column.ID = Convert.ToInt32(row[colOrdinal]);
               SqlDbModel.SqlDataType dataType = ConvertType(
                 (SqlDbType)Convert.ToInt32(row[colType]), out isUnicode);
-              column.SetUserDataType((int)dataType);
-              column.SetDataType((int)dataType);
+              column.DataTypeId = ((int)dataType);
+              column.BaseDataTypeId = ((int)dataType);
 
               if (!row.IsNull(colMaxLen))
-                column.Length = Convert.ToInt64(row[colMaxLen]) * (isUnicode ? 2 : 1);
+                column.MaxLength = Convert.ToInt64(row[colMaxLen]) * (isUnicode ? 2 : 1);
               if (!row.IsNull(colPrec))
                 column.Precision = Convert.ToInt32(row[colPrec]);
               if (!row.IsNull(colScale))
@@ -507,15 +586,15 @@ namespace Devart.DataCompare.SQLServer
 
               // Result columns carry no collation or column properties from the server. They take
               // the database default collation, and every feature flag is false.
-              column.SetCollation(targetDatabase.DefaultCollation);
+              column.CollationName = (targetDatabase.CollationName);
               column.IsComputed = false;
               column.IsAnsiPadded = false;
               column.IsPersisted = false;
               column.IsIdentity = false;
-              column.IsRowGuidCol = false;
+              column.IsRowGuid = false;
               column.IsFileStream = false;
               column.IsXmlDocument = false;
-              column.XmlSchemaCollectionID = 0;
+              column.XmlSchemaCollectionId = 0;
               column.IsSparse = false;
               column.IsColumnSet = false;
 
@@ -526,7 +605,7 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
         // The collection is made read-only even when reading fails. It is only assigned to the
         // query on success.
         columns.IsReadOnly = true;
@@ -636,14 +715,14 @@ namespace Devart.DataCompare.SQLServer
       if (targetDatabase == null)
         throw new ArgumentNullException("targetDatabase");
       if (!(targetDatabase.IsPartAvailable("Parent") &&
-        ReferenceEquals(targetDatabase.Parent, base.ServerEntity)))
+        ReferenceEquals(targetDatabase.Parent, base.GetInfo())))
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
       const string Schema = "Schema";
 
-      SqlServerDbSource.ReadParameters prms = new SqlServerDbSource.ReadParameters();
-      prms.Add(Schema);
-      return (TaskJob)base.StartReadMetadata(targetDatabase, prms);
+      LoadOptions prms = new LoadOptions();
+      prms.AddInclude(Schema);
+      return (TaskJob)base.StartLoad(targetDatabase, prms);
     }
 
     void ISqlDataSourceInternal.SyncPrepare(global::SqlDatabase targetDatabase, bool isSourceSide)
@@ -664,7 +743,7 @@ namespace Devart.DataCompare.SQLServer
       if (targetDatabase == null)
         throw new ArgumentNullException("targetDatabase");
       if (!(targetDatabase.IsPartAvailable("Parent") &&
-        ReferenceEquals(targetDatabase.Parent, base.ServerEntity)))
+        ReferenceEquals(targetDatabase.Parent, base.GetInfo())))
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
 
@@ -672,7 +751,7 @@ namespace Devart.DataCompare.SQLServer
       try
       {
         System.Threading.Monitor.Enter(this, ref lockWasTaken);
-        base.CheckState();
+        base.EnsureNoConcurrentRead();
         // The source side needs none of these parts. Null is returned after CheckState, and the
         // finally block still releases the lock.
         if (isSourceSide)
@@ -690,20 +769,20 @@ namespace Devart.DataCompare.SQLServer
         const string PartitionFunction = "PartitionFunction";
         const string FileGroup = "FileGroup";
         const string BackupDirectory = "BackupDirectory";
-        SqlServerDbSource.ReadParameters prms = new SqlServerDbSource.ReadParameters();
-        prms.Add(CheckConstraint);
-        prms.Add(DefaultConstraint);
-        prms.Add(ForeignKey);
-        prms.Add(ForeignKeyColumn);
-        prms.Add(DmlTrigger);
-        prms.Add(DdlTrigger);
-        prms.Add(ExtendedProperty);
-        prms.Add(Partition);
-        prms.Add(PartitionScheme);
-        prms.Add(PartitionFunction);
-        prms.Add(FileGroup);
-        prms.Add(BackupDirectory);
-        TaskJob job = (TaskJob)base.StartReadMetadata(targetDatabase, prms);
+        LoadOptions prms = new LoadOptions();
+        prms.AddInclude(CheckConstraint);
+        prms.AddInclude(DefaultConstraint);
+        prms.AddInclude(ForeignKey);
+        prms.AddInclude(ForeignKeyColumn);
+        prms.AddInclude(DmlTrigger);
+        prms.AddInclude(DdlTrigger);
+        prms.AddInclude(ExtendedProperty);
+        prms.AddInclude(Partition);
+        prms.AddInclude(PartitionScheme);
+        prms.AddInclude(PartitionFunction);
+        prms.AddInclude(FileGroup);
+        prms.AddInclude(BackupDirectory);
+        TaskJob job = (TaskJob)base.StartLoad(targetDatabase, prms);
         return job;
       }
       finally
@@ -717,10 +796,10 @@ namespace Devart.DataCompare.SQLServer
     {
       TaskJob job = this.CreateJob_ReadTable(targetDatabase, schemaName, tableName);
       job.Start();
-      if (!job.IsFinished())
-        job.GetWaitHandle().WaitOne();
-      job.CheckResult();
-      global::SqlTable table = (global::SqlTable)job.Results[0];
+      if (!job.IsCompleted)
+        job.AsyncWaitHandle.WaitOne();
+      job.ValidateResult();
+      global::SqlTable table = (global::SqlTable)job.Data[0];
       return table;
     }
 
@@ -734,26 +813,26 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("tableName");
 
       if (!(targetDatabase.IsPartAvailable("Parent") &&
-        ReferenceEquals(targetDatabase.Parent, base.ServerEntity)))
+        ReferenceEquals(targetDatabase.Parent, base.GetInfo())))
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
 
-      bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
+      bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
 
       TaskJob job = new TaskJob();
 
       // Read table entity (parent)
       AsyncTask task = new AsyncTask(TaskRoutine_ReadTable, base.Scheduler);
-      task.Data.Add(0, job);
-      task.Data.Add(1, targetDatabase);
-      task.Data.Add(2, schemaName);
-      task.Data.Add(3, tableName);
+      task.Items.Add(0, job);
+      task.Items.Add(1, targetDatabase);
+      task.Items.Add(2, schemaName);
+      task.Items.Add(3, tableName);
       job.AddTask(task);
 
       // Read columns
       AsyncTask task2 = new AsyncTask(TaskRoutine_ReadTableColumns, base.Scheduler);
-      task2.Data.Add(0, job);
-      task2.Data.Add(1, targetDatabase);
+      task2.Items.Add(0, job);
+      task2.Items.Add(1, targetDatabase);
       job.AddTask(task2);
       // Columns, indexes and full-text tasks all need Results[0], so they depend on the table
       // task. Index columns depend on the index task because they look indexes up by ID.
@@ -761,53 +840,53 @@ namespace Devart.DataCompare.SQLServer
 
       // Read indexes
       AsyncTask task3 = new AsyncTask(TaskRoutine_ReadTableIndexes, base.Scheduler);
-      task3.Data.Add(0, job);
-      task3.Data.Add(1, targetDatabase);
+      task3.Items.Add(0, job);
+      task3.Items.Add(1, targetDatabase);
       job.AddTask(task3);
       job.AddDependency(task3, task);
 
       // Read indexes columns
       AsyncTask task4 = new AsyncTask(TaskRoutine_ReadTableIndexesColumns, base.Scheduler);
-      task4.Data.Add(0, job);
-      task4.Data.Add(1, targetDatabase);
+      task4.Items.Add(0, job);
+      task4.Items.Add(1, targetDatabase);
       job.AddTask(task4);
       // This task must run after the index task. It throws MetadataIntegrityException when an
       // index ID has no matching entity in the table's indexes.
       job.AddDependency(task4, task3);
 
       // Read full-text indexes
-      if (!isSQL2000 && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.Azure)
+      if (!isSQL2000 && base.serverInfo2.Edition != SqlDbModel.SqlServerEditions.Azure)
       {
         AsyncTask task5 = new AsyncTask(TaskRoutine_ReadTableFulltextIndex, base.Scheduler);
-        task5.Data.Add(0, job);
-        task5.Data.Add(1, targetDatabase);
+        task5.Items.Add(0, job);
+        task5.Items.Add(1, targetDatabase);
         job.AddTask(task5);
         job.AddDependency(task5, task);
       }
 
-      base.AttachServerTasks(job, base.ServerEntity);
-      base.AttachDatabaseTasks(job, targetDatabase);
-      base.AttachFinalTasks(job, targetDatabase);
+      this.AttachServerTasks(job, base.GetInfo());
+      this.AttachDatabaseTasks(job, targetDatabase);
+      this.AttachFinalTasks(job, targetDatabase);
       return job;
     }
 
     private object TaskRoutine_ReadTable(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
-      string schemaName = (string)task.Data[2];
-      string tableName = (string)task.Data[3];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
+      string schemaName = (string)task.Items[2];
+      string tableName = (string)task.Items[3];
 
       // Read table
 
       global::SqlTable table;
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
           string queryText = isSQL2000 ? SingleTableQuery2000 : SingleTableQuery;
           cmd.CommandText = queryText;
           cmd.Parameters.AddWithValue("@SchemaName", schemaName);
@@ -824,12 +903,12 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
-      // Empty partition and index collections are attached before the table is published in
-      // job.Results. The index and full-text tasks that depend on this task can then add to them
+      // Empty unique key and index collections are attached before the table is published in
+      // job.Data. The index and full-text tasks that depend on this task can then add to them
       // without a null check.
-      table.SetPartitions(new DbModel.DbEntityCollection());
+      table.SetUniqueKeys(new DbModel.DbEntityCollection());
       table.SetIndexes(new DbModel.DbEntityCollection());
       {
         // Fill in collection
@@ -891,31 +970,31 @@ namespace Devart.DataCompare.SQLServer
 
         // Publishing to Results[0] is what the dependent tasks read. It happens only after the
         // table is fully registered, and on any failure above the slot is not set.
-        lock (job.Results.SyncRoot)
-          job.Results[0] = table;
+        lock (job.Data.SyncRoot)
+          job.Data[0] = table;
       }
       return null;
     }
 
     private object TaskRoutine_ReadTableColumns(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::SqlTable table;
-      lock (job.Results.SyncRoot)
-        table = (global::SqlTable)job.Results[0];
+      lock (job.Data.SyncRoot)
+        table = (global::SqlTable)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
-          bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
+          bool isSQL2005 = !isSQL2000 && SqlServerVersions.IsSql2005(base.serverInfo2.Version);
           cmd.CommandText = isSQL2000 ? SingleEntityColumnsQuery2000 : (isSQL2005 ? SingleEntityColumnsQuery2005 : SingleEntityColumnsQuery);
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)table.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -935,33 +1014,33 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
 
     private object TaskRoutine_ReadTableIndexes(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::SqlTable table;
-      lock (job.Results.SyncRoot)
-        table = (global::SqlTable)job.Results[0];
+      lock (job.Data.SyncRoot)
+        table = (global::SqlTable)job.Data[0];
 
       DbModel.DbEntityCollection indexes = (DbModel.DbEntityCollection)table.Indexes;
-      DbModel.DbEntityCollection partitions = (DbModel.DbEntityCollection)table.Partitions;
+      DbModel.DbEntityCollection uniqueKeys = (DbModel.DbEntityCollection)table.UniqueKeys;
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
-          bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
+          bool isSQL2005 = !isSQL2000 && SqlServerVersions.IsSql2005(base.serverInfo2.Version);
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesQuery2000 : (isSQL2005 ? SingleEntityIndexesQuery2005 : SingleEntityIndexesQuery);
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)table.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
@@ -969,15 +1048,17 @@ namespace Devart.DataCompare.SQLServer
             bool isKeyIndex = false;
             while (reader.Read())
             {
-              global::Index index = base.ReadIndex(reader, isSQL2000, ref _parentObjectId, ref isKeyIndex);
+              global::Index index = (global::Index)base.ReadIndex(reader, isSQL2000, out _parentObjectId, out isKeyIndex);
               index.Parent = table;
-              global::SqlLinkedIndex keyIndex = null;
+              global::UniqueKey keyIndex = null;
               if (isKeyIndex)
               {
-                keyIndex = new global::SqlLinkedIndex();
-                keyIndex.WorkProcedure = this.WorkProcedure;
-                ((global::Index)keyIndex).IsConstraint = true;
-                keyIndex.SetBaseIndex((global::SqlIndex)index);
+                // The primary or unique key constraint that owns the index.
+                keyIndex = index.IsPrimaryKey ? new global::PrimaryKey() : new global::UniqueKey();
+                keyIndex.SetServerInfo(this.serverInfo2);
+                keyIndex.Name = index.Name;
+                keyIndex.Parent = table;
+                keyIndex.SetIndexReference(index);
               }
               bool lockWasTaken = false;
               try
@@ -987,8 +1068,6 @@ namespace Devart.DataCompare.SQLServer
                 System.Threading.Monitor.Enter(indexes, ref lockWasTaken);
                 indexes.IsReadOnly = false;
                 indexes.Add(index);
-                if (keyIndex != null)
-                  indexes.Add(keyIndex);
                 indexes.IsReadOnly = true;
               }
               finally
@@ -997,35 +1076,29 @@ namespace Devart.DataCompare.SQLServer
                   System.Threading.Monitor.Exit(indexes);
               }
 
-              global::SqlIndex sqli = index as global::SqlIndex;
-              // A partitioning entity is added only when the index reports partitioned compression
-              // or a partitioning column. The partition function reference is removed from it
-              // before it is stored.
-              if (sqli != null && (sqli.PartitioningCompression || sqli.PartitioningColumn))
+              // The key constraint goes with the table's unique keys; the partitions of an index
+              // are part of the index.
+              if (keyIndex != null)
               {
-                global::SqlPartitioning partitioning;
-                partitioning = (global::SqlPartitioning)sqli.Partitioning;
-                partitioning.Parent = table;
-                partitioning.RemovePartitionFunctionReference();
                 bool lockWasTaken2 = false;
                 try
                 {
-                  System.Threading.Monitor.Enter(partitions, ref lockWasTaken2);
-                  partitions.IsReadOnly = false;
-                  partitions.Add(partitioning);
-                  partitions.IsReadOnly = true;
+                  System.Threading.Monitor.Enter(uniqueKeys, ref lockWasTaken2);
+                  uniqueKeys.IsReadOnly = false;
+                  uniqueKeys.Add(keyIndex);
+                  uniqueKeys.IsReadOnly = true;
                 }
                 finally
                 {
                   if (lockWasTaken2)
-                    System.Threading.Monitor.Exit(partitions);
+                    System.Threading.Monitor.Exit(uniqueKeys);
                 }
               }
             }
           }
 
           // Read XML indexes
-          if (global::SqlServerVersion.SupportsXmlIndexes(base.ServerInfo.GetVersion()) && base.ServerInfo.GetEdition() != SqlDbModel.SqlServerEditions.Azure)
+          if (SqlServerVersions.IsSql2005OrLater(base.serverInfo2.Version) && base.serverInfo2.Edition != SqlDbModel.SqlServerEditions.Azure)
           {
             cmd.CommandText = ObjectXmlIndexesQuery;
             using (SqlDataReader reader = cmd.ExecuteReader())
@@ -1033,7 +1106,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::Index xmlIndex = base.ReadXmlIndex(reader, ref _parentObjectId);
+                global::SqlIndex xmlIndex = base.ReadXmlIndex(reader, out _parentObjectId);
 
                 xmlIndex.Parent = table;
 
@@ -1055,7 +1128,7 @@ namespace Devart.DataCompare.SQLServer
           }
 
           // Read spatial indexes
-          if (global::SqlServerVersion.SupportsSpatialIndexes(base.ServerInfo.GetVersion()))
+          if (SqlServerVersions.IsSql2008OrLater(base.serverInfo2.Version))
           {
             cmd.CommandText = TableSpatialIndexesQuery;
             using (SqlDataReader reader = cmd.ExecuteReader())
@@ -1063,7 +1136,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::Index sptialIndex = base.ReadSpatialIndex(reader, ref _parentObjectId);
+                global::SqlIndex sptialIndex = base.ReadTable(reader, out _parentObjectId);
 
                 sptialIndex.Parent = table;
 
@@ -1087,19 +1160,19 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
 
     private object TaskRoutine_ReadTableIndexesColumns(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::SqlTable table;
-      lock (job.Results.SyncRoot)
-        table = (global::SqlTable)job.Results[0];
+      lock (job.Data.SyncRoot)
+        table = (global::SqlTable)job.Data[0];
 
       DbModel.DbEntityCollection indexes = (DbModel.DbEntityCollection)table.Indexes;
       bool hasIndexes = false;
@@ -1128,25 +1201,25 @@ namespace Devart.DataCompare.SQLServer
       if (!hasIndexes)
         return null;
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesColumnsQuery2000 : SingleEntityIndexesColumnsQuery;
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)table.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentObjectId = 0, _indexId = 0;
             bool lockWasTaken2;
-            global::Index curIndex = null;
+            global::SqlIndex curIndex = null;
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::IndexColumn c = base.ReadIndexColumn(reader, false, ref _parentObjectId, ref _indexId);
+              global::IndexColumn c = base.ReadIndexColumn(reader, false, out _parentObjectId, out _indexId);
 
               // This relies on the query's ORDER BY index_id. Rows of one index arrive together,
               // so the target index is looked up again only when the ID changes. If rows of one
@@ -1158,7 +1231,7 @@ namespace Devart.DataCompare.SQLServer
                 try
                 {
                   System.Threading.Monitor.Enter(indexes, ref lockWasTaken2);
-                  curIndex = (global::Index)indexes.GetEntityByID(_indexId);
+                  curIndex = (global::SqlIndex)indexes.GetEntityByID(_indexId);
                 }
                 finally
                 {
@@ -1179,7 +1252,7 @@ namespace Devart.DataCompare.SQLServer
               // XML and spatial indexes have no key order. Any descending flag read for their
               // columns is replaced with SortOrder.NotApplicable.
               if (curIndex.EntityType == "XmlIndex" || curIndex.EntityType == "SpatialIndex")
-                c.SortOrder = DbModel.SortOrder.NotApplicable;
+                c.SetSortOrder(DbModel.SortOrder.NotApplicable);
               indexColumns.IsReadOnly = false;
               indexColumns.Add(c);
               indexColumns.IsReadOnly = true;
@@ -1189,39 +1262,39 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
 
     private object TaskRoutine_ReadTableFulltextIndex(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::SqlTable table;
-      lock (job.Results.SyncRoot)
-        table = (global::SqlTable)job.Results[0];
+      lock (job.Data.SyncRoot)
+        table = (global::SqlTable)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
+          base.UseDatabase(targetDatabase, cmd);
 
-          global::SqlLinkedIndex fullTextIndex = null;
+          global::FullTextIndex fullTextIndex = null;
           // The full-text query has no 2000 variant. This task is added only for servers newer
           // than 2000 that are not Azure SQL Database V12.
           cmd.CommandText = SingleTableFullTextIndexQuery;
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)table.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)table.ID);
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentTableId;
             // Only the first row is used, since a table has at most one full-text index.
             if (reader.Read())
             {
-              fullTextIndex = base.ReadFullTextIndex(reader, out _parentTableId);
+              fullTextIndex = base.ReadConstraint(reader, out _parentTableId);
             }
           }
 
@@ -1255,19 +1328,19 @@ namespace Devart.DataCompare.SQLServer
               collection.IsReadOnly = false;
               while (reader.Read())
               {
-                global::SqlFullTextIndexColumn c = base.ReadFullTextIndexColumn(reader, ref _parentTableId);
+                global::FullTextColumn c = base.ReadKeyColumn(reader, out _parentTableId);
                 c.Parent = fullTextIndex;
                 collection.Add(c);
               }
               collection.IsReadOnly = true;
-              ((global::Index)fullTextIndex).SetColumns(collection);
+              ((global::SqlIndex)fullTextIndex).SetColumns(collection);
             }
           }
         }
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
@@ -1283,10 +1356,10 @@ namespace Devart.DataCompare.SQLServer
     {
       TaskJob job = this.CreateJob_ReadView(targetDatabase, schemaName, viewName);
       job.Start();
-      if (!job.IsFinished())
-        job.GetWaitHandle().WaitOne();
-      job.CheckResult();
-      global::ViewEntity view = (global::ViewEntity)job.Results[0];
+      if (!job.IsCompleted)
+        job.AsyncWaitHandle.WaitOne();
+      job.ValidateResult();
+      global::ViewEntity view = (global::ViewEntity)job.Data[0];
       return view;
     }
 
@@ -1303,7 +1376,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("viewName");
 
       if (!(targetDatabase.IsPartAvailable("Parent") &&
-        ReferenceEquals(targetDatabase.Parent, base.ServerEntity)))
+        ReferenceEquals(targetDatabase.Parent, base.GetInfo())))
         throw new ArgumentException("The specified database does not belong to this data source.",
           "targetDatabase");
 
@@ -1311,55 +1384,55 @@ namespace Devart.DataCompare.SQLServer
 
       // Read view entity (parent)
       AsyncTask task = new AsyncTask(TaskRoutine_ReadView, base.Scheduler);
-      task.Data.Add(0, job);
-      task.Data.Add(1, targetDatabase);
-      task.Data.Add(2, schemaName);
-      task.Data.Add(3, viewName);
+      task.Items.Add(0, job);
+      task.Items.Add(1, targetDatabase);
+      task.Items.Add(2, schemaName);
+      task.Items.Add(3, viewName);
       job.AddTask(task);
 
       // Read columns
       AsyncTask task2 = new AsyncTask(TaskRoutine_ReadViewColumns, base.Scheduler);
-      task2.Data.Add(0, job);
-      task2.Data.Add(1, targetDatabase);
+      task2.Items.Add(0, job);
+      task2.Items.Add(1, targetDatabase);
       job.AddTask(task2);
       job.AddDependency(task2, task);
 
       // Read indexes
       AsyncTask task3 = new AsyncTask(TaskRoutine_ReadViewIndexes, base.Scheduler);
-      task3.Data.Add(0, job);
-      task3.Data.Add(1, targetDatabase);
+      task3.Items.Add(0, job);
+      task3.Items.Add(1, targetDatabase);
       job.AddTask(task3);
       job.AddDependency(task3, task);
 
       // Read indexes columns
       AsyncTask task4 = new AsyncTask(TaskRoutine_ReadViewIndexesColumns, base.Scheduler);
-      task4.Data.Add(0, job);
-      task4.Data.Add(1, targetDatabase);
+      task4.Items.Add(0, job);
+      task4.Items.Add(1, targetDatabase);
       job.AddTask(task4);
       job.AddDependency(task4, task3);
 
-      base.AttachServerTasks(job, base.ServerEntity);
-      base.AttachDatabaseTasks(job, targetDatabase);
-      base.AttachFinalTasks(job, targetDatabase);
+      this.AttachServerTasks(job, base.GetInfo());
+      this.AttachDatabaseTasks(job, targetDatabase);
+      this.AttachFinalTasks(job, targetDatabase);
       return job;
     }
 
     private object TaskRoutine_ReadView(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
-      string schemaName = (string)task.Data[2];
-      string viewName = (string)task.Data[3];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
+      string schemaName = (string)task.Items[2];
+      string viewName = (string)task.Items[3];
 
       // Read view
       global::ViewEntity view;
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
           string queryText = isSQL2000 ? SingleViewQuery2000 : SingleViewQuery;
           cmd.CommandText = queryText;
           cmd.Parameters.AddWithValue("@SchemaName", schemaName);
@@ -1376,7 +1449,7 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
 
       {
@@ -1434,37 +1507,37 @@ namespace Devart.DataCompare.SQLServer
             System.Threading.Monitor.Exit(targetDatabase);
         }
 
-        lock (job.Results.SyncRoot)
-          job.Results[0] = view;
+        lock (job.Data.SyncRoot)
+          job.Data[0] = view;
       }
       return null;
     }
 
     private object TaskRoutine_ReadViewColumns(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::ViewEntity view;
-      lock (job.Results.SyncRoot)
-        view = (global::ViewEntity)job.Results[0];
+      lock (job.Data.SyncRoot)
+        view = (global::ViewEntity)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
-          bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
+          bool isSQL2005 = !isSQL2000 && SqlServerVersions.IsSql2005(base.serverInfo2.Version);
           cmd.CommandText = isSQL2000 ? SingleEntityColumnsQuery2000 : (isSQL2005 ? SingleEntityColumnsQuery2005 : SingleEntityColumnsQuery);
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)view.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)view.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentObjectId;
             DbModel.DbEntityCollection columns = new DbModel.DbEntityCollection();
-            view.SetColumns(columns);
+            view.Columns = columns;
             columns.IsReadOnly = false;
             while (reader.Read())
             {
@@ -1478,32 +1551,32 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
 
     private object TaskRoutine_ReadViewIndexes(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::ViewEntity view;
-      lock (job.Results.SyncRoot)
-        view = (global::ViewEntity)job.Results[0];
+      lock (job.Data.SyncRoot)
+        view = (global::ViewEntity)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
-          bool isSQL2005 = !isSQL2000 && global::SqlServerVersion.IsSql2005(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
+          bool isSQL2005 = !isSQL2000 && SqlServerVersions.IsSql2005(base.serverInfo2.Version);
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesQuery2000 : (isSQL2005 ? SingleEntityIndexesQuery2005 : SingleEntityIndexesQuery);
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)view.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)view.ID);
           DbModel.DbEntityCollection indexes = new DbModel.DbEntityCollection();
-          view.SetIndexes(indexes);
+          view.Indexes = indexes;
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentObjectId = 0;
@@ -1511,14 +1584,14 @@ namespace Devart.DataCompare.SQLServer
             indexes.IsReadOnly = false;
             while (reader.Read())
             {
-              global::Index index = base.ReadIndex(reader, isSQL2000, ref _parentObjectId, ref isKeyIndex);
+              global::Index index = (global::Index)base.ReadIndex(reader, isSQL2000, out _parentObjectId, out isKeyIndex);
               index.Parent = view;
               indexes.Add(index);
             }
             indexes.IsReadOnly = true;
           }
 
-          if (global::SqlServerVersion.SupportsXmlIndexes(base.ServerInfo.GetVersion()))
+          if (SqlServerVersions.IsSql2005OrLater(base.serverInfo2.Version))
           {
             cmd.CommandText = ObjectXmlIndexesQuery;
             using (SqlDataReader reader = cmd.ExecuteReader())
@@ -1526,7 +1599,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::Index xmlIndex = base.ReadXmlIndex(reader, ref _parentObjectId);
+                global::SqlIndex xmlIndex = base.ReadXmlIndex(reader, out _parentObjectId);
                 xmlIndex.Parent = view;
 
                 bool lockWasTaken = false;
@@ -1549,48 +1622,48 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
 
     private object TaskRoutine_ReadViewIndexesColumns(AsyncTask task)
     {
-      TaskJob job = (TaskJob)task.Data[0];
-      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Data[1];
+      TaskJob job = (TaskJob)task.Items[0];
+      global::SqlDatabase targetDatabase = (global::SqlDatabase)task.Items[1];
 
       global::ViewEntity view;
-      lock (job.Results.SyncRoot)
-        view = (global::ViewEntity)job.Results[0];
+      lock (job.Data.SyncRoot)
+        view = (global::ViewEntity)job.Data[0];
 
-      DbModel.DbEntityCollection indexes = (DbModel.DbEntityCollection)view.Indexes;
+      DbModel.DbEntityCollection indexes = (DbModel.DbEntityCollection)((DbModel.IDbTableEntity)view).Indexes;
       // Views use the total count instead. Any index, including an XML one, leads to the column
       // query.
       if (indexes.Count == 0)
         return null;
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand(targetDatabase, cmd);
-          bool isSQL2000 = global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion());
+          base.UseDatabase(targetDatabase, cmd);
+          bool isSQL2000 = SqlServerVersions.IsSql2000(base.serverInfo2.Version);
           cmd.CommandText = isSQL2000 ? SingleEntityIndexesColumnsQuery2000 : SingleEntityIndexesColumnsQuery;
-          cmd.Parameters.AddWithValue(SqlServerDbSource.ObjectIdParameter, (int)view.ID);
+          cmd.Parameters.AddWithValue(ObjectIdParameter, (int)view.ID);
 
           using (SqlDataReader reader = cmd.ExecuteReader())
           {
             int _parentObjectId = 0, _indexId = 0;
-            global::Index curIndex = null;
+            global::SqlIndex curIndex = null;
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::IndexColumn c = base.ReadIndexColumn(reader, false, ref _parentObjectId, ref _indexId);
+              global::IndexColumn c = base.ReadIndexColumn(reader, false, out _parentObjectId, out _indexId);
 
               if (curIndex == null || curIndex.ID != _indexId)
               {
-                curIndex = (global::Index)indexes.GetEntityByID(_indexId);
+                curIndex = (global::SqlIndex)indexes.GetEntityByID(_indexId);
                 if (curIndex == null)
                   throw new DbModel.MetadataIntegrityException(
                     String.Format("An index with ID={0} could not be found in view [{1}].[{2}] with ID={3}.",
@@ -1602,11 +1675,11 @@ namespace Devart.DataCompare.SQLServer
               {
                 // For a continuing index the columns collection is fetched from the index again.
                 // Rows keep being appended to the collection set when the index was first seen.
-                indexColumns = (DbModel.DbEntityCollection)curIndex.GetColumns();
+                indexColumns = (DbModel.DbEntityCollection)curIndex.Columns;
               }
               c.Parent = curIndex;
               if (curIndex.EntityType == "XmlIndex")
-                c.SortOrder = DbModel.SortOrder.NotApplicable;
+                c.SetSortOrder(DbModel.SortOrder.NotApplicable);
               indexColumns.IsReadOnly = false;
               indexColumns.Add(c);
               indexColumns.IsReadOnly = true;
@@ -1616,7 +1689,7 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
       return null;
     }
@@ -1628,10 +1701,10 @@ namespace Devart.DataCompare.SQLServer
     protected global::ViewEntity ReadView(System.Data.SqlClient.SqlDataReader reader)
     {
       global::ViewEntity result = new global::ViewEntity();
-      result.WorkProcedure = this.WorkProcedure;
+      result.SetServerInfo(this.serverInfo2);
       result.SetSchemaId(Convert.ToInt32(reader.GetValue(0)));
       result.ID = Convert.ToInt32(reader.GetValue(1));
-      result.SetSchema(reader.GetString(2));
+      result.SetSchemaName(reader.GetString(2));
       result.Name = reader.GetString(3);
       return result;
     }
@@ -1655,18 +1728,18 @@ namespace Devart.DataCompare.SQLServer
       // Only tables and views can be counted. Any other entity type yields -1 instead of an
       // exception.
       if (table.EntityType == "Table")
-        tableName = global::SqlIdentifier.QuoteName(((global::SqlTable)table).GetSchemaName()) + "." + global::SqlIdentifier.QuoteName(table.Name);
+        tableName = SqlIdentifier.Quote(((global::SqlTable)table).GetSchemaName()) + "." + SqlIdentifier.Quote(table.Name);
       else if (table.EntityType == "View")
-        tableName = global::SqlIdentifier.QuoteName(((global::ViewEntity)table).GetSchemaName()) + "." + global::SqlIdentifier.QuoteName(table.Name);
+        tableName = SqlIdentifier.Quote(((global::ViewEntity)table).GetSchemaName()) + "." + SqlIdentifier.Quote(table.Name);
       else
         return -1;
 
-      SqlConnection conn = base.OpenConnection();
+      SqlConnection conn = base.OpenConnection2();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
         {
-          base.PrepareCommand((global::SqlDatabase)table.Parent, cmd);
+          base.UseDatabase((global::SqlDatabase)table.Parent, cmd);
           // The name is built from QuoteName on schema and object name, so identifiers containing
           // brackets or dots stay a single name.
           cmd.CommandText = "SELECT COUNT(*) FROM " + tableName;
@@ -1675,7 +1748,7 @@ namespace Devart.DataCompare.SQLServer
       }
       finally
       {
-        base.CloseConnection(conn);
+        base.ReleaseConnection(conn);
       }
     }
 
@@ -1696,7 +1769,7 @@ namespace Devart.DataCompare.SQLServer
 
       // On Azure SQL Database V12 the counts are read with COUNT_BIG over the real rows. This
       // happens only when forceRead is set; otherwise the returned dictionary stays empty.
-      if (base.ServerInfo.GetEdition() == SqlDbModel.SqlServerEditions.Azure)
+      if (base.serverInfo2.Edition == SqlDbModel.SqlServerEditions.Azure)
       {
         // For ADB execute SELECT .. FROM UNION ALL SELECT for all tables
         if (forceRead)
@@ -1725,18 +1798,18 @@ namespace Devart.DataCompare.SQLServer
             // COUNT_BIG returns bigint, so a count above the int range still fits the Int64 read
             // below.
             sb.Append("SELECT COUNT_BIG(*) FROM ");
-            sb.Append(global::SqlIdentifier.QuoteName(tableInfo != null ? tableInfo.GetSchemaName() : viewInfo.GetSchemaName()));
+            sb.Append(SqlIdentifier.Quote(tableInfo != null ? tableInfo.GetSchemaName() : viewInfo.GetSchemaName()));
             sb.Append('.');
-            sb.Append(global::SqlIdentifier.QuoteName(tableInfo != null ? tableInfo.Name : viewInfo.Name));
+            sb.Append(SqlIdentifier.Quote(tableInfo != null ? tableInfo.Name : viewInfo.Name));
           }
           #endregion
 
-          SqlConnection conn = base.OpenConnection();
+          SqlConnection conn = base.OpenConnection2();
           try
           {
             using (SqlCommand cmd = conn.CreateCommand())
             {
-              base.PrepareCommand((global::SqlDatabase)tableList[0].Parent, cmd);
+              base.UseDatabase((global::SqlDatabase)tableList[0].Parent, cmd);
               cmd.CommandText = sb.ToString();
 
               int count = 0;
@@ -1747,7 +1820,7 @@ namespace Devart.DataCompare.SQLServer
           }
           finally
           {
-            base.CloseConnection(conn);
+            base.ReleaseConnection(conn);
           }
         }
       }
@@ -1776,13 +1849,13 @@ namespace Devart.DataCompare.SQLServer
         if (tablesDict.Count == 0)
           return result;
 
-        SqlConnection conn = base.OpenConnection();
+        SqlConnection conn = base.OpenConnection2();
         try
         {
           using (SqlCommand cmd = conn.CreateCommand())
           {
-            base.PrepareCommand(targetDatabase, cmd);
-            if (global::SqlServerVersion.IsSql2000(base.ServerInfo.GetVersion()))
+            base.UseDatabase(targetDatabase, cmd);
+            if (SqlServerVersions.IsSql2000(base.serverInfo2.Version))
               cmd.CommandText = RowCountQuery2000;
             else
               cmd.CommandText = RowCountQuery2005;
@@ -1806,7 +1879,7 @@ namespace Devart.DataCompare.SQLServer
         }
         finally
         {
-          base.CloseConnection(conn);
+          base.ReleaseConnection(conn);
         }
         #endregion
       }
@@ -1821,7 +1894,7 @@ namespace Devart.DataCompare.SQLServer
       if (taskInfo.State == global::Devart.Parallel.TaskState.Faulted)
         throw new System.InvalidOperationException("Failed read table entities.", taskInfo.Error);
 
-      DbModel.DbEntityCollection entities = (DbModel.DbEntityCollection)taskInfo.Data[0];
+      DbModel.DbEntityCollection entities = (DbModel.DbEntityCollection)taskInfo.Items[0];
       // A null result collection gives an empty list instead of an exception.
       List<DbModel.IDbTableEntity> entitylist = new List<DbModel.IDbTableEntity>(entities == null ? 0 : entities.Count);
       if (entities != null)
@@ -1849,51 +1922,51 @@ namespace Devart.DataCompare.SQLServer
       const string FullTextIndex = "FullTextIndex";
       const string XmlSchemaCollection = "XmlSchemaCollection";
 
-      SqlServerDbSource.ReadParameters prms;
+      LoadOptions prms;
       bool lockWasTaken = false;
       try
       {
         System.Threading.Monitor.Enter(this, ref lockWasTaken);
-        base.CheckState();
+        base.EnsureNoConcurrentRead();
 
         if (targetDatabase == null)
           throw new ArgumentNullException("targetDatabase");
         if (!(targetDatabase.IsPartAvailable("Parent") &&
-          ReferenceEquals(targetDatabase.Parent, base.ServerEntity)))
+          ReferenceEquals(targetDatabase.Parent, base.GetInfo())))
           throw new ArgumentException("The specified database does not belong to this data source.",
             "targetDatabase");
 
-        prms = new SqlServerDbSource.ReadParameters();
+        prms = new LoadOptions();
 
         // Collations, schemas and types are always read, because the table, view and column
         // entities below refer to them.
-        prms.Add(SupportedCollations);
+        prms.AddInclude(SupportedCollations);
         // objects
-        prms.Add(Schema);
+        prms.AddInclude(Schema);
         // types
-        prms.Add(PrimitiveType);
-        prms.Add(TableType);
-        prms.Add(CLRType);
+        prms.AddInclude(PrimitiveType);
+        prms.AddInclude(TableType);
+        prms.AddInclude(CLRType);
         // entities
         if ((entityTypes & TableEntities.Tables) != 0)
-          prms.Add(Table);
+          prms.AddInclude(Table);
         if ((entityTypes & TableEntities.Views) != 0)
-          prms.Add(View);
+          prms.AddInclude(View);
         // Functions and their parameters are requested only together with views.
         if ((entityTypes & TableEntities.Views) != 0)
         {
-          prms.Add(Function);
-          prms.Add(Parameter);
+          prms.AddInclude(Function);
+          prms.AddInclude(Parameter);
         }
         // columns
-        prms.Add(Column);
-        prms.Add(Index);
-        prms.Add(XmlIndex);
-        prms.Add(SpatialIndex);
-        prms.Add(ColumnStoreIndex);
-        prms.Add(FullTextIndex);
-        prms.Add(XmlSchemaCollection);
-        TaskJob job = (TaskJob)base.StartReadMetadata(targetDatabase, prms);
+        prms.AddInclude(Column);
+        prms.AddInclude(Index);
+        prms.AddInclude(XmlIndex);
+        prms.AddInclude(SpatialIndex);
+        prms.AddInclude(ColumnStoreIndex);
+        prms.AddInclude(FullTextIndex);
+        prms.AddInclude(XmlSchemaCollection);
+        TaskJob job = (TaskJob)base.StartLoad(targetDatabase, prms);
         return job;
       }
       finally
@@ -1906,22 +1979,22 @@ namespace Devart.DataCompare.SQLServer
     protected global::SqlTable ReadTable(System.Data.SqlClient.SqlDataReader reader, bool isSQL2000)
     {
       global::SqlTable result = new global::SqlTable();
-      result.WorkProcedure = this.WorkProcedure;
+      result.SetServerInfo(this.serverInfo2);
       result.SetSchemaId(Convert.ToInt32(reader.GetValue(0)));
       result.ID = Convert.ToInt32(reader.GetValue(1));
-      result.SetSchema(reader.GetString(2));
+      result.SetSchemaName(reader.GetString(2));
       result.Name = reader.GetString(3);
 
       if (isSQL2000)
       {
         int status = Convert.ToInt32(reader.GetValue(4));
-        // In the 2000 variant, bit 1 of replinfo is taken as the replication flag.
-        result.ReplicationFlag = ((status & 1) != 0);
+        // In the 2000 variant, bit 1 of replinfo is taken as the published flag.
+        result.SetIsPublished((status & 1) != 0);
         long nonEmptyRows = Convert.ToInt32(reader.GetValue(5));
       }
       else
       {
-        result.ReplicationFlag = Convert.ToBoolean(reader.GetValue(4));
+        result.SetIsPublished(Convert.ToBoolean(reader.GetValue(4)));
       }
       return result;
     }
@@ -1933,13 +2006,13 @@ namespace Devart.DataCompare.SQLServer
     private global::SqlColumn ReadColumn(System.Data.SqlClient.SqlDataReader reader, bool isSQL2000, bool isSQL2005, out int parentObjectId)
     {
       global::SqlColumn result = new global::SqlColumn();
-      result.WorkProcedure = this.WorkProcedure;
+      result.SetServerInfo(this.serverInfo2);
 
       parentObjectId = Convert.ToInt32(reader.GetValue(0));
       result.ID = Convert.ToInt32(reader.GetValue(1));
       result.Name = reader.GetString(2);
-      result.SetDataType(Convert.ToInt32(reader.GetValue(3)));
-      result.SetUserDataType(Convert.ToInt32(reader.GetValue(4)));
+      result.BaseDataTypeId = (Convert.ToInt32(reader.GetValue(3)));
+      result.DataTypeId = (Convert.ToInt32(reader.GetValue(4)));
       // The length stays 0 when the catalog value is NULL. It is adjusted near the end of this
       // method, after the data type is known.
       long length = 0;
@@ -1952,9 +2025,9 @@ namespace Devart.DataCompare.SQLServer
       result.Precision = reader.IsDBNull(6) ? 0 : Convert.ToInt32(reader.GetValue(6));
       result.Scale = reader.IsDBNull(7) ? 0 : Convert.ToInt32(reader.GetValue(7));
       result.IsNullable = Convert.ToBoolean(reader.GetValue(8));
-      result.SetCollation(reader.IsDBNull(9) ? string.Empty : reader.GetString(9));
+      result.CollationName = (reader.IsDBNull(9) ? string.Empty : reader.GetString(9));
       // A NULL default object ID becomes 0, meaning no bound default.
-      result.SetDefaultValue(reader.IsDBNull(10) ? 0 : Convert.ToInt32(reader.GetValue(10)));
+      result.DefaultId = (reader.IsDBNull(10) ? 0 : Convert.ToInt32(reader.GetValue(10)));
 
       if (isSQL2000)
       {
@@ -1965,10 +2038,10 @@ namespace Devart.DataCompare.SQLServer
 
         result.IsAnsiPadded = ((status & 16) != 0);
         result.IsComputed = false;
-        result.IsRowGuidCol = false;
+        result.IsRowGuid = false;
         result.IsFileStream = false;
         result.IsXmlDocument = false;
-        result.XmlSchemaCollectionID = 0;
+        result.XmlSchemaCollectionId = 0;
         result.IsSparse = false;
         result.IsColumnSet = false;
         result.IsPersisted = false;
@@ -1980,10 +2053,10 @@ namespace Devart.DataCompare.SQLServer
         result.IsAnsiPadded = !reader.IsDBNull(11) ? Convert.ToBoolean(reader.GetValue(11)) : false;
         result.IsIdentity = !reader.IsDBNull(12) ? Convert.ToBoolean(reader.GetValue(12)) : false;
         result.IsComputed = !reader.IsDBNull(13) ? Convert.ToBoolean(reader.GetValue(13)) : false;
-        result.IsRowGuidCol = !reader.IsDBNull(14) ? Convert.ToBoolean(reader.GetValue(14)) : false;
+        result.IsRowGuid = !reader.IsDBNull(14) ? Convert.ToBoolean(reader.GetValue(14)) : false;
         result.IsFileStream = !reader.IsDBNull(15) ? Convert.ToBoolean(reader.GetValue(15)) : false;
         result.IsXmlDocument = !reader.IsDBNull(16) ? Convert.ToBoolean(reader.GetValue(16)) : false;
-        result.XmlSchemaCollectionID = reader.IsDBNull(17) ? 0 : Convert.ToInt32(reader.GetValue(17));
+        result.XmlSchemaCollectionId = reader.IsDBNull(17) ? 0 : Convert.ToInt32(reader.GetValue(17));
         if (isSQL2005)
         {
           result.IsSparse = false;
@@ -2005,16 +2078,16 @@ namespace Devart.DataCompare.SQLServer
       // Image, Text and NText always get Int32.MaxValue, whatever length the catalog reported.
       // User-defined CLR types get Int64.MaxValue. Either way this replaces the length adjusted
       // just above.
-      if (result.DataType == (int)SqlDbModel.SqlDataType.Image || result.DataType == (int)SqlDbModel.SqlDataType.Text
-        || result.DataType == (int)SqlDbModel.SqlDataType.NText)
+      if (result.DataType == SqlDbModel.SqlDataType.Image || result.DataType == SqlDbModel.SqlDataType.Text
+        || result.DataType == SqlDbModel.SqlDataType.NText)
       {
         length = System.Int32.MaxValue;
       }
-      else if (result.IsDataTypeUDT)
+      else if (result.DataType == SqlDbModel.SqlDataType.CLR)
       {
         length = System.Int64.MaxValue;
       }
-      result.Length = length;
+      result.MaxLength = length;
 
       return result;
     }

@@ -438,7 +438,7 @@ namespace Devart.DataCompare.SQLServer
           {
             if (SqlServerVersions.IsSql2000(this.settings.ServerInfo.Version))
               throw new NotImplementedException("Safe index dropping is not implemented for SQL Server 2000.");
-            SqlIndex tableIndex = (SqlIndex) stepidd.Index;
+            Index tableIndex = (Index) stepidd.Index;
             SqlTable table = (SqlTable) tableIndex.Parent;
             this.scriptConsumer.Out("DECLARE @constraintName sysname;\r\nSELECT TOP(1) @constraintName = name\r\nFROM sys.indexes WITH(NOLOCK)\r\nWHERE ");
             if (tableIndex.IsPrimaryKey)
@@ -634,8 +634,8 @@ namespace Devart.DataCompare.SQLServer
     private string QualifyName(string name)
     {
       if (this.settings.QuoteNames)
-        return CommonUtils.WrapSqlIdentifier(name);
-      return CommonUtils.WrapSqlIdentifierIfNeeded(name);
+        return SqlIdentifier.Quote(name);
+      return SqlIdentifier.Quote(name);
     }
 
     private string QualifyName(IDbEntity entity)
@@ -882,7 +882,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("trigger");
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("DISABLE TRIGGER ").Append(this.QualifyName(((DbEntity) trigger).Name));
-      if (((DbEntity) trigger).Parent is SqlDatabaseServer)
+      if (((DbEntity) trigger).Parent is SqlServerInfo)
         stringBuilder.Append(" ON ALL SERVER");
       else
         stringBuilder.Append(" ON DATABASE");
@@ -895,7 +895,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("trigger");
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ENABLE TRIGGER ").Append(this.QualifyName(((DbEntity) trigger).Name));
-      if (((DbEntity) trigger).Parent is SqlDatabaseServer)
+      if (((DbEntity) trigger).Parent is SqlServerInfo)
         stringBuilder.Append(" ON ALL SERVER");
       else
         stringBuilder.Append(" ON DATABASE");
@@ -943,13 +943,13 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_CreateForeignKey(SqlForeignKey fk, SqlServerInfo serverInfo, bool checkExistentData)
+    private string GenerateDDL_CreateForeignKey(SqlForeignKey fk, SqlServerVersionInfo serverInfo, bool checkExistentData)
     {
       if (fk == null)
         throw new ArgumentNullException("fk");
       SqlTable sqlTable1 = (SqlTable) ((DbEntity) fk).Parent;
       SqlTable sqlTable2 = fk.Table;
-      IDbEntityCollection columns = fk.ColumnReferences;
+      IDbEntityCollection columns = fk.Columns;
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ALTER TABLE ").Append(this.QualifyName(((SchemaObject) sqlTable1).GetSchemaName())).Append('.').Append(this.QualifyName(((DbEntity) sqlTable1).Name));
       stringBuilder.AppendLine();
@@ -964,10 +964,10 @@ namespace Devart.DataCompare.SQLServer
       stringBuilder.Append(" FOREIGN KEY (");
       for (int index = 0; index < ((ICollection<IDbEntity>) columns).Count; ++index)
       {
-        SqlForeignKeyColumnReference columnReference = (SqlForeignKeyColumnReference) ((IList<IDbEntity>) columns)[index];
+        ForeignKeyColumn columnReference = (ForeignKeyColumn) ((IList<IDbEntity>) columns)[index];
         if (index > 0)
           stringBuilder.Append(", ");
-        stringBuilder.Append(this.QualifyName(((DbEntity) columnReference.ForeignKeyColumn).Name));
+        stringBuilder.Append(this.QualifyName(((DbEntity) columnReference.ParentColumn()).Name));
       }
       stringBuilder.Append(")");
       stringBuilder.AppendLine();
@@ -975,25 +975,25 @@ namespace Devart.DataCompare.SQLServer
       stringBuilder.Append(" (");
       for (int index = 0; index < ((ICollection<IDbEntity>) columns).Count; ++index)
       {
-        SqlForeignKeyColumnReference columnReference = (SqlForeignKeyColumnReference) ((IList<IDbEntity>) columns)[index];
+        ForeignKeyColumn columnReference = (ForeignKeyColumn) ((IList<IDbEntity>) columns)[index];
         if (index > 0)
           stringBuilder.Append(", ");
-        stringBuilder.Append(this.QualifyName(((DbEntity) columnReference.ReferencedColumn).Name));
+        stringBuilder.Append(this.QualifyName(((DbEntity) columnReference.ReferencedColumn()).Name));
       }
       stringBuilder.Append(")");
-      if (fk.DeleteAction != ReferentialAction.NoAction)
+      if (fk.DeleteAction != ReplicationMode.None)
       {
         stringBuilder.AppendLine();
         stringBuilder.Append("  ON DELETE ");
         switch (fk.DeleteAction)
         {
-          case ReferentialAction.Cascade:
+          case ReplicationMode.Snapshot:
             stringBuilder.Append("CASCADE");
             break;
-          case ReferentialAction.SetNull:
+          case ReplicationMode.Transactional:
             stringBuilder.Append("SET NULL");
             break;
-          case ReferentialAction.SetDefault:
+          case ReplicationMode.Merge:
             stringBuilder.Append("SET DEFAULT");
             break;
           default:
@@ -1003,19 +1003,19 @@ namespace Devart.DataCompare.SQLServer
             }));
         }
       }
-      if (fk.UpdateAction != ReferentialAction.NoAction)
+      if (fk.UpdateAction != ReplicationMode.None)
       {
         stringBuilder.AppendLine();
         stringBuilder.Append("  ON UPDATE ");
         switch (fk.UpdateAction)
         {
-          case ReferentialAction.Cascade:
+          case ReplicationMode.Snapshot:
             stringBuilder.Append("CASCADE");
             break;
-          case ReferentialAction.SetNull:
+          case ReplicationMode.Transactional:
             stringBuilder.Append("SET NULL");
             break;
-          case ReferentialAction.SetDefault:
+          case ReplicationMode.Merge:
             stringBuilder.Append("SET DEFAULT");
             break;
           default:
@@ -1025,7 +1025,7 @@ namespace Devart.DataCompare.SQLServer
             }));
         }
       }
-      if (serverInfo.Edition != SqlServerEditions.Azure && fk.IsForReplication)
+      if (serverInfo.Edition != SqlServerEditions.Azure && fk.IsNotForReplication)
       {
         stringBuilder.AppendLine();
         stringBuilder.Append("  NOT FOR REPLICATION");
@@ -1085,7 +1085,7 @@ namespace Devart.DataCompare.SQLServer
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
-      SqlIndex sqlIndex = index as SqlIndex;
+      Index sqlIndex = index as Index;
       // Primary and unique keys are constraints, so they are dropped with ALTER TABLE under the
       // key's name. Plain indexes use the DROP INDEX form that fits the server version.
       if (sqlIndex != null && (sqlIndex.IsPrimaryKey || sqlIndex.IsUniqueKey))
@@ -1093,7 +1093,7 @@ namespace Devart.DataCompare.SQLServer
         stringBuilder.Append("ALTER TABLE ");
         stringBuilder.Append(this.QualifyName(schema)).Append('.').Append(this.QualifyName(name1));
         stringBuilder.Append(" DROP CONSTRAINT ");
-        stringBuilder.Append(this.QualifyName(((DbEntity) sqlIndex.Key).Name));
+        stringBuilder.Append(this.QualifyName(((DbEntity) sqlIndex.KeyReference).Name));
       }
       else
       {
@@ -1125,12 +1125,12 @@ namespace Devart.DataCompare.SQLServer
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
-      SqlIndex sqlIndex = index as SqlIndex;
+      Index sqlIndex = index as Index;
       XmlIndexEntity sqlXmlIndex = index as XmlIndexEntity;
       SpatialIndex spatialIndex = index as SpatialIndex;
       if (sqlIndex != null && (sqlIndex.IsPrimaryKey || sqlIndex.IsUniqueKey))
       {
-        SqlKey sqlKey = sqlIndex.Key;
+        UniqueKey sqlKey = sqlIndex.KeyReference;
         stringBuilder.Append("ALTER TABLE ");
         stringBuilder.Append(this.QualifyName(schema)).Append('.').Append(this.QualifyName(name1));
         stringBuilder.Append(" ADD");
@@ -1212,11 +1212,11 @@ namespace Devart.DataCompare.SQLServer
         }
         stringBuilder.Append(')');
       }
-      if (sqlIndex != null && sqlIndex.FilterNotNull)
+      if (sqlIndex != null && sqlIndex.HasFilter)
       {
         stringBuilder.AppendLine();
         stringBuilder.Append("  WHERE ");
-        stringBuilder.Append(sqlIndex.FilterDefinition);
+        stringBuilder.Append(sqlIndex.Filter);
       }
       if (sqlXmlIndex != null && sqlXmlIndex.IsSecondary)
       {
@@ -1224,21 +1224,21 @@ namespace Devart.DataCompare.SQLServer
         stringBuilder.Append("  USING XML INDEX ");
         stringBuilder.Append(this.QualifyName(((DbEntity) sqlXmlIndex.PrimaryIndex).Name));
         stringBuilder.Append(" FOR ");
-        switch (sqlXmlIndex.SecondaryXmlIndexType)
+        switch (sqlXmlIndex.Type)
         {
-          case SqlSecondaryXmlIndexType.Value:
+          case SourceKind.Script:
             stringBuilder.Append("VALUE");
             break;
-          case SqlSecondaryXmlIndexType.Path:
+          case SourceKind.Metadata:
             stringBuilder.Append("PATH");
             break;
-          case SqlSecondaryXmlIndexType.Property:
+          case SourceKind.Archive:
             stringBuilder.Append("PROPERTY");
             break;
         }
       }
       if (spatialIndex != null)
-        stringBuilder.Append(" USING ").Append(spatialIndex.Tessellation);
+        stringBuilder.Append(" USING ").Append(spatialIndex.TesselationScheme());
       List<string> withOptions = new List<string>();
       bool useShortFormWith = SqlServerVersions.IsSql2000(serverVersion);
       if (sqlIndex != null)
@@ -1249,9 +1249,9 @@ namespace Devart.DataCompare.SQLServer
         // options are skipped.
         if (!useShortFormWith || !sqlIndex.IsPrimaryKey && !sqlIndex.IsUniqueKey)
         {
-          if (serverEdition != SqlServerEditions.Azure && sqlIndex.PadIndex)
+          if (serverEdition != SqlServerEditions.Azure && sqlIndex.IsPadded)
             withOptions.Add(useShortFormWith ? "PAD_INDEX" : "PAD_INDEX = ON");
-          if (sqlIndex.IgnoreDuplicates)
+          if (sqlIndex.IgnoreDupKey)
             withOptions.Add(useShortFormWith ? "IGNORE_DUP_KEY" : "IGNORE_DUP_KEY = ON");
           if (sqlIndex.StatisticsNoRecompute)
             withOptions.Add(useShortFormWith ? "STATISTICS_NORECOMPUTE" : "STATISTICS_NORECOMPUTE = ON");
@@ -1261,48 +1261,48 @@ namespace Devart.DataCompare.SQLServer
       {
         if (sqlXmlIndex.FillFactor > 0)
           withOptions.Add("FILLFACTOR = " + (object) sqlXmlIndex.FillFactor);
-        if (sqlXmlIndex.PadIndex)
+        if (sqlXmlIndex.IsPadded)
           withOptions.Add("PAD_INDEX = ON");
       }
       else if (spatialIndex != null)
       {
-        if (spatialIndex.SpatialDataType == SqlSpatialDataType.Geometry)
+        if (spatialIndex.SpatialType() == EncryptionMode.Enabled)
         {
           StringBuilder stringBuilder1 = new StringBuilder("BOUNDING_BOX = (");
-          stringBuilder1.Append(spatialIndex.BoundingBoxXMin.ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(',');
-          stringBuilder1.Append(spatialIndex.BoundingBoxYMin.ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(',');
-          stringBuilder1.Append(spatialIndex.BoundingBoxXMax.ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(',');
-          stringBuilder1.Append(spatialIndex.BoundingBoxYMax.ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(')');
+          stringBuilder1.Append(spatialIndex.BBoxXMin().ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(',');
+          stringBuilder1.Append(spatialIndex.BBoxYMin().ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(',');
+          stringBuilder1.Append(spatialIndex.BBoxXMax().ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(',');
+          stringBuilder1.Append(spatialIndex.BBoxYMax().ToString((IFormatProvider) SqlScriptGenerator.SqlServerNumberFormatInfo)).Append(')');
           withOptions.Add(stringBuilder1.ToString());
         }
         // GRIDS is written only for manual grid tessellation when any level is not MEDIUM. MEDIUM
         // is the default for every level.
-        if (spatialIndex.Tessellation != SqlSpatialTessellation.GeometryAutoGrid && spatialIndex.Tessellation != SqlSpatialTessellation.GeographyAutoGrid && (spatialIndex.GridLevel1Density != SqlSpatialGridDensity.Medium || spatialIndex.GridLevel2Density != SqlSpatialGridDensity.Medium || (spatialIndex.GridLevel3Density != SqlSpatialGridDensity.Medium || spatialIndex.GridLevel4Density != SqlSpatialGridDensity.Medium)))
+        if (spatialIndex.TesselationScheme() != SpatialGridNames.GeometryAutoGrid && spatialIndex.TesselationScheme() != SpatialGridNames.GeographyAutoGrid && (spatialIndex.Density1() != DefinitionFlags.SchemaBound || spatialIndex.Density2() != DefinitionFlags.SchemaBound || (spatialIndex.Density3() != DefinitionFlags.SchemaBound || spatialIndex.Density4() != DefinitionFlags.SchemaBound)))
         {
           StringBuilder stringBuilder1 = new StringBuilder("GRIDS = (");
-          stringBuilder1.Append(SqlServerUtils.DensityFromEnum(spatialIndex.GridLevel1Density)).Append(',');
-          stringBuilder1.Append(SqlServerUtils.DensityFromEnum(spatialIndex.GridLevel2Density)).Append(',');
-          stringBuilder1.Append(SqlServerUtils.DensityFromEnum(spatialIndex.GridLevel3Density)).Append(',');
-          stringBuilder1.Append(SqlServerUtils.DensityFromEnum(spatialIndex.GridLevel4Density)).Append(')');
+          stringBuilder1.Append(SqlTypeMap.GetGridDensityLabel(spatialIndex.Density1())).Append(',');
+          stringBuilder1.Append(SqlTypeMap.GetGridDensityLabel(spatialIndex.Density2())).Append(',');
+          stringBuilder1.Append(SqlTypeMap.GetGridDensityLabel(spatialIndex.Density3())).Append(',');
+          stringBuilder1.Append(SqlTypeMap.GetGridDensityLabel(spatialIndex.Density4())).Append(')');
           withOptions.Add(stringBuilder1.ToString());
         }
         // 16 is the server's default CELLS_PER_OBJECT, so that value is not written.
-        if (spatialIndex.CellsPerObject != 16)
-          withOptions.Add("CELLS_PER_OBJECT = " + (object) spatialIndex.CellsPerObject);
-        if (serverEdition != SqlServerEditions.Azure && spatialIndex.FillFactor > 0)
-          withOptions.Add("FILLFACTOR = " + (object) spatialIndex.FillFactor);
-        if (serverEdition != SqlServerEditions.Azure && spatialIndex.PadIndex)
+        if (spatialIndex.CellsPerObject() != 16)
+          withOptions.Add("CELLS_PER_OBJECT = " + (object) spatialIndex.CellsPerObject());
+        if (serverEdition != SqlServerEditions.Azure && spatialIndex.FillFactor() > 0)
+          withOptions.Add("FILLFACTOR = " + (object) spatialIndex.FillFactor());
+        if (serverEdition != SqlServerEditions.Azure && spatialIndex.IsPadded())
           withOptions.Add("PAD_INDEX = ON");
-        if (spatialIndex.StatisticsNoRecompute)
+        if (spatialIndex.StatisticsNoRecompute())
           withOptions.Add("STATISTICS_NORECOMPUTE = ON");
       }
       if (serverEdition != SqlServerEditions.Azure && sortInTempDB)
         withOptions.Add(useShortFormWith ? "SORT_IN_TEMPDB" : "SORT_IN_TEMPDB = ON");
       if (!useShortFormWith && serverEdition != SqlServerEditions.Azure)
       {
-        if (sqlIndex != null && !sqlIndex.AllowRowLocks || sqlXmlIndex != null && !sqlXmlIndex.AllowRowLocks || spatialIndex != null && !spatialIndex.AllowRowLocks)
+        if (sqlIndex != null && !sqlIndex.AllowRowLocks || sqlXmlIndex != null && !sqlXmlIndex.AllowRowLocks || spatialIndex != null && !spatialIndex.AllowRowLocks())
           withOptions.Add("ALLOW_ROW_LOCKS = OFF");
-        if (sqlIndex != null && !sqlIndex.AllowPageLocks || sqlXmlIndex != null && !sqlXmlIndex.AllowPageLocks || spatialIndex != null && !spatialIndex.AllowPageLocks)
+        if (sqlIndex != null && !sqlIndex.AllowPageLocks || sqlXmlIndex != null && !sqlXmlIndex.AllowPageLocks || spatialIndex != null && !spatialIndex.AllowPageLocks())
           withOptions.Add("ALLOW_PAGE_LOCKS = OFF");
         IDbEntityCollection dbEntityCollection = (IDbEntityCollection) null;
         if (sqlIndex != null && SqlServerVersions.IsSql2008OrLater(serverVersion))
@@ -1311,7 +1311,7 @@ namespace Devart.DataCompare.SQLServer
             dbEntityCollection = sqlIndex.Partitions;
         }
         else if (spatialIndex != null && serverVersion.Major >= 12 && ((DbEntity) spatialIndex).IsPartSupportedAndAvailable("Partitions"))
-          dbEntityCollection = spatialIndex.Partitions;
+          dbEntityCollection = spatialIndex.Partitions();
         if (dbEntityCollection != null && ((ICollection<IDbEntity>) dbEntityCollection).Count > 0)
         {
           List<int> intList1 = new List<int>(((ICollection<IDbEntity>) dbEntityCollection).Count);
@@ -1320,16 +1320,16 @@ namespace Devart.DataCompare.SQLServer
           for (int index1 = 0; index1 < ((ICollection<IDbEntity>) dbEntityCollection).Count; ++index1)
           {
             TablePartition sqlPartition = (TablePartition) ((IList<IDbEntity>) dbEntityCollection)[index1];
-            if (sqlPartition.DataCompression == SqlPartitionDataCompression.None)
-              intList1.Add(sqlPartition.Number);
-            else if (sqlPartition.DataCompression == SqlPartitionDataCompression.Row)
-              intList2.Add(sqlPartition.Number);
-            else if (sqlPartition.DataCompression == SqlPartitionDataCompression.Page)
-              intList3.Add(sqlPartition.Number);
+            if (sqlPartition.GetDataCompression() == SourceRole.Primary)
+              intList1.Add(sqlPartition.GetOrdinal());
+            else if (sqlPartition.GetDataCompression() == SourceRole.Secondary)
+              intList2.Add(sqlPartition.GetOrdinal());
+            else if (sqlPartition.GetDataCompression() == SourceRole.Tertiary)
+              intList3.Add(sqlPartition.GetOrdinal());
             else
               throw new InvalidOperationException(string.Format((IFormatProvider) CultureInfo.InvariantCulture, "Invalid data compression of '{0}'", new object[1]
               {
-                (object) sqlPartition.DataCompression
+                (object) sqlPartition.GetDataCompression()
               }));
           }
           // One compression for all partitions is written as a single option. Mixed settings list
@@ -1394,33 +1394,36 @@ namespace Devart.DataCompare.SQLServer
       }
       if (serverEdition != SqlServerEditions.Azure)
       {
-        SqlDataSpace sqlDataSpace1 = (SqlDataSpace) null;
+        SqlContainedObject sqlDataSpace1 = (SqlContainedObject) null;
         if (sqlIndex != null)
         {
-          if (sqlIndex.DataSpaceNumber > 0)
-          {
-            // The data space lookup may fail. In that case the ON clause is left out and the index
-            // goes to the default storage.
-            try
-            {
-              sqlDataSpace1 = sqlIndex.BaseDataSpace;
-            }
-            catch (DbEntityNotFoundException)
-            {
-            }
-          }
-        }
-        else if (spatialIndex != null && spatialIndex.DataSpaceNumber > 0)
-        {
+          // The data space may be unknown (not loaded) or its lookup may fail. In that case the ON
+          // clause is left out and the index goes to the default storage.
           try
           {
-            sqlDataSpace1 = spatialIndex.BaseDataSpace;
+            sqlDataSpace1 = sqlIndex.FileGroup;
+          }
+          catch (PartNotAvailableException)
+          {
           }
           catch (DbEntityNotFoundException)
           {
           }
         }
-        SqlPartitionScheme sqlPartitionScheme = sqlDataSpace1 as SqlPartitionScheme;
+        else if (spatialIndex != null)
+        {
+          try
+          {
+            sqlDataSpace1 = spatialIndex.FileGroup();
+          }
+          catch (PartNotAvailableException)
+          {
+          }
+          catch (DbEntityNotFoundException)
+          {
+          }
+        }
+        PartitionScheme sqlPartitionScheme = sqlDataSpace1 as PartitionScheme;
         FileGroup sqlFilegroup = sqlDataSpace1 as FileGroup;
         if (sqlPartitionScheme != null)
         {
@@ -1432,8 +1435,8 @@ namespace Devart.DataCompare.SQLServer
           for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count; ++index1)
           {
             IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
-            if (sqlIndexedColumn.PartitionScheme > 0)
-              sortedList.Add(sqlIndexedColumn.PartitionScheme, sqlIndexedColumn.Column);
+            if (sqlIndexedColumn.SortOrderIndex > 0)
+              sortedList.Add(sqlIndexedColumn.SortOrderIndex, sqlIndexedColumn.Column);
           }
           stringBuilder.Append(" (");
           for (int index1 = 0; index1 < sortedList.Count; ++index1)
@@ -1444,7 +1447,7 @@ namespace Devart.DataCompare.SQLServer
           }
           stringBuilder.Append(')');
         }
-        else if (sqlFilegroup != null && !sqlFilegroup.IsDefault)
+        else if (sqlFilegroup != null && !sqlFilegroup.GetIsDefault())
         {
           stringBuilder.AppendLine();
           stringBuilder.Append("  ON ").Append(this.QualifyName(((DbEntity) sqlFilegroup).Name));
@@ -1486,7 +1489,7 @@ namespace Devart.DataCompare.SQLServer
           SqlDatabase database = ExtensionsForIDbEntity.FindParent<SqlDatabase>((IDbEntity) prop, "Database");
           // A collation equal to the database default is dropped, so the literal does not carry a
           // COLLATE clause.
-          if (database.Collation == variantKey.Name)
+          if (database.CollationName == variantKey.Name)
           {
             flag2 = false;
             variantKey.Name = (string) null;
@@ -1757,7 +1760,7 @@ namespace Devart.DataCompare.SQLServer
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
       IndexSet selection = step.Result.secondaryRange;
-      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.SourceOnly, selection.Count == selection.Capacity))
+      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.SourceOnly, selection.Count == selection.Capacity))
         this.GenerateInserts(step.Result, table, tablePair, selection, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, step.KeyIndex);
     }
 
@@ -1770,9 +1773,9 @@ namespace Devart.DataCompare.SQLServer
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
       IndexSet selection = step.Selection;
-      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.Both, false))
+      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.Different, false))
       {
-        ISqlValueReader valueReader = (ISqlValueReader) twoSideRecordReader.NotNullReader;
+        ISqlValueReader valueReader = (ISqlValueReader) twoSideRecordReader.Source;
         this.GenerateInserts(step.Result, table, tablePair, selection, (IRecordReader) twoSideRecordReader, valueReader, step.KeyIndex);
       }
     }
@@ -1925,7 +1928,7 @@ namespace Devart.DataCompare.SQLServer
         while (enumerator.MoveNext())
         {
           long rowIndex = enumerator.Current;
-          recordReader.SetRowIndex(rowIndex);
+          recordReader.Position = rowIndex;
           if (this.isCanceled)
             return;
           ++num3;
@@ -2071,7 +2074,7 @@ namespace Devart.DataCompare.SQLServer
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
       IndexSet targetOnly = step.Result.tertiaryRange;
       SqlIndex keyIndex = step.KeyIndex;
-      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.GetRecordReader(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.Capacity))
+      using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.Capacity))
         this.GenerateDeletes(step.Result, table, tablePair, targetOnly, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, keyIndex);
     }
 
@@ -2095,7 +2098,7 @@ namespace Devart.DataCompare.SQLServer
         while (enumerator.MoveNext())
         {
           long rowIndex = enumerator.Current;
-          recordReader.SetRowIndex(rowIndex);
+          recordReader.Position = rowIndex;
           if (this.isCanceled)
             return;
           ++num;
@@ -2124,8 +2127,8 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
-      IndexSet keys = step.Result.Both;
-      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).GetRecordReader(RecordReaderKind.Both, keys.Count == keys.Capacity))
+      IndexSet keys = step.Result.primaryRange;
+      using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).CreateRecordReaderWithOptions(RecordReaderKind.Different, keys.Count == keys.Capacity))
       {
         SqlIndex keyIndex = step.KeyIndex;
         return this.GenerateUpdates(step.Result, table, tablePair, keys, twoSideRecordReader, keyIndex);
@@ -2170,7 +2173,7 @@ namespace Devart.DataCompare.SQLServer
       string str3 = (this.settings.FullKeywords ? "DELETE FROM " : "DELETE ") + str1 + " WHERE ";
       SqlScriptGenerator.ValuePrintContext context = new SqlScriptGenerator.ValuePrintContext();
       context.Consumer = this.scriptConsumer;
-      context.Reader = ((IProvideFastSqlValueReader) recordReader.NotNullReader).GetFastValueReader();
+      context.Reader = ((IProvideFastSqlValueReader) recordReader.Source).GetFastValueReader();
       context.Settings = this.settings;
       context.QualifiedTableName = str1;
       context.WherePrintInfoList = valuePrintInfos;
@@ -2181,7 +2184,7 @@ namespace Devart.DataCompare.SQLServer
         while (enumerator.MoveNext())
         {
           long rowIndex = enumerator.Current;
-          ((IRecordReader) recordReader).SetRowIndex(rowIndex);
+          ((IRecordReader) recordReader).Position = rowIndex;
           if (this.isCanceled)
             return (SqlDataSyncStep_ReInsertRows) null;
           ++num2;
@@ -2189,7 +2192,7 @@ namespace Devart.DataCompare.SQLServer
           // Since UPDATE cannot change an identity column, a difference there turns the row into a
           // delete and re-insert.
           if (num1 >= 0)
-            flag = !recordReader.IsNull(valuePrintInfoList[num1].ReaderIndex);
+            flag = recordReader.IsColumnDifferent(valuePrintInfoList[num1].ReaderIndex);
           if (flag)
           {
             if (recordsInsertRow == null)
@@ -2213,7 +2216,7 @@ namespace Devart.DataCompare.SQLServer
             for (int index = 0; index < valuePrintInfoList.Count; ++index)
             {
               SqlScriptGenerator.ValuePrintInfo info = valuePrintInfoList[index];
-              if (!recordReader.IsNull(info.ReaderIndex))
+              if (recordReader.IsColumnDifferent(info.ReaderIndex))
               {
                 if (num3 == 0)
                 {
@@ -2429,7 +2432,7 @@ namespace Devart.DataCompare.SQLServer
     private SqlScriptGenerator.ValuePrintInfo GetPrintInfo(SqlColumn sourceColumn, SqlColumn targetColumn, SqlDataTypeDescriptor sourceType, SqlDataTypeDescriptor targetType, int readerIndex, bool valueForCondition, bool isComparisonKey)
     {
       SqlScriptGenerator.ValuePrintInfo valuePrintInfo = new SqlScriptGenerator.ValuePrintInfo();
-      valuePrintInfo.Column = sourceColumn;
+      valuePrintInfo.SourceColumn = sourceColumn;
       valuePrintInfo.TargetColumn = targetColumn;
       valuePrintInfo.SourceType = sourceType;
       valuePrintInfo.TargetType = targetType;
@@ -2511,7 +2514,7 @@ namespace Devart.DataCompare.SQLServer
           valuePrintInfo.Print = new SqlScriptGenerator.ValuePrinter(this.PrintValue_BinaryString);
           // Appending with .WRITE works only for max types that are neither FILESTREAM nor UDT.
           // Image also qualifies, through UPDATETEXT.
-          valuePrintInfo.CanAppendData = !targetColumn.IsFileStream && targetColumn.DataType != SqlDataType.CLR && targetColumn.MaxBytes >= (long) int.MaxValue;
+          valuePrintInfo.CanAppendData = !targetColumn.IsFileStream && targetColumn.DataType != SqlDataType.CLR && targetColumn.MaxLength >= (long) int.MaxValue;
           valuePrintInfo.IsDeprecatedLobType = sourceType.Type == SqlDataType.Image;
           break;
         case SqlDataType.Text:
@@ -2523,7 +2526,7 @@ namespace Devart.DataCompare.SQLServer
         case SqlDataType.XML:
         case SqlDataType.SysName:
           valuePrintInfo.Print = targetType.Type != SqlDataType.UniqueIdentifier ? new SqlScriptGenerator.ValuePrinter(this.PrintValue_CharString) : new SqlScriptGenerator.ValuePrinter(this.PrintValue_StringToGUID);
-          valuePrintInfo.CanAppendData = targetColumn.DataType != SqlDataType.XML && targetColumn.DataType != SqlDataType.CLR && targetColumn.MaxBytes >= (long) int.MaxValue;
+          valuePrintInfo.CanAppendData = targetColumn.DataType != SqlDataType.XML && targetColumn.DataType != SqlDataType.CLR && targetColumn.MaxLength >= (long) int.MaxValue;
           valuePrintInfo.IsDeprecatedLobType = sourceType.Type == SqlDataType.Text || sourceType.Type == SqlDataType.NText;
           break;
       }
@@ -2546,7 +2549,7 @@ namespace Devart.DataCompare.SQLServer
           SqlDatabase database = ExtensionsForIDbEntity.FindParent<SqlDatabase>((IDbEntity) targetColumn, "Database");
           // The collation is added only when it differs from the database default, so
           // same-collation values stay as plain literals.
-          if (database.Collation != sourceType.Collation)
+          if (database.CollationName != sourceType.Collation)
             valuePrintInfo.Suffix = (valuePrintInfo.Suffix ?? string.Empty) + " COLLATE " + sourceType.Collation;
         }
       }
@@ -3431,7 +3434,7 @@ namespace Devart.DataCompare.SQLServer
       else
       {
         SqlDataTypeDescriptor variantType = context.Reader.Fast_GetVariantType(info.ReaderIndex);
-        SqlScriptGenerator.ValuePrintInfo printInfo = this.GetPrintInfo(info.Column, info.TargetColumn, variantType, info.TargetType, info.ReaderIndex, info.IsCondition, info.IsComparisonKey);
+        SqlScriptGenerator.ValuePrintInfo printInfo = this.GetPrintInfo(info.SourceColumn, info.TargetColumn, variantType, info.TargetType, info.ReaderIndex, info.IsCondition, info.IsComparisonKey);
         printInfo.Print(ref printInfo, context);
       }
     }

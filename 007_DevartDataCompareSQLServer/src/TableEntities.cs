@@ -17,6 +17,10 @@ namespace Devart.DataCompare.SQLServer
 		/// <summary>
 		/// Alias for <see cref="Views"/> denoting functions, which can return table-set.
 		/// </summary>
-		Functions = 2
+		Functions = 2,
+		/// <summary>
+		/// The tables with their columns and indexes, as a data backup reads them.
+		/// </summary>
+		TablesStructure = Tables
 	}
 }

@@ -23,7 +23,7 @@ namespace Devart.DataCompare.SQLServer
         {
             // Both sides get arrays of this length, so KeyIndexColumns and each side's query columns
             // must hold at least this many entries. The key columns come first in the queries.
-            var colCount = compPair.ColumnsIndexCount;
+            var colCount = compPair.ColumnsTotalCount;
 
             compPair.Source.OrderByOffsets = new int[colCount];
             compPair.Source.CompareOffsets = new int[colCount];

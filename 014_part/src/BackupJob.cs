@@ -1,3 +1,4 @@
+extern alias DbSources;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -7,6 +8,7 @@ using Microsoft.WindowsAzure;
 using Microsoft.WindowsAzure.StorageClient;
 using Devart;
 using Devart.Parallel;
+using Devart.Streams;
 using Devart.DataCompare.SQLServer;
 using Devart.DbSources.SQLServer;
 using Devart.DbEntities.SQLServer;
@@ -22,12 +24,12 @@ public sealed class BackupJob
     /// while a run is in progress, and the m_* compare and sync fields exist only for the duration
     /// of one run.
     /// </summary>
-    private BackupTask m_Task;
-    private SchemaCompare m_SchemaCompare;
+    private AsyncTask m_Task;
+    private DatabaseComparison m_SchemaCompare;
     private SchemaSynchronizer m_SchemaSynchronizer;
     private SqlDataProject m_DataProject;
     private SqlDataCompareSession m_DataCompareSession;
-    private CompareResult m_CompareResult;
+    private DataCompareResult m_CompareResult;
     private SqlDataSyncSession m_DataSyncSession;
     private ProgressTracker m_Progress;
     private JobRecord m_Result;
@@ -175,13 +177,13 @@ public sealed class BackupJob
             m_Progress.SetContext(ProgressContext.Starting);
 
             if (Target == BackupTarget.DACService)
-                m_Task = new BackupTask(Backup_DAC);
+                m_Task = new AsyncTask(Backup_DAC);
             else if (Target == BackupTarget.DevartService)
-                m_Task = new BackupTask(Backup_Custom);
+                m_Task = new AsyncTask(Backup_Custom);
             else if (Target == BackupTarget.Server || Target == BackupTarget.Script)
-                m_Task = new BackupTask(Backup);
-            m_Task.Requested += new Action<BackupTask>(Task_Requested);
-            m_Task.Finalize += new EventHandler(Task_Finalize);
+                m_Task = new AsyncTask(Backup);
+            m_Task.SetCompletionCallback(Task_Requested);
+            m_Task.AddCompletedHandler(Task_Finalize);
             m_Task.Start();
             return m_Task;
         }
@@ -195,7 +197,7 @@ public sealed class BackupJob
         lock (this)
         {
             if (m_Task != null)
-                m_Task.RequestStop();
+                m_Task.Cancel();
         }
     }
 
@@ -233,12 +235,12 @@ public sealed class BackupJob
                 else if (m_DataSyncSession != null)
                     m_Progress.taskProgress = m_DataSyncSession.GetProgress().TotalProgress;
                 else if (m_Progress.task != null && m_Progress.GetContext() == ProgressContext.ReadObjects)
-                    m_Progress.taskProgress = ((ProgressState)m_Progress.task.AsyncState).Progress;
+                    m_Progress.taskProgress = ((DbSources::ProgressTracker)m_Progress.task.AsyncState).GetProgress();
             }
         }
     }
 
-    private void Task_Requested(BackupTask task)
+    private void Task_Requested(AsyncTask task)
     {
         // The progress lock is released before the lock on this is taken, so the two locks are
         // never held together on this path.
@@ -393,7 +395,7 @@ public sealed class BackupJob
 
     #region Backup_Direct
 
-    private object Backup(BackupTask task)
+    private object Backup(AsyncTask task)
     {
         JobRecord result = new JobRecord();
         result.SetStartedAt(DateTime.Now);
@@ -403,7 +405,7 @@ public sealed class BackupJob
         bool needServerCreateScript = !string.IsNullOrEmpty(TargetSettings.Label);
         bool needRestoreScript = destinationAssigned && needServerCreateScript;
 
-        DatabaseObject database = null;
+        SqlDatabase database = null;
         DateTime time;
 
         string tempDatabase = null;
@@ -470,7 +472,7 @@ public sealed class BackupJob
 
                 string sourceConnectionString = CreateSqlConnectionString(SourceSettings, sourceDatabase);
                 
-                if (task.IsStopRequested())
+                if (task.State == TaskState.Cancelled)
                     return null;
 
                 if (IncludeSchema)
@@ -478,35 +480,35 @@ public sealed class BackupJob
                     m_Progress.AdvanceStage(ProgressStage.SchemaRead, value2);
                     time = DateTime.Now;
 
-                    ModelSource sourceSchemaSource = new ModelSource();
-                    ModelSource sourceSchemaSource2 = new ModelSource();
+                    SqlSchemaSource sourceSchemaSource = new SqlSchemaSource();
+                    SqlSchemaSource sourceSchemaSource2 = new SqlSchemaSource();
                     sourceSchemaSource.ConnectionString = sourceConnectionString;
                     sourceSchemaSource2.ConnectionString = sourceConnectionString;
 
                     m_Progress.SetContext(ProgressContext.ReadServerInfo);
-                    DatabaseModel sourceServerInfo = sourceSchemaSource.GetServerInfo();
+                    SqlServerInfo sourceServerInfo = sourceSchemaSource.GetInfo();
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
-                    if (sourceServerInfo.EngineEdition != SqlServerEditions.SqlAzure)
+                    if (sourceServerInfo.Edition != SqlServerEditions.Azure)
                         throw new InvalidOperationException("The source server must be SQL Azure.");
 
-                    sourceSchemaSource2.GetServerInfo();
+                    sourceSchemaSource2.GetInfo();
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     m_Progress.SetContext(ProgressContext.ReadDatabaseInfo);
-                    database = sourceSchemaSource.GetDatabaseInfo(sourceDatabase);
+                    database = sourceSchemaSource.FindTable(sourceDatabase);
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     IAsyncTask task2;
                     lock (m_Progress)
                     {
-                        task2 = sourceSchemaSource.ReadModelAsync(database);
+                        task2 = sourceSchemaSource.LoadAsync(database);
                         m_Progress.SetContext(ProgressContext.ReadObjects);
                         m_Progress.BeginTask(task2, 1);
                     }
@@ -518,21 +520,21 @@ public sealed class BackupJob
                         m_Progress.CompleteTask();
                     }
 
-                    if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                        throw new InvalidOperationException(string.Format("Failed read database model objects: {0}", task2.Exception.Message), task2.Exception);
+                    if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                        throw new InvalidOperationException(string.Format("Failed read database model objects: {0}", task2.Error.Message), task2.Error);
 
-                    m_SchemaCompare = new SchemaCompare(sourceSchemaSource, sourceSchemaSource2);
-                    m_SchemaCompare.Mapping.Map(database, null);
+                    m_SchemaCompare = new DatabaseComparison(sourceSchemaSource, sourceSchemaSource2);
+                    m_SchemaCompare.GetMapping().Map(database, null);
                     m_Progress.SetContext(ProgressContext.OptimizeMap);
-                    m_SchemaCompare.DoMapping();
+                    m_SchemaCompare.WaitForMapping();
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     m_Progress.SetContext(ProgressContext.MapObjects);
-                    m_SchemaCompare.CheckDependencies();
+                    m_SchemaCompare.LoadObjects();
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     m_Progress.SetContext(ProgressContext.CloseConnections);
@@ -542,7 +544,7 @@ public sealed class BackupJob
                     result.SetActiveTime(DateTime.Now - time);
                 }
 
-                if (task.IsStopRequested())
+                if (task.State == TaskState.Cancelled)
                     return null;
 
                 if (IncludeData)
@@ -552,15 +554,15 @@ public sealed class BackupJob
 
                     SqlLiveDbDataSource sourceDataSource = new SqlLiveDbDataSource();
                     SqlLiveDbDataSource sourceDataSource2 = new SqlLiveDbDataSource();
-                    ((DbSourceWrapper)sourceDataSource).ConnectionString = sourceConnectionString;
-                    ((DbSourceWrapper)sourceDataSource2).ConnectionString = sourceConnectionString;
+                    ((SqlServerDbSource)sourceDataSource).ConnectionString = sourceConnectionString;
+                    ((SqlServerDbSource)sourceDataSource2).ConnectionString = sourceConnectionString;
 
                     if (IncludeSchema)
-                        ((ISqlDbSourceInternal)sourceDataSource).Init((ISqlDbSource)m_SchemaCompare.Source);
+                        ((ISqlDbSourceInternal)sourceDataSource).CopyFrom((ISqlDbSource)m_SchemaCompare.GetSource());
                     else
                     {
                         m_Progress.SetContext(ProgressContext.ReadDatabaseInfo);
-                        database = ((DbSourceWrapper)sourceDataSource).GetDatabaseInfo(sourceDatabase);
+                        database = ((SqlServerDbSource)sourceDataSource).FindTable(sourceDatabase);
 
                         IAsyncTask task2;
                         lock (m_Progress)
@@ -575,12 +577,12 @@ public sealed class BackupJob
                             m_Progress.CompleteTask();
                         }
 
-                        if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                            throw new InvalidOperationException(string.Format("Failed read database model tables: {0}", task2.Exception.Message), task2.Exception);
+                        if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                            throw new InvalidOperationException(string.Format("Failed read database model tables: {0}", task2.Error.Message), task2.Error);
                     }
-                    ((ISqlDbSourceInternal)sourceDataSource2).Init(sourceDataSource);
+                    ((ISqlDbSourceInternal)sourceDataSource2).CopyFrom(sourceDataSource);
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     m_DataProject = new SqlDataProject(sourceDataSource, sourceDataSource2);
@@ -590,7 +592,7 @@ public sealed class BackupJob
                     sourceDatabasePair.SchemaMapping.DoMapping();
                     sourceDatabasePair.TableMapping.DoMapping();
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     m_DataProject.Mapping.OptionsStorage.Overwrite.Set(sourceDatabasePair, true);
@@ -626,10 +628,10 @@ public sealed class BackupJob
                         {
                             m_Progress.CompleteTask();
                         }
-                        m_CompareResult = (CompareResult)task2.Result;
+                        m_CompareResult = (DataCompareResult)task2.Result;
 
-                        if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                            throw new InvalidOperationException(string.Format("Failed to download data from tables: {0}", task2.Exception.Message), task2.Exception);
+                        if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                            throw new InvalidOperationException(string.Format("Failed to download data from tables: {0}", task2.Error.Message), task2.Error);
                     }
                     finally
                     {
@@ -641,13 +643,13 @@ public sealed class BackupJob
                     }
 
                     m_Progress.SetContext(ProgressContext.CloseConnections);
-                    ((DbSourceWrapper)sourceDataSource).Disconnect();
-                    ((DbSourceWrapper)sourceDataSource2).Disconnect();
+                    ((SqlServerDbSource)sourceDataSource).Disconnect();
+                    ((SqlServerDbSource)sourceDataSource2).Disconnect();
 
                     result.SetTotalTime(DateTime.Now - time);
                 }
 
-                if (task.IsStopRequested())
+                if (task.State == TaskState.Cancelled)
                     return null;
             }
             finally
@@ -679,20 +681,20 @@ public sealed class BackupJob
                     OpenOutputStream(container);
                     try
                     {
-                        if (task.IsStopRequested())
+                        if (task.State == TaskState.Cancelled)
                             return null;
 
 
                         if (IncludeSchema)
                         {
-                            m_SchemaCompare.Options.SyncDatabase.Set(m_SchemaCompare.Mapping[0], false);
-                            m_SchemaCompare.Options.SaveSyncScript.Set(m_SchemaCompare.Mapping[0], true);
-                            m_SchemaCompare.Options.OutputDirectory.Set(m_SchemaCompare.Mapping[0], StorageSettings.GetHost());
-                            m_SchemaCompare.Options.OutputFileName.Set(m_SchemaCompare.Mapping[0], StorageSettings.GetDatabase());
+                            m_SchemaCompare.GetOptions().syncDatabase.Set(m_SchemaCompare.GetMapping()[0], false);
+                            m_SchemaCompare.GetOptions().saveSyncScript.Set(m_SchemaCompare.GetMapping()[0], true);
+                            m_SchemaCompare.GetOptions().outputDirectory.Set(m_SchemaCompare.GetMapping()[0], StorageSettings.GetHost());
+                            m_SchemaCompare.GetOptions().outputFileName.Set(m_SchemaCompare.GetMapping()[0], StorageSettings.GetDatabase());
                             if (StorageSettings.GetUseEncryption())
                             {
-                                m_SchemaCompare.Options.ZipOutput.Set(m_SchemaCompare.Mapping[0], true);
-                                m_SchemaCompare.Options.AppendOutput.Set(m_SchemaCompare.Mapping[0], true);
+                                m_SchemaCompare.GetOptions().zipOutput.Set(m_SchemaCompare.GetMapping()[0], true);
+                                m_SchemaCompare.GetOptions().appendOutput.Set(m_SchemaCompare.GetMapping()[0], true);
                             }
 
                             m_SchemaSynchronizer = new SchemaSynchronizer(m_SchemaCompare);
@@ -712,10 +714,10 @@ public sealed class BackupJob
                                     m_Progress.task = null;
                                 }
 
-                                if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                                    throw new InvalidOperationException(string.Format("Failed to build schema synchronization plan: {0}", task2.Exception.Message), task2.Exception);
+                                if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                                    throw new InvalidOperationException(string.Format("Failed to build schema synchronization plan: {0}", task2.Error.Message), task2.Error);
 
-                                if (task.IsStopRequested())
+                                if (task.State == TaskState.Cancelled)
                                     return null;
 
                                 IAsyncTask task3;
@@ -723,7 +725,7 @@ public sealed class BackupJob
                                 {
                                     m_Progress.SetContext(ProgressContext.CreateSchemaSyncScript);
                                     if (container.Count > 0)
-                                        m_SchemaSynchronizer.SetPackageObject(container[container.Count - 1]);
+                                        m_SchemaSynchronizer.SetOutputTarget(container[container.Count - 1]);
                                     task3 = m_SchemaSynchronizer.StartSynchronize();
                                     m_Progress.BeginTask(task3, 0.05f);
                                 }
@@ -733,24 +735,24 @@ public sealed class BackupJob
                                     m_Progress.CompleteTask();
                                 }
 
-                                if (!task.IsStopRequested())
+                                if (task.State != TaskState.Cancelled)
                                 {
-                                    SyncResult taskResult = (SyncResult)task3.Result;
-                                    if (taskResult.IsFailed)
-                                        throw new InvalidOperationException(string.Format("Failed to build schema synchronization script: {0}", taskResult.Errors[0].Error.Message), taskResult.Errors[0].Error);
+                                    ComparisonReport taskResult = (ComparisonReport)task3.Result;
+                                    if (!taskResult.IsSuccessful)
+                                        throw new InvalidOperationException(string.Format("Failed to build schema synchronization script: {0}", taskResult.Errors[0].Exception.Message), taskResult.Errors[0].Exception);
                                 }
                             }
                             finally
                             {
                                 lock (this)
                                 {
-                                    m_SchemaSynchronizer.SetPackageObject(null);
+                                    m_SchemaSynchronizer.SetOutputTarget(null);
                                     m_SchemaSynchronizer = null;
                                 }
                             }
                         }
                         
-                        if (task.IsStopRequested())
+                        if (task.State == TaskState.Cancelled)
                             return null;
 
 
@@ -788,11 +790,11 @@ public sealed class BackupJob
                                         m_Progress.task = null;
                                     }
 
-                                    if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                                        throw new InvalidOperationException(string.Format("Failed to build data synchronization plan: {0}", task2.Exception.Message), task2.Exception);
+                                    if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                                        throw new InvalidOperationException(string.Format("Failed to build data synchronization plan: {0}", task2.Error.Message), task2.Error);
                                 }
 
-                                if (task.IsStopRequested())
+                                if (task.State == TaskState.Cancelled)
                                     return null;
 
                                 IAsyncTask task3;
@@ -810,7 +812,7 @@ public sealed class BackupJob
                                     m_Progress.CompleteTask();
                                 }
 
-                                if (!task.IsStopRequested())
+                                if (task.State != TaskState.Cancelled)
                                 {
                                     SqlDataSyncSessionResult result2 = (SqlDataSyncSessionResult)task3.Result;
                                     if (result2.IsFailed)
@@ -827,7 +829,7 @@ public sealed class BackupJob
                             }
                         }
 
-                        if (task.IsStopRequested())
+                        if (task.State == TaskState.Cancelled)
                             return null;
                     }
                     finally
@@ -849,7 +851,7 @@ public sealed class BackupJob
                     result.SetIsCancelled(true);
                 }
 
-                if (task.IsStopRequested())
+                if (task.State == TaskState.Cancelled)
                     return null;
 
                 if (needServerCreateScript)
@@ -864,12 +866,12 @@ public sealed class BackupJob
 
                     m_Progress.SetContext(ProgressContext.ReadServerInfo);
                     string targetConnectionString = CreateSqlConnectionString(TargetSettings, "master");
-                    DbSourceWrapper targetSchemaSource = new DbSourceWrapper();
+                    SqlServerDbSource targetSchemaSource = new SqlServerDbSource();
                     try
                     {
                         targetSchemaSource.ConnectionString = targetConnectionString;
-                        DatabaseModel targetServerInfo = targetSchemaSource.GetServerInfo();
-                        ((DatabaseEntity)(DatabaseModel)database.Parent).GetServerDescription().SetVersion(((DatabaseEntity)targetServerInfo).GetServerDescription().GetVersion(), targetServerInfo.EngineEdition);
+                        SqlServerInfo targetServerInfo = targetSchemaSource.GetInfo();
+                        ((SqlServerInfo)database.Parent).GetServerInfo().SetVersionInfo(targetServerInfo.GetServerInfo().Version, targetServerInfo.Edition);
                     }
                     finally
                     {
@@ -877,14 +879,14 @@ public sealed class BackupJob
                             ((IDisposable)targetSchemaSource).Dispose();
                     }
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
                     if (IncludeSchema)
                     {
-                        m_SchemaCompare.Options.SaveSyncScript.Set(m_SchemaCompare.Mapping[0], false);
-                        m_SchemaCompare.Options.SyncDatabase.Set(m_SchemaCompare.Mapping[0], true);
-                        ((ISqlDbSource)m_SchemaCompare.Target).ConnectionString = targetConnectionString;
+                        m_SchemaCompare.GetOptions().saveSyncScript.Set(m_SchemaCompare.GetMapping()[0], false);
+                        m_SchemaCompare.GetOptions().syncDatabase.Set(m_SchemaCompare.GetMapping()[0], true);
+                        ((ISqlDbSource)m_SchemaCompare.GetTarget()).ConnectionString = targetConnectionString;
 
                         m_SchemaSynchronizer = new SchemaSynchronizer(m_SchemaCompare);
                         try
@@ -902,10 +904,10 @@ public sealed class BackupJob
                                 m_Progress.task = null;
                             }
 
-                            if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                                throw new InvalidOperationException(string.Format("Failed to build schema synchronization plan: {0}", task2.Exception.Message), task2.Exception);
+                            if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                                throw new InvalidOperationException(string.Format("Failed to build schema synchronization plan: {0}", task2.Error.Message), task2.Error);
 
-                            if (task.IsStopRequested())
+                            if (task.State == TaskState.Cancelled)
                                 return null;
 
                             IAsyncTask task3;
@@ -921,11 +923,11 @@ public sealed class BackupJob
                                 m_Progress.CompleteTask();
                             }
 
-                            if (!task.IsStopRequested())
+                            if (task.State != TaskState.Cancelled)
                             {
-                                SyncResult taskResult = (SyncResult)task3.Result;
-                                if (taskResult.IsFailed)
-                                    throw new InvalidOperationException(string.Format("Failed to copy database schema: {0}", taskResult.Errors[0].Error.Message), taskResult.Errors[0].Error);
+                                ComparisonReport taskResult = (ComparisonReport)task3.Result;
+                                if (!taskResult.IsSuccessful)
+                                    throw new InvalidOperationException(string.Format("Failed to copy database schema: {0}", taskResult.Errors[0].Exception.Message), taskResult.Errors[0].Exception);
                             }
                         }
                         finally
@@ -937,7 +939,7 @@ public sealed class BackupJob
                         }
                     }
 
-                    if (task.IsStopRequested())
+                    if (task.State == TaskState.Cancelled)
                         return null;
 
 
@@ -965,11 +967,11 @@ public sealed class BackupJob
                                     m_Progress.task = null;
                                 }
 
-                                if (!task.IsStopRequested() && task2.State != TaskState.Completed)
-                                    throw new InvalidOperationException(string.Format("Failed to build data synchronization plan: {0}", task2.Exception.Message), task2.Exception);
+                                if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
+                                    throw new InvalidOperationException(string.Format("Failed to build data synchronization plan: {0}", task2.Error.Message), task2.Error);
                             }
 
-                            if (task.IsStopRequested())
+                            if (task.State == TaskState.Cancelled)
                                 return null;
 
                             IAsyncTask task3;
@@ -985,7 +987,7 @@ public sealed class BackupJob
                                 m_Progress.CompleteTask();
                             }
 
-                            if (!task.IsStopRequested())
+                            if (task.State != TaskState.Cancelled)
                             {
                                 SqlDataSyncSessionResult result2 = (SqlDataSyncSessionResult)task3.Result;
                                 if (result2.IsFailed)
@@ -1025,7 +1027,7 @@ public sealed class BackupJob
 
             // A stop request marks the result faulted, whether or not an error occurred. Otherwise
             // the run is complete only if no error was recorded.
-            if (task.IsStopRequested())
+            if (task.State == TaskState.Cancelled)
                 result.SetIsFaulted(true);
             else
                 result.SetIsCompleted(result.GetError() == null);
@@ -1045,7 +1047,7 @@ public sealed class BackupJob
 
     #region Backup_DAC
 
-    private object Backup_DAC(BackupTask task)
+    private object Backup_DAC(AsyncTask task)
     {
         JobRecord result = new JobRecord();
         result.SetStartedAt(DateTime.Now);
@@ -1121,7 +1123,7 @@ public sealed class BackupJob
 
     #region DatabaseCopy
 
-    private void CreateDBCopy(BackupTask asyncTask, string sourceDatabase, string tempDatabase)
+    private void CreateDBCopy(AsyncTask asyncTask, string sourceDatabase, string tempDatabase)
     {
         bool created = false;
         bool successful = false;
@@ -1135,15 +1137,15 @@ public sealed class BackupJob
 
                 masterConnection.Open();
 
-                if (asyncTask.IsStopRequested())
+                if (asyncTask.State == TaskState.Cancelled)
                     return;
 
                 using (SqlCommand command = masterConnection.CreateCommand())
                 {
                     // Both names are quoted because the temp name is built from the user-supplied
                     // database name.
-                    command.CommandText = "CREATE DATABASE " + SqlIdentifierQuoter.Quote(tempDatabase)
-                        + " AS COPY OF " + SqlIdentifierQuoter.Quote(sourceDatabase);
+                    command.CommandText = "CREATE DATABASE " + SqlIdentifier.Quote(tempDatabase)
+                        + " AS COPY OF " + SqlIdentifier.Quote(sourceDatabase);
                     
                     try
                     {
@@ -1158,7 +1160,7 @@ public sealed class BackupJob
 
                     created = true;
 
-                    if (asyncTask.IsStopRequested())
+                    if (asyncTask.State == TaskState.Cancelled)
                         return;
 
                     command.CommandText = "SELECT\r\n" +
@@ -1178,12 +1180,12 @@ public sealed class BackupJob
                     // Polls once a second until the copy leaves the Copying state or a stop is
                     // requested. If no row is returned, polling continues. Any state other than
                     // Copying ends the wait, and a state other than Online throws.
-                    while (!successful && !asyncTask.IsStopRequested())
+                    while (!successful && asyncTask.State != TaskState.Cancelled)
                     {
                         System.Threading.Thread.Sleep(1000);
                         using (SqlDataReader reader = command.ExecuteReader())
                         {
-                            while (reader.Read() && !asyncTask.IsStopRequested())
+                            while (reader.Read() && asyncTask.State != TaskState.Cancelled)
                             {
                                 SqlDatabaseStates state = (SqlDatabaseStates)Convert.ToInt32(reader.GetValue(0));
                                 if (state == SqlDatabaseStates.Copying)
@@ -1234,7 +1236,7 @@ public sealed class BackupJob
 
                 using (SqlCommand command = connection.CreateCommand())
                 {
-                    command.CommandText = "DROP DATABASE " + SqlIdentifierQuoter.Quote(tempDatabase); 
+                    command.CommandText = "DROP DATABASE " + SqlIdentifier.Quote(tempDatabase); 
                     command.ExecuteNonQuery(); 
                 }
             }
@@ -1386,7 +1388,7 @@ public sealed class BackupJob
 
         blob.Metadata["Server"] = SourceSettings.Label;
         blob.Metadata["Login"] = SourceSettings.Title;
-        blob.Metadata["Password"] = PasswordProtector.Encode(SourceSettings.Summary);
+        blob.Metadata["Password"] = StringCipher.Encrypt(SourceSettings.Summary);
         blob.Metadata["Database"] = SourceSettings.Category;
 
         blob.SetProperties();
@@ -1401,7 +1403,7 @@ public sealed class BackupJob
         {
             try
             {
-                m_CompareResult.Release();
+                m_CompareResult.Dispose();
             }
             catch { }
             m_CompareResult = null;
@@ -1421,7 +1423,7 @@ public sealed class BackupJob
         {
             try
             {
-                m_SchemaCompare.Release();
+                m_SchemaCompare.Dispose();
             }
             catch { }
             m_SchemaCompare = null;
@@ -1453,7 +1455,7 @@ public sealed class BackupJob
 
     #region Backup_Custom
 
-    private object Backup_Custom(BackupTask task)
+    private object Backup_Custom(AsyncTask task)
     {
         TcpClient client = new TcpClient();
         client.ExclusiveAddressUse = false;
@@ -1473,7 +1475,7 @@ public sealed class BackupJob
                 using (NetworkStream networkStream = client.GetStream())
                 {
                     Guid clientId = Guid.NewGuid();
-                    RestoreMessage protocol = new RestoreMessage();
+                    BinaryMessage protocol = new BinaryMessage();
                     int flags = 0;
                     // Request flags: bit 0 is schema, bit 1 is data, bit 2 is temp copy.
                     if (IncludeSchema)
@@ -1482,15 +1484,15 @@ public sealed class BackupJob
                         flags |= 0x02;
                     if (UseTempCopy)
                         flags |= 0x04;
-                    protocol.SetCommand(1, flags);
-                    protocol.SetClientId(clientId);
+                    protocol.BeginMessage(1, flags);
+                    protocol.WriteGuid(clientId);
                     CompleteCommand(protocol);
                     protocol.Send(networkStream);
                     protocol.Receive(networkStream);
 
-                    if (protocol.ReceiveCommand() != 1)
+                    if (protocol.SourceId != 1)
                     {
-                        Exception error = protocol.ReceiveException();
+                        Exception error = protocol.ReadException();
                         throw new InvalidOperationException("The Azure service has rejected the backup request:\r\n" + error.Message, error);
                     }
 
@@ -1500,39 +1502,39 @@ public sealed class BackupJob
                     // result arrives.
                     while (true)
                     {
-                        if (task.IsStopRequested())
+                        if (task.State == TaskState.Cancelled)
                         {
-                            protocol.SetCommand(4, 0);
-                            protocol.SetClientId(clientId);
+                            protocol.BeginMessage(4, 0);
+                            protocol.WriteGuid(clientId);
                             protocol.Send(networkStream);
                         }
                         else
                         {
-                            protocol.SetCommand(3, 0);
-                            protocol.SetClientId(clientId);
+                            protocol.BeginMessage(3, 0);
+                            protocol.WriteGuid(clientId);
                             protocol.Send(networkStream);
                         }
 
                         protocol.Receive(networkStream);
 
-                        if (protocol.ReceiveCommand() == 3)
+                        if (protocol.SourceId == 3)
                             ReceiveProgress(protocol);
 
-                        else if (protocol.ReceiveCommand() == 4)
+                        else if (protocol.SourceId == 4)
                         {
                             m_Result = ReceiveResult(protocol);
                             break;
                         }
-                        else if (protocol.ReceiveCommand() == -1)
+                        else if (protocol.SourceId == -1)
                         {
-                            Exception exception = protocol.ReceiveException();
+                            Exception exception = protocol.ReadException();
                             throw new InvalidOperationException("The Azure service returned an error:\r\n" + exception.Message, exception);
                         }
 
                         System.Threading.Thread.Sleep(500);
                     }
 
-                    protocol.SetCommand(0, 0);
+                    protocol.BeginMessage(0, 0);
                     protocol.Send(networkStream);
                 }
             }
@@ -1559,112 +1561,112 @@ public sealed class BackupJob
         return m_Result;
     }
 
-    private void CompleteCommand(RestoreMessage protocol)
+    private void CompleteCommand(BinaryMessage protocol)
     {
         if (!string.IsNullOrEmpty(SourceSettings.Label))
         {
-            protocol.SetProperty(1);
-            protocol.SetProperty(SourceSettings.Label);
+            protocol.WriteByte(1);
+            protocol.WriteString(SourceSettings.Label);
         }
         if (!string.IsNullOrEmpty(SourceSettings.Title))
         {
-            protocol.SetProperty(2);
-            protocol.SetProperty(SourceSettings.Title);
+            protocol.WriteByte(2);
+            protocol.WriteString(SourceSettings.Title);
         }
         if (!string.IsNullOrEmpty(SourceSettings.Summary))
         {
-            protocol.SetProperty(3);
-            protocol.SetProperty(PasswordProtector.Encode(SourceSettings.Summary));
+            protocol.WriteByte(3);
+            protocol.WriteString(StringCipher.Encrypt(SourceSettings.Summary));
         }
         if (!string.IsNullOrEmpty(SourceSettings.Category))
         {
-            protocol.SetProperty(4);
-            protocol.SetProperty(SourceSettings.Category);
+            protocol.WriteByte(4);
+            protocol.WriteString(SourceSettings.Category);
         }
         if (!string.IsNullOrEmpty(SourceSettings.Reference))
         {
-            protocol.SetProperty(5);
-            protocol.SetProperty(SourceSettings.Reference);
+            protocol.WriteByte(5);
+            protocol.WriteString(SourceSettings.Reference);
         }
         if (!string.IsNullOrEmpty(SourceSettings.Remark))
         {
-            protocol.SetProperty(6);
-            protocol.SetProperty(PasswordProtector.Encode(SourceSettings.Remark));
+            protocol.WriteByte(6);
+            protocol.WriteString(StringCipher.Encrypt(SourceSettings.Remark));
         }
-        protocol.SetProperty(7);
-        protocol.SetProperty(3);
+        protocol.WriteByte(7);
+        protocol.WriteByte(3);
         if (!string.IsNullOrEmpty(StorageSettings.GetHost()))
         {
-            protocol.SetProperty(10);
-            protocol.SetProperty(StorageSettings.GetHost());
+            protocol.WriteByte(10);
+            protocol.WriteString(StorageSettings.GetHost());
         }
         if (!string.IsNullOrEmpty(StorageSettings.GetDatabase()))
         {
-            protocol.SetProperty(11);
-            protocol.SetProperty(StorageSettings.GetDatabase());
+            protocol.WriteByte(11);
+            protocol.WriteString(StorageSettings.GetDatabase());
         }
         if (!string.IsNullOrEmpty(StorageSettings.GetUser()))
         {
-            protocol.SetProperty(12);
-            protocol.SetProperty(StorageSettings.GetUser());
+            protocol.WriteByte(12);
+            protocol.WriteString(StorageSettings.GetUser());
         }
         if (!string.IsNullOrEmpty(CloudSettings.GetUserName()))
         {
-            protocol.SetProperty(20);
-            protocol.SetProperty(CloudSettings.GetUserName());
+            protocol.WriteByte(20);
+            protocol.WriteString(CloudSettings.GetUserName());
         }
         if (!string.IsNullOrEmpty(CloudSettings.GetPassword()))
         {
-            protocol.SetProperty(21);
-            protocol.SetProperty(PasswordProtector.Encode(CloudSettings.GetPassword()));
+            protocol.WriteByte(21);
+            protocol.WriteString(StringCipher.Encrypt(CloudSettings.GetPassword()));
         }
         if (!string.IsNullOrEmpty(CloudSettings.GetDomain()))
         {
-            protocol.SetProperty(22);
-            protocol.SetProperty(PasswordProtector.Encode(CloudSettings.GetDomain()));
+            protocol.WriteByte(22);
+            protocol.WriteString(StringCipher.Encrypt(CloudSettings.GetDomain()));
         }
         if (!string.IsNullOrEmpty(CloudSettings.GetDomain()))
         {
-            protocol.SetProperty(23);
-            protocol.SetProperty(CloudSettings.GetRememberMe() ? (byte)0x01 : (byte)0x00);
+            protocol.WriteByte(23);
+            protocol.WriteByte(CloudSettings.GetRememberMe() ? (byte)0x01 : (byte)0x00);
         }
         // A property id of 0 ends the property list.
-        protocol.SetProperty(0);
+        protocol.WriteByte(0);
     }
 
-    private void ReceiveProgress(RestoreMessage protocol)
+    private void ReceiveProgress(BinaryMessage protocol)
     {
         lock (m_Progress)
         {
             // The fields are read in wire order and under the progress lock, so snapshots never
             // mix values from two updates.
-            m_Progress.SetStage((ProgressStage)protocol.ReceiveByte());
-            m_Progress.SetContext((ProgressContext)protocol.ReceiveByte());
-            m_Progress.completedStageWeight = protocol.ReceiveFloat();
-            m_Progress.stageWeight = protocol.ReceiveFloat();
-            m_Progress.stageWork = protocol.ReceiveFloat();
-            m_Progress.taskProgress = protocol.ReceiveFloat();
-            m_Progress.taskWeight = protocol.ReceiveFloat();
+            m_Progress.SetStage((ProgressStage)protocol.ReadByte());
+            m_Progress.SetContext((ProgressContext)protocol.ReadByte());
+            m_Progress.completedStageWeight = protocol.ReadSingle();
+            m_Progress.stageWeight = protocol.ReadSingle();
+            m_Progress.stageWork = protocol.ReadSingle();
+            m_Progress.taskProgress = protocol.ReadSingle();
+            m_Progress.taskWeight = protocol.ReadSingle();
         }
     }
 
-    private JobRecord ReceiveResult(RestoreMessage protocol)
+    private JobRecord ReceiveResult(BinaryMessage protocol)
     {
         JobRecord result = new JobRecord();
         // Result flags: 1 is completed, 2 is faulted, 4 is cancelled, 8 is started. The fields
         // must be read in the order the service writes them.
-        result.SetIsCompleted((protocol.ReceiveFlags() & 1) != 0);
-        result.SetIsFaulted((protocol.ReceiveFlags() & 2) != 0);
-        result.SetIsCancelled((protocol.ReceiveFlags() & 4) != 0);
-        result.SetIsStarted((protocol.ReceiveFlags() & 8) != 0);
-        result.SetError(protocol.ReceiveException());
-        result.SetStartedAt(protocol.ReceiveDate());
-        result.SetFinishedAt(protocol.ReceiveDate());
-        result.SetWaitTime(protocol.ReceiveInterval());
-        result.SetActiveTime(protocol.ReceiveInterval());
-        result.SetTotalTime(protocol.ReceiveInterval());
-        result.SetPauseTime(protocol.ReceiveInterval());
-        result.SetIdleTime(protocol.ReceiveInterval());
+        result.SetIsCompleted((protocol.ReadByte() & 1) != 0);
+        result.SetIsFaulted((protocol.ReadByte() & 2) != 0);
+        result.SetIsCancelled((protocol.ReadByte() & 4) != 0);
+        result.SetIsStarted((protocol.ReadByte() & 8) != 0);
+        result.SetError(protocol.ReadException());
+        result.SetStartedAt(protocol.ReadDateTime());
+        result.SetFinishedAt(protocol.ReadDateTime());
+        result.SetWaitTime(protocol.ReadTimeSpan());
+        result.SetActiveTime(protocol.ReadTimeSpan());
+        result.SetTotalTime(protocol.ReadTimeSpan());
+        result.SetPauseTime(protocol.ReadTimeSpan());
+        result.SetIdleTime(protocol.ReadTimeSpan());
         return result;
     }
 

@@ -8,16 +8,17 @@ using System.Threading;
 using Microsoft.WindowsAzure;
 using Microsoft.WindowsAzure.StorageClient;
 using System.Net;
+using ICSharpCode.SharpZipLib.Zip;
 
 /// <summary>
 /// Represents a restore process in which a SQL Azure backup is restored to a SQL Azure server.
 /// </summary>
 public sealed class DatabaseRestorer
 {
-    private BackupTask _restoreThread;
+    private AsyncTask _restoreThread;
     private StageProgressTracker _restoreProgress;
     private JobStatus _restoreResult;
-    private ScriptExecutor _scriptExecutor;
+    private ScriptRunner _scriptExecutor;
     private bool? _isAzure;
     private volatile Exception _scriptExecutionError;
     private string _currentDatabaseName;
@@ -94,7 +95,7 @@ public sealed class DatabaseRestorer
                 // The executor reports 0–100, while stageProgress is a fraction of 1. The snapshot
                 // is copied under the lock so callers never see fields from two different updates.
                 if (_scriptExecutor != null)
-                    _restoreProgress.stageProgress = _scriptExecutor.GetProgressPercent() * 0.01f;
+                    _restoreProgress.stageProgress = _scriptExecutor.Progress * 0.01f;
                 StageProgressTracker snapshot = new StageProgressTracker();
                 snapshot.SetStage(_restoreProgress.GetStage());
                 snapshot.completedStageWeight = _restoreProgress.completedStageWeight;
@@ -287,13 +288,13 @@ public sealed class DatabaseRestorer
             ValidateSettings();
             _restoreResult = null;
             if (string.IsNullOrEmpty(this.DacpacSettings.GetMessage()))
-                _restoreThread = new BackupTask(VerifyBackup);
+                _restoreThread = new AsyncTask(VerifyBackup);
             else
-                _restoreThread = new BackupTask(RestoreFromCloud);
+                _restoreThread = new AsyncTask(RestoreFromCloud);
             // Cancellation stops only the active script executor. The staged loop then notices
-            // IsCancellationRequested between stages.
-            _restoreThread.SetCancelHandler(RolbackChanges);
-            _restoreThread.SetCompletedHandler(threadFinished);
+            // the cancel request between stages.
+            _restoreThread.SetCompletionCallback(RolbackChanges);
+            _restoreThread.AddCompletedHandler(threadFinished);
             _restoreThread.Start();
             return _restoreThread;
         }
@@ -333,7 +334,7 @@ public sealed class DatabaseRestorer
 
     #region Non-Public Methods
 
-    private void RolbackChanges(BackupTask sender)
+    private void RolbackChanges(AsyncTask sender)
     {
         lock (this._restoreProgress)
         {
@@ -409,7 +410,7 @@ public sealed class DatabaseRestorer
     }
     #endregion
     #region Documents Preparing
-    private object VerifyBackup(BackupTask sender)
+    private object VerifyBackup(AsyncTask sender)
     {
         DateTime startTime;
         JobStatus restoreResult = new JobStatus();
@@ -457,23 +458,22 @@ public sealed class DatabaseRestorer
                             // The executor is created under the progress lock because Progress and
                             // RolbackChanges read _scriptExecutor under that same lock from other
                             // threads.
-                            this._scriptExecutor = new ScriptExecutor(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.ServerScript), true, (Encoding)null);
-                            this._scriptExecutor.SetUseTransaction(false);
-                            this._scriptExecutor.SetCommandTimeout(36000);
+                            this._scriptExecutor = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.ServerScript), true, (Encoding)null);
+                            this._scriptExecutor.CommandTimeout = 36000;
                             // Only the server script gets the name-rewriting callback. It sets
                             // _restoreName when no target was given, which the check after this
                             // stage relies on.
-                            this._scriptExecutor.SetProgressCallback(new ProgressCallback(ReplaceDatabaseName));
-                            this._scriptExecutor.SetMessageCallback(new MessageCallback(SaveError));
+                            this._scriptExecutor.BatchPreparing += ReplaceDatabaseName;
+                            this._scriptExecutor.ErrorOccurred += SaveError;
                         }
-                        _scriptExecutor.Execute();
-                        _scriptExecutor.Wait(-1);
+                        _scriptExecutor.StartWorkers();
+                        _scriptExecutor.WaitForFinish(-1);
                     }
                     finally
                     {
                         lock (this._restoreProgress)
                         {
-                            try { if (this._scriptExecutor != null) this._scriptExecutor.Close(); }
+                            try { if (this._scriptExecutor != null) this._scriptExecutor.Dispose(); }
                             catch { }
                             this._scriptExecutor = null;
                         }
@@ -495,7 +495,7 @@ public sealed class DatabaseRestorer
                 if (string.IsNullOrEmpty(_restoreName))
                     throw new InvalidOperationException("The target database name was not find out.");
 
-                if (sender.IsCancellationRequested())
+                if (sender.State == Devart.Parallel.TaskState.Cancelled)
                     return null;
                 _restoreProgress.AdvanceStage(ProgressStep.SchemaScript, schemaProgress);
                 startTime = DateTime.Now;
@@ -506,19 +506,18 @@ public sealed class DatabaseRestorer
                     {
                         lock (this._restoreProgress)
                         {
-                            this._scriptExecutor = new ScriptExecutor(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.SchemaScript), true, (Encoding)null);
-                            this._scriptExecutor.SetUseTransaction(false);
-                            this._scriptExecutor.SetCommandTimeout(36000);
-                            this._scriptExecutor.SetMessageCallback(new MessageCallback(SaveError));
+                            this._scriptExecutor = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.SchemaScript), true, (Encoding)null);
+                            this._scriptExecutor.CommandTimeout = 36000;
+                            this._scriptExecutor.ErrorOccurred += SaveError;
                         }
-                        _scriptExecutor.Execute();
-                        _scriptExecutor.Wait(-1);
+                        _scriptExecutor.StartWorkers();
+                        _scriptExecutor.WaitForFinish(-1);
                     }
                     finally
                     {
                         lock (this._restoreProgress)
                         {
-                            try { if (this._scriptExecutor != null) this._scriptExecutor.Close(); }
+                            try { if (this._scriptExecutor != null) this._scriptExecutor.Dispose(); }
                             catch { }
                             this._scriptExecutor = null;
                         }
@@ -530,7 +529,7 @@ public sealed class DatabaseRestorer
                 restoreResult.SetActiveTime(DateTime.Now - startTime);
                 restoreResult.SetIsStarted(true);
             }
-            if (sender.IsCancellationRequested())
+            if (sender.State == Devart.Parallel.TaskState.Cancelled)
                 return null;
             if (this.ImportData)
             {
@@ -543,19 +542,18 @@ public sealed class DatabaseRestorer
                     {
                         lock (this._restoreProgress)
                         {
-                            this._scriptExecutor = new ScriptExecutor(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.DataScript), true, (Encoding)null);
-                            this._scriptExecutor.SetUseTransaction(false);
-                            this._scriptExecutor.SetCommandTimeout(36000);
-                            this._scriptExecutor.SetMessageCallback(new MessageCallback(SaveError));
+                            this._scriptExecutor = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.DataScript), true, (Encoding)null);
+                            this._scriptExecutor.CommandTimeout = 36000;
+                            this._scriptExecutor.ErrorOccurred += SaveError;
                         }
-                        _scriptExecutor.Execute();
-                        _scriptExecutor.Wait(-1);
+                        _scriptExecutor.StartWorkers();
+                        _scriptExecutor.WaitForFinish(-1);
                     }
                     finally
                     {
                         lock (this._restoreProgress)
                         {
-                            try { if (this._scriptExecutor != null) this._scriptExecutor.Close(); }
+                            try { if (this._scriptExecutor != null) this._scriptExecutor.Dispose(); }
                             catch { }
                             this._scriptExecutor = null;
                         }
@@ -567,7 +565,7 @@ public sealed class DatabaseRestorer
                 restoreResult.SetTotalTime(DateTime.Now - startTime);
                 restoreResult.SetIsPaused(true);
             }
-            if (sender.IsCancellationRequested())
+            if (sender.State == Devart.Parallel.TaskState.Cancelled)
                 return null;
 
             if (!string.IsNullOrEmpty(_currentDatabaseName))
@@ -616,7 +614,7 @@ public sealed class DatabaseRestorer
             // run without an error.
             if (restoreResult.GetError() != null)
                 restoreResult.SetIsSucceeded(false);
-            else if (sender.IsCancellationRequested())
+            else if (sender.State == Devart.Parallel.TaskState.Cancelled)
                 restoreResult.SetIsFaulted(true);
             else
                 restoreResult.SetIsSucceeded(true);
@@ -664,7 +662,7 @@ public sealed class DatabaseRestorer
             // The name comes from inside a string literal of the server script, so doubled quotes
             // are collapsed before unquoting. When it differs from _restoreName, it is re-quoted
             // and the single quotes are doubled again so the literal stays valid.
-            string databaseNameInStatement = SqlIdentifierQuoter.Unquote(script.Substring(startStatement, lengthStatement).Replace("''", "'"));
+            string databaseNameInStatement = SqlIdentifier.Unquote(script.Substring(startStatement, lengthStatement).Replace("''", "'"));
             // If no target database was given, the first name found in the server script becomes
             // the target. PrepareBuildOperationSettings then sets _restoreName, and the later
             // schema and data stages connect to it.
@@ -672,7 +670,7 @@ public sealed class DatabaseRestorer
                 PrepareBuildOperationSettings(databaseNameInStatement);
             else if (_restoreName != databaseNameInStatement)
             {
-                string newDatabaseNameInStatement = SqlIdentifierQuoter.Quote(_restoreName).Replace("'", "''");
+                string newDatabaseNameInStatement = SqlIdentifier.Quote(_restoreName).Replace("'", "''");
                 script = script.
                     Remove(startStatement, lengthStatement).
                     Insert(startStatement, newDatabaseNameInStatement);
@@ -721,7 +719,7 @@ public sealed class DatabaseRestorer
                             using (SqlDataReader reader = command.ExecuteReader())
                                 dbExists = reader.Read();
                             if (dbExists)
-                                script = "DROP DATABASE " + SqlIdentifierQuoter.Quote(_restoreName);
+                                script = "DROP DATABASE " + SqlIdentifier.Quote(_restoreName);
                             else
                                 script = string.Empty;
                         }
@@ -784,7 +782,14 @@ public sealed class DatabaseRestorer
 
             int endStatement;
             if (script[startStatement] == '[')
-                endStatement = script.IndexOf("] ", startStatement + 1) + 1;
+            {
+                // The name ends at the first ']' that is not doubled, whatever follows it: a space,
+                // or the quote that closes the sp_executesql literal of the server script.
+                endStatement = startStatement + 1;
+                while (script[endStatement] != ']' || script[endStatement + 1] == ']')
+                    endStatement += script[endStatement] == ']' ? 2 : 1;
+                ++endStatement;
+            }
             else if (script[startStatement] == '"')
                 endStatement = script.IndexOf("\" ", startStatement + 1) + 1;
             else
@@ -838,7 +843,7 @@ public sealed class DatabaseRestorer
             if (dbExists)
             {
                 command.Parameters.Clear();
-                command.CommandText = "DROP DATABASE " + SqlIdentifierQuoter.Quote(dbName);
+                command.CommandText = "DROP DATABASE " + SqlIdentifier.Quote(dbName);
                 command.ExecuteNonQuery();
             }
         }
@@ -849,7 +854,7 @@ public sealed class DatabaseRestorer
         using (SqlCommand command = connection.CreateCommand())
         {
             command.CommandTimeout = 3600;
-            command.CommandText = "ALTER DATABASE " + SqlIdentifierQuoter.Quote(sourceDbName) + " MODIFY NAME = " + SqlIdentifierQuoter.Quote(targetDbName);
+            command.CommandText = "ALTER DATABASE " + SqlIdentifier.Quote(sourceDbName) + " MODIFY NAME = " + SqlIdentifier.Quote(targetDbName);
             command.ExecuteNonQuery();
         }
     }
@@ -888,7 +893,7 @@ public sealed class DatabaseRestorer
                     fileName += ".zip";
                 innerStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             }
-            var accessor = new ZipArchive(innerStream);
+            var accessor = new ZipInputStream(innerStream);
             streams.Add(accessor);
         }
     }
@@ -901,7 +906,7 @@ public sealed class DatabaseRestorer
             {
                 // The archive is the last item when zip mode is on. Blob objects need no closing
                 // and are only cleared.
-                ZipArchive accessor = (ZipArchive)streams[streams.Count - 1];
+                ZipInputStream accessor = (ZipInputStream)streams[streams.Count - 1];
                 accessor.Close();
                 accessor.Dispose();
             }
@@ -934,13 +939,13 @@ public sealed class DatabaseRestorer
 
         if (this.BackupSettings.GetUseEncryption())
         {
-            ZipArchive accessor = (ZipArchive)streams[streams.Count - 1];
+            ZipInputStream accessor = (ZipInputStream)streams[streams.Count - 1];
             ZipEntry fileEntry = accessor.GetNextEntry();
             // If the archive has no more entries, GetNextEntry may return null here, which then
             // fails with NullReferenceException instead of the expected-name message.
-            if (string.Compare(fileEntry.GetName(), fileName, StringComparison.OrdinalIgnoreCase) != 0)
-                throw new InvalidOperationException(string.Format("Expected \"{0}\", but found \"{1}\" in the ZIP archive.", fileName, fileEntry.GetName()));
-            return new ZipEntryStream(accessor);
+            if (string.Compare(fileEntry.Name, fileName, StringComparison.OrdinalIgnoreCase) != 0)
+                throw new InvalidOperationException(string.Format("Expected \"{0}\", but found \"{1}\" in the ZIP archive.", fileName, fileEntry.Name));
+            return new DelegatingStream(accessor);
         }
 
         if (this.AzureStorageSettings.HasCredentials())
@@ -1024,7 +1029,7 @@ public sealed class DatabaseRestorer
                 try
                 {
                     // If the stored password cannot be unprotected, it is kept as stored.
-                    this.AzureServerSettings.Summary = PasswordProtector.Unprotect(this.AzureServerSettings.Summary);
+                    this.AzureServerSettings.Summary = StringCipher.Decrypt(this.AzureServerSettings.Summary);
                 }
                 catch { }
             }
@@ -1036,7 +1041,7 @@ public sealed class DatabaseRestorer
 
     #region Socket Connection
 
-    private object RestoreFromCloud(BackupTask sender)
+    private object RestoreFromCloud(AsyncTask sender)
     {
         TcpClient sourceClient = new TcpClient();
         sourceClient.ExclusiveAddressUse = false;
@@ -1057,7 +1062,7 @@ public sealed class DatabaseRestorer
                 {
                     Guid requestId = Guid.NewGuid();
 
-                    var cmd = new RestoreMessage();
+                    var cmd = new BinaryMessage();
 
                     // Request flags: 1 schema, 2 data, 4 transaction-safe. Command 2 starts the
                     // request and must be echoed back, or the reply carries the rejection error.
@@ -1066,7 +1071,7 @@ public sealed class DatabaseRestorer
                     if (this.ImportData) flags |= 2;
                     if (this.TransactionSafe) flags |= 4;
 
-                    cmd.SetCommand(2, flags);
+                    cmd.BeginMessage(2, flags);
                     cmd.WriteGuid(requestId);
 
                     WriteLoginParams(cmd);
@@ -1074,7 +1079,7 @@ public sealed class DatabaseRestorer
 
                     cmd.Receive(stream);
 
-                    if (cmd.GetCommand() != 2)
+                    if (cmd.SourceId != 2)
                     {
                         Exception error = cmd.ReadException();
                         throw new InvalidOperationException("The Azure service has rejected the restore request:\r\n" + error.Message, error);
@@ -1086,25 +1091,25 @@ public sealed class DatabaseRestorer
                     // waits for the service's 4 reply.
                     while (true)
                     {
-                        if (sender.IsCancellationRequested())
-                            cmd.SetCommand(4, 0);
+                        if (sender.State == Devart.Parallel.TaskState.Cancelled)
+                            cmd.BeginMessage(4, 0);
                         else
-                            cmd.SetCommand(3, 0);
+                            cmd.BeginMessage(3, 0);
                         cmd.WriteGuid(requestId);
                         cmd.Send(stream);
 
                         cmd.Receive(stream);
 
-                        if (cmd.GetCommand() == 3)
+                        if (cmd.SourceId == 3)
                         {
                             ReadProgress(cmd);
                         }
-                        else if (cmd.GetCommand() == 4)
+                        else if (cmd.SourceId == 4)
                         {
                             _restoreResult = ReadRestoreResults(cmd);
                             break;
                         }
-                        else if (cmd.GetCommand() == -1)
+                        else if (cmd.SourceId == -1)
                         {
                             Exception error = cmd.ReadException();
                             throw new InvalidOperationException("The Azure service returned an error:\r\n" + error.Message, error);
@@ -1114,7 +1119,7 @@ public sealed class DatabaseRestorer
                     }
 
                     // Command 0 ends the session after the result has been received.
-                    cmd.SetCommand(0, 0);
+                    cmd.BeginMessage(0, 0);
                     cmd.Send(stream);
                 }
             }
@@ -1145,7 +1150,7 @@ public sealed class DatabaseRestorer
     /// Passwords, the connection string and the storage domain are protected first. A 0 byte ends
     /// the list, and the tag numbers must match the service.
     /// </summary>
-    private void WriteLoginParams(RestoreMessage cmd)
+    private void WriteLoginParams(BinaryMessage cmd)
     {
         if (!string.IsNullOrEmpty(this.AzureServerSettings.Label))
         {
@@ -1160,7 +1165,7 @@ public sealed class DatabaseRestorer
         if (!string.IsNullOrEmpty(this.AzureServerSettings.Summary))
         {
             cmd.WriteByte(3);
-            cmd.WriteString(PasswordProtector.Protect(this.AzureServerSettings.Summary));
+            cmd.WriteString(StringCipher.Encrypt(this.AzureServerSettings.Summary));
         }
         if (!string.IsNullOrEmpty(this.AzureServerSettings.Category))
         {
@@ -1175,7 +1180,7 @@ public sealed class DatabaseRestorer
         if (!string.IsNullOrEmpty(this.AzureServerSettings.Remark))
         {
             cmd.WriteByte(6);
-            cmd.WriteString(PasswordProtector.Protect(this.AzureServerSettings.Remark));
+            cmd.WriteString(StringCipher.Encrypt(this.AzureServerSettings.Remark));
         }
         if (!string.IsNullOrEmpty(this.BackupSettings.GetHost()))
         {
@@ -1195,17 +1200,17 @@ public sealed class DatabaseRestorer
         if (!string.IsNullOrEmpty(this.AzureStorageSettings.GetPassword()))
         {
             cmd.WriteByte(21);
-            cmd.WriteString(PasswordProtector.Protect(this.AzureStorageSettings.GetPassword()));
+            cmd.WriteString(StringCipher.Encrypt(this.AzureStorageSettings.GetPassword()));
         }
         if (!string.IsNullOrEmpty(this.AzureStorageSettings.GetDomain()))
         {
             cmd.WriteByte(22);
-            cmd.WriteString(PasswordProtector.Protect(this.AzureStorageSettings.GetDomain()));
+            cmd.WriteString(StringCipher.Encrypt(this.AzureStorageSettings.GetDomain()));
         }
         cmd.WriteByte(0);
     }
 
-    private void ReadProgress(RestoreMessage cmd)
+    private void ReadProgress(BinaryMessage cmd)
     {
         lock (this._restoreProgress)
         {
@@ -1219,7 +1224,7 @@ public sealed class DatabaseRestorer
         }
     }
 
-    private JobStatus ReadRestoreResults(RestoreMessage cmd)
+    private JobStatus ReadRestoreResults(BinaryMessage cmd)
     {
         JobStatus restoreResult = new JobStatus();
         // Each flag reads its own byte and tests a different bit, so the service must send six

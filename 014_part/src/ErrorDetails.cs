@@ -32,4 +32,37 @@ public sealed class ErrorDetails
     {
         _code = value;
     }
+
+    /// <summary>
+    /// Takes a service address as "host", "host:port" or a URL such as "http://host:port/" and
+    /// keeps the host as the message and the port as the code; without a port the code stays as it
+    /// is (13113 on a new instance). Null or empty clears the host.
+    /// </summary>
+    public void SetAddress(string address)
+    {
+        if (string.IsNullOrEmpty(address))
+        {
+            SetMessage(address);
+            return;
+        }
+
+        System.Uri uri;
+        if (address.Contains("://") && System.Uri.TryCreate(address, System.UriKind.Absolute, out uri))
+        {
+            SetMessage(uri.Host);
+            if (!uri.IsDefaultPort)
+                SetCode(uri.Port);
+            return;
+        }
+
+        int port;
+        int colon = address.LastIndexOf(':');
+        if (colon > 0 && int.TryParse(address.Substring(colon + 1), out port))
+        {
+            SetMessage(address.Substring(0, colon));
+            SetCode(port);
+        }
+        else
+            SetMessage(address);
+    }
 }

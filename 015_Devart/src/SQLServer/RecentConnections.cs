@@ -34,9 +34,9 @@ namespace Devart.SQLServer
                 throw new ArgumentNullException("sp");
 
             IOptionManager om = ServiceProviderServiceExtension.GetService<IOptionManager>(sp);
-            StringListOptionSet remoteConnections = om.Options[optionSet] as StringListOptionSet;
+            StringListOptionSet remoteConnections = om.GetOptionSet(optionSet, false) as StringListOptionSet;
 
-            int count = remoteConnections.Count();
+            int count = remoteConnections.ItemCount;
             string[] array = new string[count];
             for (int i = 0; i < count; i++)
             {
@@ -48,7 +48,7 @@ namespace Devart.SQLServer
         internal static void Add(IServiceProvider sp, string optionSet, string connectionString)
         {
             IOptionManager om = ServiceProviderServiceExtension.GetService<IOptionManager>(sp);
-            StringListOptionSet remoteConnections = om.Options[optionSet] as StringListOptionSet;
+            StringListOptionSet remoteConnections = om.GetOptionSet(optionSet, false) as StringListOptionSet;
             try
             {
                 SqlConnectionStringBuilder sb = new SqlConnectionStringBuilder(connectionString);
@@ -62,25 +62,25 @@ namespace Devart.SQLServer
                 // Walks backwards so that removing an entry does not shift indexes still to be
                 // visited. At most one entry is kept per data source, matched without regard to
                 // case.
-                for (int i = remoteConnections.Count() - 1; i >= 0; i--)
+                for (int i = remoteConnections.ItemCount - 1; i >= 0; i--)
                 {
                     string existingConnStrTemp = remoteConnections.GetItem<string>(i);
                     try
                     {
                         sb = new SqlConnectionStringBuilder(existingConnStrTemp);
                         if (String.Equals(sb.DataSource, dataSource, StringComparison.OrdinalIgnoreCase))
-                            remoteConnections.Remove(i);
+                            remoteConnections.RemoveAt(i);
                     }
                     catch
                     {
                         // bad connection strings are removed
-                        remoteConnections.Remove(i);
+                        remoteConnections.RemoveAt(i);
                     }
                 }
                 // The new string goes to the front, so index 0 is always the most recent
                 // connection.
-                remoteConnections.Insert(0, connectionString);
-                om.Update(optionSet);
+                remoteConnections.PushItem(connectionString);
+                om.SaveOptions(optionSet);
             }
             catch { }
             // ignore invalid connection strings

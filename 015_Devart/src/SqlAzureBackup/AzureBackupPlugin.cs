@@ -49,15 +49,13 @@ namespace Devart.SqlAzureBackup
 			return null;
 		}
 
-		bool ICommandTarget.Execute(ICommand command, object context, object source)
+		bool ICommandTarget.ProcessCommand(ICommand command, object context, object source)
 		{
-			command.Execute();
 			return false;
 		}
 
-		bool ICommandTarget.QueryStatus(ICommand command, object context, object source)
+		bool ICommandTarget.UpdateCommand(ICommand command, object context, object source)
 		{
-			command.Execute();
 			return false;
 		}
 
@@ -118,7 +116,7 @@ namespace Devart.SqlAzureBackup
 			string baseName = "Project1";
 			string projectName = baseName + ".abproj";
 			IShell shell = site.GetService<IShell>();
-			shell.NewDocument(projectName, baseName, "AzureBackupProjEditor", null);
+			shell.Open(projectName, null, "AzureBackupProjEditor", null);
 		}
 
 		private void OnFirstIdle()
@@ -131,7 +129,7 @@ namespace Devart.SqlAzureBackup
 			// throws.
 			AzureBackupProductInfo.Instance.CheckForUpdates(site);
 
-			var menuGrid = mainWindow.FindName("MenuGrid") as System.Windows.Controls.Grid;
+			var menuGrid = mainWindow.FindName("headerGrid") as System.Windows.Controls.Grid;
 			if (menuGrid == null)
 				throw new InvalidOperationException("The menu grid could not be found!");
 

@@ -102,25 +102,25 @@ namespace Devart.SqlAzureBackup
 			catch (Exception ex)
 			{
 				// A registry failure is reported but does not stop the update task below.
-				serviceProvider.GetService<IExceptionService>().HandleException("Failed to check for updates.", ex, this);
+				serviceProvider.GetService<IExceptionService>().LogException("Failed to check for updates.", ex, this);
 			}
 
 			productUpdates = serviceProvider.GetService<IProductUpdateService>();
-			updateTask = productUpdates.StartTask(this);
-			updateTask.Completed += new EventHandler(updateTask_Completed);
+			updateTask = productUpdates.CheckForUpdates(this);
+			updateTask.AddCompletedHandler(new EventHandler(updateTask_Completed));
 		}
 
 		private void updateTask_Completed(object sender, EventArgs e)
 		{
 			// Unsubscribes, and the fields are cleared below, so a later CheckForUpdates starts
 			// with no leftover state.
-			updateTask.Completed -= new EventHandler(updateTask_Completed);
+			updateTask.RemoveCompletedHandler(new EventHandler(updateTask_Completed));
 
 			// The update window opens only when the result is boolean true. Any other result is
 			// ignored.
 			if (updateTask.Result is bool && (bool)updateTask.Result == true)
 			{
-				productUpdates.ShowWindow(updateTask);
+				productUpdates.ShowOptions(updateTask);
 			}
 
 			productUpdates = null;

@@ -38,11 +38,10 @@ namespace Devart.SqlAzureBackup
 			new ApplicationUpdateInfo();
 
 			pInfo.ProductInfo = AzureBackupProductInfo.Instance;
-			pInfo.ApplicationDataPath = "Devart\\SQLServer\\AzureBackup";
-			pInfo.CommonDataPath = "Devart\\SQLServer";
+			pInfo.ProductFolder = "Devart\\SQLServer\\AzureBackup";
+			pInfo.SettingsFolder = "Devart\\SQLServer";
 			// Same registry root as AzureBackupProductInfo.RegistryRoot.
-			pInfo.RegistryRoot = "Software\\Devart\\SqlAzureBackup";
-			pOptions.AutoSave = true;
+			pInfo.StartupData = "Software\\Devart\\SqlAzureBackup";
 
 			using (WpfStartup startup = new WpfStartup())
 			{
@@ -53,7 +52,7 @@ namespace Devart.SqlAzureBackup
 				uiSettings.MainWindow.DefaultWidth = 800;
 				uiSettings.MainWindow.DefaultHeight = 560;
 				uiSettings.MainWindow.ShowMaximized = false;
-				startup.Run(uiSettings, pInfo, pOptions);
+				startup.Start(uiSettings, pInfo, pOptions);
 			}
 		}
 	}

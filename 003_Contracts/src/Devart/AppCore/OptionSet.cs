@@ -80,7 +80,7 @@ namespace Devart.AppCore
       return value;
     }
 
-    public bool TryGetValue<T>(string name, out T value)
+    public virtual bool TryGetValue<T>(string name, out T value)
     {
       value = default(T);
       ItemSlot slot;
@@ -129,7 +129,7 @@ namespace Devart.AppCore
     /// Stores a value (for example text read from the option file) when it converts to the
     /// option's type; an unknown name or a value that does not convert is ignored.
     /// </summary>
-    public void SetInternalValue(string name, object value)
+    public virtual void SetInternalValue(string name, object value)
     {
       ItemSlot slot;
       if (name == null || !this.slots.TryGetValue(name, out slot))

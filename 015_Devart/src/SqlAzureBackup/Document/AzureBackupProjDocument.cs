@@ -34,7 +34,7 @@ namespace Devart.SqlAzureBackup.Document
       documentMoniker = moniker;
       documentName = moniker;
 
-      formatInfo = new SqlAzureBackupFormatInfo(".abproj", "azurebackupproj", "dbForge SQL Azure Backup Project");
+      formatInfo = new SqlAzureBackupFormatInfo { Extension = ".abproj", Name = "azurebackupproj", Description = "dbForge SQL Azure Backup Project" };
       formatInfos = new List<SqlAzureBackupFormatInfo>();
       formatInfos.Add(formatInfo);
     }
@@ -129,6 +129,10 @@ namespace Devart.SqlAzureBackup.Document
     public event DocumentModifiedChangedHandler ModifiedChanged;
 
     public event DocumentClosedHandler Closed;
+
+    public event DocumentReloadedHandler Reloaded;
+
+    public event DocumentSavedHandler Saved;
 
     #endregion
     #region IDisposable Members

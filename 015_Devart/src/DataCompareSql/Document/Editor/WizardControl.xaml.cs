@@ -361,7 +361,7 @@ namespace Devart.DataCompareSql.Document.Editor
       isInnerPageChanging = true;
       try
       {
-        if (!HideLastPage(tabControl.SelectedIndex > pageIndex ? ValidationReason.Previous : ValidationReason.Next))
+        if (!HideLastPage(tabControl.SelectedIndex > pageIndex ? ValidationReason.GoBack : ValidationReason.GoNext))
           return false;
 
         TabItem item = (TabItem)tabControl.Items[pageIndex];
@@ -462,7 +462,7 @@ namespace Devart.DataCompareSql.Document.Editor
         return;
 
       TabItem item = (TabItem)sender;
-      if (HideLastPage(tabControl.Items.IndexOf(lastSelectedItem) > tabControl.Items.IndexOf(item) ? ValidationReason.Previous : ValidationReason.Next))
+      if (HideLastPage(tabControl.Items.IndexOf(lastSelectedItem) > tabControl.Items.IndexOf(item) ? ValidationReason.GoBack : ValidationReason.GoNext))
       {
         isInnerPageChanging = true;
         try

@@ -57,6 +57,14 @@ namespace Devart.SqlAzureBackup.Document.Editor
             get { return this.VisualContent; }
         }
 
+        /// <summary>
+        /// The wizard checks its own pages, so the editor has nothing more to validate.
+        /// </summary>
+        public bool Validate()
+        {
+            return true;
+        }
+
         public bool IsDockableWindow
         {
             get { return true; }

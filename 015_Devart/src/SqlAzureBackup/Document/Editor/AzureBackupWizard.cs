@@ -25,7 +25,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
       var manager = site.GetService<IOptionManager>();
       // The settings object is shared through the option manager under the same ID that
       // SaveSettings later saves.
-      settings = (BackupWizardSettings)manager.GetOptions("AzureBackupWizardUISettings", false);
+      settings = (BackupWizardSettings)manager.GetOptionSet("AzureBackupWizardUISettings", false);
 
       ActionName = EditorStrings.Action_Backup;
 
@@ -53,7 +53,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
       {
       }
 
-      if (settings.BackupTarget == BackupTarget.LocalFile)
+      if (settings.BackupTarget == BackupTarget.Server)
       {
         try
         {
@@ -64,8 +64,8 @@ namespace Devart.SqlAzureBackup.Document.Editor
         }
       }
 
-      if (settings.BackupTarget == BackupTarget.Blob
-        || settings.BackupTarget == BackupTarget.WindowsFileShare)
+      if (settings.BackupTarget == BackupTarget.DACService
+        || settings.BackupTarget == BackupTarget.DevartService)
       {
         try
         {

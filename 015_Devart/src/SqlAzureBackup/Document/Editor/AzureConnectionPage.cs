@@ -76,24 +76,24 @@ namespace Devart.SqlAzureBackup.Document.Editor
         /// </summary>
         public void OnShow()
         {
-            if (settings.BackupTarget == BackupTarget.SqlServer)
+            if (settings.BackupTarget == BackupTarget.Server)
             {
                 this.cbTarget.SelectedIndex = 0;
                 return;
             }
 
-            if (settings.BackupTarget == BackupTarget.SqlServerOptimized)
+            if (settings.BackupTarget == BackupTarget.DevartService)
             {
                 this.cbTarget.SelectedIndex = 1;
                 return;
 
             }
-            if (settings.BackupTarget == BackupTarget.AzureStorage)
+            if (settings.BackupTarget == BackupTarget.DACService)
             {
                 this.cbTarget.SelectedIndex = 2;
                 return;
             }
-            if (settings.BackupTarget == BackupTarget.File)
+            if (settings.BackupTarget == BackupTarget.Script)
             {
                 this.cbTarget.SelectedIndex = 3;
                 return;

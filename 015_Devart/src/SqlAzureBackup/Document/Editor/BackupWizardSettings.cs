@@ -37,7 +37,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
       azureConnection.IntegratedSecurity = false;
       backupSchema = true;
       backupData = true;
-      backupDestination = BackupTarget.LocalFile;
+      backupDestination = BackupTarget.Server;
       zipScript = true;
       azureConnection.DatabaseChanged += new EventHandler(azureConnection_DatabaseChanged);
     }
@@ -68,7 +68,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
       get { return storageSettings; }
     }
 
-    [OptionDefaultValue(Value = BackupTarget.LocalFile)]
+    [OptionDefaultValue(Value = BackupTarget.Server)]
     public BackupTarget BackupTarget
     {
       get { return backupDestination; }

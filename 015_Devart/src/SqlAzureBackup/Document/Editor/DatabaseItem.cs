@@ -200,11 +200,11 @@ namespace Devart.SqlAzureBackup.Document.Editor
                         this.Icon = "DbIcons.DatabaseOffline";
                         this.ToolTip = EditorStrings.DatabaseOfflineHint;
                         break;
-                    case SqlDatabaseStates.Recovering:
+                    case SqlDatabaseStates.RecoveryPending:
                         this.Icon = "DbIcons.DatabaseRecoveryPending";
                         this.ToolTip = EditorStrings.DatabaseRecoveryPendingHint;
                         break;
-                    case SqlDatabaseStates.InRecovery:
+                    case SqlDatabaseStates.Recovering:
                         this.Icon = "DbIcons.DatabaseInRecovery";
                         this.ToolTip = EditorStrings.DatabaseInRecoveryHint;
                         break;

@@ -15,7 +15,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 	public partial class DatabasesPopupControl : UserControl, IComboPopupControl
 	{
     	private ComboBox owner;
-		private Task<IList<SqlDatabase>> refreshTask;
+		private AsyncTask refreshTask;
 		private object syncObj = new object();
 		private string thisConnectionString;
 		private IServiceProvider serviceProvider;
@@ -108,7 +108,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 		        {
 		            if (refreshTask != null)
 		            {
-                        refreshTask.CompletedCallback -= refreshTask_Completed;	// That’s for memory optimization
+                        refreshTask.RemoveCompletedHandler(refreshTask_Completed);	// That’s for memory optimization
 		                refreshTask.Cancel();
 		                refreshTask = null;
 		            }
@@ -116,13 +116,13 @@ namespace Devart.SqlAzureBackup.Document.Editor
 		    }
 		}
 
-		private object RefreshDatabasesRoutine(Task<IList<SqlDatabase>> task)
+		private object RefreshDatabasesRoutine(AsyncTask task)
 		{
 			using (var dds = new SqlLiveDbDataSource())
 			{
-				dds.Server = task.Arguments[0] as string;
-				dds.Open();
-				return dds.Databases;
+				dds.ConnectionString = task.Items[0] as string;
+				dds.Connect();
+				return dds.GetTables();
 			}
 		}
 
@@ -174,12 +174,12 @@ namespace Devart.SqlAzureBackup.Document.Editor
 		private void Refresh_Click(object sender, RoutedEventArgs e)
 		{
 			ConnectionViewModel cm = this.ConnectionModel;
-            refreshTask = new Task<IList<SqlDatabase>>(RefreshDatabasesRoutine);
-            refreshTask.Arguments[0] = cm.GetConnectionString(false);
+            refreshTask = new AsyncTask(RefreshDatabasesRoutine);
+            refreshTask.Items[0] = cm.GetConnectionString(false);
 			// Slot 1 keeps the model captured now, so results land in the model that started the
 			// refresh.
-			refreshTask.Arguments[1] = cm;
-            refreshTask.CompletedCallback += refreshTask_Completed;
+			refreshTask.Items[1] = cm;
+            refreshTask.AddCompletedHandler(refreshTask_Completed);
 			refreshTask.Start();
 			SynchronizeControlsState();
 			lwDatabases.Focus();
@@ -191,21 +191,21 @@ namespace Devart.SqlAzureBackup.Document.Editor
         /// </summary>
         private void refreshTask_Completed(object sender, EventArgs e)
         {
-            refreshTask.CompletedCallback -= refreshTask_Completed;	// That’s for memory optimization
+            refreshTask.RemoveCompletedHandler(refreshTask_Completed);	// That’s for memory optimization
             var task = refreshTask;
             lock (syncObj)
             {
                 refreshTask = null;
             }
-            Dispatcher.BeginInvoke(new Action<Task<IList<SqlDatabase>>>(OnTaskCompleted), task);
+            Dispatcher.BeginInvoke(new Action<AsyncTask>(OnTaskCompleted), task);
         }
 
-		private void OnTaskCompleted(Task<IList<SqlDatabase>> task)
+		private void OnTaskCompleted(AsyncTask task)
 		{
-			if (task.State == TaskState.Successful)
+			if (task.State == TaskState.Completed)
 			{
-				var cm = (ConnectionViewModel)task.Arguments[1];
-				var source = task.Result;
+				var cm = (ConnectionViewModel)task.Items[1];
+				var source = (IList<SqlDatabase>)task.Result;
 
 				var sourceList = new List<DatabaseItem>();
 				foreach (var db in source)
@@ -217,15 +217,15 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			// Called before the failure branch because it hides the hint and icon that the branch
 			// then shows.
 			this.SynchronizeControlsState();
-			if (task.State == TaskState.Failed)
+			if (task.State == TaskState.Faulted)
 			{
 				lblHint.Text = EditorStrings.RefreshDatabasesFailed;
 				lblHint.Visibility = Visibility.Visible;
 				errorIcon.Visibility = Visibility.Visible;
-				if (task.Exception != null)
+				if (task.Error != null)
 				{
-					((TextBlock)errorIcon.ToolTip).Text = task.Exception.Message;
-					errorIcon.Tag = task.Exception;
+					((TextBlock)errorIcon.ToolTip).Text = task.Error.Message;
+					errorIcon.Tag = task.Error;
 				}
 				else
 				{
@@ -242,7 +242,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 				e.Handled = true;
 				this.owner.IsDropDownOpen = false;
 				var ex = (Exception)this.errorIcon.Tag;
-				serviceProvider.GetService<IExceptionService>().Show(ex, this);
+				serviceProvider.GetService<IExceptionService>().HandleException(ex, this);
 			}
 		}
 		

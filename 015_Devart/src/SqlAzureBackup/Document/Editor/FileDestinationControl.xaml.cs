@@ -59,7 +59,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
     private void ShowWarning(string message)
     {
       var messageBoxes = wizard.Site.GetService<IMessageBoxes>();
-      messageBoxes.Warning().Show(message);
+      messageBoxes.ShowWarning(message);
     }
 
     private void btBrowse_Click(object sender, RoutedEventArgs e)

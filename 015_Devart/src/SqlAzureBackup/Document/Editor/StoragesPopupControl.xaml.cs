@@ -150,7 +150,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 					{
 						// The handler is detached before Cancel so a cancelled task never calls
 						// back.
-						refreshTask.Completed -= new EventHandler(refreshTask_Completed);
+						refreshTask.RemoveCompletedHandler(new EventHandler(refreshTask_Completed));
 
 						refreshTask.Cancel();
 						refreshTask = null;
@@ -161,8 +161,8 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
 		private object RefreshStoragesRoutine(Task task)
 		{
-			string name = task.Args[0] as string;
-			string accessKey = task.Args[1] as string;
+			string name = task.Items[0] as string;
+			string accessKey = task.Items[1] as string;
 
 			string baseUri = string.Format("https://{0}.blob.core.windows.net", name);
 			CloudBlobClient blobStorage = new CloudBlobClient(baseUri, new StorageCredentialsAccountAndKey(name, accessKey));
@@ -232,10 +232,10 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			// Args[0] must hold the account name and Args[1] the key, matching the order read by
 			// RefreshStoragesRoutine.
 			refreshTask = new Task(RefreshStoragesRoutine);
-			refreshTask.Args[0] = Settings.StorageName;
-			refreshTask.Args[1] = Settings.AccessKey;
-			refreshTask.Completed += new EventHandler(refreshTask_Completed);
-			refreshTask.Run();
+			refreshTask.Items[0] = Settings.StorageName;
+			refreshTask.Items[1] = Settings.AccessKey;
+			refreshTask.AddCompletedHandler(new EventHandler(refreshTask_Completed));
+			refreshTask.Start();
 
 			SynchronizeControlsState();
 			this.lwDatabases.Focus();
@@ -243,7 +243,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
 		private void refreshTask_Completed(object sender, EventArgs e)
 		{
-			refreshTask.Completed -= new EventHandler(refreshTask_Completed);
+			refreshTask.RemoveCompletedHandler(new EventHandler(refreshTask_Completed));
 			// The task is kept locally because the field is cleared before the UI callback runs.
 			Task task = refreshTask;
 
@@ -270,16 +270,16 @@ namespace Devart.SqlAzureBackup.Document.Editor
 				// Resets the hint first, so the failure text set afterwards is not overwritten.
 				SynchronizeControlsState();
 
-				if (task_.State == TaskState.Failed)
+				if (task_.State == TaskState.Faulted)
 				{
 					this.lblHint.Text = EditorStrings.RefreshDatabasesFailed;
 					this.lblHint.Visibility = Visibility.Visible;
 					this.errorIcon.Visibility = Visibility.Visible;
 
-					if (task_.Exception != null)
+					if (task_.Error != null)
 					{
-						((TextBlock)this.errorIcon.ToolTip).Text = task_.Exception.Message;
-						errorIcon.Tag = task_.Exception;
+						((TextBlock)this.errorIcon.ToolTip).Text = task_.Error.Message;
+						errorIcon.Tag = task_.Error;
 					}
 					else
 					{
@@ -304,7 +304,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 				// Tag holds null when the failed task carried no exception.
 				Exception error = (Exception)errorIcon.Tag;
 				IExceptionService service = Services.GetService<IExceptionService>(serviceProvider);
-				service.ShowException(error, this);
+				service.HandleException(error, this);
 			}
 		}
 

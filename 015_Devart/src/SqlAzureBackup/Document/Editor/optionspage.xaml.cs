@@ -42,7 +42,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
         public void OnShow()
         {
             // For a storage backup, schema and data are both forced on and locked.
-            if (settings.BackupTarget == BackupTarget.Azure)
+            if (settings.BackupTarget == BackupTarget.DACService)
             {
                 chkBackupData.IsEnabled = false;
                 chkBackupData.IsChecked = true;
@@ -52,7 +52,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
             // A script backup cannot use a transactionally consistent copy, so that option is
             // cleared and disabled.
-            if (settings.BackupTarget == BackupTarget.SqlScript)
+            if (settings.BackupTarget == BackupTarget.Script)
             {
                 chkTransaction.IsEnabled = false;
                 chkTransaction.IsChecked = false;
@@ -77,7 +77,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
         private void ShowWarning(string message)
         {
             var serverWindowManager = Service.GetService<IServerWindowManager>(this.site);
-            serverWindowManager.MessageBox.Show(message);
+            serverWindowManager.ShowWarning(message);
         }
 
         private void checkBox_Checked(object sender, RoutedEventArgs e)

@@ -72,60 +72,60 @@ namespace Devart.SqlAzureBackup.Document.Editor
             var settings = wizard.Settings;
             backuper = new Backuper();
             backuper.Target = settings.BackupTarget;
-            backuper.SchemaBackupUtilitySettings.ServerName = settings.AzureConnection.ServerName;
-            backuper.SchemaBackupUtilitySettings.UserName = settings.AzureConnection.UserName;
-            backuper.SchemaBackupUtilitySettings.Password = settings.AzureConnection.Password;
-            backuper.SchemaBackupUtilitySettings.DatabaseName = settings.AzureConnection.Database;
-            if (settings.BackupTarget == BackupTarget.SqlScript)
+            backuper.SourceSettings.Label = settings.AzureConnection.ServerName;
+            backuper.SourceSettings.Title = settings.AzureConnection.UserName;
+            backuper.SourceSettings.Summary = settings.AzureConnection.Password;
+            backuper.SourceSettings.Category = settings.AzureConnection.Database;
+            if (settings.BackupTarget == BackupTarget.Script)
             {
-                backuper.ScriptBackupSettings.ScriptName = settings.ScriptName;
-                backuper.ScriptBackupSettings.ScriptDirectory = settings.ScriptDirectory;
-                backuper.ScriptBackupSettings.ZipScript = settings.ZipScript;
+                backuper.StorageSettings.SetDatabase(settings.ScriptName);
+                backuper.StorageSettings.SetHost(settings.ScriptDirectory);
+                backuper.StorageSettings.SetUseEncryption(settings.ZipScript);
 
             }
-            else if (settings.BackupTarget == BackupTarget.SqlServer)
+            else if (settings.BackupTarget == BackupTarget.Server)
             {
-                backuper.SqlServerBackupSettings.ServerName = settings.LocalConnection.ServerName;
+                backuper.TargetSettings.Label = settings.LocalConnection.ServerName;
                 // With integrated security, no user name or password is passed to the local
                 // server.
                 if (!settings.LocalConnection.IntegratedSecurity)
                 {
-                    backuper.SqlServerBackupSettings.UserName = settings.LocalConnection.UserName;
-                    backuper.SqlServerBackupSettings.Password = settings.LocalConnection.Password;
+                    backuper.TargetSettings.Title = settings.LocalConnection.UserName;
+                    backuper.TargetSettings.Summary = settings.LocalConnection.Password;
                 }
-                backuper.SqlServerBackupSettings.DatabaseName = settings.LocalConnection.Database;
+                backuper.TargetSettings.Category = settings.LocalConnection.Database;
             }
-            else if(settings.BackupTarget == BackupTarget.Azure)
+            else if(settings.BackupTarget == BackupTarget.DACService)
             {
-                backuper.StorageBackupSettings.StorageName = settings.StorageSettings.StorageName;
-                backuper.StorageBackupSettings.IsPrimaryAccessKey = settings.StorageSettings.IsPrimaryAccessKey;
-                backuper.StorageBackupSettings.AccessKey = settings.StorageSettings.AccessKey;
+                backuper.CloudSettings.SetUserName(settings.StorageSettings.StorageName);
+                backuper.CloudSettings.SetRememberMe(settings.StorageSettings.IsPrimaryAccessKey);
+                backuper.CloudSettings.SetPassword(settings.StorageSettings.AccessKey);
                 // Storage targets reuse the script settings: the bacpac name goes in as the script
                 // name and the container as the script directory.
-                backuper.ScriptBackupSettings.ScriptName = settings.StorageSettings.BacpacName;
-                backuper.ScriptBackupSettings.ScriptDirectory = settings.StorageSettings.StorageContainer;
+                backuper.StorageSettings.SetDatabase(settings.StorageSettings.BacpacName);
+                backuper.StorageSettings.SetHost(settings.StorageSettings.StorageContainer);
             }
-            else if (settings.BackupTarget == BackupTarget.HostedService)
+            else if (settings.BackupTarget == BackupTarget.DevartService)
             {
-                backuper.HostedServiceSettings.ServiceName = settings.ServiceName;
-                backuper.StorageBackupSettings.StorageName = settings.StorageSettings.StorageName;
-                backuper.StorageBackupSettings.IsPrimaryAccessKey = settings.StorageSettings.IsPrimaryAccessKey;
-                backuper.StorageBackupSettings.AccessKey = settings.StorageSettings.AccessKey;
-                backuper.ScriptBackupSettings.ScriptName = settings.StorageSettings.BacpacName;
-                backuper.ScriptBackupSettings.ScriptDirectory = settings.StorageSettings.StorageContainer;
+                backuper.ServiceSettings.SetAddress(settings.ServiceName);
+                backuper.CloudSettings.SetUserName(settings.StorageSettings.StorageName);
+                backuper.CloudSettings.SetRememberMe(settings.StorageSettings.IsPrimaryAccessKey);
+                backuper.CloudSettings.SetPassword(settings.StorageSettings.AccessKey);
+                backuper.StorageSettings.SetDatabase(settings.StorageSettings.BacpacName);
+                backuper.StorageSettings.SetHost(settings.StorageSettings.StorageContainer);
             }
-            backuper.BackupSchema = settings.BackupSchema;
-            backuper.BackupData = settings.BackupData;
-            backuper.CreateTempDatabase = settings.CreateTempDatabase;
+            backuper.IncludeSchema = settings.BackupSchema;
+            backuper.IncludeData = settings.BackupData;
+            backuper.UseTempCopy = settings.CreateTempDatabase;
 
 
             try
             {
                 EnterBusyState();
-                this.task = this.backuper.BackupAsync();
+                this.task = this.backuper.StartBackup();
                 // The handler is attached after the task has started; a task that completes before
                 // this line would never raise it to this page.
-                this.task.Completed += new EventHandler(task_Completed);
+                this.task.AddCompletedHandler(new EventHandler(task_Completed));
             }
             catch (Exception ex)
             {
@@ -143,7 +143,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
                 {
                     // LastSession may throw when no session has run, which is reported as not
                     // succeeded.
-                    return backuper != null && backuper.LastSession.Succeeded;
+                    return backuper != null && backuper.GetResult.GetIsCompleted();
                 }
                 catch
                 {
@@ -155,7 +155,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
         private void ShowWarning(string message)
         {
             var iservice = Service.GetService<IServerWindowManager>(this.wizard.Site);
-            iservice.MessageBox.Show(message);
+            iservice.ShowWarning(message);
         }
 
         private void EnterBusyState()
@@ -180,15 +180,15 @@ namespace Devart.SqlAzureBackup.Document.Editor
             this.resultGrid.Visibility = Visibility.Visible;
             this.progressGrid.Visibility = Visibility.Hidden;
             this.errorIcon.Visibility = state == TaskState.Faulted ? Visibility.Visible : Visibility.Hidden;
-            this.cancelIcon.Visibility = state == TaskState.Canceled ? Visibility.Visible : Visibility.Hidden;
-            this.doneIcon.Visibility = state == TaskState.RanToCompletion ? Visibility.Visible : Visibility.Hidden;
+            this.cancelIcon.Visibility = state == TaskState.Aborted ? Visibility.Visible : Visibility.Hidden;
+            this.doneIcon.Visibility = state == TaskState.Completed ? Visibility.Visible : Visibility.Hidden;
             this.reportLink.Visibility = state == TaskState.Faulted ? Visibility.Visible : Visibility.Collapsed;
 
             this.resultText.Text = message;
 
             // The action button offers a new session after success and backing up again after a
             // cancel or error.
-            this.wizard.ActionName = state == TaskState.RanToCompletion ? EditorStrings.Action_NewSession : EditorStrings.Action_BackupAgain;
+            this.wizard.ActionName = state == TaskState.Completed ? EditorStrings.Action_NewSession : EditorStrings.Action_BackupAgain;
 
             this.wizard.Unlock();
         }
@@ -202,27 +202,27 @@ namespace Devart.SqlAzureBackup.Document.Editor
         /// </summary>
         private void task_Completed(object sender, EventArgs e)
         {
-            this.task.Completed -= task_Completed;
+            this.task.RemoveCompletedHandler(task_Completed);
 
-            LastSession session = backuper.LastSession;
+            LastSession session = backuper.GetResult;
             TaskState state;
             string message = null;
             // Cancellation is checked before success, so a cancelled session is never reported as
             // succeeded or failed.
-            if (session.Cancelled)
+            if (session.GetIsFaulted())
             {
-                state = TaskState.Canceled;
-                message = string.Format("Backup of the '{0}' database was canceled.", backuper.SchemaBackupUtilitySettings.DatabaseName);
+                state = TaskState.Aborted;
+                message = string.Format("Backup of the '{0}' database was canceled.", backuper.SourceSettings.Category);
             }
-            else if (session.Succeeded)
+            else if (session.GetIsCompleted())
             {
-                state = TaskState.RanToCompletion;
-                message = string.Format("Backup of the '{0}' database completed successfully.", backuper.SchemaBackupUtilitySettings.DatabaseName);
+                state = TaskState.Completed;
+                message = string.Format("Backup of the '{0}' database completed successfully.", backuper.SourceSettings.Category);
             }
             else
             {
                 state = TaskState.Faulted;
-                message = session.Error.Message;
+                message = session.GetError().Message;
             }
 
             // Clearing the task makes the timer and Abort ignore the finished run.
@@ -238,32 +238,32 @@ namespace Devart.SqlAzureBackup.Document.Editor
         {
             if (this.task != null && this.task.State == TaskState.Running)
             {
-                var args = backuper.Progress;
-                this.progressBar.Value = args.PercentDone;
+                var args = backuper.ProgressSnapshot;
+                this.progressBar.Value = args.GetTotalPercent();
                 // The description is rewritten only when the stage changes, so polling does not
                 // reset the text every tick.
-                if (args.Processor != this.currentStage)
+                if (args.GetStage() != this.currentStage)
                 {
-                    this.currentStage = args.Processor;
+                    this.currentStage = args.GetStage();
 
-                    switch (args.Processor)
+                    switch (args.GetStage())
                     {
-                        case SlabProcessor.Copying:
+                        case SlabProcessor.TempCopy:
                             this.descriptionText.Text = "Creating temporary copy...";
                             break;
-                        case SlabProcessor.DacExporting:
+                        case SlabProcessor.SchemaRead:
                             this.descriptionText.Text = "Reading database objects...";
                             break;
-                        case SlabProcessor.GeneratingScript:
+                        case SlabProcessor.CopyingToCloud:
                             this.descriptionText.Text = "Generating backup script...";
                             break;
-                        case SlabProcessor.DataCopying:
+                        case SlabProcessor.DataReadForRestore:
                             this.descriptionText.Text = "Downloading table data...";
                             break;
-                        case SlabProcessor.GetEstimadeRows:
+                        case SlabProcessor.DataRead:
                             this.descriptionText.Text = "Estimating work to do...";
                             break;
-                        case SlabProcessor.Transferring:
+                        case SlabProcessor.BackupToDatabase:
                             this.descriptionText.Text = "Copying to local server...";
                             break;
                     }
@@ -286,7 +286,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
             // Send error report appears only after a fault, so LastSession.Error is set here.
             IExceptionService exceptionService = Service.GetService<IExceptionService>(wizard.Site);
             exceptionService.HandleException(
-                this.backuper.LastSession.Error,
+                this.backuper.GetResult.GetError(),
                 this.backuper);
         }
     }

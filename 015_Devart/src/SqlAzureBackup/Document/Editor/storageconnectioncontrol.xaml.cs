@@ -12,7 +12,6 @@ using Devart.DataCompareSql.Document.Editor;
 using Devart.Forms;
 using Microsoft.WindowsAzure.StorageClient;
 using Devart.SQLServer;
-using CustomControl = Devart.AppCore.Wpf.CustomControl;
 using System.Windows.Input;
 using System.Diagnostics;
 using Microsoft.Win32;
@@ -173,7 +172,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
         private void ShowWarning(string message)
         {
             var serverWindowManager = Service.GetService<IServerWindowManager>(site);
-            serverWindowManager.MessageBox.Show(message);
+            serverWindowManager.ShowWarning(message);
         }
 
         private void edStorageName_GotFocus(object sender, RoutedEventArgs e)

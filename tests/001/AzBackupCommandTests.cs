@@ -1,28 +1,16 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Tests.Support;
 using Xunit;
 
 namespace Tests.AzBackupCommand
 {
   public class AzBackupCommandTests
   {
-    // Runs the built azbackup.dll (copied next to the tests) and returns its exit code and output.
     private static int Run(out string output, params string[] args)
     {
-      ProcessStartInfo start = new ProcessStartInfo("dotnet");
-      start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "azbackup.dll"));
-      foreach (string arg in args)
-        start.ArgumentList.Add(arg);
-      start.RedirectStandardOutput = true;
-      start.RedirectStandardInput = true;
-      start.UseShellExecute = false;
-      using (Process process = Process.Start(start))
-      {
-        output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(60000));
-        return process.ExitCode;
-      }
+      return Azbackup.Run(out output, null, args);
     }
 
     [Fact]

@@ -371,13 +371,13 @@ namespace Devart.AppCore.Wpf {
 			return GetLockHolders(document);
 		}
 
-		public event DocumentLockedHandler DocumentLockAcquired;
+		public event DocumentEventHandler DocumentLockAcquired;
 
-		public event DocumentUnlockedHandler DocumentLockReleased;
+		public event DocumentLockEventHandler DocumentLockReleased;
 
-		public event DocumentRenamedHandler DocumentKindChanged;
+		public event DocumentKindEventHandler DocumentKindChanged;
 
-		event DocumentRenamedHandler IDocumentManager.DocumentKindChanged {
+		event DocumentKindEventHandler IDocumentManager.DocumentKindChanged {
 			add {
 				DocumentKindChanged += value;
 			}

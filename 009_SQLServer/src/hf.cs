@@ -358,9 +358,9 @@ public abstract class DataTypeBase : SchemaObject
     #region  Internal
     private static void CreatevalidStandartBuiltInTypes()
     {
-        // Double-checked lock: the outer test skips the lock once the tables exist, and the inner
+        // Double-checked lock: the outer test skips the lock once the last table exists, and the inner
         // test stops a second thread from building them again.
-        if (validStandartBuiltInTypes == null)
+        if (validStandartBuiltInTypesSqlServer2008 == null)
             lock (syncRoot)
             {
                 if (validStandartBuiltInTypes == null)

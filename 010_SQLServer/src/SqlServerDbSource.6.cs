@@ -860,6 +860,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           Version version = new Version(versionReader.GetString(0));
           SqlServerEditions serverEdition = ServerInfo.ParseEdition(versionReader.GetString(1));
           this.serverInfo2 = new ServerInfo(version, serverEdition);
+          this.Context = this.serverInfo2;
           serverInfo.SetServerInfo(this.serverInfo2);
         }
         finally

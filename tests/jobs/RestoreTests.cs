@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.IO;
+using System.IO.Compression;
+using Tests.Support;
+using Xunit;
+
+namespace Tests.Jobs
+{
+  /// <summary>
+  /// Job 7: DatabaseRestorer restores a backup made by azbackup -bD BF into the Azure stand-in
+  /// under a new name, from the zip, from a folder of its scripts and from a blob.
+  /// </summary>
+  public class RestoreTests
+  {
+    private static string NewFolder()
+    {
+      string folder = Path.Combine(Path.GetTempPath(), "azb-restore-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(folder);
+      return folder;
+    }
+
+    private static DatabaseRestorer Restorer(StandIn sql, string database)
+    {
+      DatabaseRestorer restorer = new DatabaseRestorer();
+      restorer.AzureServerSettings.Label = sql.Server;
+      restorer.AzureServerSettings.Title = StandIn.Login;
+      restorer.AzureServerSettings.Summary = StandIn.Password;
+      restorer.AzureServerSettings.Category = database;
+      restorer.AzureServerSettings.Reference = "Encrypt=True;";
+      return restorer;
+    }
+
+    private static List<string> Rows(StandIn sql, string database)
+    {
+      List<string> rows = new List<string>();
+      using (SqlConnection connection = new SqlConnection("Data Source=" + sql.Server + ";User ID=" + StandIn.Login + ";Password=" + StandIn.Password + ";Initial Catalog=" + database + ";Encrypt=True"))
+      {
+        connection.Open();
+        foreach (string query in new[] { "SELECT [Id], [Name], [Code], [Balance] FROM [dbo].[Customers] ORDER BY [Id]", "SELECT [OrderId], [CustomerId], [Amount], [Note] FROM [sales].[Orders] ORDER BY [OrderId]" })
+          using (SqlCommand command = new SqlCommand(query, connection))
+          using (SqlDataReader reader = command.ExecuteReader())
+            while (reader.Read())
+            {
+              object[] values = new object[reader.FieldCount];
+              reader.GetValues(values);
+              rows.Add(string.Join("|", values));
+            }
+      }
+      return rows;
+    }
+
+    private static void AssertRestored(StandIn sql, DatabaseRestorer restorer, string database)
+    {
+      JobStatus result = restorer.Run();
+      Assert.Null(result.GetError());
+      Assert.True(result.GetIsSucceeded());
+      // The swap from the temporary database is the last stage of the transaction-safe mode only.
+      Assert.Equal(restorer.TransactionSafe, result.GetIsDisposed());
+      List<string> restored = Rows(sql, database);
+      Assert.Equal(6, restored.Count);
+      Assert.Equal(Rows(sql, "SalesDb"), restored);
+    }
+
+    [Fact]
+    public void RestoresZipAndUnzippedScriptsUnderNewNames()
+    {
+      string folder = NewFolder();
+      try
+      {
+        using (StandIn sql = StandIn.StartSqlServer("azure", "source.sql"))
+        {
+          string output;
+          Assert.Equal(0, Azbackup.Run(out output, null, Azbackup.Source(sql, "-bD", "BF", "-o", Path.Combine(folder, "Sales.zip"))));
+
+          DatabaseRestorer restorer = Restorer(sql, "SalesFromZip");
+          restorer.BackupSettings.SetUser(Path.Combine(folder, "Sales.zip"));
+          AssertRestored(sql, restorer, "SalesFromZip");
+
+          string scripts = Path.Combine(folder, "scripts");
+          ZipFile.ExtractToDirectory(Path.Combine(folder, "Sales.zip"), scripts);
+          restorer = Restorer(sql, "SalesFromFolder");
+          restorer.BackupSettings.SetUser(Path.Combine(scripts, "Sales_schema.sql"));
+          // Transaction-safe: restored into a temporary database, then renamed to the target.
+          restorer.TransactionSafe = true;
+          AssertRestored(sql, restorer, "SalesFromFolder");
+
+          // A renamed zip no longer matches the script names inside it: refused before the restore starts.
+          File.Copy(Path.Combine(folder, "Sales.zip"), Path.Combine(folder, "Renamed.zip"));
+          restorer = Restorer(sql, "SalesRenamed");
+          restorer.BackupSettings.SetUser(Path.Combine(folder, "Renamed.zip"));
+          InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => restorer.Run());
+          Assert.Equal("The server-level script is not available: Expected \"Renamed_server.sql\", but found \"Sales_server.sql\" in the ZIP archive.", error.Message);
+        }
+      }
+      finally
+      {
+        Directory.Delete(folder, true);
+      }
+    }
+
+    [Fact]
+    public void RestoresBlobUploadedByBackup()
+    {
+      using (StandIn azurite = StandIn.StartAzurite())
+      using (StandIn sql = StandIn.StartSqlServer("azure", "source.sql"))
+      {
+        Dictionary<string, string> env = new Dictionary<string, string> { { "AZBACKUP_BLOB_ENDPOINT", azurite.BlobEndpoint } };
+        string output;
+        Assert.Equal(0, Azbackup.Run(out output, env, Azbackup.Source(sql, "-bD", "BF", "-b", StandIn.AzuriteAccount, "-ak", StandIn.AzuriteKey, "-o", "backups/Sales.zip")));
+
+        // The restorer runs in this process: the blob client reads the endpoint from its environment.
+        Environment.SetEnvironmentVariable("AZBACKUP_BLOB_ENDPOINT", azurite.BlobEndpoint);
+        DatabaseRestorer restorer = Restorer(sql, "SalesFromBlob");
+        restorer.AzureStorageSettings.SetUserName(StandIn.AzuriteAccount);
+        restorer.AzureStorageSettings.SetPassword(StandIn.AzuriteKey);
+        restorer.BackupSettings.SetHost("backups");
+        restorer.BackupSettings.SetDatabase("Sales.zip");
+        AssertRestored(sql, restorer, "SalesFromBlob");
+      }
+    }
+
+    [Fact]
+    public void RemoteModeSendsTheRestoreRequestToTheService()
+    {
+      string log = Path.GetTempFileName();
+      try
+      {
+        using (StandIn service = StandIn.StartBackupService(log))
+        {
+          DatabaseRestorer restorer = new DatabaseRestorer();
+          restorer.DacpacSettings.SetAddress("127.0.0.1:" + service.Port);
+          restorer.AzureServerSettings.Label = "sales.example";
+          restorer.AzureServerSettings.Title = StandIn.Login;
+          restorer.AzureServerSettings.Summary = StandIn.Password;
+          restorer.AzureServerSettings.Category = "SalesRemote";
+          restorer.AzureStorageSettings.SetUserName(StandIn.AzuriteAccount);
+          restorer.AzureStorageSettings.SetPassword(StandIn.AzuriteKey);
+          restorer.BackupSettings.SetHost("backups");
+          restorer.BackupSettings.SetDatabase("Sales.zip");
+          JobStatus result = restorer.Run();
+          Assert.Null(result.GetError());
+          Assert.True(result.GetIsSucceeded());
+          Assert.True(result.GetIsPaused());
+        }
+        string request = File.ReadAllText(log);
+        Assert.StartsWith("restore\tflags=3\t", request);
+        foreach (string property in new[] { "1=sales.example", "3=" + StandIn.Password, "4=SalesRemote", "10=backups", "11=Sales", "21=" + StandIn.AzuriteKey, "accepted" })
+          Assert.Contains("\t" + property, request);
+      }
+      finally
+      {
+        File.Delete(log);
+      }
+    }
+  }
+}

@@ -40,7 +40,7 @@ namespace Devart
     /// <summary>
     /// Client of the DAC import/export web service. Export posts the request as XML to
     /// {endpoint}/Export and returns the request id the service answers with. The endpoint is the
-    /// environment variable AZBACKUP_DAC_ENDPOINT, else DefaultEndpoint.
+    /// environment variable AZBACKUP_DAC_ENDPOINT (the code names no address of its own).
     /// </summary>
     public sealed class DACService
     {
@@ -48,12 +48,10 @@ namespace Devart
         public const string SharedAccessKey = "SharedAccessKey";
 
         internal const string EndpointVariable = "AZBACKUP_DAC_ENDPOINT";
-        internal const string DefaultEndpoint = "https://dacsvc.database.windows.net/DACWebService.svc";
 
         public DACService()
         {
-            string endpoint = Environment.GetEnvironmentVariable(EndpointVariable);
-            Url = string.IsNullOrEmpty(endpoint) ? DefaultEndpoint : endpoint;
+            Url = Environment.GetEnvironmentVariable(EndpointVariable);
         }
 
         public string Url { get; set; }
@@ -74,6 +72,9 @@ namespace Devart
                 new XElement("BlobUrl", storageSettings.BlobUrl),
                 new XElement("AccessKey", storageSettings.AccessKey),
                 new XElement("AccessKeyType", storageSettings.AccessKeyType));
+
+            if (string.IsNullOrEmpty(Url))
+                throw new InvalidOperationException("The DAC service address is not set: " + EndpointVariable + ".");
 
             using (HttpClient client = new HttpClient())
             using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, Url.TrimEnd('/') + "/Export"))

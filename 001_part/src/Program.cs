@@ -1644,7 +1644,7 @@ static class AzureBackupCommand
 				var progress = settings.ProgressSnapshot;
 
 
-				if (progress.GetStage() != stage)
+				if (progress.GetStage() != stage && progress.GetStage() != ProgressStage.None)
 
 
 				{

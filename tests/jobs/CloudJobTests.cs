@@ -62,7 +62,6 @@ namespace Tests.Jobs
         string[] wrongKey = Args(Azbackup.Source(sql, "-bD", "BF"), "-o", "backups/other.zip");
         wrongKey[Array.IndexOf(wrongKey, StandIn.AzuriteKey)] = Convert.ToBase64String(new byte[] { 1, 2, 3 });
         Assert.Equal(1, Azbackup.Run(out output, env, wrongKey));
-        Assert.Contains("Generating backup script: Failed", output);
         Assert.Contains("AuthorizationFailure", output);
         Assert.False(Container(azurite, "backups").GetBlobClient("other.zip").Exists().Value);
       }

@@ -129,9 +129,10 @@ namespace Devart.SqlAzureBackup
 			// throws.
 			AzureBackupProductInfo.Instance.CheckForUpdates(site);
 
-			var menuGrid = mainWindow.FindName("headerGrid") as System.Windows.Controls.Grid;
+			var menuGrid = mainWindow.FindName("MenuGrid") as System.Windows.Controls.Grid;
 			if (menuGrid == null)
 				throw new InvalidOperationException("The menu grid could not be found!");
+			menuGrid.Children.Add(new BottomPanel(site));
 
 			// Called last, after both required elements are confirmed.
 			NewProject();

@@ -240,11 +240,71 @@ using Devart.DataCompare;
                     System.IO.FileAccess.Write, System.IO.FileShare.Read, bufferSize);
             }
             System.IO.Stream result2;
+            // A compressed stream counts what is written, because the writers record the position
+            // of a value (in uncompressed bytes) to find it again; UnzipStream seeks by that count.
             if (compressed)
-                result2 = new System.IO.Compression.DeflateStream(result, System.IO.Compression.CompressionMode.Compress);
+                result2 = new WrittenCountStream(new System.IO.Compression.DeflateStream(result, System.IO.Compression.CompressionMode.Compress));
             else
                 result2 = result;
             return result2;
+        }
+
+        /// <summary>
+        /// Write-only stream whose Position and Length are the bytes written so far.
+        /// </summary>
+        private sealed class WrittenCountStream : Stream
+        {
+            private readonly Stream inner;
+            private long written;
+
+            internal WrittenCountStream(Stream inner)
+            {
+                this.inner = inner;
+            }
+
+            public override bool CanRead { get { return false; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { return written; } }
+
+            public override long Position
+            {
+                get { return written; }
+                set { throw new NotSupportedException(); }
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                inner.Write(buffer, offset, count);
+                written += count;
+            }
+
+            public override void Flush()
+            {
+                inner.Flush();
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override long Seek(long offset, SeekOrigin origin)
+            {
+                throw new NotSupportedException();
+            }
+
+            public override void SetLength(long value)
+            {
+                throw new NotSupportedException();
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    inner.Dispose();
+                base.Dispose(disposing);
+            }
         }
 
         private string GenerateFilePath(int diskIndex)

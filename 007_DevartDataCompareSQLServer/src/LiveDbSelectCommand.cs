@@ -8,15 +8,15 @@ using Devart.DbEntities.SQLServer;
 namespace Devart.DataCompare.SQLServer
 {
     /// <summary>
-    /// Builds and runs one SELECT for a TableDescriptor on a secondary connection, and can run it
+    /// Builds and runs one SELECT for a QueryStatement on a secondary connection, and can run it
     /// again with a new query once the last reader is closed.
     /// </summary>
-    internal sealed class LiveDbSelectCommand : TableSourceBase
+    internal sealed class LiveDbSelectCommand : IAsyncReader
     {
         #region Member vars...
 
-        private ISqlScriptTarget dataSource;
-        private TableDescriptor query;
+        private SqlConnectionAdapter dataSource;
+        private QueryStatement query;
         private string selectStatement;
 
         private SqlConnection connection;
@@ -29,7 +29,7 @@ namespace Devart.DataCompare.SQLServer
 
         #region .ctors and Dispose...
 
-        public LiveDbSelectCommand(ISqlScriptTarget dataSource, int commandTimeout)
+        public LiveDbSelectCommand(SqlConnectionAdapter dataSource, int commandTimeout)
         {
             this.dataSource = dataSource;
             this.commandTimeout = commandTimeout;
@@ -55,6 +55,13 @@ namespace Devart.DataCompare.SQLServer
                 query = value;
             }
         }
+
+        /// <summary>
+        /// Whether the rows are read with SequentialAccess (each column once, in order, large values
+        /// streamed), as the compare does. A reader that reads a row's values in another order or
+        /// more than once turns it off; each row is then buffered whole.
+        /// </summary>
+        internal bool SequentialAccess = true;
 
         /// <summary>
         /// The statement built for the current Table.
@@ -87,7 +94,7 @@ namespace Devart.DataCompare.SQLServer
             {
                 // SequentialAccess requires columns to be read in order and lets large values
                 // stream, which matters for LOB and xml data.
-                reader = command.ExecuteReader(CommandBehavior.SequentialAccess);
+                reader = command.ExecuteReader(SequentialAccess ? CommandBehavior.SequentialAccess : CommandBehavior.Default);
             }
             catch (Exception ex)
             {
@@ -99,7 +106,7 @@ namespace Devart.DataCompare.SQLServer
             // must happen before the caller reads any row.
             for (int i = 0; i < query.Columns.Count; i++)
             {
-                ColumnSortSpec column = query.Columns[i];
+                QueryColumn column = query.Columns[i];
                 if (column.Type == 0 && ((SqlColumn)column.Column).DataType == SqlDataType.XML)
                 {
                     XmlServices.TreatXmlAsVarBinaryMax(reader, i);
@@ -188,7 +195,7 @@ namespace Devart.DataCompare.SQLServer
                 throw new InvalidOperationException("A previously executed reader was not closed.");
         }
 
-        private string ComposeSelectStatement(TableDescriptor query)
+        private string ComposeSelectStatement(QueryStatement query)
         {
             // Check if the query contains columns.
             if (query.Columns.Count == 0)
@@ -217,7 +224,7 @@ namespace Devart.DataCompare.SQLServer
                     sb.Append(", ");
 
                 // Write the column expression and check attributes.
-                ColumnSortSpec column = query.Columns[i];
+                QueryColumn column = query.Columns[i];
                 string expr = column.QualifiedName;
 
                 switch (column.Type)
@@ -333,7 +340,7 @@ namespace Devart.DataCompare.SQLServer
             return sb.ToString();
         }
 
-        private static void AppendSizeArgument(StringBuilder sb, ColumnSortSpec column, string expr)
+        private static void AppendSizeArgument(StringBuilder sb, QueryColumn column, string expr)
         {
             if (column.ResultType != null)
             {
@@ -350,7 +357,7 @@ namespace Devart.DataCompare.SQLServer
             sb.Append(")");
         }
 
-        private static string GetResultTypeDefinition(ColumnSortSpec column)
+        private static string GetResultTypeDefinition(QueryColumn column)
         {
             SqlDataType type = (SqlDataType)column.ResultType.Value;
 

@@ -8,9 +8,9 @@ namespace Devart.DataCompare.SQLServer
   /// <summary>
   /// Compares a BIGINT with a BIT. Only zero against non-zero matters, so 5 and 1 compare as equal.
   /// </summary>
-  internal sealed class SqlComparer_BigInt_Bit : SqlValueComparer
+  internal sealed class SqlComparer_BigInt_Bit : dv
   {
-    public override ValueCompareResult Compare()
+    public override b2 Compare()
     {
       unsafe
       {

@@ -2,7 +2,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bit source with a smallmoney target, using only zero versus nonzero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_SmallMoney : SqlValueComparer {
+    internal sealed class SqlComparer_Bit_SmallMoney : SqlFixedValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

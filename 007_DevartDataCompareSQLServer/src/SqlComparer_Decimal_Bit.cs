@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a decimal source with a bit target, using only zero versus nonzero on the source.
     /// </summary>
-    internal sealed class SqlComparer_Decimal_Bit : SqlValueComparer {
+    internal sealed class SqlComparer_Decimal_Bit : SqlFixedValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -20,7 +20,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
 			unsafe
 			{
@@ -28,7 +28,7 @@ namespace Devart.DataCompare.SQLServer
 				// when both sides have the same type.
 				if (*((int*)(sourcePointer)) == *((int*)(targetPointer)))
 				{
-					return ValueCompareResult.Equal;
+					return ValueComparisonResult.Equal;
 				}
 				else
 				{

@@ -20,7 +20,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
 			unsafe
 			{
@@ -28,17 +28,17 @@ namespace Devart.DataCompare.SQLServer
 				long v2 = (*((long*)(targetPointer)));
 				if (v1 < v2)
 				{
-					return ValueCompareResult.Less;
+					return ValueComparisonResult.Less;
 				}
 				else
 				{
 					if (v1 > v2)
 					{
-						return ValueCompareResult.Greater;
+						return ValueComparisonResult.Greater;
 					}
 					else
 					{
-						return ValueCompareResult.Equal;
+						return ValueComparisonResult.Equal;
 					};
 				};
 			};

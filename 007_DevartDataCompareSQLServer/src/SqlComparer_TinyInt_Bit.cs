@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
 			unsafe
 			{
@@ -30,17 +30,17 @@ namespace Devart.DataCompare.SQLServer
 				{
 					if (v2 > 0)
 					{
-						return ValueCompareResult.Less;
+						return ValueComparisonResult.Less;
 					};
 				}
 				else
 				{
 					if (v2 == 0)
 					{
-						return ValueCompareResult.Greater;
+						return ValueComparisonResult.Greater;
 					};
 				};
-				return ValueCompareResult.Equal;
+				return ValueComparisonResult.Equal;
 			};
 		}
 	}

@@ -59,24 +59,24 @@ namespace Devart.DataCompare.SQLServer
 			return true;
 		}
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
-			ValueCompareResult result;
+			ValueComparisonResult result;
 			SqlDecimal v1 = new SqlDecimal((uint)(*((byte*)(sourcePointer))));
 			SqlDecimal v2 = *((SqlDecimal*)(targetPointer));
 			if ((v1 < v2).IsTrue)
 			{
-				result = ValueCompareResult.Less;
+				result = ValueComparisonResult.Less;
 			}
 			else
 			{
 				if ((v1 > v2).IsTrue)
 				{
-					result = ValueCompareResult.Greater;
+					result = ValueComparisonResult.Greater;
 				}
 				else
 				{
-					result = ValueCompareResult.Equal;
+					result = ValueComparisonResult.Equal;
 				};
 			};
 			// The order is still reported for an out-of-range value, and the incompatibility bit

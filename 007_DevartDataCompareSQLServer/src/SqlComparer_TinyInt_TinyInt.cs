@@ -20,23 +20,23 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
 			unsafe
 			{
 				if ((*((byte*)(sourcePointer))) < (*((byte*)(targetPointer))))
 				{
-					return ValueCompareResult.Less;
+					return ValueComparisonResult.Less;
 				}
 				else
 				{
 					if ((*((byte*)(sourcePointer))) > (*((byte*)(targetPointer))))
 					{
-						return ValueCompareResult.Greater;
+						return ValueComparisonResult.Greater;
 					}
 					else
 					{
-						return ValueCompareResult.Equal;
+						return ValueComparisonResult.Equal;
 					};
 				};
 			};

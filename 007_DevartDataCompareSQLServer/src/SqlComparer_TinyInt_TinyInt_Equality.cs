@@ -19,13 +19,13 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
 			unsafe
 			{
 				if (*sourcePointer == *targetPointer)
 				{
-					return ValueCompareResult.Equal;
+					return ValueComparisonResult.Equal;
 				}
 				else
 				{

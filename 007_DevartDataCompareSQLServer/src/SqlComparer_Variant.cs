@@ -43,7 +43,7 @@ namespace Devart.DataCompare.SQLServer
 		}
 
 
-		public override unsafe ValueCompareResult Compare()
+		public override unsafe ValueComparisonResult Compare()
 		{
 			unsafe
 			{
@@ -75,12 +75,12 @@ namespace Devart.DataCompare.SQLServer
 
 					if (srcSortChart < trgSortChart)
 					{
-						return ValueCompareResult.Less;
+						return ValueComparisonResult.Less;
 					}
 					else
 						if (srcSortChart > trgSortChart)
 						{
-							return ValueCompareResult.Greater;
+							return ValueComparisonResult.Greater;
 						}
 						else
 							if (srcSortChart == VariantSortChart[(int)SqlDataType.Char])
@@ -90,42 +90,42 @@ namespace Devart.DataCompare.SQLServer
 
 								if (srcCollation.Lcid < trgCollation.Lcid)
 								{
-									return ValueCompareResult.Less;
+									return ValueComparisonResult.Less;
 								}
 								else
 									if (srcCollation.Lcid > trgCollation.Lcid)
 									{
-										return ValueCompareResult.Greater;
+										return ValueComparisonResult.Greater;
 									}
 									else
 										if (srcCollation.SortOrder < trgCollation.SortOrder)
 										{
-											return ValueCompareResult.Less;
+											return ValueComparisonResult.Less;
 										}
 										else
 											if (srcCollation.SortOrder > trgCollation.SortOrder)
 											{
-												return ValueCompareResult.Greater;
+												return ValueComparisonResult.Greater;
 											}
 											else
 												if (srcCollation.CompareOptions < trgCollation.CompareOptions)
 												{
-													return ValueCompareResult.Less;
+													return ValueComparisonResult.Less;
 												}
 												else
 													if (srcCollation.CompareOptions > trgCollation.CompareOptions)
 													{
-														return ValueCompareResult.Greater;
+														return ValueComparisonResult.Greater;
 													}
 													else
 														if (srcCollation.Version < trgCollation.Version)
 														{
-															return ValueCompareResult.Less;
+															return ValueComparisonResult.Less;
 														}
 														else
 															if (srcCollation.Version > trgCollation.Version)
 															{
-																return ValueCompareResult.Greater;
+																return ValueComparisonResult.Greater;
 															};
 							};
 				};
@@ -464,9 +464,9 @@ namespace Devart.DataCompare.SQLServer
 		/// </summary>
 		private sealed class ValueComparerStub : SqlValueComparer
 		{
-			private ValueCompareResult result;
+			private ValueComparisonResult result;
 
-			public ValueComparerStub(ValueCompareResult result)
+			public ValueComparerStub(ValueComparisonResult result)
 			{
 				this.result = result;
 			}
@@ -479,7 +479,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 			}
 
-			public override ValueCompareResult Compare()
+			public override ValueComparisonResult Compare()
 			{
 				return result;
 			}

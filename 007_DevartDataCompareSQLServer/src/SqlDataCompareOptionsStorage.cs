@@ -1054,7 +1054,7 @@ namespace Devart.DataCompare.SQLServer
             SqlDataSourcePair dataSourcePair = pair as SqlDataSourcePair;
             if (dataSourcePair != null)
             {
-              ISqlDataSource server = dataSourcePair.Target as ISqlDataSource;
+              SqlServer server = dataSourcePair.Target as SqlServer;
               if (server != null)
               {
                 SqlServerInfo instance = server.GetInfo();
@@ -1525,8 +1525,8 @@ namespace Devart.DataCompare.SQLServer
 
         int maxSourceLevel, maxTargetLevel;
 
-        ISqlDataSource source = (ISqlDataSource)dataSourcePair.Source;
-        ISqlDataSource target = (ISqlDataSource)dataSourcePair.Target;
+        SqlServer source = (SqlServer)dataSourcePair.Source;
+        SqlServer target = (SqlServer)dataSourcePair.Target;
 
         SqlServerInfo sourceInstance = source.GetInfo();
         SqlServerInfo targetInstance = target.GetInfo();
@@ -1790,7 +1790,7 @@ namespace Devart.DataCompare.SQLServer
         return string.Empty;
 
       StringBuilder sb = new StringBuilder(databasePair.Target.Name);
-      SqlServerInfo instance = (SqlServerInfo)databasePair.Target.Parent;
+      SqlInstance instance = (SqlInstance)databasePair.Target.Parent;
 
       if (instance.Edition == SqlServerEditions.Azure)
       {

@@ -10,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
     {
         /// <summary>
         /// Only the assembly can create this step. It holds a database-level trigger as an
-        /// DdlTrigger, where the DML steps hold a table trigger.
+        /// SqlDatabaseTrigger, where the DML steps hold a table trigger.
         /// </summary>
         internal SqlDataSyncStep_DisableDDLTrigger()
         {
@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The database trigger entity.
         /// </value>
-        public DdlTrigger Trigger { get; internal set; }
+        public SqlDatabaseTrigger Trigger { get; internal set; }
     }
 }

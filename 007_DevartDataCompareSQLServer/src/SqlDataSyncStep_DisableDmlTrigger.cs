@@ -10,7 +10,7 @@ namespace Devart.DataCompare.SQLServer
     {
         /// <summary>
         /// Only the assembly can create this step. It holds a table-level trigger as an
-        /// DmlTrigger, where the DDL steps hold a database trigger.
+        /// SqlTableTrigger, where the DDL steps hold a database trigger.
         /// </summary>
         internal SqlDataSyncStep_DisableDMLTrigger()
         {
@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The table trigger entity.
         /// </value>
-        public DmlTrigger Trigger { get; internal set; }
+        public SqlTableTrigger Trigger { get; internal set; }
     }
 }

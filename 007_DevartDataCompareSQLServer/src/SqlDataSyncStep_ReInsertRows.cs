@@ -15,11 +15,11 @@ namespace Devart.DataCompare.SQLServer
         /// <summary>
         /// Table reads Result.GetPair(), so it throws if Result is still null.
         /// </summary>
-        internal TableCompareResult Result;
+        internal SqlTableComparingResult Result;
         /// <summary>
         /// RecordCount reads this selection, not one taken from Result.
         /// </summary>
-        internal IndexSet Selection;
+        internal SqlTableSelection Selection;
         internal Index KeyIndex;
 
         internal SqlDataSyncStep_ReInsertRows()

@@ -152,9 +152,9 @@ namespace Devart.DataCompare.SQLServer
 			// here.
 			if (rounding < TimeRoundingDegree.Minute || rounding > TimeRoundingDegree.Second + 7)
 				throw new ArgumentException(string.Format("Invalid rouding degree of '{0}' for time formatting.", rounding), "rounding");
-			// Milliseconds of zero fall through to the fixed HH:MM:SS form, so no fractional part
-			// is written for whole seconds.
-			if (rounding == TimeRoundingDegree.None || rounding > TimeRoundingDegree.Second && time.Milliseconds != 0)
+			// Whole seconds fall through to the fixed HH:MM:SS form, so no fractional part is
+			// written for them; any fraction, even below a millisecond, is written.
+			if (rounding == TimeRoundingDegree.None || rounding > TimeRoundingDegree.Second && time.Ticks % TimeSpan.TicksPerSecond != 0)
 			{
 				string time_s = time.ToString();
 				if (rounding == TimeRoundingDegree.None)
@@ -190,8 +190,8 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 		/// <summary>
-		/// Writes at least five characters; a nonzero fraction adds a dot and up to three
-		/// millisecond digits, since digits are capped at 3.
+		/// Writes at least five characters; a nonzero fraction adds a dot and as many digits as the
+		/// rounding asks for, up to seven.
 		/// </summary>
 		internal static void TimeToString(TimeSpan time, TimeRoundingDegree rounding, char[] buffer, ref int charCount)
 		{
@@ -219,18 +219,20 @@ namespace Devart.DataCompare.SQLServer
 				charCount++;
 				if (rounding > TimeRoundingDegree.Second)
 				{
-					int fs = time.Milliseconds;
+					// The fraction in 100-nanosecond ticks, 0 to 9999999; as many digits as the
+					// type's scale are written (up to 7, datetime2(7) and time(7)).
+					int fs = (int)(time.Ticks % TimeSpan.TicksPerSecond);
 					if (fs != 0)
 					{
 						buffer[charCount] = (char)'.';
 						charCount++;
 						int digits = ((int)rounding - (int)TimeRoundingDegree.Second);
-						if (digits > 3) digits = 3;
-						int divider = 100;
+						if (digits > 7) digits = 7;
+						int divider = 1000000;
 						int nextDigit;
 						for (int k = 0; k < digits; k++)
 						{
-							// Peels digits from hundreds down; 45 ms with three digits gives
+							// Peels digits from the tenths down; 45 ms with three digits gives
 							// "045".
 							nextDigit = fs / divider;
 							buffer[charCount] = (char)('0' + nextDigit);

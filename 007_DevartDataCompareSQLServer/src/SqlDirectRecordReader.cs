@@ -93,6 +93,11 @@ namespace Devart.DataCompare.SQLServer
           firstOrdinals[++field] = i;
         valueOrdinals[field] = i;
       }
+      // The script generator tests nulls and lengths before it reads a value, and may read a
+      // value twice, so the rows cannot be read sequentially.
+      LiveDbSelectCommand command = side.Command as LiveDbSelectCommand;
+      if (command != null)
+        command.SequentialAccess = false;
       this.reader = side.Command.GetReader();
     }
 

@@ -1894,12 +1894,15 @@ namespace Devart.DataCompare.SQLServer
       if (taskInfo.State == global::Devart.Parallel.TaskState.Faulted)
         throw new System.InvalidOperationException("Failed read table entities.", taskInfo.Error);
 
-      DbModel.DbEntityCollection entities = (DbModel.DbEntityCollection)taskInfo.Items[0];
-      // A null result collection gives an empty list instead of an exception.
-      List<DbModel.IDbTableEntity> entitylist = new List<DbModel.IDbTableEntity>(entities == null ? 0 : entities.Count);
-      if (entities != null)
-        for (int i = 0; i < entities.Count; i++)
-          entitylist.Add((DbModel.IDbTableEntity)entities[i]);
+      // The load fills the database's collections; the tables and views asked for are taken from
+      // there.
+      List<DbModel.IDbTableEntity> entitylist = new List<DbModel.IDbTableEntity>();
+      if ((entityTypes & TableEntities.Tables) != 0 && targetDatabase.IsPartAvailable("Tables"))
+        foreach (DbModel.IDbEntity entity in (IEnumerable<DbModel.IDbEntity>)targetDatabase.Tables)
+          entitylist.Add((DbModel.IDbTableEntity)entity);
+      if ((entityTypes & TableEntities.Views) != 0 && targetDatabase.IsPartAvailable("Views"))
+        foreach (DbModel.IDbEntity entity in (IEnumerable<DbModel.IDbEntity>)targetDatabase.Views)
+          entitylist.Add((DbModel.IDbTableEntity)entity);
       return entitylist;
     }
 

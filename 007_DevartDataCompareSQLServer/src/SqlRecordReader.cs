@@ -14,31 +14,40 @@ namespace Devart.DataCompare.SQLServer
 		protected readonly RecordReadingContext context;
 
 		internal SqlRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading,
-			CacheStreamKind streamKind, RecordLayout cacheInfo)
+			StreamKind streamKind, RecordCacheInfo cacheInfo)
 		{
 			if (dataCache == null)
 				throw new ArgumentNullException("dataCache");
 			if (cacheInfo == null)
 				throw new ArgumentNullException("recordCacheInfo");
 
-			// With zero records no stream is opened and context stays null, so position stays 0
-			// and any access that needs the buffer fails.
+			// With zero records no stream is opened and position stays 0; Advance returns false.
 			if (recordCount > 0)
 			{
 				dataStream = dataCache.OpenStreamWithOptions((int)streamKind, true, sequentialReading);
 				// Example: a RecordSize of 40 with 3 records requires exactly 120 bytes in the
 				// stream.
-				if (dataStream.Length > 0 && (dataStream.Length % cacheInfo.totalSize != 0))
-					throw new InvalidOperationException("The size of data stream must be multiple of record size.");
+				// A read-ahead stream (sequential reading) is not asked for its length: that would read
+				// the stream underneath on this thread while the read-ahead task reads it too.
+				if (dataStream.CanSeek)
+				{
+					if (dataStream.Length > 0 && (dataStream.Length % cacheInfo.totalSize != 0))
+						throw new InvalidOperationException("The size of data stream must be multiple of record size.");
 
-				if (dataStream.Length != recordCount * cacheInfo.totalSize)
-					throw new InvalidOperationException("The size of data stream does not coicide with record count multiplied by record size.");
+					if (dataStream.Length != recordCount * cacheInfo.totalSize)
+						throw new InvalidOperationException("The size of data stream does not coicide with record count multiplied by record size.");
+				}
 
 				sharedLobStream = dataCache.OpenStreamWithOptions((int)CacheStreamKind.Keys, false, false);
 				context = new RecordReadingContext(dataCache, sharedLobStream, cacheInfo);
 				// -1 marks "before the first record"; Read must be called once before values can
 				// be used.
 				this.position = -1;
+			}
+			else
+			{
+				// An empty reader opens no stream, but still has a context for its value reader.
+				context = new RecordReadingContext(dataCache, null, cacheInfo);
 			}
 			this.count = recordCount;
 		}
@@ -69,7 +78,13 @@ namespace Devart.DataCompare.SQLServer
             dataStream.Seek(value * context.CacheInfo.totalSize, SeekOrigin.Begin);
 					// Each move loads one whole record into context.Buffer, which the value
 					// readers then read from.
-					dataStream.Read(context.Buffer, 0, context.Buffer.Length);
+					for (int done = 0; done < context.Buffer.Length; )
+					{
+						int read = dataStream.Read(context.Buffer, done, context.Buffer.Length - done);
+						if (read <= 0)
+							throw new EndOfStreamException("The cached records end before record " + value + ".");
+						done += read;
+					}
 					position = value;
         }
 			}
@@ -128,7 +143,7 @@ namespace Devart.DataCompare.SQLServer
     private int[] incompatibilityFlagBitIndexes;
 
     internal SqlOneSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
-      CacheStreamKind streamKind, SqlValueDeserializer[] deserializers, 
+      StreamKind streamKind, IValueDeserializer[] deserializers, 
       SqlDataTypeDescriptor[] typeDescriptors, int[] incompatibilityFlagBitIndexes)
 			: base(recordCount, dataCache, sequentialReading, streamKind, GetCacheInfo(deserializers, streamKind == CacheStreamKind.Right))
     {
@@ -220,16 +235,16 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
     }
 
-    private static RecordLayout GetCacheInfo(SqlValueDeserializer[] deserializers, bool canBeIncompatible)
+    private static RecordCacheInfo GetCacheInfo(IValueDeserializer[] deserializers, bool canBeIncompatible)
     {
       if (deserializers == null)
         throw new ArgumentNullException("deserializers");
 
-      ColumnDescriptor[] cacheColumns = new ColumnDescriptor[deserializers.Length];
+      DataColumnInfo[] cacheColumns = new DataColumnInfo[deserializers.Length];
       for (int i = 0; i < deserializers.Length; i++)
         cacheColumns[i] = deserializers[i].GetCacheInfo();
 
-      RecordLayout cacheInfo = new RecordLayout(cacheColumns);
+      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
       // The extra flag area gets one bit per column.
       if (canBeIncompatible)
         cacheInfo = cacheInfo.WithPrefix(deserializers.Length);
@@ -249,7 +264,7 @@ namespace Devart.DataCompare.SQLServer
     private SqlValueReader targetReader;
 
     internal SqlTwoSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
-      CacheStreamKind streamKind, int keyColumnCount, SqlValueDeserializer[] sourceDeserializers, SqlValueDeserializer[] targetDeserializers, 
+      StreamKind streamKind, int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers, 
       SqlDataTypeDescriptor[] sourceTypeDescriptors, SqlDataTypeDescriptor[] targetTypeDescriptors)
 			: base(recordCount, dataCache, sequentialReading, streamKind, 
       GetCacheInfo(keyColumnCount, sourceDeserializers, targetDeserializers, streamKind == CacheStreamKind.Metadata))
@@ -296,14 +311,14 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
     }
 
-    private static void ReplaceKeyDeserializers(int keyColumnCount, SqlValueDeserializer[] sourceDeserializers, SqlValueDeserializer[] targetDeserializers)
+    private static void ReplaceKeyDeserializers(int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers)
     {
       for (int i = 0; i < keyColumnCount; i++)
         sourceDeserializers[i] = targetDeserializers[i];
     }
     
-    private static RecordLayout GetCacheInfo(int keyColumnCount, SqlValueDeserializer[] sourceDeserializers,
-      SqlValueDeserializer[] targetDeserializers, bool canBeDifferent)
+    private static RecordCacheInfo GetCacheInfo(int keyColumnCount, IValueDeserializer[] sourceDeserializers,
+      IValueDeserializer[] targetDeserializers, bool canBeDifferent)
     {
       if (sourceDeserializers == null)
         throw new ArgumentNullException("sourceDeserializers");
@@ -315,7 +330,7 @@ namespace Devart.DataCompare.SQLServer
       int nonKeyColumnCount = keyAndTargetColumnCount - keyColumnCount;
       // Layout is keys first, then each non-key column as a source, target pair. Example: 2 keys
       // and 5 target columns give 2 + 3 * 2 = 8 cache columns.
-      ColumnDescriptor[] cacheColumns = new ColumnDescriptor[keyColumnCount + nonKeyColumnCount * 2];
+      DataColumnInfo[] cacheColumns = new DataColumnInfo[keyColumnCount + nonKeyColumnCount * 2];
 
       for (int i = 0; i < keyColumnCount; i++)
         cacheColumns[i] = targetDeserializers[i].GetCacheInfo();
@@ -331,7 +346,7 @@ namespace Devart.DataCompare.SQLServer
         sourceIndex++;
       }
 
-      RecordLayout cacheInfo = new RecordLayout(cacheColumns);
+      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
       // Flags cover only non-key columns; with none, no flag area is added.
       if (canBeDifferent && nonKeyColumnCount > 0)
         cacheInfo = cacheInfo.WithPrefix(nonKeyColumnCount);
@@ -339,9 +354,9 @@ namespace Devart.DataCompare.SQLServer
       return cacheInfo;
     }
 
-    private ColumnDescriptor[] GetColumns(bool source)
+    private DataColumnInfo[] GetColumns(bool source)
     {
-      ColumnDescriptor[] columnInfos = new ColumnDescriptor[this.columnCount];
+      DataColumnInfo[] columnInfos = new DataColumnInfo[this.columnCount];
 
       for (int i = 0; i < keyColumnCount; i++)
         columnInfos[i] = context.CacheInfo.columns[i];

@@ -16,7 +16,7 @@ namespace Devart.DataCompare.SQLServer
                                         
     public const int DefaultBufferSize = 4 * 1024 * 1024;
 
-    public SqlScriptExecutor(ISqlScriptTarget liveSource, int commandTimeout) {
+    public SqlScriptExecutor(LiveSource liveSource, int commandTimeout) {
       if (liveSource == null) throw new ArgumentNullException("liveSource");
       this.liveSource = liveSource;
 
@@ -33,7 +33,7 @@ namespace Devart.DataCompare.SQLServer
         execBatches[i].Command.CommandTimeout = commandTimeout;
       }
 
-      execTask = new AsyncTask(ExecuteRoutine);
+      execTask = new PoolTask(ExecuteRoutine);
       execTask.Start();
 
       allLobFiles = new List<string>();
@@ -262,13 +262,20 @@ namespace Devart.DataCompare.SQLServer
     public override void Close() {
       // An empty batch is queued only while the execution thread is waiting, which wakes it up and
       // makes it leave its loop.
-      if (!isCanceled && execTask != null && execTask.State == TaskState.Running) {
+      // A task that is queued but not yet picked up by a worker is Starting; it runs its loop
+      // all the same, so it is told to stop too.
+      if (!isCanceled && execTask != null && (execTask.State == TaskState.Starting || execTask.State == TaskState.Running)) {
         ExecBatch execBatch = NextSetupBatch();
         execBatch.Step = null;
         execBatch.StartProgress = 0;
         execBatch.FinishProgress = 0;
         execBatch.Command.CommandText = string.Empty;
         execBatch.OnSetupDone();
+
+        // The batch before the stop signal may still be running; the connection is released only
+        // after the execution thread has left its loop.
+        if (!execTask.IsCompleted)
+          execTask.AsyncWaitHandle.WaitOne();
       }
 
       if (connection != null) {
@@ -404,7 +411,7 @@ namespace Devart.DataCompare.SQLServer
     /// failed batch arrives. The finally block always signals the batch, so the setup thread
     /// waiting in EndBatch is released even on errors.
     /// </summary>
-    private object ExecuteRoutine(AsyncTask task) {
+    private object ExecuteRoutine(PoolTask task) {
       try {
 
         while (!isCanceled) {
@@ -634,7 +641,7 @@ namespace Devart.DataCompare.SQLServer
     private bool continueOnError;
 
     // object to work with
-    private ISqlScriptTarget liveSource;
+    private LiveSource liveSource;
     private SqlConnection connection;
     // query buffer
     private char[] curQuery;
@@ -647,7 +654,7 @@ namespace Devart.DataCompare.SQLServer
     // index of the last setup batch
     private int setupIndex;
     // execute routine
-    private AsyncTask execTask;
+    private PoolTask execTask;
 
     // setup
     //   current step to be executed
@@ -719,23 +726,23 @@ namespace Devart.DataCompare.SQLServer
 
       Stream output;
       if (!zipFile)
-        output = new FileStream(filePath, appendOutput ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, MemoryCopy.CalcBestBufferSize(filePath));
+        output = new FileStream(filePath, appendOutput ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, MemoryUtils.CalcBestBufferSize(filePath));
       else {
 
         this.packageObject = packageObject;
 
-        ZipStream package;
+        Package package;
         // A package that is created here is owned and disposed by this saver; a package passed in
         // by the caller is left open.
         if (packageObject == null) {
-          package = new ZipStream(File.Open(filePath, appendOutput ? FileMode.OpenOrCreate : FileMode.Create));
+          package = new Package(File.Open(filePath, appendOutput ? FileMode.OpenOrCreate : FileMode.Create));
           package.SetCompressionLevel(9);
           package.SetCompressionMethod(CompressionMethod.Deflated);
           this.packageObject = package;
           disposePackageObject = true;
         }
         else
-          package = (ZipStream)this.packageObject;
+          package = (Package)this.packageObject;
 
         package.AddEntry(saveFileName);
         output = new DelegatingStream(package);
@@ -763,7 +770,7 @@ namespace Devart.DataCompare.SQLServer
       this.writeBuffers = new Buffer[3];
       for (int i = 0; i < this.writeBuffers.Length; i++)
         this.writeBuffers[i] = new Buffer();
-      this.writeTask = new AsyncTask(WriteRoutine);
+      this.writeTask = new PoolTask(WriteRoutine);
       this.writeTask.Start();
     }
 
@@ -777,7 +784,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (packageObject != null) {
         if (disposePackageObject)
-          ((ZipStream)packageObject).Dispose();
+          ((Package)packageObject).Dispose();
         packageObject = null;
       }
     }
@@ -1019,7 +1026,9 @@ namespace Devart.DataCompare.SQLServer
 
       // An empty buffer is the stop signal for WriteRoutine. Close then waits until every queued
       // buffer has been written.
-      if (writeTask != null && writeTask.State == TaskState.Running) {
+      // Starting counts as running: a write task not yet picked up by a worker would otherwise
+      // miss the stop signal, and the script would be closed before it is written.
+      if (writeTask != null && (writeTask.State == TaskState.Starting || writeTask.State == TaskState.Running)) {
         // closing write operations
         Buffer buffer = NextSetupBuffer();
         buffer.QueryLength = 0;
@@ -1060,7 +1069,7 @@ namespace Devart.DataCompare.SQLServer
       return buffer;
     }
 
-    private object WriteRoutine(AsyncTask task) {
+    private object WriteRoutine(PoolTask task) {
       try {
         while (task.State != TaskState.Cancelled) {
           Buffer buffer = NextWriteBuffer();
@@ -1196,7 +1205,7 @@ namespace Devart.DataCompare.SQLServer
     private Buffer[] writeBuffers;
     private int writeIndex; // index of the last written buffer
     private int setupIndex;
-    private AsyncTask writeTask;
+    private PoolTask writeTask;
     private Buffer currentWriteBuffer;
 
     // progress states

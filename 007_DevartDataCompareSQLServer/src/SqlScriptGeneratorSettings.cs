@@ -13,7 +13,7 @@ namespace Devart.DataCompare.SQLServer
 	/// </summary>
 	internal struct SqlScriptGeneratorSettings
 	{
-		public SqlServerVersionInfo ServerInfo;
+		public ServerVersionInfo ServerInfo;
 
 		public int PacketSize;
 		public int MaxPacketSize;

@@ -6,7 +6,7 @@ namespace Devart.DataCompare.SQLServer
   /// Represents a child pair for a parent pair.
   /// </summary>
   /// <preliminary/>
-  public sealed class SqlSequencePair : EntityPair<Sequence>
+  public sealed class SqlSequencePair : EntityPair<DbSequence>
   {
 
     /// <summary>
@@ -15,7 +15,7 @@ namespace Devart.DataCompare.SQLServer
     /// <param name="owner"></param>
     /// <param name="source">The source <see cref="DbSequence">sequence</see>.</param>
     /// <param name="target">The target <see cref="DbSequence">sequence</see>.</param>
-    internal SqlSequencePair(SqlSequenceMapping owner, Sequence source, Sequence target)
+    internal SqlSequencePair(SqlSequenceMapping owner, DbSequence source, DbSequence target)
       : base(owner, source, target) {
     }
 

@@ -22,7 +22,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override ColumnDescriptor GetCacheInfo()
+		public override ColumnSerializerCacheInfo GetCacheInfo()
 		{
 			return new ColumnDescriptor(8, true, this.isNullable);
 		}

@@ -27,9 +27,9 @@ namespace Devart.DataCompare.SQLServer
 			get { return 6; }
 		}
 		
-		public override ColumnDescriptor GetCacheInfo()
+		public override SqlValueSerializerCacheInfo GetCacheInfo()
 		{
-			return new ColumnDescriptor(CacheColSize, false, isNullable);
+			return new SqlValueSerializerCacheInfo(CacheColSize, false, isNullable);
 		}
 		
 		/// <summary>

@@ -25,7 +25,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override ColumnDescriptor GetCacheInfo()
+		public override ColumnSerializerCacheInfo GetCacheInfo()
 		{
 			return new ColumnDescriptor(12, false, this.isNullable);
 		}

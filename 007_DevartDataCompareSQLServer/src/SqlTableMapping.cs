@@ -256,12 +256,12 @@ namespace Devart.DataCompare.SQLServer
           if (!tableExcludeByFilter && ((schemaMapping != null)))
           {
             string schemaName = null;
-            SqlTable tableEntity = table as SqlTable;
+            sqlTable tableEntity = table as sqlTable;
             if (tableEntity != null)
               schemaName = tableEntity.GetSchemaName();
             else
             {
-              ViewEntity viewEntity = table as ViewEntity;
+              sqlView viewEntity = table as sqlView;
               if (viewEntity != null)
                 schemaName = viewEntity.GetSchemaName();
             }
@@ -277,12 +277,12 @@ namespace Devart.DataCompare.SQLServer
             // Blacklist entries are compared as "schema.name" after the names pass through
             // GetMtNameByOracle. The blacklist uses the real schema, not the mapped one.
             string name = table.Name;
-            SqlTable tableEntity = table as SqlTable;
+            sqlTable tableEntity = table as sqlTable;
             if (tableEntity != null)
               name = tableEntity.GetSchemaName() + '.' + name;
             else
             {
-              ViewEntity viewEntity = table as ViewEntity;
+              sqlView viewEntity = table as sqlView;
               if (viewEntity != null)
                 name = viewEntity.GetSchemaName() + '.' + name;
             }
@@ -350,21 +350,21 @@ namespace Devart.DataCompare.SQLServer
     /// The estimate counts every table and view plus their columns and indexes on both sides.
     /// Filters are not considered, so the estimate can be larger than the work actually reported.
     /// </summary>
-    private static int CountObjectsToMap(SqlDatabase database)
+    private static int CountObjectsToMap(sqlDatabase database)
     {
       int count = 0;
 
       if (database.IsPartAvailable("Tables"))
       {
         count += database.Tables.Count;
-        foreach (SqlTable table in (IEnumerable<IDbEntity>) database.Tables)
+        foreach (sqlTable table in (IEnumerable<IDbEntity>) database.Tables)
           count += CountObjectsToMap(table);
       }
 
       if (database.IsPartAvailable("Views"))
       {
         count += database.Views.Count;
-        foreach (ViewEntity view in (IEnumerable<IDbEntity>) database.Views)
+        foreach (sqlView view in (IEnumerable<IDbEntity>) database.Views)
           count += CountObjectsToMap(view);
       }
 
@@ -406,9 +406,9 @@ namespace Devart.DataCompare.SQLServer
 
     protected override string GetEntityNameForPairID(IDbTableEntity entity)
     {
-      if (entity is SqlTable)
+      if (entity is sqlTable)
         return SqlIdentifier.Quote(((SqlTable)entity).GetSchemaName()) + '.' + SqlIdentifier.Quote(((SqlTable)entity).Name);
-      else if (entity is ViewEntity)
+      else if (entity is sqlView)
         return SqlIdentifier.Quote(((ViewEntity)entity).GetSchemaName()) + '.' + SqlIdentifier.Quote(((ViewEntity)entity).Name);
       else
         return SqlIdentifier.Quote(entity.Name);

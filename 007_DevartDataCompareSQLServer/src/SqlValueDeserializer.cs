@@ -93,11 +93,7 @@ namespace Devart.DataCompare.SQLServer
         Stream storage = context.rowsDataPool;
 
         // The row-data stream is shared, so Position and Read must happen together under the lock.
-        lock (storage)
-        {
-          storage.Position = streamOffset;
-          storage.Read(storedBytes, 0, rowLength);
-        }
+        ReadFully(storage, streamOffset, storedBytes, 0, rowLength);
 
         return storedBytes;
       }
@@ -114,9 +110,15 @@ namespace Devart.DataCompare.SQLServer
       Stream stream = context.multiStreamPool.GetStream(streamSetIndex);
       try
       {
-        // A single Read call fills the whole array, so this relies on the stream returning every
-        // requested byte at once.
-        stream.Read(result, 0, result.Length);
+        // A compressed stream may return fewer bytes than asked, so the reads are repeated.
+        int done = 0;
+        while (done < result.Length)
+        {
+          int read = stream.Read(result, done, result.Length - done);
+          if (read <= 0)
+            throw new EndOfStreamException("The cached value is shorter than its recorded length.");
+          done += read;
+        }
       }
       finally
       {
@@ -196,9 +198,14 @@ namespace Devart.DataCompare.SQLServer
             if (toRead > remaining)
               toRead = remaining;
 
-            // The number of bytes actually read is not checked, so a short read leaves zero chars
-            // in the result.
-            stream.Read(buffer, 0, toRead);
+            // A compressed or buffered stream may return fewer bytes than asked.
+            for (int done = 0; done < toRead; )
+            {
+              int read = stream.Read(buffer, done, toRead - done);
+              if (read <= 0)
+                throw new EndOfStreamException("The cached text is shorter than its recorded length.");
+              done += read;
+            }
             MemoryCopy.CopyBlock(pBuffer, (byte*)pCurrent, toRead);
 
             remaining -= toRead;
@@ -236,7 +243,7 @@ namespace Devart.DataCompare.SQLServer
 
         // The row stream is shared between readers, yet this stream is returned without holding
         // the lock.
-        return new SegmentStream(context.rowsDataPool, streamOffset, rowLength, false);
+        return new StoredValueStream(context.rowsDataPool, streamOffset, rowLength, false);
       }
       else
       {
@@ -281,7 +288,40 @@ namespace Devart.DataCompare.SQLServer
         return count;
       }
 
+      if ((*pData & 2) == 0)
+      {
+        // A value in the shared row-data stream is read as its UTF-16 bytes.
+        long streamOffset = *(long*)(pData + 4);
+        byte[] bytes = new byte[count * sizeof(char)];
+        ReadFully(context.rowsDataPool, streamOffset + position * sizeof(char), bytes, 0, bytes.Length);
+        fixed (byte* pSource = bytes)
+        fixed (char* pDestination = charBuffer)
+          MemoryCopy.CopyBlock(pSource, (byte*)(pDestination + offset), bytes.Length);
+        return count;
+      }
+
+      // Values in a multi-stream are not read here; the method returns 0 for them.
       return 0;
+    }
+
+    /// <summary>
+    /// Reads count bytes at position of the shared row-data stream, under its lock because the
+    /// readers of one cache share it.
+    /// </summary>
+    private static void ReadFully(Stream storage, long position, byte[] buffer, int offset, int count)
+    {
+      lock (storage)
+      {
+        storage.Position = position;
+        while (count > 0)
+        {
+          int read = storage.Read(buffer, offset, count);
+          if (read <= 0)
+            throw new EndOfStreamException("The cached value is shorter than its recorded length.");
+          offset += read;
+          count -= read;
+        }
+      }
     }
 
     internal unsafe int GetBytes(int position, byte[] byteBuffer, int offset, int count)
@@ -298,11 +338,8 @@ namespace Devart.DataCompare.SQLServer
 
       if ((*pData & 2) == 0)
       {
-        // Unlike DeserializeBytes, this path does not lock the shared row stream.
         long streamOffset = *(long*)(pData + 4);
-        context.rowsDataPool.Position = streamOffset + position;
-        context.rowsDataPool.Read(byteBuffer, offset, count);
-
+        ReadFully(context.rowsDataPool, streamOffset + position, byteBuffer, offset, count);
         return count;
       }
 
@@ -328,9 +365,9 @@ namespace Devart.DataCompare.SQLServer
       this.dataSize = dataSize;
     }
 
-    #region SqlValueDeserializer Members
+    #region IValueDeserializer Members
 
-    internal override ColumnDescriptor GetCacheInfo()
+    internal override SqlCacheColumnInfo GetCacheInfo()
     {
       return new ColumnDescriptor(dataSize, false, IsNullable);
     }
@@ -369,7 +406,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new CharStreamAdapter(CreateByteStream(context.current), true);
+      return new AttachableStream(CreateByteStream(context.current), true);
     }
     #endregion
   }
@@ -445,7 +482,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new CharStreamAdapter(CreateByteStream(context.current), true);
+      return new AttachableStream(CreateByteStream(context.current), true);
     }
     #endregion
   }
@@ -481,7 +518,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new CharStreamAdapter(CreateByteStream(context.current + 4), true);
+      return new AttachableStream(CreateByteStream(context.current + 4), true);
     }
 
     protected override int GetStringDataOffset()
@@ -531,7 +568,7 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override ColumnDescriptor GetCacheInfo()
+    internal override SqlCacheColumnInfo GetCacheInfo()
     {
       return new ColumnDescriptor(8, true, IsNullable);
     }
@@ -561,7 +598,7 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override ColumnDescriptor GetCacheInfo()
+    internal override SqlCacheColumnInfo GetCacheInfo()
     {
       return new ColumnDescriptor(1, true, IsNullable);
     }
@@ -594,7 +631,7 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override ColumnDescriptor GetCacheInfo()
+    internal override SqlCacheColumnInfo GetCacheInfo()
     {
       return new ColumnDescriptor(8, true, IsNullable);
     }

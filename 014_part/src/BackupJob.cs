@@ -24,12 +24,12 @@ public sealed class BackupJob
     /// while a run is in progress, and the m_* compare and sync fields exist only for the duration
     /// of one run.
     /// </summary>
-    private AsyncTask m_Task;
-    private DatabaseComparison m_SchemaCompare;
+    private BackupTask m_Task;
+    private SchemaCompare m_SchemaCompare;
     private SchemaSynchronizer m_SchemaSynchronizer;
     private SqlDataProject m_DataProject;
     private SqlDataCompareSession m_DataCompareSession;
-    private DataCompareResult m_CompareResult;
+    private CompareResult m_CompareResult;
     private SqlDataSyncSession m_DataSyncSession;
     private ProgressTracker m_Progress;
     private JobRecord m_Result;
@@ -177,11 +177,11 @@ public sealed class BackupJob
             m_Progress.SetContext(ProgressContext.Starting);
 
             if (Target == BackupTarget.DACService)
-                m_Task = new AsyncTask(Backup_DAC);
+                m_Task = new BackupTask(Backup_DAC);
             else if (Target == BackupTarget.DevartService)
-                m_Task = new AsyncTask(Backup_Custom);
+                m_Task = new BackupTask(Backup_Custom);
             else if (Target == BackupTarget.Server || Target == BackupTarget.Script)
-                m_Task = new AsyncTask(Backup);
+                m_Task = new BackupTask(Backup);
             m_Task.SetCompletionCallback(Task_Requested);
             m_Task.AddCompletedHandler(Task_Finalize);
             m_Task.Start();
@@ -240,7 +240,7 @@ public sealed class BackupJob
         }
     }
 
-    private void Task_Requested(AsyncTask task)
+    private void Task_Requested(BackupTask task)
     {
         // The progress lock is released before the lock on this is taken, so the two locks are
         // never held together on this path.
@@ -395,7 +395,7 @@ public sealed class BackupJob
 
     #region Backup_Direct
 
-    private object Backup(AsyncTask task)
+    private object Backup(BackupTask task)
     {
         JobRecord result = new JobRecord();
         result.SetStartedAt(DateTime.Now);
@@ -405,7 +405,7 @@ public sealed class BackupJob
         bool needServerCreateScript = !string.IsNullOrEmpty(TargetSettings.Label);
         bool needRestoreScript = destinationAssigned && needServerCreateScript;
 
-        SqlDatabase database = null;
+        DatabaseObject database = null;
         DateTime time;
 
         string tempDatabase = null;
@@ -480,8 +480,8 @@ public sealed class BackupJob
                     m_Progress.AdvanceStage(ProgressStage.SchemaRead, value2);
                     time = DateTime.Now;
 
-                    SqlSchemaSource sourceSchemaSource = new SqlSchemaSource();
-                    SqlSchemaSource sourceSchemaSource2 = new SqlSchemaSource();
+                    ModelSource sourceSchemaSource = new ModelSource();
+                    ModelSource sourceSchemaSource2 = new ModelSource();
                     sourceSchemaSource.ConnectionString = sourceConnectionString;
                     sourceSchemaSource2.ConnectionString = sourceConnectionString;
 
@@ -523,7 +523,7 @@ public sealed class BackupJob
                     if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
                         throw new InvalidOperationException(string.Format("Failed read database model objects: {0}", task2.Error.Message), task2.Error);
 
-                    m_SchemaCompare = new DatabaseComparison(sourceSchemaSource, sourceSchemaSource2);
+                    m_SchemaCompare = new SchemaCompare(sourceSchemaSource, sourceSchemaSource2);
                     m_SchemaCompare.GetMapping().Map(database, null);
                     m_Progress.SetContext(ProgressContext.OptimizeMap);
                     m_SchemaCompare.WaitForMapping();
@@ -554,8 +554,8 @@ public sealed class BackupJob
 
                     SqlLiveDbDataSource sourceDataSource = new SqlLiveDbDataSource();
                     SqlLiveDbDataSource sourceDataSource2 = new SqlLiveDbDataSource();
-                    ((SqlServerDbSource)sourceDataSource).ConnectionString = sourceConnectionString;
-                    ((SqlServerDbSource)sourceDataSource2).ConnectionString = sourceConnectionString;
+                    ((DbSourceWrapper)sourceDataSource).ConnectionString = sourceConnectionString;
+                    ((DbSourceWrapper)sourceDataSource2).ConnectionString = sourceConnectionString;
 
                     if (IncludeSchema)
                         ((ISqlDbSourceInternal)sourceDataSource).CopyFrom((ISqlDbSource)m_SchemaCompare.GetSource());
@@ -628,7 +628,7 @@ public sealed class BackupJob
                         {
                             m_Progress.CompleteTask();
                         }
-                        m_CompareResult = (DataCompareResult)task2.Result;
+                        m_CompareResult = (CompareResult)task2.Result;
 
                         if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
                             throw new InvalidOperationException(string.Format("Failed to download data from tables: {0}", task2.Error.Message), task2.Error);
@@ -643,8 +643,8 @@ public sealed class BackupJob
                     }
 
                     m_Progress.SetContext(ProgressContext.CloseConnections);
-                    ((SqlServerDbSource)sourceDataSource).Disconnect();
-                    ((SqlServerDbSource)sourceDataSource2).Disconnect();
+                    ((DbSourceWrapper)sourceDataSource).Disconnect();
+                    ((DbSourceWrapper)sourceDataSource2).Disconnect();
 
                     result.SetTotalTime(DateTime.Now - time);
                 }
@@ -737,7 +737,7 @@ public sealed class BackupJob
 
                                 if (task.State != TaskState.Cancelled)
                                 {
-                                    ComparisonReport taskResult = (ComparisonReport)task3.Result;
+                                    SyncResult taskResult = (SyncResult)task3.Result;
                                     if (!taskResult.IsSuccessful)
                                         throw new InvalidOperationException(string.Format("Failed to build schema synchronization script: {0}", taskResult.Errors[0].Exception.Message), taskResult.Errors[0].Exception);
                                 }
@@ -866,7 +866,7 @@ public sealed class BackupJob
 
                     m_Progress.SetContext(ProgressContext.ReadServerInfo);
                     string targetConnectionString = CreateSqlConnectionString(TargetSettings, "master");
-                    SqlServerDbSource targetSchemaSource = new SqlServerDbSource();
+                    DbSourceWrapper targetSchemaSource = new DbSourceWrapper();
                     try
                     {
                         targetSchemaSource.ConnectionString = targetConnectionString;
@@ -925,7 +925,7 @@ public sealed class BackupJob
 
                             if (task.State != TaskState.Cancelled)
                             {
-                                ComparisonReport taskResult = (ComparisonReport)task3.Result;
+                                SyncResult taskResult = (SyncResult)task3.Result;
                                 if (!taskResult.IsSuccessful)
                                     throw new InvalidOperationException(string.Format("Failed to copy database schema: {0}", taskResult.Errors[0].Exception.Message), taskResult.Errors[0].Exception);
                             }
@@ -1047,7 +1047,7 @@ public sealed class BackupJob
 
     #region Backup_DAC
 
-    private object Backup_DAC(AsyncTask task)
+    private object Backup_DAC(BackupTask task)
     {
         JobRecord result = new JobRecord();
         result.SetStartedAt(DateTime.Now);
@@ -1123,7 +1123,7 @@ public sealed class BackupJob
 
     #region DatabaseCopy
 
-    private void CreateDBCopy(AsyncTask asyncTask, string sourceDatabase, string tempDatabase)
+    private void CreateDBCopy(BackupTask asyncTask, string sourceDatabase, string tempDatabase)
     {
         bool created = false;
         bool successful = false;
@@ -1144,8 +1144,8 @@ public sealed class BackupJob
                 {
                     // Both names are quoted because the temp name is built from the user-supplied
                     // database name.
-                    command.CommandText = "CREATE DATABASE " + SqlIdentifier.Quote(tempDatabase)
-                        + " AS COPY OF " + SqlIdentifier.Quote(sourceDatabase);
+                    command.CommandText = "CREATE DATABASE " + SqlIdentifierQuoter.Quote(tempDatabase)
+                        + " AS COPY OF " + SqlIdentifierQuoter.Quote(sourceDatabase);
                     
                     try
                     {
@@ -1236,7 +1236,7 @@ public sealed class BackupJob
 
                 using (SqlCommand command = connection.CreateCommand())
                 {
-                    command.CommandText = "DROP DATABASE " + SqlIdentifier.Quote(tempDatabase); 
+                    command.CommandText = "DROP DATABASE " + SqlIdentifierQuoter.Quote(tempDatabase); 
                     command.ExecuteNonQuery(); 
                 }
             }
@@ -1455,7 +1455,7 @@ public sealed class BackupJob
 
     #region Backup_Custom
 
-    private object Backup_Custom(AsyncTask task)
+    private object Backup_Custom(BackupTask task)
     {
         TcpClient client = new TcpClient();
         client.ExclusiveAddressUse = false;
@@ -1475,7 +1475,7 @@ public sealed class BackupJob
                 using (NetworkStream networkStream = client.GetStream())
                 {
                     Guid clientId = Guid.NewGuid();
-                    BinaryMessage protocol = new BinaryMessage();
+                    RestoreMessage protocol = new RestoreMessage();
                     int flags = 0;
                     // Request flags: bit 0 is schema, bit 1 is data, bit 2 is temp copy.
                     if (IncludeSchema)
@@ -1561,7 +1561,7 @@ public sealed class BackupJob
         return m_Result;
     }
 
-    private void CompleteCommand(BinaryMessage protocol)
+    private void CompleteCommand(RestoreMessage protocol)
     {
         if (!string.IsNullOrEmpty(SourceSettings.Label))
         {
@@ -1634,7 +1634,7 @@ public sealed class BackupJob
         protocol.WriteByte(0);
     }
 
-    private void ReceiveProgress(BinaryMessage protocol)
+    private void ReceiveProgress(RestoreMessage protocol)
     {
         lock (m_Progress)
         {
@@ -1650,7 +1650,7 @@ public sealed class BackupJob
         }
     }
 
-    private JobRecord ReceiveResult(BinaryMessage protocol)
+    private JobRecord ReceiveResult(RestoreMessage protocol)
     {
         JobRecord result = new JobRecord();
         // Result flags: 1 is completed, 2 is faulted, 4 is cancelled, 8 is started. The fields

@@ -47,26 +47,32 @@ namespace Devart.DataCompare.SQLServer
         }
 
         /// <summary>
-        /// The raw money value counts 1/10000 units, so it is scaled back before SqlDecimal
-        /// compares the amounts; an out-of-range source keeps its order and adds Incompatible.
+        /// An out-of-range source keeps its order and adds Incompatible.
         /// </summary>
         public unsafe override ValueCompareResult Compare()
         {
-            ValueCompareResult result;
-            SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
-            SqlDecimal targetValue = new SqlDecimal(((decimal)(*(long*)targetPointer)) / 10000);
-
-            if ((bool)(sourceValue < targetValue))
-                result = ValueCompareResult.Less;
-            else if ((bool)(sourceValue > targetValue))
-                result = ValueCompareResult.Greater;
-            else
-                result = ValueCompareResult.Equal;
+            ValueCompareResult result = CompareWithMoney(sourcePointer, targetPointer);
 
             if (canBeIncompatible && !CheckCompatibility())
                 result |= ValueCompareResult.Incompatible;
 
             return result;
+        }
+
+        /// <summary>
+        /// Compares a decimal with a money or smallmoney value: the raw money value counts 1/10000
+        /// units, so it is scaled back before SqlDecimal compares the amounts.
+        /// </summary>
+        internal static unsafe ValueCompareResult CompareWithMoney(byte* sourcePointer, byte* targetPointer)
+        {
+            SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
+            SqlDecimal targetValue = new SqlDecimal(((decimal)(*(long*)targetPointer)) / 10000);
+
+            if ((bool)(sourceValue < targetValue))
+                return ValueCompareResult.Less;
+            if ((bool)(sourceValue > targetValue))
+                return ValueCompareResult.Greater;
+            return ValueCompareResult.Equal;
         }
 	}
 }

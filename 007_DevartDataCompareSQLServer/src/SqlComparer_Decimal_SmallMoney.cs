@@ -39,21 +39,11 @@ namespace Devart.DataCompare.SQLServer
         }
 
         /// <summary>
-        /// The raw money value counts 1/10000 units, so it is scaled back before SqlDecimal
-        /// compares the amounts; an out-of-range source keeps its order and adds Incompatible.
+        /// An out-of-range source keeps its order and adds Incompatible.
         /// </summary>
         public unsafe override ValueCompareResult Compare()
         {
-            ValueCompareResult result;
-            SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
-            SqlDecimal targetValue = new SqlDecimal(((decimal)(*(long*)targetPointer)) / 10000);
-
-            if ((bool)(sourceValue < targetValue))
-                result = ValueCompareResult.Less;
-            else if ((bool)(sourceValue > targetValue))
-                result = ValueCompareResult.Greater;
-            else
-                result = ValueCompareResult.Equal;
+            ValueCompareResult result = SqlComparer_Decimal_Money.CompareWithMoney(sourcePointer, targetPointer);
 
             if (canBeIncompatible && !CheckCompatibility())
                 result |= ValueCompareResult.Incompatible;

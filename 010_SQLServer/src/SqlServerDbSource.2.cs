@@ -721,8 +721,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   }
 
   /// <summary>
-  /// Runs once the whole graph ends. The definition cache is always told to finish writing, but it
-  /// is disposed only when the graph was not aborted. The context is always disposed.
+  /// Runs once the whole graph ends. The definition cache is always told to finish writing; a load
+  /// that completed keeps it, since the loaded modules read their definitions from it later, and it
+  /// is disposed only when the load did not complete. The context is always disposed.
   /// </summary>
   private void OnTaskCompleted(CompositeTask async, TaskState completedReason)
   {
@@ -731,7 +732,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (s.Definitions != null)
     {
       s.Definitions.FinishWriting();
-      if (completedReason != TaskState.Aborted)
+      if (completedReason != TaskState.Completed)
         s.Definitions.Dispose();
     }
 

@@ -89,7 +89,7 @@ namespace SqlServerStandIn
       return d;
     }
 
-    static readonly Dictionary<string, string> typeDesc = new() { ["U"] = "USER_TABLE", ["PK"] = "PRIMARY_KEY_CONSTRAINT", ["UQ"] = "UNIQUE_CONSTRAINT", ["F"] = "FOREIGN_KEY_CONSTRAINT", ["D"] = "DEFAULT_CONSTRAINT", ["C"] = "CHECK_CONSTRAINT", ["FN"] = "SQL_SCALAR_FUNCTION" };
+    static readonly Dictionary<string, string> typeDesc = new() { ["U"] = "USER_TABLE", ["PK"] = "PRIMARY_KEY_CONSTRAINT", ["UQ"] = "UNIQUE_CONSTRAINT", ["F"] = "FOREIGN_KEY_CONSTRAINT", ["D"] = "DEFAULT_CONSTRAINT", ["C"] = "CHECK_CONSTRAINT", ["FN"] = "SQL_SCALAR_FUNCTION", ["IF"] = "SQL_INLINE_TABLE_VALUED_FUNCTION", ["TF"] = "SQL_TABLE_VALUED_FUNCTION", ["V"] = "VIEW", ["P"] = "SQL_STORED_PROCEDURE" };
     static readonly string[] actions = { "NO_ACTION", "CASCADE", "SET_NULL", "SET_DEFAULT" };
 
     static Dictionary<string, object> O(int id, string name, int schema, int parent, string type, DateTime created) =>
@@ -280,6 +280,29 @@ namespace SqlServerStandIn
               yield return R("partition_id", ((long)t.Id << 16) + id, "object_id", t.Id, "index_id", id, "partition_number", 1, "hobt_id", ((long)t.Id << 16) + id,
                 "rows", (long)t.Rows.Count, "data_compression_desc", "NONE");
           }
+          break;
+        case "views":
+          foreach (var m in db.Modules.Where(m => m.Type == "V")) yield return O(m.Id, m.Name, m.SchemaId, 0, "V", m.Created);
+          break;
+        case "parameters":
+          foreach (var m in db.Modules)
+            for (int k = 0; k < m.Params.Count; k++)
+            {
+              var (pn, pt, output) = m.Params[k];
+              yield return R("object_id", m.Id, "name", pn, "parameter_id", m.Type == "FN" ? k : k + 1, "system_type_id", pt.SystemTypeId, "user_type_id", (int)pt.SystemTypeId,
+                "max_length", pt.MaxLength, "precision", pt.Precision, "scale", pt.ScaleOf, "is_output", output);
+            }
+          break;
+        case "sql_expression_dependencies":
+          var objects = db.Objects().Where(o => o.parent == 0).ToList();
+          foreach (var m in db.Modules)
+            foreach (var (sch, n) in m.Refs)
+            {
+              var target = objects.FirstOrDefault(o => o.schema == db.FindSchema(sch ?? "dbo")?.Id && Table.Eq(o.name, n));
+              yield return R("referencing_id", m.Id, "referencing_class", (byte)1, "referencing_class_desc", "OBJECT_OR_COLUMN", "referenced_class", (byte)1,
+                "referenced_class_desc", "OBJECT_OR_COLUMN", "referenced_schema_name", sch, "referenced_entity_name", n, "referenced_id", target.name == null ? null : target.id,
+                "is_caller_dependent", sch == null && m.Type == "P");
+            }
           break;
         case "sql_modules":
           foreach (var m in db.Modules) yield return R("object_id", m.Id, "definition", m.Definition, "uses_ansi_nulls", true, "uses_quoted_identifier", true);

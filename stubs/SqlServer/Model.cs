@@ -91,7 +91,28 @@ namespace SqlServerStandIn
   class Stat { public int Id; public string Name, Filter; public bool NoRecompute; public List<int> Cols = new(); public Stat Clone() { var c = (Stat)MemberwiseClone(); c.Cols = new(Cols); return c; } }
 
   class DbObject { public int Id, SchemaId; public string Name, Type; public DateTime Created = System.DateTime.Now; }
-  class Module : DbObject { public string Definition; }
+  class Module : DbObject
+  {
+    public string Definition;
+    /// <summary>Parameters in order; a scalar function's return value comes first, named '' and output.</summary>
+    public List<(string name, SqlType type, bool output)> Params = new();
+    /// <summary>The objects its text names (schema or null, name), resolved when sys.sql_expression_dependencies is read.</summary>
+    public List<(string schema, string name)> Refs = new();
+  }
+
+  /// <summary>Collects the object names a module's text refers to: tables and views, functions, procedures.</summary>
+  class RefCollector : TSqlFragmentVisitor
+  {
+    public List<(string schema, string name)> Names = new();
+    public override void Visit(NamedTableReference t) => Add(t.SchemaObject);
+    public override void Visit(SchemaObjectFunctionTableReference f) => Add(f.SchemaObject);
+    public override void Visit(ExecutableProcedureReference p) => Add(p.ProcedureReference?.ProcedureReference?.Name);
+    public override void Visit(FunctionCall f)
+    {
+      if (f.CallTarget is MultiPartIdentifierCallTarget t && t.MultiPartIdentifier.Count == 1) Names.Add((t.MultiPartIdentifier[0].Value, f.FunctionName.Value));
+    }
+    void Add(SchemaObjectName n) { if (n != null && n.DatabaseIdentifier == null) Names.Add((n.SchemaIdentifier?.Value, n.BaseIdentifier.Value)); }
+  }
 
   class Table : DbObject
   {

@@ -319,6 +319,7 @@ namespace SqlServerStandIn
               case "COUNT_BIG": return SqlType.BigInt;
               case "SUM": var st = A(0); return st == null ? null : st.Name is "decimal" or "numeric" ? new SqlType("numeric", 0, 38, st.ScaleOf) : st.Name is "tinyint" or "smallint" or "bit" ? SqlType.Int : st;
               case "YEAR": case "MONTH": case "DAY": case "DATEPART": return SqlType.Int;
+              case "RTRIM" or "LTRIM" when A(0)?.Name is "char" or "nchar": return new SqlType(A(0).IsUnicode ? "nvarchar" : "varchar", A(0).Len);
               case "MIN": case "MAX": case "ISNULL": case "REPLICATE": case "RTRIM": case "LTRIM": case "UPPER": case "LOWER": case "REPLACE": case "SUBSTRING": case "ABS": return A(0);
               case "OBJECT_NAME": case "OBJECT_SCHEMA_NAME": case "DB_NAME": case "SCHEMA_NAME": case "USER_NAME": case "SUSER_SNAME": return SqlType.SysName;
               case "GETDATE": case "GETUTCDATE": return SqlType.DateTime;

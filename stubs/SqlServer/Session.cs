@@ -254,7 +254,14 @@ namespace SqlServerStandIn
           {
             var name = st switch { CreateFunctionStatement f => f.Name, CreateProcedureStatement p => p.ProcedureReference.Name, CreateViewStatement v => v.SchemaObjectName, _ => null };
             var db = Db; Touch(db);
-            db.Modules.Add(new Module { Id = db.NewId(), Name = name.BaseIdentifier.Value, SchemaId = db.FindSchema(name.SchemaIdentifier?.Value ?? "dbo")?.Id ?? 1, Type = st is CreateFunctionStatement ? "FN" : st is CreateViewStatement ? "V" : "P", Definition = Ddl.Text(st) });
+            var fn = st as CreateFunctionStatement;
+            var m = new Module { Id = db.NewId(), Name = name.BaseIdentifier.Value, SchemaId = db.FindSchema(name.SchemaIdentifier?.Value ?? "dbo")?.Id ?? 1, Definition = Ddl.Text(st),
+              Type = fn == null ? (st is CreateViewStatement ? "V" : "P") : fn.ReturnType switch { SelectFunctionReturnType => "IF", TableValuedFunctionReturnType => "TF", _ => "FN" } };
+            if (fn?.ReturnType is ScalarFunctionReturnType ret) m.Params.Add(("", SqlType.FromRef(ret.DataType), true));
+            foreach (var p in fn?.Parameters ?? (st as CreateProcedureStatement)?.Parameters ?? new List<ProcedureParameter>())
+              m.Params.Add((p.VariableName.Value, SqlType.FromRef(p.DataType), p.Modifier == ParameterModifier.Output));
+            var refs = new RefCollector(); st.Accept(refs); m.Refs = refs.Names.Distinct().ToList();
+            db.Modules.Add(m);
             return null;
           }
         case InsertStatement ins: return Dml.Insert(this, ins.InsertSpecification);

@@ -31,6 +31,12 @@ CREATE TABLE [sales].[Orders] (
 GO
 CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId] ON [sales].[Orders] ([CustomerId], [Placed] DESC)
 GO
+CREATE VIEW [dbo].[BigOrders] AS SELECT [OrderId], [Amount] FROM [sales].[Orders] WHERE [Amount] > 100
+GO
+CREATE PROCEDURE [sales].[OrdersOf] @customerId int, @minimum decimal(18, 2) = 0 AS SELECT [OrderId] FROM [sales].[Orders] WHERE [CustomerId] = @customerId AND [Amount] >= @minimum
+GO
+CREATE FUNCTION [dbo].[Twice](@x int) RETURNS int AS BEGIN RETURN @x * 2 END
+GO
 SET IDENTITY_INSERT [dbo].[Customers] ON
 INSERT INTO [dbo].[Customers] ([Id], [Name], [Code], [IsActive], [Balance], [Created], [Birthday], [Token], [Photo]) VALUES
   (1, N'O''Neil & Sons', 'ON-1', 1, 1250.75, '2020-01-02 03:04:05.123', '1980-05-17', '6F9619FF-8B86-D011-B42D-00C04FC964FF', 0x0102FF),

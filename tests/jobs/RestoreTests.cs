@@ -61,6 +61,7 @@ namespace Tests.Jobs
       List<string> restored = Rows(sql, database);
       Assert.Equal(6, restored.Count);
       Assert.Equal(Rows(sql, "SalesDb"), restored);
+      Assert.Equal(new[] { "BigOrders|V", "OrdersOf|P", "Twice|FN" }, ScriptJobTests.Modules(sql, database));
     }
 
     [Fact]

@@ -70,6 +70,12 @@ namespace Tests.Jobs
       return Query(sql, database, "SELECT * FROM [dbo].[Customers] ORDER BY [Id]", "SELECT * FROM [sales].[Orders] ORDER BY [OrderId]");
     }
 
+    /// <summary>The views, procedures and functions a database holds, as name|type.</summary>
+    internal static List<string> Modules(StandIn sql, string database)
+    {
+      return Query(sql, database, "SELECT name, RTRIM(type) FROM sys.objects WHERE type IN ('V', 'P', 'FN') ORDER BY name");
+    }
+
     private List<string> SourceDatabases()
     {
       return Query(servers.Source, "master", "SELECT name FROM sys.databases ORDER BY name");
@@ -90,6 +96,10 @@ namespace Tests.Jobs
         "CONSTRAINT [PK_Customers] PRIMARY KEY CLUSTERED ([Id])", "CONSTRAINT [FK_Orders_Customers] FOREIGN KEY ([CustomerId]) REFERENCES [dbo].[Customers] ([Id])",
         "CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId]\n\tON [sales].[Orders] ([CustomerId], [Placed] DESC)" })
         Assert.Contains(part, schema);
+      // Modules come through, and the view stands after the table it reads.
+      Assert.Contains("CREATE PROCEDURE [sales].[OrdersOf] @customerId int, @minimum decimal(18, 2) = 0 AS", schema);
+      Assert.Contains("CREATE FUNCTION [dbo].[Twice](@x int) RETURNS int AS", schema);
+      Assert.True(schema.IndexOf("CREATE TABLE [sales].[Orders]") < schema.IndexOf("CREATE VIEW [dbo].[BigOrders] AS SELECT"), schema);
 
       // An Azure source gets no USE, so the script also restores under another database name.
       string data = zip["Sales_data.sql"];
@@ -127,6 +137,8 @@ namespace Tests.Jobs
       Assert.Equal(6, rows.Count);
       Assert.Equal(Tables(servers.Source, "SalesDb"), rows);
       Assert.Equal("2|Zoë Müller – Köln||False||2021-12-31 23:59:59.997|||", rows[1]);
+      // A server that is not Azure also gets the project's helper function get_new_rowversion.
+      Assert.Equal(new[] { "BigOrders|V", "get_new_rowversion|FN", "OrdersOf|P", "Twice|FN" }, Modules(servers.Local, database));
       // The temporary copy is dropped from the source.
       Assert.Equal(new[] { "master", "SalesDb" }, SourceDatabases());
     }

@@ -331,8 +331,7 @@ public sealed class BackupJob
         {
             if (string.IsNullOrEmpty(TargetSettings.Label))
                 throw new InvalidOperationException("The SQL Server server name is not defined.");
-            if (string.IsNullOrEmpty(TargetSettings.Title))
-                throw new InvalidOperationException("The login name for SQL Server is not defined.");
+            // An empty login is valid: the copy then connects with Windows authentication.
             if (string.IsNullOrEmpty(TargetSettings.Category))
                 throw new InvalidOperationException("The SQL Server database to backup is not defined.");
         }

@@ -151,6 +151,10 @@ namespace Tests.Jobs
       Assert.Contains("Could not find a part of the path", output);
       Assert.Equal(1, Azbackup.Run(out output, null, Azbackup.Source(servers.Source, "-bD", "LS", "-lS", servers.Local.Server, "-lU", StandIn.Login, "-lP", "wrong", "-ld", "Nope")));
       Assert.Contains("Login failed for user 'sa'.", output);
+      // Windows authentication (-lE, no local login) passes validation; here the connection is refused, as this machine has no Windows login.
+      Assert.Equal(1, Azbackup.Run(out output, null, Azbackup.Source(servers.Source, "-bD", "LS", "-lS", servers.Local.Server, "-lE", "-ld", "Nope")));
+      Assert.Contains("Reading database objects: OK", output);
+      Assert.Contains("Type: System.Data.SqlClient.SqlException", output);
     }
 
     [Fact]

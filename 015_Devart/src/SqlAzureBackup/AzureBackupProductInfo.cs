@@ -48,7 +48,7 @@ namespace Devart.SqlAzureBackup
 			if (string.IsNullOrEmpty(url))
 				throw new ArgumentNullException("url");
 
-			Process.Start(url);
+			Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 		}
 
 		private const string updateInfoURL = @"http://www.vendor.example/updates/sqlazurebackup.xml";

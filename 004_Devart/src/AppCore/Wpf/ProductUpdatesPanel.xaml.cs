@@ -103,7 +103,7 @@ namespace Devart.AppCore.Wpf
             // taken from task data is never passed to Process.Start.
             if (Uri.TryCreate(downloadUrl, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
             {
-                Process.Start(downloadUrl);
+                Process.Start(new ProcessStartInfo(downloadUrl) { UseShellExecute = true });
             }
         }
     }

@@ -1373,12 +1373,12 @@ namespace Devart.AppCore.Wpf
 
 						try
 						{
-							factory = editors.GetEditorFactory(factoryInfo.Name);
+							factory = editors.GetEditorFactory(factoryInfo.FactoryID);
 						}
 						catch (Exception e)
 						{
 							if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Error)
-								lm_tracer.LogErrorFormat("Failed to retrieve the editor factory '{0}': {1} ({2})", factoryInfo.Name, e.Message, e.GetType().Name);
+								lm_tracer.LogErrorFormat("Failed to retrieve the editor factory '{0}': {1} ({2})", factoryInfo.FactoryID, e.Message, e.GetType().Name);
 
 							last_error = e;
 

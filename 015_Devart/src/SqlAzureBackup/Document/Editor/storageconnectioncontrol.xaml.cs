@@ -219,22 +219,11 @@ namespace Devart.SqlAzureBackup.Document.Editor
             settings.StorageSettings.AccessKey = edAccessKey.Password;
         }
 
-        static string GetDefaultBrowserPath()
-        {
-            // Reads the command line registered for opening HTML files and takes the text between
-            // the first pair of quotes as the program path, e.g. "C:\b\browser.exe" -arg gives
-            // C:\b\browser.exe.
-            string keyPath = "htmlfile\\shell\\open\\command";
-            RegistryKey subKey = Registry.ClassesRoot.OpenSubKey(keyPath, false);
-            return ((string)subKey.GetValue(null, null)).Split('"')[1];
-        }
-
         private void imInfo_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            string fileName = GetDefaultBrowserPath();
             try
             {
-                Process.Start(fileName, "http://vendor.example/sql/sqlazurebackup/documentation/how-to-create-hosted-service.html");
+                Process.Start(new ProcessStartInfo("http://vendor.example/sql/sqlazurebackup/documentation/how-to-create-hosted-service.html") { UseShellExecute = true });
             }
             catch
             {

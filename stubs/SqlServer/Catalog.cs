@@ -298,7 +298,8 @@ namespace SqlServerStandIn
           foreach (var m in db.Modules)
             foreach (var (sch, n) in m.Refs)
             {
-              var target = objects.FirstOrDefault(o => o.schema == db.FindSchema(sch ?? "dbo")?.Id && Table.Eq(o.name, n));
+              int? schemaId = db.FindSchema(sch ?? "dbo")?.Id;
+              var target = objects.FirstOrDefault(o => o.schema == schemaId && Table.Eq(o.name, n));
               yield return R("referencing_id", m.Id, "referencing_class", (byte)1, "referencing_class_desc", "OBJECT_OR_COLUMN", "referenced_class", (byte)1,
                 "referenced_class_desc", "OBJECT_OR_COLUMN", "referenced_schema_name", sch, "referenced_entity_name", n, "referenced_id", target.name == null ? null : target.id,
                 "is_caller_dependent", sch == null && m.Type == "P");

@@ -126,14 +126,15 @@ internal class DataItem : IDataItem
 
       if (xr.HasAttributes)
       {
-         // Owner is read from the namespaced attribute, yet every attribute, including owner and
-         // xmlns declarations, is also copied into the values.
+         // Owner is read from the namespaced attribute; only attributes without a namespace, so
+         // neither owner nor xmlns declarations, are copied into the values.
          item._owner = xr.GetAttribute("owner", DataTree.XmlNamespace);
 
          for (int i = 0; i < xr.AttributeCount; i++)
          {
             xr.MoveToAttribute(i);
-            item._vals[xr.Name.ToLowerInvariant()] = xr.Value;
+            if (string.IsNullOrEmpty(xr.NamespaceURI))
+               item._vals[xr.Name.ToLowerInvariant()] = xr.Value;
          }
 
          xr.MoveToElement();

@@ -245,9 +245,12 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		if (!this.EnsureOptionSet(master, false))
 			return false;
 
-		// This returns the current value, not the default, even though the method is named
-		// TryGetDefaultValue.
-		return master.Options.TryGetValue<T>(optionID, out defaultValue);
+		// The current value is read first only to check that the option exists.
+		if (!master.Options.TryGetValue<T>(optionID, out defaultValue))
+			return false;
+
+		defaultValue = master.Options.GetDefaultValue<T>(optionID);
+		return true;
 	}
 	#endregion
 
@@ -912,11 +915,11 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 					if (_tracer != null && _tracer.Level >= Foundation.TraceLevel.Verbose)
 						_tracer.LogVerboseFormat("Validate option set '{0}'.", handle.Id);
 
-					handle.Options = this.CreateOptionSet(handle.PluginId, handle.Id, handle.ClassName, throwExceptions);
+					OptionSet options = this.CreateOptionSet(handle.PluginId, handle.Id, handle.ClassName, throwExceptions);
 
 					// On failure the entry keeps Options null, so the next call tries to create it
 					// again.
-					if (handle.Options == null)
+					if (options == null)
 						return false;
 
 					// reset to defaults
@@ -927,7 +930,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 					{
 						// Defaults are applied first, so options missing from the file keep their
 						// default values.
-						handle.Options.ResetValues();
+						options.ResetValues();
 					}
 					catch (Exception ex)
 					{
@@ -941,8 +944,23 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 						return false;
 					}
 
-					if (!this.LoadMasterHandle(handle, throwExceptions))
+					OptionSetEntry loading = new OptionSetEntry();
+					loading.Id = handle.Id;
+					loading.PluginId = handle.PluginId;
+					loading.ClassName = handle.ClassName;
+					loading.Flags = handle.Flags;
+					loading.StoredHash = handle.StoredHash;
+					loading.CurrentHash = handle.CurrentHash;
+					loading.FileStamp = handle.FileStamp;
+					loading.Options = options;
+
+					if (!this.LoadMasterHandle(loading, throwExceptions))
 						return false;
+
+					handle.StoredHash = loading.StoredHash;
+					handle.CurrentHash = loading.CurrentHash;
+					handle.FileStamp = loading.FileStamp;
+					handle.Options = options;
 				}
 			}
 		}

@@ -478,7 +478,10 @@ internal sealed class PluginManager : IPluginManager, IDisposable
 
     bool IPluginManager.IsEnabled(string pluginID)
     {
-        return ContainsPlugin(pluginID);
+        lock (_pluginsSupport)
+        {
+            return ContainsPlugin(pluginID) && _plugins[pluginID.ToLowerInvariant()].IsEnabled;
+        }
     }
 
     #endregion

@@ -776,7 +776,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
       builder.AppendFormat("{0} {1} {2} {3}",
         an.FullName,
         an.Version,
-        an.CodeBase.Replace("file:///", string.Empty),
+        (an.CodeBase ?? string.Empty).Replace("file:///", string.Empty),
         Environment.NewLine);
     }
   }

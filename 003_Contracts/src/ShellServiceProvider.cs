@@ -224,10 +224,9 @@ public sealed class ShellServiceProvider : IServiceProvider
     if (serviceType == typeof(IWindowManager))
       return this.windowMgr;
 
-    // Returns the field as is. It stays null until GetDocumentManager or SetDocumentManager has
-    // filled it.
+    // Goes through the lazy getter, so this request can trigger the service manager lookup.
     if (serviceType == typeof(IDocumentManager))
-      return this.documentMgr;
+      return this.GetDocumentManager();
 
     // Goes through the lazy getter, so this request can trigger the service manager lookup.
     if (serviceType == typeof(IDocumentEditorManager))

@@ -73,7 +73,8 @@ namespace Devart.AppCore.Wpf
       if (m_currentIndex >= 0 && m_currentIndex < m_news.Count)
       {
         SetValue(CurrentNewTitleProperty, FixString(m_news[m_currentIndex].Title.Text));
-        SetValue(CurrentNewDescriptionProperty, FixString(m_news[m_currentIndex].Summary.Text));
+        TextSyndicationContent summary = m_news[m_currentIndex].Summary;
+        SetValue(CurrentNewDescriptionProperty, summary != null ? FixString(summary.Text) : string.Empty);
       }
       else
       {
@@ -84,7 +85,7 @@ namespace Devart.AppCore.Wpf
 
     private void Hyperlink_Click(object sender, RoutedEventArgs e)
     {
-      Process.Start("http:\\devart.com" + m_news[m_currentIndex].Links[0].Uri.ToString());
+      Process.Start(new ProcessStartInfo(new Uri(new Uri("http://devart.com"), m_news[m_currentIndex].Links[0].Uri).ToString()) { UseShellExecute = true });
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -41,6 +41,7 @@ namespace Devart.AppCore.Wpf
             if (this.toolBarPlaceholder != null)
             {
                 this.toolBarPlaceholder.Content = toolBar;
+                this.toolBar = toolBar;
             }
             else
             {
@@ -64,9 +65,6 @@ namespace Devart.AppCore.Wpf
             if (this.toolBar != null)
             {
                 this.toolBarPlaceholder.Content = this.toolBar;
-                // The placeholder reference is cleared after use, so a later SetToolBar only
-                // stores the toolbar until the template is reapplied.
-                this.toolBarPlaceholder = null;
             }
         }
     }

@@ -389,7 +389,7 @@ namespace Devart.Compare
 					TPair result;
 					// The upper-case fallback relies on the map also holding upper-cased keys.
 					if (!pairByIdMap.TryGetValue(pairID, out result)
-						&& NormalizePairID(ref pairID) && !pairByIdMap.TryGetValue(pairID, out result))
+						&& (!NormalizePairID(ref pairID) || !pairByIdMap.TryGetValue(pairID, out result)))
 						pairByIdMap.TryGetValue(pairID.ToUpperInvariant(), out result);
 					return result;
 				}

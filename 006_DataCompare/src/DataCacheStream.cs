@@ -77,7 +77,7 @@ using System.IO;
         }
         else if (d < 0)
         {
-          int i = (int)(record - first);
+          int i = (int)(record - first) - 1;
           while (d < 0)
           {
             CacheStreamKind id0;
@@ -187,8 +187,17 @@ using System.IO;
 
     public void Dispose()
     {
-      // Flushes a partial chunk; any kind codes still held in value that have not filled a 24-bit
-      // group are not written.
+      // Flushes a partial chunk, including any kind codes still held in value that have not
+      // filled a 24-bit group.
+      if (bitOffset > 0)
+      {
+        r[r2] = (byte)value;
+        r[r2 + 1] = (byte)(value >> 8);
+        r[r2 + 2] = (byte)(value >> 16);
+        r2 += 3;
+        value = 0;
+        bitOffset = 0;
+      }
       WriteRecordsChunk();
       if (disk != null)
       {

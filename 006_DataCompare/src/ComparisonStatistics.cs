@@ -28,11 +28,11 @@ public sealed class ComparisonStatistics
   internal long sourceRecords;
   internal long targetRecords;
   /// <summary>
-  /// Summed from each pair's sourceBytes, not from its source-only row count.
+  /// Summed from each pair's source-only row count.
   /// </summary>
   internal long sourceOnlyRecords;
   /// <summary>
-  /// Summed from each pair's targetBytes, not from its target-only row count.
+  /// Summed from each pair's target-only row count.
   /// </summary>
   internal long targetOnlyRecords;
 

@@ -178,10 +178,9 @@ public sealed class DataCompareResult : IList<TableCompareResult>, IDisposable
       // Record totals are summed for every pair, whatever its state.
       statistics.sourceRecords += tableStatistics.sourceRecords;
       statistics.targetRecords += tableStatistics.targetRecords;
-      // The source-only and target-only totals are built from each pair's byte counters, not from
-      // its row counters.
-      statistics.sourceOnlyRecords += tableStatistics.sourceBytes;
-      statistics.targetOnlyRecords += tableStatistics.targetBytes;
+      // The source-only and target-only totals are built from each pair's row counters.
+      statistics.sourceOnlyRecords += tableStatistics.sourceOnlyRowCount;
+      statistics.targetOnlyRecords += tableStatistics.targetOnlyRowCount;
     }
 
     // startTime and endTime are not set here, so duration depends on what other code wrote into

@@ -28,7 +28,8 @@ public sealed class PairStatistics
   internal long sourceValueCount;
   internal long targetValueCount;
   /// <summary>
-  /// These byte counters feed the source-only and target-only totals in ComparisonStatistics.
+  /// Byte counters; the source-only and target-only totals in ComparisonStatistics come from
+  /// the row counters instead.
   /// </summary>
   internal long sourceBytes;
   internal long targetBytes;

@@ -508,23 +508,12 @@ namespace Devart.DataCompare
 						if (match == MatchKind.SourceOnly)
 						{
 							bool writeSourceOnly = (this.outputFlags & RecordFlags.Indexed) != 0;
-							if (finalizeColumns != null)
-							{
-								for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
-								{
-									RowInfo column = finalizeColumns[finalizeIndex];
-									this.context.CurrentRow = column.Index;
-									if (column.LeftEnabled && (column.LeftPosition < 0 || !leftNulls.TestBit(column.LeftPosition)))
-									{
-										column.Comparer.FinalizeSource(writeSourceOnly);
-									}
-								}
-							}
 							bool incompatible = false;
 							// A source-only row may still be turned into an incompatible one if
 							// any fixed-size column rejects its value.
 							if (compatibilityColumns != null)
 							{
+								incompatibleColumns.ClearAll();
 								for (int checkIndex = 0; checkIndex < compatibilityColumns.Length; checkIndex++)
 								{
 									RowInfo column = compatibilityColumns[checkIndex];
@@ -542,6 +531,18 @@ namespace Devart.DataCompare
 							}
 							if (!incompatible)
 							{
+								if (finalizeColumns != null)
+								{
+									for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
+									{
+										RowInfo column = finalizeColumns[finalizeIndex];
+										this.context.CurrentRow = column.Index;
+										if (column.LeftEnabled && (column.LeftPosition < 0 || !leftNulls.TestBit(column.LeftPosition)))
+										{
+											column.Comparer.FinalizeSource(writeSourceOnly);
+										}
+									}
+								}
 								if (writeSourceOnly)
 								{
 									if (sourceOnlyStream == null)

@@ -199,7 +199,15 @@ internal sealed partial class RecordProducer : IDisposable
           }
           catch
           {
-            nextWriteItem.Publish(writeCount, true);
+            // A row already handed over by FreeRecordSet keeps its count; the wait point is then
+            // cleared so a reader blocked in WriteColumn resumes.
+            if (waitItemIndex >= 0)
+            {
+              nextWriteItem.Publish(writeCount + 1, true);
+              SetWaitPoint(-1, -1, -1);
+            }
+            else
+              nextWriteItem.Publish(writeCount, true);
             throw;
           }
           // A wait point set by EnsureCapacity during this row means the row was already published

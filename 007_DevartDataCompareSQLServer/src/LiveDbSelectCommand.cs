@@ -124,7 +124,7 @@ namespace Devart.DataCompare.SQLServer
         {
             if (connection == null)
                 connection = dataSource.GetSecondaryConnection();
-            else
+            else if (connection.State != ConnectionState.Open)
                 connection.Open();
         }
 

@@ -271,9 +271,9 @@ namespace Devart.DataCompare.SQLServer
             case SqlDataType.Real:
               return new SqlComparer_Real_Real();
             case SqlDataType.Float:
-              // A Real source with a Float target returns SqlComparer_Bit_Float. This is the only
-              // row here whose comparer name does not start with the source type.
-              return new SqlComparer_Bit_Float();
+              // A Real source with a Float target returns SqlComparer_Real_Float, like every
+              // other row here whose comparer name starts with the source type.
+              return new SqlComparer_Real_Float();
           }
 
           break;

@@ -29,9 +29,9 @@ namespace Devart.DataCompare.SQLServer
 
 		protected override void Configure()
 		{
-			// More than 15 integer digits can exceed the money range, which has 15 integer digits
-			// plus 4 fractional; decimal(16,0) is checked.
-			canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 15;
+			// 15 or more integer digits can exceed the money range, which has 15 integer digits
+			// plus 4 fractional; decimal(15,0) is checked.
+			canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale >= 15;
 		}
 
         public unsafe override bool CheckCompatibility()

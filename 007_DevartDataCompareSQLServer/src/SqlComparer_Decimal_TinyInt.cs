@@ -13,8 +13,8 @@ namespace Devart.DataCompare.SQLServer {
         }
         protected override void Configure() {
             // With at most 2 integer digits the source stays within -99..99. A negative source can
-            // still fall below 0 but is not flagged then.
-            canBeIncompatible = SourceTypeDesc.Precision - SourceTypeDesc.Scale > 2;
+            // still fall below 0, so the range is always checked.
+            canBeIncompatible = true;
         }
         unsafe public override bool CheckCompatibility() {
             if (canBeIncompatible) {

@@ -4,14 +4,14 @@ using Devart.DbEntities.SQLServer;
 namespace Devart.DataCompare.SQLServer {
     internal sealed class SqlComparer_GUID_Char_Equality : SqlComparer_Char_Base {
         protected override void Configure() {
-            Configure(SqlDataType.NChar, 38, TargetTypeDesc.Type, TargetTypeDesc.MaxLength, null, CultureInfo.InvariantCulture.LCID, StringCompareStyles.IgnoreCase, true);
+            Configure(SqlDataType.NChar, 36, TargetTypeDesc.Type, TargetTypeDesc.MaxLength, null, CultureInfo.InvariantCulture.LCID, StringCompareStyles.IgnoreCase, true);
         }
 
         unsafe public override ValueCompareResult Compare() {
             Guid sourceGuid = *(Guid*)sourcePointer;
-            // The "B" format gives 38 characters with braces, which matches the nchar(38) source
+            // The "D" format gives 36 characters without braces, which matches the nchar(36) source
             // length configured above.
-            string sourceStr = sourceGuid.ToString("B");
+            string sourceStr = sourceGuid.ToString("D");
             return Compare(sourceStr);
         }
 
@@ -20,7 +20,7 @@ namespace Devart.DataCompare.SQLServer {
         /// </summary>
         unsafe public override bool CheckCompatibility() {
             Guid sourceGuid = *(Guid*)sourcePointer;
-            string sourceStr = sourceGuid.ToString("B");
+            string sourceStr = sourceGuid.ToString("D");
             return CheckCompatibility(sourceStr);
         }
 

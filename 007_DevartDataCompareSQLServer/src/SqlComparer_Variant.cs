@@ -155,8 +155,8 @@ namespace Devart.DataCompare.SQLServer
 			};
 
 			// Row-major index into the matrix. For example, with both sides variant, source index
-			// 3 and target index 2 give 3 + 2 * DataTypeCount.
-			int index = srcTypeIndex + trgTypeIndex * trgOffset;
+			// 3 and target index 2 give 3 * DataTypeCount + 2.
+			int index = srcTypeIndex * trgOffset + trgTypeIndex;
 
 			SqlValueComparer valueComparer = comparerMatrix[index];
 			if (valueComparer == null)

@@ -1771,7 +1771,7 @@ namespace Devart.DataCompare.SQLServer
       {
         SqlServerInfo instance = dataSourcePair.Target.GetInfo();
 
-        if (instance.IsPartAvailable("BackupDirectory"))
+        if (instance != null && instance.IsPartAvailable("BackupDirectory"))
           return instance.BackupDirectory;
       }
 

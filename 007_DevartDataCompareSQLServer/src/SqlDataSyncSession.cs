@@ -349,7 +349,7 @@ namespace Devart.DataCompare.SQLServer
 
 				if (buildScript)
 				{
-					string outDir = options.OutputDirectory.Get(dbPair);
+					string outDir = options.OutputDirectory.Get(dbPair) ?? string.Empty;
 					// With a package object the script goes into the package, so an empty output
 					// directory is accepted and no directory is created.
 					if (string.IsNullOrEmpty(outDir) && this.packageObject == null)

@@ -104,7 +104,10 @@ namespace Devart.DataCompare.SQLServer
         execBatch.FinishProgress = curStepGenProgress;
 
         execBatch.OnSetupDone();
-      } catch {
+      } catch (Exception e) {
+        if (ErrorHandler != null)
+          ErrorHandler(this, e, curStep, false);
+        Cancel();
         execBatch.Command.CommandText = string.Empty;
         execBatch.OnSetupDone();        
       }

@@ -48,10 +48,10 @@ public sealed class Collation
 			throw new ArgumentNullException("collationName");
 		}
 		Collation collation;
-		// Checking once before the lock lets repeat names skip locking. The second check inside
-		// the lock stops two threads that miss together from both calling Add, which would throw
-		// on the duplicate key.
-		if (!Collation.Cache.TryGetValue(collationName, out collation))
+		// Checking once under a short lock lets repeat names skip the parse path. The second check
+		// inside the lock stops two threads that miss together from both calling Add, which would
+		// throw on the duplicate key.
+		if (!Collation.TryGetCached(collationName, out collation))
 		{
 			object obj;
 			Monitor.Enter(obj = Collation.SyncRoot);
@@ -71,6 +71,14 @@ public sealed class Collation
 			}
 		}
 		return collation;
+	}
+
+	private static bool TryGetCached(string collationName, out Collation collation)
+	{
+		lock (Collation.SyncRoot)
+		{
+			return Collation.Cache.TryGetValue(collationName, out collation);
+		}
 	}
 
 	/// <summary>

@@ -322,9 +322,9 @@ public sealed class Index : SqlIndex
 	{
 		get
 		{
-			// This getter requires 2008 or later, while IsPartSupported reports Partitions from
-			// 2005, so on 2005 it throws here even though support is reported.
-			if (this.GetServerInfo().Version < SqlServerVersions.Sql2008Start)
+			// This getter requires 2005 or later, matching what IsPartSupported reports for
+			// Partitions.
+			if (!SqlServerVersions.IsSql2005OrLater(this.GetServerInfo().Version))
 				throw new PartNotSupportedException("Partitions", this);
 
 			if (partitions == null)

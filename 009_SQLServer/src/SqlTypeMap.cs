@@ -10,11 +10,12 @@ public static class SqlTypeMap
 	#region Methods
 
   private static Dictionary<string, SqlDataType> stringToEnumLookup = new Dictionary<string, SqlDataType>();
+  private static volatile bool stringToEnumLoaded;
   private static void EnsureStringToEnumLookup()
   {
     // The table is filled on first use. Count == 0 is checked again inside the lock, so only one
     // thread adds the entries; a second pass would throw on the duplicate keys.
-    if (stringToEnumLookup.Count == 0)
+    if (!stringToEnumLoaded)
     {
       lock (stringToEnumLookup)
       {
@@ -59,16 +60,18 @@ public static class SqlTypeMap
           stringToEnumLookup.Add("varbinary", SqlDataType.VarBinary);
           stringToEnumLookup.Add("varchar", SqlDataType.VarChar);
           stringToEnumLookup.Add("xml", SqlDataType.XML);
+          stringToEnumLoaded = true;
         }
       }
     }
   }
 
   private static Dictionary<SqlDataType, string> enumToStringLookup = new Dictionary<SqlDataType, string>();
+  private static volatile bool enumToStringLoaded;
   private static void EnsureEnumToStringLookup()
   {
     // The same fill-once pattern is used here as for the string-to-type table.
-    if (enumToStringLookup.Count == 0)
+    if (!enumToStringLoaded)
     {
       lock (enumToStringLookup)
       {
@@ -110,6 +113,7 @@ public static class SqlTypeMap
           enumToStringLookup.Add(SqlDataType.VarBinary, "varbinary");
           enumToStringLookup.Add(SqlDataType.VarChar, "varchar");
           enumToStringLookup.Add(SqlDataType.XML, "xml");
+          enumToStringLoaded = true;
         }
       }
     }

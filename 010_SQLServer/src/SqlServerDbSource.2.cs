@@ -810,7 +810,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         // This branch throws when the server is Azure.
         if (azure)
           throw new NotImplementedException();
-        else if (sqlServer2008OrHigher)
+        else if (!sqlServer2008OrHigher)
           command.CommandText =
             "SELECT\r\n" +
             "  s.object_id,\r\n" +

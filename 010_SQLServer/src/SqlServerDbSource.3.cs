@@ -60,9 +60,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       if (!dr.IsDBNull(index))
         statistics.NoRecompute = Convert.ToBoolean(dr.GetValue(index));
       index++;
-      // The auto-created and filter columns are read only when the server is not 2008. The query
-      // must return them in exactly that case.
-      if (!isSQLServer2008)
+      // The filter columns are read only from SQL Server 2008 on, the servers whose query returns
+      // them.
+      if (isSQLServer2008)
       {
         if (!dr.IsDBNull(index))
           statistics.HasFilter = (Convert.ToBoolean(dr.GetValue(index)));

@@ -419,8 +419,8 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 
 	/// <summary>
 	/// Adds each full-text index to its parent table's constraints. Indexes whose parent is not
-	/// cached are skipped, and any parent found is assumed to be a TableEntity whose constraint
-	/// collection is already set by LinkIndexesToParents.
+	/// cached or is not a TableEntity are skipped, and each table's constraint collection is
+	/// assumed already set by LinkIndexesToParents.
 	/// </summary>
 	protected object AttachFullTextIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
@@ -436,7 +436,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 					return null;
 				ConstraintIndex fullTextIndex = pair.Value;
 				IDbEntity parent;
-				if(parents.TryGetValue(pair.Key, out parent)) {
+				if(parents.TryGetValue(pair.Key, out parent) && parent is TableEntity) {
 					((DbEntity)fullTextIndex).Parent = parent;
 					var constraints = (DbEntityCollection)((SqlTable)parent).UniqueKeys;
 					// The table's constraint collection is locked separately while it is briefly

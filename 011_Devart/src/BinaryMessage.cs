@@ -157,6 +157,13 @@ internal sealed class BinaryMessage
     public void WriteString(String value)
     {
         Int32 maxLen = Encoding.UTF8.GetByteCount(value);
+
+        while (maxLen > Int16.MaxValue)
+        {
+            value = value.Substring(0, value.Length - (maxLen - Int16.MaxValue));
+            maxLen = Encoding.UTF8.GetByteCount(value);
+        }
+
         EnsureSize(2 + maxLen);
 
         unsafe

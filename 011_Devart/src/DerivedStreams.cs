@@ -629,6 +629,10 @@ public sealed partial class LinearStreamReader : Stream
   public override void Close()
   {
     _wrappedStream.Close();
+    foreach (ReadBuffer pooled in _pool)
+    {
+      pooled.MarkEmpty();
+    }
   }
 
   /// <summary>
@@ -798,6 +802,7 @@ public sealed partial class LinearStreamReader : Stream
       try
       {
         buff.Count = _wrappedStream.Read(buff.Data, 0, buff.Data.Length);
+        buff.EndOfStream = _wrappedStream.Position == _wrappedStream.Length;
       }
       catch (Exception ex)
       {
@@ -807,7 +812,6 @@ public sealed partial class LinearStreamReader : Stream
         return null;
       }
 
-      buff.EndOfStream = _wrappedStream.Position == _wrappedStream.Length;
       buff.Offset = _streamPosition;
       buff.MarkFilled();
 

@@ -201,8 +201,13 @@ public sealed class FileTracer: ITracer, IDisposable
   {
     if (textWriter != null)
     {
-      textWriter.Close();
-      textWriter.Dispose();
+      if (needCloseStream)
+      {
+        textWriter.Close();
+        textWriter.Dispose();
+      }
+      else
+        textWriter.Flush();
       textWriter = null;
     }
 
@@ -687,7 +692,7 @@ public sealed class FileTracer: ITracer, IDisposable
       else
       {
         // Only a file that is not read-only is reused. A read-only file, or one that fails to open
-        // with an IO or security error, moves the search on to the next numbered name.
+        // with an IO, access or security error, moves the search on to the next numbered name.
         if ((fileSystem.GetAttributes(fullname) & FileAttributes.ReadOnly) != FileAttributes.ReadOnly)
         { // File exists and is writable, try to use it
           Stream stm = null;
@@ -717,10 +722,19 @@ public sealed class FileTracer: ITracer, IDisposable
               stm = null;
             }
           }
+          catch (UnauthorizedAccessException)
+          {
+            if (stm != null) 
+            {
+              stm.Close();
+              stm = null;
+            }
+          }
 
           if (stm != null) // could use this one
           { 
             stream = stm;
+            needCloseStream = true;
             break;
           }
         }
@@ -774,6 +788,10 @@ public sealed class FileTracer: ITracer, IDisposable
       fileSystem.DeleteFile(testFile);
     }
     catch (IOException)
+    {
+      return false;
+    }
+    catch (UnauthorizedAccessException)
     {
       return false;
     }

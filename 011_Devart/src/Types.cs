@@ -93,7 +93,7 @@ public enum CompressionMethod
   Stored = 0,
   Deflated = 8,
   Deflate64 = 9,
-  BZip2 = 11,
+  BZip2 = 12,
   Aes = 99,
 }
 

@@ -101,13 +101,16 @@ public sealed class ScriptRunner : IDisposable
 
     public void Dispose()
     {
+        this.command.Dispose();
+        if (this.ownsConnection)
+            this.connection.Dispose();
     }
 
     private void ReadScript()
     {
         try
         {
-            // Starts at 512K chars and grows 4096 at a time whenever fewer than two unread chars
+            // Starts at 512K chars and grows 4096 at a time whenever fewer than three unread chars
             // remain, so a whole batch stays in memory until its separator is found.
             char[] buffer = new char[524288];
             bool lineStart = true;
@@ -119,9 +122,9 @@ public sealed class ScriptRunner : IDisposable
             for (; !this.cancelled; pos++)
             {
                 int available = length - pos;
-                // At least two chars must be buffered so the "GO" check can look at buffer[pos +
-                // 1].
-                if (available < 2)
+                // At least three chars must be buffered so the "GO" check can look at buffer[pos +
+                // 2].
+                if (available < 3)
                 {
                     int chunk = 4096;
                     int required = length + chunk;
@@ -151,10 +154,10 @@ public sealed class ScriptRunner : IDisposable
                 // tabs. Any other char ends the line-start state until the next CR or LF.
                 if (lineStart)
                 {
-                    if ((current == 'G' || current == 'g') && available > 0)
+                    if ((current == 'G' || current == 'g') && available > 1)
                     {
                         char next = buffer[pos + 1];
-                        if (next == 'O' || next == 'o')
+                        if ((next == 'O' || next == 'o') && (available < 3 || !(char.IsLetterOrDigit(buffer[pos + 2]) || buffer[pos + 2] == '_')))
                         {
                             int separatorPos = pos;
                             string batch = new string(buffer, batchStart, separatorPos - batchStart);
@@ -212,6 +215,9 @@ public sealed class ScriptRunner : IDisposable
             // does not wait forever for another batch.
             this.readingDone = true;
             this.batchReady.Set();
+            // The reader thread alone uses the reader; closing it also closes the stream.
+            if (this.ownsStream)
+                this.reader.Dispose();
         }
     }
 
@@ -536,6 +542,12 @@ public sealed class ScriptExecutor : IDisposable
                             command.ExecuteNonQuery();
                         }
                     }
+                }
+                string rest = this.script.Substring(batchStart);
+                if (rest.Trim().Length > 0)
+                {
+                    command.CommandText = rest;
+                    command.ExecuteNonQuery();
                 }
             }
         }

@@ -134,7 +134,7 @@ internal static class SqlFormatter {
 			case SqlDataType.DateTime:
 				return "DATETIME";
 			case SqlDataType.DateTime2:
-				return "DATETIME2";
+				return "DATETIME2(" + scale + ")";
 			case SqlDataType.DateTimeOffset:
 				return "DATETIMEOFFSET(" + scale + ")";
 			case SqlDataType.Decimal:
@@ -172,7 +172,7 @@ internal static class SqlFormatter {
 			case SqlDataType.Text:
 				return "TEXT";
 			case SqlDataType.Time:
-				return "TIME";
+				return "TIME(" + scale + ")";
 			case SqlDataType.TinyInt:
 				return "TINYINT";
 			case SqlDataType.UniqueIdentifier:

@@ -261,7 +261,7 @@ internal static class SchemaComparer
           }
 
           List<ActionDependency> nestedDependencies = new List<ActionDependency>(chain.Count);
-          for (int i = 0; i < chain.Count; i++)
+          for (int i = toIndex; i < chain.Count; i++)
           {
             ScriptAction command1 = chain[i];
             int commandIndex = commandIndexes[i] - 1;

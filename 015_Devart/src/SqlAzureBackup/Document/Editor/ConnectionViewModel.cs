@@ -231,7 +231,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			// When includeDatabase is false the catalog is left out, so the string identifies just
 			// the server and login; the popup compares such strings to detect a changed
 			// connection.
-			if (includeDatabase)
+			if (includeDatabase && !string.IsNullOrEmpty(this.Database))
 				csb.InitialCatalog = this.Database;
 		}
 

@@ -74,7 +74,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 				if (d != null)
 					item.CopyTo(d);
 				else
-					destination.Insert(i, item);
+					destination.Insert(i < destination.Count ? i : destination.Count, item);
 			}
 		}
 

@@ -49,6 +49,11 @@ namespace Devart.SqlAzureBackup.Document.Editor
                 chkBackupSchema.IsEnabled = false;
                 chkBackupSchema.IsChecked = true;
             }
+            else
+            {
+                chkBackupData.IsEnabled = true;
+                chkBackupSchema.IsEnabled = true;
+            }
 
             // A script backup cannot use a transactionally consistent copy, so that option is
             // cleared and disabled.
@@ -56,6 +61,10 @@ namespace Devart.SqlAzureBackup.Document.Editor
             {
                 chkTransaction.IsEnabled = false;
                 chkTransaction.IsChecked = false;
+            }
+            else
+            {
+                chkTransaction.IsEnabled = true;
             }
         }
 

@@ -121,7 +121,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       // When routines are not reloaded, the procedures and functions already held by the database
       // go into the Routine cache so later lookups still find them.
-      if (targetDatabase.IsPartSupportedAndAvailable("Procedures"))
+      if (targetDatabase.IsPartSupportedAndAvailable("Proceures"))
         state.AddEntities(ColumnKeySet.Routine, targetDatabase.Procedures);
 
       if (targetDatabase.IsPartSupportedAndAvailable("Functions"))

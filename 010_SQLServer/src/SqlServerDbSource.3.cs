@@ -83,7 +83,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       IndexColumn statColumn = new IndexColumn();
       statColumn.SetServerInfo(Context);
       statColumn.ID = Convert.ToInt32(dr.GetValue(index++));
-      statColumn.SetSortOrderIndex(Convert.ToInt32(dr.GetValue(index++)));
+      statColumn.SetColumnId(Convert.ToInt32(dr.GetValue(index++)));
       // The statistic column rows carry no sort or include data, so every column is fixed as
       // ascending and not included.
       statColumn.SetSortOrder(Devart.DbEntities.SortOrder.Ascending);

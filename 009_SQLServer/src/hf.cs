@@ -176,6 +176,7 @@ public abstract class DataTypeBase : SchemaObject
     private static Dictionary<SqlDataType, SqlDataType> validStandartBuiltInTypesSqlServer2005;
     private static Dictionary<SqlDataType, SqlDataType> validStandartBuiltInTypesSqlServer2008;
     private static object syncRoot = new object();
+    private static volatile bool builtInTypesLoaded;
 
     #endregion
 
@@ -358,9 +359,9 @@ public abstract class DataTypeBase : SchemaObject
     #region  Internal
     private static void CreatevalidStandartBuiltInTypes()
     {
-        // Double-checked lock: the outer test skips the lock once the last table exists, and the inner
-        // test stops a second thread from building them again.
-        if (validStandartBuiltInTypesSqlServer2008 == null)
+        // Double-checked lock: the outer test skips the lock once the last table is filled, and the
+        // inner test stops a second thread from building them again.
+        if (!builtInTypesLoaded)
             lock (syncRoot)
             {
                 if (validStandartBuiltInTypes == null)
@@ -415,6 +416,7 @@ public abstract class DataTypeBase : SchemaObject
                     validStandartBuiltInTypesSqlServer2008.Add(SqlDataType.HierarchyID, SqlDataType.CLR);
                     validStandartBuiltInTypesSqlServer2008.Add(SqlDataType.Geometry, SqlDataType.CLR);
                     validStandartBuiltInTypesSqlServer2008.Add(SqlDataType.Geography, SqlDataType.CLR);
+                    builtInTypesLoaded = true;
                 }
             }
     }

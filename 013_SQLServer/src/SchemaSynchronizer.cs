@@ -186,7 +186,7 @@ public sealed class SchemaSynchronizer
 			bool appendOutput = false;
 			if (saveScript)
 			{
-				directory = options.outputDirectory.Get(pair);
+				directory = options.outputDirectory.Get(pair) ?? string.Empty;
 				// A directory may be left empty only when an output target object has been
 				// supplied.
 				if (string.IsNullOrEmpty(directory) && this.outputTarget == null)

@@ -105,6 +105,8 @@ namespace Tests.Foundation
       message.WriteDateTime(when);
       message.WriteTimeSpan(TimeSpan.FromMinutes(90));
       message.WriteString("Grüße, 'world'");
+      // A string longer than the 16-bit length prefix allows is cut to fit it.
+      message.WriteString(new string('x', 40000));
       message.WriteException(new InvalidOperationException("outer", new IOException("inner")));
       MemoryStream stream = new MemoryStream();
       message.Send(stream);
@@ -124,6 +126,7 @@ namespace Tests.Foundation
       Assert.Equal(when, received.ReadDateTime());
       Assert.Equal(TimeSpan.FromMinutes(90), received.ReadTimeSpan());
       Assert.Equal("Grüße, 'world'", received.ReadString());
+      Assert.Equal(new string('x', short.MaxValue), received.ReadString());
       Exception error = received.ReadException();
       Assert.Equal("outer", error.Message);
       Assert.Equal("inner", error.InnerException.Message);

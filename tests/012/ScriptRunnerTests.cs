@@ -38,6 +38,8 @@ namespace Tests.FoundationSqlServer
       float progress;
       List<string> batches = Split("SELECT 'a' GO\nPRINT 'x'", out progress);
       Assert.Equal(new[] { "SELECT 'a' GO\nPRINT 'x'" }, batches);
+      // Nor does a word that only starts with GO, such as GOTO at the start of a line.
+      Assert.Equal(new[] { "IF 1 = 0\n  GOTO done\nSELECT 1\ndone:" }, Split("IF 1 = 0\n  GOTO done\nSELECT 1\ndone:", out progress));
     }
   }
 }

@@ -59,5 +59,12 @@ namespace Tests.SchemaCompare
       revoke.SetState(ConstraintCode.RuleObject);
       Assert.Equal("REVOKE CONNECT FROM [reader]", Write(new AlterObjectAction(revoke)));
     }
+
+    [Fact]
+    public void TimeTypesKeepTheirScale()
+    {
+      Assert.Equal("DATETIME2(3)", SqlFormatter.GetSqlTypeName(SqlDataType.DateTime2, 23, 3, 8));
+      Assert.Equal("TIME(0)", SqlFormatter.GetSqlTypeName(SqlDataType.Time, 8, 0, 3));
+    }
   }
 }

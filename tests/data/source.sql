@@ -31,6 +31,8 @@ CREATE TABLE [sales].[Orders] (
 GO
 CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId] ON [sales].[Orders] ([CustomerId], [Placed] DESC)
 GO
+CREATE STATISTICS [ST_Orders_Placed] ON [sales].[Orders] ([Placed]) WHERE [Placed] > '20230101'
+GO
 CREATE VIEW [dbo].[BigOrders] AS SELECT [OrderId], [Amount] FROM [sales].[Orders] WHERE [Amount] > 100
 GO
 CREATE PROCEDURE [sales].[OrdersOf] @customerId int, @minimum decimal(18, 2) = 0 AS SELECT [OrderId] FROM [sales].[Orders] WHERE [CustomerId] = @customerId AND [Amount] >= @minimum

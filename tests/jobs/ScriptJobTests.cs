@@ -94,7 +94,8 @@ namespace Tests.Jobs
       foreach (string part in new[] { "CREATE SCHEMA [sales] AUTHORIZATION [dbo]", "[Id] INT NOT NULL IDENTITY,", "[OrderId] BIGINT NOT NULL IDENTITY(100,10),",
         "[IsActive] BIT NOT NULL CONSTRAINT [DF_Customers_IsActive] DEFAULT ((1)),", "[Created] DATETIME NOT NULL DEFAULT (getdate()),",
         "CONSTRAINT [PK_Customers] PRIMARY KEY CLUSTERED ([Id])", "CONSTRAINT [FK_Orders_Customers] FOREIGN KEY ([CustomerId]) REFERENCES [dbo].[Customers] ([Id])",
-        "CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId]\n\tON [sales].[Orders] ([CustomerId], [Placed] DESC)" })
+        "CREATE NONCLUSTERED INDEX [IX_Orders_CustomerId]\n\tON [sales].[Orders] ([CustomerId], [Placed] DESC)",
+        "CREATE STATISTICS [ST_Orders_Placed]\n\tON [sales].[Orders] ([Placed])\n\tWHERE ([Placed] > '20230101')" })
         Assert.Contains(part, schema);
       // Modules come through, and the view stands after the table it reads.
       Assert.Contains("CREATE PROCEDURE [sales].[OrdersOf] @customerId int, @minimum decimal(18, 2) = 0 AS", schema);

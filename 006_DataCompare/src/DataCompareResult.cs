@@ -166,10 +166,10 @@ public sealed class DataCompareResult : IList<TableCompareResult>, IDisposable
       // stay out of both counts.
       if (result.GetState() == TaskState.Completed)
       {
-        // Any nonzero counter among the six makes the pair count as different, identicalRowCount
+        // Any nonzero counter among the six makes the pair count as different, incompatibleRowCount
         // included; a pair is identical only when all six are zero.
         if (tableStatistics.differentRowCount != 0 || tableStatistics.sourceOnlyRowCount != 0 || tableStatistics.targetOnlyRowCount != 0 ||
-            tableStatistics.identicalRowCount != 0 || tableStatistics.sourceValueCount != 0 || tableStatistics.targetValueCount != 0)
+            tableStatistics.incompatibleRowCount != 0 || tableStatistics.sourceValueCount != 0 || tableStatistics.targetValueCount != 0)
           statistics.differentCount++;
         else
           statistics.identicalCount++;

@@ -13,7 +13,7 @@ public sealed class PairStatistics
   /// The row counters are filled by other code; DataCompareResult and TableCompareResult only read
   /// them.
   /// </summary>
-  internal long rowCount;
+  internal long identicalRowCount;
   /// <summary>
   /// Each of these three counts sets the length of a RangeReader in TableCompareResult.CreateRanges
   /// when it is nonzero.
@@ -24,7 +24,7 @@ public sealed class PairStatistics
   /// <summary>
   /// A nonzero value here also makes DataCompareResult count the pair as different.
   /// </summary>
-  internal long identicalRowCount;
+  internal long incompatibleRowCount;
   internal long sourceValueCount;
   internal long targetValueCount;
   /// <summary>
@@ -69,9 +69,9 @@ public sealed class PairStatistics
     return duration;
   }
 
-  public long GetRowCount()
+  public long GetIdenticalRowCount()
   {
-    return rowCount;
+    return identicalRowCount;
   }
 
   public long GetDifferentRowCount()
@@ -89,9 +89,9 @@ public sealed class PairStatistics
     return targetOnlyRowCount;
   }
 
-  public long GetIdenticalRowCount()
+  public long GetIncompatibleRowCount()
   {
-    return identicalRowCount;
+    return incompatibleRowCount;
   }
 
   public long GetSourceValueCount()

@@ -103,7 +103,7 @@ namespace Devart.DataCompare.SQLServer
                 }
                 else if ((string.IsNullOrEmpty(optionsStorage.TargetWhereClause.Get(tablePair)) && (overwrite == false)))
                 {
-                    tableInfo.ExistentRows = entry.GetStatistics().rowCount + entry.GetStatistics().differentRowCount +
+                    tableInfo.ExistentRows = entry.GetStatistics().identicalRowCount + entry.GetStatistics().differentRowCount +
                       entry.GetStatistics().targetOnlyRowCount;
                 }
 

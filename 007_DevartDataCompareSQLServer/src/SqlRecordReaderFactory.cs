@@ -47,7 +47,7 @@ namespace Devart.DataCompare.SQLServer
 
             // Equal rows store both sides, so each side gets its own deserializers and
             // descriptors. The key column count comes first in the argument list.
-            return new SqlTwoSideRecordReader(result.GetStatistics().rowCount, 
+            return new SqlTwoSideRecordReader(result.GetStatistics().identicalRowCount, 
               dataCache, sequentialReading, ReaderKindToStreamKind(readerKind),
               GetKeyColumnCount(tablePair), SelectDeserializers(tablePair, true), SelectDeserializers(tablePair, false),
               GetDataTypeDescriptors(tablePair, true), GetDataTypeDescriptors(tablePair, false));
@@ -111,7 +111,7 @@ namespace Devart.DataCompare.SQLServer
 
             // Incompatible rows are decoded with source types. The bit index map tells which
             // columns carry a compatibility flag.
-            return new SqlOneSideRecordReader(result.GetStatistics().identicalRowCount, dataCache, 
+            return new SqlOneSideRecordReader(result.GetStatistics().incompatibleRowCount, dataCache, 
               sequentialReading, ReaderKindToStreamKind(readerKind), 
               SelectDeserializers(tablePair, true), GetDataTypeDescriptors(tablePair, true), GetCompatibilityFlagBitIndexes(tablePair));
           }

@@ -95,7 +95,7 @@ namespace Tests.DataCompare
       Assert.Equal(2, statistics.sourceOnlyRowCount);
       Assert.Equal(1, statistics.targetOnlyRowCount);
       Assert.Equal(1, statistics.differentRowCount);
-      Assert.Equal(1, statistics.rowCount);
+      Assert.Equal(1, statistics.identicalRowCount);
       left.Dispose();
       right.Dispose();
     }

@@ -226,7 +226,7 @@ namespace Tests.DataCompare
         foreach (TableCompareResult table in result)
         {
           PairStatistics statistics = table.GetStatistics();
-          Assert.Equal(3, statistics.GetRowCount());
+          Assert.Equal(3, statistics.GetIdenticalRowCount());
           Assert.Equal(0, statistics.GetDifferentRowCount() + statistics.GetSourceOnlyRowCount() + statistics.GetTargetOnlyRowCount());
           Assert.Equal(ComparisonStatus.Identical, table.GetStatus());
         }

@@ -496,7 +496,7 @@ namespace Devart.DataCompare
 									}
 									if ((this.statisticsFlags & RecordFlags.Key) != 0)
 									{
-										this.statistics.rowCount += 1L;
+										this.statistics.identicalRowCount += 1L;
 									}
 								}
 								// Matched rows consume one record from each side.
@@ -664,7 +664,7 @@ namespace Devart.DataCompare
 						}
 						if ((this.statisticsFlags & RecordFlags.Cached) != 0)
 						{
-							this.statistics.identicalRowCount += 1L;
+							this.statistics.incompatibleRowCount += 1L;
 						}
 						// Incompatible rows consume only the left record, keeping the right one
 						// for the next comparison.

@@ -2,12 +2,12 @@ using System;
 using System.IO;
 using Devart.DataCompare;
 
-#region RecordBuffer2
+#region CachedRecordBuffer
 
 /// <summary>
 /// Holds a record buffer bound to a cache stream.
 /// </summary>
-internal sealed class RecordBuffer2
+internal sealed class CachedRecordBuffer
 {
   /// <summary>
   /// Must point into a pinned buffer before any access through it; this class never sets it.
@@ -19,7 +19,7 @@ internal sealed class RecordBuffer2
   internal readonly Stream stream;
   internal readonly RecordLayout settings;
 
-  internal RecordBuffer2(IDataCache cache, Stream stream, RecordLayout settings)
+  internal CachedRecordBuffer(IDataCache cache, Stream stream, RecordLayout settings)
   {
     this.cache = cache;
     this.stream = stream;
@@ -48,7 +48,7 @@ internal sealed class RecordBuffer2
 internal abstract class FieldValue
 {
   internal bool isNull;
-  internal RecordBuffer2 reader;
+  internal CachedRecordBuffer reader;
 
   internal abstract ColumnDescriptor GetDataType();
   internal abstract long GetOrdinal();

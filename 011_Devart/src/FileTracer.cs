@@ -299,7 +299,7 @@ public sealed class FileTracer: ITracer, IDisposable
   /// Outputs a specified error message.
   /// </summary>
   /// <param name="message">The error message text.</param>
-  public void LogError2(string message)
+  public void LogError(string message)
   {
     // Compares the numeric level values: Off (0) drops everything, and Verbose (4) lets every
     // message through.
@@ -320,7 +320,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   void ITracer.LogError(string message)
   {
-    LogError2(message);
+    LogError(message);
   }
 
   /// <summary>
@@ -328,10 +328,8 @@ public sealed class FileTracer: ITracer, IDisposable
   /// </summary>
   /// <param name="format">The error message format specifier.</param>
   /// <param name="args">The error message arguments.</param>
-  public void LogVerboseFormat(string format, params object[] args)
+  public void LogErrorFormat(string format, params object[] args)
   {
-    // Despite its name, this method is gated at the Error level and writes the ERROR prefix; the
-    // ITracer error-format call goes here.
     if ((int)level < (int)TraceLevel.Error) 
       return;
 
@@ -352,7 +350,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   void ITracer.LogErrorFormat(string format, params object[] args)
   {
-    LogVerboseFormat(format, args);
+    LogErrorFormat(format, args);
   }
 
   #endregion
@@ -363,7 +361,7 @@ public sealed class FileTracer: ITracer, IDisposable
   /// Outputs a specified warning message.
   /// </summary>
   /// <param name="message">The warning message text.</param>
-  public void LogInfo(string message)
+  public void LogWarning(string message)
   {
     if ((int)level < (int)TraceLevel.Warning) 
       return;
@@ -380,7 +378,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   void ITracer.LogWarning(string message)
   {
-    LogInfo(message);
+    LogWarning(message);
   }
 
   /// <summary>
@@ -388,10 +386,8 @@ public sealed class FileTracer: ITracer, IDisposable
   /// </summary>
   /// <param name="format">The warning message format specifier.</param>
   /// <param name="args">The warning message arguments.</param>
-  public void LogErrorFormat(string format, params object[] args)
+  public void LogWarningFormat(string format, params object[] args)
   {
-    // Despite its name, this method is gated at the Warning level and writes the WARNING prefix;
-    // the ITracer warning-format call goes here.
     if ((int)level < (int)TraceLevel.Warning) 
       return;
 
@@ -410,7 +406,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   void ITracer.LogWarningFormat(string format, params object[] args)
   {
-    LogErrorFormat(format, args);
+    LogWarningFormat(format, args);
   }
 
   #endregion
@@ -421,7 +417,7 @@ public sealed class FileTracer: ITracer, IDisposable
   /// Outputs a specified info message.
   /// </summary>
   /// <param name="message">The info message text.</param>
-  public void LogInfo2(string message)
+  public void LogInfo(string message)
   {
     if ((int)level < (int)TraceLevel.Information) 
       return;
@@ -438,7 +434,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   void ITracer.LogInfo(string message)
   {
-    LogInfo2(message);
+    LogInfo(message);
   }
 
   /// <summary>
@@ -492,10 +488,8 @@ public sealed class FileTracer: ITracer, IDisposable
   /// </summary>
   /// <param name="format">The message format specifier.</param>
   /// <param name="args">The message arguments.</param>
-  public void LogWarningFormat(string format, params object[] args)
+  public void LogVerboseFormat(string format, params object[] args)
   {
-    // Despite its name, this method is gated at the Verbose level and writes no prefix; the
-    // ITracer verbose-format call goes here.
     if ((int)level < (int)TraceLevel.Verbose) 
       return;
 
@@ -514,7 +508,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   void ITracer.LogVerboseFormat(string format, params object[] args)
   {
-    LogWarningFormat(format, args);
+    LogVerboseFormat(format, args);
   }
 
   #endregion

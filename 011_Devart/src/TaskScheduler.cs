@@ -94,9 +94,9 @@ public sealed class TaskScheduler
 
   /// <summary>
   /// Counts the set (free) bits and subtracts them from the maximum, so the result is the number of
-  /// busy slots despite the name.
+  /// busy slots.
   /// </summary>
-  public int AvailableThreads
+  public int BusyThreads
   {
     get
     {

@@ -1219,7 +1219,7 @@ namespace Devart.DataCompare.SQLServer
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::IndexColumn c = base.ReadIndexColumn(reader, false, out _parentObjectId, out _indexId);
+              global::IndexColumn c = base.ReadIndexColumn2(reader, isSQL2000, out _parentObjectId, out _indexId);
 
               // This relies on the query's ORDER BY index_id. Rows of one index arrive together,
               // so the target index is looked up again only when the ID changes. If rows of one
@@ -1659,7 +1659,7 @@ namespace Devart.DataCompare.SQLServer
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::IndexColumn c = base.ReadIndexColumn(reader, false, out _parentObjectId, out _indexId);
+              global::IndexColumn c = base.ReadIndexColumn2(reader, isSQL2000, out _parentObjectId, out _indexId);
 
               if (curIndex == null || curIndex.ID != _indexId)
               {

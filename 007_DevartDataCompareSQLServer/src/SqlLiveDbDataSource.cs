@@ -1136,7 +1136,7 @@ namespace Devart.DataCompare.SQLServer
               int _parentObjectId = 0;
               while (reader.Read())
               {
-                global::SqlIndex sptialIndex = base.ReadTable(reader, out _parentObjectId);
+                global::SqlIndex sptialIndex = base.ReadSpatialIndex(reader, out _parentObjectId);
 
                 sptialIndex.Parent = table;
 
@@ -1219,7 +1219,7 @@ namespace Devart.DataCompare.SQLServer
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::IndexColumn c = base.ReadIndexColumn2(reader, isSQL2000, out _parentObjectId, out _indexId);
+              global::IndexColumn c = base.ReadIndexColumn(reader, isSQL2000, out _parentObjectId, out _indexId);
 
               // This relies on the query's ORDER BY index_id. Rows of one index arrive together,
               // so the target index is looked up again only when the ID changes. If rows of one
@@ -1294,7 +1294,7 @@ namespace Devart.DataCompare.SQLServer
             // Only the first row is used, since a table has at most one full-text index.
             if (reader.Read())
             {
-              fullTextIndex = base.ReadConstraint(reader, out _parentTableId);
+              fullTextIndex = base.ReadFullTextIndex(reader, out _parentTableId);
             }
           }
 
@@ -1328,7 +1328,7 @@ namespace Devart.DataCompare.SQLServer
               collection.IsReadOnly = false;
               while (reader.Read())
               {
-                global::FullTextColumn c = base.ReadKeyColumn(reader, out _parentTableId);
+                global::FullTextColumn c = base.ReadFullTextColumn(reader, out _parentTableId);
                 c.Parent = fullTextIndex;
                 collection.Add(c);
               }
@@ -1659,7 +1659,7 @@ namespace Devart.DataCompare.SQLServer
             DbModel.DbEntityCollection indexColumns = null;
             while (reader.Read())
             {
-              global::IndexColumn c = base.ReadIndexColumn2(reader, isSQL2000, out _parentObjectId, out _indexId);
+              global::IndexColumn c = base.ReadIndexColumn(reader, isSQL2000, out _parentObjectId, out _indexId);
 
               if (curIndex == null || curIndex.ID != _indexId)
               {

@@ -202,7 +202,7 @@ public sealed class DatabaseSchema : SqlObjectBase
 	/// Returns true for the built-in names and also for dbo and guest, which IsUserRoleName already
 	/// accepts; other names give false.
 	/// </summary>
-	public static bool IsUserSchemaName(string name)
+	public static bool IsSystemSchemaName(string name)
 	{
 		return !IsUserRoleName(name) || name == "dbo" || name == "guest";
 	}

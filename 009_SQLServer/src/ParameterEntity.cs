@@ -16,7 +16,7 @@ public sealed class ParameterEntity : SqlObjectBase {
 
     /// <summary>
     /// Null means not loaded; GetPartValue decides what a read returns before a value is set, and
-    /// IsPartAvailable2 reports availability from this being non-null.
+    /// OverrideIsPartAvailable reports availability from this being non-null.
     /// </summary>
     private Int64? _maxLength;
 
@@ -218,7 +218,7 @@ public sealed class ParameterEntity : SqlObjectBase {
         }
     }
     /// <summary>
-    /// Callers must check IsPartAvailable2 first: reading .Value on an unset nullable field throws
+    /// Callers must check OverrideIsPartAvailable first: reading .Value on an unset nullable field throws
     /// InvalidOperationException.
     /// </summary>
     protected internal override object OverrideGetPart(string propertyName) {

@@ -305,7 +305,7 @@ public sealed class Sequence : SchemaObject {
         }
     }
     /// <summary>
-    /// Every part is nullable, so reading one that IsPartAvailable2 reports as unset throws.
+    /// Every part is nullable, so reading one that OverrideIsPartAvailable reports as unset throws.
     /// </summary>
     protected internal override object OverrideGetPart(string propertyName) {
         switch(propertyName) {

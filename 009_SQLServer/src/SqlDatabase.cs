@@ -148,7 +148,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	#region IsSnapshot
 
 	/// <summary>
-	/// A value of -1 means the snapshot source has not been loaded, so IsPartAvailable2 reports
+	/// A value of -1 means the snapshot source has not been loaded, so OverrideIsPartAvailable reports
 	/// "IsSnapshot" as unavailable until SetSnapshotSourceId stores zero or more.
 	/// </summary>
 	private int _isSnapshotId = -1;
@@ -346,7 +346,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 
 	/// <summary>
 	/// The field and part key are spelled "ReadCommitedShapshot"; the property getter,
-	/// IsPartSupported, IsPartAvailable2 and GetPart all use this exact spelling, so renaming one
+	/// IsPartSupported, OverrideIsPartAvailable and GetPart all use this exact spelling, so renaming one
 	/// without the others breaks the lookup.
 	/// </summary>
 	private bool? _ReadCommitedShapshot;
@@ -687,7 +687,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 
 	/// <summary>
 	/// Reports which part names this server can provide; every key here must match the string
-	/// passed to GetPartValue and the cases in IsPartAvailable2 and GetPart.
+	/// passed to GetPartValue and the cases in OverrideIsPartAvailable and GetPart.
 	/// </summary>
 	protected internal override bool OverrideIsPartSupported(string partName) {
 		switch(partName) {
@@ -848,7 +848,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	}
 
 	/// <summary>
-	/// Returns the cached value boxed as object; callers must check IsPartAvailable2 first, because
+	/// Returns the cached value boxed as object; callers must check OverrideIsPartAvailable first, because
 	/// .Value on an empty nullable throws InvalidOperationException.
 	/// </summary>
 	protected internal override object OverrideGetPart(string partName) {

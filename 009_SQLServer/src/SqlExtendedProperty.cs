@@ -25,7 +25,7 @@ public sealed class SqlExtendedProperty : ServerEntity {
 	#region Value
 
 	/// <summary>
-	/// Null means the value is not loaded; IsPartAvailable2 tests exactly that.
+	/// Null means the value is not loaded; OverrideIsPartAvailable tests exactly that.
 	/// </summary>
 	private ParameterSpec __Value;
 

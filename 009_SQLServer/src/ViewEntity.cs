@@ -9,7 +9,7 @@ public sealed class ViewEntity : SchemaObject, IDbTableEntity
 {
     
     /// <summary>
-    /// Each nullable field stays null until loaded; HasValue is what IsPartAvailable2 reports as
+    /// Each nullable field stays null until loaded; HasValue is what OverrideIsPartAvailable reports as
     /// availability for the matching part.
     /// </summary>
     private Nullable<bool> hasOpaqueMetadata;

@@ -26,7 +26,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   }
 
   // Creates a task that attaches columns to their tables and views
-  protected LoadTask CreateTypeLoadTask()
+  protected LoadTask CreateColumnLinkTask()
   {
     AsyncTask task = new AsyncTask(AttachColumnsToTables, ProgressTracker.GetTrackerOf, TaskScheduler.GetMaxScheduler());
     ProgressTracker.Attach(task, 20);

@@ -64,7 +64,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     SqlServerDbSource sqlDbSourceImpl = CreateInstance();
     sqlDbSourceImpl.connectionString = connectionString;
     sqlDbSourceImpl.DatabaseName = DatabaseName;
-    sqlDbSourceImpl.IsConnected2 = IsConnected2;
+    sqlDbSourceImpl.IsAdminConnection = IsAdminConnection;
     sqlDbSourceImpl.connection.ConnectionString = connectionString;
     sqlDbSourceImpl.IsAsync = IsAsync;
     sqlDbSourceImpl.serverInfo2 = serverInfo2;
@@ -178,7 +178,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       sqlConnection = connection;
       flag = !IsInitialized;
     }
-    else if (IsConnected2)
+    else if (IsAdminConnection)
     {
       // When the source is marked as connected, callers wait for the shared connection instead of
       // opening a private clone.
@@ -611,7 +611,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
             if (principalType == 'A')
             {
-              DatabaseUser role = ReadUser(reader, isLegacyServer);
+              DatabaseUser role = ReadApplicationRole(reader, isLegacyServer);
               role.Parent = database;
               roles.Add(role);
             }
@@ -629,7 +629,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             }
             else
             {
-              DatabaseUser schema = ReadSchema(reader, isLegacyServer);
+              DatabaseUser schema = ReadDatabaseUser(reader, isLegacyServer);
               schema.Parent = database;
               schemas.Add(schema);
             }
@@ -821,7 +821,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return null;
   }
 
-  private DatabaseUser ReadSchema(SqlDataReader reader, bool isLegacyServer)
+  private DatabaseUser ReadDatabaseUser(SqlDataReader reader, bool isLegacyServer)
   {
     DatabaseUser schema = new DatabaseUser();
     schema.SetServerInfo(Context);
@@ -858,7 +858,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return role;
   }
 
-  private DatabaseUser ReadUser(SqlDataReader reader, bool isLegacyServer)
+  private DatabaseUser ReadApplicationRole(SqlDataReader reader, bool isLegacyServer)
   {
     DatabaseUser role = new DatabaseUser();
     role.SetServerInfo(Context);
@@ -1051,14 +1051,14 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
   }
 
-  protected LoadTask CreateObjectsTask()
+  protected LoadTask CreateRoutinesTask()
   {
     AsyncTask task = new AsyncTask(LoadRoutines, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
     return task;
   }
 
-  protected LoadTask CreateDefaultsTask()
+  protected LoadTask CreateParametersTask()
   {
     AsyncTask task = new AsyncTask(LoadParameters, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(task, 25);
@@ -1068,19 +1068,19 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// No progress weight is attached, so this step does not move the weighted total.
   /// </summary>
-  protected LoadTask CreateEmptyTask()
+  protected LoadTask CreateParameterLinkTask()
   {
     AsyncTask task = new AsyncTask(LinkParameters, ProgressTracker.GetTrackerOf, Scheduler);
     return task;
   }
 
-  protected LoadTask CreateCompletionTask()
+  protected LoadTask CreateParameterTypesTask()
   {
     AsyncTask task = new AsyncTask(BindParameterTypes, ProgressTracker.GetTrackerOf, Scheduler);
     return task;
   }
 
-  protected LoadTask CreateSourceTask()
+  protected LoadTask CreateTableFunctionTablesTask()
   {
     // This step uses the default scheduler, not the source scheduler. A weight of 1 makes it a
     // negligible share of total progress.

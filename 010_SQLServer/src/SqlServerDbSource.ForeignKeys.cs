@@ -676,7 +676,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region AS
 
-    protected LoadTask CreateLoadColumnsTask()
+    protected LoadTask CreateIndexesTask()
     {
       LoadTask asyncTask = new LoadTask(ReadIndexes, ProgressTracker.GetTrackerOf, Scheduler);
 
@@ -685,7 +685,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadIndexesTask()
+    protected LoadTask CreateIndexLinkTask()
     {
       AsyncTask asyncTask = new AsyncTask(LinkIndexesToParents, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
@@ -694,7 +694,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadKeysTask()
+    protected LoadTask CreateIndexColumnsTask()
     {
       LoadTask asyncTask = new LoadTask(ReadIndexColumns, ProgressTracker.GetTrackerOf, Scheduler);
 
@@ -703,7 +703,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadDependenciesTask()
+    protected LoadTask CreateIndexColumnLinkTask()
     {
       AsyncTask asyncTask = new AsyncTask(AttachColumnsToIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 
@@ -712,7 +712,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected LoadTask CreateLoadDependencyGraphTask()
+    protected LoadTask CreateFullTextIndexesTask()
     {
       LoadTask asyncTask = new LoadTask(ReadFullTextIndexes, ProgressTracker.GetTrackerOf, Scheduler);
 
@@ -721,7 +721,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return asyncTask;
     }
 
-    protected LoadTask CreateFinalizeTask()
+    protected LoadTask CreateFullTextIndexLinkTask()
     {
       AsyncTask asyncTask = new AsyncTask(AttachFullTextIndexes, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
 

@@ -65,12 +65,12 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 								if(indexEntity.IsPrimaryKey || indexEntity.IsUniqueKey)
 									constraints.Add(indexEntity.KeyReference);
 							}
-							ConstraintIndex constraintIndex = null;
-							// An index backing a key constraint gets a second ConstraintIndex
+							FullTextIndex constraintIndex = null;
+							// An index backing a key constraint gets a second FullTextIndex
 							// entry in the same collection, flagged as a constraint and wrapping
 							// the original index.
 							if(hasConstraintIndex) {
-								constraintIndex = new ConstraintIndex();
+								constraintIndex = new FullTextIndex();
 								((EntityBase)constraintIndex).SetServerInfo(Context);
 								((SqlIndex)constraintIndex).SetIsEnabled(true);
 								constraintIndex.SetKeyIndex((Index)(object)index);
@@ -146,7 +146,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							DbEntityCollection objectIndexes = null;
 							while(reader.Read()) {
 								int objectId;
-								SqlIndex index = ReadTable(reader, out objectId);
+								SqlIndex index = ReadSpatialIndex(reader, out objectId);
 								if(lastObjectId != objectId) {
 									lastObjectId = objectId;
 									if(!indexes.TryGetValue(objectId, out objectIndexes)) {
@@ -268,7 +268,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 					DbEntityCollection columns = null;
 					while(reader.Read()) {
 						int objectId, indexId;
-						IndexColumn column = ReadIndexColumn2(reader, isVersion8, out objectId, out indexId);
+						IndexColumn column = ReadIndexColumn(reader, isVersion8, out objectId, out indexId);
 						if(lastObjectId != objectId) {
 							lastObjectId = objectId;
 							objectColumns = new Dictionary<int, DbEntityCollection>();
@@ -341,7 +341,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	/// </summary>
 	protected object ReadFullTextIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
-		var fullTextIndexes = new Dictionary<int, ConstraintIndex>();
+		var fullTextIndexes = new Dictionary<int, FullTextIndex>();
 		context["ftindexes"] = fullTextIndexes;
 		SqlConnection connection = OpenConnection2();
 		try {
@@ -363,7 +363,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						return null;
 					while(reader.Read()) {
 						int objectId;
-						ConstraintIndex fullTextIndex = ReadConstraint(reader, out objectId);
+						FullTextIndex fullTextIndex = ReadFullTextIndex(reader, out objectId);
 						// Add throws if one object ID appears twice, so the code assumes at most
 						// one full-text index per table.
 						fullTextIndexes.Add(objectId, fullTextIndex);
@@ -385,10 +385,10 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							return null;
 						int lastObjectId = -1;
 						DbEntityCollection columns = null;
-						ConstraintIndex fullTextIndex = null;
+						FullTextIndex fullTextIndex = null;
 						while(reader.Read()) {
 							int objectId;
-							FullTextColumn column = ReadKeyColumn(reader, out objectId);
+							FullTextColumn column = ReadFullTextColumn(reader, out objectId);
 							// Columns are grouped by consecutive object ID, following the ORDER
 							// BY; a column whose table has no full-text index throws.
 							if(objectId != lastObjectId) {
@@ -430,11 +430,11 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 			return null;
 		lock(parents) {
 			int processed = 0;
-			foreach(KeyValuePair<int, ConstraintIndex> pair in fullTextIndexes) {
+			foreach(KeyValuePair<int, FullTextIndex> pair in fullTextIndexes) {
 				ProgressTracker.SetProgress(task, (float)processed++ / fullTextIndexes.Count);
 				if((task.State == TaskState.Cancelled))
 					return null;
-				ConstraintIndex fullTextIndex = pair.Value;
+				FullTextIndex fullTextIndex = pair.Value;
 				IDbEntity parent;
 				if(parents.TryGetValue(pair.Key, out parent) && parent is TableEntity) {
 					((DbEntity)fullTextIndex).Parent = parent;

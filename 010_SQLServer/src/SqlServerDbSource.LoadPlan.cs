@@ -114,7 +114,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     LoadTask procedureLoader = null;
     if (settings.IsAllowed("Procedure") || settings.IsAllowed("Function"))
     {
-      procedureLoader = CreateObjectsTask();
+      procedureLoader = CreateRoutinesTask();
       async.AddTask(procedureLoader);
     }
     else
@@ -133,27 +133,27 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     LoadTask parameterBodyLoader = null;
     if (settings.IsAllowed("Parameter"))
     {
-      parameterLoader = CreateDefaultsTask();
+      parameterLoader = CreateParametersTask();
       async.AddTask(parameterLoader);
 
-      parameterExtPropertyLoader = CreateEmptyTask();
+      parameterExtPropertyLoader = CreateParameterLinkTask();
       async.AddTask(parameterExtPropertyLoader);
 
-      parameterBodyLoader = CreateCompletionTask();
+      parameterBodyLoader = CreateParameterTypesTask();
       async.AddTask(parameterBodyLoader);
     }
 
     LoadTask functionLoader = null;
     if (settings.IsAllowed("Function"))
     {
-      functionLoader = CreateSourceTask();
+      functionLoader = CreateTableFunctionTablesTask();
       async.AddTask(functionLoader);
     }
 
     LoadTask synonymLoader = null;
     if (settings.IsAllowed("Synonym"))
     {
-      synonymLoader = CreateStatisticsTask();
+      synonymLoader = CreateSynonymsTask();
       async.AddTask(synonymLoader);
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Synonyms"))
@@ -266,7 +266,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       columnLoader = CreateColumnLoadTask();
       async.AddTask(columnLoader);
 
-      columnExtPropertyLoader = CreateTypeLoadTask();
+      columnExtPropertyLoader = CreateColumnLinkTask();
       async.AddTask(columnExtPropertyLoader);
 
       // Linking columns to data types is added only when types are loaded too, since it depends on
@@ -315,25 +315,25 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (settings.IsAllowed("Index") || settings.IsAllowed("XmlIndex") ||
       settings.IsAllowed("SpatialIndex") || settings.IsAllowed("ColumnStoreIndex"))
     {
-      indexLoader = CreateLoadColumnsTask();
+      indexLoader = CreateIndexesTask();
       async.AddTask(indexLoader);
 
-      indexColumnLoader = CreateLoadIndexesTask();
+      indexColumnLoader = CreateIndexLinkTask();
       async.AddTask(indexColumnLoader);
 
-      indexExtPropertyLoader = CreateLoadKeysTask();
+      indexExtPropertyLoader = CreateIndexColumnsTask();
       async.AddTask(indexExtPropertyLoader);
 
-      indexCompressionLoader = CreateLoadDependenciesTask();
+      indexCompressionLoader = CreateIndexColumnLinkTask();
       async.AddTask(indexCompressionLoader);
 
       // Full-text indexes are read only from SQL Server 2005 or later and never from Azure.
       if (settings.IsAllowed("FullTextIndex") && SqlServerVersions.IsSql2005OrLater(serverInfo2.Version) && serverInfo2.Edition != SqlServerEditions.Azure)
       {
-        fullTextIndexLoader = CreateLoadDependencyGraphTask();
+        fullTextIndexLoader = CreateFullTextIndexesTask();
         async.AddTask(fullTextIndexLoader);
 
-        fullTextIndexColumnLoader = CreateFinalizeTask();
+        fullTextIndexColumnLoader = CreateFullTextIndexLinkTask();
         async.AddTask(fullTextIndexColumnLoader);
       }
     }
@@ -756,7 +756,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   protected LoadTask CreateStatisticsLoadTask()
   {
-      LoadTask result = new LoadTask(LoadStatistics2, ProgressTracker.GetTrackerOf, Scheduler);
+      LoadTask result = new LoadTask(LoadStatistics, ProgressTracker.GetTrackerOf, Scheduler);
     ProgressTracker.Attach(result, 10);
     return result;
   }
@@ -777,7 +777,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   protected LoadTask CreateStatsColumnsLinkTask()
   {
-    AsyncTask result = new AsyncTask(LoadStatistics, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
+    AsyncTask result = new AsyncTask(LinkStatsColumns, ProgressTracker.GetTrackerOf, TaskScheduler.GetCoreScheduler());
     ProgressTracker.Attach(result, 1);
     return result;
   }
@@ -787,7 +787,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// object id, into the "statistics" context entry. The dictionary is stored before any query
   /// runs, so LinkStatistics gets a dictionary even after an early return; it may be empty.
   /// </summary>
-  protected object LoadStatistics2(LoadTask async)
+  protected object LoadStatistics(LoadTask async)
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = new Dictionary<int, DbEntityCollection>();
@@ -1027,7 +1027,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           while (reader.Read())
           {
             int scope, statisticScope;
-            IndexColumn entity = ReadIndexColumn(reader, azure, out scope, out statisticScope);
+            IndexColumn entity = ReadStatsColumn(reader, azure, out scope, out statisticScope);
 
             // The query orders rows by object_id and then by stats_id, so each key is met in one
             // unbroken run. Because of that ordering, Add never sees a duplicate. The -1 reset

@@ -1336,7 +1336,7 @@ using Devart.DbSources.SQLServer;
 
   private string connectionString;
   private string DatabaseName;
-  private bool IsConnected2;
+  private bool IsAdminConnection;
   private SqlConnection connection;
   private bool IsInitialized;
   private bool IsAsync;

@@ -220,7 +220,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Reads one table row by fixed column position. Each of the four offset columns may be NULL and
   /// then leaves its property unset, but the ordinal still advances past it.
   /// </summary>
-  protected SpatialIndex ReadTable(SqlDataReader reader, out int id)
+  protected SpatialIndex ReadSpatialIndex(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
@@ -268,7 +268,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// The newer format adds the included flag and partition ordinal. A NULL sort flag leaves SortOrder at
   /// its default.
   /// </summary>
-  protected IndexColumn ReadIndexColumn2(SqlDataReader reader, bool isSqlServer2000, out int id, out int indexId)
+  protected IndexColumn ReadIndexColumn(SqlDataReader reader, bool isSqlServer2000, out int id, out int indexId)
   {
     int ordinal = 0;
     IndexColumn ic = new IndexColumn();
@@ -299,10 +299,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Column order: id, index ID, enabled flag.
   /// </summary>
-  protected ConstraintIndex ReadConstraint(SqlDataReader reader, out int id)
+  protected FullTextIndex ReadFullTextIndex(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
-    ConstraintIndex info = new ConstraintIndex();
+    FullTextIndex info = new FullTextIndex();
     info.SetServerInfo(this.Context);
     id = Convert.ToInt32(reader.GetValue(ordinal++));
     info.SetKeyIndexId(Convert.ToInt32(reader.GetValue(ordinal++)));
@@ -314,7 +314,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Column order: id, column ID, type column ID (may be NULL), language ID.
   /// </summary>
-  protected FullTextColumn ReadKeyColumn(SqlDataReader reader, out int id)
+  protected FullTextColumn ReadFullTextColumn(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     FullTextColumn info = new FullTextColumn();
@@ -983,9 +983,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Parallel tasks are limited to processors, one over the default thread maximum, and the
     // connection limit. For example, 4 processors, 8 threads and 32767 connections give min(9, 4)
-    // = 4. A single-user server or the IsConnected2 case uses 1.
+    // = 4. A single-user server or the IsAdminConnection case uses 1.
     int recommendedConcurrentTaskLimit;
-    if (this.IsConnected2 || isSingleUser)
+    if (this.IsAdminConnection || isSingleUser)
       recommendedConcurrentTaskLimit = 1;
     else
     {

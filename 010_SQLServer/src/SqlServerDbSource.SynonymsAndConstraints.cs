@@ -9,9 +9,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 {
     #region Reading Bindings
 
-    #region LoadStatistics
+    #region LinkStatsColumns
 
-    protected object LoadStatistics(LoadTask asyncAction)
+    protected object LinkStatsColumns(LoadTask asyncAction)
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
       Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)exportData["statistics"];
@@ -74,7 +74,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       return statistics;
     }
 
-    protected IndexColumn ReadIndexColumn(SqlDataReader dr, bool isSQLServer2005, out int tableID, out int statisticsID)
+    protected IndexColumn ReadStatsColumn(SqlDataReader dr, bool isSQLServer2005, out int tableID, out int statisticsID)
     {
       int index = 0;
 
@@ -95,9 +95,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     #region Synonyms
     /// <summary>
-    /// Despite its name, this builds the synonyms loading task with a progress weight of 25.
+    /// Builds the synonyms loading task with a progress weight of 25.
     /// </summary>
-    protected LoadTask CreateStatisticsTask()
+    protected LoadTask CreateSynonymsTask()
     {
       LoadTask synonymsTask = new LoadTask(new Func<LoadTask, object>(this.LoadSynonyms), new Func<LoadTask, object>(ProgressTracker.GetTrackerOf), Scheduler);
       ProgressTracker.Attach(synonymsTask, 25f);
@@ -201,9 +201,9 @@ WHERE is_ms_shipped = 0";
 
     protected bool NeedsCheckConstraints(SqlDatabase sourceDatabase)
     {
-      // Despite its name, this flag becomes true as soon as one table has not yet loaded its check
-      // constraints. With no tables part, the result is false.
-      bool isPartAvailable = false;
+      // This flag becomes true as soon as one table has not yet loaded its check constraints. With
+      // no tables part, the result is false.
+      bool needsCheckConstraints = false;
       if (sourceDatabase.IsPartAvailable("Tables"))
       {
         IDbEntityCollection list = sourceDatabase.Tables;
@@ -211,12 +211,12 @@ WHERE is_ms_shipped = 0";
         {
           if (!list[i].IsPartAvailable("CheckConstraints"))
           {
-            isPartAvailable = true;
+            needsCheckConstraints = true;
             break;
           }
         }
       }
-      return isPartAvailable;
+      return needsCheckConstraints;
     }
 
     protected LoadTask CreateCheckConstraintsTask()
@@ -421,7 +421,7 @@ ORDER BY parent_object_id, parent_column_id";
 
     #region Databases
 
-    public SqlDatabase FindTable(string databaseName)
+    public SqlDatabase FindDatabase(string databaseName)
     {
       // An empty name is rejected with the same exception type as null.
       if (string.IsNullOrEmpty(databaseName))
@@ -594,7 +594,7 @@ FROM sys.databases WITH (NOLOCK)";
       }
     }
 
-    public IList<SqlDatabase> GetTables()
+    public IList<SqlDatabase> GetDatabases()
     {
       Devart.Parallel.IAsyncTask task = GetSaveTask();
       // This blocks the caller until the load finishes. A faulted task is rethrown with its inner

@@ -602,7 +602,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             builder.Pooling = true;
             this.connectionString = builder.ToString();
             // A data source that starts with ADMIN:, compared ignoring case, sets this flag.
-            this.IsConnected2 = builder.DataSource.StartsWith("ADMIN:", StringComparison.InvariantCultureIgnoreCase);
+            this.IsAdminConnection = builder.DataSource.StartsWith("ADMIN:", StringComparison.InvariantCultureIgnoreCase);
             this.connection.ConnectionString = this.connectionString;
             this.DatabaseName = this.BuildConnectionString(false);
         }

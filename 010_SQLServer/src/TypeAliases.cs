@@ -7,7 +7,6 @@ global using ColumnFlags = global::PermissionFlags;
 global using ColumnTypeInfo = global::ParameterSpec;
 global using ColumnstoreIndex = global::ColumnStoreIndex;
 global using CompositeTask = global::TaskJob;
-global using ConstraintIndex = global::FullTextIndex;
 global using DataType = global::DataTypeBase;
 global using DbSchema = global::DatabaseSchema;
 global using EntityBase = global::ServerEntity;

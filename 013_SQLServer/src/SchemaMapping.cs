@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs schemas, dropping those whose names DatabaseSchema.IsUserSchemaName accepts.
+/// Pairs schemas, dropping those whose names DatabaseSchema.IsSystemSchemaName accepts.
 /// </summary>
 public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSchema>
 {
@@ -59,11 +59,11 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSche
     }
 
     /// <summary>
-    /// The decision rests only on the name, so a user schema sharing a name IsUserSchemaName accepts is
-    /// dropped too.
+    /// The decision rests only on the name, so a user schema sharing a name IsSystemSchemaName
+    /// accepts is dropped too.
     /// </summary>
     private static bool IsUserSchema(DatabaseSchema schema)
     {
-        return !DatabaseSchema.IsUserSchemaName(((DbEntity)schema).Name);
+        return !DatabaseSchema.IsSystemSchemaName(((DbEntity)schema).Name);
     }
 }

@@ -499,7 +499,7 @@ public sealed class BackupJob
                         return null;
 
                     m_Progress.SetContext(ProgressContext.ReadDatabaseInfo);
-                    database = sourceSchemaSource.FindTable(sourceDatabase);
+                    database = sourceSchemaSource.FindDatabase(sourceDatabase);
 
                     if (task.State == TaskState.Cancelled)
                         return null;
@@ -561,7 +561,7 @@ public sealed class BackupJob
                     else
                     {
                         m_Progress.SetContext(ProgressContext.ReadDatabaseInfo);
-                        database = ((SqlServerDbSource)sourceDataSource).FindTable(sourceDatabase);
+                        database = ((SqlServerDbSource)sourceDataSource).FindDatabase(sourceDatabase);
 
                         IAsyncTask task2;
                         lock (m_Progress)

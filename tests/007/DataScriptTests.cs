@@ -57,14 +57,14 @@ namespace Tests.DataCompare
         SqlLiveDbDataSource target = new SqlLiveDbDataSource();
         ((SqlServerDbSource)Source).ConnectionString = ConnectionString(sql);
         ((SqlServerDbSource)target).ConnectionString = ConnectionString(targetSql ?? sql);
-        SqlDatabase database = ((SqlServerDbSource)Source).FindTable("SalesDb");
+        SqlDatabase database = ((SqlServerDbSource)Source).FindDatabase("SalesDb");
         Wait(Source.StartReadTableEntities(database, TableEntities.TablesStructure));
         SqlDatabase targetDatabase = database;
         if (targetSql == null)
           ((ISqlDbSourceInternal)target).CopyFrom(Source);
         else
         {
-          targetDatabase = ((SqlServerDbSource)target).FindTable("SalesDb");
+          targetDatabase = ((SqlServerDbSource)target).FindDatabase("SalesDb");
           Wait(target.StartReadTableEntities(targetDatabase, TableEntities.TablesStructure));
         }
         DataProject = new SqlDataProject(Source, target);

@@ -29,7 +29,7 @@ namespace Tests.DbSources
         Assert.Equal(SqlServerEditions.Azure, info.Edition);
         Assert.Equal(11, info.GetServerInfo().Version.Major);
 
-        SqlDatabase database = reader.FindTable("SalesDb");
+        SqlDatabase database = reader.FindDatabase("SalesDb");
         Assert.Equal("SalesDb", database.Name);
         IAsyncTask load = reader.Load(database);
         Assert.True(load.AsyncWaitHandle.WaitOne(120000));

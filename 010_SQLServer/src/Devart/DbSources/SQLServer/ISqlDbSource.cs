@@ -6,9 +6,9 @@ namespace Devart.DbSources.SQLServer {
 
         SqlServerInfo GetInfo();
 
-        SqlDatabase FindTable(string name);
+        SqlDatabase FindDatabase(string name);
 
-        System.Collections.Generic.IList<SqlDatabase> GetTables();
+        System.Collections.Generic.IList<SqlDatabase> GetDatabases();
 
         Devart.Parallel.IAsyncTask GetLoadTask();
 

@@ -122,7 +122,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			{
 				dds.ConnectionString = task.Items[0] as string;
 				dds.Connect();
-				return dds.GetTables();
+				return dds.GetDatabases();
 			}
 		}
 

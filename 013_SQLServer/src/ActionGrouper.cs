@@ -42,7 +42,7 @@ internal sealed class ActionGrouper
             }
             else if (action.Kind == ActionKind.Data)
             {
-                count = this.Process((SchemaAction) action, actions, startIndex);
+                count = this.Process((CreateRoleAction) action, actions, startIndex);
             }
             else if (action.Kind == ActionKind.Encoding)
             {
@@ -80,7 +80,7 @@ internal sealed class ActionGrouper
                 }
                 else if (item.Kind == ActionKind.Terminator)
                 {
-                    parentOp.CheckConstraints.Add((CheckConstraintModel) item);
+                    parentOp.CheckConstraints.Add((CheckConstraintScript) item);
                 }
                 else if (item.Kind == ActionKind.Padding)
                 {
@@ -126,13 +126,13 @@ internal sealed class ActionGrouper
         return num;
     }
 
-    private int Process(SchemaAction schemaAction, List<ScriptAction> actions, int index)
+    private int Process(CreateRoleAction schemaAction, List<ScriptAction> actions, int index)
     {
         ScriptAction action = actions[index];
         // Absorbs only an immediately following Server action on the same entity.
         if ((action.Kind == ActionKind.Server) && (action.Entity == schemaAction.Entity))
         {
-            schemaAction.Owner = (OwnedAction) action;
+            schemaAction.Owner = (AlterAuthorizationAction) action;
             index++;
         }
         return index;
@@ -143,7 +143,7 @@ internal sealed class ActionGrouper
         ScriptAction action = actions[index];
         if ((action.Kind == ActionKind.Server) && (action.Entity == createSchema.Entity))
         {
-            createSchema.Owner = (OwnedAction) action;
+            createSchema.Owner = (AlterAuthorizationAction) action;
             index++;
         }
         return index;

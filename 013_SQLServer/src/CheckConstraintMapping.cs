@@ -3,21 +3,21 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs check constraints of the tables held by a TablePair4 parent.
+/// Pairs check constraints of the tables held by a TablePair parent.
 /// </summary>
 public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPair, CheckConstraint>
 {
-    internal CheckConstraintMapping(SyncOptions description, TablePair4 owner)
+    internal CheckConstraintMapping(SyncOptions description, TablePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair4 GetParent()
+    public TablePair GetParent()
     {
-        return (TablePair4)parent;
+        return (TablePair)parent;
     }
 
-    internal void Parent(TablePair4 owner)
+    internal void Parent(TablePair owner)
     {
         this.parent = owner;
     }
@@ -33,7 +33,7 @@ public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPai
     /// </summary>
     protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
     {
-        TablePair4 owner = this.GetParent();
+        TablePair owner = this.GetParent();
         sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Source.CheckConstraints;
         targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("CheckConstraints")) ? (IList<IDbEntity>)null : owner.Target.CheckConstraints;
     }

@@ -60,10 +60,10 @@ public sealed class CheckConstraintPair : EntityPair<CheckConstraint>, ISyncPair
 	}
 
 	/// <summary>
-	/// Always emits one CheckConstraintModel for the source, whatever the tracker or marker hold.
+	/// Always emits one CheckConstraintScript for the source, whatever the tracker or marker hold.
 	/// </summary>
 	void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker tracker, EmptyMarker marker)
 	{
-		actions.Add(new CheckConstraintModel(base.Source));
+		actions.Add(new CheckConstraintScript(base.Source));
 	}
 }

@@ -4,7 +4,7 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs the columns of a table; the parent is any IPair, though GetParent casts it to TablePair4.
+/// Pairs the columns of a table; the parent is any IPair, though GetParent casts it to TablePair.
 /// </summary>
 public sealed class ColumnMapping : SqlEntityMapping<ColumnPair, SqlColumn>
 {
@@ -14,14 +14,14 @@ public sealed class ColumnMapping : SqlEntityMapping<ColumnPair, SqlColumn>
     }
 
     /// <summary>
-    /// Throws InvalidCastException if the parent is not a TablePair4.
+    /// Throws InvalidCastException if the parent is not a TablePair.
     /// </summary>
-    public TablePair4 GetParent()
+    public TablePair GetParent()
     {
-        return (TablePair4)parent;
+        return (TablePair)parent;
     }
 
-    internal void Parent(TablePair4 owner)
+    internal void Parent(TablePair owner)
     {
         this.parent = owner;
     }

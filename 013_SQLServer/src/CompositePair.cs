@@ -54,12 +54,12 @@ public sealed class CompositePair : IPair, IPairInternal
   /// Source and target are read through the held SchemaPair at each call, so replacing its schemas
   /// changes what these return.
   /// </summary>
-  public DatabaseModel GetSourceEntity()
+  public SqlServerInfo GetSourceEntity()
   {
     return this.schemaPair.GetSourceSchema().GetInfo();
   }
 
-  public DatabaseModel GetTargetEntity()
+  public SqlServerInfo GetTargetEntity()
   {
     return this.schemaPair.GetTargetSchema().GetInfo();
   }

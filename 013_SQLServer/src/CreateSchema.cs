@@ -7,7 +7,7 @@ using Devart.SchemaCompare.SQLServer.Actions;
 /// </summary>
 internal sealed class CreateSchema : ScriptAction
 {
-  private OwnedAction owner;
+  private AlterAuthorizationAction owner;
 
   internal CreateSchema(DatabaseSchema schema)
     : base((IDbEntity) schema)
@@ -38,7 +38,7 @@ internal sealed class CreateSchema : ScriptAction
     }
   }
 
-  internal OwnedAction Owner
+  internal AlterAuthorizationAction Owner
   {
     get
     {

@@ -57,7 +57,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
     /// </summary>
     internal void LoadObjects()
     {
-        TablePair3 pair = this.mapping[0];
+        DatabasePair pair = this.mapping[0];
         if (pair.Source != null)
         {
             DependencyCollector sourceCollector = (DependencyCollector)null;

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Holds the single pair of databases under a CompositePair.
 /// </summary>
-public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, SqlDatabase>
+public sealed class DatabaseMapping : SqlEntityMapping<DatabasePair, SqlDatabase>
 {
     internal DatabaseMapping(SyncOptions description, CompositePair owner)
         : base(description, owner)
@@ -23,14 +23,14 @@ public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, SqlDatabase>
     /// <summary>
     /// Only one database pair is allowed; a second Map call throws instead of adding a pair.
     /// </summary>
-    public override TablePair3 Map(SqlDatabase source, SqlDatabase target)
+    public override DatabasePair Map(SqlDatabase source, SqlDatabase target)
     {
         if (base.Count > 0)
             throw new InvalidOperationException("Database mapping can contain only one pair for now.");
-        return (TablePair3)base.Map(source, target);
+        return (DatabasePair)base.Map(source, target);
     }
 
-    internal void RestorePair(TablePair3 pair, SqlDatabase source, SqlDatabase target)
+    internal void RestorePair(DatabasePair pair, SqlDatabase source, SqlDatabase target)
     {
         base.RestorePair(pair, source, target);
     }
@@ -39,16 +39,16 @@ public sealed class DatabaseMapping : SqlEntityMapping<TablePair3, SqlDatabase>
     /// Clears the pair's constraint and index mappings before unmapping it, so no child pairs
     /// outlive their parent.
     /// </summary>
-    protected override void UnmapInternal(TablePair3 pair)
+    protected override void UnmapInternal(DatabasePair pair)
     {
         pair.ConstraintMapping().Clear();
         pair.IndexMapping().Clear();
         base.UnmapInternal(pair);
     }
 
-    protected override TablePair3 CreatePair(SqlDatabase source, SqlDatabase target)
+    protected override DatabasePair CreatePair(SqlDatabase source, SqlDatabase target)
     {
-        return new TablePair3(this, source, target);
+        return new DatabasePair(this, source, target);
     }
 
     /// <summary>

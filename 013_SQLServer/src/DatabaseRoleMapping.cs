@@ -7,31 +7,31 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs database roles, leaving out roles that fail IsUserRole.
 /// </summary>
-public sealed class DatabaseRoleMapping : SqlEntityMapping<TablePair, DatabaseRole>
+public sealed class DatabaseRoleMapping : SqlEntityMapping<DatabaseRolePair, DatabaseRole>
 {
     /// <summary>
     /// Filter delegate is created once on first use and shared by all instances.
     /// </summary>
     private static Func<DatabaseRole, bool> roleFilter;
 
-    internal DatabaseRoleMapping(SyncOptions description, TablePair3 owner)
+    internal DatabaseRoleMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair3 GetParent()
+    public DatabasePair GetParent()
     {
-        return (TablePair3)parent;
+        return (DatabasePair)parent;
     }
 
-    internal void Parent(TablePair3 owner)
+    internal void Parent(DatabasePair owner)
     {
         this.parent = owner;
     }
 
-    protected override TablePair CreatePair(DatabaseRole source, DatabaseRole target)
+    protected override DatabaseRolePair CreatePair(DatabaseRole source, DatabaseRole target)
     {
-        return new TablePair(this, source, target);
+        return new DatabaseRolePair(this, source, target);
     }
 
     /// <summary>
@@ -50,12 +50,12 @@ public sealed class DatabaseRoleMapping : SqlEntityMapping<TablePair, DatabaseRo
         if (sourceEntities != null)
         {
             func = DatabaseRoleMapping.roleFilter;
-            sourceEntities = SqlEntityMapping<TablePair, DatabaseRole>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<DatabaseRolePair, DatabaseRole>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = DatabaseRoleMapping.roleFilter;
-            targetEntities = SqlEntityMapping<TablePair, DatabaseRole>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<DatabaseRolePair, DatabaseRole>.FilterEntities(targetEntities, func);
         }
     }
 

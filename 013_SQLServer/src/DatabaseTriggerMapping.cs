@@ -4,28 +4,28 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs database-level triggers under a TablePair3 parent.
+/// Pairs database-level triggers under a DatabasePair parent.
 /// </summary>
-public sealed class DatabaseTriggerMapping : SqlEntityMapping<TriggerPair, DatabaseTrigger>
+public sealed class DatabaseTriggerMapping : SqlEntityMapping<DatabaseTriggerPair, DatabaseTrigger>
 {
-    internal DatabaseTriggerMapping(SyncOptions description, TablePair3 owner)
+    internal DatabaseTriggerMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair3 GetParent()
+    public DatabasePair GetParent()
     {
-        return (TablePair3)parent;
+        return (DatabasePair)parent;
     }
 
-    internal void Parent(TablePair3 owner)
+    internal void Parent(DatabasePair owner)
     {
         this.parent = owner;
     }
 
-    protected override TriggerPair CreatePair(DatabaseTrigger source, DatabaseTrigger target)
+    protected override DatabaseTriggerPair CreatePair(DatabaseTrigger source, DatabaseTrigger target)
     {
-        return new TriggerPair(this, source, target);
+        return new DatabaseTriggerPair(this, source, target);
     }
 
     /// <summary>

@@ -3,21 +3,21 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs default constraints of the tables held by a TablePair4 parent.
+/// Pairs default constraints of the tables held by a TablePair parent.
 /// </summary>
 public sealed class DefaultConstraintMapping : SqlEntityMapping<DefaultConstraintPair, DefaultConstraint>
 {
-    internal DefaultConstraintMapping(SyncOptions description, TablePair4 owner)
+    internal DefaultConstraintMapping(SyncOptions description, TablePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair4 GetParent()
+    public TablePair GetParent()
     {
-        return (TablePair4)parent;
+        return (TablePair)parent;
     }
 
-    internal void Parent(TablePair4 owner)
+    internal void Parent(TablePair owner)
     {
         this.parent = owner;
     }
@@ -33,7 +33,7 @@ public sealed class DefaultConstraintMapping : SqlEntityMapping<DefaultConstrain
     /// </summary>
     protected override void GetPermissionParts(out IList<IDbEntity> sourceEntities, out IList<IDbEntity> targetEntities)
     {
-        TablePair4 owner = this.GetParent();
+        TablePair owner = this.GetParent();
         sourceEntities = (owner.Source == null || !((DbEntity)owner.Source).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Source.DefaultConstraints;
         targetEntities = (owner.Target == null || !((DbEntity)owner.Target).IsPartSupportedAndAvailable("DefaultConstraints")) ? (IList<IDbEntity>)null : owner.Target.DefaultConstraints;
     }

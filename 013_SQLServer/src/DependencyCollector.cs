@@ -223,7 +223,7 @@ internal sealed class DependencyCollector : IDisposable
 		{
 			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Users)
 			{
-				SystemEntityFilter user = (SystemEntityFilter)item;
+				DatabaseUser user = (DatabaseUser)item;
 				AddOwnedEntityLinks((OwnedEntity)user);
 				AddLink((IDbEntity)user, "LoginRef", AccessFlags.Write, ObjectKind2.Synonym);
 				AddLink((IDbEntity)user, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.User);
@@ -338,7 +338,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Views)
 		{
-			RoutineModel view = (RoutineModel)item;
+			ViewEntity view = (ViewEntity)item;
 			AddSchemaObjectLinks((SchemaObject)view);
 			AddIndexLinks((IDbTableEntity)view);
 			AddStatisticLinks((IDbTableEntity)view);

@@ -6,16 +6,16 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs extended properties of whatever parent entity owns this mapping.
 /// </summary>
-public sealed class ExtendedPropertyMapping : SqlEntityMapping<EmptyPair, ExtendedPropertyEntity>
+public sealed class ExtendedPropertyMapping : SqlEntityMapping<ExtendedPropertyPair, ExtendedPropertyEntity>
 {
     internal ExtendedPropertyMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override EmptyPair CreatePair(ExtendedPropertyEntity source, ExtendedPropertyEntity target)
+    protected override ExtendedPropertyPair CreatePair(ExtendedPropertyEntity source, ExtendedPropertyEntity target)
     {
-        return new EmptyPair((IMapping)this, source, target);
+        return new ExtendedPropertyPair((IMapping)this, source, target);
     }
 
     /// <summary>

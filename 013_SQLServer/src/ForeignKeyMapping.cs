@@ -4,28 +4,28 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Pairs foreign keys of tables; the parent is expected to be a TablePair4.
+/// Pairs foreign keys of tables; the parent is expected to be a TablePair.
 /// </summary>
-public sealed class ForeignKeyMapping : SqlEntityMapping<SynonymPair, SqlForeignKey>
+public sealed class ForeignKeyMapping : SqlEntityMapping<ForeignKeyPair, SqlForeignKey>
 {
-    internal ForeignKeyMapping(SyncOptions description, TablePair4 owner)
+    internal ForeignKeyMapping(SyncOptions description, TablePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair4 GetParent()
+    public TablePair GetParent()
     {
-        return (TablePair4)parent;
+        return (TablePair)parent;
     }
 
-    internal void Parent(TablePair4 owner)
+    internal void Parent(TablePair owner)
     {
         this.parent = owner;
     }
 
-    protected override SynonymPair CreatePair(SqlForeignKey source, SqlForeignKey target)
+    protected override ForeignKeyPair CreatePair(SqlForeignKey source, SqlForeignKey target)
     {
-        return new SynonymPair(this, source, target);
+        return new ForeignKeyPair(this, source, target);
     }
 
     /// <summary>

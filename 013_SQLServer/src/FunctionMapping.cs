@@ -6,26 +6,26 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs user functions under a database pair.
 /// </summary>
-public sealed class FunctionMapping : SqlEntityMapping<SequencePair, Function>
+public sealed class FunctionMapping : SqlEntityMapping<FunctionPair, Function>
 {
-    internal FunctionMapping(SyncOptions description, TablePair3 owner)
+    internal FunctionMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair3 GetParent()
+    public DatabasePair GetParent()
     {
-        return (TablePair3)parent;
+        return (DatabasePair)parent;
     }
 
-    internal void Parent(TablePair3 owner)
+    internal void Parent(DatabasePair owner)
     {
         this.parent = owner;
     }
 
-    protected override SequencePair CreatePair(Function source, Function target)
+    protected override FunctionPair CreatePair(Function source, Function target)
     {
-        return new SequencePair(this, source, target);
+        return new FunctionPair(this, source, target);
     }
 
     /// <summary>

@@ -1,30 +1,31 @@
 using System.Collections.Generic;
 using Devart.Compare;
 using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two Procedure objects with property and permission sub-mappings.
+/// Pairs two Function objects and carries both extended-property and permission sub-mappings.
 /// </summary>
-public sealed class FunctionPair : EntityPair<Procedure>, ISyncPair
+public sealed class FunctionPair : EntityPair<Function>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal FunctionPair(ProcedureMapping owner, Procedure source, Procedure target)
+  internal FunctionPair(FunctionMapping owner, Function source, Function target)
     : base((IMapping) owner, source, target)
   {
-    // Fresh sub-mappings are built for both new and copied pairs.
+    // Both constructors build fresh sub-mappings from the owner's option storage.
     this.Initialize(owner);
   }
 
-  internal FunctionPair(ProcedureMapping owner, FunctionPair pair)
-    : base((IMapping) owner, (EntityPair<Procedure>) pair)
+  internal FunctionPair(FunctionMapping owner, FunctionPair pair)
+    : base((IMapping) owner, (EntityPair<Function>) pair)
   {
     this.Initialize(owner);
   }
 
-  private void Initialize(ProcedureMapping owner)
+  private void Initialize(FunctionMapping owner)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
     this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
@@ -39,12 +40,12 @@ public sealed class FunctionPair : EntityPair<Procedure>, ISyncPair
     mappings.Add((IMapping) this.membersMapping);
   }
 
-  public ProcedureMapping GetOwner()
+  public FunctionMapping GetOwner()
   {
-    return (ProcedureMapping) this.owner;
+    return (FunctionMapping) this.owner;
   }
 
-  internal void SetOwner(ProcedureMapping mapping)
+  internal void SetOwner(FunctionMapping mapping)
   {
     this.owner = (IMapping) mapping;
   }
@@ -70,14 +71,14 @@ public sealed class FunctionPair : EntityPair<Procedure>, ISyncPair
   }
 
   /// <summary>
-  /// The routine is scripted first, then its owner, which is added only when the "Owner" part was
-  /// loaded.
+  /// The definition action comes first; the owner action runs after it against the created object.
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new AnsiWrappedRoutine(base.Source));
+    actions.Add((ScriptAction) new AnsiWrappedScript(base.Source));
+    // Without the "Owner" part only the definition is scripted.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

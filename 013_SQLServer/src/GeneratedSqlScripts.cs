@@ -274,13 +274,13 @@ internal sealed class AddRoleMemberAction : ScriptAction
 		output.Append("EXEC sp_addrolemember ").Append(SqlFormatter.QuoteString(role.Name)).Append(", ").Append(SqlFormatter.QuoteString(Entity.Name));
 	}
 }
-internal sealed class OwnedAction : ScriptAction
+internal sealed class AlterAuthorizationAction : ScriptAction
 {
 	private IPrincipal owner;
 
 	private string objectTypeKeyword;
 
-	internal OwnedAction(OwnedEntity entity, IPrincipal owner)
+	internal AlterAuthorizationAction(OwnedEntity entity, IPrincipal owner)
 		: base(entity)
 	{
 		this.owner = owner;
@@ -357,9 +357,9 @@ internal sealed class EnableLoginAction : ScriptAction
 		output.Append("ALTER LOGIN ").Append(context.QualifiedName(Entity)).Append(" ENABLE");
 	}
 }
-internal sealed class PlaceholderAction : ScriptAction
+internal sealed class CreateApplicationRoleAction : ScriptAction
 {
-	internal PlaceholderAction(ApplicationRole role)
+	internal CreateApplicationRoleAction(ApplicationRole role)
 		: base(role)
 	{
 	}
@@ -387,11 +387,11 @@ internal sealed class PlaceholderAction : ScriptAction
 			output.Append(", DEFAULT_SCHEMA = ").Append(context.QuoteIdentifier(role.DefaultSchema));
 	}
 }
-internal sealed class SchemaAction : ScriptAction
+internal sealed class CreateRoleAction : ScriptAction
 {
-	private OwnedAction owner;
+	private AlterAuthorizationAction owner;
 
-	internal SchemaAction(DatabaseRole role)
+	internal CreateRoleAction(DatabaseRole role)
 		: base(role)
 	{
 	}
@@ -411,7 +411,7 @@ internal sealed class SchemaAction : ScriptAction
 		get { return true; }
 	}
 
-	internal OwnedAction Owner
+	internal AlterAuthorizationAction Owner
 	{
 		get { return owner; }
 		set { owner = value; }
@@ -595,7 +595,7 @@ internal sealed class CreateLoginAction : ScriptAction
 }
 internal sealed class CreateUserAction : ScriptAction
 {
-	internal CreateUserAction(SystemEntityFilter user)
+	internal CreateUserAction(DatabaseUser user)
 		: base(user)
 	{
 	}
@@ -630,11 +630,11 @@ internal sealed class CreateUserAction : ScriptAction
 			output.Append(" WITH DEFAULT_SCHEMA = ").Append(context.QuoteIdentifier(user.DefaultSchema));
 	}
 }
-internal sealed class DropObjectAction : ScriptAction
+internal sealed class DenyPermissionAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal DropObjectAction(ComparableEntity permission)
+	internal DenyPermissionAction(Permission permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
@@ -655,11 +655,11 @@ internal sealed class DropObjectAction : ScriptAction
 		PermissionScript.Write(output, context, (Permission)Entity, objectTypeKeyword, "DENY");
 	}
 }
-internal sealed class CreateObjectAction : ScriptAction
+internal sealed class GrantPermissionAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal CreateObjectAction(ComparableEntity permission)
+	internal GrantPermissionAction(Permission permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
@@ -680,11 +680,11 @@ internal sealed class CreateObjectAction : ScriptAction
 		PermissionScript.Write(output, context, (Permission)Entity, objectTypeKeyword, "GRANT");
 	}
 }
-internal sealed class AlterObjectAction : ScriptAction
+internal sealed class RevokePermissionAction : ScriptAction
 {
 	private string objectTypeKeyword;
 
-	internal AlterObjectAction(ComparableEntity permission)
+	internal RevokePermissionAction(Permission permission)
 		: base(permission)
 	{
 		objectTypeKeyword = SqlFormatter.GetObjectTypeKeyword(permission.Entity.EntityType);
@@ -772,9 +772,9 @@ internal sealed class SetTableOptionAction : ScriptAction
 		output.Append(", ").Append(SqlFormatter.QuoteString(optionName)).Append(", ").Append(SqlFormatter.QuoteString(optionValue));
 	}
 }
-internal sealed class CheckConstraintModel : ScriptAction
+internal sealed class CheckConstraintScript : ScriptAction
 {
-	internal CheckConstraintModel(CheckConstraint constraint)
+	internal CheckConstraintScript(CheckConstraint constraint)
 		: base(constraint)
 	{
 	}

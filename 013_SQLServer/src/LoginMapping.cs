@@ -7,7 +7,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs server logins under a CompositePair, skipping logins that cannot be compared.
 /// </summary>
-public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
+public sealed class LoginMapping : SqlEntityMapping<LoginPair, LoginEntity>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use.
@@ -29,9 +29,9 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
         this.parent = owner;
     }
 
-    protected override StatisticsPair CreatePair(LoginEntity source, LoginEntity target)
+    protected override LoginPair CreatePair(LoginEntity source, LoginEntity target)
     {
-        return new StatisticsPair(this, source, target);
+        return new LoginPair(this, source, target);
     }
 
     /// <summary>
@@ -48,12 +48,12 @@ public sealed class LoginMapping : SqlEntityMapping<StatisticsPair, LoginEntity>
         if (sourceEntities != null)
         {
             func = LoginMapping.loginFilter;
-            sourceEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<LoginPair, LoginEntity>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = LoginMapping.loginFilter;
-            targetEntities = SqlEntityMapping<StatisticsPair, LoginEntity>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<LoginPair, LoginEntity>.FilterEntities(targetEntities, func);
         }
     }
 

@@ -4,15 +4,15 @@ using Devart.SchemaCompare.SQLServer;
 using System;
 using System.Collections.Generic;
 
-public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, ComparableEntity>
+public sealed class PermissionsMapping : SqlEntityMapping<PermissionPair, Permission>
 {
     internal PermissionsMapping(SyncOptions optionsStorage, IPair parent) : base(optionsStorage, parent)
     {
     }
 
-    protected override SqlEntityPair CreatePair(ComparableEntity source, ComparableEntity target)
+    protected override PermissionPair CreatePair(Permission source, Permission target)
     {
-        return new SqlEntityPair(this, source, target);
+        return new PermissionPair(this, source, target);
     }
 
     /// <summary>
@@ -43,11 +43,11 @@ public sealed class PermissionsMapping : SqlEntityMapping<SqlEntityPair, Compara
         Func<Permission, bool> predicate = x => !DatabaseUser.IsBuiltInSchema(((IDbEntity)x.Grantee).Name) && !DatabaseRole.IsFixedRoleName(((IDbEntity)x.Grantee).Name);
         if (srcEntities != null)
         {
-            srcEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(srcEntities, predicate);
+            srcEntities = SqlEntityMapping<PermissionPair, Permission>.FilterEntities(srcEntities, predicate);
         }
         if (tgtEntities != null)
         {
-            tgtEntities = SqlEntityMapping<SqlEntityPair, ComparableEntity>.FilterEntities(tgtEntities, predicate);
+            tgtEntities = SqlEntityMapping<PermissionPair, Permission>.FilterEntities(tgtEntities, predicate);
         }
     }
 }

@@ -6,26 +6,26 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs stored procedures under a database pair.
 /// </summary>
-public sealed class ProcedureMapping : SqlEntityMapping<FunctionPair, Procedure>
+public sealed class ProcedureMapping : SqlEntityMapping<ProcedurePair, Procedure>
 {
-    internal ProcedureMapping(SyncOptions description, TablePair3 owner)
+    internal ProcedureMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair3 GetParent()
+    public DatabasePair GetParent()
     {
-        return (TablePair3)parent;
+        return (DatabasePair)parent;
     }
 
-    internal void Parent(TablePair3 owner)
+    internal void Parent(DatabasePair owner)
     {
         this.parent = owner;
     }
 
-    protected override FunctionPair CreatePair(Procedure source, Procedure target)
+    protected override ProcedurePair CreatePair(Procedure source, Procedure target)
     {
-        return new FunctionPair(this, source, target);
+        return new ProcedurePair(this, source, target);
     }
 
     /// <summary>

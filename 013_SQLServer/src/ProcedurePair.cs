@@ -4,31 +4,30 @@ using Devart.DbEntities;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two Schema objects with property and permission sub-mappings.
+/// Pairs two Procedure objects with property and permission sub-mappings.
 /// </summary>
-public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
+public sealed class ProcedurePair : EntityPair<Procedure>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
-  private PermissionsMapping permissionsMapping;
+  private PermissionsMapping membersMapping;
 
-  internal ProcedurePair(SchemaMapping owner, DatabaseSchema source, DatabaseSchema target)
+  internal ProcedurePair(ProcedureMapping owner, Procedure source, Procedure target)
     : base((IMapping) owner, source, target)
   {
-    // Reads the owner back through GetOwner, which needs the base constructor to have stored it
-    // first.
-    this.Initialize(this.GetOwner());
+    // Fresh sub-mappings are built for both new and copied pairs.
+    this.Initialize(owner);
   }
 
-  internal ProcedurePair(SchemaMapping owner, ProcedurePair pair)
-    : base((IMapping) owner, (EntityPair<DatabaseSchema>) pair)
+  internal ProcedurePair(ProcedureMapping owner, ProcedurePair pair)
+    : base((IMapping) owner, (EntityPair<Procedure>) pair)
   {
-    this.Initialize(this.GetOwner());
+    this.Initialize(owner);
   }
 
-  private void Initialize(SchemaMapping owner)
+  private void Initialize(ProcedureMapping owner)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
-    this.permissionsMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
   }
 
   /// <summary>
@@ -37,15 +36,15 @@ public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
   public override void AddMappings(IList<IMapping> mappings)
   {
     mappings.Add((IMapping) this.optionsMapping);
-    mappings.Add((IMapping) this.permissionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
   }
 
-  public SchemaMapping GetOwner()
+  public ProcedureMapping GetOwner()
   {
-    return (SchemaMapping) this.owner;
+    return (ProcedureMapping) this.owner;
   }
 
-  internal void SetOwner(SchemaMapping mapping)
+  internal void SetOwner(ProcedureMapping mapping)
   {
     this.owner = (IMapping) mapping;
   }
@@ -60,14 +59,25 @@ public sealed class ProcedurePair : EntityPair<DatabaseSchema>, ISyncPair
     this.optionsMapping = mapping;
   }
 
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
   /// <summary>
-  /// Creates the schema, then sets its owner only when the "Owner" part was loaded.
+  /// The routine is scripted first, then its owner, which is added only when the "Owner" part was
+  /// loaded.
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new CreateSchema(base.Source));
+    actions.Add((ScriptAction) new AnsiWrappedRoutine(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

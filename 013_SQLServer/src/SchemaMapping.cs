@@ -7,31 +7,31 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs schemas, dropping those whose names DatabaseSchema.IsSystemSchemaName accepts.
 /// </summary>
-public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSchema>
+public sealed class SchemaMapping : SqlEntityMapping<DatabaseSchemaPair, DatabaseSchema>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use without locking.
     /// </summary>
     private static Func<DatabaseSchema, bool> schemaFilter;
 
-    internal SchemaMapping(SyncOptions description, TablePair3 owner)
+    internal SchemaMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
     {
     }
 
-    public TablePair3 GetParent()
+    public DatabasePair GetParent()
     {
-        return (TablePair3)parent;
+        return (DatabasePair)parent;
     }
 
-    internal void Parent(TablePair3 owner)
+    internal void Parent(DatabasePair owner)
     {
         this.parent = owner;
     }
 
-    protected override ProcedurePair CreatePair(DatabaseSchema source, DatabaseSchema target)
+    protected override DatabaseSchemaPair CreatePair(DatabaseSchema source, DatabaseSchema target)
     {
-        return new ProcedurePair(this, source, target);
+        return new DatabaseSchemaPair(this, source, target);
     }
 
     /// <summary>
@@ -49,12 +49,12 @@ public sealed class SchemaMapping : SqlEntityMapping<ProcedurePair, DatabaseSche
         if (sourceEntities != null)
         {
             func = SchemaMapping.schemaFilter;
-            sourceEntities = SqlEntityMapping<ProcedurePair, DatabaseSchema>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<DatabaseSchemaPair, DatabaseSchema>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = SchemaMapping.schemaFilter;
-            targetEntities = SqlEntityMapping<ProcedurePair, DatabaseSchema>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<DatabaseSchemaPair, DatabaseSchema>.FilterEntities(targetEntities, func);
         }
     }
 

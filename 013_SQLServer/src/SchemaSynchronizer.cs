@@ -171,7 +171,7 @@ public sealed class SchemaSynchronizer
 	{
 		try
 		{
-			TablePair3 pair = this.comparison.GetMapping()[0];
+			DatabasePair pair = this.comparison.GetMapping()[0];
 			SyncOptions options = this.comparison.GetMapping().OptionsStorage;
 			bool syncDatabase = options.syncDatabase.Get(pair);
 			bool saveScript = options.saveSyncScript.Get(pair);
@@ -242,7 +242,7 @@ public sealed class SchemaSynchronizer
 						this.stepWeight = (saveScript ? 0.92f : 0.999f);
 						this.statistics.Policy = SyncOperation.Drop;
 						MappingFlags flags = SchemaSynchronizer.CreateOptions(this.comparison, true);
-						ConnectionOwner connection = (ConnectionOwner)this.comparison.GetTarget();
+						SqlServerDbSource connection = (SqlServerDbSource)this.comparison.GetTarget();
 						int timeout = options.commandTimeout.Get(pair);
 						try
 						{
@@ -448,7 +448,7 @@ public sealed class SchemaSynchronizer
 	/// </summary>
 	internal static MappingFlags CreateOptions(DatabaseComparison comparison, bool forDatabase)
 	{
-		TablePair3 pair = comparison.GetMapping()[0];
+		DatabasePair pair = comparison.GetMapping()[0];
 		CompositePair composite = pair.Owner().GetParent();
 		SchemaPair schemaPair = composite.GetSourcePair();
 		SyncOptions options = comparison.GetMapping().OptionsStorage;
@@ -477,7 +477,7 @@ public sealed class SchemaSynchronizer
 		this.outputTarget = target;
 	}
 
-	private void WriteHeader(ScriptWriter output, TablePair3 pair)
+	private void WriteHeader(ScriptWriter output, DatabasePair pair)
 	{
 		output.Append("/*\r\n");
 		output.Append(" *  Script created at ");

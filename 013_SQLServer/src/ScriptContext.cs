@@ -11,7 +11,7 @@ using Devart.Foundation.SQLServer;
 internal sealed class ScriptContext
 {
   private const string indentation = "\t";
-  private IResultSink language;
+  private SqlServerVersionInfo language;
   private NumberFormatInfo numberFormat;
   private Dictionary<string, SessionOption> options = new Dictionary<string, SessionOption>();
 
@@ -30,7 +30,7 @@ internal sealed class ScriptContext
     this.options.Clear();
   }
 
-  internal IResultSink Language
+  internal SqlServerVersionInfo Language
   {
     get
     {

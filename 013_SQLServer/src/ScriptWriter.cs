@@ -9,7 +9,7 @@ internal abstract class ScriptWriter : IScriptOutput, IDisposable
 {
     public ErrorHandler ErrorHandler;
 
-    public abstract void BeginSection(IResultSink sink, Action worker);
+    public abstract void BeginSection(SqlServerVersionInfo sink, Action worker);
     public abstract void WriteActions(IList<ScriptAction> actions);
     public abstract void WriteAction(ScriptAction action);
     public abstract void BeginStatement();

@@ -39,7 +39,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
         string zipPath = Path.Combine(targetPath, Path.ChangeExtension(fileName, ".zip"));
         PrepareForWrite(zipPath);
         // With append, OpenOrCreate keeps the existing archive instead of truncating it.
-        ZipArchive zipOutput = new ZipArchive(File.Open(zipPath, append ? FileMode.OpenOrCreate : FileMode.Create));
+        ZipStream zipOutput = new ZipStream(File.Open(zipPath, append ? FileMode.OpenOrCreate : FileMode.Create));
         zipOutput.SetCompressionLevel(9);
         zipOutput.SetCompressionMethod(CompressionMethod.Deflated);
         this.zipArchive = zipOutput;
@@ -201,7 +201,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 
   #region Script writing
 
-  public override void BeginSection(IResultSink options, Action acquired)
+  public override void BeginSection(SqlServerVersionInfo options, Action acquired)
   {
     this.progressOptions = options;
     this.onAcquire = acquired;

@@ -96,7 +96,7 @@ internal enum DefaultMode
 
 internal struct MappingFlags
 {
-  public IResultSink Options;
+  public SqlServerVersionInfo Options;
   public bool IsSource;
   public bool IsTarget;
   public bool IsNew;

@@ -11,7 +11,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
 
   private const int CapacityIncrement = 0x400000;
 
-  private ConnectionOwner _liveSource;
+  private SqlServerDbSource _liveSource;
   private SqlConnection _connection;
   private char[] _query;
   private int _scriptLength;
@@ -21,7 +21,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
   private bool _deleteFiles;
   private bool _continueOnError;
 
-  private IResultSink _executor;
+  private SqlServerVersionInfo _executor;
   private Action _executorAction;
 
   private IList<ScriptAction> _scripts;
@@ -43,7 +43,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
   private int _cmdReaderPos;
   private int _cmdWriterPos;
 
-  public SqlBatchWriter(ConnectionOwner liveSource, int commandTimeout) {
+  public SqlBatchWriter(SqlServerDbSource liveSource, int commandTimeout) {
 
     if (liveSource == null)
       throw new ArgumentNullException("liveSource");
@@ -110,7 +110,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
     set { _continueOnError = value; }
   }
 
-  public override void BeginSection(IResultSink executor, Action action) {
+  public override void BeginSection(SqlServerVersionInfo executor, Action action) {
     _executor = executor;
     _executorAction = action;
   }

@@ -1,7 +1,7 @@
 using System;
 using Devart.SchemaCompare.SQLServer;
 
-public sealed class SqlSchemaSource : ConnectionOwner, ISqlSchemaSource
+public sealed class SqlSchemaSource : SqlServerDbSource, ISqlSchemaSource
 {
   ///<summary>
   /// Reads the source model from SQL Server database.

@@ -6,15 +6,15 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the statistics of a table pair.
 /// </summary>
-public sealed class StatisticsMapping : SqlEntityMapping<UserPair, Statistic>
+public sealed class StatisticsMapping : SqlEntityMapping<StatisticsPair, Statistic>
 {
 	internal StatisticsMapping(SyncOptions options, IPair parent) : base(options, parent)
 	{
 	}
 
-	protected override UserPair CreatePair(Statistic source, Statistic target)
+	protected override StatisticsPair CreatePair(Statistic source, Statistic target)
 	{
-		return new UserPair(this, source, target);
+		return new StatisticsPair(this, source, target);
 	}
 
 	/// <summary>

@@ -3,26 +3,26 @@ using Devart.Compare;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two LoginEntity objects and scripts the source login.
+/// Pairs two Statistic objects and scripts only the source statistic. It has no child mappings.
 /// </summary>
-public sealed class StatisticsPair : EntityPair<LoginEntity>, ISyncPair
+public sealed class StatisticsPair : EntityPair<Statistic>, ISyncPair
 {
-  internal StatisticsPair(LoginMapping owner, LoginEntity source, LoginEntity target)
+  internal StatisticsPair(StatisticsMapping owner, Statistic source, Statistic target)
     : base((IMapping) owner, source, target)
   {
   }
 
-  internal StatisticsPair(LoginMapping owner, StatisticsPair pair)
-    : base((IMapping) owner, (EntityPair<LoginEntity>) pair)
+  internal StatisticsPair(StatisticsMapping owner, StatisticsPair pair)
+    : base((IMapping) owner, (EntityPair<Statistic>) pair)
   {
   }
 
-  public LoginMapping GetOwner()
+  public StatisticsMapping GetOwner()
   {
-    return (LoginMapping) this.owner;
+    return (StatisticsMapping) this.owner;
   }
 
-  internal void SetOwner(LoginMapping mapping)
+  internal void SetOwner(StatisticsMapping mapping)
   {
     this.owner = (IMapping) mapping;
   }
@@ -33,14 +33,6 @@ public sealed class StatisticsPair : EntityPair<LoginEntity>, ISyncPair
 
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    CreateLoginScript script = new CreateLoginScript(base.Source);
-    // The script carries the SID and password so the target login matches the source.
-    script.SetIncludeSid(true);
-    script.SetIncludePassword(true);
-    actions.Add((ScriptAction) script);
-    // A disabled source also gets a disable action after the create.
-    if (base.Source.IsEnabled)
-      return;
-    actions.Add((ScriptAction) new DisableLoginScript(base.Source));
+    actions.Add((ScriptAction) new StatisticsScript(base.Source));
   }
 }

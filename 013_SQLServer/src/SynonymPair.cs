@@ -1,44 +1,48 @@
 using System.Collections.Generic;
 using Devart.Compare;
 using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two ForeignKey objects and scripts only the source key.
+/// Pairs two Synonym objects with property and permission sub-mappings.
 /// </summary>
-public sealed class SynonymPair : EntityPair<SqlForeignKey>, ISyncPair
+public sealed class SynonymPair : EntityPair<Synonym>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
+  private PermissionsMapping membersMapping;
 
-  internal SynonymPair(ForeignKeyMapping owner, SqlForeignKey source, SqlForeignKey target)
+  internal SynonymPair(SynonymsMapping owner, Synonym source, Synonym target)
     : base((IMapping) owner, source, target)
   {
-    // Separate property mapping per pair, including pairs copied from another pair.
+    // Both constructors build separate sub-mappings for each pair.
     this.Initialize(owner);
   }
 
-  internal SynonymPair(ForeignKeyMapping owner, SynonymPair pair)
-    : base((IMapping) owner, (EntityPair<SqlForeignKey>) pair)
+  internal SynonymPair(SynonymsMapping owner, SynonymPair pair)
+    : base((IMapping) owner, (EntityPair<Synonym>) pair)
   {
     this.Initialize(owner);
   }
 
-  private void Initialize(ForeignKeyMapping owner)
+  private void Initialize(SynonymsMapping owner)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
   }
 
   public override void AddMappings(IList<IMapping> mappings)
   {
     mappings.Add((IMapping) this.optionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
   }
 
-  public ForeignKeyMapping GetOwner()
+  public SynonymsMapping GetOwner()
   {
-    return (ForeignKeyMapping) this.owner;
+    return (SynonymsMapping) this.owner;
   }
 
-  internal void SetOwner(ForeignKeyMapping mapping)
+  internal void SetOwner(SynonymsMapping mapping)
   {
     this.owner = (IMapping) mapping;
   }
@@ -53,11 +57,24 @@ public sealed class SynonymPair : EntityPair<SqlForeignKey>, ISyncPair
     this.optionsMapping = mapping;
   }
 
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
   /// <summary>
-  /// Adds a single action; owner and permissions are not scripted here.
+  /// The synonym is scripted first; the owner action follows only when the "Owner" part was loaded.
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new ForeignKeyScript(base.Source));
+    actions.Add((ScriptAction) new SynonymScript(base.Source));
+    if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
+      return;
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

@@ -4,27 +4,27 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Maps synonyms under a TablePair3 parent.
+/// Maps synonyms under a DatabasePair parent.
 /// </summary>
-public sealed class SynonymsMapping : SqlEntityMapping<RolePair, Synonym>
+public sealed class SynonymsMapping : SqlEntityMapping<SynonymPair, Synonym>
 {
-	public TablePair3 Parent()
+	public DatabasePair Parent()
 	{
-		return (TablePair3)base.parent;
+		return (DatabasePair)base.parent;
 	}
 
-	internal SynonymsMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	internal SynonymsMapping(SyncOptions options, DatabasePair parent) : base(options, parent)
 	{
 	}
 
-	internal void Parent(TablePair3 parent)
+	internal void Parent(DatabasePair parent)
 	{
 		base.parent = parent;
 	}
 
-	protected override RolePair CreatePair(Synonym source, Synonym target)
+	protected override SynonymPair CreatePair(Synonym source, Synonym target)
 	{
-		return new RolePair(this, source, target);
+		return new SynonymPair(this, source, target);
 	}
 
 	/// <summary>

@@ -1,94 +1,179 @@
-using System.Collections.Generic;
 using Devart.Compare;
 using Devart.DbEntities;
-using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
+using System.Collections.Generic;
 
 /// <summary>
-/// Pairs a source and target DatabaseRole and scripts the source role, its members and its owner.
+/// Pairs a source table with a target table and holds one child mapping for each kind of table
+/// part.
 /// </summary>
-public sealed class TablePair : EntityPair<DatabaseRole>, ISyncPair
+public sealed class TablePair : EntityPair<SqlTable>, ISyncPair
 {
-  private ExtendedPropertyMapping propertiesMapping;
-  private PermissionsMapping membersMapping;
+	private ColumnMapping columns;
 
-  internal TablePair(DatabaseRoleMapping owner, DatabaseRole source, DatabaseRole target)
-    : base((IMapping) owner, source, target)
-  {
-    // Both constructors build fresh sub-mappings, so a pair copied from another pair never shares
-    // its property or permission mappings.
-    this.Initialize(owner);
-  }
+	private UniqueKeysMapping uniqueKeys;
 
-  internal TablePair(DatabaseRoleMapping owner, TablePair pair)
-    : base((IMapping) owner, (EntityPair<DatabaseRole>) pair)
-  {
-    this.Initialize(owner);
-  }
+	private IndexMapping indexes;
 
-  private void Initialize(DatabaseRoleMapping owner)
-  {
-    this.propertiesMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
-    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
-  }
+	private ForeignKeyMapping foreignKeys;
 
-  /// <summary>
-  /// Adds properties before permissions; callers that walk the list get them in that order.
-  /// </summary>
-  public override void AddMappings(IList<IMapping> mappings)
-  {
-    mappings.Add((IMapping) this.propertiesMapping);
-    mappings.Add((IMapping) this.membersMapping);
-  }
+	private DefaultConstraintMapping defaultConstraints;
 
-  public DatabaseRoleMapping GetDatabase()
-  {
-    return (DatabaseRoleMapping) this.owner;
-  }
+	private CheckConstraintMapping checkConstraints;
 
-  internal void SetDatabase(DatabaseRoleMapping mapping)
-  {
-    this.owner = (IMapping) mapping;
-  }
+	private StatisticsMapping statistics;
 
-  public ExtendedPropertyMapping GetPropertiesMapping()
-  {
-    return this.propertiesMapping;
-  }
+	private TriggerMapping triggers;
 
-  internal void SetPropertiesMapping(ExtendedPropertyMapping mapping)
-  {
-    this.propertiesMapping = mapping;
-  }
+	private ExtendedPropertyMapping extendedProperties;
 
-  public PermissionsMapping GetMembersMapping()
-  {
-    return this.membersMapping;
-  }
+	private PermissionsMapping permissions;
 
-  internal void SetMembersMapping(PermissionsMapping mapping)
-  {
-    this.membersMapping = mapping;
-  }
+	public TablesMapping Owner()
+	{
+		return (TablesMapping)base.owner;
+	}
 
-  /// <summary>
-  /// Only the source is scripted, so the target receives the source's definition, then its members,
-  /// then its owner.
-  /// </summary>
-  void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
-  {
-    actions.Add((ScriptAction) new SchemaAction(base.Source));
-    // Member actions are added only when the "Members" part was loaded; an empty member list adds
-    // nothing.
-    if (((DbEntity) base.Source).IsPartAvailable("Members"))
-    {
-      foreach (IPrincipal member in base.Source.Members)
-        actions.Add((ScriptAction) new RoleMemberAction(member, base.Source));
-    }
-    // Without the "Owner" part no ownership action is added, and the script stays with the role
-    // and its members.
-    if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
-      return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
-  }
+	internal void Owner(TablesMapping owner)
+	{
+		base.owner = owner;
+	}
+
+	internal TablePair(TablesMapping owner, SqlTable source, SqlTable target) : base(owner, source, target)
+	{
+		this.Initialize(owner);
+	}
+
+	internal TablePair(TablesMapping owner, TablePair reference) : base(owner, reference)
+	{
+		this.Initialize(owner);
+	}
+
+	/// <summary>
+	/// Each child mapping shares the owner's option storage, so option lookups can fall back
+	/// through this pair.
+	/// </summary>
+	private void Initialize(TablesMapping owner)
+	{
+		this.columns = new ColumnMapping(owner.OptionsStorage, this);
+		this.uniqueKeys = new UniqueKeysMapping(owner.OptionsStorage, this);
+		this.indexes = new IndexMapping(owner.OptionsStorage, this);
+		this.foreignKeys = new ForeignKeyMapping(owner.OptionsStorage, this);
+		this.defaultConstraints = new DefaultConstraintMapping(owner.OptionsStorage, this);
+		this.checkConstraints = new CheckConstraintMapping(owner.OptionsStorage, this);
+		this.statistics = new StatisticsMapping(owner.OptionsStorage, this);
+		this.triggers = new TriggerMapping(owner.OptionsStorage, this);
+		this.extendedProperties = new ExtendedPropertyMapping(owner.OptionsStorage, this);
+		this.permissions = new PermissionsMapping(owner.OptionsStorage, this);
+	}
+
+	/// <summary>
+	/// The order here is the order in which the part mappings are visited: columns first, then
+	/// constraints, keys, indexes, statistics, triggers, extended properties and permissions.
+	/// </summary>
+	public override void AddMappings(IList<IMapping> mappings)
+	{
+		mappings.Add(this.columns);
+		mappings.Add(this.defaultConstraints);
+		mappings.Add(this.checkConstraints);
+		mappings.Add(this.uniqueKeys);
+		mappings.Add(this.foreignKeys);
+		mappings.Add(this.indexes);
+		mappings.Add(this.statistics);
+		mappings.Add(this.triggers);
+		mappings.Add(this.extendedProperties);
+		mappings.Add(this.permissions);
+	}
+
+	public ColumnMapping Columns()
+	{
+		return this.columns;
+	}
+
+	public UniqueKeysMapping UniqueKeys()
+	{
+		return this.uniqueKeys;
+	}
+
+	public IndexMapping Indexes()
+	{
+		return this.indexes;
+	}
+
+	public ForeignKeyMapping ForeignKeys()
+	{
+		return this.foreignKeys;
+	}
+
+	/// <summary>
+	/// The accessor names do not match what they return. Checks returns default constraints,
+	/// Triggers returns check constraints, Constraints returns triggers, Synonyms returns extended
+	/// properties and Users returns permissions.
+	/// </summary>
+	public DefaultConstraintMapping Checks()
+	{
+		return this.defaultConstraints;
+	}
+
+	public CheckConstraintMapping Triggers()
+	{
+		return this.checkConstraints;
+	}
+
+	public StatisticsMapping Statistics()
+	{
+		return this.statistics;
+	}
+
+	public TriggerMapping Constraints()
+	{
+		return this.triggers;
+	}
+
+	public ExtendedPropertyMapping Synonyms()
+	{
+		return this.extendedProperties;
+	}
+
+	internal void Synonyms(ExtendedPropertyMapping mapping)
+	{
+		this.extendedProperties = mapping;
+	}
+
+	public PermissionsMapping Users()
+	{
+		return this.permissions;
+	}
+
+	internal void Users(PermissionsMapping mapping)
+	{
+		this.permissions = mapping;
+	}
+
+	/// <summary>
+	/// The create action for the table always comes first, and the table options below are added
+	/// only when the source exposes that part.
+	/// </summary>
+	void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker tracker, EmptyMarker marker)
+	{
+		actions.Add(new TableScript(base.Source));
+		if (base.Source.IsPartAvailable("Owner"))
+		{
+			actions.Add(new AlterAuthorizationAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
+		}
+		if (base.Source.IsPartAvailable("LockOnBulkLoad") && base.Source.LockOnBulkLoad)
+		{
+			actions.Add(new SetTableOptionAction(base.Source, "table lock on bulk load", "1"));
+		}
+		// The text in row option is emitted only for a positive limit, so zero or a negative value
+		// adds nothing.
+		if (base.Source.IsPartAvailable("TextInRowLimit") && base.Source.TextInRowLimit > 0)
+		{
+			actions.Add(new SetTableOptionAction(base.Source, "text in row", base.Source.TextInRowLimit.ToString()));
+		}
+		if (base.Source.IsPartAvailable("LargeValueTypesOutOfRow") && base.Source.LargeValueTypesOutOfRow)
+		{
+			actions.Add(new SetTableOptionAction(base.Source, "large value types out of row", "1"));
+		}
+	}
 }

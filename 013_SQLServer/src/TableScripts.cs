@@ -178,7 +178,7 @@ internal sealed class ForeignKeyScript : ScriptAction
   /// Only CASCADE, SET NULL and SET DEFAULT are accepted; any other value, including None, throws
   /// InvalidOperationException.
   /// </summary>
-  private static string FormatReferentialAction(nh action)
+  private static string FormatReferentialAction(ReplicationMode action)
   {
     switch (action)
     {
@@ -793,7 +793,7 @@ internal sealed class TableScript : ScriptAction
   private List<ColumnScript> columns;
   private List<KeyConstraintScript> keyConstraints;
   private List<ForeignKeyScript> foreignKeys;
-  private List<CheckConstraintModel> checkConstraints;
+  private List<CheckConstraintScript> checkConstraints;
   private List<DefaultConstraintScript> defaultConstraints;
 
   internal TableScript(SqlTable parent) : base(parent) { }
@@ -849,13 +849,13 @@ internal sealed class TableScript : ScriptAction
     }
   }
 
-  internal List<CheckConstraintModel> CheckConstraints
+  internal List<CheckConstraintScript> CheckConstraints
   {
     get
     {
       if (checkConstraints == null)
       {
-        checkConstraints = new List<CheckConstraintModel>();
+        checkConstraints = new List<CheckConstraintScript>();
       }
       return checkConstraints;
     }
@@ -955,7 +955,7 @@ internal sealed class TableScript : ScriptAction
   {
     if (checkConstraints != null && checkConstraints.Count > 0)
     {
-      foreach (CheckConstraintModel action in checkConstraints)
+      foreach (CheckConstraintScript action in checkConstraints)
       {
         output.Append(",").Append(settings.NewLine);
         output.Append(settings.Indentation);
@@ -1212,7 +1212,7 @@ internal sealed class UserTypeScript : ScriptAction
     output.Append("CREATE TYPE ").Append(settings.QualifiedName(Entity));
     if (udt.GetTypeCategory() == ColumnRole.Primitive)
     {
-      av dataType = (av)Entity;
+      PrimitiveType dataType = (PrimitiveType)Entity;
       output.Append(" FROM ").Append(SqlFormatter.GetSqlTypeName(((DataTypeBase)dataType).GetBaseDataType(), dataType.Precision, dataType.Scale, dataType.MaxLength));
       if (!dataType.IsNullable)
       {
@@ -1235,7 +1235,7 @@ internal sealed class UserTypeScript : ScriptAction
 /// </summary>
 internal sealed class RoutineDefinitionScript : ScriptAction
 {
-  internal RoutineDefinitionScript(RoutineModel parent) : base(parent) { }
+  internal RoutineDefinitionScript(ViewEntity parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1255,7 +1255,7 @@ internal sealed class RoutineDefinitionScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    RoutineModel view = (RoutineModel)Entity;
+    ViewEntity view = (ViewEntity)Entity;
 
     // Both settings are read from the view, as for triggers.
     SqlFormatter.ExecuteScript(

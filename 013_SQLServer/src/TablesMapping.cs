@@ -4,20 +4,20 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Maps the tables under a TablePair3 parent.
+/// Maps the tables under a DatabasePair parent.
 /// </summary>
-public sealed class TablesMapping : SqlEntityMapping<TablePair4, SqlTable>
+public sealed class TablesMapping : SqlEntityMapping<TablePair, SqlTable>
 {
-	public TablePair3 Parent()
+	public DatabasePair Parent()
 	{
-		return (TablePair3)base.parent;
+		return (DatabasePair)base.parent;
 	}
 
-	internal TablesMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	internal TablesMapping(SyncOptions options, DatabasePair parent) : base(options, parent)
 	{
 	}
 
-	internal void Parent(TablePair3 parent)
+	internal void Parent(DatabasePair parent)
 	{
 		base.parent = parent;
 	}
@@ -26,16 +26,16 @@ public sealed class TablesMapping : SqlEntityMapping<TablePair4, SqlTable>
 	/// Column and index mappings are cleared before the pair is unmapped, so that no child state
 	/// remains on it.
 	/// </summary>
-	protected override void UnmapInternal(TablePair4 pair)
+	protected override void UnmapInternal(TablePair pair)
 	{
 		pair.Columns().Clear();
 		pair.Indexes().Clear();
 		base.UnmapInternal(pair);
 	}
 
-	protected override TablePair4 CreatePair(SqlTable source, SqlTable target)
+	protected override TablePair CreatePair(SqlTable source, SqlTable target)
 	{
-		return new TablePair4(this, source, target);
+		return new TablePair(this, source, target);
 	}
 
 	/// <summary>

@@ -6,16 +6,16 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs table-level triggers; the parent is any IPair that exposes a Triggers part.
 /// </summary>
-public sealed class TriggerMapping : SqlEntityMapping<ViewPair, Trigger>
+public sealed class TriggerMapping : SqlEntityMapping<TriggerPair, Trigger>
 {
     internal TriggerMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override ViewPair CreatePair(Trigger source, Trigger target)
+    protected override TriggerPair CreatePair(Trigger source, Trigger target)
     {
-        return new ViewPair(this, source, target);
+        return new TriggerPair(this, source, target);
     }
 
     /// <summary>

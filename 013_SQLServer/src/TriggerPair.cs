@@ -1,25 +1,25 @@
 using System.Collections.Generic;
 using Devart.Compare;
 using Devart.DbEntities;
+using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two DatabaseTrigger objects and scripts the source trigger's definition, disabled state
-/// and firing order.
+/// Pairs two Trigger objects; the scripted steps are the same as in DatabaseTriggerPair.
 /// </summary>
-public sealed class TriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
+public sealed class TriggerPair : EntityPair<Trigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal TriggerPair(DatabaseTriggerMapping owner, DatabaseTrigger source, DatabaseTrigger target)
+  internal TriggerPair(TriggerMapping owner, Trigger source, Trigger target)
     : base((IMapping) owner, source, target)
   {
-    // Each pair gets its own property mapping, built from the owner's option storage.
+    // A new property mapping per pair keeps copied pairs from sharing state.
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }
 
-  internal TriggerPair(DatabaseTriggerMapping owner, TriggerPair pair)
-    : base((IMapping) owner, (EntityPair<DatabaseTrigger>) pair)
+  internal TriggerPair(TriggerMapping owner, TriggerPair pair)
+    : base((IMapping) owner, (EntityPair<Trigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }
@@ -29,12 +29,12 @@ public sealed class TriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
     mappings.Add((IMapping) this.optionsMapping);
   }
 
-  public DatabaseTriggerMapping GetOwner()
+  public TriggerMapping GetOwner()
   {
-    return (DatabaseTriggerMapping) this.owner;
+    return (TriggerMapping) this.owner;
   }
 
-  internal void SetOwner(DatabaseTriggerMapping mapping)
+  internal void SetOwner(TriggerMapping mapping)
   {
     this.owner = (IMapping) mapping;
   }
@@ -50,18 +50,15 @@ public sealed class TriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
   }
 
   /// <summary>
-  /// The definition comes first, so the disable and order actions apply to a trigger that already
-  /// exists.
+  /// The definition is added before the disable and order actions, which act on the created object.
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
     actions.Add((ScriptAction) new ObjectDefinitionScript(base.Source));
-    // A disable action is added only for a trigger that is not enabled; enabled triggers need
-    // none.
+    // The disable action is added only when the source is not enabled.
     if (!((SqlModule) base.Source).IsEnabled)
       actions.Add((ScriptAction) new DisableTriggerScript(base.Source));
-    // Order actions are added only when the event lists were loaded. Each event name yields one
-    // action.
+    // First and last event lists are each scripted only when their part was loaded.
     if (((DbEntity) base.Source).IsPartAvailable("FirstEvents"))
     {
       foreach (string eventName in ((SqlModule) base.Source).FirstEvents)

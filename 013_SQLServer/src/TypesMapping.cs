@@ -4,27 +4,27 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Maps user-defined types under a TablePair3 parent.
+/// Maps user-defined types under a DatabasePair parent.
 /// </summary>
-public sealed class TypesMapping : SqlEntityMapping<TableDetailPair, UserType>
+public sealed class TypesMapping : SqlEntityMapping<UserTypePair, UserType>
 {
-	public TablePair3 Parent()
+	public DatabasePair Parent()
 	{
-		return (TablePair3)base.parent;
+		return (DatabasePair)base.parent;
 	}
 
-	internal TypesMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	internal TypesMapping(SyncOptions options, DatabasePair parent) : base(options, parent)
 	{
 	}
 
-	internal void Parent(TablePair3 parent)
+	internal void Parent(DatabasePair parent)
 	{
 		base.parent = parent;
 	}
 
-	protected override TableDetailPair CreatePair(UserType source, UserType target)
+	protected override UserTypePair CreatePair(UserType source, UserType target)
 	{
-		return new TableDetailPair(this, source, target);
+		return new UserTypePair(this, source, target);
 	}
 
 	/// <summary>

@@ -8,16 +8,16 @@ using System.Collections.Generic;
 /// </summary>
 public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, KeyConstraintModel>
 {
-	public TablePair4 Pair()
+	public TablePair Pair()
 	{
-		return (TablePair4)base.parent;
+		return (TablePair)base.parent;
 	}
 
-	internal UniqueKeysMapping(SyncOptions options, TablePair4 parent) : base(options, parent)
+	internal UniqueKeysMapping(SyncOptions options, TablePair parent) : base(options, parent)
 	{
 	}
 
-	internal void Parent(TablePair4 parent)
+	internal void Parent(TablePair parent)
 	{
 		base.parent = parent;
 	}
@@ -33,7 +33,7 @@ public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, KeyConst
 	/// </summary>
 	protected override void GetPermissionParts(out IList<IDbEntity> sourceParts, out IList<IDbEntity> targetParts)
 	{
-		TablePair4 pair = this.Pair();
+		TablePair pair = this.Pair();
 		sourceParts = ((pair.Source == null || !pair.Source.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Source.UniqueKeys);
 		targetParts = ((pair.Target == null || !pair.Target.IsPartSupportedAndAvailable("UniqueKeys")) ? null : pair.Target.UniqueKeys);
 	}

@@ -1,38 +1,79 @@
 using System.Collections.Generic;
 using Devart.Compare;
+using Devart.DbEntities;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two Statistic objects and scripts only the source statistic. It has no child mappings.
+/// Pairs two DatabaseUser objects with property and permission sub-mappings.
 /// </summary>
-public sealed class UserPair : EntityPair<Statistic>, ISyncPair
+public sealed class UserPair : EntityPair<DatabaseUser>, ISyncPair
 {
-  internal UserPair(StatisticsMapping owner, Statistic source, Statistic target)
+  private ExtendedPropertyMapping optionsMapping;
+  private PermissionsMapping membersMapping;
+
+  internal UserPair(UsersMapping owner, DatabaseUser source, DatabaseUser target)
     : base((IMapping) owner, source, target)
   {
+    // New and copied pairs both get fresh sub-mappings.
+    this.Initialize(owner);
   }
 
-  internal UserPair(StatisticsMapping owner, UserPair pair)
-    : base((IMapping) owner, (EntityPair<Statistic>) pair)
+  internal UserPair(UsersMapping owner, UserPair pair)
+    : base((IMapping) owner, (EntityPair<DatabaseUser>) pair)
   {
+    this.Initialize(owner);
   }
 
-  public StatisticsMapping GetOwner()
+  private void Initialize(UsersMapping owner)
   {
-    return (StatisticsMapping) this.owner;
+    this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
+    this.membersMapping = new PermissionsMapping(owner.OptionsStorage, (IPair) this);
   }
 
-  internal void SetOwner(StatisticsMapping mapping)
+  /// <summary>
+  /// Properties are listed before permissions.
+  /// </summary>
+  public override void AddMappings(IList<IMapping> mappings)
+  {
+    mappings.Add((IMapping) this.optionsMapping);
+    mappings.Add((IMapping) this.membersMapping);
+  }
+
+  public UsersMapping GetOwner()
+  {
+    return (UsersMapping) this.owner;
+  }
+
+  internal void SetOwner(UsersMapping mapping)
   {
     this.owner = (IMapping) mapping;
   }
 
-  public override void AddMappings(IList<IMapping> mappings)
+  public ExtendedPropertyMapping GetOptionsMapping()
   {
+    return this.optionsMapping;
   }
 
+  internal void SetOptionsMapping(ExtendedPropertyMapping mapping)
+  {
+    this.optionsMapping = mapping;
+  }
+
+  public PermissionsMapping GetMembersMapping()
+  {
+    return this.membersMapping;
+  }
+
+  internal void SetMembersMapping(PermissionsMapping mapping)
+  {
+    this.membersMapping = mapping;
+  }
+
+  /// <summary>
+  /// Only the source is scripted; no owner action is added.
+  /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new StatisticsScript(base.Source));
+    actions.Add((ScriptAction) new CreateUserAction(base.Source));
   }
 }

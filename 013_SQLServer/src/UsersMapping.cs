@@ -7,27 +7,27 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps users, leaving out system entities on both sides.
 /// </summary>
-public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, SystemEntityFilter>
+public sealed class UsersMapping : SqlEntityMapping<UserPair, DatabaseUser>
 {
-	private static Func<SystemEntityFilter, bool> userFilter;
+	private static Func<DatabaseUser, bool> userFilter;
 
-	public TablePair3 Parent()
+	public DatabasePair Parent()
 	{
-		return (TablePair3)base.parent;
+		return (DatabasePair)base.parent;
 	}
 
-	internal UsersMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	internal UsersMapping(SyncOptions options, DatabasePair parent) : base(options, parent)
 	{
 	}
 
-	internal void Parent(TablePair3 parent)
+	internal void Parent(DatabasePair parent)
 	{
 		base.parent = parent;
 	}
 
-	protected override AssemblyPair CreatePair(SystemEntityFilter source, SystemEntityFilter target)
+	protected override UserPair CreatePair(DatabaseUser source, DatabaseUser target)
 	{
-		return new AssemblyPair(this, source, target);
+		return new UserPair(this, source, target);
 	}
 
 	/// <summary>
@@ -41,24 +41,24 @@ public sealed class UsersMapping : SqlEntityMapping<AssemblyPair, SystemEntityFi
 		targetParts = ((parent.Target == null || !parent.Target.IsPartSupported("Users") || !parent.Target.IsPartAvailable("Users")) ? null : (IList<IDbEntity>)parent.Target.GetPart("Users"));
 		if (UsersMapping.userFilter == null)
 		{
-			UsersMapping.userFilter = new Func<SystemEntityFilter, bool>(UsersMapping.IsNotSystem);
+			UsersMapping.userFilter = new Func<DatabaseUser, bool>(UsersMapping.IsNotSystem);
 		}
-		Func<SystemEntityFilter, bool> filter = UsersMapping.userFilter;
+		Func<DatabaseUser, bool> filter = UsersMapping.userFilter;
 		// Null sides stay null, so a missing part is never filtered into an empty list.
 		if (sourceParts != null)
 		{
-			sourceParts = SqlEntityMapping<AssemblyPair, SystemEntityFilter>.FilterEntities(sourceParts, filter);
+			sourceParts = SqlEntityMapping<UserPair, DatabaseUser>.FilterEntities(sourceParts, filter);
 		}
 		if (targetParts != null)
 		{
-			targetParts = SqlEntityMapping<AssemblyPair, SystemEntityFilter>.FilterEntities(targetParts, filter);
+			targetParts = SqlEntityMapping<UserPair, DatabaseUser>.FilterEntities(targetParts, filter);
 		}
 	}
 
 	/// <summary>
 	/// Keeps an entity only when DatabaseUser.IsBuiltInSchema rejects its name.
 	/// </summary>
-	private static bool IsNotSystem(SystemEntityFilter entity)
+	private static bool IsNotSystem(DatabaseUser entity)
 	{
 		return !DatabaseUser.IsBuiltInSchema(entity.Name);
 	}

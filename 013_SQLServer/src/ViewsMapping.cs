@@ -4,27 +4,27 @@ using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
 /// <summary>
-/// Maps views under a TablePair3 parent.
+/// Maps views under a DatabasePair parent.
 /// </summary>
-public sealed class ViewsMapping : SqlEntityMapping<TablePair2, RoutineModel>
+public sealed class ViewsMapping : SqlEntityMapping<ViewPair, ViewEntity>
 {
-	public TablePair3 Parent()
+	public DatabasePair Parent()
 	{
-		return (TablePair3)base.parent;
+		return (DatabasePair)base.parent;
 	}
 
-	internal ViewsMapping(SyncOptions options, TablePair3 parent) : base(options, parent)
+	internal ViewsMapping(SyncOptions options, DatabasePair parent) : base(options, parent)
 	{
 	}
 
-	internal void Parent(TablePair3 parent)
+	internal void Parent(DatabasePair parent)
 	{
 		base.parent = parent;
 	}
 
-	protected override TablePair2 CreatePair(RoutineModel source, RoutineModel target)
+	protected override ViewPair CreatePair(ViewEntity source, ViewEntity target)
 	{
-		return new TablePair2(this, source, target);
+		return new ViewPair(this, source, target);
 	}
 
 	/// <summary>

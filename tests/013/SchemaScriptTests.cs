@@ -187,7 +187,7 @@ namespace Tests.SchemaCompare
         // LoadObjects without its connection: the links the collector finds in the model.
         using (DependencyCollector collector = new DependencyCollector(new System.Data.SqlClient.SqlConnection(), database))
           comparison.sourceObjects = collector.CollectLinks();
-        TablePair3 pair = comparison.GetMapping()[0];
+        DatabasePair pair = comparison.GetMapping()[0];
         comparison.GetOptions().syncDatabase.Set(pair, false);
         comparison.GetOptions().saveSyncScript.Set(pair, true);
         comparison.GetOptions().outputDirectory.Set(pair, directory);

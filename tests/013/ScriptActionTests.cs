@@ -51,13 +51,13 @@ namespace Tests.SchemaCompare
       connect.SetEntity(database);
       connect.SetGrantee(user);
       connect.SetState(ConstraintCode.WriteObject);
-      Assert.Equal("GRANT CONNECT TO [reader] WITH GRANT OPTION", Write(new CreateObjectAction(connect)));
+      Assert.Equal("GRANT CONNECT TO [reader] WITH GRANT OPTION", Write(new GrantPermissionAction(connect)));
 
       Permission revoke = Entity(new Permission(), "CONNECT");
       revoke.SetEntity(database);
       revoke.SetGrantee(user);
       revoke.SetState(ConstraintCode.RuleObject);
-      Assert.Equal("REVOKE CONNECT FROM [reader]", Write(new AlterObjectAction(revoke)));
+      Assert.Equal("REVOKE CONNECT FROM [reader]", Write(new RevokePermissionAction(revoke)));
     }
 
     [Fact]

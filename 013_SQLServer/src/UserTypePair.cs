@@ -7,18 +7,18 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs two UserType objects. Table types are scripted with their columns and constraints.
 /// </summary>
-public sealed class TableDetailPair : EntityPair<UserType>, ISyncPair
+public sealed class UserTypePair : EntityPair<UserType>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal TableDetailPair(TypesMapping owner, UserType source, UserType target)
+  internal UserTypePair(TypesMapping owner, UserType source, UserType target)
     : base((IMapping) owner, source, target)
   {
     this.Initialize(owner);
   }
 
-  internal TableDetailPair(TypesMapping owner, TableDetailPair pair)
+  internal UserTypePair(TypesMapping owner, UserTypePair pair)
     : base((IMapping) owner, (EntityPair<UserType>) pair)
   {
     this.Initialize(owner);
@@ -81,7 +81,7 @@ public sealed class TableDetailPair : EntityPair<UserType>, ISyncPair
       if (((DbEntity) table).IsPartAvailable("CheckConstraints"))
       {
         foreach (CheckConstraintEntity constraint in table.CheckConstraints)
-          tableScript.CheckConstraints.Add(new CheckConstraintModel(constraint));
+          tableScript.CheckConstraints.Add(new CheckConstraintScript(constraint));
       }
       if (((DbEntity) table).IsPartAvailable("DefaultConstraints"))
       {
@@ -101,6 +101,6 @@ public sealed class TableDetailPair : EntityPair<UserType>, ISyncPair
     // The owner action comes after the type exists and only when the "Owner" part was loaded.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new OwnedAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
   }
 }

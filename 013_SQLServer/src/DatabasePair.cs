@@ -7,7 +7,7 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs a source and target database and holds one child mapping per kind of database object.
 /// </summary>
-public sealed class TablePair3 : EntityPair<SqlDatabase>, ISyncPair
+public sealed class DatabasePair : EntityPair<SqlDatabase>, ISyncPair
 {
 	private UsersMapping usersMapping;
 
@@ -187,13 +187,13 @@ public sealed class TablePair3 : EntityPair<SqlDatabase>, ISyncPair
 		permissionsMapping = value;
 	}
 
-	internal TablePair3(DatabaseMapping mapping, SqlDatabase source, SqlDatabase target)
+	internal DatabasePair(DatabaseMapping mapping, SqlDatabase source, SqlDatabase target)
 		: base((IMapping)mapping, source, target)
 	{
 		InitializeMappings(mapping);
 	}
 
-	internal TablePair3(DatabaseMapping mapping, TablePair3 other)
+	internal DatabasePair(DatabaseMapping mapping, DatabasePair other)
 		: base((IMapping)mapping, (EntityPair<SqlDatabase>)other)
 	{
 		InitializeMappings(mapping);
@@ -255,7 +255,7 @@ public sealed class TablePair3 : EntityPair<SqlDatabase>, ISyncPair
 		// An ownership action is added only when the owner part is loaded.
 		if (((DbEntity)base.Source).IsPartAvailable("Owner"))
 		{
-			actions.Add(new OwnedAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
+			actions.Add(new AlterAuthorizationAction(base.Source, ((SqlObjectBase)base.Source).GetOwner()));
 		}
 	}
 }

@@ -2,13 +2,13 @@ using Devart.Compare;
 using Devart.SchemaCompare.SQLServer;
 using System.Collections.Generic;
 
-public sealed class SqlEntityPair : EntityPair<ComparableEntity>, ISyncPair
+public sealed class PermissionPair : EntityPair<Permission>, ISyncPair
 {
-    internal SqlEntityPair(IMapping parent, ComparableEntity source, ComparableEntity target) : base(parent, source, target)
+    internal PermissionPair(IMapping parent, Permission source, Permission target) : base(parent, source, target)
     {
     }
 
-    internal SqlEntityPair(IMapping parent, SqlEntityPair basePair) : base(parent, basePair)
+    internal PermissionPair(IMapping parent, PermissionPair basePair) : base(parent, basePair)
     {
     }
 
@@ -24,15 +24,15 @@ public sealed class SqlEntityPair : EntityPair<ComparableEntity>, ISyncPair
         // Any other kind, including an unrecognised one, adds no action.
         if ((privilege == ConstraintCode.GroupObject) || (privilege == ConstraintCode.WriteObject))
         {
-            actions.Add(new CreateObjectAction(base.Source));
+            actions.Add(new GrantPermissionAction(base.Source));
         }
         else if (privilege == ConstraintCode.DefaultObject)
         {
-            actions.Add(new DropObjectAction(base.Source));
+            actions.Add(new DenyPermissionAction(base.Source));
         }
         else if (privilege == ConstraintCode.RuleObject)
         {
-            actions.Add(new AlterObjectAction(base.Source));
+            actions.Add(new RevokePermissionAction(base.Source));
         }
     }
 }

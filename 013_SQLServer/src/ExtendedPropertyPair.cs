@@ -3,14 +3,14 @@ using Devart.Compare;
 /// <summary>
 /// Pair for extended property entities. It has no child mappings, so AddMappings adds nothing.
 /// </summary>
-public sealed class EmptyPair : EntityPair<ExtendedPropertyEntity>
+public sealed class ExtendedPropertyPair : EntityPair<ExtendedPropertyEntity>
 {
-  internal EmptyPair(IMapping owner, ExtendedPropertyEntity source, ExtendedPropertyEntity target)
+  internal ExtendedPropertyPair(IMapping owner, ExtendedPropertyEntity source, ExtendedPropertyEntity target)
     : base(owner, source, target)
   {
   }
 
-  internal EmptyPair(IMapping owner, EmptyPair pair)
+  internal ExtendedPropertyPair(IMapping owner, ExtendedPropertyPair pair)
     : base(owner, (EntityPair<ExtendedPropertyEntity>) pair)
   {
   }

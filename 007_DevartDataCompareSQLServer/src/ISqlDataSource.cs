@@ -63,7 +63,7 @@ namespace Devart.DataCompare.SQLServer
 		/// <exception cref="ArgumentNullException">
 		/// targetDatabase is null.
 		/// </exception>
-		new SqlView ReadView(SqlDatabase targetDatabase, string schemaName, string viewName);
+		new ViewEntity ReadView(SqlDatabase targetDatabase, string schemaName, string viewName);
 
 		/// <summary>
 		/// Returns the list of database schemas.
@@ -77,7 +77,7 @@ namespace Devart.DataCompare.SQLServer
 		/// <exception cref="ArgumentNullException">
 		/// targetDatabase is null.
 		/// </exception>
-		new IList<SqlSchema> ReadSchemas(SqlDatabase targetDatabase);
+		new IList<DatabaseSchema> ReadSchemas(SqlDatabase targetDatabase);
 
 		/// <summary>
 		/// Begins an asynchronous operation to retrieve database entities.

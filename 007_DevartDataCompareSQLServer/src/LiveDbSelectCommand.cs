@@ -8,15 +8,15 @@ using Devart.DbEntities.SQLServer;
 namespace Devart.DataCompare.SQLServer
 {
     /// <summary>
-    /// Builds and runs one SELECT for a QueryStatement on a secondary connection, and can run it
+    /// Builds and runs one SELECT for a TableDescriptor on a secondary connection, and can run it
     /// again with a new query once the last reader is closed.
     /// </summary>
-    internal sealed class LiveDbSelectCommand : IAsyncReader
+    internal sealed class LiveDbSelectCommand : TableSourceBase
     {
         #region Member vars...
 
-        private SqlConnectionAdapter dataSource;
-        private QueryStatement query;
+        private ISqlScriptTarget dataSource;
+        private TableDescriptor query;
         private string selectStatement;
 
         private SqlConnection connection;
@@ -29,7 +29,7 @@ namespace Devart.DataCompare.SQLServer
 
         #region .ctors and Dispose...
 
-        public LiveDbSelectCommand(SqlConnectionAdapter dataSource, int commandTimeout)
+        public LiveDbSelectCommand(ISqlScriptTarget dataSource, int commandTimeout)
         {
             this.dataSource = dataSource;
             this.commandTimeout = commandTimeout;
@@ -106,7 +106,7 @@ namespace Devart.DataCompare.SQLServer
             // must happen before the caller reads any row.
             for (int i = 0; i < query.Columns.Count; i++)
             {
-                QueryColumn column = query.Columns[i];
+                ColumnSortSpec column = query.Columns[i];
                 if (column.Type == 0 && ((SqlColumn)column.Column).DataType == SqlDataType.XML)
                 {
                     XmlServices.TreatXmlAsVarBinaryMax(reader, i);
@@ -195,7 +195,7 @@ namespace Devart.DataCompare.SQLServer
                 throw new InvalidOperationException("A previously executed reader was not closed.");
         }
 
-        private string ComposeSelectStatement(QueryStatement query)
+        private string ComposeSelectStatement(TableDescriptor query)
         {
             // Check if the query contains columns.
             if (query.Columns.Count == 0)
@@ -224,7 +224,7 @@ namespace Devart.DataCompare.SQLServer
                     sb.Append(", ");
 
                 // Write the column expression and check attributes.
-                QueryColumn column = query.Columns[i];
+                ColumnSortSpec column = query.Columns[i];
                 string expr = column.QualifiedName;
 
                 switch (column.Type)
@@ -340,7 +340,7 @@ namespace Devart.DataCompare.SQLServer
             return sb.ToString();
         }
 
-        private static void AppendSizeArgument(StringBuilder sb, QueryColumn column, string expr)
+        private static void AppendSizeArgument(StringBuilder sb, ColumnSortSpec column, string expr)
         {
             if (column.ResultType != null)
             {
@@ -357,7 +357,7 @@ namespace Devart.DataCompare.SQLServer
             sb.Append(")");
         }
 
-        private static string GetResultTypeDefinition(QueryColumn column)
+        private static string GetResultTypeDefinition(ColumnSortSpec column)
         {
             SqlDataType type = (SqlDataType)column.ResultType.Value;
 

@@ -8,7 +8,7 @@ namespace Devart.DataCompare.SQLServer
     /// Picks a comparer for two date/time columns of different types. Pairs named Incompatibility
     /// are used where the source and target types are treated as not fully matching.
     /// </summary>
-    static dv SelectDateTimeComparerWithConversion(bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
+    static SqlValueComparer SelectDateTimeComparerWithConversion(bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
     {
       switch (sourceTypeDesc.Type)
       {

@@ -34,9 +34,9 @@ namespace Devart.DataCompare.SQLServer
     /// <returns>
     /// Returns values comparer or null value.
     /// </returns>
-    internal static dv SelectComparer(SqlColumnPair columnPair, bool isKey, bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
+    internal static SqlValueComparer SelectComparer(SqlColumnPair columnPair, bool isKey, bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
     {
-      dv comparer = null;
+      SqlValueComparer comparer = null;
       // Variant on either side wins over every other rule, even when the other column has a fixed
       // type.
       if (sourceTypeDesc.Type == SqlDataType.Variant || targetTypeDesc.Type == SqlDataType.Variant)
@@ -120,7 +120,7 @@ namespace Devart.DataCompare.SQLServer
     /// <returns>
     /// Returns values comparer or null value.
     /// </returns>
-    static dv SelectFixedTypeComparer(bool isKey, bool choseEqualityComparer, SqlDataType dataType)
+    static SqlValueComparer SelectFixedTypeComparer(bool isKey, bool choseEqualityComparer, SqlDataType dataType)
     {
       // This method only runs when both columns have the same SqlDataType, so each case picks one
       // comparer for that type.
@@ -128,33 +128,33 @@ namespace Devart.DataCompare.SQLServer
       {
         case SqlDataType.Bit:
           return choseEqualityComparer ?
-            new SqlComparer_Bit_Bit_Equality() : (dv)new SqlComparer_Bit_Bit();
+            new SqlComparer_Bit_Bit_Equality() : (SqlValueComparer)new SqlComparer_Bit_Bit();
         case SqlDataType.TinyInt:
           return choseEqualityComparer ?
-            new SqlComparer_TinyInt_TinyInt_Equality() : (dv)new SqlComparer_TinyInt_TinyInt();
+            new SqlComparer_TinyInt_TinyInt_Equality() : (SqlValueComparer)new SqlComparer_TinyInt_TinyInt();
         case SqlDataType.SmallInt:
           return choseEqualityComparer ?
-            new SqlComparer_SmallInt_SmallInt_Equality() : (dv)new SqlComparer_SmallInt_SmallInt();
+            new SqlComparer_SmallInt_SmallInt_Equality() : (SqlValueComparer)new SqlComparer_SmallInt_SmallInt();
         case SqlDataType.Integer:
           return choseEqualityComparer ?
-            new SqlComparer_Int_Int_Equality() : (dv)new SqlComparer_Int_Int();
+            new SqlComparer_Int_Int_Equality() : (SqlValueComparer)new SqlComparer_Int_Int();
         case SqlDataType.BigInt:
         // Timestamp uses the same 64-bit comparers as BigInt.
         case SqlDataType.TimeStamp:
           return choseEqualityComparer ?
-            new SqlComparer_BigInt_BigInt_Equality() : (dv)new SqlComparer_BigInt_BigInt();
+            new SqlComparer_BigInt_BigInt_Equality() : (SqlValueComparer)new SqlComparer_BigInt_BigInt();
         case SqlDataType.Real:
           return choseEqualityComparer ?
-            new SqlComparer_Real_Real_Equality() : (dv)new SqlComparer_Real_Real();
+            new SqlComparer_Real_Real_Equality() : (SqlValueComparer)new SqlComparer_Real_Real();
         case SqlDataType.Float:
           return choseEqualityComparer ?
-            new SqlComparer_Float_Float_Equality() : (dv)new SqlComparer_Float_Float();
+            new SqlComparer_Float_Float_Equality() : (SqlValueComparer)new SqlComparer_Float_Float();
         case SqlDataType.SmallMoney:
           return choseEqualityComparer ?
-            new SqlComparer_SmallMoney_SmallMoney_Equality() : (dv)new SqlComparer_SmallMoney_SmallMoney();
+            new SqlComparer_SmallMoney_SmallMoney_Equality() : (SqlValueComparer)new SqlComparer_SmallMoney_SmallMoney();
         case SqlDataType.Money:
           return choseEqualityComparer ?
-            new SqlComparer_Money_Money_Equality() : (dv)new SqlComparer_Money_Money();
+            new SqlComparer_Money_Money_Equality() : (SqlValueComparer)new SqlComparer_Money_Money();
         case SqlDataType.Numeric:
         // Numeric and Decimal always get the ordering comparer, even when choseEqualityComparer is
         // set.
@@ -164,20 +164,20 @@ namespace Devart.DataCompare.SQLServer
           // When an equality comparer is wanted, the GUID comparer also depends on the process
           // word size: IntPtr.Size of 8 picks the x64 variant.
           return choseEqualityComparer ?
-            System.IntPtr.Size == 8 ? new SqlComparer_Guid_Guid_Equality_x64() : (dv)new SqlComparer_Guid_Guid_Equality() : new SqlComparer_Guid_Guid();
+            System.IntPtr.Size == 8 ? new SqlComparer_Guid_Guid_Equality_x64() : (SqlValueComparer)new SqlComparer_Guid_Guid_Equality() : new SqlComparer_Guid_Guid();
         case SqlDataType.Time:
           return choseEqualityComparer ?
-            new SqlComparer_Time_Time_Equality() : (dv)new SqlComparer_Time_Time();
+            new SqlComparer_Time_Time_Equality() : (SqlValueComparer)new SqlComparer_Time_Time();
         // The four date types share one comparer when both sides have the same type.
         case SqlDataType.DateTime:
         case SqlDataType.SmallDateTime:
         case SqlDataType.DateTime2:
         case SqlDataType.Date:
           return choseEqualityComparer ?
-            new SqlComparer_DateTime_DateTime_Equality() : (dv)new SqlComparer_DateTime_DateTime();
+            new SqlComparer_DateTime_DateTime_Equality() : (SqlValueComparer)new SqlComparer_DateTime_DateTime();
         case SqlDataType.DateTimeOffset:
           return choseEqualityComparer ?
-           new SqlComparer_DateTimeOffset_DateTimeOffset_Equality() : (dv)new SqlComparer_DateTimeOffset_DateTimeOffset();
+           new SqlComparer_DateTimeOffset_DateTimeOffset_Equality() : (SqlValueComparer)new SqlComparer_DateTimeOffset_DateTimeOffset();
         case SqlDataType.XML:
           // XML has only an equality comparer and cannot be ordered, so it is rejected as a key.
           if (isKey)

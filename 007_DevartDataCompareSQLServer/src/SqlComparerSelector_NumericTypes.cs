@@ -9,7 +9,7 @@ namespace Devart.DataCompare.SQLServer
     /// the outer case and the target type picks the inner one, so the comparer name reads source
     /// first, then target.
     /// </summary>
-    static dv SelectNumericComparerWithConversion(bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
+    static SqlValueComparer SelectNumericComparerWithConversion(bool choseEqualityComparer, ref SqlDataTypeDescriptor sourceTypeDesc, ref SqlDataTypeDescriptor targetTypeDesc)
     {
       // Pairs of the same type also show up here, because SelectComparer only calls this when no
       // fixed-type comparer was found. Equal types normally return earlier.

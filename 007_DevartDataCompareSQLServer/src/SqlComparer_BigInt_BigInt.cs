@@ -9,9 +9,9 @@ namespace Devart.DataCompare.SQLServer
   /// Compares two BIGINT values read as signed 64-bit integers from the buffers that a and b point
   /// to.
   /// </summary>
-  internal sealed class SqlComparer_BigInt_BigInt : dv
+  internal sealed class SqlComparer_BigInt_BigInt : SqlValueComparer
   {
-    public override b2 Compare()
+    public override ValueCompareResult Compare()
     {
       unsafe
       {

@@ -8,9 +8,9 @@ namespace Devart.DataCompare.SQLServer
   /// <summary>
   /// Compares a BIGINT with a BIT. Only zero against non-zero matters, so 5 and 1 compare as equal.
   /// </summary>
-  internal sealed class SqlComparer_BigInt_Bit : dv
+  internal sealed class SqlComparer_BigInt_Bit : SqlValueComparer
   {
-    public override b2 Compare()
+    public override ValueCompareResult Compare()
     {
       unsafe
       {

@@ -2,7 +2,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bigint source with a float target by converting the source to double.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_Float : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_Float : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bigint source with an int target; sources outside the int range are flagged as
     /// incompatible.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_Int : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_Int : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return true; }
         }

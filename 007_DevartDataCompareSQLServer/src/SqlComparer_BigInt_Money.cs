@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bigint source with a money target. The target is read as a long holding the value
     /// times 10000.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_Money : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_Money : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return true; }
         }

@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bigint source with a real target. The source is converted to float, so large
     /// values lose precision.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_Real : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_Real : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bigint source with a smallint target; sources outside -32768..32767 cannot be
     /// stored in the target.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_SmallInt : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_SmallInt : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return true; }
         }

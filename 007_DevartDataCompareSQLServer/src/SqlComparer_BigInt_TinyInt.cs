@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bigint source with a tinyint target. The target is read as one unsigned byte, so
     /// a source outside 0..255 is reported as incompatible.
     /// </summary>
-    internal sealed class SqlComparer_BigInt_TinyInt : SqlFixedValueComparer {
+    internal sealed class SqlComparer_BigInt_TinyInt : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return true; }
         }

@@ -2,7 +2,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bit source with a bigint target as zero versus nonzero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_BigInt : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_BigInt : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -2,7 +2,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares two bit values by their stored byte.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Bit : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Bit : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

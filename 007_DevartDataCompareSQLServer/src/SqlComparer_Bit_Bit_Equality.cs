@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Equality-only bit comparer; it never orders values, so unequal values give Different instead
     /// of Less or Greater.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Bit_Equality : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Bit_Equality : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -2,7 +2,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bit source with a float target, using only zero versus nonzero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Float : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Float : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

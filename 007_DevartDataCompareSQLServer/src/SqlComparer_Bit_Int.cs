@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bit source with an int target. Any nonzero int, negative included, matches a set
     /// bit.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Int : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Int : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bit source with a money target stored as a scaled long, using only zero versus
     /// nonzero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Money : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Money : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

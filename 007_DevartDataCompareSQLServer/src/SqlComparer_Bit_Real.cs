@@ -2,7 +2,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a bit source with a real target, using only whether the target is zero.
     /// </summary>
-    internal sealed class SqlComparer_Bit_Real : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_Real : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// Compares a bit source with a tinyint target. Only zero versus nonzero matters, so any
     /// nonzero target counts as true.
     /// </summary>
-    internal sealed class SqlComparer_Bit_TinyInt : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Bit_TinyInt : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

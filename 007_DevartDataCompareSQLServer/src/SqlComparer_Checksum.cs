@@ -17,7 +17,7 @@ namespace Devart.DataCompare.SQLServer {
         public override bool CanBeIncompatible {get { return this.canBeIncompatible; }}
         
 
-        public override unsafe ComparisonResult Compare() {
+        public override unsafe ValueCompareResult Compare() {
             // This runs before the serializer streams are created, so an oversized value returns
             // early and those streams are never built.
             if (this.canBeIncompatible)
@@ -41,7 +41,7 @@ namespace Devart.DataCompare.SQLServer {
                 return ValueCompareResult.Greater;
             
             // Equal checksums count as equal values; the data bytes themselves are never compared.
-            return ComparisonResult.Equal;   
+            return ValueCompareResult.Equal;   
         }
         
         public override unsafe bool CheckCompatibility() {

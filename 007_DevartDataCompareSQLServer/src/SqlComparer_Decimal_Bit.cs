@@ -3,7 +3,7 @@ namespace Devart.DataCompare.SQLServer {
     /// <summary>
     /// Compares a decimal source with a bit target, using only zero versus nonzero on the source.
     /// </summary>
-    internal sealed class SqlComparer_Decimal_Bit : SqlFixedValueComparer {
+    internal sealed class SqlComparer_Decimal_Bit : SqlValueComparer {
         public override bool CanBeIncompatible {
             get { return false; }
         }

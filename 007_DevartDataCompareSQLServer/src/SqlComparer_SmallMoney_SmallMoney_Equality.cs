@@ -20,7 +20,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
@@ -28,7 +28,7 @@ namespace Devart.DataCompare.SQLServer
 				// when both sides have the same type.
 				if (*((int*)(sourcePointer)) == *((int*)(targetPointer)))
 				{
-					return ValueComparisonResult.Equal;
+					return ValueCompareResult.Equal;
 				}
 				else
 				{

@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
@@ -30,17 +30,17 @@ namespace Devart.DataCompare.SQLServer
 				{
 					if (v2 > 0)
 					{
-						return ValueComparisonResult.Less;
+						return ValueCompareResult.Less;
 					};
 				}
 				else
 				{
 					if (v2 == 0)
 					{
-						return ValueComparisonResult.Greater;
+						return ValueCompareResult.Greater;
 					};
 				};
-				return ValueComparisonResult.Equal;
+				return ValueCompareResult.Equal;
 			};
 		}
 	}

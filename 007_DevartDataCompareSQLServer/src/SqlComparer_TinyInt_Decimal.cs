@@ -59,24 +59,24 @@ namespace Devart.DataCompare.SQLServer
 			return true;
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
-			ValueComparisonResult result;
+			ValueCompareResult result;
 			SqlDecimal v1 = new SqlDecimal((uint)(*((byte*)(sourcePointer))));
 			SqlDecimal v2 = *((SqlDecimal*)(targetPointer));
 			if ((v1 < v2).IsTrue)
 			{
-				result = ValueComparisonResult.Less;
+				result = ValueCompareResult.Less;
 			}
 			else
 			{
 				if ((v1 > v2).IsTrue)
 				{
-					result = ValueComparisonResult.Greater;
+					result = ValueCompareResult.Greater;
 				}
 				else
 				{
-					result = ValueComparisonResult.Equal;
+					result = ValueCompareResult.Equal;
 				};
 			};
 			// The order is still reported for an out-of-range value, and the incompatibility bit

@@ -19,13 +19,13 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
 				if (*sourcePointer == *targetPointer)
 				{
-					return ValueComparisonResult.Equal;
+					return ValueCompareResult.Equal;
 				}
 				else
 				{

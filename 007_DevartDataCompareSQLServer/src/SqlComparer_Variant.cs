@@ -43,7 +43,7 @@ namespace Devart.DataCompare.SQLServer
 		}
 
 
-		public override unsafe ValueComparisonResult Compare()
+		public override unsafe ValueCompareResult Compare()
 		{
 			unsafe
 			{
@@ -75,12 +75,12 @@ namespace Devart.DataCompare.SQLServer
 
 					if (srcSortChart < trgSortChart)
 					{
-						return ValueComparisonResult.Less;
+						return ValueCompareResult.Less;
 					}
 					else
 						if (srcSortChart > trgSortChart)
 						{
-							return ValueComparisonResult.Greater;
+							return ValueCompareResult.Greater;
 						}
 						else
 							if (srcSortChart == VariantSortChart[(int)SqlDataType.Char])
@@ -90,42 +90,42 @@ namespace Devart.DataCompare.SQLServer
 
 								if (srcCollation.Lcid < trgCollation.Lcid)
 								{
-									return ValueComparisonResult.Less;
+									return ValueCompareResult.Less;
 								}
 								else
 									if (srcCollation.Lcid > trgCollation.Lcid)
 									{
-										return ValueComparisonResult.Greater;
+										return ValueCompareResult.Greater;
 									}
 									else
 										if (srcCollation.SortOrder < trgCollation.SortOrder)
 										{
-											return ValueComparisonResult.Less;
+											return ValueCompareResult.Less;
 										}
 										else
 											if (srcCollation.SortOrder > trgCollation.SortOrder)
 											{
-												return ValueComparisonResult.Greater;
+												return ValueCompareResult.Greater;
 											}
 											else
 												if (srcCollation.CompareOptions < trgCollation.CompareOptions)
 												{
-													return ValueComparisonResult.Less;
+													return ValueCompareResult.Less;
 												}
 												else
 													if (srcCollation.CompareOptions > trgCollation.CompareOptions)
 													{
-														return ValueComparisonResult.Greater;
+														return ValueCompareResult.Greater;
 													}
 													else
 														if (srcCollation.Version < trgCollation.Version)
 														{
-															return ValueComparisonResult.Less;
+															return ValueCompareResult.Less;
 														}
 														else
 															if (srcCollation.Version > trgCollation.Version)
 															{
-																return ValueComparisonResult.Greater;
+																return ValueCompareResult.Greater;
 															};
 							};
 				};
@@ -464,9 +464,9 @@ namespace Devart.DataCompare.SQLServer
 		/// </summary>
 		private sealed class ValueComparerStub : SqlValueComparer
 		{
-			private ValueComparisonResult result;
+			private ValueCompareResult result;
 
-			public ValueComparerStub(ValueComparisonResult result)
+			public ValueComparerStub(ValueCompareResult result)
 			{
 				this.result = result;
 			}
@@ -479,7 +479,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 			}
 
-			public override ValueComparisonResult Compare()
+			public override ValueCompareResult Compare()
 			{
 				return result;
 			}

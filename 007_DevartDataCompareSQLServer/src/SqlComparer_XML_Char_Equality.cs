@@ -23,7 +23,7 @@ namespace Devart.DataCompare.SQLServer
       // An empty target cannot equal a non-empty XML source.
       if (sourceDataLength == 0 && xmlLength != 0)
       {
-        return ComparerResult.Different;
+        return ValueCompareResult.Different;
       }
 
       SimpleTextWriter sourceTextWriter = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
       // UTF-16 char is 2 bytes, so 100 chars must give 200 bytes.
       if (sourceDataLength < 131072 && sourceTextWriter.charCount * 2 != sourceDataLength)
       {
-        return ComparerResult.Different;
+        return ValueCompareResult.Different;
       } 
 
       using (Stream targetStream = new SqlSerializerStream(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, true))
@@ -44,7 +44,7 @@ namespace Devart.DataCompare.SQLServer
         }
         if (sourceTextWriter.charCount*2 != targetStream.Length)
         {
-          return ComparerResult.Different;
+          return ValueCompareResult.Different;
         }
         int bufLen = 4096;
         var bytes = context.GetBytes(bufLen);
@@ -70,7 +70,7 @@ namespace Devart.DataCompare.SQLServer
               {
                 if (*pStream != *pCheckBuf)
                 {
-                  return ComparerResult.Different;
+                  return ValueCompareResult.Different;
                 }
                 pStream += 1;
                 pCheckBuf += 1;
@@ -80,7 +80,7 @@ namespace Devart.DataCompare.SQLServer
           }
         }
       }
-      return ComparerResult.Equal;
+      return ValueCompareResult.Equal;
     }
 
     public override unsafe bool CheckCompatibility()

@@ -1054,7 +1054,7 @@ namespace Devart.DataCompare.SQLServer
             SqlDataSourcePair dataSourcePair = pair as SqlDataSourcePair;
             if (dataSourcePair != null)
             {
-              SqlServer server = dataSourcePair.Target as SqlServer;
+              ISqlDataSource server = dataSourcePair.Target as ISqlDataSource;
               if (server != null)
               {
                 SqlServerInfo instance = server.GetInfo();
@@ -1525,8 +1525,8 @@ namespace Devart.DataCompare.SQLServer
 
         int maxSourceLevel, maxTargetLevel;
 
-        SqlServer source = (SqlServer)dataSourcePair.Source;
-        SqlServer target = (SqlServer)dataSourcePair.Target;
+        ISqlDataSource source = (ISqlDataSource)dataSourcePair.Source;
+        ISqlDataSource target = (ISqlDataSource)dataSourcePair.Target;
 
         SqlServerInfo sourceInstance = source.GetInfo();
         SqlServerInfo targetInstance = target.GetInfo();
@@ -1790,7 +1790,7 @@ namespace Devart.DataCompare.SQLServer
         return string.Empty;
 
       StringBuilder sb = new StringBuilder(databasePair.Target.Name);
-      SqlInstance instance = (SqlInstance)databasePair.Target.Parent;
+      SqlServerInfo instance = (SqlServerInfo)databasePair.Target.Parent;
 
       if (instance.Edition == SqlServerEditions.Azure)
       {

@@ -31,24 +31,24 @@ namespace Devart.DataCompare.SQLServer
     /// Reused on every GetProgress call, so callers all receive the same instance and must copy the
     /// values they keep.
     /// </summary>
-    private ActualPairProgress currentProgress;
+    private ProgressInfo currentProgress;
     /// <summary>
     /// Holds totals of finished pairs; running pairs are added on top of it only when progress is
     /// read.
     /// </summary>
-    private ActualPairProgress doneProgress;
-    private SqlDataCompareResult sessionResult;
+    private ProgressInfo doneProgress;
+    private DataCompareResult sessionResult;
 
-    private Task mainTask;
-    private List<Task> compareTasks;
-    private List<QueuedPairProgress> allPairs;
-    private List<QueuedPairProgress> queuedPairs;
+    private AsyncTask mainTask;
+    private List<AsyncTask> compareTasks;
+    private List<ComparePair> allPairs;
+    private List<ComparePair> queuedPairs;
     /// <summary>
     /// Created with capacity 1 until the worker count is known; DequeuePairToCompare treats
     /// capacity 1 as the single-worker case.
     /// </summary>
-    private List<QueuedPairProgress> comparingPairs;
-    private Dictionary<SqlTablePair, QueuedPairProgress> pairsMap;
+    private List<ComparePair> comparingPairs;
+    private Dictionary<SqlTablePair, ComparePair> pairsMap;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SqlDataCompareSession"/> class, using the specified Microsoft SQL data project.
@@ -64,12 +64,12 @@ namespace Devart.DataCompare.SQLServer
       this.sessionID = Guid.NewGuid();
 
       this.project = project;
-      this.comparingPairs = new List<QueuedPairProgress>(1);
-      this.currentProgress = new ActualPairProgress();
-      this.doneProgress = new ActualPairProgress();
+      this.comparingPairs = new List<ComparePair>(1);
+      this.currentProgress = new ProgressInfo();
+      this.doneProgress = new ProgressInfo();
       // Only the first database pair is used; VerifyProject rejects projects with none or with
       // more than one.
-      this.sessionResult = new SqlDataCompareResult((Devart.Compare.IMapping)project.Mapping[0].TableMapping);
+      this.sessionResult = new DataCompareResult((Devart.Compare.IMapping)project.Mapping[0].TableMapping);
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ namespace Devart.DataCompare.SQLServer
     /// Performs the data comparison operation as a synchronous method.
     /// </summary>
     /// <returns>The actual result of comparison (data actions, statistics, etc.)</returns>
-    public SqlDataCompareResult DoCompare()
+    public DataCompareResult DoCompare()
     {
       this.CheckIfNotDisposed();
       this.VerifyProject(this.project);
@@ -211,7 +211,7 @@ namespace Devart.DataCompare.SQLServer
     /// Gets current progress of the comparision operation in general.
     /// </summary>
     /// <returns>The current operation progress.</returns>
-    public ActualPairProgress GetProgress()
+    public ProgressInfo GetProgress()
     {
       return this.UpdateCurrentProgress();
     }
@@ -222,7 +222,7 @@ namespace Devart.DataCompare.SQLServer
     /// <param name="tablePair">The table pair, which progress is required.</param>
     /// <returns>The current table pair comparison progress.</returns>
     /// <exception cref="ArgumentException"><paramref name="tablePair"/> is not comparing in the current session.</exception>
-    public ActualPairProgress GetProgress(SqlTablePair tablePair)
+    public ProgressInfo GetProgress(SqlTablePair tablePair)
     {
       var pair = this.GetComparePair(tablePair);
       return pair.Progress;
@@ -255,17 +255,17 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private Task CreateMainTask(IList<SqlTablePair> selectedTablePairs)
+    private AsyncTask CreateMainTask(IList<SqlTablePair> selectedTablePairs)
     {
       // The second delegate supplies the task's reported state, which is the session-wide
       // progress.
-      var mainTask = new Task(this.MainTaskRoutine, this.GetMainTaskState);
+      var mainTask = new AsyncTask(this.MainTaskRoutine, this.GetMainTaskState);
       // Slot 0 holds the selected pairs; null means that every pair not excluded is compared.
       mainTask.Items[0] = selectedTablePairs;
       return mainTask;
     }
 
-    private object MainTaskRoutine(Task task)
+    private object MainTaskRoutine(AsyncTask task)
     {
       try
       {
@@ -280,12 +280,12 @@ namespace Devart.DataCompare.SQLServer
         if (pairsToCompare.Count == 0)
           return this.sessionResult;
 
-        this.allPairs = new List<QueuedPairProgress>(pairsToCompare.Count);
-        this.pairsMap = new Dictionary<SqlTablePair, QueuedPairProgress>(pairsToCompare.Count);
+        this.allPairs = new List<ComparePair>(pairsToCompare.Count);
+        this.pairsMap = new Dictionary<SqlTablePair, ComparePair>(pairsToCompare.Count);
         for (int i = 0; i < pairsToCompare.Count; i++)
         {
           var tablePair = pairsToCompare[i];
-          var pair = new QueuedPairProgress(tablePair);
+          var pair = new ComparePair(tablePair);
 
           this.allPairs.Add(pair);
           this.pairsMap.Add(tablePair, pair);
@@ -331,7 +331,7 @@ namespace Devart.DataCompare.SQLServer
         if (j == 0)
           return this.sessionResult;
 
-        this.queuedPairs = new List<QueuedPairProgress>(j);
+        this.queuedPairs = new List<ComparePair>(j);
         // Iterated backwards so that the queue keeps the project order and DequeuePairToCompare
         // can take the last element cheaply.
         for (int i = this.allPairs.Count - 1; i >= 0; i--)
@@ -372,8 +372,8 @@ namespace Devart.DataCompare.SQLServer
         // becomes 8.
         int parallelComparisonsCount = this.ChooseParallelComparisonsCount();
 
-        this.compareTasks = new List<Task>(parallelComparisonsCount);
-        this.comparingPairs = new List<QueuedPairProgress>(parallelComparisonsCount);
+        this.compareTasks = new List<AsyncTask>(parallelComparisonsCount);
+        this.comparingPairs = new List<ComparePair>(parallelComparisonsCount);
         for (int i = 0; i < parallelComparisonsCount; i++)
           this.compareTasks.Add(this.CreatePairComparisonTask());
 
@@ -424,7 +424,7 @@ namespace Devart.DataCompare.SQLServer
       return this.sessionResult;
     }
 
-    private object GetMainTaskState(Task task)
+    private object GetMainTaskState(AsyncTask task)
     {
       return this.GetProgress();
     }
@@ -437,9 +437,9 @@ namespace Devart.DataCompare.SQLServer
       get { return this.mainTask != null && this.mainTask.State == TaskState.Cancelled; }
     }
 
-    private QueuedPairProgress GetComparePair(SqlTablePair tablePair)
+    private ComparePair GetComparePair(SqlTablePair tablePair)
     {
-      QueuedPairProgress pairProgress;
+      ComparePair pairProgress;
       // Throws when the pair was not part of this run; pairsMap is null until a run has started.
       if (!this.pairsMap.TryGetValue(tablePair, out pairProgress))
         throw new ArgumentException("The specified table pair is not comparing in the current session.", "tablePair");
@@ -551,7 +551,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private void RearrangeColumnPairs(QueuedPairProgress comparePair)
+    private void RearrangeColumnPairs(ComparePair comparePair)
     {
       var tablePair = (SqlTablePair)comparePair.Pair;
       var tablePairOptions = tablePair.Owner.OptionsStorage;
@@ -636,7 +636,7 @@ namespace Devart.DataCompare.SQLServer
         comparePair.KeyIndexColumns.Add(tablePair.ColumnMapping[i]);
     }
 
-    private void BuildQueriesAndEstimateWork(IList<QueuedPairProgress> pairs)
+    private void BuildQueriesAndEstimateWork(IList<ComparePair> pairs)
     {
       var overwrite = this.project.Mapping.OptionsStorage.Overwrite.Get(this.project.Mapping[0]);
       var scriptingMode = this.project.Mapping.OptionsStorage.ScriptingMode.Get(this.project.Mapping[0]);
@@ -647,8 +647,8 @@ namespace Devart.DataCompare.SQLServer
       var targetRowCounts = ((ISqlDataSourceInternal)this.project.Target).ReadRowCount(
         ExtractEntities(pairs, p => ((SqlTablePair)p.Pair).Target), false);
 
-      var sourceKnownZeroRowCounts = new List<QueuedPairProgress>();
-      var targetKnownZeroRowCounts = new List<QueuedPairProgress>();
+      var sourceKnownZeroRowCounts = new List<ComparePair>();
+      var targetKnownZeroRowCounts = new List<ComparePair>();
 
       for (int i = 0; i < pairs.Count; i++)
       {
@@ -731,7 +731,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private static IList<IDbTableEntity> ExtractEntities(IList<QueuedPairProgress> pairs, Func<QueuedPairProgress, IDbTableEntity> predicate)
+    private static IList<IDbTableEntity> ExtractEntities(IList<ComparePair> pairs, Func<ComparePair, IDbTableEntity> predicate)
     {
       var entities = new List<IDbTableEntity>(pairs.Count);
       if (pairs.Count > 0)
@@ -753,27 +753,27 @@ namespace Devart.DataCompare.SQLServer
       return result;
     }
 
-    private Task CreatePairComparisonTask()
+    private AsyncTask CreatePairComparisonTask()
     {
-      var task = new Task(this.PairComparisonRoutine);
+      var task = new AsyncTask(this.PairComparisonRoutine);
       return task;
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-    private object PairComparisonRoutine(Task task)
+    private object PairComparisonRoutine(AsyncTask task)
     {
-      var sourceComparer = new RecordsComparer();
-      var targetComparer = new RecordsComparer();
+      var sourceComparer = new RecordProducer();
+      var targetComparer = new RecordProducer();
       var sourceReadyEvent = new AutoResetEvent(false);
       var targetReadyEvent = new AutoResetEvent(false);
       var waitHandles = new WaitHandle[] { sourceReadyEvent, targetReadyEvent };
-      Task sourceReadingTask = null;
-      Task targetReadingTask = null;
+      AsyncTask sourceReadingTask = null;
+      AsyncTask targetReadingTask = null;
       // Each worker keeps taking pairs from the shared queue until the queue is empty or a cancel
       // is requested.
       while (!this.IsCancelRequested)
       {
-        QueuedPairProgress pair;
+        ComparePair pair;
         try
         {
           pair = this.DequeuePairToCompare();
@@ -881,13 +881,13 @@ namespace Devart.DataCompare.SQLServer
             pair.Result.cache = new TempDataCache(cacheDirectory, compressCache, inMemoryCache);
             var keyPairsSortOrder = GetKeyPairsSortOrder(pair.Target.Query, pair.Target.Serializer.columns);
 
-            ResultStoreScheme storeResults;
-            ResultStoreScheme accountResults;
+            RecordFlags storeResults;
+            RecordFlags accountResults;
             GetStoreAndAccountResults(tablePair, out storeResults, out accountResults);
             pair.Result.sourceFlags = storeResults;
             pair.Result.targetFlags = accountResults;
 
-            pair.UnmatchedKeyPolicyImplementation = new KeyPairSynchronizer(
+            pair.UnmatchedKeyPolicyImplementation = new DataSynchronizer(
               pair.ColumnsIndexCount,
               pair.ColumnsCompareCount,
               pair.ColumnsOtherCount,
@@ -962,9 +962,9 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private Task CreateRecordsReadingTask(QueuedPairProgress pair, AutoResetEvent readyEvent, QueuedTableSide side, RecordsComparer recordsReader, RecordSerializer recordSerializer)
+    private AsyncTask CreateRecordsReadingTask(ComparePair pair, AutoResetEvent readyEvent, PairSide side, RecordProducer recordsReader, RecordSerializer recordSerializer)
     {
-      var task = new Task(this.ReadRecordsRoutine);
+      var task = new AsyncTask(this.ReadRecordsRoutine);
       task.Items[0] = readyEvent;
       task.Items[1] = pair;
       task.Items[2] = side;
@@ -974,7 +974,7 @@ namespace Devart.DataCompare.SQLServer
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-    private object ReadRecordsRoutine(Task task)
+    private object ReadRecordsRoutine(AsyncTask task)
     {
       var readyEvent = (AutoResetEvent)task.Items[0];
       var pair = (ComparePair)task.Items[1];
@@ -1048,7 +1048,7 @@ namespace Devart.DataCompare.SQLServer
       return null;
     }
 
-    private void CancelPairComparison(QueuedPairProgress pair)
+    private void CancelPairComparison(ComparePair pair)
     {
       // The flag is set before the abort, so code that sees the failure of the cancelled command
       // treats it as a cancel and not as an error.
@@ -1058,7 +1058,7 @@ namespace Devart.DataCompare.SQLServer
       AbortPairComparison(pair);
     }
 
-    private void AbortPairComparison(QueuedPairProgress pair)
+    private void AbortPairComparison(ComparePair pair)
     {
       if (pair.UnmatchedKeyPolicyImplementation != null)
         pair.UnmatchedKeyPolicyImplementation.Cancel();
@@ -1068,14 +1068,14 @@ namespace Devart.DataCompare.SQLServer
         ((LiveDbSelectCommand)pair.Target.Command).Cancel();
     }
 
-    private QueuedPairProgress DequeuePairToCompare()
+    private ComparePair DequeuePairToCompare()
     {
       // Checked once without the lock as a quick exit and again under the lock, since another
       // worker may take the last pair.
       if (this.queuedPairs.Count == 0)
         return null;
       int index;
-      QueuedPairProgress pair;
+      ComparePair pair;
       lock (this.syncObject)
       {
         if (this.queuedPairs.Count == 0)
@@ -1091,12 +1091,12 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private int SelectBestPairForParallelComparison(List<QueuedPairProgress> queuedPairs, List<QueuedPairProgress> pairsInProgress)
+    private int SelectBestPairForParallelComparison(List<ComparePair> queuedPairs, List<ComparePair> pairsInProgress)
     {
       return queuedPairs.Count - 1;
     }
 
-    private static void GetStoreAndAccountResults(SqlTablePair tablePair, out ResultStoreScheme storeResults, out ResultStoreScheme accountResults)
+    private static void GetStoreAndAccountResults(SqlTablePair tablePair, out RecordFlags storeResults, out RecordFlags accountResults)
     {
       var settings = tablePair.Owner.OptionsStorage;
       storeResults = default(RecordFlags);
@@ -1122,7 +1122,7 @@ namespace Devart.DataCompare.SQLServer
       accountResults = RecordFlags.Key | RecordFlags.Nullable | RecordFlags.Indexed | RecordFlags.Compressed | RecordFlags.Cached;
     }
 
-    private IList<SortOrder> GetKeyPairsSortOrder(SqlPreparedQuery query, ValueSerializer[] serializers)
+    private IList<SortOrder> GetKeyPairsSortOrder(TableDescriptor query, ValueSerializer[] serializers)
     {
       var result = new List<SortOrder>();
       // Walks the ORDER BY entries; index advances only past unsorted entries, and the list stops
@@ -1147,7 +1147,7 @@ namespace Devart.DataCompare.SQLServer
       return result;
     }
 
-    private void SelectSerializersAndComparers(QueuedPairProgress comparePair, out RecordSerializer sourceSerializer, out RecordSerializer targetSerializer, out ValueComparer[] comparers, out ValueComparer[] sourceUniqueComparers, out ValueComparer[] targetUniqueComparers)
+    private void SelectSerializersAndComparers(ComparePair comparePair, out RecordSerializer sourceSerializer, out RecordSerializer targetSerializer, out ValueComparer[] comparers, out ValueComparer[] sourceUniqueComparers, out ValueComparer[] targetUniqueComparers)
     {
       var tablePair = (SqlTablePair)comparePair.Pair;
       var tablePairSettings = tablePair.Owner.OptionsStorage;
@@ -1185,7 +1185,7 @@ namespace Devart.DataCompare.SQLServer
       targetSerializer = new RecordSerializer(targetValueSerializers, comparePair.Target, comparePair.Progress, false);
     }
 
-    private ActualPairProgress UpdateCurrentProgress()
+    private ProgressInfo UpdateCurrentProgress()
     {
       lock (this.syncObject)
       {
@@ -1220,7 +1220,7 @@ namespace Devart.DataCompare.SQLServer
       return this.currentProgress;
     }
 
-    private void UpdateDoneProgress(ActualPairProgress pairProgress)
+    private void UpdateDoneProgress(ProgressInfo pairProgress)
     {
       // Called from OnTableComparisonFinished while the lock is already held; the lock in C#
       // allows the same thread to enter again.
@@ -1241,7 +1241,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private void OnTableComparisonStarted(QueuedPairProgress pair)
+    private void OnTableComparisonStarted(ComparePair pair)
     {
       // Resets the state so that a pair that is started and then cancelled at once still passes
       // through Idle.
@@ -1262,7 +1262,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private void OnTableComparisonFinished(QueuedPairProgress pair)
+    private void OnTableComparisonFinished(ComparePair pair)
     {
       pair.Result.GetStatistics().endTime = DateTime.Now;
       pair.Result.GetStatistics().duration = pair.Result.GetStatistics().endTime - pair.Result.GetStatistics().startTime;

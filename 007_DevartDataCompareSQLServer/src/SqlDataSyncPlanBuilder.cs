@@ -25,7 +25,7 @@ namespace Devart.DataCompare.SQLServer
         private const long DropIndexMinRows = 1000;
         private const double DropIndexMaxRatio = 3;
 
-        internal static SqlDataSyncPlan Build(SqlDataProject project, SqlDataCompareResult compareResult)
+        internal static SqlDataSyncPlan Build(SqlDataProject project, DataCompareResult compareResult)
         {
             if (project == null)
                 throw new ArgumentNullException("project");
@@ -66,7 +66,7 @@ namespace Devart.DataCompare.SQLServer
             stepDependencies.Add(new Dependency<SqlDataSyncStep>(reInserts, updates));
             stepDependencies.Add(new Dependency<SqlDataSyncStep>(inserts, reInserts));
 
-            Dictionary<HierarchicalEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateSteps = new Dictionary<HierarchicalEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
+            Dictionary<IDbEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateSteps = new Dictionary<IDbEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
 
             for (int i = 0; i < allTablePairs.Count; i++)
             {
@@ -225,7 +225,7 @@ namespace Devart.DataCompare.SQLServer
                         IDbEntityCollection indexes = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("Indexes");
                         if (indexes.Count > 0)
                         {
-                            List<SqlColumnEntity> keyColumns = new List<SqlColumnEntity>();
+                            List<SqlColumn> keyColumns = new List<SqlColumn>();
                             // The key columns are taken as the leading mapped columns flagged
                             // IsKey, and the loop stops at the first column that is not a key.
                             for (int j = 0; j < tablePair.ColumnMapping.Count; j++)
@@ -345,17 +345,17 @@ namespace Devart.DataCompare.SQLServer
 
                             bool sortInTempDB = optionsStorage.SortInTempDB.Get(tablePair);
 
-                            Dictionary<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateFullTextSteps = new Dictionary<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
-                            List<KeyValuePair<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>> unresolvedFullTextIndexes = new List<KeyValuePair<SqlFullTextIndexEntity, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>>();
+                            Dictionary<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>> dropCreateFullTextSteps = new Dictionary<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>();
+                            List<KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>> unresolvedFullTextIndexes = new List<KeyValuePair<FullTextIndex, KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>>>();
 
-                            SqlFullTextCatalogEntity fullTextCatalog = null;
+                            FullTextIndex fullTextCatalog = null;
                             // Finds the full-text index. Its key index is managed with it and is
                             // not dropped on its own.
-                            for (int j = 0; (fullTextCatalog == null) && (j < indexes.Count); fullTextCatalog = indexes[j] as SqlFullTextCatalogEntity, j++) ;
+                            for (int j = 0; (fullTextCatalog == null) && (j < indexes.Count); fullTextCatalog = indexes[j] as FullTextIndex, j++) ;
 
                             for (int j = 0; j < indexes.Count; j++)
                             {
-                                SqlIndexEntity index = (SqlIndexEntity)indexes[j];
+                                SqlIndex index = (SqlIndex)indexes[j];
 
                                 if (index.EntityType == "FullTextIndex")
                                     continue;
@@ -381,7 +381,7 @@ namespace Devart.DataCompare.SQLServer
                                         {
                                             bool timestampNotNull = false;
                                             IDbEntityCollection columns = (IDbEntityCollection)tableIndex.Parent.GetPart("Columns");
-                                            for (int k = 0; (k < columns.Count) && (timestampNotNull == false); timestampNotNull = ((SqlColumnEntity)columns[k]).IsTimestamp(), k++) ;
+                                            for (int k = 0; (k < columns.Count) && (timestampNotNull == false); timestampNotNull = ((SqlColumn)columns[k]).IsTimestamp(), k++) ;
                                             if (timestampNotNull)
                                                 continue;
                                         }
@@ -434,7 +434,7 @@ namespace Devart.DataCompare.SQLServer
                                         dropCreateSteps.Add(tableIndex, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep));
                                     }
 
-                                    SqlFullTextIndexEntity fullTextIndex = index as SqlFullTextIndexEntity;
+                                    FullTextIndex fullTextIndex = index as FullTextIndex;
                                     if (fullTextIndex != null)
                                     {
                                         dropCreateFullTextSteps.Add(fullTextIndex, new KeyValuePair<SqlDataSyncStep, SqlDataSyncStep>(dropStep, createStep));
@@ -486,7 +486,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 for (int j = 0; j < unresolvedFullTextIndexes.Count; j++)
                                 {
-                                    SqlFullTextIndexEntity trackIndex = unresolvedFullTextIndexes[j].Key;
+                                    FullTextIndex trackIndex = unresolvedFullTextIndexes[j].Key;
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> trackSteps = dropCreateFullTextSteps[trackIndex];
 
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> steps = unresolvedFullTextIndexes[j].Value;
@@ -497,7 +497,7 @@ namespace Devart.DataCompare.SQLServer
                                 }
                                 for (int j = 0; j < unresolvedFullTextIndexes.Count; j++)
                                 {
-                                    SqlFullTextIndexEntity trackIndex = unresolvedFullTextIndexes[j].Key;
+                                    FullTextIndex trackIndex = unresolvedFullTextIndexes[j].Key;
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> trackSteps = dropCreateFullTextSteps[trackIndex];
 
                                     KeyValuePair<SqlDataSyncStep, SqlDataSyncStep> steps = unresolvedFullTextIndexes[j].Value;
@@ -517,11 +517,11 @@ namespace Devart.DataCompare.SQLServer
                             YesNoAuto reseedIdentity = optionsStorage.ReseedIdentity.Get(tablePair);
                             if (reseedIdentity != YesNoAuto.No)
                             {
-                                SqlColumnEntity identityColumn = null;
+                                SqlColumn identityColumn = null;
                                 IDbEntityCollection tableColumns = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("Columns");
                                 for (int j = 0; j < tableColumns.Count; j++)
                                 {
-                                    SqlColumnEntity column = (SqlColumnEntity)tableColumns[j];
+                                    SqlColumn column = (SqlColumn)tableColumns[j];
                                     if (column.IsIdentity)
                                     {
                                         identityColumn = column;
@@ -551,7 +551,7 @@ namespace Devart.DataCompare.SQLServer
                                 if (reseed)
                                 {
                                     SqlDataSyncStep_ReseedIdentity reseedStep = new SqlDataSyncStep_ReseedIdentity();
-                                    reseedStep.Table = (TableEntity)tablePair.Target;
+                                    reseedStep.Table = (SqlTable)tablePair.Target;
                                     reseedStep.SafeAzureSupport = safeAzureSupport;
                                     ReseedMethods reseedMethod = optionsStorage.ReseedMethod.Get(tablePair);
                                     // SourceCopy copies the source's current identity value when
@@ -581,17 +581,17 @@ namespace Devart.DataCompare.SQLServer
                         if (!isAzure || ((IDbEntity)tablePair.Target).EntityType == "Table")
                         {
                             IDbEntityCollection triggers = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("Triggers");
-                            List<SqlTriggerEntity> triggersToEdit = null;
+                            List<DmlTrigger> triggersToEdit = null;
                             for (int j = 0; j < triggers.Count; j++)
                             {
-                                SqlTriggerEntity trigger = (SqlTriggerEntity)triggers[j];
+                                DmlTrigger trigger = (DmlTrigger)triggers[j];
                                 if (trigger.IsEnabled)
                                 {
                                     if (disableTriggers == YesNoAuto.Yes)
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
@@ -600,7 +600,7 @@ namespace Devart.DataCompare.SQLServer
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
@@ -608,7 +608,7 @@ namespace Devart.DataCompare.SQLServer
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
@@ -616,7 +616,7 @@ namespace Devart.DataCompare.SQLServer
                                     {
                                         if (triggersToEdit == null)
                                         {
-                                            triggersToEdit = new List<SqlTriggerEntity>();
+                                            triggersToEdit = new List<DmlTrigger>();
                                         }
                                         triggersToEdit.Add(trigger);
                                     }
@@ -626,7 +626,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 for (int j = 0; j < triggersToEdit.Count; j++)
                                 {
-                                    SqlTriggerEntity trigger = triggersToEdit[j];
+                                    DmlTrigger trigger = triggersToEdit[j];
 
                                     SqlDataSyncStep_DisableDMLTrigger disableTrigger = new SqlDataSyncStep_DisableDMLTrigger();
                                     disableTrigger.Trigger = trigger;
@@ -652,7 +652,7 @@ namespace Devart.DataCompare.SQLServer
                         IDbEntityCollection constraints = (IDbEntityCollection)((IDbEntity)tablePair.Target).GetPart("CheckConstraints");
                         for (int j = 0; j < constraints.Count; j++)
                         {
-                            SqlCheckConstraintEntity constraint = (SqlCheckConstraintEntity)constraints[j];
+                            CheckConstraintEntity constraint = (CheckConstraintEntity)constraints[j];
                             if (constraint.IsEnabled)
                             {
                                 SqlDataSyncStep_DisableCheckConstraint disableConstraintStep = new SqlDataSyncStep_DisableCheckConstraint();
@@ -674,18 +674,18 @@ namespace Devart.DataCompare.SQLServer
             if (((IDbEntity)databasePair.Target).IsPartAvailable("Tables"))
             {
                 // resolve foreign keys
-                HashSet<SqlForeignKeyEntity> unresolvedForeignKeys = new HashSet<SqlForeignKeyEntity>();
-                List<Dependency<TableEntity>> fkDependencies = new List<Dependency<TableEntity>>();
-                List<TableEntity> tables = new List<TableEntity>(databasePair.Target.Tables.Count);
+                HashSet<SqlForeignKey> unresolvedForeignKeys = new HashSet<SqlForeignKey>();
+                List<Dependency<SqlTable>> fkDependencies = new List<Dependency<SqlTable>>();
+                List<SqlTable> tables = new List<SqlTable>(databasePair.Target.Tables.Count);
                 // Every target table is scanned, not only the synced ones, because a key on an
                 // untouched table can still reference a table that changes.
-                foreach (TableEntity table in databasePair.Target.Tables)
+                foreach (SqlTable table in databasePair.Target.Tables)
                 {
                     tables.Add(table);
                 }
                 for (int i = 0; i < tables.Count; i++)
                 {
-                    TableEntity table = tables[i];
+                    SqlTable table = tables[i];
 
                     if (((IDbEntity)table).IsPartAvailable("ForeignKeys"))
                     {
@@ -700,9 +700,9 @@ namespace Devart.DataCompare.SQLServer
 
                         for (int j = 0; j < fkeys.Count; j++)
                         {
-                            SqlForeignKeyEntity fkey = (SqlForeignKeyEntity)fkeys[j];
+                            SqlForeignKey fkey = (SqlForeignKey)fkeys[j];
 
-                            TableEntity refTable = null;
+                            SqlTable refTable = null;
                             Index refPrimaryKey = null;
                             // A reference that can't be resolved leaves refTable null, and the key
                             // is then only dropped if an option calls for it.
@@ -825,7 +825,7 @@ namespace Devart.DataCompare.SQLServer
                             }
                             else if ((refTable != null) && (table != refTable))
                             {
-                                fkDependencies.Add(new Dependency<TableEntity>(table, refTable, fkey));
+                                fkDependencies.Add(new Dependency<SqlTable>(table, refTable, fkey));
                                 unresolvedForeignKeys.Add(fkey);
                             }
                         }
@@ -834,14 +834,14 @@ namespace Devart.DataCompare.SQLServer
 
                 // resolve cyclic foreign keys
 
-                List<SqlForeignKeyEntity> removedFKs = new List<SqlForeignKeyEntity>();
+                List<SqlForeignKey> removedFKs = new List<SqlForeignKey>();
                 FindAndSolveFKCycles(tables, fkDependencies, targetTableStepsMap, removedFKs);
                 for (int j = 0; j < removedFKs.Count; j++)
                 {
-                    SqlForeignKeyEntity fkey = removedFKs[j];
+                    SqlForeignKey fkey = removedFKs[j];
                     // A removed key always belongs to a table with steps, because
                     // FindAndSolveFKCycles records only those.
-                    TableSteps tableSteps = targetTableStepsMap[(TableEntity)((IDbEntity)fkey).Parent];
+                    TableSteps tableSteps = targetTableStepsMap[(SqlTable)((IDbEntity)fkey).Parent];
 
                     SqlDataSyncStep_DropForeignKey dropStep = new SqlDataSyncStep_DropForeignKey();
                     dropStep.ForeignKey = fkey;
@@ -859,10 +859,10 @@ namespace Devart.DataCompare.SQLServer
                 }
                 // add remaining dependecies
 
-                foreach (SqlForeignKeyEntity fkey in unresolvedForeignKeys)
+                foreach (SqlForeignKey fkey in unresolvedForeignKeys)
                 {
                     TableSteps parentSteps;
-                    targetTableStepsMap.TryGetValue((TableEntity)((IDbEntity)fkey).Parent, out parentSteps);
+                    targetTableStepsMap.TryGetValue((SqlTable)((IDbEntity)fkey).Parent, out parentSteps);
 
                     TableSteps refTableSteps;
                     targetTableStepsMap.TryGetValue((SqlTable)fkey.Table, out refTableSteps);
@@ -1073,10 +1073,10 @@ namespace Devart.DataCompare.SQLServer
                         }
                     }
                     IDbEntityCollection triggers = databasePair.Target.Triggers;
-                    List<SqlDDLTriggerEntity> triggersToEdit = null;
+                    List<DdlTrigger> triggersToEdit = null;
                     for (int j = 0; j < triggers.Count; j++)
                     {
-                        SqlDDLTriggerEntity trigger = (SqlDDLTriggerEntity)triggers[j];
+                        DdlTrigger trigger = (DdlTrigger)triggers[j];
                         if (trigger.IsEnabled)
                         {
                             bool includeInEdit = false;
@@ -1102,7 +1102,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 if (triggersToEdit == null)
                                 {
-                                    triggersToEdit = new List<SqlDDLTriggerEntity>();
+                                    triggersToEdit = new List<DdlTrigger>();
                                 }
                                 // Triggers that react to ALTER TRIGGER are disabled first and
                                 // enabled last, so disabling or enabling the other triggers
@@ -1122,7 +1122,7 @@ namespace Devart.DataCompare.SQLServer
                     {
                         for (int j = 0; j < triggersToEdit.Count; j++)
                         {
-                            SqlDDLTriggerEntity trigger = triggersToEdit[j];
+                            DdlTrigger trigger = triggersToEdit[j];
 
                             SqlDataSyncStep_DisableDDLTrigger step = new SqlDataSyncStep_DisableDDLTrigger();
                             step.Trigger = trigger;
@@ -1130,7 +1130,7 @@ namespace Devart.DataCompare.SQLServer
                         }
                         for (int j = triggersToEdit.Count - 1; j >= 0; j--)
                         {
-                            SqlDDLTriggerEntity trigger = triggersToEdit[j];
+                            DdlTrigger trigger = triggersToEdit[j];
 
                             SqlDataSyncStep_EnableDDLTrigger step = new SqlDataSyncStep_EnableDDLTrigger();
                             step.Trigger = trigger;
@@ -1285,10 +1285,10 @@ namespace Devart.DataCompare.SQLServer
         /// table in the cycle has steps, it cuts just one edge so the loop still ends, and no key
         /// is recorded for it.
         /// </summary>
-        private static void FindAndSolveFKCycles(List<TableEntity> tables, List<Dependency<TableEntity>> fkDependencies, Dictionary<IDbEntity, TableSteps> tableStepsMap, List<SqlForeignKeyEntity> removedFKs) {
-            List<ObjectWrapper<TableEntity>> tableWrappers = MakeWrappers(tables, fkDependencies);
+        private static void FindAndSolveFKCycles(List<SqlTable> tables, List<Dependency<SqlTable>> fkDependencies, Dictionary<IDbEntity, TableSteps> tableStepsMap, List<SqlForeignKey> removedFKs) {
+            List<ObjectWrapper<SqlTable>> tableWrappers = MakeWrappers(tables, fkDependencies);
 
-            List<ObjectWrapper<TableEntity>> wrapperPath = new List<ObjectWrapper<TableEntity>>();
+            List<ObjectWrapper<SqlTable>> wrapperPath = new List<ObjectWrapper<SqlTable>>();
             List<int> indexPath = new List<int>();
 
             int cycleCount = 0;
@@ -1298,14 +1298,14 @@ namespace Devart.DataCompare.SQLServer
 
                 for (int i = 0; i < tableWrappers.Count; i++)
                 {
-                    ObjectWrapper<TableEntity> wrapper = tableWrappers[i];
+                    ObjectWrapper<SqlTable> wrapper = tableWrappers[i];
                     wrapper.Processed = false;
                     wrapper.Index = -1;
                 }
                 // Depth-first search over the non-ignored edges. Index is a wrapper's position on
                 // the current path, or -1 when it is not on the path, so meeting a wrapper with a
                 // non-negative Index means a cycle has been closed.
-                foreach (ObjectWrapper<TableEntity> wrapper in tableWrappers)
+                foreach (ObjectWrapper<SqlTable> wrapper in tableWrappers)
                 {
                     if (wrapper.Processed)
                         continue;
@@ -1324,9 +1324,9 @@ namespace Devart.DataCompare.SQLServer
                     while (wrapperPath.Count != 0)
                     {
                         int lastIndex = wrapperPath.Count - 1;
-                        ObjectWrapper<TableEntity> testWrapper = wrapperPath[lastIndex];
+                        ObjectWrapper<SqlTable> testWrapper = wrapperPath[lastIndex];
                         int dependenceIndex = indexPath[lastIndex];
-                        List<Dependency<ObjectWrapper<TableEntity>>> dependencies = testWrapper.DependsOn;
+                        List<Dependency<ObjectWrapper<SqlTable>>> dependencies = testWrapper.DependsOn;
 
                         if ((dependencies == null) || (dependenceIndex >= dependencies.Count))
                         {
@@ -1339,7 +1339,7 @@ namespace Devart.DataCompare.SQLServer
                         }
                         else
                         {
-                            Dependency<ObjectWrapper<TableEntity>> edge = dependencies[dependenceIndex];
+                            Dependency<ObjectWrapper<SqlTable>> edge = dependencies[dependenceIndex];
                             // The next edge to try is stored before the current one is handled.
                             // That is why the edge just taken is found at indexPath[j] - 1 when
                             // the cycle is rebuilt.
@@ -1348,7 +1348,7 @@ namespace Devart.DataCompare.SQLServer
                             if (edge.Ignore)
                                 continue;
 
-                            ObjectWrapper<TableEntity> dependentWrapper = edge.DependsOn;
+                            ObjectWrapper<SqlTable> dependentWrapper = edge.DependsOn;
                             int wrapperIndex = dependentWrapper.Index;
                             // Index == last position means a self-reference. Self-references never
                             // reach fkDependencies, so in practice this branch only handles
@@ -1370,12 +1370,12 @@ namespace Devart.DataCompare.SQLServer
                             }
 
                             // cycle
-                            List<Dependency<ObjectWrapper<TableEntity>>> cycle = new List<Dependency<ObjectWrapper<TableEntity>>>();
+                            List<Dependency<ObjectWrapper<SqlTable>>> cycle = new List<Dependency<ObjectWrapper<SqlTable>>>();
                             // The cycle is the chain of edges taken from the wrapper that was met
                             // again up to the top of the path.
                             for (int j = wrapperIndex; j < wrapperPath.Count; j++)
                             {
-                                ObjectWrapper<TableEntity> cycleWrapper = wrapperPath[j];
+                                ObjectWrapper<SqlTable> cycleWrapper = wrapperPath[j];
                                 int searchIndex = indexPath[j] - 1;
                                 cycle.Add(cycleWrapper.DependsOn[searchIndex]);
                             }
@@ -1383,13 +1383,13 @@ namespace Devart.DataCompare.SQLServer
                             int saved = 0;
                             for (int j = 0; j < cycle.Count; j++)
                             {
-                                Dependency<ObjectWrapper<TableEntity>> cycleEdge = cycle[j];
+                                Dependency<ObjectWrapper<SqlTable>> cycleEdge = cycle[j];
                                 // Cutting the edge of a table that has steps turns into a real
                                 // drop and recreate of that key, so the data steps may run in any
                                 // order.
                                 if (tableStepsMap.ContainsKey(cycleEdge.Object.Object))
                                 {
-                                    removedFKs.Add((SqlForeignKeyEntity)cycleEdge.Tag);
+                                    removedFKs.Add((SqlForeignKey)cycleEdge.Tag);
 
                                     cycleEdge.Ignore = true;
                                     cycleEdge.DependsOn.UsedByCount--;
@@ -1400,7 +1400,7 @@ namespace Devart.DataCompare.SQLServer
                             {
                                 for (int j = 0; j < cycle.Count; j++)
                                 {
-                                    Dependency<ObjectWrapper<TableEntity>> cycleEdge = cycle[j];
+                                    Dependency<ObjectWrapper<SqlTable>> cycleEdge = cycle[j];
                                     if (cycleEdge.Ignore == false)
                                     {
                                         cycleEdge.Ignore = true;

@@ -23,10 +23,10 @@ namespace Devart.DataCompare.SQLServer
 		private SqlDataProject project;
 		private DataCompareResult compareResult;
 
-		private LTask prepareTask;
+		private AsyncTask prepareTask;
 		private IAsyncTask sourcePrepareTask;
 		private IAsyncTask targetPrepareTask;
-		private LTask syncTask;
+		private AsyncTask syncTask;
 
 		private SqlScriptGenerator scriptGenerator;
 		private SqlScriptConsumer scriptConsumer;
@@ -87,7 +87,7 @@ namespace Devart.DataCompare.SQLServer
 			// Prepare runs on its own task; the completion handler clears the prepare tasks and
 			// sets the stage to Complete, so GetProgress and Cancel see no stale prepare state
 			// afterwards.
-			this.prepareTask = new LTask(TaskRoutine_Prepare);
+			this.prepareTask = new AsyncTask(TaskRoutine_Prepare);
 			this.prepareTask.AddCompletedHandler(new EventHandler(prepareTask_Completed));
 			this.prepareTask.Start();
 
@@ -123,7 +123,7 @@ namespace Devart.DataCompare.SQLServer
 				throw new InvalidOperationException("Preparation failed.", task.Error);
 		}
 
-		private object TaskRoutine_Prepare(LTask task)
+		private object TaskRoutine_Prepare(AsyncTask task)
 		{
 			// Only the first database pair of the mapping is prepared and synchronized.
 			SqlDatabasePair dbPair = this.project.Mapping[0];
@@ -272,7 +272,7 @@ namespace Devart.DataCompare.SQLServer
 			this.errors = new List<SqlDataSyncError>();
 			this.startTimestamp = DateTime.Now;
 
-			this.syncTask = new LTask(this.TaskRoutine_Synchronize);
+			this.syncTask = new AsyncTask(this.TaskRoutine_Synchronize);
 			this.syncTask.AddCompletedHandler(new EventHandler(this.syncTask_Completed));
 			this.syncTask.Start();
 
@@ -322,7 +322,7 @@ namespace Devart.DataCompare.SQLServer
 			return (SqlDataSyncSessionResult)task.Result;
 		}
 
-		private object TaskRoutine_Synchronize(LTask task)
+		private object TaskRoutine_Synchronize(AsyncTask task)
 		{
 			try
 			{
@@ -654,8 +654,8 @@ namespace Devart.DataCompare.SQLServer
 					// used instead.
 					if (this.sourcePrepareTask != null && this.targetPrepareTask != null)
 					{
-						ProgressTask srcTask = (ProgressTask)this.sourcePrepareTask.AsyncState;
-						ProgressTask dstTask = (ProgressTask)this.targetPrepareTask.AsyncState;
+						ProgressTracker srcTask = (ProgressTracker)this.sourcePrepareTask.AsyncState;
+						ProgressTracker dstTask = (ProgressTracker)this.targetPrepareTask.AsyncState;
 						if (srcTask != null && dstTask != null)
 						{
 							this.progress.TotalProgress = (srcTask.GetProgress() + dstTask.GetProgress()) * 0.5f;

@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The foreign key entity.
         /// </value>
-        public SqlTableForeignKey ForeignKey { get; internal set; }
+        public SqlForeignKey ForeignKey { get; internal set; }
 
         /// <summary>
         /// Gets the value indicating whether the foreign key should be checked.

@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The check constraint entity.
         /// </value>
-        public SqlTableCheckConstraint Constraint { get; internal set; }
+        public CheckConstraintEntity Constraint { get; internal set; }
     }
 }

@@ -9,8 +9,8 @@ namespace Devart.DataCompare.SQLServer
     public sealed class SqlDataSyncStep_DisableDDLTrigger : SqlDataSyncStep
     {
         /// <summary>
-        /// Only the assembly can create this step. It holds a database-level trigger as an
-        /// SqlDatabaseTrigger, where the DML steps hold a table trigger.
+        /// Only the assembly can create this step. It holds a database-level trigger as a
+        /// DdlTrigger, where the DML steps hold a table trigger.
         /// </summary>
         internal SqlDataSyncStep_DisableDDLTrigger()
         {
@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The database trigger entity.
         /// </value>
-        public SqlDatabaseTrigger Trigger { get; internal set; }
+        public DdlTrigger Trigger { get; internal set; }
     }
 }

@@ -9,8 +9,8 @@ namespace Devart.DataCompare.SQLServer
     public sealed class SqlDataSyncStep_DisableDMLTrigger : SqlDataSyncStep
     {
         /// <summary>
-        /// Only the assembly can create this step. It holds a table-level trigger as an
-        /// SqlTableTrigger, where the DDL steps hold a database trigger.
+        /// Only the assembly can create this step. It holds a table-level trigger as a
+        /// DmlTrigger, where the DDL steps hold a database trigger.
         /// </summary>
         internal SqlDataSyncStep_DisableDMLTrigger()
         {
@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The table trigger entity.
         /// </value>
-        public SqlTableTrigger Trigger { get; internal set; }
+        public DmlTrigger Trigger { get; internal set; }
     }
 }

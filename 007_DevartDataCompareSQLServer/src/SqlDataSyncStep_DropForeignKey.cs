@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The foreign key entity.
         /// </value>
-        public SqlTableForeignKey ForeignKey { get; internal set; }
+        public SqlForeignKey ForeignKey { get; internal set; }
 
         /// <summary>
         /// This flag is internal, so it is not visible outside the assembly. The same flag appears

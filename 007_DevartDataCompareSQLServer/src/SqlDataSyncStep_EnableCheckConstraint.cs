@@ -33,7 +33,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The check constraint entity.
         /// </value>
-        public SqlTableCheckConstraint Constraint { get; internal set; }
+        public CheckConstraintEntity Constraint { get; internal set; }
 
         /// <summary>
         /// Gets the value indicating whether the check constraint should be checked.

@@ -9,7 +9,7 @@ namespace Devart.DataCompare.SQLServer
     public sealed class SqlDataSyncStep_EnableDDLTrigger : SqlDataSyncStep
     {
         /// <summary>
-        /// Only the assembly can create this step. It holds the same SqlDatabaseTrigger type as the
+        /// Only the assembly can create this step. It holds the same DdlTrigger type as the
         /// matching disable step.
         /// </summary>
         internal SqlDataSyncStep_EnableDDLTrigger()
@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The database trigger entity.
         /// </value>
-        public SqlDatabaseTrigger Trigger { get; internal set; }
+        public DdlTrigger Trigger { get; internal set; }
     }
 }

@@ -9,7 +9,7 @@ namespace Devart.DataCompare.SQLServer
     public sealed class SqlDataSyncStep_EnableDMLTrigger : SqlDataSyncStep
     {
         /// <summary>
-        /// Only the assembly can create this step. It holds the same SqlTableTrigger type as the
+        /// Only the assembly can create this step. It holds the same DmlTrigger type as the
         /// matching disable step.
         /// </summary>
         internal SqlDataSyncStep_EnableDMLTrigger()
@@ -32,6 +32,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The table trigger entity.
         /// </value>
-        public SqlTableTrigger Trigger { get; internal set; }
+        public DmlTrigger Trigger { get; internal set; }
     }
 }

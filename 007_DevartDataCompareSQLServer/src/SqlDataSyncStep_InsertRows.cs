@@ -15,7 +15,7 @@ namespace Devart.DataCompare.SQLServer
         /// The comparison result supplies both Table and RecordCount, so they throw if it is still
         /// null when read.
         /// </summary>
-        internal SqlTableComparingResult Result;
+        internal TableCompareResult Result;
         /// <summary>
         /// The key index is set by the code that builds the plan and is not used in this file.
         /// </summary>

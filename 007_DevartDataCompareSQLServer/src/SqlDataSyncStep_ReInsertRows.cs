@@ -15,11 +15,11 @@ namespace Devart.DataCompare.SQLServer
         /// <summary>
         /// Table reads Result.GetPair(), so it throws if Result is still null.
         /// </summary>
-        internal SqlTableComparingResult Result;
+        internal TableCompareResult Result;
         /// <summary>
         /// RecordCount reads this selection, not one taken from Result.
         /// </summary>
-        internal SqlTableSelection Selection;
+        internal IndexSet Selection;
         internal Index KeyIndex;
 
         internal SqlDataSyncStep_ReInsertRows()

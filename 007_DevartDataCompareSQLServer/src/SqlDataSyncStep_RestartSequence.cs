@@ -33,7 +33,7 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The sequence entity.
         /// </value>
-        public SqlSequence Sequence { get; internal set; }
+        public Sequence Sequence { get; internal set; }
 
         /// <summary>
         /// Gets the new value for the sequence.

@@ -36,7 +36,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    internal override SqlValueCacheInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
       return new ColumnDescriptor(32, true, IsNullable);
     }
@@ -516,7 +516,7 @@ namespace Devart.DataCompare.SQLServer
           garray += 8;
           // Skips the tag, the collation hash and the maximum length. Text types are returned as a
           // text stream over the same bytes.
-          return new TextStream(CreateByteStream(garray), true);
+          return new CharStreamAdapter(CreateByteStream(garray), true);
       }
       // Only binary and character base types can be streamed.
       throw new NotSupportedException();

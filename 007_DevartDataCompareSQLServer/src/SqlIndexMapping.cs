@@ -169,13 +169,13 @@ namespace Devart.DataCompare.SQLServer
 			bool descOption = false;
 			for (int i = 0, o1 = 0, o2 = 0; i < sourceColumnsCount; i++)
 			{
-				SqlIndexColumn sourceColumn = (SqlIndexColumn)sourceIndex.Columns[o1];
+				IndexColumn sourceColumn = (IndexColumn)sourceIndex.Columns[o1];
 				while (sourceColumn.IsIncluded || sourceColumn.SortOrder == SortOrder.NotApplicable)
-					sourceColumn = (SqlIndexColumn)sourceIndex.Columns[++o1];
+					sourceColumn = (IndexColumn)sourceIndex.Columns[++o1];
 
-				SqlIndexColumn targetColumn = (SqlIndexColumn)targetIndex.Columns[o2];
+				IndexColumn targetColumn = (IndexColumn)targetIndex.Columns[o2];
 				while (targetColumn.IsIncluded || targetColumn.SortOrder == SortOrder.NotApplicable)
-					targetColumn = (SqlIndexColumn)targetIndex.Columns[++o2];
+					targetColumn = (IndexColumn)targetIndex.Columns[++o2];
 
 				string sourceColumnName = sourceColumn.Column.Name;
 				string targetColumnName = targetColumn.Column.Name;
@@ -241,7 +241,7 @@ namespace Devart.DataCompare.SQLServer
 
 			for (int i = 0; i < index.Columns.Count; i++)
 			{
-				SqlIndexColumn column = (SqlIndexColumn)index.Columns[i];
+				IndexColumn column = (IndexColumn)index.Columns[i];
 				if (!column.IsIncluded)
 				{
 					if (column.SortOrder == SortOrder.NotApplicable)

@@ -14,7 +14,7 @@ namespace Devart.DataCompare.SQLServer
 		protected readonly RecordReadingContext context;
 
 		internal SqlRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading,
-			StreamKind streamKind, RecordCacheInfo cacheInfo)
+			CacheStreamKind streamKind, RecordLayout cacheInfo)
 		{
 			if (dataCache == null)
 				throw new ArgumentNullException("dataCache");
@@ -143,7 +143,7 @@ namespace Devart.DataCompare.SQLServer
     private int[] incompatibilityFlagBitIndexes;
 
     internal SqlOneSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
-      StreamKind streamKind, IValueDeserializer[] deserializers, 
+      CacheStreamKind streamKind, SqlValueDeserializer[] deserializers, 
       SqlDataTypeDescriptor[] typeDescriptors, int[] incompatibilityFlagBitIndexes)
 			: base(recordCount, dataCache, sequentialReading, streamKind, GetCacheInfo(deserializers, streamKind == CacheStreamKind.Right))
     {
@@ -235,16 +235,16 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
     }
 
-    private static RecordCacheInfo GetCacheInfo(IValueDeserializer[] deserializers, bool canBeIncompatible)
+    private static RecordLayout GetCacheInfo(SqlValueDeserializer[] deserializers, bool canBeIncompatible)
     {
       if (deserializers == null)
         throw new ArgumentNullException("deserializers");
 
-      DataColumnInfo[] cacheColumns = new DataColumnInfo[deserializers.Length];
+      ColumnDescriptor[] cacheColumns = new ColumnDescriptor[deserializers.Length];
       for (int i = 0; i < deserializers.Length; i++)
         cacheColumns[i] = deserializers[i].GetCacheInfo();
 
-      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
+      RecordLayout cacheInfo = new RecordLayout(cacheColumns);
       // The extra flag area gets one bit per column.
       if (canBeIncompatible)
         cacheInfo = cacheInfo.WithPrefix(deserializers.Length);
@@ -264,7 +264,7 @@ namespace Devart.DataCompare.SQLServer
     private SqlValueReader targetReader;
 
     internal SqlTwoSideRecordReader(long recordCount, IDataCache dataCache, bool sequentialReading, 
-      StreamKind streamKind, int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers, 
+      CacheStreamKind streamKind, int keyColumnCount, SqlValueDeserializer[] sourceDeserializers, SqlValueDeserializer[] targetDeserializers, 
       SqlDataTypeDescriptor[] sourceTypeDescriptors, SqlDataTypeDescriptor[] targetTypeDescriptors)
 			: base(recordCount, dataCache, sequentialReading, streamKind, 
       GetCacheInfo(keyColumnCount, sourceDeserializers, targetDeserializers, streamKind == CacheStreamKind.Metadata))
@@ -311,14 +311,14 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentOutOfRangeException("fieldIndex can't be less than zero or greater than [count - 1].");
     }
 
-    private static void ReplaceKeyDeserializers(int keyColumnCount, IValueDeserializer[] sourceDeserializers, IValueDeserializer[] targetDeserializers)
+    private static void ReplaceKeyDeserializers(int keyColumnCount, SqlValueDeserializer[] sourceDeserializers, SqlValueDeserializer[] targetDeserializers)
     {
       for (int i = 0; i < keyColumnCount; i++)
         sourceDeserializers[i] = targetDeserializers[i];
     }
     
-    private static RecordCacheInfo GetCacheInfo(int keyColumnCount, IValueDeserializer[] sourceDeserializers,
-      IValueDeserializer[] targetDeserializers, bool canBeDifferent)
+    private static RecordLayout GetCacheInfo(int keyColumnCount, SqlValueDeserializer[] sourceDeserializers,
+      SqlValueDeserializer[] targetDeserializers, bool canBeDifferent)
     {
       if (sourceDeserializers == null)
         throw new ArgumentNullException("sourceDeserializers");
@@ -330,7 +330,7 @@ namespace Devart.DataCompare.SQLServer
       int nonKeyColumnCount = keyAndTargetColumnCount - keyColumnCount;
       // Layout is keys first, then each non-key column as a source, target pair. Example: 2 keys
       // and 5 target columns give 2 + 3 * 2 = 8 cache columns.
-      DataColumnInfo[] cacheColumns = new DataColumnInfo[keyColumnCount + nonKeyColumnCount * 2];
+      ColumnDescriptor[] cacheColumns = new ColumnDescriptor[keyColumnCount + nonKeyColumnCount * 2];
 
       for (int i = 0; i < keyColumnCount; i++)
         cacheColumns[i] = targetDeserializers[i].GetCacheInfo();
@@ -346,7 +346,7 @@ namespace Devart.DataCompare.SQLServer
         sourceIndex++;
       }
 
-      RecordCacheInfo cacheInfo = new RecordCacheInfo(cacheColumns);
+      RecordLayout cacheInfo = new RecordLayout(cacheColumns);
       // Flags cover only non-key columns; with none, no flag area is added.
       if (canBeDifferent && nonKeyColumnCount > 0)
         cacheInfo = cacheInfo.WithPrefix(nonKeyColumnCount);
@@ -354,9 +354,9 @@ namespace Devart.DataCompare.SQLServer
       return cacheInfo;
     }
 
-    private DataColumnInfo[] GetColumns(bool source)
+    private ColumnDescriptor[] GetColumns(bool source)
     {
-      DataColumnInfo[] columnInfos = new DataColumnInfo[this.columnCount];
+      ColumnDescriptor[] columnInfos = new ColumnDescriptor[this.columnCount];
 
       for (int i = 0; i < keyColumnCount; i++)
         columnInfos[i] = context.CacheInfo.columns[i];

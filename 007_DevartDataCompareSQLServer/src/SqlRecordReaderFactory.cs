@@ -197,7 +197,7 @@ namespace Devart.DataCompare.SQLServer
       return descriptors.ToArray();
     }
 
-    private static CompareStreamKind ReaderKindToStreamKind(RecordReaderKind readerKind)
+    private static CacheStreamKind ReaderKindToStreamKind(RecordReaderKind readerKind)
     {
       switch (readerKind)
       {
@@ -235,7 +235,7 @@ namespace Devart.DataCompare.SQLServer
         bool key = isKey.GetLocalOrDefault(tablePairColumn);
         // Only the comparer's type-compatibility check is used here. The selector may also update
         // the result types through ref.
-        IValueComparer comparer = SqlComparerSelector.SelectComparer(tablePairColumn, key, !key, ref tablePairColumn.ResultSourceType, ref tablePairColumn.ResultTargetType);
+        SqlValueComparer comparer = SqlComparerSelector.SelectComparer(tablePairColumn, key, !key, ref tablePairColumn.ResultSourceType, ref tablePairColumn.ResultTargetType);
 
         if (comparer.CanBeIncompatible)
           compatibilityFlagBitIndexes[i] = j++;

@@ -9,7 +9,7 @@ using Devart.Parallel;
 
 namespace Devart.DataCompare.SQLServer
 {
-	public sealed class SqlSchemaMapping : SqlEntityMapping<SqlSchemaPair, SqlSchema>
+	public sealed class SqlSchemaMapping : SqlEntityMapping<SqlSchemaPair, DatabaseSchema>
 	{
 		internal SqlSchemaMapping(SqlDataCompareOptionsStorage optionsStorage, SqlDatabasePair parent)
 			: base(optionsStorage, parent)
@@ -38,7 +38,7 @@ namespace Devart.DataCompare.SQLServer
 			DoMappingInternal();
 		}
 
-		protected override SqlSchemaPair CreatePair(SqlSchema source, SqlSchema target)
+		protected override SqlSchemaPair CreatePair(DatabaseSchema source, DatabaseSchema target)
 		{
 			return new SqlSchemaPair(this, source, target);
 		}
@@ -91,8 +91,8 @@ namespace Devart.DataCompare.SQLServer
 			for (int i = origPairs.Count - 1; i >= 0; i--)
 			{
 				SqlSchemaPair pair = origPairs[i];
-				SqlSchema source = pair.Source;
-				SqlSchema target = pair.Target;
+				DatabaseSchema source = pair.Source;
+				DatabaseSchema target = pair.Target;
 				string sourceName = source.Name;
 				string targetName = target.Name;
 				SqlSortKey skSource = skp.GetSortKey(sourceName);
@@ -115,21 +115,21 @@ namespace Devart.DataCompare.SQLServer
 
 			if ((asyncTask.State == TaskState.Cancelled))
 				return;
-			Dictionary<SqlSortKey, SqlSchema> sourceSchemas = FilterSchemasCollection(databasePair.Source.Schemas, excludeSourceList, skp, asyncTask);
+			Dictionary<SqlSortKey, DatabaseSchema> sourceSchemas = FilterSchemasCollection(databasePair.Source.Schemas, excludeSourceList, skp, asyncTask);
 			if ((asyncTask.State == TaskState.Cancelled))
 				return;
-			Dictionary<SqlSortKey, SqlSchema> targetSchemas = FilterSchemasCollection(databasePair.Target.Schemas, excludeTargetList, skp, asyncTask);
+			Dictionary<SqlSortKey, DatabaseSchema> targetSchemas = FilterSchemasCollection(databasePair.Target.Schemas, excludeTargetList, skp, asyncTask);
 			if ((asyncTask.State == TaskState.Cancelled))
 				return;
 
-			foreach (KeyValuePair<SqlSortKey, SqlSchema> sourcePair in sourceSchemas)
+			foreach (KeyValuePair<SqlSortKey, DatabaseSchema> sourcePair in sourceSchemas)
 			{
 				SqlSortKey sourceSortKey = sourcePair.Key;
-				SqlSchema source = sourcePair.Value;
+				DatabaseSchema source = sourcePair.Value;
 
 				KeyValuePair<SqlSchemaPair, SqlSortKey> mapInfo;
 				SqlSortKey targetSortKey;
-				SqlSchema target;
+				DatabaseSchema target;
 
 				// An old pair is reused, and its schemas are refreshed to the current objects,
 				// when its target is still present. Removing the target stops it pairing a second
@@ -206,7 +206,7 @@ namespace Devart.DataCompare.SQLServer
 		/// </summary>
 		private Dictionary<SqlSortKey, DatabaseSchema> FilterSchemasCollection(IList<IDbEntity> originalCollection, HashSet<SqlSortKey> exceptionList, SqlSortKeyProvider sortKeyProvider, IAsyncTask asyncTask)
 		{
-			Dictionary<SqlSortKey, SqlSchema> dict = new Dictionary<SqlSortKey, SqlSchema>();
+			Dictionary<SqlSortKey, DatabaseSchema> dict = new Dictionary<SqlSortKey, DatabaseSchema>();
 
 			if (originalCollection.Count == 0)
 				return dict;
@@ -222,7 +222,7 @@ namespace Devart.DataCompare.SQLServer
 				{
 					for (int i = 0; i < originalCollection.Count; i++)
 					{
-						SqlSchema schema = (SqlSchema)originalCollection[i];
+						DatabaseSchema schema = (DatabaseSchema)originalCollection[i];
 						SqlSortKey skey = sortKeyProvider.GetSortKey(schema.Name);
 						dict[skey] = schema;
 					}
@@ -248,7 +248,7 @@ namespace Devart.DataCompare.SQLServer
 			IMappingProgress progress = (IMappingProgress)asyncTask.Items[0];
 			for (int i = 0; i < originalCollection.Count; i++)
 			{
-				SqlSchema schema = (SqlSchema)originalCollection[i];
+				DatabaseSchema schema = (DatabaseSchema)originalCollection[i];
 				SqlSortKey skey = sortKeyProvider.GetSortKey(schema.Name);
 				bool skipSchema = false;
 				if ((exceptionList == null || !exceptionList.Contains(skey)))

@@ -7,11 +7,11 @@ namespace Devart.DataCompare.SQLServer
     /// <summary>
     /// Pairs one source schema with one target schema under a SqlSchemaMapping.
     /// </summary>
-    public sealed class SqlSchemaPair : EntityPair<SqlSchema>
+    public sealed class SqlSchemaPair : EntityPair<DatabaseSchema>
     {
         #region .ctors...
 
-        internal SqlSchemaPair(SqlSchemaMapping owner, SqlSchema source, SqlSchema target)
+        internal SqlSchemaPair(SqlSchemaMapping owner, DatabaseSchema source, DatabaseSchema target)
             : base(owner, source, target)
         {
         }

@@ -16,7 +16,7 @@ namespace Devart.DataCompare.SQLServer
                                         
     public const int DefaultBufferSize = 4 * 1024 * 1024;
 
-    public SqlScriptExecutor(LiveSource liveSource, int commandTimeout) {
+    public SqlScriptExecutor(ISqlScriptTarget liveSource, int commandTimeout) {
       if (liveSource == null) throw new ArgumentNullException("liveSource");
       this.liveSource = liveSource;
 
@@ -33,7 +33,7 @@ namespace Devart.DataCompare.SQLServer
         execBatches[i].Command.CommandTimeout = commandTimeout;
       }
 
-      execTask = new PoolTask(ExecuteRoutine);
+      execTask = new AsyncTask(ExecuteRoutine);
       execTask.Start();
 
       allLobFiles = new List<string>();
@@ -414,7 +414,7 @@ namespace Devart.DataCompare.SQLServer
     /// failed batch arrives. The finally block always signals the batch, so the setup thread
     /// waiting in EndBatch is released even on errors.
     /// </summary>
-    private object ExecuteRoutine(PoolTask task) {
+    private object ExecuteRoutine(AsyncTask task) {
       try {
 
         while (!isCanceled) {
@@ -644,7 +644,7 @@ namespace Devart.DataCompare.SQLServer
     private bool continueOnError;
 
     // object to work with
-    private LiveSource liveSource;
+    private ISqlScriptTarget liveSource;
     private SqlConnection connection;
     // query buffer
     private char[] curQuery;
@@ -657,7 +657,7 @@ namespace Devart.DataCompare.SQLServer
     // index of the last setup batch
     private int setupIndex;
     // execute routine
-    private PoolTask execTask;
+    private AsyncTask execTask;
 
     // setup
     //   current step to be executed
@@ -729,23 +729,23 @@ namespace Devart.DataCompare.SQLServer
 
       Stream output;
       if (!zipFile)
-        output = new FileStream(filePath, appendOutput ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, MemoryUtils.CalcBestBufferSize(filePath));
+        output = new FileStream(filePath, appendOutput ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read, MemoryCopy.CalcBestBufferSize(filePath));
       else {
 
         this.packageObject = packageObject;
 
-        Package package;
+        ZipStream package;
         // A package that is created here is owned and disposed by this saver; a package passed in
         // by the caller is left open.
         if (packageObject == null) {
-          package = new Package(File.Open(filePath, appendOutput ? FileMode.OpenOrCreate : FileMode.Create));
+          package = new ZipStream(File.Open(filePath, appendOutput ? FileMode.OpenOrCreate : FileMode.Create));
           package.SetCompressionLevel(9);
           package.SetCompressionMethod(CompressionMethod.Deflated);
           this.packageObject = package;
           disposePackageObject = true;
         }
         else
-          package = (Package)this.packageObject;
+          package = (ZipStream)this.packageObject;
 
         package.AddEntry(saveFileName);
         output = new DelegatingStream(package);
@@ -773,7 +773,7 @@ namespace Devart.DataCompare.SQLServer
       this.writeBuffers = new Buffer[3];
       for (int i = 0; i < this.writeBuffers.Length; i++)
         this.writeBuffers[i] = new Buffer();
-      this.writeTask = new PoolTask(WriteRoutine);
+      this.writeTask = new AsyncTask(WriteRoutine);
       this.writeTask.Start();
     }
 
@@ -787,7 +787,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (packageObject != null) {
         if (disposePackageObject)
-          ((Package)packageObject).Dispose();
+          ((ZipStream)packageObject).Dispose();
         packageObject = null;
       }
     }
@@ -1072,7 +1072,7 @@ namespace Devart.DataCompare.SQLServer
       return buffer;
     }
 
-    private object WriteRoutine(PoolTask task) {
+    private object WriteRoutine(AsyncTask task) {
       try {
         while (task.State != TaskState.Cancelled) {
           Buffer buffer = NextWriteBuffer();
@@ -1208,7 +1208,7 @@ namespace Devart.DataCompare.SQLServer
     private Buffer[] writeBuffers;
     private int writeIndex; // index of the last written buffer
     private int setupIndex;
-    private PoolTask writeTask;
+    private AsyncTask writeTask;
     private Buffer currentWriteBuffer;
 
     // progress states

@@ -400,9 +400,9 @@ namespace Devart.DataCompare.SQLServer
           // is shared across all properties of this batch.
           if (this.settings.ServerInfo.Edition != SqlServerEditions.Azure && ((DbEntity) stepfkc.ForeignKey).IsPartSupportedAndAvailable("ExtendedProperties"))
           {
-            IDbEntityCollection extendedProperties = ((ISqlExtendedPropertyBearer) stepfkc.ForeignKey).ExtendedProperties;
+            IDbEntityCollection extendedProperties = ((ISupportExtendedProperties) stepfkc.ForeignKey).ExtendedProperties;
             bool variableDeclared = false;
-            foreach (ISqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
+            foreach (SqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
             {
               this.scriptConsumer.BeginStatement();
               this.scriptConsumer.Out(this.GenerateDDL_AddExtendedProperty(extensionProp, this.settings.ServerInfo.Version, false, ref variableDeclared));
@@ -470,12 +470,12 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.EndStatement();
           if (this.settings.ServerInfo.Edition != SqlServerEditions.Azure && ((DbEntity) stepidc.Index).IsPartSupportedAndAvailable("ExtendedProperties"))
           {
-            IDbEntityCollection extendedProperties = ((ISqlExtendedPropertyBearer) stepidc.Index).ExtendedProperties;
+            IDbEntityCollection extendedProperties = ((ISupportExtendedProperties) stepidc.Index).ExtendedProperties;
             bool variableDeclared = false;
             // Only for XML indexes on exactly SQL Server 2005, properties are added only when
             // missing, because they may already exist once the index is created.
             bool checkExistent = ((DbEntity) stepidc.Index).EntityType == "XmlIndex" && SqlServerVersions.IsSql2005(this.settings.ServerInfo.Version);
-            foreach (ISqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
+            foreach (SqlExtendedProperty extensionProp in (IEnumerable<IDbEntity>) extendedProperties)
             {
               this.scriptConsumer.BeginStatement();
               this.scriptConsumer.Out(this.GenerateDDL_AddExtendedProperty(extensionProp, this.settings.ServerInfo.Version, checkExistent, ref variableDeclared));
@@ -524,7 +524,7 @@ namespace Devart.DataCompare.SQLServer
           }
           else
           {
-            SqlView sqlView = (SqlView) stepttt.Table;
+            ViewEntity sqlView = (ViewEntity) stepttt.Table;
             string str3 = this.QualifyName(sqlView.GetSchemaName());
             string str4 = this.QualifyName(sqlView.Name);
             string str5 = str3 + '.' + str4;
@@ -643,7 +643,7 @@ namespace Devart.DataCompare.SQLServer
       string name = this.QualifyName(entity.Name);
       if (entity.IsPartSupported("SchemaRef"))
       {
-        SqlObject sqlObject = (SqlObject) entity;
+        SchemaObject sqlObject = (SchemaObject) entity;
         name = this.QualifyName(sqlObject.GetSchemaName()) + "." + name;
       }
       return name;
@@ -817,14 +817,14 @@ namespace Devart.DataCompare.SQLServer
       return sql.ToString();
     }
 
-    private string GenerateDDL_DisableDMLTrigger(SqlDmlTrigger trigger, Version serverVersion)
+    private string GenerateDDL_DisableDMLTrigger(DmlTrigger trigger, Version serverVersion)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
       if (serverVersion == (Version) null)
         throw new ArgumentNullException("serverVersion");
       SqlTable sqlTable1 = ((DbEntity) trigger).Parent as SqlTable;
-      SqlView sqlView = ((DbEntity) trigger).Parent as SqlView;
+      ViewEntity sqlView = ((DbEntity) trigger).Parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       string qualifiedName1 = this.QualifyName(name1);
@@ -847,14 +847,14 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_EnableDMLTrigger(SqlDmlTrigger trigger, Version serverVersion)
+    private string GenerateDDL_EnableDMLTrigger(DmlTrigger trigger, Version serverVersion)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
       if (serverVersion == (Version) null)
         throw new ArgumentNullException("serverVersion");
       SqlTable sqlTable1 = ((DbEntity) trigger).Parent as SqlTable;
-      SqlView sqlView = ((DbEntity) trigger).Parent as SqlView;
+      ViewEntity sqlView = ((DbEntity) trigger).Parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string name2 = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       string qualifiedName1 = this.QualifyName(name1);
@@ -876,33 +876,33 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DisableDDLTrigger(SqlDdlTrigger trigger)
+    private string GenerateDDL_DisableDDLTrigger(DdlTrigger trigger)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("DISABLE TRIGGER ").Append(this.QualifyName(((DbEntity) trigger).Name));
-      if (((DbEntity) trigger).Parent is SqlDatabaseServer)
+      if (((DbEntity) trigger).Parent is SqlServerInfo)
         stringBuilder.Append(" ON ALL SERVER");
       else
         stringBuilder.Append(" ON DATABASE");
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_EnableDDLTrigger(SqlDdlTrigger trigger)
+    private string GenerateDDL_EnableDDLTrigger(DdlTrigger trigger)
     {
       if (trigger == null)
         throw new ArgumentNullException("trigger");
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("ENABLE TRIGGER ").Append(this.QualifyName(((DbEntity) trigger).Name));
-      if (((DbEntity) trigger).Parent is SqlDatabaseServer)
+      if (((DbEntity) trigger).Parent is SqlServerInfo)
         stringBuilder.Append(" ON ALL SERVER");
       else
         stringBuilder.Append(" ON DATABASE");
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DisableConstraint(SqlCheckConstraint constraint)
+    private string GenerateDDL_DisableConstraint(CheckConstraintEntity constraint)
     {
       if (constraint == null)
         throw new ArgumentNullException("constraint");
@@ -914,7 +914,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_EnableConstraint(SqlCheckConstraint constraint, bool checkExistentData)
+    private string GenerateDDL_EnableConstraint(CheckConstraintEntity constraint, bool checkExistentData)
     {
       if (constraint == null)
         throw new ArgumentNullException("constraint");
@@ -964,7 +964,7 @@ namespace Devart.DataCompare.SQLServer
       stringBuilder.Append(" FOREIGN KEY (");
       for (int index = 0; index < ((ICollection<IDbEntity>) columns).Count; ++index)
       {
-        SqlForeignKeyColumnReference columnReference = (SqlForeignKeyColumnReference) ((IList<IDbEntity>) columns)[index];
+        ForeignKeyColumn columnReference = (ForeignKeyColumn) ((IList<IDbEntity>) columns)[index];
         if (index > 0)
           stringBuilder.Append(", ");
         stringBuilder.Append(this.QualifyName(((DbEntity) columnReference.ParentColumn()).Name));
@@ -975,7 +975,7 @@ namespace Devart.DataCompare.SQLServer
       stringBuilder.Append(" (");
       for (int index = 0; index < ((ICollection<IDbEntity>) columns).Count; ++index)
       {
-        SqlForeignKeyColumnReference columnReference = (SqlForeignKeyColumnReference) ((IList<IDbEntity>) columns)[index];
+        ForeignKeyColumn columnReference = (ForeignKeyColumn) ((IList<IDbEntity>) columns)[index];
         if (index > 0)
           stringBuilder.Append(", ");
         stringBuilder.Append(this.QualifyName(((DbEntity) columnReference.ReferencedColumn()).Name));
@@ -1033,7 +1033,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DisableIndex(SqlIndexBase index, Version serverVersion)
+    private string GenerateDDL_DisableIndex(SqlIndex index, Version serverVersion)
     {
       if (index == null)
         throw new ArgumentNullException("index");
@@ -1041,7 +1041,7 @@ namespace Devart.DataCompare.SQLServer
         throw new InvalidOperationException("Index disabling is not supported in SQL Server 2000.");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
@@ -1053,7 +1053,7 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_RebuildIndex(SqlIndexBase index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
+    private string GenerateDDL_RebuildIndex(SqlIndex index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
     {
       if (index == null)
         throw new ArgumentNullException("index");
@@ -1061,7 +1061,7 @@ namespace Devart.DataCompare.SQLServer
         throw new InvalidOperationException("Index rebuilding is not supported in SQL Server 2000.");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
@@ -1075,13 +1075,13 @@ namespace Devart.DataCompare.SQLServer
       return stringBuilder.ToString();
     }
 
-    private string GenerateDDL_DropIndex(SqlIndexBase index, Version serverVersion)
+    private string GenerateDDL_DropIndex(SqlIndex index, Version serverVersion)
     {
       if (index == null)
         throw new ArgumentNullException("index");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
@@ -1115,19 +1115,19 @@ namespace Devart.DataCompare.SQLServer
     /// INCLUDE, filter, XML or spatial parts, WITH options and storage. SQL Server 2000 uses the
     /// old bare WITH option list without brackets.
     /// </summary>
-    private string GenerateDDL_CreateIndex(SqlIndexBase index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
+    private string GenerateDDL_CreateIndex(SqlIndex index, Version serverVersion, SqlServerEditions serverEdition, bool sortInTempDB)
     {
       if (index == null)
         throw new ArgumentNullException("index");
       IDbTableEntity parent = (IDbTableEntity) ((DbEntity) index).Parent;
       SqlTable sqlTable1 = parent as SqlTable;
-      SqlView sqlView = parent as SqlView;
+      ViewEntity sqlView = parent as ViewEntity;
       string name1 = sqlTable1 != null ? sqlTable1.Name : sqlView.Name;
       string schema = sqlTable1 != null ? ((SchemaObject) sqlTable1).GetSchemaName() : ((SchemaObject) sqlView).GetSchemaName();
       StringBuilder stringBuilder = new StringBuilder();
       Index sqlIndex = index as Index;
-      SqlXmlIndex sqlXmlIndex = index as SqlXmlIndex;
-      SqlSpatialIndex spatialIndex = index as SqlSpatialIndex;
+      XmlIndexEntity sqlXmlIndex = index as XmlIndexEntity;
+      SpatialIndex spatialIndex = index as SpatialIndex;
       if (sqlIndex != null && (sqlIndex.IsPrimaryKey || sqlIndex.IsUniqueKey))
       {
         UniqueKey sqlKey = sqlIndex.KeyReference;
@@ -1175,7 +1175,7 @@ namespace Devart.DataCompare.SQLServer
       // in INCLUDE, in their original order.
       for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count; ++index1)
       {
-        SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) index.Columns)[index1];
+        IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
         if (sqlIndexedColumn.IsIncluded)
         {
           ++num2;
@@ -1200,7 +1200,7 @@ namespace Devart.DataCompare.SQLServer
         int num3 = 0;
         for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count && num2 > 0; ++index1)
         {
-          SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) index.Columns)[index1];
+          IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
           if (sqlIndexedColumn.IsIncluded)
           {
             if (num3 > 0)
@@ -1319,7 +1319,7 @@ namespace Devart.DataCompare.SQLServer
           List<int> intList3 = new List<int>(((ICollection<IDbEntity>) dbEntityCollection).Count);
           for (int index1 = 0; index1 < ((ICollection<IDbEntity>) dbEntityCollection).Count; ++index1)
           {
-            SqlPartition sqlPartition = (SqlPartition) ((IList<IDbEntity>) dbEntityCollection)[index1];
+            TablePartition sqlPartition = (TablePartition) ((IList<IDbEntity>) dbEntityCollection)[index1];
             if (sqlPartition.GetDataCompression() == SourceRole.Primary)
               intList1.Add(sqlPartition.GetOrdinal());
             else if (sqlPartition.GetDataCompression() == SourceRole.Secondary)
@@ -1394,7 +1394,7 @@ namespace Devart.DataCompare.SQLServer
       }
       if (serverEdition != SqlServerEditions.Azure)
       {
-        SqlDataSpace sqlDataSpace1 = (SqlDataSpace) null;
+        SqlContainedObject sqlDataSpace1 = (SqlContainedObject) null;
         if (sqlIndex != null)
         {
           // The data space may be unknown (not loaded) or its lookup may fail. In that case the ON
@@ -1434,7 +1434,7 @@ namespace Devart.DataCompare.SQLServer
           SortedList<int, SqlColumn> sortedList = new SortedList<int, SqlColumn>();
           for (int index1 = 0; index1 < ((ICollection<IDbEntity>) index.Columns).Count; ++index1)
           {
-            SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) index.Columns)[index1];
+            IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) index.Columns)[index1];
             if (sqlIndexedColumn.SortOrderIndex > 0)
               sortedList.Add(sqlIndexedColumn.SortOrderIndex, sqlIndexedColumn.Column);
           }
@@ -1461,7 +1461,7 @@ namespace Devart.DataCompare.SQLServer
     /// restore are first CAST into a sql_variant variable, declared once per batch. Ints, and
     /// strings whose length and collation match the defaults, are passed as literals.
     /// </summary>
-    private string GenerateDDL_AddExtendedProperty(ISqlExtendedProperty prop, Version serverVersion, bool checkExistent, ref bool variableDeclared)
+    private string GenerateDDL_AddExtendedProperty(SqlExtendedProperty prop, Version serverVersion, bool checkExistent, ref bool variableDeclared)
     {
       if (prop == null)
         throw new ArgumentNullException("prop");
@@ -1469,7 +1469,7 @@ namespace Devart.DataCompare.SQLServer
         throw new ArgumentNullException("serverVersion");
       StringBuilder stringBuilder = new StringBuilder();
       string name = ((DbEntity) prop).Name;
-      VariantKey variantKey = prop.Value;
+      ParameterSpec variantKey = prop.Value;
       bool flag1 = variantKey.Value == null || variantKey.Value == DBNull.Value;
       bool flag2 = false;
       if (!flag1 && variantKey.DataType != SqlDataType.Integer)
@@ -1618,7 +1618,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private static string PrintVariantValue(VariantKey value)
+    private static string PrintVariantValue(ParameterSpec value)
     {
       switch (value.DataType)
       {
@@ -1673,7 +1673,7 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private static string PrintVariantDataType(VariantKey value)
+    private static string PrintVariantDataType(ParameterSpec value)
     {
       switch (value.DataType)
       {
@@ -1772,7 +1772,7 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
-      KeySet selection = step.Selection;
+      IndexSet selection = step.Selection;
       using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.Different, false))
       {
         ISqlValueReader valueReader = (ISqlValueReader) twoSideRecordReader.Source;
@@ -2073,7 +2073,7 @@ namespace Devart.DataCompare.SQLServer
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
       IndexSet targetOnly = step.Result.tertiaryRange;
-      SqlIndexBase keyIndex = step.KeyIndex;
+      SqlIndex keyIndex = step.KeyIndex;
       using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.Capacity))
         this.GenerateDeletes(step.Result, table, tablePair, targetOnly, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, keyIndex);
     }
@@ -2130,7 +2130,7 @@ namespace Devart.DataCompare.SQLServer
       IndexSet keys = step.Result.primaryRange;
       using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).CreateRecordReaderWithOptions(RecordReaderKind.Different, keys.Count == keys.Capacity))
       {
-        SqlIndexBase keyIndex = step.KeyIndex;
+        SqlIndex keyIndex = step.KeyIndex;
         return this.GenerateUpdates(step.Result, table, tablePair, keys, twoSideRecordReader, keyIndex);
       }
     }
@@ -2347,7 +2347,7 @@ namespace Devart.DataCompare.SQLServer
     private string GetTableQualifiedName(IDbTableEntity targetTable)
     {
       SqlTable sqlTable = targetTable as SqlTable;
-      SqlView sqlView = targetTable as SqlView;
+      ViewEntity sqlView = targetTable as ViewEntity;
       string qualifiedName1;
       if (sqlTable != null)
         qualifiedName1 = this.QualifyName(((SchemaObject) sqlTable).GetSchemaName()) + "." + this.QualifyName(((DbEntity) sqlTable).Name);
@@ -2363,7 +2363,7 @@ namespace Devart.DataCompare.SQLServer
     /// index's non-included columns. Otherwise it uses the pairs marked IsKey. Reader indexes count
     /// only the pairs taken into comparison, which matches the column order of the record reader.
     /// </summary>
-    private SqlScriptGenerator.ValuePrintInfo[] GetPrintInfoListForWhereClause(SqlTablePair tablePair, SqlIndexBase keyIndex)
+    private SqlScriptGenerator.ValuePrintInfo[] GetPrintInfoListForWhereClause(SqlTablePair tablePair, SqlIndex keyIndex)
     {
       List<SqlColumn> sqlColumnList = (List<SqlColumn>) null;
       List<KeyValuePair<SqlColumnPair, int>> keyValuePairList = new List<KeyValuePair<SqlColumnPair, int>>();
@@ -2373,7 +2373,7 @@ namespace Devart.DataCompare.SQLServer
         IDbEntityCollection indexedColumns = keyIndex.Columns;
         for (int index = 0; index < ((ICollection<IDbEntity>) indexedColumns).Count; ++index)
         {
-          SqlIndexedColumn sqlIndexedColumn = (SqlIndexedColumn) ((IList<IDbEntity>) indexedColumns)[index];
+          IndexColumn sqlIndexedColumn = (IndexColumn) ((IList<IDbEntity>) indexedColumns)[index];
           if (!sqlIndexedColumn.IsIncluded)
           {
             SqlColumn column = sqlIndexedColumn.Column;

@@ -13,7 +13,7 @@ namespace Devart.DataCompare.SQLServer
 	/// </summary>
 	internal struct SqlScriptGeneratorSettings
 	{
-		public ServerVersionInfo ServerInfo;
+		public SqlServerVersionInfo ServerInfo;
 
 		public int PacketSize;
 		public int MaxPacketSize;

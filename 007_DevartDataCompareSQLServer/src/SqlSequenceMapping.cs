@@ -11,13 +11,13 @@ namespace Devart.DataCompare.SQLServer
   /// <summary>
   /// Represents a list of Sequences and matching between them.
   /// </summary>
-  public sealed class SqlSequenceMapping : SqlEntityMapping<SqlSequencePair, DbSequence>
+  public sealed class SqlSequenceMapping : SqlEntityMapping<SqlSequencePair, Sequence>
   {
     internal SqlSequenceMapping(SqlDataCompareOptionsStorage optionsStorage, SqlDatabasePair parent)
       : base(optionsStorage, parent) {
     }
 
-    protected override SqlSequencePair CreatePair(DbSequence source, DbSequence target) {
+    protected override SqlSequencePair CreatePair(Sequence source, Sequence target) {
       return new SqlSequencePair(this, source, target);
     }
 
@@ -88,8 +88,8 @@ namespace Devart.DataCompare.SQLServer
       string nameLang = OptionsStorage.NameCompareLanguage.Get(parentPair);
       StringCompareStyles nameCompareStyle = OptionsStorage.NameCompareStyle.Get(parentPair);
       SqlSortKeyProvider sortKeyProvider = new SqlSortKeyProvider(nameLang, nameCompareStyle, false, false);
-      List<KeyValuePair<SqlSortKey, DbSequence>> sourceKeys = GetSortKeys(sourceSequences, sortKeyProvider, false);
-      List<KeyValuePair<SqlSortKey, DbSequence>> targetKeys = GetSortKeys(targetSequences, sortKeyProvider, false);
+      List<KeyValuePair<SqlSortKey, Sequence>> sourceKeys = GetSortKeys(sourceSequences, sortKeyProvider, false);
+      List<KeyValuePair<SqlSortKey, Sequence>> targetKeys = GetSortKeys(targetSequences, sortKeyProvider, false);
       // If either side has no sequences, none of the kept pairs can hold.
       if (sourceKeys.Count == 0 || targetKeys.Count == 0) {
         Clear();
@@ -114,23 +114,23 @@ namespace Devart.DataCompare.SQLServer
       }
     }
 
-    private List<KeyValuePair<SqlSortKey, DbSequence>> GetSortKeys(IList<IDbEntity> entities, SqlSortKeyProvider sortKeyProvider, bool excludeMapped) {
-      List<KeyValuePair<SqlSortKey, DbSequence>> dictionary = new List<KeyValuePair<SqlSortKey, DbSequence>>();
+    private List<KeyValuePair<SqlSortKey, Sequence>> GetSortKeys(IList<IDbEntity> entities, SqlSortKeyProvider sortKeyProvider, bool excludeMapped) {
+      List<KeyValuePair<SqlSortKey, Sequence>> dictionary = new List<KeyValuePair<SqlSortKey, Sequence>>();
       for (int i = 0; i < entities.Count; i++) {
-        DbSequence entity = (DbSequence)entities[i];
+        Sequence entity = (Sequence)entities[i];
         if (excludeMapped && IsMapped(entity))
           continue;
         // Keys use the schema-qualified name, matching the keys that RestoreSequences looks up.
         SqlSortKey sortKey = sortKeyProvider.GetSortKey(GetFullName(entity));
-        dictionary.Add(new KeyValuePair<SqlSortKey, DbSequence>(sortKey, entity));
+        dictionary.Add(new KeyValuePair<SqlSortKey, Sequence>(sortKey, entity));
       }
-      dictionary.Sort(delegate(KeyValuePair<SqlSortKey, DbSequence> x, KeyValuePair<SqlSortKey, DbSequence> y) {
+      dictionary.Sort(delegate(KeyValuePair<SqlSortKey, Sequence> x, KeyValuePair<SqlSortKey, Sequence> y) {
         return SqlSortKey.Compare(x.Key, y.Key);
       });
       return dictionary;
     }
 
-    private static string GetFullName(DbSequence sequence) {
+    private static string GetFullName(Sequence sequence) {
       // Example: schema "dbo" and sequence "Seq1" give "dbo.Seq1".
       return sequence.GetSchema().Name + "." + sequence.Name;
     }

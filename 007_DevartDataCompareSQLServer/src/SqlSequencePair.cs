@@ -6,16 +6,16 @@ namespace Devart.DataCompare.SQLServer
   /// Represents a child pair for a parent pair.
   /// </summary>
   /// <preliminary/>
-  public sealed class SqlSequencePair : EntityPair<DbSequence>
+  public sealed class SqlSequencePair : EntityPair<Sequence>
   {
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SqlSequencePair"/> class.
     /// </summary>
     /// <param name="owner"></param>
-    /// <param name="source">The source <see cref="DbSequence">sequence</see>.</param>
-    /// <param name="target">The target <see cref="DbSequence">sequence</see>.</param>
-    internal SqlSequencePair(SqlSequenceMapping owner, DbSequence source, DbSequence target)
+    /// <param name="source">The source <see cref="Sequence">sequence</see>.</param>
+    /// <param name="target">The target <see cref="Sequence">sequence</see>.</param>
+    internal SqlSequencePair(SqlSequenceMapping owner, Sequence source, Sequence target)
       : base(owner, source, target) {
     }
 

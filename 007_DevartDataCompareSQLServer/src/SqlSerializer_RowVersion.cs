@@ -22,7 +22,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override ColumnSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
 			return new ColumnDescriptor(8, true, this.isNullable);
 		}

@@ -27,9 +27,9 @@ namespace Devart.DataCompare.SQLServer
 			get { return 6; }
 		}
 		
-		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new SqlValueSerializerCacheInfo(CacheColSize, false, isNullable);
+			return new ColumnDescriptor(CacheColSize, false, isNullable);
 		}
 		
 		/// <summary>

@@ -25,7 +25,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 		}
 
-		public override ColumnSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
 			return new ColumnDescriptor(12, false, this.isNullable);
 		}

@@ -256,12 +256,12 @@ namespace Devart.DataCompare.SQLServer
           if (!tableExcludeByFilter && ((schemaMapping != null)))
           {
             string schemaName = null;
-            sqlTable tableEntity = table as sqlTable;
+            SqlTable tableEntity = table as SqlTable;
             if (tableEntity != null)
               schemaName = tableEntity.GetSchemaName();
             else
             {
-              sqlView viewEntity = table as sqlView;
+              ViewEntity viewEntity = table as ViewEntity;
               if (viewEntity != null)
                 schemaName = viewEntity.GetSchemaName();
             }
@@ -277,12 +277,12 @@ namespace Devart.DataCompare.SQLServer
             // Blacklist entries are compared as "schema.name" after the names pass through
             // GetMtNameByOracle. The blacklist uses the real schema, not the mapped one.
             string name = table.Name;
-            sqlTable tableEntity = table as sqlTable;
+            SqlTable tableEntity = table as SqlTable;
             if (tableEntity != null)
               name = tableEntity.GetSchemaName() + '.' + name;
             else
             {
-              sqlView viewEntity = table as sqlView;
+              ViewEntity viewEntity = table as ViewEntity;
               if (viewEntity != null)
                 name = viewEntity.GetSchemaName() + '.' + name;
             }
@@ -350,21 +350,21 @@ namespace Devart.DataCompare.SQLServer
     /// The estimate counts every table and view plus their columns and indexes on both sides.
     /// Filters are not considered, so the estimate can be larger than the work actually reported.
     /// </summary>
-    private static int CountObjectsToMap(sqlDatabase database)
+    private static int CountObjectsToMap(SqlDatabase database)
     {
       int count = 0;
 
       if (database.IsPartAvailable("Tables"))
       {
         count += database.Tables.Count;
-        foreach (sqlTable table in (IEnumerable<IDbEntity>) database.Tables)
+        foreach (SqlTable table in (IEnumerable<IDbEntity>) database.Tables)
           count += CountObjectsToMap(table);
       }
 
       if (database.IsPartAvailable("Views"))
       {
         count += database.Views.Count;
-        foreach (sqlView view in (IEnumerable<IDbEntity>) database.Views)
+        foreach (ViewEntity view in (IEnumerable<IDbEntity>) database.Views)
           count += CountObjectsToMap(view);
       }
 
@@ -406,9 +406,9 @@ namespace Devart.DataCompare.SQLServer
 
     protected override string GetEntityNameForPairID(IDbTableEntity entity)
     {
-      if (entity is sqlTable)
+      if (entity is SqlTable)
         return SqlIdentifier.Quote(((SqlTable)entity).GetSchemaName()) + '.' + SqlIdentifier.Quote(((SqlTable)entity).Name);
-      else if (entity is sqlView)
+      else if (entity is ViewEntity)
         return SqlIdentifier.Quote(((ViewEntity)entity).GetSchemaName()) + '.' + SqlIdentifier.Quote(((ViewEntity)entity).Name);
       else
         return SqlIdentifier.Quote(entity.Name);

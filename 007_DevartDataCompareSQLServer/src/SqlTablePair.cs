@@ -145,14 +145,14 @@ namespace Devart.DataCompare.SQLServer
                         si < sourceIndex.Columns.Count && ti < targetIndex.Columns.Count;
                         si++, ti++)
                     {
-                        SqlIndexColumn scol = (SqlIndexColumn)sourceIndex.Columns[si];
+                        IndexColumn scol = (IndexColumn)sourceIndex.Columns[si];
                         // The inner skip advances si with no bound check, so a trailing computed
                         // or unsorted column makes the indexer run past the end of the list.
                         while (scol.Column.IsComputed || scol.SortOrder == Devart.DbEntities.SortOrder.NotApplicable)
-                            scol = (SqlIndexColumn)sourceIndex.Columns[++si];
-                        SqlIndexColumn tcol = (SqlIndexColumn)targetIndex.Columns[ti];
+                            scol = (IndexColumn)sourceIndex.Columns[++si];
+                        IndexColumn tcol = (IndexColumn)targetIndex.Columns[ti];
                         while (tcol.Column.IsComputed || tcol.SortOrder == Devart.DbEntities.SortOrder.NotApplicable)
-                            tcol = (SqlIndexColumn)targetIndex.Columns[++ti];
+                            tcol = (IndexColumn)targetIndex.Columns[++ti];
 
                         // Add throws if two index positions resolve to the same source column.
                         keyIndexColumns.Add(scol.Column, tcol.Column);

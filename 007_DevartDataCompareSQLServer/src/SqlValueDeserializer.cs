@@ -243,7 +243,7 @@ namespace Devart.DataCompare.SQLServer
 
         // The row stream is shared between readers, yet this stream is returned without holding
         // the lock.
-        return new StoredValueStream(context.rowsDataPool, streamOffset, rowLength, false);
+        return new SegmentStream(context.rowsDataPool, streamOffset, rowLength, false);
       }
       else
       {
@@ -365,9 +365,9 @@ namespace Devart.DataCompare.SQLServer
       this.dataSize = dataSize;
     }
 
-    #region IValueDeserializer Members
+    #region SqlValueDeserializer Members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
       return new ColumnDescriptor(dataSize, false, IsNullable);
     }
@@ -406,7 +406,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new AttachableStream(CreateByteStream(context.current), true);
+      return new CharStreamAdapter(CreateByteStream(context.current), true);
     }
     #endregion
   }
@@ -482,7 +482,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new AttachableStream(CreateByteStream(context.current), true);
+      return new CharStreamAdapter(CreateByteStream(context.current), true);
     }
     #endregion
   }
@@ -518,7 +518,7 @@ namespace Devart.DataCompare.SQLServer
 
     internal override Stream GetStream()
     {
-      return new AttachableStream(CreateByteStream(context.current + 4), true);
+      return new CharStreamAdapter(CreateByteStream(context.current + 4), true);
     }
 
     protected override int GetStringDataOffset()
@@ -568,7 +568,7 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
       return new ColumnDescriptor(8, true, IsNullable);
     }
@@ -598,7 +598,7 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
       return new ColumnDescriptor(1, true, IsNullable);
     }
@@ -631,7 +631,7 @@ namespace Devart.DataCompare.SQLServer
   {
     #region OldValueDeserializer members
 
-    internal override SqlCacheColumnInfo GetCacheInfo()
+    internal override ColumnDescriptor GetCacheInfo()
     {
       return new ColumnDescriptor(8, true, IsNullable);
     }

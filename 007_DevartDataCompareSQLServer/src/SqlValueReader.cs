@@ -14,10 +14,10 @@ namespace Devart.DataCompare.SQLServer
   internal sealed class SqlValueReader : IFastSqlValueReader, IProvideFastSqlValueReader
   {
     private SqlRecordReader owner;
-    private SqlReadingContext context;
+    private RecordReadingContext context;
     private SqlValueDeserializer[] deserializers;
     private SqlDataTypeDescriptor[] typeDescriptors;
-    private SqlCacheColumnInfo[] columns;
+    private ColumnDescriptor[] columns;
 
     /// <summary>
     /// The deserializers are also registered on the shared context. A later reader built on the
@@ -72,7 +72,7 @@ namespace Devart.DataCompare.SQLServer
 
       CheckFieldIndex(fieldIndex);
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       if (IsNull(columnInfo))
         return DBNull.Value;
 
@@ -94,7 +94,7 @@ namespace Devart.DataCompare.SQLServer
 
       CheckFieldIndex(fieldIndex);
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       // Null values report a length of 0. A zero length alone does not mean the value is null.
       if (IsNull(columnInfo))
         return 0;
@@ -115,7 +115,7 @@ namespace Devart.DataCompare.SQLServer
 
       CheckFieldIndex(fieldIndex);
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       if (IsNull(columnInfo))
         return null;
 
@@ -136,7 +136,7 @@ namespace Devart.DataCompare.SQLServer
     /// nullFlagIndex 11 tests bit 3 of byte 1. Columns that are not nullable are never treated as
     /// null.
     /// </summary>
-    private bool IsNull(SqlCacheColumnInfo info)
+    private bool IsNull(ColumnDescriptor info)
     {
       return info.isKey &&
         ((context.Buffer[info.index >> 3] & (byte)(1 << (info.index & 7))) != 0);
@@ -162,7 +162,7 @@ namespace Devart.DataCompare.SQLServer
           throw new InvalidOperationException(string.Format("No binary checksum is stored for values in field #{0}.", fieldIndex));
       }
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       
       if (IsNull(columnInfo))
         return -1;
@@ -200,7 +200,7 @@ namespace Devart.DataCompare.SQLServer
       // A null variant returns a default descriptor rather than throwing.
       SqlDataTypeDescriptor result = new SqlDataTypeDescriptor();
 
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
       if (!IsNull(columnInfo))
       {
         fixed (byte* pData = context.Buffer)
@@ -237,7 +237,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe byte Fast_GetBit(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -253,7 +253,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe byte Fast_GetTinyInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _compressors = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _compressors[fieldIndex];
@@ -269,7 +269,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe short Fast_GetSmallInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -285,7 +285,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe int Fast_GetInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -301,7 +301,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe long Fast_GetBigInt(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -317,7 +317,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe float Fast_GetReal(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -333,7 +333,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe double Fast_GetFloat(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -349,7 +349,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe SqlDecimal Fast_GetDecimal(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -365,7 +365,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe SqlMoney Fast_GetMoney(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -381,7 +381,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe Guid Fast_GetGuid(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -397,7 +397,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe TimeSpan Fast_GetTimeSpan(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -413,7 +413,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe DateTime Fast_GetDateTime(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -429,7 +429,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe DateTimeOffset Fast_GetDateTimeOffset(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -454,7 +454,7 @@ namespace Devart.DataCompare.SQLServer
 
       if (deser == null)
         deserVarChar = deserializers[fieldIndex] as SqlDeserializer_VarChar_Checksum;
-      SqlCacheColumnInfo columnInfo = columns[fieldIndex];
+      ColumnDescriptor columnInfo = columns[fieldIndex];
 
       int checksum;
       fixed (byte* pData = context.Buffer)
@@ -472,7 +472,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe long Fast_GetLength(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -488,7 +488,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe Stream Fast_GetStream(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -504,7 +504,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe SqlDataTypeDescriptor Fast_GetVariantType(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -524,7 +524,7 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     public unsafe int Fast_GetResidence(int fieldIndex)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       int offset = _columns[fieldIndex].offset;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
@@ -544,7 +544,7 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     public unsafe int Fast_GetChars(int fieldIndex, int position, char[] charBuffer, int offset, int count)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
       int _offset = _columns[fieldIndex].offset;
@@ -560,7 +560,7 @@ namespace Devart.DataCompare.SQLServer
 
     public unsafe int Fast_GetBytes(int fieldIndex, int position, byte[] byteBuffer, int offset, int count)
     {
-      SqlCacheColumnInfo[] _columns = columns;
+      ColumnDescriptor[] _columns = columns;
       SqlValueDeserializer[] _deserializers = deserializers;
       SqlValueDeserializer deserializer = _deserializers[fieldIndex];
       int _offset = _columns[fieldIndex].offset;

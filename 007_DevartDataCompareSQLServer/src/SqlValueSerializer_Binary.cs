@@ -18,9 +18,9 @@ namespace Devart.DataCompare.SQLServer
 			get { return 1; }
 		}
 		
-		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new SqlValueSerializerCacheInfo(40, false, isNullable);
+			return new ColumnDescriptor(40, false, isNullable);
 		}
 		
 		public unsafe sealed override void Serialize()
@@ -46,9 +46,9 @@ namespace Devart.DataCompare.SQLServer
 			get { return 2; }
 		}
 		
-		public override SqlValueSerializerCacheInfo GetCacheInfo()
+		public override ColumnDescriptor GetCacheInfo()
 		{
-			return new SqlValueSerializerCacheInfo(44, false, isNullable);
+			return new ColumnDescriptor(44, false, isNullable);
 		}
 		
 		public unsafe sealed override void Serialize()

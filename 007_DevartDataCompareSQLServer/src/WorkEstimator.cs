@@ -19,7 +19,7 @@ namespace Devart.DataCompare.SQLServer
         /// Fills per-side order offsets, compare offsets and size totals for every shared key pair,
         /// then derives the total work of each side from them.
         /// </summary>
-        internal static void Estimate(SqlTableMappedTableKeyPairs compPair)
+        internal static void Estimate(ComparePair compPair)
         {
             // Both sides get arrays of this length, so KeyIndexColumns and each side's query columns
             // must hold at least this many entries. The key columns come first in the queries.
@@ -95,7 +95,7 @@ namespace Devart.DataCompare.SQLServer
         /// Returns sort, copy and fixed overhead for one side, and stores the sort part in
         /// ExecuteReaderWork.
         /// </summary>
-        private static long ComputeTotalWork(SqlTableMappedTableKeyPairs compPair, bool isSourceSide)
+        private static long ComputeTotalWork(ComparePair compPair, bool isSourceSide)
         {
             PairSide table = isSourceSide ? compPair.Source : compPair.Target;
             long sortWork = 0, copyWork;
@@ -136,7 +136,7 @@ namespace Devart.DataCompare.SQLServer
         /// </summary>
         /// <param name="compPair">The comparison pair.</param>
         /// <param name="isSourceSide">true to estimate source side work, false - target side.</param>
-        private static long GetSortWork(SqlTableMappedTableKeyPairs compPair, bool isSourceSide)
+        private static long GetSortWork(ComparePair compPair, bool isSourceSide)
         {
             PairSide table = isSourceSide ? compPair.Source : compPair.Target;
             long rowCount = table.RowCount;

@@ -71,8 +71,8 @@ namespace Devart.DataCompare.SQLServer
                 {
                     var isEmpty = reader.IsEmptyElement;
                     EnsureElementName(reader.LocalName, XmlMappingSerializer.XmlTagSchemaPair);
-                    var source = new SqlSchema() { Name = ReadRequiredAttribute(reader, XmlMappingSerializer.XmlAttrSource) };
-                    var target = new SqlSchema() { Name = ReadRequiredAttribute(reader, XmlMappingSerializer.XmlAttrTarget) };
+                    var source = new DatabaseSchema() { Name = ReadRequiredAttribute(reader, XmlMappingSerializer.XmlAttrSource) };
+                    var target = new DatabaseSchema() { Name = ReadRequiredAttribute(reader, XmlMappingSerializer.XmlAttrTarget) };
                     var schemaPair = schemaMapping.Map(source, target);
                     if (!isEmpty)
                         ReadSchemaPairContent(reader, schemaPair);

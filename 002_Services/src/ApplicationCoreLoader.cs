@@ -20,7 +20,7 @@ internal sealed class ApplicationCoreLoader
    private LoadParams _loadParams;
    private string _pluginsDir;
    private string _cacheFile;
-   private ApplicationCore _context;
+   private CoreServiceProvider _context;
    private IServiceProvider _serviceProvider;
 
    internal ApplicationCoreLoader(IServiceProvider serviceProvider)
@@ -28,9 +28,9 @@ internal sealed class ApplicationCoreLoader
       if (serviceProvider == null)
          throw new ArgumentNullException("serviceProvider");
 
-      // The ApplicationCore context must be registered in the service provider before the loader
-      // is created.
-      _context = ServiceLocator.GetService<ApplicationCore>(serviceProvider, true);
+      // The CoreServiceProvider context must be registered in the service provider before the
+      // loader is created.
+      _context = ServiceProviderExtensions.GetService<CoreServiceProvider>(serviceProvider, true);
       _serviceProvider = serviceProvider;
    }
 

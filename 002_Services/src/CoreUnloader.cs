@@ -9,7 +9,7 @@ using Devart.AppCore.Contracts;
 /// </summary>
 internal sealed class CoreUnloader
 {
-   internal void Unload(ApplicationCore context, UnloadParams unloadParams)
+   internal void Unload(CoreServiceProvider context, UnloadParams unloadParams)
    {
       try
       {

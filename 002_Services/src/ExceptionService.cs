@@ -410,7 +410,7 @@ internal sealed class ExceptionService : IExceptionService
                     "The service provider is not defined.");
             }
 
-            ITracer tracer = ServiceLocator.GetService<ITracer>(serviceProvider, true);
+            ITracer tracer = ServiceProviderExtensions.GetService<ITracer>(serviceProvider, true);
             // Nothing is written unless tracing is at Error level or above.
             if (tracer == null || tracer.Level < Devart.Foundation.TraceLevel.Error)
             {

@@ -67,7 +67,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	private Dictionary<string, OptionSetEntry> _sets = new Dictionary<string, OptionSetEntry>();
 	private Foundation.ITracer _tracer;
-	private ApplicationCore _core;
+	private CoreServiceProvider _core;
 	private string _sharedOptionsFolder;
 	private string _isolatedOptionsFolder;
 	private OptionChangedHandler _optionChanged;
@@ -76,7 +76,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	#region Constructors and Destructor
 
-	internal OptionManager(ApplicationCore core)
+	internal OptionManager(CoreServiceProvider core)
 	{
 		if (core == null)
 			throw new ArgumentNullException("core");

@@ -39,7 +39,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
 
         // The tracer is optional. Every trace call in this class checks it for null, and Terminate
         // clears it at the end.
-        _tracer = ServiceLocator.GetService<ITracer>(serviceProvider);
+        _tracer = ServiceProviderExtensions.GetService<ITracer>(serviceProvider);
         if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
             _tracer.LogVerbose("Plugin manager created.");
     }

@@ -522,7 +522,7 @@ internal sealed class ServiceManager : IServiceManager
   }
 
   /// <summary>
-  /// Only the first ServiceIdAttribute declared directly on the type is used, because inherited
+  /// Only the first ContractIdAttribute declared directly on the type is used, because inherited
   /// attributes are excluded. When there is none, an empty string is returned and callers treat it
   /// as "no id".
   /// </summary>
@@ -530,7 +530,7 @@ internal sealed class ServiceManager : IServiceManager
   {
     if (serviceType == null)
       throw new ArgumentNullException("serviceType");
-    object[] attributes = serviceType.GetCustomAttributes(typeof(ServiceIdAttribute), false);
+    object[] attributes = serviceType.GetCustomAttributes(typeof(ContractIdAttribute), false);
 
     if (attributes.Length == 0)
     {
@@ -607,7 +607,7 @@ internal sealed class DefaultErrorInfoProvider : IErrorInfoProvider
     if (this.serviceProvider == null)
       return null;
 
-    return ServiceLocator.GetService<IProductInfo>(this.serviceProvider, false);
+    return ServiceProviderExtensions.GetService<IProductInfo>(this.serviceProvider, false);
   }
 
   /// <summary>

@@ -34,7 +34,7 @@ internal sealed class DefinitionCache : Devart.DbEntities.IPartProvider, System.
 			return;
 		}
 		if (entity.EntityType == "XmlSchemaCollection") {
-			XmlSchemaCollectionEntity schemaCollection = (XmlSchemaCollectionEntity)entity;
+			SqlXmlSchemaCollection schemaCollection = (SqlXmlSchemaCollection)entity;
 			subId = (int)schemaCollection.ID;
 			id = schemaCollection.Sequence;
 			return;

@@ -44,7 +44,7 @@ internal sealed class ProgressTracker {
     /// zero or less are ignored. Example: weights 1 and 3 at 0.5 and done give (0.5 + 3) / 4 =
     /// 0.875.
     /// </summary>
-    internal static object ComputeWeightedProgress(CompositeTask compositeTask) {
+    internal static object ComputeWeightedProgress(TaskJob compositeTask) {
         ProgressTracker result = new ProgressTracker();
         float totalWeight = 0f;
         float weightedSum = 0f;

@@ -225,7 +225,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
           while (reader.Read())
           {
             int tableID;
-            ColumnDefinition column = ReadColumn(reader, isMsSql2005, isMsSql2008, out tableID);
+            SqlColumn column = ReadColumn(reader, isMsSql2005, isMsSql2008, out tableID);
 
             // We expect that columns are sorted by table ID and column number
 
@@ -302,9 +302,9 @@ ORDER BY c.object_id ASC, c.column_id ASC";
         // skipped, and its columns stay unattached.
         if (dataTypes.TryGetValue(tableID, out owner))
         {
-          if (owner is TableEntity)
+          if (owner is SqlTable)
           {
-            TableEntity table = (TableEntity)owner;
+            SqlTable table = (SqlTable)owner;
             table.SetColumns(columnCollection);
             AssignParent(table, columnCollection);
           }
@@ -340,11 +340,11 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
         DbEntityCollection columnCollection = columnsPair.Value;
 
-        foreach (ColumnDefinition column in columnCollection)
+        foreach (SqlColumn column in columnCollection)
         {
           IDbEntity dataType;
           // Every column must resolve to a cached data type. A missing ID stops the whole task
-          // with an exception instead of leaving DataType unset.
+          // with an exception instead of leaving DataTypeBase unset.
           if (!defaults.TryGetValue(column.DataTypeId, out dataType))
             throw new DbEntityNotFoundException(column.DataTypeId, String.Format("The data type with ID={0} could not be found.", column.DataTypeId));
 
@@ -379,7 +379,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
 
         DbEntityCollection columnCollection = columnsPair.Value;
 
-        foreach (ColumnDefinition column in columnCollection)
+        foreach (SqlColumn column in columnCollection)
         {
           IDbEntity column_default;
           if (getDefault && column.HasDefault)
@@ -408,14 +408,14 @@ ORDER BY c.object_id ASC, c.column_id ASC";
   }
 
   // Reads Column from DataReader
-  private ColumnDefinition ReadColumn(SqlDataReader reader, bool isMsSql2005, bool isMsSql2008, out int tableID)
+  private SqlColumn ReadColumn(SqlDataReader reader, bool isMsSql2005, bool isMsSql2008, out int tableID)
   {
     // The ordinal i must match the SELECT list of the query chosen for this server version.
     // Adding, removing or reordering a selected column means changing the reads below in the same
     // order.
     int i = 0;
 
-    ColumnDefinition column = new ColumnDefinition();
+    SqlColumn column = new SqlColumn();
     column.SetServerInfo(Context);
 
     tableID = Convert.ToInt32(reader.GetValue(i++));

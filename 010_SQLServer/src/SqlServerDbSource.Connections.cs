@@ -30,7 +30,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       if (!IsEnabled)
         connectionStringBuilder.Remove("Password");
       else if (encryptPassword)
-        connectionStringBuilder.Password = PasswordCipher.Encrypt(connectionStringBuilder.Password);
+        connectionStringBuilder.Password = StringCipher.Encrypt(connectionStringBuilder.Password);
     }
     return connectionStringBuilder.ToString();
   }
@@ -81,7 +81,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     if (string.IsNullOrEmpty(connectionString))
       return;
-    // The password is written encrypted. ReadXml reverses this with PasswordCipher.Decrypt.
+    // The password is written encrypted. ReadXml reverses this with StringCipher.Decrypt.
     xml.WriteElementString("Connection", BuildConnectionString(true));
   }
 
@@ -111,7 +111,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               // is not set.
               try
               {
-                builder.Password = PasswordCipher.Decrypt(builder.Password);
+                builder.Password = StringCipher.Decrypt(builder.Password);
                 IsEnabled = true;
               }
               catch
@@ -525,7 +525,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     // The triggers entry must already be in the common data. The loader that stores it runs before
     // this step.
     var triggers = (Dictionary<int, SqlModule>)context["triggers"];
-    foreach (Trigger trigger in triggers.Values)
+    foreach (SqlModule trigger in triggers.Values)
     {
       if (trigger.LocalId != -1)
         trigger.SetExecuteAsPrincipal(context.GetPrincipal(trigger.LocalId));
@@ -953,7 +953,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               permission.SetGrantee(context.GetPrincipal(reader.GetInt32(3)));
               permission.SetGrantor(context.GetPrincipal(reader.GetInt32(4)));
               permission.Name = reader.GetString(5);
-              permission.SetState((PermissionState)reader.GetString(6)[0]);
+              permission.SetState((ConstraintCode)reader.GetString(6)[0]);
 
               permissionsList.Add(permission);
 
@@ -1024,7 +1024,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
         if ((target != null) && (minorId > 0))
         {
-          if (target is RoutineEntity)
+          if (target is SqlFunction)
             target = ((SqlFunction)target).OutputTable().Columns.GetEntityByID(minorId) as SqlObjectBase;
 
           target = ((IDbTableEntity)target).Columns.GetEntityByID(minorId) as SqlObjectBase;

@@ -20,12 +20,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// <summary>
     /// Reads an sql_variant value spread across six consecutive columns starting at offset: base
     /// type name, precision, scale, max length, collation, then the value itself. If the type name
-    /// is null, the method returns a ColumnTypeInfo whose Value is DBNull and whose Type is not
+    /// is null, the method returns a ParameterSpec whose Value is DBNull and whose Type is not
     /// set.
     /// </summary>
-    protected ColumnTypeInfo ReadVariantValue(SqlDataReader reader, int offset)
+    protected ParameterSpec ReadVariantValue(SqlDataReader reader, int offset)
     {
-      ColumnTypeInfo variant = new ColumnTypeInfo();
+      ParameterSpec variant = new ParameterSpec();
       variant.Value = DBNull.Value;
       int typeNameOffset = offset;
       int offsetNextWithOffset = offset + 4;
@@ -330,7 +330,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               while (reader.Read())
               {
                 int tableID;
-                ForeignKeyEntity fkey = ReadForeignKey(reader, isOldVersion, out tableID);
+                SqlForeignKey fkey = ReadForeignKey(reader, isOldVersion, out tableID);
                 // Rows are ordered by parent table ID, so a change of ID means the previous table
                 // has no more keys; grouping by change only works while that ORDER BY is kept.
                 if (currentParentObjectID != tableID)
@@ -414,7 +414,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           {
             for (int i = 0; i < fkeysForTable.Count; i++)
             {
-              ((EntityBase)fkeysForTable[i]).Parent = table;
+              ((ServerEntity)fkeysForTable[i]).Parent = table;
             }
           }else
           {
@@ -506,7 +506,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
               while (reader.Read())
               {
                 int tableID, fkID;
-                ForeignKeyColumnEntity fkColumn = ReadForeignKeyColumn(reader, out tableID, out fkID);
+                ForeignKeyColumn fkColumn = ReadForeignKeyColumn(reader, out tableID, out fkID);
                 // Rows arrive sorted by table, then key, then column ordinal, so each table and
                 // each key appears as one contiguous run. Add throws on a duplicate ID if that
                 // ordering is lost.
@@ -573,7 +573,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         DbEntityCollection fkeysInTable = tablePair.Value;
         for (int keyIx = 0; keyIx < fkeysInTable.Count; keyIx++)
         {
-          ForeignKeyEntity foreignKey = (ForeignKeyEntity)fkeysInTable[keyIx];
+          SqlForeignKey foreignKey = (SqlForeignKey)fkeysInTable[keyIx];
           DbEntityCollection references;
           // Key lookups use the key's object ID, which equals the constraint ID column that
           // ReadForeignKeyColumn returns as fkID.
@@ -582,7 +582,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
           for (int i = 0; i < references.Count; i++)
           {
-            ((EntityBase)references[i]).Parent = foreignKey;
+            ((ServerEntity)references[i]).Parent = foreignKey;
           }
 
           foreignKey.SetColumns(references);
@@ -600,10 +600,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Expects five columns in query order: table ID, constraint ID, column ordinal, parent column
     /// ID, referenced column ID. The ordinal becomes the column entity's ID.
     /// </summary>
-    protected ForeignKeyColumnEntity ReadForeignKeyColumn(SqlDataReader reader, out int tableID, out int fkID)
+    protected ForeignKeyColumn ReadForeignKeyColumn(SqlDataReader reader, out int tableID, out int fkID)
     {
       int readIndex = 0;
-      ForeignKeyColumnEntity foreignKeyColumn = new ForeignKeyColumnEntity();
+      ForeignKeyColumn foreignKeyColumn = new ForeignKeyColumn();
 
       foreignKeyColumn.SetServerInfo(Context);
 
@@ -620,10 +620,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// Column order must match the selected query. Both queries share the first five columns; after
     /// that the old query has one status column and the newer one has six.
     /// </summary>
-    protected ForeignKeyEntity ReadForeignKey(SqlDataReader reader, bool isMSSQL2000, out int tableID)
+    protected SqlForeignKey ReadForeignKey(SqlDataReader reader, bool isMSSQL2000, out int tableID)
     {
       int readIndex = 0;
-      ForeignKeyEntity fkey = new ForeignKeyEntity();
+      SqlForeignKey fkey = new SqlForeignKey();
       fkey.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(reader.GetValue(readIndex++));
@@ -655,13 +655,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
       else
       {
-        // Delete and update actions are cast straight to ReferentialAction, so that enum's numeric
+        // Delete and update actions are cast straight to ReplicationMode, so that enum's numeric
         // values must match the server's referential action codes.
         if (!reader.IsDBNull(readIndex))
-          fkey.SetDeleteAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
+          fkey.SetDeleteAction((ReplicationMode)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
         if (!reader.IsDBNull(readIndex))
-          fkey.SetUpdateAction((ReferentialAction)Convert.ToInt32(reader.GetValue(readIndex)));
+          fkey.SetUpdateAction((ReplicationMode)Convert.ToInt32(reader.GetValue(readIndex)));
         readIndex++;
         // Of the newer flag columns only is_disabled is inverted (into IsEnabled); the others are
         // taken as is.

@@ -71,7 +71,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 							// the original index.
 							if(hasConstraintIndex) {
 								constraintIndex = new FullTextIndex();
-								((EntityBase)constraintIndex).SetServerInfo(Context);
+								((ServerEntity)constraintIndex).SetServerInfo(Context);
 								((SqlIndex)constraintIndex).SetIsEnabled(true);
 								constraintIndex.SetKeyIndex((Index)(object)index);
 							}
@@ -217,7 +217,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 						constraints.IsReadOnly = true;
 					}
 				}
-				var table = parent as TableEntity;
+				var table = parent as SqlTable;
 				if(table != null) {
 					table.SetIndexes(objectIndexes);
 					// Tables always get a constraint collection, empty when no key indexes exist;
@@ -419,7 +419,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 
 	/// <summary>
 	/// Adds each full-text index to its parent table's constraints. Indexes whose parent is not
-	/// cached or is not a TableEntity are skipped, and each table's constraint collection is
+	/// cached or is not a SqlTable are skipped, and each table's constraint collection is
 	/// assumed already set by LinkIndexesToParents.
 	/// </summary>
 	protected object AttachFullTextIndexes(LoadTask task) {
@@ -436,7 +436,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 					return null;
 				FullTextIndex fullTextIndex = pair.Value;
 				IDbEntity parent;
-				if(parents.TryGetValue(pair.Key, out parent) && parent is TableEntity) {
+				if(parents.TryGetValue(pair.Key, out parent) && parent is SqlTable) {
 					((DbEntity)fullTextIndex).Parent = parent;
 					var constraints = (DbEntityCollection)((SqlTable)parent).UniqueKeys;
 					// The table's constraint collection is locked separately while it is briefly

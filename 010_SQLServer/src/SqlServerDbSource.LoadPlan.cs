@@ -34,7 +34,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Progress of the composite is weighted from each subtask's attached weight. OnTaskCompleted
     // runs when the whole graph ends, including on abort.
-    CompositeTask async = new CompositeTask(ProgressTracker.ComputeWeightedProgress, OnTaskCompleted);
+    TaskJob async = new TaskJob(ProgressTracker.ComputeWeightedProgress, OnTaskCompleted);
     LoadContext state = new LoadContext
       {
         Connection = Context,
@@ -215,7 +215,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         {
           if (type.EntityType == "TableType")
           {
-            TableTypeEntity tableType = (TableTypeEntity)type;
+            TableType tableType = (TableType)type;
             try
             {
               if (tableType.GetOwner2() != null)
@@ -725,7 +725,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// that completed keeps it, since the loaded modules read their definitions from it later, and it
   /// is disposed only when the load did not complete. The context is always disposed.
   /// </summary>
-  private void OnTaskCompleted(CompositeTask async, TaskState completedReason)
+  private void OnTaskCompleted(TaskJob async, TaskState completedReason)
   {
       LoadContext s = LoadContext.GetContext(async);
 
@@ -869,7 +869,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           while (reader.Read())
           {
             int scope;
-            Statistic entity = ReadStatistic(reader, azure, sqlServer2008OrHigher, out scope);
+            Statistics entity = ReadStatistic(reader, azure, sqlServer2008OrHigher, out scope);
 
             // Rows are ordered by object_id, so a change in owner id starts a new collection. Each
             // owner gets exactly one collection.
@@ -935,7 +935,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         IDbEntity objectEntity;
         if (objects.TryGetValue(scope, out objectEntity))
         {
-          TableEntity table = objectEntity as TableEntity;
+          SqlTable table = objectEntity as SqlTable;
           if (table != null)
           {
             table.SetStatistics(collection);

@@ -1341,8 +1341,8 @@ using Devart.DbSources.SQLServer;
   private bool IsInitialized;
   private bool IsAsync;
   protected SqlServerInfo serverInfo;
-  protected ServerInfo serverInfo2;
-  protected ServerInfo Context;
+  protected SqlServerVersionInfo serverInfo2;
+  protected SqlServerVersionInfo Context;
   protected TaskScheduler Scheduler;
   protected Devart.Parallel.IAsyncTask currentTask;
 

@@ -11,7 +11,7 @@ using Devart.DbSources.SQLServer;
 	public partial class SqlServerDbSource : ISqlDbSourceInternal {
 		protected class LoadContext : IDisposable {
 			public LoadOptions Filters;
-			public ServerInfo Connection;
+			public SqlServerVersionInfo Connection;
 			public SqlServerInfo Tracker;
 			public SqlDatabase Schema;
 			internal DefinitionCache Definitions;
@@ -259,7 +259,7 @@ using Devart.DbSources.SQLServer;
 							// Only FN, IF and TF become functions; every other type the query lets
 							// through (P, RF) is built as a procedure.
 							if (type == "FN" || type == "IF" || type == "TF") {
-								RoutineEntity dbFunction = this.CreateRoutine(sqlDataReader, database, type, flag);
+								SqlFunction dbFunction = this.CreateRoutine(sqlDataReader, database, type, flag);
 								// One routine can appear on several rows when
 								// sys.numbered_procedures has more than one entry for its
 								// object_id. Only the first row per object_id is kept, and later
@@ -356,7 +356,7 @@ using Devart.DbSources.SQLServer;
 								}
 								((DbEntityCollection)dbEntityCollection).IsReadOnly = false;
 							}
-							RoutineParameter parameter = this.CreateParameter(sqlDataReader, flag2);
+							ParameterEntity parameter = this.CreateParameter(sqlDataReader, flag2);
 							dbEntityCollection.Add(parameter);
 							ProgressTracker.SetProgress(task, (num2 += 1) / (float)num);
 							if ((task.State == TaskState.Cancelled)) {
@@ -401,7 +401,7 @@ using Devart.DbSources.SQLServer;
 								procedure.Parameters = current.Value;
 								AssignParent(procedure, current.Value);
 							} else {
-								RoutineEntity dbFunction = dbEntity as RoutineEntity;
+								SqlFunction dbFunction = dbEntity as SqlFunction;
 								if (dbFunction != null) {
 									dbFunction.SetParameters(current.Value);
 									AssignParent(dbFunction, current.Value);
@@ -422,7 +422,7 @@ using Devart.DbSources.SQLServer;
 			Monitor.Enter(typeCache);
 			try {
 				foreach (DbEntityCollection current in dictionary.Values) {
-					foreach (RoutineParameter parameter in current) {
+					foreach (ParameterEntity parameter in current) {
 						// The indexer throws if a parameter's type id is not in the type cache, so
 						// the types have to be cached before this step runs.
 						parameter.TypeRef = (DataTypeBase)typeCache[parameter.Ordinal];
@@ -442,7 +442,7 @@ using Devart.DbSources.SQLServer;
 				IEnumerator<IDbEntity> enumerator = ((IEnumerable<IDbEntity>)functions).GetEnumerator();
 				try {
 					while (enumerator.MoveNext()) {
-						RoutineEntity dbFunction = (RoutineEntity)enumerator.Current;
+						SqlFunction dbFunction = (SqlFunction)enumerator.Current;
 						// Scalar functions have no internal table and are passed over.
 						if (dbFunction.FunctionType() == (ObjectKind)2 || dbFunction.FunctionType() == (ObjectKind)3) {
 							IDbEntity table = null;
@@ -467,7 +467,7 @@ using Devart.DbSources.SQLServer;
 			return null;
 		}
 		private SqlFunction CreateRoutine(SqlDataReader reader, SqlDatabase database, string type, bool isLegacy) {
-			RoutineEntity routine = new RoutineEntity();
+			SqlFunction routine = new SqlFunction();
 			((ServerEntity)routine).SetServerInfo(this.Context);
 			if (type == "FN") {
 				routine.SetFunctionType((ObjectKind)1);
@@ -519,8 +519,8 @@ using Devart.DbSources.SQLServer;
 			}
 			return result;
 		}
-		private RoutineParameter CreateParameter(SqlDataReader reader, bool readReadOnly) {
-			RoutineParameter parameter = new RoutineParameter();
+		private ParameterEntity CreateParameter(SqlDataReader reader, bool readReadOnly) {
+			ParameterEntity parameter = new ParameterEntity();
 			((ServerEntity)parameter).SetServerInfo(this.Context);
 			if (!reader.IsDBNull(1)) {
 				parameter.Name = reader.GetString(1);
@@ -759,7 +759,7 @@ using Devart.DbSources.SQLServer;
 						// get no table.
 						if (dictionary2.TryGetValue(current.Key, out dbEntity)) {
 							((DbEntityCollection)current.Value).IsReadOnly = true;
-							TableEntity table = (TableEntity)dbEntity;
+							SqlTable table = (SqlTable)dbEntity;
 							table.SetDefaultConstraints(current.Value);
 							foreach (DefaultConstraint constraint in current.Value) {
 								// parent_column_id (or colid on the legacy path) is looked up

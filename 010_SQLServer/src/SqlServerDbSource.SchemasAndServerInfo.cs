@@ -13,8 +13,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Maps one index row by column position, so the SELECT feeding it must list columns in exactly
   /// the order read here, which differs by server format. Type 1 or 2 gives an IndexEntity, 3 an
-  /// XmlIndex, and 5 or 6 a ColumnstoreIndex. Any other type throws. id gets the row's first column
-  /// and bloomFilter is set on every path.
+  /// XmlIndexEntity, and 5 or 6 a ColumnStoreIndex. Any other type throws. id gets the row's first
+  /// column and bloomFilter is set on every path.
   /// </summary>
   protected SqlIndex ReadIndex(SqlDataReader reader, bool isSqlServer2000, out int id, out bool bloomFilter)
   {
@@ -108,7 +108,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // rows, continuing from the current ordinal. Other rows need not supply them.
       if (isPrimaryKey)
       {
-        IndexConstraint constraint = new PrimaryKeyConstraint();
+        UniqueKey constraint = new PrimaryKey();
         constraint.SetServerInfo(this.Context);
         // The older format has no separate constraint name, so the index name is reused, and
         // whether the name is system generated comes from bit 4 of a flags column.
@@ -130,7 +130,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       }
       else if (isUniqueConstraint)
       {
-        IndexConstraint constraint = new IndexConstraint();
+        UniqueKey constraint = new UniqueKey();
         constraint.SetServerInfo(this.Context);
         if (isSqlServer2000)
         {
@@ -154,7 +154,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (typeOrdinal == 3)
     {
-      XmlIndex index = new XmlIndex();
+      XmlIndexEntity index = new XmlIndexEntity();
       index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
@@ -165,7 +165,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (typeOrdinal == 5 || typeOrdinal == 6)
     {
-      ColumnstoreIndex index = new ColumnstoreIndex();
+      ColumnStoreIndex index = new ColumnStoreIndex();
       index.SetServerInfo(this.Context);
       index.ID = parentId;
       index.Name = name;
@@ -182,11 +182,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// Column order: id, index ID, name, secondary type, parent ID, disabled flag, fill factor,
   /// padded, row locks, page locks. A secondary type other than NULL, V, P or R throws.
   /// </summary>
-  protected XmlIndex ReadXmlIndex(SqlDataReader reader, out int id)
+  protected XmlIndexEntity ReadXmlIndex(SqlDataReader reader, out int id)
   {
     int ordinal = 0;
     id = Convert.ToInt32(reader.GetValue(ordinal++));
-    XmlIndex index = new XmlIndex();
+    XmlIndexEntity index = new XmlIndexEntity();
     index.SetServerInfo(this.Context);
     index.ID = Convert.ToInt32(reader.GetValue(ordinal++));
     index.Name = reader.GetString(ordinal++);
@@ -445,7 +445,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       foreach (IDbEntity entity in dictionary.Values)
       {
-        EntityWithParent element = entity as EntityWithParent;
+        SchemaObject element = entity as SchemaObject;
         if (element == null || element.GetSchemaId() == -1)
           continue;
 
@@ -459,9 +459,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     if (source.IsPartAvailable("Types"))
     {
-      foreach (DataType type in source.Types)
+      foreach (DataTypeBase type in source.Types)
       {
-        EntityWithParent element = type;
+        SchemaObject element = type;
         if (element == null || element.GetSchemaId() == -1)
           continue;
 
@@ -473,15 +473,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
 
     // Lookup by name for users and roles. Add throws if two schemas share a name.
-    Dictionary<string, DbSchema> schemasByName = new Dictionary<string, DbSchema>(((ICollection<IDbEntity>)schemas).Count);
-    foreach (DbSchema schema in schemas)
+    Dictionary<string, DatabaseSchema> schemasByName = new Dictionary<string, DatabaseSchema>(((ICollection<IDbEntity>)schemas).Count);
+    foreach (DatabaseSchema schema in schemas)
       schemasByName.Add(schema.Name, schema);
 
     if (source.IsPartAvailable("Users"))
     {
       foreach (DatabaseUser user in source.Users)
       {
-        DbSchema schema;
+        DatabaseSchema schema;
         // Each user with a known default schema gets it linked here.
         if (user.IsPartAvailable("DefaultSchema") && schemasByName.TryGetValue(user.DefaultSchema, out schema))
           user.SetDefaultSchemaRef(schema);
@@ -494,7 +494,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       {
         if (role.IsPartAvailable("DefaultSchema"))
         {
-          DbSchema schema;
+          DatabaseSchema schema;
           if (schemasByName.TryGetValue(role.DefaultSchema, out schema))
             role.SetDefaultSchemaRef(schema);
         }
@@ -569,7 +569,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           schemas.IsReadOnly = false;
           while (reader.Read())
           {
-            DbSchema schema = new DbSchema();
+            DatabaseSchema schema = new DatabaseSchema();
             schema.SetServerInfo(this.Context);
             schema.Parent = source;
             schema.ID = Convert.ToInt64(reader.GetValue(0));
@@ -681,7 +681,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           sequences.IsReadOnly = false;
           while (reader.Read())
           {
-            SqlSequence sequence = ReadSequence(reader);
+            Sequence sequence = ReadSequence(reader);
             sequence.Parent = source;
             sequences.Add(sequence);
 
@@ -710,9 +710,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// <summary>
   /// Columns are read by the fixed positions of the sequence SELECT above.
   /// </summary>
-  protected SqlSequence ReadSequence(SqlDataReader reader)
+  protected Sequence ReadSequence(SqlDataReader reader)
   {
-    SqlSequence sequence = new SqlSequence();
+    Sequence sequence = new Sequence();
     sequence.SetServerInfo(this.Context);
     sequence.SetSchemaId(Convert.ToInt32(reader.GetValue(0)));
     sequence.ID = Convert.ToInt32(reader.GetValue(1));
@@ -725,7 +725,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     return sequence;
   }
 
-  #region ServerInfo
+  #region SqlServerVersionInfo
 
   internal SqlServerInfo GetServerInfoField()
   {
@@ -858,8 +858,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             throw new InvalidOperationException("Could not read server version.");
 
           Version version = new Version(versionReader.GetString(0));
-          SqlServerEditions serverEdition = ServerInfo.ParseEdition(versionReader.GetString(1));
-          this.serverInfo2 = new ServerInfo(version, serverEdition);
+          SqlServerEditions serverEdition = SqlServerVersionInfo.ParseEdition(versionReader.GetString(1));
+          this.serverInfo2 = new SqlServerVersionInfo(version, serverEdition);
           this.Context = this.serverInfo2;
           serverInfo.SetServerInfo(this.serverInfo2);
         }

@@ -17,7 +17,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// </summary>
   private SqlDatabase ReadDatabase(SqlDataReader reader, bool shortCatalog, bool isSqlServerCe, bool loadVersion) {
     SqlDatabase ns = new SqlDatabase();
-    ((EntityBase) ns).SetServerInfo(this.Context);
+    ((ServerEntity) ns).SetServerInfo(this.Context);
     ((DbEntity) ns).ID = Convert.ToInt64(reader.GetValue(0));
     ((DbEntity) ns).Name = reader.GetString(1);
     ns.SetCompatibilityLevel(Convert.ToInt32(reader.GetValue(2)));
@@ -56,7 +56,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       if (!reader.IsDBNull(8))
         ns.SetUserAccess((TargetKind) (int) reader.GetByte(8));
       // Each option column that is null counts as off, so only true values set a flag.
-      ColumnFlags databaseOptions = 0;
+      PermissionFlags databaseOptions = 0;
       if (!reader.IsDBNull(9) && reader.GetBoolean(9))
         databaseOptions |= PermissionFlags.Select;
       if (!reader.IsDBNull(10) && reader.GetBoolean(10))
@@ -76,7 +76,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         ns.SetRecoveryModel((AccessLevel) (int) reader.GetByte(16));
       if (!reader.IsDBNull(17))
         ns.SetPageVerifyOptions((IndexKind) (int) reader.GetByte(17));
-      IndexFlags databasePermissions = 0;
+      ObjectAttributes databasePermissions = 0;
       if (!reader.IsDBNull(18) && reader.GetBoolean(18))
         databasePermissions |= ObjectAttributes.Flag1;
       if (!reader.IsDBNull(19) && reader.GetBoolean(19))
@@ -96,7 +96,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       if (!reader.IsDBNull(26) && reader.GetBoolean(26))
         databasePermissions |= ObjectAttributes.Flag256;
       ns.SetSqlOptions(databasePermissions);
-      FileGroupFlags databaseReadablePermissions = 0;
+      AccessFlags databaseReadablePermissions = 0;
       if (!reader.IsDBNull(27) && reader.GetBoolean(27))
         databaseReadablePermissions |= AccessFlags.Read;
       if (!reader.IsDBNull(28) && reader.GetBoolean(28))
@@ -104,7 +104,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       ns.SetCursorOptions(databaseReadablePermissions);
       if (!reader.IsDBNull(29))
         ns.SetIsFulltextEnabled(reader.GetBoolean(29));
-      PartitionFlags databaseWritablePermissions = 0;
+      ExecutionFlags databaseWritablePermissions = 0;
       if (!reader.IsDBNull(30) && reader.GetBoolean(30))
         databaseWritablePermissions |= ExecutionFlags.Read;
       if (!reader.IsDBNull(31) && reader.GetBoolean(31))
@@ -204,12 +204,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         dbEntityCollection2.IsReadOnly = false;
         while (sqlDataReader.Read()) {
           if (flag) {
-            SqlFileGroup sqlFileGroup = ReadFileGroup(sqlDataReader);
+            FileGroup sqlFileGroup = ReadFileGroup(sqlDataReader);
             ((DbEntity) sqlFileGroup).Parent = (IDbEntity) loadContext.Schema;
             dbEntityCollection.Add((IDbEntity) sqlFileGroup);
           }
           else {
-            SqlDataSpace dataSpace = ReadDataSpace(sqlDataReader);
+            SqlContainedObject dataSpace = ReadDataSpace(sqlDataReader);
             ((DbEntity) dataSpace).Parent = (IDbEntity) loadContext.Schema;
             if (((DbEntity) dataSpace).EntityType == "PartitionScheme")
               dbEntityCollection2.Add((IDbEntity) dataSpace);
@@ -282,7 +282,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         DbEntityCollection dbEntityCollection = new DbEntityCollection();
         dbEntityCollection.IsReadOnly = false;
         while (sqlDataReader.Read()) {
-          SqlPartition sqlPartition = ReadPartition(sqlDataReader, flag);
+          TablePartition sqlPartition = ReadPartition(sqlDataReader, flag);
           ((DbEntity) sqlPartition).Parent = (IDbEntity) loadContext.Schema;
           dbEntityCollection.Add((IDbEntity) sqlPartition);
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++num2) / (float) num);
@@ -313,9 +313,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Reads a file group from a reader at the current position.
   /// </summary>
-  protected SqlFileGroup ReadFileGroup(SqlDataReader reader) {
-    SqlFileGroup sqlFileGroup = new SqlFileGroup();
-    ((EntityBase) sqlFileGroup).SetServerInfo(this.Context);
+  protected FileGroup ReadFileGroup(SqlDataReader reader) {
+    FileGroup sqlFileGroup = new FileGroup();
+    ((ServerEntity) sqlFileGroup).SetServerInfo(this.Context);
     ((DbEntity) sqlFileGroup).ID = (long) Convert.ToInt32(reader.GetValue(0));
     ((DbEntity) sqlFileGroup).Name = reader.GetString(1);
     int num = Convert.ToInt32(reader.GetValue(2));
@@ -331,26 +331,26 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// <summary>
   /// Reads a file group or a partition scheme from a reader at the current position.
   /// </summary>
-  protected SqlDataSpace ReadDataSpace(SqlDataReader reader) {
+  protected SqlContainedObject ReadDataSpace(SqlDataReader reader) {
     string str = reader.GetString(0);
-    SqlPartitionScheme partitionScheme;
+    PartitionScheme partitionScheme;
     // A "PS" row is a partition scheme, and column 6 holds its partition function ID from the
     // partition_schemes join.
     if (str == "PS") {
-      partitionScheme = new SqlPartitionScheme();
-      ((EntityBase) partitionScheme).SetServerInfo(this.Context);
+      partitionScheme = new PartitionScheme();
+      ((ServerEntity) partitionScheme).SetServerInfo(this.Context);
       ((DbEntity) partitionScheme).ID = (long) Convert.ToInt32(reader.GetValue(1));
       ((DbEntity) partitionScheme).Name = reader.GetString(2);
       partitionScheme.SetFunctionId(Convert.ToInt32(reader.GetValue(6)));
-      return (SqlDataSpace) partitionScheme;
+      return (SqlContainedObject) partitionScheme;
     }
     bool flag = str == "FD";
     // Only "FG" and "FD" data spaces are accepted as file groups. Any other type throws rather
     // than being misfiled.
     if (!flag && str != "FG")
       throw new InvalidOperationException(string.Format("Unexpected data space of type '{0}'.", (object) str));
-    SqlFileGroup sqlFileGroup = new SqlFileGroup();
-    ((EntityBase) sqlFileGroup).SetServerInfo(this.Context);
+    FileGroup sqlFileGroup = new FileGroup();
+    ((ServerEntity) sqlFileGroup).SetServerInfo(this.Context);
     ((DbEntity) sqlFileGroup).ID = (long) Convert.ToInt32(reader.GetValue(1));
     ((DbEntity) sqlFileGroup).Name = reader.GetString(2);
     sqlFileGroup.SetIsDefault(Convert.ToBoolean(reader.GetValue(3)));
@@ -358,15 +358,15 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     if (!reader.IsDBNull(4))
       sqlFileGroup.SetGuid(reader.GetGuid(4));
     sqlFileGroup.SetIsReadOnly(Convert.ToBoolean(reader.GetValue(5)));
-    return (SqlDataSpace) sqlFileGroup;
+    return (SqlContainedObject) sqlFileGroup;
   }
 
   /// <summary>
   /// Reads a partition from a reader at the current position.
   /// </summary>
-  protected SqlPartition ReadPartition(SqlDataReader reader, bool noDataCompression) {
-    SqlPartition sqlPartition = new SqlPartition();
-    ((EntityBase) sqlPartition).SetServerInfo(this.Context);
+  protected TablePartition ReadPartition(SqlDataReader reader, bool noDataCompression) {
+    TablePartition sqlPartition = new TablePartition();
+    ((ServerEntity) sqlPartition).SetServerInfo(this.Context);
     ((DbEntity) sqlPartition).ID = Convert.ToInt64(reader.GetValue(0));
     sqlPartition.SetOrdinal(Convert.ToInt32(reader.GetValue(1)));
     sqlPartition.SetTableId(Convert.ToInt32(reader.GetValue(2)));
@@ -533,11 +533,11 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
     if (((DbEntity) database).IsPartAvailable("Tables")) {
       IDbEntityCollection dbEntityCollections = database.Tables;
       for (int i = 0; i < dbEntityCollections.Count; i++) {
-        TableEntity sqlTable = (TableEntity) dbEntityCollections[i];
+        SqlTable sqlTable = (SqlTable) dbEntityCollections[i];
         if (((DbEntity) sqlTable).IsPartAvailable("UniqueKeys")) {
           IDbEntityCollection uniqueKeys = sqlTable.UniqueKeys;
           for (int k = 0; k < uniqueKeys.Count; k++) {
-            IndexConstraint sqlUniqueKey = (IndexConstraint) uniqueKeys[k];
+            UniqueKey sqlUniqueKey = (UniqueKey) uniqueKeys[k];
             DbEntityCollection properties;
             // A key without properties still gets an empty collection, so every linked key ends up
             // with a non-null property collection.
@@ -557,7 +557,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
         if (((DbEntity) sqlTable).IsPartAvailable("ForeignKeys")) {
           IDbEntityCollection foreignKeys = sqlTable.ForeignKeys;
           for (int m = 0; m < foreignKeys.Count; m++) {
-            ForeignKeyEntity sqlForeignKey = (ForeignKeyEntity) foreignKeys[m];
+            SqlForeignKey sqlForeignKey = (SqlForeignKey) foreignKeys[m];
             DbEntityCollection properties;
             if (!objectProperties.TryGetValue((int) ((DbEntity) sqlForeignKey).ID, out properties))
               properties = new DbEntityCollection();
@@ -636,7 +636,7 @@ WHERE (e.class = 1 AND o.object_id IS NOT NULL) OR e.class = 7";
   /// <returns>Extended property</returns>
   protected SqlExtendedProperty ReadExtendedProperty(SqlDataReader reader, bool legacyCatalog, out char entityType, out int entityId, out int parentEntityId) {
     SqlExtendedProperty entityExtendedProperty = new SqlExtendedProperty();
-    ((EntityBase) entityExtendedProperty).SetServerInfo(this.Context);
+    ((ServerEntity) entityExtendedProperty).SetServerInfo(this.Context);
     ((DbEntity) entityExtendedProperty).Name = reader.GetString(5);
     entityExtendedProperty.SetValue(this.ReadVariantValue(reader, 6));
     int num1 = Convert.ToInt32(reader.GetValue(0));

@@ -28,7 +28,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           throw new MetadataIntegrityException(string.Format("No columns was read for statistics in a table/view with ID={0}.", tableID));
         for (int i = 0; i < tableStatistics.Count; i++)
         {
-          Statistic stat = (Statistic)tableStatistics[i];
+          Statistics stat = (Statistics)tableStatistics[i];
           DbEntityCollection statColumns;
           if (!columnsKeyedByStatID.TryGetValue((int)stat.ID, out statColumns))
             throw new MetadataIntegrityException(string.Format("No columns was read for the statistics [{0}] (ID={1}) in the table/view with ID={2}.", stat.Name, stat.ID, tableID));
@@ -44,11 +44,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// The index must advance even when a value is null, or the later reads would shift by one
     /// column.
     /// </summary>
-    private Statistic ReadStatistic(SqlDataReader dr, bool isSQLServer2005, bool isSQLServer2008, out int tableID)
+    private Statistics ReadStatistic(SqlDataReader dr, bool isSQLServer2005, bool isSQLServer2008, out int tableID)
     {
       int index = 0;
 
-      Statistic statistics = new Statistic();
+      Statistics statistics = new Statistics();
       statistics.SetServerInfo(Context);
 
       tableID = Convert.ToInt32(dr.GetValue(index++));
@@ -308,7 +308,7 @@ ORDER BY parent_object_id, parent_column_id";
             DbEntityCollection temp = null;
             while (dr.Read())
             {
-              CheckConstraint cc = ReadCheckConstraint(dr, compatWith2000, out tableID);
+              CheckConstraintEntity cc = ReadCheckConstraint(dr, compatWith2000, out tableID);
               // Rows arrive ordered by parent object ID, so a change of ID starts the next table's
               // list. Without that ordering, a table seen again would get a fresh list that
               // replaces the one stored for it.
@@ -344,9 +344,9 @@ ORDER BY parent_object_id, parent_column_id";
       return null;
     }
 
-    protected CheckConstraint ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
+    protected CheckConstraintEntity ReadCheckConstraint(SqlDataReader dr, bool isSql2000, out int tableID)
     {
-      CheckConstraint cc = new CheckConstraint();
+      CheckConstraintEntity cc = new CheckConstraintEntity();
       cc.SetServerInfo(Context);
       cc.Name = dr.GetString(0);
       cc.ID = dr.GetInt32(1);
@@ -396,10 +396,10 @@ ORDER BY parent_object_id, parent_column_id";
             // The collection is marked read-only before it is handed to the table, so the table
             // receives the finished list.
             item.Value.IsReadOnly = true;
-            TableEntity table = (TableEntity)entity;
+            SqlTable table = (SqlTable)entity;
             table.SetCheckConstraints(item.Value);
 
-            foreach (CheckConstraint checkConstraint in item.Value)
+            foreach (CheckConstraintEntity checkConstraint in item.Value)
             {
               // A zero index marks a constraint that is not bound to a single column, so only
               // positive values are resolved to a column by ID.
@@ -616,7 +616,7 @@ FROM sys.databases WITH (NOLOCK)";
       lock (this)
       {
         EnsureNoConcurrentRead();
-        CompositeTask serverRoot = new CompositeTask(new Func<CompositeTask, object>(ProgressTracker.ComputeWeightedProgress));
+        TaskJob serverRoot = new TaskJob(new Func<TaskJob, object>(ProgressTracker.ComputeWeightedProgress));
         LoadTask readServerInfoTask = null;
 
         // Server info is loaded only on first use.

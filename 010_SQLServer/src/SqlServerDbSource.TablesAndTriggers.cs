@@ -241,7 +241,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 					sqlSchemas.IsReadOnly = false;
 					while (reader.Read())
 					{
-						TableEntity sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
+						SqlTable sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
 						sqlSchema.Parent = taskData.Schema;
 						sqlSchemas.Add(sqlSchema);
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
@@ -324,9 +324,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
 					while (reader.Read())
 					{
-						// Table-valued functions are kept as TableEntity objects with only ID,
+						// Table-valued functions are kept as SqlTable objects with only ID,
 						// name and parent set.
-						TableEntity procedure = new TableEntity();
+						SqlTable procedure = new SqlTable();
 						procedure.SetServerInfo(Context);
 
 						procedure.ID = Convert.ToInt32(reader.GetValue(0));
@@ -357,10 +357,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// Reads one row of the LoadTables query. The column order here must match the SELECT chosen
 	/// for the same server version.
 	/// </summary>
-	protected TableEntity ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
+	protected SqlTable ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
 	{
 		int i = 0;
-		TableEntity sqlSchema = new TableEntity();
+		SqlTable sqlSchema = new SqlTable();
 		sqlSchema.SetServerInfo(Context);
 
 		sqlSchema.SetSchemaId(Convert.ToInt32(reader.GetValue(i++)));
@@ -492,7 +492,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// </summary>
 	private object LoadTriggers(LoadTask asyncTask_)
 	{
-		Dictionary<int, Trigger> all = new Dictionary<int, Trigger>();
+		Dictionary<int, SqlModule> all = new Dictionary<int, SqlModule>();
 		Dictionary<int, DbEntityCollection> grouped = new Dictionary<int, DbEntityCollection>();
 
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
@@ -560,7 +560,7 @@ ORDER BY tr.parent_id ASC";
 					while (reader.Read())
 					{
 						int parentIDBoxed;
-						Trigger trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
+						SqlModule trigger = ReadTrigger(reader, database, isSql2000, out parentIDBoxed);
 						trigger.definition = ctx.Definitions;
 
 						if (parentID != parentIDBoxed)
@@ -574,7 +574,7 @@ ORDER BY tr.parent_id ASC";
 						sameParentTriggers.IsReadOnly = false;
 						sameParentTriggers.Add(trigger);
 						sameParentTriggers.IsReadOnly = true;
-						// Trigger ids are used as dictionary keys, so a repeated object id would
+						// SqlModule ids are used as dictionary keys, so a repeated object id would
 						// make Add throw and end the load.
 						all.Add((int)trigger.ID, trigger);
 
@@ -603,7 +603,7 @@ ORDER BY tr.parent_id ASC";
 	private SqlModule ReadTrigger(SqlDataReader reader, SqlDatabase taskData,
 		bool isSql2000, out int parentId)
 	{
-		Trigger trigger = null;
+		SqlModule trigger = null;
 		if (isSql2000)
 		{
 			parentId = reader.GetInt32(0);
@@ -695,7 +695,7 @@ ORDER BY tr.parent_id ASC";
 			IDbEntityCollection tables = database.Tables;
 			for (int i = 0; i < tables.Count; i++)
 			{
-				TableEntity t = (TableEntity)tables[i];
+				SqlTable t = (SqlTable)tables[i];
 
 				DbEntityCollection table_dmlTriggers;
 				if (!grouped.TryGetValue((int)t.ID, out table_dmlTriggers))
@@ -790,7 +790,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 					}
 
 					int parentID = -1;
-					Trigger trigger = null;
+					SqlModule trigger = null;
 					while (reader.Read())
 					{
 						int parentIDBoxed = reader.GetInt32(0);
@@ -1027,7 +1027,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 					userTypes.IsReadOnly = false;
 					while (reader.Read())
 					{
-						DataType sqlType = ReadDataType(reader, isSql2000, true);
+						DataTypeBase sqlType = ReadDataType(reader, isSql2000, true);
 						sqlType.Parent = ctx.Schema;
 						userTypes.Add(sqlType);
 

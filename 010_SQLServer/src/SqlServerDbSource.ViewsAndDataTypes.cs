@@ -25,7 +25,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             {
                 if (entity.EntityType != "TableType")
                     continue;
-                TableTypeEntity tableType = (TableTypeEntity)entity;
+                TableType tableType = (TableType)entity;
                 IDbEntity table = null;
                 // A table type whose table is not in the cache stops the whole step with an
                 // exception instead of being left unbound.
@@ -43,10 +43,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// the SELECT exactly. Legacy rows have no assembly or table-type flags and no rule column, so
     /// on a legacy server every type is read as built-in.
     /// </summary>
-    protected DataType ReadDataType(SqlDataReader reader, bool isLegacy, bool isUserDefined)
+    protected DataTypeBase ReadDataType(SqlDataReader reader, bool isLegacy, bool isUserDefined)
     {
         int index = 0;
-        DataType dataType;
+        DataTypeBase dataType;
         int systemTypeId = Convert.ToInt32(reader.GetValue(index++));
         int userTypeId = Convert.ToInt32(reader.GetValue(index++));
         int schemaId = Convert.ToInt32(reader.GetValue(index++));
@@ -65,7 +65,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         if (isAssemblyType)
         {
-            ClrDataType clrType = new ClrDataType();
+            ClrType clrType = new ClrType();
             dataType = clrType;
             // Defaults to -1 so that a NULL length also ends up as int.MaxValue in the check
             // below.
@@ -92,7 +92,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else if (isTableType)
         {
-            TableTypeEntity tableType = new TableTypeEntity();
+            TableType tableType = new TableType();
             dataType = tableType;
             // Skips the eleven columns that only the other branches read. The table id is the
             // column after them.
@@ -102,7 +102,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else
         {
-            BuiltInDataType builtInType = new BuiltInDataType();
+            PrimitiveType builtInType = new PrimitiveType();
             dataType = builtInType;
             long maxLength = 0L;
             if (!reader.IsDBNull(index))
@@ -156,7 +156,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// newer servers are added only when the version allows them. The returned collection is
     /// read-only.
     /// </summary>
-    protected DbEntityCollection BuildSystemDataTypes(ServerInfo serverInfo, string collation)
+    protected DbEntityCollection BuildSystemDataTypes(SqlServerVersionInfo serverInfo, string collation)
     {
         // Without a collation, string types get the default collation named here.
         if (collation == null)
@@ -216,19 +216,19 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// example, geometry gets its own id but the system type id of Udt. All of these types go into
     /// schema id 4.
     /// </summary>
-    protected DataType CreateDataType(string name, SqlDataType type, SqlDataType baseType, int length, bool nullable, int precision, int scale, string collation, Version version)
+    protected DataTypeBase CreateDataType(string name, SqlDataType type, SqlDataType baseType, int length, bool nullable, int precision, int scale, string collation, Version version)
     {
-        DataType dataType;
+        DataTypeBase dataType;
         int schemaId = 4;
         // These three types are built as assembly types bound to the spatial and hierarchy
         // classes. Every other type becomes a built-in type.
         bool isClrType = type == SqlDataType.HierarchyID || type == SqlDataType.Geometry || type == SqlDataType.Geography;
         if (isClrType)
         {
-            ClrDataType clrType = new ClrDataType();
+            ClrType clrType = new ClrType();
             dataType = clrType;
             string assemblyVersion = "10.0.0.0";
-            if (ServerVersions.IsSql2012OrLater(version))
+            if (SqlServerVersions.IsSql2012OrLater(version))
                 assemblyVersion = "11.0.0.0";
             clrType.MaxLength = length;
             clrType.SetDefaultState(1);
@@ -255,7 +255,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         }
         else
         {
-            BuiltInDataType builtInType = new BuiltInDataType();
+            PrimitiveType builtInType = new PrimitiveType();
             dataType = builtInType;
             builtInType.IsNullable = nullable;
             builtInType.MaxLength = length;
@@ -504,7 +504,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                     collections.IsReadOnly = false;
                     while (reader.Read())
                     {
-                        XmlSchemaCollectionEntity collection = this.ReadXmlSchemaCollection(reader);
+                        SqlXmlSchemaCollection collection = this.ReadXmlSchemaCollection(reader);
                         collection.Parent = context.Schema;
                         collection.definition = context.Definitions;
                         collections.Add(collection);
@@ -542,10 +542,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     /// <summary>
     /// Reads one row by column position. The checksum column is required and must not be NULL.
     /// </summary>
-    protected XmlSchemaCollectionEntity ReadXmlSchemaCollection(SqlDataReader reader)
+    protected SqlXmlSchemaCollection ReadXmlSchemaCollection(SqlDataReader reader)
     {
         int index = 0;
-        XmlSchemaCollectionEntity collection = new XmlSchemaCollectionEntity();
+        SqlXmlSchemaCollection collection = new SqlXmlSchemaCollection();
         collection.SetServerInfo(this.Context);
         collection.SetSchemaId(Convert.ToInt32(reader.GetValue(index++)));
         collection.ID = Convert.ToInt32(reader.GetValue(index++));
@@ -561,7 +561,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     public SqlServerDbSource()
     {
         // Starts with a default server version and edition until a real server is known.
-        this.Context = new ServerInfo(ServerVersions.DefaultVersion, SqlServerEditions.Express);
+        this.Context = new SqlServerVersionInfo(SqlServerVersions.DefaultVersion, SqlServerEditions.Express);
         this.connection = new SqlConnection();
         // Subscribes to state changes. Dispose removes this handler.
         this.connection.StateChange += new StateChangeEventHandler(this.OnStateChange);

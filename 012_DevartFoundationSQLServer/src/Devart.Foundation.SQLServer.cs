@@ -364,7 +364,7 @@ public enum TokenType
 public sealed class ServerInstanceLocator
 {
     private static ServerInstanceLocator instance = new ServerInstanceLocator();
-    private EnumerationTask enumerationTask;
+    private AsyncTask enumerationTask;
     private List<string> localInstances;
     private List<string> networkInstances;
     private ReadOnlyCollection<string> localInstancesView;
@@ -411,7 +411,7 @@ public sealed class ServerInstanceLocator
             return;
         if (this.RefreshStarted != null)
             this.RefreshStarted((object)this, (EventArgs)null);
-        this.enumerationTask = new EnumerationTask(new Func<EnumerationTask, object>(ServerInstanceLocator.EnumerateNetworkInstances));
+        this.enumerationTask = new AsyncTask(new Func<AsyncTask, object>(ServerInstanceLocator.EnumerateNetworkInstances));
         this.enumerationTask.AddCompletedHandler(new EventHandler(this.OnEnumerationCompleted));
         this.enumerationTask.Start();
     }
@@ -453,7 +453,7 @@ public sealed class ServerInstanceLocator
         return names;
     }
 
-    private static object EnumerateNetworkInstances(EnumerationTask task)
+    private static object EnumerateNetworkInstances(AsyncTask task)
     {
         List<string> names = new List<string>();
         using (OleDbDataReader dataReader = OleDbEnumerator.GetEnumerator(Type.GetTypeFromProgID("SQLOLEDB Enumerator")))
@@ -484,7 +484,7 @@ public sealed class ServerInstanceLocator
     {
         this.enumerationTask.RemoveCompletedHandler(new EventHandler(this.OnEnumerationCompleted));
         IList<string> names = this.enumerationTask.Result as IList<string>;
-        this.enumerationTask = (EnumerationTask)null;
+        this.enumerationTask = (AsyncTask)null;
         this.networkInstances.Clear();
         if (names != null)
         {

@@ -8,7 +8,7 @@ using Devart.SchemaCompare.SQLServer.Actions;
 /// </summary>
 internal sealed class AnsiWrappedScript : ScriptAction
 {
-  internal AnsiWrappedScript(Function function)
+  internal AnsiWrappedScript(SqlFunction function)
     : base((IDbEntity) function)
   {
   }
@@ -34,7 +34,7 @@ internal sealed class AnsiWrappedScript : ScriptAction
     bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
-    Function function = (Function) this.Entity;
+    SqlFunction function = (SqlFunction) this.Entity;
     // Both options are read from the function.
     SessionOption[] options = new SessionOption[2];
     options[0] = new SessionOption(SessionOptionNames.AnsiNulls, function.UsesAnsiNulls());

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs check constraints of the tables held by a TablePair parent.
 /// </summary>
-public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPair, CheckConstraint>
+public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPair, CheckConstraintEntity>
 {
     internal CheckConstraintMapping(SyncOptions description, TablePair owner)
         : base(description, owner)
@@ -22,7 +22,7 @@ public sealed class CheckConstraintMapping : SqlEntityMapping<CheckConstraintPai
         this.parent = owner;
     }
 
-    protected override CheckConstraintPair CreatePair(CheckConstraint source, CheckConstraint target)
+    protected override CheckConstraintPair CreatePair(CheckConstraintEntity source, CheckConstraintEntity target)
     {
         return new CheckConstraintPair(this, source, target);
     }

@@ -6,7 +6,7 @@ using Devart.SchemaCompare.SQLServer;
 /// <summary>
 /// Pairs a source and target check constraint; its only child mapping covers extended properties.
 /// </summary>
-public sealed class CheckConstraintPair : EntityPair<CheckConstraint>, ISyncPair
+public sealed class CheckConstraintPair : EntityPair<CheckConstraintEntity>, ISyncPair
 {
 	private ExtendedPropertyMapping syncMapping;
 
@@ -37,14 +37,14 @@ public sealed class CheckConstraintPair : EntityPair<CheckConstraint>, ISyncPair
 	/// <summary>
 	/// Each constructor builds a new extended-property mapping bound to this pair.
 	/// </summary>
-	internal CheckConstraintPair(CheckConstraintMapping mapping, CheckConstraint source, CheckConstraint target)
+	internal CheckConstraintPair(CheckConstraintMapping mapping, CheckConstraintEntity source, CheckConstraintEntity target)
 		: base((IMapping)mapping, source, target)
 	{
 		InitializeMappings(mapping);
 	}
 
 	internal CheckConstraintPair(CheckConstraintMapping mapping, CheckConstraintPair other)
-		: base((IMapping)mapping, (EntityPair<CheckConstraint>)other)
+		: base((IMapping)mapping, (EntityPair<CheckConstraintEntity>)other)
 	{
 		InitializeMappings(mapping);
 	}

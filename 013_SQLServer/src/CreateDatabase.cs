@@ -81,7 +81,7 @@ internal sealed class CreateDatabase : ScriptAction
         if (flag)
           stringBuilder.Append(", ");
         stringBuilder.Append("MAXSIZE = ");
-        SizeUnits maxSize = database.MaxSize;
+        CollectionKind maxSize = database.MaxSize;
         // A MaxSize outside the listed units writes no number, leaving "MAXSIZE =  GB".
         if (maxSize == CollectionKind.Tables)
           stringBuilder.Append("1");

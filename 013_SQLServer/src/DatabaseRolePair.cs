@@ -83,12 +83,12 @@ public sealed class DatabaseRolePair : EntityPair<DatabaseRole>, ISyncPair
     if (((DbEntity) base.Source).IsPartAvailable("Members"))
     {
       foreach (IPrincipal member in base.Source.Members)
-        actions.Add((ScriptAction) new RoleMemberAction(member, base.Source));
+        actions.Add((ScriptAction) new AddRoleMemberAction(member, base.Source));
     }
     // Without the "Owner" part no ownership action is added, and the script stays with the role
     // and its members.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -68,6 +68,6 @@ public sealed class DatabaseSchemaPair : EntityPair<DatabaseSchema>, ISyncPair
     actions.Add((ScriptAction) new CreateSchema(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs database-level triggers under a DatabasePair parent.
 /// </summary>
-public sealed class DatabaseTriggerMapping : SqlEntityMapping<DatabaseTriggerPair, DatabaseTrigger>
+public sealed class DatabaseTriggerMapping : SqlEntityMapping<DatabaseTriggerPair, DdlTrigger>
 {
     internal DatabaseTriggerMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
@@ -23,7 +23,7 @@ public sealed class DatabaseTriggerMapping : SqlEntityMapping<DatabaseTriggerPai
         this.parent = owner;
     }
 
-    protected override DatabaseTriggerPair CreatePair(DatabaseTrigger source, DatabaseTrigger target)
+    protected override DatabaseTriggerPair CreatePair(DdlTrigger source, DdlTrigger target)
     {
         return new DatabaseTriggerPair(this, source, target);
     }

@@ -4,14 +4,14 @@ using Devart.DbEntities;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two DatabaseTrigger objects and scripts the source trigger's definition, disabled state
+/// Pairs two DdlTrigger objects and scripts the source trigger's definition, disabled state
 /// and firing order.
 /// </summary>
-public sealed class DatabaseTriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
+public sealed class DatabaseTriggerPair : EntityPair<DdlTrigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal DatabaseTriggerPair(DatabaseTriggerMapping owner, DatabaseTrigger source, DatabaseTrigger target)
+  internal DatabaseTriggerPair(DatabaseTriggerMapping owner, DdlTrigger source, DdlTrigger target)
     : base((IMapping) owner, source, target)
   {
     // Each pair gets its own property mapping, built from the owner's option storage.
@@ -19,7 +19,7 @@ public sealed class DatabaseTriggerPair : EntityPair<DatabaseTrigger>, ISyncPair
   }
 
   internal DatabaseTriggerPair(DatabaseTriggerMapping owner, DatabaseTriggerPair pair)
-    : base((IMapping) owner, (EntityPair<DatabaseTrigger>) pair)
+    : base((IMapping) owner, (EntityPair<DdlTrigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }

@@ -81,7 +81,7 @@ internal sealed class DependencyCollector : IDisposable
 	/// Every owned object depends on its parent and, when present, its owner, and its permissions
 	/// are linked as well.
 	/// </summary>
-	private void AddOwnedEntityLinks(OwnedEntity entity)
+	private void AddOwnedEntityLinks(SqlObjectBase entity)
 	{
 		AddLink((IDbEntity)entity, ((DbEntity)entity).Parent, AccessFlags.None, ObjectKind2.View);
 		if (((DbEntity)entity).IsPartSupportedAndAvailable("Owner"))
@@ -93,7 +93,7 @@ internal sealed class DependencyCollector : IDisposable
 
 	private void AddSchemaObjectLinks(SchemaObject entity)
 	{
-		AddOwnedEntityLinks((OwnedEntity)entity);
+		AddOwnedEntityLinks((SqlObjectBase)entity);
 		AddLink((IDbEntity)entity, (IDbEntity)entity.GetSchema(), AccessFlags.None, ObjectKind2.Constraint);
 	}
 
@@ -112,7 +112,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 	}
 
-	private void AddParameterLinks(OwnedEntity routine)
+	private void AddParameterLinks(SqlObjectBase routine)
 	{
 		if (!((DbEntity)routine).IsPartAvailable("Parameters"))
 		{
@@ -121,7 +121,7 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection parameters = (IDbEntityCollection)(object)((DbEntity)routine).GetPart("Parameters");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)parameters)
 		{
-			Parameter parameter = (Parameter)item;
+			ParameterEntity parameter = (ParameterEntity)item;
 			// Only user-defined parameter types create a dependency; built-in types need no
 			// ordering.
 			if (((DbEntity)parameter).IsPartAvailable("TypeRef") && parameter.TypeRef.GetIsUserDefined())
@@ -155,7 +155,7 @@ internal sealed class DependencyCollector : IDisposable
 					continue;
 				}
 			}
-			AddOwnedEntityLinks((OwnedEntity)index);
+			AddOwnedEntityLinks((SqlObjectBase)index);
 			foreach (IndexColumn column in (IEnumerable<IDbEntity>)index.Columns)
 			{
 				AddLink((IDbEntity)index, (IDbEntity)column.Column, AccessFlags.None, ObjectKind2.Partition);
@@ -172,7 +172,7 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection statistics = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Statistics");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)statistics)
 		{
-			Statistic statistic = (Statistic)item;
+			Statistics statistic = (Statistics)item;
 			AddLink((IDbEntity)statistic, ((DbEntity)statistic).Parent, AccessFlags.None, ObjectKind2.View);
 			foreach (IndexColumn column in (IEnumerable<IDbEntity>)statistic.Columns)
 			{
@@ -190,8 +190,8 @@ internal sealed class DependencyCollector : IDisposable
 		IDbEntityCollection triggers = (IDbEntityCollection)(object)((IDbEntity)owner).GetPart("Triggers");
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)triggers)
 		{
-			Trigger trigger = (Trigger)item;
-			AddOwnedEntityLinks((OwnedEntity)trigger);
+			DmlTrigger trigger = (DmlTrigger)item;
+			AddOwnedEntityLinks((SqlObjectBase)trigger);
 			if (((DbEntity)trigger).IsPartAvailable("ExecuteAsPrincipalRef"))
 			{
 				// Only triggers with a loaded execute-as principal get this link; the principal
@@ -209,8 +209,8 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Triggers)
 		{
-			DatabaseTrigger trigger = (DatabaseTrigger)item;
-			AddOwnedEntityLinks((OwnedEntity)trigger);
+			DdlTrigger trigger = (DdlTrigger)item;
+			AddOwnedEntityLinks((SqlObjectBase)trigger);
 			// Unlike table triggers, this relies on AddLink's own part check for the execute-as
 			// reference.
 			AddLink((IDbEntity)trigger, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
@@ -224,7 +224,7 @@ internal sealed class DependencyCollector : IDisposable
 			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Users)
 			{
 				DatabaseUser user = (DatabaseUser)item;
-				AddOwnedEntityLinks((OwnedEntity)user);
+				AddOwnedEntityLinks((SqlObjectBase)user);
 				AddLink((IDbEntity)user, "LoginRef", AccessFlags.Write, ObjectKind2.Synonym);
 				AddLink((IDbEntity)user, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.User);
 			}
@@ -234,7 +234,7 @@ internal sealed class DependencyCollector : IDisposable
 			foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.DatabaseRoles)
 			{
 				DatabaseRole role = (DatabaseRole)item;
-				AddOwnedEntityLinks((OwnedEntity)role);
+				AddOwnedEntityLinks((SqlObjectBase)role);
 				if (((DbEntity)role).IsPartAvailable("Members"))
 				{
 					foreach (IPrincipal member in (IEnumerable<IDbEntity>)role.Members)
@@ -253,7 +253,7 @@ internal sealed class DependencyCollector : IDisposable
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.ApplicationRoles)
 		{
 			ApplicationRole applicationRole = (ApplicationRole)item;
-			AddOwnedEntityLinks((OwnedEntity)applicationRole);
+			AddOwnedEntityLinks((SqlObjectBase)applicationRole);
 			AddLink((IDbEntity)applicationRole, "DefaultSchemaRef", AccessFlags.Read | AccessFlags.Write, ObjectKind2.Column);
 		}
 	}
@@ -267,7 +267,7 @@ internal sealed class DependencyCollector : IDisposable
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Schemas)
 		{
 			DatabaseSchema schema = (DatabaseSchema)item;
-			AddOwnedEntityLinks((OwnedEntity)schema);
+			AddOwnedEntityLinks((SqlObjectBase)schema);
 		}
 	}
 
@@ -293,7 +293,7 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Types)
 		{
-			UserType userType = (UserType)item;
+			DataTypeBase userType = (DataTypeBase)item;
 			AddSchemaObjectLinks((SchemaObject)userType);
 		}
 	}
@@ -306,10 +306,10 @@ internal sealed class DependencyCollector : IDisposable
 		}
 		foreach (IDbEntity item in (IEnumerable<IDbEntity>)database.Functions)
 		{
-			Function function = (Function)item;
+			SqlFunction function = (SqlFunction)item;
 			AddSchemaObjectLinks((SchemaObject)function);
 			AddLink((IDbEntity)function, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
-			AddParameterLinks((OwnedEntity)function);
+			AddParameterLinks((SqlObjectBase)function);
 		}
 	}
 
@@ -326,7 +326,7 @@ internal sealed class DependencyCollector : IDisposable
 			Procedure procedure = (Procedure)item;
 			AddSchemaObjectLinks((SchemaObject)procedure);
 			AddLink((IDbEntity)procedure, "ExecuteAsPrincipalRef", AccessFlags.None, ObjectKind2.Trigger);
-			AddParameterLinks((OwnedEntity)procedure);
+			AddParameterLinks((SqlObjectBase)procedure);
 		}
 	}
 
@@ -380,8 +380,8 @@ internal sealed class DependencyCollector : IDisposable
 			{
 				foreach (IDbEntity item2 in (IEnumerable<IDbEntity>)table.UniqueKeys)
 				{
-					KeyConstraintModel uniqueKey = (KeyConstraintModel)item2;
-					AddOwnedEntityLinks((OwnedEntity)uniqueKey);
+					UniqueKey uniqueKey = (UniqueKey)item2;
+					AddOwnedEntityLinks((SqlObjectBase)uniqueKey);
 					// Unique keys link to the index columns of their backing index, not to the
 					// table columns directly.
 					foreach (IndexColumn indexColumn in (IEnumerable<IDbEntity>)((SqlIndex)uniqueKey.IndexReference).Columns)
@@ -395,7 +395,7 @@ internal sealed class DependencyCollector : IDisposable
 				foreach (IDbEntity item3 in (IEnumerable<IDbEntity>)table.Columns)
 				{
 					SqlColumn column = (SqlColumn)item3;
-					AddOwnedEntityLinks((OwnedEntity)column);
+					AddOwnedEntityLinks((SqlObjectBase)column);
 					if (column.TypeRef.GetIsUserDefined())
 					{
 						AddLink((IDbEntity)column, (IDbEntity)column.TypeRef, AccessFlags.None, ObjectKind2.Schema);
@@ -407,7 +407,7 @@ internal sealed class DependencyCollector : IDisposable
 				foreach (IDbEntity item4 in (IEnumerable<IDbEntity>)table.ForeignKeys)
 				{
 					SqlForeignKey foreignKey = (SqlForeignKey)item4;
-					AddOwnedEntityLinks((OwnedEntity)foreignKey);
+					AddOwnedEntityLinks((SqlObjectBase)foreignKey);
 					Index referencedIndex = foreignKey.Index;
 					// When the referenced index backs a primary or unique key, the foreign key
 					// depends on that constraint. Otherwise it depends on the plain unique index.
@@ -430,7 +430,7 @@ internal sealed class DependencyCollector : IDisposable
 				foreach (IDbEntity item5 in (IEnumerable<IDbEntity>)table.DefaultConstraints)
 				{
 					DefaultConstraint defaultConstraint = (DefaultConstraint)item5;
-					AddOwnedEntityLinks((OwnedEntity)defaultConstraint);
+					AddOwnedEntityLinks((SqlObjectBase)defaultConstraint);
 					AddLink((IDbEntity)defaultConstraint, (IDbEntity)defaultConstraint.ColumnRef(), AccessFlags.None, ObjectKind2.Server);
 				}
 			}
@@ -440,8 +440,8 @@ internal sealed class DependencyCollector : IDisposable
 			}
 			foreach (IDbEntity item6 in (IEnumerable<IDbEntity>)table.CheckConstraints)
 			{
-				CheckConstraint checkConstraint = (CheckConstraint)item6;
-				AddOwnedEntityLinks((OwnedEntity)checkConstraint);
+				CheckConstraintEntity checkConstraint = (CheckConstraintEntity)item6;
+				AddOwnedEntityLinks((SqlObjectBase)checkConstraint);
 				// Only a check constraint with at least one column gets a column link; table-level
 				// checks get none here.
 				if (!checkConstraint.IsTableLevel)
@@ -556,7 +556,7 @@ internal sealed class DependencyCollector : IDisposable
 						}
 						case "CheckConstraint":
 						{
-							CheckConstraint checkConstraint = (CheckConstraint)referencing;
+							CheckConstraintEntity checkConstraint = (CheckConstraintEntity)referencing;
 							// A column check that refers only to its own column is skipped, since
 							// CollectTables already linked that column.
 							if (!checkConstraint.IsTableLevel && ReferenceEquals(checkConstraint.Column, referenced))
@@ -578,7 +578,7 @@ internal sealed class DependencyCollector : IDisposable
 							break;
 						case "Function":
 						{
-							Function function = (Function)referencing;
+							SqlFunction function = (SqlFunction)referencing;
 							// Example: a non-schema-bound inline or multi-statement table function
 							// gets Write, and a scalar one gets Read | Write.
 							AccessFlags flags = isSchemaBound ? AccessFlags.None : ((function.FunctionType() == ObjectKind.View || function.FunctionType() == ObjectKind.Procedure) ? AccessFlags.Write : AccessFlags.Read | AccessFlags.Write);

@@ -6,14 +6,14 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs extended properties of whatever parent entity owns this mapping.
 /// </summary>
-public sealed class ExtendedPropertyMapping : SqlEntityMapping<ExtendedPropertyPair, ExtendedPropertyEntity>
+public sealed class ExtendedPropertyMapping : SqlEntityMapping<ExtendedPropertyPair, SqlExtendedProperty>
 {
     internal ExtendedPropertyMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override ExtendedPropertyPair CreatePair(ExtendedPropertyEntity source, ExtendedPropertyEntity target)
+    protected override ExtendedPropertyPair CreatePair(SqlExtendedProperty source, SqlExtendedProperty target)
     {
         return new ExtendedPropertyPair((IMapping)this, source, target);
     }

@@ -3,15 +3,15 @@ using Devart.Compare;
 /// <summary>
 /// Pair for extended property entities. It has no child mappings, so AddMappings adds nothing.
 /// </summary>
-public sealed class ExtendedPropertyPair : EntityPair<ExtendedPropertyEntity>
+public sealed class ExtendedPropertyPair : EntityPair<SqlExtendedProperty>
 {
-  internal ExtendedPropertyPair(IMapping owner, ExtendedPropertyEntity source, ExtendedPropertyEntity target)
+  internal ExtendedPropertyPair(IMapping owner, SqlExtendedProperty source, SqlExtendedProperty target)
     : base(owner, source, target)
   {
   }
 
   internal ExtendedPropertyPair(IMapping owner, ExtendedPropertyPair pair)
-    : base(owner, (EntityPair<ExtendedPropertyEntity>) pair)
+    : base(owner, (EntityPair<SqlExtendedProperty>) pair)
   {
   }
 

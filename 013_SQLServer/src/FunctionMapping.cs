@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs user functions under a database pair.
 /// </summary>
-public sealed class FunctionMapping : SqlEntityMapping<FunctionPair, Function>
+public sealed class FunctionMapping : SqlEntityMapping<FunctionPair, SqlFunction>
 {
     internal FunctionMapping(SyncOptions description, DatabasePair owner)
         : base(description, owner)
@@ -23,7 +23,7 @@ public sealed class FunctionMapping : SqlEntityMapping<FunctionPair, Function>
         this.parent = owner;
     }
 
-    protected override FunctionPair CreatePair(Function source, Function target)
+    protected override FunctionPair CreatePair(SqlFunction source, SqlFunction target)
     {
         return new FunctionPair(this, source, target);
     }

@@ -5,14 +5,14 @@ using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two Function objects and carries both extended-property and permission sub-mappings.
+/// Pairs two SqlFunction objects and carries both extended-property and permission sub-mappings.
 /// </summary>
-public sealed class FunctionPair : EntityPair<Function>, ISyncPair
+public sealed class FunctionPair : EntityPair<SqlFunction>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal FunctionPair(FunctionMapping owner, Function source, Function target)
+  internal FunctionPair(FunctionMapping owner, SqlFunction source, SqlFunction target)
     : base((IMapping) owner, source, target)
   {
     // Both constructors build fresh sub-mappings from the owner's option storage.
@@ -20,7 +20,7 @@ public sealed class FunctionPair : EntityPair<Function>, ISyncPair
   }
 
   internal FunctionPair(FunctionMapping owner, FunctionPair pair)
-    : base((IMapping) owner, (EntityPair<Function>) pair)
+    : base((IMapping) owner, (EntityPair<SqlFunction>) pair)
   {
     this.Initialize(owner);
   }
@@ -79,6 +79,6 @@ public sealed class FunctionPair : EntityPair<Function>, ISyncPair
     // Without the "Owner" part only the definition is scripted.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -280,7 +280,7 @@ internal sealed class AlterAuthorizationAction : ScriptAction
 
 	private string objectTypeKeyword;
 
-	internal AlterAuthorizationAction(OwnedEntity entity, IPrincipal owner)
+	internal AlterAuthorizationAction(SqlObjectBase entity, IPrincipal owner)
 		: base(entity)
 	{
 		this.owner = owner;
@@ -315,7 +315,7 @@ internal sealed class AlterAuthorizationAction : ScriptAction
 }
 internal sealed class DisableLoginAction : ScriptAction
 {
-	internal DisableLoginAction(LoginEntity login)
+	internal DisableLoginAction(Login login)
 		: base(login)
 	{
 	}
@@ -337,7 +337,7 @@ internal sealed class DisableLoginAction : ScriptAction
 }
 internal sealed class EnableLoginAction : ScriptAction
 {
-	internal EnableLoginAction(LoginEntity login)
+	internal EnableLoginAction(Login login)
 		: base(login)
 	{
 	}
@@ -774,7 +774,7 @@ internal sealed class SetTableOptionAction : ScriptAction
 }
 internal sealed class CheckConstraintScript : ScriptAction
 {
-	internal CheckConstraintScript(CheckConstraint constraint)
+	internal CheckConstraintScript(CheckConstraintEntity constraint)
 		: base(constraint)
 	{
 	}
@@ -805,7 +805,7 @@ internal sealed class CheckConstraintScript : ScriptAction
 	{
 		// Azure output never gets NOT FOR REPLICATION, whatever IsNotForReplication says.
 		bool isAzure = context.Language.Edition == SqlServerEditions.Azure;
-		CheckConstraint checkConstraint = (CheckConstraint)Entity;
+		CheckConstraintEntity checkConstraint = (CheckConstraintEntity)Entity;
 		// The CONSTRAINT name clause is written only when IsSystemNamed is false; otherwise the check is
 		// emitted without a name.
 		if (!checkConstraint.IsSystemNamed)

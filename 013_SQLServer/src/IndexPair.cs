@@ -36,7 +36,7 @@ public sealed class IndexPair : EntityPair<SqlIndex>, ISyncPair
     if (((DbEntity) base.Source).EntityType == "Index")
       actions.Add((ScriptAction) new IndexScript((Index) base.Source));
     else if (((DbEntity) base.Source).EntityType == "SpatialIndex")
-      actions.Add((ScriptAction) new SpatialIndexScript((SpatialIndexModel) base.Source));
+      actions.Add((ScriptAction) new SpatialIndexScript((SpatialIndex) base.Source));
     else
       throw new System.NotSupportedException(string.Format("Index type '{0}' is not supported.", (object) ((DbEntity) base.Source).EntityType));
     // A disable action follows the create only for an index that is not enabled.

@@ -7,12 +7,12 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs server logins under a CompositePair, skipping logins that cannot be compared.
 /// </summary>
-public sealed class LoginMapping : SqlEntityMapping<LoginPair, LoginEntity>
+public sealed class LoginMapping : SqlEntityMapping<LoginPair, Login>
 {
     /// <summary>
     /// Shared filter delegate, created lazily on first use.
     /// </summary>
-    private static Func<LoginEntity, bool> loginFilter;
+    private static Func<Login, bool> loginFilter;
 
     internal LoginMapping(SyncOptions description, CompositePair owner)
         : base(description, owner)
@@ -29,7 +29,7 @@ public sealed class LoginMapping : SqlEntityMapping<LoginPair, LoginEntity>
         this.parent = owner;
     }
 
-    protected override LoginPair CreatePair(LoginEntity source, LoginEntity target)
+    protected override LoginPair CreatePair(Login source, Login target)
     {
         return new LoginPair(this, source, target);
     }
@@ -43,17 +43,17 @@ public sealed class LoginMapping : SqlEntityMapping<LoginPair, LoginEntity>
         sourceEntities = (owner.Source == null || !owner.Source.IsPartSupported("Logins") || !owner.Source.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Source.GetPart("Logins");
         targetEntities = (owner.Target == null || !owner.Target.IsPartSupported("Logins") || !owner.Target.IsPartAvailable("Logins")) ? null : (IList<IDbEntity>)owner.Target.GetPart("Logins");
         if (LoginMapping.loginFilter == null)
-            LoginMapping.loginFilter = new Func<LoginEntity, bool>(LoginMapping.IsComparableLogin);
-        Func<LoginEntity, bool> func;
+            LoginMapping.loginFilter = new Func<Login, bool>(LoginMapping.IsComparableLogin);
+        Func<Login, bool> func;
         if (sourceEntities != null)
         {
             func = LoginMapping.loginFilter;
-            sourceEntities = SqlEntityMapping<LoginPair, LoginEntity>.FilterEntities(sourceEntities, func);
+            sourceEntities = SqlEntityMapping<LoginPair, Login>.FilterEntities(sourceEntities, func);
         }
         if (targetEntities != null)
         {
             func = LoginMapping.loginFilter;
-            targetEntities = SqlEntityMapping<LoginPair, LoginEntity>.FilterEntities(targetEntities, func);
+            targetEntities = SqlEntityMapping<LoginPair, Login>.FilterEntities(targetEntities, func);
         }
     }
 
@@ -61,7 +61,7 @@ public sealed class LoginMapping : SqlEntityMapping<LoginPair, LoginEntity>
     /// Windows groups and Windows logins are dropped, as are "sa" and any name starting with "##",
     /// for example "##MS_Agent##".
     /// </summary>
-    private static bool IsComparableLogin(LoginEntity login)
+    private static bool IsComparableLogin(Login login)
     {
         // Name comparison is ordinal and case-sensitive, so "SA" passes this filter.
         return login.LoginType != ObjectCodeLetters.GroupObject && login.LoginType != ObjectCodeLetters.UserTable && ((DbEntity)login).Name != "sa" && !((DbEntity)login).Name.StartsWith("##");

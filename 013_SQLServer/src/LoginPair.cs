@@ -3,17 +3,17 @@ using Devart.Compare;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two LoginEntity objects and scripts the source login.
+/// Pairs two Login objects and scripts the source login.
 /// </summary>
-public sealed class LoginPair : EntityPair<LoginEntity>, ISyncPair
+public sealed class LoginPair : EntityPair<Login>, ISyncPair
 {
-  internal LoginPair(LoginMapping owner, LoginEntity source, LoginEntity target)
+  internal LoginPair(LoginMapping owner, Login source, Login target)
     : base((IMapping) owner, source, target)
   {
   }
 
   internal LoginPair(LoginMapping owner, LoginPair pair)
-    : base((IMapping) owner, (EntityPair<LoginEntity>) pair)
+    : base((IMapping) owner, (EntityPair<Login>) pair)
   {
   }
 
@@ -33,7 +33,7 @@ public sealed class LoginPair : EntityPair<LoginEntity>, ISyncPair
 
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    CreateLoginScript script = new CreateLoginScript(base.Source);
+    CreateLoginAction script = new CreateLoginAction(base.Source);
     // The script carries the SID and password so the target login matches the source.
     script.SetIncludeSid(true);
     script.SetIncludePassword(true);
@@ -41,6 +41,6 @@ public sealed class LoginPair : EntityPair<LoginEntity>, ISyncPair
     // A disabled source also gets a disable action after the create.
     if (base.Source.IsEnabled)
       return;
-    actions.Add((ScriptAction) new DisableLoginScript(base.Source));
+    actions.Add((ScriptAction) new DisableLoginAction(base.Source));
   }
 }

@@ -78,6 +78,6 @@ public sealed class ProcedurePair : EntityPair<Procedure>, ISyncPair
     actions.Add((ScriptAction) new AnsiWrappedRoutine(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -68,7 +68,7 @@ internal sealed class ScriptContext
 
   internal string QuoteIdentifier(string name)
   {
-    return NameFormatter.Quote(name);
+    return SqlIdentifier.Quote(name);
   }
 
   internal string QualifiedName(IDbEntity entity)

@@ -6,13 +6,13 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the statistics of a table pair.
 /// </summary>
-public sealed class StatisticsMapping : SqlEntityMapping<StatisticsPair, Statistic>
+public sealed class StatisticsMapping : SqlEntityMapping<StatisticsPair, Statistics>
 {
 	internal StatisticsMapping(SyncOptions options, IPair parent) : base(options, parent)
 	{
 	}
 
-	protected override StatisticsPair CreatePair(Statistic source, Statistic target)
+	protected override StatisticsPair CreatePair(Statistics source, Statistics target)
 	{
 		return new StatisticsPair(this, source, target);
 	}

@@ -3,17 +3,17 @@ using Devart.Compare;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two Statistic objects and scripts only the source statistic. It has no child mappings.
+/// Pairs two Statistics objects and scripts only the source statistic. It has no child mappings.
 /// </summary>
-public sealed class StatisticsPair : EntityPair<Statistic>, ISyncPair
+public sealed class StatisticsPair : EntityPair<Statistics>, ISyncPair
 {
-  internal StatisticsPair(StatisticsMapping owner, Statistic source, Statistic target)
+  internal StatisticsPair(StatisticsMapping owner, Statistics source, Statistics target)
     : base((IMapping) owner, source, target)
   {
   }
 
   internal StatisticsPair(StatisticsMapping owner, StatisticsPair pair)
-    : base((IMapping) owner, (EntityPair<Statistic>) pair)
+    : base((IMapping) owner, (EntityPair<Statistics>) pair)
   {
   }
 

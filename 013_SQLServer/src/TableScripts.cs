@@ -345,7 +345,7 @@ internal sealed class IndexScript : ScriptAction
 /// </summary>
 internal sealed class KeyConstraintScript : ScriptAction
 {
-  internal KeyConstraintScript(KeyConstraintModel parent) : base(parent) { }
+  internal KeyConstraintScript(UniqueKey parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -377,7 +377,7 @@ internal sealed class KeyConstraintScript : ScriptAction
 
   internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
   {
-    KeyConstraintModel pk = (KeyConstraintModel)Entity;
+    UniqueKey pk = (UniqueKey)Entity;
     // The kind (primary key or unique) and clustering come from the backing index, while the
     // column list comes from the constraint itself.
     Index ind = pk.IndexReference;
@@ -582,7 +582,7 @@ internal sealed class ColumnScript : ScriptAction
 /// </summary>
 internal sealed class SpatialIndexScript : ScriptAction
 {
-  internal SpatialIndexScript(SpatialIndexModel parent) : base(parent) { }
+  internal SpatialIndexScript(SpatialIndex parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -601,7 +601,7 @@ internal sealed class SpatialIndexScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    SpatialIndexModel si = (SpatialIndexModel)Entity;
+    SpatialIndex si = (SpatialIndex)Entity;
 
     output.Append("CREATE SPATIAL INDEX ").Append(settings.QuoteIdentifier(si.Name));
     output.Append(settings.NewLine);
@@ -707,7 +707,7 @@ internal sealed class SpatialIndexScript : ScriptAction
 /// </summary>
 internal sealed class StatisticsScript : ScriptAction
 {
-  internal StatisticsScript(Statistic parent) : base(parent) { }
+  internal StatisticsScript(Statistics parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -732,7 +732,7 @@ internal sealed class StatisticsScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    Statistic si = (Statistic)Entity;
+    Statistics si = (Statistics)Entity;
 
     // STATISTICS name
     output.Append("CREATE STATISTICS ");
@@ -1031,7 +1031,7 @@ internal sealed class DisableIndexScript : ScriptAction
 /// </summary>
 internal sealed class ObjectDefinitionScript : ScriptAction
 {
-  internal ObjectDefinitionScript(TriggerModel parent) : base(parent) { }
+  internal ObjectDefinitionScript(SqlModule parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1051,7 +1051,7 @@ internal sealed class ObjectDefinitionScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    TriggerModel trig = (TriggerModel)Entity;
+    SqlModule trig = (SqlModule)Entity;
 
     // CLR triggers cannot be scripted and throw NotImplementedException.
     if (trig.HasClrAssembly)
@@ -1073,7 +1073,7 @@ internal sealed class ObjectDefinitionScript : ScriptAction
 
 internal sealed class DisableTriggerScript : ScriptAction
 {
-  internal DisableTriggerScript(TriggerModel parent) : base(parent) { }
+  internal DisableTriggerScript(SqlModule parent) : base(parent) { }
 
   internal override ActionKind Kind
   {
@@ -1093,7 +1093,7 @@ internal sealed class DisableTriggerScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    TriggerModel st = (TriggerModel)Entity;
+    SqlModule st = (SqlModule)Entity;
 
     if (st.HasClrAssembly)
       throw new NotImplementedException();
@@ -1122,7 +1122,7 @@ internal sealed class TriggerOrderScript : ScriptAction
   private bool isFirst;
   private string statementType;
 
-  internal TriggerOrderScript(TriggerModel parent, bool isFirst, string statementType) : base(parent)
+  internal TriggerOrderScript(SqlModule parent, bool isFirst, string statementType) : base(parent)
   {
     this.isFirst = isFirst;
     this.statementType = statementType;
@@ -1146,7 +1146,7 @@ internal sealed class TriggerOrderScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    TriggerModel st = (TriggerModel)Entity;
+    SqlModule st = (SqlModule)Entity;
 
     if (st.HasClrAssembly)
       throw new NotImplementedException();
@@ -1174,7 +1174,7 @@ internal sealed class UserTypeScript : ScriptAction
 {
   private TableScript tableScript;
 
-  internal UserTypeScript(UserType parent, TableScript cta) : base(parent)
+  internal UserTypeScript(DataTypeBase parent, TableScript cta) : base(parent)
   {
     this.tableScript = cta;
   }
@@ -1202,7 +1202,7 @@ internal sealed class UserTypeScript : ScriptAction
     if (!isSqlServer)
       throw new NotImplementedException();
 
-    UserType udt = (UserType)Entity;
+    DataTypeBase udt = (DataTypeBase)Entity;
 
     // CLR types cannot be scripted. A kind other than Primitive or Table2 writes only "CREATE
     // TYPE name".

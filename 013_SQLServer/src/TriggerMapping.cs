@@ -6,14 +6,14 @@ using System.Collections.Generic;
 /// <summary>
 /// Pairs table-level triggers; the parent is any IPair that exposes a Triggers part.
 /// </summary>
-public sealed class TriggerMapping : SqlEntityMapping<TriggerPair, Trigger>
+public sealed class TriggerMapping : SqlEntityMapping<TriggerPair, DmlTrigger>
 {
     internal TriggerMapping(SyncOptions description, IPair owner)
         : base(description, owner)
     {
     }
 
-    protected override TriggerPair CreatePair(Trigger source, Trigger target)
+    protected override TriggerPair CreatePair(DmlTrigger source, DmlTrigger target)
     {
         return new TriggerPair(this, source, target);
     }

@@ -5,13 +5,13 @@ using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two Trigger objects; the scripted steps are the same as in DatabaseTriggerPair.
+/// Pairs two DmlTrigger objects; the scripted steps are the same as in DatabaseTriggerPair.
 /// </summary>
-public sealed class TriggerPair : EntityPair<Trigger>, ISyncPair
+public sealed class TriggerPair : EntityPair<DmlTrigger>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal TriggerPair(TriggerMapping owner, Trigger source, Trigger target)
+  internal TriggerPair(TriggerMapping owner, DmlTrigger source, DmlTrigger target)
     : base((IMapping) owner, source, target)
   {
     // A new property mapping per pair keeps copied pairs from sharing state.
@@ -19,7 +19,7 @@ public sealed class TriggerPair : EntityPair<Trigger>, ISyncPair
   }
 
   internal TriggerPair(TriggerMapping owner, TriggerPair pair)
-    : base((IMapping) owner, (EntityPair<Trigger>) pair)
+    : base((IMapping) owner, (EntityPair<DmlTrigger>) pair)
   {
     this.optionsMapping = new ExtendedPropertyMapping(owner.OptionsStorage, (IPair) this);
   }

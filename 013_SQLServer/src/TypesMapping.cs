@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps user-defined types under a DatabasePair parent.
 /// </summary>
-public sealed class TypesMapping : SqlEntityMapping<UserTypePair, UserType>
+public sealed class TypesMapping : SqlEntityMapping<UserTypePair, DataTypeBase>
 {
 	public DatabasePair Parent()
 	{
@@ -22,7 +22,7 @@ public sealed class TypesMapping : SqlEntityMapping<UserTypePair, UserType>
 		base.parent = parent;
 	}
 
-	protected override UserTypePair CreatePair(UserType source, UserType target)
+	protected override UserTypePair CreatePair(DataTypeBase source, DataTypeBase target)
 	{
 		return new UserTypePair(this, source, target);
 	}

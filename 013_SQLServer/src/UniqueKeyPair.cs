@@ -4,13 +4,13 @@ using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two KeyConstraintModel objects. Only extended properties sit under the pair.
+/// Pairs two UniqueKey objects. Only extended properties sit under the pair.
 /// </summary>
-public sealed class UniqueKeyPair : EntityPair<KeyConstraintModel>, ISyncPair
+public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
 
-  internal UniqueKeyPair(UniqueKeysMapping owner, KeyConstraintModel source, KeyConstraintModel target)
+  internal UniqueKeyPair(UniqueKeysMapping owner, UniqueKey source, UniqueKey target)
     : base((IMapping) owner, source, target)
   {
     // Separate property mapping per pair, including copied pairs.
@@ -18,7 +18,7 @@ public sealed class UniqueKeyPair : EntityPair<KeyConstraintModel>, ISyncPair
   }
 
   internal UniqueKeyPair(UniqueKeysMapping owner, UniqueKeyPair pair)
-    : base((IMapping) owner, (EntityPair<KeyConstraintModel>) pair)
+    : base((IMapping) owner, (EntityPair<UniqueKey>) pair)
   {
     this.Initialize(owner);
   }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Maps the unique keys of a table pair.
 /// </summary>
-public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, KeyConstraintModel>
+public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, UniqueKey>
 {
 	public TablePair Pair()
 	{
@@ -22,7 +22,7 @@ public sealed class UniqueKeysMapping : SqlEntityMapping<UniqueKeyPair, KeyConst
 		base.parent = parent;
 	}
 
-	protected override UniqueKeyPair CreatePair(KeyConstraintModel source, KeyConstraintModel target)
+	protected override UniqueKeyPair CreatePair(UniqueKey source, UniqueKey target)
 	{
 		return new UniqueKeyPair(this, source, target);
 	}

@@ -5,21 +5,21 @@ using Devart.DbEntities.SQLServer;
 using Devart.SchemaCompare.SQLServer;
 
 /// <summary>
-/// Pairs two UserType objects. Table types are scripted with their columns and constraints.
+/// Pairs two DataTypeBase objects. Table types are scripted with their columns and constraints.
 /// </summary>
-public sealed class UserTypePair : EntityPair<UserType>, ISyncPair
+public sealed class UserTypePair : EntityPair<DataTypeBase>, ISyncPair
 {
   private ExtendedPropertyMapping optionsMapping;
   private PermissionsMapping membersMapping;
 
-  internal UserTypePair(TypesMapping owner, UserType source, UserType target)
+  internal UserTypePair(TypesMapping owner, DataTypeBase source, DataTypeBase target)
     : base((IMapping) owner, source, target)
   {
     this.Initialize(owner);
   }
 
   internal UserTypePair(TypesMapping owner, UserTypePair pair)
-    : base((IMapping) owner, (EntityPair<UserType>) pair)
+    : base((IMapping) owner, (EntityPair<DataTypeBase>) pair)
   {
     this.Initialize(owner);
   }
@@ -71,7 +71,7 @@ public sealed class UserTypePair : EntityPair<UserType>, ISyncPair
     // Only table-kind types carry a table; every other kind passes a null table script.
     if (base.Source.GetTypeCategory() == ColumnRole.Table2)
     {
-      TableTypeEntity tableType = (TableTypeEntity) base.Source;
+      TableType tableType = (TableType) base.Source;
       SqlTable table = tableType.GetOwner2();
       TableScript tableScript = new TableScript(table);
       // All columns are always added; constraint groups are added only when their part was loaded.
@@ -101,6 +101,6 @@ public sealed class UserTypePair : EntityPair<UserType>, ISyncPair
     // The owner action comes after the type exists and only when the "Owner" part was loaded.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((OwnedEntity) base.Source).GetOwner()));
+    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

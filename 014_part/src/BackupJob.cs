@@ -24,12 +24,12 @@ public sealed class BackupJob
     /// while a run is in progress, and the m_* compare and sync fields exist only for the duration
     /// of one run.
     /// </summary>
-    private BackupTask m_Task;
-    private SchemaCompare m_SchemaCompare;
+    private AsyncTask m_Task;
+    private DatabaseComparison m_SchemaCompare;
     private SchemaSynchronizer m_SchemaSynchronizer;
     private SqlDataProject m_DataProject;
     private SqlDataCompareSession m_DataCompareSession;
-    private CompareResult m_CompareResult;
+    private DataCompareResult m_CompareResult;
     private SqlDataSyncSession m_DataSyncSession;
     private ProgressTracker m_Progress;
     private JobRecord m_Result;
@@ -177,11 +177,11 @@ public sealed class BackupJob
             m_Progress.SetContext(ProgressContext.Starting);
 
             if (Target == BackupTarget.DACService)
-                m_Task = new BackupTask(Backup_DAC);
+                m_Task = new AsyncTask(Backup_DAC);
             else if (Target == BackupTarget.DevartService)
-                m_Task = new BackupTask(Backup_Custom);
+                m_Task = new AsyncTask(Backup_Custom);
             else if (Target == BackupTarget.Server || Target == BackupTarget.Script)
-                m_Task = new BackupTask(Backup);
+                m_Task = new AsyncTask(Backup);
             m_Task.SetCompletionCallback(Task_Requested);
             m_Task.AddCompletedHandler(Task_Finalize);
             m_Task.Start();
@@ -240,7 +240,7 @@ public sealed class BackupJob
         }
     }
 
-    private void Task_Requested(BackupTask task)
+    private void Task_Requested(AsyncTask task)
     {
         // The progress lock is released before the lock on this is taken, so the two locks are
         // never held together on this path.
@@ -394,7 +394,7 @@ public sealed class BackupJob
 
     #region Backup_Direct
 
-    private object Backup(BackupTask task)
+    private object Backup(AsyncTask task)
     {
         JobRecord result = new JobRecord();
         result.SetStartedAt(DateTime.Now);
@@ -404,7 +404,7 @@ public sealed class BackupJob
         bool needServerCreateScript = !string.IsNullOrEmpty(TargetSettings.Label);
         bool needRestoreScript = destinationAssigned && needServerCreateScript;
 
-        DatabaseObject database = null;
+        SqlDatabase database = null;
         DateTime time;
 
         string tempDatabase = null;
@@ -479,8 +479,8 @@ public sealed class BackupJob
                     m_Progress.AdvanceStage(ProgressStage.SchemaRead, value2);
                     time = DateTime.Now;
 
-                    ModelSource sourceSchemaSource = new ModelSource();
-                    ModelSource sourceSchemaSource2 = new ModelSource();
+                    SqlSchemaSource sourceSchemaSource = new SqlSchemaSource();
+                    SqlSchemaSource sourceSchemaSource2 = new SqlSchemaSource();
                     sourceSchemaSource.ConnectionString = sourceConnectionString;
                     sourceSchemaSource2.ConnectionString = sourceConnectionString;
 
@@ -522,7 +522,7 @@ public sealed class BackupJob
                     if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
                         throw new InvalidOperationException(string.Format("Failed read database model objects: {0}", task2.Error.Message), task2.Error);
 
-                    m_SchemaCompare = new SchemaCompare(sourceSchemaSource, sourceSchemaSource2);
+                    m_SchemaCompare = new DatabaseComparison(sourceSchemaSource, sourceSchemaSource2);
                     m_SchemaCompare.GetMapping().Map(database, null);
                     m_Progress.SetContext(ProgressContext.OptimizeMap);
                     m_SchemaCompare.WaitForMapping();
@@ -553,8 +553,8 @@ public sealed class BackupJob
 
                     SqlLiveDbDataSource sourceDataSource = new SqlLiveDbDataSource();
                     SqlLiveDbDataSource sourceDataSource2 = new SqlLiveDbDataSource();
-                    ((DbSourceWrapper)sourceDataSource).ConnectionString = sourceConnectionString;
-                    ((DbSourceWrapper)sourceDataSource2).ConnectionString = sourceConnectionString;
+                    ((SqlServerDbSource)sourceDataSource).ConnectionString = sourceConnectionString;
+                    ((SqlServerDbSource)sourceDataSource2).ConnectionString = sourceConnectionString;
 
                     if (IncludeSchema)
                         ((ISqlDbSourceInternal)sourceDataSource).CopyFrom((ISqlDbSource)m_SchemaCompare.GetSource());
@@ -627,7 +627,7 @@ public sealed class BackupJob
                         {
                             m_Progress.CompleteTask();
                         }
-                        m_CompareResult = (CompareResult)task2.Result;
+                        m_CompareResult = (DataCompareResult)task2.Result;
 
                         if (task.State != TaskState.Cancelled && task2.State != TaskState.Completed)
                             throw new InvalidOperationException(string.Format("Failed to download data from tables: {0}", task2.Error.Message), task2.Error);
@@ -642,8 +642,8 @@ public sealed class BackupJob
                     }
 
                     m_Progress.SetContext(ProgressContext.CloseConnections);
-                    ((DbSourceWrapper)sourceDataSource).Disconnect();
-                    ((DbSourceWrapper)sourceDataSource2).Disconnect();
+                    ((SqlServerDbSource)sourceDataSource).Disconnect();
+                    ((SqlServerDbSource)sourceDataSource2).Disconnect();
 
                     result.SetTotalTime(DateTime.Now - time);
                 }
@@ -736,7 +736,7 @@ public sealed class BackupJob
 
                                 if (task.State != TaskState.Cancelled)
                                 {
-                                    SyncResult taskResult = (SyncResult)task3.Result;
+                                    ComparisonReport taskResult = (ComparisonReport)task3.Result;
                                     if (!taskResult.IsSuccessful)
                                         throw new InvalidOperationException(string.Format("Failed to build schema synchronization script: {0}", taskResult.Errors[0].Exception.Message), taskResult.Errors[0].Exception);
                                 }
@@ -865,7 +865,7 @@ public sealed class BackupJob
 
                     m_Progress.SetContext(ProgressContext.ReadServerInfo);
                     string targetConnectionString = CreateSqlConnectionString(TargetSettings, "master");
-                    DbSourceWrapper targetSchemaSource = new DbSourceWrapper();
+                    SqlServerDbSource targetSchemaSource = new SqlServerDbSource();
                     try
                     {
                         targetSchemaSource.ConnectionString = targetConnectionString;
@@ -924,7 +924,7 @@ public sealed class BackupJob
 
                             if (task.State != TaskState.Cancelled)
                             {
-                                SyncResult taskResult = (SyncResult)task3.Result;
+                                ComparisonReport taskResult = (ComparisonReport)task3.Result;
                                 if (!taskResult.IsSuccessful)
                                     throw new InvalidOperationException(string.Format("Failed to copy database schema: {0}", taskResult.Errors[0].Exception.Message), taskResult.Errors[0].Exception);
                             }
@@ -1046,7 +1046,7 @@ public sealed class BackupJob
 
     #region Backup_DAC
 
-    private object Backup_DAC(BackupTask task)
+    private object Backup_DAC(AsyncTask task)
     {
         JobRecord result = new JobRecord();
         result.SetStartedAt(DateTime.Now);
@@ -1122,7 +1122,7 @@ public sealed class BackupJob
 
     #region DatabaseCopy
 
-    private void CreateDBCopy(BackupTask asyncTask, string sourceDatabase, string tempDatabase)
+    private void CreateDBCopy(AsyncTask asyncTask, string sourceDatabase, string tempDatabase)
     {
         bool created = false;
         bool successful = false;
@@ -1143,8 +1143,8 @@ public sealed class BackupJob
                 {
                     // Both names are quoted because the temp name is built from the user-supplied
                     // database name.
-                    command.CommandText = "CREATE DATABASE " + SqlIdentifierQuoter.Quote(tempDatabase)
-                        + " AS COPY OF " + SqlIdentifierQuoter.Quote(sourceDatabase);
+                    command.CommandText = "CREATE DATABASE " + SqlIdentifier.Quote(tempDatabase)
+                        + " AS COPY OF " + SqlIdentifier.Quote(sourceDatabase);
                     
                     try
                     {
@@ -1235,7 +1235,7 @@ public sealed class BackupJob
 
                 using (SqlCommand command = connection.CreateCommand())
                 {
-                    command.CommandText = "DROP DATABASE " + SqlIdentifierQuoter.Quote(tempDatabase); 
+                    command.CommandText = "DROP DATABASE " + SqlIdentifier.Quote(tempDatabase); 
                     command.ExecuteNonQuery(); 
                 }
             }
@@ -1454,7 +1454,7 @@ public sealed class BackupJob
 
     #region Backup_Custom
 
-    private object Backup_Custom(BackupTask task)
+    private object Backup_Custom(AsyncTask task)
     {
         TcpClient client = new TcpClient();
         client.ExclusiveAddressUse = false;
@@ -1474,7 +1474,7 @@ public sealed class BackupJob
                 using (NetworkStream networkStream = client.GetStream())
                 {
                     Guid clientId = Guid.NewGuid();
-                    RestoreMessage protocol = new RestoreMessage();
+                    BinaryMessage protocol = new BinaryMessage();
                     int flags = 0;
                     // Request flags: bit 0 is schema, bit 1 is data, bit 2 is temp copy.
                     if (IncludeSchema)
@@ -1560,7 +1560,7 @@ public sealed class BackupJob
         return m_Result;
     }
 
-    private void CompleteCommand(RestoreMessage protocol)
+    private void CompleteCommand(BinaryMessage protocol)
     {
         if (!string.IsNullOrEmpty(SourceSettings.Label))
         {
@@ -1633,7 +1633,7 @@ public sealed class BackupJob
         protocol.WriteByte(0);
     }
 
-    private void ReceiveProgress(RestoreMessage protocol)
+    private void ReceiveProgress(BinaryMessage protocol)
     {
         lock (m_Progress)
         {
@@ -1649,7 +1649,7 @@ public sealed class BackupJob
         }
     }
 
-    private JobRecord ReceiveResult(RestoreMessage protocol)
+    private JobRecord ReceiveResult(BinaryMessage protocol)
     {
         JobRecord result = new JobRecord();
         // Result flags: 1 is completed, 2 is faulted, 4 is cancelled, 8 is started. The fields

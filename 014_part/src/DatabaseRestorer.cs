@@ -15,7 +15,7 @@ using ICSharpCode.SharpZipLib.Zip;
 /// </summary>
 public sealed class DatabaseRestorer
 {
-    private BackupTask _restoreThread;
+    private AsyncTask _restoreThread;
     private StageProgressTracker _restoreProgress;
     private JobStatus _restoreResult;
     private ScriptRunner _scriptExecutor;
@@ -288,9 +288,9 @@ public sealed class DatabaseRestorer
             ValidateSettings();
             _restoreResult = null;
             if (string.IsNullOrEmpty(this.DacpacSettings.GetMessage()))
-                _restoreThread = new BackupTask(VerifyBackup);
+                _restoreThread = new AsyncTask(VerifyBackup);
             else
-                _restoreThread = new BackupTask(RestoreFromCloud);
+                _restoreThread = new AsyncTask(RestoreFromCloud);
             // Cancellation stops only the active script executor. The staged loop then notices
             // the cancel request between stages.
             _restoreThread.SetCompletionCallback(RolbackChanges);
@@ -334,7 +334,7 @@ public sealed class DatabaseRestorer
 
     #region Non-Public Methods
 
-    private void RolbackChanges(BackupTask sender)
+    private void RolbackChanges(AsyncTask sender)
     {
         lock (this._restoreProgress)
         {
@@ -410,7 +410,7 @@ public sealed class DatabaseRestorer
     }
     #endregion
     #region Documents Preparing
-    private object VerifyBackup(BackupTask sender)
+    private object VerifyBackup(AsyncTask sender)
     {
         DateTime startTime;
         JobStatus restoreResult = new JobStatus();
@@ -662,7 +662,7 @@ public sealed class DatabaseRestorer
             // The name comes from inside a string literal of the server script, so doubled quotes
             // are collapsed before unquoting. When it differs from _restoreName, it is re-quoted
             // and the single quotes are doubled again so the literal stays valid.
-            string databaseNameInStatement = SqlIdentifierQuoter.Unquote(script.Substring(startStatement, lengthStatement).Replace("''", "'"));
+            string databaseNameInStatement = SqlIdentifier.Unquote(script.Substring(startStatement, lengthStatement).Replace("''", "'"));
             // If no target database was given, the first name found in the server script becomes
             // the target. PrepareBuildOperationSettings then sets _restoreName, and the later
             // schema and data stages connect to it.
@@ -670,7 +670,7 @@ public sealed class DatabaseRestorer
                 PrepareBuildOperationSettings(databaseNameInStatement);
             else if (_restoreName != databaseNameInStatement)
             {
-                string newDatabaseNameInStatement = SqlIdentifierQuoter.Quote(_restoreName).Replace("'", "''");
+                string newDatabaseNameInStatement = SqlIdentifier.Quote(_restoreName).Replace("'", "''");
                 script = script.
                     Remove(startStatement, lengthStatement).
                     Insert(startStatement, newDatabaseNameInStatement);
@@ -719,7 +719,7 @@ public sealed class DatabaseRestorer
                             using (SqlDataReader reader = command.ExecuteReader())
                                 dbExists = reader.Read();
                             if (dbExists)
-                                script = "DROP DATABASE " + SqlIdentifierQuoter.Quote(_restoreName);
+                                script = "DROP DATABASE " + SqlIdentifier.Quote(_restoreName);
                             else
                                 script = string.Empty;
                         }
@@ -843,7 +843,7 @@ public sealed class DatabaseRestorer
             if (dbExists)
             {
                 command.Parameters.Clear();
-                command.CommandText = "DROP DATABASE " + SqlIdentifierQuoter.Quote(dbName);
+                command.CommandText = "DROP DATABASE " + SqlIdentifier.Quote(dbName);
                 command.ExecuteNonQuery();
             }
         }
@@ -854,7 +854,7 @@ public sealed class DatabaseRestorer
         using (SqlCommand command = connection.CreateCommand())
         {
             command.CommandTimeout = 3600;
-            command.CommandText = "ALTER DATABASE " + SqlIdentifierQuoter.Quote(sourceDbName) + " MODIFY NAME = " + SqlIdentifierQuoter.Quote(targetDbName);
+            command.CommandText = "ALTER DATABASE " + SqlIdentifier.Quote(sourceDbName) + " MODIFY NAME = " + SqlIdentifier.Quote(targetDbName);
             command.ExecuteNonQuery();
         }
     }
@@ -945,7 +945,7 @@ public sealed class DatabaseRestorer
             // fails with NullReferenceException instead of the expected-name message.
             if (string.Compare(fileEntry.Name, fileName, StringComparison.OrdinalIgnoreCase) != 0)
                 throw new InvalidOperationException(string.Format("Expected \"{0}\", but found \"{1}\" in the ZIP archive.", fileName, fileEntry.Name));
-            return new ZipEntryStream(accessor);
+            return new DelegatingStream(accessor);
         }
 
         if (this.AzureStorageSettings.HasCredentials())
@@ -1041,7 +1041,7 @@ public sealed class DatabaseRestorer
 
     #region Socket Connection
 
-    private object RestoreFromCloud(BackupTask sender)
+    private object RestoreFromCloud(AsyncTask sender)
     {
         TcpClient sourceClient = new TcpClient();
         sourceClient.ExclusiveAddressUse = false;
@@ -1062,7 +1062,7 @@ public sealed class DatabaseRestorer
                 {
                     Guid requestId = Guid.NewGuid();
 
-                    var cmd = new RestoreMessage();
+                    var cmd = new BinaryMessage();
 
                     // Request flags: 1 schema, 2 data, 4 transaction-safe. Command 2 starts the
                     // request and must be echoed back, or the reply carries the rejection error.
@@ -1150,7 +1150,7 @@ public sealed class DatabaseRestorer
     /// Passwords, the connection string and the storage domain are protected first. A 0 byte ends
     /// the list, and the tag numbers must match the service.
     /// </summary>
-    private void WriteLoginParams(RestoreMessage cmd)
+    private void WriteLoginParams(BinaryMessage cmd)
     {
         if (!string.IsNullOrEmpty(this.AzureServerSettings.Label))
         {
@@ -1210,7 +1210,7 @@ public sealed class DatabaseRestorer
         cmd.WriteByte(0);
     }
 
-    private void ReadProgress(RestoreMessage cmd)
+    private void ReadProgress(BinaryMessage cmd)
     {
         lock (this._restoreProgress)
         {
@@ -1224,7 +1224,7 @@ public sealed class DatabaseRestorer
         }
     }
 
-    private JobStatus ReadRestoreResults(RestoreMessage cmd)
+    private JobStatus ReadRestoreResults(BinaryMessage cmd)
     {
         JobStatus restoreResult = new JobStatus();
         // Each flag reads its own byte and tests a different bit, so the service must send six

@@ -19,9 +19,9 @@ namespace Devart.SQLServer
         internal static readonly string StorageConnectionsMRU = "StorageConnectionsMRU";
         internal static readonly string AzureHost = ".database.windows.net";
 
-        internal static IOptionSet CreateOptionSet()
+        internal static OptionSet CreateOptionSet()
         {
-            return new StringListOptionSet(20, typeof(string), null);
+            return new ItemRing(20, typeof(string), null);
         }
 
         /// <summary>
@@ -33,8 +33,8 @@ namespace Devart.SQLServer
             if (sp == null)
                 throw new ArgumentNullException("sp");
 
-            IOptionManager om = ServiceProviderServiceExtension.GetService<IOptionManager>(sp);
-            StringListOptionSet remoteConnections = om.GetOptionSet(optionSet, false) as StringListOptionSet;
+            IOptionManager om = ServiceProviderExtensions.GetService<IOptionManager>(sp);
+            ItemRing remoteConnections = om.GetOptionSet(optionSet, false) as ItemRing;
 
             int count = remoteConnections.ItemCount;
             string[] array = new string[count];
@@ -47,12 +47,12 @@ namespace Devart.SQLServer
 
         internal static void Add(IServiceProvider sp, string optionSet, string connectionString)
         {
-            IOptionManager om = ServiceProviderServiceExtension.GetService<IOptionManager>(sp);
-            StringListOptionSet remoteConnections = om.GetOptionSet(optionSet, false) as StringListOptionSet;
+            IOptionManager om = ServiceProviderExtensions.GetService<IOptionManager>(sp);
+            ItemRing remoteConnections = om.GetOptionSet(optionSet, false) as ItemRing;
             try
             {
                 SqlConnectionStringBuilder sb = new SqlConnectionStringBuilder(connectionString);
-                sb.Password = CryptoUtils.Encrypt(sb.Password);
+                sb.Password = StringCipher.Encrypt(sb.Password);
                 // Application name and pooling are removed so that remembered strings carry only
                 // the connection details.
                 sb.Remove("Application Name");

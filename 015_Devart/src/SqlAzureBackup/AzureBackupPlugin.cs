@@ -79,7 +79,7 @@ namespace Devart.SqlAzureBackup
 			throw new ArgumentException("Unknown editor ID of " + editorID, "editorID");
 		}
 
-		public IOptionSet CreateOptionSet(string optionSetID)
+		public Devart.AppCore.OptionSet CreateOptionSet(string optionSetID)
 		{
 			// All three recent-connection lists are served by the same kind of option set.
 			if (optionSetID == RecentConnections.AzureConnectionsMRU || optionSetID == RecentConnections.SqlServerConnectionsMRU || optionSetID == RecentConnections.StorageConnectionsMRU)

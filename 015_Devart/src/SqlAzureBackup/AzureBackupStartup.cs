@@ -32,10 +32,10 @@ namespace Devart.SqlAzureBackup
 
 		private static void StartApplication()
 		{
-			var pInfo = new ApplicationInfo();
-			var pOptions = new ProductOptions();
+			var pInfo = new InitParams();
+			var pOptions = new LoadParams();
 
-			new ApplicationUpdateInfo();
+			new UnloadParams();
 
 			pInfo.ProductInfo = AzureBackupProductInfo.Instance;
 			pInfo.ProductFolder = "Devart\\SQLServer\\AzureBackup";

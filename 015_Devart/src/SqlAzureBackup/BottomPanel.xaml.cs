@@ -18,7 +18,7 @@ namespace Devart.SqlAzureBackup
 		private IServiceProvider site;
 
 		/// <summary>
-		/// Site is required because errors are shown through its IUIService.
+		/// Site is required because errors are shown through its ShellServiceProvider.
 		/// </summary>
 		public BottomPanel(IServiceProvider site)
 		{
@@ -32,7 +32,7 @@ namespace Devart.SqlAzureBackup
 
 		private void ShowError(string message)
 		{
-			IUIService srv = site.GetService<IUIService>();
+			ShellServiceProvider srv = site.GetService<ShellServiceProvider>();
 			srv.GetMessageService().ShowError(message);
 		}
 

@@ -591,7 +591,7 @@ namespace Devart.AppCore.Wpf
 			RegisterCommandGroup(groupName, text);
 		}
 
-		ICommand ICommandManager.RegisterCommand(string commandUID, string pluginID, string text, string hint, string icon, PluginCommandFlags flags)
+		ICommand ICommandManager.RegisterCommand(string commandUID, string pluginID, string text, string hint, string icon, CommandFlags flags)
 		{
 			return RegisterCommand(commandUID, pluginID, text, hint, icon, flags);
 		}

@@ -371,13 +371,13 @@ namespace Devart.AppCore.Wpf {
 			return GetLockHolders(document);
 		}
 
-		public event DocumentEventHandler DocumentLockAcquired;
+		public event DocumentLockedHandler DocumentLockAcquired;
 
-		public event DocumentLockEventHandler DocumentLockReleased;
+		public event DocumentUnlockedHandler DocumentLockReleased;
 
-		public event DocumentKindEventHandler DocumentKindChanged;
+		public event DocumentRenamedHandler DocumentKindChanged;
 
-		event DocumentKindEventHandler IDocumentManager.DocumentKindChanged {
+		event DocumentRenamedHandler IDocumentManager.DocumentKindChanged {
 			add {
 				DocumentKindChanged += value;
 			}

@@ -30,7 +30,7 @@ namespace Devart.AppCore.Wpf
     internal void Update()
     {
       // Targets are rebuilt only when the window reference changes, so the same window keeps one
-      // SimpleCommandTarget between timer ticks.
+      // DelegateTargetAdapter between timer ticks.
       IWindow mainWindow = m_windows.GetMainWindow();
       IWindow popupWindow = m_windows.GetActiveWindow();
       if (mainWindow != null)

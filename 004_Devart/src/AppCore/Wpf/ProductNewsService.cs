@@ -11,7 +11,7 @@ namespace Devart.AppCore.Wpf
 {
   sealed class ProductNewsService : IProductNewsService
   {
-    private TaskContext m_taskContext;
+    private AsyncTask m_taskContext;
     private ProductNewsPanel m_productNewsPanel;
     private Action<SyndicationFeed> m_updateNewsPanelDelegate;
 
@@ -31,7 +31,7 @@ namespace Devart.AppCore.Wpf
         throw new InvalidOperationException("Reading of news simultaneously for several products isn't supported.");
       if (productInfo == null)
         throw new ArgumentNullException("productInfo");
-      m_taskContext= new TaskContext(GetNews);
+      m_taskContext= new AsyncTask(GetNews);
       m_taskContext.SetSynchronizingObject(WpfSyncInvoke.Current);
       // The product is handed to the background delegate through the context values rather than a
       // field.
@@ -44,7 +44,7 @@ namespace Devart.AppCore.Wpf
     /// Runs off the UI thread; the feed is read from the product's news feed URL and returned as the task
     /// value.
     /// </summary>
-    private object GetNews(TaskContext context)
+    private object GetNews(AsyncTask context)
     {
       IProductInfo product = context.Items["product"] as IProductInfo;
       if (product == null)

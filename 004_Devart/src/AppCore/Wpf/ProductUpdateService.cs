@@ -22,7 +22,7 @@ namespace Devart.AppCore.Wpf
         throw new ArgumentNullException("productInfo");
       // The task result is produced by the static overload below, which returns false, meaning no
       // update found. Completion is marshalled through the WPF sync invoker.
-      AsyncFunc task = new AsyncFunc(new Func<AsyncFunc, object>(CheckForUpdates));
+      AsyncTask task = new AsyncTask(new Func<AsyncTask, object>(CheckForUpdates));
       task.SetSynchronizingObject(WpfSyncInvoke.Current);
       // The product info is stored under the "product" key for the worker to read.
       task.Items[ri_ProductInfo] = productInfo;
@@ -36,7 +36,7 @@ namespace Devart.AppCore.Wpf
       m_view.Display(task);
     }
 
-    private static object CheckForUpdates(AsyncFunc task)
+    private static object CheckForUpdates(AsyncTask task)
     {
       return false;
     }

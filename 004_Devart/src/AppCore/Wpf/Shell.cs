@@ -17,8 +17,8 @@ namespace Devart.AppCore.Wpf
 		internal const string SHELL_PLUGIN_ID = "Shell";
 		private Devart.Foundation.ITracer lm_tracer = null;
 		private ShellCommandTarget lm_commandTarget = null;
-		private UICore lm_uiCore = null;
-		private AppCoreManager lm_manager = null;
+		private ShellServiceProvider lm_uiCore = null;
+		private CoreServiceProvider lm_manager = null;
 		internal ChooseSaveActionDelegate ChooseSaveActionDelegate = null;
 		internal ChooseFilePathDelegate ChooseFilePathDelegate = null;
 
@@ -34,7 +34,7 @@ namespace Devart.AppCore.Wpf
 		/// <exception cref="System.ArgumentNullException"><paramref name="dataTree"/> is <b>null</b>.</exception>
 		/// <exception cref="System.ArgumentNullException"><paramref name="uiCore"/> is <b>null</b>.</exception>
 		/// <exception cref="System.InvalidOperationException">A error occured during the initialization.</exception>
-		public void Initialize(Devart.AppCore.Contracts.IDataTree dataTree, UICore uiCore)
+		public void Initialize(Devart.AppCore.Contracts.IDataTree dataTree, ShellServiceProvider uiCore)
 		{
 			if (dataTree == null)
 				throw new ArgumentNullException("dataTree");
@@ -179,12 +179,12 @@ namespace Devart.AppCore.Wpf
 
 			ShellCommandTarget target = new ShellCommandTarget();
 
-			target.RegisterCommand("Standard.Open", new UpdateCommandDelegate(OnOpen));
-			target.RegisterCommand("Standard.Save", new UpdateCommandDelegate(OnSaveActiveWindow), new UpdateCommandStateDelegate(OnUpdateSaveActiveWindow));
-			target.RegisterCommand("Standard.SaveAs", new UpdateCommandDelegate(OnSaveActiveWindowAs), new UpdateCommandStateDelegate(OnUpdateSaveActiveWindowAs));
-			target.RegisterCommand("Standard.Close", new UpdateCommandDelegate(OnCloseActiveWindow), new UpdateCommandStateDelegate(OnUpdateCloseActiveWindow));
-			target.RegisterCommand("Standard.CloseAll", new UpdateCommandDelegate(OnCloseAll), new UpdateCommandStateDelegate(OnUpdateCloseAll));
-			target.RegisterCommand("Standard.Exit", new UpdateCommandDelegate(OnExit));
+			target.RegisterCommand("Standard.Open", new CommandQueryHandler(OnOpen));
+			target.RegisterCommand("Standard.Save", new CommandQueryHandler(OnSaveActiveWindow), new CommandStateHandler(OnUpdateSaveActiveWindow));
+			target.RegisterCommand("Standard.SaveAs", new CommandQueryHandler(OnSaveActiveWindowAs), new CommandStateHandler(OnUpdateSaveActiveWindowAs));
+			target.RegisterCommand("Standard.Close", new CommandQueryHandler(OnCloseActiveWindow), new CommandStateHandler(OnUpdateCloseActiveWindow));
+			target.RegisterCommand("Standard.CloseAll", new CommandQueryHandler(OnCloseAll), new CommandStateHandler(OnUpdateCloseAll));
+			target.RegisterCommand("Standard.Exit", new CommandQueryHandler(OnExit));
 
 			this.lm_commandTarget = target;
 		}

@@ -18,7 +18,7 @@ namespace Devart.AppCore.Wpf
         throw new ArgumentNullException("serviceProvider");
       m_serviceProvider = serviceProvider;
       // The tracer is optional; every trace call below checks it for null.
-      m_tracer = ServiceProvider.GetService<ITracer>(serviceProvider);
+      m_tracer = ServiceProviderExtensions.GetService<ITracer>(serviceProvider);
       m_toolbars = new List<System.Windows.Controls.ToolBar>();
       // The manager subscribes until the update service starts, then registers itself once; see
       // Toolbar_UIUpdaterRequired.

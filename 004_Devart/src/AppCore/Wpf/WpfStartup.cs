@@ -19,8 +19,8 @@ namespace Devart.AppCore.Wpf
     private InitParams initParams;
     private LoadParams loadParams;
 
-    private ServiceBus serviceBus;
-    private ServiceContainer serviceContainer;
+    private CoreServiceProvider serviceBus;
+    private ShellServiceProvider serviceContainer;
 
     /// <summary>
     /// Runs the message loop on the calling thread and returns only after the application exits. A
@@ -41,8 +41,8 @@ namespace Devart.AppCore.Wpf
         if (loadParams == null)
           throw new ArgumentNullException(@"loadParams");
 
-        serviceBus = new ServiceBus();
-        serviceContainer = new ServiceContainer(serviceBus);
+        serviceBus = new CoreServiceProvider();
+        serviceContainer = new ShellServiceProvider(serviceBus);
 
         // Installed on the current dispatcher before any service is built, so exceptions raised by
         // later setup steps reach it.
@@ -51,7 +51,7 @@ namespace Devart.AppCore.Wpf
         initParams.ExceptionHandler = exceptionHandler;
 
         // The application core is set up from both parameter objects; initParams comes first.
-        ServiceContainerImpl container = new ServiceContainerImpl(serviceContainer);
+        ApplicationCoreLoader container = new ApplicationCoreLoader(serviceContainer);
         container.Initialize(initParams);
         container.Load(loadParams);
         

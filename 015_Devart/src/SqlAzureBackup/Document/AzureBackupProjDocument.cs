@@ -22,8 +22,8 @@ namespace Devart.SqlAzureBackup.Document
     private string documentName;
     private bool isNewDocument;
     private bool isModified;
-    private SqlAzureBackupFormatInfo formatInfo;
-    private List<SqlAzureBackupFormatInfo> formatInfos;
+    private FileFormat formatInfo;
+    private List<FileFormat> formatInfos;
 
     /// <summary>
     /// Both the moniker and the display name start as the moniker passed in. The single format
@@ -34,8 +34,8 @@ namespace Devart.SqlAzureBackup.Document
       documentMoniker = moniker;
       documentName = moniker;
 
-      formatInfo = new SqlAzureBackupFormatInfo { Extension = ".abproj", Name = "azurebackupproj", Description = "dbForge SQL Azure Backup Project" };
-      formatInfos = new List<SqlAzureBackupFormatInfo>();
+      formatInfo = new FileFormat { Extension = ".abproj", Name = "azurebackupproj", Description = "dbForge SQL Azure Backup Project" };
+      formatInfos = new List<FileFormat>();
       formatInfos.Add(formatInfo);
     }
 
@@ -126,7 +126,7 @@ namespace Devart.SqlAzureBackup.Document
 
     public event DocumentClosingHandler Closing;
 
-    public event DocumentModifiedChangedHandler ModifiedChanged;
+    public event DocumentDataChangedHandler ModifiedChanged;
 
     public event DocumentClosedHandler Closed;
 

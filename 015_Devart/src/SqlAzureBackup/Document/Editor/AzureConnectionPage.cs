@@ -154,7 +154,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
         private void ShowWarning(string message)
         {
-            IMessageBox messageBox = ServiceProviderServiceExtension.GetService<IMessageBox>(this.site);
+            IMessageService messageBox = ServiceProviderExtensions.GetService<IMessageService>(this.site);
             messageBox.ShowWarning(message);
         }
 
@@ -185,7 +185,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
                         {
                             sb = new SqlConnectionStringBuilder(cs);
                             if (!String.IsNullOrEmpty(sb.Password))
-                                sb.Password = CryptoUtils.Decrypt(sb.Password);
+                                sb.Password = StringCipher.Decrypt(sb.Password);
                         }
                         catch
                         {

@@ -58,7 +58,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
     private void ShowWarning(string message)
     {
-      var messageBoxes = wizard.Site.GetService<IMessageBoxes>();
+      var messageBoxes = wizard.Site.GetService<IMessageService>();
       messageBoxes.ShowWarning(message);
     }
 

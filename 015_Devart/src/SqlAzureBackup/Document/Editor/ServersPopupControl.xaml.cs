@@ -32,8 +32,8 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			// The browser is a process-wide singleton, so the popup subscribes through a mediator
 			// holding only a weak reference; a closed popup can then be collected instead of being
 			// kept alive by the event.
-			ServerBrowser.Instance.RefreshStarted += new EventHandlerMediator(new EventHandler(serverBrowser_RemoteServersRefreshStarted), new EventHandlerMediator.UnsubscribeProcedure(UnsubscribeServersRefreshing)).Delegate;
-			ServerBrowser.Instance.RefreshCompleted += new EventHandlerMediator(new EventHandler(serverBrowser_RemoteServersRefreshCompleted), new EventHandlerMediator.UnsubscribeProcedure(UnsubscribeServersRefreshed)).Delegate;
+			ServerInstanceLocator.Instance.RefreshStarted += new EventHandlerMediator(new EventHandler(serverBrowser_RemoteServersRefreshStarted), new EventHandlerMediator.UnsubscribeProcedure(UnsubscribeServersRefreshing)).Delegate;
+			ServerInstanceLocator.Instance.RefreshCompleted += new EventHandlerMediator(new EventHandler(serverBrowser_RemoteServersRefreshCompleted), new EventHandlerMediator.UnsubscribeProcedure(UnsubscribeServersRefreshed)).Delegate;
 
 			InitializeComponent();
 		}
@@ -51,12 +51,12 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
 		private static void UnsubscribeServersRefreshing(EventHandler handler)
 		{
-			ServerBrowser.Instance.RefreshStarted -= handler;
+			ServerInstanceLocator.Instance.RefreshStarted -= handler;
 		}
 
 		private static void UnsubscribeServersRefreshed(EventHandler handler)
 		{
-			ServerBrowser.Instance.RefreshCompleted -= handler;
+			ServerInstanceLocator.Instance.RefreshCompleted -= handler;
 		}
 
 		#endregion
@@ -118,9 +118,9 @@ namespace Devart.SqlAzureBackup.Document.Editor
 				{ }
 			}
 
-			foreach (string server in ServerBrowser.Instance.LocalInstances)
+			foreach (string server in ServerInstanceLocator.Instance.LocalInstances)
 				newItems.Add(new ServerItem(server, false, null));
-			foreach (string server in ServerBrowser.Instance.NetworkInstances)
+			foreach (string server in ServerInstanceLocator.Instance.NetworkInstances)
 				newItems.Add(new ServerItem(server, false, null));
 
 			// Only recent entries carry a connection string; local and remote servers are added
@@ -136,8 +136,8 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			// check avoids a null reference.
 			if (lblRefreshingHint != null)
 			{
-				lblRefreshingHint.Visibility = ServerBrowser.Instance.IsRefreshing? Visibility.Visible: Visibility.Hidden;
-				btnRefresh.IsEnabled = !ServerBrowser.Instance.IsRefreshing;
+				lblRefreshingHint.Visibility = ServerInstanceLocator.Instance.IsRefreshing? Visibility.Visible: Visibility.Hidden;
+				btnRefresh.IsEnabled = !ServerInstanceLocator.Instance.IsRefreshing;
 			}
 		}
 
@@ -175,7 +175,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
 		private void Refresh_Click(object sender, RoutedEventArgs e)
 		{
-			ServerBrowser.Instance.Refresh();
+			ServerInstanceLocator.Instance.Refresh();
 			// Run starts the browser, so IsRunning is now true and the refresh button is disabled.
 			SynchronizeControlsState();
 			lwServers.Focus();

@@ -76,7 +76,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
         
         private void ShowWarning(string message)
         {
-            IMessageBox messageBox = ServiceProviderServiceExtension.GetService<IMessageBox>(this.site);
+            IMessageService messageBox = ServiceProviderExtensions.GetService<IMessageService>(this.site);
             messageBox.ShowWarning(message);
         }
 
@@ -121,7 +121,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
                     try
                     {
                         keepPassword = true;
-                        sb.Password = CryptoUtils.Decrypt(sb.Password);
+                        sb.Password = StringCipher.Decrypt(sb.Password);
                     }
                     catch { }
                 }

@@ -27,7 +27,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
 		private object syncObj = new object();
 		private ComboBox owner;
-		private Task refreshTask;
+		private AsyncTask refreshTask;
 		private string thisStorageName;
 		private IServiceProvider serviceProvider;
 
@@ -159,7 +159,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 			}
 		}
 
-		private object RefreshStoragesRoutine(Task task)
+		private object RefreshStoragesRoutine(AsyncTask task)
 		{
 			string name = task.Items[0] as string;
 			string accessKey = task.Items[1] as string;
@@ -231,7 +231,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 		{
 			// Args[0] must hold the account name and Args[1] the key, matching the order read by
 			// RefreshStoragesRoutine.
-			refreshTask = new Task(RefreshStoragesRoutine);
+			refreshTask = new AsyncTask(RefreshStoragesRoutine);
 			refreshTask.Items[0] = Settings.StorageName;
 			refreshTask.Items[1] = Settings.AccessKey;
 			refreshTask.AddCompletedHandler(new EventHandler(refreshTask_Completed));
@@ -245,14 +245,14 @@ namespace Devart.SqlAzureBackup.Document.Editor
 		{
 			refreshTask.RemoveCompletedHandler(new EventHandler(refreshTask_Completed));
 			// The task is kept locally because the field is cleared before the UI callback runs.
-			Task task = refreshTask;
+			AsyncTask task = refreshTask;
 
 			lock (syncObj)
 			{
 				refreshTask = null;
 			}
 
-			Dispatcher.BeginInvoke(new Action<Task>(delegate(Task task_)
+			Dispatcher.BeginInvoke(new Action<AsyncTask>(delegate(AsyncTask task_)
 			{
 				if (task_.State == TaskState.Completed)
 				{
@@ -303,7 +303,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
 				// Tag holds null when the failed task carried no exception.
 				Exception error = (Exception)errorIcon.Tag;
-				IExceptionService service = Services.GetService<IExceptionService>(serviceProvider);
+				IExceptionService service = ServiceProviderExtensions.GetService<IExceptionService>(serviceProvider);
 				service.HandleException(error, this);
 			}
 		}

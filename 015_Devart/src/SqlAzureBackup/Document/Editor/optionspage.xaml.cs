@@ -85,7 +85,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
         private void ShowWarning(string message)
         {
-            var serverWindowManager = Service.GetService<IServerWindowManager>(this.site);
+            var serverWindowManager = ServiceProviderExtensions.GetService<IMessageService>(this.site);
             serverWindowManager.ShowWarning(message);
         }
 

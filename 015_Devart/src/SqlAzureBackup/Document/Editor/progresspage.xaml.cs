@@ -17,12 +17,12 @@ namespace Devart.SqlAzureBackup.Document.Editor
     {
         private AzureBackupWizard wizard;
         private IAsyncTask task;
-        private Backuper backuper;
+        private BackupJob backuper;
 
         /// <summary>
         /// Null means no stage text is shown yet, so the first tick always writes a description.
         /// </summary>
-        private SlabProcessor? currentStage;
+        private ProgressStage? currentStage;
 
         private DispatcherTimer timer;
 
@@ -64,13 +64,13 @@ namespace Devart.SqlAzureBackup.Document.Editor
         #region Backup logic
 
         /// <summary>
-        /// Copies the wizard settings into a new Backuper each run, so Backup Again starts a fresh
+        /// Copies the wizard settings into a new BackupJob each run, so Backup Again starts a fresh
         /// session built from the current settings.
         /// </summary>
         internal void StartBackup()
         {
             var settings = wizard.Settings;
-            backuper = new Backuper();
+            backuper = new BackupJob();
             backuper.Target = settings.BackupTarget;
             backuper.SourceSettings.Label = settings.AzureConnection.ServerName;
             backuper.SourceSettings.Title = settings.AzureConnection.UserName;
@@ -141,7 +141,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
             {
                 try
                 {
-                    // LastSession may throw when no session has run, which is reported as not
+                    // JobRecord may throw when no session has run, which is reported as not
                     // succeeded.
                     return backuper != null && backuper.GetResult.GetIsCompleted();
                 }
@@ -154,7 +154,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
         private void ShowWarning(string message)
         {
-            var iservice = Service.GetService<IServerWindowManager>(this.wizard.Site);
+            var iservice = ServiceProviderExtensions.GetService<IMessageService>(this.wizard.Site);
             iservice.ShowWarning(message);
         }
 
@@ -204,7 +204,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
         {
             this.task.RemoveCompletedHandler(task_Completed);
 
-            LastSession session = backuper.GetResult;
+            JobRecord session = backuper.GetResult;
             TaskState state;
             string message = null;
             // Cancellation is checked before success, so a cancelled session is never reported as
@@ -248,22 +248,22 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
                     switch (args.GetStage())
                     {
-                        case SlabProcessor.TempCopy:
+                        case ProgressStage.TempCopy:
                             this.descriptionText.Text = "Creating temporary copy...";
                             break;
-                        case SlabProcessor.SchemaRead:
+                        case ProgressStage.SchemaRead:
                             this.descriptionText.Text = "Reading database objects...";
                             break;
-                        case SlabProcessor.CopyingToCloud:
+                        case ProgressStage.CopyingToCloud:
                             this.descriptionText.Text = "Generating backup script...";
                             break;
-                        case SlabProcessor.DataReadForRestore:
+                        case ProgressStage.DataReadForRestore:
                             this.descriptionText.Text = "Downloading table data...";
                             break;
-                        case SlabProcessor.DataRead:
+                        case ProgressStage.DataRead:
                             this.descriptionText.Text = "Estimating work to do...";
                             break;
-                        case SlabProcessor.BackupToDatabase:
+                        case ProgressStage.BackupToDatabase:
                             this.descriptionText.Text = "Copying to local server...";
                             break;
                     }
@@ -283,8 +283,8 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
         private void Report_Click(object sender, RoutedEventArgs e)
         {
-            // Send error report appears only after a fault, so LastSession.Error is set here.
-            IExceptionService exceptionService = Service.GetService<IExceptionService>(wizard.Site);
+            // Send error report appears only after a fault, so JobRecord.Error is set here.
+            IExceptionService exceptionService = ServiceProviderExtensions.GetService<IExceptionService>(wizard.Site);
             exceptionService.HandleException(
                 this.backuper.GetResult.GetError(),
                 this.backuper);

@@ -163,7 +163,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
             // decrypting an empty value.
             if(!string.IsNullOrEmpty(connStrBuilder.Password))
             {
-                settings.StorageSettings.AccessKey = AESCryptographer.Decrypt(connStrBuilder.Password);
+                settings.StorageSettings.AccessKey = StringCipher.Decrypt(connStrBuilder.Password);
             }
             settings.StorageSettings.IsPrimaryAccessKey = connStrBuilder.PersistSecurityInfo;
             settings.StorageSettings.StorageName = connStrBuilder.DataSource;
@@ -171,7 +171,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
 
         private void ShowWarning(string message)
         {
-            var serverWindowManager = Service.GetService<IServerWindowManager>(site);
+            var serverWindowManager = ServiceProviderExtensions.GetService<IMessageService>(site);
             serverWindowManager.ShowWarning(message);
         }
 

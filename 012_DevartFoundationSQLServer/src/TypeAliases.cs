@@ -1,2 +1,0 @@
-// Names the code uses for types declared under other names.
-global using EnumerationTask = global::AsyncTask;

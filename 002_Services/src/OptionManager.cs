@@ -177,7 +177,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 		// the file.
 		master.CurrentHash = -1;
 
-		// Volatile sets are written right away. The others are written only by RefreshOptionSet or
+		// Volatile sets are written right away. The others are written only by SaveOptionSet or
 		// SaveOptions.
 		if ((master.Flags & OptionSetFlags.Volatile) == OptionSetFlags.Volatile)
 			SaveMasterHandle(master, true);
@@ -332,14 +332,14 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	#endregion
 
-	#region RefreshOptionSet()
+	#region SaveOptionSet()
 
 	/// <summary>
 	/// Saves options of a specific option set, or of all option sets if no identifier is given.
 	/// </summary>
 	/// <param name="optionSetID">An identifier of an option set.</param>
 	/// <exception cref="ArgumentException"><paramref name="optionSetID"/> represents identifier of an option set that is not registered.</exception>
-	public void RefreshOptionSet(string optionSetID)
+	public void SaveOptionSet(string optionSetID)
 	{
 		// A null or empty ID saves every set that has been created, grouped by file.
 		if (string.IsNullOrEmpty(optionSetID))
@@ -358,7 +358,7 @@ internal sealed class OptionManager : Contracts.IOptionManager, IDisposable
 
 	void Contracts.IOptionManager.SaveOptions(string optionSetID)
 	{
-		this.RefreshOptionSet(optionSetID);
+		this.SaveOptionSet(optionSetID);
 	}
 	#endregion
 

@@ -23,7 +23,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
     private PluginUnloadErrorHandler _pluginUnloadError;
     private Dictionary<string, PluginEntry> _plugins = new Dictionary<string, PluginEntry>();
     private List<PluginEntry> _loadedPlugins = new List<PluginEntry>();
-    private object _pluginsSupport = new object();
+    private object _pluginsLock = new object();
 
     /// <summary>
     /// Creates a new instance of the Plugin Manager and initializes it by the specified service provider.
@@ -75,18 +75,18 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             {
                 PluginDescriptor pluginData = ParsePluginNode(_tracer, pluginsRoot.Nodes[i]);
 
-                // The entry is skipped only when both Path (an assembly name) and Version (a file
-                // path given to Assembly.LoadFrom) are empty. Either one alone is enough to load.
-                if (String.IsNullOrEmpty(pluginData.Path) && String.IsNullOrEmpty(pluginData.Version))
+                // The entry is skipped only when both AssemblyName and CodeBase (a file path given
+                // to Assembly.LoadFrom) are empty. Either one alone is enough to load.
+                if (String.IsNullOrEmpty(pluginData.AssemblyName) && String.IsNullOrEmpty(pluginData.CodeBase))
                 {
                     // no assembly or code base to load
                     if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
                         _tracer.LogErrorFormat("A plugin '{0}' has no assembly defined in the tree.", pluginData.Name);
                     continue;
                 }
-                // Description holds the type name passed to Assembly.GetType, so an entry without
-                // it can never be instantiated.
-                if (String.IsNullOrEmpty(pluginData.Description))
+                // ClassName holds the type name passed to Assembly.GetType, so an entry without it
+                // can never be instantiated.
+                if (String.IsNullOrEmpty(pluginData.ClassName))
                 {
                     // no class to create plugin object
                     if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
@@ -132,7 +132,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             PluginEntry plugin = keyValuePair.Value;
             // Only plugins with LoadAtStartup=true that are not disabled by default are loaded
             // here. The others stay registered and can be loaded later on request.
-            if (plugin.Descriptor.IsVisible && keyValuePair.Value.IsEnabled)
+            if (plugin.Descriptor.LoadAtStartup && keyValuePair.Value.IsEnabled)
             {
                 // A failure of one plugin must not stop the rest from loading. The cause was
                 // already traced and reported through PluginLoadFailed inside LoadPlugin, so only
@@ -204,16 +204,16 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             // default, which Initialize then treats as an empty string.
             if (String.Equals(item.Name, "Source", StringComparison.InvariantCultureIgnoreCase))
             {
-                item.TryGetValue("ClassName", out pluginData.Description);
-                item.TryGetValue("Assembly", out pluginData.Path);
-                item.TryGetValue("CodeBase", out pluginData.Version);
+                item.TryGetValue("ClassName", out pluginData.ClassName);
+                item.TryGetValue("Assembly", out pluginData.AssemblyName);
+                item.TryGetValue("CodeBase", out pluginData.CodeBase);
             }
             else if (String.Equals(item.Name, "Behavior", StringComparison.InvariantCultureIgnoreCase))
             {
                 String str;
                 // A missing option leaves the field at false. An unparsable value produces a
                 // warning, and Boolean.TryParse sets the field to false in that case.
-                if (item.TryGetValue("LoadAtStartup", out str) && !Boolean.TryParse(str, out pluginData.IsVisible))
+                if (item.TryGetValue("LoadAtStartup", out str) && !Boolean.TryParse(str, out pluginData.LoadAtStartup))
                 {
                     if (tracer != null && tracer.Level >= Devart.Foundation.TraceLevel.Warning)
                         tracer.LogWarningFormat("A plugin '{0}' has invalid value for 'LoadAtStartup' option in the tree.", pluginData.Name);
@@ -256,28 +256,28 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         {
             // A non-empty Version takes precedence: the assembly is loaded from that file.
             // Otherwise Path is treated as an assembly name for Assembly.Load.
-            if (!String.IsNullOrEmpty(handle.Descriptor.Version))
+            if (!String.IsNullOrEmpty(handle.Descriptor.CodeBase))
             {
                 if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
-                    _tracer.LogVerboseFormat("Loading assembly for plugin '{0}' from file '{1}'...", handle.Descriptor.Name, handle.Descriptor.Version);
+                    _tracer.LogVerboseFormat("Loading assembly for plugin '{0}' from file '{1}'...", handle.Descriptor.Name, handle.Descriptor.CodeBase);
 
-                handle.Assembly = Assembly.LoadFrom(handle.Descriptor.Version);
+                handle.Assembly = Assembly.LoadFrom(handle.Descriptor.CodeBase);
             }
             else
             {
                 if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
-                    _tracer.LogVerboseFormat("Loading assembly '{1}' for plugin '{0}'...", handle.Descriptor.Name, handle.Descriptor.Path);
+                    _tracer.LogVerboseFormat("Loading assembly '{1}' for plugin '{0}'...", handle.Descriptor.Name, handle.Descriptor.AssemblyName);
 
-                handle.Assembly = Assembly.Load(handle.Descriptor.Path);
+                handle.Assembly = Assembly.Load(handle.Descriptor.AssemblyName);
             }
 
-            LoadDesignbime(handle.Assembly);
+            InstantiateDefaultMemberTypes(handle.Assembly);
         }
         catch (Exception ex)
         {
             if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
                 _tracer.LogErrorFormat("Failed to load the assembly '{0}' for plugin '{1}': {2} ({3})",
-                    !String.IsNullOrEmpty(handle.Descriptor.Version) ? handle.Descriptor.Version : handle.Descriptor.Path,
+                    !String.IsNullOrEmpty(handle.Descriptor.CodeBase) ? handle.Descriptor.CodeBase : handle.Descriptor.AssemblyName,
                     handle.Descriptor.Name, ex.Message, ex.GetType().Name);
 
             if (_pluginLoadFailed != null)
@@ -307,17 +307,17 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             throw new InvalidOperationException(String.Format("An instance of the plugin '{0}' cannot be created until it's assembly is not loaded.", handle.Descriptor.Name));
 
         if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
-            _tracer.LogVerboseFormat("Searching for type '{0}' in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.Description, handle.Assembly.FullName, handle.Descriptor.Name);
+            _tracer.LogVerboseFormat("Searching for type '{0}' in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.ClassName, handle.Assembly.FullName, handle.Descriptor.Name);
 
         // Assembly.GetType returns null instead of throwing for an unknown name. That null is
         // turned into a TypeLoadException here, so callers see a single failure path.
-        Type type = handle.Assembly.GetType(handle.Descriptor.Description);
+        Type type = handle.Assembly.GetType(handle.Descriptor.ClassName);
         if (type == null)
         {
             if (_tracer != null && _tracer.Level >= Devart.Foundation.TraceLevel.Error)
-                _tracer.LogErrorFormat("The type '{0}' was not found in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.Description, handle.Assembly.FullName, handle.Descriptor.Name);
+                _tracer.LogErrorFormat("The type '{0}' was not found in assembly '{1}' to create plugin '{2}'...", handle.Descriptor.ClassName, handle.Assembly.FullName, handle.Descriptor.Name);
 
-            Exception ex = new TypeLoadException(String.Format("The type '{0}' could not be found in the assemly '{1}'.", handle.Descriptor.Description, handle.Assembly.FullName));
+            Exception ex = new TypeLoadException(String.Format("The type '{0}' could not be found in the assemly '{1}'.", handle.Descriptor.ClassName, handle.Assembly.FullName));
 
             if (_pluginLoadFailed != null)
             {
@@ -396,7 +396,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         }
     }
 
-    private void LoadDesignbime(Assembly assembly)
+    private void InstantiateDefaultMemberTypes(Assembly assembly)
     {
         // Create and dispose an instance of each non-abstract type that carries a default member attribute without a member name
         try
@@ -442,7 +442,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         if (String.IsNullOrEmpty(pluginID))
             throw new ArgumentNullException("pluginID");
 
-        lock (_pluginsSupport)
+        lock (_pluginsLock)
         {
             // An empty or null ID throws instead of returning false.
             return _plugins.ContainsKey(pluginID.ToLowerInvariant());
@@ -470,7 +470,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         if (String.IsNullOrEmpty(pluginID))
             throw new ArgumentNullException("pluginID");
 
-        lock (_pluginsSupport)
+        lock (_pluginsLock)
         {
             return _plugins.ContainsKey(pluginID.ToLowerInvariant());
         }
@@ -478,7 +478,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
 
     bool IPluginManager.IsEnabled(string pluginID)
     {
-        lock (_pluginsSupport)
+        lock (_pluginsLock)
         {
             return ContainsPlugin(pluginID) && _plugins[pluginID.ToLowerInvariant()].IsEnabled;
         }
@@ -501,7 +501,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
             throw new ArgumentNullException("pluginID");
 
         PluginEntry handle;
-        lock (_pluginsSupport)
+        lock (_pluginsLock)
         {
             // Loaded means an instance exists. An entry whose instance was cleared by UnloadPlugin
             // reports false.
@@ -538,7 +538,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
 
         // Loading runs entirely under the lock, including the event handlers, so a handler that
         // waits for another thread which also loads or unloads can deadlock.
-        lock (_pluginsSupport)
+        lock (_pluginsLock)
         {
             PluginEntry handle;
             if (!_plugins.TryGetValue(pluginID.ToLowerInvariant(), out handle))
@@ -680,7 +680,7 @@ internal sealed class PluginManager : IPluginManager, IDisposable
         if (String.IsNullOrEmpty(pluginID))
             throw new ArgumentNullException("pluginID");
 
-        lock (_pluginsSupport)
+        lock (_pluginsLock)
         {
             PluginEntry handle;
             if (!_plugins.TryGetValue(pluginID.ToLowerInvariant(), out handle))

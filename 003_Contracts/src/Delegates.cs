@@ -47,7 +47,7 @@ public delegate void DocumentLockedHandler(IDocument document, IDocumentLockHold
 
 public delegate void DocumentNameChangedHandler(IDocument document, string oldName, string newName);
 
-public delegate bool CommandQueryHandler(ICommand command, object parameter, object sender);
+public delegate bool CommandProcessHandler(ICommand command, object parameter, object sender);
 
 public delegate void DocumentUnlockedHandler(IDocument document, IDocumentLockHolder lockHolder, int lockCount);
 

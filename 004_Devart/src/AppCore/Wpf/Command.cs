@@ -4,7 +4,7 @@ using Devart.AppCore.Contracts;
 namespace Devart.AppCore.Wpf {
 #pragma warning disable 414
   internal class Command : ICommand {
-    internal readonly bool ProxyIcon;
+    internal readonly bool AddedAtRuntime;
 
     private readonly string context;
     private readonly string name;
@@ -25,7 +25,7 @@ namespace Devart.AppCore.Wpf {
       string context,
       string name,
       string group,
-      bool proxyIcon,
+      bool addedAtRuntime,
       string textTag,
       string hintTag,
       string icon,
@@ -40,7 +40,7 @@ namespace Devart.AppCore.Wpf {
       // interned like the other identifiers, so equal UIDs share one string instance. A null
       // context, name or group makes string.Intern throw.
       this.uid = string.Intern(group + "." + name);
-      this.ProxyIcon = proxyIcon;
+      this.AddedAtRuntime = addedAtRuntime;
       this.txtTag = textTag;
       this.hntTag = hintTag;
       this.icon = icon;
@@ -64,10 +64,10 @@ namespace Devart.AppCore.Wpf {
       return this.GetCommandStateNew();
     }
     /// <summary>
-    /// Returns which fields of the given state differ from the current one. Despite the name, it
-    /// does not assign anything.
+    /// Returns which fields of the given state differ from the current one; it does not assign
+    /// anything.
     /// </summary>
-    internal CommandStateChanges SetCommandState(CommandState value) {
+    internal CommandStateChanges CompareCommandState(CommandState value) {
       CommandState state = this.GetCommandStateNew();
       return this.GetCommandStateChanges(value, state);
     }

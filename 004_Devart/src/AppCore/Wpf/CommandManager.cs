@@ -147,7 +147,7 @@ namespace Devart.AppCore.Wpf
 
 			// Only commands registered at runtime can be removed; the cast assumes every stored
 			// command is a Command, which holds for this class.
-			if (!((Command)cmd).ProxyIcon)
+			if (!((Command)cmd).AddedAtRuntime)
 				throw new ArgumentException(string.Format("The command '{0}' cannot be removed, because it was not added at runtime.", commandUID));
 
 			_commands.Remove(cmd.UID);

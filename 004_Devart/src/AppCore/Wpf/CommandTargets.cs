@@ -85,15 +85,15 @@ namespace Devart.AppCore.Wpf
   /// </summary>
   internal sealed class ShellCommandTarget : ICommandTarget
   {
-    private readonly Dictionary<string, CommandQueryHandler> handlers = new Dictionary<string, CommandQueryHandler>();
+    private readonly Dictionary<string, CommandProcessHandler> handlers = new Dictionary<string, CommandProcessHandler>();
     private readonly Dictionary<string, CommandStateHandler> stateHandlers = new Dictionary<string, CommandStateHandler>();
 
-    internal void RegisterCommand(string uid, CommandQueryHandler handler)
+    internal void RegisterCommand(string uid, CommandProcessHandler handler)
     {
       RegisterCommand(uid, handler, null);
     }
 
-    internal void RegisterCommand(string uid, CommandQueryHandler handler, CommandStateHandler stateHandler)
+    internal void RegisterCommand(string uid, CommandProcessHandler handler, CommandStateHandler stateHandler)
     {
       if (string.IsNullOrEmpty(uid))
         throw new ArgumentNullException("uid");
@@ -106,7 +106,7 @@ namespace Devart.AppCore.Wpf
 
     public bool ProcessCommand(ICommand command, object parameter, object sender)
     {
-      CommandQueryHandler handler;
+      CommandProcessHandler handler;
       return command != null && this.handlers.TryGetValue(command.UID, out handler) && handler(command, parameter, sender);
     }
 

@@ -55,17 +55,17 @@ namespace Devart.AppCore.Wpf {
 		}
 
 		private void AttachToEvents(RunningDocument runningDocument) {
-			runningDocument.Document.NameChanged += new DocumentNameChangedHandler(CallDocumentKindChanged);
+			runningDocument.Document.NameChanged += new DocumentNameChangedHandler(CallDocumentNameChanged);
 		}
 
 		private void DetachFromEvents(RunningDocument runningDocument) {
 			IDocument document = runningDocument.Document;
-			document.NameChanged -= new DocumentNameChangedHandler(CallDocumentKindChanged);
+			document.NameChanged -= new DocumentNameChangedHandler(CallDocumentNameChanged);
 		}
 
-		private void CallDocumentKindChanged(IDocument document, string oldKind, string newKind) {
-			if(DocumentKindChanged != null)
-				DocumentKindChanged.Invoke(document, oldKind, newKind);
+		private void CallDocumentNameChanged(IDocument document, string oldName, string newName) {
+			if(DocumentNameChanged != null)
+				DocumentNameChanged.Invoke(document, oldName, newName);
 		}
 
 		/// <summary>
@@ -375,14 +375,14 @@ namespace Devart.AppCore.Wpf {
 
 		public event DocumentUnlockedHandler DocumentLockReleased;
 
-		public event DocumentRenamedHandler DocumentKindChanged;
+		public event DocumentRenamedHandler DocumentNameChanged;
 
-		event DocumentRenamedHandler IDocumentManager.DocumentKindChanged {
+		event DocumentRenamedHandler IDocumentManager.DocumentNameChanged {
 			add {
-				DocumentKindChanged += value;
+				DocumentNameChanged += value;
 			}
 			remove {
-				DocumentKindChanged -= value;
+				DocumentNameChanged -= value;
 			}
 		}
 	}

@@ -179,12 +179,12 @@ namespace Devart.AppCore.Wpf
 
 			ShellCommandTarget target = new ShellCommandTarget();
 
-			target.RegisterCommand("Standard.Open", new CommandQueryHandler(OnOpen));
-			target.RegisterCommand("Standard.Save", new CommandQueryHandler(OnSaveActiveWindow), new CommandStateHandler(OnUpdateSaveActiveWindow));
-			target.RegisterCommand("Standard.SaveAs", new CommandQueryHandler(OnSaveActiveWindowAs), new CommandStateHandler(OnUpdateSaveActiveWindowAs));
-			target.RegisterCommand("Standard.Close", new CommandQueryHandler(OnCloseActiveWindow), new CommandStateHandler(OnUpdateCloseActiveWindow));
-			target.RegisterCommand("Standard.CloseAll", new CommandQueryHandler(OnCloseAll), new CommandStateHandler(OnUpdateCloseAll));
-			target.RegisterCommand("Standard.Exit", new CommandQueryHandler(OnExit));
+			target.RegisterCommand("Standard.Open", new CommandProcessHandler(OnOpen));
+			target.RegisterCommand("Standard.Save", new CommandProcessHandler(OnSaveActiveWindow), new CommandStateHandler(OnUpdateSaveActiveWindow));
+			target.RegisterCommand("Standard.SaveAs", new CommandProcessHandler(OnSaveActiveWindowAs), new CommandStateHandler(OnUpdateSaveActiveWindowAs));
+			target.RegisterCommand("Standard.Close", new CommandProcessHandler(OnCloseActiveWindow), new CommandStateHandler(OnUpdateCloseActiveWindow));
+			target.RegisterCommand("Standard.CloseAll", new CommandProcessHandler(OnCloseAll), new CommandStateHandler(OnUpdateCloseAll));
+			target.RegisterCommand("Standard.Exit", new CommandProcessHandler(OnExit));
 
 			this.lm_commandTarget = target;
 		}
@@ -889,10 +889,10 @@ namespace Devart.AppCore.Wpf
 			if (!UnregisterGroup(group))
 				return false;
 
-			if (!NotifyGroup(group))
+			if (!SaveGroupDocument(group))
 				return false;
 
-			if (!RequestSave(group))
+			if (!CloseGroupEntries(group))
 				return false;
 
 			return true;
@@ -903,7 +903,7 @@ namespace Devart.AppCore.Wpf
 			return true;
 		}
 
-		private bool NotifyGroup(SaveEntryGroup group)
+		private bool SaveGroupDocument(SaveEntryGroup group)
 		{
 			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 				lm_tracer.LogInfoFormat("Request save document '{0}' of type '{1}' with save action '{2}'.", group.Document.Moniker, group.Document.GetType().FullName, group.Action);
@@ -980,7 +980,7 @@ namespace Devart.AppCore.Wpf
 			return true;
 		}
 
-		private bool RequestSave(SaveEntryGroup group)
+		private bool CloseGroupEntries(SaveEntryGroup group)
 		{
 			if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
 				lm_tracer.LogInfoFormat("Close editors and/or free lock holders for a document with moniker '{0}'.", group.Document.Moniker);

@@ -76,11 +76,11 @@ namespace Devart.AppCore.Wpf
       m_document = document;
       // Every document change below is turned into TitleChanged, because the panel header shows
       // the title, modified mark, icon and tooltip together.
-      document.MonikerChanged += new DocumentMonikerChangedHandler(Document_DocumentLocationChanged);
+      document.MonikerChanged += new DocumentMonikerChangedHandler(Document_MonikerChanged);
       document.ModifiedChanged += new DocumentDataChangedHandler(Document_DocumentModifiedChanged);
-      document.NameChanged += new DocumentNameChangedHandler(Document_DocumentTitleChanged);
-      document.Reloaded += Document_DocumentIconChanged;
-      document.Saved += new DocumentSavedHandler(Document_DocumentToolTipChanged);
+      document.NameChanged += new DocumentNameChangedHandler(Document_NameChanged);
+      document.Reloaded += Document_Reloaded;
+      document.Saved += new DocumentSavedHandler(Document_Saved);
     }
     
     private void DetachDocument()
@@ -89,11 +89,11 @@ namespace Devart.AppCore.Wpf
       {
         // Removing a new delegate works because delegate equality compares the target and the
         // method, so it matches the one added in AttachDocument.
-        m_document.MonikerChanged -= new DocumentMonikerChangedHandler(Document_DocumentLocationChanged);
+        m_document.MonikerChanged -= new DocumentMonikerChangedHandler(Document_MonikerChanged);
         m_document.ModifiedChanged -= new DocumentDataChangedHandler(Document_DocumentModifiedChanged);
-        m_document.NameChanged -= new DocumentNameChangedHandler(Document_DocumentTitleChanged);
-        m_document.Reloaded -= Document_DocumentIconChanged;
-        m_document.Saved -= new DocumentSavedHandler(Document_DocumentToolTipChanged);
+        m_document.NameChanged -= new DocumentNameChangedHandler(Document_NameChanged);
+        m_document.Reloaded -= Document_Reloaded;
+        m_document.Saved -= new DocumentSavedHandler(Document_Saved);
       }
       m_document = null;
     }
@@ -104,17 +104,17 @@ namespace Devart.AppCore.Wpf
         TitleChanged(this, EventArgs.Empty);
     }
 
-    private void Document_DocumentToolTipChanged(IDocument document)
+    private void Document_Saved(IDocument document)
     {
       FireTitleChanged();
     }
 
-    private void Document_DocumentIconChanged(IDocument document)
+    private void Document_Reloaded(IDocument document)
     {
       FireTitleChanged();
     }
     
-    private void Document_DocumentTitleChanged(IDocument document, string oldValue, string newValue)
+    private void Document_NameChanged(IDocument document, string oldValue, string newValue)
     {
       FireTitleChanged();
     }
@@ -124,7 +124,7 @@ namespace Devart.AppCore.Wpf
       FireTitleChanged();
     }
 
-    private void Document_DocumentLocationChanged(IDocument document, string oldValue, string newValue)
+    private void Document_MonikerChanged(IDocument document, string oldValue, string newValue)
     {
       FireTitleChanged();
     }

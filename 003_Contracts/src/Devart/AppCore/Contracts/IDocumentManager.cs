@@ -71,6 +71,6 @@ namespace Devart.AppCore.Contracts
     /// <summary>
     /// Occurs when the title of a document changes.
     /// </summary>
-    event DocumentRenamedHandler DocumentKindChanged;
+    event DocumentRenamedHandler DocumentNameChanged;
   }
 }

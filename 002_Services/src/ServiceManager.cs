@@ -19,10 +19,10 @@ internal sealed class PluginEntry
 internal sealed class PluginDescriptor
 {
   internal string Name;
-  internal string Path;
-  internal string Version;
-  internal string Description;
-  internal bool IsVisible;
+  internal string AssemblyName;
+  internal string CodeBase;
+  internal string ClassName;
+  internal bool LoadAtStartup;
   internal bool IsDefault;
 }
 

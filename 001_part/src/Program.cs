@@ -121,7 +121,7 @@ static class AzureBackupCommand
 		bool? bschema = null;
 
 
-		bool? transactional = null;
+		bool? useTempCopy = null;
 
 
 		string server = null;
@@ -368,7 +368,7 @@ static class AzureBackupCommand
 					{
 
 
-						if (transactional != null)
+						if (useTempCopy != null)
 
 
 						{
@@ -383,7 +383,7 @@ static class AzureBackupCommand
 						}
 
 
-						transactional = true;
+						useTempCopy = true;
 
 
 						break;
@@ -1302,7 +1302,7 @@ static class AzureBackupCommand
 
 
 
-		settings = new BackupJob();
+		job = new BackupJob();
 
 
 		if (destination != null)
@@ -1311,43 +1311,43 @@ static class AzureBackupCommand
 		{
 
 
-			settings.Target = destination.Value;
+			job.Target = destination.Value;
 
 
 		}
 
 
-		settings.SourceSettings.Label = server;
+		job.SourceSettings.Label = server;
 
 
-		settings.SourceSettings.Title = login;
+		job.SourceSettings.Title = login;
 
 
-		settings.SourceSettings.Summary = password;
+		job.SourceSettings.Summary = password;
 
 
-		settings.SourceSettings.Category = database;
+		job.SourceSettings.Category = database;
 
 
 		// The -o path is split into file name and folder, e.g. "C:\MyDB.zip" gives "MyDB.zip" and
 		// "C:\". With no -o both parts are null.
-		settings.StorageSettings.SetDatabase(System.IO.Path.GetFileName(backupName));
+		job.StorageSettings.SetDatabase(System.IO.Path.GetFileName(backupName));
 
 
-		settings.StorageSettings.SetHost(System.IO.Path.GetDirectoryName(backupName));
+		job.StorageSettings.SetHost(System.IO.Path.GetDirectoryName(backupName));
 
 
-		settings.StorageSettings.SetUseEncryption(true);
+		job.StorageSettings.SetUseEncryption(true);
 
 
-		settings.CloudSettings.SetUserName(storageName);
+		job.CloudSettings.SetUserName(storageName);
 
 
-		settings.CloudSettings.SetPassword(accessKey);
+		job.CloudSettings.SetPassword(accessKey);
 
 
 		// The shared-key setting starts as true and is replaced only when -sk was given.
-		settings.CloudSettings.SetRememberMe(true);
+		job.CloudSettings.SetRememberMe(true);
 
 
 		if (useSharedKey != null)
@@ -1356,13 +1356,13 @@ static class AzureBackupCommand
 		{
 
 
-			settings.CloudSettings.SetRememberMe(useSharedKey.Value);
+			job.CloudSettings.SetRememberMe(useSharedKey.Value);
 
 
 		}
 
 
-		settings.TargetSettings.Label = localServer;
+		job.TargetSettings.Label = localServer;
 
 
 		// With Windows authentication the local login and password are never passed on, even if
@@ -1373,16 +1373,16 @@ static class AzureBackupCommand
 		{
 
 
-			settings.TargetSettings.Title = localLogin;
+			job.TargetSettings.Title = localLogin;
 
 
-			settings.TargetSettings.Summary = localPassword;
+			job.TargetSettings.Summary = localPassword;
 
 
 		}
 
 
-		settings.TargetSettings.Category = localDatabase;
+		job.TargetSettings.Category = localDatabase;
 
 
 		if (encrypt != null && encrypt.Value)
@@ -1391,7 +1391,7 @@ static class AzureBackupCommand
 		{
 
 
-			StringHolder localConnection = settings.TargetSettings;
+			StringHolder localConnection = job.TargetSettings;
 
 
 			// Each appended option ends with ";" so both can be chained; with -lN and -lC the text
@@ -1408,7 +1408,7 @@ static class AzureBackupCommand
 		{
 
 
-			StringHolder localConnection = settings.TargetSettings;
+			StringHolder localConnection = job.TargetSettings;
 
 
 			localConnection.Reference = localConnection.Reference + "TrustServerCertificate=True;";
@@ -1424,10 +1424,10 @@ static class AzureBackupCommand
 		{
 
 
-			settings.IncludeData = false;
+			job.IncludeData = false;
 
 
-			settings.IncludeSchema = true;
+			job.IncludeSchema = true;
 
 
 		}
@@ -1439,19 +1439,19 @@ static class AzureBackupCommand
 		{
 
 
-			settings.IncludeSchema = false;
+			job.IncludeSchema = false;
 
 
-			settings.IncludeData = true;
+			job.IncludeData = true;
 
 
 		}
 
 
-		settings.UseTempCopy = transactional != null && transactional.Value;
+		job.UseTempCopy = useTempCopy != null && useTempCopy.Value;
 
 
-		settings.ServiceSettings.SetAddress(serviceAddress);
+		job.ServiceSettings.SetAddress(serviceAddress);
 
 
 		try
@@ -1474,7 +1474,7 @@ static class AzureBackupCommand
 			}
 
 
-			settings.ValidateSettings();
+			job.ValidateSettings();
 
 
 		}
@@ -1498,7 +1498,7 @@ static class AzureBackupCommand
 		Console.Write("This will backup ");
 
 
-		if (settings.IncludeSchema && settings.IncludeData)
+		if (job.IncludeSchema && job.IncludeData)
 
 
 		{
@@ -1510,7 +1510,7 @@ static class AzureBackupCommand
 		}
 
 
-		else if (settings.IncludeSchema)
+		else if (job.IncludeSchema)
 
 
 		{
@@ -1522,7 +1522,7 @@ static class AzureBackupCommand
 		}
 
 
-		else if (settings.IncludeData)
+		else if (job.IncludeData)
 
 
 		{
@@ -1600,7 +1600,7 @@ static class AzureBackupCommand
 			{
 
 
-				settings.StartBackup();
+				job.StartBackup();
 
 
 			}
@@ -1635,13 +1635,13 @@ static class AzureBackupCommand
 			// Polls every 100 ms. On each stage change the previous stage's line is closed with OK
 			// and a timestamp, and the column after the new label is kept so the percentage is
 			// rewritten in place.
-			while (!settings.WaitForCompletion(100))
+			while (!job.WaitForCompletion(100))
 
 
 			{
 
 
-				var progress = settings.ProgressSnapshot;
+				var progress = job.ProgressSnapshot;
 
 
 				if (progress.GetStage() != stage && progress.GetStage() != ProgressStage.None)
@@ -1771,7 +1771,7 @@ static class AzureBackupCommand
 			}
 
 
-			JobRecord result = settings.GetResult;
+			JobRecord result = job.GetResult;
 
 
 			// The last stage is closed with the final outcome, padded to the same width as the
@@ -1862,7 +1862,7 @@ static class AzureBackupCommand
 	{
 
 
-		settings.Cancel();
+		job.Cancel();
 
 
 		stopEvent.WaitOne();
@@ -2254,7 +2254,7 @@ static class AzureBackupCommand
 	static int width = 80;
 
 
-	static BackupJob settings;
+	static BackupJob job;
 
 
 	/// <summary>

@@ -20,7 +20,7 @@ public sealed class BackupJob
 {
     /// <summary>
     /// Runs one backup at a time, chosen by Target: scripts or server restore (Backup), a BACPAC
-    /// export (Backup_DAC), or a remote service over TCP (Backup_Custom). m_Task is non-null only
+    /// export (Backup_DAC), or a remote service over TCP (Backup_Service). m_Task is non-null only
     /// while a run is in progress, and the m_* compare and sync fields exist only for the duration
     /// of one run.
     /// </summary>
@@ -179,10 +179,10 @@ public sealed class BackupJob
             if (Target == BackupTarget.DACService)
                 m_Task = new AsyncTask(Backup_DAC);
             else if (Target == BackupTarget.DevartService)
-                m_Task = new AsyncTask(Backup_Custom);
+                m_Task = new AsyncTask(Backup_Service);
             else if (Target == BackupTarget.Server || Target == BackupTarget.Script)
                 m_Task = new AsyncTask(Backup);
-            m_Task.SetCompletionCallback(Task_Requested);
+            m_Task.SetCompletionCallback(Task_CancelRequested);
             m_Task.AddCompletedHandler(Task_Finalize);
             m_Task.Start();
             return m_Task;
@@ -240,7 +240,7 @@ public sealed class BackupJob
         }
     }
 
-    private void Task_Requested(AsyncTask task)
+    private void Task_CancelRequested(AsyncTask task)
     {
         // The progress lock is released before the lock on this is taken, so the two locks are
         // never held together on this path.
@@ -410,50 +410,50 @@ public sealed class BackupJob
         string tempDatabase = null;
         try
         {
-            float value1 = 0;
-            float value2 = 0;
-            float value3 = 0;
-            float value4 = 0;
-            float value5 = 0;
+            float tempCopyWeight = 0;
+            float schemaReadWeight = 0;
+            float dataReadWeight = 0;
+            float scriptWeight = 0;
+            float serverCopyWeight = 0;
             if (UseTempCopy)
-                value1 = 100;
+                tempCopyWeight = 100;
             if (IncludeSchema)
-                value2 = 10;
+                schemaReadWeight = 10;
             // When a restore script is needed, most of the data cost moves into this read stage
             // (200) and away from scripting (20) and the restore (500). Without one, reading is
             // cheap (1) and scripting (210) and the restore (600) carry the weight.
             if (IncludeData)
-                value3 = needRestoreScript ? 200 : 1;
+                dataReadWeight = needRestoreScript ? 200 : 1;
             if (destinationAssigned)
             {
                 if (IncludeSchema)
-                    value4 += 1;
+                    scriptWeight += 1;
                 if (IncludeData)
-                    value4 += needRestoreScript ? 20 : 210;
+                    scriptWeight += needRestoreScript ? 20 : 210;
             }
             if (needServerCreateScript)
             {
                 if (IncludeSchema)
-                    value5 += 20;
+                    serverCopyWeight += 20;
                 if (IncludeData)
-                    value5 += needRestoreScript ? 500 : 600;
+                    serverCopyWeight += needRestoreScript ? 500 : 600;
             }
             // Each stage weight is normalised to a share of 1. For example, with a temp copy,
             // schema and data, a destination file and no server: 100 + 10 + 1 + (1 + 210) + 0 =
             // 322, so the temp copy counts for about 0.31. At least one of schema or data is
             // guaranteed by ValidateSettings, so the total is never zero.
-            float value = value1 + value2 + value3 + value4 + value5;
-            value1 /= value;
-            value2 /= value;
-            value3 /= value;
-            value4 /= value;
-            value5 /= value;
+            float totalWeight = tempCopyWeight + schemaReadWeight + dataReadWeight + scriptWeight + serverCopyWeight;
+            tempCopyWeight /= totalWeight;
+            schemaReadWeight /= totalWeight;
+            dataReadWeight /= totalWeight;
+            scriptWeight /= totalWeight;
+            serverCopyWeight /= totalWeight;
 
             try
             {
                 if (UseTempCopy)
                 {
-                    m_Progress.AdvanceStage(ProgressStage.TempCopy, value1);
+                    m_Progress.AdvanceStage(ProgressStage.TempCopy, tempCopyWeight);
                     m_Progress.BeginTask(null, 1);
 
                     // Example temp name: database "Sales" with draw 4217 gives "Sales_TMP004217".
@@ -476,7 +476,7 @@ public sealed class BackupJob
 
                 if (IncludeSchema)
                 {
-                    m_Progress.AdvanceStage(ProgressStage.SchemaRead, value2);
+                    m_Progress.AdvanceStage(ProgressStage.SchemaRead, schemaReadWeight);
                     time = DateTime.Now;
 
                     SqlSchemaSource sourceSchemaSource = new SqlSchemaSource();
@@ -548,7 +548,7 @@ public sealed class BackupJob
 
                 if (IncludeData)
                 {
-                    m_Progress.AdvanceStage(needRestoreScript ? ProgressStage.DataReadForRestore : ProgressStage.DataRead, value3);
+                    m_Progress.AdvanceStage(needRestoreScript ? ProgressStage.DataReadForRestore : ProgressStage.DataRead, dataReadWeight);
                     time = DateTime.Now;
 
                     SqlLiveDbDataSource sourceDataSource = new SqlLiveDbDataSource();
@@ -669,7 +669,7 @@ public sealed class BackupJob
             {
                 if (destinationAssigned)
                 {
-                    m_Progress.AdvanceStage(ProgressStage.CopyingToCloud, value4);
+                    m_Progress.AdvanceStage(ProgressStage.CopyingToCloud, scriptWeight);
                     time = DateTime.Now;
 
                     // Scripts are written under the original database name, not under the
@@ -855,7 +855,7 @@ public sealed class BackupJob
 
                 if (needServerCreateScript)
                 {
-                    m_Progress.AdvanceStage(ProgressStage.BackupToDatabase, value5);
+                    m_Progress.AdvanceStage(ProgressStage.BackupToDatabase, serverCopyWeight);
                     time = DateTime.Now;
 
                     // The restored database takes the target's name, falling back to the source
@@ -1452,9 +1452,9 @@ public sealed class BackupJob
     }
 
 
-    #region Backup_Custom
+    #region Backup_Service
 
-    private object Backup_Custom(AsyncTask task)
+    private object Backup_Service(AsyncTask task)
     {
         TcpClient client = new TcpClient();
         client.ExclusiveAddressUse = false;

@@ -18,7 +18,7 @@ public sealed class DatabaseRestorer
     private AsyncTask _restoreThread;
     private StageProgressTracker _restoreProgress;
     private JobStatus _restoreResult;
-    private ScriptRunner _scriptExecutor;
+    private ScriptRunner _scriptRunner;
     private bool? _isAzure;
     private volatile Exception _scriptExecutionError;
     private string _currentDatabaseName;
@@ -94,8 +94,8 @@ public sealed class DatabaseRestorer
             {
                 // The executor reports 0–100, while stageProgress is a fraction of 1. The snapshot
                 // is copied under the lock so callers never see fields from two different updates.
-                if (_scriptExecutor != null)
-                    _restoreProgress.stageProgress = _scriptExecutor.Progress * 0.01f;
+                if (_scriptRunner != null)
+                    _restoreProgress.stageProgress = _scriptRunner.Progress * 0.01f;
                 StageProgressTracker snapshot = new StageProgressTracker();
                 snapshot.SetStage(_restoreProgress.GetStage());
                 snapshot.completedStageWeight = _restoreProgress.completedStageWeight;
@@ -116,7 +116,7 @@ public sealed class DatabaseRestorer
         get
         {
             // A null result means either the task has never run or it is still running.
-            // _restoreThread tells the two apart because threadFinished sets it back to null.
+            // _restoreThread tells the two apart because OnRestoreFinished sets it back to null.
             if (_restoreResult == null)
                 throw new InvalidOperationException(_restoreThread == null ? "The restore process has not yet been started." : "The result will be available as soon as restore process is complete.");
             return _restoreResult;
@@ -214,7 +214,7 @@ public sealed class DatabaseRestorer
         if (!IsUri(settings.GetUser()) && !this.AzureStorageSettings.HasCredentials())
         {
             List<object> streams = new List<object>();
-            OpenSql4Stream(streams);
+            OpenInputStreams(streams);
             try
             {
                 Stream stream;
@@ -257,7 +257,7 @@ public sealed class DatabaseRestorer
             }
             finally
             {
-                CloseSql4Stream(streams);
+                CloseInputStreams(streams);
             }
         }
     }
@@ -288,13 +288,13 @@ public sealed class DatabaseRestorer
             ValidateSettings();
             _restoreResult = null;
             if (string.IsNullOrEmpty(this.DacpacSettings.GetMessage()))
-                _restoreThread = new AsyncTask(VerifyBackup);
+                _restoreThread = new AsyncTask(RestoreFromBackup);
             else
                 _restoreThread = new AsyncTask(RestoreFromCloud);
             // Cancellation stops only the active script executor. The staged loop then notices
             // the cancel request between stages.
-            _restoreThread.SetCompletionCallback(RolbackChanges);
-            _restoreThread.AddCompletedHandler(threadFinished);
+            _restoreThread.SetCompletionCallback(CancelScriptRunner);
+            _restoreThread.AddCompletedHandler(OnRestoreFinished);
             _restoreThread.Start();
             return _restoreThread;
         }
@@ -334,16 +334,16 @@ public sealed class DatabaseRestorer
 
     #region Non-Public Methods
 
-    private void RolbackChanges(AsyncTask sender)
+    private void CancelScriptRunner(AsyncTask sender)
     {
         lock (this._restoreProgress)
         {
-            if (_scriptExecutor != null)
-                _scriptExecutor.Cancel();
+            if (_scriptRunner != null)
+                _scriptRunner.Cancel();
         }
     }
 
-    private void threadFinished(object sender, EventArgs e)
+    private void OnRestoreFinished(object sender, EventArgs e)
     {
         lock (this)
         {
@@ -410,7 +410,7 @@ public sealed class DatabaseRestorer
     }
     #endregion
     #region Documents Preparing
-    private object VerifyBackup(AsyncTask sender)
+    private object RestoreFromBackup(AsyncTask sender)
     {
         DateTime startTime;
         JobStatus restoreResult = new JobStatus();
@@ -442,7 +442,7 @@ public sealed class DatabaseRestorer
             schemaProgress /= maxProgress;
             dataProgress /= maxProgress;
             identityProgress /= maxProgress;
-            OpenSql4Stream(blobAccessor);
+            OpenInputStreams(blobAccessor);
             if (this.ImportSchema)
             {
                 _restoreProgress.AdvanceStage(ProgressStep.ServerScript, serverProgress);
@@ -456,26 +456,26 @@ public sealed class DatabaseRestorer
                         lock (this._restoreProgress)
                         {
                             // The executor is created under the progress lock because Progress and
-                            // RolbackChanges read _scriptExecutor under that same lock from other
+                            // CancelScriptRunner read _scriptRunner under that same lock from other
                             // threads.
-                            this._scriptExecutor = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.ServerScript), true, (Encoding)null);
-                            this._scriptExecutor.CommandTimeout = 36000;
+                            this._scriptRunner = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.ServerScript), true, (Encoding)null);
+                            this._scriptRunner.CommandTimeout = 36000;
                             // Only the server script gets the name-rewriting callback. It sets
                             // _restoreName when no target was given, which the check after this
                             // stage relies on.
-                            this._scriptExecutor.BatchPreparing += ReplaceDatabaseName;
-                            this._scriptExecutor.ErrorOccurred += SaveError;
+                            this._scriptRunner.BatchPreparing += ReplaceDatabaseName;
+                            this._scriptRunner.ErrorOccurred += SaveError;
                         }
-                        _scriptExecutor.StartWorkers();
-                        _scriptExecutor.WaitForFinish(-1);
+                        _scriptRunner.StartWorkers();
+                        _scriptRunner.WaitForFinish(-1);
                     }
                     finally
                     {
                         lock (this._restoreProgress)
                         {
-                            try { if (this._scriptExecutor != null) this._scriptExecutor.Dispose(); }
+                            try { if (this._scriptRunner != null) this._scriptRunner.Dispose(); }
                             catch { }
-                            this._scriptExecutor = null;
+                            this._scriptRunner = null;
                         }
                     }
                 }
@@ -506,20 +506,20 @@ public sealed class DatabaseRestorer
                     {
                         lock (this._restoreProgress)
                         {
-                            this._scriptExecutor = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.SchemaScript), true, (Encoding)null);
-                            this._scriptExecutor.CommandTimeout = 36000;
-                            this._scriptExecutor.ErrorOccurred += SaveError;
+                            this._scriptRunner = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.SchemaScript), true, (Encoding)null);
+                            this._scriptRunner.CommandTimeout = 36000;
+                            this._scriptRunner.ErrorOccurred += SaveError;
                         }
-                        _scriptExecutor.StartWorkers();
-                        _scriptExecutor.WaitForFinish(-1);
+                        _scriptRunner.StartWorkers();
+                        _scriptRunner.WaitForFinish(-1);
                     }
                     finally
                     {
                         lock (this._restoreProgress)
                         {
-                            try { if (this._scriptExecutor != null) this._scriptExecutor.Dispose(); }
+                            try { if (this._scriptRunner != null) this._scriptRunner.Dispose(); }
                             catch { }
-                            this._scriptExecutor = null;
+                            this._scriptRunner = null;
                         }
                     }
                 }
@@ -542,20 +542,20 @@ public sealed class DatabaseRestorer
                     {
                         lock (this._restoreProgress)
                         {
-                            this._scriptExecutor = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.DataScript), true, (Encoding)null);
-                            this._scriptExecutor.CommandTimeout = 36000;
-                            this._scriptExecutor.ErrorOccurred += SaveError;
+                            this._scriptRunner = new ScriptRunner(connection, false, GetStreamFromBackup(blobAccessor, ProgressStep.DataScript), true, (Encoding)null);
+                            this._scriptRunner.CommandTimeout = 36000;
+                            this._scriptRunner.ErrorOccurred += SaveError;
                         }
-                        _scriptExecutor.StartWorkers();
-                        _scriptExecutor.WaitForFinish(-1);
+                        _scriptRunner.StartWorkers();
+                        _scriptRunner.WaitForFinish(-1);
                     }
                     finally
                     {
                         lock (this._restoreProgress)
                         {
-                            try { if (this._scriptExecutor != null) this._scriptExecutor.Dispose(); }
+                            try { if (this._scriptRunner != null) this._scriptRunner.Dispose(); }
                             catch { }
-                            this._scriptExecutor = null;
+                            this._scriptRunner = null;
                         }
                     }
                 }
@@ -605,7 +605,7 @@ public sealed class DatabaseRestorer
 
             if (blobAccessor != null)
             {
-                try { CloseSql4Stream(blobAccessor); }
+                try { CloseInputStreams(blobAccessor); }
                 catch { }
             }
 
@@ -864,7 +864,7 @@ public sealed class DatabaseRestorer
     /// at [0] and the container at [1], and script blobs follow. A URL adds its WebClient at [0].
     /// The zip archive, when used, is always last.
     /// </summary>
-    internal void OpenSql4Stream(IList<object> streams)
+    internal void OpenInputStreams(IList<object> streams)
     {
         // Blob storage is used only when the backup name is not a URL. Host is the container name.
         if (this.AzureStorageSettings.HasCredentials() && !IsUri(this.BackupSettings.GetUser()))
@@ -884,7 +884,7 @@ public sealed class DatabaseRestorer
                 string fileName = this.BackupSettings.GetDatabase();
                 if (!fileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                     fileName += ".zip";
-                innerStream = GetOutputStreamFromCloud(streams, fileName);
+                innerStream = GetInputStreamFromCloud(streams, fileName);
             }
             else
             {
@@ -898,7 +898,7 @@ public sealed class DatabaseRestorer
         }
     }
 
-    internal void CloseSql4Stream(IList<object> streams)
+    internal void CloseInputStreams(IList<object> streams)
     {
         if (streams.Count > 0)
         {
@@ -949,7 +949,7 @@ public sealed class DatabaseRestorer
         }
 
         if (this.AzureStorageSettings.HasCredentials())
-            return GetOutputStreamFromCloud(streams, fileName);
+            return GetInputStreamFromCloud(streams, fileName);
 
         return new FileStream(Path.Combine(this.BackupSettings.GetHost(), fileName), FileMode.Open, FileAccess.Read);
     }
@@ -986,9 +986,9 @@ public sealed class DatabaseRestorer
         streams.Add(cloudBlobContainer);
     }
 
-    private Stream GetOutputStreamFromCloud(IList<object> streams, string objectName)
+    private Stream GetInputStreamFromCloud(IList<object> streams, string objectName)
     {
-        // This relies on OpenSql4Stream having placed the container at index 1.
+        // This relies on OpenInputStreams having placed the container at index 1.
         CloudBlobContainer container = (CloudBlobContainer)streams[1];
         CloudBlob dataContainer = container.GetBlobReference(objectName);
         dataContainer.FetchAttributes();

@@ -7,7 +7,7 @@ using System.Threading;
 internal sealed partial class RecordProducer : IDisposable
 {
   /// <summary>
-  /// Set only by Start; Run and TryWriteRecord assume Start has been called first.
+  /// Set only by Start; Run and TryReadRecord assume Start has been called first.
   /// </summary>
   System.Data.IDataReader dataReader;  
   RecordSerializer serializer;
@@ -33,11 +33,11 @@ internal sealed partial class RecordProducer : IDisposable
   /// The three wait fields together mark one item, record and column where the reader must block;
   /// -1 in all of them means no wait point is set.
   /// </summary>
-  private int waitLock = -1;
   private int waitItemIndex = -1;
-  private int waitIndex = -1;
+  private int waitRecordIndex = -1;
+  private int waitColumn = -1;
   /// <summary>
-  /// Four record buffers form a ring: Run fills them in order and TryWriteRecord drains them in the
+  /// Four record buffers form a ring: Run fills them in order and TryReadRecord drains them in the
   /// same order.
   /// </summary>
   private readonly int itemCount = 4;
@@ -107,7 +107,7 @@ internal sealed partial class RecordProducer : IDisposable
     // Every record buffer gets the same stride, the layout's total size, and the serializer's
     // record size.
     ReinitItems(itemSize, serializer.recordSize);
-    // Read positions start at -1 because TryWriteRecord pre-increments them before first use.
+    // Read positions start at -1 because TryReadRecord pre-increments them before first use.
     readItemIndex = -1;
     readItem = null;
     readIndex = -1;
@@ -115,9 +115,9 @@ internal sealed partial class RecordProducer : IDisposable
     writeItemIndex = 0;
     nextWriteItem = null;
     writeCount = 0;
-    waitLock = -1;
     waitItemIndex = -1;
-    waitIndex = -1;
+    waitRecordIndex = -1;
+    waitColumn = -1;
     ClearCacheItems();
     // Both cache cursors pre-increment, so -1 makes the first spare used index 0.
     readCacheIndex = -1;
@@ -148,7 +148,7 @@ internal sealed partial class RecordProducer : IDisposable
     nextWriteItem = items[0];
     int itemCount = items.Length;
     int bufferRecordCount = nextWriteItem.RecordCapacity;
-    bool readError = false;
+    bool endOfData = false;
     RecordSerializer rs = this.serializer;
     SerializationWriter fs = rs.buffer;
     int recordsBufferSize = this.itemSize;
@@ -156,7 +156,7 @@ internal sealed partial class RecordProducer : IDisposable
     // its bitmap.
     int valueSize = serializer.layout.columns[0].offset;
 
-    while (!readError)
+    while (!endOfData)
     {
       // Buffers are reused around the ring; zeroing clears null bits and data left by the previous
       // pass.
@@ -172,11 +172,11 @@ internal sealed partial class RecordProducer : IDisposable
         {
           try
           {
-            // Both end of data and termination end the loop through readError, which also marks
+            // Both end of data and termination end the loop through endOfData, which also marks
             // the published buffer as last.
             if (!dataReader.Read() || terminated)
             {
-              readError = true;
+              endOfData = true;
               break;
             }
           }
@@ -201,7 +201,7 @@ internal sealed partial class RecordProducer : IDisposable
           {
             // A row already handed over by FreeRecordSet keeps its count; the wait point is then
             // cleared so a reader blocked in WriteColumn resumes.
-            if (waitItemIndex >= 0)
+            if (waitRecordIndex >= 0)
             {
               nextWriteItem.Publish(writeCount + 1, true);
               SetWaitPoint(-1, -1, -1);
@@ -212,7 +212,7 @@ internal sealed partial class RecordProducer : IDisposable
           }
           // A wait point set by EnsureCapacity during this row means the row was already published
           // by FreeRecordSet, so the loop stops without advancing.
-          if (waitItemIndex >= 0)
+          if (waitRecordIndex >= 0)
             break;
           fs.rowPointer += recordsBufferSize;
           writeCount++;
@@ -220,12 +220,12 @@ internal sealed partial class RecordProducer : IDisposable
       }
       // Clears the wait point, which also signals the event so a reader blocked in WriteColumn
       // resumes.
-      if (waitItemIndex >= 0)
+      if (waitRecordIndex >= 0)
         SetWaitPoint(-1, -1, -1);
       else
-        nextWriteItem.Publish(writeCount, readError);
+        nextWriteItem.Publish(writeCount, endOfData);
 
-      if (!readError)
+      if (!endOfData)
       {
         // Moves to the next ring slot and blocks until the consumer has emptied it, which gives
         // backpressure.
@@ -242,7 +242,7 @@ internal sealed partial class RecordProducer : IDisposable
   /// Consumer side: copies the next record into the caller's buffer, and returns false once the
   /// last published buffer is drained.
   /// </summary>
-  public unsafe bool TryWriteRecord(byte* serializedRecords, object[] overflowData)
+  public unsafe bool TryReadRecord(byte* serializedRecords, object[] overflowData)
   {
     if (finished)
       return false;
@@ -328,13 +328,13 @@ internal sealed partial class RecordProducer : IDisposable
   private void SetWaitPoint(int itemIndex, int recordIndex, int column)
   {
     // Setting a new point first releases any reader waiting on the old one.
-    if (waitItemIndex >= 0)
+    if (waitRecordIndex >= 0)
       waitEvent.Set();
     lock (critSect)
     {
-      waitLock = itemIndex;
-      waitItemIndex = recordIndex;
-      waitIndex = column;
+      waitItemIndex = itemIndex;
+      waitRecordIndex = recordIndex;
+      waitColumn = column;
       waitEvent.Reset();
     }
   }
@@ -349,7 +349,7 @@ internal sealed partial class RecordProducer : IDisposable
     {
       // The wait happens inside the lock; SetWaitPoint signals before taking the lock, so the
       // reader is released first.
-      if (waitLock == readItemIndex && waitItemIndex == readIndex && waitIndex == index)
+      if (waitItemIndex == readItemIndex && waitRecordIndex == readIndex && waitColumn == index)
         waitEvent.WaitOne();
     }
     index++;

@@ -318,7 +318,7 @@ using System.Data;
     protected int targetOffset;
     protected MergeContext context;
 
-    public abstract CompareFlags CreateComparer();
+    public abstract CompareFlags CompareValues();
 
     public abstract bool IsFixedSize();
 

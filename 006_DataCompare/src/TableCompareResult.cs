@@ -30,11 +30,11 @@ public sealed class TableCompareResult : IDisposable
   internal long? sourceRowLimit;
   internal long? targetRowLimit;
 
-  internal RecordFlags sourceFlags;
-  internal RecordFlags targetFlags;
-  internal IndexSet primaryRange;
-  internal IndexSet secondaryRange;
-  internal IndexSet tertiaryRange;
+  internal RecordFlags storedKinds;
+  internal RecordFlags countedKinds;
+  internal IndexSet differentRange;
+  internal IndexSet sourceOnlyRange;
+  internal IndexSet targetOnlyRange;
 
   /// <summary>
   /// Step of the comparison where error was raised.
@@ -128,11 +128,11 @@ public sealed class TableCompareResult : IDisposable
   internal void CreateRanges()
   {
     if (statistics.sourceOnlyRowCount > 0)
-      secondaryRange = new IndexSet(statistics.sourceOnlyRowCount, true);
+      sourceOnlyRange = new IndexSet(statistics.sourceOnlyRowCount, true);
     if (statistics.targetOnlyRowCount > 0)
-      tertiaryRange = new IndexSet(statistics.targetOnlyRowCount, true);
+      targetOnlyRange = new IndexSet(statistics.targetOnlyRowCount, true);
     if (statistics.differentRowCount > 0)
-      primaryRange = new IndexSet(statistics.differentRowCount, true);
+      differentRange = new IndexSet(statistics.differentRowCount, true);
   }
 
   #region IDisposable Members

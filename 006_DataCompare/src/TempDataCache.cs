@@ -112,14 +112,14 @@ using Devart.DataCompare;
         private string id;
         private bool disposed;
 
-        public System.IO.Stream CreateStream(CacheStreamKind dataType)
+        public System.IO.Stream OpenStream(CacheStreamKind dataType)
         {
             return ((IDataCache)this).OpenStreamWithOptions((int)dataType, true, false);
         }
 
         Stream IDataCache.OpenStream(CacheStreamKind dataType)
         {
-            return this.CreateStream(dataType);
+            return this.OpenStream(dataType);
         }
 
         public System.IO.Stream OpenStreamForWrite(CacheStreamKind dataType)
@@ -127,14 +127,14 @@ using Devart.DataCompare;
             return ((IDataCache)this).OpenStreamWithOptions((int)dataType, false, false);
         }
 
-        public System.IO.Stream OpenStream(CacheStreamKind dataType)
+        public System.IO.Stream CreateStream(CacheStreamKind dataType)
         {
             return GetWriteStream((int)dataType);
         }
 
         Stream IDataCache.CreateStream(CacheStreamKind dataType)
         {
-            return this.OpenStream(dataType);
+            return this.CreateStream(dataType);
         }
 
         /// <summary>
@@ -147,17 +147,17 @@ using Devart.DataCompare;
             return GetWriteStream(lastCounter);
         }
 
-        public Stream OpenRequiredIndex(int streamIndex)
+        public Stream GetStream(int streamIndex)
         {
             return ((IDataCache)this).OpenStreamWithOptions(streamIndex, true, false);
         }
 
         Stream IDataCache.GetStream(int streamIndex)
         {
-            return this.OpenRequiredIndex(streamIndex);
+            return this.GetStream(streamIndex);
         }
 
-        public void Remove(int streamIndex)
+        public void ReleaseStream(int streamIndex)
         {
             if (cached)
             {
@@ -178,7 +178,7 @@ using Devart.DataCompare;
 
         void IDataCache.ReleaseStream(int streamIndex)
         {
-            this.Remove(streamIndex);
+            this.ReleaseStream(streamIndex);
         }
 
         /// <summary>

@@ -11,8 +11,8 @@ namespace Devart.DataCompare.SQLServer{
 		/// </summary>
 		unsafe public override ValueCompareResult Compare(){
 			ValueCompareResult result = ValueCompareResult.Equal;
-			using (System.IO.Stream sStream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset + localSourceValueOffset, SourceStreamedValues, context, true))
-			using (System.IO.Stream tStream = new SqlSerializerStream(targetPointer, context.ValueObjects, targetOffset + localTargetValueOffset, TargetStreamedValues, context, true)) {
+			using (System.IO.Stream sStream = new SqlSerializerStream(sourcePointer, context.LeftValues, sourceOffset + localSourceValueOffset, SourceStreamedValues, context, true))
+			using (System.IO.Stream tStream = new SqlSerializerStream(targetPointer, context.RightValues, targetOffset + localTargetValueOffset, TargetStreamedValues, context, true)) {
 				byte[] sb = new byte[4096];
 				byte[] tb = new byte[4096];
 				while (result == ValueCompareResult.Equal) {
@@ -47,7 +47,7 @@ namespace Devart.DataCompare.SQLServer{
                 /// The source is finalized with compression settings and the target with
                 /// decompression settings, matching the side each value was read from.
                 /// </summary>
-                internal unsafe override void FinalizeSource(bool storeData ){SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset + localSourceValueOffset, SourceStreamedValues, context, storeData);                }
+                internal unsafe override void FinalizeSource(bool storeData ){SqlValueSerializer.FinalizeValue(sourcePointer, context.LeftValues, sourceOffset + localSourceValueOffset, SourceStreamedValues, context, storeData);                }
 
-                internal unsafe override void FinalizeTarget(bool storeData ){SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset + localTargetValueOffset, TargetStreamedValues, context, storeData);                }}
+                internal unsafe override void FinalizeTarget(bool storeData ){SqlValueSerializer.FinalizeValue(targetPointer, context.RightValues, targetOffset + localTargetValueOffset, TargetStreamedValues, context, storeData);                }}
 }

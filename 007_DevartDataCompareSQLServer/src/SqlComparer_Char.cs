@@ -56,11 +56,11 @@ namespace Devart.DataCompare.SQLServer {
         }
 
         internal unsafe override void FinalizeSource(bool storeData) {
-            SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
+            SqlValueSerializer.FinalizeValue(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues, context, storeData);
         }
 
         internal unsafe override void FinalizeTarget(bool storeData) {
-            SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
+            SqlValueSerializer.FinalizeValue(targetPointer, context.RightValues, targetOffset, TargetStreamedValues, context, storeData);
         }
     }
 }

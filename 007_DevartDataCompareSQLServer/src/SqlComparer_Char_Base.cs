@@ -93,9 +93,9 @@ namespace Devart.DataCompare.SQLServer {
                     sStream = overrideSourceStream;
                 } else {
                     // The final true argument is passed the same way to both streams.
-                    sStream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, true);
+                    sStream = new SqlSerializerStream(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues, context, true);
                 }
-                tStream = new SqlSerializerStream(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, true);
+                tStream = new SqlSerializerStream(targetPointer, context.RightValues, targetOffset, TargetStreamedValues, context, true);
                 byte[] sb = new byte[4096];
                 byte[] tb = new byte[4096];
                 while (true) {
@@ -159,8 +159,8 @@ namespace Devart.DataCompare.SQLServer {
             if (compareInfo == null && !ignoreTrailingSpaces && encoding == null) {
                 return CompareStreams(overrideSourceValue == null ? null : new MemoryStream(Encoding.Unicode.GetBytes(overrideSourceValue), false));
             }
-            string source = overrideSourceValue ?? ReadText(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues);
-            string target = ReadText(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues);
+            string source = overrideSourceValue ?? ReadText(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues);
+            string target = ReadText(targetPointer, context.RightValues, targetOffset, TargetStreamedValues);
             if (ignoreTrailingSpaces) {
                 source = source.TrimEnd(' ');
                 target = target.TrimEnd(' ');

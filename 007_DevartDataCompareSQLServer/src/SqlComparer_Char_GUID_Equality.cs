@@ -40,7 +40,7 @@ namespace Devart.DataCompare.SQLServer
 
 		internal unsafe override void FinalizeSource(bool storeData)
 		{
-			SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
+			SqlValueSerializer.FinalizeValue(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues, context, storeData);
 		}
 		
 		unsafe bool GetSourceGuid(out Guid value)
@@ -54,7 +54,7 @@ namespace Devart.DataCompare.SQLServer
 			if (size < 26 || size > 40)
 				return false;
 
-			string src = (string)context.KeyValues[sourceOffset];
+			string src = (string)context.LeftValues[sourceOffset];
 			// A non-string element throws instead of returning false.
 			if (src == null)
 				throw new InvalidOperationException("A source value must be a string to convert into GUID.");

@@ -57,7 +57,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				unsafe
 				{
-					using (Stream stream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, true))
+					using (Stream stream = new SqlSerializerStream(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues, context, true))
 					{
 						using (StreamReader reader = new StreamReader(stream, Encoding.Unicode))
 						{
@@ -85,8 +85,8 @@ namespace Devart.DataCompare.SQLServer
 		/// </summary>
 		public override unsafe ValueCompareResult Compare()
 		{
-			SimpleTextWriter targetText = GetXML(targetPointer, context.ValueObjects, targetOffset, textWriter2);
-			using (Stream stream = new SqlSerializerStream(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, true))
+			SimpleTextWriter targetText = GetXML(targetPointer, context.RightValues, targetOffset, textWriter2);
+			using (Stream stream = new SqlSerializerStream(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues, context, true))
 			{
 				if (stream.Length != targetText.charCount * 2)
 					return ValueCompareResult.Different;
@@ -110,7 +110,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				// Character source data is finalized as plain text, not through the XML rendering
 				// path.
-				SqlValueSerializer.FinalizeValue(sourcePointer, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
+				SqlValueSerializer.FinalizeValue(sourcePointer, context.LeftValues, sourceOffset, SourceStreamedValues, context, storeData);
 			}
 		}
 	}

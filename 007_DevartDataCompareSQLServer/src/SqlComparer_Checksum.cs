@@ -24,9 +24,9 @@ namespace Devart.DataCompare.SQLServer {
                 if (SqlValueSerializer.GetDataLength(this.sourcePointer + 4) > this.targetMaxBytes)
                     return (ValueCompareResult.Different | ValueCompareResult.Incompatible);
                 
-            (new SqlSerializerStream(this.sourcePointer + 4, context.KeyValues, sourceOffset, SourceStreamedValues,
+            (new SqlSerializerStream(this.sourcePointer + 4, context.LeftValues, sourceOffset, SourceStreamedValues,
                                      context, true)).Dispose();
-            (new SqlSerializerStream(this.targetPointer + 4, context.ValueObjects, targetOffset, TargetStreamedValues,
+            (new SqlSerializerStream(this.targetPointer + 4, context.RightValues, targetOffset, TargetStreamedValues,
                                      context, true)).Dispose();
                           
             // The first four bytes of each buffer hold the checksum as an int; the value data
@@ -52,11 +52,11 @@ namespace Devart.DataCompare.SQLServer {
         }
         
         internal override unsafe void FinalizeSource(bool storeData) {
-            SqlValueSerializer.FinalizeValue(this.sourcePointer + 4, context.KeyValues, sourceOffset, SourceStreamedValues, context, storeData);
+            SqlValueSerializer.FinalizeValue(this.sourcePointer + 4, context.LeftValues, sourceOffset, SourceStreamedValues, context, storeData);
         }
 
         internal override unsafe void FinalizeTarget(bool storeData) {
-            SqlValueSerializer.FinalizeValue(this.targetPointer + 4, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
+            SqlValueSerializer.FinalizeValue(this.targetPointer + 4, context.RightValues, targetOffset, TargetStreamedValues, context, storeData);
         }
 
     }

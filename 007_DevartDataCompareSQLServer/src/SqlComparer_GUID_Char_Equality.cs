@@ -25,7 +25,7 @@ namespace Devart.DataCompare.SQLServer {
         }
 
         internal unsafe override void FinalizeTarget(bool storeData) {
-            SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
+            SqlValueSerializer.FinalizeValue(targetPointer, context.RightValues, targetOffset, TargetStreamedValues, context, storeData);
         }
     }
 }

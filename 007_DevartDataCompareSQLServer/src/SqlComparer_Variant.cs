@@ -57,13 +57,13 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 				if (sourceIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.KeyValues, sourceOffset, ref srcTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.LeftValues, sourceOffset, ref srcTypeDesc);
 				};
 
 				SqlDataTypeDescriptor trgTypeDesc = TargetTypeDesc;
 				if (targetIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, context.ValueObjects, targetOffset, ref trgTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, context.RightValues, targetOffset, ref trgTypeDesc);
 				};
 
 
@@ -217,7 +217,7 @@ namespace Devart.DataCompare.SQLServer
 			SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 			if (sourceIsVariant)
 			{
-				SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.KeyValues, sourceOffset, ref srcTypeDesc);
+				SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.LeftValues, sourceOffset, ref srcTypeDesc);
 			};
 
 			// When the target is a variant, only size limits matter. A variant source always fits,
@@ -264,7 +264,7 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor srcTypeDesc = SourceTypeDesc;
 				if (sourceIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.KeyValues, sourceOffset, ref srcTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(sourcePointer, context.LeftValues, sourceOffset, ref srcTypeDesc);
 				};
 				// Only variable-length values, and the fixed-size binary, char and nchar types,
 				// have data to finalize.
@@ -275,7 +275,7 @@ namespace Devart.DataCompare.SQLServer
 					{
 						pCurrentValue += SqlSerializer_Variant.GetValueDataOffset(srcTypeDesc.Type);
 					};
-					SqlValueSerializer.FinalizeValue(pCurrentValue, context.KeyValues, sourceOffset + (sourceIsVariant ? 1 : 0), SourceStreamedValues, context, storeData);
+					SqlValueSerializer.FinalizeValue(pCurrentValue, context.LeftValues, sourceOffset + (sourceIsVariant ? 1 : 0), SourceStreamedValues, context, storeData);
 				};
 			}
 		}
@@ -288,7 +288,7 @@ namespace Devart.DataCompare.SQLServer
 				SqlDataTypeDescriptor trgTypeDesc = TargetTypeDesc;
 				if (targetIsVariant)
 				{
-					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, context.ValueObjects, targetOffset, ref trgTypeDesc);
+					SqlSerializer_Variant.GetDataTypeDesc(targetPointer, context.RightValues, targetOffset, ref trgTypeDesc);
 				};
 				// This mirrors FinalizeSource for the target side, including the variant header
 				// offset and the shifted object slot.
@@ -299,7 +299,7 @@ namespace Devart.DataCompare.SQLServer
 					{
 						pCurrentValue += SqlSerializer_Variant.GetValueDataOffset(trgTypeDesc.Type);
 					};
-					SqlValueSerializer.FinalizeValue(pCurrentValue, context.ValueObjects, targetOffset + (targetIsVariant ? 1 : 0), TargetStreamedValues, context, storeData);
+					SqlValueSerializer.FinalizeValue(pCurrentValue, context.RightValues, targetOffset + (targetIsVariant ? 1 : 0), TargetStreamedValues, context, storeData);
 				};
 			}
 		}

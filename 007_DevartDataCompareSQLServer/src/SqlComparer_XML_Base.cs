@@ -152,7 +152,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				if (storeData)
 				{
-					StoreXmlValue(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
+					StoreXmlValue(sourcePointer, context.LeftValues, sourceOffset, textWriter1);
 				};
 			}
 		}
@@ -163,7 +163,7 @@ namespace Devart.DataCompare.SQLServer
 			{
 				if (storeData)
 				{
-					StoreXmlValue(targetPointer, context.ValueObjects, targetOffset, textWriter2);
+					StoreXmlValue(targetPointer, context.RightValues, targetOffset, textWriter2);
 				};
 			}
 		}

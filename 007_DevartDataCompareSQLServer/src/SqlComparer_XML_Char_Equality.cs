@@ -26,7 +26,7 @@ namespace Devart.DataCompare.SQLServer
         return ValueCompareResult.Different;
       }
 
-      SimpleTextWriter sourceTextWriter = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
+      SimpleTextWriter sourceTextWriter = GetXML(sourcePointer, context.LeftValues, sourceOffset, textWriter1);
 
       // For targets under 131072 bytes the stored length is trusted as a cheap pre-check; each
       // UTF-16 char is 2 bytes, so 100 chars must give 200 bytes.
@@ -35,7 +35,7 @@ namespace Devart.DataCompare.SQLServer
         return ValueCompareResult.Different;
       } 
 
-      using (Stream targetStream = new SqlSerializerStream(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, true))
+      using (Stream targetStream = new SqlSerializerStream(targetPointer, context.RightValues, targetOffset, TargetStreamedValues, context, true))
       {       
         // Source text longer than the target column allows is reported before any byte comparison.
         if (sourceTextWriter.charCount > TargetTypeDesc.MaxLength)
@@ -85,14 +85,14 @@ namespace Devart.DataCompare.SQLServer
 
     public override unsafe bool CheckCompatibility()
     {
-      var sourceTextWriter = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
+      var sourceTextWriter = GetXML(sourcePointer, context.LeftValues, sourceOffset, textWriter1);
       // True when the XML text fits within the target column's maximum length in characters.
       return sourceTextWriter.charCount <= TargetTypeDesc.MaxLength;
     }
 
     internal override unsafe void FinalizeTarget(bool storeData)
     {
-      SqlValueSerializer.FinalizeValue(targetPointer, context.ValueObjects, targetOffset, TargetStreamedValues, context, storeData);
+      SqlValueSerializer.FinalizeValue(targetPointer, context.RightValues, targetOffset, TargetStreamedValues, context, storeData);
     }
   }
 

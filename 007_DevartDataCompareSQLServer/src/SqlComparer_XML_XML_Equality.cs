@@ -24,8 +24,8 @@ namespace Devart.DataCompare.SQLServer
 		/// </summary>
 		public override unsafe ValueCompareResult Compare()
 		{
-			SimpleTextWriter sourceText = GetXML(sourcePointer, context.KeyValues, sourceOffset, textWriter1);
-			SimpleTextWriter targetText = GetXML(targetPointer, context.ValueObjects, targetOffset, textWriter2);
+			SimpleTextWriter sourceText = GetXML(sourcePointer, context.LeftValues, sourceOffset, textWriter1);
+			SimpleTextWriter targetText = GetXML(targetPointer, context.RightValues, targetOffset, textWriter2);
 			if (sourceText.charCount != targetText.charCount)
 				return ValueCompareResult.Different;
 			for (int i = 0; i < sourceText.charCount * 2; i++)

@@ -837,8 +837,8 @@ namespace Devart.DataCompare.SQLServer
             sourceCommand.Table = pair.Source.Query;
             pair.Source.Command = sourceCommand;
 
-            pair.Result.sourceFlags = RecordFlags.Indexed;
-            pair.Result.targetFlags = RecordFlags.Indexed;
+            pair.Result.storedKinds = RecordFlags.Indexed;
+            pair.Result.countedKinds = RecordFlags.Indexed;
 
             pair.Progress.CurrentState = TaskState.Running;
           }
@@ -884,8 +884,8 @@ namespace Devart.DataCompare.SQLServer
             RecordFlags storeResults;
             RecordFlags accountResults;
             GetStoreAndAccountResults(tablePair, out storeResults, out accountResults);
-            pair.Result.sourceFlags = storeResults;
-            pair.Result.targetFlags = accountResults;
+            pair.Result.storedKinds = storeResults;
+            pair.Result.countedKinds = accountResults;
 
             pair.UnmatchedKeyPolicyImplementation = new DataSynchronizer(
               pair.ColumnsIndexCount,

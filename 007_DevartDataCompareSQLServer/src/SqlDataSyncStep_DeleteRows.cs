@@ -50,6 +50,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The total count of records that will be deleted from the specified table.
         /// </value>
-        public long RecordCount { get { return Result.tertiaryRange.Count; } }
+        public long RecordCount { get { return Result.targetOnlyRange.Count; } }
     }
 }

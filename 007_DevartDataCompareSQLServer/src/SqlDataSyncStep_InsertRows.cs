@@ -50,6 +50,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The total count of records that will be inserted into the specified table.
         /// </value>
-        public long RecordCount { get { return Result.secondaryRange.Count; } }
+        public long RecordCount { get { return Result.sourceOnlyRange.Count; } }
     }
 }

@@ -54,6 +54,6 @@ namespace Devart.DataCompare.SQLServer
         /// <value>
         /// The total count of records that will be updated in the specified table.
         /// </value>
-        public long RecordCount { get { return Result.primaryRange.Count; } }
+        public long RecordCount { get { return Result.differentRange.Count; } }
     }
 }

@@ -32,7 +32,7 @@ namespace Devart.DataCompare.SQLServer
       // Assumes the result was produced by the SQL Server comparer; any other bounds type makes
       // this cast throw.
       SqlTablePair tablePair = (SqlTablePair)result.GetPair();
-      RecordFlags options = result.sourceFlags;
+      RecordFlags options = result.storedKinds;
 
       switch (readerKind)
       {

@@ -1759,7 +1759,7 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
-      IndexSet selection = step.Result.secondaryRange;
+      IndexSet selection = step.Result.sourceOnlyRange;
       using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.SourceOnly, selection.Count == selection.Capacity))
         this.GenerateInserts(step.Result, table, tablePair, selection, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, step.KeyIndex);
     }
@@ -2072,7 +2072,7 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
-      IndexSet targetOnly = step.Result.tertiaryRange;
+      IndexSet targetOnly = step.Result.targetOnlyRange;
       SqlIndex keyIndex = step.KeyIndex;
       using (IOneSideRecordReader oneSideRecordReader = (IOneSideRecordReader) step.Result.CreateRecordReaderWithOptions(RecordReaderKind.TargetOnly, targetOnly.Count == targetOnly.Capacity))
         this.GenerateDeletes(step.Result, table, tablePair, targetOnly, (IRecordReader) oneSideRecordReader, (ISqlValueReader) oneSideRecordReader, keyIndex);
@@ -2127,7 +2127,7 @@ namespace Devart.DataCompare.SQLServer
     {
       IDbTableEntity table = step.Table;
       SqlTablePair tablePair = (SqlTablePair) step.Result.GetPair();
-      IndexSet keys = step.Result.primaryRange;
+      IndexSet keys = step.Result.differentRange;
       using (ITwoSideRecordReader twoSideRecordReader = (ITwoSideRecordReader) ((TableCompareResult) step.Result).CreateRecordReaderWithOptions(RecordReaderKind.Different, keys.Count == keys.Capacity))
       {
         SqlIndex keyIndex = step.KeyIndex;

@@ -72,15 +72,15 @@ namespace Devart.DataCompare.SQLServer
     /// </summary>
     protected SegmentListWriter SourceStreamedValues
     {
-      get { return ((SqlValueSerializer)context.LeftSource.GetSerializer().columns[context.CurrentRow]).ValuesDataStreamWriter; }
+      get { return ((SqlValueSerializer)context.LeftSource.GetSerializer().columns[context.CurrentColumn]).ValuesDataStreamWriter; }
     }
 
     protected SegmentListWriter TargetStreamedValues
     {
-      get { return ((SqlValueSerializer)context.RightSource.GetSerializer().columns[context.CurrentRow]).ValuesDataStreamWriter; }
+      get { return ((SqlValueSerializer)context.RightSource.GetSerializer().columns[context.CurrentColumn]).ValuesDataStreamWriter; }
     }
 
-    public sealed override CompareFlags CreateComparer()
+    public sealed override CompareFlags CompareValues()
     {
       return (CompareFlags)Compare();
     }

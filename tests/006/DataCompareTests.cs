@@ -21,7 +21,7 @@ namespace Tests.DataCompare
   /// <summary>Compares two int slots: 1 when the source is lower, 2 when it is higher.</summary>
   internal sealed class IntComparer : ValueComparer
   {
-    public override unsafe CompareFlags CreateComparer()
+    public override unsafe CompareFlags CompareValues()
     {
       int left = *(int*)sourcePointer, right = *(int*)targetPointer;
       return left < right ? CompareFlags.IgnoreCase : left > right ? CompareFlags.IgnoreWhitespace : CompareFlags.Default;

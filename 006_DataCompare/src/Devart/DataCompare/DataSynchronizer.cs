@@ -16,7 +16,7 @@ namespace Devart.DataCompare
 		/// Per-column plan built once per merge; positions are nullable-bit indexes, or negative
 		/// when the column has no null bit.
 		/// </summary>
-		private sealed class RowInfo
+		private sealed class ColumnInfo
 		{
 			public int Index;
 
@@ -121,17 +121,17 @@ namespace Devart.DataCompare
 			RecordSerializer rightSerializer = this.rightProducer.GetSerializer();
 			RecordLayout leftLayout = leftSerializer.layout;
 			RecordLayout rightLayout = rightSerializer.layout;
-			RowInfo[] keyColumns = new RowInfo[this.keyCount];
-			RowInfo[] valueColumns = new RowInfo[this.valueCount];
-			RowInfo[] allColumns = new RowInfo[this.totalCount];
-			List<RowInfo> compatibilityList = new List<RowInfo>();
-			List<RowInfo> finalizeList = new List<RowInfo>();
+			ColumnInfo[] keyColumns = new ColumnInfo[this.keyCount];
+			ColumnInfo[] valueColumns = new ColumnInfo[this.valueCount];
+			ColumnInfo[] allColumns = new ColumnInfo[this.totalCount];
+			List<ColumnInfo> compatibilityList = new List<ColumnInfo>();
+			List<ColumnInfo> finalizeList = new List<ColumnInfo>();
 			this.statistics.columns = new SizeCounters[this.totalCount];
 			for (int index = 0; index < this.comparers.Length; index++)
 			{
 				ColumnDescriptor leftColumn = leftLayout.columns[leftSerializer.columns[index].columnIndex];
 				ColumnDescriptor rightColumn = rightLayout.columns[rightSerializer.columns[index].columnIndex];
-				RowInfo info = new RowInfo();
+				ColumnInfo info = new ColumnInfo();
 				info.Index = index;
 				// A column with no null bit on either side skips the null checks below.
 				info.HasChange = (leftColumn.index >= 0 || rightColumn.index >= 0);
@@ -178,12 +178,12 @@ namespace Devart.DataCompare
 				info.Stats = this.statistics.columns[index] = new SizeCounters();
 				allColumns[index] = info;
 			}
-			RowInfo[] finalizeColumns = null;
+			ColumnInfo[] finalizeColumns = null;
 			if (finalizeList.Count > 0)
 			{
 				finalizeColumns = finalizeList.ToArray();
 			}
-			RowInfo[] compatibilityColumns = null;
+			ColumnInfo[] compatibilityColumns = null;
 			if (compatibilityList.Count > 0)
 			{
 				compatibilityColumns = compatibilityList.ToArray();
@@ -222,11 +222,11 @@ namespace Devart.DataCompare
 				// pointers into them.
 				fixed (byte* leftPtr = leftRecord, rightPtr = rightRecord, mergedPtr = mergedRecord)
 				{
-					this.context.CurrentRow = -1;
-					this.context.KeyPointer = leftPtr;
-					this.context.ValuePointer = rightPtr;
-					this.context.KeyValues = leftValues;
-					this.context.ValueObjects = rightValues;
+					this.context.CurrentColumn = -1;
+					this.context.LeftRecord = leftPtr;
+					this.context.RightRecord = rightPtr;
+					this.context.LeftValues = leftValues;
+					this.context.RightValues = rightValues;
 					this.context.LeftSource = this.leftProducer;
 					this.context.RightSource = this.rightProducer;
 					this.context.DataCache = this.dataCache;
@@ -239,7 +239,7 @@ namespace Devart.DataCompare
 						ValueComparer comparer = this.comparers[columnIndex];
 						ValueSerializer leftColumn = leftSerializer.columns[columnIndex];
 						ValueSerializer rightColumn = rightSerializer.columns[columnIndex];
-						this.context.CurrentRow = columnIndex;
+						this.context.CurrentColumn = columnIndex;
 						// A serializer width of zero means the column has no boxed values,
 						// signalled by -1.
 						comparer.Bind(this.context, leftPtr + leftLayout.columns[leftColumn.columnIndex].offset, rightPtr + rightLayout.columns[rightColumn.columnIndex].offset, (leftColumn.GetWidth() > 0) ? leftObjectIndex : -1, (rightColumn.GetWidth() > 0) ? rightObjectIndex : -1);
@@ -256,11 +256,11 @@ namespace Devart.DataCompare
 					// is treated as that stream being exhausted.
 					while (!this.cancelled)
 					{
-						if (needLeft && this.leftProducer.TryWriteRecord(leftPtr, leftValues))
+						if (needLeft && this.leftProducer.TryReadRecord(leftPtr, leftValues))
 						{
 							needLeft = false;
 						}
-						if (needRight && this.rightProducer.TryWriteRecord(rightPtr, rightValues))
+						if (needRight && this.rightProducer.TryReadRecord(rightPtr, rightValues))
 						{
 							needRight = false;
 						}
@@ -284,8 +284,8 @@ namespace Devart.DataCompare
 							// side is behind, with a descending key reversing the direction.
 							for (int keyIndex = 0; keyIndex < keyColumns.Length; keyIndex++)
 							{
-								RowInfo key = keyColumns[keyIndex];
-								this.context.CurrentRow = key.Index;
+								ColumnInfo key = keyColumns[keyIndex];
+								this.context.CurrentColumn = key.Index;
 								if (key.HasChange)
 								{
 									bool leftNull = key.LeftPosition >= 0 && leftNulls.TestBit(key.LeftPosition);
@@ -307,7 +307,7 @@ namespace Devart.DataCompare
 										break;
 									}
 								}
-								CompareFlags compareResult = key.Comparer.CreateComparer();
+								CompareFlags compareResult = key.Comparer.CompareValues();
 								if (compareResult == 0)
 								{
 									continue;
@@ -344,8 +344,8 @@ namespace Devart.DataCompare
 							changedColumns.ClearAll();
 							for (int valueIndex = 0; valueIndex < valueColumns.Length; valueIndex++)
 							{
-								RowInfo value = valueColumns[valueIndex];
-								this.context.CurrentRow = value.Index;
+								ColumnInfo value = valueColumns[valueIndex];
+								this.context.CurrentColumn = value.Index;
 								if (value.HasChange)
 								{
 									bool leftNull = value.LeftPosition >= 0 && leftNulls.TestBit(value.LeftPosition);
@@ -379,7 +379,7 @@ namespace Devart.DataCompare
 										continue;
 									}
 								}
-								CompareFlags valueResult = value.Comparer.CreateComparer();
+								CompareFlags valueResult = value.Comparer.CompareValues();
 								if (valueResult != 0)
 								{
 									if ((valueResult & CompareFlags.Strict) != 0)
@@ -408,8 +408,8 @@ namespace Devart.DataCompare
 									{
 										for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
 										{
-											RowInfo column = finalizeColumns[finalizeIndex];
-											this.context.CurrentRow = column.Index;
+											ColumnInfo column = finalizeColumns[finalizeIndex];
+											this.context.CurrentColumn = column.Index;
 											if (column.LeftEnabled && (column.LeftPosition < 0 || !leftNulls.TestBit(column.LeftPosition)))
 											{
 												// Key columns are written to the source side only
@@ -465,8 +465,8 @@ namespace Devart.DataCompare
 									{
 										for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
 										{
-											RowInfo column = finalizeColumns[finalizeIndex];
-											this.context.CurrentRow = column.Index;
+											ColumnInfo column = finalizeColumns[finalizeIndex];
+											this.context.CurrentColumn = column.Index;
 											if (column.LeftEnabled && (column.LeftPosition < 0 || !leftNulls.TestBit(column.LeftPosition)))
 											{
 												column.Comparer.FinalizeSource(writeIdentical && column.Index >= this.keyCount);
@@ -516,8 +516,8 @@ namespace Devart.DataCompare
 								incompatibleColumns.ClearAll();
 								for (int checkIndex = 0; checkIndex < compatibilityColumns.Length; checkIndex++)
 								{
-									RowInfo column = compatibilityColumns[checkIndex];
-									this.context.CurrentRow = column.Index;
+									ColumnInfo column = compatibilityColumns[checkIndex];
+									this.context.CurrentColumn = column.Index;
 									if (column.HasChange)
 									{
 										bool leftNull = column.LeftPosition >= 0 && leftNulls.TestBit(column.LeftPosition);
@@ -535,8 +535,8 @@ namespace Devart.DataCompare
 								{
 									for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
 									{
-										RowInfo column = finalizeColumns[finalizeIndex];
-										this.context.CurrentRow = column.Index;
+										ColumnInfo column = finalizeColumns[finalizeIndex];
+										this.context.CurrentColumn = column.Index;
 										if (column.LeftEnabled && (column.LeftPosition < 0 || !leftNulls.TestBit(column.LeftPosition)))
 										{
 											column.Comparer.FinalizeSource(writeSourceOnly);
@@ -586,8 +586,8 @@ namespace Devart.DataCompare
 							{
 								for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
 								{
-									RowInfo column = finalizeColumns[finalizeIndex];
-									this.context.CurrentRow = column.Index;
+									ColumnInfo column = finalizeColumns[finalizeIndex];
+									this.context.CurrentColumn = column.Index;
 									if (column.RightEnabled && (column.RightPosition < 0 || !rightNulls.TestBit(column.RightPosition)))
 									{
 										column.Comparer.FinalizeTarget(writeTargetOnly);
@@ -623,8 +623,8 @@ namespace Devart.DataCompare
 						{
 							for (int finalizeIndex = 0; finalizeIndex < finalizeColumns.Length; finalizeIndex++)
 							{
-								RowInfo column = finalizeColumns[finalizeIndex];
-								this.context.CurrentRow = column.Index;
+								ColumnInfo column = finalizeColumns[finalizeIndex];
+								this.context.CurrentColumn = column.Index;
 								if (column.LeftEnabled && (column.LeftPosition < 0 || !leftNulls.TestBit(column.LeftPosition)))
 								{
 									column.Comparer.FinalizeSource(writeIncompatible);
@@ -635,8 +635,8 @@ namespace Devart.DataCompare
 						// produce Incompatible, so the array is not null here.
 						for (int checkIndex = 0; checkIndex < compatibilityColumns.Length; checkIndex++)
 						{
-							RowInfo column = compatibilityColumns[checkIndex];
-							this.context.CurrentRow = column.Index;
+							ColumnInfo column = compatibilityColumns[checkIndex];
+							this.context.CurrentColumn = column.Index;
 							if (column.HasChange)
 							{
 								bool leftNull = column.LeftPosition >= 0 && leftNulls.TestBit(column.LeftPosition);

@@ -9,15 +9,15 @@ namespace Devart.DataCompare
 	/// </summary>
 	internal sealed class MergeContext : IDisposable
 	{
-		internal int CurrentRow;
+		internal int CurrentColumn;
 
-		internal unsafe byte* KeyPointer;
+		internal unsafe byte* LeftRecord;
 
-		internal unsafe byte* ValuePointer;
+		internal unsafe byte* RightRecord;
 
-		internal object[] KeyValues;
+		internal object[] LeftValues;
 
-		internal object[] ValueObjects;
+		internal object[] RightValues;
 
 		internal volatile bool Cancelled;
 

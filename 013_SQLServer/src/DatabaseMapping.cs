@@ -36,13 +36,13 @@ public sealed class DatabaseMapping : SqlEntityMapping<DatabasePair, SqlDatabase
     }
 
     /// <summary>
-    /// Clears the pair's constraint and index mappings before unmapping it, so no child pairs
+    /// Clears the pair's schema and table mappings before unmapping it, so no child pairs
     /// outlive their parent.
     /// </summary>
     protected override void UnmapInternal(DatabasePair pair)
     {
-        pair.ConstraintMapping().Clear();
-        pair.IndexMapping().Clear();
+        pair.GetSchemaMapping().Clear();
+        pair.GetTablesMapping().Clear();
         base.UnmapInternal(pair);
     }
 

@@ -39,150 +39,146 @@ public sealed class DatabasePair : EntityPair<SqlDatabase>, ISyncPair
 		return (DatabaseMapping)((IPair)this).Owner;
 	}
 
-	/// <summary>
-	/// Accessor names here do not match the fields they return, for example PermissionMapping
-	/// returns the users mapping; go by the field type.
-	/// </summary>
 	[SpecialName]
-	public UsersMapping PermissionMapping()
+	public UsersMapping GetUsersMapping()
 	{
 		return usersMapping;
 	}
 
 	[SpecialName]
-	internal void SetPermissionMapping(UsersMapping value)
+	internal void SetUsersMapping(UsersMapping value)
 	{
 		usersMapping = value;
 	}
 
 	[SpecialName]
-	public DatabaseRoleMapping ColumnMapping()
+	public DatabaseRoleMapping GetDatabaseRoleMapping()
 	{
 		return databaseRoleMapping;
 	}
 
 	[SpecialName]
-	internal void SetColumnMapping(DatabaseRoleMapping value)
+	internal void SetDatabaseRoleMapping(DatabaseRoleMapping value)
 	{
 		databaseRoleMapping = value;
 	}
 
 	[SpecialName]
-	public SchemaMapping ConstraintMapping()
+	public SchemaMapping GetSchemaMapping()
 	{
 		return schemaMapping;
 	}
 
 	[SpecialName]
-	internal void SetConstraintMapping(SchemaMapping value)
+	internal void SetSchemaMapping(SchemaMapping value)
 	{
 		schemaMapping = value;
 	}
 
 	[SpecialName]
-	public TablesMapping IndexMapping()
+	public TablesMapping GetTablesMapping()
 	{
 		return tablesMapping;
 	}
 
 	[SpecialName]
-	internal void SetIndexMapping(TablesMapping value)
+	internal void SetTablesMapping(TablesMapping value)
 	{
 		tablesMapping = value;
 	}
 
 	[SpecialName]
-	public ViewsMapping StatisticMapping()
+	public ViewsMapping GetViewsMapping()
 	{
 		return viewsMapping;
 	}
 
 	[SpecialName]
-	internal void SetStatisticMapping(ViewsMapping value)
+	internal void SetViewsMapping(ViewsMapping value)
 	{
 		viewsMapping = value;
 	}
 
 	[SpecialName]
-	public FunctionMapping TriggerMapping()
+	public FunctionMapping GetFunctionMapping()
 	{
 		return functionMapping;
 	}
 
 	[SpecialName]
-	internal void SetTriggerMapping(FunctionMapping value)
+	internal void SetFunctionMapping(FunctionMapping value)
 	{
 		functionMapping = value;
 	}
 
 	[SpecialName]
-	public ProcedureMapping ForeignKeyMapping()
+	public ProcedureMapping GetProcedureMapping()
 	{
 		return procedureMapping;
 	}
 
 	[SpecialName]
-	internal void SetForeignKeyMapping(ProcedureMapping value)
+	internal void SetProcedureMapping(ProcedureMapping value)
 	{
 		procedureMapping = value;
 	}
 
 	[SpecialName]
-	public DatabaseTriggerMapping CheckMapping()
+	public DatabaseTriggerMapping GetDatabaseTriggerMapping()
 	{
 		return databaseTriggerMapping;
 	}
 
 	[SpecialName]
-	internal void SetCheckMapping(DatabaseTriggerMapping value)
+	internal void SetDatabaseTriggerMapping(DatabaseTriggerMapping value)
 	{
 		databaseTriggerMapping = value;
 	}
 
 	[SpecialName]
-	public TypesMapping SchemaMapping()
+	public TypesMapping GetTypesMapping()
 	{
 		return typesMapping;
 	}
 
 	[SpecialName]
-	internal void SetSchemaMapping(TypesMapping value)
+	internal void SetTypesMapping(TypesMapping value)
 	{
 		typesMapping = value;
 	}
 
 	[SpecialName]
-	public SynonymsMapping UserMapping()
+	public SynonymsMapping GetSynonymsMapping()
 	{
 		return synonymsMapping;
 	}
 
 	[SpecialName]
-	internal void SetUserMapping(SynonymsMapping value)
+	internal void SetSynonymsMapping(SynonymsMapping value)
 	{
 		synonymsMapping = value;
 	}
 
 	[SpecialName]
-	public ExtendedPropertyMapping SyncMapping()
+	public ExtendedPropertyMapping GetExtendedPropertyMapping()
 	{
 		return extendedPropertyMapping;
 	}
 
 	[SpecialName]
-	internal void SetSyncMapping(ExtendedPropertyMapping value)
+	internal void SetExtendedPropertyMapping(ExtendedPropertyMapping value)
 	{
 		extendedPropertyMapping = value;
 	}
 
 	[SpecialName]
-	public PermissionsMapping DefaultMapping()
+	public PermissionsMapping GetPermissionsMapping()
 	{
 		return permissionsMapping;
 	}
 
 	[SpecialName]
-	internal void SetDefaultMapping(PermissionsMapping value)
+	internal void SetPermissionsMapping(PermissionsMapping value)
 	{
 		permissionsMapping = value;
 	}

@@ -61,7 +61,7 @@ public sealed class DatabaseRolePair : EntityPair<DatabaseRole>, ISyncPair
     this.propertiesMapping = mapping;
   }
 
-  public PermissionsMapping GetMembersMapping()
+  public PermissionsMapping GetPermissionsMapping()
   {
     return this.membersMapping;
   }

@@ -50,7 +50,7 @@ public sealed class DatabaseSchemaPair : EntityPair<DatabaseSchema>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }

@@ -39,7 +39,7 @@ public sealed class DatabaseTriggerPair : EntityPair<DdlTrigger>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }

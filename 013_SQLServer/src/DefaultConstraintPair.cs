@@ -44,7 +44,7 @@ public sealed class DefaultConstraintPair : EntityPair<DefaultConstraint>, ISync
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }

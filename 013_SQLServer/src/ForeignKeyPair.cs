@@ -43,7 +43,7 @@ public sealed class ForeignKeyPair : EntityPair<SqlForeignKey>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }

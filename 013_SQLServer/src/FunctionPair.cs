@@ -50,7 +50,7 @@ public sealed class FunctionPair : EntityPair<SqlFunction>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }
@@ -60,7 +60,7 @@ public sealed class FunctionPair : EntityPair<SqlFunction>, ISyncPair
     this.optionsMapping = mapping;
   }
 
-  public PermissionsMapping GetMembersMapping()
+  public PermissionsMapping GetPermissionsMapping()
   {
     return this.membersMapping;
   }

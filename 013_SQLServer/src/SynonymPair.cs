@@ -47,7 +47,7 @@ public sealed class SynonymPair : EntityPair<Synonym>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }
@@ -57,7 +57,7 @@ public sealed class SynonymPair : EntityPair<Synonym>, ISyncPair
     this.optionsMapping = mapping;
   }
 
-  public PermissionsMapping GetMembersMapping()
+  public PermissionsMapping GetPermissionsMapping()
   {
     return this.membersMapping;
   }

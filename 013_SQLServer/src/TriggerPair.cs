@@ -39,7 +39,7 @@ public sealed class TriggerPair : EntityPair<DmlTrigger>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }

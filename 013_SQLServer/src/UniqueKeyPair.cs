@@ -43,7 +43,7 @@ public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }

@@ -49,7 +49,7 @@ public sealed class UserPair : EntityPair<DatabaseUser>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }
@@ -59,7 +59,7 @@ public sealed class UserPair : EntityPair<DatabaseUser>, ISyncPair
     this.optionsMapping = mapping;
   }
 
-  public PermissionsMapping GetMembersMapping()
+  public PermissionsMapping GetPermissionsMapping()
   {
     return this.membersMapping;
   }

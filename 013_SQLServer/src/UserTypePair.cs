@@ -46,7 +46,7 @@ public sealed class UserTypePair : EntityPair<DataTypeBase>, ISyncPair
     this.owner = (IMapping) mapping;
   }
 
-  public ExtendedPropertyMapping GetOptionsMapping()
+  public ExtendedPropertyMapping GetExtendedPropertyMapping()
   {
     return this.optionsMapping;
   }
@@ -56,7 +56,7 @@ public sealed class UserTypePair : EntityPair<DataTypeBase>, ISyncPair
     this.optionsMapping = mapping;
   }
 
-  public PermissionsMapping GetMembersMapping()
+  public PermissionsMapping GetPermissionsMapping()
   {
     return this.membersMapping;
   }

@@ -107,7 +107,7 @@ namespace Devart.DataCompare.SQLServer
             for (int i = 0; i < query.Columns.Count; i++)
             {
                 ColumnSortSpec column = query.Columns[i];
-                if (column.Type == 0 && ((SqlColumn)column.Column).DataType == SqlDataType.XML)
+                if (column.Type == SelectColumnTypes.Data && ((SqlColumn)column.Column).DataType == SqlDataType.XML)
                 {
                     XmlServices.TreatXmlAsVarBinaryMax(reader, i);
                 }

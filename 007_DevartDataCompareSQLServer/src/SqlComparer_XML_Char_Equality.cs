@@ -30,7 +30,7 @@ namespace Devart.DataCompare.SQLServer
 
       // For targets under 131072 bytes the stored length is trusted as a cheap pre-check; each
       // UTF-16 char is 2 bytes, so 100 chars must give 200 bytes.
-      if (sourceDataLength < 131072 && sourceTextWriter.charCount * 2 != sourceDataLength)
+      if (sourceDataLength < SqlValueSerializer.SizeThreshold && sourceTextWriter.charCount * 2 != sourceDataLength)
       {
         return ValueCompareResult.Different;
       } 

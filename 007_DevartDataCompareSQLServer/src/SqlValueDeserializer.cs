@@ -268,9 +268,9 @@ namespace Devart.DataCompare.SQLServer
     {
       byte* pData = context.current + GetStringDataOffset();
 
-      if ((*pData & 1) != 0)
+      if ((*pData & SqlValueSerializer.InrowData) != 0)
         return 0;
-      if ((*pData & 2) == 0)
+      if ((*pData & SqlValueSerializer.DedicatedStream) == 0)
         return 1;
       else
         return 2;
@@ -280,7 +280,7 @@ namespace Devart.DataCompare.SQLServer
     {
       byte* pData = context.current + GetStringDataOffset();
 
-      if ((*pData & 1) != 0)
+      if ((*pData & SqlValueSerializer.InrowData) != 0)
       {
         fixed (char* pDestination = charBuffer)
           MemoryCopy.CopyBlock((byte*)((short*)(pData + sizeof(short)) + position), (byte*)(pDestination + offset), count * sizeof(char));
@@ -288,7 +288,7 @@ namespace Devart.DataCompare.SQLServer
         return count;
       }
 
-      if ((*pData & 2) == 0)
+      if ((*pData & SqlValueSerializer.DedicatedStream) == 0)
       {
         // A value in the shared row-data stream is read as its UTF-16 bytes.
         long streamOffset = *(long*)(pData + 4);
@@ -328,7 +328,7 @@ namespace Devart.DataCompare.SQLServer
     {
       byte* pData = context.current + GetStringDataOffset();
 
-      if ((*pData & 1) != 0)
+      if ((*pData & SqlValueSerializer.InrowData) != 0)
       {
         fixed (byte* pDestination = byteBuffer)
           MemoryCopy.CopyBlock(pData + sizeof(short) + position, pDestination + offset, count);
@@ -336,7 +336,7 @@ namespace Devart.DataCompare.SQLServer
         return count;
       }
 
-      if ((*pData & 2) == 0)
+      if ((*pData & SqlValueSerializer.DedicatedStream) == 0)
       {
         long streamOffset = *(long*)(pData + 4);
         ReadFully(context.rowsDataPool, streamOffset + position, byteBuffer, offset, count);

@@ -372,11 +372,11 @@ namespace Devart.DataCompare.SQLServer
 		internal unsafe static void FinalizeValue(byte* pValue, object[] values, int valueIndex, SegmentListWriter streamedValues, MergeContext context, bool storeData)
 		{
 			byte b = *pValue;
-			if ((b & 1) != 0)
+			if ((b & InrowData) != 0)
 			{
 				return;
 			}
-			if ((b & 4) != 0)
+			if ((b & DataIsCached) != 0)
 			{
 				if (!storeData)
 				{
@@ -384,7 +384,7 @@ namespace Devart.DataCompare.SQLServer
 				}
 				return;
 			}
-			if ((b & 2) != 0)
+			if ((b & DedicatedStream) != 0)
 			{
 				using (SqlSerializerStream sqlSerializerStream = new SqlSerializerStream(pValue, values, valueIndex, streamedValues, context, storeData))
 				{
@@ -398,7 +398,7 @@ namespace Devart.DataCompare.SQLServer
 			}
 			System.IO.Stream valueLookupStream = context.DataStream;
 			*(long*)(pValue + 4) = valueLookupStream.Position;
-			*pValue = (byte)(b | 4);
+			*pValue = (byte)(b | DataIsCached);
 			byte[] array = values[valueIndex] as byte[];
 			int num;
 			if (array == null)
@@ -435,11 +435,11 @@ namespace Devart.DataCompare.SQLServer
 		internal unsafe static void CopyValueReference(byte* pSourceValue, byte* pTargetValue, IDataCache cache)
 		{
 			byte b = *pSourceValue;
-			if ((b & 1) != 0)
+			if ((b & InrowData) != 0)
 			{
 				return;
 			}
-			if ((b & 4) == 0)
+			if ((b & DataIsCached) == 0)
 			{
 				return;
 			}
@@ -450,7 +450,7 @@ namespace Devart.DataCompare.SQLServer
 			*dst++ = *src++;
 			*dst++ = *src++;
 			*dst = *src;
-			*pTargetValue |= 16;
+			*pTargetValue |= IsReference;
 		}
 
 		/// <summary>
@@ -460,26 +460,26 @@ namespace Devart.DataCompare.SQLServer
 		private unsafe static void DismissValue(byte* pValue, IDataCache cache)
 		{
 			byte b = *pValue;
-			if ((b & 1) != 0)
+			if ((b & InrowData) != 0)
 			{
 				return;
 			}
-			if ((b & 16) != 0)
+			if ((b & IsReference) != 0)
 			{
 				return;
 			}
-			if ((b & 2) == 0)
+			if ((b & DedicatedStream) == 0)
 			{
 				return;
 			}
-			if ((b & 4) == 0)
+			if ((b & DataIsCached) == 0)
 			{
 				return;
 			}
 			int position = *(int*)(pValue + 8);
 			cache.ReleaseStream(position);
 			// Clears bit 4 so the same position is never dismissed twice.
-			b ^= 4;
+			b ^= DataIsCached;
 			*pValue = b;
 		}
 	}

@@ -5,6 +5,6 @@ using Devart.DbEntities.SQLServer;
 /// </summary>
 internal static class EditionValues
 {
-  internal const SqlServerEditions Azure = (SqlServerEditions) 14;
-  internal const SqlServerEditions OnPremise = (SqlServerEditions) 9;
+  internal const SqlServerEditions Azure = SqlServerEditions.Azure;
+  internal const SqlServerEditions OnPremise = SqlServerEditions.DataCenter;
 }

@@ -49,7 +49,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       throw new ArgumentNullException("liveSource");
 
     _liveSource = liveSource;
-    _query = new char[0x400000];
+    _query = new char[CapacityIncrement];
     _scriptLength = 0;
 
     _commands = new CommandSlot[2];

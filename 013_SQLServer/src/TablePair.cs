@@ -163,17 +163,17 @@ public sealed class TablePair : EntityPair<SqlTable>, ISyncPair
 		}
 		if (base.Source.IsPartAvailable("LockOnBulkLoad") && base.Source.LockOnBulkLoad)
 		{
-			actions.Add(new SetTableOptionAction(base.Source, "table lock on bulk load", "1"));
+			actions.Add(new SetTableOptionAction(base.Source, SqlOptionNames.TableLockOnBulkLoad, FlagValues.EnabledValue));
 		}
 		// The text in row option is emitted only for a positive limit, so zero or a negative value
 		// adds nothing.
 		if (base.Source.IsPartAvailable("TextInRowLimit") && base.Source.TextInRowLimit > 0)
 		{
-			actions.Add(new SetTableOptionAction(base.Source, "text in row", base.Source.TextInRowLimit.ToString()));
+			actions.Add(new SetTableOptionAction(base.Source, SqlOptionNames.TextInRow, base.Source.TextInRowLimit.ToString()));
 		}
 		if (base.Source.IsPartAvailable("LargeValueTypesOutOfRow") && base.Source.LargeValueTypesOutOfRow)
 		{
-			actions.Add(new SetTableOptionAction(base.Source, "large value types out of row", "1"));
+			actions.Add(new SetTableOptionAction(base.Source, SqlOptionNames.LargeValueTypesOutOfRow, FlagValues.EnabledValue));
 		}
 	}
 }

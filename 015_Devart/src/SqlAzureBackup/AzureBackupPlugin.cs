@@ -85,7 +85,7 @@ namespace Devart.SqlAzureBackup
 			if (optionSetID == RecentConnections.AzureConnectionsMRU || optionSetID == RecentConnections.SqlServerConnectionsMRU || optionSetID == RecentConnections.StorageConnectionsMRU)
 				return RecentConnections.CreateOptionSet();
 
-			if (optionSetID == "AzureBackupWizardUISettings")
+			if (optionSetID == BackupWizardSettings.ID)
 				return new BackupWizardSettings();
 
 			return null;

@@ -25,7 +25,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
       var manager = site.GetService<IOptionManager>();
       // The settings object is shared through the option manager under the same ID that
       // SaveSettings later saves.
-      settings = (BackupWizardSettings)manager.GetOptionSet("AzureBackupWizardUISettings", false);
+      settings = (BackupWizardSettings)manager.GetOptionSet(BackupWizardSettings.ID, false);
 
       ActionName = EditorStrings.Action_Backup;
 
@@ -86,7 +86,7 @@ namespace Devart.SqlAzureBackup.Document.Editor
       }
 
       IOptionManager manager = Site.GetService<IOptionManager>();
-      manager.SaveOptions("AzureBackupWizardUISettings");
+      manager.SaveOptions(BackupWizardSettings.ID);
     }
 
     protected override void DoAction()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Devart.DbEntities.SQLServer;
+using Devart.SqlAzureBackup.Resources;
 
 namespace Devart.SqlAzureBackup.Document.Editor
 {
@@ -180,12 +181,12 @@ namespace Devart.SqlAzureBackup.Document.Editor
         {
             if (_isSnapshot)
             {
-                this.Icon = "DbIcons.DatabaseSnapshot";
+                this.Icon = DbIconNames.DatabaseSnapshot;
                 this.ToolTip = EditorStrings.DatabaseSnapshotHint;
             }
             else if (_isVirtual)
             {
-                this.Icon = "DbIcons.DatabaseVirtualBackup";
+                this.Icon = DbIconNames.DatabaseVirtualBackup;
                 this.ToolTip = EditorStrings.DatabaseVirtualBackupHint;
             }
             else
@@ -193,39 +194,39 @@ namespace Devart.SqlAzureBackup.Document.Editor
                 switch (_state)
                 {
                     case SqlDatabaseStates.Online:
-                        this.Icon = "DbIcons.DatabaseOnline";
+                        this.Icon = DbIconNames.DatabaseOnline;
                         this.ToolTip = null;
                         break;
                     case SqlDatabaseStates.Offline:
-                        this.Icon = "DbIcons.DatabaseOffline";
+                        this.Icon = DbIconNames.DatabaseOffline;
                         this.ToolTip = EditorStrings.DatabaseOfflineHint;
                         break;
                     case SqlDatabaseStates.RecoveryPending:
-                        this.Icon = "DbIcons.DatabaseRecoveryPending";
+                        this.Icon = DbIconNames.DatabaseRecoveryPending;
                         this.ToolTip = EditorStrings.DatabaseRecoveryPendingHint;
                         break;
                     case SqlDatabaseStates.Recovering:
-                        this.Icon = "DbIcons.DatabaseInRecovery";
+                        this.Icon = DbIconNames.DatabaseInRecovery;
                         this.ToolTip = EditorStrings.DatabaseInRecoveryHint;
                         break;
                     case SqlDatabaseStates.Restoring:
-                        this.Icon = "DbIcons.DatabaseRestoring";
+                        this.Icon = DbIconNames.DatabaseRestoring;
                         this.ToolTip = EditorStrings.DatabaseRestoringHint;
                         break;
                     case SqlDatabaseStates.Suspect:
-                        this.Icon = "DbIcons.DatabaseSuspect";
+                        this.Icon = DbIconNames.DatabaseSuspect;
                         this.ToolTip = EditorStrings.DatabaseSuspectHint;
                         break;
                     case SqlDatabaseStates.Emergency:
-                        this.Icon = "DbIcons.DatabaseEmergency";
+                        this.Icon = DbIconNames.DatabaseEmergency;
                         this.ToolTip = EditorStrings.DatabaseEmergencyHint;
                         break;
                     case SqlDatabaseStates.Copying:
-                        this.Icon = "DbIcons.DatabaseCopying";
+                        this.Icon = DbIconNames.DatabaseCopying;
                         this.ToolTip = EditorStrings.DatabaseCopyingHint;
                         break;
                     default:
-                        this.Icon = "DbIcons.DatabaseUnknown";
+                        this.Icon = DbIconNames.DatabaseUnknown;
                         this.ToolTip = EditorStrings.DatabaseUnknownHint;
                         break;
                 }

@@ -172,7 +172,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     SqlConnection sqlConnection = OpenConnection2();
     try {
     if ((task.State == TaskState.Cancelled))
-      return (object) null;
+      return null;
     SqlCommand sqlCommand = sqlConnection.CreateCommand();
     try {
       this.UseDatabase(loadContext.Schema, sqlCommand);
@@ -181,13 +181,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       // The row count serves only as the denominator for progress reporting.
       int num = this.CountRows(sqlCommand);
       if ((task.State == TaskState.Cancelled))
-        return (object) null;
+        return null;
       // Both collections are set even when there are no rows, so the parts end up assigned, though
       // empty.
       if (num == 0) {
         loadContext.Schema.SetFileGroups((IDbEntityCollection) new DbEntityCollection());
         loadContext.Schema.SetPartitionSchemes((IDbEntityCollection) new DbEntityCollection());
-        return (object) null;
+        return null;
       }
       int num2 = 0;
       SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
@@ -196,7 +196,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
         // they were.
         if ((task.State == TaskState.Cancelled)) {
           sqlCommand.Dispose();
-          return (object) null;
+          return null;
         }
         DbEntityCollection dbEntityCollection = new DbEntityCollection();
         dbEntityCollection.IsReadOnly = false;
@@ -221,7 +221,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++num2) / (float) num);
           if ((task.State == TaskState.Cancelled)) {
             sqlCommand.Dispose();
-            return (object) null;
+            return null;
           }
         }
         // Collections are locked read-only before being published to the schema.
@@ -244,7 +244,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       // The connection is released on every path, including early returns and exceptions.
       this.ReleaseConnection(sqlConnection);
     }
-    return (object) null;
+    return null;
   }
 
   /// <summary>
@@ -255,7 +255,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     SqlConnection sqlConnection = OpenConnection2();
     try {
     if ((task.State == TaskState.Cancelled))
-      return (object) null;
+      return null;
     SqlCommand sqlCommand = sqlConnection.CreateCommand();
     try {
       this.UseDatabase(loadContext.Schema, sqlCommand);
@@ -267,17 +267,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       sqlCommand.CommandText = flag ? "SELECT\r\n  p.partition_id,\r\n  p.partition_number,\r\n  p.object_id,\r\n  p.index_id\r\nFROM sys.partitions p WITH(NOLOCK)\r\nJOIN sys.objects o WITH(NOLOCK)\r\n  ON p.object_id = o.object_id\r\nWHERE p.index_id <> 0 AND RTRIM(o.type) IN ('U', 'V')\r\nORDER BY p.object_id ASC, p.index_id ASC, p.partition_number ASC" : "SELECT\r\n  p.partition_id,\r\n  p.partition_number,\r\n  p.object_id,\r\n  p.index_id,\r\n  p.data_compression\r\nFROM sys.partitions p WITH(NOLOCK)\r\nJOIN sys.objects o WITH(NOLOCK)\r\n  ON p.object_id = o.object_id\r\nWHERE p.index_id <> 0 AND RTRIM(o.type) IN ('U', 'V')\r\nORDER BY p.object_id ASC, p.index_id ASC, p.partition_number ASC";
       int num = this.CountRows(sqlCommand);
       if ((task.State == TaskState.Cancelled))
-        return (object) null;
+        return null;
       if (num == 0) {
         loadContext.Schema.SetPartitions((IDbEntityCollection) new DbEntityCollection());
-        return (object) null;
+        return null;
       }
       int num2 = 0;
       SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
       try {
         if ((task.State == TaskState.Cancelled)) {
           sqlCommand.Dispose();
-          return (object) null;
+          return null;
         }
         DbEntityCollection dbEntityCollection = new DbEntityCollection();
         dbEntityCollection.IsReadOnly = false;
@@ -288,7 +288,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
           ProgressTracker.SetProgress((IAsyncTask) task, (float) (++num2) / (float) num);
           if ((task.State == TaskState.Cancelled)) {
             sqlCommand.Dispose();
-            return (object) null;
+            return null;
           }
         }
         dbEntityCollection.IsReadOnly = true;
@@ -307,7 +307,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     finally {
       this.ReleaseConnection(sqlConnection);
     }
-    return (object) null;
+    return null;
   }
 
   /// <summary>

@@ -77,18 +77,18 @@ public sealed class DatabaseRolePair : EntityPair<DatabaseRole>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new CreateRoleAction(base.Source));
+    actions.Add(new CreateRoleAction(base.Source));
     // Member actions are added only when the "Members" part was loaded; an empty member list adds
     // nothing.
     if (((DbEntity) base.Source).IsPartAvailable("Members"))
     {
       foreach (IPrincipal member in base.Source.Members)
-        actions.Add((ScriptAction) new AddRoleMemberAction(member, base.Source));
+        actions.Add(new AddRoleMemberAction(member, base.Source));
     }
     // Without the "Owner" part no ownership action is added, and the script stays with the role
     // and its members.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add(new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -55,21 +55,21 @@ public sealed class DatabaseTriggerPair : EntityPair<DdlTrigger>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new ObjectDefinitionScript(base.Source));
+    actions.Add(new ObjectDefinitionScript(base.Source));
     // A disable action is added only for a trigger that is not enabled; enabled triggers need
     // none.
     if (!((SqlModule) base.Source).IsEnabled)
-      actions.Add((ScriptAction) new DisableTriggerScript(base.Source));
+      actions.Add(new DisableTriggerScript(base.Source));
     // Order actions are added only when the event lists were loaded. Each event name yields one
     // action.
     if (((DbEntity) base.Source).IsPartAvailable("FirstEvents"))
     {
       foreach (string eventName in ((SqlModule) base.Source).FirstEvents)
-        actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
+        actions.Add(new TriggerOrderScript(base.Source, true, eventName));
     }
     if (!((DbEntity) base.Source).IsPartAvailable("LastEvents"))
       return;
     foreach (string eventName in ((SqlModule) base.Source).LastEvents)
-      actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
+      actions.Add(new TriggerOrderScript(base.Source, true, eventName));
   }
 }

@@ -59,6 +59,6 @@ public sealed class DefaultConstraintPair : EntityPair<DefaultConstraint>, ISync
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new DefaultConstraintScript(base.Source));
+    actions.Add(new DefaultConstraintScript(base.Source));
   }
 }

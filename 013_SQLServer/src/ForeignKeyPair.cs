@@ -58,6 +58,6 @@ public sealed class ForeignKeyPair : EntityPair<SqlForeignKey>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new ForeignKeyScript(base.Source));
+    actions.Add(new ForeignKeyScript(base.Source));
   }
 }

@@ -75,10 +75,10 @@ public sealed class FunctionPair : EntityPair<SqlFunction>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new AnsiWrappedScript(base.Source));
+    actions.Add(new AnsiWrappedScript(base.Source));
     // Without the "Owner" part only the definition is scripted.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add(new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

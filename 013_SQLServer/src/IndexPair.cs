@@ -34,14 +34,14 @@ public sealed class IndexPair : EntityPair<SqlIndex>, ISyncPair
     // The entity type string chooses the script. Any value other than "Index" or "SpatialIndex"
     // throws, and nothing is added for it.
     if (((DbEntity) base.Source).EntityType == "Index")
-      actions.Add((ScriptAction) new IndexScript((Index) base.Source));
+      actions.Add(new IndexScript((Index) base.Source));
     else if (((DbEntity) base.Source).EntityType == "SpatialIndex")
-      actions.Add((ScriptAction) new SpatialIndexScript((SpatialIndex) base.Source));
+      actions.Add(new SpatialIndexScript((SpatialIndex) base.Source));
     else
       throw new System.NotSupportedException(string.Format("Index type '{0}' is not supported.", (object) ((DbEntity) base.Source).EntityType));
     // A disable action follows the create only for an index that is not enabled.
     if (base.Source.IsEnabled)
       return;
-    actions.Add((ScriptAction) new DisableIndexScript(base.Source));
+    actions.Add(new DisableIndexScript(base.Source));
   }
 }

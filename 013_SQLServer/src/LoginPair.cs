@@ -41,6 +41,6 @@ public sealed class LoginPair : EntityPair<Login>, ISyncPair
     // A disabled source also gets a disable action after the create.
     if (base.Source.IsEnabled)
       return;
-    actions.Add((ScriptAction) new DisableLoginAction(base.Source));
+    actions.Add(new DisableLoginAction(base.Source));
   }
 }

@@ -33,6 +33,6 @@ public sealed class StatisticsPair : EntityPair<Statistics>, ISyncPair
 
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new StatisticsScript(base.Source));
+    actions.Add(new StatisticsScript(base.Source));
   }
 }

@@ -72,9 +72,9 @@ public sealed class SynonymPair : EntityPair<Synonym>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new CreateSynonymAction(base.Source));
+    actions.Add(new CreateSynonymAction(base.Source));
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add(new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -54,19 +54,19 @@ public sealed class TriggerPair : EntityPair<DmlTrigger>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new ObjectDefinitionScript(base.Source));
+    actions.Add(new ObjectDefinitionScript(base.Source));
     // The disable action is added only when the source is not enabled.
     if (!((SqlModule) base.Source).IsEnabled)
-      actions.Add((ScriptAction) new DisableTriggerScript(base.Source));
+      actions.Add(new DisableTriggerScript(base.Source));
     // First and last event lists are each scripted only when their part was loaded.
     if (((DbEntity) base.Source).IsPartAvailable("FirstEvents"))
     {
       foreach (string eventName in ((SqlModule) base.Source).FirstEvents)
-        actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
+        actions.Add(new TriggerOrderScript(base.Source, true, eventName));
     }
     if (!((DbEntity) base.Source).IsPartAvailable("LastEvents"))
       return;
     foreach (string eventName in ((SqlModule) base.Source).LastEvents)
-      actions.Add((ScriptAction) new TriggerOrderScript(base.Source, true, eventName));
+      actions.Add(new TriggerOrderScript(base.Source, true, eventName));
   }
 }

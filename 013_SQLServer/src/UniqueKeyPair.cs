@@ -58,6 +58,6 @@ public sealed class UniqueKeyPair : EntityPair<UniqueKey>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new KeyConstraintScript(base.Source));
+    actions.Add(new KeyConstraintScript(base.Source));
   }
 }

@@ -74,6 +74,6 @@ public sealed class UserPair : EntityPair<DatabaseUser>, ISyncPair
   /// </summary>
   void ISyncPair.ApplyTo(IList<ScriptAction> actions, ChangeTracker changes, EmptyMarker marker)
   {
-    actions.Add((ScriptAction) new CreateUserAction(base.Source));
+    actions.Add(new CreateUserAction(base.Source));
   }
 }

@@ -94,13 +94,13 @@ public sealed class UserTypePair : EntityPair<DataTypeBase>, ISyncPair
           tableScript.KeyConstraints.Add(new KeyConstraintScript(key));
       }
       // A single action carries the whole table definition.
-      actions.Add((ScriptAction) new UserTypeScript(tableType, tableScript));
+      actions.Add(new UserTypeScript(tableType, tableScript));
     }
     else
-      actions.Add((ScriptAction) new UserTypeScript(base.Source, (TableScript) null));
+      actions.Add(new UserTypeScript(base.Source, (TableScript) null));
     // The owner action comes after the type exists and only when the "Owner" part was loaded.
     if (!((DbEntity) base.Source).IsPartAvailable("Owner"))
       return;
-    actions.Add((ScriptAction) new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
+    actions.Add(new AlterAuthorizationAction(base.Source, ((SqlObjectBase) base.Source).GetOwner()));
   }
 }

@@ -9,8 +9,8 @@ namespace Devart.Wpf.Controls
 		/// Shared boxes let bool dependency property values be set without boxing a new object each
 		/// time.
 		/// </summary>
-		internal static object FalseBox = (object)false;
-		internal static object TrueBox = (object)true;
+		internal static object FalseBox = false;
+		internal static object TrueBox = true;
 
 		internal static object Box(bool value)
 		{

@@ -12,15 +12,15 @@ using Devart.DataCompare;
     {
         private const int LOWER_BUFFERSIZE_LIMIT = 2048;
 
-        public TempDataCache(string direcotry, bool compressed, bool cached)
+        public TempDataCache(string directory, bool compressed, bool cached)
         {
-            if (string.IsNullOrEmpty(direcotry))
-                throw new ArgumentNullException("direcotry");
+            if (string.IsNullOrEmpty(directory))
+                throw new ArgumentNullException("directory");
 
-            if (!cached && !Directory.Exists(direcotry))
-                Directory.CreateDirectory(direcotry);
+            if (!cached && !Directory.Exists(directory))
+                Directory.CreateDirectory(directory);
 
-            this.direcotry = direcotry;
+            this.directory = directory;
             this.compressed = compressed;
             this.cached = cached;
             if (cached)
@@ -29,7 +29,7 @@ using Devart.DataCompare;
             if (cached)
                 bufferSize = 8192;
             else
-                bufferSize = DiskHelper.GetBufferSize(direcotry);
+                bufferSize = DiskHelper.GetBufferSize(directory);
 
             // Raises small disk-reported buffer sizes to at least 2048 bytes.
             if (bufferSize < LOWER_BUFFERSIZE_LIMIT)
@@ -103,7 +103,7 @@ using Devart.DataCompare;
             }
         }
 
-        private string direcotry;
+        private string directory;
         private bool compressed;
         private bool cached;
         private int lastCounter;
@@ -185,7 +185,7 @@ using Devart.DataCompare;
         /// With existing false, a stream that is missing returns null instead of failing; in file
         /// mode, a missing file with existing true is reported by FileStream.
         /// </summary>
-        Stream IDataCache.OpenStreamWithOptions(int streamIndex, bool existing, bool readBufferring)
+        Stream IDataCache.OpenStreamWithOptions(int streamIndex, bool existing, bool readBuffering)
         {
             System.IO.Stream result;
             String itemsPath = null;
@@ -216,7 +216,7 @@ using Devart.DataCompare;
                 result2 = result;
 
             // Read buffering is used only for files, with four times the disk buffer size.
-            if (readBufferring && !cached)
+            if (readBuffering && !cached)
                 result2 = new LinearStreamReader(result2, bufferSize * 4);
 
             return result2;
@@ -309,7 +309,7 @@ using Devart.DataCompare;
 
         private string GenerateFilePath(int diskIndex)
         {
-            return Path.Combine(direcotry, id + "." + diskIndex);
+            return Path.Combine(directory, id + "." + diskIndex);
         }
 
         private static object threadSync = new object();

@@ -1353,8 +1353,8 @@ namespace Devart.DataCompare.SQLServer
         return 0;
       }
 
-      NumericInfo sourceInfo = SqlDataTypeConversion.GetNemericInfo(columnPair.Source);
-      NumericInfo targetInfo = SqlDataTypeConversion.GetNemericInfo(columnPair.Target);
+      NumericInfo sourceInfo = SqlDataTypeConversion.GetNumericInfo(columnPair.Source);
+      NumericInfo targetInfo = SqlDataTypeConversion.GetNumericInfo(columnPair.Target);
       if (sourceInfo.Scale >= 0 && targetInfo.Scale >= 0)
       {
         return Math.Min(sourceInfo.Scale, targetInfo.Scale);

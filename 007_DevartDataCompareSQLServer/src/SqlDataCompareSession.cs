@@ -1202,19 +1202,19 @@ namespace Devart.DataCompare.SQLServer
         this.currentProgress.DeleteCount = this.doneProgress.DeleteCount;
         for (int i = 0; i < this.comparingPairs.Count; i++)
         {
-          var webPairProgress = this.comparingPairs[i].Progress;
-          currentProgress.LeftProcessed += webPairProgress.LeftProcessed;
-          currentProgress.RightProcessed += webPairProgress.RightProcessed;
-          currentProgress.UpdateCount += webPairProgress.UpdateCount;
-          currentProgress.UnchangedCount += webPairProgress.UnchangedCount;
-          currentProgress.SpareCountA += webPairProgress.SpareCountA;
-          currentProgress.SpareCountB += webPairProgress.SpareCountB;
+          var runningPairProgress = this.comparingPairs[i].Progress;
+          currentProgress.LeftProcessed += runningPairProgress.LeftProcessed;
+          currentProgress.RightProcessed += runningPairProgress.RightProcessed;
+          currentProgress.UpdateCount += runningPairProgress.UpdateCount;
+          currentProgress.UnchangedCount += runningPairProgress.UnchangedCount;
+          currentProgress.SpareCountA += runningPairProgress.SpareCountA;
+          currentProgress.SpareCountB += runningPairProgress.SpareCountB;
           // A running pair's delta is added to the estimated total as well, matching what
           // UpdateDoneProgress adds for finished pairs.
-          currentProgress.LeftTotal += webPairProgress.InsertCount;
-          currentProgress.RightTotal += webPairProgress.DeleteCount;
-          currentProgress.InsertCount += webPairProgress.InsertCount;
-          currentProgress.DeleteCount += webPairProgress.DeleteCount;
+          currentProgress.LeftTotal += runningPairProgress.InsertCount;
+          currentProgress.RightTotal += runningPairProgress.DeleteCount;
+          currentProgress.InsertCount += runningPairProgress.InsertCount;
+          currentProgress.DeleteCount += runningPairProgress.DeleteCount;
         }
       }
       return this.currentProgress;

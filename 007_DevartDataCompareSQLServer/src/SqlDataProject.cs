@@ -216,8 +216,7 @@ namespace Devart.DataCompare.SQLServer
 
         // Mapping, general options and table specific options.
         XmlMappingSerializer ser = new XmlMappingSerializer();
-        // Serizalize is the serializer's own method name and is used as it stands.
-        ser.Serizalize(writer, mapping);
+        ser.Serialize(writer, mapping);
       }
       writer.WriteEndElement();
     }

@@ -636,13 +636,13 @@ namespace Devart.DataCompare.SQLServer
 				// current phase's share of the total.
 				if (this.scriptConsumer != null)
 				{
-					var seconsumerProgress = this.scriptConsumer.GetProgress();
-					this.progress.Plan = seconsumerProgress.Plan;
-					this.progress.Step = seconsumerProgress.CurStep;
+					var consumerProgress = this.scriptConsumer.GetProgress();
+					this.progress.Plan = consumerProgress.Plan;
+					this.progress.Step = consumerProgress.CurStep;
 					this.progress.StepWeight = this.progress.Step == null ? 0 : this.progress.Step.Weight;
-					this.progress.StepProgress = this.progress.Step == null ? 0 : seconsumerProgress.CurStepProgress;
+					this.progress.StepProgress = this.progress.Step == null ? 0 : consumerProgress.CurStepProgress;
 					this.progress.TotalProgress = this.totalProgressBase
-						+ seconsumerProgress.TotalProgress * this.stateProgressMultiplier;
+						+ consumerProgress.TotalProgress * this.stateProgressMultiplier;
 				}
 				else
 				{

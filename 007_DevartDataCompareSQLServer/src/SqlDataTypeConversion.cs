@@ -64,7 +64,7 @@ namespace Devart.DataCompare.SQLServer
     /// <summary>
     /// Precision and scale of a numeric column; approximate types have a scale of -1.
     /// </summary>
-    internal static NumericInfo GetNemericInfo(SqlColumn column)
+    internal static NumericInfo GetNumericInfo(SqlColumn column)
     {
       NumericInfo info = new NumericInfo();
       info.AllowsNegatives = true;

@@ -280,12 +280,12 @@ namespace Devart.DataCompare.SQLServer
           this.scriptConsumer.EndBatch();
           break;
         case SqlDataSyncStepType.BeginTransaction:
-          SqlDataSyncStep_BeginTransaction stepigin = (SqlDataSyncStep_BeginTransaction) step;
+          SqlDataSyncStep_BeginTransaction beginTransactionStep = (SqlDataSyncStep_BeginTransaction) step;
           this.scriptConsumer.BeginBatch();
-          if (stepigin.TransactionIsolationLevel.HasValue)
+          if (beginTransactionStep.TransactionIsolationLevel.HasValue)
           {
             string str2;
-            switch (stepigin.TransactionIsolationLevel.Value)
+            switch (beginTransactionStep.TransactionIsolationLevel.Value)
             {
               case SqlTransactionIsolationLevel.ReadUncommitted:
                 str2 = "READ UNCOMMITTED";
@@ -305,7 +305,7 @@ namespace Devart.DataCompare.SQLServer
               default:
                 throw new InvalidOperationException(string.Format((IFormatProvider) CultureInfo.InvariantCulture, "Invalid transaction isolation level of '{0}'.", new object[1]
                 {
-                  (object) stepigin.TransactionIsolationLevel.Value.ToString()
+                  (object) beginTransactionStep.TransactionIsolationLevel.Value.ToString()
                 }));
             }
             this.scriptConsumer.BeginStatement();

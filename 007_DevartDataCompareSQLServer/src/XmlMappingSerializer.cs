@@ -27,7 +27,7 @@ namespace Devart.DataCompare.SQLServer
         Dictionary<IPair, List<IOption>> groupedPairs;
         HashSet<IPair> pairsToSerialize;
 
-        internal void Serizalize(XmlWriter writer, SqlDatabaseMapping mapping)
+        internal void Serialize(XmlWriter writer, SqlDatabaseMapping mapping)
         {
             try
             {
@@ -71,13 +71,13 @@ namespace Devart.DataCompare.SQLServer
                 SerializePairOptions(writer, pair);
 
                 // Schema pairs come before table pairs; the reader accepts them in either order.
-                SerialzeSchemaMapping(writer, pair.SchemaMapping);
-                SerialzeTableMapping(writer, pair.TableMapping);
+                SerializeSchemaMapping(writer, pair.SchemaMapping);
+                SerializeTableMapping(writer, pair.TableMapping);
                 writer.WriteEndElement();
             }
         }
 
-        private void SerialzeSchemaMapping(XmlWriter writer, SqlSchemaMapping schemaMapping)
+        private void SerializeSchemaMapping(XmlWriter writer, SqlSchemaMapping schemaMapping)
         {
             for (int i = 0; i < schemaMapping.Count; i++)
             {
@@ -93,7 +93,7 @@ namespace Devart.DataCompare.SQLServer
             }
         }
 
-        private void SerialzeTableMapping(XmlWriter writer, SqlTableMapping tableMapping)
+        private void SerializeTableMapping(XmlWriter writer, SqlTableMapping tableMapping)
         {
             for (int i = 0; i < tableMapping.Count; i++)
             {

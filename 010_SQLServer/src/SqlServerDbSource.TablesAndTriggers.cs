@@ -848,16 +848,16 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 	/// Collations are loaded at most once per server, keyed on the server's "Types" part. User
 	/// types are loaded per database, keyed on the database's "Types" part.
 	/// </summary>
-	protected void AddTypeTasks(TaskJob chockManager, SqlDatabase database)
+	protected void AddTypeTasks(TaskJob job, SqlDatabase database)
 	{
 		if (!serverInfo.IsPartAvailable("Types"))
 		{
-			chockManager.AddTask(CreateLoadCollationsTask());
+			job.AddTask(CreateLoadCollationsTask());
 		}
 
 		if (!database.IsPartAvailable("Types"))
 		{
-			chockManager.AddTask(CreateLoadUserTypesTask());
+			job.AddTask(CreateLoadUserTypesTask());
 		}
 	}
 

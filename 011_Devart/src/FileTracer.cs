@@ -342,7 +342,7 @@ public sealed class FileTracer: ITracer, IDisposable
       {
         // Null arguments are replaced in the caller's own array, so the caller sees "<null>" in it
         // afterwards.
-        FileTracer.ReplaceNullParamaters(args);
+        FileTracer.ReplaceNullParameters(args);
         WriteLineInternal(ERROR_PREFIX, string.Format(format, args));
       }
     }
@@ -398,7 +398,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
       if (textWriter != null)
       {
-        FileTracer.ReplaceNullParamaters(args);
+        FileTracer.ReplaceNullParameters(args);
         WriteLineInternal(WARNING_PREFIX, string.Format(format, args));
       }
     }
@@ -454,7 +454,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
       if (textWriter != null)
       {
-        FileTracer.ReplaceNullParamaters(args);
+        FileTracer.ReplaceNullParameters(args);
         WriteLineInternal(INFO_PREFIX, string.Format(format, args));
       }
     }
@@ -500,7 +500,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
       if (textWriter != null)
       {
-        FileTracer.ReplaceNullParamaters(args);
+        FileTracer.ReplaceNullParameters(args);
         WriteLineInternal(null, string.Format(format, args));
       }
     }
@@ -627,7 +627,7 @@ public sealed class FileTracer: ITracer, IDisposable
     }
   }
 
-  private static void ReplaceNullParamaters(object[] args)
+  private static void ReplaceNullParameters(object[] args)
   {
     if (args != null)
     {

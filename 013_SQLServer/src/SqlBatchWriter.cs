@@ -553,16 +553,15 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
         if (s1.Length <= 50 && s1.IndexOf(',') <= 0) {
           int k = s1.IndexOf(' ');
           if (k >= 0 && k <= 3) {
-            bool isNumber = false;
+            bool hasNonDigit = false;
             for (int i = 0; i < k; i++)
               if (!char.IsDigit(s1[i])) {
-                // Despite its name, this flag is set when a non-digit is found, which then rejects
-                // the line.
-                isNumber = true;
+                // A non-digit rejects the line.
+                hasNonDigit = true;
                 break;
               }
             int n;
-            if (!isNumber && int.TryParse(s1.Substring(0, k), out n) && n >= 0 && n <= 100)
+            if (!hasNonDigit && int.TryParse(s1.Substring(0, k), out n) && n >= 0 && n <= 100)
               _currentCommand.Progress = _currentCommand.ScriptLength + n * (_currentCommand.PosLength - _currentCommand.ScriptLength) / 100L;
           }
         }

@@ -30,7 +30,7 @@ internal sealed class AnsiWrappedRoutine : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.ServerVersion.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     Procedure procedure = (Procedure) this.Entity;

@@ -31,7 +31,7 @@ internal sealed class AnsiWrappedScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.ServerVersion.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     SqlFunction function = (SqlFunction) this.Entity;

@@ -46,7 +46,7 @@ internal sealed class CreateDatabase : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.ServerVersion.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     SqlDatabase database = (SqlDatabase) this.Entity;
@@ -55,12 +55,12 @@ internal sealed class CreateDatabase : ScriptAction
     if (this.SplitForAzure)
     {
       output.Append("IF (CAST(SERVERPROPERTY('Edition') AS nvarchar(128)) LIKE '%Azure%')").Append(context.NewLine);
-      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetCommandText(context, database, context.Language.Version, EditionValues.Azure))).Append(context.NewLine);
+      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetCommandText(context, database, context.ServerVersion.Version, EditionValues.Azure))).Append(context.NewLine);
       output.Append("ELSE").Append(context.NewLine);
-      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetCommandText(context, database, context.Language.Version, EditionValues.OnPremise)));
+      output.Append(context.Indentation).Append(SqlFormatter.ToExecSql(this.GetCommandText(context, database, context.ServerVersion.Version, EditionValues.OnPremise)));
       return;
     }
-    output.Append(this.GetCommandText(context, database, context.Language.Version, context.Language.Edition));
+    output.Append(this.GetCommandText(context, database, context.ServerVersion.Version, context.ServerVersion.Edition));
   }
 
   private string GetCommandText(ScriptContext context, SqlDatabase database, Version version, SqlServerEditions edition)

@@ -52,7 +52,7 @@ internal sealed class CreateSchema : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.ServerVersion.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     output.Append("CREATE SCHEMA ").Append(context.QuoteIdentifier(this.Entity.Name));

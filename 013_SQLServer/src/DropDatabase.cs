@@ -70,8 +70,8 @@ internal sealed class DropDatabase : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    bool isAzure = context.Language.Edition == EditionValues.Azure;
-    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.Language.Version);
+    bool isAzure = context.ServerVersion.Edition == EditionValues.Azure;
+    bool isSquallOrHigher = SqlServerVersions.IsSql2005OrLater(context.ServerVersion.Version);
     if (!isSquallOrHigher)
       throw new NotImplementedException();
     string name = this.Entity.Name;

@@ -477,7 +477,7 @@ internal sealed class CreateLoginAction : ScriptAction
 	internal override void WriteScript(IScriptOutput output, ScriptContext context)
 	{
 		Login login = (Login)Entity;
-		string statement = BuildCreateLogin(login, context, context.Language.Version, context.Language.Edition);
+		string statement = BuildCreateLogin(login, context, context.ServerVersion.Version, context.ServerVersion.Edition);
 		if (ifNotExists)
 			output.Append("IF NOT EXISTS (SELECT * FROM sys.server_principals WHERE name = ").Append(SqlFormatter.QuoteString(login.Name)).Append(")").Append(context.NewLine);
 		output.Append(statement);
@@ -804,7 +804,7 @@ internal sealed class CheckConstraintScript : ScriptAction
 	internal void WriteConstraint(IScriptOutput output, ScriptContext context)
 	{
 		// Azure output never gets NOT FOR REPLICATION, whatever IsNotForReplication says.
-		bool isAzure = context.Language.Edition == SqlServerEditions.Azure;
+		bool isAzure = context.ServerVersion.Edition == SqlServerEditions.Azure;
 		CheckConstraintEntity checkConstraint = (CheckConstraintEntity)Entity;
 		// The CONSTRAINT name clause is written only when IsSystemNamed is false; otherwise the check is
 		// emitted without a name.

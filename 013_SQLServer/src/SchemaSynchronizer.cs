@@ -288,7 +288,7 @@ public sealed class SchemaSynchronizer
 							// policy.
 							this.statistics.Policy = syncDatabase ? SyncOperation.Skip : SyncOperation.Drop;
 							MappingFlags flags = SchemaSynchronizer.CreateOptions(this.comparison, false);
-							ScriptWriter2 fileWriter = new ScriptWriter2(directory, fileName, true, encoding, appendOutput, zipOutput, this.outputTarget);
+							FileScriptWriter fileWriter = new FileScriptWriter(directory, fileName, true, encoding, appendOutput, zipOutput, this.outputTarget);
 							object obj = this;
 							lock (obj)
 							{
@@ -454,7 +454,7 @@ public sealed class SchemaSynchronizer
 		SyncOptions options = comparison.GetMapping().OptionsStorage;
 		ISqlDbSource target = comparison.GetTarget();
 		MappingFlags result = default(MappingFlags);
-		result.Options = ((ServerEntity)((SqlServerDbSource)target).GetServerInfoField()).GetServerInfo();
+		result.ServerVersion = ((ServerEntity)((SqlServerDbSource)target).GetServerInfoField()).GetServerInfo();
 		result.IsTarget = options.quoteNames.Get(pair);
 		result.IsNew = options.fullKeywords.Get(pair);
 		if (forDatabase)

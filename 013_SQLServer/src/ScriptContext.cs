@@ -11,7 +11,7 @@ using Devart.Foundation.SQLServer;
 internal sealed class ScriptContext
 {
   private const string indentation = "\t";
-  private SqlServerVersionInfo language;
+  private SqlServerVersionInfo serverVersion;
   private NumberFormatInfo numberFormat;
   private Dictionary<string, SessionOption> options = new Dictionary<string, SessionOption>();
 
@@ -30,15 +30,15 @@ internal sealed class ScriptContext
     this.options.Clear();
   }
 
-  internal SqlServerVersionInfo Language
+  internal SqlServerVersionInfo ServerVersion
   {
     get
     {
-      return this.language;
+      return this.serverVersion;
     }
     set
     {
-      this.language = value;
+      this.serverVersion = value;
     }
   }
 

@@ -49,8 +49,8 @@ internal sealed class ScriptGenerator
         {
             ScriptContext outputcontext = new ScriptContext();
             outputcontext.State = new global::ScriptContext();
-            outputcontext.State.Language = flags.Options;
-            this.m_output.BeginSection(this.m_flags.Options, outputcontext.Finish);
+            outputcontext.State.ServerVersion = flags.ServerVersion;
+            this.m_output.BeginSection(this.m_flags.ServerVersion, outputcontext.Finish);
             this.m_output.WriteActions(this.m_statementData);
             int num = -1;
             // A batch opens before the first action and after each flush; since ActionGroupOpen
@@ -136,7 +136,7 @@ internal sealed class ScriptGenerator
         this.m_output.WriteAction(statementData);
         this.m_output.EndStatement();
         statementData.WriteScript(this.m_output, outputcontext);
-        this.m_output.EndBatch2();
+        this.m_output.CompleteStatement();
         this.m_output.BeginStatement();
     }
 

@@ -16,7 +16,7 @@ internal abstract class ScriptWriter : IScriptOutput, IDisposable
     public abstract void EndBatch();
     public abstract void FlushBatch();
     public abstract void EndStatement();
-    public abstract void EndBatch2();
+    public abstract void CompleteStatement();
     public abstract ScriptWriter Append(string text);
     public abstract ScriptWriter AppendChars(char[] buffer, int start, int count);
     public abstract int GetBatchLength();
@@ -56,7 +56,7 @@ internal abstract class ScriptWriter : IScriptOutput, IDisposable
 
     void IScriptOutput.BeginBatch()
     {
-        this.EndBatch2();
+        this.CompleteStatement();
         this.EndStatement();
     }
 
@@ -66,7 +66,7 @@ internal abstract class ScriptWriter : IScriptOutput, IDisposable
     /// </summary>
     void IScriptOutput.EndBatch()
     {
-        this.EndBatch2();
+        this.CompleteStatement();
         this.FlushBatch();
         this.EndBatch();
         this.EndStatement();

@@ -9,7 +9,7 @@ internal static class FlagValues
 }
 
 /// <summary>
-/// Kinds checked by ScriptWriter2: Header starts a file, Begin and End bound NOEXEC-guarded
+/// Kinds checked by FileScriptWriter: Header starts a file, Begin and End bound NOEXEC-guarded
 /// transactions, and Abort actions are moved to the end of the script.
 /// </summary>
 internal enum ActionKind
@@ -96,7 +96,7 @@ internal enum DefaultMode
 
 internal struct MappingFlags
 {
-  public SqlServerVersionInfo Options;
+  public SqlServerVersionInfo ServerVersion;
   public bool IsSource;
   public bool IsTarget;
   public bool IsNew;

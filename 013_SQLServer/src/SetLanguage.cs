@@ -34,7 +34,7 @@ public sealed class SetLanguage : ScriptAction
     string str;
     // Newer servers read sys.syslanguages with TOP(1); older ones use master.dbo.syslanguages with
     // TOP 1.
-    if (SqlServerVersions.IsSql2005OrLater(context.Language.Version))
+    if (SqlServerVersions.IsSql2005OrLater(context.ServerVersion.Version))
       str = string.Format(setLanguageCommandText2005, (object) this.lcid);
     else
       str = string.Format(setLanguageCommandText, (object) this.lcid);

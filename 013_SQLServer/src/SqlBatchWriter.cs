@@ -193,7 +193,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
     _cmdAdded = 0;
   }
 
-  public override void EndBatch2() {
+  public override void CompleteStatement() {
     if (_cmdAdded > 0) {
       _scriptCount++;
       _cmdAdded = 0;

@@ -35,11 +35,11 @@ internal sealed class DefaultConstraintScript : ScriptAction
   {
     // The edition value is read and discarded here; only the database type below decides whether
     // the script can be written.
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
     // Only SQL Server targets are scripted; any other target type stops the whole action with
     // NotImplementedException.
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -103,9 +103,9 @@ internal sealed class ForeignKeyScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -120,7 +120,7 @@ internal sealed class ForeignKeyScript : ScriptAction
   /// </summary>
   internal void getStatementsAsConstraint(IScriptOutput output, ScriptContext settings)
   {
-    bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.Language.Version);
+    bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.ServerVersion.Version);
     SqlForeignKey forKey = (SqlForeignKey)Entity;
 
     if (!forKey.IsSystemNamed)
@@ -210,9 +210,9 @@ internal sealed class IndexScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -364,9 +364,9 @@ internal sealed class KeyConstraintScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -473,9 +473,9 @@ internal sealed class ColumnScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -596,8 +596,8 @@ internal sealed class SpatialIndexScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.Language.Version);
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer2000 = SqlServerVersions.IsSql2000(settings.ServerVersion.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -726,9 +726,9 @@ internal sealed class StatisticsScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -875,9 +875,9 @@ internal sealed class TableScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1010,9 +1010,9 @@ internal sealed class DisableIndexScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1045,9 +1045,9 @@ internal sealed class ObjectDefinitionScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1087,9 +1087,9 @@ internal sealed class DisableTriggerScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1140,9 +1140,9 @@ internal sealed class TriggerOrderScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1196,9 +1196,9 @@ internal sealed class UserTypeScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 
@@ -1249,9 +1249,9 @@ internal sealed class RoutineDefinitionScript : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext settings)
   {
-    _ = settings.Language.Edition;
+    _ = settings.ServerVersion.Edition;
 
-    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.Language.Version);
+    bool isSqlServer = SqlServerVersions.IsSql2000OrLater(settings.ServerVersion.Version);
     if (!isSqlServer)
       throw new NotImplementedException();
 

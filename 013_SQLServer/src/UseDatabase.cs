@@ -54,7 +54,7 @@ public sealed class UseDatabase : ScriptAction
 
   internal override void WriteScript(IScriptOutput output, ScriptContext context)
   {
-    if (context.Language.Edition == EditionValues.Azure)
+    if (context.ServerVersion.Edition == EditionValues.Azure)
       return;
     output.Append("USE ").Append(context.QuoteIdentifier(this.DatabaseName));
   }

@@ -6,7 +6,7 @@ using Xunit;
 namespace Tests.SchemaCompare
 {
   /// <summary>
-  /// The login and permission statements of the schema script, written through ScriptWriter2.
+  /// The login and permission statements of the schema script, written through FileScriptWriter.
   /// </summary>
   public class ScriptActionTests
   {
@@ -15,9 +15,9 @@ namespace Tests.SchemaCompare
     private static string Write(ScriptAction action)
     {
       StringWriter text = new StringWriter();
-      ScriptWriter2 writer = new ScriptWriter2(text);
+      FileScriptWriter writer = new FileScriptWriter(text);
       ScriptContext context = new ScriptContext();
-      context.Language = Azure;
+      context.ServerVersion = Azure;
       action.WriteScript(writer, context);
       writer.Dispose();
       return text.ToString();

@@ -6,7 +6,7 @@ using System.Threading;
 using Devart.Parallel;
 using Devart.Streams;
 
-internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
+internal sealed partial class FileScriptWriter : ScriptWriter, IDisposable
 {
   /// <summary>
   /// 1 Mi chars. Buffer sizes are rounded up to multiples of this, so it must stay a power of two.
@@ -20,7 +20,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
 
   #region Construction
 
-  public ScriptWriter2(string targetPath, string fileName, bool useSeparateFile, Encoding encoding,
+  public FileScriptWriter(string targetPath, string fileName, bool useSeparateFile, Encoding encoding,
     bool append, bool saveInZip, object zipFile)
   {
     if (string.IsNullOrEmpty(fileName))
@@ -55,10 +55,10 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
   }
 
   /// <summary>
-  /// Initializes a new instance of the <see cref="ScriptWriter2"/> class.
+  /// Initializes a new instance of the <see cref="FileScriptWriter"/> class.
   /// </summary>
   /// <param name="textWriter">The text writer.</param>
-  public ScriptWriter2(TextWriter textWriter)
+  public FileScriptWriter(TextWriter textWriter)
   {
     if (textWriter == null)
       throw new System.ArgumentNullException("textWriter");
@@ -275,7 +275,7 @@ internal sealed partial class ScriptWriter2 : ScriptWriter, IDisposable
     this.lineChars = 0;
   }
 
-  public override void EndBatch2()
+  public override void CompleteStatement()
   {
     if (this.lineChars > 0)
     {

@@ -5,9 +5,9 @@ using System.Text;
 using System.Threading;
 
 /// <summary>
-/// The state of <see cref="ScriptWriter2"/>: output target, the buffer ring and the progress counters.
+/// The state of <see cref="FileScriptWriter"/>: output target, the buffer ring and the progress counters.
 /// </summary>
-internal sealed partial class ScriptWriter2
+internal sealed partial class FileScriptWriter
 {
   // Output target.
   private string outputFolder;

@@ -503,7 +503,7 @@ public sealed class TableType : DataTypeBase
 		}
 	}
 
-	internal SqlTable GetOwner2()
+	internal SqlTable GetTable()
 	{
 		return table;
 	}
@@ -511,7 +511,7 @@ public sealed class TableType : DataTypeBase
 	/// <summary>
 	/// Replaces the inner table; afterwards Id and all collection parts read from the new table.
 	/// </summary>
-	internal void SetOwner(SqlTable value)
+	internal void SetTable(SqlTable value)
 	{
 		table = value;
 	}

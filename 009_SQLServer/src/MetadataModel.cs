@@ -242,15 +242,15 @@ public sealed class SqlTable : SchemaObject, IDbTableEntity
 	private IDbEntityCollection statistics;
 
 	/// <summary>
-	/// -1 marks "no id set". SetSchemaId2 also clears the cached name and object, so they cannot go
+	/// -1 marks "no id set". SetFileGroupId also clears the cached name and object, so they cannot go
 	/// on describing an older id.
 	/// </summary>
 	private	int fileGroupId = -1;
 	private string fileGroupName;
 	private SqlContainedObject fileGroup;
 
-	internal int SchemaId { get { return fileGroupId; } }
-	internal void SetSchemaId2(int value) { fileGroupId = value; fileGroupName = null; fileGroup = null; }
+	internal int FileGroupId { get { return fileGroupId; } }
+	internal void SetFileGroupId(int value) { fileGroupId = value; fileGroupName = null; fileGroup = null; }
 
 	/// <summary>
 	/// Same convention as fileGroupId: -1 means unset, and SetOwnerId clears the cached filestream

@@ -218,8 +218,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             TableType tableType = (TableType)type;
             try
             {
-              if (tableType.GetOwner2() != null)
-                  state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)tableType.GetOwner2());
+              if (tableType.GetTable() != null)
+                  state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)tableType.GetTable());
             }
             catch (DbEntityNotFoundException)
             {

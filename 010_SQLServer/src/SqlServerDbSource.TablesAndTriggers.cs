@@ -113,7 +113,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	protected object LoadTables(LoadTask asyncTask_)
 	{
 		LoadContext taskData = LoadContext.GetContext(asyncTask_);
-		DbEntityCollection sqlSchemas = new DbEntityCollection();
+		DbEntityCollection tables = new DbEntityCollection();
 
 		SqlConnection connection = OpenConnection2();
 		try
@@ -225,7 +225,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 				// when there are no tables.
 				if (total == 0)
 				{
-					taskData.Schema.SetTables(sqlSchemas);
+					taskData.Schema.SetTables(tables);
 					return null; //Empty.
 				}
 
@@ -238,12 +238,12 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 						return null;
 					}
 
-					sqlSchemas.IsReadOnly = false;
+					tables.IsReadOnly = false;
 					while (reader.Read())
 					{
-						SqlTable sqlSchema = ReadTable(reader, isSql2000, isSql2005, isSql2008);
-						sqlSchema.Parent = taskData.Schema;
-						sqlSchemas.Add(sqlSchema);
+						SqlTable table = ReadTable(reader, isSql2000, isSql2005, isSql2008);
+						table.Parent = taskData.Schema;
+						tables.Add(table);
 						ProgressTracker.SetProgress(asyncTask_, ++part / (float)total);
 						if ((asyncTask_.State == TaskState.Cancelled))
 						{
@@ -261,10 +261,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
 		// The collection is locked and published only after every row is read. Stopping midway
 		// leaves the database's tables unset.
-		sqlSchemas.IsReadOnly = true;
-		taskData.Schema.SetTables(sqlSchemas);
-		taskData.AddEntities(ColumnKeySet.Routine, sqlSchemas);
-		taskData.AddEntities(ColumnKeySet.Constraint, sqlSchemas);
+		tables.IsReadOnly = true;
+		taskData.Schema.SetTables(tables);
+		taskData.AddEntities(ColumnKeySet.Routine, tables);
+		taskData.AddEntities(ColumnKeySet.Constraint, tables);
 
 		return null;
 	}
@@ -360,66 +360,66 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	protected SqlTable ReadTable(SqlDataReader reader, bool isSql2000, bool isSql2005, bool isSql2008)
 	{
 		int i = 0;
-		SqlTable sqlSchema = new SqlTable();
-		sqlSchema.SetServerInfo(Context);
+		SqlTable table = new SqlTable();
+		table.SetServerInfo(Context);
 
-		sqlSchema.SetSchemaId(Convert.ToInt32(reader.GetValue(i++)));
-		sqlSchema.ID = Convert.ToInt32(reader.GetValue(i++));
-		sqlSchema.SetSchemaName(reader.GetString(i++));
-		sqlSchema.Name = reader.GetString(i++);
+		table.SetSchemaId(Convert.ToInt32(reader.GetValue(i++)));
+		table.ID = Convert.ToInt32(reader.GetValue(i++));
+		table.SetSchemaName(reader.GetString(i++));
+		table.Name = reader.GetString(i++);
 
 		// The fifth column is read as a bit set whose bits 0x01, 0x02 and 0x80 give the published,
 		// sync-subscribed and merge-published flags.
 		if (isSql2000)
 		{
 			int status = Convert.ToInt32(reader.GetValue(i++));
-			sqlSchema.SetIsPublished((status & 0x01) == 0 ? false : true);
-			sqlSchema.SetIsSyncTranSubscribed((status & 0x02) == 0 ? false : true);
-			sqlSchema.SetIsMergePublished((status & 0x80) == 0 ? false : true);
+			table.SetIsPublished((status & 0x01) == 0 ? false : true);
+			table.SetIsSyncTranSubscribed((status & 0x02) == 0 ? false : true);
+			table.SetIsMergePublished((status & 0x80) == 0 ? false : true);
 		}
 		else
 		{
 			// Nullable columns still advance the index when NULL, so every later column is read at
 			// its own position.
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetEntityId(Convert.ToInt32(reader.GetValue(i++)));
+				table.SetEntityId(Convert.ToInt32(reader.GetValue(i++)));
 			else
 				i++;
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetCreateDate(Convert.ToDateTime(reader.GetValue(i)));
+				table.SetCreateDate(Convert.ToDateTime(reader.GetValue(i)));
 			i++;
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetModifyDate(Convert.ToDateTime(reader.GetValue(i)));
+				table.SetModifyDate(Convert.ToDateTime(reader.GetValue(i)));
 			i++;
-			sqlSchema.SetIsPublished(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetIsSchemaPublished(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetIsPublished(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetIsSchemaPublished(Convert.ToBoolean(reader.GetValue(i++)));
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetSchemaId2(Convert.ToInt32(reader.GetValue(i++)));
+				table.SetFileGroupId(Convert.ToInt32(reader.GetValue(i++)));
 			else
 				i++;
 			if (!reader.IsDBNull(i))
-				sqlSchema.SetOwnerId(Convert.ToInt32(reader.GetValue(i++)));
+				table.SetOwnerId(Convert.ToInt32(reader.GetValue(i++)));
 			else
 				i++;
-			sqlSchema.SetLockOnBulkLoad(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetUsesAnsiNulls(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetIsReplicated(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetHasReplicationFilter(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetIsMergePublished(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetIsSyncTranSubscribed(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetHasUncheckedAssemblyData(Convert.ToBoolean(reader.GetValue(i++)));
-			sqlSchema.SetTextInRowLimit(Convert.ToInt32(reader.GetValue(i++)));
-			sqlSchema.SetLargeValueTypesOutOfRow(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetLockOnBulkLoad(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetUsesAnsiNulls(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetIsReplicated(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetHasReplicationFilter(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetIsMergePublished(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetIsSyncTranSubscribed(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetHasUncheckedAssemblyData(Convert.ToBoolean(reader.GetValue(i++)));
+			table.SetTextInRowLimit(Convert.ToInt32(reader.GetValue(i++)));
+			table.SetLargeValueTypesOutOfRow(Convert.ToBoolean(reader.GetValue(i++)));
 
 			// Only the 2008-and-later query has these two extra columns. The lock escalation
 			// number is cast straight to ExecutionState.
 			if (!isSql2005)
 			{
-				sqlSchema.SetIsTrackedByCdc(Convert.ToBoolean(reader.GetValue(i++)));
-				sqlSchema.SetLockEscalation((ExecutionState)Convert.ToInt32(reader.GetValue(i++)));
+				table.SetIsTrackedByCdc(Convert.ToBoolean(reader.GetValue(i++)));
+				table.SetLockEscalation((ExecutionState)Convert.ToInt32(reader.GetValue(i++)));
 			}
 		}
-		return sqlSchema;
+		return table;
 	}
 
 	/// <summary>

@@ -30,7 +30,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
                 // A table type whose table is not in the cache stops the whole step with an
                 // exception instead of being left unbound.
                 if (tables.TryGetValue(tableType.Id, out table))
-                    tableType.SetOwner((SqlTable)table);
+                    tableType.SetTable((SqlTable)table);
                 else
                     throw new DbEntityNotFoundException(tableType.Id, string.Format("The internal table for table type with ID={0} could not be found.", tableType.Id));
             }

@@ -230,14 +230,14 @@ public sealed class FileTracer: ITracer, IDisposable
   /// <summary>
   /// Gets the name of the currently opened output file or <b>null</b> if the output stream is not the file.
   /// </summary>
-  public string FilePath2
+  public string FilePath
   {
     get { return tracedfileName; }
   }
 
   string ITracer.FilePath
   {
-    get { return FilePath2; }
+    get { return FilePath; }
   }
 
   /// <summary>
@@ -252,7 +252,7 @@ public sealed class FileTracer: ITracer, IDisposable
   /// <summary>
   /// Gets the last events output.
   /// </summary>
-  public string LastEvents2
+  public string LastEvents
   {
     get
     {
@@ -267,7 +267,7 @@ public sealed class FileTracer: ITracer, IDisposable
 
   string ITracer.LastEvents
   {
-    get { return LastEvents2; }
+    get { return LastEvents; }
   }
 
   /// <summary>

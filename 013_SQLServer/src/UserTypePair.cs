@@ -72,7 +72,7 @@ public sealed class UserTypePair : EntityPair<DataTypeBase>, ISyncPair
     if (base.Source.GetTypeCategory() == ColumnRole.Table2)
     {
       TableType tableType = (TableType) base.Source;
-      SqlTable table = tableType.GetOwner2();
+      SqlTable table = tableType.GetTable();
       TableScript tableScript = new TableScript(table);
       // All columns are always added; constraint groups are added only when their part was loaded.
       foreach (SqlColumn column in table.Columns)

@@ -1,5 +1,5 @@
 // Plain stand-in for the remote backup/restore service that BackupJob (-bD DS) and
-// DatabaseRestorer (remote mode) talk to over TCP with 011's BinaryMessage format.
+// DatabaseRestorer (remote mode) talk to over TCP with the BinaryMessage format of Devart.
 // Usage: BackupService [--port N] [--log FILE]   (port 0 = a free port; prints "listening on PORT")
 using System;
 using System.Collections.Generic;

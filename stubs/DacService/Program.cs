@@ -1,4 +1,4 @@
-// Plain stand-in for the DAC import/export web service that 014's DACService client calls for
+// Plain stand-in for the DAC import/export web service that SqlAzureBackupEngine's DACService client calls for
 // -bD AS: POST {endpoint}/Export with an <ExportInput> XML body; the answer is the request id.
 // Usage: DacServiceStandIn [--port N] [--log FILE]   (port 0 = a free port; prints "listening on PORT")
 // The client finds it through AZBACKUP_DAC_ENDPOINT=http://127.0.0.1:PORT

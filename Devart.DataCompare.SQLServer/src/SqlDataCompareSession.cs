@@ -887,7 +887,7 @@ namespace Devart.DataCompare.SQLServer
             pair.Result.storedKinds = storeResults;
             pair.Result.countedKinds = accountResults;
 
-            pair.UnmatchedKeyPolicyImplementation = new DataSynchronizer(
+            pair.Synchronizer = new DataSynchronizer(
               pair.ColumnsIndexCount,
               pair.ColumnsCompareCount,
               pair.ColumnsOtherCount,
@@ -904,7 +904,7 @@ namespace Devart.DataCompare.SQLServer
               pair.Progress);
 
             pair.Progress.CurrentState = TaskState.Running;
-            pair.UnmatchedKeyPolicyImplementation.Merge();
+            pair.Synchronizer.Merge();
 
             // Stops the readers when the comparison ended because of a cancel, so the waits below
             // can return.
@@ -946,7 +946,7 @@ namespace Devart.DataCompare.SQLServer
         }
         finally
         {
-          pair.UnmatchedKeyPolicyImplementation = null;
+          pair.Synchronizer = null;
           // In scripting mode the source command is kept on the pair; in every other case both
           // commands are cleared.
           if (!((SqlTablePair)pair.Pair).Owner.OptionsStorage.ScriptingMode.Get(pair.Pair))
@@ -1060,8 +1060,8 @@ namespace Devart.DataCompare.SQLServer
 
     private void AbortPairComparison(ComparePair pair)
     {
-      if (pair.UnmatchedKeyPolicyImplementation != null)
-        pair.UnmatchedKeyPolicyImplementation.Cancel();
+      if (pair.Synchronizer != null)
+        pair.Synchronizer.Cancel();
       if (pair.Source.Command != null)
         ((LiveDbSelectCommand)pair.Source.Command).Cancel();
       if (pair.Target.Command != null)

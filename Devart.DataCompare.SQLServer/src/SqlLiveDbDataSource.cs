@@ -377,7 +377,7 @@ namespace Devart.DataCompare.SQLServer
 
     SqlConnection ISqlScriptTarget.GetConnection()
     {
-      return base.OpenConnection2();
+      return base.OpenConnection();
     }
 
     SqlConnection ISqlScriptTarget.GetConnection(string initialDatabase)
@@ -534,7 +534,7 @@ namespace Devart.DataCompare.SQLServer
       // therefore leaves it null instead of partly filled.
       queryInfo.Columns = null;
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         // A cancelled task returns null without assigning Columns, so the query keeps a null
@@ -880,7 +880,7 @@ namespace Devart.DataCompare.SQLServer
       // Read table
 
       global::SqlTable table;
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -985,7 +985,7 @@ namespace Devart.DataCompare.SQLServer
       lock (job.Data.SyncRoot)
         table = (global::SqlTable)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1031,7 +1031,7 @@ namespace Devart.DataCompare.SQLServer
       DbModel.DbEntityCollection indexes = (DbModel.DbEntityCollection)table.Indexes;
       DbModel.DbEntityCollection uniqueKeys = (DbModel.DbEntityCollection)table.UniqueKeys;
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1201,7 +1201,7 @@ namespace Devart.DataCompare.SQLServer
       if (!hasIndexes)
         return null;
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1276,7 +1276,7 @@ namespace Devart.DataCompare.SQLServer
       lock (job.Data.SyncRoot)
         table = (global::SqlTable)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1426,7 +1426,7 @@ namespace Devart.DataCompare.SQLServer
 
       // Read view
       global::ViewEntity view;
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1522,7 +1522,7 @@ namespace Devart.DataCompare.SQLServer
       lock (job.Data.SyncRoot)
         view = (global::ViewEntity)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1565,7 +1565,7 @@ namespace Devart.DataCompare.SQLServer
       lock (job.Data.SyncRoot)
         view = (global::ViewEntity)job.Data[0];
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1642,7 +1642,7 @@ namespace Devart.DataCompare.SQLServer
       if (indexes.Count == 0)
         return null;
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1734,7 +1734,7 @@ namespace Devart.DataCompare.SQLServer
       else
         return -1;
 
-      SqlConnection conn = base.OpenConnection2();
+      SqlConnection conn = base.OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -1804,7 +1804,7 @@ namespace Devart.DataCompare.SQLServer
           }
           #endregion
 
-          SqlConnection conn = base.OpenConnection2();
+          SqlConnection conn = base.OpenConnection();
           try
           {
             using (SqlCommand cmd = conn.CreateCommand())
@@ -1849,7 +1849,7 @@ namespace Devart.DataCompare.SQLServer
         if (tablesDict.Count == 0)
           return result;
 
-        SqlConnection conn = base.OpenConnection2();
+        SqlConnection conn = base.OpenConnection();
         try
         {
           using (SqlCommand cmd = conn.CreateCommand())

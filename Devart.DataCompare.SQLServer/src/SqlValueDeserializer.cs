@@ -559,10 +559,10 @@ namespace Devart.DataCompare.SQLServer
   }
   #endregion
 
-  #region Deserializers for bit type
+  #region Deserializers for bigint type
 
   /// <summary>
-  /// Holds a raw 8-byte long. The region name says bit, but this class reads a 64-bit value.
+  /// Holds a raw 8-byte long.
   /// </summary>
   unsafe internal sealed class SqlDeserializer_BigInt : SqlValueDeserializer
   {

@@ -20,7 +20,7 @@ using Devart.Compare;
     internal int ColumnsOtherCount;
     internal List<IPair> KeyIndexColumns;
     internal ValueComparer[] KeyColumnComparers;
-    internal DataSynchronizer UnmatchedKeyPolicyImplementation;
+    internal DataSynchronizer Synchronizer;
 
     internal ComparePair(IPair tablePair)
     {

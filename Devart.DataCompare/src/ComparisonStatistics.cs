@@ -17,11 +17,11 @@ public sealed class ComparisonStatistics
   /// <summary>
   /// Counts table pairs in the Complete state, whether or not their data differ.
   /// </summary>
-  internal int equalCount;
+  internal int comparedCount;
   internal int failedCount;
   internal int skippedCount;
   /// <summary>
-  /// identicalCount plus differentCount equals equalCount after a recalculation.
+  /// identicalCount plus differentCount equals comparedCount after a recalculation.
   /// </summary>
   internal int identicalCount;
   internal int differentCount;
@@ -70,9 +70,9 @@ public sealed class ComparisonStatistics
   /// <summary>
   /// Gets the number of table pairs compared successfully.
   /// </summary>
-  public int GetEqualCount()
+  public int GetComparedCount()
   {
-    return equalCount;
+    return comparedCount;
   }
 
   /// <summary>

@@ -133,7 +133,7 @@ public sealed class DataCompareResult : IList<TableCompareResult>, IDisposable
   /// </summary>
   private void RecalcStatistics()
   {
-    this.statistics.equalCount = 0;
+    this.statistics.comparedCount = 0;
     this.statistics.failedCount = 0;
     this.statistics.skippedCount = 0;
     this.statistics.identicalCount = 0;
@@ -152,7 +152,7 @@ public sealed class DataCompareResult : IList<TableCompareResult>, IDisposable
       switch (result.GetState())
       {
         case TaskState.Completed:
-          statistics.equalCount++;
+          statistics.comparedCount++;
           break;
         case TaskState.Faulted:
           statistics.failedCount++;

@@ -61,7 +61,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     // it under the "columns" key and iterate it, even when it stays empty.
     tasksCustomData["columns"] = columns;
 
-    SqlConnection connection = OpenConnection2();
+    SqlConnection connection = OpenConnection();
     try
     {
       if ((asyncTask.State == TaskState.Cancelled))

@@ -166,7 +166,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   #region Work with connection objects
 
-  internal SqlConnection OpenConnection2()
+  internal SqlConnection OpenConnection()
   {
     SqlConnection sqlConnection = null;
     bool flag = false;
@@ -220,7 +220,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   internal void ReleaseConnection(SqlConnection sqlConnection)
   {
-    // The shared connection was locked by OpenConnection2 and stays open for reuse. Any other
+    // The shared connection was locked by OpenConnection and stays open for reuse. Any other
     // connection is owned by the caller and is closed here.
     if (ReferenceEquals(sqlConnection, connection))
     {
@@ -289,7 +289,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
   private void OnStateChange(object sender, StateChangeEventArgs e)
   {
-    // Any transition out of Open forces session setup to run again on the next OpenConnection2.
+    // Any transition out of Open forces session setup to run again on the next OpenConnection.
     if ((e.CurrentState & ConnectionState.Open) != ConnectionState.Open)
       IsInitialized = false;
   }
@@ -327,7 +327,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     // On Azure, logins are visible only from master, and the shared connection cannot switch
     // there. So a separate connection is created, and it is closed rather than released in the
     // finally block.
-    SqlConnection connection = isSQLAzure ? CreateConnectionForDatabase("master") : OpenConnection2();
+    SqlConnection connection = isSQLAzure ? CreateConnectionForDatabase("master") : OpenConnection();
 
     try
     {
@@ -553,7 +553,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     LoadContext context = LoadContext.GetContext(task);
     SqlDatabase database = context.Schema;
-    SqlConnection connection = OpenConnection2();
+    SqlConnection connection = OpenConnection();
 
     try
     {
@@ -718,7 +718,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     LoadContext context = LoadContext.GetContext(task);
     SqlDatabase database = context.Schema;
-    SqlConnection connection = OpenConnection2();
+    SqlConnection connection = OpenConnection();
 
     try
     {
@@ -885,7 +885,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     if (isLegacyServer) throw new NotImplementedException();
 
     LoadContext context = LoadContext.GetContext(task);
-    SqlConnection connection = OpenConnection2();
+    SqlConnection connection = OpenConnection();
 
     try
     {

@@ -255,7 +255,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
       // The connection is released in the finally block on every path, including the early returns
       // taken when the task is aborted.
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         if ((task.State == TaskState.Cancelled))
@@ -440,7 +440,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // even when no rows were returned.
       context["fkcolumns"] = fkcolumnsByTableID;
 
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         if ((task.State == TaskState.Cancelled))

@@ -21,7 +21,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 		context["indexes"] = indexes;
 		var constraints = new DbEntityCollection();
 		constraints.IsReadOnly = false;
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try {
 			if((task.State == TaskState.Cancelled))
 				return null;
@@ -241,7 +241,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
 		context["indexescolumns"] = indexColumns;
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try {
 			if((task.State == TaskState.Cancelled))
 				return null;
@@ -343,7 +343,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 		LoadContext context = LoadContext.GetContext(task);
 		var fullTextIndexes = new Dictionary<int, FullTextIndex>();
 		context["ftindexes"] = fullTextIndexes;
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try {
 			if((task.State == TaskState.Cancelled))
 				return null;

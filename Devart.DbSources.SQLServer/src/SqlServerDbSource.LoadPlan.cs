@@ -793,7 +793,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     Dictionary<int, DbEntityCollection> statistics = new Dictionary<int, DbEntityCollection>();
     state["statistics"] = (object)statistics;
 
-    SqlConnection cnn = OpenConnection2();
+    SqlConnection cnn = OpenConnection();
     try
     {
       if ((async.State == TaskState.Cancelled))
@@ -967,7 +967,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     Dictionary<int, Dictionary<int, DbEntityCollection>> statisticColumns = new Dictionary<int, Dictionary<int, DbEntityCollection>>();
     state["statscolumns"] = (object)statisticColumns;
 
-    SqlConnection cnn = OpenConnection2();
+    SqlConnection cnn = OpenConnection();
     try
     {
       if ((async.State == TaskState.Cancelled))

@@ -212,13 +212,13 @@ using Devart.DbSources.SQLServer;
 		}
 		protected static readonly string ObjectIdColumn = "ObjectID";
 		private static readonly string InstanceNameKey = "instance_name";
-		private static readonly string ServerCapabilities = "instance_id";
+		private static readonly string InstanceIdParameter = "instance_id";
 		private object LoadRoutines(LoadTask task) {
 			bool flag = SqlServerVersions.IsSql2000(this.serverInfo2.Version);
 			Dictionary<long, DbEntity> dictionary = new Dictionary<long, DbEntity>();
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			SqlDatabase database = cxt.Schema;
-			SqlConnection sqlConnection = this.OpenConnection2();
+			SqlConnection sqlConnection = this.OpenConnection();
 			try {
 				// Cancellation is checked after the connection opens, after the count, after the
 				// reader opens and after each row. A cancelled load returns null and leaves the
@@ -317,7 +317,7 @@ using Devart.DbSources.SQLServer;
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
 			cxt["parameters"] = dictionary;
-			SqlConnection sqlConnection = this.OpenConnection2();
+			SqlConnection sqlConnection = this.OpenConnection();
 			try {
 				if ((task.State == TaskState.Cancelled)) {
 					return null;
@@ -562,7 +562,7 @@ using Devart.DbSources.SQLServer;
 		private object LoadModuleDefinitions(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			DefinitionCache definitions = cxt.Definitions;
-			SqlConnection sqlConnection = this.OpenConnection2();
+			SqlConnection sqlConnection = this.OpenConnection();
 			try {
 				if ((task.State == TaskState.Cancelled)) {
 					return null;
@@ -656,7 +656,7 @@ using Devart.DbSources.SQLServer;
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = new Dictionary<int, DbEntityCollection>();
 			cxt["default_constraints"] = dictionary;
-			SqlConnection sqlConnection = this.OpenConnection2();
+			SqlConnection sqlConnection = this.OpenConnection();
 			try {
 				if ((task.State == TaskState.Cancelled)) {
 					return null;

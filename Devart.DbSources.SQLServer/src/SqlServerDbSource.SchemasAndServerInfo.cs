@@ -514,7 +514,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     LoadContext taskInfo = LoadContext.GetContext(task);
     SqlDatabase source = taskInfo.Schema;
 
-    SqlConnection connection = this.OpenConnection2();
+    SqlConnection connection = this.OpenConnection();
     try
     {
       if ((task.State == TaskState.Cancelled))
@@ -630,7 +630,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   protected object LoadSequences(LoadTask task)
   {
     SqlDatabase source = (SqlDatabase)task.Items[0];
-    SqlConnection connection = this.OpenConnection2();
+    SqlConnection connection = this.OpenConnection();
     try
     {
       if ((task.State == TaskState.Cancelled))
@@ -831,7 +831,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     bool isSingleUser;
     int maxConnections;
 
-    SqlConnection connection = this.OpenConnection2();
+    SqlConnection connection = this.OpenConnection();
     try
     {
       if ((task.State == TaskState.Cancelled))
@@ -1004,7 +1004,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   /// </summary>
   protected object LoadCollationNames(LoadTask task)
   {
-    SqlConnection connection = this.OpenConnection2();
+    SqlConnection connection = this.OpenConnection();
     try
     {
       if ((task.State == TaskState.Cancelled))

@@ -169,7 +169,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// </summary>
   protected object LoadFileGroups(LoadTask task) {
     LoadContext loadContext = LoadContext.GetContext((IAsyncTask) task);
-    SqlConnection sqlConnection = OpenConnection2();
+    SqlConnection sqlConnection = OpenConnection();
     try {
     if ((task.State == TaskState.Cancelled))
       return null;
@@ -252,7 +252,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
   /// </summary>
   protected object LoadPartitions(LoadTask task) {
     LoadContext loadContext = LoadContext.GetContext((IAsyncTask) task);
-    SqlConnection sqlConnection = OpenConnection2();
+    SqlConnection sqlConnection = OpenConnection();
     try {
     if ((task.State == TaskState.Cancelled))
       return null;
@@ -394,7 +394,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
       owner.Data[84] = indexProperties;
     }
 
-    SqlConnection sqlConnection = OpenConnection2();
+    SqlConnection sqlConnection = OpenConnection();
     try {
     if ((task.State == TaskState.Cancelled))
       return null;

@@ -108,7 +108,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
       LoadContext exportData = LoadContext.GetContext(asyncAction);
       SqlDatabase database = exportData.Schema;
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         if ((asyncAction.State == TaskState.Cancelled))
@@ -241,7 +241,7 @@ WHERE is_ms_shipped = 0";
       // The dictionary is registered before any early return. LinkCheckConstraints can then always
       // fetch it, and it is empty if the load was stopped or found no rows.
       context["check_constraints"] = checkConstraintList;
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         if ((asyncAction.State == TaskState.Cancelled))
@@ -429,7 +429,7 @@ ORDER BY parent_object_id, parent_column_id";
 
       // GetInfo runs before the version checks so that serverInfo2 and serverInfo are populated.
       GetInfo();
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -660,7 +660,7 @@ FROM sys.databases WITH (NOLOCK)";
     private object LoadDatabaseEdition(LoadTask asyncAction)
     {
       SqlDatabase db = LoadContext.GetContext(asyncAction).Schema;
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         using (SqlCommand cmd = conn.CreateCommand())
@@ -730,7 +730,7 @@ FROM sys.databases WITH (NOLOCK)";
 
     protected object LoadDatabases(LoadTask asyncAction)
     {
-      SqlConnection conn = OpenConnection2();
+      SqlConnection conn = OpenConnection();
       try
       {
         if ((asyncAction.State == TaskState.Cancelled))

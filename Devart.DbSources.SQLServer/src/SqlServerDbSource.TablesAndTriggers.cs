@@ -15,7 +15,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 	/// </summary>
 	protected object ReadBackupDirectory(LoadTask asyncTask)
 	{
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try
 		{
 			if ((asyncTask.State == TaskState.Cancelled))
@@ -51,7 +51,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 							"EXEC master.dbo.xp_instance_regread N'HKEY_LOCAL_MACHINE', @reg_key, N'BackupDirectory', @directory output\r\n" +
 							"SELECT @directory";
 					}
-					command.Parameters.AddWithValue(ServerCapabilities, instanceName);
+					command.Parameters.AddWithValue(InstanceIdParameter, instanceName);
 				}
 				else
 				{
@@ -115,7 +115,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		LoadContext taskData = LoadContext.GetContext(asyncTask_);
 		DbEntityCollection tables = new DbEntityCollection();
 
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try
 		{
 			if ((asyncTask_.State == TaskState.Cancelled))
@@ -275,7 +275,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		DbEntityCollection procedures = new DbEntityCollection();
 		procedures.IsReadOnly = false;
 
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try
 		{
 			if ((asyncTask_.State == TaskState.Cancelled))
@@ -500,7 +500,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		ctx["groupped_triggers"] = grouped;
 		ctx["triggers"] = all;
 
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try
 		{
 			if ((asyncTask_.State == TaskState.Cancelled))
@@ -752,7 +752,7 @@ ORDER BY tr.parent_id ASC";
 		SqlDatabase database = ctx.Schema;
 		Dictionary<int, SqlModule> triggers = (Dictionary<int, SqlModule>)ctx["triggers"];
 
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try
 		{
 			if ((asyncTask_.State == TaskState.Cancelled))
@@ -906,7 +906,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		LoadContext ctx = LoadContext.GetContext(asyncTask_);
 
 		DbEntityCollection userTypes = new DbEntityCollection();
-		SqlConnection connection = OpenConnection2();
+		SqlConnection connection = OpenConnection();
 		try
 		{
 			if ((asyncTask_.State == TaskState.Cancelled))

@@ -289,7 +289,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
         LoadContext context = LoadContext.GetContext(task);
         DbEntityCollection views = new DbEntityCollection();
-        SqlConnection sqlConnection = this.OpenConnection2();
+        SqlConnection sqlConnection = this.OpenConnection();
         try
         {
             if ((task.State == TaskState.Cancelled))
@@ -466,7 +466,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     protected object LoadXmlSchemaCollections(LoadTask task)
     {
         LoadContext context = LoadContext.GetContext(task);
-        SqlConnection sqlConnection = this.OpenConnection2();
+        SqlConnection sqlConnection = this.OpenConnection();
         try
         {
             if ((task.State == TaskState.Cancelled))

@@ -63,7 +63,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
             DependencyCollector sourceCollector = (DependencyCollector)null;
             // The connection is handed back in finally even if building or running the collector
             // throws.
-            SqlConnection sourceConnection = ((SqlSchemaSource)this.source).OpenConnection2();
+            SqlConnection sourceConnection = ((SqlSchemaSource)this.source).OpenConnection();
             try
             {
                 sourceCollector = new DependencyCollector(sourceConnection, pair.Source);
@@ -80,7 +80,7 @@ public sealed class DatabaseComparison : ICloneable, IDisposable
         if (pair.Target == null)
             return;
         DependencyCollector targetCollector = (DependencyCollector)null;
-        SqlConnection targetConnection = ((SqlSchemaSource)this.target).OpenConnection2();
+        SqlConnection targetConnection = ((SqlSchemaSource)this.target).OpenConnection();
         try
         {
             targetCollector = new DependencyCollector(targetConnection, pair.Target);

@@ -84,7 +84,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
     }
 
     if (string.IsNullOrEmpty(database)) {
-      _connection = _liveSource.OpenConnection2();
+      _connection = _liveSource.OpenConnection();
     }
     else {
       // When switching to a named database, the owner's connection is closed and a new one is

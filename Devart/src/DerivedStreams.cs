@@ -590,7 +590,7 @@ public sealed partial class LinearStreamReader : Stream
 
   // Last buffer, from which current character is read now
   private ReadBuffer _lastBuffer;
-  private int _charIndex;
+  private int _bufferOffset;
   #endregion
 
   #region Constructors
@@ -693,7 +693,7 @@ public sealed partial class LinearStreamReader : Stream
       }
       else
       {
-        return _lastBuffer.Offset + _charIndex;
+        return _lastBuffer.Offset + _bufferOffset;
       }
     }
     set

@@ -15,7 +15,7 @@ public sealed partial class LinearStreamReader
     int read = 0;
     while (count > 0)
     {
-      if (_lastBuffer == null || _charIndex == _lastBuffer.Count)
+      if (_lastBuffer == null || _bufferOffset == _lastBuffer.Count)
       {
         if (_lastBuffer != null)
         {
@@ -24,21 +24,21 @@ public sealed partial class LinearStreamReader
           _lastBuffer.MarkEmpty();
         }
         _lastBuffer = GetFilledBuffer();
-        _charIndex = 0;
+        _bufferOffset = 0;
         if (_lastBuffer.Error != null)
           throw new IOException(_lastBuffer.Error.Message, _lastBuffer.Error);
         continue;
       }
 
-      int n = Math.Min(count, _lastBuffer.Count - _charIndex);
-      fixed (byte* src = &_lastBuffer.Data[_charIndex], dest = &buffer[offset])
+      int n = Math.Min(count, _lastBuffer.Count - _bufferOffset);
+      fixed (byte* src = &_lastBuffer.Data[_bufferOffset], dest = &buffer[offset])
       {
         if (IntPtr.Size == 8)
           MemCopy64(src, dest, n);
         else
           MemCopy(src, dest, n);
       }
-      _charIndex += n;
+      _bufferOffset += n;
       offset += n;
       count -= n;
       read += n;

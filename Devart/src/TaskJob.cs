@@ -113,7 +113,7 @@ public sealed partial class TaskJob : IAsyncTask
   /// <summary>
   /// Returns the first task in the <b>Faulted</b> state when the job itself is in the <b>Faulted</b> state; otherwise <b>null</b>.
   /// </summary>
-  public AsyncTask GetFailedTask
+  public AsyncTask FailedTask
   {
     get
     {
@@ -136,7 +136,7 @@ public sealed partial class TaskJob : IAsyncTask
   /// <summary>
   /// Returns all tasks in the <b>Faulted</b> state when the job itself is in the <b>Faulted</b> state; otherwise <b>null</b>.
   /// </summary>
-  public IList<AsyncTask> Run
+  public IList<AsyncTask> FailedTasks
   {
     get
     {
@@ -272,7 +272,7 @@ public sealed partial class TaskJob : IAsyncTask
         throw new InvalidOperationException("The job has no tasks.");
 
       // Reset the dependency counters of all tasks
-      PreservePreviousIntencity();
+      ResetDependencyCounters();
       taskState = TaskState.Running;
 
       for (int i = 0; i < tasks.Count; i++)
@@ -332,7 +332,7 @@ public sealed partial class TaskJob : IAsyncTask
   {
     get
     {
-      AsyncTask task = this.GetFailedTask;
+      AsyncTask task = this.FailedTask;
       return task == null ? null : task.Error;
     }
   }
@@ -473,7 +473,7 @@ public sealed partial class TaskJob : IAsyncTask
   /// <summary>
   /// Resets the dependency counters and the visited flags of all tasks.
   /// </summary>
-  private void PreservePreviousIntencity()
+  private void ResetDependencyCounters()
   {
     for (int i = 0; i < tasks.Count; i++)
     {
@@ -494,7 +494,7 @@ public sealed partial class TaskJob : IAsyncTask
   {
     // Reuses the scheduling counters: Pending holds the number of dependencies and Resolved counts
     // those already released.
-    PreservePreviousIntencity();
+    ResetDependencyCounters();
 
     Queue<TaskNode> queue = new Queue<TaskNode>(tasks);
     int nodeCount = tasks.Count;

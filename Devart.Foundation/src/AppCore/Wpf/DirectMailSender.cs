@@ -11,14 +11,14 @@ namespace Devart.AppCore.Wpf {
     /// </summary>
     internal static class DirectMailSender {
 
-        internal static void Send(string smtpServer, int smtpPort, string mailToAddress, string mailFromAddress, string subject, string message, IList<string> attachments) {
+        internal static void Send(string smtpServer, int smtpPort, string mailToAddress, string mailToName, string subject, string message, IList<string> attachments) {
             if (string.IsNullOrEmpty(smtpServer)) {
                 throw new ArgumentNullException("smtpServer");
             }
             if (string.IsNullOrEmpty(mailToAddress)) {
                 throw new ArgumentNullException("mailToAddress");
             }
-            // The recipient address is used as both sender and recipient. The mailFromAddress
+            // The recipient address is used as both sender and recipient. The mailToName
             // parameter is not read.
             using (MailMessage m = new MailMessage(mailToAddress, mailToAddress, subject, message)) {
                 if (attachments != null && attachments.Count > 0) {

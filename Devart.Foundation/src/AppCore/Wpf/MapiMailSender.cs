@@ -11,7 +11,7 @@ namespace Devart.AppCore.Wpf {
     /// </summary>
     internal static class MapiMailSender {
 
-        internal static void Send(string mailToAddress, string mailFromAddress, string subject, string message, IList<string> attachments, IntPtr parentWnd) {
+        internal static void Send(string mailToAddress, string mailToName, string subject, string message, IList<string> attachments, IntPtr parentWnd) {
             if (string.IsNullOrEmpty(mailToAddress)) {
                 throw new ArgumentNullException("mailToAddress");
             }
@@ -41,9 +41,9 @@ namespace Devart.AppCore.Wpf {
                 // Prepare mapi structures
                 recipTo.Address = Marshal("SMTP:" + mailToAddress, enc);
                 pointersToFree.Add(recipTo.Address);
-                // The recipient's display name is taken from mailFromAddress, which may be null.
+                // The recipient's display name is taken from mailToName, which may be null.
                 // Marshal turns null into IntPtr.Zero.
-                recipTo.Name = Marshal(mailFromAddress, enc);
+                recipTo.Name = Marshal(mailToName, enc);
                 pointersToFree.Add(recipTo.Name);
                 //
                 msg.Subject = Marshal(subject, enc);

@@ -278,7 +278,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
 
-    Dictionary<int, IDbEntity> dataTypes = tasksCustomData.GetEntityCache(ColumnKeySet.Constraint);
+    Dictionary<int, IDbEntity> dataTypes = tasksCustomData.GetEntityCache(EntityKind.Constraint);
     // The entity cache is locked for the whole pass so that the lookups do not interleave with
     // other users of the same cache.
     lock (dataTypes)
@@ -326,7 +326,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
 
-    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(ColumnKeySet.Table);
+    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(EntityKind.Table);
     lock (defaults)
     {
       int fetchedTablesCount = 0;
@@ -361,7 +361,7 @@ ORDER BY c.object_id ASC, c.column_id ASC";
     LoadContext tasksCustomData = LoadContext.GetContext(asyncTask);
     Dictionary<int, DbEntityCollection> columns = (Dictionary<int, DbEntityCollection>)tasksCustomData["columns"];
 
-    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(ColumnKeySet.Routine);
+    Dictionary<int, IDbEntity> defaults = tasksCustomData.GetEntityCache(EntityKind.Routine);
     // The Default and Rule filters are read once. When a filter is off, those links are never
     // resolved, even for columns that have IDs.
     bool getDefault = tasksCustomData.Filters.IsAllowed("Default");

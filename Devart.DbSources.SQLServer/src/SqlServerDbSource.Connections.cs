@@ -597,11 +597,11 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           // Role owners may appear later in the name order than the role itself. They are kept as
           // IDs and resolved once all rows are read.
           Dictionary<DatabaseRole, long> roleToOwnerId = null;
-          DbEntityCollection schemas = new DbEntityCollection();
+          DbEntityCollection users = new DbEntityCollection();
           DbEntityCollection roles = new DbEntityCollection();
           DbEntityCollection databaseRoles = new DbEntityCollection();
 
-          schemas.IsReadOnly = false;
+          users.IsReadOnly = false;
           roles.IsReadOnly = false;
           databaseRoles.IsReadOnly = false;
 
@@ -629,9 +629,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             }
             else
             {
-              DatabaseUser schema = ReadDatabaseUser(reader, isLegacyServer);
-              schema.Parent = database;
-              schemas.Add(schema);
+              DatabaseUser user = ReadDatabaseUser(reader, isLegacyServer);
+              user.Parent = database;
+              users.Add(user);
             }
 
             ProgressTracker.SetProgress(task, (float)(++loaded) / (float)count);
@@ -643,17 +643,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             }
           }
 
-          if (schemas.Count > 0)
+          if (users.Count > 0)
           {
             foreach (KeyValuePair<DatabaseRole, long> pair in roleToOwnerId)
-              pair.Key.SetOwner((IPrincipal)schemas.GetEntityByID(pair.Value));
+              pair.Key.SetOwner((IPrincipal)users.GetEntityByID(pair.Value));
           }
 
-          schemas.IsReadOnly = true;
+          users.IsReadOnly = true;
           roles.IsReadOnly = true;
           databaseRoles.IsReadOnly = true;
 
-          database.SetUsers(schemas);
+          database.SetUsers(users);
           database.SetApplicationRoles(roles);
           database.SetDatabaseRoles(databaseRoles);
         }
@@ -676,9 +676,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
     // Principals are registered in the context only after the connection is released, for lookups
     // by later tasks such as permissions and owners.
-    context.AddEntities(ColumnKeySet.Principal, database.Users);
-    context.AddEntities(ColumnKeySet.Principal, database.ApplicationRoles);
-    context.AddEntities(ColumnKeySet.Principal, database.DatabaseRoles);
+    context.AddEntities(EntityKind.Principal, database.Users);
+    context.AddEntities(EntityKind.Principal, database.ApplicationRoles);
+    context.AddEntities(EntityKind.Principal, database.DatabaseRoles);
 
     return null;
   }
@@ -1020,7 +1020,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       case PermissionClass.MessageType:
         return null;
       case PermissionClass.ObjectOrColumn:
-        target = context.GetEntityByID<SqlObjectBase>(ColumnKeySet.Routine, majorId);
+        target = context.GetEntityByID<SqlObjectBase>(EntityKind.Routine, majorId);
 
         if ((target != null) && (minorId > 0))
         {

@@ -368,7 +368,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // point, so no partial set is added.
       foreach (var item in foreignKeysByTableID.Values)
       {
-        context.AddEntities(ColumnKeySet.Routine, item);
+        context.AddEntities(EntityKind.Routine, item);
       }
 
       return null;
@@ -380,7 +380,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 
       Dictionary<int, DbEntityCollection> fkeysByTableID = (Dictionary<int, DbEntityCollection>)context["foreignkeys"];
 
-      Dictionary<int, IDbEntity> tablesWithoutFkeys = context.GetEntityCache(ColumnKeySet.Constraint);
+      Dictionary<int, IDbEntity> tablesWithoutFkeys = context.GetEntityCache(EntityKind.Constraint);
 
       // The shared entity cache is locked for the whole pass so the set of tables cannot change
       // while keys are being attached.

@@ -172,7 +172,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 		}
 		// Constraints are only registered after a complete read; a cancelled read returns before
 		// this line and registers none.
-		context.AddEntities(ColumnKeySet.Routine, constraints);
+		context.AddEntities(EntityKind.Routine, constraints);
 		return null;
 	}
 
@@ -184,7 +184,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	protected object LinkIndexesToParents(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var indexes = (Dictionary<int, DbEntityCollection>)context["indexes"];
-		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
+		Dictionary<int, IDbEntity> parents = context.GetEntityCache(EntityKind.Constraint);
 		// The parent cache is locked for the whole pass because other load steps share it.
 		lock(parents) {
 			if(parents.Count == 0)
@@ -425,7 +425,7 @@ public partial class SqlServerDbSource: ISqlDbSourceInternal {
 	protected object AttachFullTextIndexes(LoadTask task) {
 		LoadContext context = LoadContext.GetContext(task);
 		var fullTextIndexes = (Dictionary<int, FullTextIndex>)context["ftindexes"];
-		Dictionary<int, IDbEntity> parents = context.GetEntityCache(ColumnKeySet.Constraint);
+		Dictionary<int, IDbEntity> parents = context.GetEntityCache(EntityKind.Constraint);
 		if(fullTextIndexes.Count == 0)
 			return null;
 		lock(parents) {

@@ -77,13 +77,13 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // are put into the Principal cache. This lets the tasks that do run still resolve principals
       // by id.
       if (targetDatabase.IsPartSupportedAndAvailable("Users"))
-        state.AddEntities(ColumnKeySet.Principal, targetDatabase.Users);
+        state.AddEntities(EntityKind.Principal, targetDatabase.Users);
 
       if (targetDatabase.IsPartSupportedAndAvailable("DatabaseRoles"))
-        state.AddEntities(ColumnKeySet.Principal, targetDatabase.DatabaseRoles);
+        state.AddEntities(EntityKind.Principal, targetDatabase.DatabaseRoles);
 
       if (targetDatabase.IsPartSupportedAndAvailable("ApplicationRoles"))
-        state.AddEntities(ColumnKeySet.Principal, targetDatabase.ApplicationRoles);
+        state.AddEntities(EntityKind.Principal, targetDatabase.ApplicationRoles);
     }
 
     LoadTask userRoleMemberLoader = null;
@@ -122,10 +122,10 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
       // When routines are not reloaded, the procedures and functions already held by the database
       // go into the Routine cache so later lookups still find them.
       if (targetDatabase.IsPartSupportedAndAvailable("Proceures"))
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Procedures);
+        state.AddEntities(EntityKind.Routine, targetDatabase.Procedures);
 
       if (targetDatabase.IsPartSupportedAndAvailable("Functions"))
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Functions);
+        state.AddEntities(EntityKind.Routine, targetDatabase.Functions);
     }
 
     LoadTask parameterLoader = null;
@@ -158,7 +158,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Synonyms"))
     {
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Synonyms);
+        state.AddEntities(EntityKind.Routine, targetDatabase.Synonyms);
     }
 
     LoadTask typeLoader = null;
@@ -182,7 +182,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Types"))
     {
-        state.AddEntities(ColumnKeySet.Table, targetDatabase.Types);
+        state.AddEntities(EntityKind.Table, targetDatabase.Types);
     }
 
     LoadTask tableLoader = null;
@@ -193,8 +193,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Tables"))
     {
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Tables);
-        state.AddEntities(ColumnKeySet.Constraint, targetDatabase.Tables);
+        state.AddEntities(EntityKind.Routine, targetDatabase.Tables);
+        state.AddEntities(EntityKind.Constraint, targetDatabase.Tables);
     }
 
     LoadTask tableTypeColumnLoader = null;
@@ -219,7 +219,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             try
             {
               if (tableType.GetTable() != null)
-                  state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)tableType.GetTable());
+                  state.AddEntity(EntityKind.Constraint, (IDbEntity)tableType.GetTable());
             }
             catch (DbEntityNotFoundException)
             {
@@ -235,7 +235,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
           try
           {
             if (function.OutputTable() != null)
-                state.AddEntity(ColumnKeySet.Constraint, (IDbEntity)function.OutputTable());
+                state.AddEntity(EntityKind.Constraint, (IDbEntity)function.OutputTable());
           }
           catch (DbEntityNotFoundException)
           {
@@ -253,8 +253,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     }
     else if (targetDatabase.IsPartSupportedAndAvailable("Views"))
     {
-        state.AddEntities(ColumnKeySet.Routine, targetDatabase.Views);
-        state.AddEntities(ColumnKeySet.Constraint, targetDatabase.Views);
+        state.AddEntities(EntityKind.Routine, targetDatabase.Views);
+        state.AddEntities(EntityKind.Constraint, targetDatabase.Views);
     }
 
     LoadTask columnLoader = null;
@@ -915,7 +915,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
   {
     LoadContext state = LoadContext.GetContext(async);
     Dictionary<int, DbEntityCollection> statistics = (Dictionary<int, DbEntityCollection>)state["statistics"];
-    Dictionary<int, IDbEntity> objects = state.GetEntityCache(ColumnKeySet.Constraint);
+    Dictionary<int, IDbEntity> objects = state.GetEntityCache(EntityKind.Constraint);
 
     lock (objects)
     {

@@ -68,7 +68,7 @@ using Devart.DbSources.SQLServer;
 			/// The cache for a kind is created lazily under a lock on the array, so two tasks
 			/// asking at the same time get the same dictionary.
 			/// </summary>
-			public Dictionary<int, IDbEntity> GetEntityCache(SqlServerDbSource.ColumnKeySet kind) {
+			public Dictionary<int, IDbEntity> GetEntityCache(SqlServerDbSource.EntityKind kind) {
 				Dictionary<int, IDbEntity> dictionary;
 				Monitor.Enter(EntityCaches);
 				try {
@@ -83,7 +83,7 @@ using Devart.DbSources.SQLServer;
 					Monitor.Exit(this.EntityCaches);
 				}
 			}
-			public T GetEntityByID<T>(SqlServerDbSource.ColumnKeySet entityClass, int id) where T : IDbEntity {
+			public T GetEntityByID<T>(SqlServerDbSource.EntityKind entityClass, int id) where T : IDbEntity {
 				T result = default(T);
 				// This read takes no lock. It returns default(T) when the kind's cache was never
 				// created or the id is absent.
@@ -95,9 +95,9 @@ using Devart.DbSources.SQLServer;
 				return result;
 			}
 			public IPrincipal GetPrincipal(int principalId) {
-				return GetEntityByID<IPrincipal>(SqlServerDbSource.ColumnKeySet.Principal, principalId);
+				return GetEntityByID<IPrincipal>(SqlServerDbSource.EntityKind.Principal, principalId);
 			}
-			public void AddEntities(SqlServerDbSource.ColumnKeySet kind, IDbEntityCollection entities) {
+			public void AddEntities(SqlServerDbSource.EntityKind kind, IDbEntityCollection entities) {
 				if (entities == null) {
 					throw new ArgumentNullException("entities");
 				}
@@ -115,7 +115,7 @@ using Devart.DbSources.SQLServer;
 					Monitor.Exit(dictionary);
 				}
 			}
-			public void AddEntity(SqlServerDbSource.ColumnKeySet kind, IDbEntity entity) {
+			public void AddEntity(SqlServerDbSource.EntityKind kind, IDbEntity entity) {
 				if (entity == null) {
 					throw new ArgumentNullException("entity");
 				}
@@ -203,7 +203,7 @@ using Devart.DbSources.SQLServer;
 				return (IncludedNames == null || IncludedNames.Contains(name)) && (ExcludedNames == null || !ExcludedNames.Contains(name));
 			}
 		}
-		protected enum ColumnKeySet {
+		protected enum EntityKind {
 			Principal,
 			Routine,
 			Table,
@@ -308,8 +308,8 @@ using Devart.DbSources.SQLServer;
 			}
 			// The routine cache is filled only after the connection is released and both
 			// collections are final. LinkParameters looks routines up by object_id in this cache.
-			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.Functions);
-			cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, database.Procedures);
+			cxt.AddEntities(SqlServerDbSource.EntityKind.Routine, database.Functions);
+			cxt.AddEntities(SqlServerDbSource.EntityKind.Routine, database.Procedures);
 			return null;
 		}
 		private object LoadParameters(LoadTask task) {
@@ -384,7 +384,7 @@ using Devart.DbSources.SQLServer;
 			// Reads the map that LoadParameters stored under "parameters", so that step has to
 			// finish first. Parameters whose object_id has no cached routine are left unattached.
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["parameters"];
-			Dictionary<int, IDbEntity> dictionary2 = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Routine);
+			Dictionary<int, IDbEntity> dictionary2 = cxt.GetEntityCache(SqlServerDbSource.EntityKind.Routine);
 			Monitor.Enter(dictionary2);
 			try {
 				using (Dictionary<int, DbEntityCollection>.Enumerator enumerator = dictionary.GetEnumerator())
@@ -418,7 +418,7 @@ using Devart.DbSources.SQLServer;
 		private object BindParameterTypes(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["parameters"];
-			Dictionary<int, IDbEntity> typeCache = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Table);
+			Dictionary<int, IDbEntity> typeCache = cxt.GetEntityCache(SqlServerDbSource.EntityKind.Table);
 			Monitor.Enter(typeCache);
 			try {
 				foreach (DbEntityCollection current in dictionary.Values) {
@@ -436,7 +436,7 @@ using Devart.DbSources.SQLServer;
 		private object BindTableFunctionTables(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			IDbEntityCollection functions = (IDbEntityCollection)cxt.Schema.Functions;
-			Dictionary<int, IDbEntity> dictionary = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
+			Dictionary<int, IDbEntity> dictionary = cxt.GetEntityCache(SqlServerDbSource.EntityKind.Constraint);
 			Monitor.Enter(dictionary);
 			try {
 				IEnumerator<IDbEntity> enumerator = ((IEnumerable<IDbEntity>)functions).GetEnumerator();
@@ -739,7 +739,7 @@ using Devart.DbSources.SQLServer;
 			{
 				while (enumerator.MoveNext()) {
 					DbEntityCollection current = enumerator.Current;
-					cxt.AddEntities(SqlServerDbSource.ColumnKeySet.Routine, (IDbEntityCollection)current);
+					cxt.AddEntities(SqlServerDbSource.EntityKind.Routine, (IDbEntityCollection)current);
 				}
 			}
 			return null;
@@ -747,7 +747,7 @@ using Devart.DbSources.SQLServer;
 		private object BindDefaultConstraints(LoadTask task) {
 			SqlServerDbSource.LoadContext cxt = SqlServerDbSource.LoadContext.GetContext(task);
 			Dictionary<int, DbEntityCollection> dictionary = (Dictionary<int, DbEntityCollection>)cxt["default_constraints"];
-			Dictionary<int, IDbEntity> dictionary2 = cxt.GetEntityCache(SqlServerDbSource.ColumnKeySet.Constraint);
+			Dictionary<int, IDbEntity> dictionary2 = cxt.GetEntityCache(SqlServerDbSource.EntityKind.Constraint);
 			Monitor.Enter(dictionary2);
 			try {
 				using (Dictionary<int, DbEntityCollection>.Enumerator enumerator = dictionary.GetEnumerator())

@@ -440,7 +440,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     LoadContext info = LoadContext.GetContext(task);
     SqlDatabase source = info.Schema;
     IDbEntityCollection schemas = source.Schemas;
-    Dictionary<int, IDbEntity> dictionary = info.GetEntityCache(ColumnKeySet.Routine);
+    Dictionary<int, IDbEntity> dictionary = info.GetEntityCache(EntityKind.Routine);
     lock (dictionary)
     {
       foreach (IDbEntity entity in dictionary.Values)

@@ -177,7 +177,7 @@ WHERE is_ms_shipped = 0";
       }
 
       // This runs only after a full read, because every stop path returns before reaching it.
-      exportData.AddEntities(ColumnKeySet.Routine, database.Synonyms);
+      exportData.AddEntities(EntityKind.Routine, database.Synonyms);
       return null;
     }
 
@@ -339,7 +339,7 @@ ORDER BY parent_object_id, parent_column_id";
       }
       foreach (DbEntityCollection checkConstraints in checkConstraintList.Values)
       {
-        context.AddEntities(ColumnKeySet.Routine, checkConstraints);
+        context.AddEntities(EntityKind.Routine, checkConstraints);
       }
       return null;
     }
@@ -385,7 +385,7 @@ ORDER BY parent_object_id, parent_column_id";
       // The cache is shared with other load tasks. The lock keeps it from changing while table IDs
       // are looked up. Check constraints whose table is not in the cache are skipped without an
       // error.
-      Dictionary<int, IDbEntity> tables = context.GetEntityCache(ColumnKeySet.Constraint);
+      Dictionary<int, IDbEntity> tables = context.GetEntityCache(EntityKind.Constraint);
       IDbEntity entity;
       lock (tables)
       {

@@ -263,8 +263,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 		// leaves the database's tables unset.
 		tables.IsReadOnly = true;
 		taskData.Schema.SetTables(tables);
-		taskData.AddEntities(ColumnKeySet.Routine, tables);
-		taskData.AddEntities(ColumnKeySet.Constraint, tables);
+		taskData.AddEntities(EntityKind.Routine, tables);
+		taskData.AddEntities(EntityKind.Constraint, tables);
 
 		return null;
 	}
@@ -348,7 +348,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
 			ReleaseConnection(connection);
 		}
 
-		taskData.AddEntities(ColumnKeySet.Constraint, procedures);
+		taskData.AddEntities(EntityKind.Constraint, procedures);
 
 		return null;
 	}
@@ -897,7 +897,7 @@ FROM sys.trigger_events te WITH (NOLOCK)";
 		DbEntityCollection sqlTypes = BuildSystemDataTypes(ctx.Connection,
 			ctx.Tracker.IsPartAvailable("CollationName") ? ctx.Tracker.CollationName : null);
 		ctx.Tracker.SetTypes(sqlTypes);
-		ctx.AddEntities(ColumnKeySet.Table, sqlTypes);
+		ctx.AddEntities(EntityKind.Table, sqlTypes);
 		return null;
 	}
 
@@ -1047,7 +1047,7 @@ ORDER BY t.schema_id ASC, t.name ASC";
 			ReleaseConnection(connection);
 		}
 		ctx.Schema.SetTypes(userTypes);
-		ctx.AddEntities(ColumnKeySet.Table, userTypes);
+		ctx.AddEntities(EntityKind.Table, userTypes);
 		return null;
 	}
 	#endregion

@@ -17,7 +17,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     {
         LoadContext context = LoadContext.GetContext(task);
         IDbEntityCollection dataTypes = context.Schema.Types;
-        Dictionary<int, IDbEntity> tables = context.GetEntityCache(ColumnKeySet.Constraint);
+        Dictionary<int, IDbEntity> tables = context.GetEntityCache(EntityKind.Constraint);
         // The cache is shared with other load tasks, so it stays locked while it is read.
         lock (tables)
         {
@@ -376,8 +376,8 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
         context.Schema.SetViews(views);
         // Views are added to both the routine and the constraint caches, so lookups by id in
         // either cache can find them.
-        context.AddEntities(ColumnKeySet.Routine, views);
-        context.AddEntities(ColumnKeySet.Constraint, views);
+        context.AddEntities(EntityKind.Routine, views);
+        context.AddEntities(EntityKind.Constraint, views);
         return null;
     }
 

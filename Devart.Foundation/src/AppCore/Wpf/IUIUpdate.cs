@@ -5,13 +5,13 @@ using Devart.AppCore.Contracts;
 namespace Devart.AppCore.Wpf
 {
   /// <summary>
-  /// Callbacks that choose a save action, or a file name and path, for unsaved documents.
+  /// Callbacks that choose a save action, or a file path and format, for unsaved documents.
   /// </summary>
   internal delegate bool ChooseSaveActionDelegate
     (IList<SaveEntryGroup> dirtyDocuments, out SaveAction saveAction);
 
   internal delegate bool ChooseFilePathDelegate
-    (SaveEntryGroup dirtyDocument, out string fileName, out string filePath);
+    (SaveEntryGroup dirtyDocument, out string filePath, out string formatName);
 
   internal interface IUIUpdate
   {

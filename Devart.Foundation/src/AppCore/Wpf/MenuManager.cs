@@ -40,8 +40,9 @@ namespace Devart.AppCore.Wpf
             m_tracer = m_serviceProvider.GetService<ITracer>();
             m_mainMenues = new List<ItemsControl>();
 
-            // Unsubscribed in Finish, which also registers this manager with the update service.
-            UIUpdateService.Current.UpdaterRequired += new EventHandler(this.Finish);
+            // Unsubscribed in Menu_UIUpdaterRequired, which also registers this manager with the
+            // update service.
+            UIUpdateService.Current.UpdaterRequired += new EventHandler(this.Menu_UIUpdaterRequired);
             if (m_tracer != null && m_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
                 m_tracer.LogVerbose("Menu manager created.");
         }
@@ -403,9 +404,9 @@ namespace Devart.AppCore.Wpf
         /// <summary>
         /// Runs once: the handler removes itself on the first UpdaterRequired.
         /// </summary>
-        private void Finish(object sender, EventArgs e)
+        private void Menu_UIUpdaterRequired(object sender, EventArgs e)
         {
-            UIUpdateService.Current.UpdaterRequired -= new EventHandler(this.Finish);
+            UIUpdateService.Current.UpdaterRequired -= new EventHandler(this.Menu_UIUpdaterRequired);
             UIUpdateService.Current.AddUIUpdate(this);
         }
 

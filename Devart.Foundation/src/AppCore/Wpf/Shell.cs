@@ -83,11 +83,11 @@ namespace Devart.AppCore.Wpf
 			return true;
 		}
 
-		private bool ChooseFilePath(SaveEntryGroup group, out string path, out string factory)
+		private bool ChooseFilePath(SaveEntryGroup group, out string path, out string formatName)
 		{
 			Devart.AppCore.Contracts.IFileDocument fileDocument = (Devart.AppCore.Contracts.IFileDocument)group.Document;
 
-			string defaultFactory = fileDocument.CurrentFormat.Name;
+			string defaultFormatName = fileDocument.CurrentFormat.Name;
 			System.Collections.Generic.IList<FileFormat> supported = fileDocument.SupportedFileFormats;
 
 			if (supported == null || supported.Count == 0)
@@ -121,7 +121,7 @@ namespace Devart.AppCore.Wpf
 
 				filter.Append(description).Append(" (*").Append(ext).Append(")|*").Append(ext);
 
-				if (String.Equals(info.Name, defaultFactory, StringComparison.InvariantCultureIgnoreCase))
+				if (String.Equals(info.Name, defaultFormatName, StringComparison.InvariantCultureIgnoreCase))
 					defaultIndex = i;
 			}
 
@@ -137,13 +137,13 @@ namespace Devart.AppCore.Wpf
 			if (res.HasValue && !res.Value)
 			{
 				path = null;
-				factory = null;
+				formatName = null;
 
 				return false;
 			}
 
 			path = dlgSaveFile.FileName;
-			factory = supported[dlgSaveFile.FilterIndex - 1].Name;
+			formatName = supported[dlgSaveFile.FilterIndex - 1].Name;
 
 			return true;
 		}
@@ -933,7 +933,7 @@ namespace Devart.AppCore.Wpf
 			Devart.AppCore.Contracts.IFileDocument fileDocument = (Devart.AppCore.Contracts.IFileDocument)group.Document;
 
 			string path = fileDocument.Moniker;
-			string factory = fileDocument.CurrentFormat.Name;
+			string formatName = fileDocument.CurrentFormat.Name;
 
 			bool isExportToFile = fileDocument.IsNew || group.Action == Devart.AppCore.Contracts.SaveAction.ChooseDestination;
 			try
@@ -943,14 +943,14 @@ namespace Devart.AppCore.Wpf
 					if (ChooseFilePathDelegate == null)
 						throw new System.InvalidOperationException("The 'Choose File Path' delegate is not defined.");
 
-					if (!ChooseFilePathDelegate(group, out path, out factory))
+					if (!ChooseFilePathDelegate(group, out path, out formatName))
 						return false;
 				}
 
 				if (lm_tracer != null && lm_tracer.Level >= Devart.Foundation.TraceLevel.Verbose)
-					lm_tracer.LogInfoFormat("Do save a file document of type '{0}' to the file '{1}' in '{2}' format.", fileDocument.GetType().FullName, path, factory);
+					lm_tracer.LogInfoFormat("Do save a file document of type '{0}' to the file '{1}' in '{2}' format.", fileDocument.GetType().FullName, path, formatName);
 
-				fileDocument.SaveAs(path, factory, group.SaveParameters);
+				fileDocument.SaveAs(path, formatName, group.SaveParameters);
 			}
 			catch (OperationCanceledException)
 			{

@@ -26,7 +26,7 @@ namespace Devart.AppCore.Wpf
       m_timer = new DispatcherTimer();
       m_timer.Interval = TimeSpan.FromMilliseconds(300);
       m_timer.Tick += Timer_Tick;
-      m_ok = true;
+      m_initialized = true;
       // Managers created before Init wait on this event, because m_uiUpdateItems does not exist
       // until this point.
       if (UpdaterRequired != null)
@@ -49,7 +49,7 @@ namespace Devart.AppCore.Wpf
     internal ICommandTarget GetCommandTarget()
     {
       // Before Init this returns null; callers such as Item_Clicked would fail on a null target.
-      if (m_ok)
+      if (m_initialized)
       {
         m_target.Update();
         return m_target;
@@ -81,6 +81,6 @@ namespace Devart.AppCore.Wpf
     private DispatcherTimer m_timer;
     private List<IUIUpdate> m_uiUpdateItems;
     private static UIUpdateService m_current = new UIUpdateService();
-    private bool m_ok = false;
+    private bool m_initialized = false;
   }
 }

@@ -173,9 +173,9 @@ internal class DataItem : IDataItem
 
             // Встретили значение у соответствующего элемента.
 
-            else if (xr.NodeType == XmlNodeType.Text)
+            else if (xr.NodeType == XmlNodeType.Text && lastName != null)
             {
-               // Text that comes before any child element is stored under a null key.
+               // Text that comes before any child element names no value and is skipped.
                item._vals[lastName] = xr.Value;
             }
          }

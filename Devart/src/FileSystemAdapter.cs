@@ -454,12 +454,12 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public String[] GetFiles(String path)
     {
-        return Directory.GetDirectories(path);
+        return Directory.GetFiles(path);
     }
 
     public String[] EnumerateFiles(String path, String searchPattern)
     {
-        return Directory.GetDirectories(path, searchPattern);
+        return Directory.GetFiles(path, searchPattern);
     }
     String[] IFileSystem.GetFiles(String path, String searchPattern)
     {
@@ -472,12 +472,12 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public String[] GetDirectories(String path)
     {
-        return Directory.GetFiles(path);
+        return Directory.GetDirectories(path);
     }
 
     public String[] MoveFile(String path, String searchPattern)
     {
-        return Directory.GetFiles(path, searchPattern);
+        return Directory.GetDirectories(path, searchPattern);
     }
     String[] IFileSystem.GetDirectories(String path, String searchPattern)
     {

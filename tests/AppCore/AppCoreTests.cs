@@ -39,7 +39,7 @@ namespace Tests.AppCore
         "<Node path='plugins/TestOn'><Source Assembly='Tests' ClassName='Tests.AppCore.TestPlugin'/>" +
         "<Behavior LoadAtStartup='false' DefaultDisabled='false'/></Node>" +
         "<Node path='options'><set id='TestSet' ClassName='Tests.AppCore.TestOptions'/></Node>" +
-        "<Node path='Services'><service id='TestService'/></Node></Plugin>");
+        "<Node path='Services'><service id='TestService'>text</service></Node></Plugin>");
       File.WriteAllText(offManifest,
         "<Plugin xmlns='" + Ns + "'>" +
         "<Node path='plugins/TestOff'><Source Assembly='Tests' ClassName='Tests.AppCore.TestPlugin'/>" +
@@ -67,7 +67,8 @@ namespace Tests.AppCore
     [Fact]
     public void ManifestsAreMergedAndADisabledPluginKeepsOnlyItsPluginsNode()
     {
-      IDataTree tree = LoadCore().GetDataTree();
+      CoreServiceProvider core = LoadCore();
+      IDataTree tree = core.GetDataTree();
       IDataNode node;
 
       Assert.True(tree.TryGetNode(null, "plugins/TestOn", out node));
@@ -77,6 +78,8 @@ namespace Tests.AppCore
       Assert.False(tree.TryGetNode(null, "Editors", out node));
       // The merged tree was written to the cache file in the product folder.
       Assert.True(File.Exists(Path.Combine(dir, "product", "plugins.cache")));
+      Assert.Equal(new[] { Path.Combine(dir, "product", "plugins.cache") }, core.GetFileSystem().GetFiles(Path.Combine(dir, "product")));
+      Assert.Equal(Directory.GetDirectories(dir), core.GetFileSystem().GetDirectories(dir));
     }
 
     [Fact]

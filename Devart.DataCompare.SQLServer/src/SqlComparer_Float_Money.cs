@@ -27,6 +27,9 @@ namespace Devart.DataCompare.SQLServer
 		public unsafe override ValueCompareResult Compare()
 		{
             ValueCompareResult result;
+            // A value out of range is larger or smaller than any target; SqlMoney would throw on it.
+            if (!CheckCompatibility())
+                return (*(double*)sourcePointer < 0 ? ValueCompareResult.Less : ValueCompareResult.Greater) | ValueCompareResult.Incompatible;
             // The source is rounded to money scale, and its raw long is read from byte offset 8 of
             // SqlMoney. This depends on that struct's layout.
             SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)sourcePointer));

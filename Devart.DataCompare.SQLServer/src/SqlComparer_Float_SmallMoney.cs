@@ -27,6 +27,9 @@ namespace Devart.DataCompare.SQLServer
 		public unsafe override ValueCompareResult Compare()
 		{
             ValueCompareResult result;
+            // A value out of range is larger or smaller than any target; SqlMoney would throw on it.
+            if (!CheckCompatibility())
+                return (*(double*)sourcePointer < 0 ? ValueCompareResult.Less : ValueCompareResult.Greater) | ValueCompareResult.Incompatible;
             // The source is converted through decimal to SqlMoney, and its long count of 1/10000
             // units is read at offset 8.
             SqlMoney sourceValue = new SqlMoney((decimal)(*(double*)sourcePointer));

@@ -906,6 +906,9 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
+			// A value out of range is larger or smaller than any target; SqlMoney would throw on it.
+			if (!CheckCompatibility())
+				return (*(float*)sourcePointer < 0 ? ValueCompareResult.Less : ValueCompareResult.Greater) | ValueCompareResult.Incompatible;
 			// The float is turned into SqlMoney so it is rounded to money precision before
 			// comparing.
 			SqlMoney sqlMoneyValue1 = new SqlMoney((decimal)(*(float*)sourcePointer));
@@ -921,8 +924,7 @@ namespace Devart.DataCompare.SQLServer
 			else
 				result = ValueCompareResult.Equal;
 
-			// The range check uses the float constants, independent of the conversion above. It
-			// adds Incompatible beside the ordering.
+			// The range check uses the float constants. It adds Incompatible beside the ordering.
 			if (!CheckCompatibility())
 				result |= ValueCompareResult.Incompatible;
 
@@ -964,6 +966,9 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
+			// A value out of range is larger or smaller than any target; SqlMoney would throw on it.
+			if (!CheckCompatibility())
+				return (*(float*)sourcePointer < 0 ? ValueCompareResult.Less : ValueCompareResult.Greater) | ValueCompareResult.Incompatible;
 			// The float is rounded to money precision through SqlMoney, and then the raw long is
 			// read at offset 8, as in the money comparer.
 			SqlMoney sqlMoneyValue1 = new SqlMoney((decimal)(*(float*)sourcePointer));

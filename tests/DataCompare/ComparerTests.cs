@@ -81,6 +81,16 @@ namespace Tests.DataCompare
     }
 
     [Fact]
+    public void RealAndFloatWithMoneyMarkValuesOutOfRange()
+    {
+      SqlValueComparer real = Select(SqlDataType.Real, SqlDataType.Money);
+      AssertOrder(real, 1.25f, 1.5f, 1.75f, 15000L);
+      Assert.Equal(ValueCompareResult.Greater | ValueCompareResult.Incompatible, Compare(real, 1e16f, 15000L));
+      SqlValueComparer @float = Select(SqlDataType.Float, SqlDataType.Money);
+      Assert.Equal(ValueCompareResult.Less | ValueCompareResult.Incompatible, Compare(@float, -1e16, 15000L));
+    }
+
+    [Fact]
     public void DecimalWithDecimalIgnoresScale()
     {
       SqlValueComparer comparer = Select(SqlDataType.Decimal, SqlDataType.Decimal, false, 18, 2, 18, 4);

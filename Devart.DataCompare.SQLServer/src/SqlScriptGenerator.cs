@@ -1503,9 +1503,9 @@ namespace Devart.DataCompare.SQLServer
           stringBuilder.Append("DECLARE @var_value sql_variant");
           variableDeclared = true;
         }
-        // Declaring and assigning in one statement needs 2008 or later. Older servers get a
-        // separate SET.
-        if (serverVersion >= SqlServerVersions.Sql2008Start)
+        // Declaring and assigning in one statement needs 2008 or later, and a DECLARE written
+        // just above. Older servers, and later properties of the batch, get a separate SET.
+        if (serverVersion >= SqlServerVersions.Sql2008Start && stringBuilder.Length > 0)
           stringBuilder.Append(" = ");
         else
           stringBuilder.AppendLine().Append("SET @var_value = ");

@@ -159,7 +159,7 @@ public sealed class SqlDatabase : SqlObjectBase {
 	/// </summary>
 	public bool IsSnapshot { 
 		[System.Diagnostics.DebuggerStepThrough]
-		get { return (bool)base.OverrideGetPart("IsSnapshot"); }
+		get { return (bool)GetPart("IsSnapshot"); }
 	}
 
 	internal int SnapshotSourceId {

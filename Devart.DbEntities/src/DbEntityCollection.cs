@@ -286,11 +286,10 @@ namespace Devart.DbEntities {
                         // ArgumentException is kept as the inner exception.
                         throw new InvalidOperationException(String.Format(DbEntitiesSR.EntitiesHaveSameID, id), exception);
                     }
-                    // The version is saved inside the loop, only once an entity with an ID has
-                    // been added.
-                    this.updateListVersion = this.listVersion;
                 }
             }
+            // The version is saved only once the whole dictionary is built.
+            this.updateListVersion = this.listVersion;
         }
 
 		/// <summary>

@@ -1,4 +1,5 @@
 using System;
+using Devart.DbEntities;
 using Devart.DbEntities.SQLServer;
 using Xunit;
 
@@ -44,6 +45,27 @@ namespace Tests.Entities
 			Assert.False(login.IsPartAvailable("Credential"));
 			login.SetCredential("cred");
 			Assert.Equal("cred", login.GetPart("Credential"));
+		}
+
+		[Fact]
+		public void DatabaseIsSnapshotOnlyWithASourceDatabase()
+		{
+			SqlDatabase database = new SqlDatabase();
+			database.SetServerInfo(Server("10.50.1600.1"));
+			database.SetSnapshotSourceId(0);
+			Assert.False(database.IsSnapshot);
+			database.SetSnapshotSourceId(5);
+			Assert.True(database.IsSnapshot);
+		}
+
+		[Fact]
+		public void DuplicateIDsFailEveryLookup()
+		{
+			DbEntityCollection collection = new DbEntityCollection { IsReadOnly = false };
+			foreach (long id in new long[] { 5, 7, 5 })
+				collection.Add(new Login { ID = id });
+			Assert.Throws<InvalidOperationException>(() => collection.GetEntityByID(7));
+			Assert.Throws<InvalidOperationException>(() => collection.GetEntityByID(7));
 		}
 
 		[Theory]

@@ -358,6 +358,7 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal {
     if (!reader.IsDBNull(4))
       sqlFileGroup.SetGuid(reader.GetGuid(4));
     sqlFileGroup.SetIsReadOnly(Convert.ToBoolean(reader.GetValue(5)));
+    sqlFileGroup.SetIsFilestreamGroup(flag);
     return (SqlContainedObject) sqlFileGroup;
   }
 

@@ -227,6 +227,7 @@ public sealed class TaskScheduler
             // Threads cannot be aborted here: the cancelled task ends Aborted when its delegate returns.
             break;
 #endif
+            worker.CurrentTask = null;
             SetWorkerFree(worker.SlotIndex);
             worker.IsIdle = false;
             if (_taskQueue.Count > 0)

@@ -12,13 +12,15 @@ namespace Devart.AppCore.Wpf {
 		}
 
 		/// <summary>
-		/// A new document's moniker is compared as it stands, not as a full path, because it may
-		/// not be a real path. Path.GetFullPath throws on a malformed path.
+		/// A new document's moniker, and the moniker searched for it, are compared as they stand,
+		/// not as full paths, because a new document's moniker may not be a real path.
+		/// Path.GetFullPath throws on a malformed path.
 		/// </summary>
 		public bool AreEqual(IDocument document, string documentTitle, string documentMoniker, string moniker) {
-			if(!document.IsNew)
+			if(!document.IsNew) {
 				documentMoniker = Path.GetFullPath(documentMoniker);
-			moniker = Path.GetFullPath(moniker);
+				moniker = Path.GetFullPath(moniker);
+			}
 			return String.Equals(documentMoniker, moniker, StringComparison.CurrentCultureIgnoreCase);
 		}
 	}

@@ -154,8 +154,7 @@ namespace Devart.AppCore.Wpf
         }
 
         /// <summary>
-        /// Both branches show the window. show=true uses the plain IWindow show, and show=false
-        /// uses the tool window show, which also selects it.
+        /// show=true shows the tool window and selects it; show=false hides it.
         /// </summary>
         public void ShowToolWindow(string id, bool show)
         {
@@ -166,7 +165,7 @@ namespace Devart.AppCore.Wpf
             }
             else
             {
-                toolWindow.Show();
+                ((ToolWindow)toolWindow).DockContent.ShowDockContent(this.dockControl, DockContentShowMethod.Hide);
             }
         }
 

@@ -44,9 +44,6 @@ namespace Devart.DataCompare.SQLServer
 			else
                 result = ValueCompareResult.Equal;
 
-            if (!CheckCompatibility())
-                result |= ValueCompareResult.Incompatible;
-
 			return result;
 		}
 	}

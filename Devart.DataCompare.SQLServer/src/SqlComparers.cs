@@ -924,10 +924,6 @@ namespace Devart.DataCompare.SQLServer
 			else
 				result = ValueCompareResult.Equal;
 
-			// The range check uses the float constants. It adds Incompatible beside the ordering.
-			if (!CheckCompatibility())
-				result |= ValueCompareResult.Incompatible;
-
 			return result;
 		}
 #endregion
@@ -981,9 +977,6 @@ namespace Devart.DataCompare.SQLServer
 				result = ValueCompareResult.Greater;
 			else
 				result = ValueCompareResult.Equal;
-
-			if (!CheckCompatibility())
-				result |= ValueCompareResult.Incompatible;
 
 			return result;
 		}

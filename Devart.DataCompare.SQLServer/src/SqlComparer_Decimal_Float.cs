@@ -1,3 +1,4 @@
+using System;
 using System.Data.SqlTypes;
 using System.Runtime.CompilerServices;
 
@@ -14,6 +15,9 @@ namespace Devart.DataCompare.SQLServer
 		public unsafe override ValueCompareResult Compare()
 		{
 			SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
+			// A float of 10^38 or more in magnitude lies beyond every decimal; SqlDecimal would throw on it.
+			if (Math.Abs(*(double*)targetPointer) >= 1e38)
+				return *(double*)targetPointer < 0 ? ValueCompareResult.Greater : ValueCompareResult.Less;
 			// The double is converted to SqlDecimal so that both sides are compared in decimal
 			// form.
 			SqlDecimal destValue = new SqlDecimal(*(double*)targetPointer); 

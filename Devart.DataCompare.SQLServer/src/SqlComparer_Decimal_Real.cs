@@ -1,3 +1,4 @@
+using System;
 using System.Data.SqlTypes;
 using System.Runtime.CompilerServices;
 
@@ -17,6 +18,9 @@ namespace Devart.DataCompare.SQLServer
 		public unsafe override ValueCompareResult Compare()
 		{
 			SqlDecimal sourceValue = *(SqlDecimal*)sourcePointer;
+			// A real of 10^38 or more in magnitude lies beyond every decimal; SqlDecimal would throw on it.
+			if (Math.Abs(*(float*)targetPointer) >= 1e38)
+				return *(float*)targetPointer < 0 ? ValueCompareResult.Greater : ValueCompareResult.Less;
 			// The float is widened to double by the constructor, so the comparison uses the stored
 			// binary value, not a rounded decimal form.
 			SqlDecimal destValue = new SqlDecimal(*(float*)targetPointer); 

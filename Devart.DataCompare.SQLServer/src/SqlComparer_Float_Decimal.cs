@@ -37,6 +37,9 @@ namespace Devart.DataCompare.SQLServer
         public unsafe override ValueCompareResult Compare()
         {
             ValueCompareResult result;
+            // A float of 10^38 or more in magnitude lies beyond every decimal; SqlDecimal would throw on it.
+            if (Math.Abs(*(double*)sourcePointer) >= 1e38)
+                return (*(double*)sourcePointer < 0 ? ValueCompareResult.Less : ValueCompareResult.Greater) | ValueCompareResult.Incompatible;
             // The double is converted to SqlDecimal so it compares exactly against the stored
             // decimal.
             SqlDecimal sourceValue = new SqlDecimal(*(double*)sourcePointer);

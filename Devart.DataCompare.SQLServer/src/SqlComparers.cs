@@ -853,6 +853,9 @@ namespace Devart.DataCompare.SQLServer
 		public override unsafe ValueCompareResult Compare()
 		{
 			ValueCompareResult result;
+			// A real of 10^38 or more in magnitude lies beyond every decimal; SqlDecimal would throw on it.
+			if (System.Math.Abs(*(float*)sourcePointer) >= 1e38)
+				return (*(float*)sourcePointer < 0 ? ValueCompareResult.Less : ValueCompareResult.Greater) | ValueCompareResult.Incompatible;
 			// The float is widened to double so that SqlDecimal can be built from it. The
 			// comparison is then exact decimal against the target.
 			SqlDecimal value1 = new SqlDecimal((double)(*(float*)sourcePointer));

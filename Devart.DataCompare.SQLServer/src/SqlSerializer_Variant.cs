@@ -246,8 +246,10 @@ namespace Devart.DataCompare.SQLServer
 				case SqlDataType.Bit:
 				case SqlDataType.Float:
 				case SqlDataType.Integer:
+				case SqlDataType.Money:
 				case SqlDataType.Real:
 				case SqlDataType.SmallInt:
+				case SqlDataType.SmallMoney:
 				case SqlDataType.TinyInt:
 				case SqlDataType.UniqueIdentifier:
 					return 2;

@@ -91,6 +91,36 @@ namespace Tests.DataCompare
     }
 
     [Fact]
+    public void FloatAndRealBeyondTheDecimalRangeCompareWithDecimal()
+    {
+      SqlDecimal value = SqlDecimal.Parse("1234567.89");
+      Assert.Equal(ValueCompareResult.Less, Compare(Select(SqlDataType.Decimal, SqlDataType.Float, false, 18, 2), value, 1e39));
+      Assert.Equal(ValueCompareResult.Greater, Compare(Select(SqlDataType.Decimal, SqlDataType.Real, false, 18, 2), value, -3e38f));
+      Assert.Equal(ValueCompareResult.Less | ValueCompareResult.Incompatible, Compare(Select(SqlDataType.Float, SqlDataType.Decimal, false, 0, 0, 18, 2), -1e39, value));
+      Assert.Equal(ValueCompareResult.Greater | ValueCompareResult.Incompatible, Compare(Select(SqlDataType.Real, SqlDataType.Decimal, false, 0, 0, 18, 2), 3e38f, value));
+    }
+
+    /// <summary>
+    /// A cached sql_variant slot holds the base type code, then the value: money at byte 2, as
+    /// its scaled 64-bit integer. The comparer of the base type reads it there.
+    /// </summary>
+    [Fact]
+    public unsafe void VariantMoneyIsComparedAfterItsTypeHeader()
+    {
+      SqlValueComparer comparer = Select(SqlDataType.Variant, SqlDataType.Variant);
+      byte[] source = new byte[32], target = new byte[32];
+      BitConverter.TryWriteBytes(source, (short)SqlDataType.Money);
+      BitConverter.TryWriteBytes(source.AsSpan(2), 125000L);
+      BitConverter.TryWriteBytes(target, (short)SqlDataType.Money);
+      BitConverter.TryWriteBytes(target.AsSpan(2), 130000L);
+      fixed (byte* sourcePointer = source, targetPointer = target)
+      {
+        comparer.Bind(new Devart.DataCompare.MergeContext { LeftValues = new object[2], RightValues = new object[2] }, sourcePointer, targetPointer, 0, 0);
+        Assert.Equal(ValueCompareResult.Less, comparer.Compare());
+      }
+    }
+
+    [Fact]
     public void DecimalWithDecimalIgnoresScale()
     {
       SqlValueComparer comparer = Select(SqlDataType.Decimal, SqlDataType.Decimal, false, 18, 2, 18, 4);

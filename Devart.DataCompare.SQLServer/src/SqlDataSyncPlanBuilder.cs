@@ -740,8 +740,9 @@ namespace Devart.DataCompare.SQLServer
                             }
 
                             // In Auto mode a key is dropped when NO ACTION rules would block
-                            // updates or deletes in the referenced table, and for a self-reference
-                            // on any change to the table.
+                            // updates or deletes in the referenced table, when that table is
+                            // emptied by TRUNCATE, which no key allows whatever its rules, and for
+                            // a self-reference on any change to the table.
                             if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && (fkey.UpdateAction == ReplicationMode.None))
                             {
                                 if ((refTable != null) && (refTableSteps != null) && (refTableSteps.Info.RowsToUpdate > 0))
@@ -759,6 +760,11 @@ namespace Devart.DataCompare.SQLServer
                                         dropFKeyAndCreateAfterData = true;
                                     }
                                 }
+                            }
+
+                            if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && (refTableSteps != null) && refTableSteps.Info.Truncate && !optionsStorage.NoTruncate.Get(databasePair))
+                            {
+                                dropFKeyAndCreateAfterData = true;
                             }
 
                             if ((dropFKeyAndCreateAfterData == false) && (dropForeignKeysOption == YesNoAuto.Auto) && ReferenceEquals(table, refTable))
@@ -854,6 +860,16 @@ namespace Devart.DataCompare.SQLServer
                     createStep.WithCheck = optionsStorage.ReenableWithCheck.Get(tableSteps.Result.GetPair());
                     tableSteps.Steps.Add(dropStep);
                     tableSteps.Steps.Add(createStep);
+                    // As for any dropped key, the data of both tables goes between the drop and the
+                    // create.
+                    stepDependencies.Add(new Dependency<SqlDataSyncStep>(tableSteps.FirstDataStep, dropStep));
+                    stepDependencies.Add(new Dependency<SqlDataSyncStep>(createStep, tableSteps.LastDataStep));
+                    TableSteps refTableSteps;
+                    if (targetTableStepsMap.TryGetValue((SqlTable)fkey.Table, out refTableSteps))
+                    {
+                        stepDependencies.Add(new Dependency<SqlDataSyncStep>(refTableSteps.FirstDataStep, dropStep));
+                        stepDependencies.Add(new Dependency<SqlDataSyncStep>(createStep, refTableSteps.LastDataStep));
+                    }
 
                     unresolvedForeignKeys.Remove(fkey);
                 }
@@ -1379,6 +1395,9 @@ namespace Devart.DataCompare.SQLServer
                                 int searchIndex = indexPath[j] - 1;
                                 cycle.Add(cycleWrapper.DependsOn[searchIndex]);
                             }
+                            // A cycle through an edge cut earlier in this pass is already broken.
+                            if (cycle.Exists(cycleEdge => cycleEdge.Ignore))
+                                continue;
 
                             int saved = 0;
                             for (int j = 0; j < cycle.Count; j++)

@@ -212,6 +212,65 @@ namespace Tests.DataCompare
     }
 
     /// <summary>
+    /// Overwrite empties the referenced table: the foreign key is dropped around the data even
+    /// when its delete rule cascades, since no key allows a truncate.
+    /// </summary>
+    [Fact]
+    public void ACascadingKeyIsDroppedAroundATruncatedTable()
+    {
+      using (StandIn sql = StandIn.StartSqlServer("local", "source.sql"))
+      {
+        Execute(sql, "ALTER TABLE [sales].[Orders] DROP CONSTRAINT [FK_Orders_Customers]\r\n" +
+          "ALTER TABLE [sales].[Orders] ADD CONSTRAINT [FK_Orders_Customers] FOREIGN KEY ([CustomerId]) REFERENCES [dbo].[Customers] ([Id]) ON DELETE CASCADE");
+        Project project = new Project(sql);
+        project.Options.Overwrite.Set(project.Pair, true);
+        project.Options.NoTruncate.Set(project.Pair, false);
+        using (DataCompareResult result = project.Compare())
+        {
+          string script = project.Script(result);
+          Assert.Contains("TRUNCATE TABLE [dbo].[Customers]", script);
+          Assert.Contains("DROP CONSTRAINT [FK_Orders_Customers]", script);
+        }
+      }
+    }
+
+    /// <summary>
+    /// Foreign keys in cycles that share an edge (A-B-A and A-B-C-A) keep the data steps from
+    /// being ordered, so keys are cut: each one is dropped and re-added once.
+    /// </summary>
+    [Fact]
+    public void KeysOfCyclesSharingAnEdgeAreDroppedOnce()
+    {
+      using (StandIn sql = StandIn.StartSqlServer("local", "source.sql"))
+      using (StandIn targetSql = StandIn.StartSqlServer("local", "source.sql"))
+      {
+        const string tables = "CREATE TABLE [dbo].[A] ([Id] int NOT NULL PRIMARY KEY, [B] int NULL)\r\n" +
+          "CREATE TABLE [dbo].[B] ([Id] int NOT NULL PRIMARY KEY, [A] int NULL, [C] int NULL)\r\n" +
+          "CREATE TABLE [dbo].[C] ([Id] int NOT NULL PRIMARY KEY, [A] int NULL)\r\n" +
+          "ALTER TABLE [dbo].[A] ADD CONSTRAINT [FK_A_B] FOREIGN KEY ([B]) REFERENCES [dbo].[B] ([Id])\r\n" +
+          "ALTER TABLE [dbo].[B] ADD CONSTRAINT [FK_B_A] FOREIGN KEY ([A]) REFERENCES [dbo].[A] ([Id])\r\n" +
+          "ALTER TABLE [dbo].[B] ADD CONSTRAINT [FK_B_C] FOREIGN KEY ([C]) REFERENCES [dbo].[C] ([Id])\r\n" +
+          "ALTER TABLE [dbo].[C] ADD CONSTRAINT [FK_C_A] FOREIGN KEY ([A]) REFERENCES [dbo].[A] ([Id])";
+        Execute(sql, tables);
+        Execute(targetSql, tables);
+        Execute(sql, "INSERT INTO [dbo].[A] VALUES (1, NULL)\r\nINSERT INTO [dbo].[B] VALUES (1, NULL, NULL)\r\nINSERT INTO [dbo].[C] VALUES (1, NULL)");
+        Project project = new Project(sql, targetSql);
+        using (DataCompareResult result = project.Compare())
+        {
+          string script = project.Script(result);
+          Assert.Contains("DROP CONSTRAINT", script);
+          int firstInsert = script.IndexOf("INSERT [dbo]"), lastInsert = script.LastIndexOf("INSERT [dbo]");
+          foreach (string key in new[] { "FK_A_B", "FK_B_A", "FK_B_C", "FK_C_A" })
+          {
+            int drop = script.IndexOf("DROP CONSTRAINT [" + key + "]");
+            Assert.Equal(drop, script.LastIndexOf("DROP CONSTRAINT [" + key + "]"));
+            Assert.True(drop < 0 || (drop < firstInsert && script.IndexOf("ADD CONSTRAINT [" + key + "]") > lastInsert), key);
+          }
+        }
+      }
+    }
+
+    /// <summary>
     /// A database compared with itself: every row of both tables is matched by key and every
     /// column value (int, nvarchar, varchar, bit, money, datetime, date, uniqueidentifier,
     /// varbinary, bigint, decimal, float) compares equal.

@@ -870,9 +870,16 @@ namespace Devart.DataCompare.SQLServer
             // wait for both sides ready
             WaitHandle.WaitAll(waitHandles);
 
-            // A reader error was already stored on the pair by ReadRecordsRoutine.
+            // A reader error was already stored on the pair by ReadRecordsRoutine. The other reader
+            // is stopped and awaited, as its comparer serves the next pair.
             if (pair.IsCancelRequested || pair.Progress.State == TaskState.Faulted)
+            {
+              sourceComparer.Stop();
+              targetComparer.Stop();
+              sourceReadingTask.AsyncWaitHandle.WaitOne();
+              targetReadingTask.AsyncWaitHandle.WaitOne();
               continue;
+            }
 
             string cacheDirectory = tablePair.Owner.OptionsStorage.CacheDirectory.Get(tablePair);
             bool compressCache = tablePair.Owner.OptionsStorage.CompressCache.Get(tablePair);

@@ -137,6 +137,13 @@ internal sealed partial class RecordProducer : IDisposable
       readItem = null;
       finished = true;
     }
+    // With nothing read yet, Run may wait for a full buffer to be emptied; all are emptied so it
+    // wakes and sees the flag.
+    else if (readItem == null)
+    {
+      for (int i = 0; i < items.Length; i++)
+        items[i].Clear();
+    }
   }
 
   /// <summary>

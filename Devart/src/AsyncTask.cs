@@ -519,7 +519,17 @@ public sealed class AsyncTask : IAsyncTask, IDisposable
 
       if (isLinear)
       {
-        ExecuteDelegate();
+        // The delegate runs outside the task's lock, so Cancel and IsCompleted on other threads
+        // do not wait for it.
+        Monitor.Exit(this);
+        try
+        {
+          ExecuteDelegate();
+        }
+        finally
+        {
+          Monitor.Enter(this);
+        }
         return Result;
       }
       else

@@ -296,6 +296,8 @@ public sealed class TaskScheduler
           if (worker.CurrentTask == null)
           {
             worker.IsIdle = false;
+            // The slot forgets this ending thread, so the next Enqueue starts a new one.
+            worker.WorkerThread = null;
             break;
           }
         }

@@ -55,6 +55,22 @@ namespace Tests.Foundation
     }
 
     [Fact]
+    public void SynchronousRunIsCancelledFromAnotherThread()
+    {
+      bool cancelReturned = false;
+      AsyncTask task = new AsyncTask(t =>
+      {
+        Thread canceller = new Thread(() => t.Cancel());
+        canceller.Start();
+        cancelReturned = canceller.Join(5000);
+        return null;
+      });
+      task.RunSynchronously();
+      Assert.True(cancelReturned);
+      Assert.Equal(TaskState.Aborted, task.State);
+    }
+
+    [Fact]
     public void JobRunsDependentTasksInOrderAndFailsWithTheTaskError()
     {
       List<string> order = new List<string>();

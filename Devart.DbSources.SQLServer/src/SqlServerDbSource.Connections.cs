@@ -191,7 +191,17 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
     // ConnectionState is a flag set, so Open is tested with a mask rather than equality.
     if ((sqlConnection.State & ConnectionState.Open) != ConnectionState.Open)
     {
-      sqlConnection.Open();
+      // A failed open gives the shared connection's lock back, as the caller never gets the
+      // connection to release.
+      try
+      {
+        sqlConnection.Open();
+      }
+      catch
+      {
+        ReleaseConnection(sqlConnection);
+        throw;
+      }
       flag = true;
     }
     // The session language is set once per physical open of the shared connection. IsInitialized
@@ -972,7 +982,9 @@ public partial class SqlServerDbSource : ISqlDbSourceInternal
             pair.Key.SetPermissions(pair.Value);
             pair.Value.IsReadOnly = true;
           }
-          permissionsList.IsReadOnly = true;
+          // No list is made when every row is on a securable class that is not modelled.
+          if (permissionsList != null)
+            permissionsList.IsReadOnly = true;
         }
         finally
         {

@@ -678,6 +678,7 @@ public sealed class BackupJob
                         database.Name = SourceSettings.Category;
                     List<object> container = new List<object>();
                     OpenOutputStream(container);
+                    bool scriptsWritten = false;
                     try
                     {
                         if (task.State == TaskState.Cancelled)
@@ -830,6 +831,7 @@ public sealed class BackupJob
 
                         if (task.State == TaskState.Cancelled)
                             return null;
+                        scriptsWritten = true;
                     }
                     finally
                     {
@@ -838,7 +840,12 @@ public sealed class BackupJob
                             CloseOutputStream(container);
                         }
                         catch
-                        { }
+                        {
+                            // Only a run that stops anyway drops the error; otherwise the backup
+                            // is incomplete and the run fails.
+                            if (scriptsWritten)
+                                throw;
+                        }
                     }
 
                     result.SetPauseTime(DateTime.Now - time);

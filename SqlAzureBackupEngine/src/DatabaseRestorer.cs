@@ -578,10 +578,13 @@ public sealed class DatabaseRestorer
                 {
                     connection.Open();
                     // The existing target is dropped before the temporary database takes its name.
-                    // If the rename then fails, the target no longer exists.
+                    // From then on the restored copy is the only one, so it is no longer removed
+                    // at the end: if the rename fails, it stays under its temporary name.
                     DropDatabaseIfExists(connection, this.AzureServerSettings.Category);
+                    string restoredName = _currentDatabaseName;
+                    _currentDatabaseName = null;
                     _restoreProgress.stageProgress = 0.5f;
-                    RenameDatabase(connection, _currentDatabaseName, this.AzureServerSettings.Category);
+                    RenameDatabase(connection, restoredName, this.AzureServerSettings.Category);
                     _restoreProgress.stageProgress = 1;
                 }
                 restoreResult.SetPauseTime(DateTime.Now - startTime);
@@ -595,8 +598,8 @@ public sealed class DatabaseRestorer
         }
         finally
         {
-            // After a successful rename, the temporary name no longer exists and this drop finds
-            // nothing. After a failure or cancel, it removes the partly restored copy.
+            // After a failure or cancel before the target is dropped, this removes the partly
+            // restored copy.
             if (!string.IsNullOrEmpty(_currentDatabaseName))
             {
                 SqlConnection.ClearAllPools();
@@ -941,6 +944,10 @@ public sealed class DatabaseRestorer
         {
             ZipInputStream accessor = (ZipInputStream)streams[streams.Count - 1];
             ZipEntry fileEntry = accessor.GetNextEntry();
+            // Without the schema, the data script is read past the server and schema scripts that
+            // come before it in the archive.
+            while (type == ProgressStep.DataScript && !this.ImportSchema && fileEntry != null && string.Compare(fileEntry.Name, fileName, StringComparison.OrdinalIgnoreCase) != 0)
+                fileEntry = accessor.GetNextEntry();
             // If the archive has no more entries, GetNextEntry may return null here, which then
             // fails with NullReferenceException instead of the expected-name message.
             if (string.Compare(fileEntry.Name, fileName, StringComparison.OrdinalIgnoreCase) != 0)

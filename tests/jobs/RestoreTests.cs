@@ -79,6 +79,16 @@ namespace Tests.Jobs
           restorer.BackupSettings.SetUser(Path.Combine(folder, "Sales.zip"));
           AssertRestored(sql, restorer, "SalesFromZip");
 
+          // The schema alone, then the data alone, both from the zip.
+          restorer = Restorer(sql, "SalesInTwoSteps");
+          restorer.BackupSettings.SetUser(Path.Combine(folder, "Sales.zip"));
+          restorer.ImportData = false;
+          Assert.True(restorer.Run().GetIsSucceeded());
+          Assert.Empty(Rows(sql, "SalesInTwoSteps"));
+          restorer.ImportData = true;
+          restorer.ImportSchema = false;
+          AssertRestored(sql, restorer, "SalesInTwoSteps");
+
           string scripts = Path.Combine(folder, "scripts");
           ZipFile.ExtractToDirectory(Path.Combine(folder, "Sales.zip"), scripts);
           restorer = Restorer(sql, "SalesFromFolder");

@@ -148,6 +148,7 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
 
   public override void FlushBatch() {
     if (_scriptLength > 0) {
+      Exception flushError = null;
       CommandSlot item = GetEmptyCommand();
       try {
         try {
@@ -165,9 +166,10 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
         item.PosLength = _posLength;
         item.Submit();
       }
-      catch {
+      catch (Exception ex) {
         item.Command.CommandText = string.Empty;
         item.Submit();
+        flushError = ex;
       }
       // Shrinks the buffer back to 4 MB once it has grown past 16 MB, so a single huge batch does
       // not keep its memory after it has been sent.
@@ -178,6 +180,13 @@ internal sealed class SqlBatchWriter : ScriptWriter, IDisposable
       // Blocks until the worker has taken this slot. At most one batch is executing while the next
       // one is being built.
       item.WaitForSlot();
+      // A batch that could not be built never reaches the server, so the run stops with the
+      // error, as it does when a batch fails there.
+      if (flushError != null) {
+        if (ErrorHandler != null)
+          ErrorHandler(this, flushError, _script, false);
+        Cancel();
+      }
     }
     _scriptCount = 0;
     _progress = 0;

@@ -502,7 +502,8 @@ internal sealed class ExceptionService : IExceptionService
                     return false;
                 }
             }
-            return true;
+            // A failed service-wide handler has no other to fall back to.
+            return result || !object.ReferenceEquals(currentHandler, this.exceptionHandler);
         }
 
         if (action == ErrorResolution.DisplayMessage)
@@ -558,7 +559,8 @@ internal sealed class ExceptionService : IExceptionService
                     return false;
                 }
             }
-            return true;
+            // A failed service-wide handler has no other to fall back to.
+            return result || !object.ReferenceEquals(currentHandler, this.exceptionHandler);
         }
 
         throw new ArgumentException(

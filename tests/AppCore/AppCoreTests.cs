@@ -145,4 +145,45 @@ namespace Tests.AppCore
       Assert.Equal(2, copy.ItemCount);
     }
   }
+
+  /// <summary>
+  /// An error whose provider hands no handler of its own goes to the service-wide handler; when
+  /// that handler fails to show the message or send the report, the error stays unhandled.
+  /// </summary>
+  public class ExceptionServiceTests
+  {
+    private sealed class Provider : IErrorInfoProvider, IProductInfo
+    {
+      public ErrorResolution Action;
+      public ErrorResolution GetErrorKind(Exception exc, object sender) { return Action; }
+      public string GetInnerMessage(Exception exc, object sender) { return null; }
+      public IProductInfo GetProductInfo(Exception exc, object sender) { return this; }
+      public string BuildReport(ErrorReportKind kind, Exception exc, object sender, IProductInfo licInfo) { return null; }
+      public string GetCompany() { return "Company"; }
+      public string GetName() { return "Product"; }
+      public string GetTitle() { return "Product"; }
+      public Version GetVersion() { return new Version(1, 0); }
+      public ProductLevel GetLevel() { return ProductLevel.Alpha; }
+      public string GetCopyright() { return ""; }
+      public string GetUpdateInfoURL() { return ""; }
+      public string GetNewsFeedURL() { return ""; }
+    }
+
+    private sealed class FailingHandler : IExceptionHandler
+    {
+      public void ShowMessage(string context, Exception exc, object sender) { throw new InvalidOperationException(); }
+      public void SendReport(string context, Exception exc, object sender, IProductInfo licInfo, System.Collections.Generic.IList<IErrorInfoProvider> infoProviders) { throw new InvalidOperationException(); }
+    }
+
+    [Theory]
+    [InlineData(ErrorResolution.CustomHandle)]
+    [InlineData(ErrorResolution.DisplayMessage)]
+    public void AFailedServiceWideHandlerLeavesTheErrorUnhandled(ErrorResolution action)
+    {
+      ExceptionService service = new ExceptionService(null);
+      service.ExceptionHandler = new FailingHandler();
+      service.AddProvider(new Provider { Action = action });
+      Assert.False(service.HandleException(new ArgumentException("bad"), null));
+    }
+  }
 }

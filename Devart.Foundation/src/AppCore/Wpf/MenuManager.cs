@@ -333,7 +333,8 @@ namespace Devart.AppCore.Wpf
             {
                 ICommand command = (ICommand)menuItem.Tag;
                 ICommandTarget target = UIUpdateService.Current.GetCommandTarget();
-                target.ProcessCommand(command, null, null);
+                if (target != null)
+                    target.ProcessCommand(command, null, null);
             }
         }
 

@@ -447,7 +447,8 @@ namespace Devart.AppCore.Wpf
       {
         ICommand command = (ICommand)button.Tag;
         ICommandTarget target = UIUpdateService.Current.GetCommandTarget();
-        target.ProcessCommand(command, null, null);
+        if (target != null)
+          target.ProcessCommand(command, null, null);
       }
     }
 

@@ -48,7 +48,7 @@ namespace Devart.AppCore.Wpf
 
     internal ICommandTarget GetCommandTarget()
     {
-      // Before Init this returns null; callers such as Item_Clicked would fail on a null target.
+      // Before Init this returns null; callers such as Item_Clicked then process no command.
       if (m_initialized)
       {
         m_target.Update();

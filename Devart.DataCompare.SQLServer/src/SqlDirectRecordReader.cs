@@ -286,17 +286,14 @@ namespace Devart.DataCompare.SQLServer
     #endregion
 
     /// <summary>
-    /// xml comes from the server in its binary form and is rendered to text once per row.
+    /// xml is rendered to text once per row. The rows are not read sequentially, so the reader
+    /// holds each xml value as xml, though the command relabels the column as varbinary.
     /// </summary>
     private string GetXmlText(int fieldIndex)
     {
       if (xmlPosition != position || xmlField != fieldIndex)
       {
-        StringWriter text = new StringWriter();
-        using (Stream stream = ((SqlDataReader)reader).GetStream(valueOrdinals[fieldIndex]))
-        using (System.Xml.XmlReader xmlReader = XmlServices.CreateXmlBinaryReader(stream))
-          XmlServices.PrintXML(xmlReader, text);
-        xmlText = text.ToString();
+        xmlText = ((SqlDataReader)reader).GetSqlXml(valueOrdinals[fieldIndex]).Value;
         xmlPosition = position;
         xmlField = fieldIndex;
       }

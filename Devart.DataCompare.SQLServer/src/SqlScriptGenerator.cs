@@ -3572,9 +3572,11 @@ namespace Devart.DataCompare.SQLServer
         }
         else if (residence == 0 || residence == 1)
         {
-          // largeCharBuffer is never resized here, unlike the byte buffer. Inline strings rely on
-          // the character count staying within its 262144 characters.
+          // The shared char buffer grows, as the byte buffer does, to hold the biggest value read
+          // into memory so far; an xml value of any length is read this way.
           int num1 = (int) num / 2;
+          if (this.largeCharBuffer.Length < num1)
+            Array.Resize<char>(ref this.largeCharBuffer, num1);
           context.Reader.Fast_GetChars(info.ReaderIndex, 0, this.largeCharBuffer, 0, num1);
           // The N prefix is left off only when the value is forced to ANSI or every character is
           // 7-bit ASCII. Any character above 127 makes the literal Unicode so the value survives

@@ -402,8 +402,8 @@ namespace Tests.DataCompare
 
     /// <summary>
     /// Values too large for the record (an nvarchar(max) of 300,000 characters, a varbinary(max)
-    /// of 200,000 bytes) travel outside it, through the compressed cache or straight from the
-    /// reader, and reach the script whole.
+    /// of 200,000 bytes, an xml of 320,007 characters) travel outside it, through the compressed
+    /// cache or straight from the reader, and reach the script whole.
     /// </summary>
     [Theory]
     [InlineData(false)]
@@ -415,6 +415,7 @@ namespace Tests.DataCompare
       for (int i = 0; i < photo.Length; i++)
         photo[i] = (byte)(i * 31 + i / 256);
       string photoHex = "0x" + Convert.ToHexString(photo);
+      string doc = "<r>" + string.Concat(System.Linq.Enumerable.Repeat("<i>é</i>", 40000)) + "</r>";
 
       using (StandIn sql = StandIn.StartSqlServer("local", "source.sql"))
       {
@@ -422,6 +423,7 @@ namespace Tests.DataCompare
           "INSERT INTO [dbo].[Customers] ([Id], [Name], [Created], [Photo]) VALUES (5, N'Large', '2024-01-01', " + photoHex + ")\r\n" +
           "SET IDENTITY_INSERT [dbo].[Customers] OFF\r\n" +
           "INSERT INTO [sales].[Orders] ([CustomerId], [Amount], [Note], [Placed]) VALUES (5, 1, N'" + note + "', '2024-01-02')");
+        Execute(sql, "CREATE TABLE [dbo].[Docs] ([Id] int NOT NULL PRIMARY KEY, [Doc] xml NULL)\r\nINSERT INTO [dbo].[Docs] VALUES (1, N'" + doc + "')");
         Project project = new Project(sql);
         project.SetBackupOptions(scriptingMode);
         using (DataCompareResult result = project.Compare())
@@ -429,6 +431,7 @@ namespace Tests.DataCompare
           string script = project.Script(result);
           Assert.Contains(photoHex, script);
           Assert.Contains("'" + note + "'", script);
+          Assert.Contains("CONVERT(xml, N'" + doc + "')", script);
           AssertInsertsOfSeededRows(script);
         }
       }

@@ -87,11 +87,12 @@ namespace Devart.DataCompare.SQLServer
 			// Prepare runs on its own task; the completion handler clears the prepare tasks and
 			// sets the stage to Complete, so GetProgress and Cancel see no stale prepare state
 			// afterwards.
-			this.prepareTask = new AsyncTask(TaskRoutine_Prepare);
+			// Returned from a local: the completion handler may clear the field before Start returns.
+			AsyncTask task = this.prepareTask = new AsyncTask(TaskRoutine_Prepare);
 			this.prepareTask.AddCompletedHandler(new EventHandler(prepareTask_Completed));
 			this.prepareTask.Start();
 
-			return this.prepareTask;
+			return task;
 		}
 
 		private void prepareTask_Completed(object sender, EventArgs e)
@@ -272,11 +273,13 @@ namespace Devart.DataCompare.SQLServer
 			this.errors = new List<SqlDataSyncError>();
 			this.startTimestamp = DateTime.Now;
 
-			this.syncTask = new AsyncTask(this.TaskRoutine_Synchronize);
+			// Returned from a local: the completion handler may clear the field before Start returns.
+
+			AsyncTask task = this.syncTask = new AsyncTask(this.TaskRoutine_Synchronize);
 			this.syncTask.AddCompletedHandler(new EventHandler(this.syncTask_Completed));
 			this.syncTask.Start();
 
-			return this.syncTask;
+			return task;
 		}
 
 		private void syncTask_Completed(object sender, EventArgs e)

@@ -58,10 +58,11 @@ public sealed class SchemaSynchronizer
 	{
 		this.statistics.Policy = SyncOperation.None;
 		this.progress = 0f;
-		this.prepareTask = new AsyncTask(this.fOpenDatabase);
+		// Returned from a local: the completion handler may clear the field before Start returns.
+		AsyncTask task = this.prepareTask = new AsyncTask(this.fOpenDatabase);
 		this.prepareTask.AddCompletedHandler(new EventHandler(this.OnPrepareCompleted));
 		this.prepareTask.Start();
-		return this.prepareTask;
+		return task;
 	}
 
 	private void OnPrepareCompleted(object sender, EventArgs e)
@@ -130,10 +131,11 @@ public sealed class SchemaSynchronizer
 		this.progress = 0f;
 		this.issues = new List<ReportIssue>();
 		this.startTime = DateTime.Now;
-		this.syncTask = new AsyncTask(this.fCompare);
+		// Returned from a local: the completion handler may clear the field before Start returns.
+		AsyncTask task = this.syncTask = new AsyncTask(this.fCompare);
 		this.syncTask.AddCompletedHandler(new EventHandler(this.OnSynchronizeCompleted));
 		this.syncTask.Start();
-		return this.syncTask;
+		return task;
 	}
 
 	/// <summary>

@@ -668,10 +668,11 @@ public sealed class DatabaseRestorer
             string databaseNameInStatement = SqlIdentifier.Unquote(script.Substring(startStatement, lengthStatement).Replace("''", "'"));
             // If no target database was given, the first name found in the server script becomes
             // the target. PrepareBuildOperationSettings then sets _restoreName, and the later
-            // schema and data stages connect to it.
+            // schema and data stages connect to it. In transaction-safe mode that is a temporary
+            // name, so this statement is rewritten to it as well.
             if (string.IsNullOrEmpty(this.AzureServerSettings.Category))
                 PrepareBuildOperationSettings(databaseNameInStatement);
-            else if (_restoreName != databaseNameInStatement)
+            if (_restoreName != databaseNameInStatement)
             {
                 string newDatabaseNameInStatement = SqlIdentifier.Quote(_restoreName).Replace("'", "''");
                 script = script.
@@ -696,10 +697,9 @@ public sealed class DatabaseRestorer
 
         if (regionProcessed)
         {
-            // The edition is queried once per restorer and cached in _isAzure. The DROP DATABASE
-            // rewrite below therefore runs only in the callback that first sees a database
-            // statement.
-            if (!_isAzure.HasValue)
+            // The edition is queried once per restorer and cached in _isAzure. A batch with DROP
+            // DATABASE queries it again, so the rewrite below reaches every such batch.
+            if (!_isAzure.HasValue || script.IndexOf("DROP DATABASE", StringComparison.OrdinalIgnoreCase) >= 0)
                 using (SqlConnection connection = new SqlConnection(GetConnectionString(this.AzureServerSettings, "master")))
                 {
                     connection.Open();
@@ -954,6 +954,10 @@ public sealed class DatabaseRestorer
                 throw new InvalidOperationException(string.Format("Expected \"{0}\", but found \"{1}\" in the ZIP archive.", fileName, fileEntry.Name));
             return new DelegatingStream(accessor);
         }
+
+        // An address names one of the scripts; the others lie beside it.
+        if (IsUri(this.BackupSettings.GetUser()))
+            return new WebClient().OpenRead(new Uri(new Uri(this.BackupSettings.GetUser()), fileName));
 
         if (this.AzureStorageSettings.HasCredentials())
             return GetInputStreamFromCloud(streams, fileName);

@@ -10,7 +10,8 @@ namespace Tests.Jobs
 {
   /// <summary>
   /// Job 7: DatabaseRestorer restores a backup made by azbackup -bD BF into the Azure stand-in
-  /// under a new name, from the zip, from a folder of its scripts and from a blob.
+  /// under a new name, from the zip, from a folder of its scripts, from a web address and from a
+  /// blob.
   /// </summary>
   public class RestoreTests
   {
@@ -97,12 +98,77 @@ namespace Tests.Jobs
           restorer.TransactionSafe = true;
           AssertRestored(sql, restorer, "SalesFromFolder");
 
+          // The same scripts from a web address: the other two are fetched beside the one named.
+          System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+          probe.Start();
+          string address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/backups/";
+          probe.Stop();
+          using (System.Net.HttpListener web = new System.Net.HttpListener())
+          {
+            web.Prefixes.Add(address);
+            web.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+              while (web.IsListening)
+              {
+                System.Net.HttpListenerContext request = web.GetContext();
+                string file = Path.Combine(scripts, Path.GetFileName(request.Request.Url.AbsolutePath));
+                if (File.Exists(file))
+                  request.Response.OutputStream.Write(File.ReadAllBytes(file));
+                else
+                  request.Response.StatusCode = 404;
+                request.Response.Close();
+              }
+            });
+            restorer = Restorer(sql, "SalesFromWeb");
+            restorer.BackupSettings.SetUser(address + "Sales_data.sql");
+            AssertRestored(sql, restorer, "SalesFromWeb");
+          }
+
           // A renamed zip no longer matches the script names inside it: refused before the restore starts.
           File.Copy(Path.Combine(folder, "Sales.zip"), Path.Combine(folder, "Renamed.zip"));
           restorer = Restorer(sql, "SalesRenamed");
           restorer.BackupSettings.SetUser(Path.Combine(folder, "Renamed.zip"));
           InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => restorer.Run());
           Assert.Equal("The server-level script is not available: Expected \"Renamed_server.sql\", but found \"Sales_server.sql\" in the ZIP archive.", error.Message);
+        }
+      }
+      finally
+      {
+        Directory.Delete(folder, true);
+      }
+    }
+
+    /// <summary>
+    /// Transaction-safe, with no target name, on a server that is not Azure: the database named in
+    /// the backup is restored through a temporary copy, so a restore that fails leaves it as it was.
+    /// </summary>
+    [Fact]
+    public void TransactionSafeRestoreUnderTheBackupsOwnNameKeepsTheDatabaseOnFailure()
+    {
+      string folder = NewFolder();
+      try
+      {
+        using (StandIn azure = StandIn.StartSqlServer("azure", "source.sql"))
+        using (StandIn sql = StandIn.StartSqlServer("local", "source.sql"))
+        {
+          string output;
+          Assert.Equal(0, Azbackup.Run(out output, null, Azbackup.Source(azure, "-bD", "BF", "-o", Path.Combine(folder, "SalesDb.zip"))));
+          List<string> rows = Rows(sql, "SalesDb");
+          ZipFile.ExtractToDirectory(Path.Combine(folder, "SalesDb.zip"), folder);
+          File.AppendAllText(Path.Combine(folder, "SalesDb_data.sql"), "\r\nGO\r\nINSERT INTO [dbo].[Missing] VALUES (1)\r\nGO\r\n");
+
+          DatabaseRestorer restorer = Restorer(sql, null);
+          restorer.BackupSettings.SetUser(Path.Combine(folder, "SalesDb_server.sql"));
+          restorer.TransactionSafe = true;
+          Assert.NotNull(restorer.Run().GetError());
+          Assert.Equal(rows, Rows(sql, "SalesDb"));
+
+          restorer = Restorer(sql, null);
+          restorer.BackupSettings.SetUser(Path.Combine(folder, "SalesDb.zip"));
+          restorer.TransactionSafe = true;
+          Assert.True(restorer.Run().GetIsSucceeded());
+          Assert.Equal(rows, Rows(sql, "SalesDb"));
         }
       }
       finally

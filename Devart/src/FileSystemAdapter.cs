@@ -251,7 +251,7 @@ public sealed class FileSystemAdapter : IFileSystem
 
     public String GetFullPath(String path)
     {
-        return Directory.GetDirectoryRoot(path);
+        return Path.GetFullPath(path);
     }
 
     public Int32 CountItems(String rootPathName)

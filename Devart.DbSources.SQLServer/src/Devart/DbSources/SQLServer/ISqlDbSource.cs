@@ -22,7 +22,7 @@ namespace Devart.DbSources.SQLServer {
     /// <summary>
     /// Adds XML persistence and state copying used only inside the assembly.
     /// </summary>
-    internal interface ISqlDbSourceInternal : ISqlDbSource {
+    internal partial interface ISqlDbSourceInternal : ISqlDbSource {
         void WriteXml(System.Xml.XmlWriter writer);
 
         void ReadXml(System.Xml.XmlReader reader);

@@ -3,7 +3,7 @@ namespace Devart.DbSources.SQLServer
   /// <summary>
   /// This interface implemented in the <see cref="SqlServerDbSource"/> class. 
   /// </summary>
-  public interface ISqlDbSourceInternal
+  internal partial interface ISqlDbSourceInternal
   {
   }
 }

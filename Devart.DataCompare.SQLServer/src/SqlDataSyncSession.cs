@@ -274,7 +274,6 @@ namespace Devart.DataCompare.SQLServer
 			this.startTimestamp = DateTime.Now;
 
 			// Returned from a local: the completion handler may clear the field before Start returns.
-
 			AsyncTask task = this.syncTask = new AsyncTask(this.TaskRoutine_Synchronize);
 			this.syncTask.AddCompletedHandler(new EventHandler(this.syncTask_Completed));
 			this.syncTask.Start();

@@ -79,10 +79,7 @@ namespace Tests.Support
     /// </summary>
     public static StandIn StartAzurite()
     {
-      System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-      probe.Start();
-      int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-      probe.Stop();
+      int port = FreePort();
       ProcessStartInfo info = new ProcessStartInfo("bash") { RedirectStandardOutput = true, UseShellExecute = false };
       info.ArgumentList.Add(Path.Combine(RepoRoot, "stubs", "azurite", "start.sh"));
       info.ArgumentList.Add(port.ToString());
@@ -99,6 +96,16 @@ namespace Tests.Support
           throw new InvalidOperationException("Azurite did not start.");
       }
       return new StandIn(Process.GetProcessById(pid), port);
+    }
+
+    /// <summary>A port on 127.0.0.1 that is free now.</summary>
+    public static int FreePort()
+    {
+      System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      probe.Start();
+      int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+      probe.Stop();
+      return port;
     }
 
     public const string AzuriteAccount = "azbackuptest";

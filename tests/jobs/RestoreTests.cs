@@ -99,10 +99,7 @@ namespace Tests.Jobs
           AssertRestored(sql, restorer, "SalesFromFolder");
 
           // The same scripts from a web address: the other two are fetched beside the one named.
-          System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-          probe.Start();
-          string address = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/backups/";
-          probe.Stop();
+          string address = "http://127.0.0.1:" + StandIn.FreePort() + "/backups/";
           using (System.Net.HttpListener web = new System.Net.HttpListener())
           {
             web.Prefixes.Add(address);
